@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace QuanoRen
+{
+    public class ActionManager : JigSingleton<AppActionManager>
+    {
+    }
+}

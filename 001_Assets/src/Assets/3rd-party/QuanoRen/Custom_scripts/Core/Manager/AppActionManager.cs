@@ -1,0 +1,6 @@
+namespace QuanoRen
+{
+    public class AppActionManager : ActionManagerCore
+    {
+    }
+}

@@ -1,0 +1,6 @@
+using QuanoRen.Patterns;
+
+namespace QuanoRen{
+	public class TextureManager : JigSingleton<TextureManagerWorkshop>{
+	}
+}

@@ -1,0 +1,6 @@
+namespace QuanoRen.JigElements
+{
+    public class RenderedPart : RenderedElement
+    {
+    }
+}

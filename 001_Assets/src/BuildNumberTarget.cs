@@ -1,0 +1,14 @@
+using TMPro;
+using UnityEngine;
+
+[RequireComponent(typeof(TextMeshProUGUI))]
+public class BuildNumberTarget : MonoBehaviour
+{
+    [SerializeField]
+    private string _versionTemplate = "version #version# (#buildNumber#)";
+
+    public void SetText(string version, string buildNumber)
+    {
+        
+    }
+}

@@ -1,0 +1,12 @@
+using BestHTTP;
+using BestHTTP.JSON.LitJson;
+using ExtensionMethods;
+using UnityEngine;
+using UnityEngine.Networking;
+using ImaginationOverflow.UniversalDeepLinking;
+using UnityEngine.SceneManagement;
+
+public class ServerManager : ServerIOWorkshop
+{
+	
+}
