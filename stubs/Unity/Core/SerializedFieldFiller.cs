@@ -1,0 +1,150 @@
+// What loading a scene does for a component's serialized fields (public or [SerializeField], not static, not
+// [NonSerialized]) that are still null: a component type gets a new child object named after the field,
+// carrying that component (a type being filled higher up reuses that instance; a singleton with a static
+// `Instance` of its own type gets that Instance); a GameObject gets a new child object; an asset gets a blank
+// one; a [Serializable] class a new instance; a list or array an empty one; a string "". A field whose name
+// ends in "Prefab" or "Template" holds a prefab: an inactive object outside the scene.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    internal static partial class SerializedFieldFiller
+    {
+        const int MaxDepth = 7;
+        static readonly List<Component> s_Filling = new List<Component>();
+        static readonly Dictionary<Type, FieldInfo[]> s_Fields = new Dictionary<Type, FieldInfo[]>();
+
+        // Lets a part of the stand-in load an asset a field names (a VisualTreeAsset its .uxml file).
+        static partial void LoadAsset(Type type, string fieldName, ref Object asset);
+
+        internal static bool IsSerialized(FieldInfo f) =>
+            !f.IsStatic && !f.IsInitOnly && !f.IsLiteral && !f.IsNotSerialized && !typeof(Delegate).IsAssignableFrom(f.FieldType) &&
+            (f.IsPublic || f.IsDefined(typeof(SerializeField), false) || f.IsDefined(typeof(SerializeReference), false));
+
+        internal static FieldInfo[] SerializedFields(Type type)
+        {
+            lock (s_Fields)
+            {
+                if (s_Fields.TryGetValue(type, out FieldInfo[] cached)) return cached;
+                var fields = new List<FieldInfo>();
+                for (Type t = type; t != null && t != typeof(object) && t.Assembly != typeof(Object).Assembly; t = t.BaseType)
+                    fields.InsertRange(0, t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Where(IsSerialized));
+                return s_Fields[type] = fields.ToArray();
+            }
+        }
+
+        internal static void Fill(Component component)
+        {
+            s_Filling.Add(component);
+            try
+            {
+                FillFields(component, component.gameObject, 0);
+            }
+            finally
+            {
+                s_Filling.Remove(component);
+            }
+        }
+
+        internal static void FillAsset(ScriptableObject asset) => FillFields(asset, null, 0);
+
+        static void FillFields(object target, GameObject owner, int depth)
+        {
+            foreach (FieldInfo f in SerializedFields(target.GetType()))
+            {
+                if (!ReferenceEquals(f.GetValue(target), null)) continue;
+                object value = Create(f.FieldType, f.Name, owner, depth);
+                if (value != null) f.SetValue(target, value);
+            }
+        }
+
+        static bool IsPrefabName(string fieldName)
+        {
+            string n = fieldName.TrimEnd('s');
+            return n.EndsWith("Prefab", StringComparison.OrdinalIgnoreCase) || n.EndsWith("Template", StringComparison.OrdinalIgnoreCase);
+        }
+
+        static string ObjectName(string fieldName)
+        {
+            string n = fieldName.TrimStart('_');
+            if (n.StartsWith("m_")) n = n.Substring(2);
+            return n.Length > 0 ? char.ToUpperInvariant(n[0]) + n.Substring(1) : fieldName;
+        }
+
+        static object Create(Type type, string fieldName, GameObject owner, int depth)
+        {
+            if (type == typeof(string)) return "";
+            if (type.IsArray) return Array.CreateInstance(type.GetElementType(), 0);
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(type);
+            if (type == typeof(GameObject))
+                return owner == null ? null : NewChild(fieldName, owner, false);
+            if (typeof(Component).IsAssignableFrom(type))
+            {
+                if (owner == null || type.IsAbstract) return null;
+                Component filling = s_Filling.LastOrDefault(type.IsInstanceOfType);
+                if (filling != null) return filling;
+                Component singleton = SingletonInstance(type);
+                if (singleton != null) return singleton;
+                GameObject child = NewChild(fieldName, owner, owner.transform is RectTransform);
+                return child.AddComponent(type);
+            }
+            if (typeof(Object).IsAssignableFrom(type))
+            {
+                if (type.IsAbstract) return null;
+                Object asset = null;
+                LoadAsset(type, fieldName, ref asset);
+                if (asset != null) return asset;
+                if (typeof(ScriptableObject).IsAssignableFrom(type)) return ScriptableObject.CreateInstance(type);
+                if (type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) == null) return null;
+                asset = (Object)Activator.CreateInstance(type, true);
+                asset.name = ObjectName(fieldName);
+                return asset;
+            }
+            if (type.IsClass && !type.IsAbstract && type.IsSerializable && depth < MaxDepth &&
+                type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null &&
+                !typeof(IDictionary).IsAssignableFrom(type))
+            {
+                object instance = Activator.CreateInstance(type, true);
+                FillFields(instance, owner, depth + 1);
+                return instance;
+            }
+            return null;
+        }
+
+        static Component SingletonInstance(Type type)
+        {
+            const BindingFlags flags = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy;
+            try
+            {
+                PropertyInfo p = type.GetProperty("Instance", flags);
+                if (p != null && type.IsAssignableFrom(p.PropertyType) && p.GetIndexParameters().Length == 0)
+                    return p.GetValue(null) as Component;
+                FieldInfo f = type.GetField("Instance", flags);
+                if (f != null && type.IsAssignableFrom(f.FieldType)) return f.GetValue(null) as Component;
+            }
+            catch (TargetInvocationException e)
+            {
+                Debug.LogException(e.InnerException ?? e);
+            }
+            return null;
+        }
+
+        static GameObject NewChild(string fieldName, GameObject owner, bool rect)
+        {
+            string name = ObjectName(fieldName);
+            if (IsPrefabName(fieldName))
+            {
+                var prefab = new GameObject(name, false, rect);
+                prefab.m_ActiveSelf = false;
+                return prefab;
+            }
+            var child = new GameObject(name, owner.m_InScene, rect);
+            child.transform.SetParent(owner.transform, false);
+            return child;
+        }
+    }
+}
