@@ -22,6 +22,7 @@ namespace UnityEngine
         static partial void TypeIntoObject(GameObject target, string text, ref bool handled);
         static partial void TypeIntoElement(string target, string text, ref bool handled);
         static partial void ShowComponent(Component component, string path, List<string> lines);
+        static partial void ShowDocument(Component component, string path, List<string> lines);
 
         public static void Start(params Assembly[] assemblies)
         {
@@ -125,7 +126,11 @@ namespace UnityEngine
             {
                 string path = PathOf(go);
                 foreach (Component c in go.m_Components.ToArray())
-                    if (!(c is Behaviour b) || b.enabled) ShowComponent(c, path, lines);
+                {
+                    if (c is Behaviour b && !b.enabled) continue;
+                    ShowComponent(c, path, lines);
+                    ShowDocument(c, path, lines);
+                }
             }
             return lines;
         }

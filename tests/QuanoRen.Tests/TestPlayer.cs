@@ -1,0 +1,38 @@
+using System;
+using System.IO;
+using System.Reflection;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace QuanoRen.Tests
+{
+    // Starts the app as the Player does, on a fresh scene and an empty data folder.
+    public static class TestPlayer
+    {
+        public static void Start()
+        {
+            Runner.Reset();
+            string data = Path.Combine(Path.GetTempPath(), "quanoren-tests-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("QUANOREN_DATA", data);
+            Runner.Start(Assembly.Load("QuanoRen"));
+        }
+
+        public static string Run(params string[] lines)
+        {
+            var output = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                foreach (string line in lines) Runner.Execute(line, output);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return output.ToString();
+        }
+    }
+}
