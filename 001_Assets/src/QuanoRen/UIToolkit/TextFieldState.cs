@@ -1,0 +1,11 @@
+namespace QuanoRen.UIToolkit
+{
+    public enum TextFieldState
+    {
+        Normal,
+        Focused,
+        Success,
+        Error,
+        Disabled
+    }
+}

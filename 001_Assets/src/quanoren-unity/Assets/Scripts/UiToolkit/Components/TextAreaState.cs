@@ -1,0 +1,11 @@
+namespace QuanoRen.UIToolkit
+{
+    public enum TextAreaState
+    {
+        Normal,
+        Active,
+        Success,
+        Error,
+        Disabled
+    }
+}
