@@ -1,0 +1,10 @@
+using System;
+using System.Collections.Generic;
+using QuanoRen.Core.Data;
+
+// The videos and sounds of a jig.
+[Serializable]
+public class JigAssets
+{
+    public List<JigVideoAsset> Videos = new List<JigVideoAsset>();
+}

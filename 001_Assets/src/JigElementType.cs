@@ -1,0 +1,9 @@
+public enum JigElementType
+{
+    Unknown,
+    RenderedPart,
+    Empty,
+    InnerParent,
+    SceneRoot,
+    Text
+}

@@ -1,0 +1,6 @@
+public enum JigErrorType
+{
+    UIError,
+    JigLoading,
+    PipelineProcessing
+}

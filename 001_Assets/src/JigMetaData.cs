@@ -1,0 +1,12 @@
+using System;
+
+[Serializable]
+public class JigMetaData
+{
+    public enum CopyPermissions
+    {
+        owner_user,
+        owner_tenant,
+        anyone
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+// A model of a jig and the meshes it brought in.
+[Serializable]
+public class JigModel
+{
+    public string UID;
+    public string ModelName;
+}

@@ -1,0 +1,9 @@
+namespace QuanoRen.Core
+{
+    public enum TextureAssetType
+    {
+        Texture2D,
+        JigTexture,
+        Video
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+
+public static class StringExtensions
+{
+    public static bool IsNullOrEmpty(this string value)
+    {
+        return string.IsNullOrEmpty(value);
+    }
+
+    // The name without the element's "UID_" prefix.
+    public static string NamePart(this string name)
+    {
+        int separator = name.IndexOf('_');
+        return separator > 0 && Guid.TryParse(name.Substring(0, separator), out _) ? name.Substring(separator + 1) : name;
+    }
+}
