@@ -6,5 +6,5 @@ using QuanoRen.Core.Data;
 [Serializable]
 public class JigAssets
 {
-    public List<JigVideoAsset> Videos = new List<JigVideoAsset>();
+    public List<JigAsset> Videos = new List<JigAsset>();
 }
