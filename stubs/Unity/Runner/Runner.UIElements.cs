@@ -1,6 +1,6 @@
 // The runner's reach into UI Toolkit: `click` and `type` find a displayed element of an active UIDocument by name
 // or by path (`Parent/Child`, each a named ancestor in order); `screen` lists the displayed elements that show
-// text, with their document's object path and their element path.
+// text, with their document's object path and their element path (named elements, not Unity's own unity-* parts).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -83,7 +83,7 @@ namespace UnityEngine
         {
             var parts = new List<string>();
             for (VisualElement p = e; p != null && p != root; p = p.hierarchy.parent)
-                if (!string.IsNullOrEmpty(p.name)) parts.Insert(0, p.name);
+                if (!string.IsNullOrEmpty(p.name) && !p.name.StartsWith("unity-")) parts.Insert(0, p.name);
             if (string.IsNullOrEmpty(e.name)) parts.Add(e.GetType().Name);
             return string.Join("/", parts);
         }
