@@ -98,14 +98,19 @@ namespace UnityEngine.UIElements
     {
         static readonly List<UIDocument> s_Documents = new List<UIDocument>();
 
+        [SerializeField] PanelSettings m_PanelSettings;
+        [SerializeField] VisualTreeAsset m_Asset;
+        [SerializeField] float m_SortingOrder;
         TemplateContainer m_Root;
-        VisualTreeAsset m_Asset;
         Panel m_Panel;
-        float m_SortingOrder;
 
         public UIDocument() { s_Documents.Add(this); }
 
-        public PanelSettings panelSettings { get; set; }
+        public PanelSettings panelSettings
+        {
+            get => m_PanelSettings;
+            set => m_PanelSettings = value;
+        }
 
         public VisualTreeAsset visualTreeAsset
         {
