@@ -1,0 +1,61 @@
+// The back end's plain stand-in (the game's server is not rebuilt): a small HTTP server on 127.0.0.1, port from
+// the first argument (default 5080), answering only the routes the app's client builds, and keeping in memory
+// what it is sent: accounts and their profiles, jigs with their data, metadata, visibility, permissions, invites
+// and edit lock, uploaded files (thumbnails, steps' assets, models) and pipeline queue items, library entries,
+// statistics and Segment's identify and track calls. Sign-in takes any e-mail with a non-empty password and
+// answers a free-tier team of one; billing and subscription always answer unpaid. Nothing is processed: a
+// pipeline item is done at once and its files are the file that was sent. Routes.cs lists the routes.
+using System;
+using System.Net;
+using System.Text;
+using QuanoRen.Server;
+
+int port = args.Length > 0 && int.TryParse(args[0], out int p) ? p : 5080;
+string baseUrl = $"http://127.0.0.1:{port}";
+var routes = new Routes(new Store(baseUrl));
+var listener = new HttpListener();
+listener.Prefixes.Add(baseUrl + "/");
+listener.Start();
+Console.WriteLine($"QuanoRen back-end stand-in listening on {baseUrl} (Ctrl+C stops it)");
+
+while (listener.IsListening)
+{
+    HttpListenerContext context;
+    try
+    {
+        context = await listener.GetContextAsync();
+    }
+    catch (HttpListenerException)
+    {
+        break;
+    }
+    _ = System.Threading.Tasks.Task.Run(() => Answer(context));
+}
+
+void Answer(HttpListenerContext context)
+{
+    Reply reply;
+    try
+    {
+        reply = routes.Handle(new Call(context.Request));
+    }
+    catch (Exception e)
+    {
+        reply = Reply.Error(500, e.Message);
+    }
+    Console.WriteLine($"{context.Request.HttpMethod} {context.Request.Url?.PathAndQuery} -> {reply.Status}");
+    try
+    {
+        context.Response.StatusCode = reply.Status;
+        context.Response.ContentType = reply.ContentType;
+        context.Response.ContentLength64 = reply.Body.Length;
+        context.Response.OutputStream.Write(reply.Body, 0, reply.Body.Length);
+    }
+    catch (HttpListenerException)
+    {
+    }
+    finally
+    {
+        context.Response.Close();
+    }
+}

@@ -1,0 +1,480 @@
+// The routes the app's client builds (ServerIOWorkshop, ServerIOCore's URL members, AnalyticsManager,
+// SegmentManager, AppVersionCheckManager), each answered from what the store was sent. Routes under /me and
+// /tenants need the signed-in user's bearer token; anything else not listed answers 404.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using QRCoder;
+
+namespace QuanoRen.Server
+{
+    sealed class Routes
+    {
+        readonly Store s;
+        readonly List<(string method, Regex path, Func<Call, Reply> handler)> m_Table = new List<(string, Regex, Func<Call, Reply>)>();
+        static readonly TimeSpan LockTime = TimeSpan.FromMinutes(10);
+
+        public Routes(Store store)
+        {
+            s = store;
+            // Sign-in, session, sign-out, profile
+            Add("POST", "/oauth/token", SignIn);
+            Add("POST", "/oauth/logout", c => { s.Tokens.Remove(c.Bearer ?? ""); return Reply.Ok(); });
+            Add("POST", "/sessions/v1", c => NewSession());
+            Add("GET", "/user", c => User(c, a => Reply.Json(a.Profile.DeepClone())));
+            Add("PUT", "/user", c => User(c, a => { a.Profile = c.Json; return Reply.Json(a.Profile.DeepClone()); }));
+            // Billing: always unpaid
+            Add("GET", "/billing/revcat/v1/verify-subscriber/(?<id>[^/]+)", c => Reply.Json(new JsonObject { ["billingStatus"] = "unpaid" }));
+            Add("POST", "/billing/revcat/v1/create-subscriber-tenant", c => Reply.Json(new JsonObject { ["status"] = "unpaid" }));
+            Add("GET", "/billing/stripe/create-checkout-session", c => Reply.Json(new JsonObject { ["CheckoutURL"] = s.BaseUrl + "/account/checkout-result?result=cancel" }));
+            // Teams
+            Add("GET", "/tenants/v1", c => User(c, a => Reply.Json(new JsonArray(TeamJson(s.Teams[a.TeamId])))));
+            Add("GET", "/tenants/v1/(?<t>\\d+)", c => Team(c, t => Reply.Json(TeamJson(t))));
+            Add("GET", "/tenants/v1/(?<t>\\d+)/users", c => Team(c, t => Reply.Json(new JsonArray(t.Users.Select(u => (JsonNode)u.DeepClone()).ToArray()))));
+            Add("POST", "/tenants/v1/(?<t>\\d+)/users", c => Team(c, t => { JsonObject u = c.Json; u["id"] = s.NextId(); t.Users.Add(u); return Reply.Json(u.DeepClone()); }));
+            Add("GET", "/tenants/v1/(?<t>\\d+)/jigs", c => Team(c, t => Reply.Json(MetaList(s.Jigs.Values.Where(j => j.TeamId == t.Id)))));
+            Add("GET", "/tenants/v1/(?<t>\\d+)/jigs/count", c => Team(c, t => Count(s.Jigs.Values.Count(j => j.TeamId == t.Id))));
+            Add("GET", "/tenants/v1/(?<t>\\d+)/storage", c => Team(c, t => Reply.Json(new JsonObject { ["usedBytes"] = s.Files.Values.Where(f => f.team == t.Id).Sum(f => (long)f.data.Length) })));
+            // The user's jigs
+            Add("GET", "/me/jigs/v2", c => User(c, a => Reply.Json(MetaList(s.Jigs.Values.Where(j => j.OwnerId == a.Id || Permitted(j, a))))));
+            Add("GET", "/me/jigs/count", c => User(c, a => Count(s.Jigs.Values.Count(j => j.OwnerId == a.Id))));
+            Add("POST", "/me/jigs/v4", c => User(c, a => SaveJig(c, a, null)));
+            Add("POST", "/me/jigs/v4/(?<id>\\w+)", c => User(c, a => SaveJig(c, a, null)));
+            Add("PUT", "/me/jigs/v4/(?<id>\\w+)", c => Editable(c, (a, j) => SaveJig(c, a, j)));
+            Add("DELETE", "/me/jigs/v2/(?<id>\\w+)", c => Editable(c, (a, j) => { s.Jigs.Remove(j.Id); return Reply.Ok(); }));
+            Add("PUT", "/me/jigs/v2/(?<id>\\w+)/metadata/v1", c => Editable(c, (a, j) => SaveMeta(c, j)));
+            Add("PUT", "/me/jigs/v2/(?<id>\\w+)/visibility/(?<v>\\w+)", c => Editable(c, (a, j) => SetVisibility(c, j)));
+            Add("GET", "/me/jigs/v2/(?<id>\\w+)/permission", c => Editable(c, (a, j) => Reply.Json(new JsonArray(j.Permissions.Select(p => (JsonNode)p.DeepClone()).ToArray()))));
+            Add("PUT", "/me/jigs/v2/(?<id>\\w+)/permissions/v1/(?<p>\\d+)", c => Editable(c, (a, j) => UpdatePermission(c, j)));
+            Add("DELETE", "/me/jigs/v2/(?<id>\\w+)/permission/(?<p>\\d+)", c => Editable(c, (a, j) => { j.Permissions.RemoveAll(p => (int?)p["ID"] == int.Parse(c["p"])); return Reply.Ok(); }));
+            Add("POST", "/me/jigs/v2/(?<id>\\w+)", c => JigAction(c));
+            Add("PUT", "/me/jigs/v2/(?<id>\\w+)", c => JigAction(c));
+            Add("POST|PUT", "/me/jigs/v2/(?<id>\\w+)/thumbnail", c => Editable(c, (a, j) => Thumbnail(c, j)));
+            Add("PUT|POST", "/me/jigs/v2/(?<id>\\w+)/movo", c => Editable(c, (a, j) => Enqueue(c, j.TeamId, "movo-" + j.Id)));
+            Add("POST", "/me/jigs/v2/(?<id>\\w+)/(?<type>\\w+)s/v1/upload/v1/offline", c => Editable(c, (a, j) => UploadAsset(c, j)));
+            Add("POST", "/me/jigs/(?<id>\\w+)/models/offline", c => Editable(c, (a, j) => Enqueue(c, j.TeamId, "models-" + j.Id)));
+            Add("POST", "/textures/file/offline", c => User(c, a => Enqueue(c, a.TeamId, "textures-" + a.Id)));
+            Add("GET", "/me/jigs/offline/(?<q>[\\w-]+)", c => User(c, a => s.Queue.TryGetValue(c["q"], out JsonObject q) ? Reply.Json(q.DeepClone()) : Reply.Error(404, "No such queue item")));
+            Add("DELETE", "/pipeline/v1/(?<q>[\\w-]+)", c => User(c, a => { if (s.Queue.TryGetValue(c["q"], out JsonObject q)) q["status"] = "aborted"; return Reply.Ok(); }));
+            // Jigs as anyone with the link (or the password token, or a permission) sees them
+            Add("GET", "/jigs/v2", c => Reply.Json(MetaList(s.Jigs.Values.Where(j => j.Visibility == "public"))));
+            Add("GET", "/jigs/v4/(?<id>\\w+)", c => Viewable(c, j => Reply.Bytes(System.Text.Encoding.UTF8.GetBytes(JigData(j)), "application/json")));
+            Add("GET", "/jigs/v2/(?<id>\\w+)/metadata(partial)?/v1", c => Viewable(c, j => Reply.Json(Meta(j))));
+            Add("GET", "/jigs/v2/(?<id>\\w+)/qrcode", c => Viewable(c, j => Reply.Bytes(QrPng(Link(j)), "image/png")));
+            Add("POST", "/tokens/v1/password", PasswordToken);
+            Add("GET", "/links/v1", DecodeLink);
+            // Model library: the public one is team 1's, which nobody here can add to
+            Add("GET", "/library", c => Reply.Json(Entries(1, c)));
+            Add("GET", "/library/categories", c => Reply.Json(Categories(1)));
+            Add("GET", "/library/(?<e>\\d+)", c => Entry(c, 1));
+            Add("GET", "/tenants/v1/(?<t>\\d+)/library/v(1|2)", c => Team(c, t => Reply.Json(Entries(t.Id, c))));
+            Add("GET", "/tenants/v1/(?<t>\\d+)/library/v2/categories", c => Team(c, t => Reply.Json(Categories(t.Id))));
+            Add("POST", "/tenants/v1/(?<t>\\d+)/library/v1", c => Team(c, t => SaveEntry(c, t, s.NextId())));
+            Add("PUT", "/tenants/v1/(?<t>\\d+)/library/v1/(?<e>\\d+)", c => Team(c, t => SaveEntry(c, t, int.Parse(c["e"]))));
+            Add("GET", "/tenants/v1/(?<t>\\d+)/library/v1/(?<e>\\d+)", c => Team(c, t => Entry(c, t.Id)));
+            Add("DELETE", "/tenants/v1/(?<t>\\d+)/library/v1/(?<e>\\d+)", c => Team(c, t => { s.Library.Remove(int.Parse(c["e"])); return Reply.Ok(); }));
+            Add("POST|PUT", "/tenants/v1/(?<t>\\d+)/library/v1/(?<e>\\d+)/thumbnail", c => Team(c, t => EntryThumbnail(c, t)));
+            // Files kept from uploads
+            Add("GET", "/files/.+", c => s.Files.TryGetValue(c.Path, out var f) ? Reply.Bytes(f.data, f.type) : Reply.Error(404, "No such file"));
+            // Plain defaults: configs, app versions, the viewer's embed template
+            Add("GET", "/configs/v1", c => Reply.Json(new JsonObject { ["pricing"] = new JsonObject(), ["feature"] = new JsonObject(), ["fileformats"] = new JsonObject() }));
+            Add("GET", "/appversions/v1/supported", c => Reply.Json(new JsonObject { ["UpdateRequired"] = false, ["Version"] = null, ["UpdateAvailable"] = false }));
+            Add("GET", "/viewer/params-config.json", c => Reply.Json(new JsonObject()));
+            // Invites, statistics, Segment, narration
+            Add("POST", "/invites/v1/bulk/v1", c => User(c, a => Invite(c, a)));
+            Add("POST", "/statistics/.+", c => Record(s.Statistics, new JsonObject { ["path"] = c.Path, ["query"] = QueryJson(c) }));
+            Add("POST", "/v1/identify", c => Record(s.Identifies, c.Json));
+            Add("POST", "/v1/track", c => Record(s.Tracks, c.Json));
+            Add("POST", "/narration/v1", c => Reply.Error(501, "Narration (text to speech) is not available in the stand-in"));
+        }
+
+        void Add(string methods, string pattern, Func<Call, Reply> handler)
+        {
+            foreach (string method in methods.Split('|'))
+                m_Table.Add((method, new Regex("^" + pattern + "$", RegexOptions.Compiled), handler));
+        }
+
+        public Reply Handle(Call call)
+        {
+            bool pathKnown = false;
+            foreach (var (method, path, handler) in m_Table)
+            {
+                Match match = path.Match(call.Path);
+                if (!match.Success) continue;
+                pathKnown = true;
+                if (method != call.Method) continue;
+                call.Route = match;
+                lock (s.Gate) return handler(call);
+            }
+            return pathKnown ? Reply.Error(405, "Method not allowed") : Reply.Error(404, "No such route");
+        }
+
+        // Access
+
+        Reply SignIn(Call c)
+        {
+            JsonObject body = c.Json;
+            string email = (string)body["username"] ?? (string)body["email"] ?? c.Q("username");
+            string password = (string)body["password"] ?? c.Q("password");
+            if (string.IsNullOrWhiteSpace(email) || !email.Contains('@')) return Reply.Error(400, "An e-mail address is needed");
+            if (string.IsNullOrEmpty(password)) return Reply.Error(403, "Wrong email or password.");
+            string token = s.SignIn(email.Trim());
+            return Reply.Json(new JsonObject { ["access_token"] = token, ["id_token"] = token, ["token_type"] = "Bearer", ["expires_in"] = 86400 });
+        }
+
+        Reply NewSession()
+        {
+            string id = Guid.NewGuid().ToString();
+            s.Sessions.Add(id);
+            return Reply.Json(new JsonObject { ["sessionId"] = id });
+        }
+
+        Reply User(Call c, Func<Account, Reply> then) =>
+            c.Bearer != null && s.Tokens.TryGetValue(c.Bearer, out Account a) ? then(a) : Reply.Error(401, "Not signed in");
+
+        Reply Team(Call c, Func<Team, Reply> then) => User(c, a =>
+        {
+            int id = int.Parse(c["t"]);
+            if (id != a.TeamId && !(id == 1 && c.Method == "GET")) return Reply.Error(403, "Not a member of this team");
+            return s.Teams.TryGetValue(id, out Team t) ? then(t) : Reply.Error(404, "No such team");
+        });
+
+        static bool Permitted(Jig j, Account a) =>
+            j.Permissions.Any(p => string.Equals((string)p["AudName"], a.Email, StringComparison.OrdinalIgnoreCase));
+
+        Reply Editable(Call c, Func<Account, Jig, Reply> then) => User(c, a =>
+        {
+            if (!s.Jigs.TryGetValue(c["id"], out Jig j)) return Reply.Error(404, "No such jig");
+            if (j.OwnerId != a.Id && j.TeamId != a.TeamId && !Permitted(j, a)) return Reply.Error(401, "No permission for this jig");
+            return then(a, j);
+        });
+
+        Reply Viewable(Call c, Func<Jig, Reply> then)
+        {
+            if (!s.Jigs.TryGetValue(c["id"], out Jig j)) return Reply.Error(404, "No such jig");
+            Account a = c.Bearer != null && s.Tokens.TryGetValue(c.Bearer, out Account signedIn) ? signedIn : null;
+            bool member = a != null && (j.OwnerId == a.Id || j.TeamId == a.TeamId || Permitted(j, a));
+            if (j.Visibility == "private" && !member) return Reply.Error(401, "This jig is private");
+            if (j.Visibility == "password" && !member &&
+                !(c.Headers.TryGetValue("X-Jig-Resource-Token", out string t) && s.ResourceTokens.Contains(j.Id + ":" + t)))
+                return Reply.Error(401, "This jig needs its password");
+            return then(j);
+        }
+
+        // Jigs
+
+        string Link(Jig j) => s.BaseUrl + "/j/" + j.Id;
+
+        JsonObject Meta(Jig j)
+        {
+            var meta = (JsonObject)j.Meta.DeepClone();
+            meta["Id"] = j.Id;
+            meta["Version"] = j.Version;
+            meta["ProjectVisibility"] = j.Visibility;
+            meta["DeeplinkURL"] = Link(j);
+            meta["OwnerTenantID"] = j.TeamId;
+            meta["UserActivity"] = j.LockOwner != null && j.LockExpiry > DateTime.UtcNow
+                ? new JsonObject { ["LockOwnerEmail"] = j.LockOwner.Email, ["LockExpiry"] = j.LockExpiry.ToString("o") }
+                : new JsonObject();
+            return meta;
+        }
+
+        JsonArray MetaList(IEnumerable<Jig> jigs) => new JsonArray(jigs.Select(j => (JsonNode)Meta(j)).ToArray());
+
+        // The jig's data as it was sent, with its current metadata.
+        string JigData(Jig j)
+        {
+            JsonObject data;
+            try
+            {
+                data = JsonNode.Parse(j.Data) as JsonObject ?? new JsonObject();
+            }
+            catch (System.Text.Json.JsonException)
+            {
+                data = new JsonObject();
+            }
+            data["JigMetaData"] = Meta(j);
+            return data.ToJsonString();
+        }
+
+        static Reply Count(int n) => Reply.Json(new JsonObject { ["Data"] = new JsonObject { ["Count"] = n } });
+
+        // New jig (POST without an id), save-as (POST with the original's id) or save (PUT).
+        Reply SaveJig(Call c, Account a, Jig existing)
+        {
+            JsonObject body = c.Json;
+            Jig j = existing;
+            if (j == null)
+            {
+                j = new Jig { Id = NewJigId(), OwnerId = a.Id, TeamId = a.TeamId };
+                s.Jigs[j.Id] = j;
+                j.Meta["DateCreated"] = Store.Now();
+                if (body["JigMetaData"] is JsonObject sentMeta && (string)sentMeta["ProjectVisibility"] is string v && v.Length > 0) j.Visibility = v;
+            }
+            else j.Version++;
+            if (body["JigMetaData"] is JsonObject meta) MergeMeta(j, meta);
+            j.Meta["DateUpdated"] = Store.Now();
+            j.Data = c.Text;
+            return Reply.Json(new JsonObject
+            {
+                ["id"] = j.Id,
+                ["version"] = j.Version.ToString(),
+                ["deeplinkURL"] = Link(j),
+                ["JigMetadata"] = new JsonObject { ["Version"] = j.Version, ["DateUpdated"] = (string)j.Meta["DateUpdated"] },
+            });
+        }
+
+        string NewJigId()
+        {
+            string id;
+            do id = Store.RandomId(8); while (s.Jigs.ContainsKey(id));
+            return id;
+        }
+
+        // Metadata the client sends is kept, but not the fields the server owns.
+        static void MergeMeta(Jig j, JsonObject sent)
+        {
+            foreach (var (key, value) in sent)
+            {
+                if (key is "Id" or "Version" or "ProjectVisibility" or "DeeplinkURL" or "OwnerTenantID" or "UserActivity" or "DateCreated" or "OriginalId") continue;
+                j.Meta[key] = value?.DeepClone();
+            }
+        }
+
+        Reply SaveMeta(Call c, Jig j)
+        {
+            MergeMeta(j, c.Json);
+            j.Version++;
+            j.Meta["DateUpdated"] = Store.Now();
+            return Reply.Json(Meta(j));
+        }
+
+        Reply SetVisibility(Call c, Jig j)
+        {
+            if (int.TryParse(c.Q("version"), out int version) && version != j.Version) return Reply.Json(Meta(j), 422);
+            j.Visibility = c["v"];
+            if (j.Visibility == "password" && (j.Password == null || c.Q("regenPassword") == "true")) j.Password = Store.RandomId(10);
+            j.Version++;
+            j.Meta["DateUpdated"] = Store.Now();
+            return Reply.Json(new JsonObject { ["Password"] = j.Visibility == "password" ? j.Password : "", ["JigMetaData"] = Meta(j) });
+        }
+
+        Reply UpdatePermission(Call c, Jig j)
+        {
+            int id = int.Parse(c["p"]);
+            int index = j.Permissions.FindIndex(p => (int?)p["ID"] == id);
+            if (index < 0) return Reply.Error(404, "No such permission");
+            JsonObject sent = c.Json;
+            sent["ID"] = id;
+            j.Permissions[index] = sent;
+            return Reply.Json(sent.DeepClone());
+        }
+
+        // ?action=copy|lock|release-lock|refresh-lock-expiry|notify-awaiting-lock
+        Reply JigAction(Call c) => Editable(c, (a, j) =>
+        {
+            bool lockedByOther = j.LockOwner != null && j.LockOwner != a && j.LockExpiry > DateTime.UtcNow;
+            switch (c.Q("action"))
+            {
+                case "lock":
+                    if (lockedByOther) return Reply.Json(Meta(j), 423);
+                    j.LockOwner = a;
+                    j.LockExpiry = DateTime.UtcNow + LockTime;
+                    return Reply.Json(Meta(j));
+                case "refresh-lock-expiry":
+                    if (j.LockOwner != a) return Reply.Json(Meta(j), 400);
+                    j.LockExpiry = DateTime.UtcNow + LockTime;
+                    return Reply.Json(Meta(j));
+                case "release-lock":
+                    if (j.LockOwner == a) j.LockOwner = null;
+                    return Reply.Json(Meta(j));
+                case "notify-awaiting-lock":
+                    if (!lockedByOther) return Reply.Json(Meta(j), 400);
+                    s.Notifications.Add(new JsonObject { ["jig"] = j.Id, ["to"] = j.LockOwner.Email, ["from"] = a.Email, ["medium"] = c.Q("medium") });
+                    return Reply.Ok();
+                case "copy":
+                    var copy = new Jig { Id = NewJigId(), OwnerId = a.Id, TeamId = a.TeamId, Data = j.Data, Visibility = j.Visibility == "public" ? "link" : j.Visibility };
+                    MergeMeta(copy, j.Meta);
+                    if (!string.IsNullOrEmpty(c.Q("name"))) copy.Meta["ProjectName"] = c.Q("name");
+                    copy.Meta["DateCreated"] = copy.Meta["DateUpdated"] = Store.Now();
+                    copy.Meta["OriginalId"] = j.Id;
+                    s.Jigs[copy.Id] = copy;
+                    return Reply.Json(Meta(copy), 201);
+                default:
+                    return Reply.Error(400, "Unknown action");
+            }
+        });
+
+        Reply Thumbnail(Call c, Jig j)
+        {
+            var (_, data) = c.FirstPart();
+            string url = s.BaseUrl + s.KeepFile(j.TeamId, "jigs/" + j.Id, "thumbnail-" + j.Version + ".png", data);
+            j.Meta["ThumbnailURL"] = url;
+            j.Meta["HasThumbnail"] = true;
+            j.Meta["DateUpdated"] = Store.Now();
+            return Reply.Json(new JsonObject { ["ThumbnailUrl"] = url, ["JigMetaData"] = Meta(j) });
+        }
+
+        // Pipeline: the item is done at once, and its one file is the file that was sent.
+        Reply Enqueue(Call c, int team, string folder, JsonObject extra = null)
+        {
+            var (fileName, data) = c.FirstPart();
+            string queueId = Guid.NewGuid().ToString("N");
+            string path = s.KeepFile(team, folder + "/" + queueId, fileName ?? "upload", data);
+            string extension = System.IO.Path.GetExtension(fileName ?? "").TrimStart('.').ToLowerInvariant();
+            s.Queue[queueId] = new JsonObject
+            {
+                ["status"] = "done",
+                ["dateCreated"] = Store.Now(),
+                ["errorMessage"] = "",
+                ["originalFileSizeInBytes"] = data.Length,
+                ["files"] = new JsonArray(new JsonObject { ["fileExtension"] = extension, ["fileUrl"] = path, ["md5"] = Md5(data) }),
+            };
+            var reply = new JsonObject { ["status"] = "success", ["queueId"] = queueId };
+            if (extra != null)
+                foreach (var (key, value) in extra) reply[key] = value?.DeepClone();
+            return Reply.Json(reply);
+        }
+
+        Reply UploadAsset(Call c, Jig j) => Enqueue(c, j.TeamId, c["type"] + "s-" + j.Id, new JsonObject
+        {
+            ["assetFileID"] = Guid.NewGuid().ToString("N"),
+            ["languageTag"] = c.Q("languageTag") ?? "",
+        });
+
+        static string Md5(byte[] data) => Convert.ToHexString(System.Security.Cryptography.MD5.HashData(data)).ToLowerInvariant();
+
+        static byte[] QrPng(string text)
+        {
+            using var generator = new QRCodeGenerator();
+            using QRCodeData data = generator.CreateQrCode(text, QRCodeGenerator.ECCLevel.M);
+            return new PngByteQRCode(data).GetGraphic(10);
+        }
+
+        // The body names the jig and the password; any string equal to a jig's id is the jig.
+        Reply PasswordToken(Call c)
+        {
+            JsonObject body = c.Json;
+            var values = body.Select(p => p.Value).OfType<JsonValue>().Select(v => v.TryGetValue(out string str) ? str : null).Where(v => v != null).ToList();
+            Jig j = values.Select(v => s.Jigs.TryGetValue(v, out Jig found) ? found : null).FirstOrDefault(found => found != null);
+            string password = body.Where(p => p.Key.Contains("password", StringComparison.OrdinalIgnoreCase)).Select(p => (string)p.Value).FirstOrDefault();
+            if (j == null || j.Visibility != "password" || password != j.Password) return Reply.Error(401, "Wrong password");
+            string token = Store.RandomId(24);
+            s.ResourceTokens.Add(j.Id + ":" + token);
+            return Reply.Json(new JsonObject { ["token"] = token, ["jigId"] = j.Id });
+        }
+
+        Reply DecodeLink(Call c)
+        {
+            Match m = Regex.Match(c.Q("url") ?? "", "/j/(\\w+)");
+            if (!m.Success || !s.Jigs.TryGetValue(m.Groups[1].Value, out Jig j)) return Reply.Error(404, "Not a jig link");
+            return Reply.Json(new JsonObject { ["url"] = Link(j), ["jigId"] = j.Id, ["visibility"] = j.Visibility });
+        }
+
+        Reply Invite(Call c, Account a)
+        {
+            JsonObject body = c.Json;
+            s.Invites.Add((JsonObject)body.DeepClone());
+            var strings = new List<string>();
+            Collect(body, strings);
+            var jigs = strings.Select(v => s.Jigs.TryGetValue(v, out Jig found) ? found : null).Where(found => found != null && (found.OwnerId == a.Id || found.TeamId == a.TeamId)).Distinct().ToList();
+            foreach (Jig j in jigs)
+                foreach (string email in strings.Where(v => v.Contains('@')).Distinct())
+                    if (!j.Permissions.Any(p => (string)p["AudName"] == email))
+                        j.Permissions.Add(new JsonObject { ["ID"] = s.NextId(), ["AudName"] = email, ["Type"] = "user", ["Permission"] = "view" });
+            return Reply.Ok();
+        }
+
+        static void Collect(JsonNode node, List<string> strings)
+        {
+            switch (node)
+            {
+                case JsonObject o: foreach (var (_, v) in o) Collect(v, strings); break;
+                case JsonArray arr: foreach (JsonNode v in arr) Collect(v, strings); break;
+                case JsonValue v when v.TryGetValue(out string str): strings.Add(str); break;
+            }
+        }
+
+        // Library
+
+        JsonArray Entries(int team, Call c)
+        {
+            IEnumerable<JsonObject> entries = s.Library.Values.Where(e => (int?)e["TenantId"] == team);
+            string visibility = c.Q("visibility[eq]") ?? c.Q("visibility");
+            if (!string.IsNullOrEmpty(visibility)) entries = entries.Where(e => string.Equals((string)e["Visibility"], visibility, StringComparison.OrdinalIgnoreCase));
+            string like = c.Q("display_name[like]");
+            if (!string.IsNullOrEmpty(like))
+            {
+                string word = like.Trim('*');
+                entries = entries.Where(e => ((string)e["DisplayName"] ?? "").Contains(word, StringComparison.OrdinalIgnoreCase));
+            }
+            string categories = c.Q("categories[intersects]");
+            if (!string.IsNullOrEmpty(categories))
+            {
+                var wanted = categories.Split(',').ToHashSet();
+                entries = entries.Where(e => e["Categories"] is JsonArray have && have.Any(x => wanted.Contains(x?.ToString())));
+            }
+            if (c.Q("sort") == "date_updated,desc") entries = entries.OrderByDescending(e => (string)e["DateUpdated"]);
+            if (int.TryParse(c.Q("limit"), out int limit)) entries = entries.Take(limit);
+            return new JsonArray(entries.Select(e => (JsonNode)e.DeepClone()).ToArray());
+        }
+
+        // Nothing sends categories: a library has none until the back end is given some.
+        static JsonObject Categories(int team) => new JsonObject { ["Categories"] = new JsonArray(), ["CategoryOrder"] = new JsonArray() };
+
+        Reply Entry(Call c, int team) =>
+            s.Library.TryGetValue(int.Parse(c["e"]), out JsonObject e) && (int?)e["TenantId"] == team ? Reply.Json(e.DeepClone()) : Reply.Error(404, "No such library entry");
+
+        Reply SaveEntry(Call c, Team t, int id)
+        {
+            JsonObject entry = c.Json;
+            entry["Id"] = id;
+            entry["TenantId"] = t.Id;
+            entry["DateUpdated"] = Store.Now();
+            if (s.Library.TryGetValue(id, out JsonObject old) && old["ThumbnailURL"] != null) entry["ThumbnailURL"] = old["ThumbnailURL"].DeepClone();
+            s.Library[id] = entry;
+            return Reply.Json(new JsonObject { ["id"] = id });
+        }
+
+        Reply EntryThumbnail(Call c, Team t)
+        {
+            int id = int.Parse(c["e"]);
+            if (!s.Library.TryGetValue(id, out JsonObject entry)) return Reply.Error(404, "No such library entry");
+            var (fileName, data) = c.FirstPart();
+            string url = s.BaseUrl + s.KeepFile(t.Id, "library/" + id, fileName ?? "thumbnail.png", data);
+            entry["ThumbnailURL"] = url;
+            return Reply.Json(new JsonObject { ["thumbnailURL"] = url });
+        }
+
+        // Teams, records
+
+        JsonObject TeamJson(Team t) => new JsonObject
+        {
+            ["ID"] = t.Id,
+            ["Name"] = t.Name,
+            ["Subscription"] = new JsonObject
+            {
+                ["Tier"] = "FREE",
+                ["TierTypeDisplayName"] = "Free",
+                ["BillingStatus"] = "unpaid",
+                ["TotalSeats"] = 1,
+            },
+        };
+
+        static JsonObject QueryJson(Call c)
+        {
+            var o = new JsonObject();
+            foreach (var (key, value) in c.Query) o[key] = value;
+            return o;
+        }
+
+        static Reply Record(List<JsonObject> list, JsonObject entry)
+        {
+            entry["receivedAt"] = Store.Now();
+            list.Add(entry);
+            return Reply.Json(new JsonObject { ["success"] = true });
+        }
+    }
+}

@@ -1,0 +1,156 @@
+// What the stand-in keeps in memory, and the sign-in token it hands out: a JWT-shaped token (HS256 with a key made
+// at start) whose claims carry the user and a free-tier team of one, unpaid.
+using System;
+using System.Collections.Generic;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json.Nodes;
+
+namespace QuanoRen.Server
+{
+    sealed class Account
+    {
+        public int Id;
+        public string Email;
+        public int TeamId;
+        public int Logins;
+        public JsonObject Profile;
+    }
+
+    sealed class Team
+    {
+        public int Id;
+        public string Name;
+        public readonly List<JsonObject> Users = new List<JsonObject>();
+    }
+
+    sealed class Jig
+    {
+        public string Id;
+        public int OwnerId;
+        public int TeamId;
+        public string Data = "{}";
+        public JsonObject Meta = new JsonObject();
+        public int Version = 1;
+        public string Visibility = "link";
+        public string Password;
+        public readonly List<JsonObject> Permissions = new List<JsonObject>();
+        public Account LockOwner;
+        public DateTime LockExpiry;
+    }
+
+    sealed class Store
+    {
+        public readonly object Gate = new object();
+        public readonly string BaseUrl;
+        public readonly Dictionary<string, Account> Accounts = new Dictionary<string, Account>(StringComparer.OrdinalIgnoreCase);
+        public readonly Dictionary<string, Account> Tokens = new Dictionary<string, Account>();
+        public readonly HashSet<string> Sessions = new HashSet<string>();
+        public readonly HashSet<string> ResourceTokens = new HashSet<string>();
+        public readonly Dictionary<int, Team> Teams = new Dictionary<int, Team>();
+        public readonly Dictionary<string, Jig> Jigs = new Dictionary<string, Jig>();
+        public readonly Dictionary<string, (byte[] data, string type, int team)> Files = new Dictionary<string, (byte[], string, int)>();
+        public readonly Dictionary<int, JsonObject> Library = new Dictionary<int, JsonObject>();
+        public readonly Dictionary<string, JsonObject> Queue = new Dictionary<string, JsonObject>();
+        public readonly List<JsonObject> Invites = new List<JsonObject>();
+        public readonly List<JsonObject> Statistics = new List<JsonObject>();
+        public readonly List<JsonObject> Identifies = new List<JsonObject>();
+        public readonly List<JsonObject> Tracks = new List<JsonObject>();
+        public readonly List<JsonObject> Notifications = new List<JsonObject>();
+        readonly byte[] m_Key = RandomNumberGenerator.GetBytes(32);
+        int m_NextId = 1;
+
+        public Store(string baseUrl)
+        {
+            BaseUrl = baseUrl;
+            Teams[1] = new Team { Id = 1, Name = "Public library" };
+        }
+
+        public int NextId() => ++m_NextId;
+
+        public static string RandomId(int length)
+        {
+            const string letters = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789";
+            var sb = new StringBuilder();
+            for (int i = 0; i < length; i++) sb.Append(letters[RandomNumberGenerator.GetInt32(letters.Length)]);
+            return sb.ToString();
+        }
+
+        public static string Now() => DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+
+        // Signs in (making the account and its team on first sign-in) and returns a new token.
+        public string SignIn(string email)
+        {
+            if (!Accounts.TryGetValue(email, out Account account))
+            {
+                var team = new Team { Id = NextId(), Name = email.Split('@')[0] + "'s team" };
+                account = new Account { Id = NextId(), Email = email, TeamId = team.Id, Profile = new JsonObject() };
+                team.Users.Add(new JsonObject { ["id"] = account.Id, ["email"] = email, ["roles"] = new JsonArray("role_creator1") });
+                Teams[team.Id] = team;
+                Accounts[email] = account;
+            }
+            account.Logins++;
+            string token = MakeToken(account);
+            Tokens[token] = account;
+            return token;
+        }
+
+        string MakeToken(Account account)
+        {
+            long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            var team = new JsonObject
+            {
+                ["id"] = account.TeamId,
+                ["name"] = Teams[account.TeamId].Name,
+                ["tenant_type"] = "free",
+                ["billing_source"] = "",
+                ["billing_status"] = "unpaid",
+                ["rol"] = new JsonArray("role_creator1"),
+                ["permissions"] = new JsonObject
+                {
+                    ["permissions"] = new JsonArray("jigs:view", "jigs:create", "jigs:edit", "jigs:delete", "jigs:copy", "library:view"),
+                },
+            };
+            var claims = new JsonObject
+            {
+                ["sub"] = "auth0|" + account.Id,
+                ["email"] = account.Email,
+                ["email_verified"] = true,
+                ["https://jig.space/jiguserid"] = account.Id,
+                ["https://jig.space/loginscount"] = account.Logins,
+                ["https://jig.space/jigtenants"] = new JsonArray(team),
+                ["iat"] = now,
+                ["exp"] = now + 24 * 3600,
+                ["jti"] = RandomId(12),
+            };
+            string head = Base64Url(Encoding.UTF8.GetBytes("{\"alg\":\"HS256\",\"typ\":\"JWT\"}"));
+            string body = Base64Url(Encoding.UTF8.GetBytes(claims.ToJsonString()));
+            string signature = Base64Url(HMACSHA256.HashData(m_Key, Encoding.ASCII.GetBytes(head + "." + body)));
+            return head + "." + body + "." + signature;
+        }
+
+        static string Base64Url(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+        // Keeps an uploaded file and returns its path under /files.
+        public string KeepFile(int team, string folder, string fileName, byte[] data)
+        {
+            string path = $"/files/{folder}/{Uri.EscapeDataString(fileName ?? "file")}";
+            Files[path] = (data, ContentTypeOf(fileName), team);
+            return path;
+        }
+
+        static string ContentTypeOf(string fileName)
+        {
+            switch (System.IO.Path.GetExtension(fileName ?? "").ToLowerInvariant())
+            {
+                case ".png": return "image/png";
+                case ".jpg": case ".jpeg": return "image/jpeg";
+                case ".json": return "application/json";
+                case ".mp4": return "video/mp4";
+                case ".ogg": return "audio/ogg";
+                case ".glb": return "model/gltf-binary";
+                default: return "application/octet-stream";
+            }
+        }
+    }
+}
