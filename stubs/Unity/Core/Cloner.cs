@@ -3,6 +3,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 
 namespace UnityEngine
@@ -76,8 +77,19 @@ namespace UnityEngine
 
         static void CopyFields(object from, object to, Dictionary<Object, Object> map, int depth)
         {
-            foreach (FieldInfo f in SerializedFieldFiller.SerializedFields(from.GetType()))
+            foreach (FieldInfo f in ClonedFields(from.GetType()))
                 f.SetValue(to, CopyValue(f.GetValue(from), map, depth));
+        }
+
+        // The serialized fields, with those of the stand-in's own UI components (a Text's text, an Image's colour...).
+        static FieldInfo[] ClonedFields(Type type)
+        {
+            FieldInfo[] fields = SerializedFieldFiller.SerializedFields(type);
+            for (Type t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(Component); t = t.BaseType)
+                if (t.Assembly == typeof(Object).Assembly)
+                    fields = fields.Concat(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                        .Where(SerializedFieldFiller.IsSerialized)).ToArray();
+            return fields;
         }
 
         static object CopyValue(object value, Dictionary<Object, Object> map, int depth)

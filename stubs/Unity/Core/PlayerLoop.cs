@@ -70,7 +70,7 @@ namespace UnityEngine
             {
                 if (s_Methods.TryGetValue((type, name), out MethodInfo cached)) return cached;
                 MethodInfo found = null;
-                for (Type t = type; t != null && t.Assembly != typeof(Object).Assembly && found == null; t = t.BaseType)
+                for (Type t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject) && found == null; t = t.BaseType)
                     found = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
                         .Where(m => m.Name == name && m.GetParameters().Length <= 1 && !m.IsGenericMethodDefinition)
                         .OrderBy(m => m.GetParameters().Length).FirstOrDefault();
