@@ -9,6 +9,6 @@ public class BuildNumberTarget : MonoBehaviour
 
     public void SetText(string version, string buildNumber)
     {
-        
+        GetComponent<TextMeshProUGUI>().text = _versionTemplate.Replace("#version#", version).Replace("#buildNumber#", buildNumber);
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for Unity's Shader: a name and the declared properties of the few built-in shaders the project names.
 using System.Collections.Generic;
+using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
@@ -7,17 +8,19 @@ namespace UnityEngine
     {
         static readonly Dictionary<string, Shader> s_Shaders = new Dictionary<string, Shader>();
 
-        readonly List<(string name, string description)> m_Properties = new List<(string, string)>();
+        readonly List<(string name, string description, ShaderPropertyType type)> m_Properties = new List<(string, string, ShaderPropertyType)>();
 
-        Shader(string name, params (string, string)[] properties)
+        Shader(string name, params (string, string, ShaderPropertyType)[] properties)
         {
             this.name = name;
             m_Properties.AddRange(properties);
         }
 
-        static readonly (string, string)[] s_StandardProperties =
+        static readonly (string, string, ShaderPropertyType)[] s_StandardProperties =
         {
-            ("_Color", "Color"), ("_MainTex", "Albedo"), ("_Glossiness", "Smoothness"), ("_Metallic", "Metallic"), ("_BumpMap", "Normal Map"),
+            ("_Color", "Color", ShaderPropertyType.Color), ("_MainTex", "Albedo", ShaderPropertyType.Texture),
+            ("_Glossiness", "Smoothness", ShaderPropertyType.Range), ("_Metallic", "Metallic", ShaderPropertyType.Range),
+            ("_BumpMap", "Normal Map", ShaderPropertyType.Texture),
         };
 
         public static Shader Find(string name)
@@ -30,6 +33,7 @@ namespace UnityEngine
         public int GetPropertyCount() => m_Properties.Count;
         public string GetPropertyName(int propertyIndex) => m_Properties[propertyIndex].name;
         public string GetPropertyDescription(int propertyIndex) => m_Properties[propertyIndex].description;
+        public ShaderPropertyType GetPropertyType(int propertyIndex) => m_Properties[propertyIndex].type;
         public int FindPropertyIndex(string propertyName) => m_Properties.FindIndex(p => p.name == propertyName);
     }
 }

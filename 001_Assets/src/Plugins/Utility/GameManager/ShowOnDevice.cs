@@ -1,3 +1,4 @@
+using QuanoRen.Core;
 using UnityEngine;
 
 namespace QuanoRen.UI

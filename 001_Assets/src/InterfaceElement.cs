@@ -1,0 +1,6 @@
+using UnityEngine;
+
+// A piece of the app's uGUI interface.
+public class InterfaceElement : MonoBehaviour
+{
+}

@@ -1,0 +1,4 @@
+// The manager of the jig's textures.
+public class TextureManagerWorkshop : JigSingleton<TextureManagerWorkshop>
+{
+}
