@@ -21,6 +21,9 @@ namespace UnityEngine
         // Lets a part of the stand-in load an asset a field names (a VisualTreeAsset its .uxml file).
         static partial void LoadAsset(Type type, string fieldName, ref Object asset);
 
+        // Lets a part of the stand-in name the component a scene would hold for an abstract type (an Image for a Graphic).
+        static partial void ConcreteComponent(Type type, ref Type concrete);
+
         internal static bool IsSerialized(FieldInfo f) =>
             !f.IsStatic && !f.IsInitOnly && !f.IsLiteral && !f.IsNotSerialized && !typeof(Delegate).IsAssignableFrom(f.FieldType) &&
             (f.IsPublic || f.IsDefined(typeof(SerializeField), false) || f.IsDefined(typeof(SerializeReference), false));
@@ -84,6 +87,7 @@ namespace UnityEngine
                 return owner == null ? null : NewChild(fieldName, owner, false);
             if (typeof(Component).IsAssignableFrom(type))
             {
+                if (type.IsAbstract) ConcreteComponent(type, ref type);
                 if (owner == null || type.IsAbstract) return null;
                 Component filling = s_Filling.LastOrDefault(type.IsInstanceOfType);
                 if (filling != null) return filling;
