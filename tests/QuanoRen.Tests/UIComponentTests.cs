@@ -65,7 +65,7 @@ namespace QuanoRen.Tests
             var second = Add<TextBoldOnToggle>("Second", group.gameObject).GetComponent<Toggle>();
             first.group = group;
             second.group = group;
-            Assert.True(Runner.Click("Group/First") || Runner.Click("ToggleGroup/First"));
+            Assert.True(Runner.Click("ToggleGroup/First"));
             Assert.True(first.isOn);
             Assert.Equal(FontStyles.Bold, Child<TextMeshProUGUI>(first, "Text").fontStyle);
             Runner.Click("Second");
