@@ -10,7 +10,7 @@ namespace Best.HTTP
     {
         string m_Text;
 
-        internal HTTPResponse(HTTPRequest request, int statusCode, string message, Dictionary<string, List<string>> headers, byte[] data)
+        public HTTPResponse(HTTPRequest request, int statusCode, string message, Dictionary<string, List<string>> headers, byte[] data)
         {
             Request = request;
             StatusCode = statusCode;
