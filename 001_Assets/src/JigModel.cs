@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 // A model of a jig and the meshes it brought in.
 [Serializable]
@@ -6,4 +7,5 @@ public class JigModel
 {
     public string UID;
     public string ModelName;
+    public List<JigMesh> SubMeshes = new List<JigMesh>();
 }

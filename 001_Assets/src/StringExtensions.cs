@@ -1,5 +1,3 @@
-using System;
-
 public static class StringExtensions
 {
     public static bool IsNullOrEmpty(this string value)
@@ -11,6 +9,6 @@ public static class StringExtensions
     public static string NamePart(this string name)
     {
         int separator = name.IndexOf('_');
-        return separator > 0 && Guid.TryParse(name.Substring(0, separator), out _) ? name.Substring(separator + 1) : name;
+        return separator >= 0 ? name.Substring(separator + 1) : name;
     }
 }

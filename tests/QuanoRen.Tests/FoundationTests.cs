@@ -5,6 +5,7 @@ using Boomlagoon.JSON;
 using QuanoRen.Core;
 using QuanoRen.Core.Attributes;
 using QuanoRen.Core.Config;
+using QuanoRen.Core.ServerResponse.MemeMetaResponse;
 using QuanoRen.Core.Transitions;
 using QuanoRen.UI;
 using QuanoRen.UIToolkit;
@@ -157,6 +158,43 @@ namespace QuanoRen.Tests
             Assert.False(new Pivot { Position = Vector3.one }.HasPositionAndRotation());
             var origin = new Origin { Position = Vector3.one };
             Assert.Equal(origin.Position, ((Origin)origin.Clone()).Position);
+        }
+
+        [Fact]
+        public void JigMeshClonesRenamesAndTakesItsMaterialAndOrigin()
+        {
+            TestPlayer.Start();
+            var data = new GameObject("Data").AddComponent<DataManager>();
+            var materials = new GameObject("Materials").AddComponent<MaterialManager>();
+            materials.Materials.Add(materials.DefaultImportMaterial);
+            data.JigData.JigModelData.Materials.Add(new JigMaterial { Id = 7 });
+
+            string uid = Guid.NewGuid().ToString();
+            var mesh = new JigMesh { UID = uid, Name = uid + "_Wheel Hub", Pivot = new Pivot { Position = Vector3.one } };
+            data.JigData.JigModelData.Models.Add(new JigModel { SubMeshes = { mesh } });
+            Assert.Same(data.JigData.JigModelData.Models[0], mesh.Model);
+
+            mesh.SetMaterial(7);
+            Assert.Equal(7, mesh.MaterialId);
+            mesh.SetMaterial(99);
+            Assert.Equal(materials.DefaultImportMaterialId, mesh.MaterialId);
+
+            JigMesh copy = mesh.Clone("copy-id");
+            Assert.Equal("copy-id_Wheel Hub", copy.Name);
+            Assert.NotSame(mesh.Pivot, copy.Pivot);
+            mesh.Rename("renamed");
+            Assert.Equal("renamed_Wheel Hub", mesh.Name);
+
+            var memeMeta = new MemeMetaFile();
+            memeMeta.Asset3DData.Meshes.Add(new Asset3DData.MeshData
+            {
+                Name = "Wheel Hub",
+                AbsoluteWorldTransform = new AbsoluteWorldTransform { Position = new Vector3(1, 2, 3), RotationQuat = Quaternion.Euler(0, 90, 0) }
+            });
+            mesh.SetOriginData(memeMeta);
+            Assert.Equal(new Vector3(1, 2, 3), mesh.Origin.Position);
+            copy.SetOriginData(new MemeMetaFile());
+            Assert.Equal(Vector3.zero, copy.Origin.Position);
         }
 
         [Fact]
