@@ -1,4 +1,3 @@
-using System;
 using System.Globalization;
 
 public static class StringExtensions
@@ -12,7 +11,7 @@ public static class StringExtensions
     public static string NamePart(this string name)
     {
         int separator = name.IndexOf('_');
-        return separator > 0 && Guid.TryParse(name.Substring(0, separator), out _) ? name.Substring(separator + 1) : name;
+        return separator >= 0 ? name.Substring(separator + 1) : name;
     }
 
     // The added character when text plus it still reads as an unsigned decimal number (digits and one separator), or 0 to block it.
