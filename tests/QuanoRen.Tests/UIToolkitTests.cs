@@ -329,5 +329,32 @@ namespace QuanoRen.Tests
             Assert.Null(chosen);
             Assert.Equal(1, cancelled);
         }
+
+        [Fact]
+        public void StandInFollowsItsElementsScreenRectangleAndClicksThrough()
+        {
+            VisualElement root = StartDocument();
+            var save = new JigIconButton { name = "SaveButton", style = { position = Position.Absolute, left = 100f, top = 50f, width = 40f, height = 30f } };
+            root.Add(save);
+            var canvas = new GameObject("Canvas", typeof(RectTransform)).AddComponent<Canvas>();
+            int clicks = 0;
+            var standIn = UIToolkitStandIn.Create("SaveStandIn", save, canvas.transform, () => clicks++);
+            var rect = (RectTransform)standIn.transform;
+
+            TestPlayer.Run("frames 2");
+            Assert.True(Near(rect.position, new Vector2(120f, UnityEngine.Screen.height - 65f)));
+            Assert.True(Near(rect.sizeDelta, new Vector2(40f, 30f)));
+            Assert.True(standIn.ContainsScreenPoint(new Vector2(105f, UnityEngine.Screen.height - 75f)));
+
+            save.style.left = 300f;
+            TestPlayer.Run("frames 2");
+            Assert.True(Near(rect.position, new Vector2(320f, UnityEngine.Screen.height - 65f)));
+            Assert.False(standIn.ContainsScreenPoint(new Vector2(105f, UnityEngine.Screen.height - 75f)));
+
+            standIn.Click();
+            Assert.Equal(1, clicks);
+            save.style.visibility = Visibility.Hidden;
+            Assert.False(standIn.ContainsScreenPoint(new Vector2(320f, UnityEngine.Screen.height - 65f)));
+        }
     }
 }
