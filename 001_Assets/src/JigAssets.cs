@@ -4,7 +4,8 @@ using QuanoRen.Core.Data;
 
 // The videos and sounds of a jig.
 [Serializable]
-public class JigAssets
+public partial class JigAssets
 {
     public List<JigAsset> Videos = new List<JigAsset>();
+    public List<JigAsset> Sounds = new List<JigAsset>();
 }

@@ -1,9 +1,34 @@
 using System;
 
+// All that is saved of a jig: its metadata, models, assets, steps, scene and branding.
 [Serializable]
 public class JigData
 {
+    // The format this build writes; older jigs are read with their own version's rules.
+    public const float CURRENT_FORMAT_VERSION = 14f;
+
+    public float FormatVersion = CURRENT_FORMAT_VERSION;
     public JigMetaData JigMetaData = new JigMetaData();
     public JigModelData JigModelData = new JigModelData();
     public JigAssets JigAssets = new JigAssets();
+    public JigStageData JigStageData = new JigStageData();
+    public JigSceneData JigSceneData = new JigSceneData();
+    public BrandingData BrandingData = new BrandingData();
+
+    // Starts an empty jig: nothing of the previous one is kept.
+    public void InitForNewJig(JigMetaData.ProState proState)
+    {
+        FormatVersion = CURRENT_FORMAT_VERSION;
+        JigMetaData = new JigMetaData
+        {
+            FormatVersion = CURRENT_FORMAT_VERSION,
+            FormatVersionAtCreation = CURRENT_FORMAT_VERSION,
+            MovoSupported = proState == JigMetaData.ProState.Paid
+        };
+        JigModelData = new JigModelData();
+        JigAssets = new JigAssets();
+        JigStageData = new JigStageData();
+        JigSceneData = new JigSceneData();
+        BrandingData = new BrandingData();
+    }
 }

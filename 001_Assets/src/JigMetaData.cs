@@ -1,16 +1,122 @@
 using System;
 using System.Collections.Generic;
+using UnityEngine;
 
+// What the server keeps of a jig beside its data: name, visibility, owner, versions and features.
 [Serializable]
-public class JigMetaData
+public partial class JigMetaData
 {
     public string Id;
+    public string OriginalId;
+    public int Version;
+    public float FormatVersion;
+    public float FormatVersionAtCreation;
+    public string ProjectName;
+    public string ProjectDescription;
+    public string ProjectVisibility = "private";
+    public string Password;
+    public string DeeplinkURL;
+    public string ThumbnailURL;
+    public bool HasThumbnail;
+    public bool HasCustomName;
+    public string DateCreated;
+    public string DateUpdated;
+    public string Author;
+    public string OwnerUserID;
+    public int OwnerTenantID;
+    public int Views;
     public List<string> Tags = new List<string>();
+    public List<string> Categories = new List<string>();
+    public float GlobalScale = 1f;
+    public int DefaultLanguageIndex;
+    public bool MovoEnabled;
+    public bool MovoSupported;
+    public bool PullApartSupported = true;
+    public bool IsOldJigNoInnerParents;
+    public CopyPermissions CopyableByPermission = CopyPermissions.owner_tenant;
+    public JigFeatures Features = new JigFeatures();
+    public JigUserActivity UserActivity = new JigUserActivity();
 
     public enum CopyPermissions
     {
+        undefined,
         owner_user,
         owner_tenant,
-        anyone
+        anyone,
+        public_view
+    }
+
+    public enum ProState
+    {
+        Paid,
+        Free
+    }
+
+    public enum TenantAssociationTypes
+    {
+        Own,
+        Sharing
+    }
+
+    // Movo can run once the jig's models are supported and the jig is saved.
+    public bool CanMovo => MovoSupported && !string.IsNullOrEmpty(Id);
+
+    public bool ThumbnailExists()
+    {
+        return HasThumbnail || !string.IsNullOrEmpty(ThumbnailURL) && !ThumbnailURL.Contains("placeholder");
+    }
+
+    public bool IsOwnedBy(string userId)
+    {
+        return !string.IsNullOrEmpty(userId) && OwnerUserID == userId;
+    }
+
+    // The jig list as the server or the device store holds it: data["Projects"] is an array of metadata objects.
+    public List<JigMetaData> MakeProjectList(Boomlagoon.JSON.JSONObject data, bool isJigList)
+    {
+        var list = new List<JigMetaData>();
+        var projects = data?.GetArray("Projects");
+        if (projects == null) return list;
+        foreach (var value in projects)
+        {
+            if (value?.Obj == null) continue;
+            var meta = JsonUtility.FromJson<JigMetaData>(value.Obj.ToString());
+            if (meta != null && !string.IsNullOrEmpty(meta.Id)) list.Add(meta);
+        }
+        return list;
+    }
+
+    [Serializable]
+    public class JigFeatures
+    {
+        public bool PullApart = true;
+    }
+
+    // Who holds the jig's edit lock, and until when.
+    [Serializable]
+    public class JigUserActivity
+    {
+        public string LockOwnerEmail;
+        public string LockOwnerName;
+        public string LockExpiry;
+
+        public bool IsLockedBySomeone()
+        {
+            if (string.IsNullOrEmpty(LockOwnerEmail)) return false;
+            return !DateTime.TryParse(LockExpiry, null, System.Globalization.DateTimeStyles.RoundtripKind, out var expiry) || expiry.ToUniversalTime() > DateTime.UtcNow;
+        }
+
+        public string GetEmailOfLockOwner()
+        {
+            return LockOwnerEmail ?? string.Empty;
+        }
+
+        public string GetNameOfLockOwner()
+        {
+            if (!string.IsNullOrEmpty(LockOwnerName)) return LockOwnerName;
+            var email = GetEmailOfLockOwner();
+            var at = email.IndexOf('@');
+            return at > 0 ? email.Substring(0, at) : email;
+        }
     }
 }

@@ -171,7 +171,7 @@ namespace QuanoRen.Tests
 
             string uid = Guid.NewGuid().ToString();
             var mesh = new JigMesh { UID = uid, Name = uid + "_Wheel Hub", Pivot = new Pivot { Position = Vector3.one } };
-            data.JigData.JigModelData.Models.Add(new JigModel { SubMeshes = { mesh } });
+            data.JigData.JigModelData.Models.Add(new JigModel { SubMeshes = { new GuidToMeshNameMap { UID = uid, Name = "Wheel Hub" } } });
             Assert.Same(data.JigData.JigModelData.Models[0], mesh.Model);
 
             mesh.SetMaterial(7);

@@ -1,10 +1,11 @@
 using System;
+using UnityEngine;
 
 namespace QuanoRen.Core
 {
-    // A texture file of a jig.
+    // A texture file of a jig and, once loaded, its texture.
     [Serializable]
-    public class JigTexture
+    public partial class JigTexture
     {
         public string UID;
         public string md5;
@@ -12,5 +13,9 @@ namespace QuanoRen.Core
         public string Uri;
         public string TextureType;
         public string ShaderPropertyName;
+        public long OriginalFileSizeInBytes;
+
+        [NonSerialized] public Texture2D UnityTexture;
+        [NonSerialized] public bool DoneLoading;
     }
 }

@@ -9,6 +9,7 @@ using System.Text;
 using System.Threading.Tasks;
 using DG.Tweening;
 using QuanoRen;
+using QuanoRen.Core;
 using QuanoRen.Core.Data;
 using QuanoRen.Library;
 using QuanoRen.UI;

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace QuanoRen.Core.ServerResponse.MemeMetaResponse
 {
-    // What the asset pipeline says of an imported model's meshes.
+    // What the asset pipeline says of an imported model's meshes, materials and textures.
     [Serializable]
     public class MemeMetaFile
     {
@@ -14,25 +14,42 @@ namespace QuanoRen.Core.ServerResponse.MemeMetaResponse
         {
             return Asset3DData.Meshes.FirstOrDefault(m => m.GetUnityName() == unityName.Replace(" ", "_"));
         }
-    }
 
-    [Serializable]
-    public class Asset3DData
-    {
-        public List<MeshData> Meshes = new List<MeshData>();
-
-        [Serializable]
-        public class MeshData
+        // Each mesh with the material it names (meshes naming none, or an unknown one, are left out).
+        public Dictionary<Asset3DData.MeshData, Asset3DData.MaterialData> CreateMeshToMaterialDataMap()
         {
-            public string Name;
-            public string MeshID;
-            public string ParentID;
-            public AbsoluteWorldTransform AbsoluteWorldTransform;
-
-            public string GetUnityName()
+            var materials = new Dictionary<string, Asset3DData.MaterialData>();
+            foreach (var material in Asset3DData.Materials.Where(m => !string.IsNullOrEmpty(m?.MaterialID)))
             {
-                return Name.Replace(" ", "_");
+                materials[material.MaterialID] = material;
             }
+            var map = new Dictionary<Asset3DData.MeshData, Asset3DData.MaterialData>();
+            foreach (var mesh in Asset3DData.Meshes)
+            {
+                if (mesh != null && !string.IsNullOrEmpty(mesh.MaterialID) && materials.TryGetValue(mesh.MaterialID, out var material))
+                    map[mesh] = material;
+            }
+            return map;
+        }
+
+        public Dictionary<string, Asset3DData.TextureResourceData> CreateTextureIdToDataMap()
+        {
+            var map = new Dictionary<string, Asset3DData.TextureResourceData>();
+            foreach (var texture in Asset3DData.Textures.Where(t => !string.IsNullOrEmpty(t?.TextureID)))
+            {
+                map[texture.TextureID] = texture;
+            }
+            return map;
+        }
+
+        public Dictionary<string, Asset3DData.MeshData> CreateMeshIdToDataMap()
+        {
+            var map = new Dictionary<string, Asset3DData.MeshData>();
+            foreach (var mesh in Asset3DData.Meshes.Where(m => !string.IsNullOrEmpty(m?.MeshID)))
+            {
+                map[mesh.MeshID] = mesh;
+            }
+            return map;
         }
     }
 }

@@ -1,0 +1,4 @@
+public partial class BrandingData
+{
+    public OverLimitWarning OverLimitWarning = new OverLimitWarning();
+}

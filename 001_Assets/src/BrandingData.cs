@@ -1,0 +1,18 @@
+using System;
+
+// What the owner's plan allows the jig's viewers, as the server sent it.
+[Serializable]
+public partial class BrandingData
+{
+    public bool ShouldShowPreviewBanner;
+    public BrandingSubscription Subscription = new BrandingSubscription();
+
+    public bool HasMaxStepLimit => Subscription != null && Subscription.ViewJigStepMax > 0;
+
+    [Serializable]
+    public class BrandingSubscription
+    {
+        // 0: no limit.
+        public int ViewJigStepMax;
+    }
+}

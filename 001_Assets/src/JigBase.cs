@@ -1,0 +1,8 @@
+using UnityEngine;
+
+public class JigBase : MonoBehaviour
+{
+    public virtual void Awake()
+    {
+    }
+}

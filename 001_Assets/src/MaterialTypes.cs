@@ -1,0 +1,5 @@
+public enum MaterialTypes
+{
+    Opaque,
+    Fade
+}
