@@ -21,10 +21,17 @@ namespace DG.Tweening
     public delegate void TweenCallback<in T>(T value);
     public delegate T DOGetter<out T>();
     public delegate void DOSetter<in T>(T pNewValue);
+    // A custom ease: the eased position (0..1) at `time` of `duration`.
+    public delegate float EaseFunction(float time, float duration, float overshootOrAmplitude, float period);
 
     internal static class EaseCurves
     {
         const float Back = 1.70158f;
+
+        internal static float Evaluate(Ease ease, float t, EaseFunction custom)
+        {
+            return custom != null ? custom(t, 1f, Back, 0f) : Evaluate(ease, t);
+        }
 
         internal static float Evaluate(Ease ease, float t)
         {

@@ -1,0 +1,146 @@
+using System;
+using System.Collections.Generic;
+using DG.Tweening;
+using UnityEngine;
+
+namespace QuanoRen
+{
+    // Spreads a model's parts apart from where they rest, by a value (0 = assembled), and brings them back.
+    // Each kind of explosion says in which direction, and how far per unit of value, a part moves.
+    public abstract class ExplodeEffect
+    {
+        protected readonly JigElement Root;
+        protected readonly List<Transform> Parts = new List<Transform>();
+        private readonly Dictionary<Transform, Vector3> _restPositions = new Dictionary<Transform, Vector3>();
+        private bool _enabled;
+
+        public float ExplodedValue { get; private set; }
+        public bool IsJigExploded => _enabled && ExplodedValue > 0f;
+
+        protected ExplodeEffect(JigElement root)
+        {
+            Root = root;
+            if (root == null)
+            {
+                return;
+            }
+            foreach (Transform child in root.transform)
+            {
+                Parts.Add(child);
+            }
+        }
+
+        public void EnableExplode(bool enable)
+        {
+            if (enable && !_enabled)
+            {
+                _restPositions.Clear();
+                foreach (var part in Parts)
+                {
+                    if (part != null)
+                    {
+                        _restPositions[part] = part.localPosition;
+                    }
+                }
+            }
+            _enabled = enable;
+        }
+
+        public void ExplodeJig(float value, float duration = 0f)
+        {
+            if (!_enabled)
+            {
+                return;
+            }
+            ExplodedValue = value;
+            Vector3 centre = RestCentre();
+            for (int i = 0; i < Parts.Count; i++)
+            {
+                var part = Parts[i];
+                if (part == null || !_restPositions.TryGetValue(part, out var rest))
+                {
+                    continue;
+                }
+                MoveTo(part, rest + GetOffset(rest, centre, i) * value, duration, null);
+            }
+        }
+
+        public void ResetExplodedJig(bool instant, Action onComplete = null)
+        {
+            ExplodedValue = 0f;
+            int pending = 0;
+            foreach (var pair in _restPositions)
+            {
+                if (pair.Key != null)
+                {
+                    pending++;
+                }
+            }
+            if (pending == 0)
+            {
+                onComplete?.Invoke();
+                return;
+            }
+            foreach (var pair in _restPositions)
+            {
+                if (pair.Key == null)
+                {
+                    continue;
+                }
+                MoveTo(pair.Key, pair.Value, instant ? 0f : 0.8f, () =>
+                {
+                    if (--pending == 0)
+                    {
+                        onComplete?.Invoke();
+                    }
+                });
+            }
+        }
+
+        public void Destroy()
+        {
+            foreach (var part in Parts)
+            {
+                if (part != null)
+                {
+                    DOTween.Kill(part);
+                }
+            }
+            _restPositions.Clear();
+            Parts.Clear();
+            _enabled = false;
+            ExplodedValue = 0f;
+        }
+
+        // How far and where a part at rest position `rest` moves per unit of value.
+        protected abstract Vector3 GetOffset(Vector3 rest, Vector3 centre, int partIndex);
+
+        protected Vector3 RestCentre()
+        {
+            if (_restPositions.Count == 0)
+            {
+                return Vector3.zero;
+            }
+            Vector3 sum = Vector3.zero;
+            foreach (var position in _restPositions.Values)
+            {
+                sum += position;
+            }
+            return sum / _restPositions.Count;
+        }
+
+        protected int PartCount => Parts.Count;
+
+        private static void MoveTo(Transform part, Vector3 target, float duration, Action onComplete)
+        {
+            DOTween.Kill(part);
+            if (duration <= 0f)
+            {
+                part.localPosition = target;
+                onComplete?.Invoke();
+                return;
+            }
+            part.DOLocalMove(target, duration).SetEase(Ease.OutQuad).SetTarget(part).OnComplete(() => onComplete?.Invoke());
+        }
+    }
+}
