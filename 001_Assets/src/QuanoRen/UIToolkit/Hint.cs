@@ -1,6 +1,10 @@
+using System;
+using UnityEngine;
+
 namespace QuanoRen.UIToolkit
 {
-    /// <summary>The content of a hint popover.</summary>
+    /// <summary>The content of a hint popover, and the object it points at.</summary>
+    [Serializable]
     public class Hint
     {
         public string Name;
@@ -8,5 +12,6 @@ namespace QuanoRen.UIToolkit
         public string Text;
         public string LearnMoreUrl;
         public HintOrientation Orientation;
+        public GameObject Target;
     }
 }

@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -62,16 +64,57 @@ namespace QuanoRen.UIToolkit
         }
 
         /// <summary>Shows the hint, or hides it when it is already shown.</summary>
-        public void ShowOnClicked()
+        public void ShowOnClicked(Action onComplete = null, bool dismissSiblings = false)
         {
             if (IsShown)
             {
                 Hide();
+                onComplete?.Invoke();
                 return;
+            }
+
+            if (dismissSiblings && parent != null)
+            {
+                foreach (var sibling in parent.Children().OfType<HintPanel>().Where(h => h != this && h.IsShown).ToList())
+                {
+                    sibling.Hide();
+                }
             }
 
             Show();
             BringToFront();
+            onComplete?.Invoke();
+        }
+
+        /// <summary>Points the hint at a uGUI object, then shows it or hides it when it is already shown.</summary>
+        public void ShowOnClicked(GameObject target, bool dismissSiblings = false)
+        {
+            if (Hint != null)
+            {
+                Hint.Target = target;
+            }
+
+            ShowOnClicked((Action)null, dismissSiblings);
+        }
+
+        /// <summary>Shows the hint through the hint manager: after a delay, once unless forced, for a while if a duration is given.</summary>
+        public void Show(float delay, bool force, float duration, string title, string text)
+        {
+            if (HintManager.Instance != null && Hint != null)
+            {
+                HintManager.Instance.Show(Hint.Name, delay, force, duration, title, text);
+            }
+        }
+
+        /// <summary>Hides the hint, and remembers that the user has seen it when asked to.</summary>
+        public void Hide(bool immediate, bool markAsSeen)
+        {
+            Hide(immediate);
+
+            if (markAsSeen && Hint != null && HintManager.Instance != null)
+            {
+                HintManager.Instance.MarkAsSeen(Hint.Name);
+            }
         }
     }
 }
