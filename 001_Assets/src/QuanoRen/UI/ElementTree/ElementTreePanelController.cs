@@ -1,0 +1,53 @@
+using System.Collections.Generic;
+using TMPro;
+using UnityEngine;
+
+namespace QuanoRen.UI.ElementTree
+{
+    /// <summary>The object list: one row per element under the jig's root, indented by depth.</summary>
+    public class ElementTreePanelController : MonoBehaviour
+    {
+        [SerializeField] private Transform _rowsContainer;
+        [SerializeField] private TextMeshProUGUI _rowTemplate;
+
+        private readonly List<TextMeshProUGUI> _rows = new List<TextMeshProUGUI>();
+
+        public bool IsOn { get; private set; }
+
+        public IReadOnlyList<TextMeshProUGUI> Rows => _rows;
+
+        public void Show(GameObject root, bool doTransition)
+        {
+            foreach (var row in _rows)
+            {
+                Destroy(row.gameObject);
+            }
+
+            _rows.Clear();
+            if (root != null)
+            {
+                AddRows(root.transform, 0);
+            }
+
+            IsOn = true;
+            gameObject.SetActive(true);
+        }
+
+        public void Hide(bool doTransition)
+        {
+            IsOn = false;
+            gameObject.SetActive(false);
+        }
+
+        private void AddRows(Transform parent, int depth)
+        {
+            foreach (Transform child in parent)
+            {
+                var row = Instantiate(_rowTemplate, _rowsContainer);
+                row.text = new string(' ', depth * 2) + child.name;
+                _rows.Add(row);
+                AddRows(child, depth + 1);
+            }
+        }
+    }
+}
