@@ -1,0 +1,23 @@
+using System;
+
+namespace QuanoRen.Core.ServerRequest
+{
+    // The password a viewer typed for a protected jig.
+    [Serializable]
+    public struct GenerateTokenRequest
+    {
+        public string jigId;
+        public string password;
+    }
+
+    [Serializable]
+    public class NarrationV1Request
+    {
+        public string text;
+        public string jigId;
+        public string voice;
+
+        public static NarrationV1Request CreateStandardNarrationRequest(string text, string jigId) =>
+            new NarrationV1Request { text = text, jigId = jigId, voice = "standard" };
+    }
+}
