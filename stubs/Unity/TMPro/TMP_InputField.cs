@@ -17,6 +17,9 @@ namespace TMPro
         [Serializable] public class OnChangeEvent : UnityEvent<string> { }
         [Serializable] public class SelectionEvent : UnityEvent<string> { }
 
+        // Checks each character typed: returns the character to add, or '\0' to drop it.
+        public delegate char OnValidateInput(string text, int charIndex, char addedChar);
+
         [SerializeField] TMP_Text m_TextComponent;
         [SerializeField] Graphic m_Placeholder;
         [SerializeField] string m_Text = "";
@@ -35,6 +38,18 @@ namespace TMPro
         public bool readOnly { get; set; }
         public bool isFocused { get; private set; }
         public int caretPosition { get; set; }
+        public OnValidateInput onValidateInput { get; set; }
+
+        // The font size of its text and placeholder.
+        public float pointSize
+        {
+            get => m_TextComponent != null ? m_TextComponent.fontSize : 0f;
+            set
+            {
+                if (m_TextComponent != null) m_TextComponent.fontSize = value;
+                if (m_Placeholder is TMP_Text placeholderText) placeholderText.fontSize = value;
+            }
+        }
 
         public string text
         {
@@ -79,6 +94,16 @@ namespace TMPro
         internal void Type(string value)
         {
             ActivateInputField();
+            if (onValidateInput != null && value != null)
+            {
+                string typed = "";
+                foreach (char c in value)
+                {
+                    char added = onValidateInput(typed, typed.Length, c);
+                    if (added != '\0') typed += added;
+                }
+                value = typed;
+            }
             text = value;
             onSubmit.Invoke(m_Text);
             DeactivateInputField();

@@ -15,6 +15,8 @@ namespace TMPro
         BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, Justified = 520, Midline = 4610,
     }
 
+    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
+
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
 
     public class TMP_FontAsset : ScriptableObject { }
@@ -37,7 +39,11 @@ namespace TMPro
         public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public TextOverflowModes overflowMode { get; set; }
-        public bool enableWordWrapping { get; set; } = true;
+        public float fontSizeMin { get; set; } = 18f;
+        public float fontSizeMax { get; set; } = 72f;
+        public bool enableWordWrapping { get => textWrappingMode != TextWrappingModes.NoWrap; set => textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap; }
+        public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
+        public TMP_SpriteAsset spriteAsset { get; set; }
         public bool enableAutoSizing { get; set; }
         public bool richText { get; set; } = true;
         public float alpha { get => color.a; set => color = new Color(color.r, color.g, color.b, value); }

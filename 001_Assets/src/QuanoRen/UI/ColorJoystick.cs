@@ -1,6 +1,7 @@
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
+using UnityEngine.UI;
 
 namespace QuanoRen.UI
 {
@@ -8,6 +9,13 @@ namespace QuanoRen.UI
     public class ColorJoystick : MonoBehaviour, IDragHandler
     {
         [SerializeField] private UnityEvent<Vector2> _onDragged = new UnityEvent<Vector2>();
+        [SerializeField] private Graphic _knob;
+
+        // The knob shows the colour picked.
+        public void SetColor(Color color)
+        {
+            if (_knob != null) _knob.color = color;
+        }
 
         public void OnDrag(PointerEventData eventData)
         {

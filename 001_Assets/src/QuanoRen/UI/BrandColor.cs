@@ -1,0 +1,11 @@
+namespace QuanoRen.UI
+{
+    // The primary brand colour at the strengths JigUIStyle.GetBrandColor gives.
+    public enum BrandColor
+    {
+        ColorBrandPrimary,
+        ColorBrandSecondary,
+        ColorBrandTertiary,
+        ColorBrandSubtle
+    }
+}

@@ -1,0 +1,8 @@
+namespace QuanoRen.UI
+{
+    // The images of a JigUIStyle.
+    public enum StyleImage
+    {
+        LogoUrl
+    }
+}

@@ -1,0 +1,116 @@
+// Stand-in for TextMeshPro's dropdown: a list of options, the chosen index shown in its caption, onValueChanged
+// when the choice changes. Nothing is drawn; Show/Hide only track whether the list is open.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace TMPro
+{
+    public class TMP_Dropdown : Selectable, IPointerClickHandler, ISubmitHandler
+    {
+        [Serializable]
+        public class OptionData
+        {
+            [SerializeField] string m_Text;
+            [SerializeField] Sprite m_Image;
+
+            public OptionData() { }
+            public OptionData(string text) { m_Text = text; }
+            public OptionData(Sprite image) { m_Image = image; }
+            public OptionData(string text, Sprite image) { m_Text = text; m_Image = image; }
+
+            public string text { get => m_Text; set => m_Text = value; }
+            public Sprite image { get => m_Image; set => m_Image = value; }
+        }
+
+        [Serializable] public class DropdownEvent : UnityEvent<int> { }
+
+        [SerializeField] TMP_Text m_CaptionText;
+        [SerializeField] Image m_CaptionImage;
+        [SerializeField] Graphic m_Placeholder;
+        [SerializeField] int m_Value;
+        [SerializeField] List<OptionData> m_Options = new List<OptionData>();
+        [SerializeField] DropdownEvent m_OnValueChanged = new DropdownEvent();
+
+        public TMP_Text captionText { get => m_CaptionText; set { m_CaptionText = value; RefreshShownValue(); } }
+        public Image captionImage { get => m_CaptionImage; set { m_CaptionImage = value; RefreshShownValue(); } }
+        public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; RefreshShownValue(); } }
+        public List<OptionData> options { get => m_Options; set { m_Options = value; RefreshShownValue(); } }
+        public DropdownEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
+        public bool IsExpanded { get; private set; }
+
+        public int value
+        {
+            get => m_Value;
+            set => SetValue(value, true);
+        }
+
+        public void SetValueWithoutNotify(int input) => SetValue(input, false);
+
+        void SetValue(int input, bool sendCallback)
+        {
+            input = Mathf.Clamp(input, -1, m_Options.Count - 1);
+            if (m_Value == input) return;
+            m_Value = input;
+            RefreshShownValue();
+            if (sendCallback) m_OnValueChanged.Invoke(m_Value);
+        }
+
+        public void RefreshShownValue()
+        {
+            OptionData data = m_Value >= 0 && m_Value < m_Options.Count ? m_Options[m_Value] : null;
+            if (m_CaptionText != null) m_CaptionText.text = data?.text ?? "";
+            if (m_CaptionImage != null)
+            {
+                m_CaptionImage.sprite = data?.image;
+                m_CaptionImage.enabled = data?.image != null;
+            }
+            if (m_Placeholder != null) m_Placeholder.enabled = data == null;
+        }
+
+        public void AddOptions(List<OptionData> newOptions)
+        {
+            m_Options.AddRange(newOptions);
+            RefreshShownValue();
+        }
+
+        public void AddOptions(List<string> newOptions)
+        {
+            foreach (string option in newOptions) m_Options.Add(new OptionData(option));
+            RefreshShownValue();
+        }
+
+        public void AddOptions(List<Sprite> newOptions)
+        {
+            foreach (Sprite option in newOptions) m_Options.Add(new OptionData(option));
+            RefreshShownValue();
+        }
+
+        public void ClearOptions()
+        {
+            m_Options.Clear();
+            m_Value = 0;
+            RefreshShownValue();
+        }
+
+        public void Show()
+        {
+            if (IsActive() && IsInteractable()) IsExpanded = true;
+        }
+
+        public void Hide() => IsExpanded = false;
+
+        public virtual void OnPointerClick(PointerEventData eventData)
+        {
+            if (IsExpanded) Hide();
+            else Show();
+        }
+
+        public virtual void OnSubmit(BaseEventData eventData) => Show();
+    }
+
+    public class TMP_SpriteAsset : ScriptableObject { }
+}
