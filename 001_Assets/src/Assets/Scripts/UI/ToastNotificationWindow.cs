@@ -1,5 +1,6 @@
 using DG.Tweening;
 using QuanoRen.Core.UI;
+using QuanoRen.UI;
 using QuanoRen.UI.Utils;
 using TMPro;
 using UnityEngine;
