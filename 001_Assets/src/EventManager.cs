@@ -2,11 +2,17 @@ using System;
 using System.Collections.Generic;
 
 // The app's event bus: listeners of an event receive its sender and data when it is triggered.
+// An event is named by an Events value or by a string; Events.X and "X" are the same event.
 public static class EventManager
 {
-    private static readonly Dictionary<Events, List<Action<object, object>>> _listeners = new Dictionary<Events, List<Action<object, object>>>();
+    private static readonly Dictionary<string, List<Action<object, object>>> _listeners = new Dictionary<string, List<Action<object, object>>>();
 
     public static void StartListening(Events eventName, Action<object, object> listener)
+    {
+        StartListening(eventName.ToString(), listener);
+    }
+
+    public static void StartListening(string eventName, Action<object, object> listener)
     {
         if (!_listeners.TryGetValue(eventName, out var listeners))
         {
@@ -19,6 +25,11 @@ public static class EventManager
 
     public static void StopListening(Events eventName, Action<object, object> listener)
     {
+        StopListening(eventName.ToString(), listener);
+    }
+
+    public static void StopListening(string eventName, Action<object, object> listener)
+    {
         if (_listeners.TryGetValue(eventName, out var listeners))
         {
             listeners.Remove(listener);
@@ -26,6 +37,11 @@ public static class EventManager
     }
 
     public static void TriggerEvent(Events eventName, object sender = null, object data = null)
+    {
+        TriggerEvent(eventName.ToString(), sender, data);
+    }
+
+    public static void TriggerEvent(string eventName, object sender = null, object data = null)
     {
         if (!_listeners.TryGetValue(eventName, out var listeners))
         {

@@ -1,2 +1,3 @@
 // The namespaces every file of the project sees, as the Unity project's users expect of them.
 global using QuanoRen.Patterns;
+global using DeviceCategory = QuanoRen.Core.DeviceCategory;

@@ -12,7 +12,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.UI;
-using Events = QuanoRen.Core.Events;
 using Object = UnityEngine.Object;
 
 public class MaterialPropertiesPanelController : MonoBehaviour

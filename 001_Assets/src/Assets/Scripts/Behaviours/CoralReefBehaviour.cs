@@ -1,6 +1,5 @@
 using QuanoRen.Managers;
 using UnityEngine;
-using DeviceCategory = QuanoRen.Core.DeviceCategory;
 
 namespace QuanoRen.Core.Behaviours
 {

@@ -6,7 +6,6 @@ using JigLibrary.Utility;
 using QuanoRen.Analytics;
 using QuanoRen.Controller;
 using QuanoRen.Core.Data;
-using QuanoRen.Events;
 using QuanoRen.JigElements;
 using QuanoRen.Library;
 using QuanoRen.UIToolkit;
@@ -16,7 +15,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using static LibraryJson;
-using static TextureManager;
+using static QuanoRen.TextureManager;
 
 namespace QuanoRen.UI
 {
@@ -50,7 +49,7 @@ namespace QuanoRen.UI
         {
             if (isOn)
             {
-                EventManager.TriggerEvent(Events.Events.AssetImportFlowOpened);
+                EventManager.TriggerEvent(Events.AssetImportFlowOpened);
             }
 
             UpdateForCurrentSelection();
@@ -402,15 +401,15 @@ namespace QuanoRen.UI
         {
             UpdateForCurrentSelection();
             bl_OrbitTouchPad.OnPointerDownEvent += OnPointerDownEvent;
-            EventManager.StartListening(Events.Events.ElementSelected, OnSelectionChanged);
-            EventManager.StartListening(Events.Events.ElementUnSelected, OnSelectionChanged);
+            EventManager.StartListening(Events.ElementSelected, OnSelectionChanged);
+            EventManager.StartListening(Events.ElementUnSelected, OnSelectionChanged);
         }
 
         private void OnDisable()
         {
             bl_OrbitTouchPad.OnPointerDownEvent -= OnPointerDownEvent;
-            EventManager.StopListening(Events.Events.ElementSelected, OnSelectionChanged);
-            EventManager.StopListening(Events.Events.ElementUnSelected, OnSelectionChanged);
+            EventManager.StopListening(Events.ElementSelected, OnSelectionChanged);
+            EventManager.StopListening(Events.ElementUnSelected, OnSelectionChanged);
         }
 
         private void OnSelectionChanged(object arg0, object arg1)

@@ -2,5 +2,6 @@ using QuanoRen.Patterns;
 
 namespace QuanoRen{
 	public class TextureManager : JigSingleton<TextureManagerWorkshop>{
+		public enum TextureType { diffuse, normal, rma, emission }
 	}
 }

@@ -1,0 +1,7 @@
+// Where a loaded jig came from.
+public enum JigOrigin
+{
+    Server,
+    LocalFile,
+    Resource
+}

@@ -1,0 +1,106 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using QuanoRen;
+using QuanoRen.Core;
+using QuanoRen.JigElements;
+using UnityEngine;
+
+// TextureManagerWorkshop's work on the jig's elements; folded into TextureManagerWorkshop.cs when the cluster joins.
+public partial class TextureManagerWorkshop
+{
+    // Makes a jig texture of the image and puts it on the element.
+    public void ImportTextureForElement(JigElement element, string textureType, string path, byte[] bytes, Action<TextureImportResult> callback)
+    {
+        var result = MakeJigTexture(path, textureType, bytes);
+        if (result.Error == null && element is RenderedElement renderedElement)
+        {
+            renderedElement.ApplyTexture(result.Texture, true);
+        }
+
+        callback?.Invoke(result);
+    }
+
+    // Makes a jig texture of the first image and puts it on the selected elements.
+    public void ImportLocalTexture(List<string> paths, string textureType, byte[] bytes, Action<TextureImportResult> callback)
+    {
+        var result = paths == null || paths.Count == 0
+            ? new TextureImportResult { Error = "No file picked" }
+            : MakeJigTexture(paths[0], textureType, bytes);
+        if (result.Error == null)
+        {
+            foreach (var element in SelectionManager.Instance.SelectedJigElements)
+            {
+                if (element is RenderedElement renderedElement)
+                {
+                    renderedElement.ApplyTexture(result.Texture, true);
+                }
+            }
+        }
+
+        callback?.Invoke(result);
+    }
+
+    // Asks for an image file and imports it onto the selected elements.
+    public void PickTextureFile(string textureType, Action<TextureImportResult> callback)
+    {
+        FileImporter.PickFile(new[] { "png", "jpg", "jpeg" }, path =>
+        {
+            if (string.IsNullOrEmpty(path))
+            {
+                callback?.Invoke(new TextureImportResult { Error = "No file picked" });
+                return;
+            }
+
+            ImportLocalTexture(new List<string> { path }, textureType, File.ReadAllBytes(path), callback);
+        });
+    }
+
+    public void RemoveTextureForSelectedElements(string shaderPropertyName)
+    {
+        foreach (var element in SelectionManager.Instance.SelectedJigElements)
+        {
+            if (element is RenderedElement renderedElement)
+            {
+                renderedElement.RemoveTexture(shaderPropertyName);
+            }
+        }
+    }
+
+    // The jig texture of a texture a .mememeta file names, kept in the jig's textures.
+    public JigTexture BuildMemeMetaTexture(TextureResourceData textureResourceData, string textureType)
+    {
+        var jigTexture = new JigTexture
+        {
+            UID = Guid.NewGuid().ToString(),
+            md5 = textureResourceData.md5,
+            FileName = textureResourceData.fileName,
+            Uri = textureResourceData.url,
+            TextureType = textureType,
+            ShaderPropertyName = JigTextureType.JigToShader(textureType)
+        };
+        DataManager.JigModelData.Textures.Add(jigTexture);
+        return jigTexture;
+    }
+
+    private static TextureImportResult MakeJigTexture(string path, string textureType, byte[] bytes)
+    {
+        if (bytes == null || bytes.Length == 0)
+        {
+            return new TextureImportResult { Error = "The image is empty" };
+        }
+
+        var fileName = Path.GetFileName(path);
+        var jigTexture = new JigTexture
+        {
+            UID = Guid.NewGuid().ToString(),
+            FileName = fileName,
+            Uri = path,
+            TextureType = textureType,
+            ShaderPropertyName = JigTextureType.JigToShader(textureType)
+        };
+        jigTexture.UnityTexture = TextureLoader.MakeTexture2D(bytes, Path.GetExtension(path).TrimStart('.'), textureType, jigTexture);
+        DataManager.JigModelData.Textures.Add(jigTexture);
+        return new TextureImportResult { Texture = jigTexture };
+    }
+}
