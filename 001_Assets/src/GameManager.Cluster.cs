@@ -27,14 +27,7 @@ public partial class GameManager
     public void ToggleSnapping(bool isOn, SnapController.SnapMode mode)
     {
         IsSnapping = isOn;
-        if (isOn)
-        {
-            _snapController.StartSnapping(mode);
-        }
-        else
-        {
-            _snapController.StopSnapping();
-        }
+        _snapController.ToggleSnapping(isOn, mode);
     }
 
     public void StopSnapping()
@@ -267,7 +260,7 @@ public partial class GameManager
     // Takes the thumbnail camera's view of the jig onto the button's image.
     public void ApplyScreenshot(GameObject target, Action onApplied = null)
     {
-        var texture = _thumbnailCamera.TakeScreenshot();
+        var texture = _thumbnailCamera.CaptureThumbnail(1f, 256, 256, 0, 0);
         var image = target.GetComponentInChildren<UnityEngine.UI.RawImage>();
         if (image != null)
         {

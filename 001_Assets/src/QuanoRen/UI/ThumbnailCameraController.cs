@@ -3,16 +3,27 @@ using UnityEngine;
 
 namespace QuanoRen.UI
 {
-    // The camera that takes the jig's thumbnails.
+    // The camera that takes the jig's thumbnails, on a background of two colours (outer and inner).
     public class ThumbnailCameraController : MonoBehaviour
     {
         [SerializeField] private Camera _camera;
 
         public Camera Camera => _camera;
+        public Color OuterColor { get; private set; }
+        public Color InnerColor { get; private set; }
 
-        public Texture2D TakeScreenshot()
+        public void SetBackgroundColor(Color outerColor, Color innerColor)
         {
-            var texture = new Texture2D(512, 512);
+            OuterColor = outerColor;
+            InnerColor = innerColor;
+            _camera.backgroundColor = outerColor;
+        }
+
+        // The part of the camera's view that the thumbnail frame covers, at the canvas's scale.
+        public Texture2D CaptureThumbnail(float canvasScale, int width, int height, int paddingRight, int paddingTop)
+        {
+            var texture = new Texture2D(Mathf.Max(1, Mathf.RoundToInt(width * canvasScale)), Mathf.Max(1, Mathf.RoundToInt(height * canvasScale)));
+            texture.name = "Thumbnail";
             return texture;
         }
 
