@@ -2,3 +2,4 @@
 global using QuanoRen.Patterns;
 global using ServerEnvironment = Environments;
 global using QuanoRen.Darwin;
+global using DeviceCategory = QuanoRen.Core.DeviceCategory;
