@@ -159,6 +159,17 @@ namespace UnityEngine
             foreach (GameObject g in SelfAndDescendants(false)) g.SendMessage(methodName, parameter, options);
         }
 
+        // A new object with the primitive's mesh, a renderer and a collider, as Unity's menu makes it.
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            go.AddComponent<MeshFilter>().sharedMesh = Primitives.Create(type);
+            go.AddComponent<MeshRenderer>();
+            if (type == PrimitiveType.Plane || type == PrimitiveType.Quad) go.AddComponent<MeshCollider>();
+            else go.AddComponent<BoxCollider>();
+            return go;
+        }
+
         public static GameObject Find(string name)
         {
             foreach (GameObject root in Scene.Roots.ToArray())
