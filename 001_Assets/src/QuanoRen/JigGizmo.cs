@@ -8,6 +8,15 @@ namespace QuanoRen
         [SerializeField] protected GameObject _xArrow;
         [SerializeField] protected GameObject _yArrow;
         [SerializeField] protected GameObject _zArrow;
+        [SerializeField] private float _sensitivity = 1f;
+        [SerializeField] private float _snapIncrement = 0.1f;
+
+        // How far the object moves for a pointer drag, and the step it snaps to while snapping.
+        public float Sensitivity { get => _sensitivity; set => _sensitivity = value; }
+        public float SnapIncrement { get => _snapIncrement; set => _snapIncrement = value; }
+        public bool IsSnapping { get; set; }
+
+        public void SetIsOn(bool isOn) => gameObject.SetActive(isOn);
 
         // Each arrow is `thickness` wide and `length` long along its own axis.
         public void SetSize(float thickness, float length)

@@ -19,6 +19,7 @@ namespace DG.Tweening
         internal int loops = 1;
         internal LoopType loopType;
         internal Ease ease;
+        internal AnimationCurve easeCurve;
         internal bool autoKill = true;
         internal bool isIndependentUpdate;
         internal bool active = true;
@@ -198,7 +199,7 @@ namespace DG.Tweening
 
         internal override void Apply(int loop, float t)
         {
-            float e = EaseCurves.Evaluate(ease, t);
+            float e = easeCurve != null ? easeCurve.Evaluate(t) : EaseCurves.Evaluate(ease, t);
             if (loopType == LoopType.Incremental) e += loop;
             m_Setter(m_Evaluate(start, end, e));
         }
@@ -251,7 +252,7 @@ namespace DG.Tweening
 
         internal override void Apply(int loop, float t)
         {
-            float local = EaseCurves.Evaluate(ease, t) * duration;
+            float local = (easeCurve != null ? easeCurve.Evaluate(t) : EaseCurves.Evaluate(ease, t)) * duration;
             foreach (var (time, tween, callback) in m_Items.ToArray())
             {
                 if (callback != null)

@@ -6,7 +6,9 @@ namespace DG.Tweening
 {
     public static class TweenSettingsExtensions
     {
-        public static T SetEase<T>(this T t, Ease ease) where T : Tween { t.ease = ease == Ease.Unset ? DOTween.defaultEaseType : ease; return t; }
+        public static T SetEase<T>(this T t, Ease ease) where T : Tween { t.easeCurve = null; t.ease = ease == Ease.Unset ? DOTween.defaultEaseType : ease; return t; }
+        // The curve's value over the tween's normalized time (0 to 1) is the eased progress.
+        public static T SetEase<T>(this T t, AnimationCurve animCurve) where T : Tween { t.easeCurve = animCurve; return t; }
         public static T SetDelay<T>(this T t, float delay) where T : Tween { t.delay = delay; return t; }
         public static T SetLoops<T>(this T t, int loops) where T : Tween => SetLoops(t, loops, LoopType.Restart);
         public static T SetLoops<T>(this T t, int loops, LoopType loopType) where T : Tween

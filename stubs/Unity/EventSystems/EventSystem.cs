@@ -42,5 +42,20 @@ namespace UnityEngine.EventSystems
 
         public bool IsPointerOverGameObject() => PointerTarget != null;
         public bool IsPointerOverGameObject(int pointerId) => PointerTarget != null;
+
+        // The UI object under the pointer, if any (only the simulated pointer's target here).
+        public void RaycastAll(PointerEventData eventData, System.Collections.Generic.List<RaycastResult> raycastResults)
+        {
+            raycastResults.Clear();
+            if (PointerTarget != null) raycastResults.Add(new RaycastResult { gameObject = PointerTarget, screenPosition = eventData.position });
+        }
+    }
+
+    public struct RaycastResult
+    {
+        public GameObject gameObject { get; set; }
+        public Vector2 screenPosition { get; set; }
+        public float distance { get; set; }
+        public bool isValid => gameObject != null;
     }
 }

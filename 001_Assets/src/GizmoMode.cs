@@ -1,0 +1,6 @@
+// Whether the gizmo moves the object or only its pivot.
+public enum GizmoMode
+{
+    Object,
+    Pivot
+}

@@ -1,0 +1,7 @@
+// The transform a gizmo edits.
+public enum GizmoType
+{
+    Position,
+    Rotation,
+    Scale
+}

@@ -1,0 +1,88 @@
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.EventSystems;
+
+// The pointer and touch input of the 3D view: taps and drags (mouse or one finger), double clicks, whether the
+// pointer is over the UI, and whether a gizmo is being dragged.
+public class InputManager : JigSingleton<InputManager>
+{
+    // What lies under the pointer: any UI, and whether that UI is only the camera's touch pad.
+    public struct PointerCollisionData
+    {
+        public bool IsOverUI;
+        public bool IsOnlyOverTouchPad;
+    }
+
+    private const float DOUBLE_CLICK_TIME = 0.3f;
+
+    [SerializeField] private LayerMask _gizmoLayer;
+
+    private float _lastClickTime = -1f;
+    private float _previousClickTime = -1f;
+
+    public static Vector3 MousePosition => Input.touchCount > 0 ? (Vector3)Input.GetTouch(0).position : Input.mousePosition;
+
+    public LayerMask GizmoLayer => _gizmoLayer;
+    public bool IsUsingGizmo { get; set; }
+    public bool IsPanning => Input.GetMouseButton(1) || Input.GetMouseButton(2) || Input.touchCount >= 2;
+
+    public override void Awake()
+    {
+        base.Awake();
+        if (_gizmoLayer == 0)
+            _gizmoLayer = 1 << LayerMask.NameToLayer("Gizmo");
+    }
+
+    private void Update()
+    {
+        if (SingleTouchStarted())
+        {
+            _previousClickTime = _lastClickTime;
+            _lastClickTime = Time.unscaledTime;
+        }
+    }
+
+    public bool Ctrl() => InputsCore.Ctrl();
+
+    public bool NoTouch() => Input.touchCount == 0 && !Input.GetMouseButton(0);
+
+    public bool SingleTouchStarted() => Input.touchCount == 1 ? Input.GetTouch(0).phase == TouchPhase.Began : Input.touchCount == 0 && Input.GetMouseButtonDown(0);
+
+    public bool SingleTouchEnded() => Input.touchCount == 1 ? Input.GetTouch(0).phase == TouchPhase.Ended : Input.touchCount == 0 && Input.GetMouseButtonUp(0);
+
+    public bool TouchMoved(int index) =>
+        Input.touchCount > index ? Input.GetTouch(index).phase == TouchPhase.Moved : index == 0 && Input.touchCount == 0 && Input.GetMouseButton(0);
+
+    public bool TouchEnded(int index) =>
+        Input.touchCount > index ? Input.GetTouch(index).phase == TouchPhase.Ended : index == 0 && Input.touchCount == 0 && Input.GetMouseButtonUp(0);
+
+    // The last two presses came within the double-click time.
+    public bool DoubleClicking() => _previousClickTime >= 0f && _lastClickTime - _previousClickTime <= DOUBLE_CLICK_TIME;
+
+    public bool TryGetTouchPosition(out Vector3 position)
+    {
+        position = MousePosition;
+        return Input.touchCount > 0 || Input.GetMouseButton(0) || Input.GetMouseButtonDown(0) || Input.GetMouseButtonUp(0);
+    }
+
+    public bool IsPointerOverUIObject() => EventSystem.current != null && EventSystem.current.IsPointerOverGameObject();
+
+    // Over UI other than the given objects (and their children).
+    public bool IsPointerOverUIExcept(List<GameObject> except, out PointerCollisionData data)
+    {
+        data = default;
+        if (EventSystem.current == null)
+            return false;
+        var results = new List<RaycastResult>();
+        EventSystem.current.RaycastAll(new PointerEventData(EventSystem.current) { position = MousePosition }, results);
+        if (results.Count == 0)
+            return false;
+        GameObject target = results[0].gameObject;
+        foreach (GameObject go in except)
+            if (go != null && (target == go || target.transform.IsChildOf(go.transform)))
+                return false;
+        data.IsOverUI = true;
+        data.IsOnlyOverTouchPad = target.GetComponentInParent<bl_OrbitTouchPad>() != null;
+        return true;
+    }
+}

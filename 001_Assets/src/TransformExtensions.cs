@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public static class TransformExtensions
+{
+    public static Quaternion Inverse(Quaternion rotation) => Quaternion.Inverse(rotation);
+}
