@@ -14,5 +14,6 @@ public partial class BrandingData
     {
         // 0: no limit.
         public int ViewJigStepMax;
+        public AllowedJigActions AllowJigActions = new AllowedJigActions();
     }
 }

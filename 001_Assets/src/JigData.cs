@@ -5,9 +5,9 @@ using System;
 public class JigData
 {
     // The format this build writes; older jigs are read with their own version's rules.
-    public const float CURRENT_FORMAT_VERSION = 14f;
+    public const float CurrentFormatVersion = 14f;
 
-    public float FormatVersion = CURRENT_FORMAT_VERSION;
+    public float FormatVersion = CurrentFormatVersion;
     public JigMetaData JigMetaData = new JigMetaData();
     public JigModelData JigModelData = new JigModelData();
     public JigAssets JigAssets = new JigAssets();
@@ -18,11 +18,11 @@ public class JigData
     // Starts an empty jig: nothing of the previous one is kept.
     public void InitForNewJig(JigMetaData.ProState proState)
     {
-        FormatVersion = CURRENT_FORMAT_VERSION;
+        FormatVersion = CurrentFormatVersion;
         JigMetaData = new JigMetaData
         {
-            FormatVersion = CURRENT_FORMAT_VERSION,
-            FormatVersionAtCreation = CURRENT_FORMAT_VERSION,
+            FormatVersion = CurrentFormatVersion,
+            FormatVersionAtCreation = CurrentFormatVersion,
             MovoSupported = proState == JigMetaData.ProState.Paid
         };
         JigModelData = new JigModelData();

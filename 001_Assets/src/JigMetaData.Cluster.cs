@@ -14,14 +14,14 @@ public partial class JigMetaData
 
     public TenantAssociation GetTenant(int tenantId, TenantAssociationTypes type)
     {
-        return Tenants?.FirstOrDefault(t => t != null && t.TenantID == tenantId && t.Type == type);
+        return Tenants?.FirstOrDefault(t => t != null && t.TenantID == tenantId && t.Type == type.ToString());
     }
 
     public TenantAssociation GetOrCreateTenantAssociation(int tenantId, TenantAssociationTypes type)
     {
         var association = GetTenant(tenantId, type);
         if (association != null) return association;
-        association = new TenantAssociation { TenantID = tenantId, Type = type };
+        association = new TenantAssociation { TenantID = tenantId, Type = type.ToString() };
         Tenants ??= new List<TenantAssociation>();
         Tenants.Add(association);
         return association;
@@ -53,13 +53,13 @@ public partial class JigMetaData
         if (IsOwnedByUser()) return true;
         if (IsOwnedByCurrentTeam() && Account.EditJigsAllowed) return true;
         if (RequestUserPermission?.CRUD != null && RequestUserPermission.CRUD.U) return true;
-        return Account != null && GetTenant(Account.CurrentTenantId, TenantAssociationTypes.Sharing)?.HasPermission(ShareSetting.TEAM_CAN_EDIT.ToString()) == true;
+        return Account != null && GetTenant(Account.CurrentTenantId, TenantAssociationTypes.Sharing)?.TeamCanEdit == true;
     }
 
     public bool CanShareJig()
     {
         if (IsOwnedByUser() || IsOwnedByCurrentTeam()) return true;
-        return Account != null && GetTenant(Account.CurrentTenantId, TenantAssociationTypes.Sharing)?.HasPermission(ShareSetting.ALLOW_RE_SHARING.ToString()) == true;
+        return Account != null && GetTenant(Account.CurrentTenantId, TenantAssociationTypes.Sharing)?.AllowReSharing == true;
     }
 
     public bool DeleteJigAllowed()
