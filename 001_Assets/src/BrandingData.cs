@@ -2,10 +2,11 @@ using System;
 
 // What the owner's plan allows the jig's viewers, as the server sent it.
 [Serializable]
-public partial class BrandingData
+public class BrandingData
 {
     public bool ShouldShowPreviewBanner;
     public BrandingSubscription Subscription = new BrandingSubscription();
+    public OverLimitWarning OverLimitWarning = new OverLimitWarning();
 
     public bool HasMaxStepLimit => Subscription != null && Subscription.ViewJigStepMax > 0;
 

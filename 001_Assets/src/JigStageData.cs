@@ -5,10 +5,11 @@ using UnityEngine;
 
 // The jig's steps and what plays between them.
 [Serializable]
-public partial class JigStageData
+public class JigStageData
 {
     public List<StageData> Stages = new List<StageData>();
     public Dictionary<string, TransitionData> TransitionOverrides = new Dictionary<string, TransitionData>();
+    public List<AnimationGroup> AnimationGroups = new List<AnimationGroup>();
 
     // Moves the element on every step: by the raw amount in its parent's space, or along its own axes at its scale.
     public void TranslateOnAllStage(GameObject element, Vector3 translation, bool inParentSpace)

@@ -8,7 +8,7 @@ namespace QuanoRen.Core.Data
     // How the jig goes from one step to the next: on a tap ("manual") or by itself ("autoplay") after a delay,
     // with which easing and how long. Unset values (-1, null) take the defaults; "wrap" is the last step to the first.
     [Serializable]
-    public partial class TransitionData
+    public class TransitionData
     {
         public const string MANUAL = "manual";
         public const string AUTOPLAY = "autoplay";
@@ -123,6 +123,29 @@ namespace QuanoRen.Core.Data
                     data.Trigger = MANUAL;
                     data.DelayBeforeNext = -1f;
                 }
+            }
+        }
+
+        // An animation group plays its steps one after another: each of its transitions goes by itself.
+        public static void EnforceAutoplayForGroup(Dictionary<string, TransitionData> overrides, AnimationGroup group)
+        {
+            if (overrides == null || group == null) return;
+            for (var i = group.StartStepIndex; i < group.EndStepIndex; i++)
+            {
+                var data = GetOrCreate(overrides, KeyForIndex(i));
+                data.Trigger = AUTOPLAY;
+                if (data.DelayBeforeNext < 0f) data.DelayBeforeNext = 0f;
+            }
+        }
+
+        public static void SetGroupDelay(Dictionary<string, TransitionData> overrides, AnimationGroup group, float delay)
+        {
+            if (overrides == null || group == null) return;
+            for (var i = group.StartStepIndex; i < group.EndStepIndex; i++)
+            {
+                var data = GetOrCreate(overrides, KeyForIndex(i));
+                data.Trigger = AUTOPLAY;
+                data.DelayBeforeNext = delay;
             }
         }
 

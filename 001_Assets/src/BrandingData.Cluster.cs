@@ -1,4 +1,0 @@
-public partial class BrandingData
-{
-    public OverLimitWarning OverLimitWarning = new OverLimitWarning();
-}
