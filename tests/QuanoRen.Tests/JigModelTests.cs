@@ -110,5 +110,13 @@ namespace QuanoRen.Tests
             Assert.NotNull(data.Mesh(copy.SubMeshes[0].UID));
             Assert.Equal(2, data.Models.Count);
         }
+
+        [Fact]
+        public void CopyPermissionIsReadBackFromItsDisplayText()
+        {
+            Assert.Equal(JigMetaData.CopyPermissions.owner_tenant, JigMetaData.CopyPermissions.owner_tenant.ToDisplayString().ToCopyPermission());
+            Assert.Equal(JigMetaData.CopyPermissions.anyone, "anyone".ToCopyPermission());
+            Assert.Equal(JigMetaData.CopyPermissions.undefined, "nonsense".ToCopyPermission());
+        }
     }
 }
