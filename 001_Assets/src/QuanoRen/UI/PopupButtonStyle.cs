@@ -1,0 +1,8 @@
+namespace QuanoRen.UI
+{
+    public enum PopupButtonStyle
+    {
+        Primary,
+        Secondary
+    }
+}

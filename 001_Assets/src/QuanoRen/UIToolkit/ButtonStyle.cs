@@ -1,0 +1,8 @@
+namespace QuanoRen.UIToolkit
+{
+    public enum ButtonStyle
+    {
+        Primary,
+        Secondary
+    }
+}
