@@ -117,6 +117,20 @@ namespace UnityEngine.UIElements
         }
     }
 
+    // A check box: a click flips its value.
+    public class Toggle : BaseField<bool>
+    {
+        public Toggle() : this(null) { }
+        public Toggle(string label) : base(label) { }
+
+        public string text { get; set; }
+
+        internal override void HandleDefault(EventBase evt)
+        {
+            if (evt is ClickEvent && enabledInHierarchy) value = !value;
+        }
+    }
+
     public interface ITextEdition
     {
         string placeholder { get; set; }

@@ -365,6 +365,21 @@ namespace UnityEngine.UIElements
     public sealed class PointerLeaveEvent : PointerEventBase<PointerLeaveEvent> { public PointerLeaveEvent() { bubbles = false; tricklesDown = false; } }
     public sealed class ClickEvent : PointerEventBase<ClickEvent> { }
 
+    // A pointer released over a <link> of a rich-text element.
+    public sealed class PointerUpLinkTagEvent : PointerEventBase<PointerUpLinkTagEvent>
+    {
+        public string linkID { get; private set; }
+        public string linkText { get; private set; }
+
+        public static PointerUpLinkTagEvent GetPooled(string linkID, string linkText)
+        {
+            PointerUpLinkTagEvent e = GetPooled();
+            e.linkID = linkID;
+            e.linkText = linkText;
+            return e;
+        }
+    }
+
     public static class PointerCaptureHelper
     {
         public static void CapturePointer(this IEventHandler handler, int pointerId)

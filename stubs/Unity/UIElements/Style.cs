@@ -73,13 +73,16 @@ namespace UnityEngine.UIElements
     public struct Background
     {
         public VectorImage vectorImage { get; set; }
+        public Texture2D texture { get; set; }
         public static Background FromVectorImage(VectorImage vi) => new Background { vectorImage = vi };
+        public static Background FromTexture2D(Texture2D t) => new Background { texture = t };
     }
 
     public struct StyleBackground
     {
         public StyleBackground(Background v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleBackground(VectorImage v) : this(Background.FromVectorImage(v)) { }
+        public StyleBackground(Texture2D v) : this(Background.FromTexture2D(v)) { }
         public StyleBackground(StyleKeyword k) { value = default; keyword = k; }
         public Background value { get; set; }
         public StyleKeyword keyword { get; set; }
@@ -139,6 +142,11 @@ namespace UnityEngine.UIElements
         StyleScale scale { get; set; }
         StyleTranslate translate { get; set; }
         StyleBackground backgroundImage { get; set; }
+        StyleColor backgroundColor { get; set; }
+        StyleColor unityBackgroundImageTintColor { get; set; }
+        StyleColor color { get; set; }
+        StyleFloat flexGrow { get; set; }
+        StyleLength paddingLeft { get; set; }
     }
 
     // Unset properties keep the keyword Null, as Unity reports an inline style nobody set.
@@ -165,6 +173,11 @@ namespace UnityEngine.UIElements
         public StyleScale scale { get; set; } = StyleKeyword.Null;
         public StyleTranslate translate { get; set; } = StyleKeyword.Null;
         public StyleBackground backgroundImage { get; set; } = StyleKeyword.Null;
+        public StyleColor backgroundColor { get; set; } = StyleKeyword.Null;
+        public StyleColor unityBackgroundImageTintColor { get; set; } = StyleKeyword.Null;
+        public StyleColor color { get; set; } = StyleKeyword.Null;
+        public StyleFloat flexGrow { get; set; } = StyleKeyword.Null;
+        public StyleLength paddingLeft { get; set; } = StyleKeyword.Null;
     }
 
     public interface IResolvedStyle

@@ -13,6 +13,7 @@ namespace UnityEngine.UIElements
     {
         VisualElement visualTree { get; }
         FocusController focusController { get; }
+        VisualElement Pick(Vector2 point);
     }
 
     internal sealed class Panel : IPanel
@@ -30,6 +31,20 @@ namespace UnityEngine.UIElements
 
         public VisualElement visualTree { get; }
         public FocusController focusController { get; } = new FocusController();
+
+        // The topmost displayed element under the point (panel space) that picks pointer events.
+        public VisualElement Pick(Vector2 point) => Pick(visualTree, point);
+
+        static VisualElement Pick(VisualElement element, Vector2 point)
+        {
+            if (!element.IsDisplayed() || element.resolvedStyle.visibility == Visibility.Hidden) return null;
+            for (int i = element.hierarchy.childCount - 1; i >= 0; i--)
+            {
+                VisualElement picked = Pick(element.hierarchy[i], point);
+                if (picked != null) return picked;
+            }
+            return element.pickingMode == PickingMode.Position && element.worldBound.Contains(point) ? element : null;
+        }
 
         internal static Panel For(PanelSettings settings)
         {
@@ -78,6 +93,7 @@ namespace UnityEngine.UIElements
     }
 
     public enum PanelScaleMode { ConstantPixelSize, ConstantPhysicalSize, ScaleWithScreenSize }
+    public enum PanelScreenMatchMode { MatchWidthOrHeight, Shrink, Expand }
 
     public class PanelSettings : ScriptableObject
     {
@@ -85,6 +101,8 @@ namespace UnityEngine.UIElements
         public PanelScaleMode scaleMode { get; set; }
         public float scale { get; set; } = 1f;
         public Vector2Int referenceResolution { get; set; } = new Vector2Int(1200, 800);
+        public PanelScreenMatchMode screenMatchMode { get; set; }
+        public float match { get; set; }
     }
 
     public class TemplateContainer : VisualElement
