@@ -1,6 +1,6 @@
 // Replacement for the bl_CameraOrbit asset: a camera that orbits a target at a distance. Its yaw, pitch and distance
 // place the camera each frame; views switch between perspective and three orthographic sides; a move to a
-// viewpoint eases over its duration and reports when done.
+// viewpoint eases over its duration and reports when done; another orbit's view can be copied at once.
 using System;
 using UnityEngine;
 
@@ -22,9 +22,14 @@ public class bl_CameraOrbit : MonoBehaviour
     private Quaternion _moveFromRotation, _moveToRotation;
     private float _moveFromDistance, _moveToDistance, _moveDuration, _moveTime;
     private Action _onMoveComplete;
+    private Camera _camera;
 
-    public event Action OnCameraMovedEvent;
-    public event Action<CameraView> OnCameraViewChanged;
+    private const float AutoRotateSpeed = 10f;
+    private const float TargetMoveDuration = 0.5f;
+
+    // Raised with the camera's new position each frame it moved.
+    public event Action<Vector3> OnCameraMovedEvent;
+    public event Action OnCameraViewChanged;
 
     public Transform Target { get { if (_target == null) _target = new GameObject("CameraTarget").transform; return _target; } set => _target = value; }
     public float Distance { get => _distance; set => _distance = value; }
@@ -33,6 +38,17 @@ public class bl_CameraOrbit : MonoBehaviour
     public float OrbitSpeed { get; private set; }
     public bool IsOrbiting => Orbit || _moving;
     public CameraView CurrentView { get; private set; }
+    public Camera Camera => _camera != null ? _camera : _camera = GetComponent<Camera>();
+    public float DefaultDistance => _defaultDistance;
+    // Whether scrolling zooms; there is no scroll wheel on this host, the switch is kept for the callers.
+    public bool ZoomEnabled { get; set; } = true;
+
+    // The automatic orbit around the target, at a slow default speed.
+    public bool AutoRotate
+    {
+        get => Orbit;
+        set => SetOrbitOn(value, AutoRotateSpeed);
+    }
 
     public bool CameraIsMoving() => _moving || transform.position != _lastPosition || transform.rotation != _lastRotation;
 
@@ -44,6 +60,31 @@ public class bl_CameraOrbit : MonoBehaviour
     }
 
     public void ResetCameraZoom() => _distance = _defaultDistance;
+
+    // Looks at a new target from the given distance (easing there when animated); may make it the default distance.
+    public void SetTarget(Vector3 target, float distance, bool animate, bool setAsDefault)
+    {
+        if (setAsDefault) _defaultDistance = distance;
+        MoveCameraToViewpoint(target, Quaternion.Euler(_pitch, _yaw, 0f), distance, animate ? TargetMoveDuration : 0f, true, null);
+    }
+
+    // Takes another orbit's target, angles, distance and view at once.
+    public void SetCameraPositionImmediate(bl_CameraOrbit other)
+    {
+        if (other == null) return;
+        _moving = false;
+        Target.position = other.Target.position;
+        _yaw = other._yaw;
+        _pitch = other._pitch;
+        _distance = other._distance;
+        CurrentView = other.CurrentView;
+        if (Camera != null && other.Camera != null)
+        {
+            Camera.orthographic = other.Camera.orthographic;
+            Camera.orthographicSize = other.Camera.orthographicSize;
+        }
+        Place();
+    }
 
     // Perspective -> front -> side -> top -> perspective.
     public void SwitchViews() => SetCameraView((CameraView)(((int)CurrentView + 1) % 4));
@@ -64,7 +105,7 @@ public class bl_CameraOrbit : MonoBehaviour
             case CameraView.OrthoTop: _yaw = 0f; _pitch = 90f; break;
         }
         Place();
-        OnCameraViewChanged?.Invoke(view);
+        OnCameraViewChanged?.Invoke();
     }
 
     public void MoveCameraToViewpoint(Vector3 targetPosition, Quaternion rotation, float distance, float duration, bool snapToExactValues, Action onComplete)
@@ -118,6 +159,6 @@ public class bl_CameraOrbit : MonoBehaviour
             Place();
         }
         if (transform.position != _lastPosition || transform.rotation != _lastRotation)
-            OnCameraMovedEvent?.Invoke();
+            OnCameraMovedEvent?.Invoke(transform.position);
     }
 }

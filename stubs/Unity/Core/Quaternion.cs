@@ -285,6 +285,20 @@ namespace UnityEngine
         }
 
         public Matrix4x4 inverse => Inverse(this);
+
+        // Laplace expansion along the first row, with the 3x3 minors written out.
+        public float determinant
+        {
+            get
+            {
+                Matrix4x4 m = this;
+                float Minor(int c0, int c1, int c2) =>
+                    m[1, c0] * (m[2, c1] * m[3, c2] - m[2, c2] * m[3, c1]) -
+                    m[1, c1] * (m[2, c0] * m[3, c2] - m[2, c2] * m[3, c0]) +
+                    m[1, c2] * (m[2, c0] * m[3, c1] - m[2, c1] * m[3, c0]);
+                return m00 * Minor(1, 2, 3) - m01 * Minor(0, 2, 3) + m02 * Minor(0, 1, 3) - m03 * Minor(0, 1, 2);
+            }
+        }
         public Matrix4x4 transpose
         {
             get

@@ -39,8 +39,13 @@ namespace UnityEngine
         public void ResetAspect() => m_Aspect = null;
         public void ResetProjectionMatrix() { }
 
-        // Nothing is drawn: rendering into the target texture leaves its pixels as they are.
-        public void Render() { }
+        // No geometry is drawn: rendering into the target texture only clears it to the background colour, as the
+        // camera's clear flags say.
+        public void Render()
+        {
+            if (targetTexture == null || (clearFlags != CameraClearFlags.SolidColor && clearFlags != CameraClearFlags.Skybox)) return;
+            System.Array.Fill(targetTexture.Texels, backgroundColor);
+        }
 
         // Half sizes of the view at distance 1 (perspective) or of the view volume (orthographic).
         Vector2 HalfExtent()
@@ -110,6 +115,8 @@ namespace UnityEngine
         bool m_Instanced;
 
         public bool enabled { get; set; } = true;
+        public int sortingOrder { get; set; }
+        public int sortingLayerID { get; set; }
         public bool isVisible => enabled && gameObject.activeInHierarchy;
 
         public Material sharedMaterial

@@ -144,6 +144,18 @@ namespace UnityEngine
         public Transform[] bones { get; set; } = new Transform[0];
         protected override Mesh RenderedMesh => sharedMesh;
 
+        // The blend shapes' weights (0..100) by index, read back as set; shapes never set weigh 0.
+        readonly List<float> m_BlendShapeWeights = new List<float>();
+
+        public float GetBlendShapeWeight(int index) => index >= 0 && index < m_BlendShapeWeights.Count ? m_BlendShapeWeights[index] : 0f;
+
+        public void SetBlendShapeWeight(int index, float value)
+        {
+            if (index < 0) return;
+            while (m_BlendShapeWeights.Count <= index) m_BlendShapeWeights.Add(0f);
+            m_BlendShapeWeights[index] = value;
+        }
+
         public void BakeMesh(Mesh result)
         {
             result.Clear();
@@ -245,9 +257,19 @@ namespace UnityEngine
 
     public static class Graphics
     {
-        // Copies a texture's size into the destination; no pixels are drawn.
-        public static void Blit(Texture source, RenderTexture dest) { }
-        public static void Blit(Texture source, RenderTexture dest, Material mat) { }
+        // Copies the source's texels into the destination (nearest texel where sizes differ); a material's shader
+        // is not run.
+        public static void Blit(Texture source, RenderTexture dest)
+        {
+            Texture target = dest != null ? dest : RenderTexture.active;
+            if (source == null || target == null || source.width <= 0 || source.height <= 0) return;
+            var texels = target.Texels;
+            for (int y = 0; y < target.height; y++)
+                for (int x = 0; x < target.width; x++)
+                    texels[y * target.width + x] = source.TexelOrClear(x * source.width / target.width, y * source.height / target.height);
+        }
+
+        public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
     }
 
     // Editor scene-view drawing: nothing is drawn in the player.

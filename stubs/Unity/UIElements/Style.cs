@@ -74,8 +74,10 @@ namespace UnityEngine.UIElements
     {
         public VectorImage vectorImage { get; set; }
         public Texture2D texture { get; set; }
+        public RenderTexture renderTexture { get; set; }
         public static Background FromVectorImage(VectorImage vi) => new Background { vectorImage = vi };
         public static Background FromTexture2D(Texture2D t) => new Background { texture = t };
+        public static Background FromRenderTexture(RenderTexture rt) => new Background { renderTexture = rt };
     }
 
     public struct StyleBackground

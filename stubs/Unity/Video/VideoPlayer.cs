@@ -55,6 +55,7 @@ namespace UnityEngine.Video
         public uint width => m_Clip != null ? m_Clip.width : 0;
         public uint height => m_Clip != null ? m_Clip.height : 0;
         public Texture texture { get; private set; }
+        public RenderTexture targetTexture { get; set; }
         public ushort controlledAudioTrackCount { get; set; } = 1;
 
         bool HasSource => source == VideoSource.Url ? m_Url.Length > 0 : m_Clip != null;
@@ -133,7 +134,9 @@ namespace UnityEngine.Video
                     return;
                 }
                 isPrepared = true;
-                texture ??= new Texture2D((int)Mathf.Max(1, width), (int)Mathf.Max(1, height));
+                texture ??= renderMode == VideoRenderMode.RenderTexture && targetTexture != null
+                    ? targetTexture
+                    : new Texture2D((int)Mathf.Max(1, width), (int)Mathf.Max(1, height));
                 prepareCompleted?.Invoke(this);
                 if (isPlaying) started?.Invoke(this);
                 return;
