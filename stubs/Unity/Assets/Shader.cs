@@ -49,6 +49,9 @@ namespace UnityEngine
         public string GetPropertyDescription(int propertyIndex) => m_Properties[propertyIndex].description;
         public ShaderPropertyType GetPropertyType(int propertyIndex) => m_Properties[propertyIndex].type;
         public int FindPropertyIndex(string propertyName) => m_Properties.FindIndex(p => p.name == propertyName);
+        // None of the stand-in's shaders hides a property or gives it attributes.
+        public ShaderPropertyFlags GetPropertyFlags(int propertyIndex) => ShaderPropertyFlags.None;
+        public string[] GetPropertyAttributes(int propertyIndex) => new string[0];
 
         // The (min, max) of a Range property, as Unity gives it.
         public Vector2 GetPropertyRangeLimits(int propertyIndex)
