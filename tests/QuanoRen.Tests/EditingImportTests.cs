@@ -1,5 +1,11 @@
+using System;
+using System.Collections;
 using System.IO;
+using System.Text;
+using System.Threading;
 using QuanoRen.Core.FileImport;
+using QuanoRen.JigWorkshop.GLB;
+using UnityEngine;
 using Xunit;
 
 namespace QuanoRen.Tests
@@ -22,6 +28,59 @@ namespace QuanoRen.Tests
             Assert.False(tooLarge.IsSuccess);
             Assert.Equal(FileType.IMAGE, tooLarge.FileType);
             Assert.Equal(FileImportErrorType.UNSUPPORTED_TYPE, wrongKind.Error.ErrorType);
+        }
+        // A one-triangle .glb (a red material, the node moved 1 along x) built by hand: JSON chunk, then BIN chunk.
+        static byte[] TriangleGlb()
+        {
+            string json = "{\"asset\":{\"version\":\"2.0\"},\"scene\":0,\"scenes\":[{\"nodes\":[0]}]," +
+                "\"nodes\":[{\"name\":\"Tri\",\"mesh\":0,\"translation\":[1,0,0]}]," +
+                "\"meshes\":[{\"name\":\"TriMesh\",\"primitives\":[{\"attributes\":{\"POSITION\":1},\"indices\":0,\"material\":0}]}]," +
+                "\"materials\":[{\"name\":\"Red\",\"pbrMetallicRoughness\":{\"baseColorFactor\":[1,0,0,1],\"metallicFactor\":0.25,\"roughnessFactor\":0.5}}]," +
+                "\"buffers\":[{\"byteLength\":44}]," +
+                "\"bufferViews\":[{\"buffer\":0,\"byteOffset\":0,\"byteLength\":6,\"target\":34963},{\"buffer\":0,\"byteOffset\":8,\"byteLength\":36,\"target\":34962}]," +
+                "\"accessors\":[{\"bufferView\":0,\"componentType\":5123,\"count\":3,\"type\":\"SCALAR\",\"max\":[2],\"min\":[0]}," +
+                "{\"bufferView\":1,\"componentType\":5126,\"count\":3,\"type\":\"VEC3\",\"max\":[1,1,0],\"min\":[0,0,0]}]}";
+            while (json.Length % 4 != 0) json += " ";
+            var bin = new MemoryStream();
+            var w = new BinaryWriter(bin);
+            foreach (ushort i in new ushort[] { 0, 1, 2, 0 }) w.Write(i);
+            foreach (float f in new float[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }) w.Write(f);
+            byte[] jsonBytes = Encoding.ASCII.GetBytes(json), binBytes = bin.ToArray();
+            var glb = new MemoryStream();
+            var g = new BinaryWriter(glb);
+            g.Write(0x46546C67u); g.Write(2u); g.Write((uint)(12 + 8 + jsonBytes.Length + 8 + binBytes.Length));
+            g.Write((uint)jsonBytes.Length); g.Write(0x4E4F534Au); g.Write(jsonBytes);
+            g.Write((uint)binBytes.Length); g.Write(0x004E4942u); g.Write(binBytes);
+            return glb.ToArray();
+        }
+
+        static void RunToEnd(IEnumerator routine)
+        {
+            while (routine.MoveNext()) Thread.Sleep(1);
+        }
+
+        [Fact]
+        public void GlbBecomesMirroredObjectsWithMeshAndMaterial()
+        {
+            TestPlayer.Start();
+            GLBImportResult result = null, broken = null;
+            RunToEnd(GLBModelLoaderUtils.LoadGLB(TriangleGlb(), r => result = r));
+            RunToEnd(GLBModelLoaderUtils.LoadGLB(new byte[] { 1, 2, 3 }, r => broken = r));
+
+            Assert.True(result.Success, result.Error);
+            Assert.Equal(1, result.TriangleCount);
+            Transform node = result.ImportedObject.transform.GetChild(0);
+            Assert.Equal("Tri", node.name);
+            Assert.Equal(new Vector3(-1f, 0f, 0f), node.localPosition);
+            UnityEngine.Mesh mesh = node.GetComponent<MeshFilter>().sharedMesh;
+            Assert.Equal(new Vector3(-1f, 0f, 0f), mesh.vertices[1]);
+            Assert.Equal(new[] { 0, 2, 1 }, mesh.triangles);
+            UnityEngine.Material material = node.GetComponent<MeshRenderer>().sharedMaterial;
+            Assert.Equal(Color.red, material.color);
+            Assert.Equal(0.5f, material.GetFloat("_Glossiness"), 3);
+            Assert.NotNull(result.ImportedObject.GetComponent<GltfImportHandle>().Import);
+            Assert.False(broken.Success);
+            Assert.Equal(GLBModelLoaderUtils.InvalidFileMessage, broken.UserFacingError);
         }
     }
 }
