@@ -82,5 +82,22 @@ namespace QuanoRen.Tests
             Assert.False(broken.Success);
             Assert.Equal(GLBModelLoaderUtils.InvalidFileMessage, broken.UserFacingError);
         }
+        [Fact]
+        public void ObjGroupsBecomeChildrenWithFannedFacesPerMaterial()
+        {
+            TestPlayer.Start();
+            string obj = "v 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\ng Panel\nusemtl Blue\nf 1 2 3 4\ng Tip\nusemtl Red\nf -4 -3 -2\n";
+            GameObject imported = null;
+            RunToEnd(QuanoRen.JigWorkshop.ObjImporter.ImportInBackground(obj, "newmtl Blue\nKd 0 0 1\n", null, r => imported = r, false, false, true));
+
+            Transform panel = imported.transform.GetChild(0);
+            Assert.Equal("Panel", panel.name);
+            UnityEngine.Mesh mesh = panel.GetComponent<MeshFilter>().sharedMesh;
+            Assert.Equal(new[] { 0, 2, 1, 0, 3, 2 }, mesh.triangles);
+            Assert.Equal(new Vector3(-1f, 0f, 0f), mesh.vertices[1]);
+            Assert.Equal(Color.blue, panel.GetComponent<MeshRenderer>().sharedMaterial.color);
+            Assert.Equal("Tip", imported.transform.GetChild(1).name);
+            Assert.Equal(3, imported.transform.GetChild(1).GetComponent<MeshFilter>().sharedMesh.vertexCount);
+        }
     }
 }
