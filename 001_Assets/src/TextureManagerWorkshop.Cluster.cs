@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using QuanoRen;
 using QuanoRen.Core;
+using QuanoRen.Core.FileImport;
+using QuanoRen.Core.ServerResponse.MemeMetaResponse;
 using QuanoRen.JigElements;
 using UnityEngine;
 
@@ -44,16 +46,16 @@ public partial class TextureManagerWorkshop
     // Asks for an image file and imports it onto the selected elements.
     public void PickTextureFile(string textureType, Action<TextureImportResult> callback)
     {
-        FileImporter.PickFile(new[] { "png", "jpg", "jpeg" }, path =>
+        FileImporter.PickSingleFile(picked =>
         {
-            if (string.IsNullOrEmpty(path))
+            if (!picked.IsSuccess)
             {
-                callback?.Invoke(new TextureImportResult { Error = "No file picked" });
+                callback?.Invoke(new TextureImportResult { Error = picked.Error?.Message ?? "No file picked" });
                 return;
             }
 
-            ImportLocalTexture(new List<string> { path }, textureType, File.ReadAllBytes(path), callback);
-        });
+            ImportLocalTexture(new List<string> { picked.FilePath }, textureType, picked.RawData ?? File.ReadAllBytes(picked.FilePath), callback);
+        }, new FileImportOptions { FileTypes = new[] { FileType.IMAGE } });
     }
 
     public void RemoveTextureForSelectedElements(string shaderPropertyName)
@@ -68,14 +70,14 @@ public partial class TextureManagerWorkshop
     }
 
     // The jig texture of a texture a .mememeta file names, kept in the jig's textures.
-    public JigTexture BuildMemeMetaTexture(TextureResourceData textureResourceData, string textureType)
+    public JigTexture BuildMemeMetaTexture(Asset3DData.TextureResourceData textureResourceData, string textureType)
     {
         var jigTexture = new JigTexture
         {
             UID = Guid.NewGuid().ToString(),
-            md5 = textureResourceData.md5,
-            FileName = textureResourceData.fileName,
-            Uri = textureResourceData.url,
+            md5 = textureResourceData.Md5,
+            FileName = textureResourceData.FileName,
+            Uri = textureResourceData.Url,
             TextureType = textureType,
             ShaderPropertyName = JigTextureType.JigToShader(textureType)
         };
