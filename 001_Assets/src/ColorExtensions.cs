@@ -12,7 +12,7 @@ public static class ColorExtensions
         return Mathf.Abs(color.r - color2.r) < tolerance && Mathf.Abs(color.g - color2.g) < tolerance && Mathf.Abs(color.b - color2.b) < tolerance &&  (ignoreAlpha || Mathf.Abs(color.a - color2.a) < tolerance);
     }
 
-    public static Color HSLFromString(string email)
+    public static Color HSLFromString(this string email)
     {
         int hash = 0;
         

@@ -162,14 +162,14 @@ namespace QuanoRen.UI
         private void SetBarAndContentSize(Vector2 barButWidth)
         {
             _rect.sizeDelta = new Vector2(barButWidth.x, _rect.sizeDelta.y);
-            LayoutElement[] topLayoutElements = _topButtonContainer.gameObject.GetComponentsInChildrenOnly<LayoutElement>();
+            var topLayoutElements = _topButtonContainer.gameObject.GetComponentsInChildrenOnly<LayoutElement>();
             foreach (LayoutElement ele in topLayoutElements)
             {
                 ele.preferredHeight = barButWidth.y;
                 ele.preferredWidth = barButWidth.y;
             }
             
-            LayoutElement[] bottomLayoutElements = _bottomButtonContainer.gameObject.GetComponentsInChildrenOnly<LayoutElement>();
+            var bottomLayoutElements = _bottomButtonContainer.gameObject.GetComponentsInChildrenOnly<LayoutElement>();
             foreach (LayoutElement ele in bottomLayoutElements)
             {
                 ele.preferredHeight = barButWidth.y;

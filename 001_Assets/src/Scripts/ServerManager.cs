@@ -1,6 +1,5 @@
 using BestHTTP;
 using BestHTTP.JSON.LitJson;
-using ExtensionMethods;
 using UnityEngine;
 using UnityEngine.Networking;
 using ImaginationOverflow.UniversalDeepLinking;

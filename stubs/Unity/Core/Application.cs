@@ -21,6 +21,9 @@ namespace UnityEngine
 
     public enum DeviceType { Unknown, Handheld, Console, Desktop }
 
+    [Flags]
+    public enum UserAuthorization { WebCam = 1, Microphone = 2 }
+
     public enum ScreenOrientation { Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5, Landscape = 3 }
 
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
@@ -141,6 +144,17 @@ namespace UnityEngine
         public static string consoleLogPath => "";
 
         public static void OpenURL(string url) => Debug.Log("OpenURL: " + url);
+
+        // No permission prompt here: a request is granted at once, and what was granted reads back.
+        static UserAuthorization s_Authorized;
+
+        public static AsyncOperation RequestUserAuthorization(UserAuthorization mode)
+        {
+            s_Authorized |= mode;
+            return new AsyncOperation();
+        }
+
+        public static bool HasUserAuthorization(UserAuthorization mode) => (s_Authorized & mode) == mode;
 
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode)

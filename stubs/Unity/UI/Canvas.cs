@@ -55,6 +55,14 @@ namespace UnityEngine
             return true;
         }
 
+        // A screen-space overlay (no camera) places world points on the screen as they are.
+        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint)
+        {
+            if (cam == null) return new Vector2(worldPoint.x, worldPoint.y);
+            Vector3 s = cam.WorldToScreenPoint(worldPoint);
+            return new Vector2(s.x, s.y);
+        }
+
         public static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint)
         {
             worldPoint = new Vector3(screenPoint.x, screenPoint.y, rect.position.z);

@@ -16,7 +16,6 @@ using QuanoRen.Core.Config.FileFormat;
 using QuanoRen.Core.Config.Pricing;
 using QuanoRen.Core.FileImport;
 using QuanoRen.Core.ServerResponse;
-using QuanoRen.Core.Utility;
 using QuanoRen.Data;
 using QuanoRen.Input;
 using QuanoRen.Notification;
