@@ -171,4 +171,10 @@ public static class StringExtensions
     {
         GUIUtility.systemCopyBuffer = text ?? string.Empty;
     }
+
+    // The text's UTF-8 bytes, as a file's contents.
+    public static byte[] ToBytes(this string text)
+    {
+        return Encoding.UTF8.GetBytes(text ?? string.Empty);
+    }
 }
