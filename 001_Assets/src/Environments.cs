@@ -8,6 +8,8 @@ public enum Environments
     Staging,
     Test,
     Dev,
-    Feature,
-    Fang
+    Feature1,
+    Feature2,
+    Feature3,
+    Fang1
 }
