@@ -81,7 +81,7 @@ namespace QuanoRen.Server
             // Plain defaults: configs, app versions, the viewer's embed template
             Add("GET", "/configs/v1", c => Reply.Json(new JsonObject { ["pricing"] = new JsonObject(), ["feature"] = new JsonObject(), ["fileformats"] = new JsonObject() }));
             Add("GET", "/appversions/v1/supported", c => Reply.Json(new JsonObject { ["UpdateRequired"] = false, ["Version"] = null, ["UpdateAvailable"] = false }));
-            Add("GET", "/viewer/params-config.json", c => Reply.Json(new JsonObject()));
+            Add("GET", "/viewer/params-config.json", c => Reply.Json(EmbedTemplate()));
             // Invites, statistics, Segment, narration
             Add("POST", "/invites/v1/bulk/v1", c => User(c, a => Invite(c, a)));
             Add("POST", "/statistics/.+", c => Record(s.Statistics, new JsonObject { ["path"] = c.Path, ["query"] = QueryJson(c) }));
@@ -363,7 +363,7 @@ namespace QuanoRen.Server
             if (j == null || j.Visibility != "password" || password != j.Password) return Reply.Error(401, "Wrong password");
             string token = Store.RandomId(24);
             s.ResourceTokens.Add(j.Id + ":" + token);
-            return Reply.Json(new JsonObject { ["token"] = token, ["jigId"] = j.Id });
+            return Reply.Json(new JsonObject { ["status"] = "success", ["token"] = token, ["jigId"] = j.Id });
         }
 
         Reply DecodeLink(Call c)
@@ -446,6 +446,31 @@ namespace QuanoRen.Server
             string url = s.BaseUrl + s.KeepFile(t.Id, "library/" + id, fileName ?? "thumbnail.png", data);
             entry["ThumbnailURL"] = url;
             return Reply.Json(new JsonObject { ["thumbnailURL"] = url });
+        }
+
+        // The web viewer's embed parameters.
+        JsonObject EmbedTemplate()
+        {
+            static JsonObject Param(string name, string displayName, string type, string value, int min = 0, int max = 0, JsonObject dependsOn = null) => new JsonObject
+            {
+                ["name"] = name, ["displayName"] = displayName, ["valueType"] = type, ["defaultValue"] = value,
+                ["minValue"] = min, ["maxValue"] = max, ["dependsOnParam"] = dependsOn,
+            };
+            return new JsonObject
+            {
+                ["viewerUrl"] = s.BaseUrl + "/viewer",
+                ["width"] = 640,
+                ["height"] = 480,
+                ["queryParamDocs"] = new JsonObject
+                {
+                    ["en-US"] = new JsonArray(
+                        Param("jig", "Jig", "string", ""),
+                        Param("autoplay", "Autoplay", "toggle", "0"),
+                        Param("autoplayDelay", "Seconds per step", "number", "3", 1, 60, new JsonObject { ["name"] = "autoplay", ["value"] = 1 }),
+                        Param("step", "Start at step", "number", "1", 1, 0),
+                        Param("hideUI", "Hide controls", "toggle", "0")),
+                },
+            };
         }
 
         // Teams, records

@@ -88,7 +88,9 @@ namespace QuanoRen.Analytics
         public static void LogJigPasswordEntered(string p1, bool p2) => Log("LogJigPasswordEntered", new Dictionary<string, object> { ["p1"] = p1, ["p2"] = p2 });
         public static void LogJigSaved(int p1, int p2, object p3) => Log("LogJigSaved", new Dictionary<string, object> { ["p1"] = p1, ["p2"] = p2, ["p3"] = p3 });
         public static void LogJigSettingsPanelOpened() => Log("LogJigSettingsPanelOpened");
-        public static void LogJigShared(string p1, object p2, string p3, object p4) => Log("LogJigShared", new Dictionary<string, object> { ["p1"] = p1, ["p2"] = p2, ["p3"] = p3, ["p4"] = p4 });
+        public static void LogJigCopied(string jigId, string origin) => Log("LogJigCopied", new Dictionary<string, object> { ["jigId"] = jigId, ["origin"] = origin });
+        // From the sharing panel: (jig id, name, origin, visibility); from the share sheet: (jig id, origin).
+        public static void LogJigShared(string p1, object p2, string p3 = null, object p4 = null) => Log("LogJigShared", new Dictionary<string, object> { ["p1"] = p1, ["p2"] = p2, ["p3"] = p3, ["p4"] = p4 });
         public static void LogJigSharedUserAdded(object p1) => Log("LogJigSharedUserAdded", new Dictionary<string, object> { ["p1"] = p1 });
         public static void LogJigSharedUserRemoved(string p1, string p2) => Log("LogJigSharedUserRemoved", new Dictionary<string, object> { ["p1"] = p1, ["p2"] = p2 });
         public static void LogJigSharedUserUpdated(string p1, string p2, string p3) => Log("LogJigSharedUserUpdated", new Dictionary<string, object> { ["p1"] = p1, ["p2"] = p2, ["p3"] = p3 });

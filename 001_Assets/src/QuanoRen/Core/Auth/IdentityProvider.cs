@@ -11,11 +11,31 @@ namespace QuanoRen.Core.Auth
         Apple
     }
 
-    // Who signed the user in.
+    // Who signed the user in, read from the token's subject ("provider|id").
     [Serializable]
     public class IdentityProvider
     {
         public IdentityProviderType Type;
         public string Name;
+        public string UserSubject;
+
+        public IdentityProvider()
+        {
+        }
+
+        public IdentityProvider(string subject)
+        {
+            UserSubject = subject ?? string.Empty;
+            int bar = UserSubject.IndexOf('|');
+            Name = bar > 0 ? UserSubject.Substring(0, bar) : string.Empty;
+            Type = Name switch
+            {
+                "auth0" => IdentityProviderType.QuanoRenDB,
+                "google-oauth2" => IdentityProviderType.Google,
+                "windowslive" or "waad" => IdentityProviderType.Microsoft,
+                "apple" => IdentityProviderType.Apple,
+                _ => IdentityProviderType.Unknown,
+            };
+        }
     }
 }

@@ -2,12 +2,13 @@ using System;
 
 namespace QuanoRen.Core.ServerRequest
 {
-    // The password a viewer typed for a protected jig.
+    // The password a viewer typed for a protected resource ("jig" and its id).
     [Serializable]
     public struct GenerateTokenRequest
     {
-        public string jigId;
-        public string password;
+        public string ResourceType;
+        public string ResourceId;
+        public string Password;
     }
 
     [Serializable]

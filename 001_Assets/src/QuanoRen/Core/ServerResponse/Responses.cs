@@ -9,9 +9,11 @@ namespace QuanoRen.Core.ServerResponse
         public JigMetaData JigMetaData;
     }
 
+    // "success" with the resource token, or the default (no status) when the request failed.
     [Serializable]
-    public class GenerateTokenResponse
+    public struct GenerateTokenResponse
     {
+        public string Status;
         public string Token;
         public string JigId;
     }
