@@ -4,3 +4,4 @@ global using MemeMetaResponse = QuanoRen.Core.ServerResponse.MemeMetaResponse;
 global using ServerEnvironment = Environments;
 global using QuanoRen.Darwin;
 global using DeviceCategory = QuanoRen.Core.DeviceCategory;
+global using EmbedTemplate = QuanoRen.Core.ServerResponse.EmbedTemplate;

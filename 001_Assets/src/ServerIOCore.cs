@@ -1,7 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Best.HTTP;
+using Boomlagoon.JSON;
+using QuanoRen;
+using QuanoRen.Core.Authorization.Tenant;
 using QuanoRen.Core.Pipeline;
+using QuanoRen.Core.ServerResponse;
+using QuanoRen.Core.Sharing;
+using QuanoRen.UI;
 using UnityEngine;
 
 // The base of the app's REST client: the back end's addresses (from QUANOREN_API_URL), the request checks and
@@ -156,5 +163,214 @@ public class ServerIOCore : JigSingleton<ServerManager>
         });
         request.AddDefaultHeaders();
         request.SendWithLog();
+    }
+
+    #region Teams
+
+    // The signed-in user's teams (only their names, ids and logos matter to the switcher).
+    public HTTPRequest RequestTenantList(Action<List<Tenant>> callback, string userId = null)
+    {
+        return SendJson(TenantsUrl + (string.IsNullOrEmpty(userId) ? "" : "?userId=" + Uri.EscapeDataString(userId)), HTTPMethods.Get, null, res =>
+        {
+            var teams = JSONArray.Parse(res.DataAsText);
+            callback?.Invoke(teams?.Where(v => v?.Obj != null).Select(v => Tenant.Deserialize(v.Obj)).ToList());
+        }, () => callback?.Invoke(null));
+    }
+
+    public HTTPRequest RequestTenant(int tenantId, Action<JSONObject> callback) =>
+        SendJson($"{TenantsUrl}/{tenantId}", HTTPMethods.Get, null, res => callback?.Invoke(JSONObject.Parse(res.DataAsText)), () => callback?.Invoke(null));
+
+    public HTTPRequest RequestTenantImage(int tenantId, Action<Texture2D> callback) =>
+        SendJson($"{TenantsUrl}/{tenantId}/image", HTTPMethods.Get, null, res => callback?.Invoke(ToTexture(res.Data)), () => callback?.Invoke(null));
+
+    // The branding of the team that owns a jig, as its viewers see it.
+    public HTTPRequest RequestTenantBranding(int tenantId, string jigId, Action<TenantBranding> callback) =>
+        SendJson($"{TenantsUrl}/{tenantId}/branding?jigId={Uri.EscapeDataString(jigId ?? "")}", HTTPMethods.Get, null,
+            res => callback?.Invoke(JsonUtility.FromJson<TenantBranding>(res.DataAsText) ?? new TenantBranding()),
+            () => callback?.Invoke(new TenantBranding()));
+
+    public HTTPRequest GetTenantUserList(Action<TenantUser[]> callback, bool storeInAccount = false)
+    {
+        int tenantId = AccountManager.Instance.CurrentTenantId;
+        return SendJson($"{TenantsUrl}/{tenantId}/users", HTTPMethods.Get, null, res =>
+        {
+            var list = TenantUserListResponse.Deserialize(JSONArray.Parse(res.DataAsText));
+            if (storeInAccount && tenantId == AccountManager.Instance.CurrentTenantId)
+                AccountManager.Instance.UsersInCurrentTenant = list;
+            callback?.Invoke(list.Items);
+        }, () => callback?.Invoke(null));
+    }
+
+    // Invites someone to the team by e-mail; calls back with the server's error, or null.
+    public HTTPRequest AddTenantUser(string email, Action<string> callback) =>
+        SendJson($"{TenantsUrl}/{AccountManager.Instance.CurrentTenantId}/users", HTTPMethods.Post, new JSONObject { { "email", email } }.ToString(),
+            res => callback?.Invoke(null),
+            () => callback?.Invoke("We couldn't add " + email + " to your team. Please try again."),
+            true);
+
+    #endregion
+
+    #region Jig lists
+
+    // The user's own jigs and the jigs shared with them, kept in the app's list.
+    public HTTPRequest DownloadProjectList(Action<List<JigMetaData>> callback) =>
+        RequestJigList(UserJigListUrlV2, list =>
+        {
+            if (list != null)
+                JigSingleton<DataManager>.Instance.AppData.JigList = list;
+            callback?.Invoke(list);
+        });
+
+    public HTTPRequest RequestTenantJigs(Action<List<JigMetaData>> callback, JigGridAdapter.JigShareFilterType filter = JigGridAdapter.JigShareFilterType.All) =>
+        RequestJigList($"{TenantsUrl}/{AccountManager.Instance.CurrentTenantId}/jigs", list =>
+        {
+            int tenantId = AccountManager.Instance.CurrentTenantId;
+            callback?.Invoke(list?.Where(j => filter switch
+            {
+                JigGridAdapter.JigShareFilterType.SharedOnly => j.GetTenant(tenantId, JigMetaData.TenantAssociationTypes.Sharing) != null,
+                JigGridAdapter.JigShareFilterType.NonShared => j.GetTenant(tenantId, JigMetaData.TenantAssociationTypes.Sharing) == null,
+                JigGridAdapter.JigShareFilterType.SharedWithMe => !j.IsOwnedByUser(),
+                _ => true,
+            }).ToList());
+        });
+
+    public HTTPRequest RequestPublicJigs(Action<List<JigMetaData>> callback) => RequestJigList(JigAPIUrl + "/jigs/v2", callback);
+
+    HTTPRequest RequestJigList(string url, Action<List<JigMetaData>> callback) =>
+        SendJson(url, HTTPMethods.Get, null, res =>
+        {
+            var items = JSONArray.Parse(res.DataAsText);
+            callback?.Invoke(items?.Where(v => v?.Obj != null).Select(v => JsonUtility.FromJson<JigMetaData>(v.Obj.ToString())).ToList() ?? new List<JigMetaData>());
+        }, () =>
+        {
+            EventManager.TriggerEvent(Events.DownloadingJigListFailed);
+            callback?.Invoke(null);
+        });
+
+    // A jig's thumbnail; one request per jig at a time (AbortRequest/AbortAllIconRequests cancel them).
+    public HTTPRequest DownloadJigIcon(string jigId, string url, Action<Texture2D> callback) =>
+        DownloadJigIcon(jigId, url, (texture, data) => callback?.Invoke(texture));
+
+    // Shows the thumbnail in the image (when given) and, for a jig kept on the device, keeps the file too.
+    public HTTPRequest DownloadJigIcon(UnityEngine.UI.RawImage target, string jigId, string url, bool showOnArrival, bool saveToDevice = false) =>
+        DownloadJigIcon(jigId, url, (texture, data) =>
+        {
+            if (data == null)
+                return;
+            if (target != null && showOnArrival)
+                target.texture = texture;
+            if (saveToDevice)
+                FileIOCore.SaveThumbnailToFile(System.IO.Path.Combine(FileIOCore.LocalJigFolder, jigId, System.IO.Path.GetFileName(new Uri(AppendAPIHostToUrl(url)).AbsolutePath)), jigId, data);
+        });
+
+    HTTPRequest DownloadJigIcon(string jigId, string url, Action<Texture2D, byte[]> callback)
+    {
+        if (string.IsNullOrEmpty(url))
+        {
+            callback?.Invoke(null, null);
+            return null;
+        }
+        AbortRequest(jigId);
+        var request = SendJson(AppendAPIHostToUrl(url), HTTPMethods.Get, null, res =>
+        {
+            ActiveThumbnailRequests.Remove(jigId ?? "");
+            callback?.Invoke(ToTexture(res.Data), res.Data);
+        }, () =>
+        {
+            ActiveThumbnailRequests.Remove(jigId ?? "");
+            callback?.Invoke(null, null);
+        });
+        ActiveThumbnailRequests[jigId ?? ""] = request;
+        return request;
+    }
+
+    #endregion
+
+    #region Links, QR codes, app version
+
+    // A short link that opens the jig in the target app; parameters travel with it.
+    public HTTPRequest RequestJigLinkExt(string jigId, LinkManager.TargetApp targetApp, Dictionary<string, string> parameters, Branch.BranchCallbackWithUrl callback)
+    {
+        var body = new JSONObject { { "jigId", jigId }, { "targetApp", targetApp.ToString() } };
+        var data = new JSONObject();
+        foreach (var pair in parameters ?? new Dictionary<string, string>())
+            data.Add(pair.Key, pair.Value);
+        body.Add("data", data);
+        return SendJson(JigAPIUrl + "/links/v1", HTTPMethods.Post, body.ToString(),
+            res => callback?.Invoke(JSONObject.Parse(res.DataAsText)?.GetString("url"), null),
+            () => callback?.Invoke("", "We couldn't create a link for this Jig."));
+    }
+
+    public HTTPRequest DecodeJigLink(string linkUrl, string key, Action<DecodeBranchLinkResult> callback) =>
+        SendJson($"{JigAPIUrl}/links/v1?url={Uri.EscapeDataString(linkUrl ?? "")}&key={Uri.EscapeDataString(key ?? "")}", HTTPMethods.Get, null, res =>
+        {
+            var json = JSONObject.Parse(res.DataAsText);
+            callback?.Invoke(new DecodeBranchLinkResult
+            {
+                JigID = json?.GetString("jigId"),
+                JigName = json?.GetString("jigName"),
+                Visibility = json?.GetString("visibility"),
+                Url = json?.GetString("url"),
+            });
+        }, () => callback?.Invoke(new DecodeBranchLinkResult { Error = "This link could not be read." }));
+
+    // A link of the old kind, read into the jig it asks to open.
+    public HTTPRequest DecodePendingJigLink(string linkUrl, string key, Action<PendingJigLoad, string> callback) =>
+        DecodeJigLink(linkUrl, key, result =>
+        {
+            if (!string.IsNullOrEmpty(result.Error))
+            {
+                callback?.Invoke(new PendingJigLoad("", "unlisted", "", LinkManager.SharingOrigin.None, LinkManager.Mode.invalid), result.Error);
+                return;
+            }
+            var launch = new JSONObject { { "jig", result.JigID }, { "visibility", result.Visibility ?? "link" }, { "origin", LinkManager.SharingOrigin.Link.ToString() } };
+            string error = PendingJigLoad.CreateFromJson(launch.ToString(), out PendingJigLoad pending);
+            callback?.Invoke(pending, error);
+        });
+
+    public HTTPRequest GetQRCode(string jigId, bool large, bool saveToDevice, Action<bool, Texture2D> callback = null) =>
+        SendJson($"{JigAPIUrl}/jigs/v2/{jigId}/qrcode{(large ? "?size=large" : "")}", HTTPMethods.Get, null, res =>
+        {
+            if (saveToDevice)
+                FileIOCore.SaveQRCodeToFile(jigId, res.Data);
+            Texture2D texture = ToTexture(res.Data);
+            callback?.Invoke(texture != null, texture);
+        }, () => callback?.Invoke(false, null), true);
+
+    // Answers through Events.AppVersionCheckFinished, with the server's response or null.
+    public HTTPRequest RequestIsAppVersionSupported(string application, string platform, string version) =>
+        SendJson($"{JigAPIUrl}/appversions/v1/supported?application={Uri.EscapeDataString(application ?? "")}&platform={Uri.EscapeDataString(platform ?? "")}&version={Uri.EscapeDataString(version ?? "")}",
+            HTTPMethods.Get, null,
+            res => EventManager.TriggerEvent(Events.AppVersionCheckFinished, this, AppVersionCheckManager.MakeAppVersionSupportedResponseFromJson(res.DataAsText)),
+            () => EventManager.TriggerEvent(Events.AppVersionCheckFinished, this, null));
+
+    #endregion
+
+    static Texture2D ToTexture(byte[] data)
+    {
+        if (data == null || data.Length == 0)
+            return null;
+        var texture = new Texture2D(2, 2);
+        return texture.LoadImage(data) ? texture : null;
+    }
+
+    // Sends a request with the default headers; onSuccess gets a successful response, onFailure anything else.
+    HTTPRequest SendJson(string url, HTTPMethods method, string body, Action<HTTPResponse> onSuccess, Action onFailure, bool addPasswordToken = false)
+    {
+        var request = new HTTPRequest(new Uri(url), method, (req, res) =>
+        {
+            if (CheckRequestValidity(req, res))
+                onSuccess?.Invoke(res);
+            else if (req.State != HTTPRequestStates.Aborted)
+                onFailure?.Invoke();
+        });
+        request.AddDefaultHeaders(addPasswordToken);
+        if (body != null)
+        {
+            request.AddHeader("Content-Type", "application/json");
+            request.AddRawData(body);
+        }
+        request.SendWithLog();
+        return request;
     }
 }

@@ -21,6 +21,7 @@ namespace QuanoRen.Server
             s = store;
             // Sign-in, session, sign-out, profile
             Add("POST", "/oauth/token", SignIn);
+            Add("POST", "/oauth/signup", SignUp);
             Add("POST", "/oauth/logout", c => { s.Tokens.Remove(c.Bearer ?? ""); return Reply.Ok(); });
             Add("POST", "/sessions/v1", c => NewSession());
             Add("GET", "/user", c => User(c, a => Reply.Json(a.Profile.DeepClone())));
@@ -32,8 +33,10 @@ namespace QuanoRen.Server
             // Teams
             Add("GET", "/tenants/v1", c => User(c, a => Reply.Json(new JsonArray(TeamJson(s.Teams[a.TeamId])))));
             Add("GET", "/tenants/v1/(?<t>\\d+)", c => Team(c, t => Reply.Json(TeamJson(t))));
+            Add("GET", "/tenants/v1/(?<t>\\d+)/image", c => Team(c, t => Reply.Error(404, "The team has no logo")));
+            Add("GET", "/tenants/v1/(?<t>\\d+)/branding", c => Reply.Json(new JsonObject { ["LogoBase64"] = "", ["ColorHex1"] = "" }));
             Add("GET", "/tenants/v1/(?<t>\\d+)/users", c => Team(c, t => Reply.Json(new JsonArray(t.Users.Select(u => (JsonNode)u.DeepClone()).ToArray()))));
-            Add("POST", "/tenants/v1/(?<t>\\d+)/users", c => Team(c, t => { JsonObject u = c.Json; u["id"] = s.NextId(); t.Users.Add(u); return Reply.Json(u.DeepClone()); }));
+            Add("POST", "/tenants/v1/(?<t>\\d+)/users", c => Team(c, t => AddUser(c, t)));
             Add("GET", "/tenants/v1/(?<t>\\d+)/jigs", c => Team(c, t => Reply.Json(MetaList(s.Jigs.Values.Where(j => j.TeamId == t.Id)))));
             Add("GET", "/tenants/v1/(?<t>\\d+)/jigs/count", c => Team(c, t => Count(s.Jigs.Values.Count(j => j.TeamId == t.Id))));
             Add("GET", "/tenants/v1/(?<t>\\d+)/storage", c => Team(c, t => Reply.Json(new JsonObject { ["usedBytes"] = s.Files.Values.Where(f => f.team == t.Id).Sum(f => (long)f.data.Length) })));
@@ -65,6 +68,7 @@ namespace QuanoRen.Server
             Add("GET", "/jigs/v2/(?<id>\\w+)/qrcode", c => Viewable(c, j => Reply.Bytes(QrPng(Link(j)), "image/png")));
             Add("POST", "/tokens/v1/password", PasswordToken);
             Add("GET", "/links/v1", DecodeLink);
+            Add("POST", "/links/v1", c => CreateLink(c));
             // Model library: the public one is team 1's, which nobody here can add to
             Add("GET", "/library", c => Reply.Json(Entries(1, c)));
             Add("GET", "/library/categories", c => Reply.Json(Categories(1)));
@@ -175,6 +179,7 @@ namespace QuanoRen.Server
             meta["ProjectVisibility"] = j.Visibility;
             meta["DeeplinkURL"] = Link(j);
             meta["OwnerTenantID"] = j.TeamId;
+            meta["OwnerUserID"] = j.OwnerId.ToString();
             meta["UserActivity"] = j.LockOwner != null && j.LockExpiry > DateTime.UtcNow
                 ? new JsonObject { ["LockOwnerEmail"] = j.LockOwner.Email, ["LockExpiry"] = j.LockExpiry.ToString("o") }
                 : new JsonObject();
@@ -238,7 +243,7 @@ namespace QuanoRen.Server
         {
             foreach (var (key, value) in sent)
             {
-                if (key is "Id" or "Version" or "ProjectVisibility" or "DeeplinkURL" or "OwnerTenantID" or "UserActivity" or "DateCreated" or "OriginalId") continue;
+                if (key is "Id" or "Version" or "ProjectVisibility" or "DeeplinkURL" or "OwnerTenantID" or "OwnerUserID" or "UserActivity" or "DateCreated" or "OriginalId") continue;
                 j.Meta[key] = value?.DeepClone();
             }
         }
@@ -370,7 +375,38 @@ namespace QuanoRen.Server
         {
             Match m = Regex.Match(c.Q("url") ?? "", "/j/(\\w+)");
             if (!m.Success || !s.Jigs.TryGetValue(m.Groups[1].Value, out Jig j)) return Reply.Error(404, "Not a jig link");
-            return Reply.Json(new JsonObject { ["url"] = Link(j), ["jigId"] = j.Id, ["visibility"] = j.Visibility });
+            return Reply.Json(new JsonObject { ["url"] = Link(j), ["jigId"] = j.Id, ["jigName"] = (string)j.Meta["ProjectName"] ?? "", ["visibility"] = j.Visibility });
+        }
+
+        Reply CreateLink(Call c)
+        {
+            string id = (string)c.Json["jigId"];
+            if (id == null || !s.Jigs.TryGetValue(id, out Jig j)) return Reply.Error(404, "No such jig");
+            return Reply.Json(new JsonObject { ["url"] = Link(j) });
+        }
+
+        // Sign-up makes the account (and its team of one); signing in is a separate step.
+        Reply SignUp(Call c)
+        {
+            JsonObject body = c.Json;
+            string email = ((string)body["email"])?.Trim();
+            if (string.IsNullOrWhiteSpace(email) || !email.Contains('@')) return Reply.Error(400, "The email you entered is invalid.");
+            if (string.IsNullOrEmpty((string)body["password"])) return Reply.Error(400, "A password is needed.");
+            if (s.Accounts.ContainsKey(email)) return Reply.Error(409, "The user already exists.");
+            s.CreateAccount(email);
+            return Reply.Json(new JsonObject { ["email"] = email });
+        }
+
+        // An invited member gets the creator role; one already in the team is an error.
+        Reply AddUser(Call c, Team t)
+        {
+            string email = (string)c.Json["email"];
+            if (string.IsNullOrWhiteSpace(email)) return Reply.Error(400, "An e-mail address is needed");
+            if (t.Users.Any(u => string.Equals((string)u["email"], email, StringComparison.OrdinalIgnoreCase)))
+                return Reply.Error(409, email + " is already a user in the tenant");
+            var user = Store.Member(s.NextId(), email);
+            t.Users.Add(user);
+            return Reply.Json(user.DeepClone());
         }
 
         Reply Invite(Call c, Account a)
@@ -383,7 +419,12 @@ namespace QuanoRen.Server
             foreach (Jig j in jigs)
                 foreach (string email in strings.Where(v => v.Contains('@')).Distinct())
                     if (!j.Permissions.Any(p => (string)p["AudName"] == email))
-                        j.Permissions.Add(new JsonObject { ["ID"] = s.NextId(), ["AudName"] = email, ["Type"] = "user", ["Permission"] = "view" });
+                        j.Permissions.Add(new JsonObject
+                        {
+                            ["ID"] = s.NextId(), ["AudID"] = s.Accounts.TryGetValue(email, out Account invited) ? invited.Id : 0, ["AudName"] = email,
+                            ["Type"] = s.Accounts.TryGetValue(email, out Account member) && member.TeamId == j.TeamId ? "user" : "guest",
+                            ["CRUD"] = new JsonObject { ["C"] = false, ["R"] = true, ["U"] = false, ["D"] = false },
+                        });
             return Reply.Ok();
         }
 
@@ -485,7 +526,11 @@ namespace QuanoRen.Server
                 ["TierTypeDisplayName"] = "Free",
                 ["BillingStatus"] = "unpaid",
                 ["TotalSeats"] = 1,
+                ["MaxJigs"] = 0,
+                ["TeamStorageLimitMB"] = 0,
+                ["ViewJigStepMax"] = 0,
             },
+            ["OverLimitWarning"] = new JsonObject { ["IsOverJigLimit"] = false },
         };
 
         static JsonObject QueryJson(Call c)

@@ -2,6 +2,7 @@
 // at start) whose claims carry the user and a free-tier team of one, unpaid.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -82,18 +83,35 @@ namespace QuanoRen.Server
         public string SignIn(string email)
         {
             if (!Accounts.TryGetValue(email, out Account account))
-            {
-                var team = new Team { Id = NextId(), Name = email.Split('@')[0] + "'s team" };
-                account = new Account { Id = NextId(), Email = email, TeamId = team.Id, Profile = new JsonObject() };
-                team.Users.Add(new JsonObject { ["id"] = account.Id, ["email"] = email, ["roles"] = new JsonArray("role_creator1") });
-                Teams[team.Id] = team;
-                Accounts[email] = account;
-            }
+                account = CreateAccount(email);
             account.Logins++;
             string token = MakeToken(account);
             Tokens[token] = account;
             return token;
         }
+
+        // The account and its free team of one.
+        public Account CreateAccount(string email)
+        {
+            var team = new Team { Id = NextId(), Name = email.Split('@')[0] + "'s team" };
+            var account = new Account { Id = NextId(), Email = email, TeamId = team.Id, Profile = new JsonObject() };
+            team.Users.Add(Member(account.Id, email));
+            Teams[team.Id] = team;
+            Accounts[email] = account;
+            return account;
+        }
+
+        static readonly string[] MemberPermissions = { "jigs:view", "jigs:create", "jigs:edit", "jigs:delete", "jigs:copy", "library:view" };
+
+        // A team member as the team's user list shows it: a creator with the free plan's permissions.
+        public static JsonObject Member(int id, string email) => new JsonObject
+        {
+            ["id"] = id,
+            ["email"] = email,
+            ["name"] = "",
+            ["roles"] = new JsonArray("role_creator1"),
+            ["permissions"] = new JsonArray(MemberPermissions.Select(p => (JsonNode)p).ToArray()),
+        };
 
         string MakeToken(Account account)
         {
@@ -108,7 +126,7 @@ namespace QuanoRen.Server
                 ["rol"] = new JsonArray("role_creator1"),
                 ["permissions"] = new JsonObject
                 {
-                    ["permissions"] = new JsonArray("jigs:view", "jigs:create", "jigs:edit", "jigs:delete", "jigs:copy", "library:view"),
+                    ["permissions"] = new JsonArray(MemberPermissions.Select(p => (JsonNode)p).ToArray()),
                 },
             };
             var claims = new JsonObject

@@ -28,7 +28,6 @@ using QuanoRen.Library;
 using QuanoRen.Offline;
 using QuanoRen.UI;
 using QuanoRen.UIToolkit;
-using QuanoRenSDK.Bricks.Interactions.AR;
 using Newtonsoft.Json;
 using Sentry;
 using UnityEngine;
