@@ -88,7 +88,7 @@ public class ServerIOCore : JigSingleton<ServerManager>
 
     public void SetLoadFromResources(bool value) => LoadFromResources = value;
 
-    public bool IsGLBExportEnabledForCurrentJig() => !ForceObj;
+    public bool IsGLBExportEnabledForCurrentJig => !ForceObj;
 
     public void OnUploadProgress(HTTPRequest request, long uploaded, long length) =>
         Debug.Log($"Uploaded {uploaded}/{length} to {request.Uri}");
@@ -345,6 +345,20 @@ public class ServerIOCore : JigSingleton<ServerManager>
             () => EventManager.TriggerEvent(Events.AppVersionCheckFinished, this, null));
 
     #endregion
+
+    // A page of library entries, in the shape the model store reads ({"Models": [...]}), or null on failure.
+    protected void OnDownloadLibraryPaginatedFinished(HTTPRequest request, HTTPResponse response, Action<JSONObject> callback)
+    {
+        if (CheckRequestValidity(request, response))
+        {
+            callback?.Invoke(new JSONObject { { "Models", JSONArray.Parse(response.DataAsText) ?? new JSONArray() } });
+        }
+        else if (request.State != HTTPRequestStates.Aborted)
+        {
+            callback?.Invoke(null);
+            EventManager.TriggerEvent(Events.DownloadingLibraryFailed);
+        }
+    }
 
     static Texture2D ToTexture(byte[] data)
     {
