@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using QuanoRen.UI;
-using QuanoRen.UI.UIController.Panel;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

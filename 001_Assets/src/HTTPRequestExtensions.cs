@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Best.HTTP;
-using QuanoRen.Core.Logging;
-using QuanoRen.Core.Network;
 using UnityEngine.Assertions;
 
 public static class HTTPRequestExtensions

@@ -1,4 +1,5 @@
 using QuanoRen;
+using QuanoRen.Core;
 using QuanoRen.JigElements;
 using UnityEngine;
 using UnityEngine.Rendering;

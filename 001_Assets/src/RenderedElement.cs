@@ -1057,9 +1057,9 @@ namespace QuanoRen.JigElements
 
         private bool MaterialColorShouldReset(Color currentColor, Color defaultColor)
         {
-            return (defaultColor == Color.white && currentColor.Equals(JigSingleton<MaterialManager>.Instance.DefaultImportMaterial.color, alphaTolerance: 0.01f)) ||
+            return (defaultColor == Color.white && currentColor.Equals(JigSingleton<MaterialManager>.Instance.DefaultImportMaterial.color, ignoreAlpha: false, tolerance: 0.01f)) ||
                 (defaultColor == JigSingleton<MaterialManager>.Instance.DefaultImportMaterial.color &&
-                currentColor.Equals(Color.white, alphaTolerance: 0.01f));
+                currentColor.Equals(Color.white, ignoreAlpha: false, tolerance: 0.01f));
         }
 
         public void SetMaterial(int targetMaterialId, RenderedElement sourceElement = null, bool reset = false, bool recursive = true, bool updateStageData = true)

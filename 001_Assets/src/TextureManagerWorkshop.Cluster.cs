@@ -10,10 +10,10 @@ using UnityEngine;
 public partial class TextureManagerWorkshop
 {
     // Makes a jig texture of the image and puts it on the element.
-    public void ImportTextureForElement(JigElement element, string textureType, string path, byte[] bytes, Action<TextureImportResult> callback)
+    public void ImportTextureForElement(GameObject element, string textureType, string path, byte[] bytes, Action<TextureImportResult> callback)
     {
         var result = MakeJigTexture(path, textureType, bytes);
-        if (result.Error == null && element is RenderedElement renderedElement)
+        if (result.Error == null && element != null && element.GetComponent<JigElement>() is RenderedElement renderedElement)
         {
             renderedElement.ApplyTexture(result.Texture, true);
         }
@@ -68,7 +68,7 @@ public partial class TextureManagerWorkshop
     }
 
     // The jig texture of a texture a .mememeta file names, kept in the jig's textures.
-    public JigTexture BuildMemeMetaTexture(TextureResourceData textureResourceData, string textureType)
+    public JigTexture BuildMemeMetaTexture(MemeMetaResponse.Asset3DData.TextureResourceData textureResourceData, string textureType)
     {
         var jigTexture = new JigTexture
         {

@@ -10,7 +10,6 @@ using System.Linq;
 using System.Text;
 using UnityEngine;
 using UnityEngine.Events;
-using IO = QuanoRen.UISystem.IO;
 
 namespace QuanoRen.Analytics
 {
@@ -144,7 +143,7 @@ namespace QuanoRen.Analytics
             SegmentEvent segmentTrack = new SegmentEvent();
             if (string.IsNullOrEmpty(segmentTrack.userId))
             {
-                segmentTrack.userId = JigSingleton<IO.AccountManager>.Instance.Email;
+                segmentTrack.userId = JigSingleton<AccountManager>.Instance.Email;
             }
 
             JSONObject trackEventJSON = JSONObject.Parse(JsonUtility.ToJson(segmentTrack));
@@ -195,7 +194,7 @@ namespace QuanoRen.Analytics
 
         public static void LogUserLoggedIn()
         {
-            var userIdentifyProviderType = IO.AccountManager.Instance.IdentityProvider?.Type.ToString();
+            var userIdentifyProviderType = AccountManager.Instance.IdentityProvider?.Type.ToString();
             JigSingleton<SegmentManager>.Instance.Identify(() =>
             {
                 ServerManager.Instance.GetTenantUserList(userList =>
@@ -207,7 +206,7 @@ namespace QuanoRen.Analytics
                                                                    u.roles.Contains("role_presenter1"))
                             .Count();
 
-                    JigAnalytics.LogUserLoggedIn(IO.AccountManager.Instance.UserProfileAttributes, userIdentifyProviderType, creatorCount);
+                    JigAnalytics.LogUserLoggedIn(AccountManager.Instance.UserProfileAttributes, userIdentifyProviderType, creatorCount);
                 }, true);
 
             });
@@ -256,8 +255,8 @@ namespace QuanoRen.Analytics
 
         public SegmentIdentity()
         {
-            this.userId = JigSingleton<IO.AccountManager>.Instance.Email;
-            this.email = JigSingleton<IO.AccountManager>.Instance.Email;
+            this.userId = JigSingleton<AccountManager>.Instance.Email;
+            this.email = JigSingleton<AccountManager>.Instance.Email;
             timestamp = System.DateTime.UtcNow.ToString();
 
             traits = UserTraitsBuilder.GetAllTraitsForPlatform(AnalyticsPlatform.Segment);
@@ -268,10 +267,10 @@ namespace QuanoRen.Analytics
             else
                 traits[SegmentManager.TRAIT_USED_MOBILE_APP] = "true";
 
-            if (JigSingleton<IO.AccountManager>.Instance.CurrentTenant != null)
+            if (JigSingleton<AccountManager>.Instance.CurrentTenant != null)
             {
-                var tenantId = JigSingleton<IO.AccountManager>.Instance.CurrentTenantId;
-                var tenantName = JigSingleton<IO.AccountManager>.Instance.CurrentTenant?.Name;
+                var tenantId = JigSingleton<AccountManager>.Instance.CurrentTenantId;
+                var tenantName = JigSingleton<AccountManager>.Instance.CurrentTenant?.Name;
                 var traitVal = $"{tenantName} (id: {tenantId})";
 
                 traits.Add(SegmentManager.TRAIT_TENANT_NAME, traitVal);

@@ -54,7 +54,7 @@ namespace Best.HTTP
         public HTTPMethods MethodType { get; set; }
         public OnRequestFinishedDelegate Callback { get; set; }
         public HTTPRequestStates State { get; private set; } = HTTPRequestStates.Initial;
-        public HTTPResponse Response { get; private set; }
+        public HTTPResponse Response { get; set; }
         public Exception Exception { get; private set; }
 
         public TimeoutSettings TimeoutSettings { get; set; } = new TimeoutSettings();

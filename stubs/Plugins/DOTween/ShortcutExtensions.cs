@@ -114,10 +114,37 @@ namespace DG.Tweening
         public static Tweener DOValue(this Slider target, float endValue, float duration, bool snapping = false) =>
             Float(target, () => target.value, v => target.value = v, endValue, duration);
 
+        // The project's tolerance overloads: a value already within `tolerance` of its end is set at once
+        // (the tween ends on its first frame) instead of being tweened over the duration.
+        static Tweener Near(Tweener tween, bool near)
+        {
+            if (near) tween.duration = 0f;
+            return tween;
+        }
+        public static Tweener DOLocalMove(this Transform target, Vector3 endValue, float duration, float tolerance) =>
+            Near(DOLocalMove(target, endValue, duration), (target.localPosition - endValue).magnitude <= tolerance);
+        public static Tweener DOLocalRotate(this Transform target, Quaternion endValue, float duration, float tolerance) =>
+            DOLocalRotateQuaternion(target, endValue, duration, tolerance);
+        public static Tweener DOLocalRotateQuaternion(this Transform target, Quaternion endValue, float duration, float tolerance) =>
+            Near(DOLocalRotateQuaternion(target, endValue, duration), Quaternion.Angle(target.localRotation, endValue) <= tolerance);
+        public static Tweener DOScale(this Transform target, Vector3 endValue, float duration, float tolerance) =>
+            Near(DOScale(target, endValue, duration), (target.localScale - endValue).magnitude <= tolerance);
+        public static Tweener DOColor(this Material target, Color endValue, float duration, float tolerance)
+        {
+            Color c = target.color;
+            float diff = Mathf.Max(Mathf.Max(Mathf.Abs(c.r - endValue.r), Mathf.Abs(c.g - endValue.g)), Mathf.Max(Mathf.Abs(c.b - endValue.b), Mathf.Abs(c.a - endValue.a)));
+            return Near(DOColor(target, endValue, duration), diff <= tolerance);
+        }
+
+        // Audio sources: the volume.
+        public static Tweener DOFade(this AudioSource target, float endValue, float duration) =>
+            Float(target, () => target.volume, v => target.volume = v, endValue, duration);
+
         // Control of a component's or material's tweens.
         public static int DOKill(this Component target, bool complete = false) => DOTween.Kill(target, complete);
         public static int DOKill(this Material target, bool complete = false) => DOTween.Kill(target, complete);
         public static int DOComplete(this Component target, bool withCallbacks = false) => DOTween.Complete(target, withCallbacks);
+        public static int DOComplete(this Material target, bool withCallbacks = false) => DOTween.Complete(target, withCallbacks);
         public static int DORestart(this Component target, bool includeDelay = true) => DOTween.Restart(target, includeDelay);
         public static int DOPause(this Component target) => DOTween.Pause(target);
         public static int DOPlay(this Component target) => DOTween.Play(target);

@@ -538,7 +538,7 @@ public class StageManager : JigSingleton<StageManager>
         EventManager.TriggerEvent(Events.StageTransitionTweenFinished);
     }
 
-    public void LoadStage(StageData stage, bool tween, bool fromHistory, float? tweenSpeed = null, EaseFunction transitionEase = null)
+    public void LoadStage(StageData stage, bool tween = false, bool fromHistory = false, float? tweenSpeed = null, EaseFunction transitionEase = null)
     {
         IsLoadingStage = true;
         var tweenDuration = tween ? tweenSpeed ?? JigSingleton<GameManager>.Instance.TweenSpeed : 0f;
@@ -803,7 +803,7 @@ public class StageManager : JigSingleton<StageManager>
                     return;
 
                 var tdata = textElement.gameObject == element.gameObject ? data : GetElementDataForStage(textElement.gameObject, stage) ?? data;
-                textElement.SetForStage(tdata, useDelay: true);
+                textElement.SetForStage(tdata, doTween: true);
             }
 
             void SetFinalTransformOnSequenceComplete()
@@ -859,7 +859,7 @@ public class StageManager : JigSingleton<StageManager>
     private void LoadMaterialProperties(ElementStageData targetData, RenderedElement element, bool reloadingStep, float tweenDuration, Action callback = null, EaseFunction ease = null)
     {
         // Make sure player video is unassigned from a renderer when unloaded/switching to other model.
-        element.SetVideo();
+        element.SetVideo(null, false, false);
 
         if (targetData?.Material == null)
             return;

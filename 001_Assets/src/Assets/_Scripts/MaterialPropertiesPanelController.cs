@@ -420,9 +420,9 @@ public class MaterialPropertiesPanelController : MonoBehaviour
         popup.Configure(
             title: "Apply changes to selected steps",
             description: "Which steps would you like to apply these changes to?",
-            popupType: PopupType.Info,
-            rememberChoice: false,
-            rememberChoiceText: "Don't show this again"
+            type: PopupType.Info,
+            showCheckbox: false,
+            checkboxLabel: "Don't show this again"
         );
 
         var stages = new List<StageData>();

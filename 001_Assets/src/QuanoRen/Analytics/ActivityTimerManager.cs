@@ -4,58 +4,18 @@ using UnityEngine;
 
 namespace QuanoRen.Analytics
 {
-    // Named stopwatches of the user's activities (the session, editing or viewing a jig...), on the app's clock.
+    // Named stopwatches (JigTimer) of the user's activities (the session, editing or viewing a jig...), on the app's clock.
     public class ActivityTimerManager
     {
-        // One activity's stopwatch: the time run so far, counting the running stretch.
-        public class ActivityTimer
-        {
-            private float _ellapsedBeforeStart;
-            private float _startedAt;
-
-            public bool IsRunning { get; private set; }
-
-            public TimeSpan TotalEllapsedTime =>
-                TimeSpan.FromSeconds(_ellapsedBeforeStart + (IsRunning ? Time.realtimeSinceStartup - _startedAt : 0f));
-
-            public void Start()
-            {
-                if (IsRunning)
-                {
-                    return;
-                }
-
-                _startedAt = Time.realtimeSinceStartup;
-                IsRunning = true;
-            }
-
-            public void Stop()
-            {
-                if (!IsRunning)
-                {
-                    return;
-                }
-
-                _ellapsedBeforeStart += Time.realtimeSinceStartup - _startedAt;
-                IsRunning = false;
-            }
-
-            public void Reset()
-            {
-                _ellapsedBeforeStart = 0f;
-                _startedAt = Time.realtimeSinceStartup;
-            }
-        }
-
         public static ActivityTimerManager Instance { get; } = new ActivityTimerManager();
 
-        public Dictionary<string, ActivityTimer> Timers { get; } = new Dictionary<string, ActivityTimer>();
+        public Dictionary<string, JigTimer> Timers { get; } = new Dictionary<string, JigTimer>();
 
-        public static ActivityTimer CreateTimer(string name)
+        public static JigTimer CreateTimer(string name)
         {
             if (!Instance.Timers.TryGetValue(name, out var timer))
             {
-                timer = new ActivityTimer();
+                timer = new JigTimer();
                 Instance.Timers[name] = timer;
             }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace QuanoRen.Offline
 {
@@ -14,7 +15,7 @@ namespace QuanoRen.Offline
         public string dateCreated;
         public string errorMessage;
         public long originalFileSizeInBytes;
-        public File[] files = new File[0];
+        public List<File> files = new List<File>();
 
         // Seconds the processing is expected to take in all, from the size of the file sent.
         public double GetTotalEstimate()

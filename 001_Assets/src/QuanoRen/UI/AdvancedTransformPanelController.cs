@@ -322,7 +322,7 @@ namespace QuanoRen.UI
 
         public void OnPastePositionButtonClicked()
         {
-            JigSingleton<ElementManager>.Instance.PasteElementProperties(pastePosition: true);
+            JigSingleton<ElementManager>.Instance.PasteElementProperties(usePosition: true);
             JigAnalytics.LogPasteButtonClicked("Property panel", "Position");
         }
         #endregion
@@ -417,7 +417,7 @@ namespace QuanoRen.UI
 
         public void OnPasteRotationButtonClicked()
         {
-            JigSingleton<ElementManager>.Instance.PasteElementProperties(pasteRotation: true);
+            JigSingleton<ElementManager>.Instance.PasteElementProperties(useRotation: true);
             JigAnalytics.LogPasteButtonClicked("Property panel", "Rotation");
         }
         #endregion
@@ -524,7 +524,7 @@ namespace QuanoRen.UI
 
         public void OnPasteScaleButtonClicked()
         {
-            JigSingleton<ElementManager>.Instance.PasteElementProperties(pasteScale: true);
+            JigSingleton<ElementManager>.Instance.PasteElementProperties(useScale: true);
             JigAnalytics.LogPasteButtonClicked("Property panel", "Scale");
         }
         #endregion

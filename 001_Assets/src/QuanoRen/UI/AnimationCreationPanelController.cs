@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using QuanoRen.Core.Transitions;
 
 namespace QuanoRen.UI
 {

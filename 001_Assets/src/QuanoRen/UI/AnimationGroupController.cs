@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
+using QuanoRen.Core.Data;
+using QuanoRen.Core.Transitions;
 
 namespace QuanoRen.UI
 {

@@ -1,6 +1,7 @@
 using System;
 using TMPro;
 using UnityEngine;
+using QuanoRen.Core.Transitions;
 
 namespace QuanoRen.UI
 {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using static QuanoRen.UI.ModelStorePanelController;
 
 namespace QuanoRen.UI
 {

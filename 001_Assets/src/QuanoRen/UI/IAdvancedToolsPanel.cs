@@ -1,4 +1,5 @@
 using UnityEngine;
+using QuanoRen.Core.Transitions;
 
 namespace QuanoRen.UI
 {

@@ -279,10 +279,8 @@ namespace QuanoRen.UIToolkit
             {
                 var newJig = !DataManager.Instance.JigHasBeenSavedOnce();
                 GameManager.Instance.StartCoroutine(ServerManager.Instance.SaveJig(
-                    overwrite: false, saveText: "",
+                    saveAs: false, newName: "",
                     callback: _ => GameManager.ShowPostSaveHints(),
-                    resetState: newJig && DataManager.JigMetaData.CanMovo,
-                    checkSaveConditions: true,
                     updateFormatVersion:updateFormatVersion));
 
                 if (DataManager.JigMetaData.CanMovo && newJig)
@@ -331,7 +329,7 @@ namespace QuanoRen.UIToolkit
             }
 
             UIController.Instance.MainCanvasController.WorkspaceController.
-                SetElementTreePanelVisibility(isOn, useAnimations: true, playSound: true);
+                SetElementTreePanelVisibility(isOn, doTransition: true);
             JigAnalytics.LogObjectListPanelVisibilityChanged(isOn ? "shown" : "hidden",
                 DataManager.Instance.JigData.JigModelData.Models.Count,
                 DataManager.Instance.JigData.JigModelData.GetSubmeshCount());
@@ -342,7 +340,7 @@ namespace QuanoRen.UIToolkit
             var workspace = UIController.Instance.MainCanvasController.WorkspaceController;
             if (workspace.ElementTreeEnabled)
             {
-                workspace.SetElementTreePanelVisibility(false, useAnimations: true, playSound: true);
+                workspace.SetElementTreePanelVisibility(false, doTransition: true);
             }
         }
 
@@ -1089,7 +1087,7 @@ namespace QuanoRen.UIToolkit
                     if (element is RenderedElement renderedElement)
                     {
                         renderedElement.UseUnlitMaterial();
-                        renderedElement.SetVideo(new JigVideoAsset(asset.UID), isOnInitialization: true);
+                        renderedElement.SetVideo(new JigVideoAsset(asset.UID));
                     }
                     ClearDescriptionAndSpreadToAllStages(element);
                 }

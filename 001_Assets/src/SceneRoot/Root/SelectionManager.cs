@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using QuanoRen;
-using QuanoRen.Observable;
 using UnityEngine;
 using UnityEngine.Events;
 using Object = UnityEngine.Object;

@@ -6,7 +6,6 @@ using QuanoRen;
 using QuanoRen.Actions;
 using QuanoRen.Core;
 using QuanoRen.Core.Data;
-using QuanoRen.CrossPlatform;
 using QuanoRen.JigElements;
 using QuanoRen.UI;
 using QuanoRen.UIToolkit;

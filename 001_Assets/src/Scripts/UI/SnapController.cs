@@ -155,7 +155,7 @@ namespace QuanoRen.Core
 
             if (toolbarController.ReplicatePanelController.IsOn)
             {
-                toolbarController.ReplicatePanelController.Hide(animate: false);
+                toolbarController.ReplicatePanelController.Hide(reselectElements: false);
             }
 
             toolbarController.Hide();
@@ -477,14 +477,14 @@ namespace QuanoRen.Core
 
             if (isTargetCursorNeeded == false)
             {
-                if (UI.Utils.CursorUtils.CurrentType == UI.Utils.CursorType.Target)
+                if (QuanoRen.UI.Utils.CursorUtils.CurrentType == QuanoRen.UI.Utils.CursorType.Target)
                 {
-                    UI.Utils.CursorUtils.SetCursor(UI.Utils.CursorType.Default);
+                    QuanoRen.UI.Utils.CursorUtils.SetCursor(QuanoRen.UI.Utils.CursorType.Default);
                 }
             }
             else
             {
-                UI.Utils.CursorUtils.SetCursor(UI.Utils.CursorType.Target);
+                QuanoRen.UI.Utils.CursorUtils.SetCursor(QuanoRen.UI.Utils.CursorType.Target);
             }
         }
 

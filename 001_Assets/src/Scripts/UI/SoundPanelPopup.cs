@@ -1,4 +1,3 @@
-using QuanoRen.Audio;
 using QuanoRen.Core.UI;
 using TMPro;
 using UnityEngine;

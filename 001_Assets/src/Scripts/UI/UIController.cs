@@ -500,7 +500,7 @@ namespace QuanoRen.UI
             }
 
             MainCanvasController.WorkspaceController.SetAdvancedToolPanelVisibility(isVisible, false);
-            MainCanvasController.WorkspaceController.SetElementTreePanelVisibility(isVisible, false);
+            MainCanvasController.WorkspaceController.SetElementTreePanelVisibility(isVisible, false, false);
             MainCanvasController.WorkspaceController.SetShareButtonActive(isVisible);
             MainCanvasController.WorkspaceController.SetPerformanceButtonIndicatorActive(isVisible);
             MainCanvasController.WorkspaceController.SetDisplayAdvancedToolsButtonActive(isVisible);

@@ -52,7 +52,7 @@ namespace QuanoRen.UI
                 {
                     popup.CurrentDropdownAction?.Invoke();
                     onApplied?.Invoke();
-                }, highlight: true),
+                }, isPrimary: true),
                 new NewPopupButton("Cancel")
             );
         }

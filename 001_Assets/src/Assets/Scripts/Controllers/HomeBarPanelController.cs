@@ -2,8 +2,6 @@ using DG.Tweening;
 using QuanoRen;
 using QuanoRen.Analytics;
 using QuanoRen.Core.Helpers;
-using QuanoRen.Images;
-using QuanoRen.UI.Standard;
 using QuanoRen.UIToolkit;
 using TMPro;
 using UnityEngine;

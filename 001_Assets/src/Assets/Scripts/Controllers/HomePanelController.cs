@@ -3,8 +3,6 @@ using DG.Tweening;
 using QuanoRen.Analytics;
 using QuanoRen.Core.Helpers;
 using QuanoRen.Core.Sharing;
-using QuanoRen.Images;
-using QuanoRen.UI.Standard;
 using QuanoRen.UIToolkit;
 using TMPro;
 using UnityEngine;

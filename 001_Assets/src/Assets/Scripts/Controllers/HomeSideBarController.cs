@@ -1,5 +1,4 @@
 using DG.Tweening;
-using QuanoRen.UI.Standard;
 using UnityEngine;
 using UnityEngine.UI;
 

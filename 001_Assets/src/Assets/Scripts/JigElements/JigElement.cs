@@ -138,9 +138,9 @@ public abstract class JigElement : MonoBehaviour
     
     public abstract JigElementType ElementType { get; }
 
-    public abstract GameObject Duplicate();
+    public virtual GameObject Duplicate() => Instantiate(gameObject, transform.parent);
 
-    public abstract void SetForStage(ElementStageData data);
+    public virtual void SetForStage(ElementStageData data) { }
 
     public Vector3 Scale
     {
@@ -1075,7 +1075,7 @@ public abstract class JigElement : MonoBehaviour
         }
     }
 
-    public void ModifyPivot(Vector3 translation, Quaternion rotation, bool setData)
+    public void ModifyPivot(Vector3 translation, Quaternion rotation, bool setData = true)
     {
         if (translation == Vector3.zero && rotation.IsNoneOrIdentity())
         {

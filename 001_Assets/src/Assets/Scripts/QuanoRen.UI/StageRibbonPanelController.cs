@@ -2683,7 +2683,7 @@ namespace QuanoRen.UI
         {
             if (stepIndex != JigSingleton<StageManager>.Instance.CurrentStageIndex)
             {
-                JigSingleton<StageManager>.Instance.SetCurrentStage(stepIndex, triggerEvent: true, forceApply: true, duplicateNext: true);
+                JigSingleton<StageManager>.Instance.SetCurrentStage(stepIndex, triggerEvent: true);
             }
 
             OnClickAddStageButton(false);
@@ -2736,7 +2736,7 @@ namespace QuanoRen.UI
                     JigSingleton<StageManager>.Instance.CurrentStageIndex + 1);
                 JigSingleton<StageManager>.Instance.InsertStage(
                     JigSingleton<StageManager>.Instance.CurrentStageIndex + 1, currentStageData);
-                JigSingleton<StageManager>.Instance.SetCurrentStageToNext(triggerEvent: false);
+                JigSingleton<StageManager>.Instance.SetCurrentStage(JigSingleton<StageManager>.Instance.CurrentStageIndex + 1, triggerEvent: false);
                 UpdateStageNumbers();
             }
 
@@ -2773,10 +2773,10 @@ namespace QuanoRen.UI
 
                 if (JigSingleton<ElementManager>.Instance.TryGetPivotModifier(out PivotModifier pivotModifier))
                 {
-                    pivotModifier.Destroy(triggerEvent: false);
+                    pivotModifier.Destroy(reselectElements: false);
                 }
 
-                JigSingleton<SelectionManager>.Instance.UnselectAll(triggerEvent: false);
+                JigSingleton<SelectionManager>.Instance.UnselectAll();
             }
             else
             {
@@ -2828,7 +2828,7 @@ namespace QuanoRen.UI
             {
                 if (JigSingleton<ElementManager>.Instance.TryGetPivotModifier(out PivotModifier pivotModifier))
                 {
-                    pivotModifier.Destroy(triggerEvent: false);
+                    pivotModifier.Destroy(reselectElements: false);
                 }
 
                 if (_animGroupSelection?.HasSelection ?? false)
@@ -2836,7 +2836,7 @@ namespace QuanoRen.UI
                     _animGroupSelection.Clear();
                 }
 
-                JigSingleton<SelectionManager>.Instance.UnselectAll(triggerEvent: false);
+                JigSingleton<SelectionManager>.Instance.UnselectAll();
                 SelectButton(stepTile);
             }
             else
@@ -2905,7 +2905,7 @@ namespace QuanoRen.UI
             RefreshStepTileVisuals();
             if (JigSingleton<SelectionManager>.Instance != null)
             {
-                JigSingleton<SelectionManager>.Instance.UnselectAll(triggerEvent: false);
+                JigSingleton<SelectionManager>.Instance.UnselectAll();
             }
         }
 
@@ -2953,7 +2953,7 @@ namespace QuanoRen.UI
                 }
 
                 JigSingleton<StageManager>.Instance.SaveCurrentStage();
-                JigSingleton<StageManager>.Instance.SetCurrentStage(stageIndex, triggerEvent: true, forceApply: true);
+                JigSingleton<StageManager>.Instance.SetCurrentStage(stageIndex, triggerEvent: true);
                 JigSingleton<HistoryManager>.Instance.PushOriginalStateToHistory(JigSingleton<StageManager>.Instance.CurrentStageIndex);
             });
         }
@@ -2962,8 +2962,8 @@ namespace QuanoRen.UI
         {
             UpdateThumbnail(JigSingleton<StageManager>.Instance.CurrentStageIndex);
             yield return new WaitForEndOfFrame();
-            JigSingleton<StageManager>.Instance.SetCurrentStage(step.StageIndex, triggerEvent: false, forceApply: true);
-            JigSingleton<StageManager>.Instance.LoadStage(step.SavedState, changeStage: true, duplicateNext: false);
+            JigSingleton<StageManager>.Instance.SetCurrentStage(step.StageIndex, triggerEvent: false);
+            JigSingleton<StageManager>.Instance.LoadStage(step.SavedState, tween: false, fromHistory: true);
 
             if (step.TransitionOverrides != null)
             {
@@ -3032,13 +3032,13 @@ namespace QuanoRen.UI
             if (buttonIndex == JigSingleton<StageManager>.Instance.StageCount - 1 &&
                 JigSingleton<StageManager>.Instance.CurrentStageIndex == JigSingleton<StageManager>.Instance.StageCount - 1)
             {
-                JigSingleton<StageManager>.Instance.SetCurrentStageToPrevious(triggerEvent: false);
+                JigSingleton<StageManager>.Instance.SetCurrentStage(JigSingleton<StageManager>.Instance.CurrentStageIndex - 1, triggerEvent: false);
             }
 
             if (buttonIndex <= JigSingleton<StageManager>.Instance.CurrentStageIndex &&
                 buttonIndex == JigSingleton<StageManager>.Instance.CurrentStageIndex)
             {
-                JigSingleton<StageManager>.Instance.SetCurrentStageToNext(triggerEvent: false);
+                JigSingleton<StageManager>.Instance.SetCurrentStage(JigSingleton<StageManager>.Instance.CurrentStageIndex + 1, triggerEvent: false);
             }
 
             JigSingleton<StageManager>.Instance.DeleteStageAtIndex(buttonIndex);

@@ -4,7 +4,6 @@ using JigLibrary.Tools;
 using JigLibrary.UI;
 using JigLibrary.Utility;
 using QuanoRen.Analytics;
-using QuanoRen.Controller;
 using QuanoRen.Core.Data;
 using QuanoRen.JigElements;
 using QuanoRen.Library;
@@ -222,7 +221,8 @@ namespace QuanoRen.UI
                             if (element is RenderedElement renderedElement)
                             {
                                 renderedElement.UseUnlitMaterial();
-                                renderedElement.SetVideo(new JigVideoAsset(asset.UID), autoPlayAndLoop: true);
+                                renderedElement.SetVideo(new JigVideoAsset(asset.UID) { Loop = true });
+                                renderedElement.PlayVideo();
                             }
 
                             ClearDescriptionAndSpreadToAllStages (element);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using QuanoRen.Camera;
 using UnityEngine;
 using UnityEngine.Serialization;
 

@@ -126,7 +126,7 @@ namespace QuanoRen.UI
         }
 
         // Overrides states from SimpleButton
-        public void SetState(SelectableStateTransition.SelectionState state, bool instant)
+        public void SetState(SelectableStateTransition.SelectionState state, bool instant = false)
         {
             if (ButtonStateLabels != null && ButtonStateLabels.ContainsKey(state))
             {

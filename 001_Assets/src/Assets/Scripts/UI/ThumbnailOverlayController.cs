@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using DG.Tweening;
 using QuanoRen.Analytics;
 using QuanoRen.FeatureFlags;
-using QuanoRen.Layouts;
-using QuanoRen.Serialization;
 using QuanoRen.UIToolkit;
 using UnityEngine;
 using UnityEngine.UI;
@@ -198,17 +196,17 @@ namespace QuanoRen.UI
 
             SetState(State.Thumbnail);
 
-            JigSingleton<SelectionManager>.Instance.UnselectAll(onlySelection: false);
+            JigSingleton<SelectionManager>.Instance.UnselectAll();
             JigSingleton<SelectionManager>.Instance.SelectionEnable = false;
 
             JigSingleton<UIController>.Instance.MainCanvasController.NavigationBar.UnselectAll();
-            JigSingleton<UIController>.Instance.MainCanvasController.NavigationBar.Hide(animate: false);
+            JigSingleton<UIController>.Instance.MainCanvasController.NavigationBar.Hide(immediate: true);
             JigSingleton<UIController>.Instance.MainCanvasController.WorkspaceController.SetShareButtonActive(false);
             JigSingleton<UIController>.Instance.MainCanvasController.WorkspaceController.SetPerformanceButtonIndicatorActive(false);
             JigSingleton<UIController>.Instance.MainCanvasController.WorkspaceController.SetDisplayAdvancedToolsButtonActive(false);
-            JigSingleton<UIController>.Instance.MainCanvasController.ModelStorePanelController.Hide(animate: false, onCompleted: null);
-            JigSingleton<UIController>.Instance.MainCanvasController.WorkspaceController.SetAdvancedToolPanelVisibility(false, animate: false);
-            JigSingleton<UIController>.Instance.MainCanvasController.WorkspaceController.SetElementTreePanelVisibility(false, animate: false, disableLighting: false);
+            JigSingleton<UIController>.Instance.MainCanvasController.ModelStorePanelController.Hide(doTransition: false, callback: null);
+            JigSingleton<UIController>.Instance.MainCanvasController.WorkspaceController.SetAdvancedToolPanelVisibility(false, doTransition: false);
+            JigSingleton<UIController>.Instance.MainCanvasController.WorkspaceController.SetElementTreePanelVisibility(false, doTransition: false, setFlag: false);
 
             if (JigSingleton<GameManager>.Instance.AnyIpad())
             {
@@ -225,7 +223,7 @@ namespace QuanoRen.UI
 
             JigSingleton<UIController>.Instance.MainCanvasController.StageInstructionPanelController.gameObject.SetActive(false);
             JigSingleton<GameManager>.Instance.GroundPlatform.SetVisibility(false);
-            JigSingleton<UIController>.Instance.DescriptionCanvasController.HideAllLabels(animate: false);
+            JigSingleton<UIController>.Instance.DescriptionCanvasController.HideAllLabels(immediate: true);
             gameObject.SetActive(true);
             _jigName.SetText(DataManager.JigMetaData.ProjectName);
             _thumbnailCameraController.gameObject.SetActive(true);
@@ -249,8 +247,8 @@ namespace QuanoRen.UI
 
             if (JigSingleton<GameManager>.Instance.JigLoaded())
             {
-                JigSingleton<UIController>.Instance.MainCanvasController.WorkspaceController.SetAdvancedToolPanelVisibility(true, animate: false);
-                JigSingleton<UIController>.Instance.MainCanvasController.WorkspaceController.SetElementTreePanelVisibility(true, animate: false, disableLighting: false);
+                JigSingleton<UIController>.Instance.MainCanvasController.WorkspaceController.SetAdvancedToolPanelVisibility(true, doTransition: false);
+                JigSingleton<UIController>.Instance.MainCanvasController.WorkspaceController.SetElementTreePanelVisibility(true, doTransition: false, setFlag: false);
             }
 
             JigSingleton<UIController>.Instance.DescriptionCanvasController.ShowHiddenLabels();
@@ -413,9 +411,9 @@ namespace QuanoRen.UI
                             title: "Error",
                             description: "Something went wrong while creating your thumbnail. Please try again.",
                             type: PopupType.Error,
-                            isToggleVisible: false,
-                            toggleText: "Don't show this again",
-                            isPopupDismissEnabled: true
+                            showCheckbox: false,
+                            checkboxLabel: "Don't show this again",
+                            dismissable: true
                         );
                         popupManager.Show(
                             PopupButton.Primary(

@@ -407,9 +407,7 @@ namespace QuanoRen.UIToolkit
         private static void PasteTransform(bool usePosition = false, bool useRotation = false,
             bool useScale = false, string property = "")
         {
-            ElementManager.Instance.PasteElementProperties(usePosition, useRotation, useScale,
-                useEasingType: false, playTransition: false, hasCopiedOtherProperties: false,
-                pasteToAll: false, updateOverride: false, pasteToAllSelected: true);
+            ElementManager.Instance.PasteElementProperties(usePosition, useRotation, useScale);
             JigAnalytics.LogPasteButtonClicked("Property panel", property);
         }
 

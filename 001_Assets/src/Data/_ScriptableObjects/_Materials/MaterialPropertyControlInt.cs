@@ -11,6 +11,11 @@ public class MaterialPropertyControlInt : MaterialPropertyControl
         InitialiseUI();
     }
 
+    public override void SetSpawnedUI(GameObject spawnedUI)
+    {
+        Debug.LogError("MaterialPropertyControlInt: integer properties have no UI cell.");
+    }
+
     public override bool Equals(MaterialPropertyControl otherControl)
     {
         return false;

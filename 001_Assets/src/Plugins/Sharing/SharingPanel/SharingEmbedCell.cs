@@ -41,7 +41,7 @@ namespace QuanoRen.UI
 
             var isOn = 0;
             int.TryParse(AssociatedJigResponse.defaultValue, out isOn);
-            _switch.SetIsOn(isOn > 0, forceAnimation: true);
+            _switch.SetIsOn(isOn > 0, doTransition: true);
 
             gameObject.SetActive(true);
         }
@@ -81,7 +81,7 @@ namespace QuanoRen.UI
         {
             if (_switch.IsOn)
             {
-                _switch.SetIsOn(isOn: false, forceAnimation: true);
+                _switch.SetIsOn(isOn: false, doTransition: true);
             }
         }
 
@@ -120,7 +120,7 @@ namespace QuanoRen.UI
 
             if (AssociatedJigResponse.CurrentValue != originalValue && !_switch.IsOn)
             {
-                _switch.SetIsOn(isOn: true, forceAnimation: true);
+                _switch.SetIsOn(isOn: true, doTransition: true);
             } else
             {
                 UpdateTooltip();

@@ -4,7 +4,6 @@ using QuanoRen.Core.Authorization.Permission;
 using QuanoRen.Analytics;
 using QuanoRen.Core.Invites;
 using QuanoRen.Core.ServerResponse;
-using QuanoRen.Editor;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -17,7 +17,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using Application = UnityEngine.Device.Application;
 using Debug = UnityEngine.Debug;
 
 namespace QuanoRen.UI
@@ -366,7 +365,7 @@ namespace QuanoRen.UI
             PopulateCategoryPanel(targetType);
         }
 
-        public void LoadModelLibrary(LibraryTypes type, int category, string keywordFilter, Action onComplete = null, bool tryLoadFromCache = false)
+        public void LoadModelLibrary(LibraryTypes type, int category, string keywordFilter = null, Action onComplete = null, bool tryLoadFromCache = false)
         {
             RefreshCategoryListUI(CurrentLibrary, type);
             CurrentLibrary = type;

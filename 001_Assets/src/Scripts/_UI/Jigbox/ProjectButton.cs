@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using DG.Tweening;
-using QuanoRen.Data;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -67,7 +66,7 @@ namespace QuanoRen.UI
             }
         }
 
-        public void Init(JigMetaData jigMetaData, Texture thumbnail)
+        public void Init(JigMetaData jigMetaData, Texture thumbnail = null)
         {
             TargetJigMetaData = jigMetaData;
             projectName.text = jigMetaData.ProjectName;

@@ -11,7 +11,6 @@ using UnityEngine.XR.ARFoundation;
 
 using QuanoRen.AR;
 using QuanoRen.Core;
-using QuanoRen.Audio;
 using QuanoRen.UIToolkit;
 
 namespace QuanoRen
@@ -368,7 +367,7 @@ namespace QuanoRen
             }
             
             ResetLights();
-            ElementManager.Instance.FadeInJig();
+            ElementManager.Instance.FadeInJig(1f, GameManager.Instance.TweenSpeed);
             GameManager.Instance.GroundPlatform.SetVisibility(true);
             ARManager.Instance.PlaneMarkerController.gameObject.SetActive(false);
 

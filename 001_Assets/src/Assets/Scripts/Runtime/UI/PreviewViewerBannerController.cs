@@ -1,5 +1,4 @@
 using System;
-using QuanoRen.Controllers;
 using DG.Tweening;
 using QuanoRen.Analytics;
 using TMPro;

@@ -1,7 +1,6 @@
 using System;
 using DG.Tweening;
 using QuanoRen.Analytics;
-using QuanoRen.Controllers;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

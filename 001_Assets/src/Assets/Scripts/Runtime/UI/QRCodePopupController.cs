@@ -1,5 +1,4 @@
 using System;
-using QuanoRen.Controllers;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;

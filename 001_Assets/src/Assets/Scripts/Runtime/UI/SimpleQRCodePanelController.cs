@@ -1,5 +1,4 @@
 using QuanoRen.Analytics;
-using QuanoRen.Controllers;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -181,7 +181,7 @@ namespace QuanoRen.UI
                 {
                     UpdateJigMetaData(newMetadata);
                 }
-            }, storeData: true);
+            });
 
             HideAdditionalOptions(false);
 
@@ -775,8 +775,7 @@ namespace QuanoRen.UI
 
             popup.Configure(
                 "Jig ID",
-                $"{_jigMetaData.Id}",
-                fitText: false);
+                $"{_jigMetaData.Id}");
 
             PopupButton cancelButton = PopupButton.Cancel("Cancel", null);
 

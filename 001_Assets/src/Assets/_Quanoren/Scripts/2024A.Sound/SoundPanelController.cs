@@ -212,9 +212,9 @@ namespace QuanoRen.UI
                 JigSingleton<QuanoRen.UIToolkit.UIManager>.Instance.ShowPopup
                 (
                     title: importError.Title,
-                    message: importError.Message,
-                    popupType: QuanoRen.UIToolkit.PopupType.None,
-                    closeOnInteract: true,
+                    description: importError.Message,
+                    type: QuanoRen.UIToolkit.PopupType.None,
+                    dismissable: true,
                     QuanoRen.UIToolkit.PopupButton.Cancel("Cancel", null, true),
                     QuanoRen.UIToolkit.PopupButton.Primary("Select new file", () => OpenSoundFilePicker(), true)
                 );

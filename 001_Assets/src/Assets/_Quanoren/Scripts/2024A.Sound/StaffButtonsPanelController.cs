@@ -88,10 +88,10 @@ namespace QuanoRen.UI
 
                     // Notify user
                     JigSingleton<UIManager>.Instance.ShowPopup(title: "Done!",
-                                                               message:
+                                                               description:
                                                                "All labels have been replaced. You should probably make sure it worked.",
-                                                               popupType: PopupType.None,
-                                                               closeOnInteract: true);
+                                                               type: PopupType.None,
+                                                               dismissable: true);
                 })
             );
         }

@@ -1,4 +1,3 @@
-using QuanoRen.Serializers;
 using System.Collections;
 using UnityEngine;
 using UnityEngine.Rendering;

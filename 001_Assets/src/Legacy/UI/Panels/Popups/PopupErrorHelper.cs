@@ -23,9 +23,8 @@ namespace QuanoRen.UI
                 "You've reached your storage limit",
                 "",
                 PopupType.Info,
-                showDontShowAgain:false,
-                dontShowAgainText: "Don't show this again",
-                useClickableLink: true
+                showCheckbox:false,
+                checkboxLabel: "Don't show this again"
             );
             popup.SetWarning("You current plan is limited to " + Utility.ConvertMegaBytesToString(totalStorageMB, displayDecimals:true) + " storage. <a href=\"upgrade\">Upgrade plan</a>", null);
             popup.RegisterLinkCallback("upgrade", OnUpgradeLinkClicked);
@@ -48,9 +47,8 @@ namespace QuanoRen.UI
                 error.Title,
                 error.Message,
                 PopupType.Info,
-                showDontShowAgain:false,
-                dontShowAgainText: "Don't show this again",
-                useClickableLink: true
+                showCheckbox:false,
+                checkboxLabel: "Don't show this again"
             );
             popup.SetWarning(error.WarningNotification, null);
             popup.RegisterLinkCallback(nameof(OnUpgradeLinkClicked), OnUpgradeLinkClicked);

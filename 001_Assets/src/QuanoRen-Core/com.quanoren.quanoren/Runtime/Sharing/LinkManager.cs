@@ -530,8 +530,8 @@ namespace QuanoRen.Core.Sharing
 		public void ShareContentOniOS(
 			JigMetaData jigMetaData,
 			string post,
-			Action successCallback,
-			Action failureCallback)
+			Action successCallback = null,
+			Action failureCallback = null)
 		{
 			Debug.LogError("Tried to call ShareContentOniOS but current device is not iOS.");
 		}
@@ -543,7 +543,7 @@ namespace QuanoRen.Core.Sharing
 		{
 			ServerManager.Instance.GetJigMetaData(
 				jigId,
-				onSuccess: jigMetaData =>
+				callback: jigMetaData =>
 				{
 					_pendingJigLoad.Clear();
 

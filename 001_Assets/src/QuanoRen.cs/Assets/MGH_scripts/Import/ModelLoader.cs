@@ -482,11 +482,11 @@ public class ModelLoader : JigBase
                         var popup = JigSingleton<UIManager>.Instance.PopupMedia;
                         popup.Configure(
                             title: "Your object's size",
-                            body: "We have changed the way we import files, and this object might not fit\nwell into your Jig.\n\nWould you like us to make the object fit?",
+                            description: "We have changed the way we import files, and this object might not fit\nwell into your Jig.\n\nWould you like us to make the object fit?",
                             type: PopupType.Info,
-                            closeOnClickOutside: false,
-                            toggleText: "Don't show this again",
-                            toggleOn: true
+                            dismissable: false,
+                            checkboxLabel: "Don't show this again",
+                            showCheckbox: true
                         );
                         shouldFixScale = false;
                         popup.Show(
@@ -786,11 +786,11 @@ public class ModelLoader : JigBase
         var popup = JigSingleton<UIManager>.Instance.PopupMedia;
         popup.Configure(
             title: "Import object to selected steps",
-            body: "Which steps would you like to import this object to?",
+            description: "Which steps would you like to import this object to?",
             type: PopupType.Info,
-            closeOnClickOutside: false,
-            toggleText: "Don't show this again",
-            toggleOn: true
+            dismissable: false,
+            checkboxLabel: "Don't show this again",
+            showCheckbox: true
         );
         var replicatePanelController = JigSingleton<UIController>.Instance.MainCanvasController.ToolBarController.ReplicatePanelController;
         var options = new List<PopupDropdownOption>
@@ -1168,7 +1168,7 @@ public class ModelLoader : JigBase
         if (child.gameObject != innerParent)
         {
             if (mesh?.Pivot != null)
-                jigElement.ModifyPivot(mesh.Pivot.Position, mesh.Pivot.Rotation, isFirstInit: false);
+                jigElement.ModifyPivot(mesh.Pivot.Position, mesh.Pivot.Rotation, setData: false);
         }
 
         FinalizeChildElement(jigElement, innerParent, isEmptyObject, newElements);
@@ -1217,7 +1217,7 @@ public class ModelLoader : JigBase
         if (node.gameObject != innerParent)
         {
             if (mesh?.Pivot != null)
-                jigElement.ModifyPivot(mesh.Pivot.Position, mesh.Pivot.Rotation, isFirstInit: false);
+                jigElement.ModifyPivot(mesh.Pivot.Position, mesh.Pivot.Rotation, setData: false);
         }
 
         FinalizeChildElement(jigElement, innerParent, isEmptyObject, newElements);

@@ -133,7 +133,7 @@ namespace QuanoRen.UI
             }
         }
 
-        public void SetElementTreePanelVisibility(bool isOn, bool doTransition, bool setFlag)
+        public void SetElementTreePanelVisibility(bool isOn, bool doTransition = true, bool setFlag = true)
         {
             if (GameManager.Instance.CurrentDevice == DeviceCategory.Iphone || GameManager.Instance.CurrentDevice == DeviceCategory.IphoneX)
                 return;

@@ -265,7 +265,7 @@ namespace QuanoRen.UI
             }
         }
 
-        public void Refresh(bool loading, bool ignoreIfPopulating = false)
+        public void Refresh(bool loading = true, bool ignoreIfPopulating = false)
         {
             if (ignoreIfPopulating && CurrentState == State.Populating) return;
 

@@ -109,7 +109,7 @@ namespace QuanoRen.UI
                 "Loading Jig...", 0.35f);
 
             GameManager.Instance.TryLoadJig(jigId: _currentJigId, videoResolution: 0, isUnlisted: false,
-                isExampleJig: true, usecase:_currentUsecase, fromRoute: "Unknown", onComplete: () =>
+                usecase:_currentUsecase, trackOrigin: "Unknown", onComplete: () =>
                 {
                     _onboardingPanelController.FadeOut();
                     ServerManager.Instance.SetLoadFromResources(false);

@@ -55,7 +55,7 @@ namespace QuanoRen.Core
 
         public bool IsSet => _data != null;
 
-        public TextureValue(TextureAssetType type, object data)
+        public TextureValue(TextureAssetType type, object data = null)
         {
             Type = type;
             _data = data;

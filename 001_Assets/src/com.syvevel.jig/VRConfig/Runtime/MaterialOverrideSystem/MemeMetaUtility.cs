@@ -4,8 +4,6 @@ using System.Threading.Tasks;
 using QuanoRen.Core.Data;
 using QuanoRen.Core.ServerResponse.MemeMetaResponse;
 using static QuanoRen.Core.ServerResponse.MemeMetaResponse.Asset3DData;
-using QuanoRen.Core.Tutorials;
-using QuanoRen.InstantiatedSpace;
 using QuanoRen.JigElements;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -291,7 +289,7 @@ namespace QuanoRen.Core
 
                 if (textures != null)
                     foreach (var t in textures)
-                        renderedElement.ApplyTexture(t);
+                        renderedElement.ApplyTexture(t, false);
             }
 
             LogFailedMemeMetaTextures(missingTextureToMeshNames);
@@ -320,7 +318,7 @@ namespace QuanoRen.Core
                 JigErrorType.JigLoading,
                 $"[MemeMeta] Failed to load {missingTextureToMeshNames.Count} unique {textureWord} across {affectedMeshCount.Count} {meshWord} during model import:\n"
               + string.Join("\n", lines),
-                tutorialStepId: "mememeta-texture-data-not-found");
+                groupingKey: "mememeta-texture-data-not-found");
         }
 
         /// Logs both sides of the mesh-name match so a load failure reveals the actual mismatch pattern.

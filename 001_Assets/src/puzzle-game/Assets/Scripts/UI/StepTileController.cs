@@ -2,7 +2,6 @@ using DG.Tweening;
 using QuanoRen.Analytics;
 using QuanoRen.Core.Authorization;
 using QuanoRen.Core.Data;
-using QuanoRen.Runtime.Common;
 using QuanoRen.UIToolkit;
 using SVGImporter;
 using TMPro;
@@ -417,7 +416,7 @@ namespace QuanoRen.UI
             }
 
             _ribbonController.ScrollTileUnderPointer(this, eventData.position, eventData.pressEventCamera);
-            _ribbonController.RefreshAnimationGroupPositions(tweenGroups: true);
+            _ribbonController.RefreshAnimationGroupPositions();
         }
 
         public void OnPressUp()
@@ -487,6 +486,8 @@ namespace QuanoRen.UI
         {
             return JigUIStyle.Active.GetBrandColor(BrandColor.ColorBrandSecondary);
         }
+
+        public void SetBorderColor() => SetBorderColor(_isSelected);
 
         public void SetBorderColor(bool selected)
         {
@@ -583,7 +584,7 @@ namespace QuanoRen.UI
             {
                 // Deleting a tile can shift remaining tiles without selection events, so refresh
                 // group positions while the size tween is already driving ribbon layout.
-                _ribbonController.RefreshAnimationGroupPositions(tweenGroups: true);
+                _ribbonController.RefreshAnimationGroupPositions();
             }).OnComplete(() =>
             {
                 _ribbonController.DeleteStage(gameObject);
@@ -603,7 +604,7 @@ namespace QuanoRen.UI
             if (index != StageManager.Instance.CurrentStageIndex)
                 _tileButton.onClick?.Invoke();
 
-            ViewpointManager.Instance.MoveToViewpointAndCapture(data, 2f, applyData: true, onComplete: (texture) =>
+            ViewpointManager.Instance.MoveToViewpointAndCapture(data, 2f, onTextureCaptured: (texture) =>
             {
                 UIController.Instance.MainCanvasController.WorkspaceController.PropertiesPanel.RefreshViewpointPreview(texture);
             });

@@ -1,6 +1,4 @@
-using QuanoRen.Core.Authorization.Roles;
 using QuanoRen.Core.Authorization.Tenant;
-using QuanoRen.Core.Authorization.User;
 using QuanoRen.Core.Config;
 using QuanoRen.Core.Config.Pricing;
 using TMPro;

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using QuanoRen.Analytics;
 using QuanoRen.Core.Data;
-using QuanoRen.Enums;
 using QuanoRen.Extensions;
 using QuanoRen.Plugins;
 using QuanoRen.UI;

@@ -152,7 +152,7 @@ namespace QuanoRen {
                 else
                 {
                     AlertManager.ShowNativeAlert("Oops!", "Your profile couldn't be updated, but you can continue using the app.", "Continue",
-                        null, null, allowMultipleAlerts: true);
+                        null, null);
                 }
                 LoadingIndicatorCanvasController.StopLoadingIndicator("updateUserProfile");
             });

@@ -605,9 +605,9 @@ namespace QuanoRen.UIToolkit
                 panel, new Vector2(swatchBounds.xMax, swatchBounds.center.y));
 
             var picker = JigSingleton<UI.UIController>.Instance.MainCanvasController.GenericColorPicker;
-            picker.Show(swatchPosition, allowAlpha: true, ApplyBackgroundColour,
-                currentColor: JigSingleton<DataManager>.Instance.JigData.JigSceneData.BackgroundColor,
-                secondaryColorEnabled: false, secondaryColor: null, ownedBy: this);
+            picker.Show(swatchPosition, hideOnExternClick: true, ApplyBackgroundColour,
+                initialColor: JigSingleton<DataManager>.Instance.JigData.JigSceneData.BackgroundColor,
+                owner: this);
 
             LiftAboveDrawerScrim(picker.gameObject);
             OwnedUI.Add(picker,
@@ -640,7 +640,7 @@ namespace QuanoRen.UIToolkit
             if (value)
             {
                 JigSingleton<DataManager>.Instance.JigPerformance.EnableMovo();
-                JigSingleton<UI.UIController>.Instance.MainCanvasController.PerformancePanelController.Show(showCustoms: false);
+                JigSingleton<UI.UIController>.Instance.MainCanvasController.PerformancePanelController.Show();
                 JigSingleton<GameManager>.Instance.SaveJig(null, true, true);
                 RequestClose();
             }

@@ -1,6 +1,5 @@
 using System;
 using QuanoRen.Core.Helpers;
-using QuanoRen.Core.Holders;
 using QuanoRen.Core.ServerRequest;
 using QuanoRen.Core.UI;
 using TMPro;

@@ -56,7 +56,7 @@ namespace QuanoRen.UI
                 "You have unsaved changes",
                 "Would you like to save before viewing your Jig?",
                 PopupType.Info,
-                useCheckbox: false,
+                showCheckbox: false,
                 checkboxLabel: "Don't show this again"
             );
 

@@ -235,7 +235,7 @@ namespace QuanoRen.UI
             {
                 var popup = UIManager.Instance.PopupMedia;
                 
-                popup.Configure("HD Graphics", "This can negatively impact performance and is only recommended for high-end devices.", dontShowAgainKey: "Don't show this again");
+                popup.Configure("HD Graphics", "This can negatively impact performance and is only recommended for high-end devices.", checkboxLabel: "Don't show this again");
                 
                 popup.Show(PopupButton.Cancel("Cancel", () => _graphicsSettingsSwitch.SetIsOn(false, false, false)), 
                     PopupButton.Primary("Ok", () => { SettingsManager.Graphics.SetQuality(GraphicsQuality.High); }));
@@ -271,7 +271,7 @@ namespace QuanoRen.UI
             {
                 var popup = UIManager.Instance.PopupMedia;
                 
-                popup.Configure("Hide entire user interface", "This is mostly used to record Jig videos with a clean screen. When viewing Jigs, the entire user interface, including all buttons and text, will be invisible (but you can still click buttons!).\n\nIf you only want to hide the step controls to create interactive Jigs, open your Jig and turn on the \"Hide step controls\" option.", dontShowAgainKey: "Don't show this again");
+                popup.Configure("Hide entire user interface", "This is mostly used to record Jig videos with a clean screen. When viewing Jigs, the entire user interface, including all buttons and text, will be invisible (but you can still click buttons!).\n\nIf you only want to hide the step controls to create interactive Jigs, open your Jig and turn on the \"Hide step controls\" option.", checkboxLabel: "Don't show this again");
                 
                 popup.Show();
             }
@@ -437,7 +437,7 @@ namespace QuanoRen.UI
 	        {
 		        var popup = UIManager.Instance.PopupMedia;
                 
-		        popup.Configure("Come on!", "You work here! You can't just leave without saying bye to Morgan.", dontShowAgainKey: "Don't show this again");
+		        popup.Configure("Come on!", "You work here! You can't just leave without saying bye to Morgan.", checkboxLabel: "Don't show this again");
                 
 		        popup.Show(PopupButton.Primary("I'm sorry, I'll stay."));
 		        return;
@@ -445,7 +445,7 @@ namespace QuanoRen.UI
 	        
 	        var popup2 = UIManager.Instance.PopupMedia;
                 
-	        popup2.Configure("Are you sure?", "Your account and all of its associated data will be <b>permanently deleted</b> from our servers.\nAll your hard work, all your beautiful Jigs, gone forever.", dontShowAgainKey: "Don't show this again");
+	        popup2.Configure("Are you sure?", "Your account and all of its associated data will be <b>permanently deleted</b> from our servers.\nAll your hard work, all your beautiful Jigs, gone forever.", checkboxLabel: "Don't show this again");
                 
 	        popup2.Show(PopupButton.Primary("Cancel"), 
 		        PopupButton.Secondary("Delete my account", () => 
@@ -455,7 +455,7 @@ namespace QuanoRen.UI
                     
 			        var popup = UIManager.Instance.PopupMedia;
                 
-			        popup.Configure("Bon voyage!", "You have been our friend. That in itself is a tremendous thing.\n\nYou will receive a confirmation email soon.", dontShowAgainKey: "Don't show this again");
+			        popup.Configure("Bon voyage!", "You have been our friend. That in itself is a tremendous thing.\n\nYou will receive a confirmation email soon.", checkboxLabel: "Don't show this again");
                 
 			        popup.Show(PopupButton.Primary("Ok"));
 		        })
@@ -468,7 +468,7 @@ namespace QuanoRen.UI
             {
                 var popup = UIManager.Instance.PopupMedia;
                 
-                popup.Configure("Are you sure?", "It looks like you're offline right now. If you logout you won't be able to log back in unless you're online again.", dontShowAgainKey: "Don't show this again");
+                popup.Configure("Are you sure?", "It looks like you're offline right now. If you logout you won't be able to log back in unless you're online again.", checkboxLabel: "Don't show this again");
                 
                 popup.Show(PopupButton.Cancel("Cancel"), PopupButton.Primary("Logout", () => confirmedCallback()));
             }

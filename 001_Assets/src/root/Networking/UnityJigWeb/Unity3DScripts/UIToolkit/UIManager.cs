@@ -363,7 +363,7 @@ namespace QuanoRen.UIToolkit
                 : _uiScale;
         }
 
-        public void ShowPopup(string title, string description, PopupType type = PopupType.None,
+        public void ShowPopup(string title, string description = "", PopupType type = PopupType.None,
             bool dismissable = true, params PopupButton[] buttons)
         {
             if (!PopupAvailable()) return;

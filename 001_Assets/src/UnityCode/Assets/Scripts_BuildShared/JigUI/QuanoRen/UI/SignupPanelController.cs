@@ -6,7 +6,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using QuanoRen.UI;
-using QuanoRen.UI.Tooltip;
 using SVGImporter;
 using Image = UnityEngine.UI.Image;
 

@@ -10,7 +10,6 @@ using QuanoRen.Core.Authorization.Permission;
 using QuanoRen.Core.Authorization.Token;
 using QuanoRen.Core.Sharing;
 using QuanoRen.Core.ServerResponse;
-using QuanoRen.UI.GameUI;
 using QuanoRen.UIToolkit;
 using TMPro;
 using Unity.VectorGraphics;
@@ -926,9 +925,9 @@ namespace QuanoRen.UI
 
         void SetTeamSwitches(List<string> permissions)
         {
-            _shareWithTeamSwitch.SetIsOn(permissions?.Contains("view") == true, animate: false, notify: false);
-            _allowReSharingSwitch.SetIsOn(permissions?.Contains("sharable-readonly") == true, animate: false, notify: false);
-            _teamCanEditSwitch.SetIsOn(permissions?.Contains("edit") == true, animate: false, notify: false);
+            _shareWithTeamSwitch.SetIsOn(permissions?.Contains("view") == true, doTransition: false, callEvent: false);
+            _allowReSharingSwitch.SetIsOn(permissions?.Contains("sharable-readonly") == true, doTransition: false, callEvent: false);
+            _teamCanEditSwitch.SetIsOn(permissions?.Contains("edit") == true, doTransition: false, callEvent: false);
 
             _shareWithTeamSwitch.Interactable = CanChangeSharingPermissions;
             _allowReSharingSwitch.Interactable = _shareWithTeamSwitch.IsOn && CanChangeSharingPermissions;
