@@ -81,7 +81,7 @@ public class ServerIOCore : JigSingleton<ServerManager>
 
     public void SetLoadFromResources(bool value) => LoadFromResources = value;
 
-    public bool IsGLBExportEnabledForCurrentJig => !ForceObj;
+    public bool IsGLBExportEnabledForCurrentJig() => !ForceObj;
 
     public void OnUploadProgress(HTTPRequest request, long uploaded, long length) =>
         Debug.Log($"Uploaded {uploaded}/{length} to {request.Uri}");

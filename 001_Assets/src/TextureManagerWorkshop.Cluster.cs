@@ -73,9 +73,9 @@ public partial class TextureManagerWorkshop
         var jigTexture = new JigTexture
         {
             UID = Guid.NewGuid().ToString(),
-            md5 = textureResourceData.md5,
-            FileName = textureResourceData.fileName,
-            Uri = textureResourceData.url,
+            md5 = textureResourceData.Md5,
+            FileName = textureResourceData.FileName,
+            Uri = textureResourceData.Url,
             TextureType = textureType,
             ShaderPropertyName = JigTextureType.JigToShader(textureType)
         };

@@ -2,5 +2,5 @@ using UnityEngine;
 
 public static class TransformExtensions
 {
-    public static Quaternion Inverse(this Quaternion rotation) => Quaternion.Inverse(rotation);
+    public static Quaternion Inverse(Quaternion rotation) => Quaternion.Inverse(rotation);
 }

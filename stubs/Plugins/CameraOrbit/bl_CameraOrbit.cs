@@ -23,9 +23,8 @@ public class bl_CameraOrbit : MonoBehaviour
     private float _moveFromDistance, _moveToDistance, _moveDuration, _moveTime;
     private Action _onMoveComplete;
 
-    // Raised with the camera's new position when it moves, and when the view changes (read CurrentView).
-    public event Action<Vector3> OnCameraMovedEvent;
-    public event Action OnCameraViewChanged;
+    public event Action OnCameraMovedEvent;
+    public event Action<CameraView> OnCameraViewChanged;
 
     public Transform Target { get { if (_target == null) _target = new GameObject("CameraTarget").transform; return _target; } set => _target = value; }
     public float Distance { get => _distance; set => _distance = value; }
@@ -65,7 +64,7 @@ public class bl_CameraOrbit : MonoBehaviour
             case CameraView.OrthoTop: _yaw = 0f; _pitch = 90f; break;
         }
         Place();
-        OnCameraViewChanged?.Invoke();
+        OnCameraViewChanged?.Invoke(view);
     }
 
     public void MoveCameraToViewpoint(Vector3 targetPosition, Quaternion rotation, float distance, float duration, bool snapToExactValues, Action onComplete)
@@ -119,6 +118,6 @@ public class bl_CameraOrbit : MonoBehaviour
             Place();
         }
         if (transform.position != _lastPosition || transform.rotation != _lastRotation)
-            OnCameraMovedEvent?.Invoke(transform.position);
+            OnCameraMovedEvent?.Invoke();
     }
 }

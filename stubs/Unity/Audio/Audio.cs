@@ -16,10 +16,6 @@ namespace UnityEngine
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, m_Data = new float[lengthSamples * channels] };
 
-        // The older overload with the 3D flag (sound positioning is not modelled here).
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool _3D, bool stream) =>
-            Create(name, lengthSamples, channels, frequency, stream);
-
         public bool GetData(float[] data, int offsetSamples)
         {
             int start = offsetSamples * channels;
