@@ -129,12 +129,6 @@ namespace DG.Tweening
             Near(DOLocalRotateQuaternion(target, endValue, duration), Quaternion.Angle(target.localRotation, endValue) <= tolerance);
         public static Tweener DOScale(this Transform target, Vector3 endValue, float duration, float tolerance) =>
             Near(DOScale(target, endValue, duration), (target.localScale - endValue).magnitude <= tolerance);
-        public static Tweener DOColor(this Material target, Color endValue, float duration, float tolerance)
-        {
-            Color c = target.color;
-            float diff = Mathf.Max(Mathf.Max(Mathf.Abs(c.r - endValue.r), Mathf.Abs(c.g - endValue.g)), Mathf.Max(Mathf.Abs(c.b - endValue.b), Mathf.Abs(c.a - endValue.a)));
-            return Near(DOColor(target, endValue, duration), diff <= tolerance);
-        }
 
         // Audio sources: the volume.
         public static Tweener DOFade(this AudioSource target, float endValue, float duration) =>

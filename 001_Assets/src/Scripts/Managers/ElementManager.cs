@@ -203,7 +203,7 @@ public class ElementManager : JigSingleton<ElementManager>
     /// <param name="calculateMeshBoundsAverage">If TRUE then the mesh bound average will be calculated, otherwise
     /// the world position will be used to calculate the bary center</param>
     /// <returns></returns>
-    public Vector3 GetChildrenBaryCenter(GameObject parent, bool calculateMeshBoundsAverage)
+    public Vector3 GetChildrenBaryCenter(GameObject parent, bool calculateMeshBoundsAverage = false)
     {
         List<Vector3> points = new List<Vector3>();
 

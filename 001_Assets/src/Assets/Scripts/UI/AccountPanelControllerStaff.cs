@@ -1,4 +1,3 @@
-using JigLibrary.Tools;
 using UnityEngine;
 
 namespace QuanoRen.UI

@@ -1,8 +1,3 @@
-using JigLibrary;
-using JigLibrary.Logging;
-using JigLibrary.Tools;
-using JigLibrary.UI;
-using JigLibrary.Utility;
 using QuanoRen.Analytics;
 using QuanoRen.Core.Data;
 using QuanoRen.JigElements;

@@ -43,7 +43,7 @@ namespace QuanoRen.UI
 
         public void SetNudgeVisibility(bool isOn)
         {
-            var uiController = JigLibrary.Tools.JigSingleton<UIController>.Instance;
+            var uiController = JigSingleton<UIController>.Instance;
             if (isOn && !uiController.TutoController.IsTutorial)
             {
                 _tooltipCanvasGroup.alpha = 0f;

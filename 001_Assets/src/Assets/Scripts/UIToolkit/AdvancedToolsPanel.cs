@@ -3212,12 +3212,12 @@ namespace QuanoRen.UIToolkit
             // Toggling lets the ? button close the popover it opened.
             if (toggle && hint.IsShown)
             {
-                hint.Hide(showImmediately: false, clearAlreadySeen: true);
+                hint.Hide(immediate: false, markAsSeen: false);
             }
             else
             {
-                hint.Show(showDelay: 0f, ignoreAlreadySeen: ignoreAlreadySeen, showDuration: 0f,
-                    learnMoreText: "", textOverride: text);
+                hint.Show(delay: 0f, force: ignoreAlreadySeen, duration: 0f,
+                    title: "", text: text);
             }
         }
 
@@ -3225,7 +3225,7 @@ namespace QuanoRen.UIToolkit
         {
             if (_hints.TryGetValue(hintTag, out var hint))
             {
-                hint.Hide(showImmediately: false, clearAlreadySeen: true);
+                hint.Hide(immediate: false, markAsSeen: false);
             }
         }
 

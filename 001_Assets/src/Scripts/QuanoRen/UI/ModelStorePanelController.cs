@@ -6,7 +6,6 @@ using System.Linq;
 using Best.HTTP;
 using Boomlagoon.JSON;
 using DG.Tweening;
-using Exceptions;
 using QuanoRen.Analytics;
 using QuanoRen.Core;
 using QuanoRen.Core.FileImport;

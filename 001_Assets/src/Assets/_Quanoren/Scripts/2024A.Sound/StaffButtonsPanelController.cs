@@ -10,7 +10,6 @@ using QuanoRen.Core.Helpers;
 using ProceduralToolkit;
 using TMPro;
 using QuanoRen.Extensions;
-using Assets.SimpleSpin.QuanorenCurrent;
 
 namespace QuanoRen.UI
 {
@@ -54,10 +53,10 @@ namespace QuanoRen.UI
             JigSingleton<UIManager>.Instance.ShowPopup
             (
                 title: "Blender label tricks!",
-                message:
+                description:
                 "This will use our label conventions to replace all labels on this MODEL based on Blender mesh names. Are you sure?",
-                popupType: PopupType.None,
-                closeOnInteract: true,
+                type: PopupType.None,
+                dismissable: true,
                 PopupButton.Cancel("Cancel", null, true),
                 PopupButton.Primary("Update labels", () => {
                     // Get JigModel

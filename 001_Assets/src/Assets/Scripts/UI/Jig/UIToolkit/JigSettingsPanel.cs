@@ -1051,7 +1051,7 @@ namespace QuanoRen.UIToolkit
         {
             if (_hints.TryGetValue(hintTag, out var hint))
             {
-                hint?.Hide(markAsSeen, destroy: true);
+                hint?.Hide(false, markAsSeen);
             }
         }
 

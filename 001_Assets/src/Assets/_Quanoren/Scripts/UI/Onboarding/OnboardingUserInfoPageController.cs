@@ -3,7 +3,7 @@ using UnityEngine.UI;
 using DG.Tweening;
 using UnityEngine.EventSystems;
 using QuanoRen.Analytics;
-using static UserInfoFormController;
+using static QuanoRen.UserInfoFormController;
 
 namespace QuanoRen.UI
 {

@@ -390,7 +390,7 @@ namespace QuanoRen.UI
 
                                         if (homePanel != null && homePanel.CreatePanelController != null)
                                         {
-                                            homePanel.CreatePanelController.ResetShareFilterDropdown();
+                                            homePanel.CreatePanelController.ResetShareFilterDropdown(false);
                                             homePanel.CreatePanelController.Refresh(true);
                                         }
                                     });
