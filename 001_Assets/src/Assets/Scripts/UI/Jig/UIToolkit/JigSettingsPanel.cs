@@ -250,7 +250,7 @@ namespace QuanoRen.UIToolkit
                 {
                     SetThumbnailTexture(texture);
                 }
-            }, checkForLatestIconVersion: true, ignoreLoadError: false);
+            });
         }
 
         private void SetThumbnailTexture(Texture texture)
