@@ -6,7 +6,6 @@ using QuanoRen;
 using QuanoRen.Actions;
 using QuanoRen.Core;
 using QuanoRen.Core.Data;
-using QuanoRen.CrossPlatform;
 using QuanoRen.JigElements;
 using QuanoRen.UI;
 using QuanoRen.UIToolkit;
@@ -204,7 +203,7 @@ public class ElementManager : JigSingleton<ElementManager>
     /// <param name="calculateMeshBoundsAverage">If TRUE then the mesh bound average will be calculated, otherwise
     /// the world position will be used to calculate the bary center</param>
     /// <returns></returns>
-    public Vector3 GetChildrenBaryCenter(GameObject parent, bool calculateMeshBoundsAverage)
+    public Vector3 GetChildrenBaryCenter(GameObject parent, bool calculateMeshBoundsAverage = false)
     {
         List<Vector3> points = new List<Vector3>();
 

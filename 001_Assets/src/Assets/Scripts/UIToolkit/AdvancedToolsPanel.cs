@@ -407,9 +407,7 @@ namespace QuanoRen.UIToolkit
         private static void PasteTransform(bool usePosition = false, bool useRotation = false,
             bool useScale = false, string property = "")
         {
-            ElementManager.Instance.PasteElementProperties(usePosition, useRotation, useScale,
-                useEasingType: false, playTransition: false, hasCopiedOtherProperties: false,
-                pasteToAll: false, updateOverride: false, pasteToAllSelected: true);
+            ElementManager.Instance.PasteElementProperties(usePosition, useRotation, useScale);
             JigAnalytics.LogPasteButtonClicked("Property panel", property);
         }
 
@@ -3214,12 +3212,12 @@ namespace QuanoRen.UIToolkit
             // Toggling lets the ? button close the popover it opened.
             if (toggle && hint.IsShown)
             {
-                hint.Hide(showImmediately: false, clearAlreadySeen: true);
+                hint.Hide(immediate: false, markAsSeen: false);
             }
             else
             {
-                hint.Show(showDelay: 0f, ignoreAlreadySeen: ignoreAlreadySeen, showDuration: 0f,
-                    learnMoreText: "", textOverride: text);
+                hint.Show(delay: 0f, force: ignoreAlreadySeen, duration: 0f,
+                    title: "", text: text);
             }
         }
 
@@ -3227,7 +3225,7 @@ namespace QuanoRen.UIToolkit
         {
             if (_hints.TryGetValue(hintTag, out var hint))
             {
-                hint.Hide(showImmediately: false, clearAlreadySeen: true);
+                hint.Hide(immediate: false, markAsSeen: false);
             }
         }
 

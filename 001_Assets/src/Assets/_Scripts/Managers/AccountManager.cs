@@ -16,8 +16,6 @@ using QuanoRen.Core.Config.FileFormat;
 using QuanoRen.Core.Config.Pricing;
 using QuanoRen.Core.FileImport;
 using QuanoRen.Core.ServerResponse;
-using QuanoRen.Data;
-using QuanoRen.Input;
 using QuanoRen.Notification;
 using QuanoRen.UI;
 using UnityEngine;
