@@ -26,6 +26,7 @@ namespace UnityEngine.EventSystems
         public InputButton button { get; set; }
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
+        public Vector2 scrollDelta { get; set; }
         public Vector2 pressPosition { get; set; }
         public int pointerId { get; set; }
         public int clickCount { get; set; }
