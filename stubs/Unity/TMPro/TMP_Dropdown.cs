@@ -28,6 +28,7 @@ namespace TMPro
 
         [Serializable] public class DropdownEvent : UnityEvent<int> { }
 
+        [SerializeField] RectTransform m_Template;
         [SerializeField] TMP_Text m_CaptionText;
         [SerializeField] Image m_CaptionImage;
         [SerializeField] Graphic m_Placeholder;
@@ -35,6 +36,7 @@ namespace TMPro
         [SerializeField] List<OptionData> m_Options = new List<OptionData>();
         [SerializeField] DropdownEvent m_OnValueChanged = new DropdownEvent();
 
+        public RectTransform template { get => m_Template; set => m_Template = value; }
         public TMP_Text captionText { get => m_CaptionText; set { m_CaptionText = value; RefreshShownValue(); } }
         public Image captionImage { get => m_CaptionImage; set { m_CaptionImage = value; RefreshShownValue(); } }
         public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; RefreshShownValue(); } }

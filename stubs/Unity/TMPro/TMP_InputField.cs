@@ -51,6 +51,11 @@ namespace TMPro
             }
         }
 
+        public void SetGlobalPointSize(float pointSize) => this.pointSize = pointSize;
+
+        // Puts the caret back at the start of the text.
+        public void ResetCaret() => caretPosition = 0;
+
         public string text
         {
             get => m_Text;

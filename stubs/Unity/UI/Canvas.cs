@@ -55,10 +55,68 @@ namespace UnityEngine
             return true;
         }
 
+        // A screen-space overlay (no camera) has world and screen points alike.
+        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint)
+        {
+            if (cam == null) return new Vector2(worldPoint.x, worldPoint.y);
+            Vector3 p = cam.WorldToScreenPoint(worldPoint);
+            return new Vector2(p.x, p.y);
+        }
+
         public static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint)
         {
             worldPoint = new Vector3(screenPoint.x, screenPoint.y, rect.position.z);
             return true;
+        }
+    }
+}
+
+namespace UnityEngine.UI
+{
+    // Sizes a canvas's UI for the screen: a constant scale factor, or the reference resolution scaled to the screen
+    // by the match mode.
+    public class CanvasScaler : EventSystems.UIBehaviour
+    {
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
+
+        [SerializeField] ScaleMode m_UiScaleMode;
+        [SerializeField] ScreenMatchMode m_ScreenMatchMode;
+        [SerializeField] float m_ScaleFactor = 1f;
+        [SerializeField] Vector2 m_ReferenceResolution = new Vector2(800f, 600f);
+        [SerializeField] float m_MatchWidthOrHeight;
+
+        public ScaleMode uiScaleMode { get => m_UiScaleMode; set { m_UiScaleMode = value; Handle(); } }
+        public ScreenMatchMode screenMatchMode { get => m_ScreenMatchMode; set { m_ScreenMatchMode = value; Handle(); } }
+        public float scaleFactor { get => m_ScaleFactor; set { m_ScaleFactor = Mathf.Max(0.01f, value); Handle(); } }
+        public Vector2 referenceResolution { get => m_ReferenceResolution; set { m_ReferenceResolution = value; Handle(); } }
+        public float matchWidthOrHeight { get => m_MatchWidthOrHeight; set { m_MatchWidthOrHeight = value; Handle(); } }
+
+        protected override void OnEnable()
+        {
+            base.OnEnable();
+            Handle();
+        }
+
+        void Handle()
+        {
+            Canvas canvas = GetComponent<Canvas>();
+            if (canvas == null) return;
+            canvas.scaleFactor = m_UiScaleMode == ScaleMode.ScaleWithScreenSize ? ScreenScale() : m_ScaleFactor;
+        }
+
+        float ScreenScale()
+        {
+            float w = Screen.width / m_ReferenceResolution.x;
+            float h = Screen.height / m_ReferenceResolution.y;
+            switch (m_ScreenMatchMode)
+            {
+                case ScreenMatchMode.Expand: return Mathf.Min(w, h);
+                case ScreenMatchMode.Shrink: return Mathf.Max(w, h);
+                default:
+                    float logW = Mathf.Log(w, 2f), logH = Mathf.Log(h, 2f);
+                    return Mathf.Pow(2f, Mathf.Lerp(logW, logH, m_MatchWidthOrHeight));
+            }
         }
     }
 }

@@ -182,6 +182,9 @@ namespace UnityEngine.UIElements.Experimental
         public Action onAnimationCompleted { get; set; }
         public bool isRunning { get; private set; }
 
+        public ValueAnimation<T> Ease(Func<float, float> easing) { easingCurve = easing; return this; }
+        public ValueAnimation<T> OnCompleted(Action callback) { onAnimationCompleted = callback; return this; }
+
         public void Start()
         {
             isRunning = true;

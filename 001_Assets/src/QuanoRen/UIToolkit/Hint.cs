@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using UnityEngine.Video;
 
 namespace QuanoRen.UIToolkit
 {
@@ -10,7 +11,11 @@ namespace QuanoRen.UIToolkit
         public string Name;
         public string Title;
         public string Text;
+        public Texture2D MediaImage;
+        public VideoClip MediaVideo;
         public string LearnMoreUrl;
+        public float OffsetX;
+        public float OffsetY;
         public HintOrientation Orientation;
         public GameObject Target;
     }

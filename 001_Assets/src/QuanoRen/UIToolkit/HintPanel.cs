@@ -6,7 +6,8 @@ using UnityEngine.UIElements;
 namespace QuanoRen.UIToolkit
 {
     /// <summary>
-    /// A hint popover: title, text and a "Learn more" link, shown beside an anchor element.
+    /// A hint popover: title, text, an image or video and a "Learn more" link, shown beside an anchor element, moved
+    /// by the hint's offset. A disabled hint is not shown until enabled again.
     /// </summary>
     public class HintPanel : JigPanel
     {
@@ -14,10 +15,16 @@ namespace QuanoRen.UIToolkit
         private readonly Label _text;
         private readonly JigLink _learnMore;
         private readonly HintPointer _pointer;
+        private readonly VisualElement _mediaImage;
+        private readonly VisualElement _mediaVideo;
 
         public Hint Hint { get; private set; }
 
         public VisualElement Anchor { get; private set; }
+
+        public bool IsOn => IsShown;
+
+        public bool IsDisabled { get; private set; }
 
         public HintPanel(VisualTreeAsset uxml) : base(uxml)
         {
@@ -25,6 +32,8 @@ namespace QuanoRen.UIToolkit
             _text = this.Q<Label>("Text");
             _learnMore = this.Q<JigLink>("LearnMoreLink");
             _pointer = this.Q<HintPointer>();
+            _mediaImage = this.Q<VisualElement>("MediaImage");
+            _mediaVideo = this.Q<VisualElement>("MediaVideo");
 
             if (_learnMore != null)
             {
@@ -52,7 +61,31 @@ namespace QuanoRen.UIToolkit
                 _learnMore.style.display = string.IsNullOrEmpty(hint.LearnMoreUrl) ? DisplayStyle.None : DisplayStyle.Flex;
             }
 
+            if (_mediaImage != null)
+            {
+                _mediaImage.style.backgroundImage = hint.MediaImage != null ? new StyleBackground(hint.MediaImage) : new StyleBackground(StyleKeyword.None);
+                _mediaImage.style.display = hint.MediaImage != null ? DisplayStyle.Flex : DisplayStyle.None;
+            }
+
+            if (_mediaVideo != null)
+            {
+                _mediaVideo.style.display = hint.MediaVideo != null ? DisplayStyle.Flex : DisplayStyle.None;
+            }
+
+            style.translate = new StyleTranslate(new Translate(hint.OffsetX, hint.OffsetY));
             _pointer?.SetOrientation(hint.Orientation);
+        }
+
+        /// <summary>Hides the hint and keeps it from showing until enabled.</summary>
+        public void Disable()
+        {
+            IsDisabled = true;
+            Hide(true);
+        }
+
+        public void Enable()
+        {
+            IsDisabled = false;
         }
 
         /// <summary>Places the panel in the host, beside the anchor.</summary>
@@ -66,6 +99,11 @@ namespace QuanoRen.UIToolkit
         /// <summary>Shows the hint, or hides it when it is already shown.</summary>
         public void ShowOnClicked(Action onComplete = null, bool dismissSiblings = false)
         {
+            if (IsDisabled)
+            {
+                return;
+            }
+
             if (IsShown)
             {
                 Hide();
@@ -100,7 +138,7 @@ namespace QuanoRen.UIToolkit
         /// <summary>Shows the hint through the hint manager: after a delay, once unless forced, for a while if a duration is given.</summary>
         public void Show(float delay, bool force, float duration, string title, string text)
         {
-            if (HintManager.Instance != null && Hint != null)
+            if (!IsDisabled && HintManager.Instance != null && Hint != null)
             {
                 HintManager.Instance.Show(Hint.Name, delay, force, duration, title, text);
             }

@@ -11,12 +11,14 @@ namespace QuanoRen.UIToolkit
         public enum ButtonType
         {
             Primary,
-            Secondary
+            Secondary,
+            Success
         }
 
         private const string USS_BASE = "jig-button";
         private const string USS_PRIMARY = "jig-button--primary";
         private const string USS_SECONDARY = "jig-button--secondary";
+        private const string USS_SUCCESS = "jig-button--success";
         private const string USS_OVERLAY = "jig-button__overlay";
         private const string USS_LABEL = "jig-button__label";
 
@@ -44,6 +46,7 @@ namespace QuanoRen.UIToolkit
                 _type = value;
                 EnableInClassList(USS_PRIMARY, value == ButtonType.Primary);
                 EnableInClassList(USS_SECONDARY, value == ButtonType.Secondary);
+                EnableInClassList(USS_SUCCESS, value == ButtonType.Success);
             }
         }
 

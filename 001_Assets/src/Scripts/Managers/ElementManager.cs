@@ -10,7 +10,6 @@ using QuanoRen.CrossPlatform;
 using QuanoRen.JigElements;
 using QuanoRen.UI;
 using QuanoRen.UIToolkit;
-using ThirdPartyPlugins;
 using UnityEngine;
 
 /// <summary>

@@ -12,8 +12,6 @@ namespace QuanoRen.UI
 
     using SA.Common.Models;
 
-    using SAFE_AREA;
-
     using TMPro;
 
     using UnityEngine;

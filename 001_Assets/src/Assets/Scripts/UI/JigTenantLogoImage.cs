@@ -1,5 +1,4 @@
 using QuanoRen.Analytics;
-using TonyLi.ExtensionMethods;
 using UnityEngine;
 using UnityEngine.UI;
 

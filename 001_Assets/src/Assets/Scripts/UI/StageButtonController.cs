@@ -1,4 +1,3 @@
-using Doozy.Runtime.UIManager;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
