@@ -28,6 +28,7 @@ namespace UnityEngine
         public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() => m_InstanceId;
+        public EntityId GetEntityId() => new EntityId(m_InstanceId);
 
         internal bool IsAlive => !m_Destroyed;
 
@@ -127,6 +128,7 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType(typeof(T), false).Cast<T>().ToArray();
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType(typeof(T), includeInactive).Cast<T>().ToArray();
+        public static T[] FindObjectsByType<T>() where T : Object => FindObjectsOfType<T>();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>();
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(inactive == FindObjectsInactive.Include);
         public static Object[] FindObjectsOfType(Type type) => FindObjectsOfType(type, false);
@@ -146,5 +148,23 @@ namespace UnityEngine
             }
             return found.ToArray();
         }
+    }
+
+    // An object's identity (Unity 6's successor of the instance id); None is no object.
+    public readonly struct EntityId : IEquatable<EntityId>, IComparable<EntityId>
+    {
+        readonly int m_Id;
+
+        internal EntityId(int id) { m_Id = id; }
+
+        public static EntityId None => default;
+        public bool IsValid() => m_Id != 0;
+        public bool Equals(EntityId other) => m_Id == other.m_Id;
+        public override bool Equals(object obj) => obj is EntityId other && Equals(other);
+        public override int GetHashCode() => m_Id;
+        public int CompareTo(EntityId other) => m_Id.CompareTo(other.m_Id);
+        public static bool operator ==(EntityId a, EntityId b) => a.m_Id == b.m_Id;
+        public static bool operator !=(EntityId a, EntityId b) => a.m_Id != b.m_Id;
+        public override string ToString() => m_Id.ToString();
     }
 }

@@ -9,10 +9,14 @@ namespace UnityEngine.Events
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
     public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
 
+    public enum UnityEventCallState { Off = 0, EditorAndRuntime = 1, RuntimeOnly = 2 }
+
     [Serializable]
     public abstract class UnityEventBase
     {
         [NonSerialized] internal List<Delegate> m_Listeners = new List<Delegate>();
+        // The states set for the listeners a scene would wire in the inspector (scenes are not loaded, so none is called).
+        [NonSerialized] Dictionary<int, UnityEventCallState> m_PersistentStates;
 
         protected void Add(Delegate listener)
         {
@@ -24,6 +28,12 @@ namespace UnityEngine.Events
         public void RemoveAllListeners() => Listeners.Clear();
 
         public int GetPersistentEventCount() => 0;
+
+        public void SetPersistentListenerState(int index, UnityEventCallState state) =>
+            (m_PersistentStates ??= new Dictionary<int, UnityEventCallState>())[index] = state;
+
+        public UnityEventCallState GetPersistentListenerState(int index) =>
+            m_PersistentStates != null && m_PersistentStates.TryGetValue(index, out UnityEventCallState state) ? state : UnityEventCallState.RuntimeOnly;
 
         internal List<Delegate> Listeners => m_Listeners ??= new List<Delegate>();
 

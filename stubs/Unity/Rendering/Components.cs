@@ -111,6 +111,7 @@ namespace UnityEngine
 
         public bool enabled { get; set; } = true;
         public bool isVisible => enabled && gameObject.activeInHierarchy;
+        public int sortingOrder { get; set; }
 
         public Material sharedMaterial
         {

@@ -56,6 +56,31 @@ namespace UnityEngine.UI
 
         public static Selectable[] allSelectablesArray => s_Selectables.ToArray();
 
+        // Automatic navigation: the interactable selectable to the right that lies most in that direction and nearest.
+        public Selectable FindSelectableOnRight() => FindSelectable(transform.rotation * Vector3.right);
+
+        Selectable FindSelectable(Vector3 dir)
+        {
+            dir = dir.normalized;
+            Vector3 from = transform.position;
+            Selectable best = null;
+            float bestScore = float.NegativeInfinity;
+            foreach (Selectable s in s_Selectables)
+            {
+                if (s == this || !s.IsInteractable() || !s.isActiveAndEnabled) continue;
+                Vector3 offset = s.transform.position - from;
+                float dot = Vector3.Dot(dir, offset);
+                if (dot <= 0f) continue;
+                float score = dot / offset.sqrMagnitude;
+                if (score > bestScore)
+                {
+                    bestScore = score;
+                    best = s;
+                }
+            }
+            return best;
+        }
+
         public bool interactable
         {
             get => m_Interactable;

@@ -22,6 +22,7 @@ namespace UnityEngine.UIElements
         static readonly PanelSettings s_DefaultSettings = ScriptableObject.CreateInstance<PanelSettings>();
 
         internal VisualElement m_Capture;
+        internal PanelEventHandler m_EventHandler;
 
         Panel()
         {
@@ -103,6 +104,12 @@ namespace UnityEngine.UIElements
         public Vector2Int referenceResolution { get; set; } = new Vector2Int(1200, 800);
         public PanelScreenMatchMode screenMatchMode { get; set; }
         public float match { get; set; }
+    }
+
+    // The object of the uGUI event system that stands for a panel.
+    public class PanelEventHandler : EventSystems.UIBehaviour
+    {
+        public IPanel panel { get; internal set; }
     }
 
     public class TemplateContainer : VisualElement
@@ -187,6 +194,12 @@ namespace UnityEngine.UIElements
                 m_Asset?.CloneTree(m_Root);
             }
             Panel panel = Panel.For(panelSettings);
+            if (panel.m_EventHandler == null)
+            {
+                // As the event system does: an object that takes the panel's pointer events for uGUI.
+                panel.m_EventHandler = new GameObject("PanelEventHandler").AddComponent<PanelEventHandler>();
+                panel.m_EventHandler.panel = panel;
+            }
             VisualElement tree = panel.visualTree;
             if (m_Panel == panel && m_Root.hierarchy.parent == tree) return;
             m_Panel = panel;

@@ -104,6 +104,13 @@ namespace UnityEngine.UIElements
         public Hierarchy hierarchy => new Hierarchy(this);
         public virtual VisualElement contentContainer => this;
         public VisualElement parent => m_LogicalParent;
+
+        public T GetFirstAncestorOfType<T>() where T : VisualElement
+        {
+            for (VisualElement e = parent; e != null; e = e.parent)
+                if (e is T found) return found;
+            return null;
+        }
         public int childCount => contentContainer == this ? m_Children.Count : contentContainer.childCount;
         public VisualElement this[int index] => contentContainer == this ? m_Children[index] : contentContainer[index];
         public IEnumerable<VisualElement> Children() => contentContainer == this ? m_Children : contentContainer.Children();
