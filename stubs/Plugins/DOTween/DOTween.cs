@@ -87,6 +87,16 @@ namespace DG.Tweening
             return found.Length;
         }
 
+        public static int CompleteAll(bool withCallbacks = false)
+        {
+            Tween[] all = s_Tweens.Where(t => t.active).ToArray();
+            foreach (Tween t in all) t.Complete(withCallbacks);
+            return all.Length;
+        }
+
+        // Tweens that are active, not complete and not paused.
+        public static int TotalPlayingTweens() => s_Tweens.Count(t => t.active && !t.complete && t.playing);
+
         public static int Play(object targetOrId)
         {
             Tween[] found = Matching(targetOrId).ToArray();
