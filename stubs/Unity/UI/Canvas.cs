@@ -1,4 +1,4 @@
-// Stand-in for Unity's Canvas, CanvasGroup, ICanvasRaycastFilter and RectTransformUtility. A canvas in screen-space
+// Stand-in for Unity's Canvas, CanvasGroup, CanvasScaler, ICanvasRaycastFilter and RectTransformUtility. A canvas in screen-space
 // overlay maps a screen point straight onto world space, so the utility computes hits with the rect transforms.
 using System.Collections.Generic;
 
@@ -55,12 +55,12 @@ namespace UnityEngine
             return true;
         }
 
-        // A screen-space overlay (no camera) has world and screen points alike.
+        // A screen-space overlay (no camera) places world points on the screen as they are.
         public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint)
         {
             if (cam == null) return new Vector2(worldPoint.x, worldPoint.y);
-            Vector3 p = cam.WorldToScreenPoint(worldPoint);
-            return new Vector2(p.x, p.y);
+            Vector3 s = cam.WorldToScreenPoint(worldPoint);
+            return new Vector2(s.x, s.y);
         }
 
         public static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint)

@@ -1,3 +1,4 @@
+using QuanoRen.UI;
 namespace QuanoRen
 {
     /// <summary>

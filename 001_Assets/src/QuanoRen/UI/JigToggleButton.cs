@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace QuanoRen
+namespace QuanoRen.UI
 {
     /// <summary>
     /// A uGUI button that is on or off and flips when clicked; subclasses act on the click before calling the base.
