@@ -9,8 +9,9 @@ namespace Com.TheFallenGames.OSA.Core
     [Serializable]
     public class BaseParams
     {
-        public RectTransform Content;
-        public RectTransform Viewport;
+        // Given by code, or found/made at start (not filled as a scene's fields would be: a blank child is no viewport).
+        [NonSerialized] public RectTransform Content;
+        [NonSerialized] public RectTransform Viewport;
         public float ContentSpacing;
         public RectOffset ContentPadding = new RectOffset();
         public float DecelerationRate = 0.135f;

@@ -86,9 +86,13 @@ namespace Com.TheFallenGames.OSA.Core
 
         public virtual void ResetItems(int itemsCount, bool contentPanelEndEdgeStationary = false, bool keepVelocity = false)
         {
+            if (!IsInitialized)
+            {
+                _itemsCount = Mathf.Max(0, itemsCount);
+                return;
+            }
             float fromEnd = MaxOffset - _offset;
             _itemsCount = Mathf.Max(0, itemsCount);
-            if (!IsInitialized) return;
             if (!keepVelocity) Velocity = Vector2.zero;
             _Params.Content.sizeDelta = new Vector2(0f, ContentHeight);
             ComputeVisibility(true, contentPanelEndEdgeStationary ? MaxOffset - fromEnd : _offset);
