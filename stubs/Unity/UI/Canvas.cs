@@ -1,4 +1,4 @@
-// Stand-in for Unity's Canvas, CanvasGroup, ICanvasRaycastFilter and RectTransformUtility. A canvas in screen-space
+// Stand-in for Unity's Canvas, CanvasGroup, CanvasScaler, ICanvasRaycastFilter and RectTransformUtility. A canvas in screen-space
 // overlay maps a screen point straight onto world space, so the utility computes hits with the rect transforms.
 using System.Collections.Generic;
 
@@ -67,6 +67,56 @@ namespace UnityEngine
         {
             worldPoint = new Vector3(screenPoint.x, screenPoint.y, rect.position.z);
             return true;
+        }
+    }
+}
+
+namespace UnityEngine.UI
+{
+    // Sizes a canvas's UI for the screen: a constant scale factor, or the reference resolution scaled to the screen
+    // by the match mode.
+    public class CanvasScaler : EventSystems.UIBehaviour
+    {
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
+
+        [SerializeField] ScaleMode m_UiScaleMode;
+        [SerializeField] ScreenMatchMode m_ScreenMatchMode;
+        [SerializeField] float m_ScaleFactor = 1f;
+        [SerializeField] Vector2 m_ReferenceResolution = new Vector2(800f, 600f);
+        [SerializeField] float m_MatchWidthOrHeight;
+
+        public ScaleMode uiScaleMode { get => m_UiScaleMode; set { m_UiScaleMode = value; Handle(); } }
+        public ScreenMatchMode screenMatchMode { get => m_ScreenMatchMode; set { m_ScreenMatchMode = value; Handle(); } }
+        public float scaleFactor { get => m_ScaleFactor; set { m_ScaleFactor = Mathf.Max(0.01f, value); Handle(); } }
+        public Vector2 referenceResolution { get => m_ReferenceResolution; set { m_ReferenceResolution = value; Handle(); } }
+        public float matchWidthOrHeight { get => m_MatchWidthOrHeight; set { m_MatchWidthOrHeight = value; Handle(); } }
+
+        protected override void OnEnable()
+        {
+            base.OnEnable();
+            Handle();
+        }
+
+        void Handle()
+        {
+            Canvas canvas = GetComponent<Canvas>();
+            if (canvas == null) return;
+            canvas.scaleFactor = m_UiScaleMode == ScaleMode.ScaleWithScreenSize ? ScreenScale() : m_ScaleFactor;
+        }
+
+        float ScreenScale()
+        {
+            float w = Screen.width / m_ReferenceResolution.x;
+            float h = Screen.height / m_ReferenceResolution.y;
+            switch (m_ScreenMatchMode)
+            {
+                case ScreenMatchMode.Expand: return Mathf.Min(w, h);
+                case ScreenMatchMode.Shrink: return Mathf.Max(w, h);
+                default:
+                    float logW = Mathf.Log(w, 2f), logH = Mathf.Log(h, 2f);
+                    return Mathf.Pow(2f, Mathf.Lerp(logW, logH, m_MatchWidthOrHeight));
+            }
         }
     }
 }

@@ -9,7 +9,6 @@ using QuanoRen.Core.Data;
 using QuanoRen.JigElements;
 using QuanoRen.UI;
 using QuanoRen.UIToolkit;
-using ThirdPartyPlugins;
 using UnityEngine;
 
 /// <summary>
