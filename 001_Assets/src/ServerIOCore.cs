@@ -4,12 +4,16 @@ using System.Linq;
 using Best.HTTP;
 using Boomlagoon.JSON;
 using QuanoRen;
+using QuanoRen.Core;
 using QuanoRen.Core.Authorization.Tenant;
+using QuanoRen.Core.Data;
 using QuanoRen.Core.Pipeline;
 using QuanoRen.Core.ServerResponse;
 using QuanoRen.Core.Sharing;
+using QuanoRen.Library;
 using QuanoRen.UI;
 using UnityEngine;
+using UnityEngine.Networking;
 
 // The base of the app's REST client: the back end's addresses (from QUANOREN_API_URL), the request checks and
 // the client's switches. ServerIOWorkshop adds the requests.
@@ -43,6 +47,7 @@ public class ServerIOCore : JigSingleton<ServerManager>
     public bool SaveToTestFile;
     public bool DownloadForVisionPro;
     public bool DownloadOnly;
+    public bool DownloadMovoJig;
     public bool SupportOfflineJigs = true;
     public bool UseSpaces;
     public bool ForceObj;
@@ -343,6 +348,297 @@ public class ServerIOCore : JigSingleton<ServerManager>
             HTTPMethods.Get, null,
             res => EventManager.TriggerEvent(Events.AppVersionCheckFinished, this, AppVersionCheckManager.MakeAppVersionSupportedResponseFromJson(res.DataAsText)),
             () => EventManager.TriggerEvent(Events.AppVersionCheckFinished, this, null));
+
+    #endregion
+
+    #region Jig files
+
+    // Downloads a jig's data (its Movo-optimised version when asked), keeps it on the device when jigs are saved
+    // there, reads it into the DataManager and loads its models, textures and assets; with DownloadOnly set the
+    // files are only fetched and the jig that was open before stays the DataManager's.
+    public HTTPRequest LoadJig(string jigId, Action<bool> onLoaded = null, bool showLoadingIndicator = true, int retryAttempts = 0, bool downloadMovoJig = false)
+    {
+        if (showLoadingIndicator)
+            LoadingIndicatorCanvasController.StartLoadingIndicator("LoadJigIndicator", GameManager.Instance.LoadingStage1String);
+        if (SaveJigsToDevice)
+            FileIOCore.SavingJigToDeviceFailed = false;
+
+        var request = new HTTPRequest(new Uri(downloadMovoJig ? GetMovoJigUrl(jigId) : GetJigV4Url(jigId)), HTTPMethods.Get, (req, res) =>
+        {
+            if (CheckRequestValidity(req, res))
+            {
+                if (SaveJigsToDevice)
+                    FileIOCore.SaveJigDataToFile(jigId, null, res.Data);
+                StartCoroutine(LoadDownloadedJig(res.DataAsText, onLoaded));
+                return;
+            }
+            if (req.State == HTTPRequestStates.Aborted || req.TryResend(res))
+                return;
+            if (showLoadingIndicator)
+                LoadingIndicatorCanvasController.StopLoadingIndicator("LoadJigIndicator");
+            if (SaveJigsToDevice)
+                ReportSavingJigToDeviceFailed();
+            EventManager.TriggerEvent(Events.DownloadingJigFailed, this, jigId);
+            onLoaded?.Invoke(false);
+        });
+        request.AddDefaultHeaders();
+        request.AddHeader("Accept-Encoding", "gzip");
+        request.SetTimeout(40);
+        request.SetRetryAttempts(retryAttempts);
+        request.SendWithLog();
+        return request;
+    }
+
+    System.Collections.IEnumerator LoadDownloadedJig(string jigJson, Action<bool> onLoaded)
+    {
+        bool downloadOnly = DownloadOnly;
+        JigData openJig = DataManager.Instance.JigData;
+        yield return StartCoroutine(FileIOWorkshop.LoadJigData(jigJson, null, JigOrigin.Server));
+        JigData downloaded = DataManager.Instance.JigData;
+        yield return StartCoroutine(FileIOCore.LoadSerializedJigData(downloadOnly));
+        if (downloadOnly && DataManager.Instance.JigData == downloaded)
+            DataManager.Instance.JigData = openJig;
+        onLoaded?.Invoke(true);
+    }
+
+    // A model's file: its bytes go to the jig's model at that index (imported at once when asked, else left for
+    // the loader waiting on them); kept on the device when jigs are saved there, or only kept when asked. A
+    // collision mesh (.col) is only kept. onDone is called when the download has ended, whatever its outcome.
+    public HTTPRequest DownloadModel(string url, int modelIndex, bool importModel = false, LibraryModel libraryModel = null,
+        bool saveToDeviceOnly = false, Action onDone = null, Action<bool> onImportCallback = null)
+    {
+        url = AppendAPIHostToUrl(url);
+        List<JigModel> models = DataManager.JigModelData.Models;
+        JigModel model = modelIndex >= 0 && modelIndex < models.Count ? models[modelIndex] : null;
+        string jigId = DataManager.JigMetaData.Id;
+
+        void Failed(string why)
+        {
+            Debug.LogError($"Couldn't download the model {url}: {why}");
+            if (model != null && !saveToDeviceOnly)
+                model.DoneImporting = true;
+            if (SaveJigsToDevice && libraryModel == null)
+                ReportSavingJigToDeviceFailed();
+            if (importModel)
+            {
+                LoadingIndicatorCanvasController.StopLoadingIndicator("LibraryModelDownloadIndicator");
+                AlertManager.ShowGenericConnectionAlert("Oops!", false);
+                EventManager.TriggerEvent(Events.DownloadingModelFromStoreFailed);
+                onImportCallback?.Invoke(false);
+            }
+            onDone?.Invoke();
+        }
+
+        if (string.IsNullOrEmpty(url))
+        {
+            Failed("it has no address");
+            return null;
+        }
+
+        var request = new HTTPRequest(new Uri(url), HTTPMethods.Get, (req, res) =>
+        {
+            if (!CheckRequestValidity(req, res))
+            {
+                if (req.State != HTTPRequestStates.Aborted)
+                    Failed(res != null ? res.StatusCode + " " + res.Message : req.State.ToString());
+                return;
+            }
+
+            string fileName = System.IO.Path.GetFileName(req.Uri.AbsolutePath);
+            string extension = System.IO.Path.GetExtension(fileName).ToLowerInvariant();
+            bool collisionMesh = extension == ".col";
+            if (libraryModel != null)
+            {
+                if (SaveForRetailDemo)
+                    FileIOCore.SaveModelToFile(System.IO.Path.Combine(FileIOCore.LocalLibraryModelsFolder, "items", libraryModel.Id.ToString(), fileName), res.Data);
+            }
+            else if (saveToDeviceOnly || SaveJigsToDevice || collisionMesh)
+            {
+                FileIOCore.SaveModelToFile(System.IO.Path.Combine(FileIOCore.LocalJigFolder, jigId, fileName), res.Data);
+            }
+
+            if (saveToDeviceOnly || collisionMesh)
+            {
+                onDone?.Invoke();
+                return;
+            }
+            if (model == null)
+            {
+                Failed("its jig model is gone");
+                return;
+            }
+
+            model.Format = extension == ".glb" ? ModelFileFormat.GLB : extension == ".obj" ? ModelFileFormat.Obj : ModelFileFormat.Draco;
+            if (string.IsNullOrEmpty(model.Uri))
+                model.Uri = url;
+            model.Bytes = res.Data;
+            onDone?.Invoke();
+            if (importModel)
+            {
+                LoadingIndicatorCanvasController.StopLoadingIndicator("LibraryModelDownloadIndicator");
+                StartCoroutine(GameManager.ModelLoader.ImportModel(model, false, true, libraryModel, onImportCallback));
+            }
+        });
+        request.AddDefaultHeaders();
+        request.AddHeader("Accept-Encoding", "gzip");
+        request.DownloadSettings.OnDownloadProgress += OnDownloadProgress;
+        request.SetTimeout(240);
+        request.SendWithLog();
+        return request;
+    }
+
+    // The jig texture's image from its address, unless it is loaded already.
+    public HTTPRequest DownloadTexture(JigTexture jigTexture, Action onLoaded)
+    {
+        if (jigTexture.UnityTexture != null)
+        {
+            jigTexture.DoneLoading = true;
+            onLoaded?.Invoke();
+            return null;
+        }
+        return DownloadTexture(jigTexture.Uri, jigTexture, false, 0, error => onLoaded?.Invoke());
+    }
+
+    // An image for the jig texture: made into its Unity texture (or, when saveToDeviceOnly, only kept on the
+    // device), kept in the jig's folder when jigs are saved there, or with its library entry's files for a retail
+    // demo. The callback gets null, or why it failed; the texture is marked done loading either way.
+    public HTTPRequest DownloadTexture(string url, JigTexture texture, bool saveToDeviceOnly = false, int libraryEntryId = 0, Action<string> callback = null)
+    {
+        url = AppendAPIHostToUrl(url);
+        string jigId = DataManager.JigMetaData.Id;
+
+        void Failed(string why)
+        {
+            Debug.LogError($"Couldn't download the texture {url}: {why}");
+            if (!saveToDeviceOnly)
+                texture.DoneLoading = true;
+            if (SaveJigsToDevice && libraryEntryId == 0)
+                ReportSavingJigToDeviceFailed();
+            callback?.Invoke("The image couldn't be downloaded.");
+        }
+
+        if (string.IsNullOrEmpty(url))
+        {
+            Failed("it has no address");
+            return null;
+        }
+
+        var request = new HTTPRequest(new Uri(url), HTTPMethods.Get, (req, res) =>
+        {
+            if (!CheckRequestValidity(req, res))
+            {
+                if (req.State != HTTPRequestStates.Aborted)
+                    Failed(res != null ? res.StatusCode + " " + res.Message : req.State.ToString());
+                return;
+            }
+
+            string fileName = System.IO.Path.GetFileName(req.Uri.AbsolutePath);
+            if (libraryEntryId != 0)
+            {
+                if (SaveForRetailDemo)
+                    FileIOCore.SaveTextureToFile(System.IO.Path.Combine(FileIOCore.LocalLibraryModelsFolder, "entries", libraryEntryId.ToString(), fileName), res.Data);
+            }
+            else if (saveToDeviceOnly || SaveJigsToDevice)
+            {
+                FileIOCore.SaveTextureToFile(System.IO.Path.Combine(FileIOCore.LocalJigFolder, jigId, fileName), res.Data);
+            }
+
+            if (!saveToDeviceOnly)
+            {
+                texture.UnityTexture = TextureLoader.MakeTexture2D(res.Data, System.IO.Path.GetExtension(fileName), texture.TextureType, texture);
+                texture.DoneLoading = true;
+            }
+            callback?.Invoke(null);
+        });
+        request.AddDefaultHeaders();
+        request.DownloadSettings.OnDownloadProgress += OnDownloadProgress;
+        request.SetTimeout(120);
+        request.SendWithLog();
+        return request;
+    }
+
+    // Keeps a video or sound file of the jig on the device, named after the asset that holds the address (as
+    // FileIOCore looks them up); run as a coroutine, it ends when the file is kept or the download failed.
+    public System.Collections.IEnumerator DownloadJigAsset(LangURI langUri, string jigId, ServerIOWorkshop.JigAssetTypes assetType, Action<bool> callback)
+    {
+        if (string.IsNullOrEmpty(langUri?.Uri))
+        {
+            callback?.Invoke(false);
+            yield break;
+        }
+
+        JigAssets assets = DataManager.Instance.JigData.JigAssets;
+        JigAsset owner = (assetType == ServerIOWorkshop.JigAssetTypes.video ? assets?.Videos : assets?.Sounds)?.FirstOrDefault(a => a.LangURIs.Contains(langUri));
+        bool finished = false;
+        bool success = false;
+        var request = new HTTPRequest(new Uri(AppendAPIHostToUrl(langUri.Uri)), HTTPMethods.Get, (req, res) =>
+        {
+            finished = true;
+            if (!CheckRequestValidity(req, res))
+                return;
+            string extension = System.IO.Path.GetExtension(req.Uri.AbsolutePath);
+            string name = owner?.UID ?? (string.IsNullOrEmpty(langUri.AssetFileID) ? System.IO.Path.GetFileNameWithoutExtension(req.Uri.AbsolutePath) : langUri.AssetFileID);
+            FileIOCore.SaveJigAssetToFile(jigId, assetType, name + extension, res.Data);
+            success = true;
+        });
+        request.AddDefaultHeaders();
+        request.DownloadSettings.OnDownloadProgress += OnDownloadProgress;
+        request.SetTimeout(600);
+        request.SendWithLog();
+
+        yield return new WaitUntil(() => finished || request.State == HTTPRequestStates.Aborted);
+        if (!success && SaveJigsToDevice)
+            ReportSavingJigToDeviceFailed();
+        callback?.Invoke(success);
+    }
+
+    // A sound's clip from the server, or from a file on the device; the callback gets null when it couldn't be read.
+    public UnityWebRequest DownloadSound(string url, Action<AudioClip> callback)
+    {
+        if (string.IsNullOrEmpty(url))
+        {
+            callback?.Invoke(null);
+            return null;
+        }
+        string address = System.IO.Path.IsPathRooted(url) && System.IO.File.Exists(url) ? new Uri(url).AbsoluteUri : AppendAPIHostToUrl(url);
+        AudioType audioType = System.IO.Path.GetExtension(new Uri(address).AbsolutePath).ToLowerInvariant() switch
+        {
+            ".mp3" => AudioType.MPEG,
+            ".wav" => AudioType.WAV,
+            ".ogg" => AudioType.OGGVORBIS,
+            ".aif" or ".aiff" => AudioType.AIFF,
+            _ => AudioType.UNKNOWN,
+        };
+        var request = UnityWebRequestMultimedia.GetAudioClip(address, audioType);
+        void Finished()
+        {
+            if (request.result == UnityWebRequest.Result.Success)
+            {
+                callback?.Invoke(DownloadHandlerAudioClip.GetContent(request));
+            }
+            else
+            {
+                Debug.LogWarning($"Couldn't download the sound {address}: {request.error}");
+                callback?.Invoke(null);
+            }
+            request.Dispose();
+        }
+        UnityWebRequestAsyncOperation sending = request.SendWebRequest();
+        if (sending.isDone)
+            Finished();
+        else
+            sending.completed += operation => Finished();
+        return request;
+    }
+
+    // Saving a jig to the device failed: the switch that offered it goes back off (HeroPanelController listens).
+    void ReportSavingJigToDeviceFailed()
+    {
+        if (FileIOCore.SavingJigToDeviceFailed)
+            return;
+        FileIOCore.SavingJigToDeviceFailed = true;
+        EventManager.TriggerEvent(Events.SavingJigToDeviceFailed, this, null);
+    }
 
     #endregion
 

@@ -56,6 +56,8 @@ namespace QuanoRen.Server
             Add("PUT", "/me/jigs/v2/(?<id>\\w+)", c => JigAction(c));
             Add("POST|PUT", "/me/jigs/v2/(?<id>\\w+)/thumbnail", c => Editable(c, (a, j) => Thumbnail(c, j)));
             Add("PUT|POST", "/me/jigs/v2/(?<id>\\w+)/movo", c => Editable(c, (a, j) => Enqueue(c, j.TeamId, "movo-" + j.Id)));
+            // Nothing here optimises a jig: its Movo version is the jig as it was saved.
+            Add("GET", "/me/jigs/v2/(?<id>\\w+)/movo", c => Editable(c, (a, j) => Reply.Bytes(System.Text.Encoding.UTF8.GetBytes(JigData(j)), "application/json")));
             Add("POST", "/me/jigs/v2/(?<id>\\w+)/(?<type>\\w+)s/v1/upload/v1/offline", c => Editable(c, (a, j) => UploadAsset(c, j)));
             Add("POST", "/me/jigs/(?<id>\\w+)/models/offline", c => Editable(c, (a, j) => Enqueue(c, j.TeamId, "models-" + j.Id)));
             Add("POST", "/textures/file/offline", c => User(c, a => Enqueue(c, a.TeamId, "textures-" + a.Id)));

@@ -1,6 +1,7 @@
-// Stand-in for UnityEngine.Networking: requests go out for real through one HttpClient; the frame loop notices
-// when one has finished and, on the main thread, hands the body to the download handler (text, a texture of the
-// image's size, an audio clip), sets the result and completes the request's AsyncOperation.
+// Stand-in for UnityEngine.Networking: requests go out for real through one HttpClient (file:// ones read the
+// file); the frame loop notices when one has finished and, on the main thread, hands the body to the download
+// handler (text, a texture of the image's size, an audio clip), sets the result and completes the request's
+// AsyncOperation.
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -107,6 +108,12 @@ namespace UnityEngine.Networking
                 return m_Operation;
             }
             m_Cancel = new CancellationTokenSource();
+            if (target.IsFile)
+            {
+                m_Task = ReadFile(target.LocalPath);
+                Track();
+                return m_Operation;
+            }
             if (timeout > 0) m_Cancel.CancelAfter(TimeSpan.FromSeconds(timeout));
             var message = new HttpRequestMessage(new HttpMethod(method ?? kHttpVerbGET), target);
             if (uploadHandler?.data != null)
@@ -119,14 +126,25 @@ namespace UnityEngine.Networking
                 if (!message.Headers.TryAddWithoutValidation(header.Key, header.Value))
                     message.Content?.Headers.TryAddWithoutValidation(header.Key, header.Value);
             m_Task = Send(message, m_Cancel.Token);
+            Track();
+            return m_Operation;
+        }
+
+        void Track()
+        {
             if (!s_Hooked)
             {
                 PlayerLoop.AfterUpdate += PollAll;
                 s_Hooked = true;
             }
             s_Pending.Add(this);
-            return m_Operation;
         }
+
+        // A file:// address reads the file: found, it answers 200 with its bytes; missing, 404.
+        static Task<(HttpStatusCode, byte[], Dictionary<string, string>)> ReadFile(string path) => Task.Run(() =>
+            System.IO.File.Exists(path)
+                ? (HttpStatusCode.OK, System.IO.File.ReadAllBytes(path), new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase))
+                : (HttpStatusCode.NotFound, new byte[0], new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)));
 
         static async Task<(HttpStatusCode, byte[], Dictionary<string, string>)> Send(HttpRequestMessage message, CancellationToken token)
         {

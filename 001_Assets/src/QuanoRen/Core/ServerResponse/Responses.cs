@@ -31,7 +31,7 @@ namespace QuanoRen.Core.ServerResponse
     [Serializable]
     public class NarrationV1Response
     {
-        public string audioUrl;
+        public string Url;
         public string text;
     }
 
