@@ -1,4 +1,5 @@
 using System;
+using QuanoRen;
 using UnityEngine;
 using UnityEngine.Video;
 

@@ -10,7 +10,8 @@ public partial class GameManager : JigSingleton<GameManager>
     {
         Home,
         Edit,
-        View
+        View,
+        Puck = Home
     }
 
     public enum ReplaceState
@@ -86,6 +87,7 @@ public partial class GameManager : JigSingleton<GameManager>
     public bool HasEnteredJig { get; set; }
     public bool WasJigTutorial { get; set; }
     public bool TutorialSeen { get; set; }
+    public void SetTutorialSeen() => TutorialSeen = true;
     public bool OpenWorkshopOnJigLoaded { get; set; }
 
     // Editing modes.

@@ -173,4 +173,12 @@ public static class JigUtilities
         float scrollable = scrollRect.content.rect.width - viewport.rect.width;
         return scrollable <= 0f ? 0f : Mathf.Clamp01(viewportLeft / scrollable);
     }
+
+    // A texture from an image's Base64 text (a data URL's payload).
+    public static Texture2D ToTexture2DFromBase64(string base64)
+    {
+        var texture = new Texture2D(2, 2);
+        texture.LoadImage(Convert.FromBase64String(base64));
+        return texture;
+    }
 }

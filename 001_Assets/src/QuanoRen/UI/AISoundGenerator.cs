@@ -26,7 +26,7 @@ namespace QuanoRen.UI
         public void GenerateAudioForCurrentStage()
         {
             var stage = JigSingleton<StageManager>.Instance.CurrentStage;
-            if (stage.Sound != null)
+            if (stage.HasSound)
             {
                 _showPopup(SoundPanelPopup.State.ExistingAudio, () => Generate(stage), null);
                 return;

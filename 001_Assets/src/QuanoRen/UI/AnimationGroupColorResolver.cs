@@ -1,4 +1,5 @@
 using System.Text;
+using QuanoRen.Core.Data;
 using DG.Tweening;
 using UnityEngine;
 using UnityEngine.UI;
@@ -49,6 +50,18 @@ namespace QuanoRen.UI
             }
 
             SetColor(graphic, color, instant);
+        }
+
+        // The sprite name shown for a group's display type, from the names given for each type.
+        public static string DisplayTypeToSpriteName(string displayType, string playthrough, string loop, string boomerang)
+        {
+            switch (displayType)
+            {
+                case AnimationGroup.Playthrough: return playthrough;
+                case AnimationGroup.Loop: return loop;
+                case AnimationGroup.Boomerang: return boomerang;
+                default: return string.Empty;
+            }
         }
 
         // "SlideIn" -> "Slide In", "fade_out" -> "Fade Out".

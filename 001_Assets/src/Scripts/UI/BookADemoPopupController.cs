@@ -3,6 +3,7 @@ using UnityEngine.Video;
 using DG.Tweening;
 using TMPro;
 using QuanoRen.Core.UI;
+using View = GameManager.AppView;
 
 namespace QuanoRen.UI
 {
