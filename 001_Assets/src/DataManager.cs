@@ -8,7 +8,7 @@ using QuanoRen.Core;
 using UnityEngine;
 
 // The open jig's data, the app's list of jigs, and what was last saved.
-public partial class DataManager : JigSingleton<DataManager>
+public class DataManager : JigSingleton<DataManager>
 {
     public JigData JigData { get; set; } = new JigData();
     public AppData AppData { get; set; } = new AppData();
@@ -46,10 +46,6 @@ public partial class DataManager : JigSingleton<DataManager>
         return string.Concat(md5.ComputeHash(Encoding.UTF8.GetBytes(json)).Select(b => b.ToString("x2")));
     }
 
-    partial void SerializeElements();
-
-    partial void DeserializeElements();
-
     // The steps' element data goes by name, as it is saved, from the live objects.
     public void PrepareForSerialize()
     {
@@ -61,5 +57,72 @@ public partial class DataManager : JigSingleton<DataManager>
     {
         DeserializeElements();
         LastSaveMd5 = GetCurrentDataMd5();
+    }
+
+    private void OnEnable()
+    {
+        EventManager.StartListening(Events.JigSaved, OnJigSaved);
+    }
+
+    private void OnDisable()
+    {
+        EventManager.StopListening(Events.JigSaved, OnJigSaved);
+    }
+
+    // What was just saved is what there is to compare with.
+    private void OnJigSaved(object sender, object data)
+    {
+        LastSaveMd5 = GetCurrentDataMd5();
+    }
+
+    void SerializeElements()
+    {
+        foreach (var stage in JigData.JigStageData?.Stages ?? new List<StageData>())
+        {
+            if (stage?.Elements == null) continue;
+            stage.SerializedElements = new List<ElementToDataMap>();
+            foreach (var pair in stage.Elements)
+            {
+                if (pair.Key == null || pair.Value == null) continue;
+                var element = pair.Key.GetComponent<JigElement>();
+                if (element == null) continue;
+                stage.SerializedElements.Add(new ElementToDataMap
+                {
+                    ElementUniqueName = pair.Key.name,
+                    ModelUID = element.ModelUID,
+                    ElementData = pair.Value
+                });
+            }
+        }
+    }
+
+    void DeserializeElements()
+    {
+        foreach (var stage in JigData.JigStageData?.Stages ?? new List<StageData>())
+        {
+            if (stage == null) continue;
+            stage.Elements = new Dictionary<GameObject, ElementStageData>();
+            foreach (var map in stage.SerializedElements ?? new List<ElementToDataMap>())
+            {
+                var element = JigSingleton<ElementManager>.Instance.GetJigElementForElementDataMap(map);
+                if (element != null && map.ElementData != null) stage.Elements[element.gameObject] = map.ElementData;
+            }
+        }
+        ResolveParentObjects();
+    }
+
+    // Each step's parent names find their objects.
+    public void ResolveParentObjects()
+    {
+        foreach (var stage in JigData.JigStageData?.Stages ?? new List<StageData>())
+        {
+            if (stage?.Elements == null) continue;
+            foreach (var data in stage.Elements.Values)
+            {
+                if (data == null || string.IsNullOrEmpty(data.ParentName)) continue;
+                data.ParentObject = JigSingleton<ElementManager>.Instance.GetElementForSimpleName(data.ParentName.NamePart(), data.ParentModelUID)
+                                    ?? GameObject.Find(data.ParentName);
+            }
+        }
     }
 }

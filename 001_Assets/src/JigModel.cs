@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using QuanoRen.Core;
 using QuanoRen.Core.ServerResponse.MemeMetaResponse;
+using System.Threading.Tasks;
+using UnityEngine;
 
 // A model file of a jig and the sub-meshes it brought in.
 [Serializable]
-public partial class JigModel
+public class JigModel
 {
     public const string TEXT_BOX_TAG = "modelLibraryTextBox";
     public const string IMAGE_PLANE_TAG = "modelLibraryImagePlane";
@@ -95,5 +97,14 @@ public partial class JigModel
         clone.Textures = new List<string>(Textures);
         clone.SubMeshes = SubMeshes.Select(s => s.Clone(Guid.NewGuid().ToString())).ToList();
         return clone;
+    }
+
+    public ModelFileFormat Format;
+
+    // Applies the pipeline's description (materials, textures, parenting) to the imported children.
+    public async Task LoadMemeMetaData(List<Transform> children, bool skipParenting)
+    {
+        if (MemeMetaToApplyOnImport == null) return;
+        await MemeMetaUtility.LoadMemeMetaData(MemeMetaToApplyOnImport, children, skipParenting);
     }
 }

@@ -6,7 +6,7 @@ using UnityEngine;
 
 // A step of the jig: each element's data on it, where the whole scene sits, its text, sound and camera viewpoint.
 [Serializable]
-public partial class StageData
+public class StageData
 {
     public string UID = Guid.NewGuid().ToString();
     public string StageInstructions = string.Empty;
@@ -88,6 +88,16 @@ public partial class StageData
         public StageViewpoint Clone()
         {
             return (StageViewpoint)MemberwiseClone();
+        }
+    }
+
+    // A step that records what these elements are now.
+    public StageData(List<JigElement> elements)
+    {
+        foreach (var element in elements)
+        {
+            if (element == null) continue;
+            Elements[element.gameObject] = new ElementStageData(element.gameObject);
         }
     }
 }

@@ -62,7 +62,7 @@ namespace QuanoRen.Tests
         [Fact]
         public void GlbBecomesMirroredObjectsWithMeshAndMaterial()
         {
-            TestPlayer.Start();
+            TestPlayer.Fresh();
             GLBImportResult result = null, broken = null;
             RunToEnd(GLBModelLoaderUtils.LoadGLB(TriangleGlb(), r => result = r));
             RunToEnd(GLBModelLoaderUtils.LoadGLB(new byte[] { 1, 2, 3 }, r => broken = r));
@@ -85,7 +85,7 @@ namespace QuanoRen.Tests
         [Fact]
         public void ObjGroupsBecomeChildrenWithFannedFacesPerMaterial()
         {
-            TestPlayer.Start();
+            TestPlayer.Fresh();
             string obj = "v 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\ng Panel\nusemtl Blue\nf 1 2 3 4\ng Tip\nusemtl Red\nf -4 -3 -2\n";
             GameObject imported = null;
             RunToEnd(QuanoRen.JigWorkshop.ObjImporter.ImportInBackground(obj, "newmtl Blue\nKd 0 0 1\n", null, r => imported = r, false, false, true));

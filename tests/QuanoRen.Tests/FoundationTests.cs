@@ -163,7 +163,7 @@ namespace QuanoRen.Tests
         [Fact]
         public void JigMeshClonesRenamesAndTakesItsMaterialAndOrigin()
         {
-            TestPlayer.Start();
+            TestPlayer.Fresh();
             var data = new GameObject("Data").AddComponent<DataManager>();
             var materials = new GameObject("Materials").AddComponent<MaterialManager>();
             materials.Materials.Add(materials.DefaultImportMaterial);

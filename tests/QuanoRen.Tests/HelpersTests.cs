@@ -25,7 +25,7 @@ namespace QuanoRen.Tests
         [Fact]
         public void ScalingAroundAPivotKeepsThePivotInPlace()
         {
-            TestPlayer.Start();
+            TestPlayer.Fresh();
             var element = new GameObject("element");
             element.transform.position = new Vector3(2f, 0f, 0f);
 

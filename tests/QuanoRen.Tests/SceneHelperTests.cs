@@ -17,7 +17,7 @@ namespace QuanoRen.Tests
     // The animation-group ribbon pieces, the scene helpers and the managers the uGUI components lean on.
     public class SceneHelperTests
     {
-        public SceneHelperTests() => TestPlayer.Start();
+        public SceneHelperTests() => TestPlayer.Fresh();
 
         static readonly AnimationGroupColorConfig Config = new AnimationGroupColorConfig(Color.gray, Color.white, 0.2f, 0.5f, 1f);
 

@@ -13,10 +13,16 @@ namespace QuanoRen.Tests
     {
         public static void Start()
         {
+            Fresh();
+            Runner.Start(Assembly.Load("QuanoRen"));
+        }
+
+        // A fresh scene and data folder without the app's start, for a component on its own.
+        public static void Fresh()
+        {
             Runner.Reset();
             string data = Path.Combine(Path.GetTempPath(), "quanoren-tests-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("QUANOREN_DATA", data);
-            Runner.Start(Assembly.Load("QuanoRen"));
         }
 
         public static string Run(params string[] lines)

@@ -14,7 +14,7 @@ namespace QuanoRen.Tests
     // Toggles, buttons, feedback and the small panels and cells of the uGUI interface.
     public class UIComponentTests
     {
-        public UIComponentTests() => TestPlayer.Start();
+        public UIComponentTests() => TestPlayer.Fresh();
 
         [Fact]
         public void SimpleToggleV2DrivesItsTransitionsAndLongPresses()

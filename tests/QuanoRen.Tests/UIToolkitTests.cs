@@ -19,7 +19,7 @@ namespace QuanoRen.Tests
 
         static VisualElement StartDocument()
         {
-            TestPlayer.Start();
+            TestPlayer.Fresh();
             var go = new GameObject("UI");
             return go.AddComponent<UIDocument>().rootVisualElement;
         }

@@ -21,7 +21,7 @@ namespace QuanoRen.Tests
 
         static VisualElement StartDocument()
         {
-            TestPlayer.Start();
+            TestPlayer.Fresh();
             return new GameObject("UI").AddComponent<UIDocument>().rootVisualElement;
         }
 

@@ -5,7 +5,7 @@ using UnityEngine;
 namespace QuanoRen.Analytics
 {
     // The app's analytics events: each is kept in Events and sent through the statistics path (AnalyticsManager).
-    public static partial class JigAnalytics
+    public static class JigAnalytics
     {
         public struct Entry
         {
@@ -24,7 +24,6 @@ namespace QuanoRen.Analytics
         }
 
         // Sent by the cluster's AnalyticsManager once it is in the build (JigAnalytics.Send.cs).
-        static partial void Send(string name, Dictionary<string, object> parameters);
 
         public static void LogElementColorSelected(Color color)
         {
@@ -191,5 +190,11 @@ namespace QuanoRen.Analytics
         public static void ViewInARButtonClicked(bool p1) => Log("ViewInARButtonClicked", new Dictionary<string, object> { ["p1"] = p1 });
         public static void ViewInVisionProButtonClicked(string p1) => Log("ViewInVisionProButtonClicked", new Dictionary<string, object> { ["p1"] = p1 });
         public static void ViewingModeButtonClicked(string p1) => Log("ViewingModeButtonClicked", new Dictionary<string, object> { ["p1"] = p1 });
+
+        static void Send(string name, Dictionary<string, object> parameters)
+        {
+            AnalyticsManager.LogActivity(name, parameters);
+        }
+    
     }
 }

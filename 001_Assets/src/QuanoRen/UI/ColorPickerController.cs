@@ -6,7 +6,7 @@ using UnityEngine.UI;
 namespace QuanoRen.UI
 {
     // The element colour picker of the tool bar, with its colour and material tabs; remembers the colour last picked.
-    public partial class ColorPickerController : MonoBehaviour
+    public class ColorPickerController : MonoBehaviour
     {
         public static Color LastPickedColor { get; set; } = Color.white;
 
@@ -48,5 +48,19 @@ namespace QuanoRen.UI
         }
 
         public void NotifyNewMaterialSet() => OnNewMaterialSet?.Invoke();
+
+        [SerializeField] private TexturePanelController _texturePanelController;
+        [SerializeField] private SwitchButton _materialSwitchButton;
+
+        public TexturePanelController TexturePanelController => _texturePanelController;
+
+        public SwitchButton MaterialSwitchButton => _materialSwitchButton;
+
+        // Leaves the eyedropper mode of picking a colour from the model.
+        public void StopPickingColor()
+        {
+            JigSingleton<GameManager>.Instance.IsPickingColor = false;
+        }
+    
     }
 }

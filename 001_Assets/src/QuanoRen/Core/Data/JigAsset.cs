@@ -1,11 +1,13 @@
 using System;
 using UnityEngine;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace QuanoRen.Core.Data
 {
     // A file of a jig (a video or a sound) kept beside its models, with one address a language.
     [Serializable]
-    public partial class JigAsset
+    public class JigAsset
     {
         public delegate void ThumbnailSetCallback(JigAsset sender, Texture2D thumbnail);
 
@@ -25,5 +27,20 @@ namespace QuanoRen.Core.Data
                 if (value != null) OnThumbnailSet?.Invoke(this, value);
             }
         }
+
+        public List<LangURI> LangURIs = new List<LangURI>();
+
+        // The address for the language at that index, or the first one when it has none.
+        public LangURI GetLangUriByIndex(int index)
+        {
+            if (LangURIs == null || LangURIs.Count == 0) return null;
+            return index >= 0 && index < LangURIs.Count ? LangURIs[index] : LangURIs[0];
+        }
+
+        public LangURI GetLangUriByTag(string languageTag)
+        {
+            return LangURIs?.FirstOrDefault(l => l.LanguageTag == languageTag);
+        }
+    
     }
 }

@@ -5,7 +5,7 @@ namespace QuanoRen.Core.Data
 {
     // A sound of a step or an element, naming one of the jig's sound assets.
     [Serializable]
-    public partial class JigSoundAsset
+    public class JigSoundAsset
     {
         public string SoundUUID;
 
@@ -27,5 +27,11 @@ namespace QuanoRen.Core.Data
         {
             return JigSingleton<DataManager>.Instance.JigData.JigAssets.Sounds.FirstOrDefault(s => s.UID == SoundUUID);
         }
+
+        public string GetUrl(bool preferLocal = false)
+        {
+            return JigAssets.ResolveUrl(GetJigAsset(), ServerIOWorkshop.JigAssetTypes.sound, preferLocal);
+        }
+    
     }
 }

@@ -5,7 +5,7 @@ namespace QuanoRen.Core.Data
 {
     // A video of a jig played as a texture: which asset, which part of it, and whether it loops.
     [Serializable]
-    public partial class JigVideoAsset
+    public class JigVideoAsset
     {
         public string VideoUID;
         public float StartSecs;
@@ -35,5 +35,12 @@ namespace QuanoRen.Core.Data
         {
             return (JigVideoAsset)MemberwiseClone();
         }
+
+        // The video's address in the jig's language; with preferLocal, the copy kept on the device if there is one.
+        public string GetUrl(bool preferLocal = false)
+        {
+            return JigAssets.ResolveUrl(GetJigAsset(), ServerIOWorkshop.JigAssetTypes.video, preferLocal);
+        }
+    
     }
 }

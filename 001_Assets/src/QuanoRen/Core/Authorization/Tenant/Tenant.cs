@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Boomlagoon.JSON;
 using UnityEngine;
+using QuanoRen.UI;
 
 namespace QuanoRen.Core.Authorization.Tenant
 {
@@ -28,7 +29,7 @@ namespace QuanoRen.Core.Authorization.Tenant
     // A team as the server sends it: its plan, what the plan allows and whether it is over its limits (only as the
     // server says; a plan that says nothing allows nothing paid).
     [Serializable]
-    public partial class Tenant
+    public class Tenant
     {
         [Serializable]
         public class SubscriptionData
@@ -92,11 +93,22 @@ namespace QuanoRen.Core.Authorization.Tenant
             return tenant;
         }
 
-        partial void ReadStyle(JSONObject json);
-
         public static MaxJigsCountPer GetMaxJigsCountPer(string value) =>
             string.Equals(value, "tenant_user", StringComparison.OrdinalIgnoreCase) || string.Equals(value, nameof(MaxJigsCountPer.TENANT_USER), StringComparison.OrdinalIgnoreCase)
                 ? MaxJigsCountPer.TENANT_USER
                 : MaxJigsCountPer.TENANT;
+
+        [System.NonSerialized]
+        public JigUIStyle Style;
+
+        void ReadStyle(JSONObject json)
+        {
+            Style = JigUIStyle.DefaultPro;
+            if (!string.IsNullOrEmpty(ColorHex1))
+                Style.Colors[StyleColor.Color1] = ColorHex1.TrimStart('#');
+            if (!string.IsNullOrEmpty(ColorHex2))
+                Style.Colors[StyleColor.Color2] = ColorHex2.TrimStart('#');
+        }
+    
     }
 }
