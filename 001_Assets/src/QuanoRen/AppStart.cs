@@ -7,12 +7,15 @@ using QuanoRen.Notification;
 using QuanoRen.UI;
 using QuanoRen.UIToolkit;
 using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.Rendering.PostProcessing;
+using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
 namespace QuanoRen
 {
-    // The app's first scene: the managers the rest reaches by Instance, UIController with its main canvas and
-    // UIManager with its document. Their own Awake and Start do the rest.
+    // The app's first scene: its main camera and event system, the managers the rest reaches by Instance,
+    // UIController with its main canvas and UIManager with its document. Their own Awake and Start do the rest.
     public static class AppStart
     {
         static readonly Type[] SceneObjects =
@@ -24,19 +27,47 @@ namespace QuanoRen
             typeof(MaterialManager), typeof(TextureManager), typeof(TextureManagerWorkshop), typeof(SoundManager),
             typeof(VideoManager), typeof(ViewpointManager), typeof(ToolManager), typeof(InputManager),
             typeof(BehaviourManager), typeof(ARManager), typeof(AlertManager), typeof(FontManager),
-            typeof(HintManager), typeof(DemoManager), typeof(AppActionManager), typeof(UIController), typeof(UIManager),
+            typeof(HintManager), typeof(DemoManager), typeof(AppActionManager), typeof(UIManager),
         };
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         private static void LoadFirstScene()
         {
+            // As a scene loads: every object exists before any Awake runs.
+            var scene = new GameObject("Scene");
+            scene.SetActive(false);
+            Add(scene, "Main Camera", typeof(Camera), typeof(PostProcessLayer), typeof(PostProcessVolume), typeof(PostEffectMask)).tag = "MainCamera";
+            Add(scene, "EventSystem", typeof(EventSystem));
             foreach (Type type in SceneObjects)
             {
-                if (Object.FindObjectOfType(type) == null)
-                {
-                    new GameObject(type.Name, type);
-                }
+                Add(scene, type.Name, type);
             }
+            Add(scene, nameof(UIController), typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(UIController));
+
+            scene.SetActive(true);
+            foreach (Transform root in scene.transform)
+            {
+                root.SetParent(null);
+            }
+            Object.Destroy(scene);
+        }
+
+        // An object of the scene with its components, unless the scene already holds its last component.
+        private static GameObject Add(GameObject scene, string name, params Type[] components)
+        {
+            var go = Object.FindObjectOfType(components[components.Length - 1], true) is Component existing ? existing.gameObject : null;
+            if (go != null)
+            {
+                return go;
+            }
+
+            go = new GameObject(name);
+            go.transform.SetParent(scene.transform, false);
+            foreach (Type component in components)
+            {
+                go.AddComponent(component);
+            }
+            return go;
         }
     }
 }

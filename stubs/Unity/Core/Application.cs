@@ -45,8 +45,10 @@ namespace UnityEngine
         public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args), null);
         public static void LogErrorFormat(Object context, string format, params object[] args) => Write(LogType.Error, string.Format(format, args), context);
         public static void LogException(Exception exception) => LogException(exception, null);
+        // With QUANOREN_STACK=1 the stack trace is printed too, as Unity's console shows it.
         public static void LogException(Exception exception, Object context) =>
-            Emit(LogType.Exception, $"{exception.GetType().Name}: {exception.Message}", exception.StackTrace ?? "");
+            Emit(LogType.Exception, $"{exception.GetType().Name}: {exception.Message}" +
+                (Environment.GetEnvironmentVariable("QUANOREN_STACK") == "1" ? "\n" + exception.StackTrace : ""), exception.StackTrace ?? "");
         public static void LogAssertion(object message) => Write(LogType.Assert, message, null);
 
         public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed", null); }

@@ -3,7 +3,8 @@
 // carrying that component (a type being filled higher up reuses that instance; a singleton with a static
 // `Instance` of its own type gets that Instance); a GameObject gets a new child object; an asset gets a blank
 // one; a [Serializable] class a new instance; a list or array an empty one; a string "". A field whose name
-// ends in "Prefab" or "Template" holds a prefab: an inactive object outside the scene.
+// ends in "Prefab" or "Template" holds a prefab: an inactive object outside the scene. A Camera field gets the
+// scene's main camera where there is one.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -93,6 +94,7 @@ namespace UnityEngine
                 if (filling != null) return filling;
                 Component singleton = SingletonInstance(type);
                 if (singleton != null) return singleton;
+                if (type == typeof(Camera) && Camera.main != null) return Camera.main;
                 GameObject child = NewChild(fieldName, owner, owner.transform is RectTransform);
                 return child.AddComponent(type);
             }
@@ -125,10 +127,14 @@ namespace UnityEngine
             try
             {
                 PropertyInfo p = type.GetProperty("Instance", flags);
+                Component instance = null;
                 if (p != null && type.IsAssignableFrom(p.PropertyType) && p.GetIndexParameters().Length == 0)
-                    return p.GetValue(null) as Component;
+                    instance = p.GetValue(null) as Component;
                 FieldInfo f = type.GetField("Instance", flags);
-                if (f != null && type.IsAssignableFrom(f.FieldType)) return f.GetValue(null) as Component;
+                if (f != null && type.IsAssignableFrom(f.FieldType)) instance = f.GetValue(null) as Component;
+                // A singleton of a scene still loading (inactive, not awake yet) is found as well.
+                if ((p != null || f != null) && instance == null) instance = Object.FindObjectOfType(type, true) as Component;
+                return instance;
             }
             catch (TargetInvocationException e)
             {

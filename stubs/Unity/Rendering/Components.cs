@@ -13,7 +13,7 @@ namespace UnityEngine
     {
         float? m_Aspect;
 
-        public static Camera main => FindObjectOfType<Camera>();
+        public static Camera main => System.Array.Find(FindObjectsOfType<Camera>(), c => c.enabled && c.CompareTag("MainCamera"));
 
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
