@@ -36,13 +36,13 @@ namespace QuanoRen
             // As a scene loads: every object exists before any Awake runs.
             var scene = new GameObject("Scene");
             scene.SetActive(false);
-            Add(scene, "Main Camera", typeof(Camera), typeof(PostProcessLayer), typeof(PostProcessVolume), typeof(PostEffectMask)).tag = "MainCamera";
+            Add(scene, "Main Camera", typeof(Camera), typeof(PostProcessLayer), typeof(PostProcessVolume), typeof(PostEffectMask), typeof(bl_CameraOrbit)).tag = "MainCamera";
             Add(scene, "EventSystem", typeof(EventSystem));
+            Add(scene, nameof(UIController), typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(UIController));
             foreach (Type type in SceneObjects)
             {
                 Add(scene, type.Name, type);
             }
-            Add(scene, nameof(UIController), typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(UIController));
 
             scene.SetActive(true);
             foreach (Transform root in scene.transform)

@@ -3,8 +3,8 @@
 // carrying that component (a type being filled higher up reuses that instance; a singleton with a static
 // `Instance` of its own type gets that Instance); a GameObject gets a new child object; an asset gets a blank
 // one; a [Serializable] class a new instance; a list or array an empty one; a string "". A field whose name
-// ends in "Prefab" or "Template" holds a prefab: an inactive object outside the scene. A Camera field gets the
-// scene's main camera where there is one.
+// ends in "Prefab" or "Template" holds a prefab: an inactive object outside the scene. A project's component type
+// of which the scene holds one object outside the owner's tree gets that object (a Camera, the main camera).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -94,7 +94,8 @@ namespace UnityEngine
                 if (filling != null) return filling;
                 Component singleton = SingletonInstance(type);
                 if (singleton != null) return singleton;
-                if (type == typeof(Camera) && Camera.main != null) return Camera.main;
+                Component elsewhere = IsPrefabName(fieldName) ? null : SceneObject(type, owner);
+                if (elsewhere != null) return elsewhere;
                 GameObject child = NewChild(fieldName, owner, owner.transform is RectTransform);
                 return child.AddComponent(type);
             }
@@ -141,6 +142,19 @@ namespace UnityEngine
                 Debug.LogException(e.InnerException ?? e);
             }
             return null;
+        }
+
+        // The one object of a project's type the scene already holds outside the owner's own tree (for a Camera,
+        // the main camera), as a scene's reference to another of its objects.
+        static Component SceneObject(Type type, GameObject owner)
+        {
+            bool projectType = type.Assembly != typeof(Object).Assembly && type.Assembly.GetName().Name != "Plugins";
+            if (!projectType && type != typeof(Camera)) return null;
+            var found = Object.FindObjectsOfType(type, true).Cast<Component>().Where(c => c.gameObject.m_InScene).ToArray();
+            if (type == typeof(Camera)) found = found.Where(c => c.CompareTag("MainCamera")).ToArray();
+            if (found.Length != 1) return null;
+            bool sameLine = found[0].transform.IsChildOf(owner.transform) || owner.transform.IsChildOf(found[0].transform);
+            return sameLine ? null : found[0];
         }
 
         static GameObject NewChild(string fieldName, GameObject owner, bool rect)
