@@ -4,7 +4,8 @@
 // `Instance` of its own type gets that Instance); a GameObject gets a new child object; an asset gets a blank
 // one; a [Serializable] class a new instance; a list or array an empty one; a string "". A field whose name
 // ends in "Prefab" or "Template" holds a prefab: an inactive object outside the scene. A project's component type
-// of which the scene holds one object outside the owner's tree gets that object (a Camera, the main camera).
+// of which the scene holds one object outside the owner's tree gets that object (a Camera, the main camera). A new
+// object also carries the engine's components that the component's code fetches from its own object.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -97,7 +98,17 @@ namespace UnityEngine
                 Component elsewhere = IsPrefabName(fieldName) ? null : SceneObject(type, owner);
                 if (elsewhere != null) return elsewhere;
                 GameObject child = NewChild(fieldName, owner, owner.transform is RectTransform);
-                return child.AddComponent(type);
+                bool active = child.m_ActiveSelf;
+                child.m_ActiveSelf = false;
+                Component component = child.AddComponent(type);
+                foreach (Type fetched in FetchedFromSelf(type))
+                {
+                    Type concrete = fetched;
+                    if (concrete.IsAbstract) ConcreteComponent(concrete, ref concrete);
+                    if (!concrete.IsAbstract && child.GetComponent(fetched) == null) child.AddComponent(concrete);
+                }
+                child.SetActive(active);
+                return component;
             }
             if (typeof(Object).IsAssignableFrom(type))
             {
@@ -155,6 +166,61 @@ namespace UnityEngine
             if (found.Length != 1) return null;
             bool sameLine = found[0].transform.IsChildOf(owner.transform) || owner.transform.IsChildOf(found[0].transform);
             return sameLine ? null : found[0];
+        }
+
+        // The engine's component types a component's code fetches from its own object (GetComponent<T>() on
+        // itself or its gameObject): a scene's object carries them.
+        static Type[] FetchedFromSelf(Type type)
+        {
+            lock (s_Fetched)
+            {
+                if (s_Fetched.TryGetValue(type, out Type[] cached)) return cached;
+                var found = new HashSet<Type>();
+                for (Type t = type; t != null && t.Assembly != typeof(Object).Assembly; t = t.BaseType)
+                    foreach (Type declaring in new[] { t }.Concat(t.GetNestedTypes(BindingFlags.NonPublic)))
+                        foreach (MethodBase method in declaring.GetMethods(AllDeclared).Cast<MethodBase>().Concat(declaring.GetConstructors(AllDeclared)))
+                            ScanForSelfFetches(method, found);
+                return s_Fetched[type] = found.ToArray();
+            }
+        }
+
+        const BindingFlags AllDeclared = BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+        static readonly Dictionary<Type, Type[]> s_Fetched = new Dictionary<Type, Type[]>();
+
+        static void ScanForSelfFetches(MethodBase method, HashSet<Type> found)
+        {
+            byte[] il = method.GetMethodBody()?.GetILAsByteArray();
+            if (il == null) return;
+            for (int i = 0; i + 5 < il.Length; i++)
+            {
+                if (il[i] != 0x02) continue; // ldarg.0
+                int j = i + 1;
+                if (il[j] == 0x7B && Member(method, il, j) is FieldInfo self && self.Name.EndsWith("__this")) j += 5; // ldfld <>4__this
+                if (Member(method, il, j) is MethodInfo getter && getter.Name == "get_gameObject") j += 5;
+                if (Member(method, il, j) is MethodInfo call && call.Name == "GetComponent" && call.IsGenericMethod)
+                {
+                    Type fetched = call.GetGenericArguments()[0];
+                    if (fetched.Assembly == typeof(Object).Assembly && typeof(Component).IsAssignableFrom(fetched) && fetched != typeof(Transform))
+                        found.Add(fetched);
+                }
+            }
+        }
+
+        // The method or field a call/callvirt/ldfld at `at` names, or null.
+        static MemberInfo Member(MethodBase method, byte[] il, int at)
+        {
+            if (at + 5 > il.Length || (il[at] != 0x28 && il[at] != 0x6F && il[at] != 0x7B)) return null;
+            try
+            {
+                Type declaring = method.DeclaringType;
+                return method.Module.ResolveMember(BitConverter.ToInt32(il, at + 1),
+                    declaring != null && declaring.IsGenericType ? declaring.GetGenericArguments() : null,
+                    method.IsGenericMethod ? method.GetGenericArguments() : null);
+            }
+            catch (ArgumentException)
+            {
+                return null;
+            }
         }
 
         static GameObject NewChild(string fieldName, GameObject owner, bool rect)
