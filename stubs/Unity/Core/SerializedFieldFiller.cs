@@ -5,7 +5,8 @@
 // one; a [Serializable] class a new instance; a list or array an empty one; a string "". A field whose name
 // ends in "Prefab" or "Template" holds a prefab: an inactive object outside the scene. A project's component type
 // of which the scene holds one object outside the owner's tree gets that object (a Camera, the main camera). A new
-// object also carries the engine's components that the component's code fetches from its own object.
+// object also carries the components that the code fetches from it (GetComponent<T>() on the component itself, or
+// on a field's object or its Instantiate copy).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -62,7 +63,7 @@ namespace UnityEngine
             foreach (FieldInfo f in SerializedFields(target.GetType()))
             {
                 if (!ReferenceEquals(f.GetValue(target), null)) continue;
-                object value = Create(f.FieldType, f.Name, owner, depth);
+                object value = Create(f.FieldType, f.Name, owner, depth, Fetches(target.GetType()).fromFields.TryGetValue(f, out var fetched) ? fetched : Type.EmptyTypes);
                 if (value != null) f.SetValue(target, value);
             }
         }
@@ -80,13 +81,13 @@ namespace UnityEngine
             return n.Length > 0 ? char.ToUpperInvariant(n[0]) + n.Substring(1) : fieldName;
         }
 
-        static object Create(Type type, string fieldName, GameObject owner, int depth)
+        static object Create(Type type, string fieldName, GameObject owner, int depth, Type[] fetched)
         {
             if (type == typeof(string)) return "";
             if (type.IsArray) return Array.CreateInstance(type.GetElementType(), 0);
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(type);
             if (type == typeof(GameObject))
-                return owner == null ? null : NewChild(fieldName, owner, false);
+                return owner == null ? null : Furnish(NewChild(fieldName, owner, false), null, fetched);
             if (typeof(Component).IsAssignableFrom(type))
             {
                 if (type.IsAbstract) ConcreteComponent(type, ref type);
@@ -98,17 +99,7 @@ namespace UnityEngine
                 Component elsewhere = IsPrefabName(fieldName) ? null : SceneObject(type, owner);
                 if (elsewhere != null) return elsewhere;
                 GameObject child = NewChild(fieldName, owner, owner.transform is RectTransform);
-                bool active = child.m_ActiveSelf;
-                child.m_ActiveSelf = false;
-                Component component = child.AddComponent(type);
-                foreach (Type fetched in FetchedFromSelf(type))
-                {
-                    Type concrete = fetched;
-                    if (concrete.IsAbstract) ConcreteComponent(concrete, ref concrete);
-                    if (!concrete.IsAbstract && child.GetComponent(fetched) == null) child.AddComponent(concrete);
-                }
-                child.SetActive(active);
-                return component;
+                return Furnish(child, type, Fetches(type).fromSelf.Concat(fetched)).GetComponent(type);
             }
             if (typeof(Object).IsAssignableFrom(type))
             {
@@ -168,26 +159,45 @@ namespace UnityEngine
             return sameLine ? null : found[0];
         }
 
-        // The engine's component types a component's code fetches from its own object (GetComponent<T>() on
-        // itself or its gameObject): a scene's object carries them.
-        static Type[] FetchedFromSelf(Type type)
+        // A new object of the scene with its component and the components the code fetches from it; their Awake
+        // runs once all are there.
+        static GameObject Furnish(GameObject go, Type type, IEnumerable<Type> fetched)
         {
-            lock (s_Fetched)
+            bool active = go.m_ActiveSelf;
+            go.m_ActiveSelf = false;
+            if (type != null) go.AddComponent(type);
+            foreach (Type wanted in fetched)
             {
-                if (s_Fetched.TryGetValue(type, out Type[] cached)) return cached;
-                var found = new HashSet<Type>();
-                for (Type t = type; t != null && t.Assembly != typeof(Object).Assembly; t = t.BaseType)
+                Type concrete = wanted;
+                if (concrete.IsAbstract) ConcreteComponent(concrete, ref concrete);
+                if (!concrete.IsAbstract && !concrete.IsInterface && go.GetComponent(wanted) == null) go.AddComponent(concrete);
+            }
+            go.SetActive(active);
+            return go;
+        }
+
+        // The component types a component's code fetches (GetComponent<T>()) from its own object (the engine's and
+        // plug-ins' types), and from the objects its fields hold (directly, or from a copy made by Instantiate): a
+        // scene's objects carry them.
+        static (Type[] fromSelf, Dictionary<FieldInfo, Type[]> fromFields) Fetches(Type type)
+        {
+            lock (s_Fetches)
+            {
+                if (s_Fetches.TryGetValue(type, out var cached)) return cached;
+                var self = new HashSet<Type>();
+                var fields = new Dictionary<FieldInfo, HashSet<Type>>();
+                for (Type t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(Component); t = t.BaseType)
                     foreach (Type declaring in new[] { t }.Concat(t.GetNestedTypes(BindingFlags.NonPublic)))
                         foreach (MethodBase method in declaring.GetMethods(AllDeclared).Cast<MethodBase>().Concat(declaring.GetConstructors(AllDeclared)))
-                            ScanForSelfFetches(method, found);
-                return s_Fetched[type] = found.ToArray();
+                            ScanForFetches(method, self, fields);
+                return s_Fetches[type] = (self.ToArray(), fields.ToDictionary(p => p.Key, p => p.Value.ToArray()));
             }
         }
 
         const BindingFlags AllDeclared = BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-        static readonly Dictionary<Type, Type[]> s_Fetched = new Dictionary<Type, Type[]>();
+        static readonly Dictionary<Type, (Type[], Dictionary<FieldInfo, Type[]>)> s_Fetches = new Dictionary<Type, (Type[], Dictionary<FieldInfo, Type[]>)>();
 
-        static void ScanForSelfFetches(MethodBase method, HashSet<Type> found)
+        static void ScanForFetches(MethodBase method, HashSet<Type> self, Dictionary<FieldInfo, HashSet<Type>> fields)
         {
             byte[] il = method.GetMethodBody()?.GetILAsByteArray();
             if (il == null) return;
@@ -195,21 +205,47 @@ namespace UnityEngine
             {
                 if (il[i] != 0x02) continue; // ldarg.0
                 int j = i + 1;
-                if (il[j] == 0x7B && Member(method, il, j) is FieldInfo self && self.Name.EndsWith("__this")) j += 5; // ldfld <>4__this
-                if (Member(method, il, j) is MethodInfo getter && getter.Name == "get_gameObject") j += 5;
-                if (Member(method, il, j) is MethodInfo call && call.Name == "GetComponent" && call.IsGenericMethod)
+                if (Member(method, il, j) is FieldInfo outer && outer.Name.EndsWith("__this")) j += 5; // a lambda's or coroutine's `this`
+                FieldInfo field = Member(method, il, j) as FieldInfo;
+                if (field != null) j += 5;
+                if (field != null && !typeof(Object).IsAssignableFrom(field.FieldType)) continue;
+                if (field != null)
                 {
-                    Type fetched = call.GetGenericArguments()[0];
-                    if (fetched.Assembly == typeof(Object).Assembly && typeof(Component).IsAssignableFrom(fetched) && fetched != typeof(Transform))
-                        found.Add(fetched);
+                    // Instantiate(field, ...).GetComponent<T>(): what the copy holds, the prefab holds.
+                    for (int k = j; k < Math.Min(j + 40, il.Length - 5); k++)
+                        if (Member(method, il, k) is MethodInfo make && make.Name == "Instantiate" && Fetched(method, il, k + 5) is Type made)
+                        {
+                            Add(fields, field, made);
+                            break;
+                        }
+                }
+                if (Member(method, il, j) is MethodInfo getter && getter.Name == "get_gameObject") j += 5;
+                if (Fetched(method, il, j) is Type wanted)
+                {
+                    if (field == null && (wanted.Assembly == typeof(Object).Assembly || wanted.Assembly.GetName().Name == "Plugins")) self.Add(wanted);
+                    else if (field != null) Add(fields, field, wanted);
                 }
             }
+        }
+
+        static void Add(Dictionary<FieldInfo, HashSet<Type>> fields, FieldInfo field, Type wanted)
+        {
+            if (!fields.TryGetValue(field, out HashSet<Type> set)) fields[field] = set = new HashSet<Type>();
+            set.Add(wanted);
+        }
+
+        // T of a GetComponent<T>() call at `at`, when T is a component type other than Transform.
+        static Type Fetched(MethodBase method, byte[] il, int at)
+        {
+            if (!(Member(method, il, at) is MethodInfo call) || call.Name != "GetComponent" || !call.IsGenericMethod) return null;
+            Type wanted = call.GetGenericArguments()[0];
+            return typeof(Component).IsAssignableFrom(wanted) && wanted != typeof(Transform) ? wanted : null;
         }
 
         // The method or field a call/callvirt/ldfld at `at` names, or null.
         static MemberInfo Member(MethodBase method, byte[] il, int at)
         {
-            if (at + 5 > il.Length || (il[at] != 0x28 && il[at] != 0x6F && il[at] != 0x7B)) return null;
+            if (at < 0 || at + 5 > il.Length || (il[at] != 0x28 && il[at] != 0x6F && il[at] != 0x7B)) return null;
             try
             {
                 Type declaring = method.DeclaringType;
