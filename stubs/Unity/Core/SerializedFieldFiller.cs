@@ -177,53 +177,100 @@ namespace UnityEngine
         }
 
         // The component types a component's code fetches (GetComponent<T>()) from its own object (the engine's and
-        // plug-ins' types), and from the objects its fields hold (directly, or from a copy made by Instantiate): a
-        // scene's objects carry them.
+        // plug-ins' types), and those any code fetches from the objects a field of the component holds (directly,
+        // or from a copy made by Instantiate): a scene's objects carry them.
         static (Type[] fromSelf, Dictionary<FieldInfo, Type[]> fromFields) Fetches(Type type)
         {
             lock (s_Fetches)
             {
                 if (s_Fetches.TryGetValue(type, out var cached)) return cached;
+                if (s_FieldFetches == null)
+                {
+                    s_FieldFetches = new Dictionary<FieldInfo, HashSet<Type>>();
+                    foreach (Type t in AppDomain.CurrentDomain.GetAssemblies().Where(ReferencesEngine).SelectMany(LoadableTypes))
+                        foreach (MethodBase method in t.GetMethods(AllDeclared).Cast<MethodBase>().Concat(t.GetConstructors(AllDeclared)))
+                            ScanForFetches(method, null, s_FieldFetches);
+                }
                 var self = new HashSet<Type>();
-                var fields = new Dictionary<FieldInfo, HashSet<Type>>();
+                var fields = new Dictionary<FieldInfo, Type[]>();
                 for (Type t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(Component); t = t.BaseType)
+                {
                     foreach (Type declaring in new[] { t }.Concat(t.GetNestedTypes(BindingFlags.NonPublic)))
                         foreach (MethodBase method in declaring.GetMethods(AllDeclared).Cast<MethodBase>().Concat(declaring.GetConstructors(AllDeclared)))
-                            ScanForFetches(method, self, fields);
-                return s_Fetches[type] = (self.ToArray(), fields.ToDictionary(p => p.Key, p => p.Value.ToArray()));
+                            ScanForFetches(method, self, null);
+                    foreach (FieldInfo f in t.GetFields(AllDeclared))
+                        if (s_FieldFetches.TryGetValue(f, out HashSet<Type> wanted)) fields[f] = wanted.ToArray();
+                }
+                return s_Fetches[type] = (self.ToArray(), fields);
+            }
+        }
+
+        static bool ReferencesEngine(Assembly a) =>
+            a.GetReferencedAssemblies().Any(r => r.Name == typeof(Object).Assembly.GetName().Name) && a.GetName().Name != "Plugins";
+
+        static IEnumerable<Type> LoadableTypes(Assembly a)
+        {
+            try
+            {
+                return a.GetTypes();
+            }
+            catch (ReflectionTypeLoadException e)
+            {
+                return e.Types.Where(t => t != null);
             }
         }
 
         const BindingFlags AllDeclared = BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
         static readonly Dictionary<Type, (Type[], Dictionary<FieldInfo, Type[]>)> s_Fetches = new Dictionary<Type, (Type[], Dictionary<FieldInfo, Type[]>)>();
+        static Dictionary<FieldInfo, HashSet<Type>> s_FieldFetches;
 
+        // Self fetches (ldarg.0 [ldfld <>4__this] [get_gameObject] GetComponent<T>) into `self`; fetches from a field's
+        // object (ldfld F [?.] [get_gameObject] GetComponent<T>, or Instantiate(F...).GetComponent<T>) into `fields`.
         static void ScanForFetches(MethodBase method, HashSet<Type> self, Dictionary<FieldInfo, HashSet<Type>> fields)
         {
-            byte[] il = method.GetMethodBody()?.GetILAsByteArray();
+            byte[] il;
+            try
+            {
+                il = method.GetMethodBody()?.GetILAsByteArray();
+            }
+            catch (Exception)
+            {
+                return;
+            }
             if (il == null) return;
             for (int i = 0; i + 5 < il.Length; i++)
             {
-                if (il[i] != 0x02) continue; // ldarg.0
-                int j = i + 1;
-                if (Member(method, il, j) is FieldInfo outer && outer.Name.EndsWith("__this")) j += 5; // a lambda's or coroutine's `this`
-                FieldInfo field = Member(method, il, j) as FieldInfo;
-                if (field != null) j += 5;
-                if (field != null && !typeof(Object).IsAssignableFrom(field.FieldType)) continue;
-                if (field != null)
+                if (self != null && il[i] == 0x02) // ldarg.0
                 {
-                    // Instantiate(field, ...).GetComponent<T>(): what the copy holds, the prefab holds.
-                    for (int k = j; k < Math.Min(j + 40, il.Length - 5); k++)
+                    int j = i + 1;
+                    if (Member(method, il, j) is FieldInfo outer && outer.Name.EndsWith("__this")) j += 5;
+                    if (Member(method, il, j) is MethodInfo getter && getter.Name == "get_gameObject") j += 5;
+                    if (Fetched(method, il, j) is Type wanted && (wanted.Assembly == typeof(Object).Assembly || wanted.Assembly.GetName().Name == "Plugins"))
+                        self.Add(wanted);
+                }
+                if (fields != null && il[i] == 0x7B && Member(method, il, i) is FieldInfo field && typeof(Object).IsAssignableFrom(field.FieldType))
+                {
+                    for (int k = i + 5; k < Math.Min(i + 45, il.Length - 5); k++)
+                    {
                         if (Member(method, il, k) is MethodInfo make && make.Name == "Instantiate" && Fetched(method, il, k + 5) is Type made)
                         {
                             Add(fields, field, made);
                             break;
                         }
-                }
-                if (Member(method, il, j) is MethodInfo getter && getter.Name == "get_gameObject") j += 5;
-                if (Fetched(method, il, j) is Type wanted)
-                {
-                    if (field == null && (wanted.Assembly == typeof(Object).Assembly || wanted.Assembly.GetName().Name == "Plugins")) self.Add(wanted);
-                    else if (field != null) Add(fields, field, wanted);
+                    }
+                    for (int k = i + 5; k < Math.Min(i + 14, il.Length - 5); k++)
+                    {
+                        if (Member(method, il, k) is MethodInfo getter && getter.Name == "get_gameObject" && Fetched(method, il, k + 5) is Type viaObject)
+                        {
+                            Add(fields, field, viaObject);
+                            break;
+                        }
+                        if (Fetched(method, il, k) is Type wanted)
+                        {
+                            Add(fields, field, wanted);
+                            break;
+                        }
+                    }
                 }
             }
         }
@@ -237,7 +284,7 @@ namespace UnityEngine
         // T of a GetComponent<T>() call at `at`, when T is a component type other than Transform.
         static Type Fetched(MethodBase method, byte[] il, int at)
         {
-            if (!(Member(method, il, at) is MethodInfo call) || call.Name != "GetComponent" || !call.IsGenericMethod) return null;
+            if (!(Member(method, il, at) is MethodInfo call) || !call.IsGenericMethod || (call.Name != "GetComponent" && call.Name != "GetComponentInChildren")) return null;
             Type wanted = call.GetGenericArguments()[0];
             return typeof(Component).IsAssignableFrom(wanted) && wanted != typeof(Transform) ? wanted : null;
         }
