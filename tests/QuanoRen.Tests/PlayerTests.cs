@@ -6,12 +6,14 @@ namespace QuanoRen.Tests
     public class PlayerTests
     {
         [Fact]
-        public void PlayerRunsFramesShowsTheScreenAndQuits()
+        public void PlayerStartsTheAppOnTheSignInScreenAndQuits()
         {
             TestPlayer.Start();
             int before = Time.frameCount;
-            TestPlayer.Run("frames 10", "screen");
-            Assert.Equal(before + 10, Time.frameCount);
+            string screen = TestPlayer.Run("frames 300", "screen");
+            Assert.Equal(before + 300, Time.frameCount);
+            Assert.Contains("MainCanvasController/SignupPanelController/PageHeaderText: Log in with your QuanoRen account", screen);
+            Assert.Contains("MainCanvasController/SignupPanelController/SubmitButton: Login", screen);
             Assert.False(Runner.QuitRequested);
             TestPlayer.Run("quit");
             Assert.True(Runner.QuitRequested);
