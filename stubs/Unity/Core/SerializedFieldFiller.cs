@@ -26,6 +26,7 @@ namespace UnityEngine
 
         // Lets a part of the stand-in name the component a scene would hold for an abstract type (an Image for a Graphic).
         static partial void ConcreteComponent(Type type, ref Type concrete);
+        static partial void Wire(object owner, FieldInfo field, object value);
 
         internal static bool IsSerialized(FieldInfo f) =>
             !f.IsStatic && !f.IsInitOnly && !f.IsLiteral && !f.IsNotSerialized && !typeof(Delegate).IsAssignableFrom(f.FieldType) &&
@@ -64,7 +65,9 @@ namespace UnityEngine
             {
                 if (!ReferenceEquals(f.GetValue(target), null)) continue;
                 object value = Create(f.FieldType, f.Name, owner, depth, Fetches(target.GetType()).fromFields.TryGetValue(f, out var fetched) ? fetched : Type.EmptyTypes);
-                if (value != null) f.SetValue(target, value);
+                if (value == null) continue;
+                f.SetValue(target, value);
+                Wire(target, f, value);
             }
         }
 

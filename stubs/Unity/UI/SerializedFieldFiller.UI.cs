@@ -1,5 +1,8 @@
-// The uGUI part of the filling of serialized fields: a field of an abstract UI type holds what a scene would put there.
+// The uGUI part of the filling of serialized fields: a field of an abstract UI type holds what a scene would put there,
+// and a button or toggle is wired to its owner's handler as a scene's inspector wires it: `_submitButton` calls
+// `OnSubmitButtonClicked()`, `_soundToggle` calls `OnSoundToggleValueChanged(bool)`.
 using System;
+using System.Reflection;
 using TMPro;
 using UnityEngine.UI;
 
@@ -11,6 +14,19 @@ namespace UnityEngine
         {
             if (type == typeof(Graphic) || type == typeof(MaskableGraphic)) concrete = typeof(Image);
             else if (type == typeof(TMP_Text)) concrete = typeof(TextMeshProUGUI);
+        }
+
+        static partial void Wire(object owner, FieldInfo field, object value)
+        {
+            string name = field.Name.TrimStart('_');
+            if (name.StartsWith("m_")) name = name.Substring(2);
+            if (name.Length == 0 || !(owner is MonoBehaviour target)) return;
+            name = char.ToUpperInvariant(name[0]) + name.Substring(1);
+            const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+            if (value is Button button && target.GetType().GetMethod("On" + name + "Clicked", flags, null, Type.EmptyTypes, null) is MethodInfo onClick)
+                button.onClick.AddListener(() => onClick.Invoke(target, null));
+            else if (value is Toggle toggle && target.GetType().GetMethod("On" + name + "ValueChanged", flags, null, new[] { typeof(bool) }, null) is MethodInfo onChange)
+                toggle.onValueChanged.AddListener(on => onChange.Invoke(target, new object[] { on }));
         }
     }
 }
