@@ -175,9 +175,30 @@ namespace UnityEngine
                 if (concrete.IsAbstract) ConcreteComponent(concrete, ref concrete);
                 if (!concrete.IsAbstract && !concrete.IsInterface && go.GetComponent(wanted) == null) go.AddComponent(concrete);
             }
-            go.SetActive(active);
+            go.SetActive(active && (type == null || !ShownByItself(type)));
             return go;
         }
+
+        // A component whose own code shows its object (gameObject.SetActive(true)) is hidden in the scene until shown.
+        static bool ShownByItself(Type type)
+        {
+            lock (s_Shown)
+            {
+                if (s_Shown.TryGetValue(type, out bool cached)) return cached;
+                bool shown = false;
+                foreach (MethodBase method in type.GetMethods(AllDeclared).Where(m => m.Name != "OnEnable" && m.Name != "Awake" && m.Name != "Start"))
+                {
+                    byte[] il = method.GetMethodBody()?.GetILAsByteArray();
+                    for (int i = 0; il != null && i + 12 <= il.Length && !shown; i++)
+                        shown = il[i] == 0x02 && Member(method, il, i + 1) is MethodInfo getter && getter.Name == "get_gameObject" &&
+                                il[i + 6] == 0x17 && Member(method, il, i + 7) is MethodInfo set && set.Name == "SetActive";
+                    if (shown) break;
+                }
+                return s_Shown[type] = shown;
+            }
+        }
+
+        static readonly Dictionary<Type, bool> s_Shown = new Dictionary<Type, bool>();
 
         // The component types a component's code fetches (GetComponent<T>()) from its own object (the engine's and
         // plug-ins' types), and those any code fetches from the objects a field of the component holds (directly,
