@@ -12,6 +12,7 @@ namespace QuanoRen.Tests
             int before = Time.frameCount;
             string screen = TestPlayer.Run("frames 300", "screen");
             Assert.Equal(before + 300, Time.frameCount);
+            Assert.DoesNotContain("Exception:", screen);
             Assert.Contains("MainCanvasController/SignupPanelController/PageHeaderText: Log in with your QuanoRen account", screen);
             Assert.Contains("MainCanvasController/SignupPanelController/SubmitButton: Login", screen);
             Assert.False(Runner.QuitRequested);

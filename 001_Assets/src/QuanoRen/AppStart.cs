@@ -3,6 +3,7 @@ using QuanoRen.Analytics;
 using QuanoRen.Core;
 using QuanoRen.Core.Behaviours;
 using QuanoRen.Core.Sharing;
+using QuanoRen.Core.UI;
 using QuanoRen.Notification;
 using QuanoRen.UI;
 using QuanoRen.UIToolkit;
@@ -42,6 +43,12 @@ namespace QuanoRen
             foreach (Type type in SceneObjects)
             {
                 Add(scene, type.Name, type);
+            }
+
+            // Popups start hidden; they show themselves.
+            foreach (PopupBase popup in Object.FindObjectsOfType<PopupBase>(true))
+            {
+                popup.gameObject.SetActive(false);
             }
 
             scene.SetActive(true);
