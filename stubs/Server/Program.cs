@@ -7,55 +7,72 @@
 // pipeline item is done at once and its files are the file that was sent. Routes.cs lists the routes.
 using System;
 using System.Net;
-using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using QuanoRen.Server;
 
 int port = args.Length > 0 && int.TryParse(args[0], out int p) ? p : 5080;
-string baseUrl = $"http://127.0.0.1:{port}";
-var routes = new Routes(new Store(baseUrl));
-var listener = new HttpListener();
-listener.Prefixes.Add(baseUrl + "/");
-listener.Start();
+string baseUrl = Host.Start(port);
 Console.WriteLine($"QuanoRen back-end stand-in listening on {baseUrl} (Ctrl+C stops it)");
+await Task.Delay(Timeout.Infinite);
 
-while (listener.IsListening)
+namespace QuanoRen.Server
 {
-    HttpListenerContext context;
-    try
+    // Listens on 127.0.0.1 and answers each call on a worker; tests start it in their own process.
+    public static class Host
     {
-        context = await listener.GetContextAsync();
-    }
-    catch (HttpListenerException)
-    {
-        break;
-    }
-    _ = System.Threading.Tasks.Task.Run(() => Answer(context));
-}
+        public static string Start(int port)
+        {
+            string baseUrl = $"http://127.0.0.1:{port}";
+            var routes = new Routes(new Store(baseUrl));
+            var listener = new HttpListener();
+            listener.Prefixes.Add(baseUrl + "/");
+            listener.Start();
+            Task.Run(async () =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try
+                    {
+                        context = await listener.GetContextAsync();
+                    }
+                    catch (HttpListenerException)
+                    {
+                        break;
+                    }
+                    _ = Task.Run(() => Answer(routes, context));
+                }
+            });
+            return baseUrl;
+        }
 
-void Answer(HttpListenerContext context)
-{
-    Reply reply;
-    try
-    {
-        reply = routes.Handle(new Call(context.Request));
-    }
-    catch (Exception e)
-    {
-        reply = Reply.Error(500, e.Message);
-    }
-    Console.WriteLine($"{context.Request.HttpMethod} {context.Request.Url?.PathAndQuery} -> {reply.Status}");
-    try
-    {
-        context.Response.StatusCode = reply.Status;
-        context.Response.ContentType = reply.ContentType;
-        context.Response.ContentLength64 = reply.Body.Length;
-        context.Response.OutputStream.Write(reply.Body, 0, reply.Body.Length);
-    }
-    catch (HttpListenerException)
-    {
-    }
-    finally
-    {
-        context.Response.Close();
+        static void Answer(Routes routes, HttpListenerContext context)
+        {
+            Reply reply;
+            try
+            {
+                reply = routes.Handle(new Call(context.Request));
+            }
+            catch (Exception e)
+            {
+                reply = Reply.Error(500, e.Message);
+            }
+            Console.WriteLine($"{context.Request.HttpMethod} {context.Request.Url?.PathAndQuery} -> {reply.Status}");
+            try
+            {
+                context.Response.StatusCode = reply.Status;
+                context.Response.ContentType = reply.ContentType;
+                context.Response.ContentLength64 = reply.Body.Length;
+                context.Response.OutputStream.Write(reply.Body, 0, reply.Body.Length);
+            }
+            catch (HttpListenerException)
+            {
+            }
+            finally
+            {
+                context.Response.Close();
+            }
+        }
     }
 }

@@ -8,9 +8,19 @@ using Xunit;
 
 namespace QuanoRen.Tests
 {
-    // Starts the app as the Player does, on a fresh scene and an empty data folder.
+    // Starts the app as the Player does, on a fresh scene and an empty data folder, with the server stand-in
+    // answering on a port of its own.
     public static class TestPlayer
     {
+        static TestPlayer()
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Environment.SetEnvironmentVariable("QUANOREN_API_URL", QuanoRen.Server.Host.Start(port));
+        }
+
         public static void Start()
         {
             Fresh();

@@ -1,0 +1,29 @@
+using UnityEngine;
+using Xunit;
+
+namespace QuanoRen.Tests
+{
+    public class AccountTests
+    {
+        const string SignIn = "MainCanvasController/SignupPanelController/";
+
+        [Fact]
+        public void SignInWithEmailAndPasswordThenSignOut()
+        {
+            TestPlayer.Start();
+            string failed = TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField ada@example.com", $"click {SignIn}SubmitButton", "frames 120", "screen");
+            Assert.False(Security.IsLoggedIn());
+            Assert.Contains("MainCanvasController/SignupPanelController/ErrorPanelText: Wrong email or password.", failed);
+
+            string screen = TestPlayer.Run($"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300", "screen");
+            Assert.True(Security.IsLoggedIn());
+            Assert.Equal("ada@example.com", AccountManager.Instance.Email);
+            Assert.Equal("ada@example.com", PlayerPrefs.GetString("email"));
+            Assert.Contains("AppOptionsPanelController/EmailLabel: ada@example.com", screen);
+
+            TestPlayer.Run("click HomeSideBarController/AppOptionsPanelController/LogoutButton", "frames 300");
+            Assert.False(Security.IsLoggedIn());
+            Assert.Equal("", PlayerPrefs.GetString("token"));
+        }
+    }
+}
