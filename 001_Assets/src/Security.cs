@@ -181,6 +181,7 @@ public static class Security
 
         AuthToken = token;
         _isLoggedIn = true;
+        AccountManager.Instance.GetTenantDataOrDefault(null);
         CreateJigSession(true, null, sessionId => AccountManager.Instance.SetSessionId(sessionId, true));
         EventManager.TriggerEvent(Events.UserLoggedIn);
         return true;

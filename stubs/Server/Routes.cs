@@ -31,7 +31,7 @@ namespace QuanoRen.Server
             Add("POST", "/billing/revcat/v1/create-subscriber-tenant", c => Reply.Json(new JsonObject { ["status"] = "unpaid" }));
             Add("GET", "/billing/stripe/create-checkout-session", c => Reply.Json(new JsonObject { ["CheckoutURL"] = s.BaseUrl + "/account/checkout-result?result=cancel" }));
             // Teams
-            Add("GET", "/tenants/v1", c => User(c, a => Reply.Json(new JsonArray(TeamJson(s.Teams[a.TeamId])))));
+            Add("GET", "/tenants/v1", c => User(c, a => Reply.Json(new JsonArray(s.TeamsOf(a).Select(t => (JsonNode)TeamJson(t)).ToArray()))));
             Add("GET", "/tenants/v1/(?<t>\\d+)", c => Team(c, t => Reply.Json(TeamJson(t))));
             Add("GET", "/tenants/v1/(?<t>\\d+)/image", c => Team(c, t => Reply.Error(404, "The team has no logo")));
             Add("GET", "/tenants/v1/(?<t>\\d+)/branding", c => Reply.Json(new JsonObject { ["LogoBase64"] = "", ["ColorHex1"] = "" }));
@@ -143,7 +143,7 @@ namespace QuanoRen.Server
         Reply Team(Call c, Func<Team, Reply> then) => User(c, a =>
         {
             int id = int.Parse(c["t"]);
-            if (id != a.TeamId && !(id == 1 && c.Method == "GET")) return Reply.Error(403, "Not a member of this team");
+            if (!s.TeamsOf(a).Any(t => t.Id == id) && !(id == 1 && c.Method == "GET")) return Reply.Error(403, "Not a member of this team");
             return s.Teams.TryGetValue(id, out Team t) ? then(t) : Reply.Error(404, "No such team");
         });
 

@@ -1,5 +1,5 @@
 // What the stand-in keeps in memory, and the sign-in token it hands out: a JWT-shaped token (HS256 with a key made
-// at start) whose claims carry the user and a free-tier team of one, unpaid.
+// at start) whose claims carry the user and its free-tier teams (its own, and those it was added to as a user), unpaid.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -113,13 +113,17 @@ namespace QuanoRen.Server
             ["permissions"] = new JsonArray(MemberPermissions.Select(p => (JsonNode)p).ToArray()),
         };
 
+        // The account's own team first, then the teams it was added to as a user.
+        public IEnumerable<Team> TeamsOf(Account account) => new[] { Teams[account.TeamId] }.Concat(Teams.Values.Where(t => t.Id != account.TeamId &&
+            t.Users.Any(u => string.Equals((string)u["email"], account.Email, StringComparison.OrdinalIgnoreCase))));
+
         string MakeToken(Account account)
         {
             long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            var team = new JsonObject
+            var teams = TeamsOf(account).Select(t => (JsonNode)new JsonObject
             {
-                ["id"] = account.TeamId,
-                ["name"] = Teams[account.TeamId].Name,
+                ["id"] = t.Id,
+                ["name"] = t.Name,
                 ["tenant_type"] = "free",
                 ["billing_source"] = "",
                 ["billing_status"] = "unpaid",
@@ -128,7 +132,7 @@ namespace QuanoRen.Server
                 {
                     ["permissions"] = new JsonArray(MemberPermissions.Select(p => (JsonNode)p).ToArray()),
                 },
-            };
+            }).ToArray();
             var claims = new JsonObject
             {
                 ["sub"] = "auth0|" + account.Id,
@@ -136,7 +140,7 @@ namespace QuanoRen.Server
                 ["email_verified"] = true,
                 ["https://jig.space/jiguserid"] = account.Id,
                 ["https://jig.space/loginscount"] = account.Logins,
-                ["https://jig.space/jigtenants"] = new JsonArray(team),
+                ["https://jig.space/jigtenants"] = new JsonArray(teams),
                 ["iat"] = now,
                 ["exp"] = now + 24 * 3600,
                 ["jti"] = RandomId(12),

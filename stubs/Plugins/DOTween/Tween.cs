@@ -50,7 +50,7 @@ namespace DG.Tweening
             if (!active || !playing || complete) return;
             if (!ReferenceEquals(link, null) && link == null || target is UnityEngine.Object o && o == null)
             {
-                Kill();
+                KillTween(false);
                 return;
             }
             if (m_DelayElapsed < delay)
@@ -102,7 +102,7 @@ namespace DG.Tweening
             complete = true;
             onStepComplete?.Invoke();
             onComplete?.Invoke();
-            if (autoKill && parent == null) Kill();
+            if (autoKill && parent == null) KillTween(false);
         }
 
         internal virtual void LoopEnded(int loop)
@@ -119,7 +119,7 @@ namespace DG.Tweening
             complete = false;
         }
 
-        public void Kill(bool complete = false)
+        internal void KillTween(bool complete)
         {
             if (!active) return;
             if (complete) Complete();
@@ -267,5 +267,11 @@ namespace DG.Tweening
             }
             m_LastLocal = local;
         }
+    }
+
+    // As DOTween's: killing a tween that is null (never made) does nothing.
+    public static class TweenExtensions
+    {
+        public static void Kill(this Tween t, bool complete = false) => t?.KillTween(complete);
     }
 }

@@ -6,7 +6,7 @@
 // ends in "Prefab" or "Template" holds a prefab: an inactive object outside the scene. A project's component type
 // of which the scene holds one object outside the owner's tree gets that object (a Camera, the main camera). A new
 // object also carries the components that the code fetches from it (GetComponent<T>() on the component itself, or
-// on a field's object or its Instantiate copy).
+// on a field's object or its Instantiate copy, held or not in a local).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -281,6 +281,11 @@ namespace UnityEngine
                             Add(fields, field, made);
                             break;
                         }
+                        if (Member(method, il, k) is MethodInfo makeKept && makeKept.Name == "Instantiate" && StoredLocal(il, k + 5) is int local && !LaterArgument(method, il, i))
+                        {
+                            foreach (Type fromCopy in FetchedFromLocal(method, il, k + 5, local)) Add(fields, field, fromCopy);
+                            break;
+                        }
                     }
                     for (int k = i + 5; k < Math.Min(i + 14, il.Length - 5); k++)
                     {
@@ -296,6 +301,25 @@ namespace UnityEngine
                         }
                     }
                 }
+            }
+        }
+
+        // Whether the field load at `at` follows another object field's load (ldfld G ldarg.0 ldfld F): F is then a later
+        // argument (Instantiate's parent), not the original.
+        static bool LaterArgument(MethodBase method, byte[] il, int at) =>
+            at >= 6 && il[at - 1] == 0x02 && Member(method, il, at - 6) is FieldInfo before && typeof(Object).IsAssignableFrom(before.FieldType);
+
+        // The local a stloc at `at` stores into, or null.
+        static int? StoredLocal(byte[] il, int at) =>
+            at >= il.Length ? null : il[at] >= 0x0A && il[at] <= 0x0D ? il[at] - 0x0A : il[at] == 0x13 && at + 1 < il.Length ? il[at + 1] : null;
+
+        // The components fetched (ldloc L GetComponent<T>) from a local that holds an Instantiate copy.
+        static IEnumerable<Type> FetchedFromLocal(MethodBase method, byte[] il, int from, int local)
+        {
+            for (int j = from; j + 6 < il.Length; j++)
+            {
+                int after = il[j] >= 0x06 && il[j] <= 0x09 && il[j] - 0x06 == local ? j + 1 : il[j] == 0x11 && il[j + 1] == local ? j + 2 : -1;
+                if (after > 0 && Fetched(method, il, after) is Type wanted) yield return wanted;
             }
         }
 
