@@ -183,6 +183,7 @@ public static class Security
         _isLoggedIn = true;
         CreateJigSession(true, null, sessionId => AccountManager.Instance.SetSessionId(sessionId, true));
         EventManager.TriggerEvent(Events.UserLoggedIn);
+        AccountManager.Instance.GetTenantDataOrDefault(null);
         return true;
     }
 

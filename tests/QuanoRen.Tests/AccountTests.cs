@@ -1,3 +1,5 @@
+using System.Linq;
+using QuanoRen.UI;
 using UnityEngine;
 using Xunit;
 
@@ -19,6 +21,13 @@ namespace QuanoRen.Tests
             Assert.True(Security.IsLoggedIn());
             Assert.Equal("ada@example.com", AccountManager.Instance.Email);
             Assert.Equal("ada@example.com", PlayerPrefs.GetString("email"));
+            // The token's user and teams; the last team is picked, read from the server and its style applied.
+            AccountManager account = AccountManager.Instance;
+            Assert.NotEmpty(account.JigUserId);
+            Assert.Equal(account.TenantTokens.Single().id, account.CurrentTenantId);
+            Assert.Equal(account.CurrentTenantId, PlayerPrefs.GetInt("lastSelectedTenantId"));
+            Assert.Equal("ada's team", account.CurrentTenant.Name);
+            Assert.Same(account.CurrentTenant.Style, JigUIStyle.Current);
             Assert.Contains("AppOptionsPanelController/EmailLabel: ada@example.com", screen);
 
             TestPlayer.Run("click HomeSideBarController/AppOptionsPanelController/LogoutButton", "frames 300");

@@ -37,8 +37,8 @@ namespace QuanoRen.Analytics
             "ViewingJig"
         };
 
-        public const string IdentifyUrl = "https://api.segment.io/v1/identify";
-        public const string TrackUrl = "https://api.segment.io/v1/track";
+        public static string IdentifyUrl => ServerIOCore.JigAPIUrl + "/v1/identify";
+        public static string TrackUrl => ServerIOCore.JigAPIUrl + "/v1/track";
 
         #region trait keys
 

@@ -45,6 +45,10 @@ namespace QuanoRen
                 Add(scene, type.Name, type);
             }
 
+            // The scene's Segment write key: any key, the server stand-in takes Segment's calls.
+            var segment = Object.FindObjectOfType<SegmentManager>(true);
+            segment.WriteKey = segment.WriteKeyDev = "stand-in";
+
             // Popups start hidden; they show themselves.
             foreach (PopupBase popup in Object.FindObjectsOfType<PopupBase>(true))
             {

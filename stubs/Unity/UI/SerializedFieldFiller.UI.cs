@@ -1,6 +1,6 @@
 // The uGUI part of the filling of serialized fields: a field of an abstract UI type holds what a scene would put there,
 // and a button or toggle is wired to its owner's handler as a scene's inspector wires it: `_submitButton` calls
-// `OnSubmitButtonClicked()`, `_soundToggle` calls `OnSoundToggleValueChanged(bool)`.
+// `OnSubmitButtonClicked()`, `_soundToggle` calls `OnSoundToggleValueChanged(bool)`; a scroll rect holds its viewport and content.
 using System;
 using System.Reflection;
 using TMPro;
@@ -27,6 +27,12 @@ namespace UnityEngine
                 button.onClick.AddListener(() => onClick.Invoke(target, null));
             else if (value is Toggle toggle && target.GetType().GetMethod("On" + name + "ValueChanged", flags, null, new[] { typeof(bool) }, null) is MethodInfo onChange)
                 toggle.onValueChanged.AddListener(on => onChange.Invoke(target, new object[] { on }));
+            // A ScrollRect holds its viewport and the content inside it, as uGUI's Scroll View is made.
+            if (value is ScrollRect scroll && scroll.content == null)
+            {
+                scroll.viewport = (RectTransform)NewChild("Viewport", scroll.gameObject, true).transform;
+                scroll.content = (RectTransform)NewChild("Content", scroll.viewport.gameObject, true).transform;
+            }
         }
     }
 }

@@ -4,7 +4,8 @@ using UnityEngine;
 
 namespace QuanoRen.Analytics
 {
-    // The app's analytics events: each is kept in Events and sent through the statistics path (AnalyticsManager).
+    // The app's analytics events: each is kept in Events and sent through the statistics path (AnalyticsManager)
+    // and tracked on Segment (SegmentManager).
     public static class JigAnalytics
     {
         public struct Entry
@@ -194,6 +195,7 @@ namespace QuanoRen.Analytics
         static void Send(string name, Dictionary<string, object> parameters)
         {
             AnalyticsManager.LogActivity(name, parameters);
+            SegmentManager.Instance?.Track(name, parameters == null ? null : new Dictionary<string, object>(parameters));
         }
     
     }
