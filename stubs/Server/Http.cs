@@ -83,6 +83,7 @@ namespace QuanoRen.Server
         public int Status { get; init; } = 200;
         public string ContentType { get; init; } = "application/json; charset=utf-8";
         public byte[] Body { get; init; } = Array.Empty<byte>();
+        public string Location { get; init; }
 
         static readonly JsonSerializerOptions s_Writing = new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
@@ -90,6 +91,8 @@ namespace QuanoRen.Server
             new Reply { Status = status, Body = Encoding.UTF8.GetBytes(node?.ToJsonString(s_Writing) ?? "null") };
 
         public static Reply Ok() => Json(new JsonObject());
+
+        public static Reply Redirect(string location) => new Reply { Status = 302, Location = location };
 
         public static Reply Bytes(byte[] data, string contentType) => new Reply { Body = data, ContentType = contentType };
 

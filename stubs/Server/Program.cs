@@ -63,6 +63,7 @@ namespace QuanoRen.Server
             {
                 context.Response.StatusCode = reply.Status;
                 context.Response.ContentType = reply.ContentType;
+                if (reply.Location != null) context.Response.RedirectLocation = reply.Location;
                 context.Response.ContentLength64 = reply.Body.Length;
                 context.Response.OutputStream.Write(reply.Body, 0, reply.Body.Length);
             }

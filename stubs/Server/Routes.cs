@@ -22,6 +22,7 @@ namespace QuanoRen.Server
             // Sign-in, session, sign-out, profile
             Add("POST", "/oauth/token", SignIn);
             Add("POST", "/oauth/signup", SignUp);
+            Add("GET", "/authorize", Authorize);
             Add("POST", "/oauth/logout", c => { s.Tokens.Remove(c.Bearer ?? ""); return Reply.Ok(); });
             Add("POST", "/sessions/v1", c => NewSession());
             Add("GET", "/user", c => User(c, a => Reply.Json(a.Profile.DeepClone())));
@@ -122,12 +123,30 @@ namespace QuanoRen.Server
         Reply SignIn(Call c)
         {
             JsonObject body = c.Json;
+            if ((string)body["grant_type"] == "authorization_code")
+                return s.Codes.Remove((string)body["code"] ?? "", out string signedIn)
+                    ? Reply.Json(new JsonObject { ["access_token"] = s.SignIn(signedIn), ["token_type"] = "Bearer", ["expires_in"] = 86400 })
+                    : Reply.Error(403, "The sign-in code is not valid.");
             string email = (string)body["username"] ?? (string)body["email"] ?? c.Q("username");
             string password = (string)body["password"] ?? c.Q("password");
             if (string.IsNullOrWhiteSpace(email) || !email.Contains('@')) return Reply.Error(400, "An e-mail address is needed");
             if (string.IsNullOrEmpty(password)) return Reply.Error(403, "Wrong email or password.");
             string token = s.SignIn(email.Trim());
             return Reply.Json(new JsonObject { ["access_token"] = token, ["id_token"] = token, ["token_type"] = "Bearer", ["expires_in"] = 86400 });
+        }
+
+        // The identity provider's page, as if the user went through it with the e-mail the app prefilled (or one
+        // added as `email`): a sign-up makes the account, and the redirect carries a one-time code for /oauth/token.
+        Reply Authorize(Call c)
+        {
+            string email = (c.Q("login_hint") ?? c.Q("email"))?.Trim();
+            string redirect = c.Q("redirect_uri");
+            if (string.IsNullOrEmpty(redirect)) return Reply.Error(400, "A redirect_uri is needed");
+            if (string.IsNullOrEmpty(email) || !email.Contains('@')) return Reply.Error(400, "An e-mail address is needed");
+            if (c.Q("screen_hint") == "signup" && s.Accounts.ContainsKey(email)) return Reply.Error(409, "The user already exists.");
+            string code = Store.RandomId(16);
+            s.Codes[code] = email;
+            return Reply.Redirect(redirect + (redirect.Contains('?') ? "&" : "?") + "code=" + code);
         }
 
         Reply NewSession()

@@ -46,6 +46,7 @@ namespace QuanoRen.Server
         public readonly string BaseUrl;
         public readonly Dictionary<string, Account> Accounts = new Dictionary<string, Account>(StringComparer.OrdinalIgnoreCase);
         public readonly Dictionary<string, Account> Tokens = new Dictionary<string, Account>();
+        public readonly Dictionary<string, string> Codes = new Dictionary<string, string>();
         public readonly HashSet<string> Sessions = new HashSet<string>();
         public readonly HashSet<string> ResourceTokens = new HashSet<string>();
         public readonly Dictionary<int, Team> Teams = new Dictionary<int, Team>();

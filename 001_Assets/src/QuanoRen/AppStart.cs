@@ -1,4 +1,5 @@
 using System;
+using ImaginationOverflow.UniversalDeepLinking;
 using QuanoRen.Analytics;
 using QuanoRen.Core;
 using QuanoRen.Core.Behaviours;
@@ -16,7 +17,8 @@ using Object = UnityEngine.Object;
 namespace QuanoRen
 {
     // The app's first scene: its main camera and event system, the managers the rest reaches by Instance,
-    // UIController with its main canvas and UIManager with its document. Their own Awake and Start do the rest.
+    // UIController with its main canvas and UIManager with its document, and the handler of the links the operating
+    // system opens. Their own Awake and Start do the rest.
     public static class AppStart
     {
         static readonly Type[] SceneObjects =
@@ -57,6 +59,13 @@ namespace QuanoRen
                 root.SetParent(null);
             }
             Object.Destroy(scene);
+
+            // Links the operating system opens: the web sign-in's redirect goes back to its web view, any other to LinkManager.
+            DeepLinkManager.Instance.LinkActivated += link =>
+            {
+                if (link.Uri.StartsWith(Security.WebLoginRedirectUri)) AccountManager.Instance.AppleObjCAuthCodeReceived(link.Uri);
+                else LinkManager.Instance.DeepLinkCallback(!Application.isMobilePlatform, link.QueryString);
+            };
         }
 
         // An object of the scene with its components, unless the scene already holds its last component.

@@ -1,7 +1,12 @@
 // The uGUI part of the filling of serialized fields: a field of an abstract UI type holds what a scene would put there,
 // and a button or toggle is wired to its owner's handler as a scene's inspector wires it: `_submitButton` calls
-// `OnSubmitButtonClicked()`, `_soundToggle` calls `OnSoundToggleValueChanged(bool)`.
+// `OnSubmitButtonClicked()`, `_soundToggle` calls `OnSoundToggleValueChanged(bool)`. A button whose owner has no such
+// handler calls the one handler whose longer name ends in the field's and names no field of its own
+// (`_signupButton` calls `OnUniversalSignupButtonClicked()`; `OnDisabledReplaceModelButtonClicked()` stays with
+// `_disabledReplaceModelButton`).
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using TMPro;
 using UnityEngine.UI;
@@ -23,10 +28,19 @@ namespace UnityEngine
             if (name.Length == 0 || !(owner is MonoBehaviour target)) return;
             name = char.ToUpperInvariant(name[0]) + name.Substring(1);
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-            if (value is Button button && target.GetType().GetMethod("On" + name + "Clicked", flags, null, Type.EmptyTypes, null) is MethodInfo onClick)
+            if (value is Button button && (target.GetType().GetMethod("On" + name + "Clicked", flags, null, Type.EmptyTypes, null) ?? LongerHandler(target.GetType(), name)) is MethodInfo onClick)
                 button.onClick.AddListener(() => onClick.Invoke(target, null));
             else if (value is Toggle toggle && target.GetType().GetMethod("On" + name + "ValueChanged", flags, null, new[] { typeof(bool) }, null) is MethodInfo onChange)
                 toggle.onValueChanged.AddListener(on => onChange.Invoke(target, new object[] { on }));
+        }
+
+        static MethodInfo LongerHandler(Type owner, string name)
+        {
+            var fields = new HashSet<string>(SerializedFields(owner).Select(f => f.Name.TrimStart('_')), StringComparer.OrdinalIgnoreCase);
+            var handlers = owner.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                .Where(m => m.GetParameters().Length == 0 && m.Name.StartsWith("On") && m.Name.EndsWith(name + "Clicked") && m.Name.Length > name.Length + 9)
+                .Where(m => !fields.Contains(m.Name.Substring(2, m.Name.Length - 9))).ToArray();
+            return handlers.Length == 1 ? handlers[0] : null;
         }
     }
 }

@@ -1,0 +1,49 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using QuanoRen.UI;
+using UnityEngine;
+using Xunit;
+
+namespace QuanoRen.Tests
+{
+    public class SignInLinkTests
+    {
+        const string SignUp = "CreatePanelController/SignupPanelController/";
+        static readonly string Api = Environment.GetEnvironmentVariable("QUANOREN_API_URL");
+
+        [Fact]
+        public void SignInFromALinkCarryingAToken()
+        {
+            TestPlayer.Start();
+            using var http = new HttpClient();
+            var reply = http.PostAsync(Api + "/oauth/token", new StringContent("{\"username\":\"ben@example.com\",\"password\":\"x\"}")).Result;
+            string token = Regex.Match(reply.Content.ReadAsStringAsync().Result, "\"access_token\":\"([^\"]+)\"").Groups[1].Value;
+
+            string screen = TestPlayer.Run("frames 60", $"link quanoren://open?email=ben%40example.com&token={token}", "frames 300", "screen");
+            Assert.True(Security.IsLoggedIn());
+            Assert.Equal("ben@example.com", AccountManager.Instance.Email);
+            Assert.Contains("AppOptionsPanelController/EmailLabel: ben@example.com", screen);
+        }
+
+        [Fact]
+        public void SignUpThroughTheWebViewThenTheAboutYouFormShows()
+        {
+            TestPlayer.Start();
+            string opened = TestPlayer.Run("frames 60", $"type {SignUp}EmailInputField fay@example.com", $"click {SignUp}SignupButton", "frames 10");
+            string page = Regex.Match(opened, "OpenURL: (\\S+)").Groups[1].Value;
+            Assert.Contains("screen_hint=signup", page);
+
+            // The web view's page: the identity provider signs the user up and redirects back to the app.
+            using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+            string redirect = http.GetAsync(page).Result.Headers.Location.OriginalString;
+            TestPlayer.Run($"link {redirect}", "frames 300");
+
+            Assert.True(Security.IsLoggedIn());
+            Assert.Equal("fay@example.com", AccountManager.Instance.Email);
+            var form = UIController.Instance.MainCanvasController.UserInfoFormController;
+            Assert.True(form.gameObject.activeInHierarchy);
+        }
+    }
+}
