@@ -44,6 +44,8 @@ namespace QuanoRen.Tests
             Assert.Equal("fay@example.com", AccountManager.Instance.Email);
             var form = UIController.Instance.MainCanvasController.UserInfoFormController;
             Assert.True(form.gameObject.activeInHierarchy);
+            var roles = Runner.FindObject("MainCanvasController/UserInfoFormController/RoleDropdown").GetComponent<SimpleDropdown>();
+            Assert.Equal(QuanoRen.Core.UserProfileAttributes.UserRoles.Select(r => r.Name), roles.options.Select(o => o.text));
         }
     }
 }
