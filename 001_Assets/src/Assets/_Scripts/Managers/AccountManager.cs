@@ -682,6 +682,7 @@ public class AccountManager : JigSingleton<AccountManager>
     {
         SegmentManager.LogUserLoggedIn();
         ActivityTimerManager.StartTimer("Session");
+        UpsertUserAttributesAfterLogin(null);
     }
 
     void OnUserLoggedOut(object arg0, object arg1)
