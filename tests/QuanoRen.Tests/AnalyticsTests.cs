@@ -13,7 +13,7 @@ namespace QuanoRen.Tests
         {
             TestPlayer.Start();
             string api = ServerIOCore.JigAPIUrl;
-            string output = TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField ada@example.com", $"type {SignIn}PasswordInputField secret",
+            string output = TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField ana@example.com", $"type {SignIn}PasswordInputField secret",
                 $"click {SignIn}SubmitButton", "frames 300");
 
             // Identify went to the stand-in and its answer was a success: only then is the sign-in tracked.
@@ -31,8 +31,8 @@ namespace QuanoRen.Tests
 
             // The traits identify sends: the user and the team read from the server.
             string traits = new SegmentIdentity().ToJson();
-            Assert.Contains("\"email\":\"ada@example.com\"", traits);
-            Assert.Contains("\"tenantName\":\"ada's team", traits);
+            Assert.Contains("\"email\":\"ana@example.com\"", traits);
+            Assert.Contains("\"tenantName\":\"ana's team", traits);
         }
     }
 }

@@ -74,7 +74,7 @@ namespace QuanoRen.Tests
             var panel = ScenePages(typeof(OnboardingLandingPageController), typeof(OnboardingJigExamplePageController), typeof(OnboardingCalendarPageController));
             SceneTiles((OnboardingJigExamplePageController)panel.Pages[1], ("Tr41n1ng", "Training"), (pump, "Sales"));
             Assert.True(TestPlayer.Run("frames 60") != null && panel.IsVisible);
-            string examples = TestPlayer.Run($"type {SignIn}EmailInputField ada@example.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+            string examples = TestPlayer.Run($"type {SignIn}EmailInputField olga@example.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
                 $"click {P}OnboardingLandingPage/ContinueButton", "frames 30", "screen");
             Assert.False(panel.Pages[0].gameObject.activeSelf);
             Assert.Contains("OnboardingJigExamplePage/TagText: Training", examples);
