@@ -181,9 +181,9 @@ public static class Security
 
         AuthToken = token;
         _isLoggedIn = true;
-        AccountManager.Instance.GetTenantDataOrDefault(null);
         CreateJigSession(true, null, sessionId => AccountManager.Instance.SetSessionId(sessionId, true));
         EventManager.TriggerEvent(Events.UserLoggedIn);
+        AccountManager.Instance.GetTenantDataOrDefault(null);
         return true;
     }
 
