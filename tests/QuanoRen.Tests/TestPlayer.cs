@@ -30,6 +30,8 @@ namespace QuanoRen.Tests
         // A fresh scene and data folder without the app's start, for a component on its own.
         public static void Fresh()
         {
+            // A new player process holds no signed-in session from an earlier test.
+            if (Security.IsLoggedIn()) Security.LogOutClearToken(false, false, null);
             Runner.Reset();
             string data = Path.Combine(Path.GetTempPath(), "quanoren-tests-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("QUANOREN_DATA", data);

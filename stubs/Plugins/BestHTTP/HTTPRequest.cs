@@ -101,7 +101,7 @@ namespace Best.HTTP
             m_UploadLength = m_DownloadLength = -1;
             m_ReportedUpload = m_ReportedDownload = -1;
             HTTPUpdateDelegator.Track(this);
-            Task.Run(ProcessAsync);
+            m_Work = Task.Run(ProcessAsync);
             return this;
         }
 
@@ -180,6 +180,8 @@ namespace Best.HTTP
 
         // Called by the frame loop each frame while the request is out; true once its callback has run. An
         // exception in a callback is logged, as Unity logs one from a message, and the request goes on.
+        Task m_Work;
+
         internal bool Poll()
         {
             long uploaded = Interlocked.Read(ref m_Uploaded);
@@ -194,6 +196,8 @@ namespace Best.HTTP
                 m_ReportedDownload = downloaded;
                 Run(() => DownloadSettings.OnDownloadProgress(this, downloaded, Interlocked.Read(ref m_DownloadLength)));
             }
+            // The network answers within the frame after the request, so that runs repeat exactly.
+            if (!m_Done) ((IAsyncResult)m_Work)?.AsyncWaitHandle.WaitOne(TimeoutSettings.Timeout + TimeSpan.FromSeconds(1));
             if (!m_Done) return false;
             State = m_FinalState;
             Response = m_FinalState == HTTPRequestStates.Finished ? m_FinalResponse : null;

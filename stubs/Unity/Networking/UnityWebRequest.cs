@@ -163,6 +163,8 @@ namespace UnityEngine.Networking
         {
             foreach (UnityWebRequest request in s_Pending.ToArray())
             {
+                // The network answers within the frame after the request, so that runs repeat exactly.
+                ((IAsyncResult)request.m_Task).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(request.timeout > 0 ? request.timeout : 100));
                 if (!request.m_Task.IsCompleted) continue;
                 s_Pending.Remove(request);
                 request.Complete();
