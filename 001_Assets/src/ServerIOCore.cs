@@ -429,21 +429,8 @@ public class ServerIOCore : JigSingleton<ServerManager>
             onDone?.Invoke();
         }
 
-        if (string.IsNullOrEmpty(url))
+        HTTPRequest request = GetFile(url, 240, Failed, (req, res) =>
         {
-            Failed("it has no address");
-            return null;
-        }
-
-        var request = new HTTPRequest(new Uri(url), HTTPMethods.Get, (req, res) =>
-        {
-            if (!CheckRequestValidity(req, res))
-            {
-                if (req.State != HTTPRequestStates.Aborted)
-                    Failed(res != null ? res.StatusCode + " " + res.Message : req.State.ToString());
-                return;
-            }
-
             string fileName = System.IO.Path.GetFileName(req.Uri.AbsolutePath);
             string extension = System.IO.Path.GetExtension(fileName).ToLowerInvariant();
             bool collisionMesh = extension == ".col";
@@ -479,11 +466,8 @@ public class ServerIOCore : JigSingleton<ServerManager>
                 StartCoroutine(GameManager.ModelLoader.ImportModel(model, false, true, libraryModel, onImportCallback));
             }
         });
-        request.AddDefaultHeaders();
-        request.AddHeader("Accept-Encoding", "gzip");
-        request.DownloadSettings.OnDownloadProgress += OnDownloadProgress;
-        request.SetTimeout(240);
-        request.SendWithLog();
+        request?.AddHeader("Accept-Encoding", "gzip");
+        request?.SendWithLog();
         return request;
     }
 
@@ -517,21 +501,8 @@ public class ServerIOCore : JigSingleton<ServerManager>
             callback?.Invoke("The image couldn't be downloaded.");
         }
 
-        if (string.IsNullOrEmpty(url))
+        HTTPRequest request = GetFile(url, 120, Failed, (req, res) =>
         {
-            Failed("it has no address");
-            return null;
-        }
-
-        var request = new HTTPRequest(new Uri(url), HTTPMethods.Get, (req, res) =>
-        {
-            if (!CheckRequestValidity(req, res))
-            {
-                if (req.State != HTTPRequestStates.Aborted)
-                    Failed(res != null ? res.StatusCode + " " + res.Message : req.State.ToString());
-                return;
-            }
-
             string fileName = System.IO.Path.GetFileName(req.Uri.AbsolutePath);
             if (libraryEntryId != 0)
             {
@@ -550,10 +521,33 @@ public class ServerIOCore : JigSingleton<ServerManager>
             }
             callback?.Invoke(null);
         });
+        request?.SendWithLog();
+        return request;
+    }
+
+    // A GET of a file with the client's headers: `failed` with the reason when there is no address or no valid
+    // answer (an abort says nothing), else `received` on the frame loop. Null when there is no address.
+    HTTPRequest GetFile(string url, int timeoutSeconds, Action<string> failed, Action<HTTPRequest, HTTPResponse> received)
+    {
+        if (string.IsNullOrEmpty(url))
+        {
+            failed("it has no address");
+            return null;
+        }
+
+        var request = new HTTPRequest(new Uri(url), HTTPMethods.Get, (req, res) =>
+        {
+            if (!CheckRequestValidity(req, res))
+            {
+                if (req.State != HTTPRequestStates.Aborted)
+                    failed(res != null ? res.StatusCode + " " + res.Message : req.State.ToString());
+                return;
+            }
+            received(req, res);
+        });
         request.AddDefaultHeaders();
         request.DownloadSettings.OnDownloadProgress += OnDownloadProgress;
-        request.SetTimeout(120);
-        request.SendWithLog();
+        request.SetTimeout(timeoutSeconds);
         return request;
     }
 
