@@ -213,7 +213,9 @@ namespace UnityEngine
         // Clears the scene and the loop, so that each test starts as a fresh player does.
         public static void Reset()
         {
-            foreach (GameObject root in Scene.Roots.ToArray()) root.DestroyNow();
+            // What OnDisable/OnDestroy make while the scene goes (a plug-in's hidden object) goes too.
+            for (int pass = 0; pass < 10 && Scene.Roots.Count > 0; pass++)
+                foreach (GameObject root in Scene.Roots.ToArray()) root.DestroyNow();
             PlayerLoop.Clear();
             QuitRequested = false;
             LinkOpened = null;
