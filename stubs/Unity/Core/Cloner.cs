@@ -120,6 +120,7 @@ namespace UnityEngine
             {
                 object copy = Activator.CreateInstance(type, true);
                 CopyFields(value, copy, map, depth + 1);
+                if (value is Events.UnityEventBase e) SerializedFieldFiller.CopySceneCalls(e, (Events.UnityEventBase)copy, map);
                 return copy;
             }
             return value;

@@ -28,6 +28,24 @@ namespace UnityEngine
         static partial void ConcreteComponent(Type type, ref Type concrete);
         static partial void Wire(object owner, FieldInfo field, object value);
 
+        // The calls a scene's inspector wires (persistent listeners): Instantiate gives the copy's event the same call
+        // on the copied owner, as Unity remaps a prefab's persistent calls; listeners added by code are not copied.
+        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Delegate, Tuple<Object, Func<Object, Delegate>>> s_SceneCalls = new();
+
+        internal static void SceneCall(Events.UnityEventBase e, Object owner, Func<Object, Delegate> call)
+        {
+            Delegate listener = call(owner);
+            s_SceneCalls.AddOrUpdate(listener, Tuple.Create(owner, call));
+            e.Listeners.Add(listener);
+        }
+
+        internal static void CopySceneCalls(Events.UnityEventBase from, Events.UnityEventBase to, Dictionary<Object, Object> map)
+        {
+            foreach (Delegate listener in from.Listeners)
+                if (s_SceneCalls.TryGetValue(listener, out var call))
+                    SceneCall(to, map.TryGetValue(call.Item1, out Object copy) ? copy : call.Item1, call.Item2);
+        }
+
         internal static bool IsSerialized(FieldInfo f) =>
             !f.IsStatic && !f.IsInitOnly && !f.IsLiteral && !f.IsNotSerialized && !typeof(Delegate).IsAssignableFrom(f.FieldType) &&
             (f.IsPublic || f.IsDefined(typeof(SerializeField), false) || f.IsDefined(typeof(SerializeReference), false));

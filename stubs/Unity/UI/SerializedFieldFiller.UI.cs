@@ -3,7 +3,7 @@
 // `OnSubmitButtonClicked()`, `_soundToggle` calls `OnSoundToggleValueChanged(bool)`. A button whose owner has no such
 // handler calls the one handler whose longer name ends in the field's and names no field of its own
 // (`_signupButton` calls `OnUniversalSignupButtonClicked()`; `OnDisabledReplaceModelButtonClicked()` stays with
-// `_disabledReplaceModelButton`). A device's variant of a control (`_createJigButton_IPAD`) calls the control's handler
+// `_disabledReplaceModelButton`); else `_duplicateButton` calls `OnDuplicateClicked()`. A device's variant of a control (`_createJigButton_IPAD`) calls the control's handler
 // (`OnCreateJigButtonClicked()`). A scroll rect holds its viewport and content.
 using System;
 using System.Collections.Generic;
@@ -31,10 +31,11 @@ namespace UnityEngine
             if (name.Length == 0 || !(owner is MonoBehaviour target)) return;
             name = char.ToUpperInvariant(name[0]) + name.Substring(1);
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-            if (value is Button button && (target.GetType().GetMethod("On" + name + "Clicked", flags, null, Type.EmptyTypes, null) ?? LongerHandler(target.GetType(), name)) is MethodInfo onClick)
-                button.onClick.AddListener(() => onClick.Invoke(target, null));
+            if (value is Button button && (target.GetType().GetMethod("On" + name + "Clicked", flags, null, Type.EmptyTypes, null) ?? LongerHandler(target.GetType(), name)
+                    ?? (name.EndsWith("Button") ? target.GetType().GetMethod("On" + name.Substring(0, name.Length - 6) + "Clicked", flags, null, Type.EmptyTypes, null) : null)) is MethodInfo onClick)
+                SceneCall(button.onClick, target, owner => (UnityEngine.Events.UnityAction)(() => onClick.Invoke(owner, null)));
             else if (value is Toggle toggle && target.GetType().GetMethod("On" + name + "ValueChanged", flags, null, new[] { typeof(bool) }, null) is MethodInfo onChange)
-                toggle.onValueChanged.AddListener(on => onChange.Invoke(target, new object[] { on }));
+                SceneCall(toggle.onValueChanged, target, owner => (UnityEngine.Events.UnityAction<bool>)(on => onChange.Invoke(owner, new object[] { on })));
             // A ScrollRect holds its viewport and the content inside it, as uGUI's Scroll View is made.
             if (value is ScrollRect scroll && scroll.content == null)
             {
