@@ -344,7 +344,7 @@ namespace QuanoRen.Server
         }
 
         // Pipeline: the item is done at once, and its one file is the file that was sent.
-        Reply Enqueue(Call c, int team, string folder, JsonObject extra = null)
+        Reply Enqueue(Call c, int team, string folder, JsonObject extra = null, string outputExtension = null)
         {
             var (fileName, data) = c.FirstPart();
             string queueId = Guid.NewGuid().ToString("N");
@@ -356,7 +356,7 @@ namespace QuanoRen.Server
                 ["dateCreated"] = Store.Now(),
                 ["errorMessage"] = "",
                 ["originalFileSizeInBytes"] = data.Length,
-                ["files"] = new JsonArray(new JsonObject { ["fileExtension"] = extension, ["fileUrl"] = path, ["md5"] = Md5(data) }),
+                ["files"] = new JsonArray(new JsonObject { ["fileExtension"] = outputExtension ?? extension, ["fileUrl"] = path, ["md5"] = Md5(data) }),
             };
             var reply = new JsonObject { ["status"] = "success", ["queueId"] = queueId };
             if (extra != null)
@@ -364,11 +364,12 @@ namespace QuanoRen.Server
             return Reply.Json(reply);
         }
 
+        // The sound pipeline's output is its Ogg file (here holding the bytes as sent: the stand-in does not transcode).
         Reply UploadAsset(Call c, Jig j) => Enqueue(c, j.TeamId, c["type"] + "s-" + j.Id, new JsonObject
         {
             ["assetFileID"] = Guid.NewGuid().ToString("N"),
             ["languageTag"] = c.Q("languageTag") ?? "",
-        });
+        }, c["type"] == "sound" ? "ogg" : null);
 
         static string Md5(byte[] data) => Convert.ToHexString(System.Security.Cryptography.MD5.HashData(data)).ToLowerInvariant();
 

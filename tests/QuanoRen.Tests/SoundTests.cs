@@ -1,0 +1,71 @@
+using System.IO;
+using QuanoRen.Core.FileImport;
+using QuanoRen.Extensions;
+using QuanoRen.UI;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace QuanoRen.Tests
+{
+    // The step's sound panel (issue 18), reached from the sign-in screen.
+    public class SoundTests
+    {
+        const string SignIn = "MainCanvasController/SignupPanelController/";
+        const string Panel = "StageInstructionPanel_DESKTOP/SoundPanel/";
+
+        static SoundPanelController OpenWorkspace(string user)
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {user}@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                "click CreatePanelController/CreateJigButton_IPAD", "frames 300");
+            return Runner.FindObject("StageInstructionPanel_DESKTOP/SoundPanel").GetComponent<SoundPanelController>();
+        }
+
+        [Fact]
+        public void RecordAVoiceOverUploadItAsTheStepsSoundThenRemoveIt()
+        {
+            SoundPanelController panel = OpenWorkspace("h15record");
+            // The scene's stop button sits in the recording layout and calls OnStopRecordingButtonClicked (no field names it).
+            var stop = new GameObject("StopRecordingButton");
+            stop.transform.SetParent(panel.transform.Find("RecordingStateGroup"), false);
+            stop.AddComponent<Button>().onClick.AddListener(panel.OnStopRecordingButtonClicked);
+
+            string recording = TestPlayer.Run($"click {Panel}RecordButton", "frames 120", "screen");
+            Assert.Equal(SoundPanelController.State.Recording, panel.CurrentState);
+            Assert.Contains(Panel + "StopRecordingButtonLabel: 00:01", recording);
+
+            // Two seconds of the microphone go up as a WAV; the pipeline's processed file becomes the step's sound.
+            string uploaded = TestPlayer.Run($"click {Panel}RecordingStateGroup/StopRecordingButton", "frames 120", "screen");
+            Assert.Contains("/sounds/v1/upload/v1/offline", uploaded);
+            Assert.Equal(SoundPanelController.State.SoundSet, panel.CurrentState);
+            Assert.Contains(Panel + "PlayButtonLabel: 00:01", uploaded);
+            Assert.EndsWith(".wav", StageManager.Instance.CurrentStage.StageSound.GetUrl());
+
+            TestPlayer.Run($"click {Panel}RemoveSoundButton", "frames 10");
+            Assert.Equal(SoundPanelController.State.Default, panel.CurrentState);
+            Assert.Null(StageManager.Instance.CurrentStage.StageSound);
+        }
+
+        [Fact]
+        public void ImportASoundFileAfterTheUploadGuidelines()
+        {
+            SoundPanelController panel = OpenWorkspace("h15import");
+            AudioClip tone = AudioClip.Create("tone", 44100 * 3, 1, 44100, false);
+            tone.SetData(new float[44100 * 3], 0);
+            string path = Path.Combine(Path.GetTempPath(), "h15-voice-over.wav");
+            File.WriteAllBytes(path, tone.ToWav());
+            FileImporter.PendingPicks.Enqueue(path);
+
+            string guidelines = TestPlayer.Run($"click {Panel}AddSoundButton", "frames 30", "screen");
+            Assert.Contains(Panel + "UtilityPopup/TitleLabel: Uploading audio guidelines", guidelines);
+            Assert.Contains("maximum size of", guidelines);
+
+            TestPlayer.Run($"click {Panel}UtilityPopup/ContinueButton", "frames 120");
+            Assert.Equal(1, PlayerPrefs.GetInt("soundUploadGuidelinesViewed"));
+            Assert.Equal(SoundPanelController.State.SoundSet, panel.CurrentState);
+            Assert.EndsWith("h15-voice-over.wav", StageManager.Instance.CurrentStage.StageSound.GetUrl());
+            Assert.Contains(Panel + "PlayButtonLabel: 00:03", TestPlayer.Run("screen"));
+        }
+    }
+}
