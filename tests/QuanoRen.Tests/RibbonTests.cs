@@ -1,6 +1,8 @@
 using System.Linq;
 using System.Reflection;
 using QuanoRen.UI;
+using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace QuanoRen.Tests
@@ -48,6 +50,29 @@ namespace QuanoRen.Tests
             TestPlayer.Run($"click {Tile}DuplicateButton", "frames 60");
             Assert.Equal((4, 1), (steps.StageCount, steps.CurrentStageIndex));
             Assert.Equal(new[] { "1", "2", "3", "4" }, Numbers(ribbon));
+        }
+
+        [Fact]
+        public void EditModeShowsATransitionHandleBetweenTilesThatSelectsItsTransitionOrAllOfThem()
+        {
+            StageRibbonPanelController ribbon = OpenWorkspace("h15handles");
+            // The scene's handle prefab holds the toggle and its icon controller beside the handle's own controller.
+            var prefab = (GameObject)typeof(StageRibbonPanelController).GetField("_transitionHandlePrefab", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ribbon);
+            prefab.AddComponent<Toggle>();
+            prefab.AddComponent<TransitionHandleIconController>();
+            prefab.AddComponent<TransitionHandleController>();
+
+            TestPlayer.Run($"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}EditButton", "frames 60");
+            var handles = ribbon.GetComponentsInChildren<TransitionHandleController>().Where(h => h.gameObject.activeInHierarchy).ToArray();
+            Assert.Equal(new[] { "TransitionHandle0", "TransitionHandle1" }, handles.Select(h => h.name).ToArray());
+
+            TestPlayer.Run($"click {Tile}TransitionHandle0", "frames 30");
+            Assert.Equal(0, ribbon.TransitionSelection.SelectedIndex);
+            Assert.True(handles[0].Toggle.isOn);
+
+            TestPlayer.Run($"click {Ribbon}SelectAllTransitionsButton", "frames 30");
+            Assert.Equal(new[] { 0, 1 }, ribbon.TransitionSelection.MultiSelectedIndices);
+            Assert.True(handles.All(h => h.Toggle.isOn));
         }
     }
 }
