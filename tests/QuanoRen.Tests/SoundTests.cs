@@ -67,5 +67,28 @@ namespace QuanoRen.Tests
             Assert.EndsWith("h15-voice-over.wav", StageManager.Instance.CurrentStage.StageSound.GetUrl());
             Assert.Contains(Panel + "PlayButtonLabel: 00:03", TestPlayer.Run("screen"));
         }
+
+        [Fact]
+        public void AFileThatCannotBeImportedShowsWhyAndThePanelCanTryAgain()
+        {
+            SoundPanelController panel = OpenWorkspace("h15badfile");
+            PlayerPrefs.SetInt("soundUploadGuidelinesViewed", 1);
+            string notes = Path.Combine(Path.GetTempPath(), "h15-notes.txt"), voice = Path.Combine(Path.GetTempPath(), "h15-again.wav");
+            File.WriteAllText(notes, "not a sound");
+            AudioClip tone = AudioClip.Create("tone", 44100, 1, 44100, false);
+            File.WriteAllBytes(voice, tone.ToWav());
+            FileImporter.PendingPicks.Enqueue(notes);
+            FileImporter.PendingPicks.Enqueue(voice);
+
+            string refused = TestPlayer.Run($"click {Panel}AddSoundButton", "frames 30", "screen");
+            Assert.Contains("Layer-Popups/Overlay/Container/Header/Title: Unsupported file", refused);
+            Assert.Contains("Description: Files of type .txt cannot be imported here.", refused);
+            Assert.Equal(SoundPanelController.State.Default, panel.CurrentState);
+
+            // The panel is left ready: adding a sound again picks the next file, which uploads.
+            TestPlayer.Run($"click {Panel}AddSoundButton", "frames 120");
+            Assert.Equal(SoundPanelController.State.SoundSet, panel.CurrentState);
+            Assert.EndsWith("h15-again.wav", StageManager.Instance.CurrentStage.StageSound.GetUrl());
+        }
     }
 }
