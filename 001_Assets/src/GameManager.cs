@@ -254,11 +254,24 @@ public class GameManager : JigSingleton<GameManager>
         onComplete?.Invoke();
     }
 
+    // The server makes the jig; once it answers (NewJigCreated) the jig is open for editing and the home panel
+    // opens the workspace.
     public void CreateJig(string origin, string campaign)
     {
-        ViewOnly = false;
         ServerManager.Instance.CreateNewJig(origin, campaign);
-        OnJigDataLoaded(origin, null);
+    }
+
+    private void OnEnable() => EventManager.StartListening(Events.NewJigCreated, OnNewJigCreated);
+
+    private void OnDisable() => EventManager.StopListening(Events.NewJigCreated, OnNewJigCreated);
+
+    private void OnNewJigCreated(object target, object data)
+    {
+        ViewOnly = false;
+        IsJigLoaded = true;
+        IsJigSaved = true;
+        HasEnteredJig = true;
+        CurrentView = AppView.Edit;
     }
 
     public void UnloadJig()

@@ -15,12 +15,17 @@ public class JigData
     public JigSceneData JigSceneData = new JigSceneData();
     public BrandingData BrandingData = new BrandingData();
 
-    // Starts an empty jig: nothing of the previous one is kept.
+    // Starts an empty jig, owned by the signed-in user and team: nothing of the previous one is kept but the
+    // name the caller gave it.
     public void InitForNewJig(JigMetaData.ProState proState)
     {
         FormatVersion = CurrentFormatVersion;
+        var account = JigSingleton<AccountManager>.Instance;
         JigMetaData = new JigMetaData
         {
+            ProjectName = JigMetaData?.ProjectName,
+            OwnerUserID = account?.JigUserId,
+            OwnerTenantID = account?.CurrentTenantId ?? 0,
             FormatVersion = CurrentFormatVersion,
             FormatVersionAtCreation = CurrentFormatVersion,
             MovoSupported = proState == JigMetaData.ProState.Paid

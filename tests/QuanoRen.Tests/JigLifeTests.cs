@@ -1,0 +1,44 @@
+using System;
+using System.Net.Http;
+using QuanoRen.UI;
+using UnityEngine;
+using Xunit;
+
+namespace QuanoRen.Tests
+{
+    public class JigLifeTests
+    {
+        const string SignIn = "MainCanvasController/SignupPanelController/";
+
+        // Signs in and clicks the home screen's create button: the jig is made on the server and opened.
+        static string SignInAndCreate(string email)
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {email}", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300");
+            return TestPlayer.Run("click CreatePanelController/CreateJigButton_IPAD", "frames 120", "screen");
+        }
+
+        static string ServerMeta(string jigId)
+        {
+            using var http = new HttpClient();
+            http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", AccountManager.Instance.Token);
+            return http.GetStringAsync(Environment.GetEnvironmentVariable("QUANOREN_API_URL") + $"/jigs/v2/{jigId}/metadata/v1").Result;
+        }
+
+        [Fact]
+        public void CreatingAJigMakesItOnTheServerTakesTheLockAndOpensItForEditingWithOneStep()
+        {
+            string screen = SignInAndCreate("h12create@x.com");
+            var meta = DataManager.JigMetaData;
+            Assert.False(string.IsNullOrEmpty(meta.Id));
+            Assert.Equal("Untitled", meta.ProjectName);
+            Assert.True(meta.UserCanEdit());
+            Assert.Contains("\"LockOwnerEmail\":\"h12create@x.com\"", ServerMeta(meta.Id));
+            var game = GameManager.Instance;
+            Assert.True(game.IsJigLoadedForEditing && game.IsJigSaved);
+            Assert.Equal(GameManager.AppView.Edit, game.CurrentView);
+            Assert.Equal(1, StageManager.Instance.StageCount);
+            Assert.Contains("StageRibbonPanelController/Content/StepTile(Clone)/Text: 1", screen);
+        }
+    }
+}
