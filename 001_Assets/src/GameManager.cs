@@ -222,7 +222,7 @@ public class GameManager : JigSingleton<GameManager>
                 return;
             }
 
-            ViewOnly = !metaData.UserCanEdit() || !openUIPanels;
+            ViewOnly = !metaData.UserCanEdit() || openUIPanels;
             DataManager.Instance.JigData.JigMetaData = metaData;
             ServerManager.Instance.GetJigData(jigId, jigData =>
             {
@@ -307,6 +307,11 @@ public class GameManager : JigSingleton<GameManager>
         }
 
         EventManager.TriggerEvent(Events.ExitingWorkSpace, this);
+        if (IsJigLoadedForEditing)
+        {
+            ServerManager.Instance.ReleaseMUELock(DataManager.JigMetaData.Id);
+        }
+
         UnloadJig();
         CurrentView = AppView.Home;
         EventManager.TriggerEvent(Events.EnteringHomePanel, this);

@@ -40,5 +40,38 @@ namespace QuanoRen.Tests
             Assert.Equal(1, StageManager.Instance.StageCount);
             Assert.Contains("StageRibbonPanelController/Content/StepTile(Clone)/Text: 1", screen);
         }
+    
+        [Fact]
+        public void SavedStepsComeBackWhenTheJigIsLeftAndLoadedAgainAndLeavingReleasesTheLock()
+        {
+            SignInAndCreate("h12save@x.com");
+            string id = DataManager.JigMetaData.Id;
+            // The ribbon's add-step button (its UI is another job's) and the step instructions field.
+            UIController.Instance.MainCanvasController.StageRibbonPanelController.OnClickAddStageButton();
+            StageManager.Instance.CurrentStage.StageInstructions = "Fit the lid";
+            bool? saved = null;
+            GameManager.Instance.SaveJig(s => saved = s);
+            string save = TestPlayer.Run("frames 120");
+            Assert.True(saved);
+            Assert.Contains("Jig saved successfully", save);
+            Assert.Equal(2, DataManager.JigMetaData.Version);
+            Assert.True(System.IO.File.Exists(FileIOCore.MakeLocalJigFilePath(id, FileIOCore.JigFileType.Backup)));
+            Assert.Contains("\"LockOwnerEmail\":\"h12save@x.com\"", ServerMeta(id));
+
+            GameManager.Instance.ExitWorkspace();
+            TestPlayer.Run("frames 30");
+            Assert.False(GameManager.Instance.IsJigLoaded);
+            Assert.Equal(GameManager.AppView.Home, GameManager.Instance.CurrentView);
+            Assert.DoesNotContain("LockOwnerEmail", ServerMeta(id));
+
+            // A jig tile's open (JigListPanelController.JigSelected): for editing, as the owner may.
+            GameManager.Instance.TryLoadJig(id, 0, false, false, "HeroPanel");
+            string screen = TestPlayer.Run("frames 120", "screen");
+            Assert.True(GameManager.Instance.IsEditingJig);
+            Assert.Equal(2, StageManager.Instance.StageCount);
+            Assert.Equal(0, StageManager.Instance.CurrentStageIndex);
+            Assert.Equal("Fit the lid", StageManager.Instance.Stages[1].StageInstructions);
+            Assert.Contains("StageRibbonPanelController/Content/StepTile(Clone)/Text: 2", screen);
+        }
     }
 }
