@@ -4,7 +4,8 @@
 // `Instance` of its own type gets that Instance); a GameObject gets a new child object; an asset gets a blank
 // one; a [Serializable] class a new instance; a list or array an empty one; a string "". A field whose name
 // ends in "Prefab" or "Template" holds a prefab: an inactive object outside the scene. A project's component type
-// of which the scene holds one object outside the owner's tree gets that object (a Camera, the main camera). A new
+// of which the scene holds one object outside the owner's tree gets that object (a Camera, the main camera); one that
+// a holder up the line declares under its type's name gets the holder's object, made where the holder holds it. A new
 // object also carries the components that the code fetches from it (GetComponent<T>() on the component itself, or
 // on a field's object or its Instantiate copy, held or not in a local).
 using System;
@@ -101,6 +102,8 @@ namespace UnityEngine
                 if (singleton != null) return singleton;
                 Component elsewhere = IsPrefabName(fieldName) ? null : SceneObject(type, owner);
                 if (elsewhere != null) return elsewhere;
+                Component held = HeldUpTheLine(type, fieldName, owner, depth);
+                if (held != null) return held;
                 GameObject child = NewChild(fieldName, owner, owner.transform is RectTransform);
                 return Furnish(child, type, Fetches(type).fromSelf.Concat(fetched)).GetComponent(type);
             }
@@ -160,6 +163,23 @@ namespace UnityEngine
             if (found.Length != 1) return null;
             bool sameLine = found[0].transform.IsChildOf(owner.transform) || owner.transform.IsChildOf(found[0].transform);
             return sameLine ? null : found[0];
+        }
+
+        // A holder up the owner's line that declares a field named after the type (`public X X;`) holds the scene's
+        // one X: a reference made before it gets that holder's object, made where the holder holds it.
+        static Component HeldUpTheLine(Type type, string fieldName, GameObject owner, int depth)
+        {
+            if (IsPrefabName(fieldName) || ObjectName(fieldName) == type.Name) return null;
+            foreach (Component holder in s_Filling.Where(h => h.gameObject != owner && owner.transform.IsChildOf(h.transform)).ToArray())
+            {
+                FieldInfo f = SerializedFields(holder.GetType()).FirstOrDefault(x => x.FieldType == type && ObjectName(x.Name) == type.Name);
+                if (f == null || !ReferenceEquals(f.GetValue(holder), null)) continue;
+                object value = Create(type, f.Name, holder.gameObject, depth, Fetches(holder.GetType()).fromFields.TryGetValue(f, out var fetched) ? fetched : Type.EmptyTypes);
+                f.SetValue(holder, value);
+                Wire(holder, f, value);
+                return value as Component;
+            }
+            return null;
         }
 
         // A new object of the scene with its component and the components the code fetches from it; their Awake

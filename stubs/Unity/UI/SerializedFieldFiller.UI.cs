@@ -1,6 +1,7 @@
 // The uGUI part of the filling of serialized fields: a field of an abstract UI type holds what a scene would put there,
 // and a button or toggle is wired to its owner's handler as a scene's inspector wires it: `_submitButton` calls
-// `OnSubmitButtonClicked()`, `_soundToggle` calls `OnSoundToggleValueChanged(bool)`. A button whose owner has no such
+// `OnSubmitButtonClicked()`, `_soundToggle` calls `OnSoundToggleValueChanged(bool)`, `_searchInputField` calls
+// `OnSearchInputFieldValueChanged(string)`. A button whose owner has no such
 // handler calls the one handler whose longer name ends in the field's and names no field of its own
 // (`_signupButton` calls `OnUniversalSignupButtonClicked()`; `OnDisabledReplaceModelButtonClicked()` stays with
 // `_disabledReplaceModelButton`). A device's variant of a control (`_createJigButton_IPAD`) calls the control's handler
@@ -35,6 +36,11 @@ namespace UnityEngine
                 button.onClick.AddListener(() => onClick.Invoke(target, null));
             else if (value is Toggle toggle && target.GetType().GetMethod("On" + name + "ValueChanged", flags, null, new[] { typeof(bool) }, null) is MethodInfo onChange)
                 toggle.onValueChanged.AddListener(on => onChange.Invoke(target, new object[] { on }));
+            else if (value is TMP_InputField input && target.GetType().GetMethod("On" + name + "ValueChanged", flags, null, new[] { typeof(string) }, null) is MethodInfo onText)
+                input.onValueChanged.AddListener(text => // unless the owner's code adds the handler itself
+                {
+                    if (!input.onValueChanged.Listeners.Any(d => d.Method == onText && d.Target == target)) onText.Invoke(target, new object[] { text });
+                });
             // A ScrollRect holds its viewport and the content inside it, as uGUI's Scroll View is made.
             if (value is ScrollRect scroll && scroll.content == null)
             {
