@@ -1,5 +1,5 @@
-// Stand-in for Unity's legacy Input and the IMGUI Event: no keyboard or mouse is attached, so no key is held.
-// KeyCode keeps Unity's values.
+// Stand-in for Unity's legacy Input and the IMGUI Event: no keyboard or mouse is attached, so no key is held but
+// the one the runner's `key` line presses for a frame. KeyCode keeps Unity's values.
 namespace UnityEngine
 {
     public enum KeyCode
@@ -19,8 +19,11 @@ namespace UnityEngine
 
     public static partial class Input
     {
-        public static bool GetKey(KeyCode key) => false;
-        public static bool GetKeyDown(KeyCode key) => false;
+        // The key the runner's `key` line holds down for one frame.
+        internal static KeyCode s_Pressed;
+
+        public static bool GetKey(KeyCode key) => key != KeyCode.None && key == s_Pressed;
+        public static bool GetKeyDown(KeyCode key) => key != KeyCode.None && key == s_Pressed;
         public static bool GetKeyUp(KeyCode key) => false;
     }
 

@@ -1,6 +1,6 @@
 // The host's runner: what the Unity player does for this project. It calls every [RuntimeInitializeOnLoadMethod]
 // of the given assemblies (the project's own start), then runs frames, and takes the typed lines of the Player:
-// frames N, click NAME, type NAME TEXT, screen, link URL, quit. The uGUI and UI Toolkit parts of the stand-in
+// frames N, click NAME, type NAME TEXT, key KEY, screen, link URL, quit. The uGUI and UI Toolkit parts of the stand-in
 // fill the partial methods below to reach their objects and elements.
 using System;
 using System.Collections.Generic;
@@ -172,6 +172,11 @@ namespace UnityEngine
                         if (!Type(target, rest)) output.WriteLine("No field named " + target);
                         break;
                     }
+                    case "key":
+                        if (!Enum.TryParse(rest, true, out KeyCode key)) output.WriteLine("No key named " + rest);
+                        Input.s_Pressed = key;
+                        try { Frames(1); } finally { Input.s_Pressed = KeyCode.None; }
+                        break;
                     case "screen":
                         foreach (string l in ScreenLines()) output.WriteLine(l);
                         break;
@@ -182,7 +187,7 @@ namespace UnityEngine
                         Quit();
                         return false;
                     default:
-                        output.WriteLine("Commands: frames N, click NAME, type NAME TEXT, screen, link URL, quit");
+                        output.WriteLine("Commands: frames N, click NAME, type NAME TEXT, key KEY, screen, link URL, quit");
                         break;
                 }
             }

@@ -1,5 +1,6 @@
 // Stand-in for TextMeshPro's dropdown: a list of options, the chosen index shown in its caption, onValueChanged
-// when the choice changes. Nothing is drawn; Show/Hide only track whether the list is open.
+// when the choice changes. Nothing is drawn; Show/Hide only track whether the list is open. As TextMeshPro's own
+// dropdown object is made, a dropdown holds its caption: a "Label" text child.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -48,6 +49,16 @@ namespace TMPro
         {
             get => m_Value;
             set => SetValue(value, true);
+        }
+
+        protected override void Awake()
+        {
+            base.Awake();
+            if (m_CaptionText != null) return;
+            var label = new GameObject("Label", typeof(RectTransform));
+            label.transform.SetParent(transform, false);
+            m_CaptionText = label.AddComponent<TextMeshProUGUI>();
+            RefreshShownValue();
         }
 
         public void SetValueWithoutNotify(int input) => SetValue(input, false);
