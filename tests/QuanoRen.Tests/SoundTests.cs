@@ -23,7 +23,7 @@ namespace QuanoRen.Tests
         }
 
         [Fact]
-        public void RecordAVoiceOverUploadItAsTheStepsSoundThenRemoveIt()
+        public void RecordAVoiceOverUploadItAsTheStepsSoundPlayItThenRemoveIt()
         {
             SoundPanelController panel = OpenWorkspace("h15record");
             // The scene's stop button sits in the recording layout and calls OnStopRecordingButtonClicked (no field names it).
@@ -41,6 +41,19 @@ namespace QuanoRen.Tests
             Assert.Equal(SoundPanelController.State.SoundSet, panel.CurrentState);
             Assert.Contains(Panel + "PlayButtonLabel: 00:01", uploaded);
             Assert.EndsWith(".wav", StageManager.Instance.CurrentStage.StageSound.GetUrl());
+
+            // The scene's play toggle calls OnPlayPauseSoundToggleValueChanged, and its SoundManager's stage source is the AudioSource on
+            // the manager's own object (PlayStageSound plays there): the label counts down, and at the end the panel is back to set.
+            var manager = SoundManager.Instance;
+            typeof(SoundManager).GetField("_stageAudioSource", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .SetValue(manager, manager.gameObject.GetComponent<AudioSource>() ?? manager.gameObject.AddComponent<AudioSource>());
+            ((SimpleToggleV2)panel.transform.Find("PlaySoundToggle").GetComponent<Toggle>()).onValueChanged.AddListener(panel.OnPlayPauseSoundToggleValueChanged);
+            string playing = TestPlayer.Run($"click {Panel}PlaySoundToggle", "frames 30", "screen");
+            Assert.Equal(SoundPanelController.State.Playing, panel.CurrentState);
+            Assert.True(SoundManager.Instance.StageAudioSource.isPlaying);
+            Assert.Contains(Panel + "PlayButtonLabel: 00:01", playing);
+            TestPlayer.Run("frames 120");
+            Assert.Equal(SoundPanelController.State.SoundSet, panel.CurrentState);
 
             TestPlayer.Run($"click {Panel}RemoveSoundButton", "frames 10");
             Assert.Equal(SoundPanelController.State.Default, panel.CurrentState);
