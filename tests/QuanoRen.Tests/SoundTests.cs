@@ -103,5 +103,18 @@ namespace QuanoRen.Tests
             Assert.Equal(SoundPanelController.State.SoundSet, panel.CurrentState);
             Assert.EndsWith("h15-again.wav", StageManager.Instance.CurrentStage.StageSound.GetUrl());
         }
+
+        [Fact]
+        public void AIAudioIsOfferedOnceTheStepHasInstructionsWhereTheTeamsAIFeaturesAreOn()
+        {
+            SoundPanelController panel = OpenWorkspace("h15aiaudio");
+            GameObject ai = panel.transform.Find("AiButton").gameObject;
+            Assert.False(ai.activeSelf);
+            Assert.True(AccountManager.Instance.IsAIFeaturesEnabled);
+
+            TestPlayer.Run("type StageInstructionPanel_DESKTOP/InputField Tighten the four bolts", "frames 30");
+            Assert.True(ai.activeSelf);
+            Assert.True(ai.GetComponent<Toggle>().interactable);
+        }
     }
 }
