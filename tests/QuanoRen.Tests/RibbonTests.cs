@@ -74,5 +74,23 @@ namespace QuanoRen.Tests
             Assert.Equal(new[] { 0, 1 }, ribbon.TransitionSelection.MultiSelectedIndices);
             Assert.True(handles.All(h => h.Toggle.isOn));
         }
+
+        [Fact]
+        public void DeleteAStepFromItsTileInEditMode()
+        {
+            StageRibbonPanelController ribbon = OpenWorkspace("h15delete");
+            StageManager steps = StageManager.Instance;
+            TestPlayer.Run($"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}EditButton", "frames 60");
+            // The scene's tile prefab wires its remove button to the tile's OnDeleteButtonClicked.
+            foreach (StepTileController tile in ribbon.Buttons)
+                tile.transform.Find("RemoveButton").GetComponent<Button>().onClick.AddListener(tile.OnDeleteButtonClicked);
+            StepTileController first = ribbon.Buttons[0];
+
+            TestPlayer.Run($"click {Tile}RemoveButton", "frames 60");
+            Assert.Equal(2, steps.StageCount);
+            Assert.DoesNotContain(first, ribbon.Buttons);
+            Assert.True(first == null);
+            Assert.Equal(new[] { "1", "2" }, Numbers(ribbon));
+        }
     }
 }
