@@ -1,7 +1,7 @@
 // Stand-in for Unity's Resources: assets are the files under every folder named "Resources" in the build output,
 // found by their path there without the extension. Text files load as TextAssets, PNG/JPEG images as textures of
 // the header's size, WAV files as clips with their samples, anything else of a known kind as an empty asset of
-// that type. A missing resource gives null; the same path loads the same instance while it is in use.
+// that type, `.prefab` files as prefabs (PrefabFile). A missing resource gives null; the same path loads the same instance while it is in use.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -152,6 +152,8 @@ namespace UnityEngine
                 return AssetDecoding.Audio(Path.GetFileNameWithoutExtension(file), File.ReadAllBytes(file));
             if (Is(file, s_VideoExtensions) && type.IsAssignableFrom(typeof(Video.VideoClip)))
                 return new Video.VideoClip();
+            if (Path.GetExtension(file) == ".prefab" && type.IsAssignableFrom(typeof(GameObject)))
+                return PrefabFile.Read(File.ReadAllText(file));
             return null;
         }
     }

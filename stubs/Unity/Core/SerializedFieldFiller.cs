@@ -6,7 +6,8 @@
 // ends in "Prefab" or "Template" holds a prefab: an inactive object outside the scene. A project's component type
 // of which the scene holds one object outside the owner's tree gets that object (a Camera, the main camera). A new
 // object also carries the components that the code fetches from it (GetComponent<T>() on the component itself, or
-// on a field's object or its Instantiate copy, held or not in a local).
+// on a field's object or its Instantiate copy, held or not in a local). A component the app's code adds while the
+// runner runs it (a frame, a typed line) keeps its object references null, as Unity's AddComponent does.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -44,12 +45,15 @@ namespace UnityEngine
             }
         }
 
+        internal static int Running;
+
         internal static void Fill(Component component)
         {
+            bool runtime = Running > 0 && s_Filling.Count == 0;
             s_Filling.Add(component);
             try
             {
-                FillFields(component, component.gameObject, 0);
+                FillFields(component, component.gameObject, 0, !runtime);
             }
             finally
             {
@@ -59,11 +63,11 @@ namespace UnityEngine
 
         internal static void FillAsset(ScriptableObject asset) => FillFields(asset, null, 0);
 
-        static void FillFields(object target, GameObject owner, int depth)
+        static void FillFields(object target, GameObject owner, int depth, bool references = true)
         {
             foreach (FieldInfo f in SerializedFields(target.GetType()))
             {
-                if (!ReferenceEquals(f.GetValue(target), null)) continue;
+                if (!ReferenceEquals(f.GetValue(target), null) || !references && typeof(Object).IsAssignableFrom(f.FieldType)) continue;
                 object value = Create(f.FieldType, f.Name, owner, depth, Fetches(target.GetType()).fromFields.TryGetValue(f, out var fetched) ? fetched : Type.EmptyTypes);
                 if (value == null) continue;
                 f.SetValue(target, value);

@@ -65,7 +65,15 @@ namespace UnityEngine
 
         public static void Frames(int count)
         {
-            for (int i = 0; i < count && !QuitRequested; i++) PlayerLoop.RunFrame();
+            SerializedFieldFiller.Running++;
+            try
+            {
+                for (int i = 0; i < count && !QuitRequested; i++) PlayerLoop.RunFrame();
+            }
+            finally
+            {
+                SerializedFieldFiller.Running--;
+            }
         }
 
         // Every active object of the scene, in hierarchy order.
@@ -156,6 +164,7 @@ namespace UnityEngine
             int space = line.IndexOf(' ');
             string command = space < 0 ? line : line.Substring(0, space);
             string rest = space < 0 ? "" : line.Substring(space + 1).Trim();
+            SerializedFieldFiller.Running++;
             try
             {
                 switch (command)
@@ -189,6 +198,10 @@ namespace UnityEngine
             catch (Exception e)
             {
                 Debug.LogException(e);
+            }
+            finally
+            {
+                SerializedFieldFiller.Running--;
             }
             return !QuitRequested;
         }

@@ -1,0 +1,58 @@
+// Stand-in for a prefab asset under a Resources folder (the first commit holds no prefabs): a `.prefab` file in JSON,
+// written with just the objects and components the code reaches: {"name", "rect", "components": {"Type": {"field":
+// "path"}}, "children": [...]}. A type is named by its full name (any loaded assembly); a field's value is the path,
+// from the object, of the object whose component of the field's type it holds. The prefab is inactive and outside
+// the scene, as a prefab asset is; Instantiate makes active copies.
+using System;
+using System.Linq;
+using System.Reflection;
+using Newtonsoft.Json.Linq;
+
+namespace UnityEngine
+{
+    internal static class PrefabFile
+    {
+        internal static GameObject Read(string json)
+        {
+            JObject root = JObject.Parse(json);
+            GameObject prefab = Build(root, null);
+            Wire(root, prefab);
+            return prefab;
+        }
+
+        static GameObject Build(JObject node, GameObject parent)
+        {
+            var go = new GameObject((string)node["name"], false, (bool?)node["rect"] ?? false);
+            if (parent == null) go.m_ActiveSelf = false;
+            else go.transform.SetParent(parent.transform, false);
+            foreach (JObject child in node["children"] ?? new JArray()) Build(child, go);
+            foreach (JProperty c in (node["components"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
+                if (go.GetComponent(TypeNamed(c.Name)) == null) go.AddComponent(TypeNamed(c.Name));
+            return go;
+        }
+
+        static void Wire(JObject node, GameObject go)
+        {
+            foreach (JProperty c in (node["components"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
+            {
+                Component component = go.GetComponent(TypeNamed(c.Name));
+                foreach (JProperty f in ((JObject)c.Value).Properties())
+                {
+                    const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+                    PropertyInfo p = component.GetType().GetProperty(f.Name, flags);
+                    FieldInfo field = p == null ? component.GetType().GetField(f.Name, flags) : null;
+                    Type type = p?.PropertyType ?? field.FieldType;
+                    Transform target = go.transform.Find((string)f.Value);
+                    object value = type == typeof(GameObject) ? target.gameObject : target.GetComponent(type);
+                    if (p != null) p.SetValue(component, value); else field.SetValue(component, value);
+                }
+            }
+            int i = 0;
+            foreach (JObject child in node["children"] ?? new JArray()) Wire(child, go.transform.GetChild(i++).gameObject);
+        }
+
+        static Type TypeNamed(string name) =>
+            AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name)).FirstOrDefault(t => t != null)
+            ?? throw new TypeLoadException("Prefab names an unknown type " + name);
+    }
+}
