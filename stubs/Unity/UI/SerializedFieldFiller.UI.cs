@@ -1,9 +1,10 @@
 // The uGUI part of the filling of serialized fields: a field of an abstract UI type holds what a scene would put there,
 // and a button or toggle is wired to its owner's handler as a scene's inspector wires it: `_submitButton` calls
-// `OnSubmitButtonClicked()`, `_soundToggle` calls `OnSoundToggleValueChanged(bool)`. A button whose owner has no such
+// `OnSubmitButtonClicked()`, `_soundToggle` calls `OnSoundToggleValueChanged(bool)`, `_searchInputField` calls
+// `OnSearchInputFieldValueChanged(string)`. A button whose owner has no such
 // handler calls the one handler whose longer name ends in the field's and names no field of its own
 // (`_signupButton` calls `OnUniversalSignupButtonClicked()`; `OnDisabledReplaceModelButtonClicked()` stays with
-// `_disabledReplaceModelButton`). A device's variant of a control (`_createJigButton_IPAD`) calls the control's handler
+// `_disabledReplaceModelButton`); else `_duplicateButton` calls `OnDuplicateClicked()`. A device's variant of a control (`_createJigButton_IPAD`) calls the control's handler
 // (`OnCreateJigButtonClicked()`). A scroll rect holds its viewport and content.
 using System;
 using System.Collections.Generic;
@@ -31,10 +32,16 @@ namespace UnityEngine
             if (name.Length == 0 || !(owner is MonoBehaviour target)) return;
             name = char.ToUpperInvariant(name[0]) + name.Substring(1);
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-            if (value is Button button && (target.GetType().GetMethod("On" + name + "Clicked", flags, null, Type.EmptyTypes, null) ?? LongerHandler(target.GetType(), name)) is MethodInfo onClick)
-                button.onClick.AddListener(() => onClick.Invoke(target, null));
+            if (value is Button button && (target.GetType().GetMethod("On" + name + "Clicked", flags, null, Type.EmptyTypes, null) ?? LongerHandler(target.GetType(), name)
+                    ?? (name.EndsWith("Button") ? target.GetType().GetMethod("On" + name.Substring(0, name.Length - 6) + "Clicked", flags, null, Type.EmptyTypes, null) : null)) is MethodInfo onClick)
+                SceneCall(button.onClick, target, owner => (UnityEngine.Events.UnityAction)(() => onClick.Invoke(owner, null)));
             else if (value is Toggle toggle && target.GetType().GetMethod("On" + name + "ValueChanged", flags, null, new[] { typeof(bool) }, null) is MethodInfo onChange)
-                toggle.onValueChanged.AddListener(on => onChange.Invoke(target, new object[] { on }));
+                SceneCall(toggle.onValueChanged, target, owner => (UnityEngine.Events.UnityAction<bool>)(on => onChange.Invoke(owner, new object[] { on })));
+            else if (value is TMP_InputField input && target.GetType().GetMethod("On" + name + "ValueChanged", flags, null, new[] { typeof(string) }, null) is MethodInfo onText)
+                input.onValueChanged.AddListener(text => // unless the owner's code adds the handler itself
+                {
+                    if (!input.onValueChanged.Listeners.Any(d => d.Method == onText && d.Target == target)) onText.Invoke(target, new object[] { text });
+                });
             // A ScrollRect holds its viewport and the content inside it, as uGUI's Scroll View is made.
             if (value is ScrollRect scroll && scroll.content == null)
             {
