@@ -48,5 +48,33 @@ namespace QuanoRen.Tests
             Assert.False(panel.IsOn);
             Assert.False(UIController.Instance.MainCanvasController.WorkspaceController.AdvancedToolsEnabled);
         }
+    
+        [Fact]
+        public void TheActionTabChecksTheAddressAndTheJigLinkThenAddsAndDeletesTheTextBoxsGoToUrlAction()
+        {
+            TextBoxWithPropertiesPanel("h14action@x.com");
+            const string Url = Panel + "Body/ActionSection/ActionForm/ActionUrlTarget/ActionUrlField/";
+            string jig = TestPlayer.Run("click ActionCreateButton", "click ActionTypeDropdown/Field", "click ActionTypeDropdown/Menu/Option2",
+                "type ActionUrlField https://example.com/pump", "click ActionAddButton", "frames 10", "screen");
+            Assert.Contains(Url + "Label: Invalid Jig link. Must start with https://link.sharedscenes.example", jig);
+
+            string wrong = TestPlayer.Run("click ActionTypeDropdown/Field", "click ActionTypeDropdown/Menu/Option1",
+                "type ActionUrlField not a url", "click ActionAddButton", "frames 10", "screen");
+            Assert.Contains(Url + "Label: Invalid URL. Must start with https://", wrong);
+            // The action goes on the text box's model (its inner parent), which the selection is.
+            var model = SelectionManager.Instance.SelectedElement.GetComponent<JigElement>();
+            Assert.Empty(model.GetActionsForCurrentStage(false).actions ?? new System.Collections.Generic.List<QuanoRen.Actions.JigActionBase>());
+
+            // A link typed without its scheme is taken as https.
+            string added = TestPlayer.Run("type ActionUrlField example.com/page", "click ActionAddButton", "frames 30", "screen");
+            Assert.Contains("Analytics: ActionAddedSuccessful", added);
+            Assert.Contains(Panel + "Body/ActionSection/ActionExisting/ActionExistingName: Go to URL", added);
+            Assert.Contains(Panel + "Body/ActionSection/ActionExisting/ActionExistingValue: https://example.com/page", added);
+            var action = Assert.IsType<QuanoRen.Actions.GoToUrlAction>(Assert.Single(model.GetActionsForCurrentStage(false).actions));
+            Assert.Equal("https://example.com/page", action.Value);
+
+            TestPlayer.Run("click ActionDeleteButton", "frames 10");
+            Assert.Empty(model.GetActionsForCurrentStage(false).actions ?? new System.Collections.Generic.List<QuanoRen.Actions.JigActionBase>());
+        }
     }
 }
