@@ -41,6 +41,8 @@ namespace QuanoRen.Tests
             Assert.False(panel.Q("ProTag").ClassListContains("jig-panel--hidden"));
             Assert.False(panel.Q("UpgradeBanner").ClassListContains("jig-panel--hidden"));
             Assert.False(panel.Q("TransformSection").enabledSelf);
+            TestPlayer.Run("type PositionField 2", "frames 5");
+            Assert.Equal(0f, SelectionManager.Instance.SelectedElement.transform.localPosition.x);
             TestPlayer.Run("click UpgradeBanner", "frames 60");
             Assert.True(UIController.Instance.MainCanvasController.GenericUpgradeDriverPopupController.gameObject.activeInHierarchy);
 
@@ -75,6 +77,20 @@ namespace QuanoRen.Tests
 
             TestPlayer.Run("click ActionDeleteButton", "frames 10");
             Assert.Empty(model.GetActionsForCurrentStage(false).actions ?? new System.Collections.Generic.List<QuanoRen.Actions.JigActionBase>());
+        }
+    
+        [Fact]
+        public void TheMaterialColourRowRecoloursTheSelectedTextBoxAndAWrongHexCodeKeepsTheColour()
+        {
+            string screen = TextBoxWithPropertiesPanel("h14material@x.com");
+            Assert.Contains(Panel + "Body/MaterialSection/MaterialRows/Row/Label: Color", screen);
+            Assert.Contains(Panel + "Body/MaterialSection/MaterialRows/Row/Hex/TextField: FFFFFF", screen);
+            var text = SelectionManager.Instance.SelectedElement.GetComponentInChildren<QuanoRen.JigElements.TextElement>();
+
+            Assert.Contains("Row/Hex/TextField: FFFFFF", TestPlayer.Run("type Hex nothex", "frames 5", "screen"));
+            Assert.Equal(Color.white, text.Renderer.material.color);
+            Assert.Contains("Row/Hex/TextField: FF0000", TestPlayer.Run("type Hex #ff0000", "frames 5", "screen"));
+            Assert.Equal(Color.red, text.Renderer.material.color);
         }
     }
 }
