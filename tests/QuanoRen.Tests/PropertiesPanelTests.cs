@@ -92,5 +92,24 @@ namespace QuanoRen.Tests
             Assert.Contains("Row/Hex/TextField: FF0000", TestPlayer.Run("type Hex #ff0000", "frames 5", "screen"));
             Assert.Equal(Color.red, text.Renderer.material.color);
         }
+    
+        [Fact]
+        public void WithNothingSelectedThePanelShowsTheStepTabWhereTheStepsViewpointIsSavedAndDeleted()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h14viewpoint@x.com", $"type {SignIn}PasswordInputField secret",
+                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 120");
+            UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
+            string screen = TestPlayer.Run("frames 30", "screen");
+            Assert.Equal(AdvancedToolsMode.Steps, UIManager.Instance.AdvancedTools.CurrentMode);
+            Assert.Contains(Panel + "Title: Step properties", screen);
+            Assert.Contains(Panel + "SubtitleRow/Subtitle: Step 1", screen);
+            Assert.False(StageManager.Instance.CurrentStage.IsViewpointActive());
+
+            TestPlayer.Run("click ViewpointCreateButton", "frames 30");
+            Assert.True(StageManager.Instance.CurrentStage.IsViewpointActive());
+            TestPlayer.Run("click ViewpointDeleteButton", "frames 30");
+            Assert.False(StageManager.Instance.CurrentStage.IsViewpointActive());
+        }
     }
 }
