@@ -30,7 +30,7 @@ namespace QuanoRen.Tests
             Assert.Equal(FileImportErrorType.UNSUPPORTED_TYPE, wrongKind.Error.ErrorType);
         }
         // A one-triangle .glb (a red material, the node moved 1 along x) built by hand: JSON chunk, then BIN chunk.
-        static byte[] TriangleGlb()
+        internal static byte[] TriangleGlb()
         {
             string json = "{\"asset\":{\"version\":\"2.0\"},\"scene\":0,\"scenes\":[{\"nodes\":[0]}]," +
                 "\"nodes\":[{\"name\":\"Tri\",\"mesh\":0,\"translation\":[1,0,0]}]," +

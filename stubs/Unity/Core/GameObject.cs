@@ -11,14 +11,17 @@ namespace UnityEngine
         internal readonly List<Component> m_Components = new List<Component>();
         internal bool m_ActiveSelf = true;
         internal bool m_InScene;
+        // Made by the code while the game plays (not by the scene's loading): AddComponent leaves its references null.
+        internal bool m_MadeInPlay;
         Transform m_Transform;
 
         public GameObject() : this("New Game Object") { }
 
-        public GameObject(string name) : this(name, true) { }
+        public GameObject(string name) : this(name, true) => m_MadeInPlay = PlayerLoop.Playing;
 
         public GameObject(string name, params Type[] components) : this(name, true)
         {
+            m_MadeInPlay = PlayerLoop.Playing;
             foreach (Type t in components) AddComponent(t);
         }
 

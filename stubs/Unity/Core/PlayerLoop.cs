@@ -27,8 +27,12 @@ namespace UnityEngine
             public float Repeat;
         }
 
+        // True once the first frame runs: the scene has loaded.
+        internal static bool Playing;
+
         internal static void RunFrame()
         {
+            Playing = true;
             Time.Advance();
             foreach (MonoBehaviour mb in s_Behaviours.ToArray())
             {
@@ -52,6 +56,7 @@ namespace UnityEngine
 
         internal static void Clear()
         {
+            Playing = false;
             s_PendingDestroy.Clear();
             s_Invokes.Clear();
             s_Behaviours.Clear();

@@ -5,7 +5,8 @@
 // one; a [Serializable] class a new instance; a list or array an empty one; a string "". A field whose name
 // ends in "Prefab" or "Template" holds a prefab: an inactive object outside the scene. A project's component type
 // of which the scene holds one object outside the owner's tree gets that object (a Camera, the main camera); one that
-// a holder up the line declares under its type's name gets the holder's object, made where the holder holds it. A new
+// a holder up the line declares under its type's name gets the holder's object, made where the holder holds it. An
+// object the code makes while playing (`new GameObject`, after the scene loaded) gets no references, as in Unity. A new
 // object also carries the components that the code fetches from it (GetComponent<T>() on the component itself, or
 // on a field's object or its Instantiate copy, held or not in a local).
 using System;
@@ -65,6 +66,8 @@ namespace UnityEngine
             foreach (FieldInfo f in SerializedFields(target.GetType()))
             {
                 if (!ReferenceEquals(f.GetValue(target), null)) continue;
+                // AddComponent on an object the code made while playing gives default values, not a scene's references.
+                if (owner != null && owner.m_MadeInPlay && typeof(Object).IsAssignableFrom(f.FieldType)) continue;
                 object value = Create(f.FieldType, f.Name, owner, depth, Fetches(target.GetType()).fromFields.TryGetValue(f, out var fetched) ? fetched : Type.EmptyTypes);
                 if (value == null) continue;
                 f.SetValue(target, value);

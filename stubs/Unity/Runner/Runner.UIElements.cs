@@ -1,5 +1,5 @@
 // The runner's reach into UI Toolkit: `click` and `type` find a displayed element of an active UIDocument by name
-// or by path (`Parent/Child`, each a named ancestor in order); `screen` lists the displayed elements that show
+// (else an unnamed one by the text it shows) or by path (`Parent/Child`, each a named ancestor in order); `screen` lists the displayed elements that show
 // text, with their document's object path and their element path (named elements, not Unity's own unity-* parts).
 using System;
 using System.Collections.Generic;
@@ -20,6 +20,13 @@ namespace UnityEngine
                 if (root == null) continue;
                 VisualElement found = root.SelfAndDescendants()
                     .Where(e => e.name == parts[parts.Length - 1] && e.IsDisplayed() && HasNamedAncestors(e, parts))
+                    .LastOrDefault();
+                if (found != null) return found;
+            }
+            foreach (UIDocument doc in UIDocument.Active().ToArray())
+            {
+                VisualElement found = doc.rootVisualElement?.SelfAndDescendants()
+                    .Where(e => string.IsNullOrEmpty(e.name) && (e as TextElement)?.text == parts[parts.Length - 1] && e.IsDisplayed() && HasNamedAncestors(e, parts))
                     .LastOrDefault();
                 if (found != null) return found;
             }

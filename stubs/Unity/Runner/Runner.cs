@@ -1,6 +1,6 @@
 // The host's runner: what the Unity player does for this project. It calls every [RuntimeInitializeOnLoadMethod]
 // of the given assemblies (the project's own start), then runs frames, and takes the typed lines of the Player:
-// frames N, click NAME, type NAME TEXT, screen, link URL, quit. The uGUI and UI Toolkit parts of the stand-in
+// frames N, click NAME, type NAME TEXT, screen, link URL, pick PATH, quit. The uGUI and UI Toolkit parts of the stand-in
 // fill the partial methods below to reach their objects and elements.
 using System;
 using System.Collections.Generic;
@@ -16,6 +16,9 @@ namespace UnityEngine
 
         // A deep link opened by the operating system; the deep-link plug-in hands it to the app's handler.
         public static event Action<string> LinkOpened;
+
+        // The files the user will choose in the next native file pickers (`pick PATH`), first chosen first.
+        public static readonly System.Collections.Generic.Queue<string> PickedFiles = new System.Collections.Generic.Queue<string>();
 
         static partial void ClickObject(GameObject target, ref bool handled);
         static partial void ClickElement(string target, ref bool handled);
@@ -178,11 +181,14 @@ namespace UnityEngine
                     case "link":
                         Link(rest);
                         break;
+                    case "pick":
+                        PickedFiles.Enqueue(rest);
+                        break;
                     case "quit":
                         Quit();
                         return false;
                     default:
-                        output.WriteLine("Commands: frames N, click NAME, type NAME TEXT, screen, link URL, quit");
+                        output.WriteLine("Commands: frames N, click NAME, type NAME TEXT, screen, link URL, pick PATH, quit");
                         break;
                 }
             }
@@ -217,6 +223,7 @@ namespace UnityEngine
             for (int pass = 0; pass < 10 && Scene.Roots.Count > 0; pass++)
                 foreach (GameObject root in Scene.Roots.ToArray()) root.DestroyNow();
             PlayerLoop.Clear();
+            PickedFiles.Clear();
             QuitRequested = false;
             LinkOpened = null;
         }

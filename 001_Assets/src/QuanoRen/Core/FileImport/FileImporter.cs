@@ -6,10 +6,10 @@ using System.Linq;
 namespace QuanoRen.Core.FileImport
 {
     // Picks a file for import and checks its kind and size. There is no file dialog on this host: the paths to
-    // pick are queued in PendingPicks (by the host or a test); with none queued the pick is cancelled.
+    // pick are queued in PendingPicks (by the Player's `pick PATH` line or a test); with none queued the pick is cancelled.
     public static class FileImporter
     {
-        public static readonly Queue<string> PendingPicks = new Queue<string>();
+        public static readonly Queue<string> PendingPicks = UnityEngine.Runner.PickedFiles;
 
         private static readonly Dictionary<FileType, string[]> Extensions = new Dictionary<FileType, string[]>
         {
