@@ -15,7 +15,7 @@ public class JigData
     public JigSceneData JigSceneData = new JigSceneData();
     public BrandingData BrandingData = new BrandingData();
 
-    // Starts an empty jig: nothing of the previous one is kept.
+    // Starts an empty jig, owned by the signed-in user: nothing of the previous one is kept.
     public void InitForNewJig(JigMetaData.ProState proState)
     {
         FormatVersion = CurrentFormatVersion;
@@ -23,7 +23,10 @@ public class JigData
         {
             FormatVersion = CurrentFormatVersion,
             FormatVersionAtCreation = CurrentFormatVersion,
-            MovoSupported = proState == JigMetaData.ProState.Paid
+            MovoSupported = proState == JigMetaData.ProState.Paid,
+            // The one who creates it owns it, in the team they work in.
+            OwnerUserID = AccountManager.Instance != null ? AccountManager.Instance.JigUserId : null,
+            OwnerTenantID = AccountManager.Instance != null ? AccountManager.Instance.CurrentTenantId : 0
         };
         JigModelData = new JigModelData();
         JigAssets = new JigAssets();
