@@ -92,5 +92,29 @@ namespace QuanoRen.Tests
             Assert.True(first == null);
             Assert.Equal(new[] { "1", "2" }, Numbers(ribbon));
         }
+
+        [Fact]
+        public void AnAnimationGroupMadeFromTheStepsTabIsDrawnOverItsTilesAndItsPillPreviewsItsSteps()
+        {
+            // The properties panel opens as its button's handler does (the scene wires it).
+            StageRibbonPanelController ribbon = OpenWorkspace("h15animgroup");
+            TestPlayer.Run($"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}AddStepButton", "frames 60", $"click {Tile}TileButton", "frames 60");
+            UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
+            string created = TestPlayer.Run("frames 30", "click StepAnimationAddButton", "frames 60", "screen");
+
+            var group = DataManager.Instance.JigData.JigStageData.AnimationGroups.Single();
+            Assert.Equal((0, 1), (group.StartStepIndex, group.EndStepIndex));
+            Assert.Contains(Ribbon + "AnimationGroupOverlay/PillLayer/PillPrefab(Clone)/Label: Playthrough", created);
+            Assert.Contains("AdvancedTools UI Toolkit/Panel/SubtitleRow/Subtitle: Steps 1 to 2", created);
+            Assert.Single(ribbon.GetComponentsInChildren<AnimationGroupBracketController>());
+            Assert.True(ribbon.IsRemovingTile);
+            // The pill's play button previews the group's steps.
+            const string play = Ribbon + "AnimationGroupOverlay/PillLayer/PillPrefab(Clone)/PlayStopButtonBackground/HitArea";
+            var seen = new System.Collections.Generic.HashSet<int>();
+            TestPlayer.Run($"click {play}");
+            Assert.True(StageManager.Instance.PreviewPlayer.IsPlaying);
+            for (int i = 0; i < 12; i++) { TestPlayer.Run("frames 10"); seen.Add(StageManager.Instance.CurrentStageIndex); }
+            Assert.Contains(1, seen);
+        }
     }
 }
