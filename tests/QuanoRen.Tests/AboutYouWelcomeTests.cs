@@ -18,13 +18,15 @@ namespace QuanoRen.Tests
 
         // What the scene holds and the stand-in cannot know: buttons the inspector wires to a component's handlers
         // (On<Name>Clicked() becomes a button <Name> under the component's object).
-        static void SceneButtons(MonoBehaviour owner, params string[] handlers)
+        static void SceneButtons(MonoBehaviour owner, params string[] handlers) => SceneButtons(owner, owner.transform, handlers);
+
+        static void SceneButtons(MonoBehaviour owner, Transform parent, params string[] handlers)
         {
             foreach (string handler in handlers)
             {
                 var onClick = (Action)Delegate.CreateDelegate(typeof(Action), owner, handler);
                 var button = new GameObject(handler.Substring(2, handler.Length - 9), typeof(RectTransform), typeof(Button)).GetComponent<Button>();
-                button.transform.SetParent(owner.transform, false);
+                button.transform.SetParent(parent, false);
                 button.onClick.AddListener(() => onClick());
             }
         }
@@ -92,6 +94,77 @@ namespace QuanoRen.Tests
             TestPlayer.Run("frames 5");
             Assert.Contains("O'Hara", read);
             Assert.Equal(("Ann", "O'Hara", "Pumps Ltd", "Training", role), (saved.SignupFirstName, saved.SignupLastName, saved.SignupOrganisationName, saved.SignupUsecase, saved.SignupRole));
+        }
+
+        // The welcome carousel as a scene holds it (nothing in the code makes or shows it): its steps with their
+        // illustration, title and text, each step's OnStepReached event logging the step, the last one showing the
+        // tutorial buttons.
+        static WelcomePanelController SceneWelcome(params string[] titles)
+        {
+            var go = new GameObject("WelcomePanelController", typeof(RectTransform));
+            go.SetActive(false);
+            go.transform.SetParent(UIController.Instance.MainCanvasController.transform, false);
+            var panel = go.AddComponent<WelcomePanelController>();
+            Type stepType = typeof(WelcomePanelController).GetNestedType("WelcomeStep", BindingFlags.NonPublic);
+            var steps = Array.CreateInstance(stepType, titles.Length);
+            for (int i = 0; i < titles.Length; i++)
+            {
+                var art = new GameObject("Illustration" + i, typeof(RectTransform), typeof(CanvasGroup));
+                art.SetActive(false);
+                art.transform.SetParent(go.transform, false);
+                var image = new GameObject("Image", typeof(RectTransform), typeof(Image)).GetComponent<Image>();
+                image.transform.SetParent(art.transform, false);
+                object step = Activator.CreateInstance(stepType);
+                int index = i;
+                var reached = new UnityEngine.Events.UnityEvent();
+                reached.AddListener(() => panel.OnStepReached(index));
+                if (i == titles.Length - 1) reached.AddListener(panel.SetButtonPanel);
+                var values = new (string, object)[]
+                {
+                    ("Illustration", new WelcomePanelController.Illustration { CanvasGroup = art.GetComponent<CanvasGroup>(), Rect = (RectTransform)art.transform, Images = new[] { image },
+                        InTarget = new[] { Vector2.zero }, OutTarget = new[] { new Vector2(-400, 0) } }),
+                    ("MovingCurve", AnimationCurve.Linear(0, 0, 1, 1)), ("MoveInDuration", 0.5f), ("MoveOutDuration", 0.5f),
+                    ("Title", titles[i]), ("Description", "About " + titles[i]), ("OnStepReached", reached),
+                };
+                foreach (var (field, value) in values) stepType.GetField(field).SetValue(step, value);
+                steps.SetValue(step, i);
+            }
+            typeof(WelcomePanelController).GetField("_step", Any).SetValue(panel, steps);
+            var tutorial = (GameObject)typeof(WelcomePanelController).GetField("_tutorialButtonPanel", Any).GetValue(panel);
+            tutorial.SetActive(false);
+            SceneButtons(panel, tutorial.transform, "OnTutorialButtonClicked");
+            go.SetActive(true);
+            return panel;
+        }
+
+        [Fact]
+        public void WelcomeCarouselStepsThroughThenStartsTheTutorialOrSkips()
+        {
+            TestPlayer.Start();
+            const string W = "MainCanvasController/WelcomePanelController/";
+            var panel = SceneWelcome("Build", "Share", "Learn");
+            string first = TestPlayer.Run("frames 60", "screen");
+            Assert.Contains(W + "TitleLabel: Build", first);
+            Assert.Contains(W + "DescriptionLabel: About Build", first);
+
+            string second = TestPlayer.Run($"click {W}NextButton", "frames 60", "screen");
+            Assert.Contains(W + "TitleLabel: Share", second);
+            Assert.True(Runner.FindObject(W + "Illustration1").activeSelf);
+            Assert.Equal(0f, Runner.FindObject(W + "Illustration0").GetComponent<CanvasGroup>().alpha);
+            TestPlayer.Run($"click {W}NextButton", "frames 60");
+            // The last step: Next gives way to the tutorial and skip buttons; each step was logged once.
+            Assert.False(Runner.FindObject(W + "NextButton")?.activeSelf ?? false);
+            Assert.NotNull(Runner.FindObject(W + "TutorialButtonPanel/TutorialButton"));
+            Assert.NotNull(Runner.FindObject(W + "SkipTutorialButton"));
+            Assert.Equal(new object[] { 0, 1, 2 }, QuanoRen.Analytics.JigAnalytics.Events.Where(e => e.Name == "WelcomeStepSeen").Select(e => e.Parameters["p1"]));
+
+            // On the desktop the tutorial button marks the tutorial seen; skipping hides the carousel as seen.
+            TestPlayer.Run($"click {W}TutorialButtonPanel/TutorialButton", "frames 10");
+            Assert.True(UIController.Instance.TutoController.HasSeenTutorial);
+            Assert.False(PlayerPrefs.HasKey("hasSeenWelcomePanel"));
+            TestPlayer.Run($"click {W}SkipTutorialButton", "frames 10");
+            Assert.False(panel.gameObject.activeSelf);
+            Assert.Equal(1, PlayerPrefs.GetInt("hasSeenWelcomePanel"));
         }
     }
 }
