@@ -11,6 +11,7 @@ namespace UnityEngine.EventSystems
         protected virtual void OnRectTransformDimensionsChange() { }
         protected virtual void OnTransformParentChanged() { }
         protected virtual void OnCanvasGroupChanged() { }
+        internal void CanvasGroupChanged() => OnCanvasGroupChanged();
 
         public virtual bool IsActive() => isActiveAndEnabled;
         public bool IsDestroyed() => this == null;

@@ -31,9 +31,17 @@ namespace UnityEngine
         [SerializeField] float m_Alpha = 1f;
 
         public float alpha { get => m_Alpha; set => m_Alpha = Mathf.Clamp01(value); }
-        public bool interactable { get; set; } = true;
+        bool m_Interactable = true, m_IgnoreParentGroups;
+
+        public bool interactable { get => m_Interactable; set { if (m_Interactable != value) { m_Interactable = value; Changed(); } } }
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
+        public bool ignoreParentGroups { get => m_IgnoreParentGroups; set { if (m_IgnoreParentGroups != value) { m_IgnoreParentGroups = value; Changed(); } } }
+
+        // As Unity does, the UI under the group hears that it changed (a selectable there becomes interactable again).
+        void Changed()
+        {
+            foreach (EventSystems.UIBehaviour ui in GetComponentsInChildren<EventSystems.UIBehaviour>()) ui.CanvasGroupChanged();
+        }
     }
 
     public interface ICanvasRaycastFilter
