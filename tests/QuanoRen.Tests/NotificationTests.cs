@@ -101,5 +101,36 @@ namespace QuanoRen.Tests
             Assert.Equal(Color.yellow, Field<SVGImage>(banner, "_backgroundColorImage").color);
             NotificationBannerController.ResetHasShownNotification();
         }
+
+        [Fact]
+        public void DesktopUpdateCheckWithoutTheNativeUpdaterShowsNoToastAndTheToastKeepsADayBetweenPrompts()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h10ola@example.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300");
+            var toast = UIController.Instance.MainCanvasController.AutoUpdateToastNotificationController;
+            Assert.False(toast.gameObject.activeSelf);
+
+            // The native updater is absent here: the check's own no-update path runs and no toast shows.
+            // (With no synchronisation context on the frame loop, the code finishes the check on the worker itself.)
+            TestPlayer.Run("click HomeSideBarController/AppOptionsPanelController/CheckUpdatesButton");
+            for (int i = 0; i < 200 && LoadingIndicatorCanvasController.GetLoadingIndicator("windowsUpdateCheck") != null; i++) System.Threading.Thread.Sleep(10);
+            Assert.Null(LoadingIndicatorCanvasController.GetLoadingIndicator("windowsUpdateCheck"));
+            TestPlayer.Run("frames 10");
+            Assert.False(toast.gameObject.activeSelf);
+
+            // The toast as the updater shows it on an update: its title and help link, and the time it was seen.
+            toast.Show();
+            // The scene wires the help link's label to the toast's handler.
+            Field<GameObject>(toast, "_helpLinkLabel").AddComponent<Button>().onClick.AddListener(toast.OnHelpLinkClicked);
+            string shown = TestPlayer.Run("frames 30", "screen", "click MainCanvasController/AutoUpdateToastNotificationController/HelpLinkLabel");
+            Assert.True(toast.gameObject.activeSelf);
+            Assert.Contains("AutoUpdateToastNotificationController/TitleLabel: New version available!", shown);
+            Assert.Contains("OpenURL: http://www.help-portal.example/help-center/how-to-install-the-desktop-app", shown);
+            var msix = UnityEngine.Object.FindObjectOfType<Msix>();
+            var canPrompt = typeof(Msix).GetMethod("CanShowUpdatePopup", Any);
+            Assert.False((bool)canPrompt.Invoke(msix, null));
+            PlayerPrefs.SetString(AutoUpdateToastNotificationController.LastSeenKey, DateTime.UtcNow.AddHours(-25).ToString("yyyy-MM-dd HH:mm:ss"));
+            Assert.True((bool)canPrompt.Invoke(msix, null));
+        }
     }
 }

@@ -1,18 +1,19 @@
+using System;
+using System.Globalization;
 using UnityEngine;
 
 namespace QuanoRen.UI
 {
-    /// <summary>The toast telling a desktop user that an update was installed and takes effect on restart.</summary>
-    public class AutoUpdateToastNotificationController : MonoBehaviour
+    /// <summary>The desktop update toast (the toast's title, call to action and help link) that the Windows updater shows;
+    /// showing it notes the time, which the updater reads to keep a day between prompts.</summary>
+    public class AutoUpdateToastNotificationController : ToastNotificationController
     {
-        public void Show()
-        {
-            gameObject.SetActive(true);
-        }
+        public const string LastSeenKey = "windowsUpdatePopupLastSeen";
 
-        public void Hide()
+        public override void Show()
         {
-            gameObject.SetActive(false);
+            base.Show();
+            PlayerPrefs.SetString(LastSeenKey, DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
         }
     }
 }
