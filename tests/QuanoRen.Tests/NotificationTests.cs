@@ -93,6 +93,13 @@ namespace QuanoRen.Tests
             Pulled("h10Storage", "Warning");
             TestPlayer.Run("frames 30");
             Assert.Equal(0f, shown.alpha);
+            // The staff's shift of the last-shown time (the notification test panel's) does nothing for a member
+            // who is not staff, who never sees the panel's switch.
+            NotificationBannerController.AddToLastShownNotificationTime(-7);
+            EventManager.TriggerEvent(PullNotificationManager.UpdatedEvent);
+            TestPlayer.Run("frames 30");
+            Assert.Equal(0f, shown.alpha);
+            Assert.False(Runner.FindObject("HomeSideBarController/AppOptionsPanelController/NotificationTestPanelSwitch")?.activeSelf ?? false);
             var lastShown = typeof(NotificationBannerController).GetField("_lastShownNotificationDateTime", BindingFlags.Static | BindingFlags.NonPublic);
             lastShown.SetValue(null, ((DateTime)lastShown.GetValue(null)).AddDays(-7));
             EventManager.TriggerEvent(PullNotificationManager.UpdatedEvent);
