@@ -2,9 +2,9 @@
 // [NonSerialized]) that are still null: a component type gets a new child object named after the field,
 // carrying that component (a type being filled higher up reuses that instance; a singleton with a static
 // `Instance` of its own type gets that Instance); a GameObject gets a new child object; an asset gets a blank
-// one; a [Serializable] class a new instance; a list or array an empty one; a string "". A field whose name
-// ends in "Prefab" or "Template" holds a prefab: an inactive object outside the scene. A project's component type
-// of which the scene holds one object outside the owner's tree gets that object (a Camera, the main camera); one that
+// one; a curve the straight line from 0 to 1 (an ease that eases nothing); a [Serializable] class a new instance;
+// a list or array an empty one; a string "". A field whose name ends in "Prefab" or "Template" holds a prefab: an
+// inactive object outside the scene. A project's component type of which the scene holds one object outside the owner's tree gets that object (a Camera, the main camera); one that
 // a holder up the line declares under its type's name gets the holder's object, made where the holder holds it. A new
 // object also carries the components that the code fetches from it (GetComponent<T>() on the component itself, or
 // on a field's object or its Instantiate copy, held or not in a local). A component the app's code adds while the
@@ -110,6 +110,7 @@ namespace UnityEngine
         static object Create(Type type, string fieldName, GameObject owner, int depth, Type[] fetched)
         {
             if (type == typeof(string)) return "";
+            if (type == typeof(AnimationCurve)) return AnimationCurve.Linear(0f, 0f, 1f, 1f);
             if (type.IsArray) return Array.CreateInstance(type.GetElementType(), 0);
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(type);
             if (type == typeof(GameObject))
