@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Reflection;
+using QuanoRen.Core.Transitions;
 using QuanoRen.UI;
 using UnityEngine;
 using UnityEngine.UI;
@@ -108,12 +109,17 @@ namespace QuanoRen.Tests
             Assert.Contains("AdvancedTools UI Toolkit/Panel/SubtitleRow/Subtitle: Steps 1 to 2", created);
             Assert.Single(ribbon.GetComponentsInChildren<AnimationGroupBracketController>());
             Assert.True(ribbon.IsRemovingTile);
-            // The pill's play button previews the group's steps.
+            // The pill's play button previews the group's steps; pressed while playing, it stops.
             const string play = Ribbon + "AnimationGroupOverlay/PillLayer/PillPrefab(Clone)/PlayStopButtonBackground/HitArea";
+            AnimationPreviewPlayer preview = StageManager.Instance.PreviewPlayer;
+            TestPlayer.Run($"click {play}", "frames 5");
+            Assert.True(preview.IsPlaying);
+            TestPlayer.Run($"click {play}", "frames 5");
+            Assert.False(preview.IsPlaying);
+
             var seen = new System.Collections.Generic.HashSet<int>();
             TestPlayer.Run($"click {play}");
-            Assert.True(StageManager.Instance.PreviewPlayer.IsPlaying);
-            for (int i = 0; i < 12; i++) { TestPlayer.Run("frames 10"); seen.Add(StageManager.Instance.CurrentStageIndex); }
+            for (int i = 0; i < 12 && preview.IsPlaying; i++) { TestPlayer.Run("frames 10"); seen.Add(StageManager.Instance.CurrentStageIndex); }
             Assert.Contains(1, seen);
         }
     }
