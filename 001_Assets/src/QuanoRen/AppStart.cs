@@ -41,6 +41,8 @@ namespace QuanoRen
             scene.SetActive(false);
             Add(scene, "Main Camera", typeof(Camera), typeof(PostProcessLayer), typeof(PostProcessVolume), typeof(PostEffectMask), typeof(bl_CameraOrbit)).tag = "MainCamera";
             Add(scene, "EventSystem", typeof(EventSystem));
+            // The staff tools' object, which SelectionManager finds by its name.
+            Add(scene, "JIGHACKS", typeof(JigHacks));
             Add(scene, nameof(UIController), typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(UIController));
             foreach (Type type in SceneObjects)
             {

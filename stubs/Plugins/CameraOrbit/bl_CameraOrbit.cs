@@ -8,7 +8,7 @@ public class bl_CameraOrbit : MonoBehaviour
 {
     public enum CameraView { Perspective, OrthoFront, OrthoRight, OrthoTop }
 
-    [SerializeField] private Transform _target;
+    private Transform _target;
     [SerializeField] private float _distance = 10f;
     [SerializeField] private float _defaultDistance = 10f;
 

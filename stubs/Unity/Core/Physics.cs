@@ -7,7 +7,9 @@ namespace UnityEngine
 {
     public struct LayerMask
     {
-        static readonly string[] s_Names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
+        // Unity's built-in layers, then the project's layer table (its TagManager): 8 is JigElement, the layer index
+        // GameManager's scene value gives the elements and SaveModelPopup names.
+        static readonly string[] s_Names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "JigElement" };
         static readonly List<string> s_Added = new List<string>();
 
         int m_Mask;
@@ -17,18 +19,18 @@ namespace UnityEngine
         public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
 
-        // Unity's built-in layers keep their numbers; any other name gets the next free user layer (8 and up).
+        // The named layers keep their numbers; any other name gets the next free user layer.
         public static int NameToLayer(string layerName)
         {
             int i = System.Array.IndexOf(s_Names, layerName);
             if (i >= 0 && layerName != "") return i;
             if (string.IsNullOrEmpty(layerName)) return -1;
             if (!s_Added.Contains(layerName)) s_Added.Add(layerName);
-            return 8 + s_Added.IndexOf(layerName);
+            return s_Names.Length + s_Added.IndexOf(layerName);
         }
 
         public static string LayerToName(int layer) =>
-            layer >= 0 && layer < s_Names.Length ? s_Names[layer] : layer >= 8 && layer - 8 < s_Added.Count ? s_Added[layer - 8] : "";
+            layer >= 0 && layer < s_Names.Length ? s_Names[layer] : layer >= s_Names.Length && layer - s_Names.Length < s_Added.Count ? s_Added[layer - s_Names.Length] : "";
 
         public static int GetMask(params string[] layerNames) => layerNames.Aggregate(0, (m, n) => NameToLayer(n) >= 0 ? m | (1 << NameToLayer(n)) : m);
     }

@@ -4,9 +4,9 @@
 // `Instance` of its own type gets that Instance); a GameObject gets a new child object; an asset gets a blank
 // one; a [Serializable] class a new instance; a list or array an empty one; a string "". A field whose name
 // ends in "Prefab" or "Template" holds a prefab: an inactive object outside the scene. A project's component type
-// of which the scene holds one object outside the owner's tree gets that object (a Camera, the main camera). A new
-// object also carries the components that the code fetches from it (GetComponent<T>() on the component itself, or
-// on a field's object or its Instantiate copy, held or not in a local).
+// of which the scene holds one object outside the owner's tree gets that object (a Camera or a plug-in's component,
+// the main camera's). A new object also carries the components that the code fetches from it (GetComponent<T>() on
+// the component itself, or on a field's object or its Instantiate copy, held or not in a local).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -44,8 +44,26 @@ namespace UnityEngine
             }
         }
 
+        // Once the first scene has loaded, a component the project's (or a plug-in's) code adds at run time keeps its
+        // fields as declared, as Unity's AddComponent leaves them: only a scene or a prefab holds wiring (a host or a
+        // test adding a component stands in for a scene's).
+        internal static bool SceneLoaded;
+
+        static bool AddedByTheApp()
+        {
+            foreach (var frame in new System.Diagnostics.StackTrace().GetFrames())
+            {
+                Assembly assembly = frame.GetMethod()?.DeclaringType?.Assembly;
+                string name = assembly?.GetName().Name ?? "System";
+                if (assembly == typeof(Object).Assembly || name.StartsWith("System")) continue;
+                return name == "QuanoRen" || name == "Plugins";
+            }
+            return false;
+        }
+
         internal static void Fill(Component component)
         {
+            if (SceneLoaded && s_Filling.Count == 0 && AddedByTheApp()) return;
             s_Filling.Add(component);
             try
             {
@@ -149,14 +167,14 @@ namespace UnityEngine
             return null;
         }
 
-        // The one object of a project's type the scene already holds outside the owner's own tree (for a Camera,
-        // the main camera), as a scene's reference to another of its objects.
+        // The one object of a project's type the scene already holds outside the owner's own tree (for a Camera or a
+        // plug-in's component, the main camera's: its orbit controller), as a scene's reference to another of its objects.
         static Component SceneObject(Type type, GameObject owner)
         {
-            bool projectType = type.Assembly != typeof(Object).Assembly && type.Assembly.GetName().Name != "Plugins";
-            if (!projectType && type != typeof(Camera)) return null;
+            bool plugin = type.Assembly.GetName().Name == "Plugins", projectType = type.Assembly != typeof(Object).Assembly && !plugin;
+            if (!projectType && !plugin && type != typeof(Camera)) return null;
             var found = Object.FindObjectsOfType(type, true).Cast<Component>().Where(c => c.gameObject.m_InScene).ToArray();
-            if (type == typeof(Camera)) found = found.Where(c => c.CompareTag("MainCamera")).ToArray();
+            if (!projectType) found = found.Where(c => c.CompareTag("MainCamera")).ToArray();
             if (found.Length != 1) return null;
             bool sameLine = found[0].transform.IsChildOf(owner.transform) || owner.transform.IsChildOf(found[0].transform);
             return sameLine ? null : found[0];

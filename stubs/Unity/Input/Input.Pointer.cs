@@ -1,5 +1,6 @@
-// Stand-in for Unity's legacy Input: the pointer, touches and device orientation. No mouse, touch screen or
-// motion sensor is attached, so the pointer rests at the screen's origin, no button is held and no finger touches.
+// Stand-in for Unity's legacy Input: the pointer, touches and device orientation. No touch screen or motion sensor
+// is attached, so no finger touches. The mouse is the runner's: it rests where the last pointer line put it, a
+// button pressed or released between frames reads as down or up during the next frame and as held until released.
 namespace UnityEngine
 {
     public enum TouchPhase { Began = 0, Moved = 1, Stationary = 2, Ended = 3, Canceled = 4 }
@@ -19,11 +20,31 @@ namespace UnityEngine
     {
         static readonly Touch[] s_NoTouches = new Touch[0];
 
-        public static Vector3 mousePosition => Vector3.zero;
+        static readonly int[] s_ButtonDown = { -1, -1, -1 }, s_ButtonUp = { -1, -1, -1 };
+        static readonly bool[] s_ButtonHeld = new bool[3];
+
+        public static Vector3 mousePosition { get; private set; }
         public static Vector2 mouseScrollDelta => Vector2.zero;
-        public static bool GetMouseButton(int button) => false;
-        public static bool GetMouseButtonDown(int button) => false;
-        public static bool GetMouseButtonUp(int button) => false;
+        public static bool GetMouseButton(int button) => s_ButtonHeld[button] || GetMouseButtonUp(button);
+        public static bool GetMouseButtonDown(int button) => s_ButtonDown[button] == Time.frameCount;
+        public static bool GetMouseButtonUp(int button) => s_ButtonUp[button] == Time.frameCount;
+
+        // The runner's pointer: moved, pressed and released between frames.
+        internal static void MovePointer(Vector2 position) => mousePosition = position;
+
+        internal static void SetMouseButton(int button, bool down)
+        {
+            if (s_ButtonHeld[button] == down) return;
+            s_ButtonHeld[button] = down;
+            (down ? s_ButtonDown : s_ButtonUp)[button] = Time.frameCount + 1;
+        }
+
+        internal static void ResetDevices()
+        {
+            mousePosition = Vector3.zero;
+            for (int b = 0; b < 3; b++) { s_ButtonHeld[b] = false; s_ButtonDown[b] = s_ButtonUp[b] = -1; }
+            s_Keys.Clear();
+        }
 
         public static int touchCount => 0;
         public static Touch[] touches => s_NoTouches;

@@ -1,5 +1,5 @@
-// Stand-in for Unity's legacy Input and the IMGUI Event: no keyboard or mouse is attached, so no key is held.
-// KeyCode keeps Unity's values.
+// Stand-in for Unity's legacy Input and the IMGUI Event: the keyboard is the runner's; a key pressed or released
+// between frames reads as down or up during the next frame and as held until released. KeyCode keeps Unity's values.
 namespace UnityEngine
 {
     public enum KeyCode
@@ -19,9 +19,19 @@ namespace UnityEngine
 
     public static partial class Input
     {
-        public static bool GetKey(KeyCode key) => false;
-        public static bool GetKeyDown(KeyCode key) => false;
-        public static bool GetKeyUp(KeyCode key) => false;
+        // Each key pressed or released: whether it is held, and the frame it went down or up.
+        static readonly System.Collections.Generic.Dictionary<KeyCode, (bool held, int frame)> s_Keys = new();
+
+        public static bool GetKey(KeyCode key) => s_Keys.TryGetValue(key, out var k) && (k.held || k.frame == Time.frameCount);
+        public static bool GetKeyDown(KeyCode key) => s_Keys.TryGetValue(key, out var k) && k.held && k.frame == Time.frameCount;
+        public static bool GetKeyUp(KeyCode key) => s_Keys.TryGetValue(key, out var k) && !k.held && k.frame == Time.frameCount;
+
+        internal static void SetKey(KeyCode key, bool down)
+        {
+            if (GetKeyHeld(key) != down) s_Keys[key] = (down, Time.frameCount + 1);
+        }
+
+        static bool GetKeyHeld(KeyCode key) => s_Keys.TryGetValue(key, out var k) && k.held;
     }
 
     public class Event

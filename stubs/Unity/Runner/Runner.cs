@@ -1,6 +1,6 @@
 // The host's runner: what the Unity player does for this project. It calls every [RuntimeInitializeOnLoadMethod]
 // of the given assemblies (the project's own start), then runs frames, and takes the typed lines of the Player:
-// frames N, click NAME, type NAME TEXT, screen, link URL, quit. The uGUI and UI Toolkit parts of the stand-in
+// frames N, click NAME, type NAME TEXT, screen, link URL, the pointer and keys (Runner.Pointer.cs), quit. The uGUI and UI Toolkit parts of the stand-in
 // fill the partial methods below to reach their objects and elements.
 using System;
 using System.Collections.Generic;
@@ -49,6 +49,7 @@ namespace UnityEngine
                         Debug.LogException(e.InnerException ?? e);
                     }
                 }
+            SerializedFieldFiller.SceneLoaded = true;
         }
 
         static IEnumerable<Type> SafeTypes(Assembly assembly)
@@ -178,11 +179,14 @@ namespace UnityEngine
                     case "link":
                         Link(rest);
                         break;
+                    case "press" or "move" or "release" or "keydown" or "keyup":
+                        if (!PointerOrKey(command, rest)) output.WriteLine("Cannot read " + line);
+                        break;
                     case "quit":
                         Quit();
                         return false;
                     default:
-                        output.WriteLine("Commands: frames N, click NAME, type NAME TEXT, screen, link URL, quit");
+                        output.WriteLine("Commands: frames N, click NAME, type NAME TEXT, screen, link URL, press X Y, move X Y, release, keydown KEY, keyup KEY, quit");
                         break;
                 }
             }
@@ -219,6 +223,8 @@ namespace UnityEngine
             PlayerLoop.Clear();
             QuitRequested = false;
             LinkOpened = null;
+            Input.ResetDevices();
+            SerializedFieldFiller.SceneLoaded = false;
         }
     }
 }

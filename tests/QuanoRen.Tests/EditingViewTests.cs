@@ -1,0 +1,93 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using QuanoRen.Core.FileImport;
+using UnityEngine;
+using Xunit;
+
+namespace QuanoRen.Tests
+{
+    // Step 12: editing elements in the 3D view, reached from sign-in through the workspace.
+    public class EditingViewTests
+    {
+        const string SignIn = "MainCanvasController/SignupPanelController/";
+
+        // A unit cube .glb (one node, twelve triangles) built by hand: JSON chunk, then BIN chunk.
+        static byte[] CubeGlb()
+        {
+            float[] v = { -0.5f, -0.5f, -0.5f, 0.5f, -0.5f, -0.5f, 0.5f, 0.5f, -0.5f, -0.5f, 0.5f, -0.5f, -0.5f, -0.5f, 0.5f, 0.5f, -0.5f, 0.5f, 0.5f, 0.5f, 0.5f, -0.5f, 0.5f, 0.5f };
+            ushort[] t = { 0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4, 3, 7, 6, 3, 6, 2, 0, 4, 7, 0, 7, 3, 1, 2, 6, 1, 6, 5 };
+            int ib = t.Length * 2, vb = v.Length * 4;
+            string json = "{\"asset\":{\"version\":\"2.0\"},\"scene\":0,\"scenes\":[{\"nodes\":[0]}]," +
+                "\"nodes\":[{\"name\":\"Cube\",\"mesh\":0}]," +
+                "\"meshes\":[{\"name\":\"CubeMesh\",\"primitives\":[{\"attributes\":{\"POSITION\":1},\"indices\":0,\"material\":0}]}]," +
+                "\"materials\":[{\"name\":\"Grey\",\"pbrMetallicRoughness\":{\"baseColorFactor\":[0.5,0.5,0.5,1]}}]," +
+                $"\"buffers\":[{{\"byteLength\":{ib + vb}}}]," +
+                $"\"bufferViews\":[{{\"buffer\":0,\"byteOffset\":0,\"byteLength\":{ib},\"target\":34963}},{{\"buffer\":0,\"byteOffset\":{ib},\"byteLength\":{vb},\"target\":34962}}]," +
+                $"\"accessors\":[{{\"bufferView\":0,\"componentType\":5123,\"count\":{t.Length},\"type\":\"SCALAR\",\"max\":[7],\"min\":[0]}}," +
+                "{\"bufferView\":1,\"componentType\":5126,\"count\":8,\"type\":\"VEC3\",\"max\":[0.5,0.5,0.5],\"min\":[-0.5,-0.5,-0.5]}]}";
+            while (json.Length % 4 != 0) json += " ";
+            var bin = new MemoryStream();
+            var w = new BinaryWriter(bin);
+            foreach (ushort i in t) w.Write(i);
+            foreach (float f in v) w.Write(f);
+            byte[] jsonBytes = Encoding.ASCII.GetBytes(json), binBytes = bin.ToArray();
+            var glb = new MemoryStream();
+            var g = new BinaryWriter(glb);
+            g.Write(0x46546C67u); g.Write(2u); g.Write((uint)(12 + 8 + jsonBytes.Length + 8 + binBytes.Length));
+            g.Write((uint)jsonBytes.Length); g.Write(0x4E4F534Au); g.Write(jsonBytes);
+            g.Write((uint)binBytes.Length); g.Write(0x004E4942u); g.Write(binBytes);
+            return glb.ToArray();
+        }
+
+        // Signs in, creates a jig from home and imports a cube through the add menu, as a user would.
+        static string OpenJigWithCube(string user)
+        {
+            TestPlayer.Start();
+            string path = Path.Combine(Path.GetTempPath(), $"{user}-cube.glb");
+            File.WriteAllBytes(path, CubeGlb());
+            FileImporter.PendingPicks.Enqueue(path);
+            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
+            return TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {user}@x.com", $"type {SignIn}PasswordInputField secret",
+                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300",
+                "click AddToggle", "frames 5", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+        }
+
+        // A click in the 3D view: press at the screen point, a frame, release, then half a second (no double click).
+        static string ClickAt(Vector3 screenPoint) =>
+            TestPlayer.Run($"press {screenPoint.x} {screenPoint.y}", "frames 1", "release", "frames 30");
+
+        [Fact]
+        public void ClickingTheModelSelectsItWholeAndEmptySpaceClears()
+        {
+            OpenJigWithCube("h13select");
+            GameManager.Instance.IsJigLoaded = true; // the jig made from home is open for editing (GameManager, step 11)
+            SelectionManager selection = SelectionManager.Instance;
+            JigElement part = ElementManager.Instance.JigElements.Single(e => e.CompareTag("element"));
+            GameObject model = part.InnerParent;
+            Assert.Same(model, selection.SelectedElement); // the import selects what it brought in
+
+            var heard = new System.Collections.Generic.List<string>();
+            Action<object, object> selected = (e, _) => heard.Add("selected " + ((UnityEngine.Object)e).name), unselected = (e, _) => heard.Add("unselected " + ((UnityEngine.Object)e).name);
+            EventManager.StartListening(Events.ElementSelected, selected);
+            EventManager.StartListening(Events.ElementUnSelected, unselected);
+            try
+            {
+                ClickAt(new Vector3(20, 20));
+                Assert.False(selection.IsSomethingSelected);
+                Assert.False(model.JigElement().IsSelected);
+
+                ClickAt(Camera.main.WorldToScreenPoint(part.transform.position));
+                Assert.Equal(new[] { model }, selection.SelectedElements);
+                Assert.True(model.JigElement().IsSelected);
+                Assert.Equal(new[] { "unselected " + model.name, "selected " + model.name }, heard);
+            }
+            finally
+            {
+                EventManager.StopListening(Events.ElementSelected, selected);
+                EventManager.StopListening(Events.ElementUnSelected, unselected);
+            }
+        }
+    }
+}
