@@ -25,7 +25,7 @@ namespace UnityEngine
 
         public static Vector3 mousePosition { get; private set; }
         public static Vector2 mouseScrollDelta => Vector2.zero;
-        public static bool GetMouseButton(int button) => s_ButtonHeld[button] || GetMouseButtonUp(button);
+        public static bool GetMouseButton(int button) => s_ButtonHeld[button];
         public static bool GetMouseButtonDown(int button) => s_ButtonDown[button] == Time.frameCount;
         public static bool GetMouseButtonUp(int button) => s_ButtonUp[button] == Time.frameCount;
 

@@ -22,16 +22,14 @@ namespace UnityEngine
         // Each key pressed or released: whether it is held, and the frame it went down or up.
         static readonly System.Collections.Generic.Dictionary<KeyCode, (bool held, int frame)> s_Keys = new();
 
-        public static bool GetKey(KeyCode key) => s_Keys.TryGetValue(key, out var k) && (k.held || k.frame == Time.frameCount);
+        public static bool GetKey(KeyCode key) => s_Keys.TryGetValue(key, out var k) && k.held;
         public static bool GetKeyDown(KeyCode key) => s_Keys.TryGetValue(key, out var k) && k.held && k.frame == Time.frameCount;
         public static bool GetKeyUp(KeyCode key) => s_Keys.TryGetValue(key, out var k) && !k.held && k.frame == Time.frameCount;
 
         internal static void SetKey(KeyCode key, bool down)
         {
-            if (GetKeyHeld(key) != down) s_Keys[key] = (down, Time.frameCount + 1);
+            if (key != KeyCode.None && GetKey(key) != down) s_Keys[key] = (down, Time.frameCount + 1);
         }
-
-        static bool GetKeyHeld(KeyCode key) => s_Keys.TryGetValue(key, out var k) && k.held;
     }
 
     public class Event

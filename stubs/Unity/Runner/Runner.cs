@@ -1,7 +1,8 @@
 // The host's runner: what the Unity player does for this project. It calls every [RuntimeInitializeOnLoadMethod]
 // of the given assemblies (the project's own start), then runs frames, and takes the typed lines of the Player:
-// frames N, click NAME, type NAME TEXT, screen, link URL, the pointer and keys (Runner.Pointer.cs), quit. The uGUI and UI Toolkit parts of the stand-in
-// fill the partial methods below to reach their objects and elements.
+// frames N, click NAME, type NAME TEXT, key KEY, screen, link URL, the pointer and held keys (Runner.Pointer.cs),
+// quit. The uGUI and UI Toolkit parts of the stand-in fill the partial methods below to reach their objects and
+// elements.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -173,6 +174,11 @@ namespace UnityEngine
                         if (!Type(target, rest)) output.WriteLine("No field named " + target);
                         break;
                     }
+                    case "key":
+                        if (!Enum.TryParse(rest, true, out KeyCode key)) output.WriteLine("No key named " + rest);
+                        Input.SetKey(key, true);
+                        try { Frames(1); } finally { Input.SetKey(key, false); }
+                        break;
                     case "screen":
                         foreach (string l in ScreenLines()) output.WriteLine(l);
                         break;
@@ -186,7 +192,7 @@ namespace UnityEngine
                         Quit();
                         return false;
                     default:
-                        output.WriteLine("Commands: frames N, click NAME, type NAME TEXT, screen, link URL, press X Y, move X Y, release, keydown KEY, keyup KEY, quit");
+                        output.WriteLine("Commands: frames N, click NAME, type NAME TEXT, key KEY, screen, link URL, press X Y, move X Y, release, keydown KEY, keyup KEY, quit");
                         break;
                 }
             }
