@@ -13,14 +13,14 @@ namespace QuanoRen.Tests
     {
         const string SignIn = "MainCanvasController/SignupPanelController/";
 
-        // A unit cube .glb (one node, twelve triangles) built by hand: JSON chunk, then BIN chunk.
-        static byte[] CubeGlb()
+        // A unit cube .glb (one node, moved x along x; twelve triangles) built by hand: JSON chunk, then BIN chunk.
+        static byte[] CubeGlb(float x = 0f)
         {
             float[] v = { -0.5f, -0.5f, -0.5f, 0.5f, -0.5f, -0.5f, 0.5f, 0.5f, -0.5f, -0.5f, 0.5f, -0.5f, -0.5f, -0.5f, 0.5f, 0.5f, -0.5f, 0.5f, 0.5f, 0.5f, 0.5f, -0.5f, 0.5f, 0.5f };
             ushort[] t = { 0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4, 3, 7, 6, 3, 6, 2, 0, 4, 7, 0, 7, 3, 1, 2, 6, 1, 6, 5 };
             int ib = t.Length * 2, vb = v.Length * 4;
             string json = "{\"asset\":{\"version\":\"2.0\"},\"scene\":0,\"scenes\":[{\"nodes\":[0]}]," +
-                "\"nodes\":[{\"name\":\"Cube\",\"mesh\":0}]," +
+                $"\"nodes\":[{{\"name\":\"Cube\",\"mesh\":0,\"translation\":[{x.ToString(System.Globalization.CultureInfo.InvariantCulture)},0,0]}}]," +
                 "\"meshes\":[{\"name\":\"CubeMesh\",\"primitives\":[{\"attributes\":{\"POSITION\":1},\"indices\":0,\"material\":0}]}]," +
                 "\"materials\":[{\"name\":\"Grey\",\"pbrMetallicRoughness\":{\"baseColorFactor\":[0.5,0.5,0.5,1]}}]," +
                 $"\"buffers\":[{{\"byteLength\":{ib + vb}}}]," +
@@ -62,7 +62,6 @@ namespace QuanoRen.Tests
         public void ClickingTheModelSelectsItWholeAndEmptySpaceClears()
         {
             OpenJigWithCube("h13select");
-            GameManager.Instance.IsJigLoaded = true; // the jig made from home is open for editing (GameManager, step 11)
             SelectionManager selection = SelectionManager.Instance;
             JigElement part = ElementManager.Instance.JigElements.Single(e => e.CompareTag("element"));
             GameObject model = part.InnerParent;
@@ -88,6 +87,30 @@ namespace QuanoRen.Tests
                 EventManager.StopListening(Events.ElementSelected, selected);
                 EventManager.StopListening(Events.ElementUnSelected, unselected);
             }
+        }
+
+        [Fact]
+        public void CtrlClicksAddAndRemoveModelsAroundOnePivot()
+        {
+            OpenJigWithCube("h13multi");
+            string second = Path.Combine(Path.GetTempPath(), "h13multi-cube2.glb");
+            File.WriteAllBytes(second, CubeGlb(1.2f));
+            FileImporter.PendingPicks.Enqueue(second);
+            TestPlayer.Run("click AddToggle", "frames 5", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            SelectionManager selection = SelectionManager.Instance;
+            var parts = ElementManager.Instance.JigElements.Where(e => e.CompareTag("element")).ToArray();
+            GameObject first = parts[0].InnerParent, other = parts[1].InnerParent;
+            Assert.Equal(new[] { other }, selection.SelectedElements);
+
+            TestPlayer.Run("keydown LeftControl");
+            ClickAt(Camera.main.WorldToScreenPoint(parts[0].GetComponent<Collider>().bounds.center));
+            Assert.Equal(new[] { other, first }, selection.SelectedElements);
+            Vector3 middle = (parts[0].GetComponent<Collider>().bounds.center + parts[1].GetComponent<Collider>().bounds.center) / 2f;
+            Assert.True(Vector3.Distance(middle, selection.MultiSelectPivot.transform.position) < 0.01f, selection.MultiSelectPivot.transform.position.ToString());
+
+            ClickAt(Camera.main.WorldToScreenPoint(parts[1].GetComponent<Collider>().bounds.center));
+            TestPlayer.Run("keyup LeftControl", "frames 1");
+            Assert.Equal(new[] { first }, selection.SelectedElements);
         }
     }
 }
