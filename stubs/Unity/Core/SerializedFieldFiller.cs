@@ -7,7 +7,9 @@
 // of which the scene holds one object outside the owner's tree gets that object (a Camera or a plug-in's component,
 // the main camera's); one that a holder up the line declares under its type's name gets the holder's object, made
 // where the holder holds it. A new object also carries the components that the code fetches from it
-// (GetComponent<T>() on the component itself, or on a field's object or its Instantiate copy, held or not in a local).
+// (GetComponent<T>() on the component itself, or on a field's object or its Instantiate copy, held or not in a
+// local). A component the app's code adds while the runner runs it (a frame, a typed line) keeps its object
+// references null, as Unity's AddComponent does.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -63,30 +65,15 @@ namespace UnityEngine
             }
         }
 
-        // Once the first scene has loaded, a component the project's (or a plug-in's) code adds at run time keeps its
-        // fields as declared, as Unity's AddComponent leaves them: only a scene or a prefab holds wiring (a host or a
-        // test adding a component stands in for a scene's).
-        internal static bool SceneLoaded;
-
-        static bool AddedByTheApp()
-        {
-            foreach (var frame in new System.Diagnostics.StackTrace().GetFrames())
-            {
-                Assembly assembly = frame.GetMethod()?.DeclaringType?.Assembly;
-                string name = assembly?.GetName().Name ?? "System";
-                if (assembly == typeof(Object).Assembly || name.StartsWith("System")) continue;
-                return name == "QuanoRen" || name == "Plugins";
-            }
-            return false;
-        }
+        internal static int Running;
 
         internal static void Fill(Component component)
         {
-            if (SceneLoaded && s_Filling.Count == 0 && AddedByTheApp()) return;
+            bool runtime = Running > 0 && s_Filling.Count == 0;
             s_Filling.Add(component);
             try
             {
-                FillFields(component, component.gameObject, 0);
+                FillFields(component, component.gameObject, 0, !runtime);
             }
             finally
             {
@@ -96,11 +83,11 @@ namespace UnityEngine
 
         internal static void FillAsset(ScriptableObject asset) => FillFields(asset, null, 0);
 
-        static void FillFields(object target, GameObject owner, int depth)
+        static void FillFields(object target, GameObject owner, int depth, bool references = true)
         {
             foreach (FieldInfo f in SerializedFields(target.GetType()))
             {
-                if (!ReferenceEquals(f.GetValue(target), null)) continue;
+                if (!ReferenceEquals(f.GetValue(target), null) || !references && typeof(Object).IsAssignableFrom(f.FieldType)) continue;
                 object value = Create(f.FieldType, f.Name, owner, depth, Fetches(target.GetType()).fromFields.TryGetValue(f, out var fetched) ? fetched : Type.EmptyTypes);
                 if (value == null) continue;
                 f.SetValue(target, value);

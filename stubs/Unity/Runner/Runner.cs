@@ -1,8 +1,8 @@
 // The host's runner: what the Unity player does for this project. It calls every [RuntimeInitializeOnLoadMethod]
 // of the given assemblies (the project's own start), then runs frames, and takes the typed lines of the Player:
-// frames N, click NAME, type NAME TEXT, key KEY, screen, link URL, the pointer and held keys (Runner.Pointer.cs),
-// quit. The uGUI and UI Toolkit parts of the stand-in fill the partial methods below to reach their objects and
-// elements.
+// frames N, click NAME, type NAME TEXT, key KEY, screen, link URL, pick PATH, the pointer and held keys
+// (Runner.Pointer.cs), quit. The uGUI and UI Toolkit parts of the stand-in fill the partial methods below to reach
+// their objects and elements.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,6 +17,9 @@ namespace UnityEngine
 
         // A deep link opened by the operating system; the deep-link plug-in hands it to the app's handler.
         public static event Action<string> LinkOpened;
+
+        // The files the user will choose in the next native file pickers (`pick PATH`), first chosen first.
+        public static readonly System.Collections.Generic.Queue<string> PickedFiles = new System.Collections.Generic.Queue<string>();
 
         static partial void ClickObject(GameObject target, ref bool handled);
         static partial void ClickElement(string target, ref bool handled);
@@ -50,7 +53,6 @@ namespace UnityEngine
                         Debug.LogException(e.InnerException ?? e);
                     }
                 }
-            SerializedFieldFiller.SceneLoaded = true;
         }
 
         static IEnumerable<Type> SafeTypes(Assembly assembly)
@@ -67,7 +69,15 @@ namespace UnityEngine
 
         public static void Frames(int count)
         {
-            for (int i = 0; i < count && !QuitRequested; i++) PlayerLoop.RunFrame();
+            SerializedFieldFiller.Running++;
+            try
+            {
+                for (int i = 0; i < count && !QuitRequested; i++) PlayerLoop.RunFrame();
+            }
+            finally
+            {
+                SerializedFieldFiller.Running--;
+            }
         }
 
         // Every active object of the scene, in hierarchy order.
@@ -158,6 +168,7 @@ namespace UnityEngine
             int space = line.IndexOf(' ');
             string command = space < 0 ? line : line.Substring(0, space);
             string rest = space < 0 ? "" : line.Substring(space + 1).Trim();
+            SerializedFieldFiller.Running++;
             try
             {
                 switch (command)
@@ -185,6 +196,9 @@ namespace UnityEngine
                     case "link":
                         Link(rest);
                         break;
+                    case "pick":
+                        PickedFiles.Enqueue(rest);
+                        break;
                     case "press" or "move" or "release" or "keydown" or "keyup":
                         if (!PointerOrKey(command, rest)) output.WriteLine("Cannot read " + line);
                         break;
@@ -192,13 +206,17 @@ namespace UnityEngine
                         Quit();
                         return false;
                     default:
-                        output.WriteLine("Commands: frames N, click NAME, type NAME TEXT, key KEY, screen, link URL, press X Y, move X Y, release, keydown KEY, keyup KEY, quit");
+                        output.WriteLine("Commands: frames N, click NAME, type NAME TEXT, key KEY, screen, link URL, pick PATH, press X Y, move X Y, release, keydown KEY, keyup KEY, quit");
                         break;
                 }
             }
             catch (Exception e)
             {
                 Debug.LogException(e);
+            }
+            finally
+            {
+                SerializedFieldFiller.Running--;
             }
             return !QuitRequested;
         }
@@ -227,10 +245,10 @@ namespace UnityEngine
             for (int pass = 0; pass < 10 && Scene.Roots.Count > 0; pass++)
                 foreach (GameObject root in Scene.Roots.ToArray()) root.DestroyNow();
             PlayerLoop.Clear();
+            PickedFiles.Clear();
             QuitRequested = false;
             LinkOpened = null;
             Input.ResetDevices();
-            SerializedFieldFiller.SceneLoaded = false;
         }
     }
 }
