@@ -6,10 +6,10 @@
 // a list or array an empty one; a string "". A field whose name ends in "Prefab" or "Template" holds a prefab: an
 // inactive object outside the scene. A project's component type of which the scene holds one object outside the
 // owner's tree gets that object (a Camera or a plug-in's component, the main camera's); one that a holder up
-// the line declares under its type's name gets the holder's object, made where the holder holds it. A new object also carries the components that the
-// code fetches from it (GetComponent<T>() on the component itself, or on a field's object or its Instantiate copy,
-// held or not in a local). A component the app's code adds while the runner runs it (a frame, a typed line) keeps its
-// object references null, as Unity's AddComponent does.
+// the line declares under its type's name gets the holder's object, made where the holder holds it. A new object
+// also carries the components that the code fetches from it (GetComponent<T>() on the component itself, or on a
+// field's object or its Instantiate copy, held or not in a local). A component the app's code adds while the runner
+// runs it (a frame, a typed line) keeps its object references null, as Unity's AddComponent does.
 using System;
 using System.Collections;
 using System.Collections.Generic;
