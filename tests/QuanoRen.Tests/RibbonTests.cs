@@ -122,5 +122,19 @@ namespace QuanoRen.Tests
             for (int i = 0; i < 12 && preview.IsPlaying; i++) { TestPlayer.Run("frames 10"); seen.Add(StageManager.Instance.CurrentStageIndex); }
             Assert.Contains(1, seen);
         }
+
+        [Fact]
+        public void ShiftClickSelectsARangeOfTilesAndCtrlClickTakesOneOut()
+        {
+            StageRibbonPanelController ribbon = OpenWorkspace("h15multi");
+            TestPlayer.Run($"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}AddStepButton", "frames 60");
+            Assert.Equal(2, ribbon.StepSelection.FocusedIndex);
+
+            // Shift extends the selection from the focused third step to the first; Ctrl then takes the first out.
+            TestPlayer.Run("keydown LeftShift", "frames 1", $"click {Tile}TileButton", "keyup LeftShift", "frames 1");
+            Assert.Equal(new[] { 0, 1, 2 }, ribbon.StepSelection.MultiSelectedIndices.OrderBy(i => i).ToArray());
+            TestPlayer.Run("keydown LeftControl", "frames 1", $"click {Tile}TileButton", "keyup LeftControl", "frames 1");
+            Assert.Equal(new[] { 1, 2 }, ribbon.StepSelection.MultiSelectedIndices.OrderBy(i => i).ToArray());
+        }
     }
 }
