@@ -23,7 +23,10 @@ public class JigData
         {
             FormatVersion = CurrentFormatVersion,
             FormatVersionAtCreation = CurrentFormatVersion,
-            MovoSupported = proState == JigMetaData.ProState.Paid
+            MovoSupported = proState == JigMetaData.ProState.Paid,
+            // The new jig is the signed-in user's, in the current team, until the server's list says otherwise.
+            OwnerUserID = JigSingleton<AccountManager>.Instance?.JigUserId,
+            OwnerTenantID = JigSingleton<AccountManager>.Instance?.CurrentTenantId ?? 0
         };
         JigModelData = new JigModelData();
         JigAssets = new JigAssets();

@@ -81,7 +81,7 @@ namespace QuanoRen.Tests
             TestPlayer.Start();
             SignInAs("finn@team.example");
             string editor = TestPlayer.Run("click CreatePanelController/CreateJigButton_IPAD", "frames 120", "screen", "click StaffToggle");
-            Assert.Contains("NavigationBar UI Toolkit/", editor);
+            Assert.Contains("StageRibbonPanelController/Content/StepTile(Clone)/Text: 1", editor);
             Assert.Contains("Nothing to click named StaffToggle", editor);
 
             var account = AccountManager.Instance;

@@ -1,5 +1,5 @@
 // The runner's reach into UI Toolkit: `click` and `type` find a displayed element of an active UIDocument by name
-// or by path (`Parent/Child`, each a named ancestor in order); `screen` lists the displayed elements that show
+// or by path (`Parent/Child`, each a named ancestor in order, optionally after the document's object path); `screen` lists the displayed elements that show
 // text, with their document's object path and their element path (named elements, not Unity's own unity-* parts).
 using System;
 using System.Collections.Generic;
@@ -13,11 +13,13 @@ namespace UnityEngine
     {
         static VisualElement FindElement(string nameOrPath)
         {
-            string[] parts = nameOrPath.Split('/');
             foreach (UIDocument doc in UIDocument.Active().ToArray())
             {
                 VisualElement root = doc.rootVisualElement;
                 if (root == null) continue;
+                // A path as `screen` prints it starts with the document's object path.
+                string docPath = PathOf(doc.gameObject) + "/";
+                string[] parts = (nameOrPath.StartsWith(docPath) ? nameOrPath.Substring(docPath.Length) : nameOrPath).Split('/');
                 VisualElement found = root.SelfAndDescendants()
                     .Where(e => e.name == parts[parts.Length - 1] && e.IsDisplayed() && HasNamedAncestors(e, parts))
                     .LastOrDefault();

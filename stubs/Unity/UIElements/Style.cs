@@ -202,7 +202,18 @@ namespace UnityEngine.UIElements
         readonly VisualElement m_Owner;
         internal ResolvedStyle(VisualElement owner) { m_Owner = owner; }
 
-        public DisplayStyle display => m_Owner.style.display.keyword == StyleKeyword.Undefined ? m_Owner.style.display.value : DisplayStyle.Flex;
+        public DisplayStyle display => m_Owner.style.display.keyword == StyleKeyword.Undefined ? m_Owner.style.display.value : SheetDisplay();
+
+        // The last rule of the nearest sheet that matches one of the element's classes; else flex.
+        DisplayStyle SheetDisplay()
+        {
+            for (VisualElement e = m_Owner; e != null; e = e.hierarchy.parent)
+            {
+                int rule = e.m_SheetDisplay?.FindLastIndex(r => m_Owner.ClassListContains(r.Key)) ?? -1;
+                if (rule >= 0) return e.m_SheetDisplay[rule].Value;
+            }
+            return DisplayStyle.Flex;
+        }
 
         // Visibility is inherited, as in USS.
         public Visibility visibility

@@ -25,6 +25,7 @@ namespace UnityEngine.UIElements
         internal readonly List<ScheduledItem> m_Scheduled = new List<ScheduledItem>();
         IStyle m_Style;
         IResolvedStyle m_ResolvedStyle;
+        internal List<KeyValuePair<string, DisplayStyle>> m_SheetDisplay;   // a <Style> sheet's display rules
         Scheduler m_Scheduler;
 
         public VisualElement()

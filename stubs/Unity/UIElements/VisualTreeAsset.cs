@@ -3,7 +3,8 @@
 // [UxmlElement] types), added through the parent's content container; `name`, `class`, `style` (display,
 // visibility, position, left/top/right/bottom, width/height, opacity) and every other attribute whose name
 // matches a settable property (kebab-case, `show-label` -> ShowLabel) are applied. <Template>/<Instance>
-// clone another file. <Style> sheets (.uss) are not read.
+// clone another file. Of a <Style> sheet (.uss) beside it only the `display` of one-class rules (`.a { display: none; }`)
+// is read: it applies to the element the sheet is cloned into and its descendants, under their inline style.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -64,7 +65,12 @@ namespace UnityEngine.UIElements
         void Build(XElement node, VisualElement parent, Dictionary<string, VisualTreeAsset> templates)
         {
             string tag = node.Name.LocalName;
-            if (tag == "Style") return;
+            if (tag == "Style")
+            {
+                string sheet = Path.Combine(Path.GetDirectoryName(m_Path) ?? "", ((string)node.Attribute("src") ?? "").Split('?')[0]);
+                if (File.Exists(sheet)) parent.m_SheetDisplay = UssDisplayRules.Read(sheet);
+                return;
+            }
             if (tag == "Template")
             {
                 string src = (string)node.Attribute("src") ?? "";
@@ -182,6 +188,13 @@ namespace UnityEngine.UIElements
     }
 
     // The .uxml files of the build output, by file name.
+    internal static class UssDisplayRules
+    {
+        internal static List<KeyValuePair<string, DisplayStyle>> Read(string file) =>
+            System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(file), @"\.([\w-]+)\s*\{[^}]*?display\s*:\s*(none|flex)")
+                .Select(m => new KeyValuePair<string, DisplayStyle>(m.Groups[1].Value, m.Groups[2].Value == "none" ? DisplayStyle.None : DisplayStyle.Flex)).ToList();
+    }
+
     internal static class UxmlFiles
     {
         static Dictionary<string, string> s_Files;

@@ -1,0 +1,50 @@
+using System;
+using System.Net.Http;
+using UnityEngine;
+using Xunit;
+
+namespace QuanoRen.Tests
+{
+    public class NavigationBarTests
+    {
+        const string SignIn = "MainCanvasController/SignupPanelController/";
+        const string Bar = "NavigationBar UI Toolkit/";
+
+        // Signs in and creates a jig, which opens the workshop with its navigation bar.
+        static string OpenWorkshop(string email) =>
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {email}", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                "click CreatePanelController/CreateJigButton_IPAD", "frames 200", "screen");
+
+        [Fact]
+        public void JigSettingsChangesAreSavedToTheJigsMetadataFromTheBarsSaveButton()
+        {
+            TestPlayer.Start();
+            OpenWorkshop("h19settings@x.com");
+            string settings = TestPlayer.Run($"click {Bar}SettingsToggle", "frames 30", "screen");
+            Assert.Contains("DrawerClip/Drawer/Body/JigInfoSection/NameField/Label: Name", settings);
+
+            string saved = TestPlayer.Run("type NameField h19 bench", "type DescriptionField A bench jig", $"click {Bar}SettingsToggle", "frames 30",
+                $"click {Bar}SaveButton", "frames 120", "screen");
+            Assert.Contains("Jig saved successfully", saved);
+            Assert.DoesNotContain("Drawer/Body", saved);
+            var request = new HttpRequestMessage(HttpMethod.Get, Environment.GetEnvironmentVariable("QUANOREN_API_URL") + $"/jigs/v2/{DataManager.JigMetaData.Id}/metadata/v1");
+            request.Headers.Add("Authorization", "Bearer " + Security.AuthToken);
+            string meta = new HttpClient().Send(request).Content.ReadAsStringAsync().Result;
+            Assert.Contains("\"ProjectName\":\"h19 bench\"", meta);
+            Assert.Contains("\"ProjectDescription\":\"A bench jig\"", meta);
+        }
+
+        [Fact]
+        public void TheStaffMenuAndItsCardsAreNotShownToAMemberWhoIsNotStaff()
+        {
+            TestPlayer.Start();
+            string screen = OpenWorkshop("h19member@x.com");
+            Assert.False(AccountManager.Instance.IsQuanoRenStaff);
+            Assert.DoesNotContain("AccountCard", screen);
+            Assert.DoesNotContain("ImageLimitCard", screen);
+            string tried = TestPlayer.Run($"click {Bar}StaffToggle", $"type \"{Bar}ImageLimitField\" 100");
+            Assert.Contains("Nothing to click named " + Bar + "StaffToggle", tried);
+            Assert.Contains("No field named " + Bar + "ImageLimitField", tried);
+        }
+    }
+}
