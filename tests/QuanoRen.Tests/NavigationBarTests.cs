@@ -46,5 +46,36 @@ namespace QuanoRen.Tests
             Assert.Contains("Nothing to click named " + Bar + "StaffToggle", tried);
             Assert.Contains("No field named " + Bar + "ImageLimitField", tried);
         }
+
+        [Fact]
+        public void TheHelpMenuOpensItsLinksAndTheKeyboardShortcutsSheet()
+        {
+            TestPlayer.Start();
+            OpenWorkshop("h19help@x.com");
+            string menu = TestPlayer.Run($"click {Bar}HelpToggle", "frames 30", "screen", $"click {Bar}HelpCenterItem", "frames 10");
+            Assert.Contains(Bar + "HelpMenu/List/KeyboardShortcutsItem/Label: Keyboard shortcuts", menu);
+            Assert.Contains("OpenURL: https://link.vendor.example/e/in-app-help-center", menu);
+            Assert.Equal(1, PlayerPrefs.GetInt("WorkshopHelpPanelSeen"));
+
+            string sheet = TestPlayer.Run($"click {Bar}HelpToggle", "frames 30", $"click {Bar}KeyboardShortcutsItem", "frames 60", "screen");
+            Assert.Contains("Overlay/CardShadow/Card/Header/Title: Keyboard shortcuts", sheet);
+            Assert.Contains("Card/Columns/Label: Save Jig", sheet);
+            Assert.Contains("Card/Columns/Label: Group objects", sheet);
+        }
+
+        // The performance panel's counts are rounded to the nearest thousand or million, as the code means.
+        [Fact]
+        public void ThePerformanceCountsRoundToTheNearestThousandOrMillion()
+        {
+            TestPlayer.Start();
+            OpenWorkshop("h19perf@x.com");
+            var panel = QuanoRen.UI.UIController.Instance.MainCanvasController.PerformancePanelController;
+            panel.Show(false);
+            var set = typeof(QuanoRen.UI.PerformancePanelController).GetMethod("SetTriangleCountText", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            set.Invoke(panel, new object[] { 1_600_000 });
+            Assert.Contains("TriangleCountLabel: 2M", TestPlayer.Run("frames 10", "screen"));
+            set.Invoke(panel, new object[] { 2_700 });
+            Assert.Contains("TriangleCountLabel: 3K", TestPlayer.Run("frames 10", "screen"));
+        }
     }
 }

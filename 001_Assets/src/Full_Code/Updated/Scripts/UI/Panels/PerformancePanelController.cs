@@ -408,12 +408,12 @@ namespace QuanoRen.UI
 			if (amount >= 1000000)
 			{
 				c = 'M';
-				num = Mathf.Round(amount / 1000000);
+				num = Mathf.Round(amount / 1000000f);
 			}
 			else if (amount >= 1000)
 			{
 				c = 'K';
-				num = Mathf.Round(amount / 1000);
+				num = Mathf.Round(amount / 1000f);
 			}
 			label.text = $"{num}{c}";
 		}
