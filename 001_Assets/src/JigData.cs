@@ -28,10 +28,7 @@ public class JigData
             OwnerTenantID = account?.CurrentTenantId ?? 0,
             FormatVersion = CurrentFormatVersion,
             FormatVersionAtCreation = CurrentFormatVersion,
-            MovoSupported = proState == JigMetaData.ProState.Paid,
-            // The new jig is the signed-in user's, in the current team, until the server's list says otherwise.
-            OwnerUserID = JigSingleton<AccountManager>.Instance?.JigUserId,
-            OwnerTenantID = JigSingleton<AccountManager>.Instance?.CurrentTenantId ?? 0
+            MovoSupported = proState == JigMetaData.ProState.Paid
         };
         JigModelData = new JigModelData();
         JigAssets = new JigAssets();
