@@ -250,6 +250,12 @@ public class GameManager : JigSingleton<GameManager>
         {
             EventManager.TriggerEvent(Events.JigLoaded, this, trackOrigin);
         }
+        else
+        {
+            // A jig opened for viewing goes straight to the viewer at its first step (flat on a desktop, AR on a device).
+            StageManager.Instance.SetCurrentStage(0, tween: false);
+            ARManager.Instance.ViewInAR(trackOrigin);
+        }
 
         onComplete?.Invoke();
     }

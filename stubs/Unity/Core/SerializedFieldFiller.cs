@@ -4,10 +4,10 @@
 // `Instance` of its own type gets that Instance); a GameObject gets a new child object; an asset gets a blank
 // one; a [Serializable] class a new instance; a list or array an empty one; a string "". A field whose name
 // ends in "Prefab" or "Template" holds a prefab: an inactive object outside the scene. A project's component type
-// of which the scene holds one object outside the owner's tree gets that object (a Camera, the main camera); one that
+// (not a control) of which the scene holds one object outside the owner's tree gets that object (a Camera, the main camera); one that
 // a holder up the line declares under its type's name gets the holder's object, made where the holder holds it. A new
 // object also carries the components that the code fetches from it (GetComponent<T>() on the component itself, or
-// on a field's object or its Instantiate copy, held or not in a local).
+// on a field's object or its Instantiate copy, held or not in a local); so does a scene object a field is given.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -119,7 +119,13 @@ namespace UnityEngine
                 Component singleton = SingletonInstance(type);
                 if (singleton != null) return singleton;
                 Component elsewhere = IsPrefabName(fieldName) ? null : SceneObject(type, owner);
-                if (elsewhere != null) return elsewhere;
+                if (elsewhere != null)
+                {
+                    // The scene's object also carries what the code fetches from this field (an AR camera's background).
+                    foreach (Type wanted in fetched.Where(t => !t.IsAbstract && !t.IsInterface && elsewhere.GetComponent(t) == null))
+                        elsewhere.gameObject.AddComponent(wanted);
+                    return elsewhere;
+                }
                 Component held = HeldUpTheLine(type, fieldName, owner, depth);
                 if (held != null) return held;
                 GameObject child = NewChild(fieldName, owner, owner.transform is RectTransform);
@@ -176,6 +182,7 @@ namespace UnityEngine
         {
             bool projectType = type.Assembly != typeof(Object).Assembly && type.Assembly.GetName().Name != "Plugins";
             if (!projectType && type != typeof(Camera)) return null;
+            if (typeof(UI.Selectable).IsAssignableFrom(type)) return null;   // a control (a project's button): each field its own
             var found = Object.FindObjectsOfType(type, true).Cast<Component>().Where(c => c.gameObject.m_InScene).ToArray();
             if (type == typeof(Camera)) found = found.Where(c => c.CompareTag("MainCamera")).ToArray();
             if (found.Length != 1) return null;
