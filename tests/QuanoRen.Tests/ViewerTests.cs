@@ -43,5 +43,15 @@ namespace QuanoRen.Tests
             Assert.Equal(GameManager.AppView.Home, game.CurrentView);
             Assert.False(game.IsJigLoaded);
         }
+
+        [Fact]
+        public void TheHdGraphicsPreferenceIsAppliedAtStart()
+        {
+            TestPlayer.Fresh();
+            PlayerPrefs.SetInt("hdGraphics", 1);
+            Runner.Start(System.Reflection.Assembly.Load("QuanoRen"));
+            TestPlayer.Run("frames 10");
+            Assert.Equal(QuanoRen.Core.GraphicsQuality.High, QuanoRen.Core.SettingsManager.Graphics.CurrentQuality);
+        }
     }
 }
