@@ -53,5 +53,32 @@ namespace QuanoRen.Tests
             TestPlayer.Run("frames 10");
             Assert.Equal(QuanoRen.Core.GraphicsQuality.High, QuanoRen.Core.SettingsManager.Graphics.CurrentQuality);
         }
+
+        // On a device the viewer starts in AR (the stand-in's session) at the AR frame rate; the viewing-mode button
+        // switches to flat at the standard rate and back.
+        [Fact]
+        public void OnADeviceTheViewerStartsInARAndTheViewingModeButtonSwitchesToFlatAndBack()
+        {
+            Application.platform = RuntimePlatform.IPhonePlayer;
+            try
+            {
+                TestPlayer.Start();
+                string id = OthersJig("h19maker@x.com", "Valve");
+                TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h19device@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                    $"link quanoren://open?jig={id}", "frames 120");
+                Assert.Equal(ARManager.ViewingMode.AR, ARManager.Instance.CurrentMode);
+                Assert.Equal(GameManager.TARGET_AR_FRAME_RATE, Application.targetFrameRate);
+
+                TestPlayer.Run($"click {Hud}ViewingModeButton", "frames 30");
+                Assert.Equal(ARManager.ViewingMode.Flat, ARManager.Instance.CurrentMode);
+                Assert.Equal(GameManager.TARGET_STANDARD_FRAME_RATE, Application.targetFrameRate);
+                TestPlayer.Run($"click {Hud}ViewingModeButton", "frames 30");
+                Assert.Equal(ARManager.ViewingMode.AR, ARManager.Instance.CurrentMode);
+            }
+            finally
+            {
+                Application.platform = RuntimePlatform.LinuxPlayer;
+            }
+        }
     }
 }

@@ -1,6 +1,6 @@
 // The host's runner: what the Unity player does for this project. It calls every [RuntimeInitializeOnLoadMethod]
 // of the given assemblies (the project's own start), then runs frames, and takes the typed lines of the Player:
-// frames N, click NAME, type NAME TEXT, key KEY, screen, link URL, quit. The uGUI and UI Toolkit parts of the stand-in
+// frames N, click NAME, type NAME TEXT, key KEY, screen, link URL, pick PATH, quit. The uGUI and UI Toolkit parts of the stand-in
 // fill the partial methods below to reach their objects and elements.
 using System;
 using System.Collections.Generic;
@@ -16,6 +16,9 @@ namespace UnityEngine
 
         // A deep link opened by the operating system; the deep-link plug-in hands it to the app's handler.
         public static event Action<string> LinkOpened;
+
+        // The files the user will choose in the next native file pickers (`pick PATH`), first chosen first.
+        public static readonly System.Collections.Generic.Queue<string> PickedFiles = new System.Collections.Generic.Queue<string>();
 
         static partial void ClickObject(GameObject target, ref bool handled);
         static partial void ClickElement(string target, ref bool handled);
@@ -65,7 +68,15 @@ namespace UnityEngine
 
         public static void Frames(int count)
         {
-            for (int i = 0; i < count && !QuitRequested; i++) PlayerLoop.RunFrame();
+            SerializedFieldFiller.Running++;
+            try
+            {
+                for (int i = 0; i < count && !QuitRequested; i++) PlayerLoop.RunFrame();
+            }
+            finally
+            {
+                SerializedFieldFiller.Running--;
+            }
         }
 
         // Every active object of the scene, in hierarchy order.
@@ -156,6 +167,7 @@ namespace UnityEngine
             int space = line.IndexOf(' ');
             string command = space < 0 ? line : line.Substring(0, space);
             string rest = space < 0 ? "" : line.Substring(space + 1).Trim();
+            SerializedFieldFiller.Running++;
             try
             {
                 switch (command)
@@ -183,17 +195,24 @@ namespace UnityEngine
                     case "link":
                         Link(rest);
                         break;
+                    case "pick":
+                        PickedFiles.Enqueue(rest);
+                        break;
                     case "quit":
                         Quit();
                         return false;
                     default:
-                        output.WriteLine("Commands: frames N, click NAME, type NAME TEXT, key KEY, screen, link URL, quit");
+                        output.WriteLine("Commands: frames N, click NAME, type NAME TEXT, key KEY, screen, link URL, pick PATH, quit");
                         break;
                 }
             }
             catch (Exception e)
             {
                 Debug.LogException(e);
+            }
+            finally
+            {
+                SerializedFieldFiller.Running--;
             }
             return !QuitRequested;
         }
@@ -222,6 +241,7 @@ namespace UnityEngine
             for (int pass = 0; pass < 10 && Scene.Roots.Count > 0; pass++)
                 foreach (GameObject root in Scene.Roots.ToArray()) root.DestroyNow();
             PlayerLoop.Clear();
+            PickedFiles.Clear();
             QuitRequested = false;
             LinkOpened = null;
         }
