@@ -319,8 +319,8 @@ public class GameManager : JigSingleton<GameManager>
         }
 
         UnloadJig();
-        CurrentView = AppView.Home;
-        EventManager.TriggerEvent(Events.EnteringHomePanel, this);
+        // The home screen comes back; showing it sets the home view and tells the app it is entered.
+        UIController.Instance.MainCanvasController.HomePanelController.Show();
         onExited?.Invoke();
     }
 

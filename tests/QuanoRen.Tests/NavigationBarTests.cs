@@ -77,5 +77,21 @@ namespace QuanoRen.Tests
             set.Invoke(panel, new object[] { 2_700 });
             Assert.Contains("TriangleCountLabel: 3K", TestPlayer.Run("frames 10", "screen"));
         }
+
+        [Fact]
+        public void TheHomeButtonAsksToSaveAndDontSaveLeavesTheWorkshopForTheHomeScreen()
+        {
+            TestPlayer.Start();
+            OpenWorkshop("h19home@x.com");
+            string asked = TestPlayer.Run($"click {Bar}HomeButton", "frames 30", "screen");
+            Assert.Contains("Overlay/Container/Header/Title: Do you want to save your changes?", asked);
+
+            string home = TestPlayer.Run("click Buttons/Don't save", "frames 60", "screen");
+            Assert.Contains("?action=release-lock", home);
+            Assert.Contains("HomePanelController/HomeBarPanelController_IPHONE/TenantNameLabel: h19home's team", home);
+            Assert.DoesNotContain("StageRibbonPanelController", home);
+            Assert.False(GameManager.Instance.IsJigLoaded);
+            Assert.Equal(GameManager.AppView.Home, GameManager.Instance.CurrentView);
+        }
     }
 }
