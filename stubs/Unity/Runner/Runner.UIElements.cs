@@ -1,5 +1,6 @@
 // The runner's reach into UI Toolkit: `click` and `type` find a displayed element of an active UIDocument by name
-// (else an unnamed one by the text it shows) or by path (`Parent/Child`, each a named ancestor in order); `screen` lists the displayed elements that show
+// (else an unnamed one by the text it shows) or by path (`Parent/Child`, each a named ancestor in order, optionally
+// after the document's object path); `screen` lists the displayed elements that show
 // text, with their document's object path and their element path (named elements, not Unity's own unity-* parts).
 using System;
 using System.Collections.Generic;
@@ -13,11 +14,11 @@ namespace UnityEngine
     {
         static VisualElement FindElement(string nameOrPath)
         {
-            string[] parts = nameOrPath.Split('/');
             foreach (UIDocument doc in UIDocument.Active().ToArray())
             {
                 VisualElement root = doc.rootVisualElement;
                 if (root == null) continue;
+                string[] parts = PathIn(doc, nameOrPath);
                 VisualElement found = root.SelfAndDescendants()
                     .Where(e => e.name == parts[parts.Length - 1] && e.IsDisplayed() && HasNamedAncestors(e, parts))
                     .LastOrDefault();
@@ -25,12 +26,20 @@ namespace UnityEngine
             }
             foreach (UIDocument doc in UIDocument.Active().ToArray())
             {
+                string[] parts = PathIn(doc, nameOrPath);
                 VisualElement found = doc.rootVisualElement?.SelfAndDescendants()
                     .Where(e => string.IsNullOrEmpty(e.name) && (e as TextElement)?.text == parts[parts.Length - 1] && e.IsDisplayed() && HasNamedAncestors(e, parts))
                     .LastOrDefault();
                 if (found != null) return found;
             }
             return null;
+        }
+
+        // A path as `screen` prints it starts with the document's object path.
+        static string[] PathIn(UIDocument doc, string nameOrPath)
+        {
+            string docPath = PathOf(doc.gameObject) + "/";
+            return (nameOrPath.StartsWith(docPath) ? nameOrPath.Substring(docPath.Length) : nameOrPath).Split('/');
         }
 
         static bool HasNamedAncestors(VisualElement e, string[] parts)
