@@ -250,6 +250,12 @@ public class GameManager : JigSingleton<GameManager>
         {
             EventManager.TriggerEvent(Events.JigLoaded, this, trackOrigin);
         }
+        else
+        {
+            // A jig opened for viewing goes straight to the viewer at its first step (flat on a desktop, AR on a device).
+            StageManager.Instance.SetCurrentStage(0, tween: false);
+            ARManager.Instance.ViewInAR(trackOrigin);
+        }
 
         onComplete?.Invoke();
     }
@@ -313,8 +319,8 @@ public class GameManager : JigSingleton<GameManager>
         }
 
         UnloadJig();
-        CurrentView = AppView.Home;
-        EventManager.TriggerEvent(Events.EnteringHomePanel, this);
+        // The home screen comes back; showing it sets the home view and tells the app it is entered.
+        UIController.Instance.MainCanvasController.HomePanelController.Show();
         onExited?.Invoke();
     }
 
