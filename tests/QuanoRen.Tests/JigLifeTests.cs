@@ -73,5 +73,25 @@ namespace QuanoRen.Tests
             Assert.Equal("Fit the lid", StageManager.Instance.Stages[1].StageInstructions);
             Assert.Contains("StageRibbonPanelController/Content/StepTile(Clone)/Text: 2", screen);
         }
+    
+        [Fact]
+        public void LinksOpenTheJigForEditingAfterThePermissionCheckOrInTheViewer()
+        {
+            SignInAndCreate("h12link@x.com");
+            string id = DataManager.JigMetaData.Id;
+            GameManager.Instance.ExitWorkspace();
+            string denied = TestPlayer.Run("frames 30", "link quanoren://open?jig=NOSUCHJG&mode=edit", "frames 60", "screen");
+            Assert.Contains("Title: Cannot edit Jig", denied);
+            Assert.False(GameManager.Instance.IsJigLoaded);
+
+            TestPlayer.Run($"link quanoren://open?jig={id}&mode=edit", "frames 120");
+            Assert.True(GameManager.Instance.IsEditingJig);
+            Assert.Equal(id, DataManager.JigMetaData.Id);
+            GameManager.Instance.ExitWorkspace();
+
+            TestPlayer.Run("frames 30", $"link quanoren://open?jig={id}&mode=view", "frames 120");
+            Assert.True(GameManager.Instance.IsJigLoaded && GameManager.Instance.ViewOnly);
+            Assert.Equal(GameManager.AppView.View, GameManager.Instance.CurrentView);
+        }
     }
 }
