@@ -209,8 +209,9 @@ public class GameManager : JigSingleton<GameManager>
         _snapController.StopSnapping();
     }
 
-    // Loads a jig from the server: its metadata, then its data, then its scene.
-    public void TryLoadJig(string jigId, int videoResolution = 0, bool isUnlisted = false, bool openUIPanels = true,
+    // Loads a jig from the server: its metadata, then its data, then its scene. openUIPanels asks for the viewer
+    // (view links and view-only tiles pass true); a jig the user may not edit opens in the viewer anyway.
+    public void TryLoadJig(string jigId, int videoResolution = 0, bool isUnlisted = false, bool openUIPanels = false,
         string trackOrigin = null, string usecase = null, Action onComplete = null)
     {
         EventManager.TriggerEvent(Events.JigBeganLoading, this, jigId);

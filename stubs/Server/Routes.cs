@@ -324,7 +324,8 @@ namespace QuanoRen.Server
                     var copy = new Jig { Id = NewJigId(), OwnerId = a.Id, TeamId = a.TeamId, Data = j.Data, Visibility = j.Visibility == "public" ? "link" : j.Visibility };
                     MergeMeta(copy, j.Meta);
                     if (!string.IsNullOrEmpty(c.Q("name"))) copy.Meta["ProjectName"] = c.Q("name");
-                    copy.Meta["DateCreated"] = copy.Meta["DateUpdated"] = Store.Now();
+                    copy.Meta["DateCreated"] = Store.Now();
+                    copy.Meta["DateUpdated"] = Store.Now();
                     copy.Meta["OriginalId"] = j.Id;
                     s.Jigs[copy.Id] = copy;
                     return Reply.Json(Meta(copy), 201);

@@ -93,5 +93,26 @@ namespace QuanoRen.Tests
             Assert.True(GameManager.Instance.IsJigLoaded && GameManager.Instance.ViewOnly);
             Assert.Equal(GameManager.AppView.View, GameManager.Instance.CurrentView);
         }
+    
+        [Fact]
+        public void CopyingTheOpenJigMakesANamedCopyOnTheServerAndOpensIt()
+        {
+            SignInAndCreate("h12copy@x.com");
+            string id = DataManager.JigMetaData.Id;
+            UIController.Instance.MainCanvasController.StageRibbonPanelController.OnClickAddStageButton();
+            GameManager.Instance.SaveJig();
+            TestPlayer.Run("frames 120");
+
+            // The jig settings panel's copy (JigSettingsPanelController.OnCopyButtonClicked's call).
+            GameManager.Instance.SaveCopyOfJig(DataManager.JigMetaData, "JigSettingsPanel", true);
+            string copied = TestPlayer.Run("frames 120");
+            Assert.Contains($"/me/jigs/v2/{id}?action=copy", copied);
+            string copyId = DataManager.JigMetaData.Id;
+            Assert.NotEqual(id, copyId);
+            Assert.Equal("Untitled (copy)", DataManager.JigMetaData.ProjectName);
+            Assert.Contains($"\"OriginalId\":\"{id}\"", ServerMeta(copyId));
+            Assert.True(GameManager.Instance.IsEditingJig);
+            Assert.Equal(2, StageManager.Instance.StageCount);
+        }
     }
 }
