@@ -122,6 +122,19 @@ public class GameManager : JigSingleton<GameManager>
         }
     }
 
+    // The app-version check starts with the app: its name, platform and version, as the server knows them.
+    private void Start()
+    {
+        AppVersionCheckManager.Instance.Init(AppName, Application.platform switch
+        {
+            RuntimePlatform.IPhonePlayer => "ios",
+            RuntimePlatform.Android => "android",
+            RuntimePlatform.OSXPlayer or RuntimePlatform.OSXEditor => "osx",
+            RuntimePlatform.VisionOS => "visionos",
+            _ => "win",
+        }, Application.version);
+    }
+
     // Desktop off mobile; on mobile, the screen's aspect tells an iPad, an iPhone and a notched iPhone apart.
     private static DeviceCategory DeviceOfScreen()
     {

@@ -85,9 +85,11 @@ namespace QuanoRen.Server
             Add("POST|PUT", "/tenants/v1/(?<t>\\d+)/library/v1/(?<e>\\d+)/thumbnail", c => Team(c, t => EntryThumbnail(c, t)));
             // Files kept from uploads
             Add("GET", "/files/.+", c => s.Files.TryGetValue(c.Path, out var f) ? Reply.Bytes(f.data, f.type) : Reply.Error(404, "No such file"));
-            // Plain defaults: configs, app versions, the viewer's embed template
+            // Plain defaults: configs, the viewer's embed template
             Add("GET", "/configs/v1", c => Reply.Json(new JsonObject { ["pricing"] = new JsonObject(), ["feature"] = new JsonObject(), ["fileformats"] = new JsonObject() }));
-            Add("GET", "/appversions/v1/supported", c => Reply.Json(new JsonObject { ["UpdateRequired"] = false, ["Version"] = null, ["UpdateAvailable"] = false }));
+            Add("GET", "/appversions/v1/supported", c => Supported(c));
+            Add("POST", "/appversions/v1", c => { int id = s.NextId(); var v = c.Json; v["ID"] = id; s.AppVersions[id] = v; return Reply.Json(v.DeepClone()); });
+            Add("DELETE", "/appversions/v1/(?<v>\\d+)", c => { s.AppVersions.Remove(int.Parse(c["v"])); return Reply.Ok(); });
             Add("GET", "/viewer/params-config.json", c => Reply.Json(EmbedTemplate()));
             // Invites, statistics, Segment, narration
             Add("POST", "/invites/v1/bulk/v1", c => User(c, a => Invite(c, a)));
@@ -186,6 +188,17 @@ namespace QuanoRen.Server
                 !(c.Headers.TryGetValue("X-Jig-Resource-Token", out string t) && s.ResourceTokens.Contains(j.Id + ":" + t)))
                 return Reply.Error(401, "This jig needs its password");
             return then(j);
+        }
+
+        // The app versions the server was sent: the one asked about (by application, platform and name), whether its
+        // support has ended, and whether a newer one is out. A version it does not know is supported.
+        Reply Supported(Call c)
+        {
+            var same = s.AppVersions.Values.Where(v => (string)v["Application"] == c.Q("application") && (string)v["Platform"] == c.Q("platform")).ToList();
+            JsonObject asked = same.FirstOrDefault(v => (string)v["Name"] == c.Q("version"));
+            bool ended = asked != null && DateTime.TryParse((string)asked["SupportEnd"], null, System.Globalization.DateTimeStyles.RoundtripKind, out DateTime end) && end.ToUniversalTime() < DateTime.UtcNow;
+            bool newer = Version.TryParse(c.Q("version"), out Version mine) && same.Any(v => (bool?)v["Archived"] != true && Version.TryParse((string)v["Name"], out Version other) && other > mine);
+            return Reply.Json(new JsonObject { ["UpdateRequired"] = ended, ["Version"] = asked?.DeepClone(), ["UpdateAvailable"] = newer });
         }
 
         // Jigs

@@ -51,6 +51,7 @@ namespace QuanoRen.Server
         public readonly HashSet<string> ResourceTokens = new HashSet<string>();
         public readonly Dictionary<int, Team> Teams = new Dictionary<int, Team>();
         public readonly Dictionary<string, Jig> Jigs = new Dictionary<string, Jig>();
+        public readonly Dictionary<int, JsonObject> AppVersions = new Dictionary<int, JsonObject>();
         public readonly Dictionary<string, (byte[] data, string type, int team)> Files = new Dictionary<string, (byte[], string, int)>();
         public readonly Dictionary<int, JsonObject> Library = new Dictionary<int, JsonObject>();
         public readonly Dictionary<string, JsonObject> Queue = new Dictionary<string, JsonObject>();

@@ -114,5 +114,40 @@ namespace QuanoRen.Tests
             Assert.True(GameManager.Instance.IsEditingJig);
             Assert.Equal(2, StageManager.Instance.StageCount);
         }
+    
+        // The server is told of this app version (as its admin would), the app starts and checks it, then it is taken back.
+        static string StartWithAppVersion(string supportEnd)
+        {
+            TestPlayer.Fresh();
+            string api = Environment.GetEnvironmentVariable("QUANOREN_API_URL");
+            using var http = new HttpClient();
+            string version = $"{{\"Application\":\"QuanoRen\",\"Platform\":\"win\",\"Name\":\"{Application.version}\",\"SupportEnd\":\"{supportEnd}\",\"ExpiryReminderStartOffsetHRS\":48,\"UpgradeReminderMessage\":\"Support ends {{0}}.\"}}";
+            string sent = http.PostAsync(api + "/appversions/v1", new StringContent(version)).Result.Content.ReadAsStringAsync().Result;
+            try
+            {
+                TestPlayer.Start();
+                return TestPlayer.Run("frames 60", "screen");
+            }
+            finally
+            {
+                http.DeleteAsync(api + "/appversions/v1/" + System.Text.Json.JsonDocument.Parse(sent).RootElement.GetProperty("ID").GetInt32()).Wait();
+            }
+        }
+
+        [Fact]
+        public void TheAppVersionCheckWarnsOfAnExpiringVersionAndStopsAnExpiredOne()
+        {
+            string expiring = StartWithAppVersion(DateTime.UtcNow.AddHours(3).ToString("o"));
+            Assert.Contains("/appversions/v1/supported?application=QuanoRen&platform=win", expiring);
+            Assert.Contains("Title: Version expiring soon", expiring);
+            Assert.Equal(EAppVersionState.ExpiringSoon, AppVersionCheckManager.Instance.GetState());
+
+            string expired = StartWithAppVersion(DateTime.UtcNow.AddHours(-1).ToString("o"));
+            Assert.Contains("Version unsupported", expired);
+            Assert.Equal(EAppVersionState.Expired, AppVersionCheckManager.Instance.GetState());
+
+            string link = TestPlayer.Run("link quanoren://open?jig=AbCdEfGh&minimumVersion=999.0", "frames 30", "screen");
+            Assert.Contains("Title: Update required", link);
+        }
     }
 }
