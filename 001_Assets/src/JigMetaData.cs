@@ -102,9 +102,10 @@ public class JigMetaData
         public string LockOwnerName;
         public string LockExpiry;
 
+        // Locked by someone other than the signed-in user (the server lets its holder lock it again).
         public bool IsLockedBySomeone()
         {
-            if (string.IsNullOrEmpty(LockOwnerEmail)) return false;
+            if (string.IsNullOrEmpty(LockOwnerEmail) || string.Equals(LockOwnerEmail, JigSingleton<AccountManager>.Instance?.Email, StringComparison.OrdinalIgnoreCase)) return false;
             return !DateTime.TryParse(LockExpiry, null, System.Globalization.DateTimeStyles.RoundtripKind, out var expiry) || expiry.ToUniversalTime() > DateTime.UtcNow;
         }
 

@@ -252,6 +252,8 @@ namespace QuanoRen.Server
                 j.Meta["DateCreated"] = Store.Now();
                 if (body["JigMetaData"] is JsonObject sentMeta && (string)sentMeta["ProjectVisibility"] is string v && v.Length > 0) j.Visibility = v;
             }
+            else if (body["JigMetaData"]?["Version"] is JsonValue sent && sent.TryGetValue(out int version) && version != j.Version)
+                return Reply.Json(Meta(j), 422);   // saved from an older version: a conflict
             else j.Version++;
             if (body["JigMetaData"] is JsonObject meta) MergeMeta(j, meta);
             j.Meta["DateUpdated"] = Store.Now();

@@ -149,5 +149,23 @@ namespace QuanoRen.Tests
             string link = TestPlayer.Run("link quanoren://open?jig=AbCdEfGh&minimumVersion=999.0", "frames 30", "screen");
             Assert.Contains("Title: Update required", link);
         }
+    
+        [Fact]
+        public void SavingOverANewerVersionShowsTheConflictPopup()
+        {
+            SignInAndCreate("h12conflict@x.com");
+            string id = DataManager.JigMetaData.Id;
+            // Another device renames the jig: the server's version moves on.
+            using var http = new HttpClient();
+            http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", AccountManager.Instance.Token);
+            http.PutAsync(Environment.GetEnvironmentVariable("QUANOREN_API_URL") + $"/me/jigs/v2/{id}/metadata/v1", new StringContent("{\"ProjectName\":\"Renamed\"}")).Result.EnsureSuccessStatusCode();
+
+            bool? saved = null;
+            GameManager.Instance.SaveJig(s => saved = s);
+            string screen = TestPlayer.Run("frames 120", "screen");
+            Assert.NotEqual(true, saved);
+            Assert.Contains("Title: Your changes couldn't be saved", screen);
+            Assert.Contains("A more recent version of this Jig was saved from another device.", screen);
+        }
     }
 }
