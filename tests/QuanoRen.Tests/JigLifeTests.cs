@@ -167,5 +167,23 @@ namespace QuanoRen.Tests
             Assert.Contains("Title: Your changes couldn't be saved", screen);
             Assert.Contains("A more recent version of this Jig was saved from another device.", screen);
         }
+    
+        [Fact]
+        public void StepInstructionsTypedAreKeptInTheStepAndUndoneAndRedone()
+        {
+            SignInAndCreate("h12undo@x.com");
+            const string field = "StageInstructionPanel_DESKTOP/InputField";
+            TestPlayer.Run($"type {field} Open the box", "frames 10", $"type {field} Lift the lid", "frames 10");
+            var stages = StageManager.Instance;
+            Assert.Equal("Lift the lid", stages.CurrentStage.StageInstructions);
+
+            HistoryManager.Instance.Undo();   // the navigation bar's undo button's call
+            TestPlayer.Run("frames 30");
+            Assert.Equal("Open the box", stages.CurrentStage.StageInstructions);
+            Assert.Equal("Open the box", ((TMPro.TMP_InputField)Runner.FindObject(field).GetComponent(typeof(TMPro.TMP_InputField))).text);
+            HistoryManager.Instance.Redo();
+            TestPlayer.Run("frames 30");
+            Assert.Equal("Lift the lid", stages.CurrentStage.StageInstructions);
+        }
     }
 }

@@ -110,8 +110,18 @@ namespace TMPro
                 value = typed;
             }
             text = value;
-            onSubmit.Invoke(m_Text);
-            DeactivateInputField();
+            // Enter is down while the field takes it, for listeners that ask Input about it.
+            KeyCode held = Input.s_Pressed;
+            Input.s_Pressed = KeyCode.Return;
+            try
+            {
+                onSubmit.Invoke(m_Text);
+                DeactivateInputField();
+            }
+            finally
+            {
+                Input.s_Pressed = held;
+            }
         }
 
         public override void OnSelect(BaseEventData eventData)
