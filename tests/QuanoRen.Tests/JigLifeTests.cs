@@ -185,5 +185,38 @@ namespace QuanoRen.Tests
             TestPlayer.Run("frames 30");
             Assert.Equal("Lift the lid", stages.CurrentStage.StageInstructions);
         }
+    
+        [Fact]
+        public void StepsAreGoneThroughReorderedAndDeletedWithTheirInstructions()
+        {
+            SignInAndCreate("h12steps@x.com");
+            const string field = "StageInstructionPanel_DESKTOP/InputField";
+            var ribbon = UIController.Instance.MainCanvasController.StageRibbonPanelController;
+            var stages = StageManager.Instance;
+            TestPlayer.Run($"type {field} one");
+            ribbon.OnClickAddStageButton();
+            TestPlayer.Run("frames 10", $"type {field} two");
+            ribbon.OnClickAddStageButton();
+            TestPlayer.Run("frames 10", $"type {field} three", "frames 120");   // the ribbon takes the new tiles' thumbnails
+
+            stages.SetCurrentStageToFirst();
+            TestPlayer.Run("frames 60");
+            Assert.Equal("one", stages.CurrentStage.StageInstructions);
+            stages.SetCurrentStageToNext();
+            TestPlayer.Run("frames 60");
+            Assert.Equal("two", stages.CurrentStage.StageInstructions);
+            stages.SetCurrentStageToLast();
+            TestPlayer.Run("frames 60");
+            Assert.Equal("three", stages.CurrentStage.StageInstructions);
+            stages.SetCurrentStageToPrevious();
+            TestPlayer.Run("frames 60");
+            Assert.Equal(1, stages.CurrentStageIndex);
+
+            stages.MoveStages(0);   // a step tile dragged to the front
+            Assert.Equal(new[] { "two", "one", "three" }, stages.Stages.ConvertAll(s => s.StageInstructions));
+            ribbon.DeleteStage(ribbon.Buttons[1].gameObject);
+            TestPlayer.Run("frames 60");
+            Assert.Equal(new[] { "two", "three" }, stages.Stages.ConvertAll(s => s.StageInstructions));
+        }
     }
 }
