@@ -30,6 +30,15 @@ namespace UnityEngine
         {
             if (key != KeyCode.None && GetKey(key) != down) s_Keys[key] = (down, Time.frameCount + 1);
         }
+
+        // A key down at once, within this frame, while the action runs (a typed text's Enter), then as it was.
+        internal static void PressNow(KeyCode key, System.Action whileDown)
+        {
+            bool had = s_Keys.TryGetValue(key, out var before);
+            s_Keys[key] = (true, Time.frameCount);
+            try { whileDown(); }
+            finally { if (had) s_Keys[key] = before; else s_Keys.Remove(key); }
+        }
     }
 
     public class Event

@@ -111,17 +111,11 @@ namespace TMPro
             }
             text = value;
             // Enter is down while the field takes it, for listeners that ask Input about it.
-            KeyCode held = Input.s_Pressed;
-            Input.s_Pressed = KeyCode.Return;
-            try
+            Input.PressNow(KeyCode.Return, () =>
             {
                 onSubmit.Invoke(m_Text);
                 DeactivateInputField();
-            }
-            finally
-            {
-                Input.s_Pressed = held;
-            }
+            });
         }
 
         public override void OnSelect(BaseEventData eventData)
