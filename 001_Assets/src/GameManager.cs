@@ -122,6 +122,19 @@ public class GameManager : JigSingleton<GameManager>
         }
     }
 
+    // The app-version check starts with the app: its name, platform and version, as the server knows them.
+    private void Start()
+    {
+        AppVersionCheckManager.Instance.Init(AppName, Application.platform switch
+        {
+            RuntimePlatform.IPhonePlayer => "ios",
+            RuntimePlatform.Android => "android",
+            RuntimePlatform.OSXPlayer or RuntimePlatform.OSXEditor => "osx",
+            RuntimePlatform.VisionOS => "visionos",
+            _ => "win",
+        }, Application.version);
+    }
+
     // Desktop off mobile; on mobile, the screen's aspect tells an iPad, an iPhone and a notched iPhone apart.
     private static DeviceCategory DeviceOfScreen()
     {
@@ -209,8 +222,9 @@ public class GameManager : JigSingleton<GameManager>
         _snapController.StopSnapping();
     }
 
-    // Loads a jig from the server: its metadata, then its data, then its scene.
-    public void TryLoadJig(string jigId, int videoResolution = 0, bool isUnlisted = false, bool openUIPanels = true,
+    // Loads a jig from the server: its metadata, then its data, then its scene. openUIPanels asks for the viewer
+    // (view links and view-only tiles pass true); a jig the user may not edit opens in the viewer anyway.
+    public void TryLoadJig(string jigId, int videoResolution = 0, bool isUnlisted = false, bool openUIPanels = false,
         string trackOrigin = null, string usecase = null, Action onComplete = null)
     {
         EventManager.TriggerEvent(Events.JigBeganLoading, this, jigId);
