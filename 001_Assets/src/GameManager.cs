@@ -54,7 +54,8 @@ public class GameManager : JigSingleton<GameManager>
 
     private Color _defaultCameraBackgroundColor;
 
-    public DeviceCategory CurrentDevice { get; set; }
+    // Known before any Awake: the other objects' Awake lay themselves out for it.
+    public DeviceCategory CurrentDevice { get; set; } = DeviceOfScreen();
     public Light DirectionalLight => _directionalLight;
     public GameObject RootParent { get => _rootParent; set => _rootParent = value; }
     public Vector3 RootParentScale { get; set; } = Vector3.one;
@@ -115,7 +116,6 @@ public class GameManager : JigSingleton<GameManager>
     public override void Awake()
     {
         base.Awake();
-        CurrentDevice = DeviceOfScreen();
         if (_mainCamera != null)
         {
             _defaultCameraBackgroundColor = _mainCamera.backgroundColor;

@@ -30,7 +30,7 @@ namespace QuanoRen.Tests
             Assert.Same(account.CurrentTenant.Style, JigUIStyle.Current);
             Assert.Contains("AppOptionsPanelController/EmailLabel: ada@example.com", screen);
 
-            TestPlayer.Run("click HomeSideBarController/AppOptionsPanelController/LogoutButton", "frames 300");
+            TestPlayer.Run("click HomeBarPanelController_IPAD/AppOptionsButton", "frames 30", "click HomeSideBarController/AppOptionsPanelController/LogoutButton", "frames 300");
             Assert.False(Security.IsLoggedIn());
             Assert.Equal("", PlayerPrefs.GetString("token"));
         }

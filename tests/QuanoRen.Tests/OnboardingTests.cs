@@ -96,7 +96,7 @@ namespace QuanoRen.Tests
             Assert.False(panel.IsVisible);
 
             // Onboarding completed on the profile: the next sign-in marks it seen, and the next start does not show it.
-            TestPlayer.Run("click HomeSideBarController/AppOptionsPanelController/LogoutButton", "frames 300", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300");
+            TestPlayer.Run("click HomeBarPanelController_IPAD/AppOptionsButton", "frames 30", "click HomeSideBarController/AppOptionsPanelController/LogoutButton", "frames 300", $"type {SignIn}EmailInputField olga@example.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300");
             Assert.Equal(1, PlayerPrefs.GetInt("hasSeenWelcomePanel"));
             Runner.Reset();
             Runner.Start(Assembly.Load("QuanoRen"));

@@ -45,11 +45,11 @@ namespace QuanoRen.Tests
             var add = new HttpRequestMessage(HttpMethod.Post, Environment.GetEnvironmentVariable("QUANOREN_API_URL") + $"/tenants/v1/{doraTeam}/users") { Content = new StringContent("{\"email\":\"eli@team.example\"}") };
             add.Headers.Add("Authorization", "Bearer " + Security.AuthToken);
             new HttpClient().Send(add).EnsureSuccessStatusCode();
-            TestPlayer.Run("click HomeSideBarController/AppOptionsPanelController/LogoutButton", "frames 300");
+            TestPlayer.Run("click HomeBarPanelController_IPAD/AppOptionsButton", "frames 30", "click HomeSideBarController/AppOptionsPanelController/LogoutButton", "frames 300");
 
             SignInAs("eli@team.example");
             Assert.Equal("eli's team", AccountManager.Instance.CurrentTenant.Name);
-            string screen = TestPlayer.Run("click HomeSideBarController/AppOptionsPanelController/TenantButton", "frames 60",
+            string screen = TestPlayer.Run("click HomeBarPanelController_IPAD/AppOptionsButton", "frames 30", "click HomeSideBarController/AppOptionsPanelController/TenantButton", "frames 60",
                 "click SettingsOptionPanelController/OptionCellsContainer/dora's team", "frames 300", "screen");
             Assert.Equal(doraTeam, AccountManager.Instance.CurrentTenant.ID);
             Assert.Equal(doraTeam, PlayerPrefs.GetInt("lastSelectedTenantId"));

@@ -4,7 +4,10 @@
 // `Instance` of its own type gets that Instance); a GameObject gets a new child object; an asset gets a blank
 // one; a [Serializable] class a new instance; a list or array an empty one; a string "". A field whose name
 // ends in "Prefab" or "Template" holds a prefab: an inactive object outside the scene. A project's component type
-// of which the scene holds one object outside the owner's tree gets that object (a Camera, the main camera). A new
+// of which the scene holds one object outside the owner's tree gets that object (a Camera, the main camera), unless the
+// owner holds its own (several fields of the type, or a group gathering them: GetComponentsInChildren<T>); one that a
+// component higher up holds in its one public field of that type is that object (a canvas's published panel); an
+// object a group of the owner gathers is made inside that group (a switch group's buttons). A new
 // object also carries the components that the code fetches from it (GetComponent<T>() on the component itself, or
 // on a field's object or its Instantiate copy, held or not in a local).
 using System;
@@ -99,9 +102,10 @@ namespace UnityEngine
                 if (filling != null) return filling;
                 Component singleton = SingletonInstance(type);
                 if (singleton != null) return singleton;
-                Component elsewhere = IsPrefabName(fieldName) ? null : SceneObject(type, owner);
+                Component elsewhere = IsPrefabName(fieldName) || HoldsItsOwn(type, owner) ? null : SceneObject(type, owner);
                 if (elsewhere != null) return elsewhere;
-                GameObject child = NewChild(fieldName, owner, owner.transform is RectTransform);
+                if (!IsPrefabName(fieldName) && HeldHigherUp(type) is Component held) return held;
+                GameObject child = NewChild(fieldName, Gatherer(type, owner) ?? owner, owner.transform is RectTransform);
                 return Furnish(child, type, Fetches(type).fromSelf.Concat(fetched)).GetComponent(type);
             }
             if (typeof(Object).IsAssignableFrom(type))
@@ -161,6 +165,68 @@ namespace UnityEngine
             bool sameLine = found[0].transform.IsChildOf(owner.transform) || owner.transform.IsChildOf(found[0].transform);
             return sameLine ? null : found[0];
         }
+
+        // A project's type that a component higher up, still being filled, holds in its one public field of that type
+        // (a canvas's published panel, read by others as canvas.Panel) is that object, made there ahead of its turn.
+        static Component HeldHigherUp(Type type)
+        {
+            if (type.Assembly == typeof(Object).Assembly || type.Assembly.GetName().Name == "Plugins") return null;
+            for (int i = 0; i < s_Filling.Count - 1; i++)
+            {
+                Component holder = s_Filling[i];
+                FieldInfo[] held = SerializedFields(holder.GetType()).Where(f => f.IsPublic && f.FieldType == type).ToArray();
+                if (held.Length != 1 || !ReferenceEquals(held[0].GetValue(holder), null)) continue;
+                GameObject child = NewChild(held[0].Name, holder.gameObject, holder.transform is RectTransform);
+                Component made = Furnish(child, type, Fetches(type).fromSelf).GetComponent(type);
+                held[0].SetValue(holder, made);
+                Wire(holder, held[0], made);
+                return made;
+            }
+            return null;
+        }
+
+        // A component holds its own objects of a project's type it holds in several fields (its tabs) or gathers from its children,
+        // and its own group of the objects it holds (a switch group and its buttons).
+        static bool HoldsItsOwn(Type type, GameObject owner)
+        {
+            Component filling = s_Filling.LastOrDefault();
+            if (filling == null || filling.gameObject != owner || type.Assembly == typeof(Object).Assembly) return false;
+            FieldInfo[] fields = SerializedFields(filling.GetType());
+            return fields.Count(f => f.FieldType == type) > 1 || Gathers(filling.GetType(), type) ||
+                   fields.Any(f => f.FieldType != type && typeof(Component).IsAssignableFrom(f.FieldType) && Gathers(type, f.FieldType));
+        }
+
+        // The object of another field of the component being filled whose code gathers its children of this type
+        // (GetComponentsInChildren<T>, a switch group and its buttons): the scene holds them there.
+        static GameObject Gatherer(Type type, GameObject owner)
+        {
+            Component filling = s_Filling.LastOrDefault();
+            if (filling == null || filling.gameObject != owner) return null;
+            foreach (FieldInfo f in SerializedFields(filling.GetType()))
+                if (f.GetValue(filling) is Component held && held != null && held.gameObject != owner && Gathers(held.GetType(), type))
+                    return held.gameObject;
+            return null;
+        }
+
+        static bool Gathers(Type holder, Type type)
+        {
+            lock (s_Gathers)
+            {
+                if (s_Gathers.TryGetValue((holder, type), out bool cached)) return cached;
+                bool gathers = false;
+                foreach (MethodBase method in holder.GetMethods(AllDeclared).Where(m => !m.IsAbstract))
+                {
+                    byte[] il = method.GetMethodBody()?.GetILAsByteArray();
+                    for (int i = 0; il != null && i + 5 <= il.Length && !gathers; i++)
+                        gathers = Member(method, il, i) is MethodInfo call && call.IsGenericMethod && call.Name == "GetComponentsInChildren" &&
+                                  call.GetGenericArguments()[0].IsAssignableFrom(type);
+                    if (gathers) break;
+                }
+                return s_Gathers[(holder, type)] = gathers;
+            }
+        }
+
+        static readonly Dictionary<(Type, Type), bool> s_Gathers = new Dictionary<(Type, Type), bool>();
 
         // A new object of the scene with its component and the components the code fetches from it; their Awake
         // runs once all are there.

@@ -3,8 +3,9 @@
 // `OnSubmitButtonClicked()`, `_soundToggle` calls `OnSoundToggleValueChanged(bool)`. A button whose owner has no such
 // handler calls the one handler whose longer name ends in the field's and names no field of its own
 // (`_signupButton` calls `OnUniversalSignupButtonClicked()`; `OnDisabledReplaceModelButtonClicked()` stays with
-// `_disabledReplaceModelButton`). A device's variant of a control (`_createJigButton_IPAD`) calls the control's handler
-// (`OnCreateJigButtonClicked()`). A scroll rect holds its viewport and content.
+// `_disabledReplaceModelButton`); one with neither calls `On<Field>Selected()` (a tab's button). A device's variant of a control (`_createJigButton_IPAD`) calls the control's handler
+// (`OnCreateJigButtonClicked()`). A project's control that carries a button calls the same handler, and its own
+// events (`_onSelected`) call `On<Field><Event>()`. A scroll rect holds its viewport and content.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,10 +32,26 @@ namespace UnityEngine
             if (name.Length == 0 || !(owner is MonoBehaviour target)) return;
             name = char.ToUpperInvariant(name[0]) + name.Substring(1);
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-            if (value is Button button && (target.GetType().GetMethod("On" + name + "Clicked", flags, null, Type.EmptyTypes, null) ?? LongerHandler(target.GetType(), name)) is MethodInfo onClick)
+            if (value is Button button && (target.GetType().GetMethod("On" + name + "Clicked", flags, null, Type.EmptyTypes, null) ?? LongerHandler(target.GetType(), name) ??
+                                           target.GetType().GetMethod("On" + name + "Selected", flags, null, Type.EmptyTypes, null)) is MethodInfo onClick)
                 button.onClick.AddListener(() => onClick.Invoke(target, null));
             else if (value is Toggle toggle && target.GetType().GetMethod("On" + name + "ValueChanged", flags, null, new[] { typeof(bool) }, null) is MethodInfo onChange)
                 toggle.onValueChanged.AddListener(on => onChange.Invoke(target, new object[] { on }));
+            else if (value is Component control && !(value is Selectable))
+            {
+                // A control of the project's that is a button (it carries one) calls On<Field>Clicked(); its own events
+                // (`_onSelected`) call On<Field><Event>() (`_createButton`'s: OnCreateButtonSelected()).
+                if (control.GetComponent<Button>() is Button carried && target.GetType().GetMethod("On" + name + "Clicked", flags, null, Type.EmptyTypes, null) is MethodInfo onCarriedClick)
+                    carried.onClick.AddListener(() => onCarriedClick.Invoke(target, null));
+                foreach (FieldInfo e in SerializedFields(control.GetType()).Where(f => f.FieldType == typeof(UnityEngine.Events.UnityEvent)))
+                {
+                    string evt = e.Name.TrimStart('_');
+                    if (!evt.StartsWith("on", StringComparison.OrdinalIgnoreCase) || evt.Length < 3) continue;
+                    evt = char.ToUpperInvariant(evt[2]) + evt.Substring(3);
+                    if (e.GetValue(control) is UnityEngine.Events.UnityEvent unityEvent && target.GetType().GetMethod("On" + name + evt, flags, null, Type.EmptyTypes, null) is MethodInfo handler)
+                        unityEvent.AddListener(() => handler.Invoke(target, null));
+                }
+            }
             // A ScrollRect holds its viewport and the content inside it, as uGUI's Scroll View is made.
             if (value is ScrollRect scroll && scroll.content == null)
             {
