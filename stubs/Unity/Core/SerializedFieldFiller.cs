@@ -4,9 +4,9 @@
 // `Instance` of its own type gets that Instance); a GameObject gets a new child object; an asset gets a blank
 // one; a [Serializable] class a new instance; a list or array an empty one; a string "". A field whose name
 // ends in "Prefab" or "Template" holds a prefab: an inactive object outside the scene. A project's component type
-// of which the scene holds one object outside the owner's tree gets that object (a Camera, the main camera), unless the
-// owner holds its own (several fields of the type, or a group gathering them: GetComponentsInChildren<T>); one that a
-// component higher up holds in its one public field of that type is that object (a canvas's published panel); an
+// of which the scene holds one object outside the owner's tree gets that object (a Camera, the main camera), unless
+// the owner holds its own (several fields of the type, or a group gathering them: GetComponentsInChildren<T>); one that
+// a holder up the line declares under its type's name gets the holder's object, made where the holder holds it. An
 // object a group of the owner gathers is made inside that group (a switch group's buttons). A new
 // object also carries the components that the code fetches from it (GetComponent<T>() on the component itself, or
 // on a field's object or its Instantiate copy, held or not in a local).
@@ -30,6 +30,24 @@ namespace UnityEngine
         // Lets a part of the stand-in name the component a scene would hold for an abstract type (an Image for a Graphic).
         static partial void ConcreteComponent(Type type, ref Type concrete);
         static partial void Wire(object owner, FieldInfo field, object value);
+
+        // The calls a scene's inspector wires (persistent listeners): Instantiate gives the copy's event the same call
+        // on the copied owner, as Unity remaps a prefab's persistent calls; listeners added by code are not copied.
+        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Delegate, Tuple<Object, Func<Object, Delegate>>> s_SceneCalls = new();
+
+        internal static void SceneCall(Events.UnityEventBase e, Object owner, Func<Object, Delegate> call)
+        {
+            Delegate listener = call(owner);
+            s_SceneCalls.AddOrUpdate(listener, Tuple.Create(owner, call));
+            e.Listeners.Add(listener);
+        }
+
+        internal static void CopySceneCalls(Events.UnityEventBase from, Events.UnityEventBase to, Dictionary<Object, Object> map)
+        {
+            foreach (Delegate listener in from.Listeners)
+                if (s_SceneCalls.TryGetValue(listener, out var call))
+                    SceneCall(to, map.TryGetValue(call.Item1, out Object copy) ? copy : call.Item1, call.Item2);
+        }
 
         internal static bool IsSerialized(FieldInfo f) =>
             !f.IsStatic && !f.IsInitOnly && !f.IsLiteral && !f.IsNotSerialized && !typeof(Delegate).IsAssignableFrom(f.FieldType) &&
@@ -104,7 +122,8 @@ namespace UnityEngine
                 if (singleton != null) return singleton;
                 Component elsewhere = IsPrefabName(fieldName) || HoldsItsOwn(type, owner) ? null : SceneObject(type, owner);
                 if (elsewhere != null) return elsewhere;
-                if (!IsPrefabName(fieldName) && HeldHigherUp(type) is Component held) return held;
+                Component held = HeldUpTheLine(type, fieldName, owner, depth);
+                if (held != null) return held;
                 GameObject child = NewChild(fieldName, Gatherer(type, owner) ?? owner, owner.transform is RectTransform);
                 return Furnish(child, type, Fetches(type).fromSelf.Concat(fetched)).GetComponent(type);
             }
@@ -166,21 +185,19 @@ namespace UnityEngine
             return sameLine ? null : found[0];
         }
 
-        // A project's type that a component higher up, still being filled, holds in its one public field of that type
-        // (a canvas's published panel, read by others as canvas.Panel) is that object, made there ahead of its turn.
-        static Component HeldHigherUp(Type type)
+        // A holder up the owner's line that declares a field named after the type (`public X X;`) holds the scene's
+        // one X: a reference made before it gets that holder's object, made where the holder holds it.
+        static Component HeldUpTheLine(Type type, string fieldName, GameObject owner, int depth)
         {
-            if (type.Assembly == typeof(Object).Assembly || type.Assembly.GetName().Name == "Plugins") return null;
-            for (int i = 0; i < s_Filling.Count - 1; i++)
+            if (IsPrefabName(fieldName) || ObjectName(fieldName) == type.Name) return null;
+            foreach (Component holder in s_Filling.Where(h => h.gameObject != owner && owner.transform.IsChildOf(h.transform)).ToArray())
             {
-                Component holder = s_Filling[i];
-                FieldInfo[] held = SerializedFields(holder.GetType()).Where(f => f.IsPublic && f.FieldType == type).ToArray();
-                if (held.Length != 1 || !ReferenceEquals(held[0].GetValue(holder), null)) continue;
-                GameObject child = NewChild(held[0].Name, holder.gameObject, holder.transform is RectTransform);
-                Component made = Furnish(child, type, Fetches(type).fromSelf).GetComponent(type);
-                held[0].SetValue(holder, made);
-                Wire(holder, held[0], made);
-                return made;
+                FieldInfo f = SerializedFields(holder.GetType()).FirstOrDefault(x => x.FieldType == type && ObjectName(x.Name) == type.Name);
+                if (f == null || !ReferenceEquals(f.GetValue(holder), null)) continue;
+                object value = Create(type, f.Name, holder.gameObject, depth, Fetches(holder.GetType()).fromFields.TryGetValue(f, out var fetched) ? fetched : Type.EmptyTypes);
+                f.SetValue(holder, value);
+                Wire(holder, f, value);
+                return value as Component;
             }
             return null;
         }
