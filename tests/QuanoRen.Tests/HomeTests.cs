@@ -1,4 +1,6 @@
 using System;
+using System.Net.Http;
+using System.Text.RegularExpressions;
 using QuanoRen.UI;
 using UnityEngine;
 using Xunit;
@@ -35,6 +37,27 @@ namespace QuanoRen.Tests
 
             string options = TestPlayer.Run($"click {Bar}AppOptionsButton", "frames 30", "screen");
             Assert.Contains("HomeSideBarController/AppOptionsPanelController/EmailLabel: h11ann@example.com", options);
+        }
+
+        [Fact]
+        public void TheExploreTabListsPublicJigsByCategoryWithTheSignUpBannerForAGuest()
+        {
+            // Someone's public jig, saved through the server's own calls.
+            string api = Environment.GetEnvironmentVariable("QUANOREN_API_URL");
+            using var http = new HttpClient();
+            string reply = http.PostAsync(api + "/oauth/token", new StringContent("{\"username\":\"h11cat@example.com\",\"password\":\"x\"}")).Result.Content.ReadAsStringAsync().Result;
+            var save = new HttpRequestMessage(HttpMethod.Post, api + "/me/jigs/v4")
+            {
+                Content = new StringContent("{\"JigMetaData\":{\"ProjectName\":\"Pump\",\"ProjectVisibility\":\"public\",\"Categories\":[\"machines\"]}}")
+            };
+            save.Headers.Add("Authorization", "Bearer " + Regex.Match(reply, "\"access_token\":\"([^\"]+)\"").Groups[1].Value);
+            http.Send(save).EnsureSuccessStatusCode();
+
+            TestPlayer.Start();
+            string explore = TestPlayer.Run("frames 60", $"click {Bar}SwitchButtonController/ExploreButton", "frames 200", "screen");
+            Assert.Contains("ExplorePanelController/JigTilesContainer/machines/CategoryName: Machines (1)", explore);
+            Assert.Contains("ExplorePanelController/JigTilesContainer/machines/ContentLayoutGroup/JigTilePrefab(Clone)/ProjectName: Pump", explore);
+            Assert.NotNull(Runner.FindObject("ExplorePanelController/PromoteSignupBannerPanel"));
         }
     }
 }
