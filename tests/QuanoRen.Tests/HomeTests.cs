@@ -13,7 +13,7 @@ namespace QuanoRen.Tests
         const string Bar = "HomeBarPanelController_IPAD/";
 
         [Fact]
-        public void TheHomeBarShowsTheFreeTeamAndItsTabsSwitchBetweenPublicAndOwnJigsUpgradeAndAppOptions()
+        public void TheHomeBarShowsTheFreeTeamAndItsTabsSwitchBetweenOwnJigsTutorialsAndPublicJigsUpgradeAndAppOptions()
         {
             TestPlayer.Start();
             string home = TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h11ann@example.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300", "screen");
@@ -28,6 +28,10 @@ namespace QuanoRen.Tests
             string create = TestPlayer.Run($"click {Bar}SwitchButtonController/CreateButton", "frames 120", "screen");
             Assert.Contains($"HTTP Get {api}/me/jigs/v2", create);
             Assert.Contains("CreatePanelController/JigsCountLabel_IPAD: You have 0 Jigs", create);
+            // The Tutorials list offers a free team the book-a-demo popup after 3 s, once.
+            string tutorials = TestPlayer.Run("click TutorialsButton_IPAD", "frames 190", "screen");
+            Assert.Contains("BookADemoPopupController/TitleLabel: We’re here to help", tutorials);
+            Assert.Equal(1, PlayerPrefs.GetInt("bookADemoPopupSeen"));
             string explore = TestPlayer.Run($"click {Bar}SwitchButtonController/ExploreButton", "frames 120");
             Assert.Contains($"HTTP Get {api}/jigs/v2\n", explore.Replace("\r", ""));
             Assert.Equal((true, false), (panels.ExplorePanelController.IsVisible, panels.CreatePanelController.IsVisible));
