@@ -1,0 +1,115 @@
+using QuanoRen.UI;
+using QuanoRen.UIToolkit;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Xunit;
+
+namespace QuanoRen.Tests
+{
+    public class PropertiesPanelTests
+    {
+        const string SignIn = "MainCanvasController/SignupPanelController/", Panel = "AdvancedTools UI Toolkit/Panel/";
+
+        // Signs in, creates a jig, adds a text box from the add menu (which selects it) and opens the properties panel
+        // as its button in the workspace does (the scene wires that button; see the README).
+        static string TextBoxWithPropertiesPanel(string email)
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {email}", $"type {SignIn}PasswordInputField secret",
+                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 120",
+                "click AddToggle", "frames 10", "click TextItem", "frames 60");
+            UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
+            return TestPlayer.Run("frames 60", "screen");
+        }
+
+        [Fact]
+        public void ATextBoxFromTheAddMenuIsSelectedAndThePanelShowsItsObjectTabWithTheProTagOnTheFreePlan()
+        {
+            string screen = TextBoxWithPropertiesPanel("h14panel@x.com");
+            Assert.Equal(1, SelectionManager.Instance.SelectionCount);
+            Assert.EndsWith("_InnerParent", SelectionManager.Instance.SelectedElement.name);
+            AdvancedToolsPanel panel = UIManager.Instance.AdvancedTools;
+            Assert.True(panel.IsOn);
+            Assert.Equal(AdvancedToolsMode.Object, panel.CurrentMode);
+            Assert.Contains(Panel + "Title: Object properties", screen);
+            Assert.Contains(Panel + "SubtitleRow/Subtitle: Text", screen);
+            Assert.Contains(Panel + "Body/TransformSection/PositionField/TextField: 0.276", screen);
+            Assert.Contains(Panel + "Body/TransformSection/ScaleField/TextField: 100%", screen);
+            // The free team's plan does not hold the property panel: the Pro tag and the upgrade banner show and the
+            // transform cannot be edited; the banner leads to the upgrade popup.
+            Assert.False(AccountManager.Instance.IsPropertyPanelAllowed);
+            Assert.False(panel.Q("ProTag").ClassListContains("jig-panel--hidden"));
+            Assert.False(panel.Q("UpgradeBanner").ClassListContains("jig-panel--hidden"));
+            Assert.False(panel.Q("TransformSection").enabledSelf);
+            TestPlayer.Run("type PositionField 2", "frames 5");
+            Assert.Equal(0f, SelectionManager.Instance.SelectedElement.transform.localPosition.x);
+            TestPlayer.Run("click UpgradeBanner", "frames 60");
+            Assert.True(UIController.Instance.MainCanvasController.GenericUpgradeDriverPopupController.gameObject.activeInHierarchy);
+
+            Assert.Contains("Analytics: PropertyPanelHidden", TestPlayer.Run("click Panel/CloseButton", "frames 60"));
+            Assert.False(panel.IsOn);
+            Assert.False(UIController.Instance.MainCanvasController.WorkspaceController.AdvancedToolsEnabled);
+        }
+    
+        [Fact]
+        public void TheActionTabChecksTheAddressAndTheJigLinkThenAddsAndDeletesTheTextBoxsGoToUrlAction()
+        {
+            TextBoxWithPropertiesPanel("h14action@x.com");
+            const string Url = Panel + "Body/ActionSection/ActionForm/ActionUrlTarget/ActionUrlField/";
+            string jig = TestPlayer.Run("click ActionCreateButton", "click ActionTypeDropdown/Field", "click ActionTypeDropdown/Menu/Option2",
+                "type ActionUrlField https://example.com/pump", "click ActionAddButton", "frames 10", "screen");
+            Assert.Contains(Url + "Label: Invalid Jig link. Must start with https://link.sharedscenes.example", jig);
+
+            string wrong = TestPlayer.Run("click ActionTypeDropdown/Field", "click ActionTypeDropdown/Menu/Option1",
+                "type ActionUrlField not a url", "click ActionAddButton", "frames 10", "screen");
+            Assert.Contains(Url + "Label: Invalid URL. Must start with https://", wrong);
+            // The action goes on the text box's model (its inner parent), which the selection is.
+            var model = SelectionManager.Instance.SelectedElement.GetComponent<JigElement>();
+            Assert.Empty(model.GetActionsForCurrentStage(false).actions ?? new System.Collections.Generic.List<QuanoRen.Actions.JigActionBase>());
+
+            // A link typed without its scheme is taken as https.
+            string added = TestPlayer.Run("type ActionUrlField example.com/page", "click ActionAddButton", "frames 30", "screen");
+            Assert.Contains("Analytics: ActionAddedSuccessful", added);
+            Assert.Contains(Panel + "Body/ActionSection/ActionExisting/ActionExistingName: Go to URL", added);
+            Assert.Contains(Panel + "Body/ActionSection/ActionExisting/ActionExistingValue: https://example.com/page", added);
+            var action = Assert.IsType<QuanoRen.Actions.GoToUrlAction>(Assert.Single(model.GetActionsForCurrentStage(false).actions));
+            Assert.Equal("https://example.com/page", action.Value);
+
+            TestPlayer.Run("click ActionDeleteButton", "frames 10");
+            Assert.Empty(model.GetActionsForCurrentStage(false).actions ?? new System.Collections.Generic.List<QuanoRen.Actions.JigActionBase>());
+        }
+    
+        [Fact]
+        public void TheMaterialColourRowRecoloursTheSelectedTextBoxAndAWrongHexCodeKeepsTheColour()
+        {
+            string screen = TextBoxWithPropertiesPanel("h14material@x.com");
+            Assert.Contains(Panel + "Body/MaterialSection/MaterialRows/Row/Label: Color", screen);
+            Assert.Contains(Panel + "Body/MaterialSection/MaterialRows/Row/Hex/TextField: FFFFFF", screen);
+            var text = SelectionManager.Instance.SelectedElement.GetComponentInChildren<QuanoRen.JigElements.TextElement>();
+
+            Assert.Contains("Row/Hex/TextField: FFFFFF", TestPlayer.Run("type Hex nothex", "frames 5", "screen"));
+            Assert.Equal(Color.white, text.Renderer.material.color);
+            Assert.Contains("Row/Hex/TextField: FF0000", TestPlayer.Run("type Hex #ff0000", "frames 5", "screen"));
+            Assert.Equal(Color.red, text.Renderer.material.color);
+        }
+    
+        [Fact]
+        public void WithNothingSelectedThePanelShowsTheStepTabWhereTheStepsViewpointIsSavedAndDeleted()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h14viewpoint@x.com", $"type {SignIn}PasswordInputField secret",
+                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 120");
+            UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
+            string screen = TestPlayer.Run("frames 30", "screen");
+            Assert.Equal(AdvancedToolsMode.Steps, UIManager.Instance.AdvancedTools.CurrentMode);
+            Assert.Contains(Panel + "Title: Step properties", screen);
+            Assert.Contains(Panel + "SubtitleRow/Subtitle: Step 1", screen);
+            Assert.False(StageManager.Instance.CurrentStage.IsViewpointActive());
+
+            TestPlayer.Run("click ViewpointCreateButton", "frames 30");
+            Assert.True(StageManager.Instance.CurrentStage.IsViewpointActive());
+            TestPlayer.Run("click ViewpointDeleteButton", "frames 30");
+            Assert.False(StageManager.Instance.CurrentStage.IsViewpointActive());
+        }
+    }
+}
