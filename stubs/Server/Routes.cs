@@ -203,6 +203,7 @@ namespace QuanoRen.Server
             meta["OwnerUserID"] = j.OwnerId.ToString();
             // Until a thumbnail is sent, the back end names its placeholder image (the app skips downloading it).
             if (meta["ThumbnailURL"] == null) meta["ThumbnailURL"] = s.BaseUrl + "/files/placeholder.png";
+            if (meta["ProjectDescription"] == null) meta["ProjectDescription"] = "";
             meta["UserActivity"] = j.LockOwner != null && j.LockExpiry > DateTime.UtcNow
                 ? new JsonObject { ["LockOwnerEmail"] = j.LockOwner.Email, ["LockExpiry"] = j.LockExpiry.ToString("o") }
                 : new JsonObject();

@@ -44,8 +44,9 @@ namespace QuanoRen.Tests
         }
 
         [Fact]
-        public void TheExploreTabListsPublicJigsByCategoryWithTheSignUpBannerForAGuest()
+        public void TheExploreTabListsPublicJigsByCategoryWithTheSignUpBannerForAGuestAndSearchNarrowsThem()
         {
+            TestPlayer.Start();
             // Someone's public jig, saved through the server's own calls.
             string api = Environment.GetEnvironmentVariable("QUANOREN_API_URL");
             using var http = new HttpClient();
@@ -57,11 +58,12 @@ namespace QuanoRen.Tests
             save.Headers.Add("Authorization", "Bearer " + Regex.Match(reply, "\"access_token\":\"([^\"]+)\"").Groups[1].Value);
             http.Send(save).EnsureSuccessStatusCode();
 
-            TestPlayer.Start();
             string explore = TestPlayer.Run("frames 60", $"click {Bar}SwitchButtonController/ExploreButton", "frames 200", "screen");
             Assert.Contains("ExplorePanelController/JigTilesContainer/machines/CategoryName: Machines (1)", explore);
             Assert.Contains("ExplorePanelController/JigTilesContainer/machines/ContentLayoutGroup/JigTilePrefab(Clone)/ProjectName: Pump", explore);
             Assert.NotNull(Runner.FindObject("ExplorePanelController/PromoteSignupBannerPanel"));
+            TestPlayer.Run("type ExplorePanelController/SearchInputField valve", "frames 30");
+            Assert.Null(Runner.FindObject("ExplorePanelController/JigTilesContainer/machines/ContentLayoutGroup/JigTilePrefab(Clone)"));
         }
     }
 }
