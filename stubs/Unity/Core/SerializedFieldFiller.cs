@@ -2,15 +2,16 @@
 // [NonSerialized]) that are still null: a component type gets a new child object named after the field,
 // carrying that component (a type being filled higher up reuses that instance; a singleton with a static
 // `Instance` of its own type gets that Instance); a GameObject gets a new child object; an asset gets a blank
-// one; a [Serializable] class a new instance; a list or array an empty one; a string "". A field whose name
-// ends in "Prefab" or "Template" holds a prefab: an inactive object outside the scene. A project's component type
-// of which the scene holds one object outside the owner's tree gets that object (a Camera, the main camera), unless
-// the owner holds its own (several fields of the type, or a group gathering them: GetComponentsInChildren<T>); one that
-// a holder up the line declares under its type's name gets the holder's object, made where the holder holds it. An
-// object a group of the owner gathers is made inside that group (a switch group's buttons). A new
-// object also carries the components that the code fetches from it (GetComponent<T>() on the component itself, or
-// on a field's object or its Instantiate copy, held or not in a local). A component the app's code adds while the
-// runner runs it (a frame, a typed line) keeps its object references null, as Unity's AddComponent does.
+// one; a curve the straight line from 0 to 1 (an ease that eases nothing); a [Serializable] class a new instance;
+// a list or array an empty one; a string "". A field whose name ends in "Prefab" or "Template" holds a prefab: an
+// inactive object outside the scene. A project's component type of which the scene holds one object outside the
+// owner's tree gets that object (a Camera or a plug-in's component, the main camera's), unless the owner holds its
+// own (several fields of the type, or a group gathering them: GetComponentsInChildren<T>); one that a holder up
+// the line declares under its type's name gets the holder's object, made where the holder holds it. An object a
+// group of the owner gathers is made inside that group (a switch group's buttons). A new object
+// also carries the components that the code fetches from it (GetComponent<T>() on the component itself, or on a
+// field's object or its Instantiate copy, held or not in a local). A component the app's code adds while the runner
+// runs it (a frame, a typed line) keeps its object references null, as Unity's AddComponent does.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -112,6 +113,7 @@ namespace UnityEngine
         static object Create(Type type, string fieldName, GameObject owner, int depth, Type[] fetched)
         {
             if (type == typeof(string)) return "";
+            if (type == typeof(AnimationCurve)) return AnimationCurve.Linear(0f, 0f, 1f, 1f);
             if (type.IsArray) return Array.CreateInstance(type.GetElementType(), 0);
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(type);
             if (type == typeof(GameObject))
@@ -176,14 +178,14 @@ namespace UnityEngine
             return null;
         }
 
-        // The one object of a project's type the scene already holds outside the owner's own tree (for a Camera,
-        // the main camera), as a scene's reference to another of its objects.
+        // The one object of a project's type the scene already holds outside the owner's own tree (for a Camera or a
+        // plug-in's component, the main camera's: its orbit controller), as a scene's reference to another of its objects.
         static Component SceneObject(Type type, GameObject owner)
         {
-            bool projectType = type.Assembly != typeof(Object).Assembly && type.Assembly.GetName().Name != "Plugins";
-            if (!projectType && type != typeof(Camera)) return null;
+            bool plugin = type.Assembly.GetName().Name == "Plugins", projectType = type.Assembly != typeof(Object).Assembly && !plugin;
+            if (!projectType && !plugin && type != typeof(Camera)) return null;
             var found = Object.FindObjectsOfType(type, true).Cast<Component>().Where(c => c.gameObject.m_InScene).ToArray();
-            if (type == typeof(Camera)) found = found.Where(c => c.CompareTag("MainCamera")).ToArray();
+            if (!projectType) found = found.Where(c => c.CompareTag("MainCamera")).ToArray();
             if (found.Length != 1) return null;
             bool sameLine = found[0].transform.IsChildOf(owner.transform) || owner.transform.IsChildOf(found[0].transform);
             return sameLine ? null : found[0];
@@ -211,20 +213,21 @@ namespace UnityEngine
         static bool HoldsItsOwn(Type type, GameObject owner)
         {
             Component filling = s_Filling.LastOrDefault();
-            if (filling == null || filling.gameObject != owner || type.Assembly == typeof(Object).Assembly) return false;
+            if (filling == null || filling.gameObject != owner || type.Assembly == typeof(Object).Assembly || type.Assembly.GetName().Name == "Plugins") return false;
             FieldInfo[] fields = SerializedFields(filling.GetType());
             return fields.Count(f => f.FieldType == type) > 1 || Gathers(filling.GetType(), type) ||
                    fields.Any(f => f.FieldType != type && typeof(Component).IsAssignableFrom(f.FieldType) && Gathers(type, f.FieldType));
         }
 
-        // The object of another field of the component being filled whose code gathers its children of this type
+        // The object of another field of the component being filled whose project code gathers its children of this type
         // (GetComponentsInChildren<T>, a switch group and its buttons): the scene holds them there.
         static GameObject Gatherer(Type type, GameObject owner)
         {
             Component filling = s_Filling.LastOrDefault();
             if (filling == null || filling.gameObject != owner) return null;
             foreach (FieldInfo f in SerializedFields(filling.GetType()))
-                if (f.GetValue(filling) is Component held && held != null && held.gameObject != owner && Gathers(held.GetType(), type))
+                if (f.GetValue(filling) is Component held && held != null && held.gameObject != owner && held.GetType().Assembly != typeof(Object).Assembly &&
+                    held.GetType().Assembly.GetName().Name != "Plugins" && Gathers(held.GetType(), type))
                     return held.gameObject;
             return null;
         }
