@@ -1,0 +1,97 @@
+using System;
+using System.Net.Http;
+using UnityEngine;
+using Xunit;
+
+namespace QuanoRen.Tests
+{
+    public class NavigationBarTests
+    {
+        const string SignIn = "MainCanvasController/SignupPanelController/";
+        const string Bar = "NavigationBar UI Toolkit/";
+
+        // Signs in and creates a jig, which opens the workshop with its navigation bar.
+        static string OpenWorkshop(string email) =>
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {email}", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                "click CreatePanelController/CreateJigButton_IPAD", "frames 200", "screen");
+
+        [Fact]
+        public void JigSettingsChangesAreSavedToTheJigsMetadataFromTheBarsSaveButton()
+        {
+            TestPlayer.Start();
+            OpenWorkshop("h19settings@x.com");
+            string settings = TestPlayer.Run($"click {Bar}SettingsToggle", "frames 30", "screen");
+            Assert.Contains("DrawerClip/Drawer/Body/JigInfoSection/NameField/Label: Name", settings);
+
+            string saved = TestPlayer.Run("type NameField h19 bench", "type DescriptionField A bench jig", $"click {Bar}SettingsToggle", "frames 30",
+                $"click {Bar}SaveButton", "frames 120", "screen");
+            Assert.Contains("Jig saved successfully", saved);
+            Assert.DoesNotContain("Drawer/Body", saved);
+            var request = new HttpRequestMessage(HttpMethod.Get, Environment.GetEnvironmentVariable("QUANOREN_API_URL") + $"/jigs/v2/{DataManager.JigMetaData.Id}/metadata/v1");
+            request.Headers.Add("Authorization", "Bearer " + Security.AuthToken);
+            string meta = new HttpClient().Send(request).Content.ReadAsStringAsync().Result;
+            Assert.Contains("\"ProjectName\":\"h19 bench\"", meta);
+            Assert.Contains("\"ProjectDescription\":\"A bench jig\"", meta);
+        }
+
+        [Fact]
+        public void TheStaffMenuAndItsCardsAreNotShownToAMemberWhoIsNotStaff()
+        {
+            TestPlayer.Start();
+            string screen = OpenWorkshop("h19member@x.com");
+            Assert.False(AccountManager.Instance.IsQuanoRenStaff);
+            Assert.DoesNotContain("AccountCard", screen);
+            Assert.DoesNotContain("ImageLimitCard", screen);
+            string tried = TestPlayer.Run($"click {Bar}StaffToggle", $"type \"{Bar}ImageLimitField\" 100");
+            Assert.Contains("Nothing to click named " + Bar + "StaffToggle", tried);
+            Assert.Contains("No field named " + Bar + "ImageLimitField", tried);
+        }
+
+        [Fact]
+        public void TheHelpMenuOpensItsLinksAndTheKeyboardShortcutsSheet()
+        {
+            TestPlayer.Start();
+            OpenWorkshop("h19help@x.com");
+            string menu = TestPlayer.Run($"click {Bar}HelpToggle", "frames 30", "screen", $"click {Bar}HelpCenterItem", "frames 10");
+            Assert.Contains(Bar + "HelpMenu/List/KeyboardShortcutsItem/Label: Keyboard shortcuts", menu);
+            Assert.Contains("OpenURL: https://link.vendor.example/e/in-app-help-center", menu);
+            Assert.Equal(1, PlayerPrefs.GetInt("WorkshopHelpPanelSeen"));
+
+            string sheet = TestPlayer.Run($"click {Bar}HelpToggle", "frames 30", $"click {Bar}KeyboardShortcutsItem", "frames 60", "screen");
+            Assert.Contains("Overlay/CardShadow/Card/Header/Title: Keyboard shortcuts", sheet);
+            Assert.Contains("Card/Columns/Label: Save Jig", sheet);
+            Assert.Contains("Card/Columns/Label: Group objects", sheet);
+        }
+
+        // The performance panel's counts are rounded to the nearest thousand or million, as the code means.
+        [Fact]
+        public void ThePerformanceCountsRoundToTheNearestThousandOrMillion()
+        {
+            TestPlayer.Start();
+            OpenWorkshop("h19perf@x.com");
+            var panel = QuanoRen.UI.UIController.Instance.MainCanvasController.PerformancePanelController;
+            panel.Show(false);
+            var set = typeof(QuanoRen.UI.PerformancePanelController).GetMethod("SetTriangleCountText", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            set.Invoke(panel, new object[] { 1_600_000 });
+            Assert.Contains("TriangleCountLabel: 2M", TestPlayer.Run("frames 10", "screen"));
+            set.Invoke(panel, new object[] { 2_700 });
+            Assert.Contains("TriangleCountLabel: 3K", TestPlayer.Run("frames 10", "screen"));
+        }
+
+        [Fact]
+        public void TheHomeButtonAsksToSaveAndDontSaveLeavesTheWorkshopForTheHomeScreen()
+        {
+            TestPlayer.Start();
+            OpenWorkshop("h19home@x.com");
+            string asked = TestPlayer.Run($"click {Bar}HomeButton", "frames 30", "screen");
+            Assert.Contains("Overlay/Container/Header/Title: Do you want to save your changes?", asked);
+
+            string home = TestPlayer.Run("click Buttons/Don't save", "frames 60", "screen");
+            Assert.Contains("?action=release-lock", home);
+            Assert.Contains("HomePanelController/HomeBarPanelController_IPAD/TenantNameLabel: h19home's team", home);
+            Assert.DoesNotContain("StageRibbonPanelController", home);
+            Assert.False(GameManager.Instance.IsJigLoaded);
+            Assert.Equal(GameManager.AppView.Home, GameManager.Instance.CurrentView);
+        }
+    }
+}
