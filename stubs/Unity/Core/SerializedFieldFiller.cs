@@ -5,8 +5,10 @@
 // one; a curve the straight line from 0 to 1 (an ease that eases nothing); a [Serializable] class a new instance;
 // a list or array an empty one; a string "". A field whose name ends in "Prefab" or "Template" holds a prefab: an
 // inactive object outside the scene. A project's component type (not a control) of which the scene holds one object
-// outside the owner's tree gets that object (a Camera or a plug-in's component, the main camera's); one that a holder
-// up the line declares under its type's name gets the holder's object, made where the holder holds it. A new object
+// outside the owner's tree gets that object (a Camera or a plug-in's component, the main camera's), unless the owner
+// holds its own (several fields of the type, or a group gathering them: GetComponentsInChildren<T>); one that a holder
+// up the line declares under its type's name gets the holder's object, made where the holder holds it. An object a
+// group of the owner gathers is made inside that group (a switch group's buttons). A new object
 // also carries the components that the code fetches from it (GetComponent<T>() on the component itself, or on a
 // field's object or its Instantiate copy, held or not in a local); so does a scene object a field is given. A
 // component the app's code adds while the runner runs it (a frame, a typed line) keeps its object references null,
@@ -125,7 +127,7 @@ namespace UnityEngine
                 if (filling != null) return filling;
                 Component singleton = SingletonInstance(type);
                 if (singleton != null) return singleton;
-                Component elsewhere = IsPrefabName(fieldName) ? null : SceneObject(type, owner);
+                Component elsewhere = IsPrefabName(fieldName) || HoldsItsOwn(type, owner) ? null : SceneObject(type, owner);
                 if (elsewhere != null)
                 {
                     // The scene's object also carries what the code fetches from this field (an AR camera's background).
@@ -135,7 +137,7 @@ namespace UnityEngine
                 }
                 Component held = HeldUpTheLine(type, fieldName, owner, depth);
                 if (held != null) return held;
-                GameObject child = NewChild(fieldName, owner, owner.transform is RectTransform);
+                GameObject child = NewChild(fieldName, Gatherer(type, owner) ?? owner, owner.transform is RectTransform);
                 return Furnish(child, type, Fetches(type).fromSelf.Concat(fetched)).GetComponent(type);
             }
             if (typeof(Object).IsAssignableFrom(type))
@@ -213,6 +215,50 @@ namespace UnityEngine
             }
             return null;
         }
+
+        // A component holds its own objects of a project's type it holds in several fields (its tabs) or gathers from its children,
+        // and its own group of the objects it holds (a switch group and its buttons).
+        static bool HoldsItsOwn(Type type, GameObject owner)
+        {
+            Component filling = s_Filling.LastOrDefault();
+            if (filling == null || filling.gameObject != owner || type.Assembly == typeof(Object).Assembly || type.Assembly.GetName().Name == "Plugins") return false;
+            FieldInfo[] fields = SerializedFields(filling.GetType());
+            return fields.Count(f => f.FieldType == type) > 1 || Gathers(filling.GetType(), type) ||
+                   fields.Any(f => f.FieldType != type && typeof(Component).IsAssignableFrom(f.FieldType) && Gathers(type, f.FieldType));
+        }
+
+        // The object of another field of the component being filled whose project code gathers its children of this type
+        // (GetComponentsInChildren<T>, a switch group and its buttons): the scene holds them there.
+        static GameObject Gatherer(Type type, GameObject owner)
+        {
+            Component filling = s_Filling.LastOrDefault();
+            if (filling == null || filling.gameObject != owner) return null;
+            foreach (FieldInfo f in SerializedFields(filling.GetType()))
+                if (f.GetValue(filling) is Component held && held != null && held.gameObject != owner && held.GetType().Assembly != typeof(Object).Assembly &&
+                    held.GetType().Assembly.GetName().Name != "Plugins" && Gathers(held.GetType(), type))
+                    return held.gameObject;
+            return null;
+        }
+
+        static bool Gathers(Type holder, Type type)
+        {
+            lock (s_Gathers)
+            {
+                if (s_Gathers.TryGetValue((holder, type), out bool cached)) return cached;
+                bool gathers = false;
+                foreach (MethodBase method in holder.GetMethods(AllDeclared).Where(m => !m.IsAbstract))
+                {
+                    byte[] il = method.GetMethodBody()?.GetILAsByteArray();
+                    for (int i = 0; il != null && i + 5 <= il.Length && !gathers; i++)
+                        gathers = Member(method, il, i) is MethodInfo call && call.IsGenericMethod && call.Name == "GetComponentsInChildren" &&
+                                  call.GetGenericArguments()[0].IsAssignableFrom(type);
+                    if (gathers) break;
+                }
+                return s_Gathers[(holder, type)] = gathers;
+            }
+        }
+
+        static readonly Dictionary<(Type, Type), bool> s_Gathers = new Dictionary<(Type, Type), bool>();
 
         // A new object of the scene with its component and the components the code fetches from it; their Awake
         // runs once all are there.
