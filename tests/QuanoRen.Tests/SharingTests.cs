@@ -7,6 +7,15 @@ namespace QuanoRen.Tests
     public class SharingTests
     {
         const string SignIn = "MainCanvasController/SignupPanelController/";
+        const string Panel = "MainCanvasController/SharingPanelController/";
+
+        // Signs in, creates a jig and opens its share popup from the settings drawer.
+        static string OpenSharing(string user)
+        {
+            TestPlayer.Start();
+            return TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {user}@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                "click CreatePanelController/CreateJigButton_IPAD", "frames 300", "click BarGlow/SettingsToggle", "frames 10", "click Drawer/ShareButton", "frames 120", "screen");
+        }
 
         [Fact]
         public void ANewJigIsItsCreatorsToShare()
@@ -21,6 +30,32 @@ namespace QuanoRen.Tests
             // The workspace's share button shows for the owner.
             var share = UITestKit.Get<UnityEngine.UI.Button>(UIController.Instance.MainCanvasController.WorkspaceController, "_shareButton");
             Assert.True(share.gameObject.activeInHierarchy);
+        }
+
+        [Fact]
+        public void TheSharePopupShowsTheJigsVisibilityAndPeople()
+        {
+            string screen = OpenSharing("h17open");
+            Assert.Contains(Panel + "JigVisibilityDropdown/Label: Private", screen);
+            Assert.Contains(Panel + "UserCellsContainer/UserCell(Clone)/NameLabel: h17open@x.com", screen);
+            Assert.Contains(Panel + "UserCellsContainer/UserCell(Clone)/RoleLabel: Owner", screen);
+            Assert.Contains("limited to 1 team member", screen);
+        }
+
+        [Fact]
+        public void VisibilityGoesToTheLinkUnderTheEditLockAndPasswordAsksAFreePlanToUpgrade()
+        {
+            OpenSharing("h17visible");
+            string link = TestPlayer.Run($"click {Panel}JigVisibilityDropdown", "click Item 0: Anyone with the link", "frames 60", "screen");
+            Assert.Contains("?action=lock", link);
+            Assert.Contains("/visibility/link?", link);
+            Assert.Contains(Panel + "JigVisibilityDropdown/Label: Anyone with the link", link);
+            Assert.Equal("link", DataManager.JigMetaData.ProjectVisibility);
+
+            string password = TestPlayer.Run($"click {Panel}JigVisibilityDropdown", "click Item 2: Password", "frames 30", "screen");
+            Assert.DoesNotContain("/visibility/", password);
+            Assert.Contains("GenericUpgradeDriverPopupController/TitleLabel: It's time to upgrade your plan", password);
+            Assert.Contains(Panel + "JigVisibilityDropdown/Label: Anyone with the link", password);
         }
     }
 }

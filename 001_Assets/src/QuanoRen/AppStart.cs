@@ -51,6 +51,11 @@ namespace QuanoRen
             var segment = Object.FindObjectOfType<SegmentManager>(true);
             segment.WriteKey = segment.WriteKeyDev = "stand-in";
 
+            // The sharing panel's dropdowns hold the choices its inspector lists, in the order the code reads them.
+            Transform sharing = Object.FindObjectOfType<SharingPanelController>(true).transform;
+            Choices(sharing.Find("JigVisibilityDropdown"), "Anyone with the link", "Private", "Password");
+            Choices(sharing.Find("ShareLinkDropdown"), "Copy link only", "Copy link and password");
+
             // Popups start hidden; they show themselves.
             foreach (PopupBase popup in Object.FindObjectsOfType<PopupBase>(true))
             {
@@ -70,6 +75,14 @@ namespace QuanoRen
                 if (link.Uri.StartsWith(Security.WebLoginRedirectUri)) AccountManager.Instance.AppleObjCAuthCodeReceived(link.Uri);
                 else LinkManager.Instance.DeepLinkCallback(!Application.isMobilePlatform, link.QueryString);
             };
+        }
+
+        // A dropdown's choices as the scene holds them (its options and the app's JigOptions).
+        private static void Choices(Transform dropdown, params string[] texts)
+        {
+            var simple = dropdown.GetComponent<SimpleDropdown>();
+            foreach (string text in texts) simple.JigOptions.Add(new SimpleDropDownOption(text));
+            simple.RefreshOptionsFromJigOptions();
         }
 
         // An object of the scene with its components, unless the scene already holds its last component.

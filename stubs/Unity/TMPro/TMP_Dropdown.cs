@@ -1,6 +1,7 @@
 // Stand-in for TextMeshPro's dropdown: a list of options, the chosen index shown in its caption, onValueChanged
-// when the choice changes. Nothing is drawn; Show/Hide only track whether the list is open. As TextMeshPro's own
-// dropdown object is made, a dropdown holds its caption: a "Label" text child.
+// when the choice changes. Nothing is drawn. As TextMeshPro's own dropdown object is made, a dropdown holds its
+// caption: a "Label" text child; open, it holds a "Dropdown List" of toggles "Item N: text" (with their
+// "Item Label") that choose an option.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -109,12 +110,34 @@ namespace TMPro
             RefreshShownValue();
         }
 
+        GameObject m_List;
+
         public void Show()
         {
-            if (IsActive() && IsInteractable()) IsExpanded = true;
+            if (!IsActive() || !IsInteractable() || IsExpanded) return;
+            IsExpanded = true;
+            m_List = new GameObject("Dropdown List", typeof(RectTransform));
+            m_List.transform.SetParent(transform, false);
+            for (int i = 0; i < m_Options.Count; i++)
+            {
+                int index = i;
+                var item = new GameObject($"Item {i}: {m_Options[i].text}", typeof(RectTransform));
+                item.transform.SetParent(m_List.transform, false);
+                var toggle = item.AddComponent<Toggle>();
+                toggle.SetIsOnWithoutNotify(i == m_Value);
+                toggle.onValueChanged.AddListener(_ => { Hide(); value = index; });
+                var label = new GameObject("Item Label", typeof(RectTransform));
+                label.transform.SetParent(item.transform, false);
+                label.AddComponent<TextMeshProUGUI>().text = m_Options[i].text;
+            }
         }
 
-        public void Hide() => IsExpanded = false;
+        public void Hide()
+        {
+            IsExpanded = false;
+            if (m_List != null) Destroy(m_List);
+            m_List = null;
+        }
 
         public virtual void OnPointerClick(PointerEventData eventData)
         {

@@ -1,8 +1,8 @@
 // The uGUI part of the filling of serialized fields: a field of an abstract UI type holds what a scene would put there,
 // and a button or toggle is wired to its owner's handler as a scene's inspector wires it: `_submitButton` calls
 // `OnSubmitButtonClicked()`, `_soundToggle` calls `OnSoundToggleValueChanged(bool)`, `_searchInputField` calls
-// `OnSearchInputFieldValueChanged(string)`. A button whose owner has no such
-// handler calls the one handler whose longer name ends in the field's and names no field of its own
+// `OnSearchInputFieldValueChanged(string)`, `_typeDropdown` `OnTypeDropdownValueChanged(int)`. A button whose owner
+// has no such handler calls the one handler whose longer name ends in the field's and names no field of its own
 // (`_signupButton` calls `OnUniversalSignupButtonClicked()`; `OnDisabledReplaceModelButtonClicked()` stays with
 // `_disabledReplaceModelButton`); else `_duplicateButton` calls `OnDuplicateClicked()`. A device's variant of a control (`_createJigButton_IPAD`) calls the control's handler
 // (`OnCreateJigButtonClicked()`). A scroll rect holds its viewport and content.
@@ -37,6 +37,8 @@ namespace UnityEngine
                 SceneCall(button.onClick, target, owner => (UnityEngine.Events.UnityAction)(() => onClick.Invoke(owner, null)));
             else if (value is Toggle toggle && target.GetType().GetMethod("On" + name + "ValueChanged", flags, null, new[] { typeof(bool) }, null) is MethodInfo onChange)
                 SceneCall(toggle.onValueChanged, target, owner => (UnityEngine.Events.UnityAction<bool>)(on => onChange.Invoke(owner, new object[] { on })));
+            else if (value is TMP_Dropdown dropdown && target.GetType().GetMethod("On" + name + "ValueChanged", flags, null, new[] { typeof(int) }, null) is MethodInfo onChoice)
+                SceneCall(dropdown.onValueChanged, target, owner => (UnityEngine.Events.UnityAction<int>)(index => onChoice.Invoke(owner, new object[] { index })));
             else if (value is TMP_InputField input && target.GetType().GetMethod("On" + name + "ValueChanged", flags, null, new[] { typeof(string) }, null) is MethodInfo onText)
                 input.onValueChanged.AddListener(text => // unless the owner's code adds the handler itself
                 {

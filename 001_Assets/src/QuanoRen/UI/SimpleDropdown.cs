@@ -53,7 +53,7 @@ namespace QuanoRen.UI
             onValueChanged.AddListener(index =>
             {
                 var option = GetJigOption(index);
-                if (option != null && option.Disabled) SetValueWithoutNotify(-1);
+                if (option != null && option.Disabled && value == index) SetValueWithoutNotify(-1); // unless the owner has set it back
             });
         }
 
