@@ -5,11 +5,11 @@
 // one; a curve the straight line from 0 to 1 (an ease that eases nothing); a [Serializable] class a new instance;
 // a list or array an empty one; a string "". A field whose name ends in "Prefab" or "Template" holds a prefab: an
 // inactive object outside the scene. A project's component type of which the scene holds one object outside the
-// owner's tree gets that object (a Camera, the main camera); one that a holder up the line declares under its type's
-// name gets the holder's object, made where the holder holds it. A new object also carries the components that the
-// code fetches from it (GetComponent<T>() on the component itself, or on a field's object or its Instantiate copy,
-// held or not in a local). A component the app's code adds while the runner runs it (a frame, a typed line) keeps its
-// object references null, as Unity's AddComponent does.
+// owner's tree gets that object (a Camera or a plug-in's component, the main camera's); one that a holder up
+// the line declares under its type's name gets the holder's object, made where the holder holds it. A new object
+// also carries the components that the code fetches from it (GetComponent<T>() on the component itself, or on a
+// field's object or its Instantiate copy, held or not in a local). A component the app's code adds while the runner
+// runs it (a frame, a typed line) keeps its object references null, as Unity's AddComponent does.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -176,14 +176,14 @@ namespace UnityEngine
             return null;
         }
 
-        // The one object of a project's type the scene already holds outside the owner's own tree (for a Camera,
-        // the main camera), as a scene's reference to another of its objects.
+        // The one object of a project's type the scene already holds outside the owner's own tree (for a Camera or a
+        // plug-in's component, the main camera's: its orbit controller), as a scene's reference to another of its objects.
         static Component SceneObject(Type type, GameObject owner)
         {
-            bool projectType = type.Assembly != typeof(Object).Assembly && type.Assembly.GetName().Name != "Plugins";
-            if (!projectType && type != typeof(Camera)) return null;
+            bool plugin = type.Assembly.GetName().Name == "Plugins", projectType = type.Assembly != typeof(Object).Assembly && !plugin;
+            if (!projectType && !plugin && type != typeof(Camera)) return null;
             var found = Object.FindObjectsOfType(type, true).Cast<Component>().Where(c => c.gameObject.m_InScene).ToArray();
-            if (type == typeof(Camera)) found = found.Where(c => c.CompareTag("MainCamera")).ToArray();
+            if (!projectType) found = found.Where(c => c.CompareTag("MainCamera")).ToArray();
             if (found.Length != 1) return null;
             bool sameLine = found[0].transform.IsChildOf(owner.transform) || owner.transform.IsChildOf(found[0].transform);
             return sameLine ? null : found[0];

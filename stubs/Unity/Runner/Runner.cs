@@ -1,7 +1,8 @@
 // The host's runner: what the Unity player does for this project. It calls every [RuntimeInitializeOnLoadMethod]
 // of the given assemblies (the project's own start), then runs frames, and takes the typed lines of the Player:
-// frames N, click NAME, type NAME TEXT, key KEY, screen, link URL, pick PATH, quit. The uGUI and UI Toolkit parts of the stand-in
-// fill the partial methods below to reach their objects and elements.
+// frames N, click NAME, type NAME TEXT, key KEY, screen, link URL, pick PATH, the pointer and held keys
+// (Runner.Pointer.cs), quit. The uGUI and UI Toolkit parts of the stand-in fill the partial methods below to reach
+// their objects and elements.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -186,8 +187,8 @@ namespace UnityEngine
                     }
                     case "key":
                         if (!Enum.TryParse(rest, true, out KeyCode key)) output.WriteLine("No key named " + rest);
-                        Input.s_Pressed = key;
-                        try { Frames(1); } finally { Input.s_Pressed = KeyCode.None; }
+                        Input.SetKey(key, true);
+                        try { Frames(1); } finally { Input.SetKey(key, false); }
                         break;
                     case "screen":
                         foreach (string l in ScreenLines()) output.WriteLine(l);
@@ -198,11 +199,14 @@ namespace UnityEngine
                     case "pick":
                         PickedFiles.Enqueue(rest);
                         break;
+                    case "press" or "move" or "release" or "keydown" or "keyup":
+                        if (!PointerOrKey(command, rest)) output.WriteLine("Cannot read " + line);
+                        break;
                     case "quit":
                         Quit();
                         return false;
                     default:
-                        output.WriteLine("Commands: frames N, click NAME, type NAME TEXT, key KEY, screen, link URL, pick PATH, quit");
+                        output.WriteLine("Commands: frames N, click NAME, type NAME TEXT, key KEY, screen, link URL, pick PATH, press X Y, move X Y, release, keydown KEY, keyup KEY, quit");
                         break;
                 }
             }
@@ -244,6 +248,7 @@ namespace UnityEngine
             PickedFiles.Clear();
             QuitRequested = false;
             LinkOpened = null;
+            Input.ResetDevices();
         }
     }
 }
