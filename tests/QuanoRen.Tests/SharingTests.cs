@@ -57,5 +57,15 @@ namespace QuanoRen.Tests
             Assert.Contains("GenericUpgradeDriverPopupController/TitleLabel: It's time to upgrade your plan", password);
             Assert.Contains(Panel + "JigVisibilityDropdown/Label: Anyone with the link", password);
         }
+
+        [Fact]
+        public void CopyLinkPutsTheJigsLinkOnTheClipboard()
+        {
+            OpenSharing("h17link");
+            string output = TestPlayer.Run($"click {Panel}ShareLinkButton", "frames 10");
+            Assert.Equal(DataManager.JigMetaData.DeeplinkURL + "&r=1", GUIUtility.systemCopyBuffer);
+            Assert.Contains("JigSharedViaShareableLink", output);
+            Assert.Contains("ShareLinkButtonClicked", output);
+        }
     }
 }
