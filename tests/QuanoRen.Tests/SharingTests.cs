@@ -67,5 +67,19 @@ namespace QuanoRen.Tests
             Assert.Contains("JigSharedViaShareableLink", output);
             Assert.Contains("ShareLinkButtonClicked", output);
         }
+
+        [Fact]
+        public void TeamSwitchesSaveTheTeamsAccessUnderTheEditLock()
+        {
+            OpenSharing("h17team");
+            string output = TestPlayer.Run($"click {Panel}ShareWithTeamSwitch", "frames 60", $"click {Panel}TeamCanEditSwitch", "frames 60",
+                $"click {Panel}AllowReSharingSwitch", "frames 60");
+            Assert.Contains("/metadata/v1", output);
+            Assert.Contains("meta=p1,TEAM_CAN_VIEW&meta=p2,True", output);
+            Assert.Contains("meta=p1,TEAM_CAN_EDIT&meta=p2,True", output);
+            Assert.Contains("meta=p1,ALLOW_RE_SHARING&meta=p2,True", output);
+            foreach (string name in new[] { "ShareWithTeamSwitch", "TeamCanEditSwitch", "AllowReSharingSwitch" })
+                Assert.True(Runner.FindObject(Panel + name).GetComponent<Switch>().IsOn, name);
+        }
     }
 }

@@ -1,8 +1,9 @@
 // The uGUI part of the filling of serialized fields: a field of an abstract UI type holds what a scene would put there,
 // and a button or toggle is wired to its owner's handler as a scene's inspector wires it: `_submitButton` calls
 // `OnSubmitButtonClicked()`, `_soundToggle` calls `OnSoundToggleValueChanged(bool)`, `_searchInputField` calls
-// `OnSearchInputFieldValueChanged(string)`, `_typeDropdown` `OnTypeDropdownValueChanged(int)`. A button whose owner
-// has no such handler calls the one handler whose longer name ends in the field's and names no field of its own
+// `OnSearchInputFieldValueChanged(string)`, `_typeDropdown` `OnTypeDropdownValueChanged(int)`; an app's switch (its
+// own serialized `_onValueChanged`) is wired as a toggle. A button whose owner has no such handler calls the one
+// handler whose longer name ends in the field's and names no field of its own
 // (`_signupButton` calls `OnUniversalSignupButtonClicked()`; `OnDisabledReplaceModelButtonClicked()` stays with
 // `_disabledReplaceModelButton`); else `_duplicateButton` calls `OnDuplicateClicked()`. A device's variant of a control (`_createJigButton_IPAD`) calls the control's handler
 // (`OnCreateJigButtonClicked()`). A scroll rect holds its viewport and content.
@@ -44,6 +45,10 @@ namespace UnityEngine
                 {
                     if (!input.onValueChanged.Listeners.Any(d => d.Method == onText && d.Target == target)) onText.Invoke(target, new object[] { text });
                 });
+            // The app's own switch control (its serialized `_onValueChanged` a UnityEvent<bool>) is wired as a toggle is.
+            else if (value is Component control && !(value is Selectable) && control.GetType().GetField("_onValueChanged", flags)?.GetValue(control) is Events.UnityEvent<bool> switched
+                    && target.GetType().GetMethod("On" + name + "ValueChanged", flags, null, new[] { typeof(bool) }, null) is MethodInfo onSwitch)
+                SceneCall(switched, target, owner => (UnityEngine.Events.UnityAction<bool>)(on => onSwitch.Invoke(owner, new object[] { on })));
             // A ScrollRect holds its viewport and the content inside it, as uGUI's Scroll View is made.
             if (value is ScrollRect scroll && scroll.content == null)
             {
