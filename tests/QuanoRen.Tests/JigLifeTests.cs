@@ -218,5 +218,34 @@ namespace QuanoRen.Tests
             TestPlayer.Run("frames 60");
             Assert.Equal(new[] { "two", "three" }, stages.Stages.ConvertAll(s => s.StageInstructions));
         }
+
+        [Fact]
+        public void AnImportedModelTakesTheBuiltInDefaultMaterialAndEachStepKeepsWhereItSits()
+        {
+            TestPlayer.Start();
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "h12bsteps-cube.glb");
+            var cube = typeof(EditingViewTests).GetMethod("CubeGlb", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            System.IO.File.WriteAllBytes(path, (byte[])cube.Invoke(null, new object[] { 0f }));
+            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
+            string import = TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h12bsteps@x.com", $"type {SignIn}PasswordInputField secret",
+                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300",
+                "click AddToggle", "frames 5", $"pick {path}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            Assert.DoesNotContain("Default material not found", import);
+            var element = UnityEngine.Object.FindObjectOfType<QuanoRen.JigElements.RenderedElement>();
+            Assert.Equal(MaterialManager.Instance.DefaultImportMaterialId, element.CurrentMaterialID);
+
+            var stages = StageManager.Instance;
+            Vector3 start = element.transform.localPosition;
+            UIController.Instance.MainCanvasController.StageRibbonPanelController.OnClickAddStageButton();
+            TestPlayer.Run("frames 30");
+            element.transform.localPosition = start + Vector3.up;
+            stages.SaveCurrentStage();   // what a recorded change (HistoryManager) does
+            stages.SetCurrentStageToFirst();
+            TestPlayer.Run("frames 60");
+            Assert.Equal(start, element.transform.localPosition);
+            stages.SetCurrentStageToNext();
+            TestPlayer.Run("frames 60");
+            Assert.Equal(start + Vector3.up, element.transform.localPosition);
+        }
     }
 }

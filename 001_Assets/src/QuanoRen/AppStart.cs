@@ -58,6 +58,19 @@ namespace QuanoRen
             Choices(sharing.Find("JigVisibilityDropdown"), "Anyone with the link", "Private", "Password");
             Choices(sharing.Find("ShareLinkDropdown"), "Copy link only", "Copy link and password");
 
+            // The built-in materials, as the scene's MaterialManager lists them: the ones its code names (the import's
+            // and the wall's defaults, the unlit one images take), each with its fade twin at the same index; blank.
+            var materials = Object.FindObjectOfType<MaterialManager>(true);
+            foreach (string name in new[] { "Default", "Wall", "Unlit" })
+            {
+                materials.Materials.Add(new Material(Shader.Find("Standard")) { name = name });
+                materials.FadeMaterials.Add(new Material(Shader.Find("Standard")) { name = name + " Fade" });
+            }
+            materials.DefaultImportMaterial = materials.Materials[0];
+            materials.DefaultWallMaterial = materials.Materials[1];
+            typeof(MaterialManager).GetField("_unlitMaterial", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .SetValue(materials, materials.Materials[2]);
+
             // Popups start hidden; they show themselves.
             foreach (PopupBase popup in Object.FindObjectsOfType<PopupBase>(true))
             {

@@ -34,7 +34,9 @@ namespace QuanoRen.Core
 
         public static string JigToShader(string jigTextureType)
         {
-            return jigTextureType != null && JigToShaderMap.TryGetValue(jigTextureType, out var shader) ? shader : null;
+            if (jigTextureType == null) return null;
+            // A shader property's own name is given back: RenderedElement.RemoveTexture's callers hand it one.
+            return JigToShaderMap.TryGetValue(jigTextureType, out var shader) ? shader : JigToShaderMap.ContainsValue(jigTextureType) ? jigTextureType : null;
         }
 
         // A shader property no type goes to gives null.
