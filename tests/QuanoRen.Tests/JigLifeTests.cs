@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net.Http;
 using QuanoRen.UI;
 using UnityEngine;
@@ -219,17 +220,23 @@ namespace QuanoRen.Tests
             Assert.Equal(new[] { "two", "three" }, stages.Stages.ConvertAll(s => s.StageInstructions));
         }
 
-        [Fact]
-        public void AnImportedModelTakesTheBuiltInDefaultMaterialAndEachStepKeepsWhereItSits()
+        // Signs in, creates a jig and imports a cube through the add menu (EditingViewTests' cube).
+        static string CreateWithCube(string user)
         {
             TestPlayer.Start();
-            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "h12bsteps-cube.glb");
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), user + "-cube.glb");
             var cube = typeof(EditingViewTests).GetMethod("CubeGlb", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
             System.IO.File.WriteAllBytes(path, (byte[])cube.Invoke(null, new object[] { 0f }));
             PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
-            string import = TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h12bsteps@x.com", $"type {SignIn}PasswordInputField secret",
+            return TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {user}@x.com", $"type {SignIn}PasswordInputField secret",
                 $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300",
                 "click AddToggle", "frames 5", $"pick {path}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+        }
+
+        [Fact]
+        public void AnImportedModelTakesTheBuiltInDefaultMaterialAndEachStepKeepsWhereItSits()
+        {
+            string import = CreateWithCube("h12bsteps");
             Assert.DoesNotContain("Default material not found", import);
             var element = UnityEngine.Object.FindObjectOfType<QuanoRen.JigElements.RenderedElement>();
             Assert.Equal(MaterialManager.Instance.DefaultImportMaterialId, element.CurrentMaterialID);
@@ -246,6 +253,34 @@ namespace QuanoRen.Tests
             stages.SetCurrentStageToNext();
             TestPlayer.Run("frames 60");
             Assert.Equal(start + Vector3.up, element.transform.localPosition);
+        }
+
+        [Fact]
+        public void ActionsAddedToAnElementOnAStepAreListedRunOnAnAltClickAndRemoved()
+        {
+            CreateWithCube("h12bactions");
+            var part = ElementManager.Instance.JigElements.First(e => e.CompareTag("element"));
+            GameObject model = part.InnerParent;   // selected whole, as the import left it
+            var stages = StageManager.Instance;
+            UIController.Instance.MainCanvasController.StageRibbonPanelController.OnClickAddStageButton();
+            stages.SetCurrentStageToFirst();
+            TestPlayer.Run("frames 60");
+            // The actions panel's calls: go to step 2 and open an address, on this step only.
+            var actions = QuanoRen.AppActionManager.Instance;
+            actions.AddAction(QuanoRen.Actions.GoToStageAction.Create(2, "self", 0, 0, false), model);
+            actions.AddAction(QuanoRen.Actions.GoToUrlAction.Create("example.com", "self", 0, 0, false), model);
+            Assert.Equal(new[] { "Go to step", "Go to URL" }, model.JigElement().GetActionsForCurrentStage(true, false).actions.Select(a => a.DisplayName));
+            Assert.Empty(stages.GetElementDataForStage(model, stages.Stages[1]).Actions);
+
+            Vector3 at = Camera.main.WorldToScreenPoint(part.transform.position);
+            string click = TestPlayer.Run("keydown LeftAlt", $"press {at.x} {at.y}", "frames 1", "release", "frames 30", "keyup LeftAlt");
+            Assert.Contains("OpenURL: https://example.com", click);
+            Assert.Equal(1, stages.CurrentStageIndex);
+
+            stages.SetCurrentStageToFirst();
+            TestPlayer.Run("frames 60");
+            foreach (var action in model.JigElement().GetActionsForCurrentStage(true, false).actions.ToList()) actions.RemoveAction(action, model);
+            Assert.Empty(model.JigElement().GetActionsForCurrentStage(true, false).actions);
         }
     }
 }
