@@ -234,11 +234,11 @@ namespace QuanoRen.Tests
         }
 
         [Fact]
-        public void AnImportedModelTakesTheBuiltInDefaultMaterialAndEachStepKeepsWhereItSits()
+        public void AnImportedModelTakesTheBuiltInDefaultMaterialAndEachStepKeepsWhereItSitsAndMovesAreUndone()
         {
             string import = CreateWithCube("h12bsteps");
             Assert.DoesNotContain("Default material not found", import);
-            var element = UnityEngine.Object.FindObjectOfType<QuanoRen.JigElements.RenderedElement>();
+            var element = (QuanoRen.JigElements.RenderedElement)ElementManager.Instance.JigElements.First(e => e.CompareTag("element"));
             Assert.Equal(MaterialManager.Instance.DefaultImportMaterialId, element.CurrentMaterialID);
 
             var stages = StageManager.Instance;
@@ -246,13 +246,24 @@ namespace QuanoRen.Tests
             UIController.Instance.MainCanvasController.StageRibbonPanelController.OnClickAddStageButton();
             TestPlayer.Run("frames 30");
             element.transform.localPosition = start + Vector3.up;
-            stages.SaveCurrentStage();   // what a recorded change (HistoryManager) does
+            stages.SaveCurrentStage();   // what a recorded change (HistoryManager.PushStateToHistory) does first
             stages.SetCurrentStageToFirst();
             TestPlayer.Run("frames 60");
             Assert.Equal(start, element.transform.localPosition);
             stages.SetCurrentStageToNext();
             TestPlayer.Run("frames 60");
             Assert.Equal(start + Vector3.up, element.transform.localPosition);
+
+            // Moves taken in by a mouse-up's call (HistoryManager.UpdateHistory), the last undone and redone.
+            HistoryManager.Instance.UpdateHistory();
+            element.transform.localPosition = start + Vector3.right;
+            HistoryManager.Instance.UpdateHistory();
+            HistoryManager.Instance.Undo();
+            TestPlayer.Run("frames 30");
+            Assert.Equal(start + Vector3.up, element.transform.localPosition);
+            HistoryManager.Instance.Redo();
+            TestPlayer.Run("frames 30");
+            Assert.Equal(start + Vector3.right, element.transform.localPosition);
         }
 
         [Fact]
