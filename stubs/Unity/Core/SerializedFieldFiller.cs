@@ -7,14 +7,16 @@
 // inactive object outside the scene. A project's component type of which the scene holds one object outside the
 // owner's tree gets that object (a Camera or a plug-in's component, the main camera's); one that a holder up
 // the line declares under its type's name gets the holder's object, made where the holder holds it. A new object
-// also carries the components that the code fetches from it (GetComponent<T>() on the component itself, or on a
-// field's object or its Instantiate copy, held or not in a local). A component the app's code adds while the runner
-// runs it (a frame, a typed line) keeps its object references null, as Unity's AddComponent does.
+// also carries the components that the code fetches from it (GetComponent<T>() or TryGetComponent<T>(out) on the
+// component itself, or on a field's object or its Instantiate copy, held or not in a local, or on the copy a method
+// makes of the parameter the field is passed as, kept in a local or a field). A component the app's code adds while
+// the runner runs it (a frame, a typed line) keeps its object references null, as Unity's AddComponent does.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Reflection.Emit;
 
 namespace UnityEngine
 {
@@ -258,6 +260,8 @@ namespace UnityEngine
                     foreach (Type t in AppDomain.CurrentDomain.GetAssemblies().Where(ReferencesEngine).SelectMany(LoadableTypes))
                         foreach (MethodBase method in t.GetMethods(AllDeclared).Cast<MethodBase>().Concat(t.GetConstructors(AllDeclared)))
                             ScanForFetches(method, null, s_FieldFetches);
+                    foreach (var (field, callee, index) in s_Passed)
+                        foreach (Type fromCopy in FetchedFromParameterCopy(callee, index)) Add(s_FieldFetches, field, fromCopy);
                 }
                 var self = new HashSet<Type>();
                 var fields = new Dictionary<FieldInfo, Type[]>();
@@ -291,6 +295,7 @@ namespace UnityEngine
         const BindingFlags AllDeclared = BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
         static readonly Dictionary<Type, (Type[], Dictionary<FieldInfo, Type[]>)> s_Fetches = new Dictionary<Type, (Type[], Dictionary<FieldInfo, Type[]>)>();
         static Dictionary<FieldInfo, HashSet<Type>> s_FieldFetches;
+        static readonly List<(FieldInfo, MethodBase, int)> s_Passed = new List<(FieldInfo, MethodBase, int)>();
 
         // Self fetches (ldarg.0 [ldfld <>4__this] [get_gameObject] GetComponent<T>) into `self`; fetches from a field's
         // object (ldfld F [?.] [get_gameObject] GetComponent<T>, or Instantiate(F...).GetComponent<T>) into `fields`.
@@ -331,6 +336,8 @@ namespace UnityEngine
                             break;
                         }
                     }
+                    if (ArgumentOf(method, il, i + 5) is (MethodBase callee, int index, _) && index >= 0 && callee.Module.Assembly != typeof(Object).Assembly)
+                        s_Passed.Add((field, callee, index));
                     for (int k = i + 5; k < Math.Min(i + 14, il.Length - 5); k++)
                     {
                         if (Member(method, il, k) is MethodInfo getter && getter.Name == "get_gameObject" && Fetched(method, il, k + 5) is Type viaObject)
@@ -367,24 +374,82 @@ namespace UnityEngine
             }
         }
 
+        // The components fetched from the Instantiate copies a method makes of its parameter `index`, kept in a local or
+        // a field (ldarg P ... Instantiate stloc L / stfld G).
+        static IEnumerable<Type> FetchedFromParameterCopy(MethodBase method, int index)
+        {
+            byte[] il = method.GetMethodBody()?.GetILAsByteArray() ?? Array.Empty<byte>();
+            int arg = index + (method.IsStatic ? 0 : 1);
+            for (int i = 0; i + 1 < il.Length; i++)
+            {
+                int after = il[i] >= 0x02 && il[i] <= 0x05 && il[i] - 0x02 == arg ? i + 1 : il[i] == 0x0E && il[i + 1] == arg ? i + 2 : -1;
+                if (after < 0 || !(ArgumentOf(method, il, after) is (MethodInfo make, 0, int end)) || make.Name != "Instantiate") continue;
+                if (StoredLocal(il, end) is int local)
+                    foreach (Type wanted in FetchedFromLocal(method, il, end, local)) yield return wanted;
+                else if (il[end] == 0x7D && Member(method, il, end, true) is FieldInfo kept && s_FieldFetches.TryGetValue(kept, out HashSet<Type> fromField))
+                    foreach (Type wanted in fromField) yield return wanted;
+            }
+        }
+
+        static readonly Dictionary<short, OpCode> s_OpCodes = typeof(OpCodes).GetFields()
+            .Select(f => (OpCode)f.GetValue(null)).ToDictionary(o => o.Value);
+
+        // The call that takes the value left on the stack just before `at`, and as which of its parameters (-1: its
+        // `this`), with where the call ends; followed through the straight code after it, else null.
+        static (MethodBase, int, int)? ArgumentOf(MethodBase method, byte[] il, int at)
+        {
+            for (int i = at, above = 0; i < Math.Min(at + 64, il.Length);)
+            {
+                if (!s_OpCodes.TryGetValue(il[i] == 0xFE && i + 1 < il.Length ? (short)(0xFE00 | il[i + 1]) : il[i], out var op)) return null;
+                int operand = i + op.Size, next = operand + op.OperandType switch
+                {
+                    OperandType.InlineNone => 0,
+                    OperandType.ShortInlineBrTarget or OperandType.ShortInlineI or OperandType.ShortInlineVar => 1,
+                    OperandType.InlineVar => 2,
+                    OperandType.InlineI8 or OperandType.InlineR => 8,
+                    _ => 4,
+                };
+                int pops, pushes;
+                if (op.FlowControl == FlowControl.Call && Member(method, il, i) is MethodBase callee)
+                {
+                    int count = callee.GetParameters().Length, self = callee.IsStatic || callee.IsConstructor ? 0 : 1;
+                    if (count + self > above) return (callee, count - 1 - above, next);
+                    pops = count + self;
+                    pushes = callee is MethodInfo m && m.ReturnType == typeof(void) ? 0 : 1;
+                }
+                else if (op.FlowControl is FlowControl.Next or FlowControl.Meta && op.StackBehaviourPop != StackBehaviour.Varpop)
+                {
+                    pops = op.StackBehaviourPop == StackBehaviour.Pop0 ? 0 : op.StackBehaviourPop.ToString().Split('_').Length;
+                    pushes = op.StackBehaviourPush == StackBehaviour.Push0 ? 0 : op.StackBehaviourPush.ToString().Split('_').Length;
+                    if (pops > above) return null;
+                }
+                else return null;
+                above += pushes - pops;
+                i = next;
+            }
+            return null;
+        }
+
         static void Add(Dictionary<FieldInfo, HashSet<Type>> fields, FieldInfo field, Type wanted)
         {
             if (!fields.TryGetValue(field, out HashSet<Type> set)) fields[field] = set = new HashSet<Type>();
             set.Add(wanted);
         }
 
-        // T of a GetComponent<T>() call at `at`, when T is a component type other than Transform.
+        // T of a GetComponent<T>() call at `at`, or of a TryGetComponent<T>(out) after its ldloca.s, when T is a
+        // component type other than Transform.
         static Type Fetched(MethodBase method, byte[] il, int at)
         {
-            if (!(Member(method, il, at) is MethodInfo call) || !call.IsGenericMethod || (call.Name != "GetComponent" && call.Name != "GetComponentInChildren")) return null;
+            if (at + 2 < il.Length && il[at] == 0x12 && Member(method, il, at + 2) is MethodInfo tryGet && tryGet.Name == "TryGetComponent") at += 2;
+            if (!(Member(method, il, at) is MethodInfo call) || !call.IsGenericMethod || (call.Name != "GetComponent" && call.Name != "GetComponentInChildren" && call.Name != "TryGetComponent")) return null;
             Type wanted = call.GetGenericArguments()[0];
             return typeof(Component).IsAssignableFrom(wanted) && wanted != typeof(Transform) ? wanted : null;
         }
 
-        // The method or field a call/callvirt/ldfld at `at` names, or null.
-        static MemberInfo Member(MethodBase method, byte[] il, int at)
+        // The method or field a call/callvirt/newobj/ldfld (or a stfld) at `at` names, or null.
+        static MemberInfo Member(MethodBase method, byte[] il, int at, bool store = false)
         {
-            if (at < 0 || at + 5 > il.Length || (il[at] != 0x28 && il[at] != 0x6F && il[at] != 0x7B)) return null;
+            if (at < 0 || at + 5 > il.Length || (il[at] != 0x28 && il[at] != 0x6F && il[at] != 0x73 && il[at] != 0x7B && !(store && il[at] == 0x7D))) return null;
             try
             {
                 Type declaring = method.DeclaringType;
