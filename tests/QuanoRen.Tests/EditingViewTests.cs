@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
 
 namespace QuanoRen.Tests
@@ -108,6 +109,25 @@ namespace QuanoRen.Tests
             ClickAt(Camera.main.WorldToScreenPoint(parts[1].GetComponent<Collider>().bounds.center));
             TestPlayer.Run("keyup LeftControl", "frames 1");
             Assert.Equal(new[] { first }, selection.SelectedElements);
+        }
+
+        [Fact]
+        public void OnTheFreePlanSnappingAndPivotEditingStayBehindThePanelsTransformGate()
+        {
+            string opened = OpenJigWithCube("h13bsnap");
+            Assert.DoesNotContain("VisualMarker", opened); // the selection's listeners reset the snap markers
+            QuanoRen.UI.UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
+            Assert.Contains("TransformSection/ChangePivotButton/Label: Change pivot", TestPlayer.Run("frames 30", "screen"));
+            var panel = QuanoRen.UIToolkit.UIManager.Instance.AdvancedTools;
+            Assert.True(SelectionManager.Instance.SelectionSupportsSnapping && SelectionManager.Instance.SelectionSupportsPivotEditing);
+            Assert.False(panel.Q("TransformSection").enabledInHierarchy);
+
+            // Snapping and the pivot panel are reached only from the transform section, which the free plan disables.
+            Assert.DoesNotContain("Nothing to click", TestPlayer.Run("click SnapToFaceToggle", "click SnapToVertexToggle",
+                "click SnapToFloorButton", "click ChangePivotButton", "frames 10"));
+            Assert.False(GameManager.Instance.IsSnapping);
+            Assert.Equal(QuanoRen.UI.AdvancedToolsMode.Object, panel.CurrentMode);
+            Assert.False(ElementManager.Instance.TryGetPivotModifier(out _));
         }
     }
 }
