@@ -129,5 +129,24 @@ namespace QuanoRen.Tests
             Assert.Equal(QuanoRen.UI.AdvancedToolsMode.Object, panel.CurrentMode);
             Assert.False(ElementManager.Instance.TryGetPivotModifier(out _));
         }
+
+        [Fact]
+        public void AutoplayFromTheJigSettingsPlaysEveryTransitionOnAfterOneDelay()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h13bauto@x.com", $"type {SignIn}PasswordInputField secret",
+                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300");
+            var ribbon = QuanoRen.UI.UIController.Instance.MainCanvasController.StageRibbonPanelController;
+            ribbon.AddStepButton.onClick.AddListener(() => ribbon.OnClickAddStageButton(true)); // as the scene wires it (RibbonTests)
+            TestPlayer.Run("click StageRibbonPanelController/AddStepButton", "frames 60", "click StageRibbonPanelController/AddStepButton", "frames 60");
+            Assert.Equal(3, StageManager.Instance.StageCount);
+
+            string set = TestPlayer.Run("click NavigationBar UI Toolkit/SettingsToggle", "frames 30", "click AutoplayButton", "frames 30",
+                "type DelayInputField 2.5", "click EnableAutoPlayButton", "frames 30");
+            Assert.Contains("Analytics: AutoplayDurationSet", set);
+            var overrides = DataManager.Instance.JigData.JigStageData.TransitionOverrides;
+            Assert.Equal(new[] { "0", "1", "wrap" }, overrides.Keys.OrderBy(k => k).ToArray());
+            Assert.All(overrides.Values, t => Assert.Equal(("autoplay", 2.5f), (t.Trigger, t.DelayBeforeNext)));
+        }
     }
 }

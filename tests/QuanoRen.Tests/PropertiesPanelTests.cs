@@ -111,5 +111,23 @@ namespace QuanoRen.Tests
             TestPlayer.Run("click ViewpointDeleteButton", "frames 30");
             Assert.False(StageManager.Instance.CurrentStage.IsViewpointActive());
         }
+
+        [Fact]
+        public void TheColourPickerFromTheJigSettingsSwatchReportsItsHexColourToTheBackground()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h13bpicker@x.com", $"type {SignIn}PasswordInputField secret",
+                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 120");
+            TestPlayer.Run("click NavigationBar UI Toolkit/SettingsToggle", "frames 30", "click BackgroundColourSwatch", "frames 30");
+            var picker = UIController.Instance.MainCanvasController.GenericColorPicker;
+            Assert.True(picker.gameObject.activeInHierarchy);
+            Assert.Equal(Color.white, picker.Color);
+
+            string screen = TestPlayer.Run("type HexInputField #ff8000", "frames 10", "screen");
+            Color orange = new Color(1f, 128f / 255f, 0f);
+            Assert.Equal(orange, picker.Color);
+            Assert.Equal(orange, DataManager.Instance.JigData.JigSceneData.BackgroundColor);
+            Assert.Contains("BackgroundColourHex/TextField: #FF8000", screen);
+        }
     }
 }
