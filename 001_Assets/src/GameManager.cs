@@ -54,7 +54,8 @@ public class GameManager : JigSingleton<GameManager>
 
     private Color _defaultCameraBackgroundColor;
 
-    public DeviceCategory CurrentDevice { get; set; }
+    // Known before any Awake: the other objects' Awake lay themselves out for it.
+    public DeviceCategory CurrentDevice { get; set; } = DeviceOfScreen();
     public Light DirectionalLight => _directionalLight;
     public GameObject RootParent { get => _rootParent; set => _rootParent = value; }
     public Vector3 RootParentScale { get; set; } = Vector3.one;
@@ -115,11 +116,23 @@ public class GameManager : JigSingleton<GameManager>
     public override void Awake()
     {
         base.Awake();
-        CurrentDevice = DeviceOfScreen();
         if (_mainCamera != null)
         {
             _defaultCameraBackgroundColor = _mainCamera.backgroundColor;
         }
+    }
+
+    // The app-version check starts with the app: its name, platform and version, as the server knows them.
+    private void Start()
+    {
+        AppVersionCheckManager.Instance.Init(AppName, Application.platform switch
+        {
+            RuntimePlatform.IPhonePlayer => "ios",
+            RuntimePlatform.Android => "android",
+            RuntimePlatform.OSXPlayer or RuntimePlatform.OSXEditor => "osx",
+            RuntimePlatform.VisionOS => "visionos",
+            _ => "win",
+        }, Application.version);
     }
 
     // Desktop off mobile; on mobile, the screen's aspect tells an iPad, an iPhone and a notched iPhone apart.
@@ -209,8 +222,9 @@ public class GameManager : JigSingleton<GameManager>
         _snapController.StopSnapping();
     }
 
-    // Loads a jig from the server: its metadata, then its data, then its scene.
-    public void TryLoadJig(string jigId, int videoResolution = 0, bool isUnlisted = false, bool openUIPanels = true,
+    // Loads a jig from the server: its metadata, then its data, then its scene. openUIPanels asks for the viewer
+    // (view links and view-only tiles pass true); a jig the user may not edit opens in the viewer anyway.
+    public void TryLoadJig(string jigId, int videoResolution = 0, bool isUnlisted = false, bool openUIPanels = false,
         string trackOrigin = null, string usecase = null, Action onComplete = null)
     {
         EventManager.TriggerEvent(Events.JigBeganLoading, this, jigId);
