@@ -1,8 +1,9 @@
 // The uGUI part of the filling of serialized fields: a field of an abstract UI type holds what a scene would put there,
 // and a button or toggle is wired to its owner's handler as a scene's inspector wires it: `_submitButton` calls
 // `OnSubmitButtonClicked()`, `_soundToggle` calls `OnSoundToggleValueChanged(bool)`, `_searchInputField` calls
-// `OnSearchInputFieldValueChanged(string)`. A button whose owner has no such
-// handler calls the one handler whose longer name ends in the field's and names no field of its own
+// `OnSearchInputFieldValueChanged(string)`, `_typeDropdown` `OnTypeDropdownValueChanged(int)`; an app's switch (its
+// own serialized `_onValueChanged`) is wired as a toggle. A button whose owner has no such handler calls the one
+// handler whose longer name ends in the field's and names no field of its own
 // (`_signupButton` calls `OnUniversalSignupButtonClicked()`; `OnDisabledReplaceModelButtonClicked()` stays with
 // `_disabledReplaceModelButton`); else `_duplicateButton` calls `OnDuplicateClicked()`; else `On<Field>Selected()` (a tab's
 // button). A device's variant of a control (`_createJigButton_IPAD`) calls the control's handler
@@ -40,6 +41,8 @@ namespace UnityEngine
                 SceneCall(button.onClick, target, owner => (UnityEngine.Events.UnityAction)(() => onClick.Invoke(owner, null)));
             else if (value is Toggle toggle && target.GetType().GetMethod("On" + name + "ValueChanged", flags, null, new[] { typeof(bool) }, null) is MethodInfo onChange)
                 SceneCall(toggle.onValueChanged, target, owner => (UnityEngine.Events.UnityAction<bool>)(on => onChange.Invoke(owner, new object[] { on })));
+            else if (value is TMP_Dropdown dropdown && target.GetType().GetMethod("On" + name + "ValueChanged", flags, null, new[] { typeof(int) }, null) is MethodInfo onChoice)
+                SceneCall(dropdown.onValueChanged, target, owner => (UnityEngine.Events.UnityAction<int>)(index => onChoice.Invoke(owner, new object[] { index })));
             else if (value is TMP_InputField input && target.GetType().GetMethod("On" + name + "ValueChanged", flags, null, new[] { typeof(string) }, null) is MethodInfo onText)
                 input.onValueChanged.AddListener(text => // unless the owner's code adds the handler itself
                 {
@@ -59,6 +62,10 @@ namespace UnityEngine
                     if (e.GetValue(control) is UnityEngine.Events.UnityEvent unityEvent && target.GetType().GetMethod("On" + name + evt, flags, null, Type.EmptyTypes, null) is MethodInfo handler)
                         SceneCall(unityEvent, target, owner => (UnityEngine.Events.UnityAction)(() => handler.Invoke(owner, null)));
                 }
+                // The app's own switch (its serialized `_onValueChanged` a UnityEvent<bool>) is wired as a toggle is.
+                if (control.GetType().GetField("_onValueChanged", flags)?.GetValue(control) is Events.UnityEvent<bool> switched
+                        && target.GetType().GetMethod("On" + name + "ValueChanged", flags, null, new[] { typeof(bool) }, null) is MethodInfo onSwitch)
+                    SceneCall(switched, target, owner => (UnityEngine.Events.UnityAction<bool>)(on => onSwitch.Invoke(owner, new object[] { on })));
             }
             // A ScrollRect holds its viewport and the content inside it, as uGUI's Scroll View is made.
             if (value is ScrollRect scroll && scroll.content == null)
