@@ -80,5 +80,28 @@ namespace QuanoRen.Tests
                 Application.platform = RuntimePlatform.LinuxPlayer;
             }
         }
+            // On a device whose camera permission is not granted, the AR view closes again and its alert tells the
+        // user where to grant it.
+        [Fact]
+        public void OnADeviceWithoutCameraPermissionTheViewerLeavesARAndShowsItsAlert()
+        {
+            Application.platform = RuntimePlatform.IPhonePlayer;
+            GetCheckCameraPermissionPlugin.Granted = false;
+            try
+            {
+                TestPlayer.Start();
+                string id = OthersJig("h20bmaker@x.com", "Gate");
+                TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h20bnocamera@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300");
+                string alert = TestPlayer.Run($"link quanoren://open?jig={id}", "frames 240", "screen");
+                Assert.Contains("QuanoRen needs access to your camera", alert);
+                Assert.Equal(ARManager.ViewingMode.Off, ARManager.Instance.CurrentMode);
+                Assert.Equal(GameManager.AppView.Home, GameManager.Instance.CurrentView);
+            }
+            finally
+            {
+                Application.platform = RuntimePlatform.LinuxPlayer;
+                GetCheckCameraPermissionPlugin.Granted = true;
+            }
+        }
     }
 }
