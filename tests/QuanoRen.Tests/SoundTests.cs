@@ -23,7 +23,7 @@ namespace QuanoRen.Tests
         }
 
         [Fact]
-        public void RecordAVoiceOverUploadItAsTheStepsSoundThenRemoveIt()
+        public void RecordAVoiceOverUploadItAsTheStepsSoundPlayItThenRemoveIt()
         {
             SoundPanelController panel = OpenWorkspace("h15record");
             // The scene's stop button sits in the recording layout and calls OnStopRecordingButtonClicked (no field names it).
@@ -41,6 +41,19 @@ namespace QuanoRen.Tests
             Assert.Equal(SoundPanelController.State.SoundSet, panel.CurrentState);
             Assert.Contains(Panel + "PlayButtonLabel: 00:01", uploaded);
             Assert.EndsWith(".wav", StageManager.Instance.CurrentStage.StageSound.GetUrl());
+
+            // The scene's play toggle calls OnPlayPauseSoundToggleValueChanged, and its SoundManager's stage source is the AudioSource on
+            // the manager's own object (PlayStageSound plays there): the label counts down, and at the end the panel is back to set.
+            var manager = SoundManager.Instance;
+            typeof(SoundManager).GetField("_stageAudioSource", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .SetValue(manager, manager.gameObject.GetComponent<AudioSource>() ?? manager.gameObject.AddComponent<AudioSource>());
+            ((SimpleToggleV2)panel.transform.Find("PlaySoundToggle").GetComponent<Toggle>()).onValueChanged.AddListener(panel.OnPlayPauseSoundToggleValueChanged);
+            string playing = TestPlayer.Run($"click {Panel}PlaySoundToggle", "frames 30", "screen");
+            Assert.Equal(SoundPanelController.State.Playing, panel.CurrentState);
+            Assert.True(SoundManager.Instance.StageAudioSource.isPlaying);
+            Assert.Contains(Panel + "PlayButtonLabel: 00:01", playing);
+            TestPlayer.Run("frames 120");
+            Assert.Equal(SoundPanelController.State.SoundSet, panel.CurrentState);
 
             TestPlayer.Run($"click {Panel}RemoveSoundButton", "frames 10");
             Assert.Equal(SoundPanelController.State.Default, panel.CurrentState);
@@ -66,6 +79,42 @@ namespace QuanoRen.Tests
             Assert.Equal(SoundPanelController.State.SoundSet, panel.CurrentState);
             Assert.EndsWith("h15-voice-over.wav", StageManager.Instance.CurrentStage.StageSound.GetUrl());
             Assert.Contains(Panel + "PlayButtonLabel: 00:03", TestPlayer.Run("screen"));
+        }
+
+        [Fact]
+        public void AFileThatCannotBeImportedShowsWhyAndThePanelCanTryAgain()
+        {
+            SoundPanelController panel = OpenWorkspace("h15badfile");
+            PlayerPrefs.SetInt("soundUploadGuidelinesViewed", 1);
+            string notes = Path.Combine(Path.GetTempPath(), "h15-notes.txt"), voice = Path.Combine(Path.GetTempPath(), "h15-again.wav");
+            File.WriteAllText(notes, "not a sound");
+            AudioClip tone = AudioClip.Create("tone", 44100, 1, 44100, false);
+            File.WriteAllBytes(voice, tone.ToWav());
+            FileImporter.PendingPicks.Enqueue(notes);
+            FileImporter.PendingPicks.Enqueue(voice);
+
+            string refused = TestPlayer.Run($"click {Panel}AddSoundButton", "frames 30", "screen");
+            Assert.Contains("Layer-Popups/Overlay/Container/Header/Title: Unsupported file", refused);
+            Assert.Contains("Description: Files of type .txt cannot be imported here.", refused);
+            Assert.Equal(SoundPanelController.State.Default, panel.CurrentState);
+
+            // The panel is left ready: adding a sound again picks the next file, which uploads.
+            TestPlayer.Run($"click {Panel}AddSoundButton", "frames 120");
+            Assert.Equal(SoundPanelController.State.SoundSet, panel.CurrentState);
+            Assert.EndsWith("h15-again.wav", StageManager.Instance.CurrentStage.StageSound.GetUrl());
+        }
+
+        [Fact]
+        public void AIAudioIsOfferedOnceTheStepHasInstructionsWhereTheTeamsAIFeaturesAreOn()
+        {
+            SoundPanelController panel = OpenWorkspace("h15aiaudio");
+            GameObject ai = panel.transform.Find("AiButton").gameObject;
+            Assert.False(ai.activeSelf);
+            Assert.True(AccountManager.Instance.IsAIFeaturesEnabled);
+
+            TestPlayer.Run("type StageInstructionPanel_DESKTOP/InputField Tighten the four bolts", "frames 30");
+            Assert.True(ai.activeSelf);
+            Assert.True(ai.GetComponent<Toggle>().interactable);
         }
     }
 }
