@@ -103,5 +103,23 @@ namespace QuanoRen.Tests
                 GetCheckCameraPermissionPlugin.Granted = true;
             }
         }
+            // A jig being edited is previewed flat from the bar's View Jig menu; the HUD's back returns to editing it.
+        [Fact]
+        public void AWorkspaceJigIsPreviewedFlatFromTheViewJigMenuAndBackReturnsToEditing()
+        {
+            const string Bar = "NavigationBar UI Toolkit/";
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h20bpreview@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                "click CreatePanelController/CreateJigButton_IPAD", "frames 200", $"click {Bar}AddToggle", "frames 10", $"click {Bar}TextItem", "frames 60");
+            TestPlayer.Run($"click {Bar}ViewJigToggle", "frames 20", $"click {Bar}PreviewItem", "frames 120");
+            var game = GameManager.Instance;
+            Assert.Equal(ARManager.ViewingMode.Flat, ARManager.Instance.CurrentMode);
+            Assert.Equal(GameManager.AppView.View, game.CurrentView);
+
+            Assert.Contains("Analytics: JigViewed", TestPlayer.Run($"click {Hud}BackButton", "frames 120"));
+            Assert.Equal(ARManager.ViewingMode.Off, ARManager.Instance.CurrentMode);
+            Assert.Equal(GameManager.AppView.Edit, game.CurrentView);
+            Assert.True(game.IsJigLoaded && !game.ViewOnly);
+        }
     }
 }
