@@ -121,5 +121,19 @@ namespace QuanoRen.Tests
             Assert.Equal(GameManager.AppView.Edit, game.CurrentView);
             Assert.True(game.IsJigLoaded && !game.ViewOnly);
         }
+            // Without human segmentation (no occlusion subsystem here), the options panel turns occlusion off at start,
+        // saves it and hides its switch.
+        [Fact]
+        public void WhereSegmentationIsNotSupportedOcclusionIsSavedOffAndItsSwitchHidden()
+        {
+            TestPlayer.Fresh();
+            PlayerPrefs.SetInt("occlusionEnabled", 1);
+            Runner.Start(System.Reflection.Assembly.Load("QuanoRen"));
+            TestPlayer.Run("frames 10");
+            Assert.False(ARManager.Instance.OcclusionEnabled);
+            Assert.Equal(0, PlayerPrefs.GetInt("occlusionEnabled"));
+            var options = QuanoRen.UI.UIController.Instance.MainCanvasController.HomePanelController.AppOptionsPanelController;
+            Assert.False(((Component)typeof(QuanoRen.UI.AppOptionsPanelController).GetField("_arOcclusionSwitch", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(options)).gameObject.activeSelf);
+        }
     }
 }
