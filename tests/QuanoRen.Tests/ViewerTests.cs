@@ -68,6 +68,9 @@ namespace QuanoRen.Tests
                     $"link quanoren://open?jig={id}", "frames 120");
                 Assert.Equal(ARManager.ViewingMode.AR, ARManager.Instance.CurrentMode);
                 Assert.Equal(GameManager.TARGET_AR_FRAME_RATE, Application.targetFrameRate);
+                // The session tracks, so the camera's AR background is on and the permission popup is done with.
+                Assert.True(GameManager.Instance.MainCamera.GetComponent<QuanoRen.AR.JigARCameraBackground>().enabled);
+                Assert.False(ARManager.Instance.WillShowCameraPermissionPopup);
 
                 TestPlayer.Run($"click {Hud}ViewingModeButton", "frames 30");
                 Assert.Equal(ARManager.ViewingMode.Flat, ARManager.Instance.CurrentMode);

@@ -1,6 +1,7 @@
 // Stand-in for AR Foundation and its subsystems. There is no AR device on this host: the session's state is
-// Unsupported, no subsystem exists (occlusion's is null), no body, plane or environment probe is ever tracked,
-// and the camera background has no camera image. The components keep the values the project sets.
+// Unsupported (on a mobile platform, as tests set it, Ready, and tracking while an ARSession is enabled), no
+// subsystem exists (occlusion's is null), no body, plane or environment probe is ever tracked, and the camera
+// background has no camera image. The components keep the values the project sets.
 using UnityEngine.XR.ARSubsystems;
 
 namespace UnityEngine.XR.ARSubsystems
@@ -34,8 +35,9 @@ namespace UnityEngine.XR.ARFoundation
 
     public class ARSession : Behaviour
     {
-        // No AR device: the session never gets past Unsupported.
-        public static ARSessionState state => ARSessionState.Unsupported;
+        // No AR device: off a mobile platform the session never gets past Unsupported; on one it tracks while enabled.
+        public static ARSessionState state => !Application.isMobilePlatform ? ARSessionState.Unsupported
+            : Object.FindObjectOfType<ARSession>() is ARSession s && s.enabled ? ARSessionState.SessionTracking : ARSessionState.Ready;
 
         public void Reset() { }
     }
