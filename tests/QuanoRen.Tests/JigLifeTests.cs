@@ -73,5 +73,150 @@ namespace QuanoRen.Tests
             Assert.Equal("Fit the lid", StageManager.Instance.Stages[1].StageInstructions);
             Assert.Contains("StageRibbonPanelController/Content/StepTile(Clone)/Text: 2", screen);
         }
+    
+        [Fact]
+        public void LinksOpenTheJigForEditingAfterThePermissionCheckOrInTheViewer()
+        {
+            SignInAndCreate("h12link@x.com");
+            string id = DataManager.JigMetaData.Id;
+            GameManager.Instance.ExitWorkspace();
+            string denied = TestPlayer.Run("frames 30", "link quanoren://open?jig=NOSUCHJG&mode=edit", "frames 60", "screen");
+            Assert.Contains("Title: Cannot edit Jig", denied);
+            Assert.False(GameManager.Instance.IsJigLoaded);
+
+            TestPlayer.Run($"link quanoren://open?jig={id}&mode=edit", "frames 120");
+            Assert.True(GameManager.Instance.IsEditingJig);
+            Assert.Equal(id, DataManager.JigMetaData.Id);
+            GameManager.Instance.ExitWorkspace();
+
+            TestPlayer.Run("frames 30", $"link quanoren://open?jig={id}&mode=view", "frames 120");
+            Assert.True(GameManager.Instance.IsJigLoaded && GameManager.Instance.ViewOnly);
+            Assert.Equal(GameManager.AppView.View, GameManager.Instance.CurrentView);
+        }
+    
+        [Fact]
+        public void CopyingTheOpenJigMakesANamedCopyOnTheServerAndOpensIt()
+        {
+            SignInAndCreate("h12copy@x.com");
+            string id = DataManager.JigMetaData.Id;
+            UIController.Instance.MainCanvasController.StageRibbonPanelController.OnClickAddStageButton();
+            GameManager.Instance.SaveJig();
+            TestPlayer.Run("frames 120");
+
+            // The jig settings panel's copy (JigSettingsPanelController.OnCopyButtonClicked's call).
+            GameManager.Instance.SaveCopyOfJig(DataManager.JigMetaData, "JigSettingsPanel", true);
+            string copied = TestPlayer.Run("frames 120");
+            Assert.Contains($"/me/jigs/v2/{id}?action=copy", copied);
+            string copyId = DataManager.JigMetaData.Id;
+            Assert.NotEqual(id, copyId);
+            Assert.Equal("Untitled (copy)", DataManager.JigMetaData.ProjectName);
+            Assert.Contains($"\"OriginalId\":\"{id}\"", ServerMeta(copyId));
+            Assert.True(GameManager.Instance.IsEditingJig);
+            Assert.Equal(2, StageManager.Instance.StageCount);
+        }
+    
+        // The server is told of this app version (as its admin would), the app starts and checks it, then it is taken back.
+        static string StartWithAppVersion(string supportEnd)
+        {
+            TestPlayer.Fresh();
+            string api = Environment.GetEnvironmentVariable("QUANOREN_API_URL");
+            using var http = new HttpClient();
+            string version = $"{{\"Application\":\"QuanoRen\",\"Platform\":\"win\",\"Name\":\"{Application.version}\",\"SupportEnd\":\"{supportEnd}\",\"ExpiryReminderStartOffsetHRS\":48,\"UpgradeReminderMessage\":\"Support ends {{0}}.\"}}";
+            string sent = http.PostAsync(api + "/appversions/v1", new StringContent(version)).Result.Content.ReadAsStringAsync().Result;
+            try
+            {
+                TestPlayer.Start();
+                return TestPlayer.Run("frames 60", "screen");
+            }
+            finally
+            {
+                http.DeleteAsync(api + "/appversions/v1/" + System.Text.Json.JsonDocument.Parse(sent).RootElement.GetProperty("ID").GetInt32()).Wait();
+            }
+        }
+
+        [Fact]
+        public void TheAppVersionCheckWarnsOfAnExpiringVersionAndStopsAnExpiredOne()
+        {
+            string expiring = StartWithAppVersion(DateTime.UtcNow.AddHours(3).ToString("o"));
+            Assert.Contains("/appversions/v1/supported?application=QuanoRen&platform=win", expiring);
+            Assert.Contains("Title: Version expiring soon", expiring);
+            Assert.Equal(EAppVersionState.ExpiringSoon, AppVersionCheckManager.Instance.GetState());
+
+            string expired = StartWithAppVersion(DateTime.UtcNow.AddHours(-1).ToString("o"));
+            Assert.Contains("Version unsupported", expired);
+            Assert.Equal(EAppVersionState.Expired, AppVersionCheckManager.Instance.GetState());
+
+            string link = TestPlayer.Run("link quanoren://open?jig=AbCdEfGh&minimumVersion=999.0", "frames 30", "screen");
+            Assert.Contains("Title: Update required", link);
+        }
+    
+        [Fact]
+        public void SavingOverANewerVersionShowsTheConflictPopup()
+        {
+            SignInAndCreate("h12conflict@x.com");
+            string id = DataManager.JigMetaData.Id;
+            // Another device renames the jig: the server's version moves on.
+            using var http = new HttpClient();
+            http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", AccountManager.Instance.Token);
+            http.PutAsync(Environment.GetEnvironmentVariable("QUANOREN_API_URL") + $"/me/jigs/v2/{id}/metadata/v1", new StringContent("{\"ProjectName\":\"Renamed\"}")).Result.EnsureSuccessStatusCode();
+
+            bool? saved = null;
+            GameManager.Instance.SaveJig(s => saved = s);
+            string screen = TestPlayer.Run("frames 120", "screen");
+            Assert.NotEqual(true, saved);
+            Assert.Contains("Title: Your changes couldn't be saved", screen);
+            Assert.Contains("A more recent version of this Jig was saved from another device.", screen);
+        }
+    
+        [Fact]
+        public void StepInstructionsTypedAreKeptInTheStepAndUndoneAndRedone()
+        {
+            SignInAndCreate("h12undo@x.com");
+            const string field = "StageInstructionPanel_DESKTOP/InputField";
+            TestPlayer.Run($"type {field} Open the box", "frames 10", $"type {field} Lift the lid", "frames 10");
+            var stages = StageManager.Instance;
+            Assert.Equal("Lift the lid", stages.CurrentStage.StageInstructions);
+
+            HistoryManager.Instance.Undo();   // the navigation bar's undo button's call
+            TestPlayer.Run("frames 30");
+            Assert.Equal("Open the box", stages.CurrentStage.StageInstructions);
+            Assert.Equal("Open the box", ((TMPro.TMP_InputField)Runner.FindObject(field).GetComponent(typeof(TMPro.TMP_InputField))).text);
+            HistoryManager.Instance.Redo();
+            TestPlayer.Run("frames 30");
+            Assert.Equal("Lift the lid", stages.CurrentStage.StageInstructions);
+        }
+    
+        [Fact]
+        public void StepsAreGoneThroughReorderedAndDeletedWithTheirInstructions()
+        {
+            SignInAndCreate("h12steps@x.com");
+            const string field = "StageInstructionPanel_DESKTOP/InputField";
+            var ribbon = UIController.Instance.MainCanvasController.StageRibbonPanelController;
+            var stages = StageManager.Instance;
+            TestPlayer.Run($"type {field} one");
+            ribbon.OnClickAddStageButton();
+            TestPlayer.Run("frames 10", $"type {field} two");
+            ribbon.OnClickAddStageButton();
+            TestPlayer.Run("frames 10", $"type {field} three", "frames 120");   // the ribbon takes the new tiles' thumbnails
+
+            stages.SetCurrentStageToFirst();
+            TestPlayer.Run("frames 60");
+            Assert.Equal("one", stages.CurrentStage.StageInstructions);
+            stages.SetCurrentStageToNext();
+            TestPlayer.Run("frames 60");
+            Assert.Equal("two", stages.CurrentStage.StageInstructions);
+            stages.SetCurrentStageToLast();
+            TestPlayer.Run("frames 60");
+            Assert.Equal("three", stages.CurrentStage.StageInstructions);
+            stages.SetCurrentStageToPrevious();
+            TestPlayer.Run("frames 60");
+            Assert.Equal(1, stages.CurrentStageIndex);
+
+            stages.MoveStages(0);   // a step tile dragged to the front
+            Assert.Equal(new[] { "two", "one", "three" }, stages.Stages.ConvertAll(s => s.StageInstructions));
+            ribbon.DeleteStage(ribbon.Buttons[1].gameObject);
+            TestPlayer.Run("frames 60");
+            Assert.Equal(new[] { "two", "three" }, stages.Stages.ConvertAll(s => s.StageInstructions));
+        }
     }
 }

@@ -110,8 +110,12 @@ namespace TMPro
                 value = typed;
             }
             text = value;
-            onSubmit.Invoke(m_Text);
-            DeactivateInputField();
+            // Enter is down while the field takes it, for listeners that ask Input about it.
+            Input.PressNow(KeyCode.Return, () =>
+            {
+                onSubmit.Invoke(m_Text);
+                DeactivateInputField();
+            });
         }
 
         public override void OnSelect(BaseEventData eventData)

@@ -1,0 +1,69 @@
+using System;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using QuanoRen.UI;
+using UnityEngine;
+using Xunit;
+
+namespace QuanoRen.Tests
+{
+    public class HomeTests
+    {
+        const string SignIn = "MainCanvasController/SignupPanelController/";
+        const string Bar = "HomeBarPanelController_IPAD/";
+
+        [Fact]
+        public void TheHomeBarShowsTheFreeTeamAndItsTabsSwitchBetweenOwnJigsTutorialsAndPublicJigsUpgradeAndAppOptions()
+        {
+            TestPlayer.Start();
+            string home = TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h11ann@example.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300", "screen");
+            // A desktop's home bar: the team's name, the upgrade button on the free tier, no Team tab.
+            Assert.Contains(Bar + "TenantNameLabel: h11ann's team", home);
+            Assert.Contains(Bar + "UpgradeButtonLabel: Upgrade", home);
+            Assert.DoesNotContain("HomeBarPanelController_IPHONE", home);
+            Assert.Null(Runner.FindObject(Bar + "SwitchButtonController/TeamButton"));
+
+            HomePanelController panels = UIController.Instance.MainCanvasController.HomePanelController;
+            string api = Environment.GetEnvironmentVariable("QUANOREN_API_URL");
+            string create = TestPlayer.Run($"click {Bar}SwitchButtonController/CreateButton", "frames 120", "screen");
+            Assert.Contains($"HTTP Get {api}/me/jigs/v2", create);
+            Assert.Contains("CreatePanelController/JigsCountLabel_IPAD: You have 0 Jigs", create);
+            // The Tutorials list offers a free team the book-a-demo popup after 3 s, once.
+            string tutorials = TestPlayer.Run("click TutorialsButton_IPAD", "frames 190", "screen");
+            Assert.Contains("BookADemoPopupController/TitleLabel: We’re here to help", tutorials);
+            Assert.Equal(1, PlayerPrefs.GetInt("bookADemoPopupSeen"));
+            string explore = TestPlayer.Run($"click {Bar}SwitchButtonController/ExploreButton", "frames 120");
+            Assert.Contains($"HTTP Get {api}/jigs/v2\n", explore.Replace("\r", ""));
+            Assert.Equal((true, false), (panels.ExplorePanelController.IsVisible, panels.CreatePanelController.IsVisible));
+
+            string upgrade = TestPlayer.Run($"click {Bar}UpgradeButton", "frames 60", "screen");
+            Assert.Contains("GenericUpgradeDriverPopupController/TitleLabel: It's time to upgrade your plan", upgrade);
+
+            string options = TestPlayer.Run($"click {Bar}AppOptionsButton", "frames 30", "screen");
+            Assert.Contains("HomeSideBarController/AppOptionsPanelController/EmailLabel: h11ann@example.com", options);
+        }
+
+        [Fact]
+        public void TheExploreTabListsPublicJigsByCategoryWithTheSignUpBannerForAGuestAndSearchNarrowsThem()
+        {
+            TestPlayer.Start();
+            // Someone's public jig, saved through the server's own calls.
+            string api = Environment.GetEnvironmentVariable("QUANOREN_API_URL");
+            using var http = new HttpClient();
+            string reply = http.PostAsync(api + "/oauth/token", new StringContent("{\"username\":\"h11cat@example.com\",\"password\":\"x\"}")).Result.Content.ReadAsStringAsync().Result;
+            var save = new HttpRequestMessage(HttpMethod.Post, api + "/me/jigs/v4")
+            {
+                Content = new StringContent("{\"JigMetaData\":{\"ProjectName\":\"Pump\",\"ProjectVisibility\":\"public\",\"Categories\":[\"machines\"]}}")
+            };
+            save.Headers.Add("Authorization", "Bearer " + Regex.Match(reply, "\"access_token\":\"([^\"]+)\"").Groups[1].Value);
+            http.Send(save).EnsureSuccessStatusCode();
+
+            string explore = TestPlayer.Run("frames 60", $"click {Bar}SwitchButtonController/ExploreButton", "frames 200", "screen");
+            Assert.Contains("ExplorePanelController/JigTilesContainer/machines/CategoryName: Machines (1)", explore);
+            Assert.Contains("ExplorePanelController/JigTilesContainer/machines/ContentLayoutGroup/JigTilePrefab(Clone)/ProjectName: Pump", explore);
+            Assert.NotNull(Runner.FindObject("ExplorePanelController/PromoteSignupBannerPanel"));
+            TestPlayer.Run("type ExplorePanelController/SearchInputField valve", "frames 30");
+            Assert.Null(Runner.FindObject("ExplorePanelController/JigTilesContainer/machines/ContentLayoutGroup/JigTilePrefab(Clone)"));
+        }
+    }
+}
