@@ -13,12 +13,12 @@ namespace QuanoRen.Tests
         const string SignIn = "MainCanvasController/SignupPanelController/";
 
         // A jig someone else made, on the server, shared with anyone who has its link.
-        static string OthersJig(string owner, string name)
+        static string OthersJig(string owner, string name, int steps = 2)
         {
             using var http = new HttpClient { BaseAddress = new Uri(Environment.GetEnvironmentVariable("QUANOREN_API_URL")) };
             var token = JsonNode.Parse(http.PostAsync("/oauth/token", new StringContent("{\"username\":\"" + owner + "\",\"password\":\"x\"}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result)["access_token"].ToString();
             http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-            return JsonNode.Parse(http.PostAsync("/me/jigs/v4", new StringContent("{\"JigMetaData\":{\"ProjectName\":\"" + name + "\"},\"JigStageData\":{\"Stages\":[{},{}]}}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result)["id"].ToString();
+            return JsonNode.Parse(http.PostAsync("/me/jigs/v4", new StringContent("{\"JigMetaData\":{\"ProjectName\":\"" + name + "\"},\"JigStageData\":{\"Stages\":[" + string.Join(",", System.Linq.Enumerable.Repeat("{}", steps)) + "]}}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result)["id"].ToString();
         }
 
         [Fact]
@@ -137,6 +137,24 @@ namespace QuanoRen.Tests
             Assert.Equal(0, PlayerPrefs.GetInt("occlusionEnabled"));
             var options = QuanoRen.UI.UIController.Instance.MainCanvasController.HomePanelController.AppOptionsPanelController;
             Assert.False(((Component)typeof(QuanoRen.UI.AppOptionsPanelController).GetField("_arOcclusionSwitch", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(options)).gameObject.activeSelf);
+        }
+            // The owner of a free team viewing their own jig is offered the upgrade from its fifth step on; its button
+        // opens the plan comparison.
+        [Fact]
+        public void AFreeTeamsOwnerViewingTheirOwnJigIsOfferedTheUpgradeFromItsFifthStep()
+        {
+            TestPlayer.Start();
+            string id = OthersJig("h20bowner@x.com", "Five", 6);
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h20bowner@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                $"link quanoren://open?jig={id}", "frames 120", $"click {Hud}NextButton", "frames 30", $"click {Hud}NextButton", "frames 30", $"click {Hud}NextButton", "frames 30");
+            Assert.DoesNotContain("Unlock premium features", TestPlayer.Run("screen"));
+            string fifth = TestPlayer.Run($"click {Hud}NextButton", "frames 60", "screen");
+            Assert.Contains("5 of 6", fifth);
+            Assert.Contains("ViewerUpgradePopupController/Text: Unlock premium features like web embedding, teams, and larger files.", fifth);
+            Assert.Contains("Analytics: ViewerEventUpgradePopupShown", fifth);
+            string driver = TestPlayer.Run("click ViewerUpgradePopupController/Button", "frames 60", "screen");
+            Assert.Contains("Analytics: ViewerEventPopupUpgradeClicked", driver);
+            Assert.Contains("GenericUpgradeDriverPopupController/TitleLabel: It's time to upgrade your plan", driver);
         }
     }
 }

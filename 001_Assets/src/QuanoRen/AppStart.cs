@@ -58,6 +58,10 @@ namespace QuanoRen
             {
                 popup.gameObject.SetActive(false);
             }
+            foreach (UpgradePopupPanelController popup in Object.FindObjectsOfType<UpgradePopupPanelController>(true))
+            {
+                popup.gameObject.SetActive(false);
+            }
 
             scene.SetActive(true);
             foreach (Transform root in scene.transform)
