@@ -13,12 +13,12 @@ namespace QuanoRen.Tests
         const string SignIn = "MainCanvasController/SignupPanelController/";
 
         // A jig someone else made, on the server, shared with anyone who has its link.
-        static string OthersJig(string owner, string name)
+        static string OthersJig(string owner, string name, int steps = 2)
         {
             using var http = new HttpClient { BaseAddress = new Uri(Environment.GetEnvironmentVariable("QUANOREN_API_URL")) };
             var token = JsonNode.Parse(http.PostAsync("/oauth/token", new StringContent("{\"username\":\"" + owner + "\",\"password\":\"x\"}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result)["access_token"].ToString();
             http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
-            return JsonNode.Parse(http.PostAsync("/me/jigs/v4", new StringContent("{\"JigMetaData\":{\"ProjectName\":\"" + name + "\"},\"JigStageData\":{\"Stages\":[{},{}]}}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result)["id"].ToString();
+            return JsonNode.Parse(http.PostAsync("/me/jigs/v4", new StringContent("{\"JigMetaData\":{\"ProjectName\":\"" + name + "\"},\"JigStageData\":{\"Stages\":[" + string.Join(",", System.Linq.Enumerable.Repeat("{}", steps)) + "]}}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result)["id"].ToString();
         }
 
         [Fact]
@@ -68,6 +68,9 @@ namespace QuanoRen.Tests
                     $"link quanoren://open?jig={id}", "frames 120");
                 Assert.Equal(ARManager.ViewingMode.AR, ARManager.Instance.CurrentMode);
                 Assert.Equal(GameManager.TARGET_AR_FRAME_RATE, Application.targetFrameRate);
+                // The session tracks, so the camera's AR background is on and the permission popup is done with.
+                Assert.True(GameManager.Instance.MainCamera.GetComponent<QuanoRen.AR.JigARCameraBackground>().enabled);
+                Assert.False(ARManager.Instance.WillShowCameraPermissionPopup);
 
                 TestPlayer.Run($"click {Hud}ViewingModeButton", "frames 30");
                 Assert.Equal(ARManager.ViewingMode.Flat, ARManager.Instance.CurrentMode);
@@ -79,6 +82,79 @@ namespace QuanoRen.Tests
             {
                 Application.platform = RuntimePlatform.LinuxPlayer;
             }
+        }
+            // On a device whose camera permission is not granted, the AR view closes again and its alert tells the
+        // user where to grant it.
+        [Fact]
+        public void OnADeviceWithoutCameraPermissionTheViewerLeavesARAndShowsItsAlert()
+        {
+            Application.platform = RuntimePlatform.IPhonePlayer;
+            GetCheckCameraPermissionPlugin.Granted = false;
+            try
+            {
+                TestPlayer.Start();
+                string id = OthersJig("h20bmaker@x.com", "Gate");
+                TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h20bnocamera@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300");
+                string alert = TestPlayer.Run($"link quanoren://open?jig={id}", "frames 240", "screen");
+                Assert.Contains("QuanoRen needs access to your camera", alert);
+                Assert.Equal(ARManager.ViewingMode.Off, ARManager.Instance.CurrentMode);
+                Assert.Equal(GameManager.AppView.Home, GameManager.Instance.CurrentView);
+            }
+            finally
+            {
+                Application.platform = RuntimePlatform.LinuxPlayer;
+                GetCheckCameraPermissionPlugin.Granted = true;
+            }
+        }
+            // A jig being edited is previewed flat from the bar's View Jig menu; the HUD's back returns to editing it.
+        [Fact]
+        public void AWorkspaceJigIsPreviewedFlatFromTheViewJigMenuAndBackReturnsToEditing()
+        {
+            const string Bar = "NavigationBar UI Toolkit/";
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h20bpreview@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                "click CreatePanelController/CreateJigButton_IPAD", "frames 200", $"click {Bar}AddToggle", "frames 10", $"click {Bar}TextItem", "frames 60");
+            TestPlayer.Run($"click {Bar}ViewJigToggle", "frames 20", $"click {Bar}PreviewItem", "frames 120");
+            var game = GameManager.Instance;
+            Assert.Equal(ARManager.ViewingMode.Flat, ARManager.Instance.CurrentMode);
+            Assert.Equal(GameManager.AppView.View, game.CurrentView);
+
+            Assert.Contains("Analytics: JigViewed", TestPlayer.Run($"click {Hud}BackButton", "frames 120"));
+            Assert.Equal(ARManager.ViewingMode.Off, ARManager.Instance.CurrentMode);
+            Assert.Equal(GameManager.AppView.Edit, game.CurrentView);
+            Assert.True(game.IsJigLoaded && !game.ViewOnly);
+        }
+            // Without human segmentation (no occlusion subsystem here), the options panel turns occlusion off at start,
+        // saves it and hides its switch.
+        [Fact]
+        public void WhereSegmentationIsNotSupportedOcclusionIsSavedOffAndItsSwitchHidden()
+        {
+            TestPlayer.Fresh();
+            PlayerPrefs.SetInt("occlusionEnabled", 1);
+            Runner.Start(System.Reflection.Assembly.Load("QuanoRen"));
+            TestPlayer.Run("frames 10");
+            Assert.False(ARManager.Instance.OcclusionEnabled);
+            Assert.Equal(0, PlayerPrefs.GetInt("occlusionEnabled"));
+            var options = QuanoRen.UI.UIController.Instance.MainCanvasController.HomePanelController.AppOptionsPanelController;
+            Assert.False(((Component)typeof(QuanoRen.UI.AppOptionsPanelController).GetField("_arOcclusionSwitch", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(options)).gameObject.activeSelf);
+        }
+            // The owner of a free team viewing their own jig is offered the upgrade from its fifth step on; its button
+        // opens the plan comparison.
+        [Fact]
+        public void AFreeTeamsOwnerViewingTheirOwnJigIsOfferedTheUpgradeFromItsFifthStep()
+        {
+            TestPlayer.Start();
+            string id = OthersJig("h20bowner@x.com", "Five", 6);
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h20bowner@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                $"link quanoren://open?jig={id}", "frames 120", $"click {Hud}NextButton", "frames 30", $"click {Hud}NextButton", "frames 30", $"click {Hud}NextButton", "frames 30");
+            Assert.DoesNotContain("Unlock premium features", TestPlayer.Run("screen"));
+            string fifth = TestPlayer.Run($"click {Hud}NextButton", "frames 60", "screen");
+            Assert.Contains("5 of 6", fifth);
+            Assert.Contains("ViewerUpgradePopupController/Text: Unlock premium features like web embedding, teams, and larger files.", fifth);
+            Assert.Contains("Analytics: ViewerEventUpgradePopupShown", fifth);
+            string driver = TestPlayer.Run("click ViewerUpgradePopupController/Button", "frames 60", "screen");
+            Assert.Contains("Analytics: ViewerEventPopupUpgradeClicked", driver);
+            Assert.Contains("GenericUpgradeDriverPopupController/TitleLabel: It's time to upgrade your plan", driver);
         }
     }
 }
