@@ -62,6 +62,9 @@ namespace QuanoRen.Tests
             Assert.Contains("ExplorePanelController/JigTilesContainer/machines/CategoryName: Machines (1)", explore);
             Assert.Contains("ExplorePanelController/JigTilesContainer/machines/ContentLayoutGroup/JigTilePrefab(Clone)/ProjectName: Pump", explore);
             Assert.NotNull(Runner.FindObject("ExplorePanelController/PromoteSignupBannerPanel"));
+            // Pointing at a tile scales it: the tile prefab is a RectTransform, as the tile's code fetches.
+            string pointed = TestPlayer.Run("click ExplorePanelController/JigTilesContainer/machines/ContentLayoutGroup/JigTilePrefab(Clone)", "frames 30");
+            Assert.DoesNotContain("Exception", pointed);
             TestPlayer.Run("type ExplorePanelController/SearchInputField valve", "frames 30");
             Assert.Null(Runner.FindObject("ExplorePanelController/JigTilesContainer/machines/ContentLayoutGroup/JigTilePrefab(Clone)"));
         }

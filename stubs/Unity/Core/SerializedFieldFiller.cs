@@ -10,7 +10,8 @@
 // up the line declares under its type's name gets the holder's object, made where the holder holds it. An object a
 // group of the owner gathers is made inside that group (a switch group's buttons). A new object
 // also carries the components that the code fetches from it (GetComponent<T>() on the component itself, or on a
-// field's object or its Instantiate copy, held or not in a local); so does a scene object a field is given. A
+// field's object or its Instantiate copy, held or not in a local, and what those components fetch from their own
+// object: a tile prefab's RectTransform); so does a scene object a field is given. A
 // component the app's code adds while the runner runs it (a frame, a typed line) keeps its object references null,
 // as Unity's AddComponent does.
 using System;
@@ -118,7 +119,7 @@ namespace UnityEngine
             if (type.IsArray) return Array.CreateInstance(type.GetElementType(), 0);
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(type);
             if (type == typeof(GameObject))
-                return owner == null ? null : Furnish(NewChild(fieldName, owner, false), null, fetched);
+                return owner == null ? null : Furnish(NewChild(fieldName, owner, false), null, fetched.SelectMany(t => Fetches(t).fromSelf.Prepend(t)));
             if (typeof(Component).IsAssignableFrom(type))
             {
                 if (type.IsAbstract) ConcreteComponent(type, ref type);
