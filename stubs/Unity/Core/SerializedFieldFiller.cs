@@ -11,9 +11,9 @@
 // group of the owner gathers is made inside that group (a switch group's buttons). A new object also carries the
 // components that the code fetches from it (GetComponent<T>() or TryGetComponent<T>(out) on the component itself, or
 // on a field's object or its Instantiate copy, held or not in a local, or on the copy a method makes of the parameter
-// the field is passed as, kept in a local or a field); so does a scene object a field is given. A component the app's
-// code adds while the runner runs it (a frame, a typed line) keeps its object references null, as Unity's
-// AddComponent does.
+// the field is passed as, kept in a local or a field; and what those components fetch from their own object: a tile
+// prefab's RectTransform); so does a scene object a field is given. A component the app's code adds while the runner
+// runs it (a frame, a typed line) keeps its object references null, as Unity's AddComponent does.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -120,7 +120,7 @@ namespace UnityEngine
             if (type.IsArray) return Array.CreateInstance(type.GetElementType(), 0);
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(type);
             if (type == typeof(GameObject))
-                return owner == null ? null : Furnish(NewChild(fieldName, owner, false), null, fetched);
+                return owner == null ? null : Furnish(NewChild(fieldName, owner, false), null, fetched.SelectMany(t => Fetches(t).fromSelf.Prepend(t)));
             if (typeof(Component).IsAssignableFrom(type))
             {
                 if (type.IsAbstract) ConcreteComponent(type, ref type);
