@@ -4,9 +4,12 @@
 // and edit lock, uploaded files (thumbnails, steps' assets, models) and pipeline queue items, library entries,
 // statistics and Segment's identify and track calls. Sign-in takes any e-mail with a non-empty password and
 // answers a free-tier team of one; billing and subscription always answer unpaid. Nothing is processed: a
-// pipeline item is done at once and its files are the file that was sent. Routes.cs lists the routes.
+// pipeline item is done at once and its files are the file that was sent. Routes.cs lists the routes. Host's two
+// test-only calls (no route reaches them) make a team paid and put a model in a team's library.
 using System;
+using System.Linq;
 using System.Net;
+using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using QuanoRen.Server;
@@ -21,10 +24,43 @@ namespace QuanoRen.Server
     // Listens on 127.0.0.1 and answers each call on a worker; tests start it in their own process.
     public static class Host
     {
+        static Store s_Store;
+
+        // Test-only calls on the last started store (no route reaches them; a client cannot call them). A team made
+        // paid (pro, billing active) shows so in its members' next sign-in token and in its subscription.
+        public static int SetTeamPaid(string email)
+        {
+            lock (s_Store.Gate)
+            {
+                Team team = s_Store.Teams[s_Store.Accounts[email].TeamId];
+                team.Paid = true;
+                return team.Id;
+            }
+        }
+
+        // A model in a team's library (team 1's is the public one), kept as an upload is and saved as an entry is.
+        public static int AddLibraryModel(int team, string displayName, string visibility, string fileName, byte[] model, byte[] thumbnail, params int[] categories)
+        {
+            lock (s_Store.Gate)
+            {
+                int id = s_Store.NextId();
+                string url = s_Store.KeepFile(team, "library-models/" + id, fileName, model);
+                s_Store.SaveLibraryEntry(team, id, new JsonObject
+                {
+                    ["DisplayName"] = displayName, ["Visibility"] = visibility, ["Author"] = "QuanoRen",
+                    ["Categories"] = new JsonArray(categories.Select(c => (JsonNode)c).ToArray()),
+                    ["Item"] = new JsonObject { ["FileName"] = fileName, ["ItemUrl"] = url, ["ItemType"] = "QuanoRen.Library.LibraryModel", ["OriginalFileSizeInBytes"] = model.Length },
+                });
+                if (thumbnail != null) s_Store.Library[id]["ThumbnailURL"] = s_Store.BaseUrl + s_Store.KeepFile(team, "library/" + id, $"model-{id}.png", thumbnail);
+                return id;
+            }
+        }
+
         public static string Start(int port)
         {
             string baseUrl = $"http://127.0.0.1:{port}";
-            var routes = new Routes(new Store(baseUrl));
+            s_Store = new Store(baseUrl);
+            var routes = new Routes(s_Store);
             var listener = new HttpListener();
             listener.Prefixes.Add(baseUrl + "/");
             listener.Start();

@@ -492,12 +492,7 @@ namespace QuanoRen.Server
 
         Reply SaveEntry(Call c, Team t, int id)
         {
-            JsonObject entry = c.Json;
-            entry["Id"] = id;
-            entry["TenantId"] = t.Id;
-            entry["DateUpdated"] = Store.Now();
-            if (s.Library.TryGetValue(id, out JsonObject old) && old["ThumbnailURL"] != null) entry["ThumbnailURL"] = old["ThumbnailURL"].DeepClone();
-            s.Library[id] = entry;
+            s.SaveLibraryEntry(t.Id, id, c.Json);
             return Reply.Json(new JsonObject { ["id"] = id });
         }
 
@@ -544,9 +539,9 @@ namespace QuanoRen.Server
             ["Name"] = t.Name,
             ["Subscription"] = new JsonObject
             {
-                ["Tier"] = "FREE",
-                ["TierTypeDisplayName"] = "Free",
-                ["BillingStatus"] = "unpaid",
+                ["Tier"] = t.Paid ? "ORG" : "FREE",
+                ["TierTypeDisplayName"] = t.Paid ? "Pro" : "Free",
+                ["BillingStatus"] = t.Paid ? "active" : "unpaid",
                 ["TotalSeats"] = 1,
                 ["MaxJigs"] = 0,
                 ["TeamStorageLimitMB"] = 0,

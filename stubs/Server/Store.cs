@@ -1,5 +1,6 @@
 // What the stand-in keeps in memory, and the sign-in token it hands out: a JWT-shaped token (HS256 with a key made
-// at start) whose claims carry the user and its free-tier teams (its own, and those it was added to as a user), unpaid.
+// at start) whose claims carry the user and its free-tier teams (its own, and those it was added to as a user), unpaid
+// (pro and active once a test made the team paid through Host.SetTeamPaid).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,6 +23,7 @@ namespace QuanoRen.Server
     {
         public int Id;
         public string Name;
+        public bool Paid;   // a pro team with active billing: only Host.SetTeamPaid (a test's call, no route) says so
         public readonly List<JsonObject> Users = new List<JsonObject>();
     }
 
@@ -103,6 +105,7 @@ namespace QuanoRen.Server
         }
 
         static readonly string[] MemberPermissions = { "jigs:view", "jigs:create", "jigs:edit", "jigs:delete", "jigs:copy", "library:view" };
+        static readonly string[] PaidPermissions = { "library:create", "library:edit", "library:delete" };
 
         // A team member as the team's user list shows it: a creator with the free plan's permissions.
         public static JsonObject Member(int id, string email) => new JsonObject
@@ -125,13 +128,13 @@ namespace QuanoRen.Server
             {
                 ["id"] = t.Id,
                 ["name"] = t.Name,
-                ["tenant_type"] = "free",
+                ["tenant_type"] = t.Paid ? "pro" : "free",
                 ["billing_source"] = "",
-                ["billing_status"] = "unpaid",
+                ["billing_status"] = t.Paid ? "active" : "unpaid",
                 ["rol"] = new JsonArray("role_creator1"),
                 ["permissions"] = new JsonObject
                 {
-                    ["permissions"] = new JsonArray(MemberPermissions.Select(p => (JsonNode)p).ToArray()),
+                    ["permissions"] = new JsonArray(MemberPermissions.Concat(t.Paid ? PaidPermissions : new string[0]).Select(p => (JsonNode)p).ToArray()),
                 },
             }).ToArray();
             var claims = new JsonObject
@@ -153,6 +156,16 @@ namespace QuanoRen.Server
         }
 
         static string Base64Url(byte[] data) => Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+        // Saves a library entry of the team under the id (a new one or a replacement, which keeps its thumbnail).
+        public void SaveLibraryEntry(int team, int id, JsonObject entry)
+        {
+            entry["Id"] = id;
+            entry["TenantId"] = team;
+            entry["DateUpdated"] = Now();
+            if (Library.TryGetValue(id, out JsonObject old) && old["ThumbnailURL"] != null) entry["ThumbnailURL"] = old["ThumbnailURL"].DeepClone();
+            Library[id] = entry;
+        }
 
         // Keeps an uploaded file and returns its path under /files.
         public string KeepFile(int team, string folder, string fileName, byte[] data)

@@ -44,6 +44,29 @@ namespace QuanoRen.Tests
             File.WriteAllText(txt, "hello");
             string refused = TestPlayer.Run("click AddToggle", "frames 30", "pick " + txt, "click ImportCadItem", "frames 10", "screen");
             Assert.Contains("Files of type .txt cannot be imported here.", refused);
+
+            // Nor does one larger than the config's model size (50 MB).
+            string big = Path.Combine(Path.GetTempPath(), "h16b-big.glb");
+            using (FileStream f = File.Create(big)) f.SetLength(60L * 1024 * 1024);
+            string tooLarge = TestPlayer.Run("click AddToggle", "frames 30", "pick " + big, "click ImportCadItem", "frames 10", "screen");
+            File.Delete(big);
+            Assert.Contains("File too large", tooLarge);
+            Assert.Contains("h16b-big.glb is larger than the 50 MB allowed.", tooLarge);
+            Assert.DoesNotContain("/models/offline", tooLarge);
+        }
+
+        [Fact]
+        public void APaidTeamsStoreShowsItsOwnLibrary()
+        {
+            OpenWorkspace("h16bfree");
+            // The server's own call makes the team pro with active billing; its next sign-in's token says so.
+            int team = QuanoRen.Server.Host.SetTeamPaid("h16bfree@x.com");
+            string opened = OpenWorkspace("h16bfree");
+            Assert.True(AccountManager.Instance.ViewTenantLibraryAllowed);
+            string api = System.Environment.GetEnvironmentVariable("QUANOREN_API_URL");
+            Assert.Contains($"HTTP Get {api}/tenants/v1/{team}/library/v2?visibility[eq]=tenant&sort=date_updated,desc", opened);
+            Assert.DoesNotContain("visibility[eq]=public", opened);
+            Assert.Equal(ModelStorePanelController.LibraryTypes.TenantLibrary, UIController.Instance.MainCanvasController.ModelStorePanelController.CurrentLibrary);
         }
 
         [Fact]
