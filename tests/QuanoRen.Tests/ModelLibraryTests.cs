@@ -56,6 +56,23 @@ namespace QuanoRen.Tests
         }
 
         [Fact]
+        public void CancellingTheOptimisationChoiceImportsNothingAndTheChoiceGoesWithTheUpload()
+        {
+            OpenWorkspace("h16bopt");
+            string glb = Path.Combine(Path.GetTempPath(), "h16b-part.glb");
+            File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
+            string cancelled = TestPlayer.Run("click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click Buttons/Continue", "frames 10",
+                "click CancelButton", "frames 30");
+            Assert.DoesNotContain("/models/offline", cancelled);
+            Assert.Empty(DataManager.Instance.JigData.JigModelData.Models);
+
+            // No automatic optimisation, decimated to 0.3: the pipeline is asked for that.
+            string chosen = TestPlayer.Run("click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10",
+                "click AutoOptimizeSwitch", "click DecimateSwitch", "type DecimationValueField 0.3", "click ContinueButton", "frames 10");
+            Assert.Contains("/models/offline?thumbnail=false&intent=jig-model-glb&skip-auto-optimization=true&has-decimation=true&decimation-rate=0.3&", chosen);
+        }
+
+        [Fact]
         public void APaidTeamsStoreShowsItsOwnLibrary()
         {
             OpenWorkspace("h16bfree");
