@@ -1,6 +1,9 @@
 using System.Linq;
 using System.Reflection;
+using QuanoRen.Core.Transitions;
 using QuanoRen.UI;
+using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace QuanoRen.Tests
@@ -48,6 +51,90 @@ namespace QuanoRen.Tests
             TestPlayer.Run($"click {Tile}DuplicateButton", "frames 60");
             Assert.Equal((4, 1), (steps.StageCount, steps.CurrentStageIndex));
             Assert.Equal(new[] { "1", "2", "3", "4" }, Numbers(ribbon));
+        }
+
+        [Fact]
+        public void EditModeShowsATransitionHandleBetweenTilesThatSelectsItsTransitionOrAllOfThem()
+        {
+            StageRibbonPanelController ribbon = OpenWorkspace("h15handles");
+            // The scene's handle prefab holds the toggle and its icon controller beside the handle's own controller.
+            var prefab = (GameObject)typeof(StageRibbonPanelController).GetField("_transitionHandlePrefab", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ribbon);
+            prefab.AddComponent<Toggle>();
+            prefab.AddComponent<TransitionHandleIconController>();
+            prefab.AddComponent<TransitionHandleController>();
+
+            TestPlayer.Run($"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}EditButton", "frames 60");
+            var handles = ribbon.GetComponentsInChildren<TransitionHandleController>().Where(h => h.gameObject.activeInHierarchy).ToArray();
+            Assert.Equal(new[] { "TransitionHandle0", "TransitionHandle1" }, handles.Select(h => h.name).ToArray());
+
+            TestPlayer.Run($"click {Tile}TransitionHandle0", "frames 30");
+            Assert.Equal(0, ribbon.TransitionSelection.SelectedIndex);
+            Assert.True(handles[0].Toggle.isOn);
+
+            TestPlayer.Run($"click {Ribbon}SelectAllTransitionsButton", "frames 30");
+            Assert.Equal(new[] { 0, 1 }, ribbon.TransitionSelection.MultiSelectedIndices);
+            Assert.True(handles.All(h => h.Toggle.isOn));
+        }
+
+        [Fact]
+        public void DeleteAStepFromItsTileInEditMode()
+        {
+            StageRibbonPanelController ribbon = OpenWorkspace("h15delete");
+            StageManager steps = StageManager.Instance;
+            TestPlayer.Run($"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}EditButton", "frames 60");
+            // The scene's tile prefab wires its remove button to the tile's OnDeleteButtonClicked.
+            foreach (StepTileController tile in ribbon.Buttons)
+                tile.transform.Find("RemoveButton").GetComponent<Button>().onClick.AddListener(tile.OnDeleteButtonClicked);
+            StepTileController first = ribbon.Buttons[0];
+
+            TestPlayer.Run($"click {Tile}RemoveButton", "frames 60");
+            Assert.Equal(2, steps.StageCount);
+            Assert.DoesNotContain(first, ribbon.Buttons);
+            Assert.True(first == null);
+            Assert.Equal(new[] { "1", "2" }, Numbers(ribbon));
+        }
+
+        [Fact]
+        public void AnAnimationGroupMadeFromTheStepsTabIsDrawnOverItsTilesAndItsPillPreviewsItsSteps()
+        {
+            // The properties panel opens as its button's handler does (the scene wires it).
+            StageRibbonPanelController ribbon = OpenWorkspace("h15animgroup");
+            TestPlayer.Run($"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}AddStepButton", "frames 60", $"click {Tile}TileButton", "frames 60");
+            UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
+            string created = TestPlayer.Run("frames 30", "click StepAnimationAddButton", "frames 60", "screen");
+
+            var group = DataManager.Instance.JigData.JigStageData.AnimationGroups.Single();
+            Assert.Equal((0, 1), (group.StartStepIndex, group.EndStepIndex));
+            Assert.Contains(Ribbon + "AnimationGroupOverlay/PillLayer/PillPrefab(Clone)/Label: Playthrough", created);
+            Assert.Contains("AdvancedTools UI Toolkit/Panel/SubtitleRow/Subtitle: Steps 1 to 2", created);
+            Assert.Single(ribbon.GetComponentsInChildren<AnimationGroupBracketController>());
+            Assert.True(ribbon.IsRemovingTile);
+            // The pill's play button previews the group's steps; pressed while playing, it stops.
+            const string play = Ribbon + "AnimationGroupOverlay/PillLayer/PillPrefab(Clone)/PlayStopButtonBackground/HitArea";
+            AnimationPreviewPlayer preview = StageManager.Instance.PreviewPlayer;
+            TestPlayer.Run($"click {play}", "frames 5");
+            Assert.True(preview.IsPlaying);
+            TestPlayer.Run($"click {play}", "frames 5");
+            Assert.False(preview.IsPlaying);
+
+            var seen = new System.Collections.Generic.HashSet<int>();
+            TestPlayer.Run($"click {play}");
+            for (int i = 0; i < 12 && preview.IsPlaying; i++) { TestPlayer.Run("frames 10"); seen.Add(StageManager.Instance.CurrentStageIndex); }
+            Assert.Contains(1, seen);
+        }
+
+        [Fact]
+        public void ShiftClickSelectsARangeOfTilesAndCtrlClickTakesOneOut()
+        {
+            StageRibbonPanelController ribbon = OpenWorkspace("h15multi");
+            TestPlayer.Run($"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}AddStepButton", "frames 60");
+            Assert.Equal(2, ribbon.StepSelection.FocusedIndex);
+
+            // Shift extends the selection from the focused third step to the first; Ctrl then takes the first out.
+            TestPlayer.Run("keydown LeftShift", "frames 1", $"click {Tile}TileButton", "keyup LeftShift", "frames 1");
+            Assert.Equal(new[] { 0, 1, 2 }, ribbon.StepSelection.MultiSelectedIndices.OrderBy(i => i).ToArray());
+            TestPlayer.Run("keydown LeftControl", "frames 1", $"click {Tile}TileButton", "keyup LeftControl", "frames 1");
+            Assert.Equal(new[] { 1, 2 }, ribbon.StepSelection.MultiSelectedIndices.OrderBy(i => i).ToArray());
         }
     }
 }
