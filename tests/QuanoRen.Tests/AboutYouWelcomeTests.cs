@@ -83,7 +83,7 @@ namespace QuanoRen.Tests
             Assert.Contains("OpenURL: https://www.vendor.example/privacy-policy", links);
             Assert.True(finished);
             Assert.Equal("Pumps Ltd", AccountManager.Instance.CurrentTenant.Name);
-            Assert.Contains("HomeBarPanelController_IPHONE/TenantNameLabel: Pumps Ltd", links);
+            Assert.Contains("HomeBarPanelController_IPAD/TenantNameLabel: Pumps Ltd", links);
 
             // The profile's attributes reached the server: a fresh read has them, and the profile is complete.
             var saved = AccountManager.Instance.UserProfileAttributes;

@@ -88,7 +88,7 @@ namespace QuanoRen.Tests
 
             string home = TestPlayer.Run("click Buttons/Don't save", "frames 60", "screen");
             Assert.Contains("?action=release-lock", home);
-            Assert.Contains("HomePanelController/HomeBarPanelController_IPHONE/TenantNameLabel: h19home's team", home);
+            Assert.Contains("HomePanelController/HomeBarPanelController_IPAD/TenantNameLabel: h19home's team", home);
             Assert.DoesNotContain("StageRibbonPanelController", home);
             Assert.False(GameManager.Instance.IsJigLoaded);
             Assert.Equal(GameManager.AppView.Home, GameManager.Instance.CurrentView);

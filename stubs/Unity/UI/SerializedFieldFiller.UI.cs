@@ -4,8 +4,10 @@
 // `OnSearchInputFieldValueChanged(string)`. A button whose owner has no such
 // handler calls the one handler whose longer name ends in the field's and names no field of its own
 // (`_signupButton` calls `OnUniversalSignupButtonClicked()`; `OnDisabledReplaceModelButtonClicked()` stays with
-// `_disabledReplaceModelButton`); else `_duplicateButton` calls `OnDuplicateClicked()`. A device's variant of a control (`_createJigButton_IPAD`) calls the control's handler
-// (`OnCreateJigButtonClicked()`). A scroll rect holds its viewport and content.
+// `_disabledReplaceModelButton`); else `_duplicateButton` calls `OnDuplicateClicked()`; else `On<Field>Selected()` (a tab's
+// button). A device's variant of a control (`_createJigButton_IPAD`) calls the control's handler
+// (`OnCreateJigButtonClicked()`). A project's control that carries a button calls the same handler, and its own
+// events (`_onSelected`) call `On<Field><Event>()`. A scroll rect holds its viewport and content.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -33,7 +35,8 @@ namespace UnityEngine
             name = char.ToUpperInvariant(name[0]) + name.Substring(1);
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
             if (value is Button button && (target.GetType().GetMethod("On" + name + "Clicked", flags, null, Type.EmptyTypes, null) ?? LongerHandler(target.GetType(), name)
-                    ?? (name.EndsWith("Button") ? target.GetType().GetMethod("On" + name.Substring(0, name.Length - 6) + "Clicked", flags, null, Type.EmptyTypes, null) : null)) is MethodInfo onClick)
+                    ?? (name.EndsWith("Button") ? target.GetType().GetMethod("On" + name.Substring(0, name.Length - 6) + "Clicked", flags, null, Type.EmptyTypes, null) : null)
+                    ?? target.GetType().GetMethod("On" + name + "Selected", flags, null, Type.EmptyTypes, null)) is MethodInfo onClick)
                 SceneCall(button.onClick, target, owner => (UnityEngine.Events.UnityAction)(() => onClick.Invoke(owner, null)));
             else if (value is Toggle toggle && target.GetType().GetMethod("On" + name + "ValueChanged", flags, null, new[] { typeof(bool) }, null) is MethodInfo onChange)
                 SceneCall(toggle.onValueChanged, target, owner => (UnityEngine.Events.UnityAction<bool>)(on => onChange.Invoke(owner, new object[] { on })));
@@ -42,6 +45,21 @@ namespace UnityEngine
                 {
                     if (!input.onValueChanged.Listeners.Any(d => d.Method == onText && d.Target == target)) onText.Invoke(target, new object[] { text });
                 });
+            else if (value is Component control && !(value is Selectable))
+            {
+                // A control of the project's that is a button (it carries one) calls On<Field>Clicked(); its own events
+                // (`_onSelected`) call On<Field><Event>() (`_createButton`'s: OnCreateButtonSelected()).
+                if (control.GetComponent<Button>() is Button carried && target.GetType().GetMethod("On" + name + "Clicked", flags, null, Type.EmptyTypes, null) is MethodInfo onCarriedClick)
+                    SceneCall(carried.onClick, target, owner => (UnityEngine.Events.UnityAction)(() => onCarriedClick.Invoke(owner, null)));
+                foreach (FieldInfo e in SerializedFields(control.GetType()).Where(f => f.FieldType == typeof(UnityEngine.Events.UnityEvent)))
+                {
+                    string evt = e.Name.TrimStart('_');
+                    if (!evt.StartsWith("on", StringComparison.OrdinalIgnoreCase) || evt.Length < 3) continue;
+                    evt = char.ToUpperInvariant(evt[2]) + evt.Substring(3);
+                    if (e.GetValue(control) is UnityEngine.Events.UnityEvent unityEvent && target.GetType().GetMethod("On" + name + evt, flags, null, Type.EmptyTypes, null) is MethodInfo handler)
+                        SceneCall(unityEvent, target, owner => (UnityEngine.Events.UnityAction)(() => handler.Invoke(owner, null)));
+                }
+            }
             // A ScrollRect holds its viewport and the content inside it, as uGUI's Scroll View is made.
             if (value is ScrollRect scroll && scroll.content == null)
             {
