@@ -73,9 +73,28 @@ namespace QuanoRen.Tests
         }
 
         [Fact]
+        public void SavingTheSelectedModelOpensThePopupWithACustomThumbnailFromTheOrbitCamera()
+        {
+            OpenWorkspace("h16bsave");
+            string glb = Path.Combine(Path.GetTempPath(), "h16b-save.glb");
+            File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
+            TestPlayer.Run("click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click Buttons/Continue", "frames 10",
+                "click ContinueButton", "frames 120");
+            // The imported model is selected as a whole; the add menu's Save model opens the popup for it.
+            string opened = TestPlayer.Run("click AddToggle", "frames 30", "click AddMenu/SaveModelItem", "frames 30");
+            Assert.Contains("Analytics: TenantModelUploadButtonClicked", opened);
+            SaveModelPopupController popup = UIController.Instance.MainCanvasController.SaveModelPopup;
+            Assert.True(popup.gameObject.activeInHierarchy);
+            TestPlayer.Run("click AddThumbnailButton", "frames 5");
+            Assert.IsType<RenderTexture>(UITestKit.Get<UnityEngine.UI.RawImage>(popup, "_thumbnailImage").texture);
+            Assert.True(UITestKit.Get<GameObject>(popup, "_shadowPlane").activeInHierarchy);
+        }
+
+        [Fact]
         public void APaidTeamsStoreShowsItsOwnLibrary()
         {
-            OpenWorkspace("h16bfree");
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h16bfree@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 60");
             // The server's own call makes the team pro with active billing; its next sign-in's token says so.
             int team = QuanoRen.Server.Host.SetTeamPaid("h16bfree@x.com");
             string opened = OpenWorkspace("h16bfree");
