@@ -184,6 +184,9 @@ namespace Best.HTTP
 
         internal bool Poll()
         {
+            // The network answers within the frame after the request, so that runs repeat exactly (progress included:
+            // it is read once the answer is in, not while it may still be arriving).
+            if (!m_Done) ((IAsyncResult)m_Work)?.AsyncWaitHandle.WaitOne(TimeoutSettings.Timeout + TimeSpan.FromSeconds(1));
             long uploaded = Interlocked.Read(ref m_Uploaded);
             if (UploadSettings.OnUploadProgress != null && uploaded != m_ReportedUpload && uploaded > 0)
             {
@@ -196,8 +199,6 @@ namespace Best.HTTP
                 m_ReportedDownload = downloaded;
                 Run(() => DownloadSettings.OnDownloadProgress(this, downloaded, Interlocked.Read(ref m_DownloadLength)));
             }
-            // The network answers within the frame after the request, so that runs repeat exactly.
-            if (!m_Done) ((IAsyncResult)m_Work)?.AsyncWaitHandle.WaitOne(TimeoutSettings.Timeout + TimeSpan.FromSeconds(1));
             if (!m_Done) return false;
             State = m_FinalState;
             Response = m_FinalState == HTTPRequestStates.Finished ? m_FinalResponse : null;
