@@ -311,21 +311,9 @@ public class GameManager : JigSingleton<GameManager>
         CurrentTool = "";
     }
 
-    // Leaves the jig for the home screen, saving it first when asked and it has changes.
-    public void ExitWorkspace(Action onExited = null, bool save = false)
+    // Leaves the jig for the home screen without saving: the legacy bar's "Don't save" says so with discardChanges.
+    public void ExitWorkspace(Action onExited = null, bool discardChanges = false)
     {
-        if (save && IsJigLoadedForEditing && !IsJigSaved)
-        {
-            SaveJig(saved =>
-            {
-                if (saved)
-                {
-                    ExitWorkspace(onExited);
-                }
-            });
-            return;
-        }
-
         EventManager.TriggerEvent(Events.ExitingWorkSpace, this);
         if (IsJigLoadedForEditing)
         {
@@ -340,7 +328,19 @@ public class GameManager : JigSingleton<GameManager>
 
     public void SaveAndQuit()
     {
-        ExitWorkspace(null, true);
+        if (!IsJigLoadedForEditing)
+        {
+            ExitWorkspace();
+            return;
+        }
+
+        SaveJig(saved =>
+        {
+            if (saved)
+            {
+                ExitWorkspace();
+            }
+        });
     }
 
     public void SaveJig(Action<bool> callback = null, bool quiet = false, bool movoQuiet = true)

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
 
 namespace QuanoRen.Tests
@@ -108,6 +109,44 @@ namespace QuanoRen.Tests
             ClickAt(Camera.main.WorldToScreenPoint(parts[1].GetComponent<Collider>().bounds.center));
             TestPlayer.Run("keyup LeftControl", "frames 1");
             Assert.Equal(new[] { first }, selection.SelectedElements);
+        }
+
+        [Fact]
+        public void OnTheFreePlanSnappingAndPivotEditingStayBehindThePanelsTransformGate()
+        {
+            string opened = OpenJigWithCube("h13bsnap");
+            Assert.DoesNotContain("VisualMarker", opened); // the selection's listeners reset the snap markers
+            QuanoRen.UI.UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
+            Assert.Contains("TransformSection/ChangePivotButton/Label: Change pivot", TestPlayer.Run("frames 30", "screen"));
+            var panel = QuanoRen.UIToolkit.UIManager.Instance.AdvancedTools;
+            Assert.True(SelectionManager.Instance.SelectionSupportsSnapping && SelectionManager.Instance.SelectionSupportsPivotEditing);
+            Assert.False(panel.Q("TransformSection").enabledInHierarchy);
+
+            // Snapping and the pivot panel are reached only from the transform section, which the free plan disables.
+            Assert.DoesNotContain("Nothing to click", TestPlayer.Run("click SnapToFaceToggle", "click SnapToVertexToggle",
+                "click SnapToFloorButton", "click ChangePivotButton", "frames 10"));
+            Assert.False(GameManager.Instance.IsSnapping);
+            Assert.Equal(QuanoRen.UI.AdvancedToolsMode.Object, panel.CurrentMode);
+            Assert.False(ElementManager.Instance.TryGetPivotModifier(out _));
+        }
+
+        [Fact]
+        public void AutoplayFromTheJigSettingsPlaysEveryTransitionOnAfterOneDelay()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h13bauto@x.com", $"type {SignIn}PasswordInputField secret",
+                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300");
+            var ribbon = QuanoRen.UI.UIController.Instance.MainCanvasController.StageRibbonPanelController;
+            ribbon.AddStepButton.onClick.AddListener(() => ribbon.OnClickAddStageButton(true)); // as the scene wires it (RibbonTests)
+            TestPlayer.Run("click StageRibbonPanelController/AddStepButton", "frames 60", "click StageRibbonPanelController/AddStepButton", "frames 60");
+            Assert.Equal(3, StageManager.Instance.StageCount);
+
+            string set = TestPlayer.Run("click NavigationBar UI Toolkit/SettingsToggle", "frames 30", "click AutoplayButton", "frames 30",
+                "type DelayInputField 2.5", "click EnableAutoPlayButton", "frames 30");
+            Assert.Contains("Analytics: AutoplayDurationSet", set);
+            var overrides = DataManager.Instance.JigData.JigStageData.TransitionOverrides;
+            Assert.Equal(new[] { "0", "1", "wrap" }, overrides.Keys.OrderBy(k => k).ToArray());
+            Assert.All(overrides.Values, t => Assert.Equal(("autoplay", 2.5f), (t.Trigger, t.DelayBeforeNext)));
         }
     }
 }

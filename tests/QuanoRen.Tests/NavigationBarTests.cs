@@ -93,5 +93,16 @@ namespace QuanoRen.Tests
             Assert.False(GameManager.Instance.IsJigLoaded);
             Assert.Equal(GameManager.AppView.Home, GameManager.Instance.CurrentView);
         }
+
+        [Fact]
+        public void SaveInTheHomeButtonsPromptSavesTheJigThenLeaves()
+        {
+            TestPlayer.Start();
+            OpenWorkshop("h19saveleave@x.com");
+            string left = TestPlayer.Run($"click {Bar}HomeButton", "frames 30", "click Buttons/Save", "frames 120", "screen");
+            Assert.Contains("Jig saved successfully", left);
+            Assert.Contains("?action=release-lock", left);
+            Assert.Equal(GameManager.AppView.Home, GameManager.Instance.CurrentView);
+        }
     }
 }
