@@ -44,6 +44,65 @@ namespace QuanoRen.Tests
             File.WriteAllText(txt, "hello");
             string refused = TestPlayer.Run("click AddToggle", "frames 30", "pick " + txt, "click ImportCadItem", "frames 10", "screen");
             Assert.Contains("Files of type .txt cannot be imported here.", refused);
+
+            // Nor does one larger than the config's model size (50 MB).
+            string big = Path.Combine(Path.GetTempPath(), "h16b-big.glb");
+            using (FileStream f = File.Create(big)) f.SetLength(60L * 1024 * 1024);
+            string tooLarge = TestPlayer.Run("click AddToggle", "frames 30", "pick " + big, "click ImportCadItem", "frames 10", "screen");
+            File.Delete(big);
+            Assert.Contains("File too large", tooLarge);
+            Assert.Contains("h16b-big.glb is larger than the 50 MB allowed.", tooLarge);
+            Assert.DoesNotContain("/models/offline", tooLarge);
+        }
+
+        [Fact]
+        public void CancellingTheOptimisationChoiceImportsNothingAndTheChoiceGoesWithTheUpload()
+        {
+            OpenWorkspace("h16bopt");
+            string glb = Path.Combine(Path.GetTempPath(), "h16b-part.glb");
+            File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
+            string cancelled = TestPlayer.Run("click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click Buttons/Continue", "frames 10",
+                "click CancelButton", "frames 30");
+            Assert.DoesNotContain("/models/offline", cancelled);
+            Assert.Empty(DataManager.Instance.JigData.JigModelData.Models);
+
+            // No automatic optimisation, decimated to 0.3: the pipeline is asked for that.
+            string chosen = TestPlayer.Run("click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10",
+                "click AutoOptimizeSwitch", "click DecimateSwitch", "type DecimationValueField 0.3", "click ContinueButton", "frames 10");
+            Assert.Contains("/models/offline?thumbnail=false&intent=jig-model-glb&skip-auto-optimization=true&has-decimation=true&decimation-rate=0.3&", chosen);
+        }
+
+        [Fact]
+        public void SavingTheSelectedModelOpensThePopupWithACustomThumbnailFromTheOrbitCamera()
+        {
+            OpenWorkspace("h16bsave");
+            string glb = Path.Combine(Path.GetTempPath(), "h16b-save.glb");
+            File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
+            TestPlayer.Run("click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click Buttons/Continue", "frames 10",
+                "click ContinueButton", "frames 120");
+            // The imported model is selected as a whole; the add menu's Save model opens the popup for it.
+            string opened = TestPlayer.Run("click AddToggle", "frames 30", "click AddMenu/SaveModelItem", "frames 30");
+            Assert.Contains("Analytics: TenantModelUploadButtonClicked", opened);
+            SaveModelPopupController popup = UIController.Instance.MainCanvasController.SaveModelPopup;
+            Assert.True(popup.gameObject.activeInHierarchy);
+            TestPlayer.Run("click AddThumbnailButton", "frames 5");
+            Assert.IsType<RenderTexture>(UITestKit.Get<UnityEngine.UI.RawImage>(popup, "_thumbnailImage").texture);
+            Assert.True(UITestKit.Get<GameObject>(popup, "_shadowPlane").activeInHierarchy);
+        }
+
+        [Fact]
+        public void APaidTeamsStoreShowsItsOwnLibrary()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h16bfree@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 60");
+            // The server's own call makes the team pro with active billing; its next sign-in's token says so.
+            int team = QuanoRen.Server.Host.SetTeamPaid("h16bfree@x.com");
+            string opened = OpenWorkspace("h16bfree");
+            Assert.True(AccountManager.Instance.ViewTenantLibraryAllowed);
+            string api = System.Environment.GetEnvironmentVariable("QUANOREN_API_URL");
+            Assert.Contains($"HTTP Get {api}/tenants/v1/{team}/library/v2?visibility[eq]=tenant&sort=date_updated,desc", opened);
+            Assert.DoesNotContain("visibility[eq]=public", opened);
+            Assert.Equal(ModelStorePanelController.LibraryTypes.TenantLibrary, UIController.Instance.MainCanvasController.ModelStorePanelController.CurrentLibrary);
         }
 
         [Fact]
