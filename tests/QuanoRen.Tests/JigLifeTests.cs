@@ -40,6 +40,7 @@ namespace QuanoRen.Tests
             Assert.Equal(GameManager.AppView.Edit, game.CurrentView);
             Assert.Equal(1, StageManager.Instance.StageCount);
             Assert.Contains("StageRibbonPanelController/Content/StepTile(Clone)/Text: 1", screen);
+            Assert.Contains($"POST /statistics/{meta.Id}/QuanoRen/JigCreated", screen);   // the jig's statistics posted
         }
     
         [Fact]
