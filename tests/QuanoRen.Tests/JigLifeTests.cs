@@ -235,7 +235,7 @@ namespace QuanoRen.Tests
         }
 
         [Fact]
-        public void AnImportedModelTakesTheBuiltInDefaultMaterialAndEachStepKeepsWhereItSitsAndMovesAreUndone()
+        public void AnImportedModelTakesTheBuiltInDefaultMaterialAndEachStepKeepsItsPlaceVisibilityLabelAndMaterialAndMovesAreUndone()
         {
             string import = CreateWithCube("h12bsteps");
             Assert.DoesNotContain("Default material not found", import);
@@ -247,13 +247,23 @@ namespace QuanoRen.Tests
             UIController.Instance.MainCanvasController.StageRibbonPanelController.OnClickAddStageButton();
             TestPlayer.Run("frames 30");
             element.transform.localPosition = start + Vector3.up;
+            element.SetMaterial(MaterialManager.Instance.DefaultWallMaterialId);   // the material picker's call
+            Assert.Equal(MaterialManager.Instance.DefaultWallMaterialId, element.CurrentMaterialID);
+            element.Hide(true);
+            element.CurrentStageDescription = "Lid";
             stages.SaveCurrentStage();   // what a recorded change (HistoryManager.PushStateToHistory) does first
             stages.SetCurrentStageToFirst();
             TestPlayer.Run("frames 60");
             Assert.Equal(start, element.transform.localPosition);
+            Assert.False(element.IsHiddenSelf);
+            Assert.NotEqual("Lid", element.CurrentStageDescription);
+            Assert.Equal(MaterialManager.Instance.DefaultImportMaterialId, element.CurrentMaterialID);
             stages.SetCurrentStageToNext();
             TestPlayer.Run("frames 60");
             Assert.Equal(start + Vector3.up, element.transform.localPosition);
+            Assert.True(element.IsHiddenSelf);
+            Assert.Equal("Lid", element.CurrentStageDescription);
+            element.Show(true);
 
             // Moves taken in by a mouse-up's call (HistoryManager.UpdateHistory), the last undone and redone.
             HistoryManager.Instance.UpdateHistory();

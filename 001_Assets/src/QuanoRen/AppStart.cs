@@ -59,17 +59,18 @@ namespace QuanoRen
             Choices(sharing.Find("ShareLinkDropdown"), "Copy link only", "Copy link and password");
 
             // The built-in materials, as the scene's MaterialManager lists them: the ones its code names (the import's
-            // and the wall's defaults, the unlit one images take), each with its fade twin at the same index; blank.
+            // and the wall's defaults, the unlit one images take), each with its fade twin at the same index; blank. The first
+            // is none of them: a step puts back only a material id above 0 (StageManager.LoadMaterialProperties).
             var materials = Object.FindObjectOfType<MaterialManager>(true);
-            foreach (string name in new[] { "Default", "Wall", "Unlit" })
+            foreach (string name in new[] { "Blank", "Default", "Wall", "Unlit" })
             {
                 materials.Materials.Add(new Material(Shader.Find("Standard")) { name = name });
                 materials.FadeMaterials.Add(new Material(Shader.Find("Standard")) { name = name + " Fade" });
             }
-            materials.DefaultImportMaterial = materials.Materials[0];
-            materials.DefaultWallMaterial = materials.Materials[1];
+            materials.DefaultImportMaterial = materials.Materials[1];
+            materials.DefaultWallMaterial = materials.Materials[2];
             typeof(MaterialManager).GetField("_unlitMaterial", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .SetValue(materials, materials.Materials[2]);
+                .SetValue(materials, materials.Materials[3]);
 
             // Popups start hidden; they show themselves.
             foreach (PopupBase popup in Object.FindObjectsOfType<PopupBase>(true))
