@@ -93,5 +93,27 @@ namespace QuanoRen.Tests
             Assert.False(GameManager.Instance.IsJigLoaded);
             Assert.Equal(GameManager.AppView.Home, GameManager.Instance.CurrentView);
         }
+    
+        // The UI Toolkit popup with a text input checks the input with the caller's rule and calls back from its button.
+        [Fact]
+        public void ThePopupsTextInputIsValidatedAndItsButtonCallsBack()
+        {
+            TestPlayer.Start();
+            OpenWorkshop("h19bpopup@x.com");
+            string named = null;
+            var ui = QuanoRen.UIToolkit.UIManager.Instance;
+            ui.ShowPopupWithInput("Rename the step", "Give it a <b>short</b> name", "Step name", "Name", "", QuanoRen.UIToolkit.PopupType.Info,
+                v => new QuanoRen.UIToolkit.TextFieldValidationResult(v.Length >= 3, v.Length >= 3 ? "" : "At least 3 letters"),
+                QuanoRen.UIToolkit.PopupButton.Primary("Rename", () => { if (ui.PopupMedia.ValidateInputField().Success) { named = ui.PopupMedia.InputValue; ui.HidePopup(); } }, false));
+            string popup = "UIManager/UIManager-content/Layer-Popups/Overlay/Container/";
+            string shown = TestPlayer.Run("frames 30", "type InputFieldContainer/InputField ab", "click Buttons/Rename", "frames 10", "screen");
+            Assert.Contains(popup + "Header/Title: Rename the step", shown);
+            Assert.Contains(popup + "Body/Content/DescriptionContainer/Description: Give it a short name", shown);
+            Assert.Contains(popup + "Body/Content/InputFieldContainer/InputField/Label: At least 3 letters", shown);
+            Assert.Null(named);
+            string renamed = TestPlayer.Run("type InputFieldContainer/InputField Bench", "click Buttons/Rename", "frames 30", "screen");
+            Assert.Equal("Bench", named);
+            Assert.DoesNotContain(popup + "Header/Title", renamed);
+        }
     }
 }
