@@ -115,5 +115,22 @@ namespace QuanoRen.Tests
             Assert.Equal("Bench", named);
             Assert.DoesNotContain(popup + "Header/Title", renamed);
         }
+    
+        // On a tablet the desktop-app popup shows once after its delay in the workshop (a scene delay of 61 s here, over a
+        // minute as the 3 minutes written are, to keep the test short).
+        [Fact]
+        public void TheDesktopAppPopupShowsOnceAfterItsDelayInTheWorkshopOnATablet()
+        {
+            TestPlayer.Start();
+            QuanoRen.Analytics.ActivityTimerManager.RemoveTimer("EditingJig"); // a new process has no workshop time from an earlier test
+            OpenWorkshop("h19bdesktop@x.com");
+            GameManager.Instance.CurrentDevice = QuanoRen.Core.DeviceCategory.Ipad;
+            typeof(QuanoRen.UI.UIController).GetField("_secondsInWorkshopBeforeDisplay", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .SetValue(QuanoRen.UI.UIController.Instance, 61f);
+            TestPlayer.Run("frames 3420");
+            Assert.Empty(UnityEngine.Object.FindObjectsOfType<QuanoRen.UI.DownloadDesktopPopupController>());
+            TestPlayer.Run("frames 300");
+            Assert.Single(UnityEngine.Object.FindObjectsOfType<QuanoRen.UI.DownloadDesktopPopupController>());
+        }
     }
 }

@@ -2,12 +2,14 @@ using UnityEngine;
 
 namespace QuanoRen.UI
 {
-    /// <summary>The popup inviting the user to the desktop app; it shows or hides on demand.</summary>
+    /// <summary>The popup inviting the user to the desktop app; it shows when asked (forced or after its delay) and
+    /// marks itself displayed for the session.</summary>
     public class DownloadDesktopPopupController : MonoBehaviour
     {
-        public void Show(bool show)
+        public void Show(bool forceShow)
         {
-            gameObject.SetActive(show);
+            gameObject.SetActive(true);
+            UIController.Instance.WasDesktopPopupDisplayed = true;
         }
     }
 }

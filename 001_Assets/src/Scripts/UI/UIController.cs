@@ -616,7 +616,7 @@ namespace QuanoRen.UI
             {
                 if (ActivityTimerManager.Instance.Timers.ContainsKey("EditingJig"))
                 {
-                    if (ActivityTimerManager.Instance.Timers["EditingJig"].TotalEllapsedTime.Seconds >= _secondsInWorkshopBeforeDisplay)
+                    if (ActivityTimerManager.Instance.Timers["EditingJig"].TotalEllapsedTime.TotalSeconds >= _secondsInWorkshopBeforeDisplay)
                     {
                         ShowDesktopAppPopup();
                         return;
@@ -625,7 +625,7 @@ namespace QuanoRen.UI
 
                 if (ActivityTimerManager.Instance.Timers.ContainsKey("ImportOwnModelButtonClicked"))
                 {
-                    if (ActivityTimerManager.Instance.Timers["ImportOwnModelButtonClicked"].TotalEllapsedTime.Seconds >=
+                    if (ActivityTimerManager.Instance.Timers["ImportOwnModelButtonClicked"].TotalEllapsedTime.TotalSeconds >=
                         _secondsAfterImport3DClickedBeforeDisplay)
                     {
                         ActivityTimerManager.StopTimer("ImportOwnModelButtonClicked");
