@@ -93,7 +93,18 @@ namespace QuanoRen.Tests
             Assert.False(GameManager.Instance.IsJigLoaded);
             Assert.Equal(GameManager.AppView.Home, GameManager.Instance.CurrentView);
         }
-    
+
+        [Fact]
+        public void SaveInTheHomeButtonsPromptSavesTheJigThenLeaves()
+        {
+            TestPlayer.Start();
+            OpenWorkshop("h19saveleave@x.com");
+            string left = TestPlayer.Run($"click {Bar}HomeButton", "frames 30", "click Buttons/Save", "frames 120", "screen");
+            Assert.Contains("Jig saved successfully", left);
+            Assert.Contains("?action=release-lock", left);
+            Assert.Equal(GameManager.AppView.Home, GameManager.Instance.CurrentView);
+        }
+
         // The UI Toolkit popup with a text input checks the input with the caller's rule and calls back from its button.
         [Fact]
         public void ThePopupsTextInputIsValidatedAndItsButtonCallsBack()
@@ -115,7 +126,7 @@ namespace QuanoRen.Tests
             Assert.Equal("Bench", named);
             Assert.DoesNotContain(popup + "Header/Title", renamed);
         }
-    
+
         // On a tablet the desktop-app popup shows once after its delay in the workshop (a scene delay of 61 s here, over a
         // minute as the 3 minutes written are, to keep the test short).
         [Fact]
