@@ -143,5 +143,23 @@ namespace QuanoRen.Tests
             TestPlayer.Run("frames 300");
             Assert.Single(UnityEngine.Object.FindObjectsOfType<QuanoRen.UI.DownloadDesktopPopupController>());
         }
+    
+        // The debug panels (device inspector, PlayerPrefs) are staff-only: a member's app options do not offer them.
+        [Fact]
+        public void TheDebugPanelsSwitchesAreHiddenFromAMemberWhoIsNotStaff()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h19bdebug@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                "click HomeBarPanelController_IPAD/AppOptionsButton", "frames 30");
+            Assert.False(AccountManager.Instance.IsQuanoRenStaff);
+            var removePrefs = typeof(QuanoRen.UI.AppOptionsPanelController).GetField("_removePlayerPrefsButton", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            var shown = QuanoRen.UI.UIController.Instance.MainCanvasController.HomePanelController.GetComponentsInChildren<QuanoRen.UI.AppOptionsPanelController>();
+            Assert.NotEmpty(shown);
+            foreach (var options in shown)
+            {
+                Assert.False(((Component)removePrefs.GetValue(options)).gameObject.activeSelf);
+                Assert.False(options.DeviceInspectorSwitch.gameObject.activeSelf);
+            }
+        }
     }
 }
