@@ -133,7 +133,9 @@ namespace QuanoRen.Tests
         public void TheDesktopAppPopupShowsOnceAfterItsDelayInTheWorkshopOnATablet()
         {
             TestPlayer.Start();
-            QuanoRen.Analytics.ActivityTimerManager.RemoveTimer("EditingJig"); // a new process has no workshop time from an earlier test
+            // A new process has no workshop or import time from an earlier test.
+            QuanoRen.Analytics.ActivityTimerManager.RemoveTimer("EditingJig");
+            QuanoRen.Analytics.ActivityTimerManager.RemoveTimer("ImportOwnModelButtonClicked");
             OpenWorkshop("h19bdesktop@x.com");
             GameManager.Instance.CurrentDevice = QuanoRen.Core.DeviceCategory.Ipad;
             typeof(QuanoRen.UI.UIController).GetField("_secondsInWorkshopBeforeDisplay", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
