@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.IO;
-using System.Text;
 using System.Threading;
 using QuanoRen.Core.FileImport;
 using QuanoRen.JigWorkshop.GLB;
@@ -40,18 +39,7 @@ namespace QuanoRen.Tests
                 "\"bufferViews\":[{\"buffer\":0,\"byteOffset\":0,\"byteLength\":6,\"target\":34963},{\"buffer\":0,\"byteOffset\":8,\"byteLength\":36,\"target\":34962}]," +
                 "\"accessors\":[{\"bufferView\":0,\"componentType\":5123,\"count\":3,\"type\":\"SCALAR\",\"max\":[2],\"min\":[0]}," +
                 "{\"bufferView\":1,\"componentType\":5126,\"count\":3,\"type\":\"VEC3\",\"max\":[1,1,0],\"min\":[0,0,0]}]}";
-            while (json.Length % 4 != 0) json += " ";
-            var bin = new MemoryStream();
-            var w = new BinaryWriter(bin);
-            foreach (ushort i in new ushort[] { 0, 1, 2, 0 }) w.Write(i);
-            foreach (float f in new float[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }) w.Write(f);
-            byte[] jsonBytes = Encoding.ASCII.GetBytes(json), binBytes = bin.ToArray();
-            var glb = new MemoryStream();
-            var g = new BinaryWriter(glb);
-            g.Write(0x46546C67u); g.Write(2u); g.Write((uint)(12 + 8 + jsonBytes.Length + 8 + binBytes.Length));
-            g.Write((uint)jsonBytes.Length); g.Write(0x4E4F534Au); g.Write(jsonBytes);
-            g.Write((uint)binBytes.Length); g.Write(0x004E4942u); g.Write(binBytes);
-            return glb.ToArray();
+            return UITestKit.Glb(json, new ushort[] { 0, 1, 2 }, new float[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 });
         }
 
         static void RunToEnd(IEnumerator routine)

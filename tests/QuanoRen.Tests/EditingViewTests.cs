@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
@@ -27,18 +26,7 @@ namespace QuanoRen.Tests
                 $"\"bufferViews\":[{{\"buffer\":0,\"byteOffset\":0,\"byteLength\":{ib},\"target\":34963}},{{\"buffer\":0,\"byteOffset\":{ib},\"byteLength\":{vb},\"target\":34962}}]," +
                 $"\"accessors\":[{{\"bufferView\":0,\"componentType\":5123,\"count\":{t.Length},\"type\":\"SCALAR\",\"max\":[7],\"min\":[0]}}," +
                 "{\"bufferView\":1,\"componentType\":5126,\"count\":8,\"type\":\"VEC3\",\"max\":[0.5,0.5,0.5],\"min\":[-0.5,-0.5,-0.5]}]}";
-            while (json.Length % 4 != 0) json += " ";
-            var bin = new MemoryStream();
-            var w = new BinaryWriter(bin);
-            foreach (ushort i in t) w.Write(i);
-            foreach (float f in v) w.Write(f);
-            byte[] jsonBytes = Encoding.ASCII.GetBytes(json), binBytes = bin.ToArray();
-            var glb = new MemoryStream();
-            var g = new BinaryWriter(glb);
-            g.Write(0x46546C67u); g.Write(2u); g.Write((uint)(12 + 8 + jsonBytes.Length + 8 + binBytes.Length));
-            g.Write((uint)jsonBytes.Length); g.Write(0x4E4F534Au); g.Write(jsonBytes);
-            g.Write((uint)binBytes.Length); g.Write(0x004E4942u); g.Write(binBytes);
-            return glb.ToArray();
+            return UITestKit.Glb(json, t, v);
         }
 
         // Signs in, creates a jig from home and imports a cube through the add menu, as a user would.
