@@ -104,5 +104,64 @@ namespace QuanoRen.Tests
             Assert.Contains("?action=release-lock", left);
             Assert.Equal(GameManager.AppView.Home, GameManager.Instance.CurrentView);
         }
+
+        // The UI Toolkit popup with a text input checks the input with the caller's rule and calls back from its button.
+        [Fact]
+        public void ThePopupsTextInputIsValidatedAndItsButtonCallsBack()
+        {
+            TestPlayer.Start();
+            OpenWorkshop("h19bpopup@x.com");
+            string named = null;
+            var ui = QuanoRen.UIToolkit.UIManager.Instance;
+            ui.ShowPopupWithInput("Rename the step", "Give it a <b>short</b> name", "Step name", "Name", "", QuanoRen.UIToolkit.PopupType.Info,
+                v => new QuanoRen.UIToolkit.TextFieldValidationResult(v.Length >= 3, v.Length >= 3 ? "" : "At least 3 letters"),
+                QuanoRen.UIToolkit.PopupButton.Primary("Rename", () => { if (ui.PopupMedia.ValidateInputField().Success) { named = ui.PopupMedia.InputValue; ui.HidePopup(); } }, false));
+            string popup = "UIManager/UIManager-content/Layer-Popups/Overlay/Container/";
+            string shown = TestPlayer.Run("frames 30", "type InputFieldContainer/InputField ab", "click Buttons/Rename", "frames 10", "screen");
+            Assert.Contains(popup + "Header/Title: Rename the step", shown);
+            Assert.Contains(popup + "Body/Content/DescriptionContainer/Description: Give it a short name", shown);
+            Assert.Contains(popup + "Body/Content/InputFieldContainer/InputField/Label: At least 3 letters", shown);
+            Assert.Null(named);
+            string renamed = TestPlayer.Run("type InputFieldContainer/InputField Bench", "click Buttons/Rename", "frames 30", "screen");
+            Assert.Equal("Bench", named);
+            Assert.DoesNotContain(popup + "Header/Title", renamed);
+        }
+
+        // On a tablet the desktop-app popup shows once after its delay in the workshop (a scene delay of 61 s here, over a
+        // minute as the 3 minutes written are, to keep the test short).
+        [Fact]
+        public void TheDesktopAppPopupShowsOnceAfterItsDelayInTheWorkshopOnATablet()
+        {
+            TestPlayer.Start();
+            // A new process has no workshop or import time from an earlier test.
+            QuanoRen.Analytics.ActivityTimerManager.RemoveTimer("EditingJig");
+            QuanoRen.Analytics.ActivityTimerManager.RemoveTimer("ImportOwnModelButtonClicked");
+            OpenWorkshop("h19bdesktop@x.com");
+            GameManager.Instance.CurrentDevice = QuanoRen.Core.DeviceCategory.Ipad;
+            typeof(QuanoRen.UI.UIController).GetField("_secondsInWorkshopBeforeDisplay", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .SetValue(QuanoRen.UI.UIController.Instance, 61f);
+            TestPlayer.Run("frames 3420");
+            Assert.Empty(UnityEngine.Object.FindObjectsOfType<QuanoRen.UI.DownloadDesktopPopupController>());
+            TestPlayer.Run("frames 300");
+            Assert.Single(UnityEngine.Object.FindObjectsOfType<QuanoRen.UI.DownloadDesktopPopupController>());
+        }
+    
+        // The debug panels (device inspector, PlayerPrefs) are staff-only: a member's app options do not offer them.
+        [Fact]
+        public void TheDebugPanelsSwitchesAreHiddenFromAMemberWhoIsNotStaff()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h19bdebug@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                "click HomeBarPanelController_IPAD/AppOptionsButton", "frames 30");
+            Assert.False(AccountManager.Instance.IsQuanoRenStaff);
+            var removePrefs = typeof(QuanoRen.UI.AppOptionsPanelController).GetField("_removePlayerPrefsButton", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            var shown = QuanoRen.UI.UIController.Instance.MainCanvasController.HomePanelController.GetComponentsInChildren<QuanoRen.UI.AppOptionsPanelController>();
+            Assert.NotEmpty(shown);
+            foreach (var options in shown)
+            {
+                Assert.False(((Component)removePrefs.GetValue(options)).gameObject.activeSelf);
+                Assert.False(options.DeviceInspectorSwitch.gameObject.activeSelf);
+            }
+        }
     }
 }
