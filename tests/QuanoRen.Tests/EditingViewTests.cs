@@ -13,7 +13,7 @@ namespace QuanoRen.Tests
         const string SignIn = "MainCanvasController/SignupPanelController/";
 
         // A unit cube .glb (one node, moved x along x; twelve triangles) built by hand: JSON chunk, then BIN chunk.
-        static byte[] CubeGlb(float x = 0f)
+        internal static byte[] CubeGlb(float x = 0f)
         {
             float[] v = { -0.5f, -0.5f, -0.5f, 0.5f, -0.5f, -0.5f, 0.5f, 0.5f, -0.5f, -0.5f, 0.5f, -0.5f, -0.5f, -0.5f, 0.5f, 0.5f, -0.5f, 0.5f, 0.5f, 0.5f, 0.5f, -0.5f, 0.5f, 0.5f };
             ushort[] t = { 0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4, 3, 7, 6, 3, 6, 2, 0, 4, 7, 0, 7, 3, 1, 2, 6, 1, 6, 5 };

@@ -226,8 +226,7 @@ namespace QuanoRen.Tests
         {
             TestPlayer.Start();
             string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), user + "-cube.glb");
-            var cube = typeof(EditingViewTests).GetMethod("CubeGlb", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-            System.IO.File.WriteAllBytes(path, (byte[])cube.Invoke(null, new object[] { 0f }));
+            System.IO.File.WriteAllBytes(path, EditingViewTests.CubeGlb());
             PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
             return TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {user}@x.com", $"type {SignIn}PasswordInputField secret",
                 $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300",
