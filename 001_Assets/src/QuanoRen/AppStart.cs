@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using ImaginationOverflow.UniversalDeepLinking;
 using QuanoRen.Analytics;
 using QuanoRen.Core;
@@ -72,12 +73,8 @@ namespace QuanoRen
             typeof(MaterialManager).GetField("_unlitMaterial", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
                 .SetValue(materials, materials.Materials[3]);
 
-            // Popups start hidden; they show themselves.
-            foreach (PopupBase popup in Object.FindObjectsOfType<PopupBase>(true))
-            {
-                popup.gameObject.SetActive(false);
-            }
-            foreach (UpgradePopupPanelController popup in Object.FindObjectsOfType<UpgradePopupPanelController>(true))
+            // Popups, upgrade popups included, start hidden; they show themselves.
+            foreach (Component popup in Object.FindObjectsOfType<PopupBase>(true).Concat<Component>(Object.FindObjectsOfType<UpgradePopupPanelController>(true)))
             {
                 popup.gameObject.SetActive(false);
             }

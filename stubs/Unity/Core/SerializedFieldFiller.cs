@@ -191,7 +191,7 @@ namespace UnityEngine
         // plug-in's component, the main camera's: its orbit controller), as a scene's reference to another of its objects.
         static Component SceneObject(Type type, GameObject owner)
         {
-            bool plugin = type.Assembly.GetName().Name == "Plugins", projectType = type.Assembly != typeof(Object).Assembly && !plugin;
+            bool plugin = type.Assembly.GetName().Name == "Plugins", projectType = IsProjectType(type);
             if (!projectType && !plugin && type != typeof(Camera)) return null;
             if (typeof(UI.Selectable).IsAssignableFrom(type)) return null;   // a control (a project's button): each field its own
             var found = Object.FindObjectsOfType(type, true).Cast<Component>().Where(c => c.gameObject.m_InScene).ToArray();
@@ -223,7 +223,7 @@ namespace UnityEngine
         static bool HoldsItsOwn(Type type, GameObject owner)
         {
             Component filling = s_Filling.LastOrDefault();
-            if (filling == null || filling.gameObject != owner || type.Assembly == typeof(Object).Assembly || type.Assembly.GetName().Name == "Plugins") return false;
+            if (filling == null || filling.gameObject != owner || !IsProjectType(type)) return false;
             FieldInfo[] fields = SerializedFields(filling.GetType());
             return fields.Count(f => f.FieldType == type) > 1 || Gathers(filling.GetType(), type) ||
                    fields.Any(f => f.FieldType != type && typeof(Component).IsAssignableFrom(f.FieldType) && Gathers(type, f.FieldType));
@@ -236,11 +236,13 @@ namespace UnityEngine
             Component filling = s_Filling.LastOrDefault();
             if (filling == null || filling.gameObject != owner) return null;
             foreach (FieldInfo f in SerializedFields(filling.GetType()))
-                if (f.GetValue(filling) is Component held && held != null && held.gameObject != owner && held.GetType().Assembly != typeof(Object).Assembly &&
-                    held.GetType().Assembly.GetName().Name != "Plugins" && Gathers(held.GetType(), type))
+                if (f.GetValue(filling) is Component held && held != null && held.gameObject != owner && IsProjectType(held.GetType()) && Gathers(held.GetType(), type))
                     return held.gameObject;
             return null;
         }
+
+        // A type of the project's own code: neither the engine's nor a plug-in's.
+        static bool IsProjectType(Type type) => type.Assembly != typeof(Object).Assembly && type.Assembly.GetName().Name != "Plugins";
 
         static bool Gathers(Type holder, Type type)
         {
@@ -372,7 +374,7 @@ namespace UnityEngine
                     int j = i + 1;
                     if (Member(method, il, j) is FieldInfo outer && outer.Name.EndsWith("__this")) j += 5;
                     if (Member(method, il, j) is MethodInfo getter && getter.Name == "get_gameObject") j += 5;
-                    if (Fetched(method, il, j) is Type wanted && (wanted.Assembly == typeof(Object).Assembly || wanted.Assembly.GetName().Name == "Plugins"))
+                    if (Fetched(method, il, j) is Type wanted && !IsProjectType(wanted))
                         self.Add(wanted);
                 }
                 if (fields != null && il[i] == 0x7B && Member(method, il, i) is FieldInfo field && typeof(Object).IsAssignableFrom(field.FieldType))

@@ -186,7 +186,11 @@ namespace UnityEngine
                         break;
                     }
                     case "key":
-                        if (!Enum.TryParse(rest, true, out KeyCode key)) output.WriteLine("No key named " + rest);
+                        if (!Enum.TryParse(rest, true, out KeyCode key))
+                        {
+                            output.WriteLine("No key named " + rest);
+                            break;
+                        }
                         Input.SetKey(key, true);
                         try { Frames(1); } finally { Input.SetKey(key, false); }
                         break;
