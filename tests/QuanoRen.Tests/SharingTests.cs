@@ -81,5 +81,22 @@ namespace QuanoRen.Tests
             foreach (string name in new[] { "ShareWithTeamSwitch", "TeamCanEditSwitch", "AllowReSharingSwitch" })
                 Assert.True(Runner.FindObject(Panel + name).GetComponent<Switch>().IsOn, name);
         }
-    }
+    
+        [Fact]
+        public void TheQRCodeTabShowsTheJigsCodeAndTheEmbedTabCopiesItsCodeWithTheOptionsChosen()
+        {
+            OpenSharing("share3tabs");
+            var panel = Object.FindObjectOfType<SharingPanelController>();
+            string qr = TestPlayer.Run($"click {Panel}SwitchButtonController/QrCodeButton", "frames 30");
+            Assert.Contains($"/jigs/v2/{DataManager.JigMetaData.Id}/qrcode", qr);
+            Assert.True(UITestKit.Get<GameObject>(panel, "_QrCodePanel").activeSelf);
+            Assert.True(UITestKit.Get<UnityEngine.UI.RawImage>(panel, "_qrCodeImage").texture is Texture2D code && code.width > 0);
+
+            string embed = TestPlayer.Run($"click {Panel}SwitchButtonController/EmbedButton", "frames 30", "screen",
+                $"click {Panel}EmbedCellLeftContainer/EmbedCell(Clone)/Switch", $"click {Panel}CopyEmbedButton", "frames 5");
+            Assert.Contains(Panel + "EmbedCellLeftContainer/EmbedCell(Clone)/Label: Autoplay", embed);
+            Assert.StartsWith("<iframe src=\"" + System.Environment.GetEnvironmentVariable("QUANOREN_API_URL") + $"/viewer?jig={DataManager.JigMetaData.Id}&autoplay=1", GUIUtility.systemCopyBuffer);
+            Assert.Contains("CopyEmbedCodeButtonClicked", embed);
+        }
+}
 }

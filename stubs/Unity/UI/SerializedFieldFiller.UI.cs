@@ -8,7 +8,8 @@
 // `_disabledReplaceModelButton`); else `_duplicateButton` calls `OnDuplicateClicked()`; else `On<Field>Selected()` (a tab's
 // button). A device's variant of a control (`_createJigButton_IPAD`) calls the control's handler
 // (`OnCreateJigButtonClicked()`). A project's control that carries a button calls the same handler, and its own
-// events (`_onSelected`) call `On<Field><Event>()`. A scroll rect holds its viewport and content.
+// events (`_onSelected`) call `On<Field><Event>()`, or the same with the control's whole type name for the field's last
+// word (`_shareButton`, a SwitchButton: `OnShareSwitchButtonSelected()`). A scroll rect holds its viewport and content.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -59,7 +60,8 @@ namespace UnityEngine
                     string evt = e.Name.TrimStart('_');
                     if (!evt.StartsWith("on", StringComparison.OrdinalIgnoreCase) || evt.Length < 3) continue;
                     evt = char.ToUpperInvariant(evt[2]) + evt.Substring(3);
-                    if (e.GetValue(control) is UnityEngine.Events.UnityEvent unityEvent && target.GetType().GetMethod("On" + name + evt, flags, null, Type.EmptyTypes, null) is MethodInfo handler)
+                    if (e.GetValue(control) is UnityEngine.Events.UnityEvent unityEvent && (target.GetType().GetMethod("On" + name + evt, flags, null, Type.EmptyTypes, null)
+                            ?? target.GetType().GetMethod("On" + WithTypeName(name, control.GetType()) + evt, flags | BindingFlags.IgnoreCase, null, Type.EmptyTypes, null)) is MethodInfo handler)
                         SceneCall(unityEvent, target, owner => (UnityEngine.Events.UnityAction)(() => handler.Invoke(owner, null)));
                 }
                 // The app's own switch (its serialized `_onValueChanged` a UnityEvent<bool>) is wired as a toggle is.
@@ -73,6 +75,14 @@ namespace UnityEngine
                 scroll.viewport = (RectTransform)NewChild("Viewport", scroll.gameObject, true).transform;
                 scroll.content = (RectTransform)NewChild("Content", scroll.viewport.gameObject, true).transform;
             }
+        }
+
+        // The field's name with its control's whole type name for the last word they share (`ShareButton`, a SwitchButton: ShareSwitchButton).
+        static string WithTypeName(string name, Type type)
+        {
+            int word = Enumerable.Range(1, type.Name.Length - 1).LastOrDefault(i => char.IsUpper(type.Name[i]));
+            string last = type.Name.Substring(word);
+            return word > 0 && name.EndsWith(last) ? name.Substring(0, name.Length - last.Length) + type.Name : name;
         }
 
         static MethodInfo LongerHandler(Type owner, string name)
