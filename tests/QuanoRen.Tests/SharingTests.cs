@@ -98,5 +98,13 @@ namespace QuanoRen.Tests
             Assert.StartsWith("<iframe src=\"" + System.Environment.GetEnvironmentVariable("QUANOREN_API_URL") + $"/viewer?jig={DataManager.JigMetaData.Id}&autoplay=1", GUIUtility.systemCopyBuffer);
             Assert.Contains("CopyEmbedCodeButtonClicked", embed);
         }
+
+        [Fact]
+        public void AtStartTheViewersSmallQRPanelAsksForNoCodeWithNoJig()
+        {
+            TestPlayer.Start();
+            Assert.DoesNotContain("/qrcode", TestPlayer.Run("frames 30"));
+            Assert.False(UIController.Instance.MainCanvasController.ARUIPanelController.gameObject.activeSelf);
+        }
 }
 }
