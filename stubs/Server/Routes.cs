@@ -50,7 +50,7 @@ namespace QuanoRen.Server
             Add("DELETE", "/me/jigs/v2/(?<id>\\w+)", c => Editable(c, (a, j) => { s.Jigs.Remove(j.Id); return Reply.Ok(); }));
             Add("PUT", "/me/jigs/v2/(?<id>\\w+)/metadata/v1", c => Editable(c, (a, j) => SaveMeta(c, j)));
             Add("PUT", "/me/jigs/v2/(?<id>\\w+)/visibility/(?<v>\\w+)", c => Editable(c, (a, j) => SetVisibility(c, j)));
-            Add("GET", "/me/jigs/v2/(?<id>\\w+)/permission", c => Editable(c, (a, j) => Reply.Json(new JsonArray(j.Permissions.Select(p => (JsonNode)p.DeepClone()).ToArray()))));
+            Add("GET", "/me/jigs/v2/(?<id>\\w+)/permission", c => Editable(c, (a, j) => Reply.Json(new JsonArray(Access(j).ToArray()))));
             Add("PUT", "/me/jigs/v2/(?<id>\\w+)/permissions/v1/(?<p>\\d+)", c => Editable(c, (a, j) => UpdatePermission(c, j)));
             Add("DELETE", "/me/jigs/v2/(?<id>\\w+)/permission/(?<p>\\d+)", c => Editable(c, (a, j) => { j.Permissions.RemoveAll(p => (int?)p["ID"] == int.Parse(c["p"])); return Reply.Ok(); }));
             Add("POST", "/me/jigs/v2/(?<id>\\w+)", c => JigAction(c));
@@ -67,7 +67,7 @@ namespace QuanoRen.Server
             // Jigs as anyone with the link (or the password token, or a permission) sees them
             Add("GET", "/jigs/v2", c => Reply.Json(MetaList(s.Jigs.Values.Where(j => j.Visibility == "public"))));
             Add("GET", "/jigs/v4/(?<id>\\w+)", c => Viewable(c, j => Reply.Bytes(System.Text.Encoding.UTF8.GetBytes(JigData(j)), "application/json")));
-            Add("GET", "/jigs/v2/(?<id>\\w+)/metadata(partial)?/v1", c => Viewable(c, j => Reply.Json(Meta(j))));
+            Add("GET", "/jigs/v2/(?<id>\\w+)/metadata(partial)?/v1", c => Viewable(c, j => Reply.Json(WithCallersAccess(Meta(j), j, c))));
             Add("GET", "/jigs/v2/(?<id>\\w+)/qrcode", c => Viewable(c, j => Reply.Bytes(QrPng(Link(j)), "image/png")));
             Add("POST", "/tokens/v1/password", PasswordToken);
             Add("GET", "/links/v1", DecodeLink);
@@ -220,6 +220,26 @@ namespace QuanoRen.Server
             meta["UserActivity"] = j.LockOwner != null && j.LockExpiry > DateTime.UtcNow
                 ? new JsonObject { ["LockOwnerEmail"] = j.LockOwner.Email, ["LockExpiry"] = j.LockExpiry.ToString("o") }
                 : new JsonObject();
+            return meta;
+        }
+
+        // The jig's permissions as the back end lists them: its owner's full access, then each person it was shared with.
+        IEnumerable<JsonNode> Access(Jig j)
+        {
+            if (s.Accounts.Values.FirstOrDefault(o => o.Id == j.OwnerId) is Account owner)
+                yield return new JsonObject
+                {
+                    ["ID"] = owner.Id, ["AudID"] = owner.Id, ["AudName"] = owner.Email, ["Type"] = "user",
+                    ["CRUD"] = new JsonObject { ["C"] = true, ["R"] = true, ["U"] = true, ["D"] = true },
+                };
+            foreach (JsonObject p in j.Permissions) yield return p.DeepClone();
+        }
+
+        // The metadata with the signed-in caller's own permission on the jig (RequestUserPermission), if it holds one.
+        JsonObject WithCallersAccess(JsonObject meta, Jig j, Call c)
+        {
+            if (c.Bearer != null && s.Tokens.TryGetValue(c.Bearer, out Account a))
+                meta["RequestUserPermission"] = Access(j).FirstOrDefault(p => string.Equals((string)p["AudName"], a.Email, StringComparison.OrdinalIgnoreCase));
             return meta;
         }
 

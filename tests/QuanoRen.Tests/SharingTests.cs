@@ -106,5 +106,30 @@ namespace QuanoRen.Tests
             Assert.DoesNotContain("/qrcode", TestPlayer.Run("frames 30"));
             Assert.False(UIController.Instance.MainCanvasController.ARUIPanelController.gameObject.activeSelf);
         }
+
+        [Fact]
+        public void ATeammateIsGivenAccessByEMailAndShowsAsSharedWith()
+        {
+            // A paid team (the server's own test call) with a second member, added as the team's invite adds one.
+            TestPlayer.Start();
+            string api = System.Environment.GetEnvironmentVariable("QUANOREN_API_URL");
+            using var http = new System.Net.Http.HttpClient();
+            string Token(string user) => System.Text.Json.Nodes.JsonNode.Parse(http.PostAsync(api + "/oauth/token", new System.Net.Http.StringContent("{\"username\":\"" + user + "\",\"password\":\"x\"}",
+                System.Text.Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result)["access_token"].ToString();
+            string owner = Token("share3owner@x.com");
+            Token("share3mate@x.com");
+            int team = QuanoRen.Server.Host.SetTeamPaid("share3owner@x.com");
+            var add = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, api + $"/tenants/v1/{team}/users") { Content = new System.Net.Http.StringContent("{\"email\":\"share3mate@x.com\"}") };
+            add.Headers.Add("Authorization", "Bearer " + owner);
+            http.Send(add).EnsureSuccessStatusCode();
+
+            string opened = OpenSharing("share3owner");
+            Assert.Contains(Panel + "UserCellsContainer/UserCell(Clone)/NameLabel: share3mate@x.com", opened);
+            Assert.Contains("This Jig isn't currently shared with anyone", opened);
+            // The teammate's cell (the owner's comes first, with its access already) gives access.
+            string shared = TestPlayer.Run($"click {Panel}UserCellsContainer/UserCell(Clone)/GiveAccessButton", "frames 60", "screen");
+            Assert.Contains("/invites/v1/bulk/v1", shared);
+            Assert.Contains("This Jig is shared with 1 person", shared);
+        }
 }
 }

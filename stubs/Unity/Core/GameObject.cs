@@ -191,12 +191,21 @@ namespace UnityEngine
                 foreach (GameObject g in root.SelfAndDescendants(false))
                 {
                     if (g.name != head) continue;
-                    Transform t = g.transform.Find(trimmed.Substring(slash + 1));
-                    if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
+                    GameObject found = ActiveAt(g.transform, trimmed.Substring(slash + 1).Split('/'), 0);
+                    if (found != null) return found;
                 }
                 return null;
             }
             return root.SelfAndDescendants(false).FirstOrDefault(g => g.name == trimmed);
+        }
+
+        // The active object at the path under `t`, through whichever of same-named siblings (a list's cells) leads to one.
+        static GameObject ActiveAt(Transform t, string[] path, int i)
+        {
+            if (i == path.Length) return t.gameObject.activeInHierarchy ? t.gameObject : null;
+            foreach (Transform child in t)
+                if (child.name == path[i] && ActiveAt(child, path, i + 1) is GameObject found) return found;
+            return null;
         }
 
         public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
