@@ -27,12 +27,14 @@ namespace QuanoRen.Server
         static Store s_Store;
 
         // Test-only calls on the last started store (no route reaches them; a client cannot call them). A team made
-        // paid (pro, billing active) shows so in its members' next sign-in token and in its subscription.
+        // paid (pro, billing active) shows so in its members' next sign-in token and in its subscription; an e-mail not
+        // yet signed in gets its account and team of one first, as its first sign-in would make them.
         public static int SetTeamPaid(string email)
         {
             lock (s_Store.Gate)
             {
-                Team team = s_Store.Teams[s_Store.Accounts[email].TeamId];
+                Account account = s_Store.Accounts.TryGetValue(email, out Account known) ? known : s_Store.CreateAccount(email);
+                Team team = s_Store.Teams[account.TeamId];
                 team.Paid = true;
                 return team.Id;
             }

@@ -565,6 +565,7 @@ namespace QuanoRen.Server
                 ["MaxJigs"] = 0,
                 ["TeamStorageLimitMB"] = 0,
                 ["ViewJigStepMax"] = 0,
+                ["AllowWorkshopPropertyPanel"] = t.Paid,
             },
             ["OverLimitWarning"] = new JsonObject { ["IsOverJigLimit"] = false },
         };

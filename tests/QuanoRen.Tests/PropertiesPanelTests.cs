@@ -11,10 +11,12 @@ namespace QuanoRen.Tests
         const string SignIn = "MainCanvasController/SignupPanelController/", Panel = "AdvancedTools UI Toolkit/Panel/";
 
         // Signs in, creates a jig, adds a text box from the add menu (which selects it) and opens the properties panel
-        // as its button in the workspace does (the scene wires that button; see the README).
-        static string TextBoxWithPropertiesPanel(string email)
+        // as its button in the workspace does (the scene wires that button; see the README). A paid team is made so
+        // by the server's own test call before the sign-in.
+        static string TextBoxWithPropertiesPanel(string email, bool paid = false)
         {
             TestPlayer.Start();
+            if (paid) QuanoRen.Server.Host.SetTeamPaid(email);
             TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {email}", $"type {SignIn}PasswordInputField secret",
                 $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 120",
                 "click AddToggle", "frames 10", "click TextItem", "frames 60");
@@ -51,6 +53,41 @@ namespace QuanoRen.Tests
             Assert.False(UIController.Instance.MainCanvasController.WorkspaceController.AdvancedToolsEnabled);
         }
     
+        [Fact]
+        public void OnAPaidTeamTypingPositionRotationAndScaleMovesTheSelectedTextBox()
+        {
+            string screen = TextBoxWithPropertiesPanel("prop3transform@x.com", paid: true);
+            Assert.True(AccountManager.Instance.IsPropertyPanelAllowed);
+            Assert.True(UIManager.Instance.AdvancedTools.Q("UpgradeBanner").ClassListContains("jig-panel--hidden"));
+            Transform box = SelectionManager.Instance.SelectedElement.transform;
+            string typed = TestPlayer.Run("type PositionField 2", "type RotationField 45°", "type ScaleField 50%", "frames 5", "screen");
+            Assert.Equal(new Vector3(2f, 0.276f, 0f), box.localPosition);
+            Assert.True(Quaternion.Euler(45f, 0f, 0f) == box.localRotation);
+            Assert.Equal(new Vector3(0.5f, 1f, 1f), box.localScale);
+            Assert.Contains("Analytics: ElementPropertyModified", typed);
+            Assert.Contains(Panel + "Body/TransformSection/RotationField/TextField: 45°", typed);
+        }
+
+        [Fact]
+        public void OnAPaidTeamThePivotPanelMovesTheTextBoxsPivotAndSavingKeepsItWhereItWas()
+        {
+            TextBoxWithPropertiesPanel("prop3pivot@x.com", paid: true);
+            Transform box = SelectionManager.Instance.SelectedElement.transform;
+            Vector3 shown = box.GetChild(0).position;
+            string pivot = TestPlayer.Run("click ChangePivotButton", "frames 10", "type PivotPositionField 0.5", "frames 5", "screen");
+            Assert.Equal(AdvancedToolsMode.Pivot, UIManager.Instance.AdvancedTools.CurrentMode);
+            Assert.Contains(Panel + "Body/PivotSection/PivotPositionField/TextField: 0.5", pivot);
+
+            Assert.Contains("Analytics: CustomPivotSaved", TestPlayer.Run("click PivotSaveButton", "frames 10"));
+            // The element's origin moves to the new pivot, its content stays in place, and the pivot's editor goes away
+            // (PivotModifier.Destroy called itself where it meant Object.Destroy) with the element selected again.
+            Assert.Equal(new Vector3(0.5f, 0.276f, 0f), box.localPosition);
+            Assert.Equal(shown, box.GetChild(0).position);
+            Assert.False(ElementManager.Instance.TryGetPivotModifier(out _));
+            Assert.Equal(box.gameObject, SelectionManager.Instance.SelectedElement);
+            Assert.Equal(AdvancedToolsMode.Object, UIManager.Instance.AdvancedTools.CurrentMode);
+        }
+
         [Fact]
         public void TheActionTabChecksTheAddressAndTheJigLinkThenAddsAndDeletesTheTextBoxsGoToUrlAction()
         {

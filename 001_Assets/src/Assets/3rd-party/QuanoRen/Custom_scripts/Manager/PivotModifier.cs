@@ -237,8 +237,8 @@ namespace QuanoRen
 
             _reselectElementsOnDestroy = reselectElements;
 
-            Destroy(_pivotOrigin);
-            Destroy(gameObject);
+            GameObject.Destroy(_pivotOrigin);
+            GameObject.Destroy(gameObject);
         }
 
         private void OnDestroy()
