@@ -136,5 +136,30 @@ namespace QuanoRen.Tests
             TestPlayer.Run("keydown LeftControl", "frames 1", $"click {Tile}TileButton", "keyup LeftControl", "frames 1");
             Assert.Equal(new[] { 1, 2 }, ribbon.StepSelection.MultiSelectedIndices.OrderBy(i => i).ToArray());
         }
+
+        // In edit mode a tile held and dragged past the last one is let go there: its step moves to the end, the tiles
+        // are numbered again, and the bar's save keeps the new order on the server.
+        [Fact]
+        public void DraggingATileInEditModePastTheLastOneMovesItsStepToTheEndAndTheSaveKeepsTheOrder()
+        {
+            StageRibbonPanelController ribbon = OpenWorkspace("ribbon3drag");
+            const string field = "StageInstructionPanel_DESKTOP/InputField";
+            TestPlayer.Run($"type {field} one", $"click {Ribbon}AddStepButton", "frames 60", $"type {field} two", $"click {Ribbon}AddStepButton", "frames 60",
+                $"type {field} three", $"click {Ribbon}EditButton", "frames 30");
+            StepTileController first = ribbon.Buttons[0];
+
+            string dragged = TestPlayer.Run($"press {Tile}TileButton", "frames 2", "move 1800 100", "frames 10", "release", "frames 60");
+            Assert.Contains("Analytics: StageTileDragged", dragged);
+            Assert.Equal(new[] { "two", "three", "one" }, StageManager.Instance.Stages.ConvertAll(s => s.StageInstructions));
+            Assert.Same(first, ribbon.Buttons[2]);
+            Assert.Equal(new[] { "1", "2", "3" }, Numbers(ribbon));
+
+            Assert.Contains("Jig saved successfully", TestPlayer.Run("click NavigationBar UI Toolkit/SaveButton", "frames 120"));
+            var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, System.Environment.GetEnvironmentVariable("QUANOREN_API_URL") + $"/jigs/v4/{DataManager.JigMetaData.Id}");
+            request.Headers.Add("Authorization", "Bearer " + Security.AuthToken);
+            string jig = new System.Net.Http.HttpClient().Send(request).Content.ReadAsStringAsync().Result;
+            int two = jig.IndexOf("\"StageInstructions\":\"two\""), three = jig.IndexOf("\"StageInstructions\":\"three\""), one = jig.IndexOf("\"StageInstructions\":\"one\"");
+            Assert.True(two >= 0 && two < three && three < one, jig);
+        }
     }
 }

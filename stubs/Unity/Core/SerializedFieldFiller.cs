@@ -3,8 +3,8 @@
 // carrying that component (a type being filled higher up reuses that instance; a singleton with a static
 // `Instance` of its own type gets that Instance); a GameObject gets a new child object; an asset gets a blank
 // one; a curve the straight line from 0 to 1 (an ease that eases nothing); a [Serializable] class a new instance;
-// a list or array an empty one; a string "". A field whose name ends in "Prefab" or "Template" holds a prefab: an
-// inactive object outside the scene. A project's component type (not a control) of which the scene holds one object
+// a list or array an empty one; a string "". A field whose name ends in "Prefab" or "Template", or whose every read
+// is the original handed to Instantiate, holds a prefab: an inactive object outside the scene. A project's component type (not a control) of which the scene holds one object
 // outside the owner's tree gets that object (a Camera or a plug-in's component, the main camera's), unless the owner
 // holds its own (several fields of the type, or a group gathering them: GetComponentsInChildren<T>); one that a holder
 // up the line declares under its type's name gets the holder's object, made where the holder holds it. An object a
@@ -93,7 +93,7 @@ namespace UnityEngine
             foreach (FieldInfo f in SerializedFields(target.GetType()))
             {
                 if (!ReferenceEquals(f.GetValue(target), null) || !references && typeof(Object).IsAssignableFrom(f.FieldType)) continue;
-                object value = Create(f.FieldType, f.Name, owner, depth, Fetches(target.GetType()).fromFields.TryGetValue(f, out var fetched) ? fetched : Type.EmptyTypes);
+                object value = Create(f.FieldType, f.Name, owner, depth, Fetches(target.GetType()).fromFields.TryGetValue(f, out var fetched) ? fetched : Type.EmptyTypes, OnlyCloned(f));
                 if (value == null) continue;
                 f.SetValue(target, value);
                 Wire(target, f, value);
@@ -113,14 +113,15 @@ namespace UnityEngine
             return n.Length > 0 ? char.ToUpperInvariant(n[0]) + n.Substring(1) : fieldName;
         }
 
-        static object Create(Type type, string fieldName, GameObject owner, int depth, Type[] fetched)
+        static object Create(Type type, string fieldName, GameObject owner, int depth, Type[] fetched, bool prefab = false)
         {
+            prefab |= IsPrefabName(fieldName);
             if (type == typeof(string)) return "";
             if (type == typeof(AnimationCurve)) return AnimationCurve.Linear(0f, 0f, 1f, 1f);
             if (type.IsArray) return Array.CreateInstance(type.GetElementType(), 0);
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(type);
             if (type == typeof(GameObject))
-                return owner == null ? null : Furnish(NewChild(fieldName, owner, false), null, fetched.SelectMany(t => Fetches(t).fromSelf.Prepend(t)));
+                return owner == null ? null : Furnish(NewChild(fieldName, owner, false, prefab), null, fetched.SelectMany(t => Fetches(t).fromSelf.Prepend(t)));
             if (typeof(Component).IsAssignableFrom(type))
             {
                 if (type.IsAbstract) ConcreteComponent(type, ref type);
@@ -129,7 +130,7 @@ namespace UnityEngine
                 if (filling != null) return filling;
                 Component singleton = SingletonInstance(type);
                 if (singleton != null) return singleton;
-                Component elsewhere = IsPrefabName(fieldName) || HoldsItsOwn(type, owner) ? null : SceneObject(type, owner);
+                Component elsewhere = prefab || HoldsItsOwn(type, owner) ? null : SceneObject(type, owner);
                 if (elsewhere != null)
                 {
                     // The scene's object also carries what the code fetches from this field (an AR camera's background).
@@ -137,9 +138,9 @@ namespace UnityEngine
                         elsewhere.gameObject.AddComponent(wanted);
                     return elsewhere;
                 }
-                Component held = HeldUpTheLine(type, fieldName, owner, depth);
+                Component held = prefab ? null : HeldUpTheLine(type, fieldName, owner, depth);
                 if (held != null) return held;
-                GameObject child = NewChild(fieldName, Gatherer(type, owner) ?? owner, owner.transform is RectTransform);
+                GameObject child = NewChild(fieldName, Gatherer(type, owner) ?? owner, owner.transform is RectTransform, prefab);
                 return Furnish(child, type, Fetches(type).fromSelf.Concat(fetched)).GetComponent(type);
             }
             if (typeof(Object).IsAssignableFrom(type))
@@ -352,6 +353,13 @@ namespace UnityEngine
         static readonly Dictionary<Type, (Type[], Dictionary<FieldInfo, Type[]>)> s_Fetches = new Dictionary<Type, (Type[], Dictionary<FieldInfo, Type[]>)>();
         static Dictionary<FieldInfo, HashSet<Type>> s_FieldFetches;
         static readonly List<(FieldInfo, MethodBase, int)> s_Passed = new List<(FieldInfo, MethodBase, int)>();
+        static readonly Dictionary<FieldInfo, (int all, int cloned)> s_Reads = new Dictionary<FieldInfo, (int, int)>();
+
+        // Whether the code reads the field only as the original it hands to Instantiate (a tile the ribbon copies).
+        static bool OnlyCloned(FieldInfo field)
+        {
+            lock (s_Fetches) return s_Reads.TryGetValue(field, out var reads) && reads.all == reads.cloned;
+        }
 
         // Self fetches (ldarg.0 [ldfld <>4__this] [get_gameObject] GetComponent<T>) into `self`; fetches from a field's
         // object (ldfld F [?.] [get_gameObject] GetComponent<T>, or Instantiate(F...).GetComponent<T>) into `fields`.
@@ -392,8 +400,12 @@ namespace UnityEngine
                             break;
                         }
                     }
-                    if (ArgumentOf(method, il, i + 5) is (MethodBase callee, int index, _) && index >= 0 && callee.Module.Assembly != typeof(Object).Assembly)
+                    var argument = ArgumentOf(method, il, i + 5);
+                    if (argument is (MethodBase callee, int index, _) && index >= 0 && callee.Module.Assembly != typeof(Object).Assembly)
                         s_Passed.Add((field, callee, index));
+                    s_Reads.TryGetValue(field, out var reads);
+                    bool cloned = argument is (MethodInfo { Name: "Instantiate" } clone, 0, _) && clone.Module.Assembly == typeof(Object).Assembly;
+                    s_Reads[field] = (reads.all + 1, reads.cloned + (cloned ? 1 : 0));
                     for (int k = i + 5; k < Math.Min(i + 14, il.Length - 5); k++)
                     {
                         if (Member(method, il, k) is MethodInfo getter && getter.Name == "get_gameObject" && Fetched(method, il, k + 5) is Type viaObject)
@@ -519,14 +531,14 @@ namespace UnityEngine
             }
         }
 
-        static GameObject NewChild(string fieldName, GameObject owner, bool rect)
+        static GameObject NewChild(string fieldName, GameObject owner, bool rect, bool prefab = false)
         {
             string name = ObjectName(fieldName);
-            if (IsPrefabName(fieldName))
+            if (prefab || IsPrefabName(fieldName))
             {
-                var prefab = new GameObject(name, false, rect);
-                prefab.m_ActiveSelf = false;
-                return prefab;
+                var asset = new GameObject(name, false, rect);
+                asset.m_ActiveSelf = false;
+                return asset;
             }
             var child = new GameObject(name, owner.m_InScene, rect);
             child.transform.SetParent(owner.transform, false);

@@ -2,6 +2,9 @@
 // view, held keys): `press X Y` moves the pointer to the screen point (pixels from the bottom left) and presses
 // the left button, `move X Y` moves it (a drag while pressed), `release [X Y]` lets go; `keydown KEY` and
 // `keyup KEY` press and release a key by its KeyCode name. Each reads as down or up during the next frame.
+// `press NAME` presses on a uGUI object by name or path (there is no raycast to find it under a point): the pointer
+// goes to it and the object gets the event system's pointer down; a move while it is held drags its drag handler
+// (begin drag, then drag), and release sends pointer up, the click when nothing was dragged, and end drag.
 using System;
 using System.Globalization;
 
@@ -9,6 +12,10 @@ namespace UnityEngine
 {
     public static partial class Runner
     {
+        static partial void PressObject(GameObject target);
+        static partial void DragPressed(Vector2 position);
+        static partial void ReleasePressed();
+
         static bool PointerOrKey(string command, string rest)
         {
             string[] parts = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -16,6 +23,15 @@ namespace UnityEngine
             {
                 if (parts.Length != 1 || !Enum.TryParse(parts[0], true, out KeyCode key)) return false;
                 Input.SetKey(key, command == "keydown");
+                return true;
+            }
+            if (command == "press" && parts.Length > 0 && !float.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out _))
+            {
+                GameObject target = FindObject(rest);
+                if (target == null) return false;
+                Input.MovePointer(target.transform.position);
+                Input.SetMouseButton(0, true);
+                PressObject(target);
                 return true;
             }
             if (parts.Length == 2)
@@ -26,6 +42,8 @@ namespace UnityEngine
             }
             else if (parts.Length != 0 || command != "release") return false;
             if (command != "move") Input.SetMouseButton(0, command == "press");
+            if (command == "move") DragPressed(Input.mousePosition);
+            else if (command == "release") ReleasePressed();
             return true;
         }
     }

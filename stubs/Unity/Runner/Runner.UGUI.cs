@@ -1,5 +1,5 @@
 // The runner's reach into uGUI: `click` is a pointer that enters the object, presses, releases, clicks and leaves,
-// sent through ExecuteEvents as the EventSystem does; `type` fills a TMP input field and ends the edit; `screen`
+// sent through ExecuteEvents as the EventSystem does; `press NAME`, `move X Y`, `release` a held press and its drag; `type` fills a TMP input field and ends the edit; `screen`
 // lists the legacy and TextMeshPro texts.
 using System.Collections.Generic;
 using TMPro;
@@ -49,6 +49,60 @@ namespace UnityEngine
             {
                 EventSystem.PointerTarget = null;
             }
+        }
+
+        // The uGUI press the pointer holds (`press NAME`), until it is released.
+        static PointerEventData s_Pressed;
+
+        static partial void PressObject(GameObject target)
+        {
+            Vector2 position = target.transform.position;
+            var data = new PointerEventData(EventSystem.current)
+            {
+                button = PointerEventData.InputButton.Left, position = position, pressPosition = position, clickCount = 1,
+                eligibleForClick = true, pointerEnter = target, rawPointerPress = target,
+            };
+            EventSystem.PointerTarget = target;
+            GameObject press = ExecuteEvents.ExecuteHierarchy(target, data, ExecuteEvents.pointerDownHandler);
+            data.pointerPress = press ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(target);
+            data.pointerDrag = ExecuteEvents.GetEventHandler<IDragHandler>(target);
+            ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.initializePotentialDrag);
+            s_Pressed = data;
+        }
+
+        // A move while pressed: the first begins the drag (the press that is not the dragged object is let go, as the
+        // event system does), each one drags.
+        static partial void DragPressed(Vector2 position)
+        {
+            PointerEventData data = s_Pressed;
+            if (data == null) return;
+            data.delta = position - data.position;
+            data.position = position;
+            if (data.pointerDrag == null) return;
+            if (!data.dragging)
+            {
+                ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.beginDragHandler);
+                data.dragging = true;
+                if (data.pointerPress != data.pointerDrag)
+                {
+                    ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerUpHandler);
+                    data.eligibleForClick = false;
+                    data.pointerPress = null;
+                }
+            }
+            ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.dragHandler);
+        }
+
+        static partial void ReleasePressed()
+        {
+            PointerEventData data = s_Pressed;
+            s_Pressed = null;
+            if (data == null) return;
+            ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerUpHandler);
+            GameObject click = ExecuteEvents.GetEventHandler<IPointerClickHandler>(data.pointerEnter);
+            if (data.eligibleForClick && click != null && click == data.pointerPress) ExecuteEvents.Execute(click, data, ExecuteEvents.pointerClickHandler);
+            if (data.dragging) ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.endDragHandler);
+            EventSystem.PointerTarget = null;
         }
 
         static partial void TypeIntoObject(GameObject target, string text, ref bool handled)

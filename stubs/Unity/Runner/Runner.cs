@@ -253,6 +253,7 @@ namespace UnityEngine
             QuitRequested = false;
             LinkOpened = null;
             Input.ResetDevices();
+            ReleasePressed();
         }
     }
 }
