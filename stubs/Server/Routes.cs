@@ -86,7 +86,7 @@ namespace QuanoRen.Server
             // Files kept from uploads
             Add("GET", "/files/.+", c => s.Files.TryGetValue(c.Path, out var f) ? Reply.Bytes(f.data, f.type) : Reply.Error(404, "No such file"));
             // Plain defaults: configs, the viewer's embed template
-            Add("GET", "/configs/v1", c => Reply.Json(new JsonObject { ["pricing"] = new JsonObject(), ["feature"] = new JsonObject(), ["fileformats"] = new JsonObject() }));
+            Add("GET", "/configs/v1", c => Reply.Json(new JsonObject { ["pricing"] = new JsonObject(), ["feature"] = new JsonObject(), ["fileformats"] = FileFormats() }));
             Add("GET", "/appversions/v1/supported", c => Supported(c));
             Add("POST", "/appversions/v1", c => { int id = s.NextId(); var v = c.Json; v["ID"] = id; s.AppVersions[id] = v; return Reply.Json(v.DeepClone()); });
             Add("DELETE", "/appversions/v1/(?<v>\\d+)", c => { s.AppVersions.Remove(int.Parse(c["v"])); return Reply.Ok(); });
@@ -504,6 +504,13 @@ namespace QuanoRen.Server
         }
 
         // Nothing sends categories: a library has none until the back end is given some.
+        // The file-format config: the one upload type the app reads from it, sounds, up to 20 MB (the app's own FileImportSettings.SoundMaxSize).
+        static JsonObject FileFormats() => new JsonObject { ["fileTypes"] = new JsonArray(new JsonObject
+        {
+            ["name"] = "Sounds", ["uploadType"] = "Sounds", ["enabled"] = true, ["extensions"] = new JsonArray(".mp3", ".wav", ".m4a", ".ogg"),
+            ["constraints"] = new JsonObject { ["sizes"] = new JsonArray(new JsonObject { ["type"] = "max", ["sizeMaxBytes"] = 20 * 1024 * 1024 }) },
+        }) };
+
         static JsonObject Categories(int team) => new JsonObject { ["Categories"] = new JsonArray(), ["CategoryOrder"] = new JsonArray() };
 
         Reply Entry(Call c, int team) =>

@@ -14,11 +14,12 @@ namespace QuanoRen.Tests
         const string SignIn = "MainCanvasController/SignupPanelController/";
         const string Panel = "StageInstructionPanel_DESKTOP/SoundPanel/";
 
-        static SoundPanelController OpenWorkspace(string user)
+        static SoundPanelController OpenWorkspace(string user, System.Action atHome = null)
         {
             TestPlayer.Start();
-            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {user}@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
-                "click CreatePanelController/CreateJigButton_IPAD", "frames 300");
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {user}@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300");
+            atHome?.Invoke();
+            TestPlayer.Run("click CreatePanelController/CreateJigButton_IPAD", "frames 300");
             return Runner.FindObject("StageInstructionPanel_DESKTOP/SoundPanel").GetComponent<SoundPanelController>();
         }
 
@@ -115,6 +116,34 @@ namespace QuanoRen.Tests
             TestPlayer.Run("type StageInstructionPanel_DESKTOP/InputField Tighten the four bolts", "frames 30");
             Assert.True(ai.activeSelf);
             Assert.True(ai.GetComponent<Toggle>().interactable);
+        }
+
+        [Fact]
+        public void TheGuidelinesGiveTheMaximumSizeOfTheFileFormatConfigAndALargerFileIsRefused()
+        {
+            // The scene's upgrade driver (the contact tab's UpgradeDriver object) carries the plan panel, whose OnEnable loads the
+            // server's configs, file formats among them; no field names the component, so the test puts it there.
+            string loaded = "";
+            SoundPanelController panel = OpenWorkspace("sound3limits", () =>
+            {
+                var contact = UIController.HomePanelController.ContactPanelController;
+                var driver = (GameObject)typeof(ContactPanelController).GetField("UpgradeDriver", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(contact);
+                driver.AddComponent<UpgradeDriverPanelController>();
+                loaded = TestPlayer.Run("click HomeBarPanelController_IPAD/AppOptionsButton", "frames 30");
+            });
+            Assert.Contains("/configs/v1", loaded);
+            Assert.Equal(20, AccountManager.Instance.FileFormatConfig.MaxSoundUploadSizeMB);
+
+            string big = Path.Combine(Path.GetTempPath(), "sound3-long.wav");
+            using (var f = File.Create(big)) f.SetLength(21L * 1024 * 1024);
+            FileImporter.PendingPicks.Enqueue(big);
+            string guidelines = TestPlayer.Run($"click {Panel}AddSoundButton", "frames 30", "screen");
+            Assert.Contains("maximum size of <b>20MB</b> per file", guidelines);
+
+            string refused = TestPlayer.Run($"click {Panel}UtilityPopup/ContinueButton", "frames 30", "screen");
+            Assert.Contains("Title: File too large", refused);
+            Assert.Contains("Description: sound3-long.wav is larger than the 20 MB allowed.", refused);
+            Assert.Equal(SoundPanelController.State.Default, panel.CurrentState);
         }
     }
 }
