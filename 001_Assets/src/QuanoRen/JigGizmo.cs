@@ -14,7 +14,8 @@ namespace QuanoRen
         // How far the object moves for a pointer drag, and the step it snaps to while snapping.
         public float Sensitivity { get => _sensitivity; set => _sensitivity = value; }
         public float SnapIncrement { get => _snapIncrement; set => _snapIncrement = value; }
-        public bool IsSnapping { get; set; }
+        // Dragging with Shift held snaps to the increment (KeyboardShortcutData: "Snap to increments", Shift + drag).
+        public bool IsSnapping => InputsCore.Shift();
 
         public void SetIsOn(bool isOn) => gameObject.SetActive(isOn);
 
