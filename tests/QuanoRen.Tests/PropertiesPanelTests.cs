@@ -89,6 +89,32 @@ namespace QuanoRen.Tests
         }
 
         [Fact]
+        public void TheTextBoxToolsPanelEditsTheNewTextBoxsTextCornerRadiusPaddingAndColour()
+        {
+            TextBoxWithPropertiesPanel("prop3text@x.com");
+            // Adding a text box selects the toolbar's text box tool, which shows its edit panel with the box's values.
+            var panel = Object.FindObjectOfType<TextEditPanelController>();
+            Assert.True(panel.gameObject.activeInHierarchy);
+            Assert.Equal("Text", UITestKit.Get<TMPro.TMP_InputField>(panel, "_textInputField").text);
+            Assert.Equal("36", UITestKit.Get<TMPro.TMP_InputField>(panel, "_textSizeInputField").text);
+            var text = SelectionManager.Instance.SelectedElement.GetComponentInChildren<QuanoRen.JigElements.TextElement>();
+
+            string typed = TestPlayer.Run("type TextInputField Pump housing", "type CornerRadiusInputField 40", "type PaddingInputField 500", "frames 5", "screen");
+            Assert.Contains("TextBoxCanvas(Clone)/InputField/Text Area/Text: Pump housing", typed);
+            TextBoxData data = text.GetSavedDataForCurrentStage();
+            Assert.Equal("Pump housing", data.Text);
+            Assert.Equal(0.4f, data.CornerRadius);
+            Assert.Equal(300f, data.Padding);
+            Assert.Equal("300", UITestKit.Get<TMPro.TMP_InputField>(panel, "_paddingInputField").text);
+
+            // The panel's colour button (the scene wires it) opens the colour picker, whose hex code recolours the text.
+            panel.OnTextColorButtonClicked();
+            TestPlayer.Run("frames 10", "type HexInputField #ff0000", "frames 10");
+            Assert.Equal(Color.red, text.GetSavedDataForCurrentStage().FontColor);
+            Assert.Equal(Color.red, UITestKit.Get<UnityEngine.UI.Graphic>(panel, "_textColorFeedbackGraphic").color);
+        }
+
+        [Fact]
         public void TheActionTabChecksTheAddressAndTheJigLinkThenAddsAndDeletesTheTextBoxsGoToUrlAction()
         {
             TextBoxWithPropertiesPanel("h14action@x.com");

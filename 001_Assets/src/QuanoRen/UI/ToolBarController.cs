@@ -6,7 +6,7 @@ namespace QuanoRen.UI
 {
     /// <summary>
     /// The floating toolbar beside the selected element: its tool buttons, the colour picker, the
-    /// replicate panel and the flower menu. It follows the element it is shown for.
+    /// replicate panel, the text box tool's edit panel and the flower menu. It follows the element it is shown for.
     /// </summary>
     public class ToolBarController : MonoBehaviour
     {
@@ -19,6 +19,7 @@ namespace QuanoRen.UI
 
         [SerializeField] private ColorPickerController _colorPickerController;
         [SerializeField] private ReplicatePanelController _replicatePanelController;
+        [SerializeField] private TextEditPanelController _textEditPanelController;
         [SerializeField] private SimpleToggleV2 _colour;
         [SerializeField] private Toggle _lassoAddButton;
         [SerializeField] private Toggle _lassoRemoveButton;
@@ -162,6 +163,7 @@ namespace QuanoRen.UI
             }
 
             _colour.SetIsOnWithoutNotify(false);
+            _textEditPanelController.gameObject.SetActive(false);
             CurrentFlower = null;
         }
 
@@ -197,6 +199,7 @@ namespace QuanoRen.UI
         public void SelectTextBoxTool()
         {
             JigSingleton<GameManager>.Instance.CurrentTool = "TextBox";
+            _textEditPanelController.gameObject.SetActive(true);
         }
 
         public void OnClickParentingButton()
