@@ -4,8 +4,8 @@
 // and edit lock, uploaded files (thumbnails, steps' assets, models) and pipeline queue items, library entries,
 // statistics and Segment's identify and track calls. Sign-in takes any e-mail with a non-empty password and
 // answers a free-tier team of one; billing and subscription always answer unpaid. Nothing is processed: a
-// pipeline item is done at once and its files are the file that was sent. Routes.cs lists the routes. Host's two
-// test-only calls (no route reaches them) make a team paid and put a model in a team's library.
+// pipeline item is done at once and its files are the file that was sent. Routes.cs lists the routes. Host's
+// test-only calls (no route reaches them) make a team paid, set its plan's step limit and put a model in a team's library.
 using System;
 using System.Linq;
 using System.Net;
@@ -36,6 +36,12 @@ namespace QuanoRen.Server
                 team.Paid = true;
                 return team.Id;
             }
+        }
+
+        // The steps a team's plan lets a jig show (ViewJigStepMax in its subscription; 0: no limit).
+        public static void SetTeamStepMax(string email, int steps)
+        {
+            lock (s_Store.Gate) s_Store.Teams[s_Store.Accounts[email].TeamId].StepMax = steps;
         }
 
         // A model in a team's library (team 1's is the public one), kept as an upload is and saved as an entry is.

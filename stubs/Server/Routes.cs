@@ -564,7 +564,7 @@ namespace QuanoRen.Server
                 ["TotalSeats"] = 1,
                 ["MaxJigs"] = 0,
                 ["TeamStorageLimitMB"] = 0,
-                ["ViewJigStepMax"] = 0,
+                ["ViewJigStepMax"] = t.StepMax,
             },
             ["OverLimitWarning"] = new JsonObject { ["IsOverJigLimit"] = false },
         };

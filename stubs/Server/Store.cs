@@ -24,6 +24,7 @@ namespace QuanoRen.Server
         public int Id;
         public string Name;
         public bool Paid;   // a pro team with active billing: only Host.SetTeamPaid (a test's call, no route) says so
+        public int StepMax;   // the steps its plan lets a jig show (0: no limit): only Host.SetTeamStepMax (a test's call) says so
         public readonly List<JsonObject> Users = new List<JsonObject>();
     }
 

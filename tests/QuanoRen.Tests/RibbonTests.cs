@@ -161,5 +161,24 @@ namespace QuanoRen.Tests
             int two = jig.IndexOf("\"StageInstructions\":\"two\""), three = jig.IndexOf("\"StageInstructions\":\"three\""), one = jig.IndexOf("\"StageInstructions\":\"one\"");
             Assert.True(two >= 0 && two < three && three < one, jig);
         }
+
+        // The plan's step limit is the team's subscription as the server answers it (set here through the server's own
+        // call): a tile past it is locked, with its own preview gate shown.
+        [Fact]
+        public void TilesPastTheTeamPlansStepLimitAreLocked()
+        {
+            TestPlayer.Fresh();
+            using (var http = new System.Net.Http.HttpClient())
+                http.PostAsync(System.Environment.GetEnvironmentVariable("QUANOREN_API_URL") + "/oauth/token", new System.Net.Http.StringContent(
+                    "{\"username\":\"ribbon3limit@x.com\",\"password\":\"x\"}", System.Text.Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+            QuanoRen.Server.Host.SetTeamStepMax("ribbon3limit@x.com", 2);
+            StageRibbonPanelController ribbon = OpenWorkspace("ribbon3limit");
+            TestPlayer.Run($"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}AddStepButton", "frames 60");
+
+            Assert.Equal(2, AccountManager.Instance.CurrentTenant.Subscription.ViewJigStepMax);
+            Assert.Equal(new[] { false, false, true }, ribbon.Buttons.Select(t => t.HasState(TileState.Lock)).ToArray());
+            var gate = typeof(StepTileController).GetField("_previewGateIndicator", BindingFlags.Instance | BindingFlags.NonPublic);
+            Assert.Equal(new[] { false, false, true }, ribbon.Buttons.Select(t => ((Component)gate.GetValue(t)).gameObject.activeSelf).ToArray());
+        }
     }
 }

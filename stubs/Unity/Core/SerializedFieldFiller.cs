@@ -5,7 +5,7 @@
 // one; a curve the straight line from 0 to 1 (an ease that eases nothing); a [Serializable] class a new instance;
 // a list or array an empty one; a string "". A field whose name ends in "Prefab" or "Template", or whose every read
 // is the original handed to Instantiate, holds a prefab: an inactive object outside the scene. A project's component type (not a control) of which the scene holds one object
-// outside the owner's tree gets that object (a Camera or a plug-in's component, the main camera's), unless the owner
+// outside the owner's tree gets that object (a Camera or a plug-in's component, the main camera's; not in a prefab), unless the owner
 // holds its own (several fields of the type, or a group gathering them: GetComponentsInChildren<T>); one that a holder
 // up the line declares under its type's name gets the holder's object, made where the holder holds it. An object a
 // group of the owner gathers is made inside that group (a switch group's buttons). A new object also carries the
@@ -189,9 +189,11 @@ namespace UnityEngine
         }
 
         // The one object of a project's type the scene already holds outside the owner's own tree (for a Camera or a
-        // plug-in's component, the main camera's: its orbit controller), as a scene's reference to another of its objects.
+        // plug-in's component, the main camera's: its orbit controller), as a scene's reference to another of its objects;
+        // a prefab (outside the scene) references none.
         static Component SceneObject(Type type, GameObject owner)
         {
+            if (!owner.m_InScene) return null;
             bool plugin = type.Assembly.GetName().Name == "Plugins", projectType = IsProjectType(type);
             if (!projectType && !plugin && type != typeof(Camera)) return null;
             if (typeof(UI.Selectable).IsAssignableFrom(type)) return null;   // a control (a project's button): each field its own
