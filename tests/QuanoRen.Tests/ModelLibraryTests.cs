@@ -126,5 +126,25 @@ namespace QuanoRen.Tests
             Assert.Contains("display_name[like]=%2Abolt%2A", stopped);
             Assert.DoesNotContain("%2Abo%2A", stopped);
         }
+
+        [Fact]
+        public void ALibraryModelShowsAsATileAndClickingItLoadsItIntoTheStep()
+        {
+            TestPlayer.Start();
+            QuanoRen.Server.Host.AddLibraryModel(1, "Lib3 Hinge", "public", "hinge.glb", EditingImportTests.TriangleGlb(), null);
+            OpenWorkspace("lib3tile");
+            string shown = TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60", "screen");
+            const string Tile = Store + "ScrollGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)";
+            Assert.Contains(Tile + "/Label: Lib3 Hinge", shown);
+
+            // The tile's button loads the public model: the store closes and the model is downloaded into the current step.
+            string loaded = TestPlayer.Run("click " + Tile, "frames 120");
+            Assert.Contains("(Downloading Lib3 Hinge.", loaded);
+            Assert.Contains("Analytics: LibraryModelLoaded", loaded);
+            Assert.False(UIController.Instance.MainCanvasController.ModelStorePanelController.IsVisible);
+            JigModel model = DataManager.Instance.JigData.JigModelData.Models.Single();
+            JigElement tri = Object.FindObjectsOfType<JigElement>().Single(e => !e.IsInnerParent() && e.GetJigModel()?.UID == model.UID);
+            Assert.Contains(tri.gameObject, StageManager.Instance.CurrentStage.Elements.Keys);
+        }
     }
 }

@@ -1,8 +1,9 @@
 // Stand-in for a prefab asset under a Resources folder (the first commit holds no prefabs): a `.prefab` file in JSON,
 // written with just the objects and components the code reaches: {"name", "rect", "components": {"Type": {"field":
 // "path"}}, "children": [...]}. A type is named by its full name (any loaded assembly); a field's value is the path,
-// from the object, of the object whose component of the field's type it holds. The prefab is inactive and outside
-// the scene, as a prefab asset is; Instantiate makes active copies.
+// from the object, of the object whose component of the field's type it holds; an event's value ({"path":
+// "Type.Method"}) is the call of no arguments its inspector wires, on that object's component, remapped to the copy by
+// Instantiate. The prefab is inactive and outside the scene, as a prefab asset is; Instantiate makes active copies.
 using System;
 using System.Linq;
 using System.Reflection;
@@ -42,6 +43,18 @@ namespace UnityEngine
                     PropertyInfo p = component.GetType().GetProperty(f.Name, flags);
                     FieldInfo field = p == null ? component.GetType().GetField(f.Name, flags) : null;
                     Type type = p?.PropertyType ?? field.FieldType;
+                    if (f.Value is JObject calls)
+                    {
+                        foreach (JProperty call in calls.Properties())
+                        {
+                            string named = (string)call.Value;
+                            Type holder = TypeNamed(named.Substring(0, named.LastIndexOf('.')));
+                            MethodInfo method = holder.GetMethod(named.Substring(named.LastIndexOf('.') + 1), flags, null, Type.EmptyTypes, null);
+                            SerializedFieldFiller.SceneCall((Events.UnityEventBase)(p?.GetValue(component) ?? field.GetValue(component)),
+                                go.transform.Find(call.Name).GetComponent(holder), owner => (Events.UnityAction)(() => method.Invoke(owner, null)));
+                        }
+                        continue;
+                    }
                     Transform target = go.transform.Find((string)f.Value);
                     object value = type == typeof(GameObject) ? target.gameObject : target.GetComponent(type);
                     if (p != null) p.SetValue(component, value); else field.SetValue(component, value);

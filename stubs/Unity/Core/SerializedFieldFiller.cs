@@ -2,9 +2,10 @@
 // [NonSerialized]) that are still null: a component type gets a new child object named after the field,
 // carrying that component (a type being filled higher up reuses that instance; a singleton with a static
 // `Instance` of its own type gets that Instance); a GameObject gets a new child object; an asset gets a blank
-// one; a curve the straight line from 0 to 1 (an ease that eases nothing); a [Serializable] class a new instance;
-// a list or array an empty one; a string "". A field whose name ends in "Prefab" or "Template" holds a prefab: an
-// inactive object outside the scene. A project's component type (not a control) of which the scene holds one object
+// one; a curve the straight line from 0 to 1 (an ease that eases nothing); a [Serializable] class a new instance
+// (one its initialiser made is filled inside as well); a list or array an empty one; a string "". A field whose name
+// ends in "Prefab" or "Template" holds a prefab: an inactive object outside the scene, or the `.prefab` file under a
+// Resources folder at `<owner's type>/<field's object name>` where one is written. A project's component type (not a control) of which the scene holds one object
 // outside the owner's tree gets that object (a Camera or a plug-in's component, the main camera's), unless the owner
 // holds its own (several fields of the type, or a group gathering them: GetComponentsInChildren<T>); one that a holder
 // up the line declares under its type's name gets the holder's object, made where the holder holds it. An object a
@@ -92,7 +93,10 @@ namespace UnityEngine
         {
             foreach (FieldInfo f in SerializedFields(target.GetType()))
             {
-                if (!ReferenceEquals(f.GetValue(target), null) || !references && typeof(Object).IsAssignableFrom(f.FieldType)) continue;
+                object held = f.GetValue(target);
+                // A scene sets the fields inside a [Serializable] instance its field's initialiser made as well.
+                if (!ReferenceEquals(held, null) && references && depth < MaxDepth && IsDataClass(held.GetType())) FillFields(held, owner, depth + 1);
+                if (!ReferenceEquals(held, null) || !references && typeof(Object).IsAssignableFrom(f.FieldType)) continue;
                 object value = Create(f.FieldType, f.Name, owner, depth, Fetches(target.GetType()).fromFields.TryGetValue(f, out var fetched) ? fetched : Type.EmptyTypes);
                 if (value == null) continue;
                 f.SetValue(target, value);
@@ -119,6 +123,8 @@ namespace UnityEngine
             if (type == typeof(AnimationCurve)) return AnimationCurve.Linear(0f, 0f, 1f, 1f);
             if (type.IsArray) return Array.CreateInstance(type.GetElementType(), 0);
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(type);
+            if ((type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type)) && PrefabFileFor(fieldName) is GameObject file)
+                return type == typeof(GameObject) ? file : file.GetComponent(type);
             if (type == typeof(GameObject))
                 return owner == null ? null : Furnish(NewChild(fieldName, owner, false), null, fetched.SelectMany(t => Fetches(t).fromSelf.Prepend(t)));
             if (typeof(Component).IsAssignableFrom(type))
@@ -154,9 +160,7 @@ namespace UnityEngine
                 asset.name = ObjectName(fieldName);
                 return asset;
             }
-            if (type.IsClass && !type.IsAbstract && type.IsSerializable && depth < MaxDepth &&
-                type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null &&
-                !typeof(IDictionary).IsAssignableFrom(type))
+            if (IsDataClass(type) && depth < MaxDepth && type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
             {
                 object instance = Activator.CreateInstance(type, true);
                 FillFields(instance, owner, depth + 1);
@@ -164,6 +168,27 @@ namespace UnityEngine
             }
             return null;
         }
+
+        static bool IsDataClass(Type type) => type.IsClass && !type.IsAbstract && type.IsSerializable && !typeof(IDictionary).IsAssignableFrom(type) &&
+                                              !typeof(Object).IsAssignableFrom(type) && type != typeof(string) && !typeof(IEnumerable).IsAssignableFrom(type) && !typeof(Delegate).IsAssignableFrom(type);
+
+        // The prefab a scene's prefab field holds that the first commit lacks: the `.prefab` file under a Resources folder at
+        // `<owner's type>/<field's object name>` (ScrollGridAdapter/CellPrefab), if there is one.
+        static GameObject PrefabFileFor(string fieldName)
+        {
+            Component filling = s_Filling.LastOrDefault();
+            if (filling == null || !IsPrefabName(fieldName)) return null;
+            string path = filling.GetType().Name + "/" + ObjectName(fieldName);
+            lock (s_NoPrefabFile)
+            {
+                if (s_NoPrefabFile.Contains(path)) return null;
+                GameObject file = Resources.Load<GameObject>(path);
+                if (file == null) s_NoPrefabFile.Add(path);
+                return file;
+            }
+        }
+
+        static readonly HashSet<string> s_NoPrefabFile = new HashSet<string>();
 
         static Component SingletonInstance(Type type)
         {
