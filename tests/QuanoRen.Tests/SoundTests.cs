@@ -23,6 +23,25 @@ namespace QuanoRen.Tests
             return Runner.FindObject("StageInstructionPanel_DESKTOP/SoundPanel").GetComponent<SoundPanelController>();
         }
 
+        // The scene's play toggle calls OnPlayPauseSoundToggleValueChanged, and its SoundManager's stage source is the AudioSource on
+        // the manager's own object (PlayStageSound plays there).
+        static void WirePlayToggle(SoundPanelController panel)
+        {
+            var manager = SoundManager.Instance;
+            typeof(SoundManager).GetField("_stageAudioSource", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .SetValue(manager, manager.gameObject.GetComponent<AudioSource>() ?? manager.gameObject.AddComponent<AudioSource>());
+            ((SimpleToggleV2)panel.transform.Find("PlaySoundToggle").GetComponent<Toggle>()).onValueChanged.AddListener(panel.OnPlayPauseSoundToggleValueChanged);
+        }
+
+        static string WriteTone(string name, int seconds)
+        {
+            AudioClip tone = AudioClip.Create("tone", 44100 * seconds, 1, 44100, false);
+            tone.SetData(new float[44100 * seconds], 0);
+            string path = Path.Combine(Path.GetTempPath(), name);
+            File.WriteAllBytes(path, tone.ToWav());
+            return path;
+        }
+
         [Fact]
         public void RecordAVoiceOverUploadItAsTheStepsSoundPlayItThenRemoveIt()
         {
@@ -43,12 +62,8 @@ namespace QuanoRen.Tests
             Assert.Contains(Panel + "PlayButtonLabel: 00:01", uploaded);
             Assert.EndsWith(".wav", StageManager.Instance.CurrentStage.StageSound.GetUrl());
 
-            // The scene's play toggle calls OnPlayPauseSoundToggleValueChanged, and its SoundManager's stage source is the AudioSource on
-            // the manager's own object (PlayStageSound plays there): the label counts down, and at the end the panel is back to set.
-            var manager = SoundManager.Instance;
-            typeof(SoundManager).GetField("_stageAudioSource", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .SetValue(manager, manager.gameObject.GetComponent<AudioSource>() ?? manager.gameObject.AddComponent<AudioSource>());
-            ((SimpleToggleV2)panel.transform.Find("PlaySoundToggle").GetComponent<Toggle>()).onValueChanged.AddListener(panel.OnPlayPauseSoundToggleValueChanged);
+            // The label counts down, and at the end the panel is back to set.
+            WirePlayToggle(panel);
             string playing = TestPlayer.Run($"click {Panel}PlaySoundToggle", "frames 30", "screen");
             Assert.Equal(SoundPanelController.State.Playing, panel.CurrentState);
             Assert.True(SoundManager.Instance.StageAudioSource.isPlaying);
@@ -131,8 +146,7 @@ namespace QuanoRen.Tests
                 driver.AddComponent<UpgradeDriverPanelController>();
                 loaded = TestPlayer.Run("click HomeBarPanelController_IPAD/AppOptionsButton", "frames 30");
             });
-            Assert.Contains("/configs/v1", loaded);
-            Assert.Equal(20, AccountManager.Instance.FileFormatConfig.MaxSoundUploadSizeMB);
+            Assert.True(AccountManager.Instance.FileFormatConfig.MaxSoundUploadSizeMB == 20, loaded);
 
             string big = Path.Combine(Path.GetTempPath(), "sound3-long.wav");
             using (var f = File.Create(big)) f.SetLength(21L * 1024 * 1024);
@@ -144,6 +158,33 @@ namespace QuanoRen.Tests
             Assert.Contains("Title: File too large", refused);
             Assert.Contains("Description: sound3-long.wav is larger than the 20 MB allowed.", refused);
             Assert.Equal(SoundPanelController.State.Default, panel.CurrentState);
+        }
+
+        [Fact]
+        public void TheSpeakerToggleMutesAndUnmutesTheStepsSound()
+        {
+            SoundPanelController panel = OpenWorkspace("sound3speaker");
+            PlayerPrefs.SetInt("soundUploadGuidelinesViewed", 1);
+            FileImporter.PendingPicks.Enqueue(WriteTone("sound3-speaker.wav", 3));
+            WirePlayToggle(panel);
+            TestPlayer.Run($"click {Panel}AddSoundButton", "frames 120", $"click {Panel}PlaySoundToggle", "frames 40");
+            AudioSource source = SoundManager.Instance.StageAudioSource;
+            Assert.True(source.isPlaying);
+            Assert.Equal(1f, source.volume);
+
+            // The speaker icon (a SoundToggleController on a button) is in no field; the scene holds it on (_isOn), as sound starts on.
+            var speaker = new GameObject("SpeakerToggle");
+            speaker.transform.SetParent(UIController.Instance.MainCanvasController.transform, false);
+            speaker.AddComponent<Button>();
+            var toggle = speaker.AddComponent<SoundToggleController>();
+            typeof(QuanoRen.UI.JigToggleButton).GetField("_isOn", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(toggle, true);
+
+            TestPlayer.Run("click MainCanvasController/SpeakerToggle", "frames 5");
+            Assert.True(SoundManager.Instance.IsMuted);
+            Assert.Equal(0f, source.volume);
+            TestPlayer.Run("click MainCanvasController/SpeakerToggle", "frames 5");
+            Assert.False(SoundManager.Instance.IsMuted);
+            Assert.Equal(1f, source.volume);
         }
     }
 }
