@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using QuanoRen.Core.FileImport;
 using QuanoRen.Extensions;
 using QuanoRen.UI;
@@ -185,6 +186,42 @@ namespace QuanoRen.Tests
             TestPlayer.Run("click MainCanvasController/SpeakerToggle", "frames 5");
             Assert.False(SoundManager.Instance.IsMuted);
             Assert.Equal(1f, source.volume);
+        }
+
+        [Fact]
+        public void AVideoLinkOnAnElementShowsThePlaceholderThenItsFirstFrameFromThePoolAndIsRemoved()
+        {
+            TestPlayer.Start();
+            string cube = Path.Combine(Path.GetTempPath(), "sound3video-cube.glb");
+            File.WriteAllBytes(cube, EditingViewTests.CubeGlb());
+            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField sound3video@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                "click CreatePanelController/CreateJigButton_IPAD", "frames 300", "click AddToggle", "frames 5", $"pick {cube}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            // The imported model is selected; the properties panel's material library opens the tool bar's colour picker with its texture panel,
+            // whose diffuse cell (in no field: the scene wires it) opens the upload popup, where a video link is typed.
+            UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
+            TestPlayer.Run("frames 30", "click MaterialLibraryButton", "frames 30");
+            var textures = UIController.Instance.MainCanvasController.ToolBarController.ColorPickerController.TexturePanelController;
+            textures.OnImportDiffuseButtonClicked();
+            TestPlayer.Run("frames 30", "type LinkInputField https://videos.example/pump.mp4", "click UploadPopupPrefab(Clone)/OkButton", "frames 2");
+
+            // While the pool's player prepares, the cube plays the placeholder clip; then it shows the pool player's first frame.
+            var element = (QuanoRen.JigElements.RenderedElement)ElementManager.Instance.JigElements.First(e => e.CompareTag("element"));
+            Assert.True(element.HasVideo);
+            Assert.Same(VideoManager.Instance.VideoPlaceholderClip, element.GetComponent<UnityEngine.Video.VideoPlayer>().clip);
+            string shown = TestPlayer.Run("frames 5", "screen");
+            var player = VideoManager.Instance.GetComponent<UnityEngine.Video.VideoPlayer>();
+            Assert.Equal("https://videos.example/pump.mp4", player.url);
+            Assert.Null(element.GetComponent<UnityEngine.Video.VideoPlayer>());
+            Assert.Same(player.texture, element.Renderer.material.mainTexture);
+            Assert.NotNull(element.Video.GetJigAsset().Thumbnail);
+            Assert.Contains("TexturePanelController/DiffuseNameLabel: <color=#3b3b3b>https://videos.example/pump.mp4", shown);
+
+            // The diffuse cell's remove button (in no field either) takes the video off.
+            textures.OnRemoveDiffuseButtonClicked();
+            string removed = TestPlayer.Run("frames 5", "screen");
+            Assert.False(element.HasVideo);
+            Assert.Contains("TexturePanelController/DiffuseNameLabel: No texture", removed);
         }
     }
 }

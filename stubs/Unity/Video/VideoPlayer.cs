@@ -1,6 +1,7 @@
 // Stand-in for Unity's VideoPlayer: no video is decoded here. Prepare with a clip or url raises prepareCompleted on
 // the next frame (errorReceived without either); playing advances a frame each frame, raising frameReady when asked
-// to and loopPointReached at the clip's end.
+// to and loopPointReached at the clip's end; setting frame on a prepared, paused player decodes that frame, raising
+// frameReady (when asked to) on the next frame.
 using System.Collections.Generic;
 
 namespace UnityEngine.Video
@@ -32,6 +33,8 @@ namespace UnityEngine.Video
         [SerializeField] bool m_IsLooping;
 
         bool m_Preparing;
+        bool m_Seeking;
+        long m_Frame = -1;
         readonly HashSet<ushort> m_MutedTracks = new HashSet<ushort>();
 
         public event EventHandler prepareCompleted;
@@ -50,7 +53,7 @@ namespace UnityEngine.Video
         public bool isPrepared { get; private set; }
         public bool isPlaying { get; private set; }
         public bool isPaused => isPrepared && !isPlaying;
-        public long frame { get; set; } = -1;
+        public long frame { get => m_Frame; set { m_Frame = value; if (isPrepared && value >= 0) { m_Seeking = true; Run(); } } }
         public ulong frameCount => m_Clip != null ? m_Clip.frameCount : 0;
         public uint width => m_Clip != null ? m_Clip.width : 0;
         public uint height => m_Clip != null ? m_Clip.height : 0;
@@ -89,6 +92,7 @@ namespace UnityEngine.Video
             isPlaying = false;
             isPrepared = false;
             m_Preparing = false;
+            m_Seeking = false;
             frame = -1;
             texture = null;
         }
@@ -113,7 +117,7 @@ namespace UnityEngine.Video
         {
             foreach (VideoPlayer player in s_Running.ToArray())
             {
-                if (player == null || (!player.m_Preparing && !player.isPlaying))
+                if (player == null || (!player.m_Preparing && !player.isPlaying && !player.m_Seeking))
                 {
                     s_Running.Remove(player);
                     continue;
@@ -141,13 +145,19 @@ namespace UnityEngine.Video
                 if (isPlaying) started?.Invoke(this);
                 return;
             }
-            if (!isPlaying) return;
-            frame++;
+            bool seeked = m_Seeking;
+            m_Seeking = false;
+            if (!isPlaying)
+            {
+                if (seeked && sendFrameReadyEvents) frameReady?.Invoke(this, frame);
+                return;
+            }
+            m_Frame++;
             if (sendFrameReadyEvents) frameReady?.Invoke(this, frame);
             if (frameCount > 0 && frame >= (long)frameCount - 1)
             {
                 loopPointReached?.Invoke(this);
-                if (m_IsLooping) frame = -1;
+                if (m_IsLooping) m_Frame = -1;
                 else isPlaying = false;
             }
         }
