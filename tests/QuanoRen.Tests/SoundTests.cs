@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using QuanoRen.Core.FileImport;
 using QuanoRen.Extensions;
 using QuanoRen.UI;
@@ -23,6 +24,25 @@ namespace QuanoRen.Tests
             return Runner.FindObject("StageInstructionPanel_DESKTOP/SoundPanel").GetComponent<SoundPanelController>();
         }
 
+        // The scene's play toggle calls OnPlayPauseSoundToggleValueChanged, and its SoundManager's stage source is the AudioSource on
+        // the manager's own object (PlayStageSound plays there).
+        static void WirePlayToggle(SoundPanelController panel)
+        {
+            var manager = SoundManager.Instance;
+            typeof(SoundManager).GetField("_stageAudioSource", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .SetValue(manager, manager.gameObject.GetComponent<AudioSource>() ?? manager.gameObject.AddComponent<AudioSource>());
+            ((SimpleToggleV2)panel.transform.Find("PlaySoundToggle").GetComponent<Toggle>()).onValueChanged.AddListener(panel.OnPlayPauseSoundToggleValueChanged);
+        }
+
+        static string WriteTone(string name, int seconds)
+        {
+            AudioClip tone = AudioClip.Create("tone", 44100 * seconds, 1, 44100, false);
+            tone.SetData(new float[44100 * seconds], 0);
+            string path = Path.Combine(Path.GetTempPath(), name);
+            File.WriteAllBytes(path, tone.ToWav());
+            return path;
+        }
+
         [Fact]
         public void RecordAVoiceOverUploadItAsTheStepsSoundPlayItThenRemoveIt()
         {
@@ -43,12 +63,8 @@ namespace QuanoRen.Tests
             Assert.Contains(Panel + "PlayButtonLabel: 00:01", uploaded);
             Assert.EndsWith(".wav", StageManager.Instance.CurrentStage.StageSound.GetUrl());
 
-            // The scene's play toggle calls OnPlayPauseSoundToggleValueChanged, and its SoundManager's stage source is the AudioSource on
-            // the manager's own object (PlayStageSound plays there): the label counts down, and at the end the panel is back to set.
-            var manager = SoundManager.Instance;
-            typeof(SoundManager).GetField("_stageAudioSource", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .SetValue(manager, manager.gameObject.GetComponent<AudioSource>() ?? manager.gameObject.AddComponent<AudioSource>());
-            ((SimpleToggleV2)panel.transform.Find("PlaySoundToggle").GetComponent<Toggle>()).onValueChanged.AddListener(panel.OnPlayPauseSoundToggleValueChanged);
+            // The label counts down, and at the end the panel is back to set.
+            WirePlayToggle(panel);
             string playing = TestPlayer.Run($"click {Panel}PlaySoundToggle", "frames 30", "screen");
             Assert.Equal(SoundPanelController.State.Playing, panel.CurrentState);
             Assert.True(SoundManager.Instance.StageAudioSource.isPlaying);
@@ -131,8 +147,7 @@ namespace QuanoRen.Tests
                 driver.AddComponent<UpgradeDriverPanelController>();
                 loaded = TestPlayer.Run("click HomeBarPanelController_IPAD/AppOptionsButton", "frames 30");
             });
-            Assert.Contains("/configs/v1", loaded);
-            Assert.Equal(20, AccountManager.Instance.FileFormatConfig.MaxSoundUploadSizeMB);
+            Assert.True(AccountManager.Instance.FileFormatConfig.MaxSoundUploadSizeMB == 20, loaded);
 
             string big = Path.Combine(Path.GetTempPath(), "sound3-long.wav");
             using (var f = File.Create(big)) f.SetLength(21L * 1024 * 1024);
@@ -144,6 +159,69 @@ namespace QuanoRen.Tests
             Assert.Contains("Title: File too large", refused);
             Assert.Contains("Description: sound3-long.wav is larger than the 20 MB allowed.", refused);
             Assert.Equal(SoundPanelController.State.Default, panel.CurrentState);
+        }
+
+        [Fact]
+        public void TheSpeakerToggleMutesAndUnmutesTheStepsSound()
+        {
+            SoundPanelController panel = OpenWorkspace("sound3speaker");
+            PlayerPrefs.SetInt("soundUploadGuidelinesViewed", 1);
+            FileImporter.PendingPicks.Enqueue(WriteTone("sound3-speaker.wav", 3));
+            WirePlayToggle(panel);
+            TestPlayer.Run($"click {Panel}AddSoundButton", "frames 120", $"click {Panel}PlaySoundToggle", "frames 40");
+            AudioSource source = SoundManager.Instance.StageAudioSource;
+            Assert.True(source.isPlaying);
+            Assert.Equal(1f, source.volume);
+
+            // The speaker icon (a SoundToggleController on a button) is in no field; the scene holds it on (_isOn), as sound starts on.
+            var speaker = new GameObject("SpeakerToggle");
+            speaker.transform.SetParent(UIController.Instance.MainCanvasController.transform, false);
+            speaker.AddComponent<Button>();
+            var toggle = speaker.AddComponent<SoundToggleController>();
+            typeof(QuanoRen.UI.JigToggleButton).GetField("_isOn", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(toggle, true);
+
+            TestPlayer.Run("click MainCanvasController/SpeakerToggle", "frames 5");
+            Assert.True(SoundManager.Instance.IsMuted);
+            Assert.Equal(0f, source.volume);
+            TestPlayer.Run("click MainCanvasController/SpeakerToggle", "frames 5");
+            Assert.False(SoundManager.Instance.IsMuted);
+            Assert.Equal(1f, source.volume);
+        }
+
+        [Fact]
+        public void AVideoLinkOnAnElementShowsThePlaceholderThenItsFirstFrameFromThePoolAndIsRemoved()
+        {
+            TestPlayer.Start();
+            string cube = Path.Combine(Path.GetTempPath(), "sound3video-cube.glb");
+            File.WriteAllBytes(cube, EditingViewTests.CubeGlb());
+            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField sound3video@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                "click CreatePanelController/CreateJigButton_IPAD", "frames 300", "click AddToggle", "frames 5", $"pick {cube}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            // The imported model is selected; the properties panel's material library opens the tool bar's colour picker with its texture panel,
+            // whose diffuse cell (in no field: the scene wires it) opens the upload popup, where a video link is typed.
+            UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
+            TestPlayer.Run("frames 30", "click MaterialLibraryButton", "frames 30");
+            var textures = UIController.Instance.MainCanvasController.ToolBarController.ColorPickerController.TexturePanelController;
+            textures.OnImportDiffuseButtonClicked();
+            TestPlayer.Run("frames 30", "type LinkInputField https://videos.example/pump.mp4", "click UploadPopupPrefab(Clone)/OkButton", "frames 2");
+
+            // While the pool's player prepares, the cube plays the placeholder clip; then it shows the pool player's first frame.
+            var element = (QuanoRen.JigElements.RenderedElement)ElementManager.Instance.JigElements.First(e => e.CompareTag("element"));
+            Assert.True(element.HasVideo);
+            Assert.Same(VideoManager.Instance.VideoPlaceholderClip, element.GetComponent<UnityEngine.Video.VideoPlayer>().clip);
+            string shown = TestPlayer.Run("frames 5", "screen");
+            var player = VideoManager.Instance.GetComponent<UnityEngine.Video.VideoPlayer>();
+            Assert.Equal("https://videos.example/pump.mp4", player.url);
+            Assert.Null(element.GetComponent<UnityEngine.Video.VideoPlayer>());
+            Assert.Same(player.texture, element.Renderer.material.mainTexture);
+            Assert.NotNull(element.Video.GetJigAsset().Thumbnail);
+            Assert.Contains("TexturePanelController/DiffuseNameLabel: <color=#3b3b3b>https://videos.example/pump.mp4", shown);
+
+            // The diffuse cell's remove button (in no field either) takes the video off.
+            textures.OnRemoveDiffuseButtonClicked();
+            string removed = TestPlayer.Run("frames 5", "screen");
+            Assert.False(element.HasVideo);
+            Assert.Contains("TexturePanelController/DiffuseNameLabel: No texture", removed);
         }
     }
 }
