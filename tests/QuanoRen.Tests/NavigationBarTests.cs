@@ -163,5 +163,20 @@ namespace QuanoRen.Tests
                 Assert.False(options.DeviceInspectorSwitch.gameObject.activeSelf);
             }
         }
+    
+        // On a desktop, resting the pointer on a bar button shows its tooltip after a short delay, with the shortcut the
+        // code gives it; leaving the button hides it.
+        [Fact]
+        public void HoveringABarButtonShowsItsTooltipAndLeavingItHidesIt()
+        {
+            TestPlayer.Start();
+            OpenWorkshop("nav3tooltip@x.com");
+            const string Tip = "UIController/MainCanvasController/TooltipPanel(Clone)/";
+            Assert.DoesNotContain(Tip, TestPlayer.Run($"hover {Bar}CameraButton", "frames 5", "screen"));
+            string shown = TestPlayer.Run("frames 30", "screen");
+            Assert.Contains(Tip + "LeftLabel: Perspective", shown);
+            Assert.Contains(Tip + "RightLabel: 1", shown);
+            Assert.DoesNotContain(Tip, TestPlayer.Run("hover NavigationBar UI Toolkit", "frames 30", "screen"));
+        }
     }
 }

@@ -1,6 +1,6 @@
 // The host's runner: what the Unity player does for this project. It calls every [RuntimeInitializeOnLoadMethod]
 // of the given assemblies (the project's own start), then runs frames, and takes the typed lines of the Player:
-// frames N, click NAME, type NAME TEXT, key KEY, screen, link URL, pick PATH, the pointer and held keys
+// frames N, click NAME, type NAME TEXT, hover NAME, key KEY, screen, link URL, pick PATH, the pointer and held keys
 // (Runner.Pointer.cs), quit. The uGUI and UI Toolkit parts of the stand-in fill the partial methods below to reach
 // their objects and elements.
 using System;
@@ -194,6 +194,9 @@ namespace UnityEngine
                         Input.SetKey(key, true);
                         try { Frames(1); } finally { Input.SetKey(key, false); }
                         break;
+                    case "hover":
+                        if (!Hover(rest)) output.WriteLine("Nothing to hover named " + rest);
+                        break;
                     case "screen":
                         foreach (string l in ScreenLines()) output.WriteLine(l);
                         break;
@@ -250,6 +253,8 @@ namespace UnityEngine
                 foreach (GameObject root in Scene.Roots.ToArray()) root.DestroyNow();
             PlayerLoop.Clear();
             PickedFiles.Clear();
+            HoveredObjects.Clear();
+            HoveredElements.Clear();
             QuitRequested = false;
             LinkOpened = null;
             Input.ResetDevices();
