@@ -156,5 +156,23 @@ namespace QuanoRen.Tests
             Assert.Contains("Analytics: ViewerEventPopupUpgradeClicked", driver);
             Assert.Contains("GenericUpgradeDriverPopupController/TitleLabel: It's time to upgrade your plan", driver);
         }
+
+        // The HUD's options button opens the options (faded in, the step controls out of the way) and closes them again.
+        [Fact]
+        public void TheHudsOptionsButtonOpensAndClosesTheOptions()
+        {
+            TestPlayer.Start();
+            string id = OthersJig("view3maker@x.com", "Options");
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField view3options@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                $"link quanoren://open?jig={id}", "frames 120");
+            var hud = QuanoRen.UI.UIController.Instance.MainCanvasController.ARUIPanelController;
+            T Field<T>(string name) => (T)typeof(QuanoRen.UI.ARUIPanelController).GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(hud);
+            TestPlayer.Run($"click {Hud}OptionsToggleButton", "frames 30");
+            Assert.Equal(1f, Field<CanvasGroup>("_arOptionsCanvasGroup").alpha);
+            Assert.False(Field<GameObject>("_stepsPanel").activeSelf);
+            TestPlayer.Run($"click {Hud}OptionsToggleButton", "frames 30");
+            Assert.Equal(0f, Field<CanvasGroup>("_arOptionsCanvasGroup").alpha);
+            Assert.True(Field<GameObject>("_stepsPanel").activeSelf);
+        }
     }
 }

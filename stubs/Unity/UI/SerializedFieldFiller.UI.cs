@@ -8,7 +8,8 @@
 // `_disabledReplaceModelButton`); else `_duplicateButton` calls `OnDuplicateClicked()`; else `On<Field>Selected()` (a tab's
 // button). A device's variant of a control (`_createJigButton_IPAD`) calls the control's handler
 // (`OnCreateJigButtonClicked()`). A project's control that carries a button calls the same handler, and its own
-// events (`_onSelected`) call `On<Field><Event>()`. A scroll rect holds its viewport and content.
+// events (`_onSelected`) call `On<Field><Event>()`; a toggle button's `OnToggleValueChanged` calls `On<Field>ValueChanged(bool)`
+// (`_optionsToggleButton`: `OnOptionsToggleValueChanged`). A scroll rect holds its viewport and content.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -62,9 +63,11 @@ namespace UnityEngine
                     if (e.GetValue(control) is UnityEngine.Events.UnityEvent unityEvent && target.GetType().GetMethod("On" + name + evt, flags, null, Type.EmptyTypes, null) is MethodInfo handler)
                         SceneCall(unityEvent, target, owner => (UnityEngine.Events.UnityAction)(() => handler.Invoke(owner, null)));
                 }
-                // The app's own switch (its serialized `_onValueChanged` a UnityEvent<bool>) is wired as a toggle is.
-                if (control.GetType().GetField("_onValueChanged", flags)?.GetValue(control) is Events.UnityEvent<bool> switched
-                        && target.GetType().GetMethod("On" + name + "ValueChanged", flags, null, new[] { typeof(bool) }, null) is MethodInfo onSwitch)
+                // The app's own switch (its serialized `_onValueChanged` a UnityEvent<bool>) is wired as a toggle is; so is a
+                // toggle button's `OnToggleValueChanged`, a `...ToggleButton` as its toggle (`_optionsToggleButton`: OnOptionsToggleValueChanged(bool)).
+                string toggleName = name.EndsWith("ToggleButton") ? name.Substring(0, name.Length - 6) : name;
+                if ((control.GetType().GetField("_onValueChanged", flags) ?? control.GetType().GetField("OnToggleValueChanged"))?.GetValue(control) is Events.UnityEvent<bool> switched
+                        && target.GetType().GetMethod("On" + toggleName + "ValueChanged", flags, null, new[] { typeof(bool) }, null) is MethodInfo onSwitch)
                     SceneCall(switched, target, owner => (UnityEngine.Events.UnityAction<bool>)(on => onSwitch.Invoke(owner, new object[] { on })));
             }
             // A ScrollRect holds its viewport and the content inside it, as uGUI's Scroll View is made.
