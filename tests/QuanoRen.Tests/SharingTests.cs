@@ -131,5 +131,26 @@ namespace QuanoRen.Tests
             Assert.Contains("/invites/v1/bulk/v1", shared);
             Assert.Contains("This Jig is shared with 1 person", shared);
         }
+
+        [Fact]
+        public void TheViewJigMenuOpensTheJigInTheBrowserAndVisionProAndShowsItsQRCodeForAR()
+        {
+            const string Bar = "NavigationBar UI Toolkit/";
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField share3view@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                "click CreatePanelController/CreateJigButton_IPAD", "frames 200", $"click {Bar}AddToggle", "frames 10", $"click {Bar}TextItem", "frames 60");
+            string id = DataManager.JigMetaData.Id;
+            string browser = TestPlayer.Run($"click {Bar}ViewJigToggle", "frames 20", $"click {Bar}OpenInBrowserItem", "frames 30");
+            Assert.Contains($"OpenURL: {DataManager.JigMetaData.DeeplinkURL}", browser);
+
+            TestPlayer.Run($"click {Bar}ViewJigToggle", "frames 20", $"click {Bar}OpenInVisionProItem", "frames 30");
+            var main = UIController.Instance.MainCanvasController;
+            Assert.True(main.OpenInAvpPopupController.gameObject.activeSelf);
+
+            string ar = TestPlayer.Run($"click {Bar}ViewJigToggle", "frames 20", $"click {Bar}ViewInARItem", "frames 30", "screen");
+            Assert.Contains($"/jigs/v2/{id}/qrcode", ar);
+            Assert.Contains("QrCodePopupController/DescriptionLabel: Scan the QR code with your device to view your Jig in AR", ar);
+            Assert.True(UITestKit.Get<UnityEngine.UI.RawImage>(main.QRCodePopup, "_qrCodeImage").texture is Texture2D code && code.width > 0);
+        }
 }
 }
