@@ -23,12 +23,12 @@ public class TextureManagerWorkshop : JigSingleton<TextureManagerWorkshop>
         callback?.Invoke(result);
     }
 
-    // Makes a jig texture of the first image and puts it on the selected elements.
+    // Makes a jig texture of the first image (its bytes as given, else read from the file) and puts it on the selected elements.
     public void ImportLocalTexture(List<string> paths, string textureType, byte[] bytes, Action<TextureImportResult> callback)
     {
         var result = paths == null || paths.Count == 0
             ? new TextureImportResult { Error = "No file picked" }
-            : MakeJigTexture(paths[0], textureType, bytes);
+            : MakeJigTexture(paths[0], textureType, bytes ?? (File.Exists(paths[0]) ? File.ReadAllBytes(paths[0]) : null));
         if (result.Error == null)
         {
             foreach (var element in SelectionManager.Instance.SelectedJigElements)

@@ -1,3 +1,4 @@
+using System.Linq;
 using QuanoRen.UI;
 using QuanoRen.UIToolkit;
 using UnityEngine;
@@ -112,6 +113,46 @@ namespace QuanoRen.Tests
             TestPlayer.Run("frames 10", "type HexInputField #ff0000", "frames 10");
             Assert.Equal(Color.red, text.GetSavedDataForCurrentStage().FontColor);
             Assert.Equal(Color.red, UITestKit.Get<UnityEngine.UI.Graphic>(panel, "_textColorFeedbackGraphic").color);
+        }
+
+        [Fact]
+        public void TheTexturePanelPutsAPickedNormalMapAndDiffuseImageThenADropboxVideoOnTheImportedModel()
+        {
+            string glb = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "prop3-tri.glb"), png = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "prop3-bricks.png");
+            System.IO.File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
+            System.IO.File.WriteAllBytes(png, new Texture2D(4, 2).EncodeToPNG());
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField prop3texture@x.com", $"type {SignIn}PasswordInputField secret",
+                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 120",
+                "click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click Buttons/Continue", "frames 10",
+                "click ContinueButton", "frames 120");
+            var tri = Object.FindObjectsOfType<QuanoRen.JigElements.RenderedElement>().Single(e => e.name.EndsWith("_Tri"));
+            // The toolbar colour picker's texture panel; its import buttons are the scene's (no field names them).
+            var panel = UIController.Instance.MainCanvasController.ToolBarController.ColorPickerController.TexturePanelController;
+            const string Labels = "ToolBarController/ColorPickerController/TexturePanelController/";
+
+            TestPlayer.Run("pick " + png);
+            panel.OnImportNormalButtonClicked();
+            Assert.Equal("prop3-bricks.png", tri.GetNormalTexture().FileName);
+            Assert.Equal(4, tri.Renderer.material.GetTexture("_BumpMap").width);
+
+            // The diffuse opens the upload popup: an image file from it (its bytes read from the file: the popup hands
+            // only the path) becomes the diffuse texture.
+            panel.OnImportDiffuseButtonClicked();
+            TestPlayer.Run("frames 30", "pick " + png);
+            Object.FindObjectOfType<TextureUploadPopupController>().OnUploadFileButtonClicked();
+            string image = TestPlayer.Run("frames 30", "screen");
+            Assert.Equal("prop3-bricks.png", tri.GetDiffuseTexture().FileName);
+            Assert.Contains(Labels + "DiffuseNameLabel: <color=#3b3b3b>prop3-bricks.png", image);
+
+            // A Dropbox video link is rewritten to its direct download, checked by the video player and set on the model.
+            panel.OnImportDiffuseButtonClicked();
+            string video = TestPlayer.Run("frames 30", "type LinkInputField https://www.dropbox.com/s/abc123/pump.mp4?dl=0",
+                "click UploadPopupPrefab(Clone)/OkButton", "frames 10", "screen");
+            Assert.True(tri.HasVideo);
+            Assert.Equal("https://dl.dropbox.com/s/abc123/pump.mp4", tri.Video.GetUrl());
+            Assert.Contains(Labels + "DiffuseNameLabel: <color=#3b3b3b>https://dl.dropbox.com/s/abc123/pump.mp4", video);
+            Assert.Contains("Description: Your video has been added.", video);
         }
 
         [Fact]
