@@ -75,7 +75,9 @@ namespace QuanoRen.Tests
                 TestPlayer.Run($"click {Hud}ViewingModeButton", "frames 30");
                 Assert.Equal(ARManager.ViewingMode.Flat, ARManager.Instance.CurrentMode);
                 Assert.Equal(GameManager.TARGET_STANDARD_FRAME_RATE, Application.targetFrameRate);
-                TestPlayer.Run($"click {Hud}ViewingModeButton", "frames 30");
+                // Placed in the flat view, the HUD keeps the viewing-mode button among its options.
+                Assert.True(ARManager.Instance.IsJigPlaced);
+                TestPlayer.Run($"click {Hud}OptionsToggleButton", "frames 30", "click ArOptionsCanvasGroup/ViewingModeButton", "frames 30");
                 Assert.Equal(ARManager.ViewingMode.AR, ARManager.Instance.CurrentMode);
             }
             finally
@@ -173,6 +175,36 @@ namespace QuanoRen.Tests
             TestPlayer.Run($"click {Hud}OptionsToggleButton", "frames 30");
             Assert.Equal(0f, Field<CanvasGroup>("_arOptionsCanvasGroup").alpha);
             Assert.True(Field<GameObject>("_stepsPanel").activeSelf);
+        }
+
+        // On a device the AR view shows the plane marker on the floor the session found under the screen's centre; a tap
+        // there places the jig on it and the HUD is told.
+        [Fact]
+        public void OnADeviceATapPlacesTheJigOnTheFloorUnderTheMarker()
+        {
+            Application.platform = RuntimePlatform.IPhonePlayer;
+            try
+            {
+                TestPlayer.Start();
+                string id = OthersJig("view3maker@x.com", "Stand");
+                TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField view3place@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                    $"link quanoren://open?jig={id}", "frames 120");
+                var ar = ARManager.Instance;
+                Assert.Equal(ARManager.ViewingMode.AR, ar.CurrentMode);
+                Assert.True(ar.PlaneMarkerController.IsOn);
+                Assert.False(ar.IsJigPlaced);
+
+                string placed = TestPlayer.Run($"press {Screen.width / 2} {Screen.height / 2}", "frames 1", "release", "frames 30");
+                Assert.DoesNotContain("No surface", placed);
+                Assert.True(ar.IsJigPlaced);
+                Assert.False(ar.PlaneMarkerController.gameObject.activeSelf);
+                Assert.Equal(0f, GameManager.Instance.CentreLock.transform.position.y, 3);
+                Assert.Equal(ar.PlaneMarkerController.transform.position, GameManager.Instance.CentreLock.transform.position);
+            }
+            finally
+            {
+                Application.platform = RuntimePlatform.LinuxPlayer;
+            }
         }
     }
 }

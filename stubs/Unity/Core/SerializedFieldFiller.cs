@@ -6,8 +6,9 @@
 // a list or array an empty one; a string "". A field whose name ends in "Prefab" or "Template" holds a prefab: an
 // inactive object outside the scene. A project's component type (not a control) of which the scene holds one object
 // outside the owner's tree gets that object (a Camera or a plug-in's component, the main camera's), unless the owner
-// holds its own (several fields of the type, or a group gathering them: GetComponentsInChildren<T>); one that a holder
-// up the line declares under its type's name gets the holder's object, made where the holder holds it. An object a
+// holds its own (several fields of the type, or a group gathering them: GetComponentsInChildren<T>; of several cameras, all
+// but the one named main); one that a holder up the line declares under its type's name gets the holder's object, made
+// where the holder holds it. An object a
 // group of the owner gathers is made inside that group (a switch group's buttons). A new object also carries the
 // components that the code fetches from it (GetComponent<T>() or TryGetComponent<T>(out) on the component itself, or
 // on a field's object or its Instantiate copy, held or not in a local, or on the copy a method makes of the parameter
@@ -129,7 +130,7 @@ namespace UnityEngine
                 if (filling != null) return filling;
                 Component singleton = SingletonInstance(type);
                 if (singleton != null) return singleton;
-                Component elsewhere = IsPrefabName(fieldName) || HoldsItsOwn(type, owner) ? null : SceneObject(type, owner);
+                Component elsewhere = IsPrefabName(fieldName) || HoldsItsOwn(type, owner) || OwnCamera(type, fieldName, owner) ? null : SceneObject(type, owner);
                 if (elsewhere != null)
                 {
                     // The scene's object also carries what the code fetches from this field (an AR camera's background).
@@ -199,6 +200,15 @@ namespace UnityEngine
             if (found.Length != 1) return null;
             bool sameLine = found[0].transform.IsChildOf(owner.transform) || owner.transform.IsChildOf(found[0].transform);
             return sameLine ? null : found[0];
+        }
+
+        // Of the cameras a component holds in several fields (the main and the UI camera), the main camera is the one named so;
+        // the others are its own.
+        static bool OwnCamera(Type type, string fieldName, GameObject owner)
+        {
+            Component filling = s_Filling.LastOrDefault();
+            return type == typeof(Camera) && filling != null && filling.gameObject == owner && fieldName.IndexOf("main", StringComparison.OrdinalIgnoreCase) < 0
+                   && SerializedFields(filling.GetType()).Count(f => f.FieldType == type) > 1;
         }
 
         // A holder up the owner's line that declares a field named after the type (`public X X;`) holds the scene's

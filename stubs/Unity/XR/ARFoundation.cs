@@ -1,12 +1,16 @@
 // Stand-in for AR Foundation and its subsystems. There is no AR device on this host: the session's state is
 // Unsupported (on a mobile platform, as tests set it, Ready, and tracking while an ARSession is enabled), no
-// subsystem exists (occlusion's is null), no body, plane or environment probe is ever tracked, and the camera
-// background has no camera image. The components keep the values the project sets.
+// subsystem exists (occlusion's is null), no body or environment probe is ever tracked, and the camera
+// background has no camera image. The one plane a tracking session finds is the floor, the world's y = 0: a raycast
+// answers where the camera's ray through the screen point comes down on it. The components keep the values the project sets.
 using UnityEngine.XR.ARSubsystems;
 
 namespace UnityEngine.XR.ARSubsystems
 {
     public enum Supported { Unknown, Unsupported, Supported }
+
+    [System.Flags]
+    public enum TrackableType { None = 0, PlaneWithinPolygon = 1, PlaneWithinBounds = 2, PlaneWithinInfinity = 4, PlaneEstimated = 8, Planes = 15, FeaturePoint = 16, All = 127 }
 
     public enum HumanSegmentationDepthMode { Disabled = 0, Fastest = 1, Medium = 2, Best = 3 }
 
@@ -50,6 +54,29 @@ namespace UnityEngine.XR.ARFoundation
     {
     }
 
+    public struct ARRaycastHit
+    {
+        public Pose pose;
+        public float distance;
+        public TrackableType hitType;
+    }
+
+    public class ARRaycastManager : Behaviour
+    {
+        // The floor (y = 0) under the screen point, while the session tracks and the ray comes down on it.
+        public bool Raycast(Vector2 screenPoint, System.Collections.Generic.List<ARRaycastHit> hitResults, TrackableType trackableTypes = TrackableType.All)
+        {
+            hitResults.Clear();
+            Camera camera = Camera.main;
+            if (ARSession.state != ARSessionState.SessionTracking || (trackableTypes & TrackableType.Planes) == 0 || camera == null) return false;
+            Ray ray = camera.ScreenPointToRay(screenPoint);
+            if (ray.origin.y <= 0f || ray.direction.y >= 0f) return false;
+            float distance = -ray.origin.y / ray.direction.y;
+            hitResults.Add(new ARRaycastHit { pose = new Pose(ray.GetPoint(distance), Quaternion.identity), distance = distance, hitType = TrackableType.PlaneWithinPolygon });
+            return true;
+        }
+    }
+
     public class AROcclusionManager : Behaviour
     {
         // Null: no occlusion subsystem without a device.
@@ -73,5 +100,15 @@ namespace UnityEngine.XR.ARFoundation
     {
         // The material that draws the camera image; no camera image here.
         public Material material => null;
+    }
+}
+
+namespace UnityEngine
+{
+    public struct Pose
+    {
+        public Vector3 position;
+        public Quaternion rotation;
+        public Pose(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
     }
 }
