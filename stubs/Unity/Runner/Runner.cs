@@ -258,6 +258,7 @@ namespace UnityEngine
             QuitRequested = false;
             LinkOpened = null;
             Input.ResetDevices();
+            ReleasePressed();
         }
     }
 }
