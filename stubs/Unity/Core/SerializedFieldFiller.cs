@@ -8,8 +8,9 @@
 // inactive object outside the scene, or the `.prefab` file under a Resources folder at `<owner's type>/<field's object
 // name>` where one is written. A project's component type (not a control) of which the scene holds one object
 // outside the owner's tree gets that object (a Camera or a plug-in's component, the main camera's; not in a prefab), unless the owner
-// holds its own (several fields of the type, or a group gathering them: GetComponentsInChildren<T>); one that a holder
-// up the line declares under its type's name gets the holder's object, made where the holder holds it. An object a
+// holds its own (several fields of the type, or a group gathering them: GetComponentsInChildren<T>; of several cameras,
+// all but the one named main); one that a holder up the line declares under its type's name gets the holder's object,
+// made where the holder holds it. An object a
 // group of the owner gathers is made inside that group (a switch group's buttons). A new object also carries the
 // components that the code fetches from it (GetComponent<T>() or TryGetComponent<T>(out) on the component itself, or
 // on a field's object or its Instantiate copy, held or not in a local, or on the copy a method makes of the parameter
@@ -137,7 +138,7 @@ namespace UnityEngine
                 if (filling != null) return filling;
                 Component singleton = SingletonInstance(type);
                 if (singleton != null) return singleton;
-                Component elsewhere = prefab || HoldsItsOwn(type, owner) ? null : SceneObject(type, owner);
+                Component elsewhere = prefab || HoldsItsOwn(type, owner) || OwnCamera(type, fieldName, owner) ? null : SceneObject(type, owner);
                 if (elsewhere != null)
                 {
                     // The scene's object also carries what the code fetches from this field (an AR camera's background).
@@ -228,6 +229,15 @@ namespace UnityEngine
             if (found.Length != 1) return null;
             bool sameLine = found[0].transform.IsChildOf(owner.transform) || owner.transform.IsChildOf(found[0].transform);
             return sameLine ? null : found[0];
+        }
+
+        // Of the cameras a component holds in several fields (the main and the UI camera), the main camera is the one named so;
+        // the others are its own.
+        static bool OwnCamera(Type type, string fieldName, GameObject owner)
+        {
+            Component filling = s_Filling.LastOrDefault();
+            return type == typeof(Camera) && filling != null && filling.gameObject == owner && fieldName.IndexOf("main", StringComparison.OrdinalIgnoreCase) < 0
+                   && SerializedFields(filling.GetType()).Count(f => f.FieldType == type) > 1;
         }
 
         // A holder up the owner's line that declares a field named after the type (`public X X;`) holds the scene's
