@@ -168,5 +168,23 @@ namespace QuanoRen.Tests
             TestPlayer.Run("keyup LeftShift", "frames 1");
             Assert.True(Vector3.Distance(start + along * 0.1f, model.position) < 1e-4f, model.position.ToString());
         }
+        // A part's label: selecting it makes a label from the scene's description prefab (GameManager's PRFB_ field) on the
+        // labels' canvas, showing the part's description and anchored to it.
+        [Fact]
+        public void SelectingALabelledPartShowsItsLabelFromTheDescriptionPrefab()
+        {
+            OpenJigWithCube("edit3label");
+            JigElement part = ElementManager.Instance.JigElements.Single(e => e.CompareTag("element"));
+            part.SetDescription("Bolt"); // as the label tool writes it (its panel is the scene's)
+            ClickAt(new Vector3(20, 20));
+            ClickAt(Camera.main.WorldToScreenPoint(part.transform.position));
+
+            var label = part.DescriptionPanelController;
+            Assert.NotNull(label);
+            Assert.Same(part, label.DescriptionElement);
+            Assert.Same(part.InnerParent.JigElement(), label.AnchorElement); // a single-part model's label hangs on the model
+            Assert.Same(QuanoRen.UI.UIController.Instance.DescriptionCanvasController.transform, label.transform.parent);
+            Assert.Contains(": Bolt", TestPlayer.Run("frames 10", "screen"));
+        }
     }
 }

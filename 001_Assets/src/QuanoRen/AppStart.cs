@@ -54,6 +54,9 @@ namespace QuanoRen
             var segment = Object.FindObjectOfType<SegmentManager>(true);
             segment.WriteKey = segment.WriteKeyDev = "stand-in";
 
+            // The labels' canvas carries the tag elements find it by (JigElement.Awake).
+            Object.FindObjectOfType<DescriptionCanvasController>(true).tag = "DescriptionCanvas";
+
             // The sharing panel's dropdowns hold the choices its inspector lists, in the order the code reads them.
             Transform sharing = Object.FindObjectOfType<SharingPanelController>(true).transform;
             Choices(sharing.Find("JigVisibilityDropdown"), "Anyone with the link", "Private", "Password");

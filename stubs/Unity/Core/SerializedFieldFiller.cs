@@ -3,14 +3,15 @@
 // carrying that component (a type being filled higher up reuses that instance; a singleton with a static
 // `Instance` of its own type gets that Instance); a GameObject gets a new child object; an asset gets a blank
 // one; a curve the straight line from 0 to 1 (an ease that eases nothing); a [Serializable] class a new instance;
-// a list or array an empty one; a string "". A field whose name ends in "Prefab" or "Template" holds a prefab: an
-// inactive object outside the scene. A project's component type (not a control) of which the scene holds one object
-// outside the owner's tree gets that object (a Camera or a plug-in's component, the main camera's), unless the owner
-// holds its own (several fields of the type, or a group gathering them: GetComponentsInChildren<T>); one that a holder
-// up the line declares under its type's name gets the holder's object, made where the holder holds it. An object a
-// group of the owner gathers is made inside that group (a switch group's buttons). A new object also carries the
-// components that the code fetches from it (GetComponent<T>() or TryGetComponent<T>(out) on the component itself, or
-// on a field's object or its Instantiate copy, held or not in a local, or on the copy a method makes of the parameter
+// a list or array an empty one; a string "". A field whose name ends in "Prefab" or "Template", or starts with the
+// prefix "PRFB_", holds a prefab: an inactive object outside the scene. A project's component type (not a control) of
+// which the scene holds one object outside the owner's tree gets that object (a Camera or a plug-in's component, the
+// main camera's), unless the owner holds its own (several fields of the type, or a group gathering them:
+// GetComponentsInChildren<T>); one that a holder up the line declares under its type's name gets the holder's object,
+// made where the holder holds it. An object a group of the owner gathers is made inside that group (a switch group's
+// buttons). A new object also carries the components that the code fetches from it (GetComponent<T>() or
+// TryGetComponent<T>(out) on the component itself, or on a field's object or its Instantiate copy, held or not in a
+// local, the field read directly or through its property, or on the copy a method makes of the parameter
 // the field is passed as, kept in a local or a field; and what those components fetch from their own object: a tile
 // prefab's RectTransform); so does a scene object a field is given. A component the app's code adds while the runner
 // runs it (a frame, a typed line) keeps its object references null, as Unity's AddComponent does.
@@ -103,7 +104,8 @@ namespace UnityEngine
         static bool IsPrefabName(string fieldName)
         {
             string n = fieldName.TrimEnd('s');
-            return n.EndsWith("Prefab", StringComparison.OrdinalIgnoreCase) || n.EndsWith("Template", StringComparison.OrdinalIgnoreCase);
+            return n.EndsWith("Prefab", StringComparison.OrdinalIgnoreCase) || n.EndsWith("Template", StringComparison.OrdinalIgnoreCase) ||
+                fieldName.TrimStart('_').StartsWith("PRFB_", StringComparison.OrdinalIgnoreCase); // the prefab prefix: _pRFB_ElementDescriptionPanel
         }
 
         static string ObjectName(string fieldName)
@@ -377,6 +379,10 @@ namespace UnityEngine
                     if (Fetched(method, il, j) is Type wanted && !IsProjectType(wanted))
                         self.Add(wanted);
                 }
+                // A field read through its property straight into Instantiate: the copy's fetches are the field's.
+                if (fields != null && ReadThroughGetter(method, il, i) is FieldInfo read && typeof(Object).IsAssignableFrom(read.FieldType) &&
+                    ArgumentOf(method, il, i + 5) is (MethodInfo copier, 0, int copied) && copier.Name == "Instantiate" && Fetched(method, il, copied) is Type fetchedFromCopy)
+                    Add(fields, read, fetchedFromCopy);
                 if (fields != null && il[i] == 0x7B && Member(method, il, i) is FieldInfo field && typeof(Object).IsAssignableFrom(field.FieldType))
                 {
                     for (int k = i + 5; k < Math.Min(i + 45, il.Length - 5); k++)
@@ -410,6 +416,19 @@ namespace UnityEngine
                 }
             }
         }
+
+        // The field a property getter called at `at` returns as it is (get_X: ldarg.0 ldfld F ret), or null.
+        static FieldInfo ReadThroughGetter(MethodBase method, byte[] il, int at)
+        {
+            if ((il[at] != 0x28 && il[at] != 0x6F) || !(Member(method, il, at) is MethodInfo getter) || !getter.IsSpecialName || !getter.Name.StartsWith("get_") ||
+                getter.IsStatic || getter.GetParameters().Length > 0) return null;
+            if (s_Getters.TryGetValue(getter, out FieldInfo known)) return known;
+            byte[] body;
+            try { body = getter.GetMethodBody()?.GetILAsByteArray(); } catch (Exception) { body = null; }
+            return s_Getters[getter] = body != null && body.Length == 7 && body[0] == 0x02 && body[6] == 0x2A ? Member(getter, body, 1) as FieldInfo : null;
+        }
+
+        static readonly Dictionary<MethodInfo, FieldInfo> s_Getters = new Dictionary<MethodInfo, FieldInfo>();
 
         // Whether the field load at `at` follows another object field's load (ldfld G ldarg.0 ldfld F): F is then a later
         // argument (Instantiate's parent), not the original.
