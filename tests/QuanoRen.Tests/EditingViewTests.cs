@@ -186,5 +186,38 @@ namespace QuanoRen.Tests
             Assert.Same(QuanoRen.UI.UIController.Instance.DescriptionCanvasController.transform, label.transform.parent);
             Assert.Contains(": Bolt", TestPlayer.Run("frames 10", "screen"));
         }
+        // Duplicate: the toolbar's duplicate tool (a tool toggle of the scene's) shows the duplicate panel; the user's tap on
+        // it copies the selection to the point tapped on the selection's floor level, and selects the copy.
+        [Fact]
+        public void TheDuplicatePanelCopiesTheSelectionWhereTheUserTaps()
+        {
+            OpenJigWithCube("edit3dup");
+            GameObject model = SelectionManager.Instance.SelectedElement;
+            Vector3 offset = model.transform.position - SelectionManager.Instance.MultiSelectPivot.transform.position;
+            float floor = model.GetTotalBounds().min.y;
+            QuanoRen.UI.UIController.Instance.MainCanvasController.DuplicatePanelController.Show();
+            Vector3 tap = Camera.main.WorldToScreenPoint(new Vector3(2f, model.transform.position.y + floor, 0f));
+            TestPlayer.Run($"move {tap.x} {tap.y}", "frames 1", "click MainCanvasController/DuplicatePanelController", "frames 30");
+
+            GameObject copy = SelectionManager.Instance.SelectedElement;
+            Assert.NotSame(model, copy);
+            Assert.Equal(2, ElementManager.Instance.JigElements.Count(e => e.CompareTag("element")));
+            Assert.True(Vector3.Distance(new Vector3(2f, model.transform.position.y, 0f) + offset, copy.transform.position) < 0.01f, copy.transform.position.ToString());
+            Assert.False(QuanoRen.UI.UIController.Instance.MainCanvasController.DuplicatePanelController.gameObject.activeSelf);
+        }
+        // Explode is a staff tool (the navigation bar's staff menu, shown only to the QuanoRenStaff team); the server stand-in
+        // has no call that makes a team staff, so for its users the menu and its explode card stay out of reach.
+        [Fact]
+        public void ExplodeStaysInTheStaffMenuThatAnOrdinaryTeamDoesNotSee()
+        {
+            TestPlayer.Start();
+            string run = TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField edit3explode@x.com", $"type {SignIn}PasswordInputField secret",
+                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300",
+                "click StaffToggle", "click ExplodeItem", "click ExplodeCentreSwitch", "frames 5");
+            Assert.False(AccountManager.Instance.IsQuanoRenStaff);
+            Assert.Contains("Nothing to click named StaffToggle", run);
+            Assert.Contains("Nothing to click named ExplodeItem", run);
+            Assert.Contains("Nothing to click named ExplodeCentreSwitch", run);
+        }
     }
 }
