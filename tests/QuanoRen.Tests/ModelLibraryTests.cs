@@ -146,5 +146,36 @@ namespace QuanoRen.Tests
             JigElement tri = Object.FindObjectsOfType<JigElement>().Single(e => !e.IsInnerParent() && e.GetJigModel()?.UID == model.UID);
             Assert.Contains(tri.gameObject, StageManager.Instance.CurrentStage.Elements.Keys);
         }
+
+        [Fact]
+        public void SavingTheSelectedModelToTheLibraryPutsItOnTheServerWithItsThumbnailAndItShowsInTheTeamsLibrary()
+        {
+            // A pro team (the server's own call; its next sign-in's token says so) may view its team library.
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField lib3save@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 60");
+            int team = QuanoRen.Server.Host.SetTeamPaid("lib3save@x.com");
+            OpenWorkspace("lib3save");
+            string glb = Path.Combine(Path.GetTempPath(), "lib3-widget.glb");
+            File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
+            TestPlayer.Run("click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click Buttons/Continue", "frames 10",
+                "click ContinueButton", "frames 120", "click AddToggle", "frames 30", "click AddMenu/SaveModelItem", "frames 30");
+            // The popup's Save button is wired in the scene (no field names it): it calls OnSaveButtonClicked.
+            SaveModelPopupController popup = UIController.Instance.MainCanvasController.SaveModelPopup;
+            var save = new GameObject("SaveButton");
+            save.transform.SetParent(popup.transform, false);
+            save.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(popup.OnSaveButtonClicked);
+            string api = System.Environment.GetEnvironmentVariable("QUANOREN_API_URL");
+            string saved = TestPlayer.Run("type SaveModelPopup/ModelNameInputfield Lib3 Widget", "click AddThumbnailButton", "frames 5",
+                "click SaveModelPopup/SaveButton", "frames 120");
+            Assert.Contains($"HTTP Post {api}/tenants/v1/{team}/library/v1 ({{\"Id\":0,\"TenantId\":{team},\"DisplayName\":\"Lib3 Widget\",\"Visibility\":\"tenant\"", saved);
+            int id = int.Parse(System.Text.RegularExpressions.Regex.Match(saved, @"Lib3 Widget: Model uploaded successfully. Id = (\d+)").Groups[1].Value);
+            Assert.Contains($"{id}: Thumbnail uploaded successfully. URL = {api}/files/library/{id}/model-{id}.png", saved);
+            Assert.False(popup.gameObject.activeInHierarchy);
+
+            // The team library, loaded again from the team models button, shows it as a tile with its thumbnail.
+            string library = TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60", $"click {Store}TeamModelsButton", "frames 60", "screen");
+            Assert.Contains($"HTTP Get {api}/files/library/{id}/model-{id}.png", library);
+            Assert.Contains(Store + "ScrollGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)/Label: Lib3 Widget", library);
+        }
     }
 }

@@ -50,6 +50,13 @@ namespace QuanoRen
                 Add(scene, type.Name, type);
             }
 
+            // GameManager's second orbit camera, the one that renders a model's library thumbnail: off until the save popup turns it on.
+            var thumbnailCamera = new GameObject("ModelThumbnailCamera", typeof(Camera), typeof(bl_CameraOrbit));
+            thumbnailCamera.transform.SetParent(scene.transform, false);
+            thumbnailCamera.SetActive(false);
+            typeof(GameManager).GetField("_modelThumbnailCamera", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .SetValue(Object.FindObjectOfType<GameManager>(true), thumbnailCamera.GetComponent<bl_CameraOrbit>());
+
             // The scene's Segment write key: any key, the server stand-in takes Segment's calls.
             var segment = Object.FindObjectOfType<SegmentManager>(true);
             segment.WriteKey = segment.WriteKeyDev = "stand-in";

@@ -5,7 +5,7 @@
 // own serialized `_onValueChanged`) is wired as a toggle. A button whose owner has no such handler calls the one
 // handler whose longer name ends in the field's and names no field of its own
 // (`_signupButton` calls `OnUniversalSignupButtonClicked()`; `OnDisabledReplaceModelButtonClicked()` stays with
-// `_disabledReplaceModelButton`); else `_duplicateButton` calls `OnDuplicateClicked()`; else `On<Field>Selected()` (a tab's
+// `_disabledReplaceModelButton`; a handler whose parameters all have defaults is called with them); else `_duplicateButton` calls `OnDuplicateClicked()`; else `On<Field>Selected()` (a tab's
 // button). A device's variant of a control (`_createJigButton_IPAD`) calls the control's handler
 // (`OnCreateJigButtonClicked()`). A project's control that carries a button calls the same handler, and its own
 // events (`_onSelected`) call `On<Field><Event>()`, or the same with the control's whole type name for the field's last
@@ -36,10 +36,10 @@ namespace UnityEngine
             if (name.Length == 0 || !(owner is MonoBehaviour target)) return;
             name = char.ToUpperInvariant(name[0]) + name.Substring(1);
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-            if (value is Button button && (target.GetType().GetMethod("On" + name + "Clicked", flags, null, Type.EmptyTypes, null) ?? LongerHandler(target.GetType(), name)
+            if (value is Button button && (Handler(target.GetType(), "On" + name + "Clicked") ?? LongerHandler(target.GetType(), name)
                     ?? (name.EndsWith("Button") ? target.GetType().GetMethod("On" + name.Substring(0, name.Length - 6) + "Clicked", flags, null, Type.EmptyTypes, null) : null)
                     ?? target.GetType().GetMethod("On" + name + "Selected", flags, null, Type.EmptyTypes, null)) is MethodInfo onClick)
-                SceneCall(button.onClick, target, owner => (UnityEngine.Events.UnityAction)(() => onClick.Invoke(owner, null)));
+                SceneCall(button.onClick, target, owner => (UnityEngine.Events.UnityAction)(() => onClick.Invoke(owner, Defaults(onClick))));
             else if (value is Toggle toggle && target.GetType().GetMethod("On" + name + "ValueChanged", flags, null, new[] { typeof(bool) }, null) is MethodInfo onChange)
                 SceneCall(toggle.onValueChanged, target, owner => (UnityEngine.Events.UnityAction<bool>)(on => onChange.Invoke(owner, new object[] { on })));
             else if (value is TMP_Dropdown dropdown && target.GetType().GetMethod("On" + name + "ValueChanged", flags, null, new[] { typeof(int) }, null) is MethodInfo onChoice)
@@ -53,8 +53,8 @@ namespace UnityEngine
             {
                 // A control of the project's that is a button (it carries one) calls On<Field>Clicked(); its own events
                 // (`_onSelected`) call On<Field><Event>() (`_createButton`'s: OnCreateButtonSelected()).
-                if (control.GetComponent<Button>() is Button carried && target.GetType().GetMethod("On" + name + "Clicked", flags, null, Type.EmptyTypes, null) is MethodInfo onCarriedClick)
-                    SceneCall(carried.onClick, target, owner => (UnityEngine.Events.UnityAction)(() => onCarriedClick.Invoke(owner, null)));
+                if (control.GetComponent<Button>() is Button carried && Handler(target.GetType(), "On" + name + "Clicked") is MethodInfo onCarriedClick)
+                    SceneCall(carried.onClick, target, owner => (UnityEngine.Events.UnityAction)(() => onCarriedClick.Invoke(owner, Defaults(onCarriedClick))));
                 foreach (FieldInfo e in SerializedFields(control.GetType()).Where(f => f.FieldType == typeof(UnityEngine.Events.UnityEvent)))
                 {
                     string evt = e.Name.TrimStart('_');
@@ -84,6 +84,15 @@ namespace UnityEngine
             string last = type.Name.Substring(word);
             return word > 0 && name.EndsWith(last) ? name.Substring(0, name.Length - last.Length) + type.Name : name;
         }
+
+        // The click handler of that name: one of no parameters, else one whose parameters all have defaults
+        // (`OnTeamModelsButtonClicked(bool getLibrary = true)`), called with them as the inspector's call would be.
+        static MethodInfo Handler(Type owner, string name) =>
+            owner.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) ??
+            owner.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                .FirstOrDefault(m => m.Name == name && m.GetParameters().Length > 0 && m.GetParameters().All(p => p.HasDefaultValue));
+
+        static object[] Defaults(MethodInfo method) => method.GetParameters().Select(p => p.DefaultValue).ToArray();
 
         static MethodInfo LongerHandler(Type owner, string name)
         {
