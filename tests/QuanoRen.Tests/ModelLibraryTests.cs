@@ -177,5 +177,39 @@ namespace QuanoRen.Tests
             Assert.Contains($"HTTP Get {api}/files/library/{id}/model-{id}.png", library);
             Assert.Contains(Store + "ScrollGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)/Label: Lib3 Widget", library);
         }
+
+        [Fact]
+        public void ATeamModelsTileOpensItsDetailsFromWhichItIsAddedToTheJigOrDeleted()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField lib3hero@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 60");
+            int team = QuanoRen.Server.Host.SetTeamPaid("lib3hero@x.com");
+            int id = QuanoRen.Server.Host.AddLibraryModel(team, "Lib3 Gear", "tenant", "gear.glb", EditingImportTests.TriangleGlb(), null);
+            OpenWorkspace("lib3hero");
+            // The details popup's add and delete buttons are wired in the scene (no field names them).
+            ModelHeroPanelController hero = UIController.Instance.MainCanvasController.ModelHeroPanel;
+            foreach (var (name, call) in new (string, UnityEngine.Events.UnityAction)[] { ("AddButton", hero.OnAddToJigButtonClicked), ("DeleteButton", hero.OnDeleteButtonClicked) })
+            {
+                var button = new GameObject(name);
+                button.transform.SetParent(hero.transform, false);
+                button.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(call);
+            }
+            const string Tile = Store + "ScrollGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)";
+            string details = TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60", "click " + Tile, "frames 30", "screen");
+            Assert.Contains("NameLabel: Lib3 Gear", details);
+            Assert.Contains("EmailLabel: QuanoRen", details);
+            Assert.Contains("FileNameLabel: gear.glb", details);
+            Assert.Contains("FileSizeLabel: 768 bytes", details);
+
+            string added = TestPlayer.Run($"click {hero.name}/AddButton", "frames 120");
+            Assert.Contains("(Downloading Lib3 Gear.", added);
+            Assert.Equal(id, DataManager.Instance.JigData.JigModelData.Models.Single().LibraryEntryId);
+
+            string api = System.Environment.GetEnvironmentVariable("QUANOREN_API_URL");
+            string deleted = TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60", "click " + Tile, "frames 30",
+                $"click {hero.name}/DeleteButton", "frames 10", "click Buttons/Delete object", "frames 60");
+            Assert.Contains($"HTTP Delete {api}/tenants/v1/{team}/library/v1/{id}", deleted);
+            Assert.Null(Runner.FindObject(Tile));
+        }
     }
 }
