@@ -136,6 +136,7 @@ namespace QuanoRen.Tests
             string shown = TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60", "screen");
             const string Tile = Store + "ScrollGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)";
             Assert.Contains(Tile + "/Label: Lib3 Hinge", shown);
+            Assert.Contains(Store + "ImportRestrictionLabel: .GLB .OBJ / 50MB max.", shown);
 
             // The tile's button loads the public model: the store closes and the model is downloaded into the current step.
             string loaded = TestPlayer.Run("click " + Tile, "frames 120");

@@ -10,7 +10,8 @@ namespace QuanoRen.Core.FileImport
         public static int ModelSmallMaxSize = 50;
         public static int ImageMaxResolution = 2048;
         public static int PhotoMaxResolution = 4096;
-        public static readonly string[] AllowedModelExtensionsFree = { ".glb", ".obj" };
-        public static readonly string[] AllowedModelExtensionsPro = { ".glb", ".obj", ".gltf", ".fbx", ".stl", ".step", ".stp" };
+        // Without the dot: the model store writes ".GLB .OBJ" from them.
+        public static readonly string[] AllowedModelExtensionsFree = { "glb", "obj" };
+        public static readonly string[] AllowedModelExtensionsPro = { "glb", "obj", "gltf", "fbx", "stl", "step", "stp" };
     }
 }

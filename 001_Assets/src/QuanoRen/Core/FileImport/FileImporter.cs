@@ -13,7 +13,7 @@ namespace QuanoRen.Core.FileImport
 
         private static readonly Dictionary<FileType, string[]> Extensions = new Dictionary<FileType, string[]>
         {
-            { FileType.MODEL, FileImportSettings.AllowedModelExtensionsPro },
+            { FileType.MODEL, FileImportSettings.AllowedModelExtensionsPro.Select(e => "." + e).ToArray() },
             { FileType.IMAGE, new[] { ".png", ".jpg", ".jpeg" } },
             { FileType.VIDEO, new[] { ".mp4", ".mov" } },
             { FileType.SOUND, new[] { ".mp3", ".wav", ".ogg" } },
