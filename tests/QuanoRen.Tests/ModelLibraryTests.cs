@@ -212,5 +212,43 @@ namespace QuanoRen.Tests
             Assert.Contains($"HTTP Delete {api}/tenants/v1/{team}/library/v1/{id}", deleted);
             Assert.Null(Runner.FindObject(Tile));
         }
+
+        [Fact]
+        public void ReplacingTheSelectedModelWithALibraryModelPutsItInTheOriginalsPlace()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField lib3swap@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 60");
+            int team = QuanoRen.Server.Host.SetTeamPaid("lib3swap@x.com");
+            QuanoRen.Server.Host.AddLibraryModel(team, "Lib3 Cog", "tenant", "cog.glb", EditingImportTests.TriangleGlb(), null);
+            OpenWorkspace("lib3swap");
+            string glb = Path.Combine(Path.GetTempPath(), "lib3-old.glb");
+            File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
+            TestPlayer.Run("click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click Buttons/Continue", "frames 10",
+                "click ContinueButton", "frames 120");
+            JigModel old = DataManager.Instance.JigData.JigModelData.Models.Single();
+            // The replace popup's library button is wired in the scene (no field names it).
+            ReplaceObjectPopupController popup = UIController.Instance.MainCanvasController.ReplaceObjectPopup;
+            var library = new GameObject("LibraryButton");
+            library.transform.SetParent(popup.transform, false);
+            library.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(popup.OnLibraryButtonClicked);
+            ModelHeroPanelController hero = UIController.Instance.MainCanvasController.ModelHeroPanel;
+            var add = new GameObject("AddButton");
+            add.transform.SetParent(hero.transform, false);
+            add.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(hero.OnAddToJigButtonClicked);
+            JigElement original = Object.FindObjectsOfType<JigElement>().Single(e => e.IsInnerParent() && e.GetJigModel()?.UID == old.UID);
+            Vector3 place = StageManager.Instance.CurrentStage.Elements[original.gameObject].Position;
+            const string Tile = Store + "ScrollGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)";
+            string replaced = TestPlayer.Run("click AddToggle", "frames 30", "click AddMenu/ReplaceModelItem", "frames 30", $"click {popup.name}/LibraryButton", "frames 60",
+                "click " + Tile, "frames 30", $"click {hero.name}/AddButton", "frames 120");
+            Assert.Contains("(Downloading Lib3 Cog.", replaced);
+            // The original is gone from the step; the library model's inner parent takes its step data (its place).
+            Assert.True(original == null);
+            Assert.False(GameManager.Instance.IsReplacing);
+            JigModel cog = DataManager.Instance.JigData.JigModelData.Models.Single(x => x.ModelName == "Lib3 Cog");
+            var inStep = StageManager.Instance.CurrentStage.Elements;
+            Assert.DoesNotContain(inStep.Keys, g => g.GetComponent<JigElement>().GetJigModel()?.UID == old.UID);
+            GameObject swapped = inStep.Keys.Single(g => g.GetComponent<JigElement>().IsInnerParent() && g.GetComponent<JigElement>().GetJigModel()?.UID == cog.UID);
+            Assert.Equal(place, inStep[swapped].Position);
+        }
     }
 }
