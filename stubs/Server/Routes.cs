@@ -571,7 +571,7 @@ namespace QuanoRen.Server
                 ["TotalSeats"] = 1,
                 ["MaxJigs"] = 0,
                 ["TeamStorageLimitMB"] = 0,
-                ["ViewJigStepMax"] = 0,
+                ["ViewJigStepMax"] = t.StepMax,
                 ["AllowWorkshopPropertyPanel"] = t.Paid,
             },
             ["OverLimitWarning"] = new JsonObject { ["IsOverJigLimit"] = false },
