@@ -136,6 +136,7 @@ namespace QuanoRen.Tests
             string shown = TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60", "screen");
             const string Tile = Store + "ScrollGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)";
             Assert.Contains(Tile + "/Label: Lib3 Hinge", shown);
+            Assert.Contains(Store + "ImportRestrictionLabel: .GLB .OBJ / 50MB max.", shown);
 
             // The tile's button loads the public model: the store closes and the model is downloaded into the current step.
             string loaded = TestPlayer.Run("click " + Tile, "frames 120");
@@ -145,6 +146,109 @@ namespace QuanoRen.Tests
             JigModel model = DataManager.Instance.JigData.JigModelData.Models.Single();
             JigElement tri = Object.FindObjectsOfType<JigElement>().Single(e => !e.IsInnerParent() && e.GetJigModel()?.UID == model.UID);
             Assert.Contains(tri.gameObject, StageManager.Instance.CurrentStage.Elements.Keys);
+        }
+
+        [Fact]
+        public void SavingTheSelectedModelToTheLibraryPutsItOnTheServerWithItsThumbnailAndItShowsInTheTeamsLibrary()
+        {
+            // A pro team (the server's own call; its next sign-in's token says so) may view its team library.
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField lib3save@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 60");
+            int team = QuanoRen.Server.Host.SetTeamPaid("lib3save@x.com");
+            OpenWorkspace("lib3save");
+            string glb = Path.Combine(Path.GetTempPath(), "lib3-widget.glb");
+            File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
+            TestPlayer.Run("click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click Buttons/Continue", "frames 10",
+                "click ContinueButton", "frames 120", "click AddToggle", "frames 30", "click AddMenu/SaveModelItem", "frames 30");
+            // The popup's Save button is wired in the scene (no field names it): it calls OnSaveButtonClicked.
+            SaveModelPopupController popup = UIController.Instance.MainCanvasController.SaveModelPopup;
+            var save = new GameObject("SaveButton");
+            save.transform.SetParent(popup.transform, false);
+            save.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(popup.OnSaveButtonClicked);
+            string api = System.Environment.GetEnvironmentVariable("QUANOREN_API_URL");
+            string saved = TestPlayer.Run("type SaveModelPopup/ModelNameInputfield Lib3 Widget", "click AddThumbnailButton", "frames 5",
+                "click SaveModelPopup/SaveButton", "frames 120");
+            Assert.Contains($"HTTP Post {api}/tenants/v1/{team}/library/v1 ({{\"Id\":0,\"TenantId\":{team},\"DisplayName\":\"Lib3 Widget\",\"Visibility\":\"tenant\"", saved);
+            int id = int.Parse(System.Text.RegularExpressions.Regex.Match(saved, @"Lib3 Widget: Model uploaded successfully. Id = (\d+)").Groups[1].Value);
+            Assert.Contains($"{id}: Thumbnail uploaded successfully. URL = {api}/files/library/{id}/model-{id}.png", saved);
+            Assert.False(popup.gameObject.activeInHierarchy);
+
+            // The team library, loaded again from the team models button, shows it as a tile with its thumbnail.
+            string library = TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60", $"click {Store}TeamModelsButton", "frames 60", "screen");
+            Assert.Contains($"HTTP Get {api}/files/library/{id}/model-{id}.png", library);
+            Assert.Contains(Store + "ScrollGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)/Label: Lib3 Widget", library);
+        }
+
+        [Fact]
+        public void ATeamModelsTileOpensItsDetailsFromWhichItIsAddedToTheJigOrDeleted()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField lib3hero@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 60");
+            int team = QuanoRen.Server.Host.SetTeamPaid("lib3hero@x.com");
+            int id = QuanoRen.Server.Host.AddLibraryModel(team, "Lib3 Gear", "tenant", "gear.glb", EditingImportTests.TriangleGlb(), null);
+            OpenWorkspace("lib3hero");
+            // The details popup's add and delete buttons are wired in the scene (no field names them).
+            ModelHeroPanelController hero = UIController.Instance.MainCanvasController.ModelHeroPanel;
+            foreach (var (name, call) in new (string, UnityEngine.Events.UnityAction)[] { ("AddButton", hero.OnAddToJigButtonClicked), ("DeleteButton", hero.OnDeleteButtonClicked) })
+            {
+                var button = new GameObject(name);
+                button.transform.SetParent(hero.transform, false);
+                button.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(call);
+            }
+            const string Tile = Store + "ScrollGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)";
+            string details = TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60", "click " + Tile, "frames 30", "screen");
+            Assert.Contains("NameLabel: Lib3 Gear", details);
+            Assert.Contains("EmailLabel: QuanoRen", details);
+            Assert.Contains("FileNameLabel: gear.glb", details);
+            Assert.Contains("FileSizeLabel: 768 bytes", details);
+
+            string added = TestPlayer.Run($"click {hero.name}/AddButton", "frames 120");
+            Assert.Contains("(Downloading Lib3 Gear.", added);
+            Assert.Equal(id, DataManager.Instance.JigData.JigModelData.Models.Single().LibraryEntryId);
+
+            string api = System.Environment.GetEnvironmentVariable("QUANOREN_API_URL");
+            string deleted = TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60", "click " + Tile, "frames 30",
+                $"click {hero.name}/DeleteButton", "frames 10", "click Buttons/Delete object", "frames 60");
+            Assert.Contains($"HTTP Delete {api}/tenants/v1/{team}/library/v1/{id}", deleted);
+            Assert.Null(Runner.FindObject(Tile));
+        }
+
+        [Fact]
+        public void ReplacingTheSelectedModelWithALibraryModelPutsItInTheOriginalsPlace()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField lib3swap@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 60");
+            int team = QuanoRen.Server.Host.SetTeamPaid("lib3swap@x.com");
+            QuanoRen.Server.Host.AddLibraryModel(team, "Lib3 Cog", "tenant", "cog.glb", EditingImportTests.TriangleGlb(), null);
+            OpenWorkspace("lib3swap");
+            string glb = Path.Combine(Path.GetTempPath(), "lib3-old.glb");
+            File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
+            TestPlayer.Run("click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click Buttons/Continue", "frames 10",
+                "click ContinueButton", "frames 120");
+            JigModel old = DataManager.Instance.JigData.JigModelData.Models.Single();
+            // The replace popup's library button is wired in the scene (no field names it).
+            ReplaceObjectPopupController popup = UIController.Instance.MainCanvasController.ReplaceObjectPopup;
+            var library = new GameObject("LibraryButton");
+            library.transform.SetParent(popup.transform, false);
+            library.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(popup.OnLibraryButtonClicked);
+            ModelHeroPanelController hero = UIController.Instance.MainCanvasController.ModelHeroPanel;
+            var add = new GameObject("AddButton");
+            add.transform.SetParent(hero.transform, false);
+            add.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(hero.OnAddToJigButtonClicked);
+            JigElement original = Object.FindObjectsOfType<JigElement>().Single(e => e.IsInnerParent() && e.GetJigModel()?.UID == old.UID);
+            Vector3 place = StageManager.Instance.CurrentStage.Elements[original.gameObject].Position;
+            const string Tile = Store + "ScrollGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)";
+            string replaced = TestPlayer.Run("click AddToggle", "frames 30", "click AddMenu/ReplaceModelItem", "frames 30", $"click {popup.name}/LibraryButton", "frames 60",
+                "click " + Tile, "frames 30", $"click {hero.name}/AddButton", "frames 120");
+            Assert.Contains("(Downloading Lib3 Cog.", replaced);
+            // The original is gone from the step; the library model's inner parent takes its step data (its place).
+            Assert.True(original == null);
+            Assert.False(GameManager.Instance.IsReplacing);
+            JigModel cog = DataManager.Instance.JigData.JigModelData.Models.Single(x => x.ModelName == "Lib3 Cog");
+            var inStep = StageManager.Instance.CurrentStage.Elements;
+            Assert.DoesNotContain(inStep.Keys, g => g.GetComponent<JigElement>().GetJigModel()?.UID == old.UID);
+            GameObject swapped = inStep.Keys.Single(g => g.GetComponent<JigElement>().IsInnerParent() && g.GetComponent<JigElement>().GetJigModel()?.UID == cog.UID);
+            Assert.Equal(place, inStep[swapped].Position);
         }
     }
 }
