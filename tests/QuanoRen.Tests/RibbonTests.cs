@@ -53,15 +53,20 @@ namespace QuanoRen.Tests
             Assert.Equal(new[] { "1", "2", "3", "4" }, Numbers(ribbon));
         }
 
-        [Fact]
-        public void EditModeShowsATransitionHandleBetweenTilesThatSelectsItsTransitionOrAllOfThem()
+        // The scene's handle prefab holds the toggle and its icon controller beside the handle's own controller.
+        static void BuildHandlePrefab(StageRibbonPanelController ribbon)
         {
-            StageRibbonPanelController ribbon = OpenWorkspace("h15handles");
-            // The scene's handle prefab holds the toggle and its icon controller beside the handle's own controller.
             var prefab = (GameObject)typeof(StageRibbonPanelController).GetField("_transitionHandlePrefab", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ribbon);
             prefab.AddComponent<Toggle>();
             prefab.AddComponent<TransitionHandleIconController>();
             prefab.AddComponent<TransitionHandleController>();
+        }
+
+        [Fact]
+        public void EditModeShowsATransitionHandleBetweenTilesThatSelectsItsTransitionOrAllOfThem()
+        {
+            StageRibbonPanelController ribbon = OpenWorkspace("h15handles");
+            BuildHandlePrefab(ribbon);
 
             TestPlayer.Run($"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}EditButton", "frames 60");
             var handles = ribbon.GetComponentsInChildren<TransitionHandleController>().Where(h => h.gameObject.activeInHierarchy).ToArray();
@@ -167,10 +172,7 @@ namespace QuanoRen.Tests
         [Fact]
         public void TilesPastTheTeamPlansStepLimitAreLocked()
         {
-            TestPlayer.Fresh();
-            using (var http = new System.Net.Http.HttpClient())
-                http.PostAsync(System.Environment.GetEnvironmentVariable("QUANOREN_API_URL") + "/oauth/token", new System.Net.Http.StringContent(
-                    "{\"username\":\"ribbon3limit@x.com\",\"password\":\"x\"}", System.Text.Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+            TestPlayer.Fresh();   // the server stand-in starts with the test player
             QuanoRen.Server.Host.SetTeamStepMax("ribbon3limit@x.com", 2);
             StageRibbonPanelController ribbon = OpenWorkspace("ribbon3limit");
             TestPlayer.Run($"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}AddStepButton", "frames 60");
@@ -179,6 +181,48 @@ namespace QuanoRen.Tests
             Assert.Equal(new[] { false, false, true }, ribbon.Buttons.Select(t => t.HasState(TileState.Lock)).ToArray());
             var gate = typeof(StepTileController).GetField("_previewGateIndicator", BindingFlags.Instance | BindingFlags.NonPublic);
             Assert.Equal(new[] { false, false, true }, ribbon.Buttons.Select(t => ((Component)gate.GetValue(t)).gameObject.activeSelf).ToArray());
+        }
+
+        // With the properties panel open (its button's handler, as the scene wires it), a transition handle's click shows
+        // the Transition tab, whose Autoplay switch turns that transition to autoplay and back to manual.
+        [Fact]
+        public void ATransitionHandleOpensTheTransitionTabWhoseSwitchTurnsItToAutoplayAndBackToManual()
+        {
+            StageRibbonPanelController ribbon = OpenWorkspace("ribbon3autoplay");
+            BuildHandlePrefab(ribbon);
+            TestPlayer.Run($"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}EditButton", "frames 60");
+            UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
+            var overrides = DataManager.Instance.JigData.JigStageData.TransitionOverrides;
+
+            string tab = TestPlayer.Run("frames 30", $"click TransitionHandle1", "frames 30", "screen");
+            Assert.Contains("AdvancedTools UI Toolkit/Panel/Title: Transition", tab);
+            Assert.Contains("AdvancedTools UI Toolkit/Panel/SubtitleRow/Subtitle: From step 2 to 3", tab);
+            TestPlayer.Run("click AutoplaySwitch", "frames 30");
+            Assert.Equal("autoplay", overrides["1"].Trigger);
+            Assert.False(overrides.ContainsKey("0"));
+            TestPlayer.Run("click AutoplaySwitch", "frames 30");
+            Assert.Equal("manual", overrides["1"].Trigger);
+        }
+
+        // A new animation group opens in the Animation tab: its type chosen there is what its pill shows, and its delete
+        // button removes the group with its bracket and pill.
+        [Fact]
+        public void AnAnimationGroupsTypeIsChangedInItsTabAndItsDeleteButtonRemovesIt()
+        {
+            StageRibbonPanelController ribbon = OpenWorkspace("ribbon3grouptype");
+            TestPlayer.Run($"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}AddStepButton", "frames 60", $"click {Tile}TileButton", "frames 60");
+            UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
+            TestPlayer.Run("frames 30", "click StepAnimationAddButton", "frames 60");
+            var groups = DataManager.Instance.JigData.JigStageData.AnimationGroups;
+
+            string loop = TestPlayer.Run("click AnimationTypeDropdown/Field", "click AnimationTypeDropdown/Menu/Option1", "frames 30", "screen");
+            Assert.Equal(("loop", -1), (groups.Single().DisplayType, groups.Single().RepeatCount));   // a loop repeats until stopped
+            Assert.Contains(Ribbon + "AnimationGroupOverlay/PillLayer/PillPrefab(Clone)/Label: Loop", loop);
+
+            string deleted = TestPlayer.Run("click AnimationDeleteButton", "frames 60", "screen");
+            Assert.Empty(groups);
+            Assert.DoesNotContain("PillPrefab(Clone)", deleted);
+            Assert.Empty(ribbon.GetComponentsInChildren<AnimationGroupBracketController>());
         }
     }
 }

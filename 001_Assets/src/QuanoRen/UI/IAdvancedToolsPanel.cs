@@ -19,6 +19,7 @@ namespace QuanoRen.UI
         void ResetActionSection();
         void AddAnimationGroup();
         void InitStepSelection(StepSelectionState stepSelection);
+        void InitTransitions(TransitionSelectionState selection, TransitionLifecycleState lifecycle);
         void InitAnimationGroups(AnimationGroupSelectionState selection, AnimationGroupLifecycleState lifecycle);
     }
 }

@@ -58,6 +58,11 @@ namespace QuanoRen.UI
             _controller.InitStepSelection(stepSelection);
         }
 
+        public void InitTransitions(TransitionSelectionState selection, TransitionLifecycleState lifecycle)
+        {
+            _controller.TransitionPanel.Init(selection);
+        }
+
         public void InitAnimationGroups(AnimationGroupSelectionState selection, AnimationGroupLifecycleState lifecycle)
         {
             _controller.AnimationCreationPanel.Init(selection, lifecycle);

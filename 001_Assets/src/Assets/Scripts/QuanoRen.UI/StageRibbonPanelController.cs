@@ -1688,6 +1688,7 @@ namespace QuanoRen.UI
             IAdvancedToolsPanel properties = JigSingleton<UIController>.Instance != null
                 ? JigSingleton<UIController>.Instance.MainCanvasController.WorkspaceController.PropertiesPanel
                 : null;
+            properties?.InitTransitions(_transitionSelection, _transitionLifecycle);
             properties?.InitAnimationGroups(_animGroupSelection, _animGroupLifecycle);
 
             if (_animationGroupOverlay != null)

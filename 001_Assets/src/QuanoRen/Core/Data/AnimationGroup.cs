@@ -3,13 +3,14 @@ using System;
 namespace QuanoRen.Core.Data
 {
     // A run of steps (StartStepIndex..EndStepIndex, both included) that plays as one animation: once
-    // ("Playthrough"), repeated ("Loop") or forth and back ("Boomerang"). RepeatCount -1 repeats until stopped.
+    // ("playthrough"), repeated ("loop") or forth and back ("boomerang"), as the properties panel writes them.
+    // RepeatCount -1 repeats until stopped.
     [Serializable]
     public class AnimationGroup : ICloneable
     {
-        public const string Playthrough = "Playthrough";
-        public const string Loop = "Loop";
-        public const string Boomerang = "Boomerang";
+        public const string Playthrough = "playthrough";
+        public const string Loop = "loop";
+        public const string Boomerang = "boomerang";
 
         public string GroupId;
         public string DisplayType = Playthrough;
