@@ -43,7 +43,8 @@ namespace QuanoRen.Server
         // The steps a team's plan lets a jig show (ViewJigStepMax in its subscription; 0: no limit).
         public static void SetTeamStepMax(string email, int steps)
         {
-            lock (s_Store.Gate) s_Store.Teams[s_Store.Accounts[email].TeamId].StepMax = steps;
+            lock (s_Store.Gate)
+                s_Store.Teams[(s_Store.Accounts.TryGetValue(email, out Account known) ? known : s_Store.CreateAccount(email)).TeamId].StepMax = steps;
         }
 
         // A model in a team's library (team 1's is the public one), kept as an upload is and saved as an entry is.
