@@ -5,7 +5,7 @@ using System;
 public class JigData
 {
     // The format this build writes; older jigs are read with their own version's rules.
-    public const float CurrentFormatVersion = 14f;
+    public const float CurrentFormatVersion = 13f;
 
     public float FormatVersion = CurrentFormatVersion;
     public JigMetaData JigMetaData = new JigMetaData();

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using QuanoRen.UI;
@@ -41,6 +42,64 @@ namespace QuanoRen.Tests
 
             string options = TestPlayer.Run($"click {Bar}AppOptionsButton", "frames 30", "screen");
             Assert.Contains("HomeSideBarController/AppOptionsPanelController/EmailLabel: h11ann@example.com", options);
+        }
+
+        const string Tile = "CreatePanelController/JigGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)/";
+
+        static string SignInLines(string email) =>
+            string.Join("\n", "frames 60", $"type {SignIn}EmailInputField {email}", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300");
+
+        // A jig saved through the server's own calls, as the user's other device would (its metadata as JSON).
+        static void SaveJig(string email, string metadata)
+        {
+            string api = Environment.GetEnvironmentVariable("QUANOREN_API_URL");
+            using var http = new HttpClient();
+            string reply = http.PostAsync(api + "/oauth/token", new StringContent($"{{\"username\":\"{email}\",\"password\":\"x\"}}")).Result.Content.ReadAsStringAsync().Result;
+            var save = new HttpRequestMessage(HttpMethod.Post, api + "/me/jigs/v4") { Content = new StringContent($"{{\"JigMetaData\":{metadata}}}") };
+            save.Headers.Add("Authorization", "Bearer " + Regex.Match(reply, "\"access_token\":\"([^\"]+)\"").Groups[1].Value);
+            http.Send(save).EnsureSuccessStatusCode();
+        }
+
+        [Fact]
+        public void AJigMadeInTheWorkshopShowsInMyJigsWithItsTitleBackOnTheHomeScreen()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run(SignInLines("home3made@example.com").Split('\n'));
+            string home = TestPlayer.Run("click CreatePanelController/CreateJigButton_IPAD", "frames 200", "click NavigationBar UI Toolkit/HomeButton", "frames 30",
+                "click Buttons/Don't save", "frames 120", "screen");
+            Assert.DoesNotContain("Exception", home);
+            Assert.Contains("CreatePanelController/JigsCountLabel_IPAD: You have 1 Jig", home);
+            Assert.Contains(Tile + "ProjectName: Untitled", home);
+        }
+
+        [Fact]
+        public void ATilesClickOpensTheHeroCardWithTheJigsDetailsAndEditOpensTheJigInTheWorkshop()
+        {
+            TestPlayer.Start();
+            SaveJig("home3hero@example.com", "{\"ProjectName\":\"Gearbox\",\"ProjectDescription\":\"Two shafts\",\"Views\":7}");
+            string hero = TestPlayer.Run(SignInLines("home3hero@example.com").Split('\n').Append($"click {Bar}SwitchButtonController/CreateButton").Append("frames 60").Append($"click {Tile}Button").Append("frames 60").Append("screen").ToArray());
+            Assert.Contains("HeroPanelController/MainTitleLabel: Gearbox", hero);
+            Assert.Contains("HeroPanelController/MainDescriptionLabel: Two shafts", hero);
+            Assert.Contains("HeroPanelController/ViewsDisplayController/ViewCountLabel: 7 views", hero);
+            string edit = TestPlayer.Run("click HeroPanelController/EditButton", "frames 200", "screen");
+            Assert.DoesNotContain("Update required", edit);
+            Assert.Matches("HTTP Get .*/jigs/v4/\\w+", edit);
+            Assert.Contains("StageRibbonPanelController/Content/StepTile(Clone)/Text: 1", edit);
+        }
+
+        [Fact]
+        public void APaidTeamsTeamTabShowsItsMembersSeatsAndJigsAndAnInviteFromANonManagerIsRefused()
+        {
+            TestPlayer.Start();
+            SaveJig("home3pro@example.com", "{\"ProjectName\":\"Crank\"}");
+            QuanoRen.Server.Host.SetTeamPaid("home3pro@example.com");
+            TestPlayer.Run(SignInLines("home3pro@example.com").Split('\n'));
+            string team = TestPlayer.Run($"click {Bar}SwitchButtonController/TeamButton", "frames 120", "screen");
+            Assert.Contains("TeamPanelController/TeamMembersScrollRect/Viewport/Content/TeamMemberCell(Clone)/Label: home3pro@example.com", team);
+            Assert.Contains("TeamPanelController/MemberCountLabel: <b>1</b> Member (<b>1</b> seats)", team);
+            Assert.Contains("TeamPanelController/JigCountLabel: <b>1</b> Jig", team);
+            string invite = TestPlayer.Run("type TeamPanelController/EmailInputField bo@example.com", "click TeamPanelController/InviteButton", "frames 30", "screen");
+            Assert.Contains("Sorry, only team managers can add new team members.", invite);
         }
 
         [Fact]

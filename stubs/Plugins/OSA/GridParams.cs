@@ -48,7 +48,7 @@ namespace Com.TheFallenGames.OSA.CustomAdapters.GridView
     [Serializable]
     public class GridParams : Core.BaseParams
     {
-        public GridConfig Grid = new GridConfig();
+        public GridConfig Grid;   // filled as the scene's: its cell prefab too
 
         public int CurrentUsedNumCellsPerGroup { get; private set; } = 1;
 

@@ -1,6 +1,6 @@
 // Stand-in for a prefab asset under a Resources folder (the first commit holds no prefabs): a `.prefab` file in JSON,
-// written with just the objects and components the code reaches: {"name", "rect", "components": {"Type": {"field":
-// "path"}}, "children": [...]}. A type is named by its full name (any loaded assembly); a field's value is the path,
+// written with just the objects and components the code reaches: {"name", "rect", "active", "components": {"Type":
+// {"field": "path"}}, "children": [...]}. A type is named by its full name (any loaded assembly); a field's value is the path,
 // from the object, of the object whose component of the field's type it holds. The prefab is inactive and outside
 // the scene, as a prefab asset is; Instantiate makes active copies.
 using System;
@@ -22,12 +22,14 @@ namespace UnityEngine
 
         static GameObject Build(JObject node, GameObject parent)
         {
-            var go = new GameObject((string)node["name"], false, (bool?)node["rect"] ?? false);
+            // A child the object already holds under that name (made for its component's field, as the scene fills it) is that child.
+            var go = parent?.transform.Find((string)node["name"])?.gameObject ?? new GameObject((string)node["name"], false, (bool?)node["rect"] ?? false);
             if (parent == null) go.m_ActiveSelf = false;
             else go.transform.SetParent(parent.transform, false);
-            foreach (JObject child in node["children"] ?? new JArray()) Build(child, go);
             foreach (JProperty c in (node["components"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
                 if (go.GetComponent(TypeNamed(c.Name)) == null) go.AddComponent(TypeNamed(c.Name));
+            foreach (JObject child in node["children"] ?? new JArray()) Build(child, go);
+            if (parent != null && (bool?)node["active"] == false) go.SetActive(false);
             return go;
         }
 
@@ -47,8 +49,7 @@ namespace UnityEngine
                     if (p != null) p.SetValue(component, value); else field.SetValue(component, value);
                 }
             }
-            int i = 0;
-            foreach (JObject child in node["children"] ?? new JArray()) Wire(child, go.transform.GetChild(i++).gameObject);
+            foreach (JObject child in node["children"] ?? new JArray()) Wire(child, go.transform.Find((string)child["name"]).gameObject);
         }
 
         static Type TypeNamed(string name) =>

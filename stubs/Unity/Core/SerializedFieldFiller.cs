@@ -4,7 +4,7 @@
 // `Instance` of its own type gets that Instance); a GameObject gets a new child object; an asset gets a blank
 // one; a curve the straight line from 0 to 1 (an ease that eases nothing); a [Serializable] class a new instance;
 // a list or array an empty one; a string "". A field whose name ends in "Prefab" or "Template" holds a prefab: an
-// inactive object outside the scene. A project's component type (not a control) of which the scene holds one object
+// inactive object outside the scene, or the prefab written for it (Resources/<ComponentType>/<Field>.prefab). A project's component type (not a control) of which the scene holds one object
 // outside the owner's tree gets that object (a Camera or a plug-in's component, the main camera's), unless the owner
 // holds its own (several fields of the type, or a group gathering them: GetComponentsInChildren<T>); one that a holder
 // up the line declares under its type's name gets the holder's object, made where the holder holds it. An object a
@@ -106,6 +106,11 @@ namespace UnityEngine
             return n.EndsWith("Prefab", StringComparison.OrdinalIgnoreCase) || n.EndsWith("Template", StringComparison.OrdinalIgnoreCase);
         }
 
+        // The prefab a component's prefab field holds where the build has it written (Resources/<ComponentType>/<Field>.prefab,
+        // a field of a [Serializable] class of its fields too: JigGridAdapter/CellGroupPrefab), with just what the code reaches.
+        static GameObject WrittenPrefab(string fieldName) => IsPrefabName(fieldName) && s_Filling.LastOrDefault() is Component c
+            ? Resources.Load<GameObject>(c.GetType().Name + "/" + ObjectName(fieldName)) : null;
+
         static string ObjectName(string fieldName)
         {
             string n = fieldName.TrimStart('_');
@@ -119,6 +124,8 @@ namespace UnityEngine
             if (type == typeof(AnimationCurve)) return AnimationCurve.Linear(0f, 0f, 1f, 1f);
             if (type.IsArray) return Array.CreateInstance(type.GetElementType(), 0);
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(type);
+            if (owner != null && (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type)) && WrittenPrefab(fieldName) is GameObject written)
+                return type == typeof(GameObject) ? written : written.GetComponent(type);
             if (type == typeof(GameObject))
                 return owner == null ? null : Furnish(NewChild(fieldName, owner, false), null, fetched.SelectMany(t => Fetches(t).fromSelf.Prepend(t)));
             if (typeof(Component).IsAssignableFrom(type))
