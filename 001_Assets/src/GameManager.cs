@@ -232,7 +232,18 @@ public class GameManager : JigSingleton<GameManager>
         {
             if (metaData == null)
             {
-                EventManager.TriggerEvent(Events.DownloadingJigFailed, this, jigId);
+                // A password-protected jig (its partial metadata, open to anyone, says so) asks for its password, then
+                // loads with the token the right one gives.
+                ServerManager.Instance.GetJigMetaDataPartial(jigId, partial =>
+                {
+                    if (partial?.ProjectVisibility == "password")
+                        UIController.Instance.MainCanvasController.PasswordPromptPopupController.Show(partial.OwnerTenantID, jigId, entered =>
+                        {
+                            if (entered) TryLoadJig(jigId, videoResolution, isUnlisted, openUIPanels, trackOrigin, usecase, onComplete);
+                        });
+                    else
+                        EventManager.TriggerEvent(Events.DownloadingJigFailed, this, jigId);
+                });
                 return;
             }
 

@@ -381,7 +381,7 @@ public class ServerIOCore : JigSingleton<ServerManager>
             EventManager.TriggerEvent(Events.DownloadingJigFailed, this, jigId);
             onLoaded?.Invoke(false);
         });
-        request.AddDefaultHeaders();
+        request.AddDefaultHeaders(true);
         request.AddHeader("Accept-Encoding", "gzip");
         request.SetTimeout(40);
         request.SetRetryAttempts(retryAttempts);

@@ -67,7 +67,11 @@ namespace QuanoRen.Server
             // Jigs as anyone with the link (or the password token, or a permission) sees them
             Add("GET", "/jigs/v2", c => Reply.Json(MetaList(s.Jigs.Values.Where(j => j.Visibility == "public"))));
             Add("GET", "/jigs/v4/(?<id>\\w+)", c => Viewable(c, j => Reply.Bytes(System.Text.Encoding.UTF8.GetBytes(JigData(j)), "application/json")));
-            Add("GET", "/jigs/v2/(?<id>\\w+)/metadata(partial)?/v1", c => Viewable(c, j => Reply.Json(Meta(j))));
+            Add("GET", "/jigs/v2/(?<id>\\w+)/metadata/v1", c => Viewable(c, j => Reply.Json(Meta(j))));
+            // What anyone may know of a jig before opening it: its name, visibility and owning team (a password prompt's).
+            Add("GET", "/jigs/v2/(?<id>\\w+)/metadatapartial/v1", c => s.Jigs.TryGetValue(c["id"], out Jig j)
+                ? Reply.Json(new JsonObject { ["Id"] = j.Id, ["ProjectName"] = (string)j.Meta["ProjectName"], ["ProjectVisibility"] = j.Visibility, ["OwnerTenantID"] = j.TeamId })
+                : Reply.Error(404, "No such jig"));
             Add("GET", "/jigs/v2/(?<id>\\w+)/qrcode", c => Viewable(c, j => Reply.Bytes(QrPng(Link(j)), "image/png")));
             Add("POST", "/tokens/v1/password", PasswordToken);
             Add("GET", "/links/v1", DecodeLink);

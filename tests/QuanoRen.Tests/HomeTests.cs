@@ -49,15 +49,21 @@ namespace QuanoRen.Tests
         static string SignInLines(string email) =>
             string.Join("\n", "frames 60", $"type {SignIn}EmailInputField {email}", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300");
 
-        // A jig saved through the server's own calls, as the user's other device would (its metadata as JSON).
-        static void SaveJig(string email, string metadata)
+        // A jig saved through the server's own calls, as the user's other device would (its metadata as JSON), and
+        // then, if asked, the server's answer to a further call on it ({id} in the address).
+        static string SaveJig(string email, string metadata, string then = null)
         {
             string api = Environment.GetEnvironmentVariable("QUANOREN_API_URL");
             using var http = new HttpClient();
             string reply = http.PostAsync(api + "/oauth/token", new StringContent($"{{\"username\":\"{email}\",\"password\":\"x\"}}")).Result.Content.ReadAsStringAsync().Result;
+            string bearer = "Bearer " + Regex.Match(reply, "\"access_token\":\"([^\"]+)\"").Groups[1].Value;
             var save = new HttpRequestMessage(HttpMethod.Post, api + "/me/jigs/v4") { Content = new StringContent($"{{\"JigMetaData\":{metadata}}}") };
-            save.Headers.Add("Authorization", "Bearer " + Regex.Match(reply, "\"access_token\":\"([^\"]+)\"").Groups[1].Value);
-            http.Send(save).EnsureSuccessStatusCode();
+            save.Headers.Add("Authorization", bearer);
+            string id = Regex.Match(http.Send(save).EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result, "\"id\":\"(\\w+)\"").Groups[1].Value;
+            if (then == null) return id;
+            var call = new HttpRequestMessage(HttpMethod.Put, api + then.Replace("{id}", id));
+            call.Headers.Add("Authorization", bearer);
+            return id + " " + http.Send(call).EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result;
         }
 
         [Fact]
@@ -100,6 +106,26 @@ namespace QuanoRen.Tests
             Assert.Contains("TeamPanelController/JigCountLabel: <b>1</b> Jig", team);
             string invite = TestPlayer.Run("type TeamPanelController/EmailInputField bo@example.com", "click TeamPanelController/InviteButton", "frames 30", "screen");
             Assert.Contains("Sorry, only team managers can add new team members.", invite);
+        }
+
+        [Fact]
+        public void APasswordProtectedJigFromALinkAsksForItsPasswordSaysAWrongOneIsWrongAndOpensWithTheRightOne()
+        {
+            TestPlayer.Start();
+            string[] made = SaveJig("home3owner@example.com", "{\"ProjectName\":\"Vault\"}", "/me/jigs/v2/{id}/visibility/password").Split(' ', 2);
+            string password = Regex.Match(made[1], "\"Password\":\"(\\w+)\"").Groups[1].Value;
+            TestPlayer.Run(SignInLines("home3visitor@example.com").Split('\n'));
+            string asked = TestPlayer.Run($"link quanoren://open?jig={made[0]}&mode=view", "frames 60", "screen");
+            Assert.Contains($"/jigs/v2/{made[0]}/metadatapartial/v1", asked);
+            Assert.True(UIController.Instance.MainCanvasController.PasswordPromptPopupController.gameObject.activeInHierarchy);
+            string wrong = TestPlayer.Run("type PasswordPromptPopupController/InputField nope", "click PasswordPromptPopupController/SubmitButton", "frames 30", "screen");
+            // A wrong one: the server refuses it and the field shows its failure, the prompt still up.
+            Assert.Contains("tokens/v1/password failed: 401", wrong);
+            Assert.False(Runner.FindObject("PasswordPromptPopupController/InputField").GetComponent<SimpleInputField>().IsInputValid);
+            Assert.True(UIController.Instance.MainCanvasController.PasswordPromptPopupController.gameObject.activeInHierarchy);
+            string opened = TestPlayer.Run($"type PasswordPromptPopupController/InputField {password}", "click PasswordPromptPopupController/SubmitButton", "frames 120", "screen");
+            Assert.Contains($"HTTP Get {Environment.GetEnvironmentVariable("QUANOREN_API_URL")}/jigs/v4/{made[0]}", opened);
+            Assert.False(UIController.Instance.MainCanvasController.PasswordPromptPopupController.gameObject.activeInHierarchy);
         }
 
         [Fact]

@@ -488,7 +488,7 @@ public class ServerIOWorkshop : ServerIOCore
 					callback?.Invoke(null);
 				}
 			});
-	    request.AddDefaultHeaders();
+	    request.AddDefaultHeaders(true);
 	    request.AddHeader("Accept-Encoding", "gzip");
 	    request.SetTimeout(DEFAULT_MUE_TIMEOUT_SECONDS);
 	    request.SendWithLog();
