@@ -38,6 +38,12 @@ namespace QuanoRen.Server
             }
         }
 
+        // The jig limit of the account's team's plan, as its subscription then says.
+        public static void SetTeamJigLimit(string email, int maxJigs)
+        {
+            lock (s_Store.Gate) s_Store.Teams[s_Store.Accounts[email].TeamId].MaxJigs = maxJigs;
+        }
+
         // A model in a team's library (team 1's is the public one), kept as an upload is and saved as an entry is.
         public static int AddLibraryModel(int team, string displayName, string visibility, string fileName, byte[] model, byte[] thumbnail, params int[] categories)
         {

@@ -566,7 +566,7 @@ namespace QuanoRen.Server
                 ["TierTypeDisplayName"] = t.Paid ? "Pro" : "Free",
                 ["BillingStatus"] = t.Paid ? "active" : "unpaid",
                 ["TotalSeats"] = 1,
-                ["MaxJigs"] = 0,
+                ["MaxJigs"] = t.MaxJigs,
                 ["TeamStorageLimitMB"] = 0,
                 ["ViewJigStepMax"] = 0,
             },

@@ -24,6 +24,7 @@ namespace QuanoRen.Server
         public int Id;
         public string Name;
         public bool Paid;   // a pro team with active billing: only Host.SetTeamPaid (a test's call, no route) says so
+        public int MaxJigs;   // the plan's jig limit (0: none); only Host.SetTeamJigLimit (a test's call, no route) sets one
         public readonly List<JsonObject> Users = new List<JsonObject>();
     }
 

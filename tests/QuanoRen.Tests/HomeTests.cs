@@ -129,6 +129,18 @@ namespace QuanoRen.Tests
         }
 
         [Fact]
+        public void NewJigAtThePlansJigLimitShowsTheCapacityGateAndCreatesNothing()
+        {
+            TestPlayer.Start();
+            SaveJig("home3full@example.com", "{\"ProjectName\":\"Only\"}");
+            QuanoRen.Server.Host.SetTeamJigLimit("home3full@example.com", 1);
+            TestPlayer.Run(SignInLines("home3full@example.com").Split('\n'));
+            string gate = TestPlayer.Run("click CreatePanelController/CreateJigButton_IPAD", "frames 30", "screen");
+            Assert.Contains("Header/Title: Jig limit reached", gate);
+            Assert.DoesNotContain("/me/jigs/v4", gate);
+        }
+
+        [Fact]
         public void TheExploreTabListsPublicJigsByCategoryWithTheSignUpBannerForAGuestAndSearchNarrowsThem()
         {
             TestPlayer.Start();
