@@ -4,8 +4,8 @@
 // and edit lock, uploaded files (thumbnails, steps' assets, models) and pipeline queue items, library entries,
 // statistics and Segment's identify and track calls. Sign-in takes any e-mail with a non-empty password and
 // answers a free-tier team of one; billing and subscription always answer unpaid. Nothing is processed: a
-// pipeline item is done at once and its files are the file that was sent. Routes.cs lists the routes. Host's two
-// test-only calls (no route reaches them) make a team paid and put a model in a team's library.
+// pipeline item is done at once and its files are the file that was sent. Routes.cs lists the routes. Host's
+// test-only calls (no route reaches them) make a team paid, set its plan's step limit and put a model in a team's library.
 using System;
 using System.Linq;
 using System.Net;
@@ -27,12 +27,14 @@ namespace QuanoRen.Server
         static Store s_Store;
 
         // Test-only calls on the last started store (no route reaches them; a client cannot call them). A team made
-        // paid (pro, billing active) shows so in its members' next sign-in token and in its subscription.
+        // paid (pro, billing active) shows so in its members' next sign-in token and in its subscription; an e-mail not
+        // yet signed in gets its account and team of one first, as its first sign-in would make them.
         public static int SetTeamPaid(string email)
         {
             lock (s_Store.Gate)
             {
-                Team team = s_Store.Teams[s_Store.Accounts[email].TeamId];
+                Account account = s_Store.Accounts.TryGetValue(email, out Account known) ? known : s_Store.CreateAccount(email);
+                Team team = s_Store.Teams[account.TeamId];
                 team.Paid = true;
                 return team.Id;
             }
@@ -42,6 +44,12 @@ namespace QuanoRen.Server
         public static void SetTeamJigLimit(string email, int maxJigs)
         {
             lock (s_Store.Gate) s_Store.Teams[s_Store.Accounts[email].TeamId].MaxJigs = maxJigs;
+        }
+
+        // The steps a team's plan lets a jig show (ViewJigStepMax in its subscription; 0: no limit).
+        public static void SetTeamStepMax(string email, int steps)
+        {
+            lock (s_Store.Gate) s_Store.Teams[s_Store.Accounts[email].TeamId].StepMax = steps;
         }
 
         // A model in a team's library (team 1's is the public one), kept as an upload is and saved as an entry is.

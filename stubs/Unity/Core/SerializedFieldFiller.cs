@@ -2,10 +2,12 @@
 // [NonSerialized]) that are still null: a component type gets a new child object named after the field,
 // carrying that component (a type being filled higher up reuses that instance; a singleton with a static
 // `Instance` of its own type gets that Instance); a GameObject gets a new child object; an asset gets a blank
-// one; a curve the straight line from 0 to 1 (an ease that eases nothing); a [Serializable] class a new instance;
-// a list or array an empty one; a string "". A field whose name ends in "Prefab" or "Template" holds a prefab: an
-// inactive object outside the scene, or the prefab written for it (Resources/<ComponentType>/<Field>.prefab). A project's component type (not a control) of which the scene holds one object
-// outside the owner's tree gets that object (a Camera or a plug-in's component, the main camera's), unless the owner
+// one; a curve the straight line from 0 to 1 (an ease that eases nothing); a [Serializable] class a new instance
+// (one its initialiser made is filled inside as well); a list or array an empty one; a string "". A field whose name
+// ends in "Prefab" or "Template", or whose every read is the original handed to Instantiate, holds a prefab: an
+// inactive object outside the scene, or the `.prefab` file under a Resources folder at `<owner's type>/<field's object
+// name>` where one is written. A project's component type (not a control) of which the scene holds one object
+// outside the owner's tree gets that object (a Camera or a plug-in's component, the main camera's; not in a prefab), unless the owner
 // holds its own (several fields of the type, or a group gathering them: GetComponentsInChildren<T>); one that a holder
 // up the line declares under its type's name gets the holder's object, made where the holder holds it. An object a
 // group of the owner gathers is made inside that group (a switch group's buttons). A new object also carries the
@@ -92,8 +94,11 @@ namespace UnityEngine
         {
             foreach (FieldInfo f in SerializedFields(target.GetType()))
             {
-                if (!ReferenceEquals(f.GetValue(target), null) || !references && typeof(Object).IsAssignableFrom(f.FieldType)) continue;
-                object value = Create(f.FieldType, f.Name, owner, depth, Fetches(target.GetType()).fromFields.TryGetValue(f, out var fetched) ? fetched : Type.EmptyTypes);
+                object held = f.GetValue(target);
+                // A scene sets the fields inside a [Serializable] instance its field's initialiser made as well.
+                if (!ReferenceEquals(held, null) && references && depth < MaxDepth && IsDataClass(held.GetType())) FillFields(held, owner, depth + 1);
+                if (!ReferenceEquals(held, null) || !references && typeof(Object).IsAssignableFrom(f.FieldType)) continue;
+                object value = Create(f.FieldType, f.Name, owner, depth, Fetches(target.GetType()).fromFields.TryGetValue(f, out var fetched) ? fetched : Type.EmptyTypes, OnlyCloned(f));
                 if (value == null) continue;
                 f.SetValue(target, value);
                 Wire(target, f, value);
@@ -106,11 +111,6 @@ namespace UnityEngine
             return n.EndsWith("Prefab", StringComparison.OrdinalIgnoreCase) || n.EndsWith("Template", StringComparison.OrdinalIgnoreCase);
         }
 
-        // The prefab a component's prefab field holds where the build has it written (Resources/<ComponentType>/<Field>.prefab,
-        // a field of a [Serializable] class of its fields too: JigGridAdapter/CellGroupPrefab), with just what the code reaches.
-        static GameObject WrittenPrefab(string fieldName) => IsPrefabName(fieldName) && s_Filling.LastOrDefault() is Component c
-            ? Resources.Load<GameObject>(c.GetType().Name + "/" + ObjectName(fieldName)) : null;
-
         static string ObjectName(string fieldName)
         {
             string n = fieldName.TrimStart('_');
@@ -118,16 +118,17 @@ namespace UnityEngine
             return n.Length > 0 ? char.ToUpperInvariant(n[0]) + n.Substring(1) : fieldName;
         }
 
-        static object Create(Type type, string fieldName, GameObject owner, int depth, Type[] fetched)
+        static object Create(Type type, string fieldName, GameObject owner, int depth, Type[] fetched, bool prefab = false)
         {
+            prefab |= IsPrefabName(fieldName);
             if (type == typeof(string)) return "";
             if (type == typeof(AnimationCurve)) return AnimationCurve.Linear(0f, 0f, 1f, 1f);
             if (type.IsArray) return Array.CreateInstance(type.GetElementType(), 0);
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(type);
-            if (owner != null && (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type)) && WrittenPrefab(fieldName) is GameObject written)
-                return type == typeof(GameObject) ? written : written.GetComponent(type);
+            if ((type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type)) && PrefabFileFor(fieldName, prefab) is GameObject file)
+                return type == typeof(GameObject) ? file : file.GetComponent(type);
             if (type == typeof(GameObject))
-                return owner == null ? null : Furnish(NewChild(fieldName, owner, false), null, fetched.SelectMany(t => Fetches(t).fromSelf.Prepend(t)));
+                return owner == null ? null : Furnish(NewChild(fieldName, owner, false, prefab), null, fetched.SelectMany(t => Fetches(t).fromSelf.Prepend(t)));
             if (typeof(Component).IsAssignableFrom(type))
             {
                 if (type.IsAbstract) ConcreteComponent(type, ref type);
@@ -136,7 +137,7 @@ namespace UnityEngine
                 if (filling != null) return filling;
                 Component singleton = SingletonInstance(type);
                 if (singleton != null) return singleton;
-                Component elsewhere = IsPrefabName(fieldName) || HoldsItsOwn(type, owner) ? null : SceneObject(type, owner);
+                Component elsewhere = prefab || HoldsItsOwn(type, owner) ? null : SceneObject(type, owner);
                 if (elsewhere != null)
                 {
                     // The scene's object also carries what the code fetches from this field (an AR camera's background).
@@ -144,9 +145,9 @@ namespace UnityEngine
                         elsewhere.gameObject.AddComponent(wanted);
                     return elsewhere;
                 }
-                Component held = HeldUpTheLine(type, fieldName, owner, depth);
+                Component held = prefab ? null : HeldUpTheLine(type, fieldName, owner, depth);
                 if (held != null) return held;
-                GameObject child = NewChild(fieldName, Gatherer(type, owner) ?? owner, owner.transform is RectTransform);
+                GameObject child = NewChild(fieldName, Gatherer(type, owner) ?? owner, owner.transform is RectTransform, prefab);
                 return Furnish(child, type, Fetches(type).fromSelf.Concat(fetched)).GetComponent(type);
             }
             if (typeof(Object).IsAssignableFrom(type))
@@ -161,9 +162,7 @@ namespace UnityEngine
                 asset.name = ObjectName(fieldName);
                 return asset;
             }
-            if (type.IsClass && !type.IsAbstract && type.IsSerializable && depth < MaxDepth &&
-                type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null &&
-                !typeof(IDictionary).IsAssignableFrom(type))
+            if (IsDataClass(type) && depth < MaxDepth && type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
             {
                 object instance = Activator.CreateInstance(type, true);
                 FillFields(instance, owner, depth + 1);
@@ -171,6 +170,27 @@ namespace UnityEngine
             }
             return null;
         }
+
+        static bool IsDataClass(Type type) => type.IsClass && !type.IsAbstract && type.IsSerializable && !typeof(IDictionary).IsAssignableFrom(type) &&
+                                              !typeof(Object).IsAssignableFrom(type) && type != typeof(string) && !typeof(IEnumerable).IsAssignableFrom(type) && !typeof(Delegate).IsAssignableFrom(type);
+
+        // The prefab a scene's prefab field holds that the first commit lacks: the `.prefab` file under a Resources folder at
+        // `<owner's type>/<field's object name>` (ScrollGridAdapter/CellPrefab), if there is one.
+        static GameObject PrefabFileFor(string fieldName, bool prefab)
+        {
+            Component filling = s_Filling.LastOrDefault();
+            if (filling == null || !prefab) return null;
+            string path = filling.GetType().Name + "/" + ObjectName(fieldName);
+            lock (s_NoPrefabFile)
+            {
+                if (s_NoPrefabFile.Contains(path)) return null;
+                GameObject file = Resources.Load<GameObject>(path);
+                if (file == null) s_NoPrefabFile.Add(path);
+                return file;
+            }
+        }
+
+        static readonly HashSet<string> s_NoPrefabFile = new HashSet<string>();
 
         static Component SingletonInstance(Type type)
         {
@@ -195,9 +215,11 @@ namespace UnityEngine
         }
 
         // The one object of a project's type the scene already holds outside the owner's own tree (for a Camera or a
-        // plug-in's component, the main camera's: its orbit controller), as a scene's reference to another of its objects.
+        // plug-in's component, the main camera's: its orbit controller), as a scene's reference to another of its objects;
+        // a prefab (outside the scene) references none.
         static Component SceneObject(Type type, GameObject owner)
         {
+            if (!owner.m_InScene) return null;
             bool plugin = type.Assembly.GetName().Name == "Plugins", projectType = IsProjectType(type);
             if (!projectType && !plugin && type != typeof(Camera)) return null;
             if (typeof(UI.Selectable).IsAssignableFrom(type)) return null;   // a control (a project's button): each field its own
@@ -359,6 +381,13 @@ namespace UnityEngine
         static readonly Dictionary<Type, (Type[], Dictionary<FieldInfo, Type[]>)> s_Fetches = new Dictionary<Type, (Type[], Dictionary<FieldInfo, Type[]>)>();
         static Dictionary<FieldInfo, HashSet<Type>> s_FieldFetches;
         static readonly List<(FieldInfo, MethodBase, int)> s_Passed = new List<(FieldInfo, MethodBase, int)>();
+        static readonly Dictionary<FieldInfo, (int all, int cloned)> s_Reads = new Dictionary<FieldInfo, (int, int)>();
+
+        // Whether the code reads the field only as the original it hands to Instantiate (a tile the ribbon copies).
+        static bool OnlyCloned(FieldInfo field)
+        {
+            lock (s_Fetches) return s_Reads.TryGetValue(field, out var reads) && reads.all == reads.cloned;
+        }
 
         // Self fetches (ldarg.0 [ldfld <>4__this] [get_gameObject] GetComponent<T>) into `self`; fetches from a field's
         // object (ldfld F [?.] [get_gameObject] GetComponent<T>, or Instantiate(F...).GetComponent<T>) into `fields`.
@@ -399,8 +428,12 @@ namespace UnityEngine
                             break;
                         }
                     }
-                    if (ArgumentOf(method, il, i + 5) is (MethodBase callee, int index, _) && index >= 0 && callee.Module.Assembly != typeof(Object).Assembly)
+                    var argument = ArgumentOf(method, il, i + 5);
+                    if (argument is (MethodBase callee, int index, _) && index >= 0 && callee.Module.Assembly != typeof(Object).Assembly)
                         s_Passed.Add((field, callee, index));
+                    s_Reads.TryGetValue(field, out var reads);
+                    bool cloned = argument is (MethodInfo { Name: "Instantiate" } clone, 0, _) && clone.Module.Assembly == typeof(Object).Assembly;
+                    s_Reads[field] = (reads.all + 1, reads.cloned + (cloned ? 1 : 0));
                     for (int k = i + 5; k < Math.Min(i + 14, il.Length - 5); k++)
                     {
                         if (Member(method, il, k) is MethodInfo getter && getter.Name == "get_gameObject" && Fetched(method, il, k + 5) is Type viaObject)
@@ -526,14 +559,14 @@ namespace UnityEngine
             }
         }
 
-        static GameObject NewChild(string fieldName, GameObject owner, bool rect)
+        static GameObject NewChild(string fieldName, GameObject owner, bool rect, bool prefab = false)
         {
             string name = ObjectName(fieldName);
-            if (IsPrefabName(fieldName))
+            if (prefab || IsPrefabName(fieldName))
             {
-                var prefab = new GameObject(name, false, rect);
-                prefab.m_ActiveSelf = false;
-                return prefab;
+                var asset = new GameObject(name, false, rect);
+                asset.m_ActiveSelf = false;
+                return asset;
             }
             var child = new GameObject(name, owner.m_InScene, rect);
             child.transform.SetParent(owner.transform, false);
