@@ -94,6 +94,21 @@ namespace QuanoRen.Tests
         }
 
         [Fact]
+        public void SearchNarrowsMyJigsToTheMatchingOnes()
+        {
+            TestPlayer.Start();
+            SaveJig("home3find@example.com", "{\"ProjectName\":\"Apple press\"}");
+            SaveJig("home3find@example.com", "{\"ProjectName\":\"Zed valve\"}");
+            TestPlayer.Run(SignInLines("home3find@example.com").Split('\n').Append($"click {Bar}SwitchButtonController/CreateButton").Append("frames 60").ToArray());
+            string zed = TestPlayer.Run("type CreatePanelController/SearchInputField valve", "frames 10", "screen");
+            Assert.Contains(Tile + "ProjectName: Zed valve", zed);
+            Assert.DoesNotContain("ProjectName: Apple press", zed);
+            string apple = TestPlayer.Run("type CreatePanelController/SearchInputField APP", "frames 10", "screen");
+            Assert.Contains(Tile + "ProjectName: Apple press", apple);
+            Assert.DoesNotContain("ProjectName: Zed valve", apple);
+        }
+
+        [Fact]
         public void APaidTeamsTeamTabShowsItsMembersSeatsAndJigsAndAnInviteFromANonManagerIsRefused()
         {
             TestPlayer.Start();
