@@ -87,6 +87,7 @@ namespace QuanoRen.Tests
             Assert.Contains("HeroPanelController/MainTitleLabel: Gearbox", hero);
             Assert.Contains("HeroPanelController/MainDescriptionLabel: Two shafts", hero);
             Assert.Contains("HeroPanelController/ViewsDisplayController/ViewCountLabel: 7 views", hero);
+            Assert.Contains("HeroPanelController/OwnerDisplayLabel/DisplayLabel: <b>Team access</b>  Not shared with anyone", hero);
             string edit = TestPlayer.Run("click HeroPanelController/EditButton", "frames 200", "screen");
             Assert.DoesNotContain("Update required", edit);
             Assert.Matches("HTTP Get .*/jigs/v4/\\w+", edit);
