@@ -40,6 +40,12 @@ namespace QuanoRen.Server
             }
         }
 
+        // The jig limit of the account's team's plan, as its subscription then says.
+        public static void SetTeamJigLimit(string email, int maxJigs)
+        {
+            lock (s_Store.Gate) s_Store.Teams[s_Store.Accounts[email].TeamId].MaxJigs = maxJigs;
+        }
+
         // The steps a team's plan lets a jig show (ViewJigStepMax in its subscription; 0: no limit).
         public static void SetTeamStepMax(string email, int steps)
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using QuanoRen.UI;
@@ -41,6 +42,118 @@ namespace QuanoRen.Tests
 
             string options = TestPlayer.Run($"click {Bar}AppOptionsButton", "frames 30", "screen");
             Assert.Contains("HomeSideBarController/AppOptionsPanelController/EmailLabel: h11ann@example.com", options);
+        }
+
+        const string Tile = "CreatePanelController/JigGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)/";
+
+        static string SignInLines(string email) =>
+            string.Join("\n", "frames 60", $"type {SignIn}EmailInputField {email}", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300");
+
+        // A jig saved through the server's own calls, as the user's other device would (its metadata as JSON), and
+        // then, if asked, the server's answer to a further call on it ({id} in the address).
+        static string SaveJig(string email, string metadata, string then = null)
+        {
+            string api = Environment.GetEnvironmentVariable("QUANOREN_API_URL");
+            using var http = new HttpClient();
+            string reply = http.PostAsync(api + "/oauth/token", new StringContent($"{{\"username\":\"{email}\",\"password\":\"x\"}}")).Result.Content.ReadAsStringAsync().Result;
+            string bearer = "Bearer " + Regex.Match(reply, "\"access_token\":\"([^\"]+)\"").Groups[1].Value;
+            var save = new HttpRequestMessage(HttpMethod.Post, api + "/me/jigs/v4") { Content = new StringContent($"{{\"JigMetaData\":{metadata}}}") };
+            save.Headers.Add("Authorization", bearer);
+            string id = Regex.Match(http.Send(save).EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result, "\"id\":\"(\\w+)\"").Groups[1].Value;
+            if (then == null) return id;
+            var call = new HttpRequestMessage(HttpMethod.Put, api + then.Replace("{id}", id));
+            call.Headers.Add("Authorization", bearer);
+            return id + " " + http.Send(call).EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result;
+        }
+
+        [Fact]
+        public void AJigMadeInTheWorkshopShowsInMyJigsWithItsTitleBackOnTheHomeScreen()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run(SignInLines("home3made@example.com").Split('\n'));
+            string home = TestPlayer.Run("click CreatePanelController/CreateJigButton_IPAD", "frames 200", "click NavigationBar UI Toolkit/HomeButton", "frames 30",
+                "click Buttons/Don't save", "frames 120", "screen");
+            Assert.DoesNotContain("Exception", home);
+            Assert.Contains("CreatePanelController/JigsCountLabel_IPAD: You have 1 Jig", home);
+            Assert.Contains(Tile + "ProjectName: Untitled", home);
+        }
+
+        [Fact]
+        public void ATilesClickOpensTheHeroCardWithTheJigsDetailsAndEditOpensTheJigInTheWorkshop()
+        {
+            TestPlayer.Start();
+            SaveJig("home3hero@example.com", "{\"ProjectName\":\"Gearbox\",\"ProjectDescription\":\"Two shafts\",\"Views\":7}");
+            string hero = TestPlayer.Run(SignInLines("home3hero@example.com").Split('\n').Append($"click {Bar}SwitchButtonController/CreateButton").Append("frames 60").Append($"click {Tile}Button").Append("frames 60").Append("screen").ToArray());
+            Assert.Contains("HeroPanelController/MainTitleLabel: Gearbox", hero);
+            Assert.Contains("HeroPanelController/MainDescriptionLabel: Two shafts", hero);
+            Assert.Contains("HeroPanelController/ViewsDisplayController/ViewCountLabel: 7 views", hero);
+            Assert.Contains("HeroPanelController/OwnerDisplayLabel/DisplayLabel: <b>Team access</b>  Not shared with anyone", hero);
+            string edit = TestPlayer.Run("click HeroPanelController/EditButton", "frames 200", "screen");
+            Assert.DoesNotContain("Update required", edit);
+            Assert.Matches("HTTP Get .*/jigs/v4/\\w+", edit);
+            Assert.Contains("StageRibbonPanelController/Content/StepTile(Clone)/Text: 1", edit);
+        }
+
+        [Fact]
+        public void SearchNarrowsMyJigsToTheMatchingOnes()
+        {
+            TestPlayer.Start();
+            SaveJig("home3find@example.com", "{\"ProjectName\":\"Apple press\"}");
+            SaveJig("home3find@example.com", "{\"ProjectName\":\"Zed valve\"}");
+            TestPlayer.Run(SignInLines("home3find@example.com").Split('\n').Append($"click {Bar}SwitchButtonController/CreateButton").Append("frames 60").ToArray());
+            string zed = TestPlayer.Run("type CreatePanelController/SearchInputField valve", "frames 10", "screen");
+            Assert.Contains(Tile + "ProjectName: Zed valve", zed);
+            Assert.DoesNotContain("ProjectName: Apple press", zed);
+            string apple = TestPlayer.Run("type CreatePanelController/SearchInputField APP", "frames 10", "screen");
+            Assert.Contains(Tile + "ProjectName: Apple press", apple);
+            Assert.DoesNotContain("ProjectName: Zed valve", apple);
+        }
+
+        [Fact]
+        public void APaidTeamsTeamTabShowsItsMembersSeatsAndJigsAndAnInviteFromANonManagerIsRefused()
+        {
+            TestPlayer.Start();
+            SaveJig("home3pro@example.com", "{\"ProjectName\":\"Crank\"}");
+            QuanoRen.Server.Host.SetTeamPaid("home3pro@example.com");
+            TestPlayer.Run(SignInLines("home3pro@example.com").Split('\n'));
+            string team = TestPlayer.Run($"click {Bar}SwitchButtonController/TeamButton", "frames 120", "screen");
+            Assert.Contains("TeamPanelController/TeamMembersScrollRect/Viewport/Content/TeamMemberCell(Clone)/Label: home3pro@example.com", team);
+            Assert.Contains("TeamPanelController/MemberCountLabel: <b>1</b> Member (<b>1</b> seats)", team);
+            Assert.Contains("TeamPanelController/JigCountLabel: <b>1</b> Jig", team);
+            string invite = TestPlayer.Run("type TeamPanelController/EmailInputField bo@example.com", "click TeamPanelController/InviteButton", "frames 30", "screen");
+            Assert.Contains("Sorry, only team managers can add new team members.", invite);
+        }
+
+        [Fact]
+        public void APasswordProtectedJigFromALinkAsksForItsPasswordSaysAWrongOneIsWrongAndOpensWithTheRightOne()
+        {
+            TestPlayer.Start();
+            string[] made = SaveJig("home3owner@example.com", "{\"ProjectName\":\"Vault\"}", "/me/jigs/v2/{id}/visibility/password").Split(' ', 2);
+            string password = Regex.Match(made[1], "\"Password\":\"(\\w+)\"").Groups[1].Value;
+            TestPlayer.Run(SignInLines("home3visitor@example.com").Split('\n'));
+            string asked = TestPlayer.Run($"link quanoren://open?jig={made[0]}&mode=view", "frames 60", "screen");
+            Assert.Contains($"/jigs/v2/{made[0]}/metadatapartial/v1", asked);
+            Assert.True(UIController.Instance.MainCanvasController.PasswordPromptPopupController.gameObject.activeInHierarchy);
+            string wrong = TestPlayer.Run("type PasswordPromptPopupController/InputField nope", "click PasswordPromptPopupController/SubmitButton", "frames 30", "screen");
+            // A wrong one: the server refuses it and the field shows its failure, the prompt still up.
+            Assert.Contains("tokens/v1/password failed: 401", wrong);
+            Assert.False(Runner.FindObject("PasswordPromptPopupController/InputField").GetComponent<SimpleInputField>().IsInputValid);
+            Assert.True(UIController.Instance.MainCanvasController.PasswordPromptPopupController.gameObject.activeInHierarchy);
+            string opened = TestPlayer.Run($"type PasswordPromptPopupController/InputField {password}", "click PasswordPromptPopupController/SubmitButton", "frames 120", "screen");
+            Assert.Contains($"HTTP Get {Environment.GetEnvironmentVariable("QUANOREN_API_URL")}/jigs/v4/{made[0]}", opened);
+            Assert.False(UIController.Instance.MainCanvasController.PasswordPromptPopupController.gameObject.activeInHierarchy);
+        }
+
+        [Fact]
+        public void NewJigAtThePlansJigLimitShowsTheCapacityGateAndCreatesNothing()
+        {
+            TestPlayer.Start();
+            SaveJig("home3full@example.com", "{\"ProjectName\":\"Only\"}");
+            QuanoRen.Server.Host.SetTeamJigLimit("home3full@example.com", 1);
+            TestPlayer.Run(SignInLines("home3full@example.com").Split('\n'));
+            string gate = TestPlayer.Run("click CreatePanelController/CreateJigButton_IPAD", "frames 30", "screen");
+            Assert.Contains("Header/Title: Jig limit reached", gate);
+            Assert.DoesNotContain("/me/jigs/v4", gate);
         }
 
         [Fact]
