@@ -224,5 +224,29 @@ namespace QuanoRen.Tests
             Assert.DoesNotContain("PillPrefab(Clone)", deleted);
             Assert.Empty(ribbon.GetComponentsInChildren<AnimationGroupBracketController>());
         }
+
+        [Fact]
+        public void UndoingAcrossStepsGoesBackToTheStepOfTheRecordedChangeAndRedoReturns()
+        {
+            StageRibbonPanelController ribbon = OpenWorkspace("ribbon4undo");
+            const string field = "StageInstructionPanel_DESKTOP/InputField";
+            TestPlayer.Run($"click {Ribbon}AddStepButton", "frames 60", $"type {field} second", "key Return", "frames 30",
+                $"click {Tile}TileButton", "frames 60", $"type {field} first", "key Return", "frames 30");
+            var stages = StageManager.Instance;
+            Assert.Equal(new[] { "first", "second" }, stages.Stages.Select(s => s.StageInstructions).ToArray());
+
+            HistoryManager.Instance.Undo();   // the navigation bar's undo button's call: step 1's text is undone
+            HistoryManager.Instance.Undo();   // the change before it was made on step 2, so undo goes there
+            TestPlayer.Run("frames 30");
+            Assert.Equal(1, stages.CurrentStageIndex);
+            Assert.Equal(string.Empty, stages.Stages[0].StageInstructions);
+
+            HistoryManager.Instance.Redo();
+            TestPlayer.Run("frames 30");
+            HistoryManager.Instance.Redo();
+            TestPlayer.Run("frames 30");
+            Assert.Equal(0, stages.CurrentStageIndex);
+            Assert.Equal(new[] { "first", "second" }, stages.Stages.Select(s => s.StageInstructions).ToArray());
+        }
     }
 }
