@@ -401,6 +401,8 @@ namespace QuanoRen.Server
                 ["originalFileSizeInBytes"] = data.Length,
                 ["files"] = new JsonArray(new JsonObject { ["fileExtension"] = outputExtension ?? extension, ["fileUrl"] = path, ["md5"] = Md5(data) }),
             };
+            if (folder.StartsWith("models-") && MemeMeta.FromGlb(data) is byte[] meta)   // the model pipeline's metadata beside its output
+                s.Queue[queueId]["files"].AsArray().Add(new JsonObject { ["fileExtension"] = "mememeta", ["fileUrl"] = s.KeepFile(team, folder + "/" + queueId, "model.mememeta", meta), ["md5"] = Md5(meta) });
             var reply = new JsonObject { ["status"] = "success", ["queueId"] = queueId };
             if (extra != null)
                 foreach (var (key, value) in extra) reply[key] = value?.DeepClone();

@@ -233,5 +233,24 @@ namespace QuanoRen.Tests
             Assert.Equal(orange, DataManager.Instance.JigData.JigSceneData.BackgroundColor);
             Assert.Contains("BackgroundColourHex/TextField: #FF8000", screen);
         }
+    
+
+        [Fact]
+        public void AnImportedModelGetsThePipelinesMetadataOfItsMeshesAndMaterialsAppliedWithoutErrors()
+        {
+            TestPlayer.Start();
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "prop4meta-cube.glb");
+            System.IO.File.WriteAllBytes(path, EditingViewTests.CubeGlb());
+            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
+            string import = TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField prop4meta@x.com", $"type {SignIn}PasswordInputField secret",
+                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300",
+                "click AddToggle", "frames 5", $"pick {path}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            Assert.DoesNotContain("Cannot read MemeMetaFile", import);
+            Assert.DoesNotContain("[MemeMeta] Mesh transform not found", import);
+            Assert.Contains("[MemeMeta] No texture references", import);   // the cube's material reached, it has no texture
+            var meta = DataManager.JigModelData.Models.Single().MemeMetaToApplyOnImport;
+            var cube = meta.GetMeshData("Cube");
+            Assert.Equal("Grey", meta.CreateMeshToMaterialDataMap()[cube].MaterialName);
+        }
     }
 }
