@@ -101,7 +101,7 @@ namespace QuanoRen.Server
         {
             var team = new Team { Id = NextId(), Name = email.Split('@')[0] + "'s team" };
             var account = new Account { Id = NextId(), Email = email, TeamId = team.Id, Profile = new JsonObject() };
-            team.Users.Add(Member(account.Id, email));
+            team.Users.Add(Member(account.Id, email, true));
             Teams[team.Id] = team;
             Accounts[email] = account;
             return account;
@@ -109,15 +109,17 @@ namespace QuanoRen.Server
 
         static readonly string[] MemberPermissions = { "jigs:view", "jigs:create", "jigs:edit", "jigs:delete", "jigs:copy", "library:view" };
         static readonly string[] PaidPermissions = { "library:create", "library:edit", "library:delete" };
+        // The team's own creator (its first user, who signed up) manages it: its members and its jigs.
+        static readonly string[] OwnerPermissions = { "tenant:manage", "tenant_jigs:view", "tenant_jigs:manage" };
 
-        // A team member as the team's user list shows it: a creator with the free plan's permissions.
-        public static JsonObject Member(int id, string email) => new JsonObject
+        // A team member as the team's user list shows it: a creator with the free plan's permissions (and its owner's).
+        public static JsonObject Member(int id, string email, bool owner = false) => new JsonObject
         {
             ["id"] = id,
             ["email"] = email,
             ["name"] = "",
             ["roles"] = new JsonArray("role_creator1"),
-            ["permissions"] = new JsonArray(MemberPermissions.Select(p => (JsonNode)p).ToArray()),
+            ["permissions"] = new JsonArray(MemberPermissions.Concat(owner ? OwnerPermissions : new string[0]).Select(p => (JsonNode)p).ToArray()),
         };
 
         // The account's own team first, then the teams it was added to as a user.
@@ -137,7 +139,7 @@ namespace QuanoRen.Server
                 ["rol"] = new JsonArray("role_creator1"),
                 ["permissions"] = new JsonObject
                 {
-                    ["permissions"] = new JsonArray(MemberPermissions.Concat(t.Paid ? PaidPermissions : new string[0]).Select(p => (JsonNode)p).ToArray()),
+                    ["permissions"] = new JsonArray(MemberPermissions.Concat(t.Paid ? PaidPermissions : new string[0]).Concat(t.Id == account.TeamId ? OwnerPermissions : new string[0]).Select(p => (JsonNode)p).ToArray()),
                 },
             }).ToArray();
             var claims = new JsonObject

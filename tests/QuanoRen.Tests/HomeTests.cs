@@ -114,14 +114,58 @@ namespace QuanoRen.Tests
         {
             TestPlayer.Start();
             SaveJig("home3pro@example.com", "{\"ProjectName\":\"Crank\"}");
-            QuanoRen.Server.Host.SetTeamPaid("home3pro@example.com");
-            TestPlayer.Run(SignInLines("home3pro@example.com").Split('\n'));
-            string team = TestPlayer.Run($"click {Bar}SwitchButtonController/TeamButton", "frames 120", "screen");
-            Assert.Contains("TeamPanelController/TeamMembersScrollRect/Viewport/Content/TeamMemberCell(Clone)/Label: home3pro@example.com", team);
-            Assert.Contains("TeamPanelController/MemberCountLabel: <b>1</b> Member (<b>1</b> seats)", team);
-            Assert.Contains("TeamPanelController/JigCountLabel: <b>1</b> Jig", team);
+            int team = QuanoRen.Server.Host.SetTeamPaid("home3pro@example.com");
+            AddMember("home3pro@example.com", team, "home3mate@example.com");
+            // The member (not the team's owner, so no manager) signs in to the owner's team.
+            PlayerPrefs.SetInt("lastSelectedTenantId", team);
+            TestPlayer.Run(SignInLines("home3mate@example.com").Split('\n'));
+            string screen = TestPlayer.Run($"click {Bar}SwitchButtonController/TeamButton", "frames 120", "screen");
+            Assert.Contains("TeamPanelController/TeamMembersScrollRect/Viewport/Content/TeamMemberCell(Clone)/Label: home3mate@example.com", screen);
+            Assert.Contains("TeamPanelController/MemberCountLabel: <b>2</b> Members (<b>1</b> seats)", screen);
+            Assert.Contains("TeamPanelController/JigCountLabel: <b>1</b> Jig", screen);
             string invite = TestPlayer.Run("type TeamPanelController/EmailInputField bo@example.com", "click TeamPanelController/InviteButton", "frames 30", "screen");
             Assert.Contains("Sorry, only team managers can add new team members.", invite);
+        }
+
+        // Adds a member to the team through the server's own call, as its owner.
+        static void AddMember(string owner, int team, string email)
+        {
+            string api = Environment.GetEnvironmentVariable("QUANOREN_API_URL");
+            using var http = new HttpClient();
+            string reply = http.PostAsync(api + "/oauth/token", new StringContent($"{{\"username\":\"{owner}\",\"password\":\"x\"}}")).Result.Content.ReadAsStringAsync().Result;
+            var add = new HttpRequestMessage(HttpMethod.Post, api + $"/tenants/v1/{team}/users") { Content = new StringContent($"{{\"email\":\"{email}\"}}") };
+            add.Headers.Add("Authorization", "Bearer " + Regex.Match(reply, "\"access_token\":\"([^\"]+)\"").Groups[1].Value);
+            http.Send(add).EnsureSuccessStatusCode();
+        }
+
+        [Fact]
+        public void TheTeamsOwnerManagesItSoItsInvitePastTheSeatsMeetsTheUpgradeGate()
+        {
+            TestPlayer.Start();
+            QuanoRen.Server.Host.SetTeamPaid("home4lead@example.com");
+            TestPlayer.Run(SignInLines("home4lead@example.com").Split('\n'));
+            string invite = TestPlayer.Run($"click {Bar}SwitchButtonController/TeamButton", "frames 120", "type TeamPanelController/EmailInputField bo@example.com",
+                "click TeamPanelController/InviteButton", "frames 30", "screen");
+            Assert.DoesNotContain("only team managers", invite);
+            Assert.True(UIController.Instance.MainCanvasController.GenericUpgradeDriverPopupController.gameObject.activeInHierarchy);
+        }
+
+        [Fact]
+        public void TheOwnersTeamJigsListTheTeamsJigsAndTheShareFilterNarrowsThem()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run(SignInLines("home4jigs@example.com").Split('\n'));
+            int team = AccountManager.Instance.CurrentTenantId;
+            SaveJig("home4jigs@example.com", $"{{\"ProjectName\":\"Shared cam\",\"Tenants\":[{{\"TenantID\":{team},\"Type\":\"Sharing\",\"Permissions\":[\"view\"]}}]}}");
+            SaveJig("home4jigs@example.com", "{\"ProjectName\":\"Private cam\"}");
+            string shared = TestPlayer.Run("click CreatePanelController/TeamJigsButton_IPAD", "frames 60", "screen");
+            Assert.Contains("CreatePanelController/JigsCountLabel_IPAD: 1 Jig shared with your team", shared);
+            Assert.Contains(Tile + "ProjectName: Shared cam", shared);
+            Assert.DoesNotContain("ProjectName: Private cam", shared);
+            const string Filter = "CreatePanelController/JigShareFilterDropdown_IPAD";
+            string all = TestPlayer.Run($"click {Filter}", "frames 5", $"click {Filter}/Dropdown List/Item 0: Show all", "frames 60", "screen");
+            Assert.Contains("CreatePanelController/JigsCountLabel_IPAD: 2 Jigs made by your team", all);
+            Assert.Contains(Tile + "ProjectName: Private cam", all);
         }
 
         [Fact]

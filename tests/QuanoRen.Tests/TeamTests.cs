@@ -26,7 +26,9 @@ namespace QuanoRen.Tests
             Assert.True(account.IsFreeTier && !account.IsPro && !account.IsQuanoRenStaff);
             Assert.Equal((0, 0, 0), (account.MaxJigs, account.TeamStorageLimitMB, account.CurrentTenant.Subscription.ViewJigStepMax));
             Assert.True(account.CreateJigsAllowed && account.CopyJigsAllowed && account.EditJigsAllowed && account.DeleteJigsAllowed);
-            Assert.False(account.ViewTeamJigsAllowed || account.ViewTenantLibraryAllowed || account.AddLibraryModelAllowed);
+            // The team's owner manages it and its jigs; the library stays a paid team's.
+            Assert.True(account.ViewTeamJigsAllowed && account.ManageTenantAllowed && account.IsTeamAdmin);
+            Assert.False(account.ViewTenantLibraryAllowed || account.AddLibraryModelAllowed);
             bool? hasSpace = null;
             account.ValidateCanStoreFileBytes(1L << 40, (space, used, limit) => hasSpace = space);
             Assert.True(hasSpace);
