@@ -18,6 +18,15 @@ namespace QuanoRen.Tests
                 "click CreatePanelController/CreateJigButton_IPAD", "frames 300");
         }
 
+        // Imports the test triangle as a .glb of that name through the add menu, optimisation left as offered.
+        static string ImportTriangle(string fileName)
+        {
+            string glb = Path.Combine(Path.GetTempPath(), fileName);
+            File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
+            return TestPlayer.Run("click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click Buttons/Continue", "frames 10",
+                "click ContinueButton", "frames 120");
+        }
+
         [Fact]
         public void ImportingOwnGlbUploadsItForProcessingAndBringsItIntoTheStep()
         {
@@ -76,10 +85,7 @@ namespace QuanoRen.Tests
         public void SavingTheSelectedModelOpensThePopupWithACustomThumbnailFromTheOrbitCamera()
         {
             OpenWorkspace("h16bsave");
-            string glb = Path.Combine(Path.GetTempPath(), "h16b-save.glb");
-            File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
-            TestPlayer.Run("click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click Buttons/Continue", "frames 10",
-                "click ContinueButton", "frames 120");
+            ImportTriangle("h16b-save.glb");
             // The imported model is selected as a whole; the add menu's Save model opens the popup for it.
             string opened = TestPlayer.Run("click AddToggle", "frames 30", "click AddMenu/SaveModelItem", "frames 30");
             Assert.Contains("Analytics: TenantModelUploadButtonClicked", opened);
@@ -156,10 +162,8 @@ namespace QuanoRen.Tests
             TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField lib3save@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 60");
             int team = QuanoRen.Server.Host.SetTeamPaid("lib3save@x.com");
             OpenWorkspace("lib3save");
-            string glb = Path.Combine(Path.GetTempPath(), "lib3-widget.glb");
-            File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
-            TestPlayer.Run("click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click Buttons/Continue", "frames 10",
-                "click ContinueButton", "frames 120", "click AddToggle", "frames 30", "click AddMenu/SaveModelItem", "frames 30");
+            ImportTriangle("lib3-widget.glb");
+            TestPlayer.Run("click AddToggle", "frames 30", "click AddMenu/SaveModelItem", "frames 30");
             // The popup's Save button is wired in the scene (no field names it): it calls OnSaveButtonClicked.
             SaveModelPopupController popup = UIController.Instance.MainCanvasController.SaveModelPopup;
             var save = new GameObject("SaveButton");
@@ -221,10 +225,7 @@ namespace QuanoRen.Tests
             int team = QuanoRen.Server.Host.SetTeamPaid("lib3swap@x.com");
             QuanoRen.Server.Host.AddLibraryModel(team, "Lib3 Cog", "tenant", "cog.glb", EditingImportTests.TriangleGlb(), null);
             OpenWorkspace("lib3swap");
-            string glb = Path.Combine(Path.GetTempPath(), "lib3-old.glb");
-            File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
-            TestPlayer.Run("click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click Buttons/Continue", "frames 10",
-                "click ContinueButton", "frames 120");
+            ImportTriangle("lib3-old.glb");
             JigModel old = DataManager.Instance.JigData.JigModelData.Models.Single();
             // The replace popup's library button is wired in the scene (no field names it).
             ReplaceObjectPopupController popup = UIController.Instance.MainCanvasController.ReplaceObjectPopup;

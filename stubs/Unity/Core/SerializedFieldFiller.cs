@@ -246,7 +246,7 @@ namespace UnityEngine
         // one X: a reference made before it gets that holder's object, made where the holder holds it.
         static Component HeldUpTheLine(Type type, string fieldName, GameObject owner, int depth)
         {
-            if (IsPrefabName(fieldName) || ObjectName(fieldName) == type.Name) return null;
+            if (ObjectName(fieldName) == type.Name) return null;
             foreach (Component holder in s_Filling.Where(h => h.gameObject != owner && owner.transform.IsChildOf(h.transform)).ToArray())
             {
                 FieldInfo f = SerializedFields(holder.GetType()).FirstOrDefault(x => x.FieldType == type && ObjectName(x.Name) == type.Name);
@@ -591,7 +591,7 @@ namespace UnityEngine
         static GameObject NewChild(string fieldName, GameObject owner, bool rect, bool prefab = false)
         {
             string name = ObjectName(fieldName);
-            if (prefab || IsPrefabName(fieldName))
+            if (prefab)
             {
                 var asset = new GameObject(name, false, rect);
                 asset.m_ActiveSelf = false;
