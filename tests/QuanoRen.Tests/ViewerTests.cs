@@ -21,6 +21,15 @@ namespace QuanoRen.Tests
             return JsonNode.Parse(http.PostAsync("/me/jigs/v4", new StringContent("{\"JigMetaData\":{\"ProjectName\":\"" + name + "\"},\"JigStageData\":{\"Stages\":[" + string.Join(",", System.Linq.Enumerable.Repeat("{}", steps)) + "]}}", Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result)["id"].ToString();
         }
 
+        // The viewer signs in and opens that jig by its link.
+        static void ViewOthersJig(string owner, string name, string viewer)
+        {
+            TestPlayer.Start();
+            string id = OthersJig(owner, name);
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {viewer}", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                $"link quanoren://open?jig={id}", "frames 120");
+        }
+
         [Fact]
         public void AJigOpenedByItsLinkIsViewedFlatOnADesktopWithTheHudsStepsAndBackGoesHome()
         {
@@ -62,10 +71,7 @@ namespace QuanoRen.Tests
             Application.platform = RuntimePlatform.IPhonePlayer;
             try
             {
-                TestPlayer.Start();
-                string id = OthersJig("h19maker@x.com", "Valve");
-                TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h19device@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
-                    $"link quanoren://open?jig={id}", "frames 120");
+                ViewOthersJig("h19maker@x.com", "Valve", "h19device@x.com");
                 Assert.Equal(ARManager.ViewingMode.AR, ARManager.Instance.CurrentMode);
                 Assert.Equal(GameManager.TARGET_AR_FRAME_RATE, Application.targetFrameRate);
                 // The session tracks, so the camera's AR background is on and the permission popup is done with.
@@ -163,10 +169,7 @@ namespace QuanoRen.Tests
         [Fact]
         public void TheHudsOptionsButtonOpensAndClosesTheOptions()
         {
-            TestPlayer.Start();
-            string id = OthersJig("view3maker@x.com", "Options");
-            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField view3options@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
-                $"link quanoren://open?jig={id}", "frames 120");
+            ViewOthersJig("view3maker@x.com", "Options", "view3options@x.com");
             var hud = QuanoRen.UI.UIController.Instance.MainCanvasController.ARUIPanelController;
             T Field<T>(string name) => (T)typeof(QuanoRen.UI.ARUIPanelController).GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(hud);
             TestPlayer.Run($"click {Hud}OptionsToggleButton", "frames 30");
@@ -185,10 +188,7 @@ namespace QuanoRen.Tests
             Application.platform = RuntimePlatform.IPhonePlayer;
             try
             {
-                TestPlayer.Start();
-                string id = OthersJig("view3maker@x.com", "Stand");
-                TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField view3place@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
-                    $"link quanoren://open?jig={id}", "frames 120");
+                ViewOthersJig("view3maker@x.com", "Stand", "view3place@x.com");
                 var ar = ARManager.Instance;
                 Assert.Equal(ARManager.ViewingMode.AR, ar.CurrentMode);
                 Assert.True(ar.PlaneMarkerController.IsOn);
