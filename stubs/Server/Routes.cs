@@ -262,8 +262,29 @@ namespace QuanoRen.Server
                 data = new JsonObject();
             }
             data["JigMetaData"] = Meta(j);
+            data["BrandingData"] = Branding(j, data);
             return data.ToJsonString();
         }
+
+        // What the owner's team's plan lets the jig's viewers see: its step limit (a banner when the jig has more steps)
+        // and whether the team is over its jig limit.
+        JsonObject Branding(Jig j, JsonObject data)
+        {
+            Team t = s.Teams[j.TeamId];
+            int steps = (data["JigStageData"]?["Stages"] as JsonArray)?.Count ?? 0;
+            return new JsonObject
+            {
+                ["ShouldShowPreviewBanner"] = t.StepMax > 0 && steps > t.StepMax,
+                ["Subscription"] = new JsonObject { ["ViewJigStepMax"] = t.StepMax },
+                ["OverLimitWarning"] = OverLimit(t),
+            };
+        }
+
+        JsonObject OverLimit(Team t) => new JsonObject
+        {
+            ["IsOverJigLimit"] = t.MaxJigs > 0 && s.Jigs.Values.Count(j => j.TeamId == t.Id) > t.MaxJigs,
+            ["MaxJigs"] = t.MaxJigs,
+        };
 
         static Reply Count(int n) => Reply.Json(new JsonObject { ["Data"] = new JsonObject { ["Count"] = n } });
 
@@ -600,7 +621,7 @@ namespace QuanoRen.Server
                 ["ViewJigStepMax"] = t.StepMax,
                 ["AllowWorkshopPropertyPanel"] = t.Paid,
             },
-            ["OverLimitWarning"] = new JsonObject { ["IsOverJigLimit"] = false },
+            ["OverLimitWarning"] = OverLimit(t),
         };
 
         static JsonObject QueryJson(Call c)

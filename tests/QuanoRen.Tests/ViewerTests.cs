@@ -22,10 +22,10 @@ namespace QuanoRen.Tests
         }
 
         // The viewer signs in and opens that jig by its link.
-        static void ViewOthersJig(string owner, string name, string viewer)
+        static void ViewOthersJig(string owner, string name, string viewer, int steps = 2)
         {
             TestPlayer.Start();
-            string id = OthersJig(owner, name);
+            string id = OthersJig(owner, name, steps);
             TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {viewer}", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
                 $"link quanoren://open?jig={id}", "frames 120");
         }
@@ -205,6 +205,50 @@ namespace QuanoRen.Tests
             {
                 Application.platform = RuntimePlatform.LinuxPlayer;
             }
+        }
+    
+        // The owner's team holds more jigs than its plan allows: the viewer's HUD shows the over-limit panel, whose See pricing
+        // opens the upgrade popup and whose close goes back home.
+        [Fact]
+        public void AJigWhoseOwnerIsOverThePlansJigLimitShowsTheOverLimitPanel()
+        {
+            TestPlayer.Start();
+            OthersJig("view20_fullowner@x.com", "First");
+            string id = OthersJig("view20_fullowner@x.com", "Second");
+            QuanoRen.Server.Host.SetTeamJigLimit("view20_fullowner@x.com", 1);
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField view20_fullviewer@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300");
+            const string Panel = Hud + "ViewerFeatureGateController/JigOverLimitController/";
+            Assert.Contains(Panel + "BodyText: The owner of this content has exceeded its limit of 1 Jig. If this is your Jig, delete old Jigs",
+                TestPlayer.Run($"link quanoren://open?jig={id}", "frames 120", "screen"));
+
+            string pricing = TestPlayer.Run($"click {Panel}SeePricingButton", "frames 60", "screen");
+            Assert.Contains("Analytics: ViewerEventPopupUpgradeClicked", pricing);
+            Assert.Contains("GenericUpgradeDriverPopupController/TitleLabel: It's time to upgrade your plan", pricing);
+            TestPlayer.Run($"click {Panel}CloseButton", "frames 120");
+            Assert.Equal(GameManager.AppView.Home, GameManager.Instance.CurrentView);
+        }
+
+        // The owner's plan shows the first two of the jig's four steps: the banner says so, and next at the second step shows
+        // the end of the preview with its See pricing instead of moving on; a click on it brings the banner back.
+        [Fact]
+        public void StepsPastTheOwnersPlanLimitShowTheBannerAndThenTheEndOfThePreview()
+        {
+            TestPlayer.Fresh();
+            QuanoRen.Server.Host.SetTeamStepMax("view20_limitowner@x.com", 2);
+            ViewOthersJig("view20_limitowner@x.com", "Long", "view20_limitviewer@x.com", 4);
+            const string Banner = Hud + "ViewerFeatureGateController/PreviewBanner/";
+            Assert.Contains(Banner + "HeaderText: On your current plan you can only view the first 2 steps of this Jig.", TestPlayer.Run("screen"));
+
+            Assert.Contains("StageCountLabel: 2 of 4", TestPlayer.Run($"click {Hud}NextButton", "frames 60", "screen"));
+            string end = TestPlayer.Run($"click {Hud}NextButton", "frames 60", "screen");
+            Assert.Contains("StageCountLabel: 2 of 4", end);
+            Assert.Contains(Banner + "HeaderText: That's the end of the preview", end);
+            Assert.Contains(Banner + "ButtonLabel: See pricing", end);
+            Assert.Contains("Analytics: ViewerEventUpgradePopupShown", end);
+
+            string banner = TestPlayer.Run($"click {Banner}HeaderText", "frames 60", "screen");
+            Assert.Contains(Banner + "HeaderText: On your current plan you can only view the first 2 steps", banner);
+            Assert.DoesNotContain("end of the preview", banner);
         }
     }
 }

@@ -83,6 +83,9 @@ namespace QuanoRen
             typeof(MaterialManager).GetField("_unlitMaterial", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
                 .SetValue(materials, materials.Materials[3]);
 
+            // The viewer's plan gates (the over-limit panel, the preview banner) sit in its HUD and check the jig as it shows.
+            Add(Object.FindObjectOfType<ARUIPanelController>(true).gameObject, nameof(ViewerFeatureGateController), typeof(RectTransform), typeof(ViewerFeatureGateController));
+
             // Popups, upgrade popups included, start hidden; they show themselves. So does the viewer's HUD, which ARManager shows
             // on entering a viewing mode (UIPanel.Show): its small QR panel asks for the viewed jig's code when enabled.
             foreach (Component popup in Object.FindObjectsOfType<PopupBase>(true).Concat<Component>(Object.FindObjectsOfType<UpgradePopupPanelController>(true))
