@@ -250,5 +250,59 @@ namespace QuanoRen.Tests
             Assert.Contains(Banner + "HeaderText: On your current plan you can only view the first 2 steps", banner);
             Assert.DoesNotContain("end of the preview", banner);
         }
+    
+        // On a device the AR view takes the graphics preset's AR settings (fewer shadow cascades, lighter shadows) and the
+        // flat view its normal ones.
+        [Fact]
+        public void OnADeviceTheARViewTakesThePresetsARSettingsAndTheFlatViewItsNormalOnes()
+        {
+            Application.platform = RuntimePlatform.IPhonePlayer;
+            try
+            {
+                ViewOthersJig("view20_presetmaker@x.com", "Lamp", "view20_presetviewer@x.com");
+                var preset = QuanoRen.Core.SettingsManager.Graphics.CurrentConfiguration;
+                Light light = GameManager.Instance.DirectionalLight;
+                Assert.Equal(ARManager.ViewingMode.AR, ARManager.Instance.CurrentMode);
+                Assert.Equal(preset.ShadowCascadesAR, QualitySettings.shadowCascades);
+                Assert.Equal(preset.ShadowStrengthAR, light.shadowStrength);
+
+                TestPlayer.Run($"click {Hud}ViewingModeButton", "frames 30");
+                Assert.Equal(preset.ShadowCascades, QualitySettings.shadowCascades);
+                Assert.Equal(preset.ShadowStrength, light.shadowStrength);
+                Assert.NotEqual(preset.ShadowStrength, preset.ShadowStrengthAR);
+            }
+            finally
+            {
+                Application.platform = RuntimePlatform.LinuxPlayer;
+            }
+        }
+
+        // On a device the bar's View Jig button takes the jig being edited straight into AR; the HUD's back returns to editing it,
+        // the camera's AR background off and the standard frame rate back.
+        [Fact]
+        public void OnADeviceAWorkspaceJigPreviewedInARGoesBackToEditing()
+        {
+            const string Bar = "NavigationBar UI Toolkit/";
+            Application.platform = RuntimePlatform.IPhonePlayer;
+            try
+            {
+                TestPlayer.Start();
+                TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField view20_arpreview@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                    "click CreatePanelController/CreateJigButton_IPAD", "frames 200", $"click {Bar}AddToggle", "frames 10", $"click {Bar}TextItem", "frames 60");
+                Assert.Contains("Analytics: ViewInARButtonClicked", TestPlayer.Run($"click {Bar}ViewJigToggle", "frames 120"));
+                Assert.Equal(ARManager.ViewingMode.AR, ARManager.Instance.CurrentMode);
+                Assert.Equal(GameManager.AppView.View, GameManager.Instance.CurrentView);
+
+                TestPlayer.Run($"click {Hud}BackButton", "frames 120");
+                Assert.Equal(ARManager.ViewingMode.Off, ARManager.Instance.CurrentMode);
+                Assert.Equal(GameManager.AppView.Edit, GameManager.Instance.CurrentView);
+                Assert.False(GameManager.Instance.MainCamera.GetComponent<QuanoRen.AR.JigARCameraBackground>().enabled);
+                Assert.Equal(GameManager.TARGET_STANDARD_FRAME_RATE, Application.targetFrameRate);
+            }
+            finally
+            {
+                Application.platform = RuntimePlatform.LinuxPlayer;
+            }
+        }
     }
 }
