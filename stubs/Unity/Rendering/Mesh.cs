@@ -170,7 +170,8 @@ namespace UnityEngine
 
     public class LineRenderer : Renderer
     {
-        readonly List<Vector3> m_Positions = new List<Vector3>();
+        // As Unity's, a new line has two points: the origin and one unit along z.
+        readonly List<Vector3> m_Positions = new List<Vector3> { Vector3.zero, new Vector3(0f, 0f, 1f) };
 
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
