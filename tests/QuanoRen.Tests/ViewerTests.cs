@@ -228,6 +228,31 @@ namespace QuanoRen.Tests
             Assert.Equal(GameManager.AppView.Home, GameManager.Instance.CurrentView);
         }
 
+        // On a device the over-limit panel offers Learn more in place of See pricing; it opens the help centre's page.
+        [Fact]
+        public void OnADeviceTheOverLimitPanelOffersLearnMore()
+        {
+            Application.platform = RuntimePlatform.IPhonePlayer;
+            try
+            {
+                TestPlayer.Start();
+                OthersJig("view20_fullowner2@x.com", "First");
+                string id = OthersJig("view20_fullowner2@x.com", "Second");
+                QuanoRen.Server.Host.SetTeamJigLimit("view20_fullowner2@x.com", 1);
+                TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField view20_fullviewer2@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                    $"link quanoren://open?jig={id}", "frames 120");
+                const string Panel = Hud + "ViewerFeatureGateController/JigOverLimitController/";
+                Assert.Contains("Nothing to click", TestPlayer.Run($"click {Panel}SeePricingButton"));
+                string help = TestPlayer.Run($"click {Panel}LearnMoreButton", "frames 30");
+                Assert.Contains("Analytics: PreviewGateLearnMoreClicked", help);
+                Assert.Contains("https://www.company.example/help-center/create", help);
+            }
+            finally
+            {
+                Application.platform = RuntimePlatform.LinuxPlayer;
+            }
+        }
+
         // The owner's plan shows the first two of the jig's four steps: the banner says so, and next at the second step shows
         // the end of the preview with its See pricing instead of moving on; a click on it brings the banner back.
         [Fact]
