@@ -329,5 +329,24 @@ namespace QuanoRen.Tests
                 Application.platform = RuntimePlatform.LinuxPlayer;
             }
         }
+    
+        // The app options' HD graphics switch first warns of the cost; its Ok applies the high preset, and the switch off goes
+        // back to the default one, saved for the next start.
+        [Fact]
+        public void TheHdGraphicsSwitchWarnsThenAppliesTheHighPresetAndOffTheDefault()
+        {
+            TestPlayer.Start();
+            string warning = TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField view20_hd@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                "click GraphicsSettingsSwitch", "frames 30", "screen");
+            Assert.Contains("Title: HD Graphics", warning);
+            Assert.Equal(QuanoRen.Core.GraphicsQuality.Medium, QuanoRen.Core.SettingsManager.Graphics.CurrentQuality);
+
+            TestPlayer.Run("click Ok", "frames 30");
+            Assert.Equal(QuanoRen.Core.GraphicsQuality.High, QuanoRen.Core.SettingsManager.Graphics.CurrentQuality);
+
+            TestPlayer.Run("click GraphicsSettingsSwitch", "frames 30");
+            Assert.Equal(QuanoRen.Core.GraphicsQuality.Default, QuanoRen.Core.SettingsManager.Graphics.CurrentQuality);
+            Assert.Equal(0, PlayerPrefs.GetInt("hdGraphics"));
+        }
     }
 }
