@@ -236,7 +236,7 @@ public class GameManager : JigSingleton<GameManager>
                 // loads with the token the right one gives.
                 ServerManager.Instance.GetJigMetaDataPartial(jigId, partial =>
                 {
-                    if (partial?.ProjectVisibility == "password")
+                    if (partial?.ProjectVisibility == "link-password")
                         UIController.Instance.MainCanvasController.PasswordPromptPopupController.Show(partial.OwnerTenantID, jigId, entered =>
                         {
                             if (entered) TryLoadJig(jigId, videoResolution, isUnlisted, openUIPanels, trackOrigin, usecase, onComplete);

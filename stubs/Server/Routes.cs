@@ -49,7 +49,7 @@ namespace QuanoRen.Server
             Add("PUT", "/me/jigs/v4/(?<id>\\w+)", c => Editable(c, (a, j) => SaveJig(c, a, j)));
             Add("DELETE", "/me/jigs/v2/(?<id>\\w+)", c => Editable(c, (a, j) => { s.Jigs.Remove(j.Id); return Reply.Ok(); }));
             Add("PUT", "/me/jigs/v2/(?<id>\\w+)/metadata/v1", c => Editable(c, (a, j) => SaveMeta(c, j)));
-            Add("PUT", "/me/jigs/v2/(?<id>\\w+)/visibility/(?<v>\\w+)", c => Editable(c, (a, j) => SetVisibility(c, j)));
+            Add("PUT", "/me/jigs/v2/(?<id>\\w+)/visibility/(?<v>[\\w-]+)", c => Editable(c, (a, j) => SetVisibility(c, j)));
             Add("GET", "/me/jigs/v2/(?<id>\\w+)/permission", c => Editable(c, (a, j) => Reply.Json(new JsonArray(Access(j).ToArray()))));
             Add("PUT", "/me/jigs/v2/(?<id>\\w+)/permissions/v1/(?<p>\\d+)", c => Editable(c, (a, j) => UpdatePermission(c, j)));
             Add("DELETE", "/me/jigs/v2/(?<id>\\w+)/permission/(?<p>\\d+)", c => Editable(c, (a, j) => { j.Permissions.RemoveAll(p => (int?)p["ID"] == int.Parse(c["p"])); return Reply.Ok(); }));
@@ -188,7 +188,7 @@ namespace QuanoRen.Server
             Account a = c.Bearer != null && s.Tokens.TryGetValue(c.Bearer, out Account signedIn) ? signedIn : null;
             bool member = a != null && (j.OwnerId == a.Id || j.TeamId == a.TeamId || Permitted(j, a));
             if (j.Visibility == "private" && !member) return Reply.Error(401, "This jig is private");
-            if (j.Visibility == "password" && !member &&
+            if (j.Visibility == "link-password" && !member &&
                 !(c.Headers.TryGetValue("X-Jig-Resource-Token", out string t) && s.ResourceTokens.Contains(j.Id + ":" + t)))
                 return Reply.Error(401, "This jig needs its password");
             return then(j);
@@ -319,14 +319,15 @@ namespace QuanoRen.Server
             return Reply.Json(Meta(j));
         }
 
+        // A jig keeps its password while it is not password-protected: the answer names it (the app offers to keep or renew it).
         Reply SetVisibility(Call c, Jig j)
         {
             if (int.TryParse(c.Q("version"), out int version) && version != j.Version) return Reply.Json(Meta(j), 422);
             j.Visibility = c["v"];
-            if (j.Visibility == "password" && (j.Password == null || c.Q("regenPassword") == "true")) j.Password = Store.RandomId(10);
+            if (j.Visibility == "link-password" && (j.Password == null || c.Q("regenPassword") == "true")) j.Password = Store.RandomId(10);
             j.Version++;
             j.Meta["DateUpdated"] = Store.Now();
-            return Reply.Json(new JsonObject { ["Password"] = j.Visibility == "password" ? j.Password : "", ["JigMetaData"] = Meta(j) });
+            return Reply.Json(new JsonObject { ["Password"] = j.Password ?? "", ["JigMetaData"] = Meta(j) });
         }
 
         Reply UpdatePermission(Call c, Jig j)
@@ -432,7 +433,7 @@ namespace QuanoRen.Server
             var values = body.Select(p => p.Value).OfType<JsonValue>().Select(v => v.TryGetValue(out string str) ? str : null).Where(v => v != null).ToList();
             Jig j = values.Select(v => s.Jigs.TryGetValue(v, out Jig found) ? found : null).FirstOrDefault(found => found != null);
             string password = body.Where(p => p.Key.Contains("password", StringComparison.OrdinalIgnoreCase)).Select(p => (string)p.Value).FirstOrDefault();
-            if (j == null || j.Visibility != "password" || password != j.Password) return Reply.Error(401, "Wrong password");
+            if (j == null || j.Visibility != "link-password" || password != j.Password) return Reply.Error(401, "Wrong password");
             string token = Store.RandomId(24);
             s.ResourceTokens.Add(j.Id + ":" + token);
             return Reply.Json(new JsonObject { ["status"] = "success", ["token"] = token, ["jigId"] = j.Id });
@@ -489,7 +490,7 @@ namespace QuanoRen.Server
                         j.Permissions.Add(new JsonObject
                         {
                             ["ID"] = s.NextId(), ["AudID"] = s.Accounts.TryGetValue(email, out Account invited) ? invited.Id : 0, ["AudName"] = email,
-                            ["Type"] = s.Accounts.TryGetValue(email, out Account member) && member.TeamId == j.TeamId ? "user" : "guest",
+                            ["Type"] = s.Teams[j.TeamId].Users.Any(u => string.Equals((string)u["email"], email, StringComparison.OrdinalIgnoreCase)) ? "user" : "guest",
                             ["CRUD"] = new JsonObject { ["C"] = false, ["R"] = true, ["U"] = false, ["D"] = false },
                         });
             return Reply.Ok();
@@ -599,6 +600,8 @@ namespace QuanoRen.Server
                 ["TeamStorageLimitMB"] = 0,
                 ["ViewJigStepMax"] = t.StepMax,
                 ["AllowWorkshopPropertyPanel"] = t.Paid,
+                ["AllowPrivateJigs"] = t.Paid,
+                ["AllowPasswordJigs"] = t.Paid,
             },
             ["OverLimitWarning"] = new JsonObject { ["IsOverJigLimit"] = false },
         };

@@ -172,7 +172,7 @@ namespace QuanoRen.Tests
         public void APasswordProtectedJigFromALinkAsksForItsPasswordSaysAWrongOneIsWrongAndOpensWithTheRightOne()
         {
             TestPlayer.Start();
-            string[] made = SaveJig("home3owner@example.com", "{\"ProjectName\":\"Vault\"}", "/me/jigs/v2/{id}/visibility/password").Split(' ', 2);
+            string[] made = SaveJig("home3owner@example.com", "{\"ProjectName\":\"Vault\"}", "/me/jigs/v2/{id}/visibility/link-password").Split(' ', 2);
             string password = Regex.Match(made[1], "\"Password\":\"(\\w+)\"").Groups[1].Value;
             TestPlayer.Run(SignInLines("home3visitor@example.com").Split('\n'));
             string asked = TestPlayer.Run($"link quanoren://open?jig={made[0]}&mode=view", "frames 60", "screen");

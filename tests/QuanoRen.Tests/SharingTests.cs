@@ -107,21 +107,36 @@ namespace QuanoRen.Tests
             Assert.False(UIController.Instance.MainCanvasController.ARUIPanelController.gameObject.activeSelf);
         }
 
+        static readonly System.Net.Http.HttpClient Http = new System.Net.Http.HttpClient();
+
+        // A call to the server stand-in as the signed-in user of the token; its answer.
+        static string Call(string token, string method, string path, string body = null)
+        {
+            var request = new System.Net.Http.HttpRequestMessage(new System.Net.Http.HttpMethod(method), System.Environment.GetEnvironmentVariable("QUANOREN_API_URL") + path);
+            if (body != null) request.Content = new System.Net.Http.StringContent(body, System.Text.Encoding.UTF8, "application/json");
+            if (token != null) request.Headers.Add("Authorization", "Bearer " + token);
+            var response = Http.Send(request).EnsureSuccessStatusCode();
+            return response.Content.ReadAsStringAsync().Result;
+        }
+
+        // The owner's team with the teammate as its second member, added as the team's invite adds one; the owner's server token.
+        static string TeamOfTwo(string owner, string mate)
+        {
+            TestPlayer.Start();
+            string Token(string user) => System.Text.Json.Nodes.JsonNode.Parse(Call(null, "POST", "/oauth/token", "{\"username\":\"" + user + "@x.com\",\"password\":\"x\"}"))["access_token"].ToString();
+            string token = Token(owner);
+            Token(mate);
+            string team = System.Text.Json.Nodes.JsonNode.Parse(Call(token, "GET", "/tenants/v1"))[0]["ID"].ToString();
+            Call(token, "POST", $"/tenants/v1/{team}/users", "{\"email\":\"" + mate + "@x.com\"}");
+            return token;
+        }
+
         [Fact]
         public void ATeammateIsGivenAccessByEMailAndShowsAsSharedWith()
         {
-            // A paid team (the server's own test call) with a second member, added as the team's invite adds one.
-            TestPlayer.Start();
-            string api = System.Environment.GetEnvironmentVariable("QUANOREN_API_URL");
-            using var http = new System.Net.Http.HttpClient();
-            string Token(string user) => System.Text.Json.Nodes.JsonNode.Parse(http.PostAsync(api + "/oauth/token", new System.Net.Http.StringContent("{\"username\":\"" + user + "\",\"password\":\"x\"}",
-                System.Text.Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result)["access_token"].ToString();
-            string owner = Token("share3owner@x.com");
-            Token("share3mate@x.com");
-            int team = QuanoRen.Server.Host.SetTeamPaid("share3owner@x.com");
-            var add = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, api + $"/tenants/v1/{team}/users") { Content = new System.Net.Http.StringContent("{\"email\":\"share3mate@x.com\"}") };
-            add.Headers.Add("Authorization", "Bearer " + owner);
-            http.Send(add).EnsureSuccessStatusCode();
+            // A paid team (the server's own test call) with a second member.
+            TeamOfTwo("share3owner", "share3mate");
+            QuanoRen.Server.Host.SetTeamPaid("share3owner@x.com");
 
             string opened = OpenSharing("share3owner");
             Assert.Contains(Panel + "UserCellsContainer/UserCell(Clone)/NameLabel: share3mate@x.com", opened);
@@ -130,6 +145,48 @@ namespace QuanoRen.Tests
             string shared = TestPlayer.Run($"click {Panel}UserCellsContainer/UserCell(Clone)/GiveAccessButton", "frames 60", "screen");
             Assert.Contains("/invites/v1/bulk/v1", shared);
             Assert.Contains("This Jig is shared with 1 person", shared);
+        }
+
+        [Fact]
+        public void ATeammatesAccessChangesToEditAndIsRemoved()
+        {
+            TeamOfTwo("share17_role", "share17_rolemate");
+            OpenSharing("share17_role");
+            const string Cell = Panel + "UserCellsContainer/UserCell(Clone)/";
+            // The owner's own row is first and locked; the click reaches the teammate's.
+            string given = TestPlayer.Run($"click {Cell}GiveAccessButton", "frames 60", $"click {Cell}OptionsDropdown", "screen");
+            Assert.Contains(Cell + "OptionsDropdown/Dropdown List/Item 2: Remove access", given);
+
+            string edit = TestPlayer.Run("click Item 1: Can edit", "frames 60", "screen");
+            Assert.Contains("/permissions/v1/", edit);
+            Assert.Contains("This Jig is shared with 1 person (1 editor)", edit);
+
+            string removed = TestPlayer.Run($"click {Cell}OptionsDropdown", "click Item 2: Remove access", "frames 60", "screen");
+            Assert.Contains("HTTP Delete", removed);
+            Assert.Contains("This Jig isn't currently shared with anyone", removed);
+            Assert.NotNull(Runner.FindObject(Cell + "GiveAccessButton"));
+        }
+
+        [Fact]
+        public void APaidPlansJigTakesAPasswordUnderTheEditLockAndANewOneIsShown()
+        {
+            TestPlayer.Start();
+            QuanoRen.Server.Host.SetTeamPaid("share17_pass@x.com");
+            OpenSharing("share17_pass");
+            string set = TestPlayer.Run($"click {Panel}JigVisibilityDropdown", "click Item 2: Password", "frames 60", "screen");
+            Assert.Contains("?action=lock", set);
+            Assert.Contains("/visibility/link-password?regenPassword=false", set);
+            Assert.Contains(Panel + "JigVisibilityDropdown/Label: Password", set);
+            string first = DataManager.JigMetaData.Password;
+            Assert.False(string.IsNullOrEmpty(first));
+
+            // Back to the link and to a password again: the kept one is shown, and a new one can take its place.
+            string again = TestPlayer.Run($"click {Panel}JigVisibilityDropdown", "click Item 0: Anyone with the link", "frames 60",
+                $"click {Panel}JigVisibilityDropdown", "click Item 2: Password", "frames 10", "screen");
+            Assert.Contains($"The current password is {first}. Would you like to generate a new one?", again);
+            Assert.Contains("regenPassword=true", TestPlayer.Run("click New password", "frames 60", $"click {Panel}CopyPasswordButton", "frames 5"));
+            Assert.NotEqual(first, DataManager.JigMetaData.Password);
+            Assert.Equal(DataManager.JigMetaData.Password, GUIUtility.systemCopyBuffer);
         }
 
         [Fact]

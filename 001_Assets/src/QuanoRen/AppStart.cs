@@ -68,6 +68,11 @@ namespace QuanoRen
             Transform sharing = Object.FindObjectOfType<SharingPanelController>(true).transform;
             Choices(sharing.Find("JigVisibilityDropdown"), "Anyone with the link", "Private", "Password");
             Choices(sharing.Find("ShareLinkDropdown"), "Copy link only", "Copy link and password");
+            // A person's cell, the prefab the panel copies, holds the access choices its code names.
+            var userCell = (SharingPanelUserCell)typeof(SharingPanelController).GetField("_userCell", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .GetValue(sharing.GetComponent<SharingPanelController>());
+            userCell.GetComponentInChildren<TMPro.TMP_Dropdown>(true).AddOptions(new System.Collections.Generic.List<string>
+                { SharingPanelUserCell.UserOptions.VIEW, SharingPanelUserCell.UserOptions.EDIT, SharingPanelUserCell.UserOptions.REMOVE });
 
             // The built-in materials, as the scene's MaterialManager lists them: the ones its code names (the import's
             // and the wall's defaults, the unlit one images take), each with its fade twin at the same index; blank. The first

@@ -1,7 +1,8 @@
-// The runner's reach into uGUI: `click` is a pointer that enters the object, presses, releases, clicks and leaves,
+// The runner's reach into uGUI: `click` is a pointer that enters the object (of several at its path, one that can be pressed), presses, releases, clicks and leaves,
 // sent through ExecuteEvents as the EventSystem does; `press NAME`, `move X Y`, `release` a held press and its drag; `type` fills a TMP input field and ends the edit; `screen`
 // lists the legacy and TextMeshPro texts.
 using System.Collections.Generic;
+using System.Linq;
 using TMPro;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -12,6 +13,9 @@ namespace UnityEngine
     {
         static partial void ClickObject(GameObject target, ref bool handled)
         {
+            // Of objects at the same path (a list's cells), the click goes to a control a user can press (not the owner's locked row).
+            if (target.GetComponent<Selectable>() is Selectable locked && !locked.IsInteractable())
+                target = ActiveObjects().FirstOrDefault(g => g.GetComponent<Selectable>()?.IsInteractable() == true && PathOf(g) == PathOf(target)) ?? target;
             var data = new PointerEventData(EventSystem.current)
             {
                 button = PointerEventData.InputButton.Left,

@@ -1,7 +1,7 @@
 // The uGUI part of the filling of serialized fields: a field of an abstract UI type holds what a scene would put there,
 // and a button or toggle is wired to its owner's handler as a scene's inspector wires it: `_submitButton` calls
 // `OnSubmitButtonClicked()`, `_soundToggle` calls `OnSoundToggleValueChanged(bool)`, `_searchInputField` calls
-// `OnSearchInputFieldValueChanged(string)` (else `OnEmailInputValueChanged(string)` for `_emailInputField`), `_typeDropdown` `OnTypeDropdownValueChanged(int)`; an app's switch (its
+// `OnSearchInputFieldValueChanged(string)` (else `OnEmailInputValueChanged(string)` for `_emailInputField`), `_typeDropdown` `OnTypeDropdownValueChanged(int)` (else by its last word: `_optionsDropdown` `OnDropdownValueChanged(int)`); an app's switch (its
 // own serialized `_onValueChanged`) is wired as a toggle. A button whose owner has no such handler calls the one
 // handler whose longer name ends in the field's and names no field of its own
 // (`_signupButton` calls `OnUniversalSignupButtonClicked()`; `OnDisabledReplaceModelButtonClicked()` stays with
@@ -43,7 +43,8 @@ namespace UnityEngine
                 SceneCall(button.onClick, target, owner => (UnityEngine.Events.UnityAction)(() => onClick.Invoke(owner, Defaults(onClick))));
             else if (value is Toggle toggle && target.GetType().GetMethod("On" + name + "ValueChanged", flags, null, new[] { typeof(bool) }, null) is MethodInfo onChange)
                 SceneCall(toggle.onValueChanged, target, owner => (UnityEngine.Events.UnityAction<bool>)(on => onChange.Invoke(owner, new object[] { on })));
-            else if (value is TMP_Dropdown dropdown && target.GetType().GetMethod("On" + name + "ValueChanged", flags, null, new[] { typeof(int) }, null) is MethodInfo onChoice)
+            else if (value is TMP_Dropdown dropdown && (target.GetType().GetMethod("On" + name + "ValueChanged", flags, null, new[] { typeof(int) }, null)
+                    ?? target.GetType().GetMethod("On" + name.Substring(Enumerable.Range(1, name.Length - 1).LastOrDefault(i => char.IsUpper(name[i]))) + "ValueChanged", flags, null, new[] { typeof(int) }, null)) is MethodInfo onChoice)
                 SceneCall(dropdown.onValueChanged, target, owner => (UnityEngine.Events.UnityAction<int>)(index => onChoice.Invoke(owner, new object[] { index })));
             else if (value is TMP_InputField input && (target.GetType().GetMethod("On" + name + "ValueChanged", flags, null, new[] { typeof(string) }, null)
                     ?? (name.EndsWith("Field") ? target.GetType().GetMethod("On" + name.Substring(0, name.Length - 5) + "ValueChanged", flags, null, new[] { typeof(string) }, null) : null)) is MethodInfo onText)
