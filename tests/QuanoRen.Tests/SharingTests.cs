@@ -190,6 +190,57 @@ namespace QuanoRen.Tests
         }
 
         [Fact]
+        public void TheARQRCodeIsAskedForAgainByRefreshAfterAnError()
+        {
+            const string Bar = "NavigationBar UI Toolkit/";
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField share17_qr@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                "click CreatePanelController/CreateJigButton_IPAD", "frames 200", $"click {Bar}AddToggle", "frames 10", $"click {Bar}TextItem", "frames 60");
+            // The session ends on the server: the new (private) jig's code is refused.
+            Call(Security.AuthToken, "POST", "/oauth/logout");
+            string failed = TestPlayer.Run($"click {Bar}ViewJigToggle", "frames 20", $"click {Bar}ViewInARItem", "frames 30", "screen");
+            Assert.Contains("QrCodePopupController/DescriptionLabel: An error occurred, please refresh to try again", failed);
+            // Signed in again elsewhere, the owner lets anyone with the link view it; refresh asks again.
+            string token = System.Text.Json.Nodes.JsonNode.Parse(Call(null, "POST", "/oauth/token", "{\"username\":\"share17_qr@x.com\",\"password\":\"x\"}"))["access_token"].ToString();
+            Call(token, "PUT", $"/me/jigs/v2/{DataManager.JigMetaData.Id}/visibility/link");
+            string again = TestPlayer.Run("click QrCodePopupController/RefreshButton", "frames 30", "screen");
+            Assert.Contains("QrCodePopupController/DescriptionLabel: Scan the QR code with your device to view your Jig in AR", again);
+            Assert.Null(Runner.FindObject("QrCodePopupController/RefreshButton"));
+            Assert.True(UITestKit.Get<UnityEngine.UI.RawImage>(UIController.Instance.MainCanvasController.QRCodePopup, "_qrCodeImage").enabled);
+        }
+
+        [Fact]
+        public void TheQRCodeTabSavesTheJigsLargeCodeAsAnImage()
+        {
+            OpenSharing("share17_save");
+            string saved = TestPlayer.Run($"click {Panel}SwitchButtonController/QrCodeButton", "frames 30", $"click {Panel}DownloadQRCodeButton", "frames 10");
+            string id = DataManager.JigMetaData.Id;
+            Assert.Contains($"/jigs/v2/{id}/qrcode?size=large", saved);
+            Assert.Contains("QRCodeSaved", saved);
+            var image = new Texture2D(2, 2);
+            Assert.True(image.LoadImage(System.IO.File.ReadAllBytes(System.IO.Path.Combine(Application.persistentDataPath, $"QRCode_{id}.png"))) && image.width > 0);
+            // The saved feedback stands in for the button a while.
+            Assert.NotNull(Runner.FindObject(Panel + "DownloadedQRFeedbackButton"));
+            TestPlayer.Run("frames 120");
+            Assert.NotNull(Runner.FindObject(Panel + "DownloadQRCodeButton"));
+        }
+
+        [Fact]
+        public void TheViewJigMenuPreviewsTheJigOnThisDevice()
+        {
+            const string Bar = "NavigationBar UI Toolkit/";
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField share17_preview@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                "click CreatePanelController/CreateJigButton_IPAD", "frames 200", $"click {Bar}AddToggle", "frames 10", $"click {Bar}TextItem", "frames 60");
+            string preview = TestPlayer.Run($"click {Bar}ViewJigToggle", "frames 20", $"click {Bar}PreviewItem", "frames 120", "screen");
+            Assert.Contains("ViewJigInDeviceButtonClicked", preview);
+            Assert.Equal(ARManager.ViewingMode.Flat, ARManager.Instance.CurrentMode);
+            Assert.Contains("ArUIPanelController/StageCountLabel: 1 of 1", preview);
+            // The viewer's small panel shows the jig's code for a phone.
+            Assert.Contains($"/jigs/v2/{DataManager.JigMetaData.Id}/qrcode?size=large", preview);
+        }
+
+        [Fact]
         public void TheViewJigMenuOpensTheJigInTheBrowserAndVisionProAndShowsItsQRCodeForAR()
         {
             const string Bar = "NavigationBar UI Toolkit/";
