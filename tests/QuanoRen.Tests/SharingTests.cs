@@ -119,11 +119,14 @@ namespace QuanoRen.Tests
             return response.Content.ReadAsStringAsync().Result;
         }
 
+        // A new server session of the user (signed in as the app signs in); its token.
+        static string Token(string user) =>
+            System.Text.Json.Nodes.JsonNode.Parse(Call(null, "POST", "/oauth/token", "{\"username\":\"" + user + "@x.com\",\"password\":\"x\"}"))["access_token"].ToString();
+
         // The owner's team with the teammate as its second member, added as the team's invite adds one; the owner's server token.
         static string TeamOfTwo(string owner, string mate)
         {
             TestPlayer.Start();
-            string Token(string user) => System.Text.Json.Nodes.JsonNode.Parse(Call(null, "POST", "/oauth/token", "{\"username\":\"" + user + "@x.com\",\"password\":\"x\"}"))["access_token"].ToString();
             string token = Token(owner);
             Token(mate);
             string team = System.Text.Json.Nodes.JsonNode.Parse(Call(token, "GET", "/tenants/v1"))[0]["ID"].ToString();
@@ -168,6 +171,25 @@ namespace QuanoRen.Tests
         }
 
         [Fact]
+        public void AnOutsiderInvitedWithTheMonitorAccountMayOnlyViewAndTheMonitorNeverShows()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField share17_guests@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                "click CreatePanelController/CreateJigButton_IPAD", "frames 300");
+            // Both invited at once, as the back end's bulk invite takes them.
+            string token = Token("share17_guests");
+            Call(token, "POST", "/invites/v1/bulk/v1", "{\"jig\":\"" + DataManager.JigMetaData.Id + "\",\"emails\":[\"share17_outsider@x.com\",\"monitor@company.example\"]}");
+            string shown = TestPlayer.Run("click BarGlow/SettingsToggle", "frames 10", "click Drawer/ShareButton", "frames 120", "screen");
+            Assert.Contains(Panel + "UserCellsContainer/UserCell(Clone)/NameLabel: share17_outsider@x.com", shown);
+            Assert.DoesNotContain("monitor@company.example", shown);
+            Assert.Contains("AccessPanelWarningLabel", shown);
+            // Someone outside the team may view, never edit.
+            string choices = TestPlayer.Run($"click {Panel}UserCellsContainer/UserCell(Clone)/OptionsDropdown", "screen");
+            Assert.Contains("Dropdown List/Item 1: Remove access", choices);
+            Assert.DoesNotContain("Item 1: Can edit", choices);
+        }
+
+        [Fact]
         public void APaidPlansJigTakesAPasswordUnderTheEditLockAndANewOneIsShown()
         {
             TestPlayer.Start();
@@ -201,7 +223,7 @@ namespace QuanoRen.Tests
             string failed = TestPlayer.Run($"click {Bar}ViewJigToggle", "frames 20", $"click {Bar}ViewInARItem", "frames 30", "screen");
             Assert.Contains("QrCodePopupController/DescriptionLabel: An error occurred, please refresh to try again", failed);
             // Signed in again elsewhere, the owner lets anyone with the link view it; refresh asks again.
-            string token = System.Text.Json.Nodes.JsonNode.Parse(Call(null, "POST", "/oauth/token", "{\"username\":\"share17_qr@x.com\",\"password\":\"x\"}"))["access_token"].ToString();
+            string token = Token("share17_qr");
             Call(token, "PUT", $"/me/jigs/v2/{DataManager.JigMetaData.Id}/visibility/link");
             string again = TestPlayer.Run("click QrCodePopupController/RefreshButton", "frames 30", "screen");
             Assert.Contains("QrCodePopupController/DescriptionLabel: Scan the QR code with your device to view your Jig in AR", again);

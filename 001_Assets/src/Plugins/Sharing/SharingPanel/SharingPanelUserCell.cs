@@ -100,7 +100,7 @@ namespace QuanoRen.UI
                     }
                 }
 
-                if (!removedFromTeam)
+                if (tenantUser != null)
                 {
                     if (tenantUser.permissions.HasPermission(TokenPermission.jigs) == false || tenantUser.permissions.permissions[TokenPermission.jigs].Contains(PermissionsAction.edit) == false)
                     {
