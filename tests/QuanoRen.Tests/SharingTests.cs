@@ -225,6 +225,20 @@ namespace QuanoRen.Tests
         }
 
         [Fact]
+        public void AJigsHeroCardSaysItIsPasswordProtected()
+        {
+            TestPlayer.Start();
+            string token = Token("share17_icon");
+            string id = System.Text.Json.Nodes.JsonNode.Parse(Call(token, "POST", "/me/jigs/v4", "{\"JigMetaData\":{\"ProjectName\":\"Lock\"}}"))["id"].ToString();
+            Call(token, "PUT", $"/me/jigs/v2/{id}/visibility/link-password");
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField share17_icon@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                "click HomeBarPanelController_IPAD/SwitchButtonController/CreateButton", "frames 60", "click CreatePanelController/JigGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)/Button", "frames 60");
+            var icon = UITestKit.Get<JigVisibilityIconController>(UIController.Instance.MainCanvasController.HeroPanelController, "_visibilityIconController");
+            Assert.Equal("Password protected", UITestKit.Get<string>(UITestKit.Get<Tooltip>(icon, "_visibilityIconTooltip"), "_descriptionText"));
+            Assert.True(UITestKit.Get<UnityEngine.UI.Image>(icon, "_visibilityIcon").gameObject.activeSelf);
+        }
+
+        [Fact]
         public void TheARQRCodeIsAskedForAgainByRefreshAfterAnError()
         {
             const string Bar = "NavigationBar UI Toolkit/";
