@@ -203,7 +203,7 @@ namespace QuanoRen.Tests
         }
 
         [Fact]
-        public void APaidPlansJigTakesAPasswordUnderTheEditLockAndANewOneIsShown()
+        public void APaidPlansJigTakesAPasswordUnderTheEditLockWithANewOneShownAndGoesPrivate()
         {
             TestPlayer.Start();
             QuanoRen.Server.Host.SetTeamPaid("share17_pass@x.com");
@@ -222,6 +222,9 @@ namespace QuanoRen.Tests
             Assert.Contains("regenPassword=true", TestPlayer.Run("click New password", "frames 60", $"click {Panel}CopyPasswordButton", "frames 5"));
             Assert.NotEqual(first, DataManager.JigMetaData.Password);
             Assert.Equal(DataManager.JigMetaData.Password, GUIUtility.systemCopyBuffer);
+            // The plan allows private jigs too.
+            Assert.Contains("/visibility/private?", TestPlayer.Run($"click {Panel}JigVisibilityDropdown", "click Item 1: Private", "frames 60"));
+            Assert.Equal("private", DataManager.JigMetaData.ProjectVisibility);
         }
 
         [Fact]
