@@ -5,8 +5,9 @@
 // statistics and Segment's identify and track calls. Sign-in takes any e-mail with a non-empty password and
 // answers a free-tier team of one; billing and subscription always answer unpaid. Nothing is processed: a
 // pipeline item is done at once and its files are the file that was sent. Routes.cs lists the routes. Host's
-// test-only calls (no route reaches them) make a team paid, set its plan's step limit and put a model in a team's library.
+// test-only calls (no route reaches them) make a team paid, set its plan's step limit and put a model or a category in a team's library.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Text.Json.Nodes;
@@ -67,6 +68,18 @@ namespace QuanoRen.Server
                     ["Item"] = new JsonObject { ["FileName"] = fileName, ["ItemUrl"] = url, ["ItemType"] = "QuanoRen.Library.LibraryModel", ["OriginalFileSizeInBytes"] = model.Length },
                 });
                 if (thumbnail != null) s_Store.Library[id]["ThumbnailURL"] = s_Store.BaseUrl + s_Store.KeepFile(team, "library/" + id, $"model-{id}.png", thumbnail);
+                return id;
+            }
+        }
+
+        // A category of a team's library (team 1's is the public one), active, listed after those given before it.
+        public static int AddLibraryCategory(int team, string displayName)
+        {
+            lock (s_Store.Gate)
+            {
+                int id = s_Store.NextId();
+                if (!s_Store.LibraryCategories.TryGetValue(team, out var categories)) s_Store.LibraryCategories[team] = categories = new List<JsonObject>();
+                categories.Add(new JsonObject { ["CategoryId"] = id, ["DisplayName"] = displayName, ["CategoryOrder"] = categories.Count, ["StateName"] = "Active" });
                 return id;
             }
         }

@@ -529,7 +529,6 @@ namespace QuanoRen.Server
             return new JsonArray(entries.Select(e => (JsonNode)e.DeepClone()).ToArray());
         }
 
-        // Nothing sends categories: a library has none until the back end is given some.
         // The file-format config: the one upload type the app reads from it, sounds, up to 20 MB (the app's own FileImportSettings.SoundMaxSize).
         static JsonObject FileFormats() => new JsonObject { ["fileTypes"] = new JsonArray(new JsonObject
         {
@@ -537,7 +536,16 @@ namespace QuanoRen.Server
             ["constraints"] = new JsonObject { ["sizes"] = new JsonArray(new JsonObject { ["type"] = "max", ["sizeMaxBytes"] = 20 * 1024 * 1024 }) },
         }) };
 
-        static JsonObject Categories(int team) => new JsonObject { ["Categories"] = new JsonArray(), ["CategoryOrder"] = new JsonArray() };
+        // Nothing sends categories: a library has those the back end is given (Host.AddLibraryCategory), in that order.
+        JsonObject Categories(int team)
+        {
+            List<JsonObject> categories = s.LibraryCategories.TryGetValue(team, out List<JsonObject> have) ? have : new List<JsonObject>();
+            return new JsonObject
+            {
+                ["Categories"] = new JsonArray(categories.Select(x => (JsonNode)x.DeepClone()).ToArray()),
+                ["CategoryOrder"] = new JsonArray(categories.Select(x => (JsonNode)(int)x["CategoryId"]).ToArray()),
+            };
+        }
 
         Reply Entry(Call c, int team) =>
             s.Library.TryGetValue(int.Parse(c["e"]), out JsonObject e) && (int?)e["TenantId"] == team ? Reply.Json(e.DeepClone()) : Reply.Error(404, "No such library entry");

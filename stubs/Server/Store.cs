@@ -58,6 +58,7 @@ namespace QuanoRen.Server
         public readonly Dictionary<int, JsonObject> AppVersions = new Dictionary<int, JsonObject>();
         public readonly Dictionary<string, (byte[] data, string type, int team)> Files = new Dictionary<string, (byte[], string, int)>();
         public readonly Dictionary<int, JsonObject> Library = new Dictionary<int, JsonObject>();
+        public readonly Dictionary<int, List<JsonObject>> LibraryCategories = new Dictionary<int, List<JsonObject>>();
         public readonly Dictionary<string, JsonObject> Queue = new Dictionary<string, JsonObject>();
         public readonly List<JsonObject> Invites = new List<JsonObject>();
         public readonly List<JsonObject> Statistics = new List<JsonObject>();

@@ -10,6 +10,7 @@ namespace QuanoRen.Tests
     {
         const string SignIn = "MainCanvasController/SignupPanelController/";
         const string Store = "MainCanvasController/ModelStorePanelController/";
+        const string Tile = Store + "ScrollGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)";
 
         static string OpenWorkspace(string user)
         {
@@ -140,7 +141,6 @@ namespace QuanoRen.Tests
             QuanoRen.Server.Host.AddLibraryModel(1, "Lib3 Hinge", "public", "hinge.glb", EditingImportTests.TriangleGlb(), null);
             OpenWorkspace("lib3tile");
             string shown = TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60", "screen");
-            const string Tile = Store + "ScrollGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)";
             Assert.Contains(Tile + "/Label: Lib3 Hinge", shown);
             Assert.Contains(Store + "ImportRestrictionLabel: .GLB .OBJ / 50MB max.", shown);
 
@@ -199,7 +199,6 @@ namespace QuanoRen.Tests
                 button.transform.SetParent(hero.transform, false);
                 button.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(call);
             }
-            const string Tile = Store + "ScrollGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)";
             string details = TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60", "click " + Tile, "frames 30", "screen");
             Assert.Contains("NameLabel: Lib3 Gear", details);
             Assert.Contains("EmailLabel: QuanoRen", details);
@@ -238,7 +237,6 @@ namespace QuanoRen.Tests
             add.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(hero.OnAddToJigButtonClicked);
             JigElement original = Object.FindObjectsOfType<JigElement>().Single(e => e.IsInnerParent() && e.GetJigModel()?.UID == old.UID);
             Vector3 place = StageManager.Instance.CurrentStage.Elements[original.gameObject].Position;
-            const string Tile = Store + "ScrollGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)";
             string replaced = TestPlayer.Run("click AddToggle", "frames 30", "click AddMenu/ReplaceModelItem", "frames 30", $"click {popup.name}/LibraryButton", "frames 60",
                 "click " + Tile, "frames 30", $"click {hero.name}/AddButton", "frames 120");
             Assert.Contains("(Downloading Lib3 Cog.", replaced);
@@ -250,6 +248,71 @@ namespace QuanoRen.Tests
             Assert.DoesNotContain(inStep.Keys, g => g.GetComponent<JigElement>().GetJigModel()?.UID == old.UID);
             GameObject swapped = inStep.Keys.Single(g => g.GetComponent<JigElement>().IsInnerParent() && g.GetComponent<JigElement>().GetJigModel()?.UID == cog.UID);
             Assert.Equal(place, inStep[swapped].Position);
+        }
+
+        [Fact]
+        public void ChoosingACategoryLoadsOnlyThatCategorysModels()
+        {
+            TestPlayer.Start();
+            int fasteners = QuanoRen.Server.Host.AddLibraryCategory(1, "Fasteners");
+            int motors = QuanoRen.Server.Host.AddLibraryCategory(1, "Motors");
+            QuanoRen.Server.Host.AddLibraryModel(1, "Lib16 Bolt", "public", "bolt.glb", EditingImportTests.TriangleGlb(), null, fasteners);
+            QuanoRen.Server.Host.AddLibraryModel(1, "Lib16 Stepper", "public", "stepper.glb", EditingImportTests.TriangleGlb(), null, motors);
+            OpenWorkspace("lib16_cat");
+            // Opening the store fetches the categories; each shows as a button by its name.
+            string shown = TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60", "screen");
+            Assert.Contains($"{Store}CategoryPanelController/ButtonsContainer/{fasteners}/Label: Fasteners", shown);
+            Assert.Contains($"{Store}CategoryPanelController/ButtonsContainer/{motors}/Label: Motors", shown);
+
+            string chosen = TestPlayer.Run($"click {Store}CategoryPanelController/ButtonsContainer/{motors}", "frames 60", "screen");
+            Assert.Contains($"library/v2?visibility[eq]=public&categories[intersects]={motors}&limit=3750", chosen);
+            Assert.Contains(Tile + "/Label: Lib16 Stepper", chosen);
+            Assert.DoesNotContain("Lib16 Bolt", chosen);
+            Assert.Equal(motors, UIController.Instance.MainCanvasController.ModelStorePanelController.GetCurrentCategoryIndex(ModelStorePanelController.LibraryTypes.PublicLibrary));
+        }
+
+        [Fact]
+        public void ScrollingTheGridBindsTheTilesComingIntoViewAndLoadsTheirThumbnails()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField lib16_page@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 60");
+            int team = QuanoRen.Server.Host.SetTeamPaid("lib16_page@x.com");
+            byte[] png = System.Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
+            int[] ids = Enumerable.Range(0, 30).Select(i => QuanoRen.Server.Host.AddLibraryModel(team, $"Lib16 Part {i}", "tenant", $"p{i}.glb", EditingImportTests.TriangleGlb(), png)).ToArray();
+            string first = OpenWorkspace("lib16_page") + TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60", "screen");
+            ScrollGridAdapter grid = UITestKit.Get<ScrollGridAdapter>(UIController.Instance.MainCanvasController.ModelStorePanelController, "_scrollGrid");
+            Assert.Equal(30, grid.CellsCount);
+            int[] Shown(string screen) => System.Text.RegularExpressions.Regex.Matches(screen, @"/Label: Lib16 Part (\d+)").Select(m => int.Parse(m.Groups[1].Value)).ToArray();
+            int[] before = Shown(first);
+            Assert.InRange(before.Length, 1, 5);
+            Assert.Contains($"/files/library/{ids[before[0]]}/model-{ids[before[0]]}.png", first);
+            Assert.DoesNotContain($"/files/library/{ids[(before[0] + 15) % 30]}/", first);
+
+            // Dragging the grid up brings later tiles into view: their cells are bound and their thumbnails fetched.
+            string scrolled = TestPlayer.Run($"press {Store}ScrollGrid", "move 400 2000", "release", "frames 30", "screen");
+            int[] after = Shown(scrolled);
+            Assert.NotEmpty(after);
+            Assert.Empty(after.Intersect(before));
+            foreach (int part in after)
+                Assert.Contains($"/files/library/{ids[part]}/model-{ids[part]}.png", scrolled);
+        }
+
+        [Fact]
+        public void GoingBackToALibraryAlreadyLoadedShowsItsCachedEntriesWithoutAskingTheServer()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField lib16_cache@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 60");
+            int team = QuanoRen.Server.Host.SetTeamPaid("lib16_cache@x.com");
+            QuanoRen.Server.Host.AddLibraryModel(team, "Lib16 Clamp", "tenant", "clamp.glb", EditingImportTests.TriangleGlb(), null);
+            OpenWorkspace("lib16_cache");
+            TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60");
+            string pub = TestPlayer.Run($"click {Store}PublicModelsButton", "frames 60", "screen");
+            Assert.Contains("library/v2?visibility[eq]=public", pub);
+            Assert.DoesNotContain("Lib16 Clamp", pub);
+
+            string back = TestPlayer.Run($"click {Store}TeamModelsButton", "frames 60", "screen");
+            Assert.DoesNotContain("library/v2?visibility", back);
+            Assert.Contains(Tile + "/Label: Lib16 Clamp", back);
         }
     }
 }

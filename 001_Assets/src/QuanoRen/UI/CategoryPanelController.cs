@@ -8,7 +8,7 @@ namespace QuanoRen.UI
 {
     /// <summary>
     /// The model store's category buttons, one per category of the library shown, and the category
-    /// chosen in each library.
+    /// chosen in each library; choosing one loads it.
     /// </summary>
     public class CategoryPanelController : MonoBehaviour
     {
@@ -54,7 +54,8 @@ namespace QuanoRen.UI
                 var label = button.GetComponentInChildren<TextMeshProUGUI>(true);
                 if (label != null)
                 {
-                    label.text = category.ToString();
+                    var store = JigSingleton<UIController>.Instance.MainCanvasController.ModelStorePanelController;
+                    label.text = store.GetLibraryCategoryList(library)?.Category(category)?.DisplayName ?? category.ToString();
                 }
 
                 int chosen = category;
@@ -63,6 +64,7 @@ namespace QuanoRen.UI
                     if (isOn)
                     {
                         SetCurrentCategoryIndex(_libraryType, chosen);
+                        EventManager.TriggerEvent(Events.ModelCategorySelected, null, chosen);
                     }
                 });
                 _buttons.Add(button);
