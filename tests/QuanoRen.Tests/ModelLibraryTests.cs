@@ -314,5 +314,33 @@ namespace QuanoRen.Tests
             Assert.DoesNotContain("library/v2?visibility", back);
             Assert.Contains(Tile + "/Label: Lib16 Clamp", back);
         }
+
+        [Fact]
+        public void SavingAModelTheTeamLibraryHoldsAlreadyOffersToReplaceThatEntry()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField lib16_replace@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 60");
+            int team = QuanoRen.Server.Host.SetTeamPaid("lib16_replace@x.com");
+            OpenWorkspace("lib16_replace");
+            ImportTriangle("lib16-spacer.glb");
+            SaveModelPopupController popup = UIController.Instance.MainCanvasController.SaveModelPopup;
+            var save = new GameObject("SaveButton");
+            save.transform.SetParent(popup.transform, false);
+            save.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(popup.OnSaveButtonClicked);
+            string first = TestPlayer.Run("click AddToggle", "frames 30", "click AddMenu/SaveModelItem", "frames 30", "type SaveModelPopup/ModelNameInputfield Lib16 Spacer",
+                "click SaveModelPopup/SaveButton", "frames 120");
+            // An ordinary team's model goes to its own library: only staff are asked about the public one.
+            Assert.DoesNotContain("Public or team library?", first);
+            int id = int.Parse(System.Text.RegularExpressions.Regex.Match(first, @"Lib16 Spacer: Model uploaded successfully. Id = (\d+)").Groups[1].Value);
+
+            string again = TestPlayer.Run("click AddToggle", "frames 30", "click AddMenu/SaveModelItem", "frames 30", "type SaveModelPopup/ModelNameInputfield Lib16 Spacer v2",
+                "click SaveModelPopup/SaveButton", "frames 60", "screen");
+            Assert.Contains("You already have this 3D object in your library (Lib16 Spacer)", again);
+            string api = System.Environment.GetEnvironmentVariable("QUANOREN_API_URL");
+            string replaced = TestPlayer.Run("click Buttons/Replace", "frames 120", "click AddToggle", "frames 30", "click LibraryItem", "frames 60", "screen");
+            Assert.Contains($"HTTP Put {api}/tenants/v1/{team}/library/v1/{id}", replaced);
+            Assert.Contains(Tile + "/Label: Lib16 Spacer v2", replaced);
+            Assert.Equal(1, UITestKit.Get<ScrollGridAdapter>(UIController.Instance.MainCanvasController.ModelStorePanelController, "_scrollGrid").CellsCount);
+        }
     }
 }

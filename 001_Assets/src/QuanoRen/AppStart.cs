@@ -83,6 +83,10 @@ namespace QuanoRen
             typeof(MaterialManager).GetField("_unlitMaterial", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
                 .SetValue(materials, materials.Materials[3]);
 
+            // The model store slides off screen when hidden and stays active: it loads and refreshes its library while hidden.
+            typeof(UIPanel).GetField("_stayActiveWhenHidden", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .SetValue(Object.FindObjectOfType<ModelStorePanelController>(true), true);
+
             // Popups, upgrade popups included, start hidden; they show themselves. So does the viewer's HUD, which ARManager shows
             // on entering a viewing mode (UIPanel.Show): its small QR panel asks for the viewed jig's code when enabled.
             foreach (Component popup in Object.FindObjectsOfType<PopupBase>(true).Concat<Component>(Object.FindObjectsOfType<UpgradePopupPanelController>(true))

@@ -13,6 +13,8 @@ namespace QuanoRen.Library
             {
                 Visibility = visibility,
             };
+            // The entry's item carries the model file's md5, by which a later save finds it already in the library.
+            entry.Item.md5 = jigModel.Md5;
             if (entry.TenantId == 0)
                 entry.TenantId = AccountManager.Instance.CurrentTenantId;
 
