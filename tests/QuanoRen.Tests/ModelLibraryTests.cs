@@ -342,5 +342,42 @@ namespace QuanoRen.Tests
             Assert.Contains(Tile + "/Label: Lib16 Spacer v2", replaced);
             Assert.Equal(1, UITestKit.Get<ScrollGridAdapter>(UIController.Instance.MainCanvasController.ModelStorePanelController, "_scrollGrid").CellsCount);
         }
+
+        [Fact]
+        public void ReplacingAModelWithAnImportCarriesEachStepsPlaceAcross()
+        {
+            OpenWorkspace("lib16_swapimport");
+            ImportTriangle("lib16-old.glb");
+            JigModel old = DataManager.Instance.JigData.JigModelData.Models.Single();
+            JigElement original = Object.FindObjectsOfType<JigElement>().Single(e => e.IsInnerParent() && e.GetJigModel()?.UID == old.UID);
+            // A second step, in which the model stands elsewhere.
+            var ribbon = UIController.Instance.MainCanvasController.StageRibbonPanelController;
+            ribbon.AddStepButton.onClick.AddListener(() => ribbon.OnClickAddStageButton(true)); // as the scene wires it (RibbonTests)
+            TestPlayer.Run("click StageRibbonPanelController/AddStepButton", "frames 60");
+            Assert.Equal(2, StageManager.Instance.StageCount);
+            Vector3 first = StageManager.Instance.Stages[0].Elements[original.gameObject].Position;
+            original.transform.localPosition = first + new Vector3(0f, 2f, 0f);
+            StageManager.Instance.SaveCurrentStage();
+            Assert.Equal(first + new Vector3(0f, 2f, 0f), StageManager.Instance.Stages[1].Elements[original.gameObject].Position);
+            // The replace popup's import button is wired in the scene (no field names it).
+            ReplaceObjectPopupController popup = UIController.Instance.MainCanvasController.ReplaceObjectPopup;
+            var import = new GameObject("ImportButton");
+            import.transform.SetParent(popup.transform, false);
+            import.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(popup.OnImportCADButtonClicked);
+            string glb = Path.Combine(Path.GetTempPath(), "lib16-new.glb");
+            File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
+            string replaced = TestPlayer.Run("click AddToggle", "frames 30", "click AddMenu/ReplaceModelItem", "frames 30", "pick " + glb, $"click {popup.name}/ImportButton", "frames 10",
+                "click ContinueButton", "frames 180");
+            Assert.Contains("/models/offline", replaced);
+            Assert.True(original == null);
+            Assert.False(GameManager.Instance.IsReplacing);
+            JigModel added = DataManager.Instance.JigData.JigModelData.Models.Single(x => x.UID != old.UID);
+            for (int step = 0; step < 2; step++)
+            {
+                var inStep = StageManager.Instance.Stages[step].Elements;
+                GameObject swapped = inStep.Keys.Single(g => g.GetComponent<JigElement>().IsInnerParent() && g.GetComponent<JigElement>().GetJigModel()?.UID == added.UID);
+                Assert.Equal(first + new Vector3(0f, 2f * step, 0f), inStep[swapped].Position);
+            }
+        }
     }
 }
