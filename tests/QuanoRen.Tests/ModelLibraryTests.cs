@@ -379,5 +379,20 @@ namespace QuanoRen.Tests
                 Assert.Equal(first + new Vector3(0f, 2f * step, 0f), inStep[swapped].Position);
             }
         }
+
+        [Fact]
+        public void CancellingTheUploadFromTheLoadingIndicatorImportsNothing()
+        {
+            OpenWorkspace("lib16_cancel");
+            string glb = Path.Combine(Path.GetTempPath(), "lib16-cancel.glb");
+            File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
+            string sent = TestPlayer.Run("click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click Buttons/Continue", "frames 10",
+                "click ContinueButton", "screen");
+            Assert.Contains("Upload for processing...", sent);
+            string cancelled = TestPlayer.Run("click LoadingIndicatorCanvasController/CancelButton", "frames 120", "screen");
+            Assert.DoesNotContain("/me/jigs/offline/", cancelled);
+            Assert.DoesNotContain("Upload for processing...", cancelled);
+            Assert.DoesNotContain(Object.FindObjectsOfType<JigElement>(), e => e.name.EndsWith("_Tri"));
+        }
     }
 }

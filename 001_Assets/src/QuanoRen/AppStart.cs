@@ -45,6 +45,8 @@ namespace QuanoRen
             // The staff tools' object, which SelectionManager finds by its name.
             Add(scene, "JIGHACKS", typeof(JigHacks));
             Add(scene, nameof(UIController), typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(UIController));
+            // The canvas of loading indicators (with its cancel button), which anyone reaches through its static calls.
+            Add(scene, nameof(LoadingIndicatorCanvasController), typeof(RectTransform), typeof(Canvas), typeof(LoadingIndicatorCanvasController));
             foreach (Type type in SceneObjects)
             {
                 Add(scene, type.Name, type);

@@ -108,14 +108,14 @@ namespace QuanoRen
         private void Display(LoadingIndicator indicator)
         {
             _panel.SetActive(indicator != null);
+            _text.text = indicator?.Text ?? string.Empty;
+            _progressText.text = indicator?.ProgressText ?? string.Empty;
+            _cancelButton.gameObject.SetActive(indicator != null && indicator.Cancelable);
             if (indicator == null)
             {
                 return;
             }
 
-            _text.text = indicator.Text;
-            _progressText.text = indicator.ProgressText ?? string.Empty;
-            _cancelButton.gameObject.SetActive(indicator.Cancelable);
             var color = _background.color;
             color.a = indicator.BackgroundAlpha;
             _background.color = color;

@@ -200,6 +200,7 @@ namespace Best.HTTP
                 Run(() => DownloadSettings.OnDownloadProgress(this, downloaded, Interlocked.Read(ref m_DownloadLength)));
             }
             if (!m_Done) return false;
+            if (m_AbortRequested) m_FinalState = HTTPRequestStates.Aborted;   // aborted before its answer reached the frame loop
             State = m_FinalState;
             Response = m_FinalState == HTTPRequestStates.Finished ? m_FinalResponse : null;
             Exception = m_FinalState == HTTPRequestStates.Finished ? null : m_FinalException;
