@@ -4,7 +4,8 @@
 // and edit lock, uploaded files (thumbnails, steps' assets, models) and pipeline queue items, library entries,
 // statistics and Segment's identify and track calls. Sign-in takes any e-mail with a non-empty password and
 // answers a free-tier team of one; billing and subscription always answer unpaid. Nothing is processed: a
-// pipeline item is done at once and its files are the file that was sent. Routes.cs lists the routes. Host's
+// pipeline item is done at once and its files are the file that was sent (a model's .obj
+// converted to .glb). Routes.cs lists the routes. Host's
 // test-only calls (no route reaches them) make a team paid, set its plan's step limit and put a model or a category in a team's library.
 using System;
 using System.Collections.Generic;

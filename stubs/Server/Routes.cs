@@ -386,10 +386,13 @@ namespace QuanoRen.Server
             return Reply.Json(new JsonObject { ["ThumbnailUrl"] = url, ["JigMetaData"] = Meta(j) });
         }
 
-        // Pipeline: the item is done at once, and its one file is the file that was sent.
+        // Pipeline: the item is done at once, and its one file is the file that was sent (a .obj model for the glb
+        // intent converted to .glb, as the pipeline's output is).
         Reply Enqueue(Call c, int team, string folder, JsonObject extra = null, string outputExtension = null)
         {
             var (fileName, data) = c.FirstPart();
+            if (folder.StartsWith("models-") && c.Q("intent") == "jig-model-glb" && string.Equals(System.IO.Path.GetExtension(fileName), ".obj", StringComparison.OrdinalIgnoreCase))
+                (fileName, data) = (System.IO.Path.ChangeExtension(fileName, ".glb"), ObjToGlb.Convert(data));
             string queueId = Guid.NewGuid().ToString("N");
             string path = s.KeepFile(team, folder + "/" + queueId, fileName ?? "upload", data);
             string extension = System.IO.Path.GetExtension(fileName ?? "").TrimStart('.').ToLowerInvariant();

@@ -394,5 +394,23 @@ namespace QuanoRen.Tests
             Assert.DoesNotContain("Upload for processing...", cancelled);
             Assert.DoesNotContain(Object.FindObjectsOfType<JigElement>(), e => e.name.EndsWith("_Tri"));
         }
+
+        [Fact]
+        public void ImportingAnObjGoesThroughTheGlbPipelineAndBringsItsGroupsIn()
+        {
+            OpenWorkspace("lib16_obj");
+            string obj = Path.Combine(Path.GetTempPath(), "lib16-plate.obj");
+            File.WriteAllText(obj, "v 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\ng Panel\nusemtl Blue\nf 1 2 3 4\ng Tip\nf -4 -3 -2\n");
+            string imported = TestPlayer.Run("click AddToggle", "frames 30", "pick " + obj, "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            Assert.Contains("/models/offline?thumbnail=false&intent=jig-model-glb&", imported);
+            Assert.Matches(@"Downloaded \d+/\d+ from \S+lib16-plate\.glb", imported);
+            // Each group comes in as an element under the model's inner parent, its faces fanned into triangles.
+            JigModel model = DataManager.Instance.JigData.JigModelData.Models.Single();
+            JigElement[] parts = Object.FindObjectsOfType<JigElement>().Where(e => !e.IsInnerParent() && e.GetJigModel()?.UID == model.UID).ToArray();
+            JigElement panel = parts.Single(e => e.name.EndsWith("_Panel"));
+            Assert.Equal(6, panel.GetComponent<MeshFilter>().sharedMesh.triangles.Length);
+            Assert.Equal(3, parts.Single(e => e.name.EndsWith("_Tip")).GetComponent<MeshFilter>().sharedMesh.triangles.Length);
+            Assert.Contains(panel.gameObject, StageManager.Instance.CurrentStage.Elements.Keys);
+        }
     }
 }
