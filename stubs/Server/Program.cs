@@ -3,10 +3,10 @@
 // what it is sent: accounts and their profiles, jigs with their data, metadata, visibility, permissions, invites
 // and edit lock, uploaded files (thumbnails, steps' assets, models) and pipeline queue items, library entries,
 // statistics and Segment's identify and track calls. Sign-in takes any e-mail with a non-empty password and
-// answers a free-tier team of one; billing and subscription always answer unpaid. Nothing is processed: a
+// answers a free-tier team of one; billing and subscription always answer unpaid. Little is processed: a
 // pipeline item is done at once and its files are the file that was sent (a model's .obj
 // converted to .glb). Routes.cs lists the routes. Host's
-// test-only calls (no route reaches them) make a team paid, set its plan's step limit and put a model or a category in a team's library.
+// test-only calls (no route reaches them) make a team paid, set its plan's step and storage limits and put a model or a category in a team's library.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -46,6 +46,17 @@ namespace QuanoRen.Server
         public static void SetTeamJigLimit(string email, int maxJigs)
         {
             lock (s_Store.Gate) s_Store.Teams[s_Store.Accounts[email].TeamId].MaxJigs = maxJigs;
+        }
+
+        // The storage a team's plan holds (TeamStorageLimitMB in its subscription; 0: no limit), against what its files use.
+        public static int SetTeamStorageLimit(string email, int megabytes)
+        {
+            lock (s_Store.Gate)
+            {
+                Team team = s_Store.Teams[(s_Store.Accounts.TryGetValue(email, out Account known) ? known : s_Store.CreateAccount(email)).TeamId];
+                team.StorageMB = megabytes;
+                return team.Id;
+            }
         }
 
         // The steps a team's plan lets a jig show (ViewJigStepMax in its subscription; 0: no limit).

@@ -607,7 +607,7 @@ namespace QuanoRen.Server
                 ["BillingStatus"] = t.Paid ? "active" : "unpaid",
                 ["TotalSeats"] = 1,
                 ["MaxJigs"] = t.MaxJigs,
-                ["TeamStorageLimitMB"] = 0,
+                ["TeamStorageLimitMB"] = t.StorageMB,
                 ["ViewJigStepMax"] = t.StepMax,
                 ["AllowWorkshopPropertyPanel"] = t.Paid,
             },

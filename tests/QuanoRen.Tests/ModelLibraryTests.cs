@@ -412,5 +412,25 @@ namespace QuanoRen.Tests
             Assert.Equal(3, parts.Single(e => e.name.EndsWith("_Tip")).GetComponent<MeshFilter>().sharedMesh.triangles.Length);
             Assert.Contains(panel.gameObject, StageManager.Instance.CurrentStage.Elements.Keys);
         }
+
+        [Fact]
+        public void ATeamAtItsStorageLimitIsToldSoInsteadOfImporting()
+        {
+            TestPlayer.Start();
+            int team = QuanoRen.Server.Host.SetTeamStorageLimit("lib16_full@x.com", 1);
+            OpenWorkspace("lib16_full");
+            string free = TestPlayer.Run("click AddToggle", "frames 30", "click ImportCadItem", "frames 10", "screen");
+            Assert.Contains($"/tenants/v1/{team}/storage", free);
+            Assert.DoesNotContain("You've reached your storage limit", free);
+
+            // Its files now take up its 1 MB: the import (and the library) stop at the storage popup.
+            QuanoRen.Server.Host.AddLibraryModel(team, "Lib16 Big", "tenant", "big.glb", new byte[1024 * 1024], null);
+            string glb = Path.Combine(Path.GetTempPath(), "lib16-full.glb");
+            File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
+            string full = TestPlayer.Run("click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "screen");
+            Assert.Contains("You've reached your storage limit", full);
+            Assert.Contains("You current plan is limited to 1", full);
+            Assert.DoesNotContain("/models/offline", full);
+        }
     }
 }
