@@ -254,10 +254,11 @@ namespace QuanoRen.Tests
         public void ChoosingACategoryLoadsOnlyThatCategorysModels()
         {
             TestPlayer.Start();
-            int fasteners = QuanoRen.Server.Host.AddLibraryCategory(1, "Fasteners");
-            int motors = QuanoRen.Server.Host.AddLibraryCategory(1, "Motors");
-            QuanoRen.Server.Host.AddLibraryModel(1, "Lib16 Bolt", "public", "bolt.glb", EditingImportTests.TriangleGlb(), null, fasteners);
-            QuanoRen.Server.Host.AddLibraryModel(1, "Lib16 Stepper", "public", "stepper.glb", EditingImportTests.TriangleGlb(), null, motors);
+            int team = QuanoRen.Server.Host.SetTeamPaid("lib16_cat@x.com");
+            int fasteners = QuanoRen.Server.Host.AddLibraryCategory(team, "Fasteners");
+            int motors = QuanoRen.Server.Host.AddLibraryCategory(team, "Motors");
+            QuanoRen.Server.Host.AddLibraryModel(team, "Lib16 Bolt", "tenant", "bolt.glb", EditingImportTests.TriangleGlb(), null, fasteners);
+            QuanoRen.Server.Host.AddLibraryModel(team, "Lib16 Stepper", "tenant", "stepper.glb", EditingImportTests.TriangleGlb(), null, motors);
             OpenWorkspace("lib16_cat");
             // Opening the store fetches the categories; each shows as a button by its name.
             string shown = TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60", "screen");
@@ -265,10 +266,10 @@ namespace QuanoRen.Tests
             Assert.Contains($"{Store}CategoryPanelController/ButtonsContainer/{motors}/Label: Motors", shown);
 
             string chosen = TestPlayer.Run($"click {Store}CategoryPanelController/ButtonsContainer/{motors}", "frames 60", "screen");
-            Assert.Contains($"library/v2?visibility[eq]=public&categories[intersects]={motors}&limit=3750", chosen);
+            Assert.Contains($"/tenants/v1/{team}/library/v2?visibility[eq]=tenant&categories[intersects]={motors}&sort=date_updated,desc", chosen);
             Assert.Contains(Tile + "/Label: Lib16 Stepper", chosen);
             Assert.DoesNotContain("Lib16 Bolt", chosen);
-            Assert.Equal(motors, UIController.Instance.MainCanvasController.ModelStorePanelController.GetCurrentCategoryIndex(ModelStorePanelController.LibraryTypes.PublicLibrary));
+            Assert.Equal(motors, UIController.Instance.MainCanvasController.ModelStorePanelController.GetCurrentCategoryIndex(ModelStorePanelController.LibraryTypes.TenantLibrary));
         }
 
         [Fact]
