@@ -3,10 +3,12 @@
 // what it is sent: accounts and their profiles, jigs with their data, metadata, visibility, permissions, invites
 // and edit lock, uploaded files (thumbnails, steps' assets, models) and pipeline queue items, library entries,
 // statistics and Segment's identify and track calls. Sign-in takes any e-mail with a non-empty password and
-// answers a free-tier team of one; billing and subscription always answer unpaid. Nothing is processed: a
-// pipeline item is done at once and its files are the file that was sent. Routes.cs lists the routes. Host's
-// test-only calls (no route reaches them) make a team paid, set its plan's step limit and put a model in a team's library.
+// answers a free-tier team of one; billing and subscription always answer unpaid. Little is processed: a
+// pipeline item is done at once and its files are the file that was sent (a model's .obj
+// converted to .glb). Routes.cs lists the routes. Host's
+// test-only calls (no route reaches them) make a team paid, set its plan's step and storage limits and put a model or a category in a team's library.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Text.Json.Nodes;
@@ -46,6 +48,17 @@ namespace QuanoRen.Server
             lock (s_Store.Gate) s_Store.Teams[s_Store.Accounts[email].TeamId].MaxJigs = maxJigs;
         }
 
+        // The storage a team's plan holds (TeamStorageLimitMB in its subscription; 0: no limit), against what its files use.
+        public static int SetTeamStorageLimit(string email, int megabytes)
+        {
+            lock (s_Store.Gate)
+            {
+                Team team = s_Store.Teams[(s_Store.Accounts.TryGetValue(email, out Account known) ? known : s_Store.CreateAccount(email)).TeamId];
+                team.StorageMB = megabytes;
+                return team.Id;
+            }
+        }
+
         // The steps a team's plan lets a jig show (ViewJigStepMax in its subscription; 0: no limit).
         public static void SetTeamStepMax(string email, int steps)
         {
@@ -67,6 +80,18 @@ namespace QuanoRen.Server
                     ["Item"] = new JsonObject { ["FileName"] = fileName, ["ItemUrl"] = url, ["ItemType"] = "QuanoRen.Library.LibraryModel", ["OriginalFileSizeInBytes"] = model.Length },
                 });
                 if (thumbnail != null) s_Store.Library[id]["ThumbnailURL"] = s_Store.BaseUrl + s_Store.KeepFile(team, "library/" + id, $"model-{id}.png", thumbnail);
+                return id;
+            }
+        }
+
+        // A category of a team's library (team 1's is the public one), active, listed after those given before it.
+        public static int AddLibraryCategory(int team, string displayName)
+        {
+            lock (s_Store.Gate)
+            {
+                int id = s_Store.NextId();
+                if (!s_Store.LibraryCategories.TryGetValue(team, out var categories)) s_Store.LibraryCategories[team] = categories = new List<JsonObject>();
+                categories.Add(new JsonObject { ["CategoryId"] = id, ["DisplayName"] = displayName, ["CategoryOrder"] = categories.Count, ["StateName"] = "Active" });
                 return id;
             }
         }

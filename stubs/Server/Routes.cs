@@ -408,10 +408,13 @@ namespace QuanoRen.Server
             return Reply.Json(new JsonObject { ["ThumbnailUrl"] = url, ["JigMetaData"] = Meta(j) });
         }
 
-        // Pipeline: the item is done at once, and its one file is the file that was sent.
+        // Pipeline: the item is done at once, and its one file is the file that was sent (a .obj model for the glb
+        // intent converted to .glb, as the pipeline's output is).
         Reply Enqueue(Call c, int team, string folder, JsonObject extra = null, string outputExtension = null)
         {
             var (fileName, data) = c.FirstPart();
+            if (folder.StartsWith("models-") && c.Q("intent") == "jig-model-glb" && string.Equals(System.IO.Path.GetExtension(fileName), ".obj", StringComparison.OrdinalIgnoreCase))
+                (fileName, data) = (System.IO.Path.ChangeExtension(fileName, ".glb"), ObjToGlb.Convert(data));
             string queueId = Guid.NewGuid().ToString("N");
             string path = s.KeepFile(team, folder + "/" + queueId, fileName ?? "upload", data);
             string extension = System.IO.Path.GetExtension(fileName ?? "").TrimStart('.').ToLowerInvariant();
@@ -551,7 +554,6 @@ namespace QuanoRen.Server
             return new JsonArray(entries.Select(e => (JsonNode)e.DeepClone()).ToArray());
         }
 
-        // Nothing sends categories: a library has none until the back end is given some.
         // The file-format config: the one upload type the app reads from it, sounds, up to 20 MB (the app's own FileImportSettings.SoundMaxSize).
         static JsonObject FileFormats() => new JsonObject { ["fileTypes"] = new JsonArray(new JsonObject
         {
@@ -559,7 +561,16 @@ namespace QuanoRen.Server
             ["constraints"] = new JsonObject { ["sizes"] = new JsonArray(new JsonObject { ["type"] = "max", ["sizeMaxBytes"] = 20 * 1024 * 1024 }) },
         }) };
 
-        static JsonObject Categories(int team) => new JsonObject { ["Categories"] = new JsonArray(), ["CategoryOrder"] = new JsonArray() };
+        // Nothing sends categories: a library has those the back end is given (Host.AddLibraryCategory), in that order.
+        JsonObject Categories(int team)
+        {
+            List<JsonObject> categories = s.LibraryCategories.TryGetValue(team, out List<JsonObject> have) ? have : new List<JsonObject>();
+            return new JsonObject
+            {
+                ["Categories"] = new JsonArray(categories.Select(x => (JsonNode)x.DeepClone()).ToArray()),
+                ["CategoryOrder"] = new JsonArray(categories.Select(x => (JsonNode)(int)x["CategoryId"]).ToArray()),
+            };
+        }
 
         Reply Entry(Call c, int team) =>
             s.Library.TryGetValue(int.Parse(c["e"]), out JsonObject e) && (int?)e["TenantId"] == team ? Reply.Json(e.DeepClone()) : Reply.Error(404, "No such library entry");
@@ -618,7 +629,7 @@ namespace QuanoRen.Server
                 ["BillingStatus"] = t.Paid ? "active" : "unpaid",
                 ["TotalSeats"] = 1,
                 ["MaxJigs"] = t.MaxJigs,
-                ["TeamStorageLimitMB"] = 0,
+                ["TeamStorageLimitMB"] = t.StorageMB,
                 ["ViewJigStepMax"] = t.StepMax,
                 ["AllowWorkshopPropertyPanel"] = t.Paid,
                 ["AllowPrivateJigs"] = t.Paid,

@@ -10,6 +10,7 @@ namespace QuanoRen.Tests
     {
         const string SignIn = "MainCanvasController/SignupPanelController/";
         const string Store = "MainCanvasController/ModelStorePanelController/";
+        const string Tile = Store + "ScrollGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)";
 
         static string OpenWorkspace(string user)
         {
@@ -140,7 +141,6 @@ namespace QuanoRen.Tests
             QuanoRen.Server.Host.AddLibraryModel(1, "Lib3 Hinge", "public", "hinge.glb", EditingImportTests.TriangleGlb(), null);
             OpenWorkspace("lib3tile");
             string shown = TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60", "screen");
-            const string Tile = Store + "ScrollGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)";
             Assert.Contains(Tile + "/Label: Lib3 Hinge", shown);
             Assert.Contains(Store + "ImportRestrictionLabel: .GLB .OBJ / 50MB max.", shown);
 
@@ -199,7 +199,6 @@ namespace QuanoRen.Tests
                 button.transform.SetParent(hero.transform, false);
                 button.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(call);
             }
-            const string Tile = Store + "ScrollGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)";
             string details = TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60", "click " + Tile, "frames 30", "screen");
             Assert.Contains("NameLabel: Lib3 Gear", details);
             Assert.Contains("EmailLabel: QuanoRen", details);
@@ -238,7 +237,6 @@ namespace QuanoRen.Tests
             add.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(hero.OnAddToJigButtonClicked);
             JigElement original = Object.FindObjectsOfType<JigElement>().Single(e => e.IsInnerParent() && e.GetJigModel()?.UID == old.UID);
             Vector3 place = StageManager.Instance.CurrentStage.Elements[original.gameObject].Position;
-            const string Tile = Store + "ScrollGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)";
             string replaced = TestPlayer.Run("click AddToggle", "frames 30", "click AddMenu/ReplaceModelItem", "frames 30", $"click {popup.name}/LibraryButton", "frames 60",
                 "click " + Tile, "frames 30", $"click {hero.name}/AddButton", "frames 120");
             Assert.Contains("(Downloading Lib3 Cog.", replaced);
@@ -250,6 +248,190 @@ namespace QuanoRen.Tests
             Assert.DoesNotContain(inStep.Keys, g => g.GetComponent<JigElement>().GetJigModel()?.UID == old.UID);
             GameObject swapped = inStep.Keys.Single(g => g.GetComponent<JigElement>().IsInnerParent() && g.GetComponent<JigElement>().GetJigModel()?.UID == cog.UID);
             Assert.Equal(place, inStep[swapped].Position);
+        }
+
+        [Fact]
+        public void ChoosingACategoryLoadsOnlyThatCategorysModels()
+        {
+            TestPlayer.Start();
+            int team = QuanoRen.Server.Host.SetTeamPaid("lib16_cat@x.com");
+            int fasteners = QuanoRen.Server.Host.AddLibraryCategory(team, "Fasteners");
+            int motors = QuanoRen.Server.Host.AddLibraryCategory(team, "Motors");
+            QuanoRen.Server.Host.AddLibraryModel(team, "Lib16 Bolt", "tenant", "bolt.glb", EditingImportTests.TriangleGlb(), null, fasteners);
+            QuanoRen.Server.Host.AddLibraryModel(team, "Lib16 Stepper", "tenant", "stepper.glb", EditingImportTests.TriangleGlb(), null, motors);
+            OpenWorkspace("lib16_cat");
+            // Opening the store fetches the categories; each shows as a button by its name.
+            string shown = TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60", "screen");
+            Assert.Contains($"{Store}CategoryPanelController/ButtonsContainer/{fasteners}/Label: Fasteners", shown);
+            Assert.Contains($"{Store}CategoryPanelController/ButtonsContainer/{motors}/Label: Motors", shown);
+
+            string chosen = TestPlayer.Run($"click {Store}CategoryPanelController/ButtonsContainer/{motors}", "frames 60", "screen");
+            Assert.Contains($"/tenants/v1/{team}/library/v2?visibility[eq]=tenant&categories[intersects]={motors}&sort=date_updated,desc", chosen);
+            Assert.Contains(Tile + "/Label: Lib16 Stepper", chosen);
+            Assert.DoesNotContain("Lib16 Bolt", chosen);
+            Assert.Equal(motors, UIController.Instance.MainCanvasController.ModelStorePanelController.GetCurrentCategoryIndex(ModelStorePanelController.LibraryTypes.TenantLibrary));
+        }
+
+        [Fact]
+        public void ScrollingTheGridBindsTheTilesComingIntoViewAndLoadsTheirThumbnails()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField lib16_page@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 60");
+            int team = QuanoRen.Server.Host.SetTeamPaid("lib16_page@x.com");
+            byte[] png = System.Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
+            int[] ids = Enumerable.Range(0, 30).Select(i => QuanoRen.Server.Host.AddLibraryModel(team, $"Lib16 Part {i}", "tenant", $"p{i}.glb", EditingImportTests.TriangleGlb(), png)).ToArray();
+            string first = OpenWorkspace("lib16_page") + TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60", "screen");
+            ScrollGridAdapter grid = UITestKit.Get<ScrollGridAdapter>(UIController.Instance.MainCanvasController.ModelStorePanelController, "_scrollGrid");
+            Assert.Equal(30, grid.CellsCount);
+            int[] Shown(string screen) => System.Text.RegularExpressions.Regex.Matches(screen, @"/Label: Lib16 Part (\d+)").Select(m => int.Parse(m.Groups[1].Value)).ToArray();
+            int[] before = Shown(first);
+            Assert.InRange(before.Length, 1, 5);
+            Assert.Contains($"/files/library/{ids[before[0]]}/model-{ids[before[0]]}.png", first);
+            Assert.DoesNotContain($"/files/library/{ids[(before[0] + 15) % 30]}/", first);
+
+            // Dragging the grid up brings later tiles into view: their cells are bound and their thumbnails fetched.
+            string scrolled = TestPlayer.Run($"press {Store}ScrollGrid", "move 400 2000", "release", "frames 30", "screen");
+            int[] after = Shown(scrolled);
+            Assert.NotEmpty(after);
+            Assert.Empty(after.Intersect(before));
+            foreach (int part in after)
+                Assert.Contains($"/files/library/{ids[part]}/model-{ids[part]}.png", scrolled);
+        }
+
+        [Fact]
+        public void GoingBackToALibraryAlreadyLoadedShowsItsCachedEntriesWithoutAskingTheServer()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField lib16_cache@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 60");
+            int team = QuanoRen.Server.Host.SetTeamPaid("lib16_cache@x.com");
+            QuanoRen.Server.Host.AddLibraryModel(team, "Lib16 Clamp", "tenant", "clamp.glb", EditingImportTests.TriangleGlb(), null);
+            OpenWorkspace("lib16_cache");
+            TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60");
+            string pub = TestPlayer.Run($"click {Store}PublicModelsButton", "frames 60", "screen");
+            Assert.Contains("library/v2?visibility[eq]=public", pub);
+            Assert.DoesNotContain("Lib16 Clamp", pub);
+
+            string back = TestPlayer.Run($"click {Store}TeamModelsButton", "frames 60", "screen");
+            Assert.DoesNotContain("library/v2?visibility", back);
+            Assert.Contains(Tile + "/Label: Lib16 Clamp", back);
+        }
+
+        [Fact]
+        public void SavingAModelTheTeamLibraryHoldsAlreadyOffersToReplaceThatEntry()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField lib16_replace@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 60");
+            int team = QuanoRen.Server.Host.SetTeamPaid("lib16_replace@x.com");
+            OpenWorkspace("lib16_replace");
+            ImportTriangle("lib16-spacer.glb");
+            SaveModelPopupController popup = UIController.Instance.MainCanvasController.SaveModelPopup;
+            var save = new GameObject("SaveButton");
+            save.transform.SetParent(popup.transform, false);
+            save.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(popup.OnSaveButtonClicked);
+            string first = TestPlayer.Run("click AddToggle", "frames 30", "click AddMenu/SaveModelItem", "frames 30", "type SaveModelPopup/ModelNameInputfield Lib16 Spacer",
+                "click SaveModelPopup/SaveButton", "frames 120");
+            // An ordinary team's model goes to its own library: only staff are asked about the public one.
+            Assert.DoesNotContain("Public or team library?", first);
+            int id = int.Parse(System.Text.RegularExpressions.Regex.Match(first, @"Lib16 Spacer: Model uploaded successfully. Id = (\d+)").Groups[1].Value);
+
+            string again = TestPlayer.Run("click AddToggle", "frames 30", "click AddMenu/SaveModelItem", "frames 30", "type SaveModelPopup/ModelNameInputfield Lib16 Spacer v2",
+                "click SaveModelPopup/SaveButton", "frames 60", "screen");
+            Assert.Contains("You already have this 3D object in your library (Lib16 Spacer)", again);
+            string api = System.Environment.GetEnvironmentVariable("QUANOREN_API_URL");
+            string replaced = TestPlayer.Run("click Buttons/Replace", "frames 120", "click AddToggle", "frames 30", "click LibraryItem", "frames 60", "screen");
+            Assert.Contains($"HTTP Put {api}/tenants/v1/{team}/library/v1/{id}", replaced);
+            Assert.Contains(Tile + "/Label: Lib16 Spacer v2", replaced);
+            Assert.Equal(1, UITestKit.Get<ScrollGridAdapter>(UIController.Instance.MainCanvasController.ModelStorePanelController, "_scrollGrid").CellsCount);
+        }
+
+        [Fact]
+        public void ReplacingAModelWithAnImportCarriesEachStepsPlaceAcross()
+        {
+            OpenWorkspace("lib16_swapimport");
+            ImportTriangle("lib16-old.glb");
+            JigModel old = DataManager.Instance.JigData.JigModelData.Models.Single();
+            JigElement original = Object.FindObjectsOfType<JigElement>().Single(e => e.IsInnerParent() && e.GetJigModel()?.UID == old.UID);
+            // A second step, in which the model stands elsewhere.
+            var ribbon = UIController.Instance.MainCanvasController.StageRibbonPanelController;
+            ribbon.AddStepButton.onClick.AddListener(() => ribbon.OnClickAddStageButton(true)); // as the scene wires it (RibbonTests)
+            TestPlayer.Run("click StageRibbonPanelController/AddStepButton", "frames 60");
+            Assert.Equal(2, StageManager.Instance.StageCount);
+            Vector3 first = StageManager.Instance.Stages[0].Elements[original.gameObject].Position;
+            original.transform.localPosition = first + new Vector3(0f, 2f, 0f);
+            StageManager.Instance.SaveCurrentStage();
+            Assert.Equal(first + new Vector3(0f, 2f, 0f), StageManager.Instance.Stages[1].Elements[original.gameObject].Position);
+            // The replace popup's import button is wired in the scene (no field names it).
+            ReplaceObjectPopupController popup = UIController.Instance.MainCanvasController.ReplaceObjectPopup;
+            var import = new GameObject("ImportButton");
+            import.transform.SetParent(popup.transform, false);
+            import.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(popup.OnImportCADButtonClicked);
+            string glb = Path.Combine(Path.GetTempPath(), "lib16-new.glb");
+            File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
+            string replaced = TestPlayer.Run("click AddToggle", "frames 30", "click AddMenu/ReplaceModelItem", "frames 30", "pick " + glb, $"click {popup.name}/ImportButton", "frames 10",
+                "click ContinueButton", "frames 180");
+            Assert.Contains("/models/offline", replaced);
+            Assert.True(original == null);
+            Assert.False(GameManager.Instance.IsReplacing);
+            JigModel added = DataManager.Instance.JigData.JigModelData.Models.Single(x => x.UID != old.UID);
+            for (int step = 0; step < 2; step++)
+            {
+                var inStep = StageManager.Instance.Stages[step].Elements;
+                GameObject swapped = inStep.Keys.Single(g => g.GetComponent<JigElement>().IsInnerParent() && g.GetComponent<JigElement>().GetJigModel()?.UID == added.UID);
+                Assert.Equal(first + new Vector3(0f, 2f * step, 0f), inStep[swapped].Position);
+            }
+        }
+
+        [Fact]
+        public void CancellingTheUploadFromTheLoadingIndicatorImportsNothing()
+        {
+            OpenWorkspace("lib16_cancel");
+            string glb = Path.Combine(Path.GetTempPath(), "lib16-cancel.glb");
+            File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
+            string sent = TestPlayer.Run("click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click Buttons/Continue", "frames 10",
+                "click ContinueButton", "screen");
+            Assert.Contains("Upload for processing...", sent);
+            string cancelled = TestPlayer.Run("click LoadingIndicatorCanvasController/CancelButton", "frames 120", "screen");
+            Assert.DoesNotContain("/me/jigs/offline/", cancelled);
+            Assert.DoesNotContain("Upload for processing...", cancelled);
+            Assert.DoesNotContain(Object.FindObjectsOfType<JigElement>(), e => e.name.EndsWith("_Tri"));
+        }
+
+        [Fact]
+        public void ImportingAnObjGoesThroughTheGlbPipelineAndBringsItsGroupsIn()
+        {
+            OpenWorkspace("lib16_obj");
+            string obj = Path.Combine(Path.GetTempPath(), "lib16-plate.obj");
+            File.WriteAllText(obj, "v 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\ng Panel\nusemtl Blue\nf 1 2 3 4\ng Tip\nf -4 -3 -2\n");
+            string imported = TestPlayer.Run("click AddToggle", "frames 30", "pick " + obj, "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            Assert.Contains("/models/offline?thumbnail=false&intent=jig-model-glb&", imported);
+            Assert.Matches(@"Downloaded \d+/\d+ from \S+lib16-plate\.glb", imported);
+            // Each group comes in as an element under the model's inner parent, its faces fanned into triangles.
+            JigModel model = DataManager.Instance.JigData.JigModelData.Models.Single();
+            JigElement[] parts = Object.FindObjectsOfType<JigElement>().Where(e => !e.IsInnerParent() && e.GetJigModel()?.UID == model.UID).ToArray();
+            JigElement panel = parts.Single(e => e.name.EndsWith("_Panel"));
+            Assert.Equal(6, panel.GetComponent<MeshFilter>().sharedMesh.triangles.Length);
+            Assert.Equal(3, parts.Single(e => e.name.EndsWith("_Tip")).GetComponent<MeshFilter>().sharedMesh.triangles.Length);
+            Assert.Contains(panel.gameObject, StageManager.Instance.CurrentStage.Elements.Keys);
+        }
+
+        [Fact]
+        public void ATeamAtItsStorageLimitIsToldSoInsteadOfImporting()
+        {
+            TestPlayer.Start();
+            int team = QuanoRen.Server.Host.SetTeamStorageLimit("lib16_full@x.com", 1);
+            OpenWorkspace("lib16_full");
+            string free = TestPlayer.Run("click AddToggle", "frames 30", "click ImportCadItem", "frames 10", "screen");
+            Assert.Contains($"/tenants/v1/{team}/storage", free);
+            Assert.DoesNotContain("You've reached your storage limit", free);
+
+            // Its files now take up its 1 MB: the import (and the library) stop at the storage popup.
+            QuanoRen.Server.Host.AddLibraryModel(team, "Lib16 Big", "tenant", "big.glb", new byte[1024 * 1024], null);
+            string glb = Path.Combine(Path.GetTempPath(), "lib16-full.glb");
+            File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
+            string full = TestPlayer.Run("click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "screen");
+            Assert.Contains("You've reached your storage limit", full);
+            Assert.Contains("You current plan is limited to 1", full);
+            Assert.DoesNotContain("/models/offline", full);
         }
     }
 }

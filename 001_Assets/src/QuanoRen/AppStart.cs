@@ -45,6 +45,8 @@ namespace QuanoRen
             // The staff tools' object, which SelectionManager finds by its name.
             Add(scene, "JIGHACKS", typeof(JigHacks));
             Add(scene, nameof(UIController), typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(UIController));
+            // The canvas of loading indicators (with its cancel button), which anyone reaches through its static calls.
+            Add(scene, nameof(LoadingIndicatorCanvasController), typeof(RectTransform), typeof(Canvas), typeof(LoadingIndicatorCanvasController));
             foreach (Type type in SceneObjects)
             {
                 Add(scene, type.Name, type);
@@ -90,6 +92,10 @@ namespace QuanoRen
 
             // The viewer's plan gates (the over-limit panel, the preview banner) sit in its HUD and check the jig as it shows.
             Add(Object.FindObjectOfType<ARUIPanelController>(true).gameObject, nameof(ViewerFeatureGateController), typeof(RectTransform), typeof(ViewerFeatureGateController));
+
+            // The model store slides off screen when hidden and stays active: it loads and refreshes its library while hidden.
+            typeof(UIPanel).GetField("_stayActiveWhenHidden", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .SetValue(Object.FindObjectOfType<ModelStorePanelController>(true), true);
 
             // Popups, upgrade popups included, start hidden; they show themselves. So does the viewer's HUD, which ARManager shows
             // on entering a viewing mode (UIPanel.Show): its small QR panel asks for the viewed jig's code when enabled.
