@@ -53,6 +53,13 @@ namespace QuanoRen.Server
                 s_Store.Teams[(s_Store.Accounts.TryGetValue(email, out Account known) ? known : s_Store.CreateAccount(email)).TeamId].StepMax = steps;
         }
 
+        // The action kinds a team's plan lets its jigs' elements run (AllowJigActions in its subscription).
+        public static void SetTeamJigActions(string email, bool goToStep, bool goToUrl, bool goToJig)
+        {
+            lock (s_Store.Gate)
+                s_Store.Teams[(s_Store.Accounts.TryGetValue(email, out Account known) ? known : s_Store.CreateAccount(email)).TeamId].Actions = new[] { goToStep, goToUrl, goToJig };
+        }
+
         // A model in a team's library (team 1's is the public one), kept as an upload is and saved as an entry is.
         public static int AddLibraryModel(int team, string displayName, string visibility, string fileName, byte[] model, byte[] thumbnail, params int[] categories)
         {

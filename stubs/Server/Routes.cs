@@ -599,6 +599,10 @@ namespace QuanoRen.Server
                 ["TeamStorageLimitMB"] = 0,
                 ["ViewJigStepMax"] = t.StepMax,
                 ["AllowWorkshopPropertyPanel"] = t.Paid,
+                ["AllowJigActions"] = new JsonObject
+                {
+                    ["IsGoToStepAllowed"] = t.Actions?[0] ?? true, ["IsGoToUrlAllowed"] = t.Actions?[1] ?? true, ["IsGoToJigAllowed"] = t.Actions?[2] ?? true,
+                },
             },
             ["OverLimitWarning"] = new JsonObject { ["IsOverJigLimit"] = false },
         };

@@ -26,6 +26,7 @@ namespace QuanoRen.Server
         public bool Paid;   // a pro team with active billing: only Host.SetTeamPaid (a test's call, no route) says so
         public int MaxJigs;   // the plan's jig limit (0: none); only Host.SetTeamJigLimit (a test's call, no route) sets one
         public int StepMax;   // the steps its plan lets a jig show (0: no limit): only Host.SetTeamStepMax (a test's call) says so
+        public bool[] Actions;   // the action kinds its plan allows (go to step, URL, jig; null: all): only Host.SetTeamJigActions says so
         public readonly List<JsonObject> Users = new List<JsonObject>();
     }
 

@@ -25,6 +25,31 @@ namespace QuanoRen.Tests
             return TestPlayer.Run("frames 60", "screen");
         }
 
+        // Signs in (a paid team if asked), creates a jig, imports a cube through the add menu (which selects it) and opens
+        // the properties panel as the workspace's button does.
+        static Transform CubeWithPropertiesPanel(string email, bool paid = false)
+        {
+            TestPlayer.Start();
+            if (paid) QuanoRen.Server.Host.SetTeamPaid(email);
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-cube.glb");
+            System.IO.File.WriteAllBytes(path, EditingViewTests.CubeGlb());
+            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {email}", $"type {SignIn}PasswordInputField secret",
+                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300",
+                "click AddToggle", "frames 5", $"pick {path}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
+            TestPlayer.Run("frames 30");
+            return SelectionManager.Instance.SelectedElement.transform;
+        }
+
+        // The ribbon's add button as the scene wires it (RibbonTests): a step after the current one, which it goes to.
+        static void AddStep()
+        {
+            var ribbon = UIController.Instance.MainCanvasController.StageRibbonPanelController;
+            ribbon.AddStepButton.onClick.AddListener(() => ribbon.OnClickAddStageButton(true));
+            TestPlayer.Run("click StageRibbonPanelController/AddStepButton", "frames 60");
+        }
+
         [Fact]
         public void ATextBoxFromTheAddMenuIsSelectedAndThePanelShowsItsObjectTabWithTheProTagOnTheFreePlan()
         {
@@ -251,6 +276,167 @@ namespace QuanoRen.Tests
             var meta = DataManager.JigModelData.Models.Single().MemeMetaToApplyOnImport;
             var cube = meta.GetMeshData("Cube");
             Assert.Equal("Grey", meta.CreateMeshToMaterialDataMap()[cube].MaterialName);
+        }
+
+        [Fact]
+        public void OnAPaidTeamTheTransformsCopyAndPasteButtonsPutTheCopiedRotationBack()
+        {
+            TextBoxWithPropertiesPanel("props14_copy@x.com", paid: true);
+            Transform box = SelectionManager.Instance.SelectedElement.transform;
+            Assert.Contains("Analytics: CopyButtonClicked", TestPlayer.Run("type RotationField 30°", "click RotationCopyButton", "frames 5"));
+            TestPlayer.Run("type RotationField 75°", "frames 5");
+            Assert.True(Quaternion.Euler(75f, 0f, 0f) == box.localRotation);
+
+            string pasted = TestPlayer.Run("click RotationPasteButton", "frames 5", "screen");
+            Assert.True(Quaternion.Euler(30f, 0f, 0f) == box.localRotation);
+            Assert.Contains("NotificationPanelController/Text: Rotation pasted!", pasted);
+            Assert.Contains(Panel + "Body/TransformSection/RotationField/TextField: 30°", pasted);
+        }
+
+        [Fact]
+        public void OnAPaidTeamThePivotPanelCentresAndResetsThePivotAndCancelLeavesTheModelAsItWas()
+        {
+            Transform model = CubeWithPropertiesPanel("props14_pivot@x.com", paid: true);
+            Vector3 at = model.localPosition;
+            TestPlayer.Run("click ChangePivotButton", "frames 10", "type PivotPositionField 0.5", "type PivotRotationField 90°", "frames 5");
+            Assert.True(ElementManager.Instance.TryGetPivotModifier(out var pivot));
+            Assert.Equal(new Vector3(0.5f, 0f, 0f), pivot.GetLocalPosition());
+
+            // Centre puts the pivot at the middle of the model's mesh (the cube's, the model's origin) and keeps its
+            // rotation; reset takes both back.
+            TestPlayer.Run("click PivotCentreButton", "frames 5");
+            Assert.Equal(Vector3.zero, pivot.GetLocalPosition());
+            Assert.Equal(90f, pivot.GetLocalEulerAngle().x, 3);
+            Assert.Contains("Analytics: CustomPivotReset", TestPlayer.Run("click PivotResetButton", "frames 5"));
+            Assert.Equal((Vector3.zero, Vector3.zero), (pivot.GetLocalPosition(), pivot.GetLocalEulerAngle()));
+
+            Assert.Contains("Analytics: CustomPivotCancelled", TestPlayer.Run("type PivotPositionField 0.3", "click PivotCancelButton", "frames 10"));
+            Assert.Equal(at, model.localPosition);
+            Assert.False(ElementManager.Instance.TryGetPivotModifier(out _));
+            Assert.Equal(AdvancedToolsMode.Object, UIManager.Instance.AdvancedTools.CurrentMode);
+        }
+
+        [Fact]
+        public void ClearingTheSelectionTurnsThePanelToTheStepTabWhoseViewpointIsCopiedToThePreviousSteps()
+        {
+            TextBoxWithPropertiesPanel("props14_spread@x.com");
+            AddStep();
+            TestPlayer.Run("press 20 20", "frames 1", "release", "frames 30");
+            Assert.False(SelectionManager.Instance.IsSomethingSelected);
+            Assert.Equal(AdvancedToolsMode.Steps, UIManager.Instance.AdvancedTools.CurrentMode);
+            Assert.Equal(1, StageManager.Instance.CurrentStageIndex);
+
+            string popup = TestPlayer.Run("click ViewpointCreateButton", "frames 30", "click ViewpointSpreadButton", "frames 30", "screen");
+            Assert.Contains("Title: Apply changes to selected steps", popup);
+            TestPlayer.Run("click Dropdown/Field", "click Dropdown/Menu/Option2", "click Apply", "frames 30");
+            Assert.True(StageManager.Instance.Stages[0].IsViewpointActive());
+        }
+
+        [Fact]
+        public void AGoToStepActionNeedsAStepOfTheJigAndAppliedToAllStepsIsInEachStep()
+        {
+            TextBoxWithPropertiesPanel("props14_gotostep@x.com");
+            AddStep();
+            GameObject box = SelectionManager.Instance.SelectedElement;
+            string missing = TestPlayer.Run("click ActionCreateButton", "click ActionTypeDropdown/Field", "click ActionTypeDropdown/Menu/Option0",
+                "type ActionStepField 3", "click ActionAddButton", "frames 10", "screen");
+            Assert.Contains("Label: Step not found", missing);
+
+            TestPlayer.Run("type ActionStepField 1", "click ActionApplyToAllSwitch", "click ActionAddButton", "frames 30");
+            foreach (StageData step in StageManager.Instance.Stages)
+            {
+                var action = Assert.IsType<QuanoRen.Actions.GoToStageAction>(Assert.Single(StageManager.Instance.GetElementDataForStage(box, step).Actions));
+                Assert.Equal("1", action.Value);
+            }
+        }
+
+        [Fact]
+        public void AnActionTypeThePlanDoesNotAllowIsMarkedAndChoosingItOpensTheUpgradePopup()
+        {
+            QuanoRen.Server.Host.SetTeamJigActions("props14_gated@x.com", true, true, false);
+            TextBoxWithPropertiesPanel("props14_gated@x.com");
+            TestPlayer.Run("click ActionCreateButton", "click ActionTypeDropdown/Field");
+            var menu = UIManager.Instance.AdvancedTools.Q("ActionTypeDropdown").Query(className: "jig-dropdown__option").ToList();
+            Assert.Equal(new[] { false, false, true }, menu.Select(option => option.ClassListContains("jig-dropdown__option--gated")).ToArray());
+
+            TestPlayer.Run("click ActionTypeDropdown/Menu/Option2", "frames 30");
+            Assert.True(UIController.Instance.MainCanvasController.GenericUpgradeDriverPopupController.gameObject.activeInHierarchy);
+            Assert.Equal(-1, UIManager.Instance.AdvancedTools.Q<JigDropdown>("ActionTypeDropdown").SelectedIndex);
+        }
+
+        // Both cubes selected (the second by a Ctrl-click), a slider row of their shared material sets the value on each;
+        // the step keeps it when the editor leaves the step. The slider's drag is the UI's: the test sets what it reports.
+        [Fact]
+        public void AMaterialSliderSetsTheValueOnEverySelectedModelAndTheStepKeepsIt()
+        {
+            CubeWithPropertiesPanel("props14_slider@x.com");
+            string second = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-cube2.glb");
+            System.IO.File.WriteAllBytes(second, EditingViewTests.CubeGlb(1.2f));
+            TestPlayer.Run("click AddToggle", "frames 5", $"pick {second}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            var parts = ElementManager.Instance.JigElements.Where(e => e.CompareTag("element")).Cast<QuanoRen.JigElements.RenderedElement>().ToArray();
+            Vector3 first = Camera.main.WorldToScreenPoint(parts[0].GetComponent<Collider>().bounds.center);
+            TestPlayer.Run("keydown LeftControl", $"press {first.x} {first.y}", "frames 1", "release", "frames 30", "keyup LeftControl", "frames 1");
+            Assert.Equal(2, SelectionManager.Instance.SelectionCount);
+
+            var rows = UIManager.Instance.AdvancedTools.Query<MaterialSliderRow>().ToList();
+            Assert.Equal(new[] { "Transparency", "Smoothness", "Metallic" }, rows.Select(r => r.Q<Label>("Label").text).ToArray());
+            rows[2].Q<JigSlider>("Slider").value = 0.8f;
+            Assert.All(parts, part => Assert.Equal(0.8f, part.Renderer.material.GetFloat("_Metallic")));
+
+            StageData step = StageManager.Instance.CurrentStage;
+            AddStep();
+            Assert.All(parts, part => Assert.Equal(0.8f, System.Convert.ToSingle(StageManager.Instance.GetElementDataForStage(part.gameObject, step)
+                .Material.GetAllProperties().Single(p => p.Name == "_Metallic").Value)));
+        }
+
+        // A Google Drive or OneDrive link typed in the diffuse's upload popup is rewritten to its direct download before the
+        // video player checks it (a Dropbox link: TheTexturePanelPuts...).
+        [Fact]
+        public void GoogleDriveAndOneDriveVideoLinksAreRewrittenToTheirDownloadsOnTheModel()
+        {
+            string glb = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-tri.glb");
+            System.IO.File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
+            TestPlayer.Start();
+            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField props14_links@x.com", $"type {SignIn}PasswordInputField secret",
+                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 120",
+                "click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            var tri = Object.FindObjectsOfType<QuanoRen.JigElements.RenderedElement>().Single(e => e.name.EndsWith("_Tri"));
+            var panel = UIController.Instance.MainCanvasController.ToolBarController.ColorPickerController.TexturePanelController;
+
+            panel.OnImportDiffuseButtonClicked();
+            TestPlayer.Run("frames 30", "type LinkInputField https://drive.google.com/file/d/1PumpVideo/view?usp=sharing",
+                "click UploadPopupPrefab(Clone)/OkButton", "frames 10");
+            Assert.Equal("https://drive.google.com/uc?export=download&id=1PumpVideo", tri.Video.GetUrl());
+
+            panel.OnImportDiffuseButtonClicked();
+            TestPlayer.Run("frames 30", "type LinkInputField https://1drv.ms/v/s!AbCd", "click UploadPopupPrefab(Clone)/OkButton", "frames 10");
+            string shared = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("https://1drv.ms/v/s!AbCd")).TrimEnd('=');
+            Assert.Equal($"https://api.onedrive.com/v1.0/shares/u!{shared}/root/content", tri.Video.GetUrl());
+        }
+
+        // The transition between the jig's two steps, chosen by its ribbon handle in edit mode (the scene's handle prefab
+        // holds the toggle and the icon beside its controller, as RibbonTests builds it): its motion type and duration.
+        [Fact]
+        public void ATransitionsMotionTypeAndDurationAreSetInItsTabAndADurationOutOfRangeIsClamped()
+        {
+            TextBoxWithPropertiesPanel("props14_motion@x.com");
+            var ribbon = UIController.Instance.MainCanvasController.StageRibbonPanelController;
+            var prefab = UITestKit.Get<GameObject>(ribbon, "_transitionHandlePrefab");
+            prefab.AddComponent<UnityEngine.UI.Toggle>();
+            prefab.AddComponent<TransitionHandleIconController>();
+            prefab.AddComponent<TransitionHandleController>();
+            AddStep();
+            UITestKit.Get<SimpleToggleV2>(ribbon, "_editButton").onValueChanged.AddListener(ribbon.OnEditToggleValueChanged);
+            string tab = TestPlayer.Run("click StageRibbonPanelController/EditButton", "frames 60", "click TransitionHandle0", "frames 30",
+                "click MotionTypeDropdown/Field", "click MotionTypeDropdown/Menu/Option0", "type DurationField 2.5", "frames 10", "screen");
+            Assert.Contains(Panel + "SubtitleRow/Subtitle: From step 1 to 2", tab);
+            var transition = DataManager.Instance.JigData.JigStageData.TransitionOverrides["0"];
+            Assert.Equal(("linear", 2.5f), (transition.EasingType, transition.TransitionDuration));
+
+            string clamped = TestPlayer.Run("type DurationField 900", "frames 10", "screen");
+            Assert.Equal(10f, transition.TransitionDuration);   // TransitionData.MAX_DURATION
+            Assert.Contains(Panel + "Body/TransitionMotionSection/DurationField/TextField: 10s", clamped);
         }
     }
 }
