@@ -438,5 +438,39 @@ namespace QuanoRen.Tests
             Assert.Equal(10f, transition.TransitionDuration);   // TransitionData.MAX_DURATION
             Assert.Contains(Panel + "Body/TransitionMotionSection/DurationField/TextField: 10s", clamped);
         }
+
+        // The texture panel's remove buttons (the scene wires them to OnRemove...ButtonClicked, a name no rule reaches)
+        // take the picked normal map and diffuse image off the selected model and its labels say so again.
+        [Fact]
+        public void TheTexturePanelsRemoveButtonsTakeTheNormalMapAndTheDiffuseImageOffTheModel()
+        {
+            string glb = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-remove.glb"), png = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-bricks.png");
+            System.IO.File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
+            System.IO.File.WriteAllBytes(png, new Texture2D(4, 2).EncodeToPNG());
+            TestPlayer.Start();
+            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField props14_remove@x.com", $"type {SignIn}PasswordInputField secret",
+                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 120",
+                "click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            var tri = Object.FindObjectsOfType<QuanoRen.JigElements.RenderedElement>().Single(e => e.name.EndsWith("_Tri"));
+            var panel = UIController.Instance.MainCanvasController.ToolBarController.ColorPickerController.TexturePanelController;
+            TestPlayer.Run("pick " + png);
+            panel.OnImportNormalButtonClicked();
+            panel.OnImportDiffuseButtonClicked();
+            TestPlayer.Run("frames 30", "pick " + png);
+            Object.FindObjectOfType<TextureUploadPopupController>().OnUploadFileButtonClicked();
+            TestPlayer.Run("frames 30");
+            Assert.NotNull(tri.GetNormalTexture());
+            Assert.NotNull(tri.GetDiffuseTexture());
+
+            panel.OnRemoveNormalButtonClicked();
+            panel.OnRemoveDiffuseButtonClicked();
+            string removed = TestPlayer.Run("frames 10", "screen");
+            Assert.Null(tri.GetNormalTexture());
+            Assert.Null(tri.GetDiffuseTexture());
+            Assert.Null(tri.Renderer.material.GetTexture("_BumpMap"));
+            Assert.Contains("TexturePanelController/DiffuseNameLabel: No texture", removed);
+            Assert.Contains("TexturePanelController/NormalNameLabel: No texture", removed);
+        }
     }
 }
