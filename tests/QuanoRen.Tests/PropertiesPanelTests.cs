@@ -472,5 +472,26 @@ namespace QuanoRen.Tests
             Assert.Contains("TexturePanelController/DiffuseNameLabel: No texture", removed);
             Assert.Contains("TexturePanelController/NormalNameLabel: No texture", removed);
         }
+
+        // The jig link is read by the server for the app's Branch key, found by the app's name: the desktop build's
+        // (GameManager's inspector value; the stand-in's "QuanoRen" names no Branch app).
+        [Fact]
+        public void AGoToJigActionTakesTheJigOfAKnownLinkAndAnUnknownLinkSaysItMightBeInvalid()
+        {
+            TextBoxWithPropertiesPanel("props14_gotojig@x.com");
+            UITestKit.Set(GameManager.Instance, "_appName", "quanoren-desktop");
+            var model = SelectionManager.Instance.SelectedElement.GetComponent<JigElement>();
+            string unknown = TestPlayer.Run("click ActionCreateButton", "click ActionTypeDropdown/Field", "click ActionTypeDropdown/Menu/Option2",
+                "type ActionUrlField https://link.sharedscenes.example/j/nosuchjig", "click ActionAddButton", "frames 30", "screen");
+            Assert.Contains("The link you used might be invalid. Please check and try again.", unknown);
+            Assert.Empty(model.GetActionsForCurrentStage(false).actions ?? new System.Collections.Generic.List<QuanoRen.Actions.JigActionBase>());
+
+            string id = DataManager.Instance.JigData.JigMetaData.Id;
+            string known = TestPlayer.Run("click Ok", "frames 10", $"type ActionUrlField https://link.sharedscenes.example/j/{id}", "click ActionAddButton", "frames 30", "screen");
+            var action = Assert.IsType<QuanoRen.Actions.GoToJigAction>(Assert.Single(model.GetActionsForCurrentStage(false).actions));
+            Assert.Equal(id, action.JigId);
+            Assert.Contains(Panel + "Body/ActionSection/ActionExisting/ActionExistingName: Go to Jig", known);
+            Assert.Contains(Panel + "Body/ActionSection/ActionExisting/ActionExistingValue: Untitled", known);   // the linked jig's name
+        }
     }
 }
