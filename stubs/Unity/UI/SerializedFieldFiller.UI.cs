@@ -1,14 +1,14 @@
 // The uGUI part of the filling of serialized fields: a field of an abstract UI type holds what a scene would put there,
 // and a button or toggle is wired to its owner's handler as a scene's inspector wires it: `_submitButton` calls
 // `OnSubmitButtonClicked()`, `_soundToggle` calls `OnSoundToggleValueChanged(bool)`, `_searchInputField` calls
-// `OnSearchInputFieldValueChanged(string)` (else `OnEmailInputValueChanged(string)` for `_emailInputField`), `_typeDropdown` `OnTypeDropdownValueChanged(int)`; an app's switch (its
+// `OnSearchInputFieldValueChanged(string)` (else `OnEmailInputValueChanged(string)` for `_emailInputField`), `_typeDropdown` `OnTypeDropdownValueChanged(int)`, `_colorSlider` `OnColorSliderValueChanged(float)`; an app's switch (its
 // own serialized `_onValueChanged`) is wired as a toggle. A button whose owner has no such handler calls the one
 // handler whose longer name ends in the field's and names no field of its own
 // (`_signupButton` calls `OnUniversalSignupButtonClicked()`; `OnDisabledReplaceModelButtonClicked()` stays with
 // `_disabledReplaceModelButton`; a handler whose parameters all have defaults is called with them); else `_duplicateButton` calls `OnDuplicateClicked()`; else `On<Field>Selected()` (a tab's
 // button). A device's variant of a control (`_createJigButton_IPAD`) calls the control's handler
 // (`OnCreateJigButtonClicked()`). A project's control that carries a button calls the same handler, and its own
-// events (`_onSelected`) call `On<Field><Event>()`, or the same with the control's whole type name for the field's last
+// events (`_onSelected`) call `On<Field><Event>()` (one handing on a Vector2, `_onDragged`, `On<Field><Event>(Vector2)`), or the same with the control's whole type name for the field's last
 // word (`_shareButton`, a SwitchButton: `OnShareSwitchButtonSelected()`); a toggle button's `OnToggleValueChanged` calls
 // `On<Field>ValueChanged(bool)` (`_optionsToggleButton`: `OnOptionsToggleValueChanged`). A scroll rect holds its viewport and content.
 using System;
@@ -43,6 +43,8 @@ namespace UnityEngine
                 SceneCall(button.onClick, target, owner => (UnityEngine.Events.UnityAction)(() => onClick.Invoke(owner, Defaults(onClick))));
             else if (value is Toggle toggle && target.GetType().GetMethod("On" + name + "ValueChanged", flags, null, new[] { typeof(bool) }, null) is MethodInfo onChange)
                 SceneCall(toggle.onValueChanged, target, owner => (UnityEngine.Events.UnityAction<bool>)(on => onChange.Invoke(owner, new object[] { on })));
+            else if (value is Slider slider && target.GetType().GetMethod("On" + name + "ValueChanged", flags, null, new[] { typeof(float) }, null) is MethodInfo onSlide)
+                SceneCall(slider.onValueChanged, target, owner => (UnityEngine.Events.UnityAction<float>)(v => onSlide.Invoke(owner, new object[] { v })));
             else if (value is TMP_Dropdown dropdown && target.GetType().GetMethod("On" + name + "ValueChanged", flags, null, new[] { typeof(int) }, null) is MethodInfo onChoice)
                 SceneCall(dropdown.onValueChanged, target, owner => (UnityEngine.Events.UnityAction<int>)(index => onChoice.Invoke(owner, new object[] { index })));
             else if (value is TMP_InputField input && (target.GetType().GetMethod("On" + name + "ValueChanged", flags, null, new[] { typeof(string) }, null)
@@ -65,6 +67,16 @@ namespace UnityEngine
                     if (e.GetValue(control) is UnityEngine.Events.UnityEvent unityEvent && (target.GetType().GetMethod("On" + name + evt, flags, null, Type.EmptyTypes, null)
                             ?? target.GetType().GetMethod("On" + WithTypeName(name, control.GetType()) + evt, flags | BindingFlags.IgnoreCase, null, Type.EmptyTypes, null)) is MethodInfo handler)
                         SceneCall(unityEvent, target, owner => (UnityEngine.Events.UnityAction)(() => handler.Invoke(owner, null)));
+                }
+                // An event that hands on a value (a joystick's `_onDragged`, its Vector2) calls On<Field><Event>(value).
+                foreach (FieldInfo e in SerializedFields(control.GetType()).Where(f => f.FieldType == typeof(UnityEngine.Events.UnityEvent<Vector2>)))
+                {
+                    string evt = e.Name.TrimStart('_');
+                    if (!evt.StartsWith("on", StringComparison.OrdinalIgnoreCase) || evt.Length < 3) continue;
+                    evt = char.ToUpperInvariant(evt[2]) + evt.Substring(3);
+                    if (e.GetValue(control) is UnityEngine.Events.UnityEvent<Vector2> moved
+                            && target.GetType().GetMethod("On" + name + evt, flags, null, new[] { typeof(Vector2) }, null) is MethodInfo onMoved)
+                        SceneCall(moved, target, owner => (UnityEngine.Events.UnityAction<Vector2>)(v => onMoved.Invoke(owner, new object[] { v })));
                 }
                 // The app's own switch (its serialized `_onValueChanged` a UnityEvent<bool>) is wired as a toggle is; so is a
                 // toggle button's `OnToggleValueChanged`, a `...ToggleButton` as its toggle (`_optionsToggleButton`: OnOptionsToggleValueChanged(bool)).
