@@ -518,5 +518,44 @@ namespace QuanoRen.Tests
             Assert.Contains("BackgroundColourHex/TextField: #" + ColorUtility.ToHtmlStringRGB(picked), dragged);
             Assert.Equal("#" + ColorUtility.ToHtmlStringRGB(picked), UITestKit.Get<TMPro.TMP_InputField>(picker, "_hexInputField").text);
         }
-}
+
+        // The Edit link opens the form on the existing action, its type chosen and its address filled in; adding again
+        // replaces it.
+        [Fact]
+        public void TheEditLinkOpensTheTextBoxsActionInTheFormAndAddingReplacesIt()
+        {
+            TextBoxWithPropertiesPanel("props14_edit@x.com");
+            var model = SelectionManager.Instance.SelectedElement.GetComponent<JigElement>();
+            TestPlayer.Run("click ActionCreateButton", "click ActionTypeDropdown/Field", "click ActionTypeDropdown/Menu/Option1",
+                "type ActionUrlField example.com/one", "click ActionAddButton", "frames 30");
+            string form = TestPlayer.Run("click ActionEditLink", "frames 5", "screen");
+            Assert.Contains("Analytics: ActionEditedStarted", form);
+            Assert.Contains(Panel + "Body/ActionSection/ActionForm/ActionTypeDropdown/Field/Value: Go to URL", form);
+            Assert.Contains(Panel + "Body/ActionSection/ActionForm/ActionUrlTarget/ActionUrlField/TextField: https://example.com/one", form);
+
+            Assert.Contains("Analytics: ActionEditedSuccessful", TestPlayer.Run("type ActionUrlField example.com/two", "click ActionAddButton", "frames 30"));
+            Assert.Equal("https://example.com/two", Assert.Single(model.GetActionsForCurrentStage(false).actions).Value);
+        }
+
+        // The material section's replicate button copies the model's colour and properties to the steps chosen in its
+        // popup; reset takes the material's own values back.
+        [Fact]
+        public void TheMaterialIsReplicatedToThePreviousStepsAndResetTakesTheMaterialsOwnValuesBack()
+        {
+            CubeWithPropertiesPanel("props14_replicate@x.com");
+            AddStep();
+            var part = ElementManager.Instance.JigElements.Where(e => e.CompareTag("element")).Cast<QuanoRen.JigElements.RenderedElement>().Single();
+            TestPlayer.Run("type Hex #ff0000", "frames 5");
+            UIManager.Instance.AdvancedTools.Query<MaterialSliderRow>().ToList()[2].Q<JigSlider>("Slider").value = 0.8f;   // Metallic
+
+            string applied = TestPlayer.Run("click MaterialReplicateButton", "frames 10", "click Dropdown/Field", "click Dropdown/Menu/Option2", "click Apply", "frames 30", "screen");
+            Assert.Contains("NotificationPanelController/Text: Applied to all\nprevious steps!", applied);
+            var first = StageManager.Instance.GetElementDataForStage(part.gameObject, StageManager.Instance.Stages[0]).Material;
+            Assert.Equal(Color.red, first.GetColor());
+            Assert.Equal(0.8f, System.Convert.ToSingle(first.GetAllProperties().Single(p => p.Name == "_Metallic").Value));
+
+            Assert.Contains("Analytics: MaterialReset", TestPlayer.Run("click MaterialResetButton", "frames 10"));
+            Assert.Equal((Color.white, 0f), (part.Renderer.material.color, part.Renderer.material.GetFloat("_Metallic")));
+        }
+    }
 }
