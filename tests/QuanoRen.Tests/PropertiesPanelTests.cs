@@ -557,5 +557,21 @@ namespace QuanoRen.Tests
             Assert.Contains("Analytics: MaterialReset", TestPlayer.Run("click MaterialResetButton", "frames 10"));
             Assert.Equal((Color.white, 0f), (part.Renderer.material.color, part.Renderer.material.GetFloat("_Metallic")));
         }
+
+        // Snap to floor puts the selection's lowest point on the floor and ends snapping, so a click in empty space then
+        // clears the selection as any click does.
+        [Fact]
+        public void OnAPaidTeamSnapToFloorSetsTheRaisedCubeOnTheFloorAndClicksSelectAgainAfter()
+        {
+            Transform model = CubeWithPropertiesPanel("props14_floor@x.com", paid: true);
+            Collider cube = ElementManager.Instance.JigElements.Single(e => e.CompareTag("element")).GetComponent<Collider>();
+            model.position += new Vector3(0f, 2f, 0f);   // raised as the gizmo's drag would
+
+            TestPlayer.Run("click SnapToFloorButton", "frames 10");
+            Assert.Equal(0f, cube.bounds.min.y, 4);
+            Assert.False(GameManager.Instance.IsSnapping);
+            TestPlayer.Run("press 20 20", "frames 1", "release", "frames 30");
+            Assert.False(SelectionManager.Instance.IsSomethingSelected);
+        }
     }
 }
