@@ -377,6 +377,9 @@ namespace QuanoRen.Tests
             Vector3 first = Camera.main.WorldToScreenPoint(parts[0].GetComponent<Collider>().bounds.center);
             TestPlayer.Run("keydown LeftControl", $"press {first.x} {first.y}", "frames 1", "release", "frames 30", "keyup LeftControl", "frames 1");
             Assert.Equal(2, SelectionManager.Instance.SelectionCount);
+            // Actions are edited one element at a time: the action section only says so.
+            Assert.False(UIManager.Instance.AdvancedTools.Q("ActionMultiSelectBanner").ClassListContains("jig-panel--hidden"));
+            Assert.True(UIManager.Instance.AdvancedTools.Q("ActionCreateButton").ClassListContains("jig-panel--hidden"));
 
             var rows = UIManager.Instance.AdvancedTools.Query<MaterialSliderRow>().ToList();
             Assert.Equal(new[] { "Transparency", "Smoothness", "Metallic" }, rows.Select(r => r.Q<Label>("Label").text).ToArray());
