@@ -576,5 +576,29 @@ namespace QuanoRen.Tests
             TestPlayer.Run("press 20 20", "frames 1", "release", "frames 30");
             Assert.False(SelectionManager.Instance.IsSomethingSelected);
         }
+
+        // Snap to face: a face of the selected cube, then a face of the other, both clicked in the 3D view; the selected
+        // cube turns its face against the other's and moves till they touch, and snapping ends.
+        [Fact]
+        public void OnAPaidTeamSnapToFacePutsTheSelectedCubesClickedFaceAgainstTheOthers()
+        {
+            CubeWithPropertiesPanel("props14_face@x.com", paid: true);
+            string second = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-cube3.glb");
+            System.IO.File.WriteAllBytes(second, EditingViewTests.CubeGlb(3f));
+            TestPlayer.Run("click AddToggle", "frames 5", $"pick {second}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            var parts = ElementManager.Instance.JigElements.Where(e => e.CompareTag("element")).Select(e => e.GetComponent<Collider>()).ToArray();
+            Assert.Equal(new Vector3(-3f, 0f, 0f), parts[1].bounds.center);   // the new cube, selected
+
+            Assert.Contains("SnapBannerText: Select face on selected object", TestPlayer.Run("click SnapToFaceToggle", "frames 5", "screen"));
+            foreach (Collider face in new[] { parts[1], parts[0] })
+            {
+                Vector3 at = Camera.main.WorldToScreenPoint(face.bounds.center);
+                TestPlayer.Run($"move {at.x} {at.y}", "frames 2", $"press {at.x} {at.y}", "frames 1", "release", "frames 5");
+            }
+            TestPlayer.Run("frames 10");
+            Assert.True(Vector3.Distance(new Vector3(-1f, 0f, 0f), parts[1].bounds.center) < 1e-3f, parts[1].bounds.center.ToString());
+            Assert.Equal(parts[0].bounds.min.x, parts[1].bounds.max.x, 3);
+            Assert.False(GameManager.Instance.IsSnapping);
+        }
     }
 }
