@@ -600,5 +600,23 @@ namespace QuanoRen.Tests
             Assert.Equal(parts[0].bounds.min.x, parts[1].bounds.max.x, 3);
             Assert.False(GameManager.Instance.IsSnapping);
         }
+
+        // The pivot panel's snap to face: the face clicked in the 3D view (the cube's side towards the camera) takes the
+        // pivot to its middle, turned to face out along it, and snapping ends.
+        [Fact]
+        public void OnAPaidTeamThePivotSnapsToTheMiddleOfTheClickedFaceTurnedAlongIt()
+        {
+            CubeWithPropertiesPanel("props14_pivotface@x.com", paid: true);
+            Collider cube = ElementManager.Instance.JigElements.Single(e => e.CompareTag("element")).GetComponent<Collider>();
+            string banner = TestPlayer.Run("click ChangePivotButton", "frames 10", "click PivotSnapToFaceToggle", "frames 5", "screen");
+            Assert.Contains(Panel + "Body/PivotSection/PivotSnapBanner/PivotSnapBannerText: Select face to place pivot", banner);
+            Assert.True(ElementManager.Instance.TryGetPivotModifier(out var pivot));
+
+            Vector3 at = Camera.main.WorldToScreenPoint(cube.bounds.center);
+            TestPlayer.Run($"move {at.x} {at.y}", "frames 2", $"press {at.x} {at.y}", "frames 1", "release", "frames 10");
+            Assert.Equal(new Vector3(0f, 0f, -0.5f), pivot.GetLocalPosition());
+            Assert.Equal(new Vector3(0f, 180f, 0f), pivot.GetLocalEulerAngle());
+            Assert.False(GameManager.Instance.IsSnapping);
+        }
     }
 }
