@@ -618,5 +618,25 @@ namespace QuanoRen.Tests
             Assert.Equal(new Vector3(0f, 180f, 0f), pivot.GetLocalEulerAngle());
             Assert.False(GameManager.Instance.IsSnapping);
         }
+
+        // The panel opens on a desktop and on a tablet (the legacy panel's Desktop/Tablet; its Handheld), not on a phone.
+        [Fact]
+        public void ThePanelOpensBesideTheSelectionOnATabletButNotOnAPhone()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField props14_tablet@x.com", $"type {SignIn}PasswordInputField secret",
+                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 120",
+                "click AddToggle", "frames 10", "click TextItem", "frames 60");
+            AdvancedToolsPanel panel = UIManager.Instance.AdvancedTools;
+            GameManager.Instance.CurrentDevice = QuanoRen.Core.DeviceCategory.Iphone;
+            UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
+            TestPlayer.Run("frames 30");
+            Assert.False(panel.IsOn);
+
+            GameManager.Instance.CurrentDevice = QuanoRen.Core.DeviceCategory.Ipad;
+            UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
+            Assert.Contains(Panel + "Title: Object properties", TestPlayer.Run("frames 30", "screen"));
+            Assert.True(panel.IsOn);
+        }
     }
 }

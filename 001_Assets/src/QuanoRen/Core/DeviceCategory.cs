@@ -15,7 +15,7 @@ namespace QuanoRen.Core
         Tablet = Ipad,
         Phone = Iphone,
         Mobile = Iphone,
-        Handheld = Iphone,
+        Handheld = Ipad,
         UltraWideMobile = IphoneX
     }
 }
