@@ -638,5 +638,30 @@ namespace QuanoRen.Tests
             Assert.Contains(Panel + "Title: Object properties", TestPlayer.Run("frames 30", "screen"));
             Assert.True(panel.IsOn);
         }
+
+        // A video file picked in the diffuse's upload popup is uploaded to the jig, checked by the video player at the
+        // address the server gives it, and set on the model.
+        [Fact]
+        public void AVideoFilePickedInTheUploadPopupIsUploadedToTheJigAndSetOnTheModel()
+        {
+            string glb = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-video.glb"), mp4 = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-Pump.mp4");
+            System.IO.File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
+            System.IO.File.WriteAllBytes(mp4, new byte[] { 0, 0, 0, 24, 102, 116, 121, 112, 109, 112, 52, 50 });
+            TestPlayer.Start();
+            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField props14_video@x.com", $"type {SignIn}PasswordInputField secret",
+                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 120",
+                "click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            var tri = Object.FindObjectsOfType<QuanoRen.JigElements.RenderedElement>().Single(e => e.name.EndsWith("_Tri"));
+
+            UIController.Instance.MainCanvasController.ToolBarController.ColorPickerController.TexturePanelController.OnImportDiffuseButtonClicked();
+            TestPlayer.Run("frames 30", "pick " + mp4);
+            Object.FindObjectOfType<TextureUploadPopupController>().OnUploadFileButtonClicked();
+            TestPlayer.Run("frames 30");
+            string jig = DataManager.Instance.JigData.JigMetaData.Id;
+            Assert.True(tri.HasVideo);
+            Assert.StartsWith($"/files/videos-{jig}/", tri.Video.GetUrl());   // the pipeline's output, its short address
+            Assert.EndsWith("/props14-pump.mp4", tri.Video.GetUrl());
+        }
     }
 }
