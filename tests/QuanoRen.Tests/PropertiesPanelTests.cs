@@ -294,7 +294,7 @@ namespace QuanoRen.Tests
         }
 
         [Fact]
-        public void OnAPaidTeamThePivotPanelCentresAndResetsThePivotAndCancelLeavesTheModelAsItWas()
+        public void OnAPaidTeamThePivotPanelCentresResetsAndPastesThePivotAndCancelLeavesTheModelAsItWas()
         {
             Transform model = CubeWithPropertiesPanel("props14_pivot@x.com", paid: true);
             Vector3 at = model.localPosition;
@@ -303,12 +303,14 @@ namespace QuanoRen.Tests
             Assert.Equal(new Vector3(0.5f, 0f, 0f), pivot.GetLocalPosition());
 
             // Centre puts the pivot at the middle of the model's mesh (the cube's, the model's origin) and keeps its
-            // rotation; reset takes both back.
-            TestPlayer.Run("click PivotCentreButton", "frames 5");
+            // rotation; reset takes both back; the copied position pastes back.
+            TestPlayer.Run("click PivotPositionCopyButton", "click PivotCentreButton", "frames 5");
             Assert.Equal(Vector3.zero, pivot.GetLocalPosition());
             Assert.Equal(90f, pivot.GetLocalEulerAngle().x, 3);
             Assert.Contains("Analytics: CustomPivotReset", TestPlayer.Run("click PivotResetButton", "frames 5"));
             Assert.Equal((Vector3.zero, Vector3.zero), (pivot.GetLocalPosition(), pivot.GetLocalEulerAngle()));
+            TestPlayer.Run("click PivotPositionPasteButton", "frames 5");
+            Assert.Equal(new Vector3(0.5f, 0f, 0f), pivot.GetLocalPosition());
 
             Assert.Contains("Analytics: CustomPivotCancelled", TestPlayer.Run("type PivotPositionField 0.3", "click PivotCancelButton", "frames 10"));
             Assert.Equal(at, model.localPosition);
