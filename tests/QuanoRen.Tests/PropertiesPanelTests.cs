@@ -25,6 +25,31 @@ namespace QuanoRen.Tests
             return TestPlayer.Run("frames 60", "screen");
         }
 
+        // Signs in (a paid team if asked), creates a jig, imports a cube through the add menu (which selects it) and opens
+        // the properties panel as the workspace's button does.
+        static Transform CubeWithPropertiesPanel(string email, bool paid = false)
+        {
+            TestPlayer.Start();
+            if (paid) QuanoRen.Server.Host.SetTeamPaid(email);
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-cube.glb");
+            System.IO.File.WriteAllBytes(path, EditingViewTests.CubeGlb());
+            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {email}", $"type {SignIn}PasswordInputField secret",
+                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300",
+                "click AddToggle", "frames 5", $"pick {path}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
+            TestPlayer.Run("frames 30");
+            return SelectionManager.Instance.SelectedElement.transform;
+        }
+
+        // The ribbon's add button as the scene wires it (RibbonTests): a step after the current one, which it goes to.
+        static void AddStep()
+        {
+            var ribbon = UIController.Instance.MainCanvasController.StageRibbonPanelController;
+            ribbon.AddStepButton.onClick.AddListener(() => ribbon.OnClickAddStageButton(true));
+            TestPlayer.Run("click StageRibbonPanelController/AddStepButton", "frames 60");
+        }
+
         [Fact]
         public void ATextBoxFromTheAddMenuIsSelectedAndThePanelShowsItsObjectTabWithTheProTagOnTheFreePlan()
         {
@@ -251,6 +276,394 @@ namespace QuanoRen.Tests
             var meta = DataManager.JigModelData.Models.Single().MemeMetaToApplyOnImport;
             var cube = meta.GetMeshData("Cube");
             Assert.Equal("Grey", meta.CreateMeshToMaterialDataMap()[cube].MaterialName);
+        }
+
+        [Fact]
+        public void OnAPaidTeamTheTransformsCopyAndPasteButtonsPutTheCopiedRotationBack()
+        {
+            TextBoxWithPropertiesPanel("props14_copy@x.com", paid: true);
+            Transform box = SelectionManager.Instance.SelectedElement.transform;
+            Assert.Contains("Analytics: CopyButtonClicked", TestPlayer.Run("type RotationField 30°", "click RotationCopyButton", "frames 5"));
+            TestPlayer.Run("type RotationField 75°", "frames 5");
+            Assert.True(Quaternion.Euler(75f, 0f, 0f) == box.localRotation);
+
+            string pasted = TestPlayer.Run("click RotationPasteButton", "frames 5", "screen");
+            Assert.True(Quaternion.Euler(30f, 0f, 0f) == box.localRotation);
+            Assert.Contains("NotificationPanelController/Text: Rotation pasted!", pasted);
+            Assert.Contains(Panel + "Body/TransformSection/RotationField/TextField: 30°", pasted);
+        }
+
+        [Fact]
+        public void OnAPaidTeamThePivotPanelCentresResetsAndPastesThePivotAndCancelLeavesTheModelAsItWas()
+        {
+            Transform model = CubeWithPropertiesPanel("props14_pivot@x.com", paid: true);
+            Vector3 at = model.localPosition;
+            TestPlayer.Run("click ChangePivotButton", "frames 10", "type PivotPositionField 0.5", "type PivotRotationField 90°", "frames 5");
+            Assert.True(ElementManager.Instance.TryGetPivotModifier(out var pivot));
+            Assert.Equal(new Vector3(0.5f, 0f, 0f), pivot.GetLocalPosition());
+
+            // Centre puts the pivot at the middle of the model's mesh (the cube's, the model's origin) and keeps its
+            // rotation; reset takes both back; the copied position pastes back.
+            TestPlayer.Run("click PivotPositionCopyButton", "click PivotCentreButton", "frames 5");
+            Assert.Equal(Vector3.zero, pivot.GetLocalPosition());
+            Assert.Equal(90f, pivot.GetLocalEulerAngle().x, 3);
+            Assert.Contains("Analytics: CustomPivotReset", TestPlayer.Run("click PivotResetButton", "frames 5"));
+            Assert.Equal((Vector3.zero, Vector3.zero), (pivot.GetLocalPosition(), pivot.GetLocalEulerAngle()));
+            TestPlayer.Run("click PivotPositionPasteButton", "frames 5");
+            Assert.Equal(new Vector3(0.5f, 0f, 0f), pivot.GetLocalPosition());
+
+            Assert.Contains("Analytics: CustomPivotCancelled", TestPlayer.Run("type PivotPositionField 0.3", "click PivotCancelButton", "frames 10"));
+            Assert.Equal(at, model.localPosition);
+            Assert.False(ElementManager.Instance.TryGetPivotModifier(out _));
+            Assert.Equal(AdvancedToolsMode.Object, UIManager.Instance.AdvancedTools.CurrentMode);
+        }
+
+        [Fact]
+        public void ClearingTheSelectionTurnsThePanelToTheStepTabWhoseViewpointIsCopiedToThePreviousSteps()
+        {
+            TextBoxWithPropertiesPanel("props14_spread@x.com");
+            AddStep();
+            TestPlayer.Run("press 20 20", "frames 1", "release", "frames 30");
+            Assert.False(SelectionManager.Instance.IsSomethingSelected);
+            Assert.Equal(AdvancedToolsMode.Steps, UIManager.Instance.AdvancedTools.CurrentMode);
+            Assert.Equal(1, StageManager.Instance.CurrentStageIndex);
+
+            string popup = TestPlayer.Run("click ViewpointCreateButton", "frames 30", "click ViewpointSpreadButton", "frames 30", "screen");
+            Assert.Contains("Title: Apply changes to selected steps", popup);
+            TestPlayer.Run("click Dropdown/Field", "click Dropdown/Menu/Option2", "click Apply", "frames 30");
+            Assert.True(StageManager.Instance.Stages[0].IsViewpointActive());
+        }
+
+        [Fact]
+        public void AGoToStepActionNeedsAStepOfTheJigAndAppliedToAllStepsIsInEachStep()
+        {
+            TextBoxWithPropertiesPanel("props14_gotostep@x.com");
+            AddStep();
+            GameObject box = SelectionManager.Instance.SelectedElement;
+            string missing = TestPlayer.Run("click ActionCreateButton", "click ActionTypeDropdown/Field", "click ActionTypeDropdown/Menu/Option0",
+                "type ActionStepField 3", "click ActionAddButton", "frames 10", "screen");
+            Assert.Contains("Label: Step not found", missing);
+
+            TestPlayer.Run("type ActionStepField 1", "click ActionApplyToAllSwitch", "click ActionAddButton", "frames 30");
+            foreach (StageData step in StageManager.Instance.Stages)
+            {
+                var action = Assert.IsType<QuanoRen.Actions.GoToStageAction>(Assert.Single(StageManager.Instance.GetElementDataForStage(box, step).Actions));
+                Assert.Equal("1", action.Value);
+            }
+        }
+
+        [Fact]
+        public void AnActionTypeThePlanDoesNotAllowIsMarkedAndChoosingItOpensTheUpgradePopup()
+        {
+            QuanoRen.Server.Host.SetTeamJigActions("props14_gated@x.com", true, true, false);
+            TextBoxWithPropertiesPanel("props14_gated@x.com");
+            TestPlayer.Run("click ActionCreateButton", "click ActionTypeDropdown/Field");
+            var menu = UIManager.Instance.AdvancedTools.Q("ActionTypeDropdown").Query(className: "jig-dropdown__option").ToList();
+            Assert.Equal(new[] { false, false, true }, menu.Select(option => option.ClassListContains("jig-dropdown__option--gated")).ToArray());
+
+            TestPlayer.Run("click ActionTypeDropdown/Menu/Option2", "frames 30");
+            Assert.True(UIController.Instance.MainCanvasController.GenericUpgradeDriverPopupController.gameObject.activeInHierarchy);
+            Assert.Equal(-1, UIManager.Instance.AdvancedTools.Q<JigDropdown>("ActionTypeDropdown").SelectedIndex);
+        }
+
+        // Both cubes selected (the second by a Ctrl-click), a slider row of their shared material sets the value on each;
+        // the step keeps it when the editor leaves the step. The slider's drag is the UI's: the test sets what it reports.
+        [Fact]
+        public void AMaterialSliderSetsTheValueOnEverySelectedModelAndTheStepKeepsIt()
+        {
+            CubeWithPropertiesPanel("props14_slider@x.com");
+            string second = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-cube2.glb");
+            System.IO.File.WriteAllBytes(second, EditingViewTests.CubeGlb(1.2f));
+            TestPlayer.Run("click AddToggle", "frames 5", $"pick {second}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            var parts = ElementManager.Instance.JigElements.Where(e => e.CompareTag("element")).Cast<QuanoRen.JigElements.RenderedElement>().ToArray();
+            Vector3 first = Camera.main.WorldToScreenPoint(parts[0].GetComponent<Collider>().bounds.center);
+            TestPlayer.Run("keydown LeftControl", $"press {first.x} {first.y}", "frames 1", "release", "frames 30", "keyup LeftControl", "frames 1");
+            Assert.Equal(2, SelectionManager.Instance.SelectionCount);
+            // Actions are edited one element at a time: the action section only says so.
+            Assert.False(UIManager.Instance.AdvancedTools.Q("ActionMultiSelectBanner").ClassListContains("jig-panel--hidden"));
+            Assert.True(UIManager.Instance.AdvancedTools.Q("ActionCreateButton").ClassListContains("jig-panel--hidden"));
+
+            var rows = UIManager.Instance.AdvancedTools.Query<MaterialSliderRow>().ToList();
+            Assert.Equal(new[] { "Transparency", "Smoothness", "Metallic" }, rows.Select(r => r.Q<Label>("Label").text).ToArray());
+            rows[2].Q<JigSlider>("Slider").value = 0.8f;
+            Assert.All(parts, part => Assert.Equal(0.8f, part.Renderer.material.GetFloat("_Metallic")));
+
+            StageData step = StageManager.Instance.CurrentStage;
+            AddStep();
+            Assert.All(parts, part => Assert.Equal(0.8f, System.Convert.ToSingle(StageManager.Instance.GetElementDataForStage(part.gameObject, step)
+                .Material.GetAllProperties().Single(p => p.Name == "_Metallic").Value)));
+        }
+
+        // A Google Drive or OneDrive link typed in the diffuse's upload popup is rewritten to its direct download before the
+        // video player checks it (a Dropbox link: TheTexturePanelPuts...).
+        [Fact]
+        public void GoogleDriveAndOneDriveVideoLinksAreRewrittenToTheirDownloadsOnTheModel()
+        {
+            string glb = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-tri.glb");
+            System.IO.File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
+            TestPlayer.Start();
+            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField props14_links@x.com", $"type {SignIn}PasswordInputField secret",
+                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 120",
+                "click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            var tri = Object.FindObjectsOfType<QuanoRen.JigElements.RenderedElement>().Single(e => e.name.EndsWith("_Tri"));
+            var panel = UIController.Instance.MainCanvasController.ToolBarController.ColorPickerController.TexturePanelController;
+
+            panel.OnImportDiffuseButtonClicked();
+            TestPlayer.Run("frames 30", "type LinkInputField https://drive.google.com/file/d/1PumpVideo/view?usp=sharing",
+                "click UploadPopupPrefab(Clone)/OkButton", "frames 10");
+            Assert.Equal("https://drive.google.com/uc?export=download&id=1PumpVideo", tri.Video.GetUrl());
+
+            panel.OnImportDiffuseButtonClicked();
+            TestPlayer.Run("frames 30", "type LinkInputField https://1drv.ms/v/s!AbCd", "click UploadPopupPrefab(Clone)/OkButton", "frames 10");
+            string shared = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("https://1drv.ms/v/s!AbCd")).TrimEnd('=');
+            Assert.Equal($"https://api.onedrive.com/v1.0/shares/u!{shared}/root/content", tri.Video.GetUrl());
+        }
+
+        // The transition between the jig's two steps, chosen by its ribbon handle in edit mode (the scene's handle prefab
+        // holds the toggle and the icon beside its controller, as RibbonTests builds it): its motion type and duration.
+        [Fact]
+        public void ATransitionsMotionTypeAndDurationAreSetInItsTabAndADurationOutOfRangeIsClamped()
+        {
+            TextBoxWithPropertiesPanel("props14_motion@x.com");
+            var ribbon = UIController.Instance.MainCanvasController.StageRibbonPanelController;
+            var prefab = UITestKit.Get<GameObject>(ribbon, "_transitionHandlePrefab");
+            prefab.AddComponent<UnityEngine.UI.Toggle>();
+            prefab.AddComponent<TransitionHandleIconController>();
+            prefab.AddComponent<TransitionHandleController>();
+            AddStep();
+            UITestKit.Get<SimpleToggleV2>(ribbon, "_editButton").onValueChanged.AddListener(ribbon.OnEditToggleValueChanged);
+            string tab = TestPlayer.Run("click StageRibbonPanelController/EditButton", "frames 60", "click TransitionHandle0", "frames 30",
+                "click MotionTypeDropdown/Field", "click MotionTypeDropdown/Menu/Option0", "type DurationField 2.5", "frames 10", "screen");
+            Assert.Contains(Panel + "SubtitleRow/Subtitle: From step 1 to 2", tab);
+            var transition = DataManager.Instance.JigData.JigStageData.TransitionOverrides["0"];
+            Assert.Equal(("linear", 2.5f), (transition.EasingType, transition.TransitionDuration));
+
+            string clamped = TestPlayer.Run("type DurationField 900", "frames 10", "screen");
+            Assert.Equal(10f, transition.TransitionDuration);   // TransitionData.MAX_DURATION
+            Assert.Contains(Panel + "Body/TransitionMotionSection/DurationField/TextField: 10s", clamped);
+        }
+
+        // The texture panel's remove buttons (the scene wires them to OnRemove...ButtonClicked, a name no rule reaches)
+        // take the picked normal map and diffuse image off the selected model and its labels say so again.
+        [Fact]
+        public void TheTexturePanelsRemoveButtonsTakeTheNormalMapAndTheDiffuseImageOffTheModel()
+        {
+            string glb = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-remove.glb"), png = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-bricks.png");
+            System.IO.File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
+            System.IO.File.WriteAllBytes(png, new Texture2D(4, 2).EncodeToPNG());
+            TestPlayer.Start();
+            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField props14_remove@x.com", $"type {SignIn}PasswordInputField secret",
+                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 120",
+                "click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            var tri = Object.FindObjectsOfType<QuanoRen.JigElements.RenderedElement>().Single(e => e.name.EndsWith("_Tri"));
+            var panel = UIController.Instance.MainCanvasController.ToolBarController.ColorPickerController.TexturePanelController;
+            TestPlayer.Run("pick " + png);
+            panel.OnImportNormalButtonClicked();
+            panel.OnImportDiffuseButtonClicked();
+            TestPlayer.Run("frames 30", "pick " + png);
+            Object.FindObjectOfType<TextureUploadPopupController>().OnUploadFileButtonClicked();
+            TestPlayer.Run("frames 30");
+            Assert.NotNull(tri.GetNormalTexture());
+            Assert.NotNull(tri.GetDiffuseTexture());
+
+            panel.OnRemoveNormalButtonClicked();
+            panel.OnRemoveDiffuseButtonClicked();
+            string removed = TestPlayer.Run("frames 10", "screen");
+            Assert.Null(tri.GetNormalTexture());
+            Assert.Null(tri.GetDiffuseTexture());
+            Assert.Null(tri.Renderer.material.GetTexture("_BumpMap"));
+            Assert.Contains("TexturePanelController/DiffuseNameLabel: No texture", removed);
+            Assert.Contains("TexturePanelController/NormalNameLabel: No texture", removed);
+        }
+
+        // The jig link is read by the server for the app's Branch key, found by the app's name: the desktop build's
+        // (GameManager's inspector value; the stand-in's "QuanoRen" names no Branch app).
+        [Fact]
+        public void AGoToJigActionTakesTheJigOfAKnownLinkAndAnUnknownLinkSaysItMightBeInvalid()
+        {
+            TextBoxWithPropertiesPanel("props14_gotojig@x.com");
+            UITestKit.Set(GameManager.Instance, "_appName", "quanoren-desktop");
+            var model = SelectionManager.Instance.SelectedElement.GetComponent<JigElement>();
+            string unknown = TestPlayer.Run("click ActionCreateButton", "click ActionTypeDropdown/Field", "click ActionTypeDropdown/Menu/Option2",
+                "type ActionUrlField https://link.sharedscenes.example/j/nosuchjig", "click ActionAddButton", "frames 30", "screen");
+            Assert.Contains("The link you used might be invalid. Please check and try again.", unknown);
+            Assert.Empty(model.GetActionsForCurrentStage(false).actions ?? new System.Collections.Generic.List<QuanoRen.Actions.JigActionBase>());
+
+            string id = DataManager.Instance.JigData.JigMetaData.Id;
+            string known = TestPlayer.Run("click Ok", "frames 10", $"type ActionUrlField https://link.sharedscenes.example/j/{id}", "click ActionAddButton", "frames 30", "screen");
+            var action = Assert.IsType<QuanoRen.Actions.GoToJigAction>(Assert.Single(model.GetActionsForCurrentStage(false).actions));
+            Assert.Equal(id, action.JigId);
+            Assert.Contains(Panel + "Body/ActionSection/ActionExisting/ActionExistingName: Go to Jig", known);
+            Assert.Contains(Panel + "Body/ActionSection/ActionExisting/ActionExistingValue: Untitled", known);   // the linked jig's name
+        }
+
+        // The picker's hue slider and its saturation/value square's knob, wired to the handlers their names give (a slider's
+        // drag is the UI's: the test sets the value it reports); the knob is dragged to a point of its square.
+        [Fact]
+        public void TheColourPickersHueSliderAndSaturationSquareRecolourTheBackgroundAndThePreview()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField props14_hue@x.com", $"type {SignIn}PasswordInputField secret",
+                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 120",
+                "click NavigationBar UI Toolkit/SettingsToggle", "frames 30", "click BackgroundColourSwatch", "frames 30", "type HexInputField #ff0000", "frames 10");
+            var picker = UIController.Instance.MainCanvasController.GenericColorPicker;
+            var preview = UITestKit.Get<UnityEngine.UI.Graphic>(picker, "_previewGraphic");
+
+            UITestKit.Get<UnityEngine.UI.Slider>(picker, "_colorSlider").value = 0.5f;
+            Assert.Equal(new Color(0f, 1f, 1f), picker.Color);   // red's hue turned half way round: cyan
+            Assert.Equal(picker.Color, DataManager.Instance.JigData.JigSceneData.BackgroundColor);
+
+            // The square spans the knob's parent, 100 across from -50: a point 10 right of and above its middle is 60%
+            // saturation and 60% value.
+            string dragged = TestPlayer.Run("press GenericColorPicker/ColorJoystick", "move 10 10", "release", "frames 5", "screen");
+            Color picked = Color.HSVToRGB(0.5f, 0.6f, 0.6f);
+            Assert.Equal((picked, picked, picked), (picker.Color, preview.color, DataManager.Instance.JigData.JigSceneData.BackgroundColor));
+            Assert.Contains("BackgroundColourHex/TextField: #" + ColorUtility.ToHtmlStringRGB(picked), dragged);
+            Assert.Equal("#" + ColorUtility.ToHtmlStringRGB(picked), UITestKit.Get<TMPro.TMP_InputField>(picker, "_hexInputField").text);
+        }
+
+        // The Edit link opens the form on the existing action, its type chosen and its address filled in; adding again
+        // replaces it.
+        [Fact]
+        public void TheEditLinkOpensTheTextBoxsActionInTheFormAndAddingReplacesIt()
+        {
+            TextBoxWithPropertiesPanel("props14_edit@x.com");
+            var model = SelectionManager.Instance.SelectedElement.GetComponent<JigElement>();
+            TestPlayer.Run("click ActionCreateButton", "click ActionTypeDropdown/Field", "click ActionTypeDropdown/Menu/Option1",
+                "type ActionUrlField example.com/one", "click ActionAddButton", "frames 30");
+            string form = TestPlayer.Run("click ActionEditLink", "frames 5", "screen");
+            Assert.Contains("Analytics: ActionEditedStarted", form);
+            Assert.Contains(Panel + "Body/ActionSection/ActionForm/ActionTypeDropdown/Field/Value: Go to URL", form);
+            Assert.Contains(Panel + "Body/ActionSection/ActionForm/ActionUrlTarget/ActionUrlField/TextField: https://example.com/one", form);
+
+            Assert.Contains("Analytics: ActionEditedSuccessful", TestPlayer.Run("type ActionUrlField example.com/two", "click ActionAddButton", "frames 30"));
+            Assert.Equal("https://example.com/two", Assert.Single(model.GetActionsForCurrentStage(false).actions).Value);
+        }
+
+        // The material section's replicate button copies the model's colour and properties to the steps chosen in its
+        // popup; reset takes the material's own values back.
+        [Fact]
+        public void TheMaterialIsReplicatedToThePreviousStepsAndResetTakesTheMaterialsOwnValuesBack()
+        {
+            CubeWithPropertiesPanel("props14_replicate@x.com");
+            AddStep();
+            var part = ElementManager.Instance.JigElements.Where(e => e.CompareTag("element")).Cast<QuanoRen.JigElements.RenderedElement>().Single();
+            TestPlayer.Run("type Hex #ff0000", "frames 5");
+            UIManager.Instance.AdvancedTools.Query<MaterialSliderRow>().ToList()[2].Q<JigSlider>("Slider").value = 0.8f;   // Metallic
+
+            string applied = TestPlayer.Run("click MaterialReplicateButton", "frames 10", "click Dropdown/Field", "click Dropdown/Menu/Option2", "click Apply", "frames 30", "screen");
+            Assert.Contains("NotificationPanelController/Text: Applied to all\nprevious steps!", applied);
+            var first = StageManager.Instance.GetElementDataForStage(part.gameObject, StageManager.Instance.Stages[0]).Material;
+            Assert.Equal(Color.red, first.GetColor());
+            Assert.Equal(0.8f, System.Convert.ToSingle(first.GetAllProperties().Single(p => p.Name == "_Metallic").Value));
+
+            Assert.Contains("Analytics: MaterialReset", TestPlayer.Run("click MaterialResetButton", "frames 10"));
+            Assert.Equal((Color.white, 0f), (part.Renderer.material.color, part.Renderer.material.GetFloat("_Metallic")));
+        }
+
+        // Snap to floor puts the selection's lowest point on the floor and ends snapping, so a click in empty space then
+        // clears the selection as any click does.
+        [Fact]
+        public void OnAPaidTeamSnapToFloorSetsTheRaisedCubeOnTheFloorAndClicksSelectAgainAfter()
+        {
+            Transform model = CubeWithPropertiesPanel("props14_floor@x.com", paid: true);
+            Collider cube = ElementManager.Instance.JigElements.Single(e => e.CompareTag("element")).GetComponent<Collider>();
+            model.position += new Vector3(0f, 2f, 0f);   // raised as the gizmo's drag would
+
+            TestPlayer.Run("click SnapToFloorButton", "frames 10");
+            Assert.Equal(0f, cube.bounds.min.y, 4);
+            Assert.False(GameManager.Instance.IsSnapping);
+            TestPlayer.Run("press 20 20", "frames 1", "release", "frames 30");
+            Assert.False(SelectionManager.Instance.IsSomethingSelected);
+        }
+
+        // Snap to face: a face of the selected cube, then a face of the other, both clicked in the 3D view; the selected
+        // cube turns its face against the other's and moves till they touch, and snapping ends.
+        [Fact]
+        public void OnAPaidTeamSnapToFacePutsTheSelectedCubesClickedFaceAgainstTheOthers()
+        {
+            CubeWithPropertiesPanel("props14_face@x.com", paid: true);
+            string second = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-cube3.glb");
+            System.IO.File.WriteAllBytes(second, EditingViewTests.CubeGlb(3f));
+            TestPlayer.Run("click AddToggle", "frames 5", $"pick {second}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            var parts = ElementManager.Instance.JigElements.Where(e => e.CompareTag("element")).Select(e => e.GetComponent<Collider>()).ToArray();
+            Assert.Equal(new Vector3(-3f, 0f, 0f), parts[1].bounds.center);   // the new cube, selected
+
+            Assert.Contains("SnapBannerText: Select face on selected object", TestPlayer.Run("click SnapToFaceToggle", "frames 5", "screen"));
+            foreach (Collider face in new[] { parts[1], parts[0] })
+            {
+                Vector3 at = Camera.main.WorldToScreenPoint(face.bounds.center);
+                TestPlayer.Run($"move {at.x} {at.y}", "frames 2", $"press {at.x} {at.y}", "frames 1", "release", "frames 5");
+            }
+            TestPlayer.Run("frames 10");
+            Assert.True(Vector3.Distance(new Vector3(-1f, 0f, 0f), parts[1].bounds.center) < 1e-3f, parts[1].bounds.center.ToString());
+            Assert.Equal(parts[0].bounds.min.x, parts[1].bounds.max.x, 3);
+            Assert.False(GameManager.Instance.IsSnapping);
+        }
+
+        // The pivot panel's snap to face: the face clicked in the 3D view (the cube's side towards the camera) takes the
+        // pivot to its middle, turned to face out along it, and snapping ends.
+        [Fact]
+        public void OnAPaidTeamThePivotSnapsToTheMiddleOfTheClickedFaceTurnedAlongIt()
+        {
+            CubeWithPropertiesPanel("props14_pivotface@x.com", paid: true);
+            Collider cube = ElementManager.Instance.JigElements.Single(e => e.CompareTag("element")).GetComponent<Collider>();
+            string banner = TestPlayer.Run("click ChangePivotButton", "frames 10", "click PivotSnapToFaceToggle", "frames 5", "screen");
+            Assert.Contains(Panel + "Body/PivotSection/PivotSnapBanner/PivotSnapBannerText: Select face to place pivot", banner);
+            Assert.True(ElementManager.Instance.TryGetPivotModifier(out var pivot));
+
+            Vector3 at = Camera.main.WorldToScreenPoint(cube.bounds.center);
+            TestPlayer.Run($"move {at.x} {at.y}", "frames 2", $"press {at.x} {at.y}", "frames 1", "release", "frames 10");
+            Assert.Equal(new Vector3(0f, 0f, -0.5f), pivot.GetLocalPosition());
+            Assert.Equal(new Vector3(0f, 180f, 0f), pivot.GetLocalEulerAngle());
+            Assert.False(GameManager.Instance.IsSnapping);
+        }
+
+        // The panel opens on a desktop and on a tablet (the legacy panel's Desktop/Tablet; its Handheld), not on a phone.
+        [Fact]
+        public void ThePanelOpensBesideTheSelectionOnATabletButNotOnAPhone()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField props14_tablet@x.com", $"type {SignIn}PasswordInputField secret",
+                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 120",
+                "click AddToggle", "frames 10", "click TextItem", "frames 60");
+            AdvancedToolsPanel panel = UIManager.Instance.AdvancedTools;
+            GameManager.Instance.CurrentDevice = QuanoRen.Core.DeviceCategory.Iphone;
+            UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
+            TestPlayer.Run("frames 30");
+            Assert.False(panel.IsOn);
+
+            GameManager.Instance.CurrentDevice = QuanoRen.Core.DeviceCategory.Ipad;
+            UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
+            Assert.Contains(Panel + "Title: Object properties", TestPlayer.Run("frames 30", "screen"));
+            Assert.True(panel.IsOn);
+        }
+
+        // A video file picked in the diffuse's upload popup is uploaded to the jig, checked by the video player at the
+        // address the server gives it, and set on the model.
+        [Fact]
+        public void AVideoFilePickedInTheUploadPopupIsUploadedToTheJigAndSetOnTheModel()
+        {
+            string glb = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-video.glb"), mp4 = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-Pump.mp4");
+            System.IO.File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
+            System.IO.File.WriteAllBytes(mp4, new byte[] { 0, 0, 0, 24, 102, 116, 121, 112, 109, 112, 52, 50 });
+            TestPlayer.Start();
+            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField props14_video@x.com", $"type {SignIn}PasswordInputField secret",
+                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 120",
+                "click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            var tri = Object.FindObjectsOfType<QuanoRen.JigElements.RenderedElement>().Single(e => e.name.EndsWith("_Tri"));
+
+            UIController.Instance.MainCanvasController.ToolBarController.ColorPickerController.TexturePanelController.OnImportDiffuseButtonClicked();
+            TestPlayer.Run("frames 30", "pick " + mp4);
+            Object.FindObjectOfType<TextureUploadPopupController>().OnUploadFileButtonClicked();
+            TestPlayer.Run("frames 30");
+            string jig = DataManager.Instance.JigData.JigMetaData.Id;
+            Assert.True(tri.HasVideo);
+            Assert.StartsWith($"/files/videos-{jig}/", tri.Video.GetUrl());   // the pipeline's output, its short address
+            Assert.EndsWith("/props14-pump.mp4", tri.Video.GetUrl());
         }
     }
 }
