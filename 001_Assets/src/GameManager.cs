@@ -46,7 +46,7 @@ public class GameManager : JigSingleton<GameManager>
     [SerializeField] private Camera _mainCamera;
     [SerializeField] private Camera _uiCamera;
     [SerializeField] private GameObject _pRFB_ElementDescriptionPanel;
-    [SerializeField] private string _appName = "QuanoRen";
+    [SerializeField] private string _appName = "quanoren-desktop";   // the desktop build's name, as LinkManager's Branch apps know it
     [SerializeField] private string _appShortName = "QuanoRen";
     [SerializeField] private int _jigElementLayerMaskIndex = 8;
     [SerializeField] private float _keyboardHeightPercent = 0.4f;

@@ -40,7 +40,7 @@ namespace QuanoRen.Tests
             Assert.Equal(GameManager.AppView.Edit, game.CurrentView);
             Assert.Equal(1, StageManager.Instance.StageCount);
             Assert.Contains("StageRibbonPanelController/Content/StepTile(Clone)/Text: 1", screen);
-            Assert.Contains($"POST /statistics/{meta.Id}/QuanoRen/JigCreated", screen);   // the jig's statistics posted
+            Assert.Contains($"POST /statistics/{meta.Id}/quanoren-desktop/JigCreated", screen);   // the jig's statistics posted
         }
     
         [Fact]
@@ -123,7 +123,7 @@ namespace QuanoRen.Tests
             TestPlayer.Fresh();
             string api = Environment.GetEnvironmentVariable("QUANOREN_API_URL");
             using var http = new HttpClient();
-            string version = $"{{\"Application\":\"QuanoRen\",\"Platform\":\"win\",\"Name\":\"{Application.version}\",\"SupportEnd\":\"{supportEnd}\",\"ExpiryReminderStartOffsetHRS\":48,\"UpgradeReminderMessage\":\"Support ends {{0}}.\"}}";
+            string version = $"{{\"Application\":\"quanoren-desktop\",\"Platform\":\"win\",\"Name\":\"{Application.version}\",\"SupportEnd\":\"{supportEnd}\",\"ExpiryReminderStartOffsetHRS\":48,\"UpgradeReminderMessage\":\"Support ends {{0}}.\"}}";
             string sent = http.PostAsync(api + "/appversions/v1", new StringContent(version)).Result.Content.ReadAsStringAsync().Result;
             try
             {
@@ -140,7 +140,7 @@ namespace QuanoRen.Tests
         public void TheAppVersionCheckWarnsOfAnExpiringVersionAndStopsAnExpiredOne()
         {
             string expiring = StartWithAppVersion(DateTime.UtcNow.AddHours(3).ToString("o"));
-            Assert.Contains("/appversions/v1/supported?application=QuanoRen&platform=win", expiring);
+            Assert.Contains("/appversions/v1/supported?application=quanoren-desktop&platform=win", expiring);
             Assert.Contains("Title: Version expiring soon", expiring);
             Assert.Equal(EAppVersionState.ExpiringSoon, AppVersionCheckManager.Instance.GetState());
 

@@ -478,13 +478,11 @@ namespace QuanoRen.Tests
             Assert.Contains("TexturePanelController/NormalNameLabel: No texture", removed);
         }
 
-        // The jig link is read by the server for the app's Branch key, found by the app's name: the desktop build's
-        // (GameManager's inspector value; the stand-in's "QuanoRen" names no Branch app).
+        // The jig link is read by the server for the app's Branch key, found by the app's name: the desktop build's.
         [Fact]
         public void AGoToJigActionTakesTheJigOfAKnownLinkAndAnUnknownLinkSaysItMightBeInvalid()
         {
             TextBoxWithPropertiesPanel("props14_gotojig@x.com");
-            UITestKit.Set(GameManager.Instance, "_appName", "quanoren-desktop");
             var model = SelectionManager.Instance.SelectedElement.GetComponent<JigElement>();
             string unknown = TestPlayer.Run("click ActionCreateButton", "click ActionTypeDropdown/Field", "click ActionTypeDropdown/Menu/Option2",
                 "type ActionUrlField https://link.sharedscenes.example/j/nosuchjig", "click ActionAddButton", "frames 30", "screen");
