@@ -129,15 +129,16 @@ public class ServerIOCore : JigSingleton<ServerManager>
         ActiveThumbnailRequests.Clear();
     }
 
-    public void DeleteProject(string jigId, bool silent, bool deleteOnServer, Action<bool> callback)
+    // Deletes the jig on the server; once it is gone JigDeleted is raised, unless the caller raises it itself (staff's delete, at once).
+    public void DeleteProject(string jigId, bool silent, bool deletedRaisedByCaller, Action<bool> callback)
     {
-        if (!deleteOnServer)
+        var request = new HTTPRequest(new Uri(UserJigListUrlV2 + "/" + jigId), HTTPMethods.Delete, (req, res) =>
         {
-            callback?.Invoke(true);
-            return;
-        }
-        var request = new HTTPRequest(new Uri(UserJigListUrlV2 + "/" + jigId), HTTPMethods.Delete,
-            (req, res) => callback?.Invoke(CheckRequestValidity(req, res, !silent)));
+            bool deleted = CheckRequestValidity(req, res, !silent);
+            callback?.Invoke(deleted);
+            if (deleted && !deletedRaisedByCaller)
+                EventManager.TriggerEvent(Events.JigDeleted, jigId);
+        });
         request.AddDefaultHeaders();
         request.SendWithLog();
     }

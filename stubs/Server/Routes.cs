@@ -594,7 +594,7 @@ namespace QuanoRen.Server
                 ["Tier"] = t.Paid ? "ORG" : "FREE",
                 ["TierTypeDisplayName"] = t.Paid ? "Pro" : "Free",
                 ["BillingStatus"] = t.Paid ? "active" : "unpaid",
-                ["TotalSeats"] = 1,
+                ["TotalSeats"] = t.Seats,
                 ["MaxJigs"] = t.MaxJigs,
                 ["TeamStorageLimitMB"] = 0,
                 ["ViewJigStepMax"] = t.StepMax,

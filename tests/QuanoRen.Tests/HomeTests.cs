@@ -94,6 +94,72 @@ namespace QuanoRen.Tests
             Assert.Contains("StageRibbonPanelController/Content/StepTile(Clone)/Text: 1", edit);
         }
 
+        // Signs in and opens the Create tab's My Jigs.
+        static string MyJigs(string email) =>
+            TestPlayer.Run(SignInLines(email).Split('\n').Append($"click {Bar}SwitchButtonController/CreateButton").Append("frames 60").ToArray());
+
+        [Fact]
+        public void ALongPressOnATileStartsDeleteModeAndItsRemoveButtonDeletesTheJigAfterConfirming()
+        {
+            TestPlayer.Start();
+            string id = SaveJig("home11_delete@x.com", "{\"ProjectName\":\"Gearbox\"}");
+            MyJigs("home11_delete@x.com");
+            TestPlayer.Run($"press {Tile.TrimEnd('/')}", "frames 40", "release", "frames 30");
+            // The grid shows the remove buttons on the tiles it lays out next (a search lays them out again).
+            TestPlayer.Run("type CreatePanelController/SearchInputField gear", "frames 10");
+            string asked = TestPlayer.Run($"click {Tile}RemoveButton", "frames 30", "screen");
+            Assert.Contains("Header/Title: Are you sure?", asked);
+            string deleted = TestPlayer.Run("click Delete Jig", "frames 60", "screen");
+            Assert.Contains($"HTTP Delete {Environment.GetEnvironmentVariable("QUANOREN_API_URL")}/me/jigs/v2/{id}", deleted);
+            Assert.DoesNotContain("ProjectName: Gearbox", deleted);
+            Assert.DoesNotContain(id, ServerGet("home11_delete@x.com", "/me/jigs/v2"));
+        }
+
+        // The server's answer to a GET, as the user's other device would ask it.
+        static string ServerGet(string email, string path)
+        {
+            string api = Environment.GetEnvironmentVariable("QUANOREN_API_URL");
+            using var http = new HttpClient();
+            string reply = http.PostAsync(api + "/oauth/token", new StringContent($"{{\"username\":\"{email}\",\"password\":\"x\"}}")).Result.Content.ReadAsStringAsync().Result;
+            var get = new HttpRequestMessage(HttpMethod.Get, api + path);
+            get.Headers.Add("Authorization", "Bearer " + Regex.Match(reply, "\"access_token\":\"([^\"]+)\"").Groups[1].Value);
+            return http.Send(get).EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result;
+        }
+
+        [Fact]
+        public void TheHeroCardsViewOpensAJigMadeInTheWorkshopInTheViewer()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run(SignInLines("home11_view@x.com").Split('\n'));
+            TestPlayer.Run("click CreatePanelController/CreateJigButton_IPAD", "frames 200", "click NavigationBar UI Toolkit/HomeButton", "frames 30", "click Buttons/Don't save", "frames 120");
+            string viewed = TestPlayer.Run($"click {Tile}Button", "frames 60", "click HeroPanelController/ViewInARButton", "frames 200");
+            Assert.DoesNotContain("Exception", viewed);
+            Assert.True(GameManager.Instance.IsJigLoaded && GameManager.Instance.ViewOnly);
+            Assert.Equal(ARManager.ViewingMode.Flat, ARManager.Instance.CurrentMode);
+        }
+
+        [Fact]
+        public void TheHeroCardsShareOpensTheSharePanelOnTheJig()
+        {
+            TestPlayer.Start();
+            SaveJig("home11_share@x.com", "{\"ProjectName\":\"Gearbox\"}");
+            MyJigs("home11_share@x.com");
+            string share = TestPlayer.Run($"click {Tile}Button", "frames 60", "click HeroPanelController/ShareButton", "frames 60", "screen");
+            Assert.Contains("Analytics: ShareButtonClicked", share);
+            Assert.Contains("SharingPanelController/UserCellsContainer/UserCell(Clone)/NameLabel: home11_share@x.com", share);
+        }
+
+        [Fact]
+        public void TheHeroCardsCopyMakesANamedCopyOnTheServerAndClosesTheCard()
+        {
+            TestPlayer.Start();
+            SaveJig("home11_copy@x.com", "{\"ProjectName\":\"Gearbox\"}");
+            MyJigs("home11_copy@x.com");
+            TestPlayer.Run($"click {Tile}Button", "frames 60", "click HeroPanelController/CopyButton", "frames 60");
+            Assert.Contains("\"ProjectName\":\"Gearbox (copy)\"", ServerGet("home11_copy@x.com", "/me/jigs/v2"));
+            Assert.False(UIController.Instance.MainCanvasController.HeroPanelController.gameObject.activeSelf);
+        }
+
         [Fact]
         public void SearchNarrowsMyJigsToTheMatchingOnes()
         {

@@ -2,8 +2,8 @@
 // written with just the objects and components the code reaches: {"name", "rect", "active", "components": {"Type":
 // {"field": "path"}}, "children": [...]}. A type is named by its full name (any loaded assembly); a field's value is the path,
 // from the object, of the object whose component of the field's type it holds; an event's value ({"path":
-// "Type.Method"}) is the call of no arguments its inspector wires, on that object's component, remapped to the copy by
-// Instantiate. The prefab is inactive and outside the scene, as a prefab asset is; Instantiate makes active copies.
+// "Type.Method"}) is the call of no arguments its inspector wires, on that object's component ("..": the parent's), remapped
+// to the copy by Instantiate. The prefab is inactive and outside the scene, as a prefab asset is; Instantiate makes active copies.
 using System;
 using System.Linq;
 using System.Reflection;
@@ -53,7 +53,7 @@ namespace UnityEngine
                             Type holder = TypeNamed(named.Substring(0, named.LastIndexOf('.')));
                             MethodInfo method = holder.GetMethod(named.Substring(named.LastIndexOf('.') + 1), flags, null, Type.EmptyTypes, null);
                             SerializedFieldFiller.SceneCall((Events.UnityEventBase)(p?.GetValue(component) ?? field.GetValue(component)),
-                                go.transform.Find(call.Name).GetComponent(holder), owner => (Events.UnityAction)(() => method.Invoke(owner, null)));
+                                (call.Name == ".." ? go.transform.parent : go.transform.Find(call.Name)).GetComponent(holder), owner => (Events.UnityAction)(() => method.Invoke(owner, null)));
                         }
                         continue;
                     }
