@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net.Http;
 using System.Text.RegularExpressions;
+using QuanoRen.Core;
 using QuanoRen.UI;
 using UnityEngine;
 using Xunit;
@@ -161,6 +162,35 @@ namespace QuanoRen.Tests
         }
 
         [Fact]
+        public void HDGraphicsAsksFirstAndOkTurnsTheQualityHighAndTheEnvironmentChoiceIsHiddenFromAMemberOnProduction()
+        {
+            TestPlayer.Start();
+            const string Options = "HomeSideBarController/AppOptionsPanelController/";
+            TestPlayer.Run(SignInLines("home11_hd@x.com").Split('\n').Append($"click {Bar}AppOptionsButton").Append("frames 30").ToArray());
+            Assert.NotNull(Runner.FindObject(Options + "GraphicsSettingsSwitch"));
+            Assert.Null(Runner.FindObject(Options + "EnvironmentDropdown"));
+            string asked = TestPlayer.Run($"click {Options}GraphicsSettingsSwitch", "frames 30", "screen");
+            Assert.Contains("Header/Title: HD Graphics", asked);
+            TestPlayer.Run("click Ok", "frames 10");
+            Assert.Equal(GraphicsQuality.High, SettingsManager.Graphics.CurrentQuality);
+            Assert.Equal(1, PlayerPrefs.GetInt("hdGraphics"));
+        }
+
+        [Fact]
+        public void ANewJigShowsTheSampleCADPromptAndFromTheSecondTimeItOffersNotToAskAgain()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run(SignInLines("home11_cad@x.com").Split('\n'));
+            var prompt = UIController.Instance.MainCanvasController.SampleCADPopupController;
+            TestPlayer.Run("click CreatePanelController/CreateJigButton_IPAD", "frames 200");
+            Assert.True(prompt.gameObject.activeSelf);
+            Assert.Null(Runner.FindObject("SampleCADPopupController/ToggleBoxSection"));
+            TestPlayer.Run("click NavigationBar UI Toolkit/HomeButton", "frames 30", "click Buttons/Don't save", "frames 120", "click CreatePanelController/CreateJigButton_IPAD", "frames 200");
+            Assert.True(prompt.gameObject.activeSelf);
+            Assert.NotNull(Runner.FindObject("SampleCADPopupController/ToggleBoxSection"));
+        }
+
+        [Fact]
         public void SearchNarrowsMyJigsToTheMatchingOnes()
         {
             TestPlayer.Start();
@@ -214,6 +244,22 @@ namespace QuanoRen.Tests
                 "click TeamPanelController/InviteButton", "frames 30", "screen");
             Assert.DoesNotContain("only team managers", invite);
             Assert.True(UIController.Instance.MainCanvasController.GenericUpgradeDriverPopupController.gameObject.activeInHierarchy);
+        }
+
+        [Fact]
+        public void TheOwnersInviteWithinTheSeatsIsSentAfterConfirmingAndTheNewMemberIsListed()
+        {
+            TestPlayer.Start();
+            QuanoRen.Server.Host.SetTeamPaid("home11_lead@x.com");
+            QuanoRen.Server.Host.SetTeamSeats("home11_lead@x.com", 2);
+            TestPlayer.Run(SignInLines("home11_lead@x.com").Split('\n'));
+            string asked = TestPlayer.Run($"click {Bar}SwitchButtonController/TeamButton", "frames 120", "type TeamPanelController/EmailInputField home11_mate@x.com",
+                "click TeamPanelController/InviteButton", "frames 30", "screen");
+            Assert.Contains("Description: You're about to invite new people to home11_lead's team.", asked);
+            string sent = TestPlayer.Run("click Send invitations", "frames 60", "screen");
+            Assert.Contains($"HTTP Post {Environment.GetEnvironmentVariable("QUANOREN_API_URL")}/tenants/v1/{AccountManager.Instance.CurrentTenantId}/users", sent);
+            Assert.Contains("TeamMemberCell(Clone)/Label: home11_mate@x.com", sent);
+            Assert.Contains("TeamPanelController/MemberCountLabel: <b>2</b> Members (<b>2</b> seats)", sent);
         }
 
         [Fact]
