@@ -5,7 +5,7 @@
 // statistics and Segment's identify and track calls. Sign-in takes any e-mail with a non-empty password and
 // answers a free-tier team of one; billing and subscription always answer unpaid. Nothing is processed: a
 // pipeline item is done at once and its files are the file that was sent. Routes.cs lists the routes. Host's
-// test-only calls (no route reaches them) make a team paid, set its plan's step limit and seats and put a model in a team's library.
+// test-only calls (no route reaches them) make a team paid, set its plan's step limit, seats and storage and put a model in a team's library.
 using System;
 using System.Linq;
 using System.Net;
@@ -50,6 +50,12 @@ namespace QuanoRen.Server
         public static void SetTeamSeats(string email, int seats)
         {
             lock (s_Store.Gate) s_Store.Teams[s_Store.Accounts[email].TeamId].Seats = seats;
+        }
+
+        // The storage of the account's team's plan in MB (TeamStorageLimitMB in its subscription; 0: no limit).
+        public static void SetTeamStorageLimit(string email, int megabytes)
+        {
+            lock (s_Store.Gate) s_Store.Teams[s_Store.Accounts[email].TeamId].StorageLimitMB = megabytes;
         }
 
         // The steps a team's plan lets a jig show (ViewJigStepMax in its subscription; 0: no limit).

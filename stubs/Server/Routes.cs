@@ -596,7 +596,7 @@ namespace QuanoRen.Server
                 ["BillingStatus"] = t.Paid ? "active" : "unpaid",
                 ["TotalSeats"] = t.Seats,
                 ["MaxJigs"] = t.MaxJigs,
-                ["TeamStorageLimitMB"] = 0,
+                ["TeamStorageLimitMB"] = t.StorageLimitMB,
                 ["ViewJigStepMax"] = t.StepMax,
                 ["AllowWorkshopPropertyPanel"] = t.Paid,
             },

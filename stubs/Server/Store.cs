@@ -26,6 +26,7 @@ namespace QuanoRen.Server
         public bool Paid;   // a pro team with active billing: only Host.SetTeamPaid (a test's call, no route) says so
         public int MaxJigs;   // the plan's jig limit (0: none); only Host.SetTeamJigLimit (a test's call, no route) sets one
         public int StepMax;   // the steps its plan lets a jig show (0: no limit): only Host.SetTeamStepMax (a test's call) says so
+        public int StorageLimitMB;   // its plan's storage (0: no limit): only Host.SetTeamStorageLimit (a test's call, no route) sets one
         public int Seats = 1;   // its plan's seats: only Host.SetTeamSeats (a test's call, no route) gives more
         public readonly List<JsonObject> Users = new List<JsonObject>();
     }

@@ -219,6 +219,7 @@ namespace QuanoRen.Tests
             Assert.Contains("TeamPanelController/TeamMembersScrollRect/Viewport/Content/TeamMemberCell(Clone)/Label: home3mate@example.com", screen);
             Assert.Contains("TeamPanelController/MemberCountLabel: <b>2</b> Members (<b>1</b> seats)", screen);
             Assert.Contains("TeamPanelController/JigCountLabel: <b>1</b> Jig", screen);
+            Assert.DoesNotContain("StorageUsedLabel", screen);   // no storage limit, no storage bar
             string invite = TestPlayer.Run("type TeamPanelController/EmailInputField bo@example.com", "click TeamPanelController/InviteButton", "frames 30", "screen");
             Assert.Contains("Sorry, only team managers can add new team members.", invite);
         }
@@ -260,6 +261,18 @@ namespace QuanoRen.Tests
             Assert.Contains($"HTTP Post {Environment.GetEnvironmentVariable("QUANOREN_API_URL")}/tenants/v1/{AccountManager.Instance.CurrentTenantId}/users", sent);
             Assert.Contains("TeamMemberCell(Clone)/Label: home11_mate@x.com", sent);
             Assert.Contains("TeamPanelController/MemberCountLabel: <b>2</b> Members (<b>2</b> seats)", sent);
+        }
+
+        [Fact]
+        public void TheTeamTabShowsTheStorageUsedAgainstThePlansStorageLimit()
+        {
+            TestPlayer.Start();
+            QuanoRen.Server.Host.SetTeamPaid("home11_store@x.com");
+            QuanoRen.Server.Host.SetTeamStorageLimit("home11_store@x.com", 10);
+            TestPlayer.Run(SignInLines("home11_store@x.com").Split('\n'));
+            string team = TestPlayer.Run($"click {Bar}SwitchButtonController/TeamButton", "frames 120", "screen");
+            Assert.Contains("TeamPanelController/StorageUsedLabel: Using <b>0 B</b> of <b>10 MB</b>", team);
+            Assert.NotNull(Runner.FindObject("TeamPanelController/StorageUsedSlider"));
         }
 
         [Fact]
