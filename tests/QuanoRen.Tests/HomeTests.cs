@@ -37,6 +37,7 @@ namespace QuanoRen.Tests
             string explore = TestPlayer.Run($"click {Bar}SwitchButtonController/ExploreButton", "frames 120");
             Assert.Contains($"HTTP Get {api}/jigs/v2\n", explore.Replace("\r", ""));
             Assert.Equal((true, false), (panels.ExplorePanelController.IsVisible, panels.CreatePanelController.IsVisible));
+            Assert.False(UIController.Instance.MainCanvasController.BookADemoPopupController.gameObject.activeSelf);   // leaving the tab hides it
 
             string upgrade = TestPlayer.Run($"click {Bar}UpgradeButton", "frames 60", "screen");
             Assert.Contains("GenericUpgradeDriverPopupController/TitleLabel: It's time to upgrade your plan", upgrade);
@@ -169,11 +170,27 @@ namespace QuanoRen.Tests
             TestPlayer.Run(SignInLines("home11_hd@x.com").Split('\n').Append($"click {Bar}AppOptionsButton").Append("frames 30").ToArray());
             Assert.NotNull(Runner.FindObject(Options + "GraphicsSettingsSwitch"));
             Assert.Null(Runner.FindObject(Options + "EnvironmentDropdown"));
+            Assert.Null(Runner.FindObject(Options + "ArOcclusionSwitch"));   // a desktop has no people occlusion
             string asked = TestPlayer.Run($"click {Options}GraphicsSettingsSwitch", "frames 30", "screen");
             Assert.Contains("Header/Title: HD Graphics", asked);
             TestPlayer.Run("click Ok", "frames 10");
             Assert.Equal(GraphicsQuality.High, SettingsManager.Graphics.CurrentQuality);
             Assert.Equal(1, PlayerPrefs.GetInt("hdGraphics"));
+        }
+
+        [Fact]
+        public void AGuestsAppOptionsOfferLoginWhichOpensTheCreateTabsSignIn()
+        {
+            TestPlayer.Start();
+            const string Options = "HomeSideBarController/AppOptionsPanelController/";
+            TestPlayer.Run("frames 60", $"click {Bar}AppOptionsButton", "frames 30");
+            Assert.NotNull(Runner.FindObject(Options + "LoginButton"));
+            Assert.Null(Runner.FindObject(Options + "LogoutButton"));
+            Assert.Null(Runner.FindObject(Options + "EmailLabel"));
+            string login = TestPlayer.Run($"click {Options}LoginButton", "frames 60");
+            Assert.Contains("Analytics: EnteredCreateTab", login);
+            Assert.Equal(HomePanelType.Create, HomePanelController.CurrentHomePanel);
+            Assert.Null(Runner.FindObject(Options + "VersionLabel"));
         }
 
         [Fact]
