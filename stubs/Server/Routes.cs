@@ -341,7 +341,7 @@ namespace QuanoRen.Server
         }
 
         // ?action=copy|lock|release-lock|refresh-lock-expiry|notify-awaiting-lock
-        Reply JigAction(Call c) => Editable(c, (a, j) =>
+        Reply JigAction(Call c) => c.Q("action") == "copy" ? Copy(c) : Editable(c, (a, j) =>
         {
             bool lockedByOther = j.LockOwner != null && j.LockOwner != a && j.LockExpiry > DateTime.UtcNow;
             switch (c.Q("action"))
@@ -362,19 +362,27 @@ namespace QuanoRen.Server
                     if (!lockedByOther) return Reply.Json(Meta(j), 400);
                     s.Notifications.Add(new JsonObject { ["jig"] = j.Id, ["to"] = j.LockOwner.Email, ["from"] = a.Email, ["medium"] = c.Q("medium") });
                     return Reply.Ok();
-                case "copy":
-                    var copy = new Jig { Id = NewJigId(), OwnerId = a.Id, TeamId = a.TeamId, Data = j.Data, Visibility = j.Visibility == "public" ? "link" : j.Visibility };
-                    MergeMeta(copy, j.Meta);
-                    if (!string.IsNullOrEmpty(c.Q("name"))) copy.Meta["ProjectName"] = c.Q("name");
-                    copy.Meta["DateCreated"] = Store.Now();
-                    copy.Meta["DateUpdated"] = Store.Now();
-                    copy.Meta["OriginalId"] = j.Id;
-                    s.Jigs[copy.Id] = copy;
-                    return Reply.Json(Meta(copy), 201);
                 default:
                     return Reply.Error(400, "Unknown action");
             }
         });
+
+        // A copy for whom the jig's CopyableByPermission allows (its owner, its owner's team, or anyone who may view it;
+        // the app sends the choice by name or by number).
+        Reply Copy(Call c) => User(c, a => Viewable(c, j =>
+        {
+            string copyable = j.Meta["CopyableByPermission"]?.ToString() ?? "owner_tenant";
+            bool allowed = j.OwnerId == a.Id || (j.TeamId == a.TeamId && copyable is not ("owner_user" or "0")) || copyable is "anyone" or "2";
+            if (!allowed) return Reply.Error(401, "No permission to copy this jig");
+            var copy = new Jig { Id = NewJigId(), OwnerId = a.Id, TeamId = a.TeamId, Data = j.Data, Visibility = j.Visibility == "public" ? "link" : j.Visibility };
+            MergeMeta(copy, j.Meta);
+            if (!string.IsNullOrEmpty(c.Q("name"))) copy.Meta["ProjectName"] = c.Q("name");
+            copy.Meta["DateCreated"] = Store.Now();
+            copy.Meta["DateUpdated"] = Store.Now();
+            copy.Meta["OriginalId"] = j.Id;
+            s.Jigs[copy.Id] = copy;
+            return Reply.Json(Meta(copy), 201);
+        }));
 
         Reply Thumbnail(Call c, Jig j)
         {

@@ -101,6 +101,21 @@ namespace QuanoRen.Tests
             TestPlayer.Run(SignInLines(email).Split('\n').Append($"click {Bar}SwitchButtonController/CreateButton").Append("frames 60").ToArray());
 
         [Fact]
+        public void TheHeroCardOffersACopyOfAnotherTeamsPublicJigOnlyWhereItsOwnerAllowsAnyone()
+        {
+            TestPlayer.Start();
+            const string ExploreTile = "ExplorePanelController/JigTilesContainer/machines/ContentLayoutGroup/JigTilePrefab(Clone)/Button";
+            SaveJig("home11_maker@x.com", "{\"ProjectName\":\"Pump\",\"ProjectVisibility\":\"public\",\"Categories\":[\"machines\"]}");
+            SaveJig("home11_maker@x.com", "{\"ProjectName\":\"Press\",\"ProjectVisibility\":\"public\",\"Categories\":[\"machines\"],\"CopyableByPermission\":\"anyone\"}");
+            TestPlayer.Run(SignInLines("home11_taker@x.com").Split('\n').Append($"click {Bar}SwitchButtonController/ExploreButton").Append("frames 200").ToArray());
+            // Copyable by its owner's team only (the default): the card offers no copy.
+            string pump = TestPlayer.Run("type ExplorePanelController/SearchInputField pump", "frames 30", $"click {ExploreTile}", "frames 60", "click HeroPanelController/CopyButton");
+            Assert.Contains("Nothing to click named HeroPanelController/CopyButton", pump);
+            TestPlayer.Run("type ExplorePanelController/SearchInputField press", "frames 30", $"click {ExploreTile}", "frames 60", "click HeroPanelController/CopyButton", "frames 60");
+            Assert.Contains("\"ProjectName\":\"Press (copy)\"", ServerGet("home11_taker@x.com", "/me/jigs/v2"));
+        }
+
+        [Fact]
         public void ALongPressOnATileStartsDeleteModeAndItsRemoveButtonDeletesTheJigAfterConfirming()
         {
             TestPlayer.Start();
