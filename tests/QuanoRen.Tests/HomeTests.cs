@@ -186,6 +186,7 @@ namespace QuanoRen.Tests
             Assert.NotNull(Runner.FindObject(Options + "GraphicsSettingsSwitch"));
             Assert.Null(Runner.FindObject(Options + "EnvironmentDropdown"));
             Assert.Null(Runner.FindObject(Options + "ArOcclusionSwitch"));   // a desktop has no people occlusion
+            Assert.Null(Runner.FindObject(Options + "DeleteAccountButton"));   // nor the account's deletion
             string asked = TestPlayer.Run($"click {Options}GraphicsSettingsSwitch", "frames 30", "screen");
             Assert.Contains("Header/Title: HD Graphics", asked);
             TestPlayer.Run("click Ok", "frames 10");
