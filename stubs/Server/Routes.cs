@@ -372,7 +372,7 @@ namespace QuanoRen.Server
         Reply Copy(Call c) => User(c, a => Viewable(c, j =>
         {
             string copyable = j.Meta["CopyableByPermission"]?.ToString() ?? "owner_tenant";
-            bool allowed = j.OwnerId == a.Id || (j.TeamId == a.TeamId && copyable is not ("owner_user" or "0")) || copyable is "anyone" or "2";
+            bool allowed = j.OwnerId == a.Id || (s.TeamsOf(a).Any(t => t.Id == j.TeamId) && copyable is not ("owner_user" or "0")) || copyable is "anyone" or "2";
             if (!allowed) return Reply.Error(401, "No permission to copy this jig");
             var copy = new Jig { Id = NewJigId(), OwnerId = a.Id, TeamId = a.TeamId, Data = j.Data, Visibility = j.Visibility == "public" ? "link" : j.Visibility };
             MergeMeta(copy, j.Meta);

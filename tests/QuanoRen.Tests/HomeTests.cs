@@ -116,6 +116,19 @@ namespace QuanoRen.Tests
         }
 
         [Fact]
+        public void AMemberIsOfferedACopyOfATeammatesPublicJigCopyableByTheTeam()
+        {
+            TestPlayer.Start();
+            int team = QuanoRen.Server.Host.SetTeamPaid("home11_boss@x.com");
+            SaveJig("home11_boss@x.com", "{\"ProjectName\":\"Lathe\",\"ProjectVisibility\":\"public\",\"Categories\":[\"machines\"]}");
+            AddMember("home11_boss@x.com", team, "home11_crew@x.com");
+            PlayerPrefs.SetInt("lastSelectedTenantId", team);
+            TestPlayer.Run(SignInLines("home11_crew@x.com").Split('\n').Append($"click {Bar}SwitchButtonController/ExploreButton").Append("frames 200").ToArray());
+            TestPlayer.Run("click ExplorePanelController/JigTilesContainer/machines/ContentLayoutGroup/JigTilePrefab(Clone)/Button", "frames 60", "click HeroPanelController/CopyButton", "frames 60");
+            Assert.Contains("\"ProjectName\":\"Lathe (copy)\"", ServerGet("home11_crew@x.com", "/me/jigs/v2"));
+        }
+
+        [Fact]
         public void ALongPressOnATileStartsDeleteModeAndItsRemoveButtonDeletesTheJigAfterConfirming()
         {
             TestPlayer.Start();
