@@ -169,6 +169,18 @@ namespace QuanoRen.Tests
         }
 
         [Fact]
+        public void TheHeroCardsViewOfAJigFromANewerAppAsksForTheUpdateAndOpensNothing()
+        {
+            TestPlayer.Start();
+            SaveJig("home11_newer@x.com", "{\"ProjectName\":\"Future\",\"FormatVersion\":14}");
+            MyJigs("home11_newer@x.com");
+            string view = TestPlayer.Run($"click {Tile}Button", "frames 60", "click HeroPanelController/ViewInARButton", "frames 60", "screen");
+            Assert.Contains("Header/Title: Update required", view);
+            Assert.DoesNotContain("/jigs/v4/", view);
+            Assert.False(GameManager.Instance.IsJigLoaded);
+        }
+
+        [Fact]
         public void TheHeroCardsShareOpensTheSharePanelOnTheJig()
         {
             TestPlayer.Start();
