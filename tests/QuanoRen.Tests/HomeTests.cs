@@ -104,9 +104,9 @@ namespace QuanoRen.Tests
         public void TheHeroCardOffersACopyOfAnotherTeamsPublicJigOnlyWhereItsOwnerAllowsAnyone()
         {
             TestPlayer.Start();
-            const string ExploreTile = "ExplorePanelController/JigTilesContainer/machines/ContentLayoutGroup/JigTilePrefab(Clone)/Button";
-            SaveJig("home11_maker@x.com", "{\"ProjectName\":\"Pump\",\"ProjectVisibility\":\"public\",\"Categories\":[\"machines\"]}");
-            SaveJig("home11_maker@x.com", "{\"ProjectName\":\"Press\",\"ProjectVisibility\":\"public\",\"Categories\":[\"machines\"],\"CopyableByPermission\":\"anyone\"}");
+            const string ExploreTile = "ExplorePanelController/JigTilesContainer/presses/ContentLayoutGroup/JigTilePrefab(Clone)/Button";
+            SaveJig("home11_maker@x.com", "{\"ProjectName\":\"Pump\",\"ProjectVisibility\":\"public\",\"Categories\":[\"presses\"]}");
+            SaveJig("home11_maker@x.com", "{\"ProjectName\":\"Press\",\"ProjectVisibility\":\"public\",\"Categories\":[\"presses\"],\"CopyableByPermission\":\"anyone\"}");
             TestPlayer.Run(SignInLines("home11_taker@x.com").Split('\n').Append($"click {Bar}SwitchButtonController/ExploreButton").Append("frames 200").ToArray());
             // Copyable by its owner's team only (the default): the card offers no copy.
             string pump = TestPlayer.Run("type ExplorePanelController/SearchInputField pump", "frames 30", $"click {ExploreTile}", "frames 60", "click HeroPanelController/CopyButton");
@@ -120,11 +120,11 @@ namespace QuanoRen.Tests
         {
             TestPlayer.Start();
             int team = QuanoRen.Server.Host.SetTeamPaid("home11_boss@x.com");
-            SaveJig("home11_boss@x.com", "{\"ProjectName\":\"Lathe\",\"ProjectVisibility\":\"public\",\"Categories\":[\"machines\"]}");
+            SaveJig("home11_boss@x.com", "{\"ProjectName\":\"Lathe\",\"ProjectVisibility\":\"public\",\"Categories\":[\"lathes\"]}");
             AddMember("home11_boss@x.com", team, "home11_crew@x.com");
             PlayerPrefs.SetInt("lastSelectedTenantId", team);
             TestPlayer.Run(SignInLines("home11_crew@x.com").Split('\n').Append($"click {Bar}SwitchButtonController/ExploreButton").Append("frames 200").ToArray());
-            TestPlayer.Run("click ExplorePanelController/JigTilesContainer/machines/ContentLayoutGroup/JigTilePrefab(Clone)/Button", "frames 60", "click HeroPanelController/CopyButton", "frames 60");
+            TestPlayer.Run("click ExplorePanelController/JigTilesContainer/lathes/ContentLayoutGroup/JigTilePrefab(Clone)/Button", "frames 60", "click HeroPanelController/CopyButton", "frames 60");
             Assert.Contains("\"ProjectName\":\"Lathe (copy)\"", ServerGet("home11_crew@x.com", "/me/jigs/v2"));
         }
 
