@@ -6,7 +6,7 @@
 // answers a free-tier team of one; billing and subscription always answer unpaid. Little is processed: a
 // pipeline item is done at once and its files are the file that was sent (a model's .obj
 // converted to .glb). Routes.cs lists the routes. Host's
-// test-only calls (no route reaches them) make a team paid, set its plan's step and storage limits and put a model or a category in a team's library.
+// test-only calls (no route reaches them) make a team paid, set its plan's step and storage limits and seats and put a model or a category in a team's library.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -46,6 +46,12 @@ namespace QuanoRen.Server
         public static void SetTeamJigLimit(string email, int maxJigs)
         {
             lock (s_Store.Gate) s_Store.Teams[s_Store.Accounts[email].TeamId].MaxJigs = maxJigs;
+        }
+
+        // The seats of the account's team's plan (TotalSeats in its subscription).
+        public static void SetTeamSeats(string email, int seats)
+        {
+            lock (s_Store.Gate) s_Store.Teams[s_Store.Accounts[email].TeamId].Seats = seats;
         }
 
         // The storage a team's plan holds (TeamStorageLimitMB in its subscription; 0: no limit), against what its files use.

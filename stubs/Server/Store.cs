@@ -28,6 +28,7 @@ namespace QuanoRen.Server
         public int StepMax;   // the steps its plan lets a jig show (0: no limit): only Host.SetTeamStepMax (a test's call) says so
         public int StorageMB;   // the plan's storage limit in MB (0: none): only Host.SetTeamStorageLimit (a test's call) sets one
         public bool[] Actions;   // the action kinds its plan allows (go to step, URL, jig; null: all): only Host.SetTeamJigActions says so
+        public int Seats = 1;   // its plan's seats: only Host.SetTeamSeats (a test's call, no route) gives more
         public readonly List<JsonObject> Users = new List<JsonObject>();
     }
 

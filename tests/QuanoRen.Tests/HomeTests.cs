@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net.Http;
 using System.Text.RegularExpressions;
+using QuanoRen.Core;
 using QuanoRen.UI;
 using UnityEngine;
 using Xunit;
@@ -36,6 +37,7 @@ namespace QuanoRen.Tests
             string explore = TestPlayer.Run($"click {Bar}SwitchButtonController/ExploreButton", "frames 120");
             Assert.Contains($"HTTP Get {api}/jigs/v2\n", explore.Replace("\r", ""));
             Assert.Equal((true, false), (panels.ExplorePanelController.IsVisible, panels.CreatePanelController.IsVisible));
+            Assert.False(UIController.Instance.MainCanvasController.BookADemoPopupController.gameObject.activeSelf);   // leaving the tab hides it
 
             string upgrade = TestPlayer.Run($"click {Bar}UpgradeButton", "frames 60", "screen");
             Assert.Contains("GenericUpgradeDriverPopupController/TitleLabel: It's time to upgrade your plan", upgrade);
@@ -94,6 +96,158 @@ namespace QuanoRen.Tests
             Assert.Contains("StageRibbonPanelController/Content/StepTile(Clone)/Text: 1", edit);
         }
 
+        // Signs in and opens the Create tab's My Jigs.
+        static string MyJigs(string email) =>
+            TestPlayer.Run(SignInLines(email).Split('\n').Append($"click {Bar}SwitchButtonController/CreateButton").Append("frames 60").ToArray());
+
+        [Fact]
+        public void TheHeroCardOffersACopyOfAnotherTeamsPublicJigOnlyWhereItsOwnerAllowsAnyone()
+        {
+            TestPlayer.Start();
+            const string ExploreTile = "ExplorePanelController/JigTilesContainer/presses/ContentLayoutGroup/JigTilePrefab(Clone)/Button";
+            SaveJig("home11_maker@x.com", "{\"ProjectName\":\"Pump\",\"ProjectVisibility\":\"public\",\"Categories\":[\"presses\"]}");
+            SaveJig("home11_maker@x.com", "{\"ProjectName\":\"Press\",\"ProjectVisibility\":\"public\",\"Categories\":[\"presses\"],\"CopyableByPermission\":\"anyone\"}");
+            TestPlayer.Run(SignInLines("home11_taker@x.com").Split('\n').Append($"click {Bar}SwitchButtonController/ExploreButton").Append("frames 200").ToArray());
+            // Copyable by its owner's team only (the default): the card offers no copy.
+            string pump = TestPlayer.Run("type ExplorePanelController/SearchInputField pump", "frames 30", $"click {ExploreTile}", "frames 60", "click HeroPanelController/CopyButton");
+            Assert.Contains("Nothing to click named HeroPanelController/CopyButton", pump);
+            TestPlayer.Run("type ExplorePanelController/SearchInputField press", "frames 30", $"click {ExploreTile}", "frames 60", "click HeroPanelController/CopyButton", "frames 60");
+            Assert.Contains("\"ProjectName\":\"Press (copy)\"", ServerGet("home11_taker@x.com", "/me/jigs/v2"));
+        }
+
+        [Fact]
+        public void AMemberIsOfferedACopyOfATeammatesPublicJigCopyableByTheTeam()
+        {
+            TestPlayer.Start();
+            int team = QuanoRen.Server.Host.SetTeamPaid("home11_boss@x.com");
+            SaveJig("home11_boss@x.com", "{\"ProjectName\":\"Lathe\",\"ProjectVisibility\":\"public\",\"Categories\":[\"lathes\"]}");
+            AddMember("home11_boss@x.com", team, "home11_crew@x.com");
+            PlayerPrefs.SetInt("lastSelectedTenantId", team);
+            TestPlayer.Run(SignInLines("home11_crew@x.com").Split('\n').Append($"click {Bar}SwitchButtonController/ExploreButton").Append("frames 200").ToArray());
+            TestPlayer.Run("click ExplorePanelController/JigTilesContainer/lathes/ContentLayoutGroup/JigTilePrefab(Clone)/Button", "frames 60", "click HeroPanelController/CopyButton", "frames 60");
+            Assert.Contains("\"ProjectName\":\"Lathe (copy)\"", ServerGet("home11_crew@x.com", "/me/jigs/v2"));
+        }
+
+        [Fact]
+        public void ALongPressOnATileStartsDeleteModeAndItsRemoveButtonDeletesTheJigAfterConfirming()
+        {
+            TestPlayer.Start();
+            string id = SaveJig("home11_delete@x.com", "{\"ProjectName\":\"Gearbox\"}");
+            MyJigs("home11_delete@x.com");
+            TestPlayer.Run($"press {Tile.TrimEnd('/')}", "frames 40", "release", "frames 30");
+            // The grid shows the remove buttons on the tiles it lays out next (a search lays them out again).
+            TestPlayer.Run("type CreatePanelController/SearchInputField gear", "frames 10");
+            string asked = TestPlayer.Run($"click {Tile}RemoveButton", "frames 30", "screen");
+            Assert.Contains("Header/Title: Are you sure?", asked);
+            string deleted = TestPlayer.Run("click Delete Jig", "frames 60", "screen");
+            Assert.Contains($"HTTP Delete {Environment.GetEnvironmentVariable("QUANOREN_API_URL")}/me/jigs/v2/{id}", deleted);
+            Assert.DoesNotContain("ProjectName: Gearbox", deleted);
+            Assert.DoesNotContain(id, ServerGet("home11_delete@x.com", "/me/jigs/v2"));
+        }
+
+        // The server's answer to a GET, as the user's other device would ask it.
+        static string ServerGet(string email, string path)
+        {
+            string api = Environment.GetEnvironmentVariable("QUANOREN_API_URL");
+            using var http = new HttpClient();
+            string reply = http.PostAsync(api + "/oauth/token", new StringContent($"{{\"username\":\"{email}\",\"password\":\"x\"}}")).Result.Content.ReadAsStringAsync().Result;
+            var get = new HttpRequestMessage(HttpMethod.Get, api + path);
+            get.Headers.Add("Authorization", "Bearer " + Regex.Match(reply, "\"access_token\":\"([^\"]+)\"").Groups[1].Value);
+            return http.Send(get).EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result;
+        }
+
+        [Fact]
+        public void TheHeroCardsViewOpensAJigMadeInTheWorkshopInTheViewer()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run(SignInLines("home11_view@x.com").Split('\n'));
+            TestPlayer.Run("click CreatePanelController/CreateJigButton_IPAD", "frames 200", "click NavigationBar UI Toolkit/HomeButton", "frames 30", "click Buttons/Don't save", "frames 120");
+            string viewed = TestPlayer.Run($"click {Tile}Button", "frames 60", "click HeroPanelController/ViewInARButton", "frames 200");
+            Assert.DoesNotContain("Exception", viewed);
+            Assert.True(GameManager.Instance.IsJigLoaded && GameManager.Instance.ViewOnly);
+            Assert.Equal(ARManager.ViewingMode.Flat, ARManager.Instance.CurrentMode);
+        }
+
+        [Fact]
+        public void TheHeroCardsViewOfAJigFromANewerAppAsksForTheUpdateAndOpensNothing()
+        {
+            TestPlayer.Start();
+            SaveJig("home11_newer@x.com", "{\"ProjectName\":\"Future\",\"FormatVersion\":14}");
+            MyJigs("home11_newer@x.com");
+            string view = TestPlayer.Run($"click {Tile}Button", "frames 60", "click HeroPanelController/ViewInARButton", "frames 60", "screen");
+            Assert.Contains("Header/Title: Update required", view);
+            Assert.DoesNotContain("/jigs/v4/", view);
+            Assert.False(GameManager.Instance.IsJigLoaded);
+        }
+
+        [Fact]
+        public void TheHeroCardsShareOpensTheSharePanelOnTheJig()
+        {
+            TestPlayer.Start();
+            SaveJig("home11_share@x.com", "{\"ProjectName\":\"Gearbox\"}");
+            MyJigs("home11_share@x.com");
+            string share = TestPlayer.Run($"click {Tile}Button", "frames 60", "click HeroPanelController/ShareButton", "frames 60", "screen");
+            Assert.Contains("Analytics: ShareButtonClicked", share);
+            Assert.Contains("SharingPanelController/UserCellsContainer/UserCell(Clone)/NameLabel: home11_share@x.com", share);
+        }
+
+        [Fact]
+        public void TheHeroCardsCopyMakesANamedCopyOnTheServerAndClosesTheCard()
+        {
+            TestPlayer.Start();
+            SaveJig("home11_copy@x.com", "{\"ProjectName\":\"Gearbox\"}");
+            MyJigs("home11_copy@x.com");
+            TestPlayer.Run($"click {Tile}Button", "frames 60", "click HeroPanelController/CopyButton", "frames 60");
+            Assert.Contains("\"ProjectName\":\"Gearbox (copy)\"", ServerGet("home11_copy@x.com", "/me/jigs/v2"));
+            Assert.False(UIController.Instance.MainCanvasController.HeroPanelController.gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void HDGraphicsAsksFirstAndOkTurnsTheQualityHighAndTheEnvironmentChoiceIsHiddenFromAMemberOnProduction()
+        {
+            TestPlayer.Start();
+            const string Options = "HomeSideBarController/AppOptionsPanelController/";
+            TestPlayer.Run(SignInLines("home11_hd@x.com").Split('\n').Append($"click {Bar}AppOptionsButton").Append("frames 30").ToArray());
+            Assert.NotNull(Runner.FindObject(Options + "GraphicsSettingsSwitch"));
+            Assert.Null(Runner.FindObject(Options + "EnvironmentDropdown"));
+            Assert.Null(Runner.FindObject(Options + "ArOcclusionSwitch"));   // a desktop has no people occlusion
+            Assert.Null(Runner.FindObject(Options + "DeleteAccountButton"));   // nor the account's deletion
+            string asked = TestPlayer.Run($"click {Options}GraphicsSettingsSwitch", "frames 30", "screen");
+            Assert.Contains("Header/Title: HD Graphics", asked);
+            TestPlayer.Run("click Ok", "frames 10");
+            Assert.Equal(GraphicsQuality.High, SettingsManager.Graphics.CurrentQuality);
+            Assert.Equal(1, PlayerPrefs.GetInt("hdGraphics"));
+        }
+
+        [Fact]
+        public void AGuestsAppOptionsOfferLoginWhichOpensTheCreateTabsSignIn()
+        {
+            TestPlayer.Start();
+            const string Options = "HomeSideBarController/AppOptionsPanelController/";
+            TestPlayer.Run("frames 60", $"click {Bar}AppOptionsButton", "frames 30");
+            Assert.NotNull(Runner.FindObject(Options + "LoginButton"));
+            Assert.Null(Runner.FindObject(Options + "LogoutButton"));
+            Assert.Null(Runner.FindObject(Options + "EmailLabel"));
+            string login = TestPlayer.Run($"click {Options}LoginButton", "frames 60");
+            Assert.Contains("Analytics: EnteredCreateTab", login);
+            Assert.Equal(HomePanelType.Create, HomePanelController.CurrentHomePanel);
+            Assert.Null(Runner.FindObject(Options + "VersionLabel"));
+        }
+
+        [Fact]
+        public void ANewJigShowsTheSampleCADPromptAndFromTheSecondTimeItOffersNotToAskAgain()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run(SignInLines("home11_cad@x.com").Split('\n'));
+            var prompt = UIController.Instance.MainCanvasController.SampleCADPopupController;
+            TestPlayer.Run("click CreatePanelController/CreateJigButton_IPAD", "frames 200");
+            Assert.True(prompt.gameObject.activeSelf);
+            Assert.Null(Runner.FindObject("SampleCADPopupController/ToggleBoxSection"));
+            TestPlayer.Run("click NavigationBar UI Toolkit/HomeButton", "frames 30", "click Buttons/Don't save", "frames 120", "click CreatePanelController/CreateJigButton_IPAD", "frames 200");
+            Assert.True(prompt.gameObject.activeSelf);
+            Assert.NotNull(Runner.FindObject("SampleCADPopupController/ToggleBoxSection"));
+        }
+
         [Fact]
         public void SearchNarrowsMyJigsToTheMatchingOnes()
         {
@@ -123,6 +277,7 @@ namespace QuanoRen.Tests
             Assert.Contains("TeamPanelController/TeamMembersScrollRect/Viewport/Content/TeamMemberCell(Clone)/Label: home3mate@example.com", screen);
             Assert.Contains("TeamPanelController/MemberCountLabel: <b>2</b> Members (<b>1</b> seats)", screen);
             Assert.Contains("TeamPanelController/JigCountLabel: <b>1</b> Jig", screen);
+            Assert.DoesNotContain("StorageUsedLabel", screen);   // no storage limit, no storage bar
             string invite = TestPlayer.Run("type TeamPanelController/EmailInputField bo@example.com", "click TeamPanelController/InviteButton", "frames 30", "screen");
             Assert.Contains("Sorry, only team managers can add new team members.", invite);
         }
@@ -148,6 +303,34 @@ namespace QuanoRen.Tests
                 "click TeamPanelController/InviteButton", "frames 30", "screen");
             Assert.DoesNotContain("only team managers", invite);
             Assert.True(UIController.Instance.MainCanvasController.GenericUpgradeDriverPopupController.gameObject.activeInHierarchy);
+        }
+
+        [Fact]
+        public void TheOwnersInviteWithinTheSeatsIsSentAfterConfirmingAndTheNewMemberIsListed()
+        {
+            TestPlayer.Start();
+            QuanoRen.Server.Host.SetTeamPaid("home11_lead@x.com");
+            QuanoRen.Server.Host.SetTeamSeats("home11_lead@x.com", 2);
+            TestPlayer.Run(SignInLines("home11_lead@x.com").Split('\n'));
+            string asked = TestPlayer.Run($"click {Bar}SwitchButtonController/TeamButton", "frames 120", "type TeamPanelController/EmailInputField home11_mate@x.com",
+                "click TeamPanelController/InviteButton", "frames 30", "screen");
+            Assert.Contains("Description: You're about to invite new people to home11_lead's team.", asked);
+            string sent = TestPlayer.Run("click Send invitations", "frames 60", "screen");
+            Assert.Contains($"HTTP Post {Environment.GetEnvironmentVariable("QUANOREN_API_URL")}/tenants/v1/{AccountManager.Instance.CurrentTenantId}/users", sent);
+            Assert.Contains("TeamMemberCell(Clone)/Label: home11_mate@x.com", sent);
+            Assert.Contains("TeamPanelController/MemberCountLabel: <b>2</b> Members (<b>2</b> seats)", sent);
+        }
+
+        [Fact]
+        public void TheTeamTabShowsTheStorageUsedAgainstThePlansStorageLimit()
+        {
+            TestPlayer.Start();
+            QuanoRen.Server.Host.SetTeamPaid("home11_store@x.com");
+            QuanoRen.Server.Host.SetTeamStorageLimit("home11_store@x.com", 10);
+            TestPlayer.Run(SignInLines("home11_store@x.com").Split('\n'));
+            string team = TestPlayer.Run($"click {Bar}SwitchButtonController/TeamButton", "frames 120", "screen");
+            Assert.Contains("TeamPanelController/StorageUsedLabel: Using <b>0 B</b> of <b>10 MB</b>", team);
+            Assert.NotNull(Runner.FindObject("TeamPanelController/StorageUsedSlider"));
         }
 
         [Fact]
