@@ -178,5 +178,33 @@ namespace QuanoRen.Tests
             Assert.Contains(Tip + "RightLabel: 1", shown);
             Assert.DoesNotContain(Tip, TestPlayer.Run("hover NavigationBar UI Toolkit", "frames 30", "screen"));
         }
+        // A press anywhere outside the bar's open menu (here the 3D view) closes it.
+        [Fact]
+        public void APressElsewhereClosesTheBarsOpenMenu()
+        {
+            TestPlayer.Start();
+            OpenWorkshop("nav19menu@x.com");
+            Assert.Contains(Bar + "HelpMenu/List/HelpCenterItem/Label: Help center", TestPlayer.Run($"click {Bar}HelpToggle", "frames 30", "screen"));
+            Assert.DoesNotContain(Bar + "HelpMenu/List", TestPlayer.Run("press 900 500", "frames 1", "release", "frames 30", "screen"));
+        }
+
+        // A uGUI popover (the sound panel's AI menu, its toggle wired as the scene's inspector wires it) closes on a press on
+        // other UI; a press on its own toggle target leaves it to the toggle.
+        [Fact]
+        public void ALegacyPopoverClosesOnAPressOnOtherUI()
+        {
+            TestPlayer.Start();
+            OpenWorkshop("nav19popover@x.com");
+            var sound = Runner.FindObject("StageInstructionPanel_DESKTOP/SoundPanel").GetComponent<QuanoRen.UI.SoundPanelController>();
+            ((QuanoRen.UI.SimpleToggleV2)sound.transform.Find("AiButton").GetComponent<UnityEngine.UI.Toggle>()).onValueChanged.AddListener(sound.OnAIGenerationToggleValueChanged);
+            var popover = UITestKit.Get<QuanoRen.UI.PopoverMenu>(sound, "_popoverMenu");
+            TestPlayer.Run("type StageInstructionPanel_DESKTOP/InputField Tighten the bolts", "frames 30", "click StageInstructionPanel_DESKTOP/SoundPanel/AiButton", "frames 30");
+            Assert.True(popover.gameObject.activeSelf);
+            GameObject target = UITestKit.Get<GameObject>(popover, "_toggleTarget");
+            TestPlayer.Run($"press {target.transform.parent.name}/{target.name}", "frames 1", "release", "frames 30");
+            Assert.True(popover.gameObject.activeSelf);
+            TestPlayer.Run("press StageRibbonPanelController/Content/StepTile(Clone)/Text", "frames 1", "release", "frames 30");
+            Assert.False(popover.gameObject.activeSelf);
+        }
     }
 }
