@@ -248,6 +248,7 @@ public class GameManager : JigSingleton<GameManager>
             }
 
             ViewOnly = !metaData.UserCanEdit() || openUIPanels;
+            OpenWorkshopOnJigLoaded = !ViewOnly;
             DataManager.Instance.JigData.JigMetaData = metaData;
             ServerManager.Instance.GetJigData(jigId, jigData =>
             {

@@ -600,7 +600,8 @@ namespace QuanoRen.Server
                 ["ViewJigStepMax"] = t.StepMax,
                 ["AllowWorkshopPropertyPanel"] = t.Paid,
             },
-            ["OverLimitWarning"] = new JsonObject { ["IsOverJigLimit"] = false },
+            // Over the plan's jig limit: more jigs than it allows (a limit set after they were made).
+            ["OverLimitWarning"] = new JsonObject { ["IsOverJigLimit"] = t.MaxJigs > 0 && s.Jigs.Values.Count(j => j.TeamId == t.Id) > t.MaxJigs, ["MaxJigs"] = t.MaxJigs },
         };
 
         static JsonObject QueryJson(Call c)

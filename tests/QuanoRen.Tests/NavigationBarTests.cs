@@ -206,5 +206,30 @@ namespace QuanoRen.Tests
             TestPlayer.Run("press StageRibbonPanelController/Content/StepTile(Clone)/Text", "frames 1", "release", "frames 30");
             Assert.False(popover.gameObject.activeSelf);
         }
+        // A team holding more jigs than its plan now allows opens one with viewing disabled: the View Jig button stays off and
+        // says why, and the settings' share button is off.
+        [Fact]
+        public void OverThePlansJigLimitTheViewJigButtonIsDisabledAndSaysWhy()
+        {
+            TestPlayer.Start();
+            string api = Environment.GetEnvironmentVariable("QUANOREN_API_URL");
+            var http = new HttpClient();
+            string reply = http.PostAsync(api + "/oauth/token", new StringContent("{\"username\":\"nav19over@x.com\",\"password\":\"x\"}")).Result.Content.ReadAsStringAsync().Result;
+            string token = System.Text.RegularExpressions.Regex.Match(reply, "\"access_token\":\"([^\"]+)\"").Groups[1].Value;
+            // Two jigs made on another device, then a plan of one.
+            for (int i = 0; i < 2; i++)
+            {
+                var save = new HttpRequestMessage(HttpMethod.Post, api + "/me/jigs/v4") { Content = new StringContent("{\"JigMetaData\":{\"ProjectName\":\"Jig\"}}") };
+                save.Headers.Add("Authorization", "Bearer " + token);
+                http.Send(save).EnsureSuccessStatusCode();
+            }
+            QuanoRen.Server.Host.SetTeamJigLimit("nav19over@x.com", 1);
+            string opened = TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField nav19over@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                "click HomeBarPanelController_IPAD/SwitchButtonController/CreateButton", "frames 60", "click CreatePanelController/JigGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)/Button", "frames 60",
+                "click HeroPanelController/EditButton", "frames 200", $"click {Bar}ViewJigToggle", "frames 30", "screen");
+            Assert.True(AccountManager.Instance.CurrentTenant.OverLimitWarning.IsOverJigLimit);
+            Assert.Contains("UIManager/arDisabled/Title: Viewing disabled", opened);
+            Assert.DoesNotContain(Bar + "ViewJigMenu/List", opened);
+        }
     }
 }

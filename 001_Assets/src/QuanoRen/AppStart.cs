@@ -91,6 +91,9 @@ namespace QuanoRen
                 popup.gameObject.SetActive(false);
             }
 
+            // The hints' keeper sits under the app's UI Toolkit document, which its hint panels join.
+            Object.FindObjectOfType<HintManager>(true).transform.SetParent(Object.FindObjectOfType<UIManager>(true).transform, false);
+
             scene.SetActive(true);
             foreach (Transform root in scene.transform)
             {
