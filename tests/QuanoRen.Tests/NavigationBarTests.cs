@@ -231,5 +231,28 @@ namespace QuanoRen.Tests
             Assert.Contains("UIManager/arDisabled/Title: Viewing disabled", opened);
             Assert.DoesNotContain(Bar + "ViewJigMenu/List", opened);
         }
+        // The settings' tags, category, step controls, copy permission and pull apart go to the jig's metadata and scene data
+        // with the bar's save.
+        [Fact]
+        public void JigSettingsTagsCategoryStepControlsCopyAndPullApartAreSaved()
+        {
+            TestPlayer.Start();
+            OpenWorkshop("nav19settings@x.com");
+            string settings = TestPlayer.Run($"click {Bar}SettingsToggle", "frames 30", "type TagsField bench, vise", "type CategoryField Tools", "click HideStepControlsSwitch",
+                "click AllowCopySwitch", "click AllowCopySwitch", "click CopyPermissionDropdown/Field", "click CopyPermissionDropdown/Option2", "click PullApartSwitch", "frames 10", "screen");
+            Assert.Contains("CopyPermissionDropdown/Field/Value: Team only", settings);
+            Assert.Contains("Jig saved successfully", TestPlayer.Run($"click {Bar}SettingsToggle", "frames 30", $"click {Bar}SaveButton", "frames 120"));
+
+            var request = new HttpRequestMessage(HttpMethod.Get, Environment.GetEnvironmentVariable("QUANOREN_API_URL") + $"/jigs/v2/{DataManager.JigMetaData.Id}/metadata/v1");
+            request.Headers.Add("Authorization", "Bearer " + Security.AuthToken);
+            var meta = System.Text.Json.Nodes.JsonNode.Parse(new HttpClient().Send(request).Content.ReadAsStringAsync().Result);
+            Assert.Equal("[\"bench\",\"vise\"]", meta["Tags"].ToJsonString());
+            Assert.Equal("[\"Tools\"]", meta["Categories"].ToJsonString());
+            Assert.Equal((int)JigMetaData.CopyPermissions.owner_tenant, (int)meta["CopyableByPermission"]);
+            Assert.False((bool)meta["Features"]["PullApart"]);
+            request = new HttpRequestMessage(HttpMethod.Get, Environment.GetEnvironmentVariable("QUANOREN_API_URL") + $"/jigs/v4/{DataManager.JigMetaData.Id}");
+            request.Headers.Add("Authorization", "Bearer " + Security.AuthToken);
+            Assert.Contains("\"StepControlsHidden\":true", new HttpClient().Send(request).Content.ReadAsStringAsync().Result);
+        }
     }
 }
