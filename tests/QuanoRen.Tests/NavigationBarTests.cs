@@ -239,8 +239,8 @@ namespace QuanoRen.Tests
             TestPlayer.Start();
             OpenWorkshop("nav19settings@x.com");
             string settings = TestPlayer.Run($"click {Bar}SettingsToggle", "frames 30", "type TagsField bench, vise", "type CategoryField Tools", "click HideStepControlsSwitch",
-                "click AllowCopySwitch", "click AllowCopySwitch", "click CopyPermissionDropdown/Field", "click CopyPermissionDropdown/Option2", "click PullApartSwitch", "frames 10", "screen");
-            Assert.Contains("CopyPermissionDropdown/Field/Value: Team only", settings);
+                "click AllowCopySwitch", "click AllowCopySwitch", "click CopyPermissionDropdown/Field", "click CopyPermissionDropdown/Option1", "click PullApartSwitch", "frames 10", "screen");
+            Assert.Contains("CopyPermissionDropdown/Field/Value: Anyone can copy", settings);
             Assert.Contains("Jig saved successfully", TestPlayer.Run($"click {Bar}SettingsToggle", "frames 30", $"click {Bar}SaveButton", "frames 120"));
 
             var request = new HttpRequestMessage(HttpMethod.Get, Environment.GetEnvironmentVariable("QUANOREN_API_URL") + $"/jigs/v2/{DataManager.JigMetaData.Id}/metadata/v1");
@@ -248,11 +248,40 @@ namespace QuanoRen.Tests
             var meta = System.Text.Json.Nodes.JsonNode.Parse(new HttpClient().Send(request).Content.ReadAsStringAsync().Result);
             Assert.Equal("[\"bench\",\"vise\"]", meta["Tags"].ToJsonString());
             Assert.Equal("[\"Tools\"]", meta["Categories"].ToJsonString());
-            Assert.Equal((int)JigMetaData.CopyPermissions.owner_tenant, (int)meta["CopyableByPermission"]);
+            Assert.Equal((int)JigMetaData.CopyPermissions.anyone, (int)meta["CopyableByPermission"]);
             Assert.False((bool)meta["Features"]["PullApart"]);
             request = new HttpRequestMessage(HttpMethod.Get, Environment.GetEnvironmentVariable("QUANOREN_API_URL") + $"/jigs/v4/{DataManager.JigMetaData.Id}");
             request.Headers.Add("Authorization", "Bearer " + Security.AuthToken);
             Assert.Contains("\"StepControlsHidden\":true", new HttpClient().Send(request).Content.ReadAsStringAsync().Result);
+        }
+        // A hex typed for the background colour colours the camera and is saved with the jig; one that is not a colour puts the
+        // last one back.
+        [Fact]
+        public void TheSettingsBackgroundColourTakesAHexAndPutsBackTheLastForOneThatIsNot()
+        {
+            TestPlayer.Start();
+            OpenWorkshop("nav19colour@x.com");
+            const string Hex = "UIManager-content/Layer-Base/DrawerClip/Drawer/Body/GeneralSection/BackgroundColourHex/TextField: ";
+            Assert.Contains(Hex + "#336699", TestPlayer.Run($"click {Bar}SettingsToggle", "frames 30", "type BackgroundColourHex 336699", "frames 2", "screen"));
+            Assert.Contains(Hex + "#336699", TestPlayer.Run("type BackgroundColourHex zz12", "frames 2", "screen"));
+            Assert.Equal("336699", ColorUtility.ToHtmlStringRGB(GameManager.Instance.MainCamera.backgroundColor));
+            TestPlayer.Run($"click {Bar}SettingsToggle", "frames 30", $"click {Bar}SaveButton", "frames 120");
+            var request = new HttpRequestMessage(HttpMethod.Get, Environment.GetEnvironmentVariable("QUANOREN_API_URL") + $"/jigs/v4/{DataManager.JigMetaData.Id}");
+            request.Headers.Add("Authorization", "Bearer " + Security.AuthToken);
+            Assert.Contains("\"BackgroundColor\":{\"r\":0.2,\"g\":0.4,\"b\":0.6,\"a\":1.0}", new HttpClient().Send(request).Content.ReadAsStringAsync().Result);
+        }
+
+        // Replace thumbnail in the settings opens the thumbnail overlay, whose take button captures the view and uploads it as
+        // the jig's thumbnail.
+        [Fact]
+        public void ReplaceThumbnailTakesANewThumbnailAndUploadsIt()
+        {
+            TestPlayer.Start();
+            OpenWorkshop("nav19thumb@x.com");
+            string taken = TestPlayer.Run($"click {Bar}SettingsToggle", "frames 30", "click ReplaceThumbnailButton", "frames 60", "click TakeThumbnailButton", "frames 120");
+            string url = System.Text.RegularExpressions.Regex.Match(taken, "Thumb uploaded successfully. URL = (\\S+)").Groups[1].Value;
+            Assert.EndsWith($"/files/jigs/{DataManager.JigMetaData.Id}/thumbnail-1.png", url);
+            Assert.True(new HttpClient().GetAsync(url).Result.IsSuccessStatusCode);
         }
     }
 }
