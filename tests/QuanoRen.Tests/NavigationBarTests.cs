@@ -283,5 +283,25 @@ namespace QuanoRen.Tests
             Assert.EndsWith($"/files/jigs/{DataManager.JigMetaData.Id}/thumbnail-1.png", url);
             Assert.True(new HttpClient().GetAsync(url).Result.IsSuccessStatusCode);
         }
+        // The bar's object list shows a row for each object under the jig's root (an imported model's parts indented under it)
+        // and hides again; its camera button switches the view (its tooltip then names the next).
+        [Fact]
+        public void TheObjectListShowsTheImportedModelAndTheCameraButtonSwitchesTheView()
+        {
+            TestPlayer.Start();
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "nav19-tri.glb");
+            System.IO.File.WriteAllBytes(path, EditingImportTests.TriangleGlb());
+            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
+            OpenWorkshop("nav19list@x.com");
+            TestPlayer.Run($"click {Bar}AddToggle", "frames 5", $"pick {path}", $"click {Bar}ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            string list = TestPlayer.Run($"click {Bar}ElementTreeToggle", "frames 30", "screen");
+            const string Row = "WorkspaceController/ElementTreePanel/RowsContainer/RowTemplate(Clone): ";
+            string row = System.Text.RegularExpressions.Regex.Escape(Row);
+            Assert.Matches(row + "\\S+_InnerParent\\s+\\S+" + row + "  \\S+_Tri\\s", list);
+            Assert.DoesNotContain(Row, TestPlayer.Run($"click {Bar}ElementTreeToggle", "frames 30", "screen"));
+
+            string view = TestPlayer.Run($"click {Bar}CameraButton", "frames 60", $"hover {Bar}CameraButton", "frames 40", "screen");
+            Assert.Contains("TooltipPanel(Clone)/LeftLabel: Front view", view);
+        }
     }
 }
