@@ -286,7 +286,7 @@ namespace QuanoRen.Tests
         // The bar's object list shows a row for each object under the jig's root (an imported model's parts indented under it)
         // and hides again; its camera button switches the view (its tooltip then names the next).
         [Fact]
-        public void TheObjectListShowsTheImportedModelAndTheCameraButtonSwitchesTheView()
+        public void TheObjectListShowsTheImportedModelTheCameraButtonSwitchesTheViewAndEffectsNeedAnEffect()
         {
             TestPlayer.Start();
             string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "nav19-tri.glb");
@@ -302,6 +302,10 @@ namespace QuanoRen.Tests
 
             string view = TestPlayer.Run($"click {Bar}CameraButton", "frames 60", $"hover {Bar}CameraButton", "frames 40", "screen");
             Assert.Contains("TooltipPanel(Clone)/LeftLabel: Front view", view);
+
+            // No object spins on this step: the effects button is off and stays off.
+            TestPlayer.Run($"click {Bar}EffectsToggle", "frames 5");
+            Assert.False(GameManager.ShowEffects);
         }
     }
 }
