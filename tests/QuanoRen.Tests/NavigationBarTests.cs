@@ -307,5 +307,22 @@ namespace QuanoRen.Tests
             TestPlayer.Run($"click {Bar}EffectsToggle", "frames 5");
             Assert.False(GameManager.ShowEffects);
         }
+        // The bar's undo and redo are off until there is something to undo or redo; then they take the step's instructions back
+        // and forth.
+        [Fact]
+        public void TheBarsUndoAndRedoAreOffUntilThereIsAChangeAndThenUndoAndRedoIt()
+        {
+            TestPlayer.Start();
+            OpenWorkshop("nav19undo@x.com");
+            const string Field = "StageInstructionPanel_DESKTOP/InputField";
+            Assert.DoesNotContain("UndoButtonClicked", TestPlayer.Run($"click {Bar}UndoButton", $"click {Bar}RedoButton", "frames 10"));
+
+            TestPlayer.Run($"type {Field} Open the box", "frames 10", $"type {Field} Lift the lid", "frames 10");
+            Assert.DoesNotContain("RedoButtonClicked", TestPlayer.Run($"click {Bar}RedoButton", "frames 10"));
+            TestPlayer.Run($"click {Bar}UndoButton", "frames 30");
+            Assert.Equal("Open the box", StageManager.Instance.CurrentStage.StageInstructions);
+            TestPlayer.Run($"click {Bar}RedoButton", "frames 30");
+            Assert.Equal("Lift the lid", StageManager.Instance.CurrentStage.StageInstructions);
+        }
     }
 }
