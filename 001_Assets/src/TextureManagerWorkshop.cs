@@ -48,7 +48,7 @@ public class TextureManagerWorkshop : JigSingleton<TextureManagerWorkshop>
     {
         FileImporter.PickSingleFile(picked =>
         {
-            if (!picked.IsSuccess)
+            if (!picked.IsSuccess || string.IsNullOrEmpty(picked.FilePath))
             {
                 callback?.Invoke(new TextureImportResult { Error = picked.Error?.Message ?? "No file picked" });
                 return;

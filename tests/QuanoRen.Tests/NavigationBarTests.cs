@@ -324,5 +324,23 @@ namespace QuanoRen.Tests
             TestPlayer.Run($"click {Bar}RedoButton", "frames 30");
             Assert.Equal("Lift the lid", StageManager.Instance.CurrentStage.StageInstructions);
         }
+        // On a tablet, choosing Import CAD starts the other delay: the desktop-app popup shows once it has passed, before the
+        // workshop's own (a scene delay of 61 s here for the 2 minutes written).
+        [Fact]
+        public void TheDesktopAppPopupShowsAfterItsDelayFromImportCadOnATablet()
+        {
+            TestPlayer.Start();
+            QuanoRen.Analytics.ActivityTimerManager.RemoveTimer("EditingJig");
+            QuanoRen.Analytics.ActivityTimerManager.RemoveTimer("ImportOwnModelButtonClicked");
+            OpenWorkshop("nav19import@x.com");
+            GameManager.Instance.CurrentDevice = QuanoRen.Core.DeviceCategory.Ipad;
+            UITestKit.Set(QuanoRen.UI.UIController.Instance, "_secondsAfterImport3DClickedBeforeDisplay", 61f);
+            // The pick is cancelled (no file given): the popup still follows.
+            Assert.DoesNotContain("Exception", TestPlayer.Run($"click {Bar}AddToggle", "frames 5", $"click {Bar}ImportCadItem", "frames 3600"));
+            Assert.Empty(UnityEngine.Object.FindObjectsOfType<QuanoRen.UI.DownloadDesktopPopupController>());
+            TestPlayer.Run("frames 120");
+            Assert.Single(UnityEngine.Object.FindObjectsOfType<QuanoRen.UI.DownloadDesktopPopupController>());
+            Assert.False(QuanoRen.Analytics.ActivityTimerManager.Instance.Timers.ContainsKey("ImportOwnModelButtonClicked"));
+        }
     }
 }

@@ -7,6 +7,7 @@ namespace QuanoRen.Core.FileImport
         public FileType FileType { get; set; }
         public byte[] RawData { get; set; }
         public FileImportError Error { get; set; }
-        public bool IsSuccess => Error == null && !string.IsNullOrEmpty(FilePath);
+        // A cancelled pick has no error and no path.
+        public bool IsSuccess => Error == null;
     }
 }
