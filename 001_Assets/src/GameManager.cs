@@ -327,6 +327,7 @@ public class GameManager : JigSingleton<GameManager>
     public void ExitWorkspace(Action onExited = null, bool discardChanges = false)
     {
         EventManager.TriggerEvent(Events.ExitingWorkSpace, this);
+        UIController.Instance.HideWorkspaceUI();
         if (IsJigLoadedForEditing)
         {
             ServerManager.Instance.ReleaseMUELock(DataManager.JigMetaData.Id);

@@ -92,6 +92,8 @@ namespace QuanoRen.Tests
             Assert.DoesNotContain("StageRibbonPanelController", home);
             Assert.False(GameManager.Instance.IsJigLoaded);
             Assert.Equal(GameManager.AppView.Home, GameManager.Instance.CurrentView);
+            // The bar goes with the workshop.
+            Assert.Contains("Nothing to click named " + Bar + "HelpToggle", TestPlayer.Run($"click {Bar}HelpToggle"));
         }
 
         [Fact]
