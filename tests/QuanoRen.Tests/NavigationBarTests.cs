@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net.Http;
 using UnityEngine;
 using Xunit;
@@ -343,6 +344,33 @@ namespace QuanoRen.Tests
             TestPlayer.Run("frames 120");
             Assert.Single(UnityEngine.Object.FindObjectsOfType<QuanoRen.UI.DownloadDesktopPopupController>());
             Assert.False(QuanoRen.Analytics.ActivityTimerManager.Instance.Timers.ContainsKey("ImportOwnModelButtonClicked"));
+        }
+        // A model of 501 parts passes the orange mark for objects: the workspace's performance indicator turns orange and
+        // says so once with its hint, and the performance panel shows both counts in orange
+        // (the free plan's panel is the indicator, without MOVO).
+        [Fact]
+        public void AModelPastTheObjectsOrangeMarkTurnsThePerformanceIndicatorAndCountsOrange()
+        {
+            TestPlayer.Start();
+            var nodes = string.Join(",", System.Linq.Enumerable.Range(0, 501).Select(i => $"{{\"name\":\"P{i}\",\"mesh\":0}}"));
+            string json = "{\"asset\":{\"version\":\"2.0\"},\"scene\":0,\"scenes\":[{\"nodes\":[" + string.Join(",", System.Linq.Enumerable.Range(0, 501)) + "]}]," +
+                "\"nodes\":[" + nodes + "],\"meshes\":[{\"primitives\":[{\"attributes\":{\"POSITION\":1},\"indices\":0}]}]," +
+                "\"buffers\":[{\"byteLength\":44}],\"bufferViews\":[{\"buffer\":0,\"byteOffset\":0,\"byteLength\":6},{\"buffer\":0,\"byteOffset\":8,\"byteLength\":36}]," +
+                "\"accessors\":[{\"bufferView\":0,\"componentType\":5123,\"count\":3,\"type\":\"SCALAR\"},{\"bufferView\":1,\"componentType\":5126,\"count\":3,\"type\":\"VEC3\",\"max\":[1,1,0],\"min\":[0,0,0]}]}";
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "nav19-parts.glb");
+            System.IO.File.WriteAllBytes(path, UITestKit.Glb(json, new ushort[] { 0, 1, 2 }, new float[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }));
+            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
+            OpenWorkshop("nav19orange@x.com");
+            TestPlayer.Run($"click {Bar}AddToggle", "frames 5", $"pick {path}", $"click {Bar}ImportCadItem", "frames 10", "click ContinueButton", "frames 300");
+            Assert.Equal(JigPerformance.Performance.ORANGE, DataManager.Instance.JigPerformance.CurrentPerformance);
+            Assert.True(HintManager.Instance.IsOn("orangePerformanceIndicator"));
+
+            // The indicator's click (a GameObject field the scene wires) opens the panel as this call does.
+            QuanoRen.UI.UIController.Instance.MainCanvasController.PerformancePanelController.Show(false);
+            string panel = TestPlayer.Run("frames 10", "screen");
+            Assert.Contains("PerformancePanelController/TriangleCountLabel: <color=#FFAD0D>501", panel);
+            Assert.Contains("PerformancePanelController/SubObjectLabel: <color=#FFAD0D>501", panel);
+            Assert.Contains("PerformancePanelController/TitleLabel: Jig performance indicator", panel);
         }
     }
 }
