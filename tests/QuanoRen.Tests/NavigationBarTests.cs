@@ -372,5 +372,23 @@ namespace QuanoRen.Tests
             Assert.Contains("PerformancePanelController/SubObjectLabel: <color=#FFAD0D>501", panel);
             Assert.Contains("PerformancePanelController/TitleLabel: Jig performance indicator", panel);
         }
+        // The tools' keys the code binds: while a pivot is being edited, E turns to the rotation gizmo and W back to the
+        // position one (a paid team's properties panel, its button wired as the scene wires it).
+        [Fact]
+        public void WhileEditingAPivotTheEAndWKeysSwitchBetweenTheRotationAndPositionGizmos()
+        {
+            TestPlayer.Start();
+            QuanoRen.Server.Host.SetTeamPaid("nav19keys@x.com");
+            OpenWorkshop("nav19keys@x.com");
+            TestPlayer.Run($"click {Bar}AddToggle", "frames 10", $"click {Bar}TextItem", "frames 60");
+            QuanoRen.UI.UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
+            TestPlayer.Run("frames 60", "click ChangePivotButton", "frames 10");
+            Assert.True(ElementManager.Instance.TryGetPivotModifier(out _));
+
+            TestPlayer.Run("keydown E", "frames 1", "keyup E", "frames 1");
+            Assert.Equal(GizmoType.Rotation, GizmoManager.Instance.CurrentType);
+            TestPlayer.Run("keydown W", "frames 1", "keyup W", "frames 1");
+            Assert.Equal(GizmoType.Position, GizmoManager.Instance.CurrentType);
+        }
     }
 }
