@@ -246,6 +246,7 @@ public class GameManager : JigSingleton<GameManager>
             }
 
             ViewOnly = !metaData.UserCanEdit() || openUIPanels;
+            OpenWorkshopOnJigLoaded = !ViewOnly;
             DataManager.Instance.JigData.JigMetaData = metaData;
             ServerManager.Instance.GetJigData(jigId, jigData =>
             {
@@ -324,6 +325,7 @@ public class GameManager : JigSingleton<GameManager>
     public void ExitWorkspace(Action onExited = null, bool discardChanges = false)
     {
         EventManager.TriggerEvent(Events.ExitingWorkSpace, this);
+        UIController.Instance.HideWorkspaceUI();
         if (IsJigLoadedForEditing)
         {
             ServerManager.Instance.ReleaseMUELock(DataManager.JigMetaData.Id);

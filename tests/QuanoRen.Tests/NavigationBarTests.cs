@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net.Http;
 using UnityEngine;
 using Xunit;
@@ -92,6 +93,8 @@ namespace QuanoRen.Tests
             Assert.DoesNotContain("StageRibbonPanelController", home);
             Assert.False(GameManager.Instance.IsJigLoaded);
             Assert.Equal(GameManager.AppView.Home, GameManager.Instance.CurrentView);
+            // The bar goes with the workshop.
+            Assert.Contains("Nothing to click named " + Bar + "HelpToggle", TestPlayer.Run($"click {Bar}HelpToggle"));
         }
 
         [Fact]
@@ -177,6 +180,215 @@ namespace QuanoRen.Tests
             Assert.Contains(Tip + "LeftLabel: Perspective", shown);
             Assert.Contains(Tip + "RightLabel: 1", shown);
             Assert.DoesNotContain(Tip, TestPlayer.Run("hover NavigationBar UI Toolkit", "frames 30", "screen"));
+        }
+        // A press anywhere outside the bar's open menu (here the 3D view) closes it.
+        [Fact]
+        public void APressElsewhereClosesTheBarsOpenMenu()
+        {
+            TestPlayer.Start();
+            OpenWorkshop("nav19menu@x.com");
+            Assert.Contains(Bar + "HelpMenu/List/HelpCenterItem/Label: Help center", TestPlayer.Run($"click {Bar}HelpToggle", "frames 30", "screen"));
+            Assert.DoesNotContain(Bar + "HelpMenu/List", TestPlayer.Run("press 900 500", "frames 1", "release", "frames 30", "screen"));
+        }
+
+        // A uGUI popover (the sound panel's AI menu, its toggle wired as the scene's inspector wires it) closes on a press on
+        // other UI; a press on its own toggle target leaves it to the toggle.
+        [Fact]
+        public void ALegacyPopoverClosesOnAPressOnOtherUI()
+        {
+            TestPlayer.Start();
+            OpenWorkshop("nav19popover@x.com");
+            var sound = Runner.FindObject("StageInstructionPanel_DESKTOP/SoundPanel").GetComponent<QuanoRen.UI.SoundPanelController>();
+            ((QuanoRen.UI.SimpleToggleV2)sound.transform.Find("AiButton").GetComponent<UnityEngine.UI.Toggle>()).onValueChanged.AddListener(sound.OnAIGenerationToggleValueChanged);
+            var popover = UITestKit.Get<QuanoRen.UI.PopoverMenu>(sound, "_popoverMenu");
+            TestPlayer.Run("type StageInstructionPanel_DESKTOP/InputField Tighten the bolts", "frames 30", "click StageInstructionPanel_DESKTOP/SoundPanel/AiButton", "frames 30");
+            Assert.True(popover.gameObject.activeSelf);
+            GameObject target = UITestKit.Get<GameObject>(popover, "_toggleTarget");
+            TestPlayer.Run($"press {target.transform.parent.name}/{target.name}", "frames 1", "release", "frames 30");
+            Assert.True(popover.gameObject.activeSelf);
+            TestPlayer.Run("press StageRibbonPanelController/Content/StepTile(Clone)/Text", "frames 1", "release", "frames 30");
+            Assert.False(popover.gameObject.activeSelf);
+        }
+        // A team holding more jigs than its plan now allows opens one with viewing disabled: the View Jig button stays off and
+        // says why, and the settings' share button is off.
+        [Fact]
+        public void OverThePlansJigLimitTheViewJigButtonIsDisabledAndSaysWhy()
+        {
+            TestPlayer.Start();
+            string api = Environment.GetEnvironmentVariable("QUANOREN_API_URL");
+            var http = new HttpClient();
+            string reply = http.PostAsync(api + "/oauth/token", new StringContent("{\"username\":\"nav19over@x.com\",\"password\":\"x\"}")).Result.Content.ReadAsStringAsync().Result;
+            string token = System.Text.RegularExpressions.Regex.Match(reply, "\"access_token\":\"([^\"]+)\"").Groups[1].Value;
+            // Two jigs made on another device, then a plan of one.
+            for (int i = 0; i < 2; i++)
+            {
+                var save = new HttpRequestMessage(HttpMethod.Post, api + "/me/jigs/v4") { Content = new StringContent("{\"JigMetaData\":{\"ProjectName\":\"Jig\"}}") };
+                save.Headers.Add("Authorization", "Bearer " + token);
+                http.Send(save).EnsureSuccessStatusCode();
+            }
+            QuanoRen.Server.Host.SetTeamJigLimit("nav19over@x.com", 1);
+            string opened = TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField nav19over@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                "click HomeBarPanelController_IPAD/SwitchButtonController/CreateButton", "frames 60", "click CreatePanelController/JigGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)/Button", "frames 60",
+                "click HeroPanelController/EditButton", "frames 200", $"click {Bar}ViewJigToggle", "frames 30", "screen");
+            Assert.True(AccountManager.Instance.CurrentTenant.OverLimitWarning.IsOverJigLimit);
+            Assert.Contains("UIManager/arDisabled/Title: Viewing disabled", opened);
+            Assert.DoesNotContain(Bar + "ViewJigMenu/List", opened);
+        }
+        // The settings' tags, category, step controls, copy permission and pull apart go to the jig's metadata and scene data
+        // with the bar's save.
+        [Fact]
+        public void JigSettingsTagsCategoryStepControlsCopyAndPullApartAreSaved()
+        {
+            TestPlayer.Start();
+            OpenWorkshop("nav19settings@x.com");
+            string settings = TestPlayer.Run($"click {Bar}SettingsToggle", "frames 30", "type TagsField bench, vise", "type CategoryField Tools", "click HideStepControlsSwitch",
+                "click AllowCopySwitch", "click AllowCopySwitch", "click CopyPermissionDropdown/Field", "click CopyPermissionDropdown/Option1", "click PullApartSwitch", "frames 10", "screen");
+            Assert.Contains("CopyPermissionDropdown/Field/Value: Anyone can copy", settings);
+            Assert.Contains("Jig saved successfully", TestPlayer.Run($"click {Bar}SettingsToggle", "frames 30", $"click {Bar}SaveButton", "frames 120"));
+
+            var request = new HttpRequestMessage(HttpMethod.Get, Environment.GetEnvironmentVariable("QUANOREN_API_URL") + $"/jigs/v2/{DataManager.JigMetaData.Id}/metadata/v1");
+            request.Headers.Add("Authorization", "Bearer " + Security.AuthToken);
+            var meta = System.Text.Json.Nodes.JsonNode.Parse(new HttpClient().Send(request).Content.ReadAsStringAsync().Result);
+            Assert.Equal("[\"bench\",\"vise\"]", meta["Tags"].ToJsonString());
+            Assert.Equal("[\"Tools\"]", meta["Categories"].ToJsonString());
+            Assert.Equal((int)JigMetaData.CopyPermissions.anyone, (int)meta["CopyableByPermission"]);
+            Assert.False((bool)meta["Features"]["PullApart"]);
+            request = new HttpRequestMessage(HttpMethod.Get, Environment.GetEnvironmentVariable("QUANOREN_API_URL") + $"/jigs/v4/{DataManager.JigMetaData.Id}");
+            request.Headers.Add("Authorization", "Bearer " + Security.AuthToken);
+            Assert.Contains("\"StepControlsHidden\":true", new HttpClient().Send(request).Content.ReadAsStringAsync().Result);
+        }
+        // A hex typed for the background colour colours the camera and is saved with the jig; one that is not a colour puts the
+        // last one back.
+        [Fact]
+        public void TheSettingsBackgroundColourTakesAHexAndPutsBackTheLastForOneThatIsNot()
+        {
+            TestPlayer.Start();
+            OpenWorkshop("nav19colour@x.com");
+            const string Hex = "UIManager-content/Layer-Base/DrawerClip/Drawer/Body/GeneralSection/BackgroundColourHex/TextField: ";
+            Assert.Contains(Hex + "#336699", TestPlayer.Run($"click {Bar}SettingsToggle", "frames 30", "type BackgroundColourHex 336699", "frames 2", "screen"));
+            Assert.Contains(Hex + "#336699", TestPlayer.Run("type BackgroundColourHex zz12", "frames 2", "screen"));
+            Assert.Equal("336699", ColorUtility.ToHtmlStringRGB(GameManager.Instance.MainCamera.backgroundColor));
+            TestPlayer.Run($"click {Bar}SettingsToggle", "frames 30", $"click {Bar}SaveButton", "frames 120");
+            var request = new HttpRequestMessage(HttpMethod.Get, Environment.GetEnvironmentVariable("QUANOREN_API_URL") + $"/jigs/v4/{DataManager.JigMetaData.Id}");
+            request.Headers.Add("Authorization", "Bearer " + Security.AuthToken);
+            Assert.Contains("\"BackgroundColor\":{\"r\":0.2,\"g\":0.4,\"b\":0.6,\"a\":1.0}", new HttpClient().Send(request).Content.ReadAsStringAsync().Result);
+        }
+
+        // Replace thumbnail in the settings opens the thumbnail overlay, whose take button captures the view and uploads it as
+        // the jig's thumbnail.
+        [Fact]
+        public void ReplaceThumbnailTakesANewThumbnailAndUploadsIt()
+        {
+            TestPlayer.Start();
+            OpenWorkshop("nav19thumb@x.com");
+            string taken = TestPlayer.Run($"click {Bar}SettingsToggle", "frames 30", "click ReplaceThumbnailButton", "frames 60", "click TakeThumbnailButton", "frames 120");
+            string url = System.Text.RegularExpressions.Regex.Match(taken, "Thumb uploaded successfully. URL = (\\S+)").Groups[1].Value;
+            Assert.EndsWith($"/files/jigs/{DataManager.JigMetaData.Id}/thumbnail-1.png", url);
+            Assert.True(new HttpClient().GetAsync(url).Result.IsSuccessStatusCode);
+        }
+        // The bar's object list shows a row for each object under the jig's root (an imported model's parts indented under it)
+        // and hides again; its camera button switches the view (its tooltip then names the next).
+        [Fact]
+        public void TheObjectListShowsTheImportedModelTheCameraButtonSwitchesTheViewAndEffectsNeedAnEffect()
+        {
+            TestPlayer.Start();
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "nav19-tri.glb");
+            System.IO.File.WriteAllBytes(path, EditingImportTests.TriangleGlb());
+            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
+            OpenWorkshop("nav19list@x.com");
+            TestPlayer.Run($"click {Bar}AddToggle", "frames 5", $"pick {path}", $"click {Bar}ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            string list = TestPlayer.Run($"click {Bar}ElementTreeToggle", "frames 30", "screen");
+            const string Row = "WorkspaceController/ElementTreePanel/RowsContainer/RowTemplate(Clone): ";
+            string row = System.Text.RegularExpressions.Regex.Escape(Row);
+            Assert.Matches(row + "\\S+_InnerParent\\s+\\S+" + row + "  \\S+_Tri\\s", list);
+            Assert.DoesNotContain(Row, TestPlayer.Run($"click {Bar}ElementTreeToggle", "frames 30", "screen"));
+
+            string view = TestPlayer.Run($"click {Bar}CameraButton", "frames 60", $"hover {Bar}CameraButton", "frames 40", "screen");
+            Assert.Contains("TooltipPanel(Clone)/LeftLabel: Front view", view);
+
+            // No object spins on this step: the effects button is off and stays off.
+            TestPlayer.Run($"click {Bar}EffectsToggle", "frames 5");
+            Assert.False(GameManager.ShowEffects);
+        }
+        // The bar's undo and redo are off until there is something to undo or redo; then they take the step's instructions back
+        // and forth.
+        [Fact]
+        public void TheBarsUndoAndRedoAreOffUntilThereIsAChangeAndThenUndoAndRedoIt()
+        {
+            TestPlayer.Start();
+            OpenWorkshop("nav19undo@x.com");
+            const string Field = "StageInstructionPanel_DESKTOP/InputField";
+            Assert.DoesNotContain("UndoButtonClicked", TestPlayer.Run($"click {Bar}UndoButton", $"click {Bar}RedoButton", "frames 10"));
+
+            TestPlayer.Run($"type {Field} Open the box", "frames 10", $"type {Field} Lift the lid", "frames 10");
+            Assert.DoesNotContain("RedoButtonClicked", TestPlayer.Run($"click {Bar}RedoButton", "frames 10"));
+            TestPlayer.Run($"click {Bar}UndoButton", "frames 30");
+            Assert.Equal("Open the box", StageManager.Instance.CurrentStage.StageInstructions);
+            TestPlayer.Run($"click {Bar}RedoButton", "frames 30");
+            Assert.Equal("Lift the lid", StageManager.Instance.CurrentStage.StageInstructions);
+        }
+        // On a tablet, choosing Import CAD starts the other delay: the desktop-app popup shows once it has passed, before the
+        // workshop's own (a scene delay of 61 s here for the 2 minutes written).
+        [Fact]
+        public void TheDesktopAppPopupShowsAfterItsDelayFromImportCadOnATablet()
+        {
+            TestPlayer.Start();
+            QuanoRen.Analytics.ActivityTimerManager.RemoveTimer("EditingJig");
+            QuanoRen.Analytics.ActivityTimerManager.RemoveTimer("ImportOwnModelButtonClicked");
+            OpenWorkshop("nav19import@x.com");
+            GameManager.Instance.CurrentDevice = QuanoRen.Core.DeviceCategory.Ipad;
+            UITestKit.Set(QuanoRen.UI.UIController.Instance, "_secondsAfterImport3DClickedBeforeDisplay", 61f);
+            // The pick is cancelled (no file given): the popup still follows.
+            Assert.DoesNotContain("Exception", TestPlayer.Run($"click {Bar}AddToggle", "frames 5", $"click {Bar}ImportCadItem", "frames 3600"));
+            Assert.Empty(UnityEngine.Object.FindObjectsOfType<QuanoRen.UI.DownloadDesktopPopupController>());
+            TestPlayer.Run("frames 120");
+            Assert.Single(UnityEngine.Object.FindObjectsOfType<QuanoRen.UI.DownloadDesktopPopupController>());
+            Assert.False(QuanoRen.Analytics.ActivityTimerManager.Instance.Timers.ContainsKey("ImportOwnModelButtonClicked"));
+        }
+        // A model of 501 parts passes the orange mark for objects: the workspace's performance indicator turns orange and
+        // says so once with its hint, and the performance panel shows both counts in orange
+        // (the free plan's panel is the indicator, without MOVO).
+        [Fact]
+        public void AModelPastTheObjectsOrangeMarkTurnsThePerformanceIndicatorAndCountsOrange()
+        {
+            TestPlayer.Start();
+            var nodes = string.Join(",", System.Linq.Enumerable.Range(0, 501).Select(i => $"{{\"name\":\"P{i}\",\"mesh\":0}}"));
+            string json = "{\"asset\":{\"version\":\"2.0\"},\"scene\":0,\"scenes\":[{\"nodes\":[" + string.Join(",", System.Linq.Enumerable.Range(0, 501)) + "]}]," +
+                "\"nodes\":[" + nodes + "],\"meshes\":[{\"primitives\":[{\"attributes\":{\"POSITION\":1},\"indices\":0}]}]," +
+                "\"buffers\":[{\"byteLength\":44}],\"bufferViews\":[{\"buffer\":0,\"byteOffset\":0,\"byteLength\":6},{\"buffer\":0,\"byteOffset\":8,\"byteLength\":36}]," +
+                "\"accessors\":[{\"bufferView\":0,\"componentType\":5123,\"count\":3,\"type\":\"SCALAR\"},{\"bufferView\":1,\"componentType\":5126,\"count\":3,\"type\":\"VEC3\",\"max\":[1,1,0],\"min\":[0,0,0]}]}";
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "nav19-parts.glb");
+            System.IO.File.WriteAllBytes(path, UITestKit.Glb(json, new ushort[] { 0, 1, 2 }, new float[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }));
+            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
+            OpenWorkshop("nav19orange@x.com");
+            TestPlayer.Run($"click {Bar}AddToggle", "frames 5", $"pick {path}", $"click {Bar}ImportCadItem", "frames 10", "click ContinueButton", "frames 300");
+            Assert.Equal(JigPerformance.Performance.ORANGE, DataManager.Instance.JigPerformance.CurrentPerformance);
+            Assert.True(HintManager.Instance.IsOn("orangePerformanceIndicator"));
+
+            // The indicator's click (a GameObject field the scene wires) opens the panel as this call does.
+            QuanoRen.UI.UIController.Instance.MainCanvasController.PerformancePanelController.Show(false);
+            string panel = TestPlayer.Run("frames 10", "screen");
+            Assert.Contains("PerformancePanelController/TriangleCountLabel: <color=#FFAD0D>501", panel);
+            Assert.Contains("PerformancePanelController/SubObjectLabel: <color=#FFAD0D>501", panel);
+            Assert.Contains("PerformancePanelController/TitleLabel: Jig performance indicator", panel);
+        }
+        // The tools' keys the code binds: while a pivot is being edited, E turns to the rotation gizmo and W back to the
+        // position one (a paid team's properties panel, its button wired as the scene wires it).
+        [Fact]
+        public void WhileEditingAPivotTheEAndWKeysSwitchBetweenTheRotationAndPositionGizmos()
+        {
+            TestPlayer.Start();
+            QuanoRen.Server.Host.SetTeamPaid("nav19keys@x.com");
+            OpenWorkshop("nav19keys@x.com");
+            TestPlayer.Run($"click {Bar}AddToggle", "frames 10", $"click {Bar}TextItem", "frames 60");
+            QuanoRen.UI.UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
+            TestPlayer.Run("frames 60", "click ChangePivotButton", "frames 10");
+            Assert.True(ElementManager.Instance.TryGetPivotModifier(out _));
+
+            TestPlayer.Run("keydown E", "frames 1", "keyup E", "frames 1");
+            Assert.Equal(GizmoType.Rotation, GizmoManager.Instance.CurrentType);
+            TestPlayer.Run("keydown W", "frames 1", "keyup W", "frames 1");
+            Assert.Equal(GizmoType.Position, GizmoManager.Instance.CurrentType);
         }
     }
 }
