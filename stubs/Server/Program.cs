@@ -5,7 +5,7 @@
 // statistics and Segment's identify and track calls. Sign-in takes any e-mail with a non-empty password and
 // answers a free-tier team of one; billing and subscription always answer unpaid. Nothing is processed: a
 // pipeline item is done at once and its files are the file that was sent. Routes.cs lists the routes. Host's
-// test-only calls (no route reaches them) make a team paid, set its plan's step limit and put a model in a team's library.
+// test-only calls (no route reaches them) make a team paid, name it, set its plan's step limit and put a model in a team's library.
 using System;
 using System.Linq;
 using System.Net;
@@ -38,6 +38,12 @@ namespace QuanoRen.Server
                 team.Paid = true;
                 return team.Id;
             }
+        }
+
+        // The name of the account's team, as its members' next sign-in token says (QuanoRenStaff: the app's staff team).
+        public static void SetTeamName(string email, string name)
+        {
+            lock (s_Store.Gate) s_Store.Teams[(s_Store.Accounts.TryGetValue(email, out Account known) ? known : s_Store.CreateAccount(email)).TeamId].Name = name;
         }
 
         // The jig limit of the account's team's plan, as its subscription then says.

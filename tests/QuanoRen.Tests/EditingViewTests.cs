@@ -12,14 +12,17 @@ namespace QuanoRen.Tests
     {
         const string SignIn = "MainCanvasController/SignupPanelController/";
 
-        // A unit cube .glb (one node, moved x along x; twelve triangles) built by hand: JSON chunk, then BIN chunk.
-        internal static byte[] CubeGlb(float x = 0f)
+        // A unit cube .glb (a node per x, each moved x along x, all the one twelve-triangle mesh; one node at 0 when none
+        // is given) built by hand: JSON chunk, then BIN chunk.
+        internal static byte[] CubeGlb(params float[] xs)
         {
+            if (xs.Length == 0) xs = new[] { 0f };
             float[] v = { -0.5f, -0.5f, -0.5f, 0.5f, -0.5f, -0.5f, 0.5f, 0.5f, -0.5f, -0.5f, 0.5f, -0.5f, -0.5f, -0.5f, 0.5f, 0.5f, -0.5f, 0.5f, 0.5f, 0.5f, 0.5f, -0.5f, 0.5f, 0.5f };
             ushort[] t = { 0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4, 3, 7, 6, 3, 6, 2, 0, 4, 7, 0, 7, 3, 1, 2, 6, 1, 6, 5 };
             int ib = t.Length * 2, vb = v.Length * 4;
-            string json = "{\"asset\":{\"version\":\"2.0\"},\"scene\":0,\"scenes\":[{\"nodes\":[0]}]," +
-                $"\"nodes\":[{{\"name\":\"Cube\",\"mesh\":0,\"translation\":[{x.ToString(System.Globalization.CultureInfo.InvariantCulture)},0,0]}}]," +
+            string nodes = string.Join(",", xs.Select((x, i) => $"{{\"name\":\"Cube{(i == 0 ? "" : i.ToString())}\",\"mesh\":0,\"translation\":[{x.ToString(System.Globalization.CultureInfo.InvariantCulture)},0,0]}}"));
+            string json = "{\"asset\":{\"version\":\"2.0\"},\"scene\":0,\"scenes\":[{\"nodes\":[" + string.Join(",", xs.Select((_, i) => i)) + "]}]," +
+                $"\"nodes\":[{nodes}]," +
                 "\"meshes\":[{\"name\":\"CubeMesh\",\"primitives\":[{\"attributes\":{\"POSITION\":1},\"indices\":0,\"material\":0}]}]," +
                 "\"materials\":[{\"name\":\"Grey\",\"pbrMetallicRoughness\":{\"baseColorFactor\":[0.5,0.5,0.5,1]}}]," +
                 $"\"buffers\":[{{\"byteLength\":{ib + vb}}}]," +
@@ -29,12 +32,12 @@ namespace QuanoRen.Tests
             return UITestKit.Glb(json, t, v);
         }
 
-        // Signs in, creates a jig from home and imports a cube through the add menu, as a user would.
-        static string OpenJigWithCube(string user)
+        // Signs in, creates a jig from home and imports a cube (or a model of a cube per x) through the add menu, as a user would.
+        static string OpenJigWithCube(string user, params float[] xs)
         {
             TestPlayer.Start();
             string path = Path.Combine(Path.GetTempPath(), $"{user}-cube.glb");
-            File.WriteAllBytes(path, CubeGlb());
+            File.WriteAllBytes(path, CubeGlb(xs));
             PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
             return TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {user}@x.com", $"type {SignIn}PasswordInputField secret",
                 $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300",
@@ -205,8 +208,8 @@ namespace QuanoRen.Tests
             Assert.True(Vector3.Distance(new Vector3(2f, model.transform.position.y, 0f) + offset, copy.transform.position) < 0.01f, copy.transform.position.ToString());
             Assert.False(QuanoRen.UI.UIController.Instance.MainCanvasController.DuplicatePanelController.gameObject.activeSelf);
         }
-        // Explode is a staff tool (the navigation bar's staff menu, shown only to the QuanoRenStaff team); the server stand-in
-        // has no call that makes a team staff, so for its users the menu and its explode card stay out of reach.
+        // Explode is a staff tool (the navigation bar's staff menu, shown only to the QuanoRenStaff team): for another
+        // team's users the menu and its explode card stay out of reach.
         [Fact]
         public void ExplodeStaysInTheStaffMenuThatAnOrdinaryTeamDoesNotSee()
         {
@@ -218,6 +221,50 @@ namespace QuanoRen.Tests
             Assert.Contains("Nothing to click named StaffToggle", run);
             Assert.Contains("Nothing to click named ExplodeItem", run);
             Assert.Contains("Nothing to click named ExplodeCentreSwitch", run);
+        }
+        // Signs in to a team the server names QuanoRenStaff (the staff team) and opens a jig with a model of two cubes;
+        // the staff menu's explode card opens on it. Answers the model's two parts.
+        static Transform[] StaffJigWithTwoCubes(string user)
+        {
+            TestPlayer.Fresh();
+            QuanoRen.Server.Host.SetTeamName(user + "@x.com", "QuanoRenStaff");
+            OpenJigWithCube(user, 0f, 1.5f);
+            Assert.True(AccountManager.Instance.IsQuanoRenStaff);
+            return SelectionManager.Instance.SelectedElement.transform.Cast<Transform>().ToArray();
+        }
+
+        static Vector3[] At(Transform[] parts) => parts.Select(p => p.localPosition).ToArray();
+
+        // The card's slider takes no pointer (JigSlider holds no drag), so the test sets its value as a drag would.
+        [Fact]
+        public void StaffExplodeFromTheCentreSpreadsThePartsByTheSliderAndSwitchingItOffPutsThemBack()
+        {
+            Transform[] parts = StaffJigWithTwoCubes("edit13_explode");
+            Vector3[] rest = At(parts);
+            TestPlayer.Run("click StaffToggle", "frames 10", "click ExplodeItem", "frames 10", "click ExplodeCentreSwitch", "frames 60");
+            Vector3 away = (rest[0] - rest[1]).normalized;
+            Assert.Equal(new[] { rest[0] + away * 0.5f, rest[1] - away * 0.5f }, At(parts)); // the slider starts half way
+
+            QuanoRen.UIToolkit.UIManager.Instance.NavigationBar.Q<QuanoRen.UIToolkit.JigSlider>("ExplodeSlider").value = 1f;
+            Assert.Equal(new[] { rest[0] + away, rest[1] - away }, At(parts));
+            TestPlayer.Run("click ExplodeCentreSwitch", "frames 60");
+            Assert.Equal(rest, At(parts));
+        }
+
+        // Another mode started while one is on puts the parts back as it starts; the new one spreads them from their rest,
+        // not from where the first had moved them, and switching it off brings them home.
+        [Fact]
+        public void StaffExplodeSwitchedFromCentreToGridTakesThePartsFromTheirRest()
+        {
+            Transform[] parts = StaffJigWithTwoCubes("edit13_grid");
+            Vector3[] rest = At(parts);
+            TestPlayer.Run("click StaffToggle", "frames 10", "click ExplodeItem", "frames 10", "click ExplodeCentreSwitch", "frames 60",
+                "click ExplodeGridSwitch", "frames 60");
+            Vector3 centre = (rest[0] + rest[1]) / 2f;
+            // Two parts make a grid of two columns: half the value from the centre to each side, and half a row forward.
+            Assert.Equal(new[] { centre + Vector3.Lerp(rest[0] - centre, new Vector3(-0.5f, 0f, 0.5f), 0.5f), centre + Vector3.Lerp(rest[1] - centre, new Vector3(0.5f, 0f, 0.5f), 0.5f) }, At(parts));
+            TestPlayer.Run("click ExplodeGridSwitch", "frames 60");
+            Assert.Equal(rest, At(parts));
         }
     }
 }

@@ -12,6 +12,9 @@ namespace QuanoRen
         protected readonly JigElement Root;
         protected readonly List<Transform> Parts = new List<Transform>();
         private readonly Dictionary<Transform, Vector3> _restPositions = new Dictionary<Transform, Vector3>();
+        // Where a moved part rests until it is back there, so an effect started while another is still putting the part
+        // back (the tools reset the old effect as they start the new one) takes its rest, not a place on the way.
+        private static readonly Dictionary<Transform, Vector3> s_AtRest = new Dictionary<Transform, Vector3>();
         private bool _enabled;
 
         public float ExplodedValue { get; private set; }
@@ -39,7 +42,11 @@ namespace QuanoRen
                 {
                     if (part != null)
                     {
-                        _restPositions[part] = part.localPosition;
+                        if (!s_AtRest.TryGetValue(part, out var rest))
+                        {
+                            s_AtRest[part] = rest = part.localPosition;
+                        }
+                        _restPositions[part] = rest;
                     }
                 }
             }
@@ -87,8 +94,10 @@ namespace QuanoRen
                 {
                     continue;
                 }
-                MoveTo(pair.Key, pair.Value, instant ? 0f : 0.8f, () =>
+                var part = pair.Key;
+                MoveTo(part, pair.Value, instant ? 0f : 0.8f, () =>
                 {
+                    s_AtRest.Remove(part);
                     if (--pending == 0)
                     {
                         onComplete?.Invoke();
