@@ -100,7 +100,8 @@ public class GameManager : JigSingleton<GameManager>
     // Editing modes.
     public bool IsAR { get; set; }
     public bool IsParenting { get; set; }
-    public bool IsSnapping { get; protected set; }
+    // The snap controller's own state: it ends a snap by itself once the second point is placed.
+    public bool IsSnapping => _snapController != null && _snapController.IsSnapping;
     public bool IsPickingColor { get; set; }
     public string CurrentTool { get; set; } = "";
     public ReplaceState ReplaceMode { get; set; }
@@ -212,13 +213,11 @@ public class GameManager : JigSingleton<GameManager>
 
     public void ToggleSnapping(bool isOn, SnapController.SnapMode mode)
     {
-        IsSnapping = isOn;
         _snapController.ToggleSnapping(isOn, mode);
     }
 
     public void StopSnapping()
     {
-        IsSnapping = false;
         _snapController.StopSnapping();
     }
 

@@ -300,5 +300,65 @@ namespace QuanoRen.Tests
             Assert.Equal(placed, model.transform.localPosition);
             Assert.Same(model, SelectionManager.Instance.SelectedElement);
         }
+        // On a paid team, a jig with a cube at the origin and a second cube (imported last, so selected) beside it, the
+        // properties panel open. Answers the first cube's and the second's colliders.
+        static (Collider still, Collider moved) PaidJigWithTwoCubes(string user)
+        {
+            TestPlayer.Fresh();
+            QuanoRen.Server.Host.SetTeamPaid(user + "@x.com");
+            OpenJigWithCube(user);
+            string second = Path.Combine(Path.GetTempPath(), $"{user}-cube2.glb");
+            File.WriteAllBytes(second, CubeGlb(1.5f));
+            TestPlayer.Run("click AddToggle", "frames 5", $"pick {second}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            QuanoRen.UI.UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
+            TestPlayer.Run("frames 30");
+            var parts = ElementManager.Instance.JigElements.Where(e => e.CompareTag("element")).Select(e => e.GetComponent<Collider>()).ToArray();
+            return (parts[0], parts[1]);
+        }
+
+        // The pointer comes to rest on a world point, then clicks there.
+        static string PointAndClick(Vector3 world)
+        {
+            Vector3 at = Camera.main.WorldToScreenPoint(world);
+            return TestPlayer.Run($"move {at.x} {at.y}", "frames 3", $"press {at.x} {at.y}", "frames 1", "release", "frames 3", "screen");
+        }
+
+        // Face to face: the face picked on the selection (its cross marker shown there, the banner at step 2 of 2) is laid on
+        // the face picked on the other cube, turned to face it; then snapping is over and a click selects again.
+        [Fact]
+        public void OnAPaidTeamSnappingFaceToFaceLaysTheSelectionOnTheOtherCubesFace()
+        {
+            var (still, moved) = PaidJigWithTwoCubes("edit13_face");
+            Assert.Contains("SnapBannerText: Select face on selected object", TestPlayer.Run("click SnapToFaceToggle", "frames 5", "screen"));
+            Vector3 face = moved.bounds.center - new Vector3(0f, 0f, 0.5f); // the front face, towards the camera
+            Assert.Contains("SnapBannerSteps: 2/2", PointAndClick(face));
+            Renderer cross = UnityEngine.Object.FindObjectsOfType<Renderer>().Single(r => r.name.StartsWith("SnapCrossPrefab") && r.enabled);
+            Assert.Equal(face, cross.transform.position);
+
+            PointAndClick(still.bounds.center - new Vector3(0f, 0f, 0.5f));
+            Assert.True(QuanoRen.UIToolkit.UIManager.Instance.AdvancedTools.Q("SnapBanner").ClassListContains("jig-panel--hidden"));
+            Assert.Equal(new Bounds(new Vector3(0f, 0f, -1f), Vector3.one), moved.bounds);
+            Assert.Equal(180f, moved.transform.eulerAngles.y, 3);
+            Assert.False(GameManager.Instance.IsSnapping);
+            TestPlayer.Run("frames 30");
+            ClickAt(new Vector3(20, 20));
+            Assert.False(SelectionManager.Instance.IsSomethingSelected);
+        }
+
+        // Vertex to vertex brings the selection's picked corner onto the other cube's; drop to floor then sets it on the
+        // jig's floor (the root's level).
+        [Fact]
+        public void OnAPaidTeamSnappingVertexToVertexMeetsTheCornersAndDropToFloorSetsItDown()
+        {
+            var (still, moved) = PaidJigWithTwoCubes("edit13_vertex");
+            TestPlayer.Run("click SnapToVertexToggle", "frames 5");
+            PointAndClick(moved.bounds.max - new Vector3(0.02f, 0.02f, 0f)); // near its top right front corner
+            PointAndClick(still.bounds.max - new Vector3(0.02f, 0.02f, 0f));
+            Assert.Equal(still.bounds, moved.bounds);
+
+            TestPlayer.Run("click SnapToFloorButton", "frames 3");
+            Assert.Equal(GameManager.Instance.RootParent.transform.position.y, moved.bounds.min.y);
+            Assert.Equal(0f, still.bounds.min.y + 0.5f);
+        }
     }
 }

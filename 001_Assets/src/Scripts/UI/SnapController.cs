@@ -79,10 +79,10 @@ namespace QuanoRen.Core
             _camera = JigSingleton<GameManager>.Instance.MainCamera;
 
             _firstVisualMarker = new VisualMarker();
-            _firstVisualMarker.Init(_snapPointPrefab, _snapCrossPrefab, transform, OnPlacedFirstSnapPoint);
+            _firstVisualMarker.Init(_snapPointPrefab, _snapCrossPrefab, transform, () => OnPlacedFirstSnapPoint?.Invoke());
 
             _secondVisualMarker = new VisualMarker();
-            _secondVisualMarker.Init(_snapPointPrefab, _snapCrossPrefab, transform, OnPlacedSecondSnapPoint);
+            _secondVisualMarker.Init(_snapPointPrefab, _snapCrossPrefab, transform, () => OnPlacedSecondSnapPoint?.Invoke());
         }
 
         void LateUpdate()
