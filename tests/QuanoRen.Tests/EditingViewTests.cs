@@ -360,5 +360,26 @@ namespace QuanoRen.Tests
             Assert.Equal(GameManager.Instance.RootParent.transform.position.y, moved.bounds.min.y);
             Assert.Equal(0f, still.bounds.min.y + 0.5f);
         }
+        // The jig's thumbnail: the settings' replace button opens the thumbnail overlay on the thumbnail camera, with the AI
+        // option on for a team that has not opted out; taking it uploads the picture, which the jig's metadata then names.
+        // (Its preset backgrounds are the scene's list of colours, which no name implies: the overlay shows none.)
+        [Fact]
+        public void TakingTheJigThumbnailFromTheSettingsOverlayUploadsItForTheJig()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField edit13_thumb@x.com", $"type {SignIn}PasswordInputField secret",
+                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300");
+            TestPlayer.Run("click NavigationBar UI Toolkit/SettingsToggle", "frames 30", "click ReplaceThumbnailButton", "frames 60");
+            var overlay = QuanoRen.UI.UIController.Instance.MainCanvasController.ThumbnailOverlayController;
+            Assert.True(overlay.gameObject.activeInHierarchy);
+            Assert.True(GameManager.Instance.ThumbnailCamera.gameObject.activeSelf);
+            Assert.True(UITestKit.Get<UnityEngine.UI.Button>(overlay, "_aiButton").interactable);
+
+            string taken = TestPlayer.Run("click TakeThumbnailButton", "frames 120");
+            Assert.Contains("Analytics: ThumbnailSaved", taken);
+            Assert.True(DataManager.JigMetaData.HasThumbnail);
+            byte[] png = new System.Net.Http.HttpClient().GetByteArrayAsync(DataManager.JigMetaData.ThumbnailURL).GetAwaiter().GetResult();
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png.Take(4).ToArray());
+        }
     }
 }
