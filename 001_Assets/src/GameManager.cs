@@ -203,6 +203,7 @@ public class GameManager : JigSingleton<GameManager>
     [SerializeField] private bl_CameraOrbit _cameraOrbit;
     [SerializeField] private bl_CameraOrbit _modelThumbnailCamera;
     [SerializeField] private ThumbnailCameraController _thumbnailCamera;
+    [SerializeField] private ScreenshotCameraController _screenshotCamera;
     [SerializeField] private SnapController _snapController;
 
     public bl_CameraOrbit CameraOrbit => _cameraOrbit;
@@ -478,17 +479,12 @@ public class GameManager : JigSingleton<GameManager>
         _cameraOrbit.AutoRotate = !_cameraOrbit.AutoRotate;
     }
 
-    // Takes the thumbnail camera's view of the jig onto the button's image.
+    // Takes the screenshot camera's view of the jig onto the step tile's thumbnail at the end of the frame; the camera
+    // puts itself away once done.
     public void ApplyScreenshot(GameObject target, Action onApplied = null)
     {
-        var texture = _thumbnailCamera.CaptureThumbnail(1f, 256, 256, 0, 0);
-        var image = target.GetComponentInChildren<UnityEngine.UI.RawImage>();
-        if (image != null)
-        {
-            image.texture = texture;
-        }
-
-        onApplied?.Invoke();
+        _screenshotCamera.gameObject.SetActive(true);
+        _screenshotCamera.ApplyScreenshot(target, onApplied);
     }
 
     public void CompleteAllTweens()

@@ -381,5 +381,19 @@ namespace QuanoRen.Tests
             byte[] png = new System.Net.Http.HttpClient().GetByteArrayAsync(DataManager.JigMetaData.ThumbnailURL).GetAwaiter().GetResult();
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png.Take(4).ToArray());
         }
+        // Step thumbnails: adding a step captures the step being left, through the screenshot camera at the end of the
+        // frame, onto its tile in the ribbon; the camera puts itself away.
+        [Fact]
+        public void AddingAStepCapturesTheStepLeftOntoItsTileThroughTheScreenshotCamera()
+        {
+            OpenJigWithCube("edit13_steptile");
+            var ribbon = QuanoRen.UI.UIController.Instance.MainCanvasController.StageRibbonPanelController;
+            ribbon.AddStepButton.onClick.AddListener(() => ribbon.OnClickAddStageButton(true)); // as the scene wires it (RibbonTests)
+            TestPlayer.Run("click StageRibbonPanelController/AddStepButton", "frames 60");
+            var first = ribbon.Content.transform.GetChild(0).GetComponent<QuanoRen.UI.StepTileController>();
+            Assert.NotNull(first.StepThumbnail.sprite);
+            Assert.Equal((179, 155), (first.StepThumbnail.sprite.texture.width, first.StepThumbnail.sprite.texture.height));
+            Assert.False(UnityEngine.Object.FindObjectOfType<ScreenshotCameraController>(true).gameObject.activeSelf);
+        }
     }
 }
