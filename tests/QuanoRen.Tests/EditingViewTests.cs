@@ -395,5 +395,35 @@ namespace QuanoRen.Tests
             Assert.Equal((179, 155), (first.StepThumbnail.sprite.texture.width, first.StepThumbnail.sprite.texture.height));
             Assert.False(UnityEngine.Object.FindObjectOfType<ScreenshotCameraController>(true).gameObject.activeSelf);
         }
+        // Blender to Jig, a staff tool: a JSON from Blender names the jig's model (a library model of two cubes, added from the
+        // team's library; the details' add button is the scene's) and each part's parent; the part named under another is
+        // parented to it in the element tree and in the step's data.
+        [Fact]
+        public void StaffBlenderToJigParentsTheModelsPartsAsTheBlenderFileSays()
+        {
+            TestPlayer.Fresh();
+            int team = QuanoRen.Server.Host.SetTeamPaid("edit13_blender@x.com");
+            QuanoRen.Server.Host.SetTeamName("edit13_blender@x.com", "QuanoRenStaff");
+            QuanoRen.Server.Host.AddLibraryModel(team, "Edit13 Pair", "tenant", "pair.glb", CubeGlb(0f, 1.5f), null);
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField edit13_blender@x.com", $"type {SignIn}PasswordInputField secret",
+                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300");
+            var hero = QuanoRen.UI.UIController.Instance.MainCanvasController.ModelHeroPanel;
+            var add = new GameObject("AddButton");
+            add.transform.SetParent(hero.transform, false);
+            add.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(hero.OnAddToJigButtonClicked);
+            TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60",
+                "click MainCanvasController/ModelStorePanelController/ScrollGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)", "frames 30", $"click {hero.name}/AddButton", "frames 120");
+            JigElement cube = ElementManager.Instance.JigElements.Single(e => e.SimpleName == "Cube"), cube1 = ElementManager.Instance.JigElements.Single(e => e.SimpleName == "Cube1");
+            Assert.Same(cube.transform.parent, cube1.transform.parent);
+
+            string json = Path.Combine(Path.GetTempPath(), "edit13_blender.json");
+            File.WriteAllText(json, "{\"BlenderModels\":[{\"ModelName\":\"Edit13 Pair\",\"SubObjects\":[" +
+                "{\"SubObjectName\":\"Cube1\",\"ParentName\":\"Cube\",\"UniqueParentName\":\"Cube\",\"MaterialID\":0,\"BlenderColor\":{\"r\":1,\"g\":0,\"b\":0,\"a\":1}}," +
+                "{\"SubObjectName\":\"Cube\",\"ParentName\":\"InnerParent\",\"MaterialID\":0,\"BlenderColor\":{\"r\":0,\"g\":0,\"b\":1,\"a\":1}}]}]}");
+            TestPlayer.Run($"pick {json}", "click StaffToggle", "frames 10", "click BlenderToJigItem", "frames 30");
+            Assert.Same(cube.transform, cube1.transform.parent);
+            Assert.Equal(cube.name, StageManager.Instance.CurrentStage.Elements[cube1.gameObject].ParentName);
+        }
     }
 }
