@@ -425,5 +425,24 @@ namespace QuanoRen.Tests
             Assert.Same(cube.transform, cube1.transform.parent);
             Assert.Equal(cube.name, StageManager.Instance.CurrentStage.Elements[cube1.gameObject].ParentName);
         }
+
+        // Pivot to face: in pivot editing, the pivot's snap to face puts the pivot on the face picked, turned to its normal.
+        [Fact]
+        public void OnAPaidTeamSnappingThePivotToAFacePutsItThereFacingOut()
+        {
+            TestPlayer.Fresh();
+            QuanoRen.Server.Host.SetTeamPaid("edit13_pivotface@x.com");
+            OpenJigWithCube("edit13_pivotface");
+            QuanoRen.UI.UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
+            Collider cube = ElementManager.Instance.JigElements.Single(e => e.CompareTag("element")).GetComponent<Collider>();
+            TestPlayer.Run("frames 30", "click ChangePivotButton", "frames 10", "click PivotSnapToFaceToggle", "frames 5");
+            Assert.True(GameManager.Instance.IsSnapping);
+            Vector3 face = cube.bounds.center - new Vector3(0f, 0f, 0.5f);
+            PointAndClick(face);
+            Assert.True(ElementManager.Instance.TryGetPivotModifier(out PivotModifier pivot));
+            Assert.True(Vector3.Distance(face, pivot.transform.position) < 1e-4f, pivot.transform.position.ToString());
+            Assert.True(Quaternion.LookRotation(Vector3.back, Vector3.up) == pivot.transform.rotation, pivot.transform.rotation.eulerAngles.ToString());
+            Assert.False(GameManager.Instance.IsSnapping);
+        }
     }
 }
