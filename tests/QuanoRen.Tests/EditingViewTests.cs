@@ -266,6 +266,21 @@ namespace QuanoRen.Tests
             TestPlayer.Run("click ExplodeGridSwitch", "frames 60");
             Assert.Equal(rest, At(parts));
         }
+        // Along an axis: the three axis switches are exclusive; picking Y after X turns X off and spreads the parts along Y
+        // only (parts level on it step apart by their order), from their rest.
+        [Fact]
+        public void StaffExplodeAlongAnAxisKeepsOneAxisOnAndSpreadsAlongIt()
+        {
+            Transform[] parts = StaffJigWithTwoCubes("edit13_axis");
+            Vector3[] rest = At(parts);
+            TestPlayer.Run("click StaffToggle", "frames 10", "click ExplodeItem", "frames 10", "click ExplodeAxisSwitch", "frames 5",
+                "click ExplodeAxisXSwitch", "frames 60", "click ExplodeAxisYSwitch", "frames 60");
+            var bar = QuanoRen.UIToolkit.UIManager.Instance.NavigationBar;
+            Assert.False(bar.Q<QuanoRen.UIToolkit.JigSwitch>("ExplodeAxisXSwitch").value);
+            Assert.True(bar.Q<QuanoRen.UIToolkit.JigSwitch>("ExplodeAxisYSwitch").value);
+            Assert.Equal(new[] { rest[0] + Vector3.down * 0.25f, rest[1] + Vector3.up * 0.25f }, At(parts));
+        }
+
         // Pivot editing on a paid team (saving is in PropertiesPanelTests): the panel's pivot tab puts the gizmo in pivot
         // mode on the model's pivot; typed values move and turn it, centre brings it to the parts' centre, reset to the
         // model's own origin, and cancel leaves the model as it was, back in object mode with the model selected.
