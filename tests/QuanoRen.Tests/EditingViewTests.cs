@@ -12,14 +12,17 @@ namespace QuanoRen.Tests
     {
         const string SignIn = "MainCanvasController/SignupPanelController/";
 
-        // A unit cube .glb (one node, moved x along x; twelve triangles) built by hand: JSON chunk, then BIN chunk.
-        internal static byte[] CubeGlb(float x = 0f)
+        // A unit cube .glb (a node per x, each moved x along x, all the one twelve-triangle mesh; one node at 0 when none
+        // is given) built by hand: JSON chunk, then BIN chunk.
+        internal static byte[] CubeGlb(params float[] xs)
         {
+            if (xs.Length == 0) xs = new[] { 0f };
             float[] v = { -0.5f, -0.5f, -0.5f, 0.5f, -0.5f, -0.5f, 0.5f, 0.5f, -0.5f, -0.5f, 0.5f, -0.5f, -0.5f, -0.5f, 0.5f, 0.5f, -0.5f, 0.5f, 0.5f, 0.5f, 0.5f, -0.5f, 0.5f, 0.5f };
             ushort[] t = { 0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4, 3, 7, 6, 3, 6, 2, 0, 4, 7, 0, 7, 3, 1, 2, 6, 1, 6, 5 };
             int ib = t.Length * 2, vb = v.Length * 4;
-            string json = "{\"asset\":{\"version\":\"2.0\"},\"scene\":0,\"scenes\":[{\"nodes\":[0]}]," +
-                $"\"nodes\":[{{\"name\":\"Cube\",\"mesh\":0,\"translation\":[{x.ToString(System.Globalization.CultureInfo.InvariantCulture)},0,0]}}]," +
+            string nodes = string.Join(",", xs.Select((x, i) => $"{{\"name\":\"Cube{(i == 0 ? "" : i.ToString())}\",\"mesh\":0,\"translation\":[{x.ToString(System.Globalization.CultureInfo.InvariantCulture)},0,0]}}"));
+            string json = "{\"asset\":{\"version\":\"2.0\"},\"scene\":0,\"scenes\":[{\"nodes\":[" + string.Join(",", xs.Select((_, i) => i)) + "]}]," +
+                $"\"nodes\":[{nodes}]," +
                 "\"meshes\":[{\"name\":\"CubeMesh\",\"primitives\":[{\"attributes\":{\"POSITION\":1},\"indices\":0,\"material\":0}]}]," +
                 "\"materials\":[{\"name\":\"Grey\",\"pbrMetallicRoughness\":{\"baseColorFactor\":[0.5,0.5,0.5,1]}}]," +
                 $"\"buffers\":[{{\"byteLength\":{ib + vb}}}]," +
@@ -29,12 +32,12 @@ namespace QuanoRen.Tests
             return UITestKit.Glb(json, t, v);
         }
 
-        // Signs in, creates a jig from home and imports a cube through the add menu, as a user would.
-        static string OpenJigWithCube(string user)
+        // Signs in, creates a jig from home and imports a cube (or a model of a cube per x) through the add menu, as a user would.
+        static string OpenJigWithCube(string user, params float[] xs)
         {
             TestPlayer.Start();
             string path = Path.Combine(Path.GetTempPath(), $"{user}-cube.glb");
-            File.WriteAllBytes(path, CubeGlb());
+            File.WriteAllBytes(path, CubeGlb(xs));
             PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
             return TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {user}@x.com", $"type {SignIn}PasswordInputField secret",
                 $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300",
@@ -205,8 +208,8 @@ namespace QuanoRen.Tests
             Assert.True(Vector3.Distance(new Vector3(2f, model.transform.position.y, 0f) + offset, copy.transform.position) < 0.01f, copy.transform.position.ToString());
             Assert.False(QuanoRen.UI.UIController.Instance.MainCanvasController.DuplicatePanelController.gameObject.activeSelf);
         }
-        // Explode is a staff tool (the navigation bar's staff menu, shown only to the QuanoRenStaff team); the server stand-in
-        // has no call that makes a team staff, so for its users the menu and its explode card stay out of reach.
+        // Explode is a staff tool (the navigation bar's staff menu, shown only to the QuanoRenStaff team): for another
+        // team's users the menu and its explode card stay out of reach.
         [Fact]
         public void ExplodeStaysInTheStaffMenuThatAnOrdinaryTeamDoesNotSee()
         {
@@ -218,6 +221,243 @@ namespace QuanoRen.Tests
             Assert.Contains("Nothing to click named StaffToggle", run);
             Assert.Contains("Nothing to click named ExplodeItem", run);
             Assert.Contains("Nothing to click named ExplodeCentreSwitch", run);
+        }
+        // Signs in to a team the server names QuanoRenStaff (the staff team) and opens a jig with a model of two cubes;
+        // the staff menu's explode card opens on it. Answers the model's two parts.
+        static Transform[] StaffJigWithTwoCubes(string user)
+        {
+            TestPlayer.Fresh();
+            QuanoRen.Server.Host.SetTeamName(user + "@x.com", "QuanoRenStaff");
+            OpenJigWithCube(user, 0f, 1.5f);
+            Assert.True(AccountManager.Instance.IsQuanoRenStaff);
+            return SelectionManager.Instance.SelectedElement.transform.Cast<Transform>().ToArray();
+        }
+
+        static Vector3[] At(Transform[] parts) => parts.Select(p => p.localPosition).ToArray();
+
+        // The card's slider takes no pointer (JigSlider holds no drag), so the test sets its value as a drag would.
+        [Fact]
+        public void StaffExplodeFromTheCentreSpreadsThePartsByTheSliderAndSwitchingItOffPutsThemBack()
+        {
+            Transform[] parts = StaffJigWithTwoCubes("edit13_explode");
+            Vector3[] rest = At(parts);
+            TestPlayer.Run("click StaffToggle", "frames 10", "click ExplodeItem", "frames 10", "click ExplodeCentreSwitch", "frames 60");
+            Vector3 away = (rest[0] - rest[1]).normalized;
+            Assert.Equal(new[] { rest[0] + away * 0.5f, rest[1] - away * 0.5f }, At(parts)); // the slider starts half way
+
+            QuanoRen.UIToolkit.UIManager.Instance.NavigationBar.Q<QuanoRen.UIToolkit.JigSlider>("ExplodeSlider").value = 1f;
+            Assert.Equal(new[] { rest[0] + away, rest[1] - away }, At(parts));
+            TestPlayer.Run("click ExplodeCentreSwitch", "frames 60");
+            Assert.Equal(rest, At(parts));
+        }
+
+        // Another mode started while one is on puts the parts back as it starts; the new one spreads them from their rest,
+        // not from where the first had moved them, and switching it off brings them home.
+        [Fact]
+        public void StaffExplodeSwitchedFromCentreToGridTakesThePartsFromTheirRest()
+        {
+            Transform[] parts = StaffJigWithTwoCubes("edit13_grid");
+            Vector3[] rest = At(parts);
+            TestPlayer.Run("click StaffToggle", "frames 10", "click ExplodeItem", "frames 10", "click ExplodeCentreSwitch", "frames 60",
+                "click ExplodeGridSwitch", "frames 60");
+            Vector3 centre = (rest[0] + rest[1]) / 2f;
+            // Two parts make a grid of two columns: half the value from the centre to each side, and half a row forward.
+            Assert.Equal(new[] { centre + Vector3.Lerp(rest[0] - centre, new Vector3(-0.5f, 0f, 0.5f), 0.5f), centre + Vector3.Lerp(rest[1] - centre, new Vector3(0.5f, 0f, 0.5f), 0.5f) }, At(parts));
+            TestPlayer.Run("click ExplodeGridSwitch", "frames 60");
+            Assert.Equal(rest, At(parts));
+        }
+        // Along an axis: the three axis switches are exclusive; picking Y after X turns X off and spreads the parts along Y
+        // only (parts level on it step apart by their order), from their rest.
+        [Fact]
+        public void StaffExplodeAlongAnAxisKeepsOneAxisOnAndSpreadsAlongIt()
+        {
+            Transform[] parts = StaffJigWithTwoCubes("edit13_axis");
+            Vector3[] rest = At(parts);
+            TestPlayer.Run("click StaffToggle", "frames 10", "click ExplodeItem", "frames 10", "click ExplodeAxisSwitch", "frames 5",
+                "click ExplodeAxisXSwitch", "frames 60", "click ExplodeAxisYSwitch", "frames 60");
+            var bar = QuanoRen.UIToolkit.UIManager.Instance.NavigationBar;
+            Assert.False(bar.Q<QuanoRen.UIToolkit.JigSwitch>("ExplodeAxisXSwitch").value);
+            Assert.True(bar.Q<QuanoRen.UIToolkit.JigSwitch>("ExplodeAxisYSwitch").value);
+            Assert.Equal(new[] { rest[0] + Vector3.down * 0.25f, rest[1] + Vector3.up * 0.25f }, At(parts));
+        }
+
+        // Pivot editing on a paid team (saving is in PropertiesPanelTests): the panel's pivot tab puts the gizmo in pivot
+        // mode on the model's pivot; typed values move and turn it, centre brings it to the parts' centre, reset to the
+        // model's own origin, and cancel leaves the model as it was, back in object mode with the model selected.
+        [Fact]
+        public void OnAPaidTeamThePivotIsMovedTurnedCentredResetAndCancelledWithoutChangingTheModel()
+        {
+            TestPlayer.Fresh();
+            QuanoRen.Server.Host.SetTeamPaid("edit13_pivot@x.com");
+            OpenJigWithCube("edit13_pivot", 0f, 1.5f);
+            QuanoRen.UI.UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
+            GameObject model = SelectionManager.Instance.SelectedElement;
+            Vector3 placed = model.transform.localPosition;
+            TestPlayer.Run("frames 30", "click ChangePivotButton", "frames 10");
+            Assert.True(ElementManager.Instance.TryGetPivotModifier(out PivotModifier pivot));
+            Assert.Equal(GizmoMode.Pivot, GizmoManager.Instance.CurrentMode);
+            Assert.Same(pivot.transform, GizmoManager.Instance.Target);
+            Vector3 centre = pivot.GetLocalPosition();
+
+            TestPlayer.Run("type PivotPositionField 0.5", "type PivotRotationField 90°", "frames 5");
+            Assert.Equal(new Vector3(0.5f, centre.y, centre.z), pivot.GetLocalPosition());
+            Assert.Equal(90f, pivot.GetLocalEulerAngle().x, 3);
+            TestPlayer.Run("click PivotCentreButton", "frames 5");
+            Assert.Equal(centre, pivot.GetLocalPosition());
+            TestPlayer.Run("click PivotResetButton", "frames 5");
+            Assert.Equal(Vector3.zero, pivot.GetLocalPosition());
+            Assert.Equal(Quaternion.identity, pivot.transform.localRotation);
+
+            Assert.Contains("Analytics: CustomPivotCancelled", TestPlayer.Run("type PivotPositionField 0.5", "click PivotCancelButton", "frames 10"));
+            Assert.False(ElementManager.Instance.TryGetPivotModifier(out _));
+            Assert.Equal(GizmoMode.Object, GizmoManager.Instance.CurrentMode);
+            Assert.Equal(QuanoRen.UI.AdvancedToolsMode.Object, QuanoRen.UIToolkit.UIManager.Instance.AdvancedTools.CurrentMode);
+            Assert.Equal(placed, model.transform.localPosition);
+            Assert.Same(model, SelectionManager.Instance.SelectedElement);
+        }
+        // On a paid team, a jig with a cube at the origin and a second cube (imported last, so selected) beside it, the
+        // properties panel open. Answers the first cube's and the second's colliders.
+        static (Collider still, Collider moved) PaidJigWithTwoCubes(string user)
+        {
+            TestPlayer.Fresh();
+            QuanoRen.Server.Host.SetTeamPaid(user + "@x.com");
+            OpenJigWithCube(user);
+            string second = Path.Combine(Path.GetTempPath(), $"{user}-cube2.glb");
+            File.WriteAllBytes(second, CubeGlb(1.5f));
+            TestPlayer.Run("click AddToggle", "frames 5", $"pick {second}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            QuanoRen.UI.UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
+            TestPlayer.Run("frames 30");
+            var parts = ElementManager.Instance.JigElements.Where(e => e.CompareTag("element")).Select(e => e.GetComponent<Collider>()).ToArray();
+            return (parts[0], parts[1]);
+        }
+
+        // The pointer comes to rest on a world point, then clicks there.
+        static string PointAndClick(Vector3 world)
+        {
+            Vector3 at = Camera.main.WorldToScreenPoint(world);
+            return TestPlayer.Run($"move {at.x} {at.y}", "frames 3", $"press {at.x} {at.y}", "frames 1", "release", "frames 3", "screen");
+        }
+
+        // Face to face: the face picked on the selection (its cross marker shown there, the banner at step 2 of 2) is laid on
+        // the face picked on the other cube, turned to face it; then snapping is over and a click selects again.
+        [Fact]
+        public void OnAPaidTeamSnappingFaceToFaceLaysTheSelectionOnTheOtherCubesFace()
+        {
+            var (still, moved) = PaidJigWithTwoCubes("edit13_face");
+            Assert.Contains("SnapBannerText: Select face on selected object", TestPlayer.Run("click SnapToFaceToggle", "frames 5", "screen"));
+            Vector3 face = moved.bounds.center - new Vector3(0f, 0f, 0.5f); // the front face, towards the camera
+            Assert.Contains("SnapBannerSteps: 2/2", PointAndClick(face));
+            Renderer cross = UnityEngine.Object.FindObjectsOfType<Renderer>().Single(r => r.name.StartsWith("SnapCrossPrefab") && r.enabled);
+            Assert.Equal(face, cross.transform.position);
+
+            PointAndClick(still.bounds.center - new Vector3(0f, 0f, 0.5f));
+            Assert.True(QuanoRen.UIToolkit.UIManager.Instance.AdvancedTools.Q("SnapBanner").ClassListContains("jig-panel--hidden"));
+            Assert.Equal(new Bounds(new Vector3(0f, 0f, -1f), Vector3.one), moved.bounds);
+            Assert.Equal(180f, moved.transform.eulerAngles.y, 3);
+            Assert.False(GameManager.Instance.IsSnapping);
+            TestPlayer.Run("frames 30");
+            ClickAt(new Vector3(20, 20));
+            Assert.False(SelectionManager.Instance.IsSomethingSelected);
+        }
+
+        // Vertex to vertex brings the selection's picked corner onto the other cube's; drop to floor then sets it on the
+        // jig's floor (the root's level).
+        [Fact]
+        public void OnAPaidTeamSnappingVertexToVertexMeetsTheCornersAndDropToFloorSetsItDown()
+        {
+            var (still, moved) = PaidJigWithTwoCubes("edit13_vertex");
+            TestPlayer.Run("click SnapToVertexToggle", "frames 5");
+            PointAndClick(moved.bounds.max - new Vector3(0.02f, 0.02f, 0f)); // near its top right front corner
+            PointAndClick(still.bounds.max - new Vector3(0.02f, 0.02f, 0f));
+            Assert.Equal(still.bounds, moved.bounds);
+
+            TestPlayer.Run("click SnapToFloorButton", "frames 3");
+            Assert.Equal(GameManager.Instance.RootParent.transform.position.y, moved.bounds.min.y);
+            Assert.Equal(0f, still.bounds.min.y + 0.5f);
+        }
+        // The jig's thumbnail: the settings' replace button opens the thumbnail overlay on the thumbnail camera, with the AI
+        // option on for a team that has not opted out; taking it uploads the picture, which the jig's metadata then names.
+        // (Its preset backgrounds are the scene's list of colours, which no name implies: the overlay shows none.)
+        [Fact]
+        public void TakingTheJigThumbnailFromTheSettingsOverlayUploadsItForTheJig()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField edit13_thumb@x.com", $"type {SignIn}PasswordInputField secret",
+                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300");
+            TestPlayer.Run("click NavigationBar UI Toolkit/SettingsToggle", "frames 30", "click ReplaceThumbnailButton", "frames 60");
+            var overlay = QuanoRen.UI.UIController.Instance.MainCanvasController.ThumbnailOverlayController;
+            Assert.True(overlay.gameObject.activeInHierarchy);
+            Assert.True(GameManager.Instance.ThumbnailCamera.gameObject.activeSelf);
+            Assert.True(UITestKit.Get<UnityEngine.UI.Button>(overlay, "_aiButton").interactable);
+
+            string taken = TestPlayer.Run("click TakeThumbnailButton", "frames 120");
+            Assert.Contains("Analytics: ThumbnailSaved", taken);
+            Assert.True(DataManager.JigMetaData.HasThumbnail);
+            byte[] png = new System.Net.Http.HttpClient().GetByteArrayAsync(DataManager.JigMetaData.ThumbnailURL).GetAwaiter().GetResult();
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png.Take(4).ToArray());
+        }
+        // Step thumbnails: adding a step captures the step being left, through the screenshot camera at the end of the
+        // frame, onto its tile in the ribbon; the camera puts itself away.
+        [Fact]
+        public void AddingAStepCapturesTheStepLeftOntoItsTileThroughTheScreenshotCamera()
+        {
+            OpenJigWithCube("edit13_steptile");
+            var ribbon = QuanoRen.UI.UIController.Instance.MainCanvasController.StageRibbonPanelController;
+            ribbon.AddStepButton.onClick.AddListener(() => ribbon.OnClickAddStageButton(true)); // as the scene wires it (RibbonTests)
+            TestPlayer.Run("click StageRibbonPanelController/AddStepButton", "frames 60");
+            var first = ribbon.Content.transform.GetChild(0).GetComponent<QuanoRen.UI.StepTileController>();
+            Assert.NotNull(first.StepThumbnail.sprite);
+            Assert.Equal((179, 155), (first.StepThumbnail.sprite.texture.width, first.StepThumbnail.sprite.texture.height));
+            Assert.False(UnityEngine.Object.FindObjectOfType<ScreenshotCameraController>(true).gameObject.activeSelf);
+        }
+        // Blender to Jig, a staff tool: a JSON from Blender names the jig's model (a library model of two cubes, added from the
+        // team's library; the details' add button is the scene's) and each part's parent; the part named under another is
+        // parented to it in the element tree and in the step's data.
+        [Fact]
+        public void StaffBlenderToJigParentsTheModelsPartsAsTheBlenderFileSays()
+        {
+            TestPlayer.Fresh();
+            int team = QuanoRen.Server.Host.SetTeamPaid("edit13_blender@x.com");
+            QuanoRen.Server.Host.SetTeamName("edit13_blender@x.com", "QuanoRenStaff");
+            QuanoRen.Server.Host.AddLibraryModel(team, "Edit13 Pair", "tenant", "pair.glb", CubeGlb(0f, 1.5f), null);
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField edit13_blender@x.com", $"type {SignIn}PasswordInputField secret",
+                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300");
+            var hero = QuanoRen.UI.UIController.Instance.MainCanvasController.ModelHeroPanel;
+            var add = new GameObject("AddButton");
+            add.transform.SetParent(hero.transform, false);
+            add.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(hero.OnAddToJigButtonClicked);
+            TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60",
+                "click MainCanvasController/ModelStorePanelController/ScrollGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)", "frames 30", $"click {hero.name}/AddButton", "frames 120");
+            JigElement cube = ElementManager.Instance.JigElements.Single(e => e.SimpleName == "Cube"), cube1 = ElementManager.Instance.JigElements.Single(e => e.SimpleName == "Cube1");
+            Assert.Same(cube.transform.parent, cube1.transform.parent);
+
+            string json = Path.Combine(Path.GetTempPath(), "edit13_blender.json");
+            File.WriteAllText(json, "{\"BlenderModels\":[{\"ModelName\":\"Edit13 Pair\",\"SubObjects\":[" +
+                "{\"SubObjectName\":\"Cube1\",\"ParentName\":\"Cube\",\"UniqueParentName\":\"Cube\",\"MaterialID\":0,\"BlenderColor\":{\"r\":1,\"g\":0,\"b\":0,\"a\":1}}," +
+                "{\"SubObjectName\":\"Cube\",\"ParentName\":\"InnerParent\",\"MaterialID\":0,\"BlenderColor\":{\"r\":0,\"g\":0,\"b\":1,\"a\":1}}]}]}");
+            TestPlayer.Run($"pick {json}", "click StaffToggle", "frames 10", "click BlenderToJigItem", "frames 30");
+            Assert.Same(cube.transform, cube1.transform.parent);
+            Assert.Equal(cube.name, StageManager.Instance.CurrentStage.Elements[cube1.gameObject].ParentName);
+        }
+
+        // Pivot to face: in pivot editing, the pivot's snap to face puts the pivot on the face picked, turned to its normal.
+        [Fact]
+        public void OnAPaidTeamSnappingThePivotToAFacePutsItThereFacingOut()
+        {
+            TestPlayer.Fresh();
+            QuanoRen.Server.Host.SetTeamPaid("edit13_pivotface@x.com");
+            OpenJigWithCube("edit13_pivotface");
+            QuanoRen.UI.UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
+            Collider cube = ElementManager.Instance.JigElements.Single(e => e.CompareTag("element")).GetComponent<Collider>();
+            TestPlayer.Run("frames 30", "click ChangePivotButton", "frames 10", "click PivotSnapToFaceToggle", "frames 5");
+            Assert.True(GameManager.Instance.IsSnapping);
+            Vector3 face = cube.bounds.center - new Vector3(0f, 0f, 0.5f);
+            PointAndClick(face);
+            Assert.True(ElementManager.Instance.TryGetPivotModifier(out PivotModifier pivot));
+            Assert.True(Vector3.Distance(face, pivot.transform.position) < 1e-4f, pivot.transform.position.ToString());
+            Assert.True(Quaternion.LookRotation(Vector3.back, Vector3.up) == pivot.transform.rotation, pivot.transform.rotation.eulerAngles.ToString());
+            Assert.False(GameManager.Instance.IsSnapping);
         }
     }
 }
