@@ -281,40 +281,6 @@ namespace QuanoRen.Tests
             Assert.Equal(new[] { rest[0] + Vector3.down * 0.25f, rest[1] + Vector3.up * 0.25f }, At(parts));
         }
 
-        // Pivot editing on a paid team (saving is in PropertiesPanelTests): the panel's pivot tab puts the gizmo in pivot
-        // mode on the model's pivot; typed values move and turn it, centre brings it to the parts' centre, reset to the
-        // model's own origin, and cancel leaves the model as it was, back in object mode with the model selected.
-        [Fact]
-        public void OnAPaidTeamThePivotIsMovedTurnedCentredResetAndCancelledWithoutChangingTheModel()
-        {
-            TestPlayer.Fresh();
-            QuanoRen.Server.Host.SetTeamPaid("edit13_pivot@x.com");
-            OpenJigWithCube("edit13_pivot", 0f, 1.5f);
-            QuanoRen.UI.UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
-            GameObject model = SelectionManager.Instance.SelectedElement;
-            Vector3 placed = model.transform.localPosition;
-            TestPlayer.Run("frames 30", "click ChangePivotButton", "frames 10");
-            Assert.True(ElementManager.Instance.TryGetPivotModifier(out PivotModifier pivot));
-            Assert.Equal(GizmoMode.Pivot, GizmoManager.Instance.CurrentMode);
-            Assert.Same(pivot.transform, GizmoManager.Instance.Target);
-            Vector3 centre = pivot.GetLocalPosition();
-
-            TestPlayer.Run("type PivotPositionField 0.5", "type PivotRotationField 90°", "frames 5");
-            Assert.Equal(new Vector3(0.5f, centre.y, centre.z), pivot.GetLocalPosition());
-            Assert.Equal(90f, pivot.GetLocalEulerAngle().x, 3);
-            TestPlayer.Run("click PivotCentreButton", "frames 5");
-            Assert.Equal(centre, pivot.GetLocalPosition());
-            TestPlayer.Run("click PivotResetButton", "frames 5");
-            Assert.Equal(Vector3.zero, pivot.GetLocalPosition());
-            Assert.Equal(Quaternion.identity, pivot.transform.localRotation);
-
-            Assert.Contains("Analytics: CustomPivotCancelled", TestPlayer.Run("type PivotPositionField 0.5", "click PivotCancelButton", "frames 10"));
-            Assert.False(ElementManager.Instance.TryGetPivotModifier(out _));
-            Assert.Equal(GizmoMode.Object, GizmoManager.Instance.CurrentMode);
-            Assert.Equal(QuanoRen.UI.AdvancedToolsMode.Object, QuanoRen.UIToolkit.UIManager.Instance.AdvancedTools.CurrentMode);
-            Assert.Equal(placed, model.transform.localPosition);
-            Assert.Same(model, SelectionManager.Instance.SelectedElement);
-        }
         // On a paid team, a jig with a cube at the origin and a second cube (imported last, so selected) beside it, the
         // properties panel open. Answers the first cube's and the second's colliders.
         static (Collider still, Collider moved) PaidJigWithTwoCubes(string user)

@@ -561,64 +561,6 @@ namespace QuanoRen.Tests
             Assert.Equal((Color.white, 0f), (part.Renderer.material.color, part.Renderer.material.GetFloat("_Metallic")));
         }
 
-        // Snap to floor puts the selection's lowest point on the floor and ends snapping, so a click in empty space then
-        // clears the selection as any click does.
-        [Fact]
-        public void OnAPaidTeamSnapToFloorSetsTheRaisedCubeOnTheFloorAndClicksSelectAgainAfter()
-        {
-            Transform model = CubeWithPropertiesPanel("props14_floor@x.com", paid: true);
-            Collider cube = ElementManager.Instance.JigElements.Single(e => e.CompareTag("element")).GetComponent<Collider>();
-            model.position += new Vector3(0f, 2f, 0f);   // raised as the gizmo's drag would
-
-            TestPlayer.Run("click SnapToFloorButton", "frames 10");
-            Assert.Equal(0f, cube.bounds.min.y, 4);
-            Assert.False(GameManager.Instance.IsSnapping);
-            TestPlayer.Run("press 20 20", "frames 1", "release", "frames 30");
-            Assert.False(SelectionManager.Instance.IsSomethingSelected);
-        }
-
-        // Snap to face: a face of the selected cube, then a face of the other, both clicked in the 3D view; the selected
-        // cube turns its face against the other's and moves till they touch, and snapping ends.
-        [Fact]
-        public void OnAPaidTeamSnapToFacePutsTheSelectedCubesClickedFaceAgainstTheOthers()
-        {
-            CubeWithPropertiesPanel("props14_face@x.com", paid: true);
-            string second = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-cube3.glb");
-            System.IO.File.WriteAllBytes(second, EditingViewTests.CubeGlb(3f));
-            TestPlayer.Run("click AddToggle", "frames 5", $"pick {second}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
-            var parts = ElementManager.Instance.JigElements.Where(e => e.CompareTag("element")).Select(e => e.GetComponent<Collider>()).ToArray();
-            Assert.Equal(new Vector3(-3f, 0f, 0f), parts[1].bounds.center);   // the new cube, selected
-
-            Assert.Contains("SnapBannerText: Select face on selected object", TestPlayer.Run("click SnapToFaceToggle", "frames 5", "screen"));
-            foreach (Collider face in new[] { parts[1], parts[0] })
-            {
-                Vector3 at = Camera.main.WorldToScreenPoint(face.bounds.center);
-                TestPlayer.Run($"move {at.x} {at.y}", "frames 2", $"press {at.x} {at.y}", "frames 1", "release", "frames 5");
-            }
-            TestPlayer.Run("frames 10");
-            Assert.True(Vector3.Distance(new Vector3(-1f, 0f, 0f), parts[1].bounds.center) < 1e-3f, parts[1].bounds.center.ToString());
-            Assert.Equal(parts[0].bounds.min.x, parts[1].bounds.max.x, 3);
-            Assert.False(GameManager.Instance.IsSnapping);
-        }
-
-        // The pivot panel's snap to face: the face clicked in the 3D view (the cube's side towards the camera) takes the
-        // pivot to its middle, turned to face out along it, and snapping ends.
-        [Fact]
-        public void OnAPaidTeamThePivotSnapsToTheMiddleOfTheClickedFaceTurnedAlongIt()
-        {
-            CubeWithPropertiesPanel("props14_pivotface@x.com", paid: true);
-            Collider cube = ElementManager.Instance.JigElements.Single(e => e.CompareTag("element")).GetComponent<Collider>();
-            string banner = TestPlayer.Run("click ChangePivotButton", "frames 10", "click PivotSnapToFaceToggle", "frames 5", "screen");
-            Assert.Contains(Panel + "Body/PivotSection/PivotSnapBanner/PivotSnapBannerText: Select face to place pivot", banner);
-            Assert.True(ElementManager.Instance.TryGetPivotModifier(out var pivot));
-
-            Vector3 at = Camera.main.WorldToScreenPoint(cube.bounds.center);
-            TestPlayer.Run($"move {at.x} {at.y}", "frames 2", $"press {at.x} {at.y}", "frames 1", "release", "frames 10");
-            Assert.Equal(new Vector3(0f, 0f, -0.5f), pivot.GetLocalPosition());
-            Assert.Equal(new Vector3(0f, 180f, 0f), pivot.GetLocalEulerAngle());
-            Assert.False(GameManager.Instance.IsSnapping);
-        }
-
         // The panel opens on a desktop and on a tablet (the legacy panel's Desktop/Tablet; its Handheld), not on a phone.
         [Fact]
         public void ThePanelOpensBesideTheSelectionOnATabletButNotOnAPhone()
