@@ -2,8 +2,8 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;
 
-// The pointer and touch input of the 3D view: taps and drags (mouse or one finger), double clicks, whether the
-// pointer is over the UI, and whether a gizmo is being dragged.
+// The pointer and touch input of the 3D view: taps and drags (mouse or one finger), double clicks, a long press on an
+// element, whether the pointer is over the UI, and whether a gizmo is being dragged.
 public class InputManager : JigSingleton<InputManager>
 {
     // What lies under the pointer: any UI, and whether that UI is only the camera's touch pad.
@@ -14,11 +14,14 @@ public class InputManager : JigSingleton<InputManager>
     }
 
     private const float DOUBLE_CLICK_TIME = 0.3f;
+    private const float LONG_PRESS_MAX_MOVE = 10f;
 
     [SerializeField] private LayerMask _gizmoLayer;
 
     private float _lastClickTime = -1f;
     private float _previousClickTime = -1f;
+    private Vector3 _pressPosition;
+    private bool _isLongPressPending;
 
     public static Vector3 MousePosition => Input.touchCount > 0 ? (Vector3)Input.GetTouch(0).position : Input.mousePosition;
 
@@ -39,7 +42,31 @@ public class InputManager : JigSingleton<InputManager>
         {
             _previousClickTime = _lastClickTime;
             _lastClickTime = Time.unscaledTime;
+            _pressPosition = MousePosition;
+            _isLongPressPending = JigSingleton<SelectionManager>.Instance.IsSelectionPossible && !IsPointerOverUIObject();
         }
+        UpdateLongPress();
+    }
+
+    // The left button (or one finger) held still on an element for the long-press time raises ElementLongPressed with
+    // that element; its release then selects nothing.
+    private void UpdateLongPress()
+    {
+        if (!_isLongPressPending)
+            return;
+        if (Input.touchCount > 1 || NoTouch() || IsUsingGizmo || (MousePosition - _pressPosition).magnitude > LONG_PRESS_MAX_MOVE)
+        {
+            _isLongPressPending = false;
+            return;
+        }
+        if (Time.unscaledTime - _lastClickTime < GlobalSettings.LongPressDuration)
+            return;
+        _isLongPressPending = false;
+        if (Camera.main == null || !Physics.Raycast(Camera.main.ScreenPointToRay(MousePosition), out var hit, 5000f, JigSingleton<GameManager>.Instance.LayerMask) ||
+            !(hit.collider.CompareTag("element") || hit.collider.CompareTag("ObjectDIY")))
+            return;
+        JigSingleton<SelectionManager>.Instance.SetShouldCancelNextSelection(true);
+        EventManager.TriggerEvent(Events.ElementLongPressed, hit.collider.gameObject);
     }
 
     public bool Ctrl() => InputsCore.Ctrl();

@@ -208,6 +208,43 @@ namespace QuanoRen.Tests
             Assert.True(Vector3.Distance(new Vector3(2f, model.transform.position.y, 0f) + offset, copy.transform.position) < 0.01f, copy.transform.position.ToString());
             Assert.False(QuanoRen.UI.UIController.Instance.MainCanvasController.DuplicatePanelController.gameObject.activeSelf);
         }
+        // Replicate: a long press on the model (held longer than the long-press time) selects it and opens the replicate
+        // flower, and its release selects nothing more; with the position tool chosen, the flower's "all steps" button
+        // copies the model's position in this step to the other. The flower's eight tool toggles (position first, as
+        // ReplicateCurrentToolOnStages reads them) and five step buttons (the middle one "all", as
+        // SetButtonInteractability reads them) are the scene's, put here with the inspector call of the one used.
+        [Fact]
+        public void ALongPressOpensTheReplicateFlowerWhoseAllButtonCopiesThePositionToTheOtherStep()
+        {
+            OpenJigWithCube("flower13_all");
+            var canvas = QuanoRen.UI.UIController.Instance.MainCanvasController;
+            canvas.StageRibbonPanelController.AddStepButton.onClick.AddListener(() => canvas.StageRibbonPanelController.OnClickAddStageButton(true)); // as the scene wires it (RibbonTests)
+            TestPlayer.Run("click StageRibbonPanelController/AddStepButton", "frames 60");
+            var flower = canvas.ToolBarController.ReplicatePanelController;
+            UITestKit.Set(flower, "_replicableToolButtons", Enumerable.Range(0, 8).Select(i => UITestKit.Add<QuanoRen.UI.SimpleToggleV2>("ReplicableTool" + i, flower.gameObject)).ToArray());
+            var steps = Enumerable.Range(0, 5).Select(i => UITestKit.Add<UnityEngine.UI.Button>("ReplicateButton" + i, flower.gameObject)).ToArray();
+            steps[2].onClick.AddListener(flower.OnAllButtonClicked);
+            UITestKit.Set(flower, "_replicateButtons", steps);
+
+            JigElement part = ElementManager.Instance.JigElements.Single(e => e.CompareTag("element"));
+            GameObject model = part.InnerParent;
+            model.transform.localPosition += new Vector3(0.5f, 0f, 0f); // moved in the second step
+            ClickAt(new Vector3(20, 20));
+            Vector3 at = Camera.main.WorldToScreenPoint(part.GetComponent<Collider>().bounds.center);
+            int selected = 0;
+            Action<object, object> count = (_, _) => selected++;
+            EventManager.StartListening(Events.ElementSelected, count);
+            TestPlayer.Run($"press {at.x} {at.y}", "frames 40", "release", "frames 30");
+            EventManager.StopListening(Events.ElementSelected, count);
+            Assert.Equal(1, selected);
+            Assert.Equal(new[] { model }, SelectionManager.Instance.SelectedElements);
+            Assert.True(flower.IsOn);
+
+            Assert.NotEqual(model.transform.localPosition, StageManager.Instance.Stages[0].Elements[model].Position);
+            TestPlayer.Run("click ReplicableTool0", "click ReplicateButton2", "frames 30");
+            Assert.Equal(model.transform.localPosition, StageManager.Instance.Stages[0].Elements[model].Position);
+            Assert.False(flower.IsOn);
+        }
         // Explode is a staff tool (the navigation bar's staff menu, shown only to the QuanoRenStaff team): for another
         // team's users the menu and its explode card stay out of reach.
         [Fact]

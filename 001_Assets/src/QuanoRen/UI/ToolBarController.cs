@@ -186,8 +186,9 @@ namespace QuanoRen.UI
 
         public void ShowFlower(FlowerMode mode)
         {
-            CurrentFlower = mode;
             gameObject.SetActive(true);
+            _replicatePanelController.Show(mode);
+            CurrentFlower = mode;
         }
 
         public void ToggleColourPicker()
