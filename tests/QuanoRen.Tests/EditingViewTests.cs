@@ -210,9 +210,7 @@ namespace QuanoRen.Tests
         }
         // Replicate: a long press on the model (held longer than the long-press time) selects it and opens the replicate
         // flower, and its release selects nothing more; with the position tool chosen, the flower's "all steps" button
-        // copies the model's position in this step to the other. The flower's eight tool toggles (position first, as
-        // ReplicateCurrentToolOnStages reads them) and five step buttons (the middle one "all", as
-        // SetButtonInteractability reads them) are the scene's, put here with the inspector call of the one used.
+        // copies the model's position in this step to the other.
         [Fact]
         public void ALongPressOpensTheReplicateFlowerWhoseAllButtonCopiesThePositionToTheOtherStep()
         {
@@ -221,10 +219,6 @@ namespace QuanoRen.Tests
             canvas.StageRibbonPanelController.AddStepButton.onClick.AddListener(() => canvas.StageRibbonPanelController.OnClickAddStageButton(true)); // as the scene wires it (RibbonTests)
             TestPlayer.Run("click StageRibbonPanelController/AddStepButton", "frames 60");
             var flower = canvas.ToolBarController.ReplicatePanelController;
-            UITestKit.Set(flower, "_replicableToolButtons", Enumerable.Range(0, 8).Select(i => UITestKit.Add<QuanoRen.UI.SimpleToggleV2>("ReplicableTool" + i, flower.gameObject)).ToArray());
-            var steps = Enumerable.Range(0, 5).Select(i => UITestKit.Add<UnityEngine.UI.Button>("ReplicateButton" + i, flower.gameObject)).ToArray();
-            steps[2].onClick.AddListener(flower.OnAllButtonClicked);
-            UITestKit.Set(flower, "_replicateButtons", steps);
 
             JigElement part = ElementManager.Instance.JigElements.Single(e => e.CompareTag("element"));
             GameObject model = part.InnerParent;

@@ -97,6 +97,27 @@ namespace QuanoRen
             typeof(UIPanel).GetField("_stayActiveWhenHidden", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
                 .SetValue(Object.FindObjectOfType<ModelStorePanelController>(true), true);
 
+            // The replicate flower's eight tool toggles (position, rotation, scale, label, colour, hidden, spin, text box, in the
+            // order it reads them), the hidden one's background, icon colour and icon transitions, and its five step buttons;
+            // the middle one, all steps, calls OnAllButtonClicked.
+            var flower = Object.FindObjectOfType<ReplicatePanelController>(true);
+            T Part<T>(string name) where T : Component
+            {
+                var go = new GameObject(name, typeof(RectTransform));
+                go.transform.SetParent(flower.transform, false);
+                return go.AddComponent<T>();
+            }
+            void Set(string field, object value) => typeof(ReplicatePanelController).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .SetValue(flower, value);
+            var tools = Enumerable.Range(0, 8).Select(i => Part<SimpleToggleV2>("ReplicableTool" + i)).ToArray();
+            Set("_replicableToolButtons", tools);
+            Set("_hideToggleBackgroundTransition", tools[5].gameObject.AddComponent<ToggleColorTransition>());
+            Set("_hideToggleIconColorTransition", tools[5].gameObject.AddComponent<ToggleStyleColorTransition>());
+            Set("_hideToggleIconSpriteTransition", tools[5].gameObject.AddComponent<ToggleSVGTransition>());
+            var steps = Enumerable.Range(0, 5).Select(i => Part<Button>("ReplicateButton" + i)).ToArray();
+            steps[2].onClick.AddListener(flower.OnAllButtonClicked);
+            Set("_replicateButtons", steps);
+
             // Popups, upgrade popups included, start hidden; they show themselves. So does the viewer's HUD, which ARManager shows
             // on entering a viewing mode (UIPanel.Show): its small QR panel asks for the viewed jig's code when enabled.
             foreach (Component popup in Object.FindObjectsOfType<PopupBase>(true).Concat<Component>(Object.FindObjectsOfType<UpgradePopupPanelController>(true))
