@@ -25,6 +25,21 @@ namespace QuanoRen.Tests
             return TestPlayer.Run("frames 60", "screen");
         }
 
+        // Signs in, creates a jig and imports the triangle model; answers it and the toolbar colour picker's texture panel
+        // (its import and remove buttons are the scene's: no field names them).
+        static (QuanoRen.JigElements.RenderedElement tri, TexturePanelController panel) TriangleWithTexturePanel(string email)
+        {
+            string glb = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-tri.glb");
+            System.IO.File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
+            TestPlayer.Start();
+            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {email}", $"type {SignIn}PasswordInputField secret",
+                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 120",
+                "click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            return (Object.FindObjectsOfType<QuanoRen.JigElements.RenderedElement>().Single(e => e.name.EndsWith("_Tri")),
+                UIController.Instance.MainCanvasController.ToolBarController.ColorPickerController.TexturePanelController);
+        }
+
         // Signs in (a paid team if asked), creates a jig, imports a cube through the add menu (which selects it) and opens
         // the properties panel as the workspace's button does.
         static Transform CubeWithPropertiesPanel(string email, bool paid = false)
@@ -143,17 +158,9 @@ namespace QuanoRen.Tests
         [Fact]
         public void TheTexturePanelPutsAPickedNormalMapAndDiffuseImageThenADropboxVideoOnTheImportedModel()
         {
-            string glb = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "prop3-tri.glb"), png = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "prop3-bricks.png");
-            System.IO.File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
+            string png = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "prop3-bricks.png");
             System.IO.File.WriteAllBytes(png, new Texture2D(4, 2).EncodeToPNG());
-            TestPlayer.Start();
-            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField prop3texture@x.com", $"type {SignIn}PasswordInputField secret",
-                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 120",
-                "click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click Buttons/Continue", "frames 10",
-                "click ContinueButton", "frames 120");
-            var tri = Object.FindObjectsOfType<QuanoRen.JigElements.RenderedElement>().Single(e => e.name.EndsWith("_Tri"));
-            // The toolbar colour picker's texture panel; its import buttons are the scene's (no field names them).
-            var panel = UIController.Instance.MainCanvasController.ToolBarController.ColorPickerController.TexturePanelController;
+            var (tri, panel) = TriangleWithTexturePanel("prop3texture@x.com");
             const string Labels = "ToolBarController/ColorPickerController/TexturePanelController/";
 
             TestPlayer.Run("pick " + png);
@@ -399,15 +406,7 @@ namespace QuanoRen.Tests
         [Fact]
         public void GoogleDriveAndOneDriveVideoLinksAreRewrittenToTheirDownloadsOnTheModel()
         {
-            string glb = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-tri.glb");
-            System.IO.File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
-            TestPlayer.Start();
-            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
-            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField props14_links@x.com", $"type {SignIn}PasswordInputField secret",
-                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 120",
-                "click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
-            var tri = Object.FindObjectsOfType<QuanoRen.JigElements.RenderedElement>().Single(e => e.name.EndsWith("_Tri"));
-            var panel = UIController.Instance.MainCanvasController.ToolBarController.ColorPickerController.TexturePanelController;
+            var (tri, panel) = TriangleWithTexturePanel("props14_links@x.com");
 
             panel.OnImportDiffuseButtonClicked();
             TestPlayer.Run("frames 30", "type LinkInputField https://drive.google.com/file/d/1PumpVideo/view?usp=sharing",
@@ -449,16 +448,9 @@ namespace QuanoRen.Tests
         [Fact]
         public void TheTexturePanelsRemoveButtonsTakeTheNormalMapAndTheDiffuseImageOffTheModel()
         {
-            string glb = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-remove.glb"), png = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-bricks.png");
-            System.IO.File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
+            string png = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-bricks.png");
             System.IO.File.WriteAllBytes(png, new Texture2D(4, 2).EncodeToPNG());
-            TestPlayer.Start();
-            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
-            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField props14_remove@x.com", $"type {SignIn}PasswordInputField secret",
-                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 120",
-                "click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
-            var tri = Object.FindObjectsOfType<QuanoRen.JigElements.RenderedElement>().Single(e => e.name.EndsWith("_Tri"));
-            var panel = UIController.Instance.MainCanvasController.ToolBarController.ColorPickerController.TexturePanelController;
+            var (tri, panel) = TriangleWithTexturePanel("props14_remove@x.com");
             TestPlayer.Run("pick " + png);
             panel.OnImportNormalButtonClicked();
             panel.OnImportDiffuseButtonClicked();
@@ -586,17 +578,11 @@ namespace QuanoRen.Tests
         [Fact]
         public void AVideoFilePickedInTheUploadPopupIsUploadedToTheJigAndSetOnTheModel()
         {
-            string glb = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-video.glb"), mp4 = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-Pump.mp4");
-            System.IO.File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
+            string mp4 = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-Pump.mp4");
             System.IO.File.WriteAllBytes(mp4, new byte[] { 0, 0, 0, 24, 102, 116, 121, 112, 109, 112, 52, 50 });
-            TestPlayer.Start();
-            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
-            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField props14_video@x.com", $"type {SignIn}PasswordInputField secret",
-                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 120",
-                "click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
-            var tri = Object.FindObjectsOfType<QuanoRen.JigElements.RenderedElement>().Single(e => e.name.EndsWith("_Tri"));
+            var (tri, panel) = TriangleWithTexturePanel("props14_video@x.com");
 
-            UIController.Instance.MainCanvasController.ToolBarController.ColorPickerController.TexturePanelController.OnImportDiffuseButtonClicked();
+            panel.OnImportDiffuseButtonClicked();
             TestPlayer.Run("frames 30", "pick " + mp4);
             Object.FindObjectOfType<TextureUploadPopupController>().OnUploadFileButtonClicked();
             TestPlayer.Run("frames 30");
