@@ -35,8 +35,7 @@ namespace QuanoRen.Server
         {
             lock (s_Store.Gate)
             {
-                Account account = s_Store.Accounts.TryGetValue(email, out Account known) ? known : s_Store.CreateAccount(email);
-                Team team = s_Store.Teams[account.TeamId];
+                Team team = TeamOf(email);
                 team.Paid = true;
                 return team.Id;
             }
@@ -45,19 +44,19 @@ namespace QuanoRen.Server
         // The name of the account's team, as its members' next sign-in token says (QuanoRenStaff: the app's staff team).
         public static void SetTeamName(string email, string name)
         {
-            lock (s_Store.Gate) s_Store.Teams[(s_Store.Accounts.TryGetValue(email, out Account known) ? known : s_Store.CreateAccount(email)).TeamId].Name = name;
+            lock (s_Store.Gate) TeamOf(email).Name = name;
         }
 
         // The jig limit of the account's team's plan, as its subscription then says.
         public static void SetTeamJigLimit(string email, int maxJigs)
         {
-            lock (s_Store.Gate) s_Store.Teams[s_Store.Accounts[email].TeamId].MaxJigs = maxJigs;
+            lock (s_Store.Gate) TeamOf(email).MaxJigs = maxJigs;
         }
 
         // The seats of the account's team's plan (TotalSeats in its subscription).
         public static void SetTeamSeats(string email, int seats)
         {
-            lock (s_Store.Gate) s_Store.Teams[s_Store.Accounts[email].TeamId].Seats = seats;
+            lock (s_Store.Gate) TeamOf(email).Seats = seats;
         }
 
         // The storage a team's plan holds (TeamStorageLimitMB in its subscription; 0: no limit), against what its files use.
@@ -65,7 +64,7 @@ namespace QuanoRen.Server
         {
             lock (s_Store.Gate)
             {
-                Team team = s_Store.Teams[(s_Store.Accounts.TryGetValue(email, out Account known) ? known : s_Store.CreateAccount(email)).TeamId];
+                Team team = TeamOf(email);
                 team.StorageMB = megabytes;
                 return team.Id;
             }
@@ -74,16 +73,18 @@ namespace QuanoRen.Server
         // The steps a team's plan lets a jig show (ViewJigStepMax in its subscription; 0: no limit).
         public static void SetTeamStepMax(string email, int steps)
         {
-            lock (s_Store.Gate)
-                s_Store.Teams[(s_Store.Accounts.TryGetValue(email, out Account known) ? known : s_Store.CreateAccount(email)).TeamId].StepMax = steps;
+            lock (s_Store.Gate) TeamOf(email).StepMax = steps;
         }
 
         // The action kinds a team's plan lets its jigs' elements run (AllowJigActions in its subscription).
         public static void SetTeamJigActions(string email, bool goToStep, bool goToUrl, bool goToJig)
         {
-            lock (s_Store.Gate)
-                s_Store.Teams[(s_Store.Accounts.TryGetValue(email, out Account known) ? known : s_Store.CreateAccount(email)).TeamId].Actions = new[] { goToStep, goToUrl, goToJig };
+            lock (s_Store.Gate) TeamOf(email).Actions = new[] { goToStep, goToUrl, goToJig };
         }
+
+        // The account's team (under the store's gate), the account and its team of one made first for an e-mail not yet signed in.
+        static Team TeamOf(string email) =>
+            s_Store.Teams[(s_Store.Accounts.TryGetValue(email, out Account known) ? known : s_Store.CreateAccount(email)).TeamId];
 
         // A model in a team's library (team 1's is the public one), kept as an upload is and saved as an entry is.
         public static int AddLibraryModel(int team, string displayName, string visibility, string fileName, byte[] model, byte[] thumbnail, params int[] categories)
