@@ -60,7 +60,8 @@ namespace UnityEngine
                 // (`_onSelected`) call On<Field><Event>() (`_createButton`'s: OnCreateButtonSelected()).
                 if (control.GetComponent<Button>() is Button carried && Handler(target.GetType(), "On" + name + "Clicked") is MethodInfo onCarriedClick)
                     SceneCall(carried.onClick, target, owner => (UnityEngine.Events.UnityAction)(() => onCarriedClick.Invoke(owner, Defaults(onCarriedClick))));
-                foreach (FieldInfo e in SerializedFields(control.GetType()).Where(f => f.FieldType == typeof(UnityEngine.Events.UnityEvent)))
+                foreach (FieldInfo e in SerializedFields(control.GetType())
+                    .Where(f => f.FieldType == typeof(UnityEngine.Events.UnityEvent) || f.FieldType == typeof(UnityEngine.Events.UnityEvent<Vector2>)))
                 {
                     string evt = e.Name.TrimStart('_');
                     if (!evt.StartsWith("on", StringComparison.OrdinalIgnoreCase) || evt.Length < 3) continue;
@@ -68,14 +69,8 @@ namespace UnityEngine
                     if (e.GetValue(control) is UnityEngine.Events.UnityEvent unityEvent && (target.GetType().GetMethod("On" + name + evt, flags, null, Type.EmptyTypes, null)
                             ?? target.GetType().GetMethod("On" + WithTypeName(name, control.GetType()) + evt, flags | BindingFlags.IgnoreCase, null, Type.EmptyTypes, null)) is MethodInfo handler)
                         SceneCall(unityEvent, target, owner => (UnityEngine.Events.UnityAction)(() => handler.Invoke(owner, null)));
-                }
-                // An event that hands on a value (a joystick's `_onDragged`, its Vector2) calls On<Field><Event>(value).
-                foreach (FieldInfo e in SerializedFields(control.GetType()).Where(f => f.FieldType == typeof(UnityEngine.Events.UnityEvent<Vector2>)))
-                {
-                    string evt = e.Name.TrimStart('_');
-                    if (!evt.StartsWith("on", StringComparison.OrdinalIgnoreCase) || evt.Length < 3) continue;
-                    evt = char.ToUpperInvariant(evt[2]) + evt.Substring(3);
-                    if (e.GetValue(control) is UnityEngine.Events.UnityEvent<Vector2> moved
+                    // An event that hands on a value (a joystick's `_onDragged`, its Vector2) calls On<Field><Event>(value).
+                    else if (e.GetValue(control) is UnityEngine.Events.UnityEvent<Vector2> moved
                             && target.GetType().GetMethod("On" + name + evt, flags, null, new[] { typeof(Vector2) }, null) is MethodInfo onMoved)
                         SceneCall(moved, target, owner => (UnityEngine.Events.UnityAction<Vector2>)(v => onMoved.Invoke(owner, new object[] { v })));
                 }
