@@ -9,6 +9,7 @@ using QuanoRen.Core.UI;
 using QuanoRen.Notification;
 using QuanoRen.UI;
 using QuanoRen.UIToolkit;
+using UnityEditor.Events;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Rendering.PostProcessing;
@@ -56,8 +57,7 @@ namespace QuanoRen
             var thumbnailCamera = new GameObject("ModelThumbnailCamera", typeof(Camera), typeof(bl_CameraOrbit));
             thumbnailCamera.transform.SetParent(scene.transform, false);
             thumbnailCamera.SetActive(false);
-            typeof(GameManager).GetField("_modelThumbnailCamera", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .SetValue(Object.FindObjectOfType<GameManager>(true), thumbnailCamera.GetComponent<bl_CameraOrbit>());
+            Set(Object.FindObjectOfType<GameManager>(true), "_modelThumbnailCamera", thumbnailCamera.GetComponent<bl_CameraOrbit>());
 
             // The scene's Segment write key: any key, the server stand-in takes Segment's calls.
             var segment = Object.FindObjectOfType<SegmentManager>(true);
@@ -71,8 +71,7 @@ namespace QuanoRen
             Choices(sharing.Find("JigVisibilityDropdown"), "Anyone with the link", "Private", "Password");
             Choices(sharing.Find("ShareLinkDropdown"), "Copy link only", "Copy link and password");
             // A person's cell, the prefab the panel copies, holds the access choices its code names.
-            var userCell = (SharingPanelUserCell)typeof(SharingPanelController).GetField("_userCell", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .GetValue(sharing.GetComponent<SharingPanelController>());
+            var userCell = Field<SharingPanelUserCell>(sharing.GetComponent<SharingPanelController>(), "_userCell");
             userCell.GetComponentInChildren<TMPro.TMP_Dropdown>(true).AddOptions(new System.Collections.Generic.List<string>
                 { SharingPanelUserCell.UserOptions.VIEW, SharingPanelUserCell.UserOptions.EDIT, SharingPanelUserCell.UserOptions.REMOVE });
 
@@ -87,36 +86,37 @@ namespace QuanoRen
             }
             materials.DefaultImportMaterial = materials.Materials[1];
             materials.DefaultWallMaterial = materials.Materials[2];
-            typeof(MaterialManager).GetField("_unlitMaterial", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .SetValue(materials, materials.Materials[3]);
+            Set(materials, "_unlitMaterial", materials.Materials[3]);
 
             // The viewer's plan gates (the over-limit panel, the preview banner) sit in its HUD and check the jig as it shows.
             Add(Object.FindObjectOfType<ARUIPanelController>(true).gameObject, nameof(ViewerFeatureGateController), typeof(RectTransform), typeof(ViewerFeatureGateController));
 
             // The model store slides off screen when hidden and stays active: it loads and refreshes its library while hidden.
-            typeof(UIPanel).GetField("_stayActiveWhenHidden", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .SetValue(Object.FindObjectOfType<ModelStorePanelController>(true), true);
+            Set(Object.FindObjectOfType<ModelStorePanelController>(true), "_stayActiveWhenHidden", true);
 
             // The replicate flower's eight tool toggles (position, rotation, scale, label, colour, hidden, spin, text box, in the
             // order it reads them), the hidden one's background, icon colour and icon transitions, and its five step buttons;
             // the middle one, all steps, calls OnAllButtonClicked.
             var flower = Object.FindObjectOfType<ReplicatePanelController>(true);
-            T Part<T>(string name) where T : Component
-            {
-                var go = new GameObject(name, typeof(RectTransform));
-                go.transform.SetParent(flower.transform, false);
-                return go.AddComponent<T>();
-            }
-            void Set(string field, object value) => typeof(ReplicatePanelController).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .SetValue(flower, value);
-            var tools = Enumerable.Range(0, 8).Select(i => Part<SimpleToggleV2>("ReplicableTool" + i)).ToArray();
-            Set("_replicableToolButtons", tools);
-            Set("_hideToggleBackgroundTransition", tools[5].gameObject.AddComponent<ToggleColorTransition>());
-            Set("_hideToggleIconColorTransition", tools[5].gameObject.AddComponent<ToggleStyleColorTransition>());
-            Set("_hideToggleIconSpriteTransition", tools[5].gameObject.AddComponent<ToggleSVGTransition>());
-            var steps = Enumerable.Range(0, 5).Select(i => Part<Button>("ReplicateButton" + i)).ToArray();
-            steps[2].onClick.AddListener(flower.OnAllButtonClicked);
-            Set("_replicateButtons", steps);
+            var tools = Enumerable.Range(0, 8).Select(i => Control<SimpleToggleV2>(flower, "ReplicableTool" + i)).ToArray();
+            Set(flower, "_replicableToolButtons", tools);
+            Set(flower, "_hideToggleBackgroundTransition", tools[5].gameObject.AddComponent<ToggleColorTransition>());
+            Set(flower, "_hideToggleIconColorTransition", tools[5].gameObject.AddComponent<ToggleStyleColorTransition>());
+            Set(flower, "_hideToggleIconSpriteTransition", tools[5].gameObject.AddComponent<ToggleSVGTransition>());
+            var steps = Enumerable.Range(0, 5).Select(i => Control<Button>(flower, "ReplicateButton" + i)).ToArray();
+            UnityEventTools.AddPersistentListener(steps[2].onClick, flower.OnAllButtonClicked);
+            Set(flower, "_replicateButtons", steps);
+
+            // Each part of the app's scene holds its own controls, inspector calls and data (below).
+            SignIn();
+            Ribbon();
+            Workshop();
+            Library();
+            Sound();
+            Home();
+            Viewer();
+            SignUp();
+            Panels();
 
             // Popups, upgrade popups included, start hidden; they show themselves. So does the viewer's HUD, which ARManager shows
             // on entering a viewing mode (UIPanel.Show): its small QR panel asks for the viewed jig's code when enabled.
@@ -142,6 +142,73 @@ namespace QuanoRen
                 if (link.Uri.StartsWith(Security.WebLoginRedirectUri)) AccountManager.Instance.AppleObjCAuthCodeReceived(link.Uri);
                 else LinkManager.Instance.DeepLinkCallback(!Application.isMobilePlatform, link.QueryString);
             };
+        }
+
+        // The sign-in form the scene holds.
+        private static void SignIn()
+        {
+        }
+
+        // The step ribbon's controls, inspector calls and prefab parts.
+        private static void Ribbon()
+        {
+        }
+
+        // The workshop's panels: properties, texture, text box, the gizmo's arrows, the thumbnail overlay.
+        private static void Workshop()
+        {
+        }
+
+        // The model library: its detail, save and replace popups.
+        private static void Library()
+        {
+        }
+
+        // Sound: a step's sound panel, the speaker, the staff's generation.
+        private static void Sound()
+        {
+        }
+
+        // Home: My Jigs, the hero card, the prompts and links.
+        private static void Home()
+        {
+        }
+
+        // The viewer's HUD: sharing, explode, reposition.
+        private static void Viewer()
+        {
+        }
+
+        // Sign-up and onboarding: the about-you form and the onboarding pages.
+        private static void SignUp()
+        {
+        }
+
+        // Panels the code shows or finds that nothing else holds: the notification banner, the upgrade driver, the toast's link.
+        private static void Panels()
+        {
+        }
+
+        // A field the scene's inspector set (declared on the owner's type or a base of it).
+        private static T Field<T>(object owner, string name) => (T)Member(owner.GetType(), name).GetValue(owner);
+
+        private static void Set(object owner, string name, object value) => Member(owner.GetType(), name).SetValue(owner, value);
+
+        private static System.Reflection.FieldInfo Member(Type type, string name) =>
+            type.GetField(name, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.DeclaredOnly)
+            ?? Member(type.BaseType ?? throw new MissingFieldException(name), name);
+
+        // A control the scene holds under its owner: the child of that name (one the code finds, or the field's own object),
+        // else a new one, as a control with no field of its own, named after its handler.
+        private static T Control<T>(Component owner, string name) where T : Component
+        {
+            Transform found = owner.transform.Find(name);
+            if (found == null)
+            {
+                found = new GameObject(name, typeof(RectTransform)).transform;
+                found.SetParent(owner.transform, false);
+            }
+            return found.GetComponent<T>() ?? found.gameObject.AddComponent<T>();
         }
 
         // A dropdown's choices as the scene holds them (its options and the app's JigOptions).
