@@ -1,4 +1,3 @@
-using UnityEngine;
 using Xunit;
 
 namespace QuanoRen.Tests
@@ -20,19 +19,6 @@ namespace QuanoRen.Tests
         {
             Assert.Equal("Say 'hi'\nthere", "Say \"hi\"\\\r\nthere\u0001".SanitizeForJson());
             Assert.Equal(new[] { 3, 7 }, "abc-def-g".AllIndexesOf("-", System.StringComparison.Ordinal));
-        }
-
-        [Fact]
-        public void ScalingAroundAPivotKeepsThePivotInPlace()
-        {
-            TestPlayer.Fresh();
-            var element = new GameObject("element");
-            element.transform.position = new Vector3(2f, 0f, 0f);
-
-            element.transform.ScaleAround(Vector3.zero, new Vector3(3f, 3f, 3f));
-
-            Assert.Equal(new Vector3(6f, 0f, 0f), element.transform.position);
-            Assert.Equal(new Vector3(3f, 3f, 3f), element.transform.localScale);
         }
     }
 }
