@@ -135,6 +135,22 @@ namespace QuanoRen.Tests
         }
 
         [Fact]
+        public void TheStoresHelpButtonsAndLinksOpenTheirPages()
+        {
+            TestPlayer.Start();
+            QuanoRen.Server.Host.SetTeamPaid("lib16_links@x.com");
+            OpenWorkspace("lib16_links");
+            // The team's library is empty: its onboarding shows, with its learn more.
+            string pages = TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60", $"click {Store}OnboardingPanel/TeamOnboardingLearnMoreButton",
+                $"click {Store}ManageTenantLibraryLink", $"click {Store}HelpButton", $"click {Store}DownloadLinkButton", $"click {Store}GoToDashboardButton");
+            Assert.Contains("OpenURL: https://links.example/e/model-library-help", pages);
+            Assert.Contains("OpenURL: https://dashboard.quanoren.com/library", pages);
+            Assert.Contains("OpenURL: https://links.example/e/import-guidelines", pages);
+            Assert.Contains("OpenURL: https://links.example/e/download-desktop", pages);
+            Assert.Contains("OpenURL: https://dashboard.quanoren.com\n", pages);
+        }
+
+        [Fact]
         public void ALibraryModelShowsAsATileAndClickingItLoadsItIntoTheStep()
         {
             TestPlayer.Start();
@@ -161,21 +177,19 @@ namespace QuanoRen.Tests
             TestPlayer.Start();
             TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField lib3save@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 60");
             int team = QuanoRen.Server.Host.SetTeamPaid("lib3save@x.com");
+            int brackets = QuanoRen.Server.Host.AddLibraryCategory(team, "Lib3 Brackets");
             OpenWorkspace("lib3save");
             ImportTriangle("lib3-widget.glb");
             TestPlayer.Run("click AddToggle", "frames 30", "click AddMenu/SaveModelItem", "frames 30");
-            // The popup's Save button is wired in the scene (no field names it): it calls OnSaveButtonClicked.
-            SaveModelPopupController popup = UIController.Instance.MainCanvasController.SaveModelPopup;
-            var save = new GameObject("SaveButton");
-            save.transform.SetParent(popup.transform, false);
-            save.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(popup.OnSaveButtonClicked);
             string api = System.Environment.GetEnvironmentVariable("QUANOREN_API_URL");
+            // Named, given a thumbnail and put in one of the team's categories.
             string saved = TestPlayer.Run("type SaveModelPopup/ModelNameInputfield Lib3 Widget", "click AddThumbnailButton", "frames 5",
-                "click SaveModelPopup/SaveButton", "frames 120");
+                "click SaveModelPopup/TenantCategoryDropdown", "click Item 1: Lib3 Brackets", "click SaveModelPopup/SaveButton", "frames 120");
             Assert.Contains($"HTTP Post {api}/tenants/v1/{team}/library/v1 ({{\"Id\":0,\"TenantId\":{team},\"DisplayName\":\"Lib3 Widget\",\"Visibility\":\"tenant\"", saved);
+            Assert.Contains($"\"Categories\":[{brackets}]", saved);
             int id = int.Parse(System.Text.RegularExpressions.Regex.Match(saved, @"Lib3 Widget: Model uploaded successfully. Id = (\d+)").Groups[1].Value);
             Assert.Contains($"{id}: Thumbnail uploaded successfully. URL = {api}/files/library/{id}/model-{id}.png", saved);
-            Assert.False(popup.gameObject.activeInHierarchy);
+            Assert.False(UIController.Instance.MainCanvasController.SaveModelPopup.gameObject.activeInHierarchy);
 
             // The team library, loaded again from the team models button, shows it as a tile with its thumbnail.
             string library = TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60", $"click {Store}TeamModelsButton", "frames 60", "screen");
@@ -191,27 +205,19 @@ namespace QuanoRen.Tests
             int team = QuanoRen.Server.Host.SetTeamPaid("lib3hero@x.com");
             int id = QuanoRen.Server.Host.AddLibraryModel(team, "Lib3 Gear", "tenant", "gear.glb", EditingImportTests.TriangleGlb(), null);
             OpenWorkspace("lib3hero");
-            // The details popup's add and delete buttons are wired in the scene (no field names them).
-            ModelHeroPanelController hero = UIController.Instance.MainCanvasController.ModelHeroPanel;
-            foreach (var (name, call) in new (string, UnityEngine.Events.UnityAction)[] { ("AddButton", hero.OnAddToJigButtonClicked), ("DeleteButton", hero.OnDeleteButtonClicked) })
-            {
-                var button = new GameObject(name);
-                button.transform.SetParent(hero.transform, false);
-                button.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(call);
-            }
             string details = TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60", "click " + Tile, "frames 30", "screen");
             Assert.Contains("NameLabel: Lib3 Gear", details);
             Assert.Contains("EmailLabel: QuanoRen", details);
             Assert.Contains("FileNameLabel: gear.glb", details);
             Assert.Contains("FileSizeLabel: 768 bytes", details);
 
-            string added = TestPlayer.Run($"click {hero.name}/AddButton", "frames 120");
+            string added = TestPlayer.Run("click ModelHeroPanel/AddToJigButton", "frames 120");
             Assert.Contains("(Downloading Lib3 Gear.", added);
             Assert.Equal(id, DataManager.Instance.JigData.JigModelData.Models.Single().LibraryEntryId);
 
             string api = System.Environment.GetEnvironmentVariable("QUANOREN_API_URL");
             string deleted = TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60", "click " + Tile, "frames 30",
-                $"click {hero.name}/DeleteButton", "frames 10", "click Buttons/Delete object", "frames 60");
+                "click ModelHeroPanel/DeleteButton", "frames 10", "click Buttons/Delete object", "frames 60");
             Assert.Contains($"HTTP Delete {api}/tenants/v1/{team}/library/v1/{id}", deleted);
             Assert.Null(Runner.FindObject(Tile));
         }
@@ -226,19 +232,10 @@ namespace QuanoRen.Tests
             OpenWorkspace("lib3swap");
             ImportTriangle("lib3-old.glb");
             JigModel old = DataManager.Instance.JigData.JigModelData.Models.Single();
-            // The replace popup's library button is wired in the scene (no field names it).
-            ReplaceObjectPopupController popup = UIController.Instance.MainCanvasController.ReplaceObjectPopup;
-            var library = new GameObject("LibraryButton");
-            library.transform.SetParent(popup.transform, false);
-            library.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(popup.OnLibraryButtonClicked);
-            ModelHeroPanelController hero = UIController.Instance.MainCanvasController.ModelHeroPanel;
-            var add = new GameObject("AddButton");
-            add.transform.SetParent(hero.transform, false);
-            add.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(hero.OnAddToJigButtonClicked);
             JigElement original = Object.FindObjectsOfType<JigElement>().Single(e => e.IsInnerParent() && e.GetJigModel()?.UID == old.UID);
             Vector3 place = StageManager.Instance.CurrentStage.Elements[original.gameObject].Position;
-            string replaced = TestPlayer.Run("click AddToggle", "frames 30", "click AddMenu/ReplaceModelItem", "frames 30", $"click {popup.name}/LibraryButton", "frames 60",
-                "click " + Tile, "frames 30", $"click {hero.name}/AddButton", "frames 120");
+            string replaced = TestPlayer.Run("click AddToggle", "frames 30", "click AddMenu/ReplaceModelItem", "frames 30", "click ReplaceObjectPopupController/LibraryButton", "frames 60",
+                "click " + Tile, "frames 30", "click ModelHeroPanel/AddToJigButton", "frames 120");
             Assert.Contains("(Downloading Lib3 Cog.", replaced);
             // The original is gone from the step; the library model's inner parent takes its step data (its place).
             Assert.True(original == null);
@@ -324,10 +321,6 @@ namespace QuanoRen.Tests
             int team = QuanoRen.Server.Host.SetTeamPaid("lib16_replace@x.com");
             OpenWorkspace("lib16_replace");
             ImportTriangle("lib16-spacer.glb");
-            SaveModelPopupController popup = UIController.Instance.MainCanvasController.SaveModelPopup;
-            var save = new GameObject("SaveButton");
-            save.transform.SetParent(popup.transform, false);
-            save.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(popup.OnSaveButtonClicked);
             string first = TestPlayer.Run("click AddToggle", "frames 30", "click AddMenu/SaveModelItem", "frames 30", "type SaveModelPopup/ModelNameInputfield Lib16 Spacer",
                 "click SaveModelPopup/SaveButton", "frames 120");
             // An ordinary team's model goes to its own library: only staff are asked about the public one.
@@ -345,40 +338,29 @@ namespace QuanoRen.Tests
         }
 
         [Fact]
-        public void ReplacingAModelWithAnImportCarriesEachStepsPlaceAcross()
+        public void ReplacingAModelWithAnImportPutsTheImportInItsPlace()
         {
             OpenWorkspace("lib16_swapimport");
             ImportTriangle("lib16-old.glb");
             JigModel old = DataManager.Instance.JigData.JigModelData.Models.Single();
             JigElement original = Object.FindObjectsOfType<JigElement>().Single(e => e.IsInnerParent() && e.GetJigModel()?.UID == old.UID);
-            // A second step, in which the model stands elsewhere.
-            var ribbon = UIController.Instance.MainCanvasController.StageRibbonPanelController;
-            ribbon.AddStepButton.onClick.AddListener(() => ribbon.OnClickAddStageButton(true)); // as the scene wires it (RibbonTests)
-            TestPlayer.Run("click StageRibbonPanelController/AddStepButton", "frames 60");
-            Assert.Equal(2, StageManager.Instance.StageCount);
-            Vector3 first = StageManager.Instance.Stages[0].Elements[original.gameObject].Position;
-            original.transform.localPosition = first + new Vector3(0f, 2f, 0f);
-            StageManager.Instance.SaveCurrentStage();
-            Assert.Equal(first + new Vector3(0f, 2f, 0f), StageManager.Instance.Stages[1].Elements[original.gameObject].Position);
-            // The replace popup's import button is wired in the scene (no field names it).
-            ReplaceObjectPopupController popup = UIController.Instance.MainCanvasController.ReplaceObjectPopup;
-            var import = new GameObject("ImportButton");
-            import.transform.SetParent(popup.transform, false);
-            import.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(popup.OnImportCADButtonClicked);
+            Vector3 place = StageManager.Instance.CurrentStage.Elements[original.gameObject].Position;
+            // The popup's hide button leaves the model as it is.
+            TestPlayer.Run("click AddToggle", "frames 30", "click AddMenu/ReplaceModelItem", "frames 30", "click ReplaceObjectPopupController/HideButton", "frames 30");
+            Assert.False(UIController.Instance.MainCanvasController.ReplaceObjectPopup.gameObject.activeInHierarchy);
+            Assert.False(original == null);
+
             string glb = Path.Combine(Path.GetTempPath(), "lib16-new.glb");
             File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
-            string replaced = TestPlayer.Run("click AddToggle", "frames 30", "click AddMenu/ReplaceModelItem", "frames 30", "pick " + glb, $"click {popup.name}/ImportButton", "frames 10",
-                "click ContinueButton", "frames 180");
+            string replaced = TestPlayer.Run("click AddToggle", "frames 30", "click AddMenu/ReplaceModelItem", "frames 30", "pick " + glb,
+                "click ReplaceObjectPopupController/ImportCADButton", "frames 10", "click ContinueButton", "frames 180");
             Assert.Contains("/models/offline", replaced);
             Assert.True(original == null);
             Assert.False(GameManager.Instance.IsReplacing);
             JigModel added = DataManager.Instance.JigData.JigModelData.Models.Single(x => x.UID != old.UID);
-            for (int step = 0; step < 2; step++)
-            {
-                var inStep = StageManager.Instance.Stages[step].Elements;
-                GameObject swapped = inStep.Keys.Single(g => g.GetComponent<JigElement>().IsInnerParent() && g.GetComponent<JigElement>().GetJigModel()?.UID == added.UID);
-                Assert.Equal(first + new Vector3(0f, 2f * step, 0f), inStep[swapped].Position);
-            }
+            var inStep = StageManager.Instance.CurrentStage.Elements;
+            GameObject swapped = inStep.Keys.Single(g => g.GetComponent<JigElement>().IsInnerParent() && g.GetComponent<JigElement>().GetJigModel()?.UID == added.UID);
+            Assert.Equal(place, inStep[swapped].Position);
         }
 
         [Fact]

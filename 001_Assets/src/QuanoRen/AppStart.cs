@@ -162,6 +162,32 @@ namespace QuanoRen
         // The model library: its detail, save and replace popups.
         private static void Library()
         {
+            // The store's own buttons and links: the offline status retries, the help, download and dashboard buttons, the team
+            // onboarding's learn more and the manage-library link open their pages.
+            var store = Object.FindObjectOfType<ModelStorePanelController>(true);
+            UnityEventTools.AddPersistentListener(Field<Button>(store, "_offlineStatusButton").onClick, store.OnOfflineButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(store, "HelpButton").onClick, store.OnHelpButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(store, "DownloadLinkButton").onClick, store.OnDownloadLinkButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(store, "GoToDashboardButton").onClick, store.OnGoToDashboardButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(Field<GameObject>(store, "_onboardingPanel").transform, "TeamOnboardingLearnMoreButton").onClick,
+                store.OnTeamOnboardingLearnMoreButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(store, "ManageTenantLibraryLink").onClick, store.OnManageTenantLibraryLinkClicked);
+
+            // The model's detail popup adds it to the jig or deletes it from the team's library.
+            var hero = Object.FindObjectOfType<ModelHeroPanelController>(true);
+            UnityEventTools.AddPersistentListener(Control<Button>(hero, "AddToJigButton").onClick, hero.OnAddToJigButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(hero, "DeleteButton").onClick, hero.OnDeleteButtonClicked);
+
+            // The save popup's save button and its category choice.
+            var save = Object.FindObjectOfType<SaveModelPopupController>(true);
+            UnityEventTools.AddPersistentListener(Control<Button>(save, "SaveButton").onClick, save.OnSaveButtonClicked);
+            UnityEventTools.AddPersistentListener(Field<SimpleDropdown>(save, "_tenantCategoryDropdown").onValueChanged, save.OnCategoryDropdownValueChanged);
+
+            // The replace popup: a model from the team's library, an import of the user's own, or neither.
+            var replace = Object.FindObjectOfType<ReplaceObjectPopupController>(true);
+            UnityEventTools.AddPersistentListener(Control<Button>(replace, "LibraryButton").onClick, replace.OnLibraryButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(replace, "ImportCADButton").onClick, replace.OnImportCADButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(replace, "HideButton").onClick, replace.OnHideButtonClicked);
         }
 
         // Sound: a step's sound panel, the speaker, the staff's generation.
