@@ -172,6 +172,63 @@ namespace QuanoRen
         // Home: My Jigs, the hero card, the prompts and links.
         private static void Home()
         {
+            // My Jigs: the sort dropdowns, the tutorial and desktop-app tiles, the help centre; the tiles sit in the grid's content,
+            // where delete mode finds their remove buttons.
+            var create = Object.FindObjectOfType<CreatePanelController>(true);
+            foreach (string sort in new[] { "_jigSortDropdown_IPAD", "_jigSortDropdown_IPHONE" })
+            {
+                UnityEventTools.AddPersistentListener(Field<SimpleDropdown>(create, sort).onValueChanged, create.OnJigSortTypeDropdownValueChanged);
+            }
+            UnityEventTools.AddPersistentListener(Control<Button>(create, "TutorialTile").onClick, create.OnTutorialButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(create, "GetDesktopAppTile").onClick, create.OnGetDesktopTileClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(create, "HelpCenterButton").onClick, create.OnHelpCenterButtonClicked);
+            Set(create, "_jigTilesContainer", Control<RectTransform>(Field<JigGridAdapter>(create, "_jigGrid"), "Content").gameObject);
+
+            // The hero card: delete, more options, who it is shared with, available offline, and the staff's jig id.
+            var hero = Object.FindObjectOfType<HeroPanelController>(true);
+            UnityEventTools.AddPersistentListener(Field<Button>(hero, "_deleteJigButton").onClick, hero.OnDeleteButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(hero, "MoreButton").onClick, hero.OnMoreButtonClicked);
+            UnityEventTools.AddPersistentListener(Field<SimpleButton>(hero, "_ownerDisplayButton").onClick, hero.OnSharedWithButtonClicked);
+            UnityEventTools.AddPersistentListener(Field<ProTagSwitch>(hero, "_availableOfflineSwitch").Toggle.onValueChanged, hero.OnAvailableOfflineSwitchValueChanged);
+            UnityEventTools.AddPersistentListener(Control<Button>(Field<GameObject>(hero, "_IDPanel").transform, "IDButton").onClick, hero.OnIDButtonClicked);
+
+            // The home screen's links: social pages, the website, the tutorials' learn tile.
+            var home = Object.FindObjectOfType<HomePanelController>(true);
+            UnityEventTools.AddPersistentListener(Control<Button>(home, "FacebookButton").onClick, home.OnFacebookButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(home, "TwitterButton").onClick, home.OnTwitterButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(home, "WebsiteButton").onClick, home.OnWebsiteButtonClicked);
+            UnityEventTools.AddStringPersistentListener(Control<Button>(home, "LearnTileButton").onClick, home.OnLearnTileButtonClicked, "https://www.product.example/tutorials");
+
+            // The home bar's Contact tab, a switch beside Create, Explore and Team.
+            foreach (var bar in Object.FindObjectsOfType<HomeBarPanelController>(true))
+            {
+                var contact = Control<Button>(Field<SwitchButtonController>(bar, "_switchButtonController"), "ContactButton").gameObject.AddComponent<SwitchButton>();
+                UnityEventTools.AddPersistentListener(contact.OnSelected, bar.OnContactButtonSelected);
+                UnityEventTools.AddPersistentListener(contact.OnDeselect, bar.OnContactButtonDeselected);
+            }
+
+            // The contact links, the book-a-demo popup's button, the new jig's sample-CAD prompt, the Explore tab's sign-up banner.
+            var contactPanel = Object.FindObjectOfType<ContactPanelController>(true);
+            UnityEventTools.AddPersistentListener(Control<Button>(contactPanel, "BugButton").onClick, contactPanel.OnBugButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(contactPanel, "RequestFeatureButton").onClick, contactPanel.OnRequestFeatureButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(contactPanel, "BookADemoButton").onClick, contactPanel.OnBookADemoButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(contactPanel, "WriteAReviewButton").onClick, contactPanel.OnWriteAReviewButtonClicked);
+            var demo = Object.FindObjectOfType<BookADemoPopupController>(true);
+            UnityEventTools.AddPersistentListener(Control<Button>(demo, "BookADemoButton").onClick, demo.OnBookADemoButtonClicked);
+            var sampleCAD = Object.FindObjectOfType<SampleCADPopupController>(true);
+            UnityEventTools.AddPersistentListener(Control<Button>(sampleCAD, "SampleButton").onClick, sampleCAD.OnSampleButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(sampleCAD, "OwnCADFileButton").onClick, sampleCAD.OnOwnCADFileButtonClicked);
+            var banner = Object.FindObjectOfType<PromoteSignUpBannerController>(true);
+            UnityEventTools.AddPersistentListener(Control<Button>(banner, "SignupPromoteBannerButton").onClick, banner.OnSignupPromoteBannerButtonClicked);
+
+            // App options: hide the viewer's UI, people occlusion, presenter mode, news, reset hints, units.
+            var options = Object.FindObjectOfType<AppOptionsPanelController>(true);
+            UnityEventTools.AddPersistentListener(Field<UnityBoolEvent>(Field<Switch>(options, "_ARUISwitch"), "_onValueChanged"), options.OnHideUISwitchValueChanged);
+            UnityEventTools.AddPersistentListener(Field<UnityBoolEvent>(Field<Switch>(options, "_arOcclusionSwitch"), "_onValueChanged"), options.OnOcclusionSwitchValueChanged);
+            UnityEventTools.AddPersistentListener(Field<UnityBoolEvent>(Control<Switch>(options, "PresenterModeSwitch"), "_onValueChanged"), options.OnPresenterModeSwitchValueChanged);
+            UnityEventTools.AddPersistentListener(Control<Button>(options, "NewsButton").onClick, options.OnNewsButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(options, "ResetHintsButton").onClick, options.OnResetHintsButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(options, "UnitsButtonRectTransform").onClick, options.OnUnitsButtonClicked);
         }
 
         // The viewer's HUD: sharing, explode, reposition.
