@@ -34,6 +34,7 @@ namespace QuanoRen.Tests
             string tutorials = TestPlayer.Run("click TutorialsButton_IPAD", "frames 190", "screen");
             Assert.Contains("BookADemoPopupController/TitleLabel: We’re here to help", tutorials);
             Assert.Equal(1, PlayerPrefs.GetInt("bookADemoPopupSeen"));
+            Assert.Contains("OpenURL: https://www.vendor.example/pricing#book-a-demo", TestPlayer.Run("click BookADemoPopupController/BookADemoButton"));
             string explore = TestPlayer.Run($"click {Bar}SwitchButtonController/ExploreButton", "frames 120");
             Assert.Contains($"HTTP Get {api}/jigs/v2\n", explore.Replace("\r", ""));
             Assert.Equal((true, false), (panels.ExplorePanelController.IsVisible, panels.CreatePanelController.IsVisible));
@@ -135,14 +136,24 @@ namespace QuanoRen.Tests
             string id = SaveJig("home11_delete@x.com", "{\"ProjectName\":\"Gearbox\"}");
             MyJigs("home11_delete@x.com");
             TestPlayer.Run($"press {Tile.TrimEnd('/')}", "frames 40", "release", "frames 30");
-            // The grid shows the remove buttons on the tiles it lays out next (a search lays them out again).
-            TestPlayer.Run("type CreatePanelController/SearchInputField gear", "frames 10");
             string asked = TestPlayer.Run($"click {Tile}RemoveButton", "frames 30", "screen");
             Assert.Contains("Header/Title: Are you sure?", asked);
             string deleted = TestPlayer.Run("click Delete Jig", "frames 60", "screen");
             Assert.Contains($"HTTP Delete {Environment.GetEnvironmentVariable("QUANOREN_API_URL")}/me/jigs/v2/{id}", deleted);
             Assert.DoesNotContain("ProjectName: Gearbox", deleted);
             Assert.DoesNotContain(id, ServerGet("home11_delete@x.com", "/me/jigs/v2"));
+        }
+
+        [Fact]
+        public void TheHeroCardsDeleteAsksFirstAndDeletesTheJig()
+        {
+            TestPlayer.Start();
+            string id = SaveJig("home27_delete@x.com", "{\"ProjectName\":\"Gearbox\"}");
+            MyJigs("home27_delete@x.com");
+            string asked = TestPlayer.Run($"click {Tile}Button", "frames 60", "click HeroPanelController/MoreButton", "frames 30", "click HeroPanelController/DeleteJigButton", "frames 30", "screen");
+            Assert.Contains("Header/Title: Are you sure?", asked);
+            TestPlayer.Run("click Delete Jig", "frames 60");
+            Assert.DoesNotContain(id, ServerGet("home27_delete@x.com", "/me/jigs/v2"));
         }
 
         // The server's answer to a GET, as the user's other device would ask it.
@@ -186,7 +197,10 @@ namespace QuanoRen.Tests
             TestPlayer.Start();
             SaveJig("home11_share@x.com", "{\"ProjectName\":\"Gearbox\"}");
             MyJigs("home11_share@x.com");
-            string share = TestPlayer.Run($"click {Tile}Button", "frames 60", "click HeroPanelController/ShareButton", "frames 60", "screen");
+            // The card's access line lists who the jig is shared with.
+            string users = TestPlayer.Run($"click {Tile}Button", "frames 60", "click HeroPanelController/OwnerDisplayButton", "frames 60", "screen");
+            Assert.Contains("SharingPanelController/UserCellsContainer/UserCell(Clone)/NameLabel: home11_share@x.com", users);
+            string share = TestPlayer.Run("click HeroPanelController/ShareButton", "frames 60", "screen");
             Assert.Contains("Analytics: ShareButtonClicked", share);
             Assert.Contains("SharingPanelController/UserCellsContainer/UserCell(Clone)/NameLabel: home11_share@x.com", share);
         }
@@ -243,9 +257,15 @@ namespace QuanoRen.Tests
             TestPlayer.Run("click CreatePanelController/CreateJigButton_IPAD", "frames 200");
             Assert.True(prompt.gameObject.activeSelf);
             Assert.Null(Runner.FindObject("SampleCADPopupController/ToggleBoxSection"));
+            // Its sample button opens the public model library.
+            Assert.Contains("HTTP Get " + Environment.GetEnvironmentVariable("QUANOREN_API_URL") + "/tenants/v1/1/library/v2", TestPlayer.Run("click SampleCADPopupController/SampleButton", "frames 60"));
+            Assert.False(prompt.gameObject.activeSelf);
             TestPlayer.Run("click NavigationBar UI Toolkit/HomeButton", "frames 30", "click Buttons/Don't save", "frames 120", "click CreatePanelController/CreateJigButton_IPAD", "frames 200");
             Assert.True(prompt.gameObject.activeSelf);
             Assert.NotNull(Runner.FindObject("SampleCADPopupController/ToggleBoxSection"));
+            // Its own-file button starts the import (its file picker).
+            Assert.Contains("Analytics: ImportOwnModelButtonClicked", TestPlayer.Run("click SampleCADPopupController/OwnCADFileButton", "frames 30"));
+            Assert.False(prompt.gameObject.activeSelf);
         }
 
         [Fact]
@@ -261,6 +281,57 @@ namespace QuanoRen.Tests
             string apple = TestPlayer.Run("type CreatePanelController/SearchInputField APP", "frames 10", "screen");
             Assert.Contains(Tile + "ProjectName: Apple press", apple);
             Assert.DoesNotContain("ProjectName: Zed valve", apple);
+        }
+
+        [Fact]
+        public void SortByNameOrdersMyJigsByName()
+        {
+            TestPlayer.Start();
+            SaveJig("home27_sort@x.com", "{\"ProjectName\":\"Apple press\"}");
+            SaveJig("home27_sort@x.com", "{\"ProjectName\":\"Zed valve\"}");
+            MyJigs("home27_sort@x.com");
+            // The grid shows its first tile: the last modified, then by name.
+            Assert.Contains(Tile + "ProjectName: Zed valve", TestPlayer.Run("screen"));
+            const string Sort = "CreatePanelController/JigSortDropdown_IPAD";
+            string sorted = TestPlayer.Run($"click {Sort}", "frames 5", $"click {Sort}/Dropdown List/Item 3: Sort by name", "frames 30", "screen");
+            Assert.Contains(Tile + "ProjectName: Apple press", sorted);
+        }
+
+        [Fact]
+        public void TheContactTabsLinksAndTheHomeScreensLinksOpenTheirPages()
+        {
+            TestPlayer.Start();
+            string contact = TestPlayer.Run("frames 60", $"click {Bar}SwitchButtonController/ContactButton", "frames 30", "click ContactPanelController/BugButton", "click ContactPanelController/RequestFeatureButton",
+                "click ContactPanelController/BookADemoButton", "click ContactPanelController/WriteAReviewButton", "click HomePanelController/FacebookButton", "click HomePanelController/TwitterButton",
+                "click HomePanelController/WebsiteButton", "click HomePanelController/LearnTileButton");
+            Assert.Contains("Analytics: EnteredContactTab", contact);
+            foreach (string page in new[] { "links.example/e/contact-us", "links.example/e/feature-request", "links.example/e/book-a-demo", "links.example/e/review-invite",
+                         "facebook.com/quanoren/", "twitter.com/quanoren", "127.0.0.1", "www.product.example/tutorials" })
+            {
+                Assert.Contains("OpenURL: https://" + page, contact);
+            }
+        }
+
+        [Fact]
+        public void TheTutorialTileStartsTheTutorialAndTheHelpCentreOpensItsPage()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run(SignInLines("home27_learn@x.com").Split('\n'));
+            Assert.Contains("OpenURL: https://link.helpcenter.example/e/in-app-help-center", TestPlayer.Run("click CreatePanelController/HelpCenterButton", "frames 30"));
+            TestPlayer.Run("click TutorialsButton_IPAD", "frames 30", "click CreatePanelController/TutorialTile", "frames 30");
+            Assert.True(UIController.Instance.TutoController.IsTutorial);
+        }
+
+        [Fact]
+        public void ResetHintsSaysSoAndHideUIWarnsFirstAndHidesTheViewersUI()
+        {
+            TestPlayer.Start();
+            const string Options = "HomeSideBarController/AppOptionsPanelController/";
+            TestPlayer.Run(SignInLines("home27_options@x.com").Split('\n').Append($"click {Bar}AppOptionsButton").Append("frames 30").ToArray());
+            Assert.Contains("NotificationPanelController/Text: Tooltips have been reset", TestPlayer.Run($"click {Options}ResetHintsButton", "frames 30", "screen"));
+            string hide = TestPlayer.Run($"click {Options}ARUISwitch", "frames 30", "screen");
+            Assert.Contains("Header/Title: Hide entire user interface", hide);
+            Assert.Equal(1, PlayerPrefs.GetInt("hideARUI"));
         }
 
         [Fact]
@@ -402,6 +473,10 @@ namespace QuanoRen.Tests
             Assert.Contains("ExplorePanelController/JigTilesContainer/machines/CategoryName: Machines (1)", explore);
             Assert.Contains("ExplorePanelController/JigTilesContainer/machines/ContentLayoutGroup/JigTilePrefab(Clone)/ProjectName: Pump", explore);
             Assert.NotNull(Runner.FindObject("ExplorePanelController/PromoteSignupBannerPanel"));
+            // The banner's button takes a guest to the Create tab's sign-in; back to Explore.
+            TestPlayer.Run("click ExplorePanelController/PromoteSignupBannerPanel/SignupPromoteBannerButton", "frames 30");
+            Assert.Equal(HomePanelType.Create, HomePanelController.CurrentHomePanel);
+            TestPlayer.Run($"click {Bar}SwitchButtonController/ExploreButton", "frames 200");
             // Pointing at a tile scales it: the tile prefab is a RectTransform, as the tile's code fetches.
             string pointed = TestPlayer.Run("click ExplorePanelController/JigTilesContainer/machines/ContentLayoutGroup/JigTilePrefab(Clone)", "frames 30");
             Assert.DoesNotContain("Exception", pointed);

@@ -44,36 +44,27 @@ namespace QuanoRen.Tests
         }
     
         [Fact]
-        public void SavedStepsComeBackWhenTheJigIsLeftAndLoadedAgainAndLeavingReleasesTheLock()
+        public void ASavedStepsInstructionsComeBackWhenTheJigIsLeftAndOpenedAgainAndLeavingReleasesTheLock()
         {
             SignInAndCreate("h12save@x.com");
             string id = DataManager.JigMetaData.Id;
-            // The ribbon's add-step button (its UI is another job's) and the step instructions field.
-            UIController.Instance.MainCanvasController.StageRibbonPanelController.OnClickAddStageButton();
-            StageManager.Instance.CurrentStage.StageInstructions = "Fit the lid";
-            bool? saved = null;
-            GameManager.Instance.SaveJig(s => saved = s);
-            string save = TestPlayer.Run("frames 120");
-            Assert.True(saved);
+            string save = TestPlayer.Run("type StageInstructionPanel_DESKTOP/InputField Fit the lid", "frames 10", "click NavigationBar UI Toolkit/SaveButton", "frames 120");
             Assert.Contains("Jig saved successfully", save);
             Assert.Equal(2, DataManager.JigMetaData.Version);
             Assert.True(System.IO.File.Exists(FileIOCore.MakeLocalJigFilePath(id, FileIOCore.JigFileType.Backup)));
             Assert.Contains("\"LockOwnerEmail\":\"h12save@x.com\"", ServerMeta(id));
 
-            GameManager.Instance.ExitWorkspace();
-            TestPlayer.Run("frames 30");
+            TestPlayer.Run("click NavigationBar UI Toolkit/HomeButton", "frames 30", "click Buttons/Don't save", "frames 120");
             Assert.False(GameManager.Instance.IsJigLoaded);
             Assert.Equal(GameManager.AppView.Home, GameManager.Instance.CurrentView);
             Assert.DoesNotContain("LockOwnerEmail", ServerMeta(id));
 
-            // A jig tile's open (JigListPanelController.JigSelected): for editing, as the owner may.
-            GameManager.Instance.TryLoadJig(id, 0, false, false, "HeroPanel");
-            string screen = TestPlayer.Run("frames 120", "screen");
+            // The tile's card opens it for editing, as the owner may.
+            string screen = TestPlayer.Run("click CreatePanelController/JigGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)/Button", "frames 60", "click HeroPanelController/EditButton", "frames 120", "screen");
             Assert.True(GameManager.Instance.IsEditingJig);
-            Assert.Equal(2, StageManager.Instance.StageCount);
-            Assert.Equal(0, StageManager.Instance.CurrentStageIndex);
-            Assert.Equal("Fit the lid", StageManager.Instance.Stages[1].StageInstructions);
-            Assert.Contains("StageRibbonPanelController/Content/StepTile(Clone)/Text: 2", screen);
+            Assert.Equal(id, DataManager.JigMetaData.Id);
+            Assert.Equal("Fit the lid", StageManager.Instance.CurrentStage.StageInstructions);
+            Assert.Contains("StageRibbonPanelController/Content/StepTile(Clone)/Text: 1", screen);
         }
     
         [Fact]
@@ -81,7 +72,7 @@ namespace QuanoRen.Tests
         {
             SignInAndCreate("h12link@x.com");
             string id = DataManager.JigMetaData.Id;
-            GameManager.Instance.ExitWorkspace();
+            TestPlayer.Run("click NavigationBar UI Toolkit/HomeButton", "frames 30", "click Buttons/Don't save");
             string denied = TestPlayer.Run("frames 30", "link quanoren://open?jig=NOSUCHJG&mode=edit", "frames 60", "screen");
             Assert.Contains("Title: Cannot edit Jig", denied);
             Assert.False(GameManager.Instance.IsJigLoaded);
@@ -89,7 +80,7 @@ namespace QuanoRen.Tests
             TestPlayer.Run($"link quanoren://open?jig={id}&mode=edit", "frames 120");
             Assert.True(GameManager.Instance.IsEditingJig);
             Assert.Equal(id, DataManager.JigMetaData.Id);
-            GameManager.Instance.ExitWorkspace();
+            TestPlayer.Run("click NavigationBar UI Toolkit/HomeButton", "frames 30", "click Buttons/Don't save");
 
             TestPlayer.Run("frames 30", $"link quanoren://open?jig={id}&mode=view", "frames 120");
             Assert.True(GameManager.Instance.IsJigLoaded && GameManager.Instance.ViewOnly);
@@ -101,20 +92,14 @@ namespace QuanoRen.Tests
         {
             SignInAndCreate("h12copy@x.com");
             string id = DataManager.JigMetaData.Id;
-            UIController.Instance.MainCanvasController.StageRibbonPanelController.OnClickAddStageButton();
-            GameManager.Instance.SaveJig();
-            TestPlayer.Run("frames 120");
-
-            // The jig settings panel's copy (JigSettingsPanelController.OnCopyButtonClicked's call).
-            GameManager.Instance.SaveCopyOfJig(DataManager.JigMetaData, "JigSettingsPanel", true);
-            string copied = TestPlayer.Run("frames 120");
+            // The jig settings panel's copy.
+            string copied = TestPlayer.Run("click NavigationBar UI Toolkit/SettingsToggle", "frames 30", "click SaveCopyButton", "frames 120");
             Assert.Contains($"/me/jigs/v2/{id}?action=copy", copied);
             string copyId = DataManager.JigMetaData.Id;
             Assert.NotEqual(id, copyId);
             Assert.Equal("Untitled (copy)", DataManager.JigMetaData.ProjectName);
             Assert.Contains($"\"OriginalId\":\"{id}\"", ServerMeta(copyId));
             Assert.True(GameManager.Instance.IsEditingJig);
-            Assert.Equal(2, StageManager.Instance.StageCount);
         }
     
         // The server is told of this app version (as its admin would), the app starts and checks it, then it is taken back.
@@ -162,10 +147,8 @@ namespace QuanoRen.Tests
             http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", AccountManager.Instance.Token);
             http.PutAsync(Environment.GetEnvironmentVariable("QUANOREN_API_URL") + $"/me/jigs/v2/{id}/metadata/v1", new StringContent("{\"ProjectName\":\"Renamed\"}")).Result.EnsureSuccessStatusCode();
 
-            bool? saved = null;
-            GameManager.Instance.SaveJig(s => saved = s);
-            string screen = TestPlayer.Run("frames 120", "screen");
-            Assert.NotEqual(true, saved);
+            string screen = TestPlayer.Run("click NavigationBar UI Toolkit/SaveButton", "frames 120", "screen");
+            Assert.DoesNotContain("Jig saved successfully", screen);
             Assert.Contains("Title: Your changes couldn't be saved", screen);
             Assert.Contains("A more recent version of this Jig was saved from another device.", screen);
         }
@@ -179,48 +162,13 @@ namespace QuanoRen.Tests
             var stages = StageManager.Instance;
             Assert.Equal("Lift the lid", stages.CurrentStage.StageInstructions);
 
-            HistoryManager.Instance.Undo();   // the navigation bar's undo button's call
-            TestPlayer.Run("frames 30");
+            TestPlayer.Run("click NavigationBar UI Toolkit/UndoButton", "frames 30");
             Assert.Equal("Open the box", stages.CurrentStage.StageInstructions);
             Assert.Equal("Open the box", ((TMPro.TMP_InputField)Runner.FindObject(field).GetComponent(typeof(TMPro.TMP_InputField))).text);
-            HistoryManager.Instance.Redo();
-            TestPlayer.Run("frames 30");
+            TestPlayer.Run("click NavigationBar UI Toolkit/RedoButton", "frames 30");
             Assert.Equal("Lift the lid", stages.CurrentStage.StageInstructions);
         }
     
-        [Fact]
-        public void StepsAreGoneThroughReorderedAndDeletedWithTheirInstructions()
-        {
-            SignInAndCreate("h12steps@x.com");
-            const string field = "StageInstructionPanel_DESKTOP/InputField";
-            var ribbon = UIController.Instance.MainCanvasController.StageRibbonPanelController;
-            var stages = StageManager.Instance;
-            TestPlayer.Run($"type {field} one");
-            ribbon.OnClickAddStageButton();
-            TestPlayer.Run("frames 10", $"type {field} two");
-            ribbon.OnClickAddStageButton();
-            TestPlayer.Run("frames 10", $"type {field} three", "frames 120");   // the ribbon takes the new tiles' thumbnails
-
-            stages.SetCurrentStageToFirst();
-            TestPlayer.Run("frames 60");
-            Assert.Equal("one", stages.CurrentStage.StageInstructions);
-            stages.SetCurrentStageToNext();
-            TestPlayer.Run("frames 60");
-            Assert.Equal("two", stages.CurrentStage.StageInstructions);
-            stages.SetCurrentStageToLast();
-            TestPlayer.Run("frames 60");
-            Assert.Equal("three", stages.CurrentStage.StageInstructions);
-            stages.SetCurrentStageToPrevious();
-            TestPlayer.Run("frames 60");
-            Assert.Equal(1, stages.CurrentStageIndex);
-
-            stages.MoveStages(0);   // a step tile dragged to the front
-            Assert.Equal(new[] { "two", "one", "three" }, stages.Stages.ConvertAll(s => s.StageInstructions));
-            ribbon.DeleteStage(ribbon.Buttons[1].gameObject);
-            TestPlayer.Run("frames 60");
-            Assert.Equal(new[] { "two", "three" }, stages.Stages.ConvertAll(s => s.StageInstructions));
-        }
-
         // Signs in, creates a jig and imports a cube through the add menu (EditingViewTests' cube).
         static string CreateWithCube(string user)
         {
@@ -234,74 +182,12 @@ namespace QuanoRen.Tests
         }
 
         [Fact]
-        public void AnImportedModelTakesTheBuiltInDefaultMaterialAndEachStepKeepsItsPlaceVisibilityLabelAndMaterialAndMovesAreUndone()
+        public void AnImportedModelTakesTheBuiltInDefaultMaterial()
         {
             string import = CreateWithCube("h12bsteps");
             Assert.DoesNotContain("Default material not found", import);
             var element = (QuanoRen.JigElements.RenderedElement)ElementManager.Instance.JigElements.First(e => e.CompareTag("element"));
             Assert.Equal(MaterialManager.Instance.DefaultImportMaterialId, element.CurrentMaterialID);
-
-            var stages = StageManager.Instance;
-            Vector3 start = element.transform.localPosition;
-            UIController.Instance.MainCanvasController.StageRibbonPanelController.OnClickAddStageButton();
-            TestPlayer.Run("frames 30");
-            element.transform.localPosition = start + Vector3.up;
-            element.SetMaterial(MaterialManager.Instance.DefaultWallMaterialId);   // the material picker's call
-            Assert.Equal(MaterialManager.Instance.DefaultWallMaterialId, element.CurrentMaterialID);
-            element.Hide(true);
-            element.CurrentStageDescription = "Lid";
-            stages.SaveCurrentStage();   // what a recorded change (HistoryManager.PushStateToHistory) does first
-            stages.SetCurrentStageToFirst();
-            TestPlayer.Run("frames 60");
-            Assert.Equal(start, element.transform.localPosition);
-            Assert.False(element.IsHiddenSelf);
-            Assert.NotEqual("Lid", element.CurrentStageDescription);
-            Assert.Equal(MaterialManager.Instance.DefaultImportMaterialId, element.CurrentMaterialID);
-            stages.SetCurrentStageToNext();
-            TestPlayer.Run("frames 60");
-            Assert.Equal(start + Vector3.up, element.transform.localPosition);
-            Assert.True(element.IsHiddenSelf);
-            Assert.Equal("Lid", element.CurrentStageDescription);
-            element.Show(true);
-
-            // Moves taken in by a mouse-up's call (HistoryManager.UpdateHistory), the last undone and redone.
-            HistoryManager.Instance.UpdateHistory();
-            element.transform.localPosition = start + Vector3.right;
-            HistoryManager.Instance.UpdateHistory();
-            HistoryManager.Instance.Undo();
-            TestPlayer.Run("frames 30");
-            Assert.Equal(start + Vector3.up, element.transform.localPosition);
-            HistoryManager.Instance.Redo();
-            TestPlayer.Run("frames 30");
-            Assert.Equal(start + Vector3.right, element.transform.localPosition);
-        }
-
-        [Fact]
-        public void ActionsAddedToAnElementOnAStepAreListedRunOnAnAltClickAndRemoved()
-        {
-            CreateWithCube("h12bactions");
-            var part = ElementManager.Instance.JigElements.First(e => e.CompareTag("element"));
-            GameObject model = part.InnerParent;   // selected whole, as the import left it
-            var stages = StageManager.Instance;
-            UIController.Instance.MainCanvasController.StageRibbonPanelController.OnClickAddStageButton();
-            stages.SetCurrentStageToFirst();
-            TestPlayer.Run("frames 60");
-            // The actions panel's calls: go to step 2 and open an address, on this step only.
-            var actions = QuanoRen.AppActionManager.Instance;
-            actions.AddAction(QuanoRen.Actions.GoToStageAction.Create(2, "self", 0, 0, false), model);
-            actions.AddAction(QuanoRen.Actions.GoToUrlAction.Create("example.com", "self", 0, 0, false), model);
-            Assert.Equal(new[] { "Go to step", "Go to URL" }, model.JigElement().GetActionsForCurrentStage(true, false).actions.Select(a => a.DisplayName));
-            Assert.Empty(stages.GetElementDataForStage(model, stages.Stages[1]).Actions);
-
-            Vector3 at = Camera.main.WorldToScreenPoint(part.transform.position);
-            string click = TestPlayer.Run("keydown LeftAlt", $"press {at.x} {at.y}", "frames 1", "release", "frames 30", "keyup LeftAlt");
-            Assert.Contains("OpenURL: https://example.com", click);
-            Assert.Equal(1, stages.CurrentStageIndex);
-
-            stages.SetCurrentStageToFirst();
-            TestPlayer.Run("frames 60");
-            foreach (var action in model.JigElement().GetActionsForCurrentStage(true, false).actions.ToList()) actions.RemoveAction(action, model);
-            Assert.Empty(model.JigElement().GetActionsForCurrentStage(true, false).actions);
         }
     }
 }

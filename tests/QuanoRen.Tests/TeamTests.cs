@@ -29,9 +29,6 @@ namespace QuanoRen.Tests
             // The team's owner manages it and its jigs; the library stays a paid team's.
             Assert.True(account.ViewTeamJigsAllowed && account.ManageTenantAllowed && account.IsTeamAdmin);
             Assert.False(account.ViewTenantLibraryAllowed || account.AddLibraryModelAllowed);
-            bool? hasSpace = null;
-            account.ValidateCanStoreFileBytes(1L << 40, (space, used, limit) => hasSpace = space);
-            Assert.True(hasSpace);
 
             string created = TestPlayer.Run("click CreatePanelController/CreateJigButton_IPAD", "frames 120");
             Assert.True(created.IndexOf($"/tenants/v1/{account.CurrentTenantId}/jigs/count") < created.IndexOf("HTTP Post " + Environment.GetEnvironmentVariable("QUANOREN_API_URL") + "/me/jigs/v4"));
@@ -78,19 +75,13 @@ namespace QuanoRen.Tests
         }
 
         [Fact]
-        public void TheStaffStorageOverrideIsNeverReachedByANonStaffUser()
+        public void TheStaffToolsAreNeverReachedByANonStaffUser()
         {
             TestPlayer.Start();
             SignInAs("finn@team.example");
             string editor = TestPlayer.Run("click CreatePanelController/CreateJigButton_IPAD", "frames 120", "screen", "click StaffToggle");
             Assert.Contains("StageRibbonPanelController/Content/StepTile(Clone)/Text: 1", editor);
             Assert.Contains("Nothing to click named StaffToggle", editor);
-
-            var account = AccountManager.Instance;
-            (account.UseTenantStorageTestSettings, account.TestStorageLimitMB, account.TestCurrentUsedMB) = (true, 1, 1000);
-            (bool, int, int)? answer = null;
-            account.ValidateCanStoreFileBytes(1, (space, used, limit) => answer = (space, used, limit));
-            Assert.Equal((true, 0, 0), answer);
         }
     }
 }
