@@ -97,6 +97,10 @@ namespace QuanoRen.Tests
             Assert.Contains("StageRibbonPanelController/Content/StepTile(Clone)/Text: 1", edit);
         }
 
+        // The app options' team choice: the signed-in member picks another team of theirs.
+        static string[] SwitchTeam(string team) =>
+            new[] { $"click {Bar}AppOptionsButton", "frames 30", "click HomeSideBarController/AppOptionsPanelController/TenantButton", "frames 60", $"click SettingsOptionPanelController/OptionCellsContainer/{team}", "frames 300" };
+
         // Signs in and opens the Create tab's My Jigs.
         static string MyJigs(string email) =>
             TestPlayer.Run(SignInLines(email).Split('\n').Append($"click {Bar}SwitchButtonController/CreateButton").Append("frames 60").ToArray());
@@ -123,8 +127,7 @@ namespace QuanoRen.Tests
             int team = QuanoRen.Server.Host.SetTeamPaid("home11_boss@x.com");
             SaveJig("home11_boss@x.com", "{\"ProjectName\":\"Lathe\",\"ProjectVisibility\":\"public\",\"Categories\":[\"lathes\"]}");
             AddMember("home11_boss@x.com", team, "home11_crew@x.com");
-            PlayerPrefs.SetInt("lastSelectedTenantId", team);
-            TestPlayer.Run(SignInLines("home11_crew@x.com").Split('\n').Append($"click {Bar}SwitchButtonController/ExploreButton").Append("frames 200").ToArray());
+            TestPlayer.Run(SignInLines("home11_crew@x.com").Split('\n').Concat(SwitchTeam("home11_boss's team")).Append($"click {Bar}SwitchButtonController/ExploreButton").Append("frames 200").ToArray());
             TestPlayer.Run("click ExplorePanelController/JigTilesContainer/lathes/ContentLayoutGroup/JigTilePrefab(Clone)/Button", "frames 60", "click HeroPanelController/CopyButton", "frames 60");
             Assert.Contains("\"ProjectName\":\"Lathe (copy)\"", ServerGet("home11_crew@x.com", "/me/jigs/v2"));
         }
@@ -341,9 +344,8 @@ namespace QuanoRen.Tests
             SaveJig("home3pro@example.com", "{\"ProjectName\":\"Crank\"}");
             int team = QuanoRen.Server.Host.SetTeamPaid("home3pro@example.com");
             AddMember("home3pro@example.com", team, "home3mate@example.com");
-            // The member (not the team's owner, so no manager) signs in to the owner's team.
-            PlayerPrefs.SetInt("lastSelectedTenantId", team);
-            TestPlayer.Run(SignInLines("home3mate@example.com").Split('\n'));
+            // The member (not the team's owner, so no manager) signs in and picks the owner's team.
+            TestPlayer.Run(SignInLines("home3mate@example.com").Split('\n').Concat(SwitchTeam("home3pro's team")).ToArray());
             string screen = TestPlayer.Run($"click {Bar}SwitchButtonController/TeamButton", "frames 120", "screen");
             Assert.Contains("TeamPanelController/TeamMembersScrollRect/Viewport/Content/TeamMemberCell(Clone)/Label: home3mate@example.com", screen);
             Assert.Contains("TeamPanelController/MemberCountLabel: <b>2</b> Members (<b>1</b> seats)", screen);
