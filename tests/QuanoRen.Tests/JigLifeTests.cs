@@ -175,10 +175,9 @@ namespace QuanoRen.Tests
             TestPlayer.Start();
             string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), user + "-cube.glb");
             System.IO.File.WriteAllBytes(path, EditingViewTests.CubeGlb());
-            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
             return TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {user}@x.com", $"type {SignIn}PasswordInputField secret",
                 $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300",
-                "click AddToggle", "frames 5", $"pick {path}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+                "click AddToggle", "frames 5", $"pick {path}", "click ImportCadItem", "frames 10", "click Buttons/Continue", "frames 10", "click ContinueButton", "frames 120");
         }
 
         [Fact]
