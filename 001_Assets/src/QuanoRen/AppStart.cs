@@ -223,7 +223,7 @@ namespace QuanoRen
             UnityEventTools.AddPersistentListener(Control<Button>(home, "FacebookButton").onClick, home.OnFacebookButtonClicked);
             UnityEventTools.AddPersistentListener(Control<Button>(home, "TwitterButton").onClick, home.OnTwitterButtonClicked);
             UnityEventTools.AddPersistentListener(Control<Button>(home, "WebsiteButton").onClick, home.OnWebsiteButtonClicked);
-            UnityEventTools.AddStringPersistentListener(Control<Button>(home, "LearnTileButton").onClick, home.OnLearnTileButtonClicked, "https://www.product.example/tutorials");
+            UnityEventTools.AddStringPersistentListener(Control<Button>(home, "LearnTileButton").onClick, home.OnLearnTileButtonClicked, "https://link.company.example/e/learn-more");
 
             // The home bar's Contact tab, a switch beside Create, Explore and Team.
             foreach (var bar in Object.FindObjectsOfType<HomeBarPanelController>(true))
