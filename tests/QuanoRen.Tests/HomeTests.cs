@@ -309,7 +309,7 @@ namespace QuanoRen.Tests
                 "click HomePanelController/WebsiteButton", "click HomePanelController/LearnTileButton");
             Assert.Contains("Analytics: EnteredContactTab", contact);
             foreach (string page in new[] { "links.example/e/contact-us", "links.example/e/feature-request", "links.example/e/book-a-demo", "links.example/e/review-invite",
-                         "facebook.com/quanoren/", "twitter.com/quanoren", "127.0.0.1", "www.product.example/tutorials" })
+                         "facebook.com/quanoren/", "twitter.com/quanoren", "127.0.0.1", "link.company.example/e/learn-more" })
             {
                 Assert.Contains("OpenURL: https://" + page, contact);
             }
