@@ -139,37 +139,23 @@ namespace QuanoRen.Tests
             Assert.Equal(new[] { "0", "1", "wrap" }, overrides.Keys.OrderBy(k => k).ToArray());
             Assert.All(overrides.Values, t => Assert.Equal(("autoplay", 2.5f), (t.Trigger, t.DelayBeforeNext)));
         }
-        // The gizmo's handles are scene meshes: each arrow of the translate gizmo carries a TranslateArrowGizmoController
-        // (its axis, the gizmo object and controller) with a renderer and a collider on the Gizmo layer, and GizmoManager's
-        // sizes are inspector values. None is made by code, so the test puts on the X arrow what the scene holds there and
-        // hands its DoAction what a drag's ContinueUsingGizmo hands on: the pointer's move along the arrow.
+        // The translate gizmo's X arrow (the scene's bar with its collider and arrow controller) dragged across the view
+        // moves the selection along x only; with Shift held the move is in steps of the increment (0.1).
         [Fact]
         public void DraggingTheTranslateArrowMovesTheSelectionAndShiftSnapsToTheIncrement()
         {
             OpenJigWithCube("edit3gizmo");
-            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
-            var gizmo = (TranslateGizmoController)typeof(GizmoManager).GetField("_translateGizmo", flags).GetValue(GizmoManager.Instance);
-            GameObject arrow = gizmo.XArrow;
-            arrow.AddComponent<MeshRenderer>();
-            arrow.AddComponent<BoxCollider>();
-            var handle = arrow.AddComponent<TranslateArrowGizmoController>();
-            (handle.GizmoObject, handle.GizmoController) = (GizmoManager.Instance.gameObject, gizmo);
-            typeof(JigGizmoArrowController).GetField("_axis", flags).SetValue(handle, Axis.X);
-
             Transform model = SelectionManager.Instance.SelectedElement.transform;
-            Assert.Same(SelectionManager.Instance.MultiSelectPivot.transform, GizmoManager.Instance.Target); // the selection hands its pivot and models on
-            Vector3 start = model.position, along = GizmoManager.Instance.Target.right;
-            handle.DoAction(new Vector3(0.25f, 0f, 0f));
-            Assert.True(Vector3.Distance(start + along * 0.25f, model.position) < 1e-4f, model.position.ToString());
+            GameObject arrow = UnityEngine.Object.FindObjectOfType<TranslateGizmoController>(true).XArrow;
+            Vector3 start = model.position, at = Camera.main.WorldToScreenPoint(arrow.GetComponent<Collider>().bounds.center);
+            TestPlayer.Run($"press {at.x} {at.y}", "frames 1", $"move {at.x + 40} {at.y}", "frames 1", "release", "frames 5");
+            Assert.True(model.position.x - start.x > 0.05f && model.position.y == start.y && model.position.z == start.z, model.position.ToString());
 
-            TestPlayer.Run("keydown LeftShift", "frames 1");
             start = model.position;
-            handle.DoAction(new Vector3(0.04f, 0f, 0f));
-            handle.DoAction(new Vector3(0.04f, 0f, 0f));
-            Assert.Equal(start, model.position); // under the increment (0.1): no move yet
-            handle.DoAction(new Vector3(0.04f, 0f, 0f));
-            TestPlayer.Run("keyup LeftShift", "frames 1");
-            Assert.True(Vector3.Distance(start + along * 0.1f, model.position) < 1e-4f, model.position.ToString());
+            TestPlayer.Run("keydown LeftShift", $"press {at.x} {at.y}", "frames 1", $"move {at.x + 40} {at.y}", "frames 1");
+            Assert.Equal(start, model.position); // under the increment: no move yet
+            TestPlayer.Run($"move {at.x + 80} {at.y}", "frames 1", "release", "keyup LeftShift", "frames 5");
+            Assert.True(Vector3.Distance(start + Vector3.right * 0.1f, model.position) < 1e-4f, model.position.ToString());
         }
         // A part's label: selecting it makes a label from the scene's description prefab (GameManager's PRFB_ field) on the
         // labels' canvas, showing the part's description and anchored to it.

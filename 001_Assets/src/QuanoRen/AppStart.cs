@@ -157,6 +157,59 @@ namespace QuanoRen
         // The workshop's panels: properties, texture, text box, the gizmo's arrows, the thumbnail overlay.
         private static void Workshop()
         {
+            // The workspace's own button that opens the properties panel (transform, pivot, snapping, actions, material,
+            // viewpoint, texture).
+            var workspace = Object.FindObjectOfType<WorkspaceController>(true);
+            var properties = Control<JigToggleButtons>(workspace, "DisplayAdvancedToolsPanelButton");
+            Set(workspace, "_displayAdvancedToolsPanelButton", properties);
+            UnityEventTools.AddPersistentListener(properties.OnSelected, workspace.OnDisplayAdvancedToolPanelButtonClicked);
+
+            // The texture panel's import and remove buttons, its basic texturing button (in the advanced panel), and the
+            // upload popup's file button.
+            var texture = Object.FindObjectOfType<TexturePanelController>(true);
+            UnityEventTools.AddPersistentListener(Control<Button>(texture, "ImportDiffuseButton").onClick, texture.OnImportDiffuseButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(texture, "ImportNormalButton").onClick, texture.OnImportNormalButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(texture, "ImportRMAButton").onClick, texture.OnImportRMAButtonClicked);
+            UnityEventTools.AddPersistentListener(Field<Button>(texture, "_diffuseRemoveButton").onClick, texture.OnRemoveDiffuseButtonClicked);
+            UnityEventTools.AddPersistentListener(Field<Button>(texture, "_normalRemoveButton").onClick, texture.OnRemoveNormalButtonClicked);
+            UnityEventTools.AddPersistentListener(Field<Button>(texture, "_rmaRemoveButton").onClick, texture.OnRemoveRMAButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(Field<GameObject>(texture, "_advancedTexturePanel").transform, "BasicTexturingButton").onClick,
+                texture.OnBasicTexturingButtonClicked);
+            var upload = Field<GameObject>(texture, "_uploadPopupPrefab").GetComponent<TextureUploadPopupController>();
+            UnityEventTools.AddPersistentListener(Control<Button>(upload, "UploadFileButton").onClick, upload.OnUploadFileButtonClicked);
+
+            // The text box panel's colour button and its font size slider's range (whole sizes from the smallest the panel knows).
+            var text = Object.FindObjectOfType<TextEditPanelController>(true);
+            UnityEventTools.AddPersistentListener(Control<Button>(text, "TextColorButton").onClick, text.OnTextColorButtonClicked);
+            var size = Field<Slider>(text, "_textSizeSlider");
+            size.maxValue = 100f;
+            size.SetValueWithoutNotify(10f);
+            (size.minValue, size.wholeNumbers) = (10f, true);
+
+            // The translate gizmo's arrows: each a bar along its own up from the gizmo's middle, on the Gizmo layer, with its
+            // collider and the arrow controller of its axis; the gizmo's size for the view (a fifth of the camera's distance).
+            var gizmos = Object.FindObjectOfType<GizmoManager>(true);
+            foreach (string name in new[] { "_relativeSize", "_relativeOrthographicSize", "_relativeSizePhones", "_relativeOrthographicSizePhones" })
+            {
+                Set(gizmos, name, 0.2f);
+            }
+            Set(gizmos, "_length", 1f);
+            Set(gizmos, "_thickness", 0.1f);
+            Set(gizmos, "_lengthPhones", 1f);
+            Set(gizmos, "_thicknessPhones", 0.1f);
+            var translate = Field<TranslateGizmoController>(gizmos, "_translateGizmo");
+            var bar = new Mesh { name = "Arrow", vertices = new[] { new Vector3(-0.5f, 0f, -0.5f), new Vector3(0.5f, 1f, 0.5f) } };
+            foreach (var (name, axis, turn) in new[] { ("XArrow", Axis.X, new Vector3(0f, 0f, -90f)), ("YArrow", Axis.Y, Vector3.zero), ("ZArrow", Axis.Z, new Vector3(90f, 0f, 0f)) })
+            {
+                Control<MeshFilter>(translate, name).sharedMesh = bar;
+                Control<MeshRenderer>(translate, name);
+                Control<BoxCollider>(translate, name);
+                var handle = Control<TranslateArrowGizmoController>(translate, name);
+                handle.transform.localEulerAngles = turn;
+                handle.gameObject.layer = LayerMask.NameToLayer("Gizmo");
+                (handle.GizmoObject, handle.GizmoController) = (translate.gameObject, translate);
+                Set(handle, "_axis", axis);
+            }
         }
 
         // The model library: its detail, save and replace popups.
