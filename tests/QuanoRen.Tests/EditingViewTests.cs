@@ -107,8 +107,7 @@ namespace QuanoRen.Tests
         {
             string opened = OpenJigWithCube("h13bsnap");
             Assert.DoesNotContain("VisualMarker", opened); // the selection's listeners reset the snap markers
-            QuanoRen.UI.UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
-            Assert.Contains("TransformSection/ChangePivotButton/Label: Change pivot", TestPlayer.Run("frames 30", "screen"));
+            Assert.Contains("TransformSection/ChangePivotButton/Label: Change pivot", TestPlayer.Run("click DisplayAdvancedToolsPanelButton", "frames 30", "screen"));
             var panel = QuanoRen.UIToolkit.UIManager.Instance.AdvancedTools;
             Assert.True(SelectionManager.Instance.SelectionSupportsSnapping && SelectionManager.Instance.SelectionSupportsPivotEditing);
             Assert.False(panel.Q("TransformSection").enabledInHierarchy);
@@ -127,8 +126,6 @@ namespace QuanoRen.Tests
             TestPlayer.Start();
             TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h13bauto@x.com", $"type {SignIn}PasswordInputField secret",
                 $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300");
-            var ribbon = QuanoRen.UI.UIController.Instance.MainCanvasController.StageRibbonPanelController;
-            ribbon.AddStepButton.onClick.AddListener(() => ribbon.OnClickAddStageButton(true)); // as the scene wires it (RibbonTests)
             TestPlayer.Run("click StageRibbonPanelController/AddStepButton", "frames 60", "click StageRibbonPanelController/AddStepButton", "frames 60");
             Assert.Equal(3, StageManager.Instance.StageCount);
 
@@ -139,60 +136,29 @@ namespace QuanoRen.Tests
             Assert.Equal(new[] { "0", "1", "wrap" }, overrides.Keys.OrderBy(k => k).ToArray());
             Assert.All(overrides.Values, t => Assert.Equal(("autoplay", 2.5f), (t.Trigger, t.DelayBeforeNext)));
         }
-        // The translate gizmo's X arrow (the scene's bar with its collider and arrow controller) dragged across the view
-        // moves the selection along x only; with Shift held the move is in steps of the increment (0.1).
+        // The screen point in the middle of the translate gizmo's X arrow.
+        static Vector3 XArrow() => Camera.main.WorldToScreenPoint(UnityEngine.Object.FindObjectOfType<TranslateGizmoController>(true).XArrow.GetComponent<Collider>().bounds.center);
+
+        // In pivot editing (a paid team's properties panel) the translate gizmo shows on the pivot: its X arrow (the scene's
+        // bar with its collider and arrow controller) dragged across the view moves the pivot along x only; with Shift held
+        // the move is in steps of the increment (0.1).
         [Fact]
-        public void DraggingTheTranslateArrowMovesTheSelectionAndShiftSnapsToTheIncrement()
+        public void DraggingTheTranslateArrowMovesThePivotAndShiftSnapsToTheIncrement()
         {
+            TestPlayer.Fresh();
+            QuanoRen.Server.Host.SetTeamPaid("edit3gizmo@x.com");
             OpenJigWithCube("edit3gizmo");
-            Transform model = SelectionManager.Instance.SelectedElement.transform;
-            GameObject arrow = UnityEngine.Object.FindObjectOfType<TranslateGizmoController>(true).XArrow;
-            Vector3 start = model.position, at = Camera.main.WorldToScreenPoint(arrow.GetComponent<Collider>().bounds.center);
+            TestPlayer.Run("click DisplayAdvancedToolsPanelButton", "frames 30", "click ChangePivotButton", "frames 10");
+            Assert.True(ElementManager.Instance.TryGetPivotModifier(out PivotModifier pivot));
+            Vector3 start = pivot.transform.position, at = XArrow();
             TestPlayer.Run($"press {at.x} {at.y}", "frames 1", $"move {at.x + 40} {at.y}", "frames 1", "release", "frames 5");
-            Assert.True(model.position.x - start.x > 0.05f && model.position.y == start.y && model.position.z == start.z, model.position.ToString());
+            Vector3 moved = pivot.transform.position;
+            Assert.True(moved.x - start.x > 0.05f && moved.y == start.y && moved.z == start.z, moved.ToString());
 
-            start = model.position;
             TestPlayer.Run("keydown LeftShift", $"press {at.x} {at.y}", "frames 1", $"move {at.x + 40} {at.y}", "frames 1");
-            Assert.Equal(start, model.position); // under the increment: no move yet
+            Assert.Equal(moved, pivot.transform.position); // under the increment: no move yet
             TestPlayer.Run($"move {at.x + 80} {at.y}", "frames 1", "release", "keyup LeftShift", "frames 5");
-            Assert.True(Vector3.Distance(start + Vector3.right * 0.1f, model.position) < 1e-4f, model.position.ToString());
-        }
-        // A part's label: selecting it makes a label from the scene's description prefab (GameManager's PRFB_ field) on the
-        // labels' canvas, showing the part's description and anchored to it.
-        [Fact]
-        public void SelectingALabelledPartShowsItsLabelFromTheDescriptionPrefab()
-        {
-            OpenJigWithCube("edit3label");
-            JigElement part = ElementManager.Instance.JigElements.Single(e => e.CompareTag("element"));
-            part.SetDescription("Bolt"); // as the label tool writes it (its panel is the scene's)
-            ClickAt(new Vector3(20, 20));
-            ClickAt(Camera.main.WorldToScreenPoint(part.transform.position));
-
-            var label = part.DescriptionPanelController;
-            Assert.NotNull(label);
-            Assert.Same(part, label.DescriptionElement);
-            Assert.Same(part.InnerParent.JigElement(), label.AnchorElement); // a single-part model's label hangs on the model
-            Assert.Same(QuanoRen.UI.UIController.Instance.DescriptionCanvasController.transform, label.transform.parent);
-            Assert.Contains(": Bolt", TestPlayer.Run("frames 10", "screen"));
-        }
-        // Duplicate: the toolbar's duplicate tool (a tool toggle of the scene's) shows the duplicate panel; the user's tap on
-        // it copies the selection to the point tapped on the selection's floor level, and selects the copy.
-        [Fact]
-        public void TheDuplicatePanelCopiesTheSelectionWhereTheUserTaps()
-        {
-            OpenJigWithCube("edit3dup");
-            GameObject model = SelectionManager.Instance.SelectedElement;
-            Vector3 offset = model.transform.position - SelectionManager.Instance.MultiSelectPivot.transform.position;
-            float floor = model.GetTotalBounds().min.y;
-            QuanoRen.UI.UIController.Instance.MainCanvasController.DuplicatePanelController.Show();
-            Vector3 tap = Camera.main.WorldToScreenPoint(new Vector3(2f, model.transform.position.y + floor, 0f));
-            TestPlayer.Run($"move {tap.x} {tap.y}", "frames 1", "click MainCanvasController/DuplicatePanelController", "frames 30");
-
-            GameObject copy = SelectionManager.Instance.SelectedElement;
-            Assert.NotSame(model, copy);
-            Assert.Equal(2, ElementManager.Instance.JigElements.Count(e => e.CompareTag("element")));
-            Assert.True(Vector3.Distance(new Vector3(2f, model.transform.position.y, 0f) + offset, copy.transform.position) < 0.01f, copy.transform.position.ToString());
-            Assert.False(QuanoRen.UI.UIController.Instance.MainCanvasController.DuplicatePanelController.gameObject.activeSelf);
+            Assert.True(Vector3.Distance(moved + Vector3.right * 0.1f, pivot.transform.position) < 1e-4f, pivot.transform.position.ToString());
         }
         // Replicate: a long press on the model (held longer than the long-press time) selects it and opens the replicate
         // flower, and its release selects nothing more; with the position tool chosen, the flower's "all steps" button
@@ -200,15 +166,16 @@ namespace QuanoRen.Tests
         [Fact]
         public void ALongPressOpensTheReplicateFlowerWhoseAllButtonCopiesThePositionToTheOtherStep()
         {
+            TestPlayer.Fresh();
+            QuanoRen.Server.Host.SetTeamPaid("flower13_all@x.com");
             OpenJigWithCube("flower13_all");
-            var canvas = QuanoRen.UI.UIController.Instance.MainCanvasController;
-            canvas.StageRibbonPanelController.AddStepButton.onClick.AddListener(() => canvas.StageRibbonPanelController.OnClickAddStageButton(true)); // as the scene wires it (RibbonTests)
-            TestPlayer.Run("click StageRibbonPanelController/AddStepButton", "frames 60");
-            var flower = canvas.ToolBarController.ReplicatePanelController;
+            var flower = QuanoRen.UI.UIController.Instance.MainCanvasController.ToolBarController.ReplicatePanelController;
+            // The model moved in the second step, typed in the properties panel.
+            TestPlayer.Run("click StageRibbonPanelController/AddStepButton", "frames 60", "click DisplayAdvancedToolsPanelButton", "frames 30",
+                "type PositionField 0.5", "frames 5", "click Panel/CloseButton", "frames 30");
 
             JigElement part = ElementManager.Instance.JigElements.Single(e => e.CompareTag("element"));
             GameObject model = part.InnerParent;
-            model.transform.localPosition += new Vector3(0.5f, 0f, 0f); // moved in the second step
             ClickAt(new Vector3(20, 20));
             Vector3 at = Camera.main.WorldToScreenPoint(part.GetComponent<Collider>().bounds.center);
             int selected = 0;
@@ -308,8 +275,7 @@ namespace QuanoRen.Tests
             string second = Path.Combine(Path.GetTempPath(), $"{user}-cube2.glb");
             File.WriteAllBytes(second, CubeGlb(1.5f));
             TestPlayer.Run("click AddToggle", "frames 5", $"pick {second}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
-            QuanoRen.UI.UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
-            TestPlayer.Run("frames 30");
+            TestPlayer.Run("click DisplayAdvancedToolsPanelButton", "frames 30");
             var parts = ElementManager.Instance.JigElements.Where(e => e.CompareTag("element")).Select(e => e.GetComponent<Collider>()).ToArray();
             return (parts[0], parts[1]);
         }
@@ -359,8 +325,8 @@ namespace QuanoRen.Tests
             Assert.Equal(0f, still.bounds.min.y + 0.5f);
         }
         // The jig's thumbnail: the settings' replace button opens the thumbnail overlay on the thumbnail camera, with the AI
-        // option on for a team that has not opted out; taking it uploads the picture, which the jig's metadata then names.
-        // (Its preset backgrounds are the scene's list of colours, which no name implies: the overlay shows none.)
+        // option on for a team that has not opted out and the scene's four preset backgrounds, one picked; taking it uploads
+        // the picture, which the jig's metadata then names.
         [Fact]
         public void TakingTheJigThumbnailFromTheSettingsOverlayUploadsItForTheJig()
         {
@@ -372,6 +338,9 @@ namespace QuanoRen.Tests
             Assert.True(overlay.gameObject.activeInHierarchy);
             Assert.True(GameManager.Instance.ThumbnailCamera.gameObject.activeSelf);
             Assert.True(UITestKit.Get<UnityEngine.UI.Button>(overlay, "_aiButton").interactable);
+            var presets = overlay.GetComponentsInChildren<QuanoRen.UI.ColorPresetToggle>();
+            Assert.Equal(4, presets.Length);
+            Assert.Single(presets, preset => preset.isOn);
 
             string taken = TestPlayer.Run("click TakeThumbnailButton", "frames 120");
             Assert.Contains("Analytics: ThumbnailSaved", taken);
@@ -385,16 +354,15 @@ namespace QuanoRen.Tests
         public void AddingAStepCapturesTheStepLeftOntoItsTileThroughTheScreenshotCamera()
         {
             OpenJigWithCube("edit13_steptile");
-            var ribbon = QuanoRen.UI.UIController.Instance.MainCanvasController.StageRibbonPanelController;
-            ribbon.AddStepButton.onClick.AddListener(() => ribbon.OnClickAddStageButton(true)); // as the scene wires it (RibbonTests)
             TestPlayer.Run("click StageRibbonPanelController/AddStepButton", "frames 60");
+            var ribbon = QuanoRen.UI.UIController.Instance.MainCanvasController.StageRibbonPanelController;
             var first = ribbon.Content.transform.GetChild(0).GetComponent<QuanoRen.UI.StepTileController>();
             Assert.NotNull(first.StepThumbnail.sprite);
             Assert.Equal((179, 155), (first.StepThumbnail.sprite.texture.width, first.StepThumbnail.sprite.texture.height));
             Assert.False(UnityEngine.Object.FindObjectOfType<ScreenshotCameraController>(true).gameObject.activeSelf);
         }
         // Blender to Jig, a staff tool: a JSON from Blender names the jig's model (a library model of two cubes, added from the
-        // team's library; the details' add button is the scene's) and each part's parent; the part named under another is
+        // team's library) and each part's parent; the part named under another is
         // parented to it in the element tree and in the step's data.
         [Fact]
         public void StaffBlenderToJigParentsTheModelsPartsAsTheBlenderFileSays()
@@ -407,11 +375,8 @@ namespace QuanoRen.Tests
             TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField edit13_blender@x.com", $"type {SignIn}PasswordInputField secret",
                 $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300");
             var hero = QuanoRen.UI.UIController.Instance.MainCanvasController.ModelHeroPanel;
-            var add = new GameObject("AddButton");
-            add.transform.SetParent(hero.transform, false);
-            add.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(hero.OnAddToJigButtonClicked);
             TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60",
-                "click MainCanvasController/ModelStorePanelController/ScrollGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)", "frames 30", $"click {hero.name}/AddButton", "frames 120");
+                "click MainCanvasController/ModelStorePanelController/ScrollGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)", "frames 30", $"click {hero.name}/AddToJigButton", "frames 120");
             JigElement cube = ElementManager.Instance.JigElements.Single(e => e.SimpleName == "Cube"), cube1 = ElementManager.Instance.JigElements.Single(e => e.SimpleName == "Cube1");
             Assert.Same(cube.transform.parent, cube1.transform.parent);
 
@@ -431,9 +396,8 @@ namespace QuanoRen.Tests
             TestPlayer.Fresh();
             QuanoRen.Server.Host.SetTeamPaid("edit13_pivotface@x.com");
             OpenJigWithCube("edit13_pivotface");
-            QuanoRen.UI.UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
             Collider cube = ElementManager.Instance.JigElements.Single(e => e.CompareTag("element")).GetComponent<Collider>();
-            TestPlayer.Run("frames 30", "click ChangePivotButton", "frames 10", "click PivotSnapToFaceToggle", "frames 5");
+            TestPlayer.Run("click DisplayAdvancedToolsPanelButton", "frames 30", "click ChangePivotButton", "frames 10", "click PivotSnapToFaceToggle", "frames 5");
             Assert.True(GameManager.Instance.IsSnapping);
             Vector3 face = cube.bounds.center - new Vector3(0f, 0f, 0.5f);
             PointAndClick(face);

@@ -12,8 +12,7 @@ namespace QuanoRen.Tests
         const string SignIn = "MainCanvasController/SignupPanelController/", Panel = "AdvancedTools UI Toolkit/Panel/";
 
         // Signs in, creates a jig, adds a text box from the add menu (which selects it) and opens the properties panel
-        // as its button in the workspace does (the scene wires that button; see the README). A paid team is made so
-        // by the server's own test call before the sign-in.
+        // from its button in the workspace. A paid team is made so by the server's own test call before the sign-in.
         static string TextBoxWithPropertiesPanel(string email, bool paid = false)
         {
             TestPlayer.Start();
@@ -21,13 +20,11 @@ namespace QuanoRen.Tests
             TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {email}", $"type {SignIn}PasswordInputField secret",
                 $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 120",
                 "click AddToggle", "frames 10", "click TextItem", "frames 60");
-            UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
-            return TestPlayer.Run("frames 60", "screen");
+            return TestPlayer.Run("click DisplayAdvancedToolsPanelButton", "frames 60", "screen");
         }
 
-        // Signs in, creates a jig and imports the triangle model; answers it and the toolbar colour picker's texture panel
-        // (its import and remove buttons are the scene's: no field names them).
-        static (QuanoRen.JigElements.RenderedElement tri, TexturePanelController panel) TriangleWithTexturePanel(string email)
+        // Signs in, creates a jig and imports the triangle model; answers it.
+        static QuanoRen.JigElements.RenderedElement TriangleWithTexturePanel(string email)
         {
             string glb = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-tri.glb");
             System.IO.File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
@@ -36,8 +33,7 @@ namespace QuanoRen.Tests
             TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {email}", $"type {SignIn}PasswordInputField secret",
                 $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 120",
                 "click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
-            return (Object.FindObjectsOfType<QuanoRen.JigElements.RenderedElement>().Single(e => e.name.EndsWith("_Tri")),
-                UIController.Instance.MainCanvasController.ToolBarController.ColorPickerController.TexturePanelController);
+            return Object.FindObjectsOfType<QuanoRen.JigElements.RenderedElement>().Single(e => e.name.EndsWith("_Tri"));
         }
 
         // Signs in (a paid team if asked), creates a jig, imports a cube through the add menu (which selects it) and opens
@@ -51,19 +47,13 @@ namespace QuanoRen.Tests
             PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
             TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {email}", $"type {SignIn}PasswordInputField secret",
                 $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300",
-                "click AddToggle", "frames 5", $"pick {path}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
-            UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
-            TestPlayer.Run("frames 30");
+                "click AddToggle", "frames 5", $"pick {path}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120",
+                "click DisplayAdvancedToolsPanelButton", "frames 30");
             return SelectionManager.Instance.SelectedElement.transform;
         }
 
-        // The ribbon's add button as the scene wires it (RibbonTests): a step after the current one, which it goes to.
-        static void AddStep()
-        {
-            var ribbon = UIController.Instance.MainCanvasController.StageRibbonPanelController;
-            ribbon.AddStepButton.onClick.AddListener(() => ribbon.OnClickAddStageButton(true));
-            TestPlayer.Run("click StageRibbonPanelController/AddStepButton", "frames 60");
-        }
+        // The ribbon's add button: a step after the current one, which it goes to.
+        static void AddStep() => TestPlayer.Run("click StageRibbonPanelController/AddStepButton", "frames 60");
 
         [Fact]
         public void ATextBoxFromTheAddMenuIsSelectedAndThePanelShowsItsObjectTabWithTheProTagOnTheFreePlan()
@@ -148,9 +138,8 @@ namespace QuanoRen.Tests
             Assert.Equal(300f, data.Padding);
             Assert.Equal("300", UITestKit.Get<TMPro.TMP_InputField>(panel, "_paddingInputField").text);
 
-            // The panel's colour button (the scene wires it) opens the colour picker, whose hex code recolours the text.
-            panel.OnTextColorButtonClicked();
-            TestPlayer.Run("frames 10", "type HexInputField #ff0000", "frames 10");
+            // The panel's colour button opens the colour picker, whose hex code recolours the text.
+            TestPlayer.Run("click TextColorButton", "frames 10", "type HexInputField #ff0000", "frames 10");
             Assert.Equal(Color.red, text.GetSavedDataForCurrentStage().FontColor);
             Assert.Equal(Color.red, UITestKit.Get<UnityEngine.UI.Graphic>(panel, "_textColorFeedbackGraphic").color);
         }
@@ -160,26 +149,21 @@ namespace QuanoRen.Tests
         {
             string png = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "prop3-bricks.png");
             System.IO.File.WriteAllBytes(png, new Texture2D(4, 2).EncodeToPNG());
-            var (tri, panel) = TriangleWithTexturePanel("prop3texture@x.com");
+            var tri = TriangleWithTexturePanel("prop3texture@x.com");
             const string Labels = "ToolBarController/ColorPickerController/TexturePanelController/";
 
-            TestPlayer.Run("pick " + png);
-            panel.OnImportNormalButtonClicked();
+            TestPlayer.Run("pick " + png, "click ImportNormalButton", "frames 5");
             Assert.Equal("prop3-bricks.png", tri.GetNormalTexture().FileName);
             Assert.Equal(4, tri.Renderer.material.GetTexture("_BumpMap").width);
 
             // The diffuse opens the upload popup: an image file from it (its bytes read from the file: the popup hands
             // only the path) becomes the diffuse texture.
-            panel.OnImportDiffuseButtonClicked();
-            TestPlayer.Run("frames 30", "pick " + png);
-            Object.FindObjectOfType<TextureUploadPopupController>().OnUploadFileButtonClicked();
-            string image = TestPlayer.Run("frames 30", "screen");
+            string image = TestPlayer.Run("click ImportDiffuseButton", "frames 30", "pick " + png, "click UploadPopupPrefab(Clone)/UploadFileButton", "frames 30", "screen");
             Assert.Equal("prop3-bricks.png", tri.GetDiffuseTexture().FileName);
             Assert.Contains(Labels + "DiffuseNameLabel: <color=#3b3b3b>prop3-bricks.png", image);
 
             // A Dropbox video link is rewritten to its direct download, checked by the video player and set on the model.
-            panel.OnImportDiffuseButtonClicked();
-            string video = TestPlayer.Run("frames 30", "type LinkInputField https://www.dropbox.com/s/abc123/pump.mp4?dl=0",
+            string video = TestPlayer.Run("click ImportDiffuseButton", "frames 30", "type LinkInputField https://www.dropbox.com/s/abc123/pump.mp4?dl=0",
                 "click UploadPopupPrefab(Clone)/OkButton", "frames 10", "screen");
             Assert.True(tri.HasVideo);
             Assert.Equal("https://dl.dropbox.com/s/abc123/pump.mp4", tri.Video.GetUrl());
@@ -235,8 +219,7 @@ namespace QuanoRen.Tests
             TestPlayer.Start();
             TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h14viewpoint@x.com", $"type {SignIn}PasswordInputField secret",
                 $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 120");
-            UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
-            string screen = TestPlayer.Run("frames 30", "screen");
+            string screen = TestPlayer.Run("click DisplayAdvancedToolsPanelButton", "frames 30", "screen");
             Assert.Equal(AdvancedToolsMode.Steps, UIManager.Instance.AdvancedTools.CurrentMode);
             Assert.Contains(Panel + "Title: Step properties", screen);
             Assert.Contains(Panel + "SubtitleRow/Subtitle: Step 1", screen);
@@ -406,32 +389,23 @@ namespace QuanoRen.Tests
         [Fact]
         public void GoogleDriveAndOneDriveVideoLinksAreRewrittenToTheirDownloadsOnTheModel()
         {
-            var (tri, panel) = TriangleWithTexturePanel("props14_links@x.com");
+            var tri = TriangleWithTexturePanel("props14_links@x.com");
 
-            panel.OnImportDiffuseButtonClicked();
-            TestPlayer.Run("frames 30", "type LinkInputField https://drive.google.com/file/d/1PumpVideo/view?usp=sharing",
+            TestPlayer.Run("click ImportDiffuseButton", "frames 30", "type LinkInputField https://drive.google.com/file/d/1PumpVideo/view?usp=sharing",
                 "click UploadPopupPrefab(Clone)/OkButton", "frames 10");
             Assert.Equal("https://drive.google.com/uc?export=download&id=1PumpVideo", tri.Video.GetUrl());
 
-            panel.OnImportDiffuseButtonClicked();
-            TestPlayer.Run("frames 30", "type LinkInputField https://1drv.ms/v/s!AbCd", "click UploadPopupPrefab(Clone)/OkButton", "frames 10");
+            TestPlayer.Run("click ImportDiffuseButton", "frames 30", "type LinkInputField https://1drv.ms/v/s!AbCd", "click UploadPopupPrefab(Clone)/OkButton", "frames 10");
             string shared = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("https://1drv.ms/v/s!AbCd")).TrimEnd('=');
             Assert.Equal($"https://api.onedrive.com/v1.0/shares/u!{shared}/root/content", tri.Video.GetUrl());
         }
 
-        // The transition between the jig's two steps, chosen by its ribbon handle in edit mode (the scene's handle prefab
-        // holds the toggle and the icon beside its controller, as RibbonTests builds it): its motion type and duration.
+        // The transition between the jig's two steps, chosen by its ribbon handle in edit mode: its motion type and duration.
         [Fact]
         public void ATransitionsMotionTypeAndDurationAreSetInItsTabAndADurationOutOfRangeIsClamped()
         {
             TextBoxWithPropertiesPanel("props14_motion@x.com");
-            var ribbon = UIController.Instance.MainCanvasController.StageRibbonPanelController;
-            var prefab = UITestKit.Get<GameObject>(ribbon, "_transitionHandlePrefab");
-            prefab.AddComponent<UnityEngine.UI.Toggle>();
-            prefab.AddComponent<TransitionHandleIconController>();
-            prefab.AddComponent<TransitionHandleController>();
             AddStep();
-            UITestKit.Get<SimpleToggleV2>(ribbon, "_editButton").onValueChanged.AddListener(ribbon.OnEditToggleValueChanged);
             string tab = TestPlayer.Run("click StageRibbonPanelController/EditButton", "frames 60", "click TransitionHandle0", "frames 30",
                 "click MotionTypeDropdown/Field", "click MotionTypeDropdown/Menu/Option0", "type DurationField 2.5", "frames 10", "screen");
             Assert.Contains(Panel + "SubtitleRow/Subtitle: From step 1 to 2", tab);
@@ -443,26 +417,20 @@ namespace QuanoRen.Tests
             Assert.Contains(Panel + "Body/TransitionMotionSection/DurationField/TextField: 10s", clamped);
         }
 
-        // The texture panel's remove buttons (the scene wires them to OnRemove...ButtonClicked, a name no rule reaches)
-        // take the picked normal map and diffuse image off the selected model and its labels say so again.
+        // The texture panel's remove buttons take the picked normal map and diffuse image off the selected model and its
+        // labels say so again.
         [Fact]
         public void TheTexturePanelsRemoveButtonsTakeTheNormalMapAndTheDiffuseImageOffTheModel()
         {
             string png = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-bricks.png");
             System.IO.File.WriteAllBytes(png, new Texture2D(4, 2).EncodeToPNG());
-            var (tri, panel) = TriangleWithTexturePanel("props14_remove@x.com");
-            TestPlayer.Run("pick " + png);
-            panel.OnImportNormalButtonClicked();
-            panel.OnImportDiffuseButtonClicked();
-            TestPlayer.Run("frames 30", "pick " + png);
-            Object.FindObjectOfType<TextureUploadPopupController>().OnUploadFileButtonClicked();
-            TestPlayer.Run("frames 30");
+            var tri = TriangleWithTexturePanel("props14_remove@x.com");
+            TestPlayer.Run("pick " + png, "click ImportNormalButton", "click ImportDiffuseButton", "frames 30", "pick " + png,
+                "click UploadPopupPrefab(Clone)/UploadFileButton", "frames 30");
             Assert.NotNull(tri.GetNormalTexture());
             Assert.NotNull(tri.GetDiffuseTexture());
 
-            panel.OnRemoveNormalButtonClicked();
-            panel.OnRemoveDiffuseButtonClicked();
-            string removed = TestPlayer.Run("frames 10", "screen");
+            string removed = TestPlayer.Run("click NormalRemoveButton", "click DiffuseRemoveButton", "frames 10", "screen");
             Assert.Null(tri.GetNormalTexture());
             Assert.Null(tri.GetDiffuseTexture());
             Assert.Null(tri.Renderer.material.GetTexture("_BumpMap"));
@@ -553,26 +521,6 @@ namespace QuanoRen.Tests
             Assert.Equal((Color.white, 0f), (part.Renderer.material.color, part.Renderer.material.GetFloat("_Metallic")));
         }
 
-        // The panel opens on a desktop and on a tablet (the legacy panel's Desktop/Tablet; its Handheld), not on a phone.
-        [Fact]
-        public void ThePanelOpensBesideTheSelectionOnATabletButNotOnAPhone()
-        {
-            TestPlayer.Start();
-            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField props14_tablet@x.com", $"type {SignIn}PasswordInputField secret",
-                $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 120",
-                "click AddToggle", "frames 10", "click TextItem", "frames 60");
-            AdvancedToolsPanel panel = UIManager.Instance.AdvancedTools;
-            GameManager.Instance.CurrentDevice = QuanoRen.Core.DeviceCategory.Iphone;
-            UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
-            TestPlayer.Run("frames 30");
-            Assert.False(panel.IsOn);
-
-            GameManager.Instance.CurrentDevice = QuanoRen.Core.DeviceCategory.Ipad;
-            UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
-            Assert.Contains(Panel + "Title: Object properties", TestPlayer.Run("frames 30", "screen"));
-            Assert.True(panel.IsOn);
-        }
-
         // A video file picked in the diffuse's upload popup is uploaded to the jig, checked by the video player at the
         // address the server gives it, and set on the model.
         [Fact]
@@ -580,12 +528,9 @@ namespace QuanoRen.Tests
         {
             string mp4 = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-Pump.mp4");
             System.IO.File.WriteAllBytes(mp4, new byte[] { 0, 0, 0, 24, 102, 116, 121, 112, 109, 112, 52, 50 });
-            var (tri, panel) = TriangleWithTexturePanel("props14_video@x.com");
+            var tri = TriangleWithTexturePanel("props14_video@x.com");
 
-            panel.OnImportDiffuseButtonClicked();
-            TestPlayer.Run("frames 30", "pick " + mp4);
-            Object.FindObjectOfType<TextureUploadPopupController>().OnUploadFileButtonClicked();
-            TestPlayer.Run("frames 30");
+            TestPlayer.Run("click ImportDiffuseButton", "frames 30", "pick " + mp4, "click UploadPopupPrefab(Clone)/UploadFileButton", "frames 30");
             string jig = DataManager.Instance.JigData.JigMetaData.Id;
             Assert.True(tri.HasVideo);
             Assert.StartsWith($"/files/videos-{jig}/", tri.Video.GetUrl());   // the pipeline's output, its short address

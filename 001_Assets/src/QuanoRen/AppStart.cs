@@ -186,8 +186,9 @@ namespace QuanoRen
             size.SetValueWithoutNotify(10f);
             (size.minValue, size.wholeNumbers) = (10f, true);
 
-            // The translate gizmo's arrows: each a bar along its own up from the gizmo's middle, on the Gizmo layer, with its
-            // collider and the arrow controller of its axis; the gizmo's size for the view (a fifth of the camera's distance).
+            // The gizmos start off (the pivot editor turns them on). The translate gizmo's arrows: each a bar along its own up
+            // from the gizmo's middle, on the Gizmo layer, with its collider and the arrow controller of its axis; the gizmo's
+            // size for the view (a fifth of the camera's distance).
             var gizmos = Object.FindObjectOfType<GizmoManager>(true);
             foreach (string name in new[] { "_relativeSize", "_relativeOrthographicSize", "_relativeSizePhones", "_relativeOrthographicSizePhones" })
             {
@@ -197,6 +198,10 @@ namespace QuanoRen
             Set(gizmos, "_thickness", 0.1f);
             Set(gizmos, "_lengthPhones", 1f);
             Set(gizmos, "_thicknessPhones", 0.1f);
+            foreach (string name in new[] { "_translateGizmo", "_rotateGizmo", "_scaleGizmo" })
+            {
+                Field<Component>(gizmos, name).gameObject.SetActive(false);
+            }
             var translate = Field<TranslateGizmoController>(gizmos, "_translateGizmo");
             var bar = new Mesh { name = "Arrow", vertices = new[] { new Vector3(-0.5f, 0f, -0.5f), new Vector3(0.5f, 1f, 0.5f) } };
             foreach (var (name, axis, turn) in new[] { ("XArrow", Axis.X, new Vector3(0f, 0f, -90f)), ("YArrow", Axis.Y, Vector3.zero), ("ZArrow", Axis.Z, new Vector3(90f, 0f, 0f)) })
@@ -209,6 +214,25 @@ namespace QuanoRen
                 handle.gameObject.layer = LayerMask.NameToLayer("Gizmo");
                 (handle.GizmoObject, handle.GizmoController) = (translate.gameObject, translate);
                 Set(handle, "_axis", axis);
+            }
+
+            // The thumbnail overlays' (tablet and phone) background presets: the button's colour, the background's outer and
+            // inner colours (the grey one keeps no saturation), one of which each picks on start.
+            Type preset = Member(typeof(ThumbnailOverlayController), "_presetColors").FieldType.GetElementType();
+            Color[] colors = { Color.grey, new Color(0.18f, 0.3f, 0.89f), new Color(0.2f, 0.7f, 0.45f), new Color(1f, 0.55f, 0.1f) };
+            Array presets = Array.CreateInstance(preset, colors.Length);
+            for (int i = 0; i < colors.Length; i++)
+            {
+                object color = Activator.CreateInstance(preset);
+                preset.GetField("ButtonColor").SetValue(color, colors[i]);
+                preset.GetField("OutterColor").SetValue(color, colors[i]);
+                preset.GetField("InnerColor").SetValue(color, Color.Lerp(colors[i], Color.white, 0.5f));
+                preset.GetField("SaturationZero").SetValue(color, i == 0);
+                presets.SetValue(color, i);
+            }
+            foreach (var overlay in Object.FindObjectsOfType<ThumbnailOverlayController>(true))
+            {
+                Set(overlay, "_presetColors", presets.Clone());
             }
         }
 
