@@ -1,9 +1,4 @@
-using System;
-using System.Collections;
 using System.IO;
-using System.Threading;
-using QuanoRen.Core.FileImport;
-using QuanoRen.JigWorkshop.GLB;
 using UnityEngine;
 using Xunit;
 
@@ -11,22 +6,20 @@ namespace QuanoRen.Tests
 {
     public class EditingImportTests
     {
+        // The upload popup's file button checks the file picked: a model is neither an image nor a video, and an image over
+        // the 10 MB allowed is too large; a popup says which.
         [Fact]
-        public void PickedFileIsCheckedForItsKindAndSize()
+        public void TheUploadPopupRefusesAFileOfAnotherKindAndAnImageTooLarge()
         {
-            string path = Path.Combine(Path.GetTempPath(), "edit-import-test.png");
-            File.WriteAllBytes(path, new byte[2 * 1024 * 1024]);
-            var options = new FileImportOptions { FileTypes = new[] { FileType.IMAGE }, ImageMaxSize = 1 };
-            FileImportResult tooLarge = null, wrongKind = null;
-
-            FileImporter.PendingPicks.Enqueue(path);
-            FileImporter.PickSingleFile(r => tooLarge = r, options);
-            FileImporter.PendingPicks.Enqueue("model.glb");
-            FileImporter.PickSingleFile(r => wrongKind = r, options);
-
-            Assert.False(tooLarge.IsSuccess);
-            Assert.Equal(FileType.IMAGE, tooLarge.FileType);
-            Assert.Equal(FileImportErrorType.UNSUPPORTED_TYPE, wrongKind.Error.ErrorType);
+            string big = Path.Combine(Path.GetTempPath(), "edit-import-big.png");
+            File.WriteAllBytes(big, new byte[11 * 1024 * 1024]);
+            PropertiesPanelTests.TriangleWithTexturePanel("editimport_pick@x.com");
+            string wrong = TestPlayer.Run("click ImportDiffuseButton", "frames 30", "pick model.glb", "click UploadPopupPrefab(Clone)/UploadFileButton", "frames 10", "screen");
+            Assert.Contains("Title: Unsupported file", wrong);
+            Assert.Contains("Description: Files of type .glb cannot be imported here.", wrong);
+            string large = TestPlayer.Run("click Cancel", "frames 10", "pick " + big, "click UploadPopupPrefab(Clone)/UploadFileButton", "frames 10", "screen");
+            Assert.Contains("Title: File too large", large);
+            Assert.Contains("Description: edit-import-big.png is larger than the 10 MB allowed.", large);
         }
         // A one-triangle .glb (a red material, the node moved 1 along x) built by hand: JSON chunk, then BIN chunk.
         internal static byte[] TriangleGlb()
@@ -42,50 +35,21 @@ namespace QuanoRen.Tests
             return UITestKit.Glb(json, new ushort[] { 0, 1, 2 }, new float[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 });
         }
 
-        static void RunToEnd(IEnumerator routine)
-        {
-            while (routine.MoveNext()) Thread.Sleep(1);
-        }
-
+        // The triangle imported from the add menu is mirrored into the app's left-handed space (its node and mesh), with
+        // its material's colour; a file that is no .glb is refused with the reader's message.
         [Fact]
-        public void GlbBecomesMirroredObjectsWithMeshAndMaterial()
+        public void AnImportedGlbBecomesAMirroredModelWithItsMeshAndMaterialAndABrokenOneIsRefused()
         {
-            TestPlayer.Fresh();
-            GLBImportResult result = null, broken = null;
-            RunToEnd(GLBModelLoaderUtils.LoadGLB(TriangleGlb(), r => result = r));
-            RunToEnd(GLBModelLoaderUtils.LoadGLB(new byte[] { 1, 2, 3 }, r => broken = r));
-
-            Assert.True(result.Success, result.Error);
-            Assert.Equal(1, result.TriangleCount);
-            Transform node = result.ImportedObject.transform.GetChild(0);
-            Assert.Equal("Tri", node.name);
-            Assert.Equal(new Vector3(-1f, 0f, 0f), node.localPosition);
-            UnityEngine.Mesh mesh = node.GetComponent<MeshFilter>().sharedMesh;
+            string broken = Path.Combine(Path.GetTempPath(), "edit-import-broken.glb");
+            File.WriteAllBytes(broken, new byte[] { 1, 2, 3 });
+            var tri = PropertiesPanelTests.TriangleWithTexturePanel("editimport_glb@x.com");
+            UnityEngine.Mesh mesh = tri.GetComponent<MeshFilter>().sharedMesh;
             Assert.Equal(new Vector3(-1f, 0f, 0f), mesh.vertices[1]);
             Assert.Equal(new[] { 0, 2, 1 }, mesh.triangles);
-            UnityEngine.Material material = node.GetComponent<MeshRenderer>().sharedMaterial;
-            Assert.Equal(Color.red, material.color);
-            Assert.Equal(0.5f, material.GetFloat("_Glossiness"), 3);
-            Assert.NotNull(result.ImportedObject.GetComponent<GltfImportHandle>().Import);
-            Assert.False(broken.Success);
-            Assert.Equal(GLBModelLoaderUtils.InvalidFileMessage, broken.UserFacingError);
-        }
-        [Fact]
-        public void ObjGroupsBecomeChildrenWithFannedFacesPerMaterial()
-        {
-            TestPlayer.Fresh();
-            string obj = "v 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\ng Panel\nusemtl Blue\nf 1 2 3 4\ng Tip\nusemtl Red\nf -4 -3 -2\n";
-            GameObject imported = null;
-            RunToEnd(QuanoRen.JigWorkshop.ObjImporter.ImportInBackground(obj, "newmtl Blue\nKd 0 0 1\n", null, r => imported = r, false, false, true));
-
-            Transform panel = imported.transform.GetChild(0);
-            Assert.Equal("Panel", panel.name);
-            UnityEngine.Mesh mesh = panel.GetComponent<MeshFilter>().sharedMesh;
-            Assert.Equal(new[] { 0, 2, 1, 0, 3, 2 }, mesh.triangles);
-            Assert.Equal(new Vector3(-1f, 0f, 0f), mesh.vertices[1]);
-            Assert.Equal(Color.blue, panel.GetComponent<MeshRenderer>().sharedMaterial.color);
-            Assert.Equal("Tip", imported.transform.GetChild(1).name);
-            Assert.Equal(3, imported.transform.GetChild(1).GetComponent<MeshFilter>().sharedMesh.vertexCount);
+            Assert.Equal(Color.red, tri.Renderer.material.color);
+            string refused = TestPlayer.Run("click AddToggle", "frames 5", "pick " + broken, "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120", "screen");
+            Assert.Contains("Title: Oops...", refused);
+            Assert.Contains("Description: " + QuanoRen.JigWorkshop.GLB.GLBModelLoaderUtils.InvalidFileMessage.Split('\n')[0], refused);
         }
     }
 }

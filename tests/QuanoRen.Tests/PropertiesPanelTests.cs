@@ -24,7 +24,7 @@ namespace QuanoRen.Tests
         }
 
         // Signs in, creates a jig and imports the triangle model; answers it.
-        static QuanoRen.JigElements.RenderedElement TriangleWithTexturePanel(string email)
+        internal static QuanoRen.JigElements.RenderedElement TriangleWithTexturePanel(string email)
         {
             string glb = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-tri.glb");
             System.IO.File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
