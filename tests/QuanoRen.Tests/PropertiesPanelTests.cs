@@ -137,6 +137,9 @@ namespace QuanoRen.Tests
             Assert.Equal(0.4f, data.CornerRadius);
             Assert.Equal(300f, data.Padding);
             Assert.Equal("300", UITestKit.Get<TMPro.TMP_InputField>(panel, "_paddingInputField").text);
+            // The size slider's range bounds a typed size.
+            TestPlayer.Run("type TextSizeInputField 200", "frames 5");
+            Assert.Equal(100, text.GetSavedDataForCurrentStage().FontSize);
 
             // The panel's colour button opens the colour picker, whose hex code recolours the text.
             TestPlayer.Run("click TextColorButton", "frames 10", "type HexInputField #ff0000", "frames 10");
@@ -247,6 +250,18 @@ namespace QuanoRen.Tests
             Assert.Equal(orange, picker.Color);
             Assert.Equal(orange, DataManager.Instance.JigData.JigSceneData.BackgroundColor);
             Assert.Contains("BackgroundColourHex/TextField: #FF8000", screen);
+            // An edit that ends on no colour shows the colour's own code again.
+            TestPlayer.Run("type HexInputField nothex", "frames 5");
+            Assert.Equal("#FF8000", UITestKit.Get<TMPro.TMP_InputField>(picker, "_hexInputField").text);
+        }
+
+        // The workspace's performance indicator opens the performance panel.
+        [Fact]
+        public void TheWorkspacesPerformanceIndicatorOpensThePerformancePanel()
+        {
+            TextBoxWithPropertiesPanel("props14_performance@x.com");
+            Assert.Contains("PerformancePanelController/TitleLabel: Jig performance indicator",
+                TestPlayer.Run("click PerformanceIndicatorBtn", "frames 30", "screen"));
         }
     
 

@@ -234,6 +234,22 @@ namespace QuanoRen
             {
                 Set(overlay, "_presetColors", presets.Clone());
             }
+
+            // The workspace's performance indicator and the performance panel's optimisation help and its "keep optimised" switch.
+            var indicator = Field<GameObject>(workspace, "_performanceIndicatorBtn");
+            UnityEventTools.AddPersistentListener((indicator.GetComponent<Button>() ?? indicator.AddComponent<Button>()).onClick, workspace.OnPerformanceIndicatorButtonClicked);
+            var performance = Object.FindObjectOfType<PerformancePanelController>(true);
+            UnityEventTools.AddPersistentListener(Field<Button>(performance, "_optimizeHelpButton").onClick, performance.OnOptimizationHelpButtonClicked);
+            UnityEventTools.AddPersistentListener(Field<UnityBoolEvent>(Field<Switch>(performance, "_keep3DModelsOptimizedToggle"), "_onValueChanged"), performance.OnOptimizeToggleValueChanged);
+
+            // The colour picker's hex code, taken back to the colour's own when an edit ends; the anchor popup's learn more link;
+            // the staff tools' face rotation button.
+            var picker = Object.FindObjectOfType<GenericColorPicker>(true);
+            UnityEventTools.AddPersistentListener(Field<TMPro.TMP_InputField>(picker, "_hexInputField").onEndEdit, picker.OnHexInputFieldEndEdit);
+            var anchor = Object.FindObjectOfType<JigAnchorPopupController>(true);
+            UnityEventTools.AddPersistentListener(Control<Button>(anchor, "LearnMoreButton").onClick, anchor.OnLearnMoreButtonClicked);
+            var hacks = Object.FindObjectOfType<JigHacks>(true);
+            UnityEventTools.AddPersistentListener(Control<Button>(hacks, "FaceRotButton").onClick, hacks.OnFaceRotClicked);
         }
 
         // The model library: its detail, save and replace popups.
