@@ -325,8 +325,8 @@ namespace QuanoRen.Tests
             Assert.Equal(0f, still.bounds.min.y + 0.5f);
         }
         // The jig's thumbnail: the settings' replace button opens the thumbnail overlay on the thumbnail camera, with the AI
-        // option on for a team that has not opted out and the scene's four preset backgrounds, one picked; taking it uploads
-        // the picture, which the jig's metadata then names.
+        // option on for a team that has not opted out and the scene's four preset backgrounds, one picked, and its shade
+        // slider; taking it uploads the picture, which the jig's metadata then names.
         [Fact]
         public void TakingTheJigThumbnailFromTheSettingsOverlayUploadsItForTheJig()
         {
@@ -341,6 +341,10 @@ namespace QuanoRen.Tests
             var presets = overlay.GetComponentsInChildren<QuanoRen.UI.ColorPresetToggle>();
             Assert.Equal(4, presets.Length);
             Assert.Single(presets, preset => preset.isOn);
+            // The shade slider (no pointer drag here: the test sets what a drag reports) changes the picked background.
+            Color outer = GameManager.Instance.ThumbnailCamera.OuterColor;
+            UITestKit.Get<UnityEngine.UI.Slider>(overlay, "_sliderB").value = 1f;
+            Assert.NotEqual(outer, GameManager.Instance.ThumbnailCamera.OuterColor);
 
             string taken = TestPlayer.Run("click TakeThumbnailButton", "frames 120");
             Assert.Contains("Analytics: ThumbnailSaved", taken);

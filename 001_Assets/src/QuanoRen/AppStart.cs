@@ -217,7 +217,7 @@ namespace QuanoRen
             }
 
             // The thumbnail overlays' (tablet and phone) background presets: the button's colour, the background's outer and
-            // inner colours (the grey one keeps no saturation), one of which each picks on start.
+            // inner colours (the grey one keeps no saturation), one of which each picks on start; its hue and shade sliders.
             Type preset = Member(typeof(ThumbnailOverlayController), "_presetColors").FieldType.GetElementType();
             Color[] colors = { Color.grey, new Color(0.18f, 0.3f, 0.89f), new Color(0.2f, 0.7f, 0.45f), new Color(1f, 0.55f, 0.1f) };
             Array presets = Array.CreateInstance(preset, colors.Length);
@@ -233,6 +233,8 @@ namespace QuanoRen
             foreach (var overlay in Object.FindObjectsOfType<ThumbnailOverlayController>(true))
             {
                 Set(overlay, "_presetColors", presets.Clone());
+                UnityEventTools.AddVoidPersistentListener(Field<Slider>(overlay, "_sliderA").onValueChanged, overlay.OnSliderAValueChanged);
+                UnityEventTools.AddVoidPersistentListener(Field<Slider>(overlay, "_sliderB").onValueChanged, overlay.OnSliderBValueChanged);
             }
 
             // The workspace's performance indicator and the performance panel's optimisation help and its "keep optimised" switch.

@@ -20,6 +20,20 @@ namespace UnityEditor.Events
         public static void AddIntPersistentListener(UnityEventBase unityEvent, UnityAction<int> call, int argument) => WithArgument(unityEvent, call, argument);
         public static void AddStringPersistentListener(UnityEventBase unityEvent, UnityAction<string> call, string argument) => WithArgument(unityEvent, call, argument);
 
+        // A call that takes nothing of what the event hands on.
+        public static void AddVoidPersistentListener(UnityEventBase unityEvent, UnityAction call) =>
+            Persistent(unityEvent, call, target =>
+            {
+                var bound = (UnityAction)Delegate.CreateDelegate(typeof(UnityAction), target, call.Method);
+                return unityEvent switch
+                {
+                    UnityEvent _ => bound,
+                    UnityEvent<bool> _ => (UnityAction<bool>)(_ => bound()),
+                    UnityEvent<float> _ => (UnityAction<float>)(_ => bound()),
+                    _ => throw new ArgumentException("No void call for " + unityEvent.GetType().Name),
+                };
+            });
+
         // A call with the argument set in the inspector, whatever the event hands on.
         static void WithArgument<T>(UnityEventBase unityEvent, UnityAction<T> call, T argument) =>
             Persistent(unityEvent, call, target =>
