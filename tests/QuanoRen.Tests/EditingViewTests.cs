@@ -38,10 +38,9 @@ namespace QuanoRen.Tests
             TestPlayer.Start();
             string path = Path.Combine(Path.GetTempPath(), $"{user}-cube.glb");
             File.WriteAllBytes(path, CubeGlb(xs));
-            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
             return TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {user}@x.com", $"type {SignIn}PasswordInputField secret",
                 $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300",
-                "click AddToggle", "frames 5", $"pick {path}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+                "click AddToggle", "frames 5", $"pick {path}", "click ImportCadItem", "frames 10", "click Continue", "frames 10", "click ContinueButton", "frames 120");
         }
 
         // A click in the 3D view: press at the screen point, a frame, release, then half a second (no double click).

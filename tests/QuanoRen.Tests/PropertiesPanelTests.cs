@@ -29,10 +29,9 @@ namespace QuanoRen.Tests
             string glb = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-tri.glb");
             System.IO.File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
             TestPlayer.Start();
-            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
             TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {email}", $"type {SignIn}PasswordInputField secret",
                 $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 120",
-                "click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+                "click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click Continue", "frames 10", "click ContinueButton", "frames 120");
             return Object.FindObjectsOfType<QuanoRen.JigElements.RenderedElement>().Single(e => e.name.EndsWith("_Tri"));
         }
 
@@ -44,10 +43,9 @@ namespace QuanoRen.Tests
             if (paid) QuanoRen.Server.Host.SetTeamPaid(email);
             string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-cube.glb");
             System.IO.File.WriteAllBytes(path, EditingViewTests.CubeGlb());
-            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
             TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {email}", $"type {SignIn}PasswordInputField secret",
                 $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300",
-                "click AddToggle", "frames 5", $"pick {path}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120",
+                "click AddToggle", "frames 5", $"pick {path}", "click ImportCadItem", "frames 10", "click Continue", "frames 10", "click ContinueButton", "frames 120",
                 "click DisplayAdvancedToolsPanelButton", "frames 30");
             return SelectionManager.Instance.SelectedElement.transform;
         }
@@ -271,10 +269,9 @@ namespace QuanoRen.Tests
             TestPlayer.Start();
             string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "prop4meta-cube.glb");
             System.IO.File.WriteAllBytes(path, EditingViewTests.CubeGlb());
-            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
             string import = TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField prop4meta@x.com", $"type {SignIn}PasswordInputField secret",
                 $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300",
-                "click AddToggle", "frames 5", $"pick {path}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+                "click AddToggle", "frames 5", $"pick {path}", "click ImportCadItem", "frames 10", "click Continue", "frames 10", "click ContinueButton", "frames 120");
             Assert.DoesNotContain("Cannot read MemeMetaFile", import);
             Assert.DoesNotContain("[MemeMeta] Mesh transform not found", import);
             Assert.Contains("[MemeMeta] No texture references", import);   // the cube's material reached, it has no texture
