@@ -203,7 +203,7 @@ namespace QuanoRen
                 Field<Component>(gizmos, name).gameObject.SetActive(false);
             }
             var translate = Field<TranslateGizmoController>(gizmos, "_translateGizmo");
-            var bar = new Mesh { name = "Arrow", vertices = new[] { new Vector3(-0.5f, 0f, -0.5f), new Vector3(0.5f, 1f, 0.5f) } };
+            var bar = new Mesh { name = "Arrow", vertices = new[] { new Vector3(-0.5f, 0f, -0.5f), new Vector3(0.5f, 1f, 0.5f) } };   // its extent, which the collider fits
             foreach (var (name, axis, turn) in new[] { ("XArrow", Axis.X, new Vector3(0f, 0f, -90f)), ("YArrow", Axis.Y, Vector3.zero), ("ZArrow", Axis.Z, new Vector3(90f, 0f, 0f)) })
             {
                 Control<MeshFilter>(translate, name).sharedMesh = bar;
