@@ -15,18 +15,13 @@ namespace QuanoRen.Tests
         const string Ribbon = "StageRibbonPanelController/";
         const string Tile = Ribbon + "Content/StepTile(Clone)/";
 
-        // Signs in as the user, creates a jig and wires what the scene's inspector wires to handlers of other names:
-        // the add button calls OnClickAddStageButton(true), the edit toggle OnEditToggleValueChanged.
-        static StageRibbonPanelController OpenWorkspace(string user)
+        // Signs in as the user and creates a jig.
+        internal static StageRibbonPanelController OpenWorkspace(string user)
         {
             TestPlayer.Start();
             TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {user}@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
                 "click CreatePanelController/CreateJigButton_IPAD", "frames 300");
-            StageRibbonPanelController ribbon = UIController.Instance.MainCanvasController.StageRibbonPanelController;
-            ribbon.AddStepButton.onClick.AddListener(() => ribbon.OnClickAddStageButton(true));
-            var edit = (SimpleToggleV2)typeof(StageRibbonPanelController).GetField("_editButton", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ribbon);
-            edit.onValueChanged.AddListener(ribbon.OnEditToggleValueChanged);
-            return ribbon;
+            return UIController.Instance.MainCanvasController.StageRibbonPanelController;
         }
 
         static string[] Numbers(StageRibbonPanelController ribbon) => ribbon.Buttons.Select(t => t.GetComponentInChildren<TMPro.TextMeshProUGUI>().text).ToArray();
@@ -53,20 +48,10 @@ namespace QuanoRen.Tests
             Assert.Equal(new[] { "1", "2", "3", "4" }, Numbers(ribbon));
         }
 
-        // The scene's handle prefab holds the toggle and its icon controller beside the handle's own controller.
-        static void BuildHandlePrefab(StageRibbonPanelController ribbon)
-        {
-            var prefab = (GameObject)typeof(StageRibbonPanelController).GetField("_transitionHandlePrefab", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ribbon);
-            prefab.AddComponent<Toggle>();
-            prefab.AddComponent<TransitionHandleIconController>();
-            prefab.AddComponent<TransitionHandleController>();
-        }
-
         [Fact]
         public void EditModeShowsATransitionHandleBetweenTilesThatSelectsItsTransitionOrAllOfThem()
         {
             StageRibbonPanelController ribbon = OpenWorkspace("h15handles");
-            BuildHandlePrefab(ribbon);
 
             TestPlayer.Run($"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}EditButton", "frames 60");
             var handles = ribbon.GetComponentsInChildren<TransitionHandleController>().Where(h => h.gameObject.activeInHierarchy).ToArray();
@@ -87,9 +72,6 @@ namespace QuanoRen.Tests
             StageRibbonPanelController ribbon = OpenWorkspace("h15delete");
             StageManager steps = StageManager.Instance;
             TestPlayer.Run($"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}EditButton", "frames 60");
-            // The scene's tile prefab wires its remove button to the tile's OnDeleteButtonClicked.
-            foreach (StepTileController tile in ribbon.Buttons)
-                tile.transform.Find("RemoveButton").GetComponent<Button>().onClick.AddListener(tile.OnDeleteButtonClicked);
             StepTileController first = ribbon.Buttons[0];
 
             TestPlayer.Run($"click {Tile}RemoveButton", "frames 60");
@@ -99,10 +81,28 @@ namespace QuanoRen.Tests
             Assert.Equal(new[] { "1", "2" }, Numbers(ribbon));
         }
 
+        // The timeline options (in edit mode) reverse the steps, select them all, and set autoplay with a delay kept within its range.
+        [Fact]
+        public void TheTimelineOptionsReverseTheStepsSelectThemAllAndClampTheAutoplayDelay()
+        {
+            StageRibbonPanelController ribbon = OpenWorkspace("ribbon27options");
+            const string field = "StageInstructionPanel_DESKTOP/InputField";
+            TestPlayer.Run($"type {field} one", $"click {Ribbon}AddStepButton", "frames 60", $"type {field} two", $"click {Ribbon}AddStepButton", "frames 60",
+                $"type {field} three", $"click {Ribbon}EditButton", "frames 30", $"click {Ribbon}TimelineOptionsToggle", "frames 30");
+            Assert.True(ribbon.transform.Find("TimelineOptionsPopover").gameObject.activeSelf);
+
+            TestPlayer.Run($"click {Ribbon}SelectAllStepsButton", "frames 30");
+            Assert.Equal(new[] { 0, 1, 2 }, ribbon.StepSelection.MultiSelectedIndices.OrderBy(i => i).ToArray());
+            TestPlayer.Run($"click {Ribbon}TimelineOptionsToggle", "frames 30", $"click {Ribbon}ReverseTimelineButton", "frames 30");
+            Assert.Equal(new[] { "three", "two", "one" }, StageManager.Instance.Stages.ConvertAll(s => s.StageInstructions));
+
+            TestPlayer.Run($"click {Ribbon}SetAutoplayButton", "frames 30", "type DelayInputField 90", "frames 5");
+            Assert.Equal("60s", Object.FindObjectOfType<AutoPlayPopupController>().transform.Find("DelayInputField").GetComponent<TMPro.TMP_InputField>().text);
+        }
+
         [Fact]
         public void AnAnimationGroupMadeFromTheStepsTabIsDrawnOverItsTilesAndItsPillPreviewsItsSteps()
         {
-            // The properties panel opens as its button's handler does (the scene wires it).
             StageRibbonPanelController ribbon = OpenWorkspace("h15animgroup");
             TestPlayer.Run($"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}AddStepButton", "frames 60", $"click {Tile}TileButton", "frames 60");
             UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
@@ -183,13 +183,12 @@ namespace QuanoRen.Tests
             Assert.Equal(new[] { false, false, true }, ribbon.Buttons.Select(t => ((Component)gate.GetValue(t)).gameObject.activeSelf).ToArray());
         }
 
-        // With the properties panel open (its button's handler, as the scene wires it), a transition handle's click shows
+        // With the properties panel open, a transition handle's click shows
         // the Transition tab, whose Autoplay switch turns that transition to autoplay and back to manual.
         [Fact]
         public void ATransitionHandleOpensTheTransitionTabWhoseSwitchTurnsItToAutoplayAndBackToManual()
         {
             StageRibbonPanelController ribbon = OpenWorkspace("ribbon3autoplay");
-            BuildHandlePrefab(ribbon);
             TestPlayer.Run($"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}EditButton", "frames 60");
             UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
             var overrides = DataManager.Instance.JigData.JigStageData.TransitionOverrides;
@@ -235,16 +234,12 @@ namespace QuanoRen.Tests
             var stages = StageManager.Instance;
             Assert.Equal(new[] { "first", "second" }, stages.Stages.Select(s => s.StageInstructions).ToArray());
 
-            HistoryManager.Instance.Undo();   // the navigation bar's undo button's call: step 1's text is undone
-            HistoryManager.Instance.Undo();   // the change before it was made on step 2, so undo goes there
-            TestPlayer.Run("frames 30");
+            // The first undo takes back step 1's text; the change before it was made on step 2, so the second goes there.
+            TestPlayer.Run("click NavigationBar UI Toolkit/UndoButton", "frames 5", "click NavigationBar UI Toolkit/UndoButton", "frames 30");
             Assert.Equal(1, stages.CurrentStageIndex);
             Assert.Equal(string.Empty, stages.Stages[0].StageInstructions);
 
-            HistoryManager.Instance.Redo();
-            TestPlayer.Run("frames 30");
-            HistoryManager.Instance.Redo();
-            TestPlayer.Run("frames 30");
+            TestPlayer.Run("click NavigationBar UI Toolkit/RedoButton", "frames 30", "click NavigationBar UI Toolkit/RedoButton", "frames 30");
             Assert.Equal(0, stages.CurrentStageIndex);
             Assert.Equal(new[] { "first", "second" }, stages.Stages.Select(s => s.StageInstructions).ToArray());
         }

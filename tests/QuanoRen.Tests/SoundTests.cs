@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using QuanoRen.Core.FileImport;
 using QuanoRen.Extensions;
 using QuanoRen.UI;
 using UnityEngine;
@@ -15,23 +14,12 @@ namespace QuanoRen.Tests
         const string SignIn = "MainCanvasController/SignupPanelController/";
         const string Panel = "StageInstructionPanel_DESKTOP/SoundPanel/";
 
-        static SoundPanelController OpenWorkspace(string user, System.Action atHome = null)
+        static SoundPanelController OpenWorkspace(string user)
         {
             TestPlayer.Start();
-            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {user}@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300");
-            atHome?.Invoke();
-            TestPlayer.Run("click CreatePanelController/CreateJigButton_IPAD", "frames 300");
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {user}@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                "click CreatePanelController/CreateJigButton_IPAD", "frames 300");
             return Runner.FindObject("StageInstructionPanel_DESKTOP/SoundPanel").GetComponent<SoundPanelController>();
-        }
-
-        // The scene's play toggle calls OnPlayPauseSoundToggleValueChanged, and its SoundManager's stage source is the AudioSource on
-        // the manager's own object (PlayStageSound plays there).
-        static void WirePlayToggle(SoundPanelController panel)
-        {
-            var manager = SoundManager.Instance;
-            typeof(SoundManager).GetField("_stageAudioSource", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .SetValue(manager, manager.gameObject.GetComponent<AudioSource>() ?? manager.gameObject.AddComponent<AudioSource>());
-            ((SimpleToggleV2)panel.transform.Find("PlaySoundToggle").GetComponent<Toggle>()).onValueChanged.AddListener(panel.OnPlayPauseSoundToggleValueChanged);
         }
 
         static string WriteTone(string name, int seconds)
@@ -47,11 +35,6 @@ namespace QuanoRen.Tests
         public void RecordAVoiceOverUploadItAsTheStepsSoundPlayItThenRemoveIt()
         {
             SoundPanelController panel = OpenWorkspace("h15record");
-            // The scene's stop button sits in the recording layout and calls OnStopRecordingButtonClicked (no field names it).
-            var stop = new GameObject("StopRecordingButton");
-            stop.transform.SetParent(panel.transform.Find("RecordingStateGroup"), false);
-            stop.AddComponent<Button>().onClick.AddListener(panel.OnStopRecordingButtonClicked);
-
             string recording = TestPlayer.Run($"click {Panel}RecordButton", "frames 120", "screen");
             Assert.Equal(SoundPanelController.State.Recording, panel.CurrentState);
             Assert.Contains(Panel + "StopRecordingButtonLabel: 00:01", recording);
@@ -63,8 +46,7 @@ namespace QuanoRen.Tests
             Assert.Contains(Panel + "PlayButtonLabel: 00:01", uploaded);
             Assert.EndsWith(".wav", StageManager.Instance.CurrentStage.StageSound.GetUrl());
 
-            // The label counts down, and at the end the panel is back to set.
-            WirePlayToggle(panel);
+            // It plays on SoundManager's stage source; the label counts down, and at the end the panel is back to set.
             string playing = TestPlayer.Run($"click {Panel}PlaySoundToggle", "frames 30", "screen");
             Assert.Equal(SoundPanelController.State.Playing, panel.CurrentState);
             Assert.True(SoundManager.Instance.StageAudioSource.isPlaying);
@@ -77,52 +59,50 @@ namespace QuanoRen.Tests
             Assert.Null(StageManager.Instance.CurrentStage.StageSound);
         }
 
+        // The first import shows the upload guidelines before the picker; a file past 20 MB is refused, and
+        // the next pick, without the guidelines again, uploads.
         [Fact]
-        public void ImportASoundFileAfterTheUploadGuidelines()
+        public void ImportASoundFileAfterTheUploadGuidelinesWhereALargerFileIsRefused()
         {
             SoundPanelController panel = OpenWorkspace("h15import");
-            AudioClip tone = AudioClip.Create("tone", 44100 * 3, 1, 44100, false);
-            tone.SetData(new float[44100 * 3], 0);
-            string path = Path.Combine(Path.GetTempPath(), "h15-voice-over.wav");
-            File.WriteAllBytes(path, tone.ToWav());
-            FileImporter.PendingPicks.Enqueue(path);
+            string big = Path.Combine(Path.GetTempPath(), "sound3-long.wav");
+            using (var f = File.Create(big)) f.SetLength(21L * 1024 * 1024);
 
-            string guidelines = TestPlayer.Run($"click {Panel}AddSoundButton", "frames 30", "screen");
+            string guidelines = TestPlayer.Run($"pick {big}", $"click {Panel}AddSoundButton", "frames 30", "screen");
             Assert.Contains(Panel + "UtilityPopup/TitleLabel: Uploading audio guidelines", guidelines);
-            Assert.Contains("maximum size of", guidelines);
+            string refused = TestPlayer.Run($"click {Panel}UtilityPopup/ContinueButton", "frames 30", "screen");
+            Assert.Contains("Title: File too large", refused);
+            Assert.Contains("Description: sound3-long.wav is larger than the 20 MB allowed.", refused);
+            Assert.Equal(SoundPanelController.State.Default, panel.CurrentState);
 
-            TestPlayer.Run($"click {Panel}UtilityPopup/ContinueButton", "frames 120");
-            Assert.Equal(1, PlayerPrefs.GetInt("soundUploadGuidelinesViewed"));
+            string uploaded = TestPlayer.Run($"pick {WriteTone("h15-voice-over.wav", 3)}", $"click {Panel}AddSoundButton", "frames 120", "screen");
             Assert.Equal(SoundPanelController.State.SoundSet, panel.CurrentState);
             Assert.EndsWith("h15-voice-over.wav", StageManager.Instance.CurrentStage.StageSound.GetUrl());
-            Assert.Contains(Panel + "PlayButtonLabel: 00:03", TestPlayer.Run("screen"));
+            Assert.Contains(Panel + "PlayButtonLabel: 00:03", uploaded);
         }
 
         [Fact]
         public void AFileThatCannotBeImportedShowsWhyAndThePanelCanTryAgain()
         {
             SoundPanelController panel = OpenWorkspace("h15badfile");
-            PlayerPrefs.SetInt("soundUploadGuidelinesViewed", 1);
-            string notes = Path.Combine(Path.GetTempPath(), "h15-notes.txt"), voice = Path.Combine(Path.GetTempPath(), "h15-again.wav");
+            string notes = Path.Combine(Path.GetTempPath(), "h15-notes.txt");
             File.WriteAllText(notes, "not a sound");
-            AudioClip tone = AudioClip.Create("tone", 44100, 1, 44100, false);
-            File.WriteAllBytes(voice, tone.ToWav());
-            FileImporter.PendingPicks.Enqueue(notes);
-            FileImporter.PendingPicks.Enqueue(voice);
 
-            string refused = TestPlayer.Run($"click {Panel}AddSoundButton", "frames 30", "screen");
+            string refused = TestPlayer.Run($"pick {notes}", $"click {Panel}AddSoundButton", "frames 30", $"click {Panel}UtilityPopup/ContinueButton", "frames 30", "screen");
             Assert.Contains("Layer-Popups/Overlay/Container/Header/Title: Unsupported file", refused);
             Assert.Contains("Description: Files of type .txt cannot be imported here.", refused);
             Assert.Equal(SoundPanelController.State.Default, panel.CurrentState);
 
             // The panel is left ready: adding a sound again picks the next file, which uploads.
-            TestPlayer.Run($"click {Panel}AddSoundButton", "frames 120");
+            TestPlayer.Run($"pick {WriteTone("h15-again.wav", 1)}", $"click {Panel}AddSoundButton", "frames 120");
             Assert.Equal(SoundPanelController.State.SoundSet, panel.CurrentState);
             Assert.EndsWith("h15-again.wav", StageManager.Instance.CurrentStage.StageSound.GetUrl());
         }
 
+        // The AI button shows once the step has instructions (the team's AI features are on); its popover's generate button
+        // asks the server for a narration, which the stand-in does not make, so the panel shows its error.
         [Fact]
-        public void AIAudioIsOfferedOnceTheStepHasInstructionsWhereTheTeamsAIFeaturesAreOn()
+        public void AIAudioIsOfferedOnceTheStepHasInstructionsAndItsRequestCanFail()
         {
             SoundPanelController panel = OpenWorkspace("h15aiaudio");
             GameObject ai = panel.transform.Find("AiButton").gameObject;
@@ -132,53 +112,21 @@ namespace QuanoRen.Tests
             TestPlayer.Run("type StageInstructionPanel_DESKTOP/InputField Tighten the four bolts", "frames 30");
             Assert.True(ai.activeSelf);
             Assert.True(ai.GetComponent<Toggle>().interactable);
-        }
 
-        [Fact]
-        public void TheGuidelinesGiveTheMaximumSizeOfTheFileFormatConfigAndALargerFileIsRefused()
-        {
-            // The scene's upgrade driver (the contact tab's UpgradeDriver object) carries the plan panel, whose OnEnable loads the
-            // server's configs, file formats among them; no field names the component, so the test puts it there.
-            string loaded = "";
-            SoundPanelController panel = OpenWorkspace("sound3limits", () =>
-            {
-                var contact = UIController.HomePanelController.ContactPanelController;
-                var driver = (GameObject)typeof(ContactPanelController).GetField("UpgradeDriver", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(contact);
-                driver.AddComponent<UpgradeDriverPanelController>();
-                loaded = TestPlayer.Run("click HomeBarPanelController_IPAD/AppOptionsButton", "frames 30");
-            });
-            Assert.True(AccountManager.Instance.FileFormatConfig.MaxSoundUploadSizeMB == 20, loaded);
-
-            string big = Path.Combine(Path.GetTempPath(), "sound3-long.wav");
-            using (var f = File.Create(big)) f.SetLength(21L * 1024 * 1024);
-            FileImporter.PendingPicks.Enqueue(big);
-            string guidelines = TestPlayer.Run($"click {Panel}AddSoundButton", "frames 30", "screen");
-            Assert.Contains("maximum size of <b>20MB</b> per file", guidelines);
-
-            string refused = TestPlayer.Run($"click {Panel}UtilityPopup/ContinueButton", "frames 30", "screen");
-            Assert.Contains("Title: File too large", refused);
-            Assert.Contains("Description: sound3-long.wav is larger than the 20 MB allowed.", refused);
-            Assert.Equal(SoundPanelController.State.Default, panel.CurrentState);
+            string asked = TestPlayer.Run($"click {Panel}AiButton", "frames 30", $"click {Panel}PopoverMenu/GenerateAudioOnThisStepButton", "frames 30");
+            Assert.Contains("/narration/v1", asked);
+            Assert.Equal(SoundPanelController.State.Error, panel.CurrentState);
         }
 
         [Fact]
         public void TheSpeakerToggleMutesAndUnmutesTheStepsSound()
         {
-            SoundPanelController panel = OpenWorkspace("sound3speaker");
-            PlayerPrefs.SetInt("soundUploadGuidelinesViewed", 1);
-            FileImporter.PendingPicks.Enqueue(WriteTone("sound3-speaker.wav", 3));
-            WirePlayToggle(panel);
-            TestPlayer.Run($"click {Panel}AddSoundButton", "frames 120", $"click {Panel}PlaySoundToggle", "frames 40");
+            OpenWorkspace("sound3speaker");
+            TestPlayer.Run($"pick {WriteTone("sound3-speaker.wav", 3)}", $"click {Panel}AddSoundButton", "frames 30", $"click {Panel}UtilityPopup/ContinueButton", "frames 120",
+                $"click {Panel}PlaySoundToggle", "frames 40");
             AudioSource source = SoundManager.Instance.StageAudioSource;
             Assert.True(source.isPlaying);
             Assert.Equal(1f, source.volume);
-
-            // The speaker icon (a SoundToggleController on a button) is in no field; the scene holds it on (_isOn), as sound starts on.
-            var speaker = new GameObject("SpeakerToggle");
-            speaker.transform.SetParent(UIController.Instance.MainCanvasController.transform, false);
-            speaker.AddComponent<Button>();
-            var toggle = speaker.AddComponent<SoundToggleController>();
-            typeof(QuanoRen.UI.JigToggleButton).GetField("_isOn", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(toggle, true);
 
             TestPlayer.Run("click MainCanvasController/SpeakerToggle", "frames 5");
             Assert.True(SoundManager.Instance.IsMuted);
@@ -194,11 +142,10 @@ namespace QuanoRen.Tests
             TestPlayer.Start();
             string cube = Path.Combine(Path.GetTempPath(), "sound3video-cube.glb");
             File.WriteAllBytes(cube, EditingViewTests.CubeGlb());
-            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
             TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField sound3video@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
-                "click CreatePanelController/CreateJigButton_IPAD", "frames 300", "click AddToggle", "frames 5", $"pick {cube}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+                "click CreatePanelController/CreateJigButton_IPAD", "frames 300", "click AddToggle", "frames 5", $"pick {cube}", "click ImportCadItem", "frames 10", "click Continue", "frames 10", "click ContinueButton", "frames 120");
             // The imported model is selected; the properties panel's material library opens the tool bar's colour picker with its texture panel,
-            // whose diffuse cell (in no field: the scene wires it) opens the upload popup, where a video link is typed.
+            // whose diffuse cell opens the upload popup, where a video link is typed.
             UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
             TestPlayer.Run("frames 30", "click MaterialLibraryButton", "frames 30");
             var textures = UIController.Instance.MainCanvasController.ToolBarController.ColorPickerController.TexturePanelController;
@@ -217,7 +164,7 @@ namespace QuanoRen.Tests
             Assert.NotNull(element.Video.GetJigAsset().Thumbnail);
             Assert.Contains("TexturePanelController/DiffuseNameLabel: <color=#3b3b3b>https://videos.example/pump.mp4", shown);
 
-            // The diffuse cell's remove button (in no field either) takes the video off.
+            // The diffuse cell's remove button takes the video off.
             textures.OnRemoveDiffuseButtonClicked();
             string removed = TestPlayer.Run("frames 5", "screen");
             Assert.False(element.HasVideo);

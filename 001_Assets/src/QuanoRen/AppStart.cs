@@ -152,6 +152,39 @@ namespace QuanoRen
         // The step ribbon's controls, inspector calls and prefab parts.
         private static void Ribbon()
         {
+            // The add button appends a step; the edit toggle and the timeline options' toggle call handlers of other names, and
+            // the options' menu holds select all steps and reverse beside its select all transitions.
+            var ribbon = Object.FindObjectOfType<StageRibbonPanelController>(true);
+            UnityEventTools.AddBoolPersistentListener(ribbon.AddStepButton.onClick, ribbon.OnClickAddStageButton, true);
+            UnityEventTools.AddPersistentListener(Field<SimpleToggleV2>(ribbon, "_editButton").onValueChanged, ribbon.OnEditToggleValueChanged);
+            var options = Field<SimpleToggleV2>(ribbon, "_timelineOptionsToggle");
+            UnityEventTools.AddPersistentListener(options.onValueChanged, ribbon.OnTimelineOptionsToggleChanged);
+            Set(Field<PopoverMenu>(ribbon, "_timelineOptionsPopover"), "_popoverToggle", options);
+            Set(Field<PopoverMenu>(ribbon, "_timelineOptionsPopover"), "_toggleTarget", options.gameObject);
+            UnityEventTools.AddPersistentListener(Control<Button>(ribbon, "SelectAllStepsButton").onClick, ribbon.OnSelectAllStepsClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(ribbon, "ReverseTimelineButton").onClick, ribbon.OnReverseTimelineClicked);
+
+            // The step tile prefab: its remove button deletes its step, its custom viewpoint's icon moves the view there.
+            var tile = Field<StepTileController>(ribbon, "_stepTile");
+            UnityEventTools.AddPersistentListener(Field<Button>(tile, "_removeButton").onClick, tile.OnDeleteButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(Field<GameObject>(tile, "_customViewpointIndicator").transform, "ViewpointButton").onClick, tile.OnViewpointButtonClicked);
+
+            // The transition handle prefab holds its toggle and icon beside its controller.
+            var handle = Field<GameObject>(ribbon, "_transitionHandlePrefab");
+            handle.AddComponent<Toggle>();
+            handle.AddComponent<TransitionHandleIconController>();
+
+            // The autoplay popup's delay field tidies what was typed; a step's instruction field moves up over a mobile keyboard when selected.
+            var autoplay = Object.FindObjectOfType<AutoPlayPopupController>(true);
+            UnityEventTools.AddPersistentListener(Field<SimpleInputField>(autoplay, "_delayInputField").onEndEdit, autoplay.OnDelayInputFieldEndEdit);
+            foreach (var instruction in Object.FindObjectsOfType<StageInstructionPanelController>(true))
+            {
+                UnityEventTools.AddVoidPersistentListener(instruction.InputField.onSelect, instruction.OnInputFieldSelected);
+            }
+
+            // The staff's actions panel (its menu's Actions) also removes every link action of the selection.
+            var actions = Object.FindObjectOfType<ActionsPanelController>(true);
+            UnityEventTools.AddPersistentListener(Control<Button>(actions, "RemoveAllUrlActionsButton").onClick, actions.OnRemoveAllUrlActionsButtonClicked);
         }
 
         // The workshop's panels: properties, texture, text box, the gizmo's arrows, the thumbnail overlay.
@@ -167,6 +200,27 @@ namespace QuanoRen
         // Sound: a step's sound panel, the speaker, the staff's generation.
         private static void Sound()
         {
+            // The panel's play and AI toggles call handlers of other names; the stop button sits in the recording layout, and the
+            // AI toggle's popover holds the generate buttons.
+            foreach (var panel in Object.FindObjectsOfType<SoundPanelController>(true))
+            {
+                UnityEventTools.AddPersistentListener(Field<SimpleToggleV2>(panel, "_playSoundToggle").onValueChanged, panel.OnPlayPauseSoundToggleValueChanged);
+                var ai = Field<SimpleToggleV2>(panel, "_aiButton");
+                UnityEventTools.AddPersistentListener(ai.onValueChanged, panel.OnAIGenerationToggleValueChanged);
+                UnityEventTools.AddPersistentListener(Control<Button>(Field<GameObject>(panel, "_recordingStateGroup").transform, "StopRecordingButton").onClick, panel.OnStopRecordingButtonClicked);
+                var popover = Field<PopoverMenu>(panel, "_popoverMenu");
+                Set(popover, "_popoverToggle", ai);
+                Set(popover, "_toggleTarget", ai.gameObject);
+                UnityEventTools.AddPersistentListener(Control<Button>(popover, "GenerateAudioOnThisStepButton").onClick, panel.OnGenerateAudioOnThisStepButtonClicked);
+                UnityEventTools.AddPersistentListener(Control<Button>(popover, "GenerateAudioOnAllStepsButton").onClick, panel.OnGenerateAudioOnAllStepsButtonClicked);
+            }
+
+            // A step's sound plays on SoundManager's own object, the source it stops.
+            var sound = Object.FindObjectOfType<SoundManager>(true);
+            Set(sound, "_stageAudioSource", sound.gameObject.AddComponent<AudioSource>());
+
+            // The speaker icon over the main canvas, on as sound starts.
+            Set(Control<SoundToggleController>(Object.FindObjectOfType<MainCanvasController>(true), "SpeakerToggle"), "_isOn", true);
         }
 
         // Home: My Jigs, the hero card, the prompts and links.

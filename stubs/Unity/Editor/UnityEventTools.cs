@@ -20,6 +20,19 @@ namespace UnityEditor.Events
         public static void AddIntPersistentListener(UnityEventBase unityEvent, UnityAction<int> call, int argument) => WithArgument(unityEvent, call, argument);
         public static void AddStringPersistentListener(UnityEventBase unityEvent, UnityAction<string> call, string argument) => WithArgument(unityEvent, call, argument);
 
+        // A call with no argument, whatever the event hands on (an input field's onSelect calling a handler of none).
+        public static void AddVoidPersistentListener(UnityEventBase unityEvent, UnityAction call) =>
+            Persistent(unityEvent, call, target =>
+            {
+                var bound = (UnityAction)Delegate.CreateDelegate(typeof(UnityAction), target, call.Method);
+                return unityEvent switch
+                {
+                    UnityEvent _ => bound,
+                    UnityEvent<string> _ => (UnityAction<string>)(_ => bound()),
+                    _ => throw new ArgumentException("No call without argument for " + unityEvent.GetType().Name),
+                };
+            });
+
         // A call with the argument set in the inspector, whatever the event hands on.
         static void WithArgument<T>(UnityEventBase unityEvent, UnityAction<T> call, T argument) =>
             Persistent(unityEvent, call, target =>
