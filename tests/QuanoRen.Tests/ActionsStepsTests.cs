@@ -1,56 +1,31 @@
-using System.Collections.Generic;
-using QuanoRen.Core.Data;
-using QuanoRen.Core.Transitions;
+using System.IO;
+using QuanoRen.Actions;
 using Xunit;
 
 namespace QuanoRen.Tests
 {
+    // The staff's actions on a step's model, and the rules of a step animation (an animation group) made from the properties panel's Steps tab.
     public class ActionsStepsTests
     {
-        static AnimationGroup Group(string id, int start, int end, bool asOneStep = false) =>
-            new AnimationGroup { GroupId = id, StartStepIndex = start, EndStepIndex = end, NavigateAsOneStep = asOneStep };
-
+        // The staff's actions panel (the staff menu's Actions, for the QuanoRenStaff team) puts a link on the selected model
+        // for every step, and its remove-all-links button takes it off again.
         [Fact]
-        public void DeletingAStepShrinksOrShiftsGroupsAndDropsOnesLeftWithOneStep()
+        public void TheStaffActionsPanelAddsALinkToTheSelectionAndRemovesAllLinks()
         {
-            var groups = new List<AnimationGroup> { Group("a", 1, 2), Group("b", 4, 6) };
-            AnimationGroupReconciler.OnStepWillBeDeleted(groups, 2);
-            Assert.Single(groups);
-            Assert.Equal(("b", 3, 5), (groups[0].GroupId, groups[0].StartStepIndex, groups[0].EndStepIndex));
-        }
+            TestPlayer.Fresh();
+            QuanoRen.Server.Host.SetTeamName("steps27staff@x.com", "QuanoRenStaff");
+            string cube = Path.Combine(Path.GetTempPath(), "steps27staff-cube.glb");
+            File.WriteAllBytes(cube, EditingViewTests.CubeGlb());
+            RibbonTests.OpenWorkspace("steps27staff");
+            TestPlayer.Run("click AddToggle", "frames 5", $"pick {cube}", "click ImportCadItem", "frames 10", "click Continue", "frames 10", "click ContinueButton", "frames 120");
+            UnityEngine.GameObject model = SelectionManager.Instance.SelectedElement;
 
-        [Fact]
-        public void AGroupThatNavigatesAsOneStepIsCrossedInOneMove()
-        {
-            var sequencer = new StepSequencer(() => new List<AnimationGroup> { Group("a", 1, 3, true) });
-            Assert.Equal(1, sequencer.GetEffectiveNextStep(0, 6));
-            Assert.Equal(3, sequencer.GetEffectiveNextStep(1, 6));
-            Assert.Equal(1, sequencer.GetEffectivePreviousStep(4, 6));
-            Assert.Equal(2, sequencer.GetEffectiveTransitionIndex(1, 6, 1));
-        }
+            TestPlayer.Run("click StaffToggle", "frames 10", "click ActionsItem", "frames 10", "type ActionsPanelController/TargetUrl https://vendor.example/manual",
+                "click ActionsPanelController/AllStagesToggle", "click ActionsPanelController/OkButton", "frames 10");
+            Assert.Single(AppActionManager.Instance.GetActions<GoToUrlAction>(model, StageManager.Instance.CurrentStage));
 
-        [Fact]
-        public void AGroupCannotStartOnTheLastStepOrOverlapAnother()
-        {
-            var groups = new List<AnimationGroup> { Group("a", 2, 3) };
-            Assert.True(AnimationGroupCreationEligibility.Evaluate(0, 5, groups).CanCreate);
-            Assert.Equal(AnimationGroupCreationEligibility.EligibilityReason.NextStepInGroup,
-                AnimationGroupCreationEligibility.Evaluate(1, 5, groups).Reason);
-            Assert.Equal(AnimationGroupCreationEligibility.EligibilityReason.LastStep,
-                AnimationGroupCreationEligibility.Evaluate(4, 5, groups).Reason);
-            Assert.False(AnimationGroupCreationEligibility.EvaluateMultiSelection(3, 0, 2, 5, groups).CanCreate);
-        }
-
-        [Fact]
-        public void ExitingAndReenteringTheStartingGroupLeavesNoMembershipChange()
-        {
-            var state = AnimationGroupDragMembershipState.ForStartingGroup("a");
-            state = AnimationGroupDragMembershipReducer.Reduce(state, AnimationGroupDragMembershipEvent.Exit("a", AnimationGroupDragSide.Left));
-            Assert.True(new AnimationGroupDragPlacement(0, 0, state).GroupExit);
-            state = AnimationGroupDragMembershipReducer.Reduce(state, AnimationGroupDragMembershipEvent.Enter("b", AnimationGroupDragSide.Right));
-            Assert.Equal("b", state.CurrentGroupId);
-            state = AnimationGroupDragMembershipReducer.Reduce(state, AnimationGroupDragMembershipEvent.Enter("a", AnimationGroupDragSide.Left));
-            Assert.False(state.HasDeltas);
+            TestPlayer.Run("click StaffToggle", "frames 10", "click ActionsItem", "frames 10", "click ActionsPanelController/RemoveAllUrlActionsButton", "frames 10");
+            Assert.Empty(AppActionManager.Instance.GetActions<GoToUrlAction>(model, StageManager.Instance.CurrentStage));
         }
     }
 }

@@ -1,5 +1,5 @@
 // The runner's reach into uGUI: `click` is a pointer that enters the object (of several at its path, one that can be pressed), presses, releases, clicks and leaves,
-// sent through ExecuteEvents as the EventSystem does; `press NAME`, `move X Y`, `release` a held press and its drag; `type` fills a TMP input field and ends the edit; `screen`
+// sent through ExecuteEvents as the EventSystem does; `press NAME`, `move X Y`, `release` a held press and its drag; `type` fills a TMP (or a legacy) input field and ends the edit; `screen`
 // lists the legacy and TextMeshPro texts.
 using System.Collections.Generic;
 using System.Linq;
@@ -111,6 +111,14 @@ namespace UnityEngine
 
         static partial void TypeIntoObject(GameObject target, string text, ref bool handled)
         {
+            // A legacy input field (the staff's actions panel): its text set and its edit ended.
+            if (target.GetComponent<InputField>() is InputField legacy && legacy.isActiveAndEnabled)
+            {
+                legacy.text = text;
+                legacy.onEndEdit.Invoke(text);
+                handled = true;
+                return;
+            }
             TMP_InputField field = target.GetComponent<TMP_InputField>() ?? target.GetComponentInParent<TMP_InputField>();
             if (field == null || !field.isActiveAndEnabled) return;
             field.Type(text);
