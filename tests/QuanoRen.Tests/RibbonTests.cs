@@ -3,7 +3,6 @@ using System.Reflection;
 using QuanoRen.Core.Transitions;
 using QuanoRen.UI;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace QuanoRen.Tests
@@ -105,8 +104,7 @@ namespace QuanoRen.Tests
         {
             StageRibbonPanelController ribbon = OpenWorkspace("h15animgroup");
             TestPlayer.Run($"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}AddStepButton", "frames 60", $"click {Tile}TileButton", "frames 60");
-            UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
-            string created = TestPlayer.Run("frames 30", "click StepAnimationAddButton", "frames 60", "screen");
+            string created = TestPlayer.Run("click DisplayAdvancedToolsPanelButton", "frames 30", "click StepAnimationAddButton", "frames 60", "screen");
 
             var group = DataManager.Instance.JigData.JigStageData.AnimationGroups.Single();
             Assert.Equal((0, 1), (group.StartStepIndex, group.EndStepIndex));
@@ -190,7 +188,7 @@ namespace QuanoRen.Tests
         {
             StageRibbonPanelController ribbon = OpenWorkspace("ribbon3autoplay");
             TestPlayer.Run($"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}EditButton", "frames 60");
-            UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
+            TestPlayer.Run("click DisplayAdvancedToolsPanelButton");
             var overrides = DataManager.Instance.JigData.JigStageData.TransitionOverrides;
 
             string tab = TestPlayer.Run("frames 30", $"click TransitionHandle1", "frames 30", "screen");
@@ -210,8 +208,7 @@ namespace QuanoRen.Tests
         {
             StageRibbonPanelController ribbon = OpenWorkspace("ribbon3grouptype");
             TestPlayer.Run($"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}AddStepButton", "frames 60", $"click {Tile}TileButton", "frames 60");
-            UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
-            TestPlayer.Run("frames 30", "click StepAnimationAddButton", "frames 60");
+            TestPlayer.Run("click DisplayAdvancedToolsPanelButton", "frames 30", "click StepAnimationAddButton", "frames 60");
             var groups = DataManager.Instance.JigData.JigStageData.AnimationGroups;
 
             string loop = TestPlayer.Run("click AnimationTypeDropdown/Field", "click AnimationTypeDropdown/Menu/Option1", "frames 30", "screen");

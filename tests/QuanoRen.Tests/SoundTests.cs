@@ -146,11 +146,8 @@ namespace QuanoRen.Tests
                 "click CreatePanelController/CreateJigButton_IPAD", "frames 300", "click AddToggle", "frames 5", $"pick {cube}", "click ImportCadItem", "frames 10", "click Continue", "frames 10", "click ContinueButton", "frames 120");
             // The imported model is selected; the properties panel's material library opens the tool bar's colour picker with its texture panel,
             // whose diffuse cell opens the upload popup, where a video link is typed.
-            UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
-            TestPlayer.Run("frames 30", "click MaterialLibraryButton", "frames 30");
-            var textures = UIController.Instance.MainCanvasController.ToolBarController.ColorPickerController.TexturePanelController;
-            textures.OnImportDiffuseButtonClicked();
-            TestPlayer.Run("frames 30", "type LinkInputField https://videos.example/pump.mp4", "click UploadPopupPrefab(Clone)/OkButton", "frames 2");
+            TestPlayer.Run("click DisplayAdvancedToolsPanelButton", "frames 30", "click MaterialLibraryButton", "frames 30", "click TexturePanelController/ImportDiffuseButton",
+                "frames 30", "type LinkInputField https://videos.example/pump.mp4", "click UploadPopupPrefab(Clone)/OkButton", "frames 2");
 
             // While the pool's player prepares, the cube plays the placeholder clip; then it shows the pool player's first frame.
             var element = (QuanoRen.JigElements.RenderedElement)ElementManager.Instance.JigElements.First(e => e.CompareTag("element"));
@@ -165,8 +162,7 @@ namespace QuanoRen.Tests
             Assert.Contains("TexturePanelController/DiffuseNameLabel: <color=#3b3b3b>https://videos.example/pump.mp4", shown);
 
             // The diffuse cell's remove button takes the video off.
-            textures.OnRemoveDiffuseButtonClicked();
-            string removed = TestPlayer.Run("frames 5", "screen");
+            string removed = TestPlayer.Run("click TexturePanelController/DiffuseRemoveButton", "frames 5", "screen");
             Assert.False(element.HasVideo);
             Assert.Contains("TexturePanelController/DiffuseNameLabel: No texture", removed);
         }
