@@ -99,6 +99,19 @@ namespace QuanoRen.Tests
             Assert.Equal("60s", Object.FindObjectOfType<AutoPlayPopupController>().transform.Find("DelayInputField").GetComponent<TMPro.TMP_InputField>().text);
         }
 
+        // A step's own viewpoint (made in the properties panel) shows an icon on its tile, which goes to that step and its viewpoint.
+        [Fact]
+        public void AStepsViewpointShowsOnItsTileWhoseIconGoesThere()
+        {
+            StageRibbonPanelController ribbon = OpenWorkspace("ribbon27viewpoint");
+            TestPlayer.Run($"click {Ribbon}AddStepButton", "frames 60", "click DisplayAdvancedToolsPanelButton", "frames 30", "click ViewpointCreateButton", "frames 30",
+                $"click {Tile}TileButton", "frames 60");
+            Assert.Equal(new[] { false, true }, ribbon.Buttons.Select(t => t.HasState(TileState.CustomViewpoint)).ToArray());
+
+            TestPlayer.Run($"click {Tile}CustomViewpointIndicator/ViewpointButton", "frames 150");
+            Assert.Equal(1, StageManager.Instance.CurrentStageIndex);
+        }
+
         [Fact]
         public void AnAnimationGroupMadeFromTheStepsTabIsDrawnOverItsTilesAndItsPillPreviewsItsSteps()
         {

@@ -202,6 +202,7 @@ public class ViewpointManager : JigSingleton<ViewpointManager>
     if (Camera.main != null)
     {
       StageManager.Instance.CurrentStage.SaveViewpoint(Camera.main.transform, _cameraOrbit.Distance, _cameraOrbit.Target.position);
+      EventManager.TriggerEvent(Events.ViewpointCreated);
     }
   }
 
@@ -209,6 +210,7 @@ public class ViewpointManager : JigSingleton<ViewpointManager>
   {
     StageManager.Instance.CurrentStage.RemoveViewpoint();
     _viewpointTextureCache.Remove(StageManager.Instance.CurrentStage.UID);
+    EventManager.TriggerEvent(Events.ViewpointDeleted);
   }
 
   public void MoveToViewpoint(StageData stageData, float? tweenSpeed = null)
