@@ -13,6 +13,7 @@ namespace QuanoRen.Tests
         const string SignIn = "MainCanvasController/SignupPanelController/";
         const string Ribbon = "StageRibbonPanelController/";
         const string Tile = Ribbon + "Content/StepTile(Clone)/";
+        const string Options = Ribbon + "TimelineOptionsPopover/";
 
         // Signs in as the user and creates a jig.
         internal static StageRibbonPanelController OpenWorkspace(string user)
@@ -60,7 +61,7 @@ namespace QuanoRen.Tests
             Assert.Equal(0, ribbon.TransitionSelection.SelectedIndex);
             Assert.True(handles[0].Toggle.isOn);
 
-            TestPlayer.Run($"click {Ribbon}SelectAllTransitionsButton", "frames 30");
+            TestPlayer.Run($"click {Ribbon}TimelineOptionsToggle", "frames 30", $"click {Options}SelectAllTransitionsButton", "frames 30");
             Assert.Equal(new[] { 0, 1 }, ribbon.TransitionSelection.MultiSelectedIndices);
             Assert.True(handles.All(h => h.Toggle.isOn));
         }
@@ -80,7 +81,7 @@ namespace QuanoRen.Tests
             Assert.Equal(new[] { "1", "2" }, Numbers(ribbon));
         }
 
-        // The timeline options (in edit mode) reverse the steps, select them all, and set autoplay with a delay kept within its range.
+        // The timeline options' menu (in edit mode) selects all steps, reverses them, and sets autoplay with a delay kept within its range.
         [Fact]
         public void TheTimelineOptionsReverseTheStepsSelectThemAllAndClampTheAutoplayDelay()
         {
@@ -90,12 +91,12 @@ namespace QuanoRen.Tests
                 $"type {field} three", $"click {Ribbon}EditButton", "frames 30", $"click {Ribbon}TimelineOptionsToggle", "frames 30");
             Assert.True(ribbon.transform.Find("TimelineOptionsPopover").gameObject.activeSelf);
 
-            TestPlayer.Run($"click {Ribbon}SelectAllStepsButton", "frames 30");
+            TestPlayer.Run($"click {Options}SelectAllStepsButton", "frames 30");
             Assert.Equal(new[] { 0, 1, 2 }, ribbon.StepSelection.MultiSelectedIndices.OrderBy(i => i).ToArray());
-            TestPlayer.Run($"click {Ribbon}TimelineOptionsToggle", "frames 30", $"click {Ribbon}ReverseTimelineButton", "frames 30");
+            TestPlayer.Run($"click {Ribbon}TimelineOptionsToggle", "frames 30", $"click {Options}ReverseTimelineButton", "frames 30");
             Assert.Equal(new[] { "three", "two", "one" }, StageManager.Instance.Stages.ConvertAll(s => s.StageInstructions));
 
-            TestPlayer.Run($"click {Ribbon}SetAutoplayButton", "frames 30", "type DelayInputField 90", "frames 5");
+            TestPlayer.Run($"click {Ribbon}TimelineOptionsToggle", "frames 30", $"click {Options}SetAutoplayButton", "frames 30", "type DelayInputField 90", "frames 5");
             Assert.Equal("60s", Object.FindObjectOfType<AutoPlayPopupController>().transform.Find("DelayInputField").GetComponent<TMPro.TMP_InputField>().text);
         }
 

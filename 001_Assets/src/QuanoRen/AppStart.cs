@@ -152,17 +152,24 @@ namespace QuanoRen
         // The step ribbon's controls, inspector calls and prefab parts.
         private static void Ribbon()
         {
-            // The add button appends a step; the edit toggle and the timeline options' toggle call handlers of other names, and
-            // the options' menu holds select all steps and reverse beside its select all transitions.
+            // The add button appends a step; the edit toggle and the timeline options' toggle call handlers of other names.
             var ribbon = Object.FindObjectOfType<StageRibbonPanelController>(true);
             UnityEventTools.AddBoolPersistentListener(ribbon.AddStepButton.onClick, ribbon.OnClickAddStageButton, true);
             UnityEventTools.AddPersistentListener(Field<SimpleToggleV2>(ribbon, "_editButton").onValueChanged, ribbon.OnEditToggleValueChanged);
             var options = Field<SimpleToggleV2>(ribbon, "_timelineOptionsToggle");
             UnityEventTools.AddPersistentListener(options.onValueChanged, ribbon.OnTimelineOptionsToggleChanged);
-            Set(Field<PopoverMenu>(ribbon, "_timelineOptionsPopover"), "_popoverToggle", options);
-            Set(Field<PopoverMenu>(ribbon, "_timelineOptionsPopover"), "_toggleTarget", options.gameObject);
-            UnityEventTools.AddPersistentListener(Control<Button>(ribbon, "SelectAllStepsButton").onClick, ribbon.OnSelectAllStepsClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(ribbon, "ReverseTimelineButton").onClick, ribbon.OnReverseTimelineClicked);
+
+            // The options' menu, hidden until its toggle opens it, holds its labels, select all steps and transitions, reverse and autoplay.
+            var popover = Field<PopoverMenu>(ribbon, "_timelineOptionsPopover");
+            Set(popover, "_popoverToggle", options);
+            Set(popover, "_toggleTarget", options.gameObject);
+            foreach (string item in new[] { "_selectStepsLabel", "_selectTransitionsLabel", "_selectAllTransitionsButton", "_setAutoplayButton" })
+            {
+                Field<Component>(ribbon, item).transform.SetParent(popover.transform, false);
+            }
+            UnityEventTools.AddPersistentListener(Control<Button>(popover, "SelectAllStepsButton").onClick, ribbon.OnSelectAllStepsClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(popover, "ReverseTimelineButton").onClick, ribbon.OnReverseTimelineClicked);
+            popover.gameObject.SetActive(false);
 
             // The step tile prefab: its remove button deletes its step, its custom viewpoint's icon moves the view there.
             var tile = Field<StepTileController>(ribbon, "_stepTile");
