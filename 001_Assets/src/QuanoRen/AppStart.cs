@@ -208,7 +208,7 @@ namespace QuanoRen
         private static void Sound()
         {
             // The panel's play and AI toggles call handlers of other names; the stop button sits in the recording layout, and the
-            // AI toggle's popover holds the generate buttons.
+            // AI toggle's popover, hidden until the toggle opens it, holds the generate buttons.
             foreach (var panel in Object.FindObjectsOfType<SoundPanelController>(true))
             {
                 UnityEventTools.AddPersistentListener(Field<SimpleToggleV2>(panel, "_playSoundToggle").onValueChanged, panel.OnPlayPauseSoundToggleValueChanged);
@@ -220,6 +220,7 @@ namespace QuanoRen
                 Set(popover, "_toggleTarget", ai.gameObject);
                 UnityEventTools.AddPersistentListener(Control<Button>(popover, "GenerateAudioOnThisStepButton").onClick, panel.OnGenerateAudioOnThisStepButtonClicked);
                 UnityEventTools.AddPersistentListener(Control<Button>(popover, "GenerateAudioOnAllStepsButton").onClick, panel.OnGenerateAudioOnAllStepsButtonClicked);
+                popover.gameObject.SetActive(false);
             }
 
             // A step's sound plays on SoundManager's own object, the source it stops.
