@@ -152,6 +152,46 @@ namespace QuanoRen
         // The step ribbon's controls, inspector calls and prefab parts.
         private static void Ribbon()
         {
+            // The add button appends a step; the edit toggle and the timeline options' toggle call handlers of other names.
+            var ribbon = Object.FindObjectOfType<StageRibbonPanelController>(true);
+            UnityEventTools.AddBoolPersistentListener(ribbon.AddStepButton.onClick, ribbon.OnClickAddStageButton, true);
+            UnityEventTools.AddPersistentListener(Field<SimpleToggleV2>(ribbon, "_editButton").onValueChanged, ribbon.OnEditToggleValueChanged);
+            var options = Field<SimpleToggleV2>(ribbon, "_timelineOptionsToggle");
+            UnityEventTools.AddPersistentListener(options.onValueChanged, ribbon.OnTimelineOptionsToggleChanged);
+
+            // The options' menu, hidden until its toggle opens it, holds its labels, select all steps and transitions, reverse and autoplay.
+            var popover = Field<PopoverMenu>(ribbon, "_timelineOptionsPopover");
+            Set(popover, "_popoverToggle", options);
+            Set(popover, "_toggleTarget", options.gameObject);
+            foreach (string item in new[] { "_selectStepsLabel", "_selectTransitionsLabel", "_selectAllTransitionsButton", "_setAutoplayButton" })
+            {
+                Field<Component>(ribbon, item).transform.SetParent(popover.transform, false);
+            }
+            UnityEventTools.AddPersistentListener(Control<Button>(popover, "SelectAllStepsButton").onClick, ribbon.OnSelectAllStepsClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(popover, "ReverseTimelineButton").onClick, ribbon.OnReverseTimelineClicked);
+            popover.gameObject.SetActive(false);
+
+            // The step tile prefab: its remove button deletes its step, its custom viewpoint's icon moves the view there.
+            var tile = Field<StepTileController>(ribbon, "_stepTile");
+            UnityEventTools.AddPersistentListener(Field<Button>(tile, "_removeButton").onClick, tile.OnDeleteButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(Field<GameObject>(tile, "_customViewpointIndicator").transform, "ViewpointButton").onClick, tile.OnViewpointButtonClicked);
+
+            // The transition handle prefab holds its toggle and icon beside its controller.
+            var handle = Field<GameObject>(ribbon, "_transitionHandlePrefab");
+            handle.AddComponent<Toggle>();
+            handle.AddComponent<TransitionHandleIconController>();
+
+            // The autoplay popup's delay field tidies what was typed; a step's instruction field moves up over a mobile keyboard when selected.
+            var autoplay = Object.FindObjectOfType<AutoPlayPopupController>(true);
+            UnityEventTools.AddPersistentListener(Field<SimpleInputField>(autoplay, "_delayInputField").onEndEdit, autoplay.OnDelayInputFieldEndEdit);
+            foreach (var instruction in Object.FindObjectsOfType<StageInstructionPanelController>(true))
+            {
+                UnityEventTools.AddVoidPersistentListener(instruction.InputField.onSelect, instruction.OnInputFieldSelected);
+            }
+
+            // The staff's actions panel (its menu's Actions) also removes every link action of the selection.
+            var actions = Object.FindObjectOfType<ActionsPanelController>(true);
+            UnityEventTools.AddPersistentListener(Control<Button>(actions, "RemoveAllUrlActionsButton").onClick, actions.OnRemoveAllUrlActionsButtonClicked);
         }
 
         // The workshop's panels: properties, texture, text box, the gizmo's arrows, the thumbnail overlay.
@@ -288,6 +328,28 @@ namespace QuanoRen
         // Sound: a step's sound panel, the speaker, the staff's generation.
         private static void Sound()
         {
+            // The panel's play and AI toggles call handlers of other names; the stop button sits in the recording layout, and the
+            // AI toggle's popover, hidden until the toggle opens it, holds the generate buttons.
+            foreach (var panel in Object.FindObjectsOfType<SoundPanelController>(true))
+            {
+                UnityEventTools.AddPersistentListener(Field<SimpleToggleV2>(panel, "_playSoundToggle").onValueChanged, panel.OnPlayPauseSoundToggleValueChanged);
+                var ai = Field<SimpleToggleV2>(panel, "_aiButton");
+                UnityEventTools.AddPersistentListener(ai.onValueChanged, panel.OnAIGenerationToggleValueChanged);
+                UnityEventTools.AddPersistentListener(Control<Button>(Field<GameObject>(panel, "_recordingStateGroup").transform, "StopRecordingButton").onClick, panel.OnStopRecordingButtonClicked);
+                var popover = Field<PopoverMenu>(panel, "_popoverMenu");
+                Set(popover, "_popoverToggle", ai);
+                Set(popover, "_toggleTarget", ai.gameObject);
+                UnityEventTools.AddPersistentListener(Control<Button>(popover, "GenerateAudioOnThisStepButton").onClick, panel.OnGenerateAudioOnThisStepButtonClicked);
+                UnityEventTools.AddPersistentListener(Control<Button>(popover, "GenerateAudioOnAllStepsButton").onClick, panel.OnGenerateAudioOnAllStepsButtonClicked);
+                popover.gameObject.SetActive(false);
+            }
+
+            // A step's sound plays on SoundManager's own object, the source it stops.
+            var sound = Object.FindObjectOfType<SoundManager>(true);
+            Set(sound, "_stageAudioSource", sound.gameObject.AddComponent<AudioSource>());
+
+            // The speaker icon over the main canvas, on as sound starts.
+            Set(Control<SoundToggleController>(Object.FindObjectOfType<MainCanvasController>(true), "SpeakerToggle"), "_isOn", true);
         }
 
         // Home: My Jigs, the hero card, the prompts and links.

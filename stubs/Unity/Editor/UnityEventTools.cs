@@ -20,35 +20,28 @@ namespace UnityEditor.Events
         public static void AddIntPersistentListener(UnityEventBase unityEvent, UnityAction<int> call, int argument) => WithArgument(unityEvent, call, argument);
         public static void AddStringPersistentListener(UnityEventBase unityEvent, UnityAction<string> call, string argument) => WithArgument(unityEvent, call, argument);
 
-        // A call that takes nothing of what the event hands on.
+        // A call with no argument, whatever the event hands on (a slider's, an input field's onSelect calling a handler of none).
         public static void AddVoidPersistentListener(UnityEventBase unityEvent, UnityAction call) =>
-            Persistent(unityEvent, call, target =>
-            {
-                var bound = (UnityAction)Delegate.CreateDelegate(typeof(UnityAction), target, call.Method);
-                return unityEvent switch
-                {
-                    UnityEvent _ => bound,
-                    UnityEvent<bool> _ => (UnityAction<bool>)(_ => bound()),
-                    UnityEvent<float> _ => (UnityAction<float>)(_ => bound()),
-                    _ => throw new ArgumentException("No void call for " + unityEvent.GetType().Name),
-                };
-            });
+            Persistent(unityEvent, call, target => Ignoring(unityEvent, (UnityAction)Delegate.CreateDelegate(typeof(UnityAction), target, call.Method)));
 
         // A call with the argument set in the inspector, whatever the event hands on.
         static void WithArgument<T>(UnityEventBase unityEvent, UnityAction<T> call, T argument) =>
             Persistent(unityEvent, call, target =>
             {
                 var bound = (UnityAction<T>)Delegate.CreateDelegate(typeof(UnityAction<T>), target, call.Method);
-                return unityEvent switch
-                {
-                    UnityEvent _ => (UnityAction)(() => bound(argument)),
-                    UnityEvent<bool> _ => (UnityAction<bool>)(_ => bound(argument)),
-                    UnityEvent<int> _ => (UnityAction<int>)(_ => bound(argument)),
-                    UnityEvent<float> _ => (UnityAction<float>)(_ => bound(argument)),
-                    UnityEvent<string> _ => (UnityAction<string>)(_ => bound(argument)),
-                    _ => throw new ArgumentException("No fixed-argument call for " + unityEvent.GetType().Name),
-                };
+                return Ignoring(unityEvent, () => bound(argument));
             });
+
+        // The listener of the event's own type that makes the call, leaving aside what the event hands on.
+        static Delegate Ignoring(UnityEventBase unityEvent, UnityAction call) => unityEvent switch
+        {
+            UnityEvent _ => call,
+            UnityEvent<bool> _ => (UnityAction<bool>)(_ => call()),
+            UnityEvent<int> _ => (UnityAction<int>)(_ => call()),
+            UnityEvent<float> _ => (UnityAction<float>)(_ => call()),
+            UnityEvent<string> _ => (UnityAction<string>)(_ => call()),
+            _ => throw new ArgumentException("No call for " + unityEvent.GetType().Name),
+        };
 
         static void Persistent(UnityEventBase unityEvent, Delegate call, Func<Object, Delegate> on)
         {
