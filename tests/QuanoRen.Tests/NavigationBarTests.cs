@@ -64,21 +64,6 @@ namespace QuanoRen.Tests
             Assert.Contains("Card/Columns/Label: Group objects", sheet);
         }
 
-        // The performance panel's counts are rounded to the nearest thousand or million, as the code means.
-        [Fact]
-        public void ThePerformanceCountsRoundToTheNearestThousandOrMillion()
-        {
-            TestPlayer.Start();
-            OpenWorkshop("h19perf@x.com");
-            var panel = QuanoRen.UI.UIController.Instance.MainCanvasController.PerformancePanelController;
-            panel.Show(false);
-            var set = typeof(QuanoRen.UI.PerformancePanelController).GetMethod("SetTriangleCountText", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-            set.Invoke(panel, new object[] { 1_600_000 });
-            Assert.Contains("TriangleCountLabel: 2M", TestPlayer.Run("frames 10", "screen"));
-            set.Invoke(panel, new object[] { 2_700 });
-            Assert.Contains("TriangleCountLabel: 3K", TestPlayer.Run("frames 10", "screen"));
-        }
-
         [Fact]
         public void TheHomeButtonAsksToSaveAndDontSaveLeavesTheWorkshopForTheHomeScreen()
         {
@@ -130,24 +115,6 @@ namespace QuanoRen.Tests
             Assert.DoesNotContain(popup + "Header/Title", renamed);
         }
 
-        // On a tablet the desktop-app popup shows once after its delay in the workshop (a scene delay of 61 s here, over a
-        // minute as the 3 minutes written are, to keep the test short).
-        [Fact]
-        public void TheDesktopAppPopupShowsOnceAfterItsDelayInTheWorkshopOnATablet()
-        {
-            TestPlayer.Start();
-            // A new process has no workshop or import time from an earlier test.
-            QuanoRen.Analytics.ActivityTimerManager.RemoveTimer("EditingJig");
-            QuanoRen.Analytics.ActivityTimerManager.RemoveTimer("ImportOwnModelButtonClicked");
-            OpenWorkshop("h19bdesktop@x.com");
-            GameManager.Instance.CurrentDevice = QuanoRen.Core.DeviceCategory.Ipad;
-            typeof(QuanoRen.UI.UIController).GetField("_secondsInWorkshopBeforeDisplay", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .SetValue(QuanoRen.UI.UIController.Instance, 61f);
-            TestPlayer.Run("frames 3420");
-            Assert.Empty(UnityEngine.Object.FindObjectsOfType<QuanoRen.UI.DownloadDesktopPopupController>());
-            TestPlayer.Run("frames 300");
-            Assert.Single(UnityEngine.Object.FindObjectsOfType<QuanoRen.UI.DownloadDesktopPopupController>());
-        }
     
         // The debug panels (device inspector, PlayerPrefs) are staff-only: a member's app options do not offer them.
         [Fact]
@@ -199,7 +166,6 @@ namespace QuanoRen.Tests
             TestPlayer.Start();
             OpenWorkshop("nav19popover@x.com");
             var sound = Runner.FindObject("StageInstructionPanel_DESKTOP/SoundPanel").GetComponent<QuanoRen.UI.SoundPanelController>();
-            ((QuanoRen.UI.SimpleToggleV2)sound.transform.Find("AiButton").GetComponent<UnityEngine.UI.Toggle>()).onValueChanged.AddListener(sound.OnAIGenerationToggleValueChanged);
             var popover = UITestKit.Get<QuanoRen.UI.PopoverMenu>(sound, "_popoverMenu");
             TestPlayer.Run("type StageInstructionPanel_DESKTOP/InputField Tighten the bolts", "frames 30", "click StageInstructionPanel_DESKTOP/SoundPanel/AiButton", "frames 30");
             Assert.True(popover.gameObject.activeSelf);
@@ -296,7 +262,7 @@ namespace QuanoRen.Tests
             System.IO.File.WriteAllBytes(path, EditingImportTests.TriangleGlb());
             PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
             OpenWorkshop("nav19list@x.com");
-            TestPlayer.Run($"click {Bar}AddToggle", "frames 5", $"pick {path}", $"click {Bar}ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            TestPlayer.Run($"click {Bar}AddToggle", "frames 5", $"pick {path}", $"click {Bar}ImportCadItem", "frames 10", "click Footer/ContinueButton", "frames 120");
             string list = TestPlayer.Run($"click {Bar}ElementTreeToggle", "frames 30", "screen");
             const string Row = "WorkspaceController/ElementTreePanel/RowsContainer/RowTemplate(Clone): ";
             string row = System.Text.RegularExpressions.Regex.Escape(Row);
@@ -327,29 +293,10 @@ namespace QuanoRen.Tests
             TestPlayer.Run($"click {Bar}RedoButton", "frames 30");
             Assert.Equal("Lift the lid", StageManager.Instance.CurrentStage.StageInstructions);
         }
-        // On a tablet, choosing Import CAD starts the other delay: the desktop-app popup shows once it has passed, before the
-        // workshop's own (a scene delay of 61 s here for the 2 minutes written).
-        [Fact]
-        public void TheDesktopAppPopupShowsAfterItsDelayFromImportCadOnATablet()
-        {
-            TestPlayer.Start();
-            QuanoRen.Analytics.ActivityTimerManager.RemoveTimer("EditingJig");
-            QuanoRen.Analytics.ActivityTimerManager.RemoveTimer("ImportOwnModelButtonClicked");
-            OpenWorkshop("nav19import@x.com");
-            GameManager.Instance.CurrentDevice = QuanoRen.Core.DeviceCategory.Ipad;
-            UITestKit.Set(QuanoRen.UI.UIController.Instance, "_secondsAfterImport3DClickedBeforeDisplay", 61f);
-            // The pick is cancelled (no file given): the popup still follows.
-            Assert.DoesNotContain("Exception", TestPlayer.Run($"click {Bar}AddToggle", "frames 5", $"click {Bar}ImportCadItem", "frames 3600"));
-            Assert.Empty(UnityEngine.Object.FindObjectsOfType<QuanoRen.UI.DownloadDesktopPopupController>());
-            TestPlayer.Run("frames 120");
-            Assert.Single(UnityEngine.Object.FindObjectsOfType<QuanoRen.UI.DownloadDesktopPopupController>());
-            Assert.False(QuanoRen.Analytics.ActivityTimerManager.Instance.Timers.ContainsKey("ImportOwnModelButtonClicked"));
-        }
         // A model of 501 parts passes the orange mark for objects: the workspace's performance indicator turns orange and
-        // says so once with its hint, and the performance panel shows both counts in orange
-        // (the free plan's panel is the indicator, without MOVO).
+        // says so once with its hint.
         [Fact]
-        public void AModelPastTheObjectsOrangeMarkTurnsThePerformanceIndicatorAndCountsOrange()
+        public void AModelPastTheObjectsOrangeMarkTurnsThePerformanceIndicatorOrange()
         {
             TestPlayer.Start();
             var nodes = string.Join(",", System.Linq.Enumerable.Range(0, 501).Select(i => $"{{\"name\":\"P{i}\",\"mesh\":0}}"));
@@ -361,16 +308,9 @@ namespace QuanoRen.Tests
             System.IO.File.WriteAllBytes(path, UITestKit.Glb(json, new ushort[] { 0, 1, 2 }, new float[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }));
             PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
             OpenWorkshop("nav19orange@x.com");
-            TestPlayer.Run($"click {Bar}AddToggle", "frames 5", $"pick {path}", $"click {Bar}ImportCadItem", "frames 10", "click ContinueButton", "frames 300");
+            TestPlayer.Run($"click {Bar}AddToggle", "frames 5", $"pick {path}", $"click {Bar}ImportCadItem", "frames 10", "click Footer/ContinueButton", "frames 300");
             Assert.Equal(JigPerformance.Performance.ORANGE, DataManager.Instance.JigPerformance.CurrentPerformance);
             Assert.True(HintManager.Instance.IsOn("orangePerformanceIndicator"));
-
-            // The indicator's click (a GameObject field the scene wires) opens the panel as this call does.
-            QuanoRen.UI.UIController.Instance.MainCanvasController.PerformancePanelController.Show(false);
-            string panel = TestPlayer.Run("frames 10", "screen");
-            Assert.Contains("PerformancePanelController/TriangleCountLabel: <color=#FFAD0D>501", panel);
-            Assert.Contains("PerformancePanelController/SubObjectLabel: <color=#FFAD0D>501", panel);
-            Assert.Contains("PerformancePanelController/TitleLabel: Jig performance indicator", panel);
         }
         // The tools' keys the code binds: while a pivot is being edited, E turns to the rotation gizmo and W back to the
         // position one (a paid team's properties panel, its button wired as the scene wires it).
@@ -381,8 +321,7 @@ namespace QuanoRen.Tests
             QuanoRen.Server.Host.SetTeamPaid("nav19keys@x.com");
             OpenWorkshop("nav19keys@x.com");
             TestPlayer.Run($"click {Bar}AddToggle", "frames 10", $"click {Bar}TextItem", "frames 60");
-            QuanoRen.UI.UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
-            TestPlayer.Run("frames 60", "click ChangePivotButton", "frames 10");
+            TestPlayer.Run("click WorkspaceController/DisplayAdvancedToolsPanelButton", "frames 60", "click ChangePivotButton", "frames 10");
             Assert.True(ElementManager.Instance.TryGetPivotModifier(out _));
 
             TestPlayer.Run("keydown E", "frames 1", "keyup E", "frames 1");

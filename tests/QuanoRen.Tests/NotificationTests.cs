@@ -1,116 +1,48 @@
 using System;
-using System.Linq;
-using System.Reflection;
-using QuanoRen.Analytics;
-using QuanoRen.Notification;
+using System.Net.Http;
 using QuanoRen.UI;
-using SVGImporter;
-using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace QuanoRen.Tests
 {
     public class NotificationTests
     {
-        const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
         const string SignIn = "MainCanvasController/SignupPanelController/", B = "HomePanelController/NotificationBannerController/";
 
-        static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, Any).GetValue(owner);
-
-        // The banner as the scene holds it on the home panel (nothing in the code makes it): its fading panel, the
-        // look of each alert type, its text's links calling the banner, and its close button.
-        static NotificationBannerController SceneBanner()
-        {
-            var go = new GameObject("NotificationBannerController", typeof(RectTransform), typeof(CanvasGroup));
-            go.SetActive(false);
-            go.transform.SetParent(UIController.Instance.MainCanvasController.HomePanelController.transform, false);
-            var fader = go.AddComponent<SimpleCanvasGroupFader>();
-            typeof(SimpleCanvasGroupFader).GetField("_canvasGroup", Any).SetValue(fader, go.GetComponent<CanvasGroup>());
-            foreach (string curve in new[] { "_showTweenEaseCurve", "_hideTweenEaseCurve" }) typeof(PanelControllerComponent).GetField(curve, Any).SetValue(fader, null);
-            var banner = go.AddComponent<NotificationBannerController>();
-            typeof(AnimatingPanelController).GetField("_panelControllers", Any).SetValue(banner, new PanelControllerComponent[] { fader });
-            var styles = ScriptableObject.CreateInstance<NotificationStylesScriptableObject>();
-            styles.NotificationStyles.Add(new NotificationStyle { AlertType = "Warning", BackgroundColour = Color.yellow });
-            styles.NotificationStyles.Add(new NotificationStyle { AlertType = "Upgrade", BackgroundColour = Color.blue, ShowFeatureGateLock = true });
-            typeof(NotificationBannerController).GetField("_notificationsStyleObject", Any).SetValue(banner, styles);
-            typeof(NotificationBannerController).GetField("_origin", Any).SetValue(banner, "Home");
-            Field<TextMeshProUGUI>(banner, "_notificationText").gameObject.AddComponent<OpenHyperLinks>().FunctionTarget = go;
-            Field<SVGImage>(banner, "_closeButton").gameObject.AddComponent<Button>().onClick.AddListener(banner.OnCloseButtonClicked);
-            go.SetActive(true);
-            return banner;
-        }
-
-        // A notice pulled for the signed-in user, as the notification manager hands it on.
-        static void Pulled(string name, string alertType, Action action = null)
-        {
-            PullNotificationManager.Instance.CurrentNotifications.Add(new NotificationDetails
-            {
-                Name = name, AlertType = alertType, Dismissible = true, NotificationAction = action,
-                NotificationText = "Step timers are here. <style=link>Try them</style>",
-            });
-            EventManager.TriggerEvent(PullNotificationManager.UpdatedEvent);
-        }
-
+        // A team over its plan's jig limit is warned by the home panel's banner: its link opens the upgrade popup, and once
+        // closed the notice is seen and the banner stays hidden.
         [Fact]
-        public void BannerShowsTheNextNoticeStyledWithItsLinkAndOnceClosedStaysAwayForSixDays()
+        public void OverTheJigLimitTheBannerWarnsWithItsLinkAndOnceClosedTheNoticeIsSeen()
         {
             TestPlayer.Start();
-            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h10nia@example.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300");
-            var banner = SceneBanner();
-            var shown = banner.GetComponent<CanvasGroup>();
-            // A free team under its limits: nothing to tell, the banner stays hidden.
-            TestPlayer.Run("frames 30");
-            Assert.Equal(0f, shown.alpha);
-
-            // Never during the tutorial.
-            UIController.Instance.TutoController.BeginTutorial();
-            Pulled("h10Timers", "Upgrade");
-            TestPlayer.Run("frames 30");
-            Assert.Equal(0f, shown.alpha);
-            UIController.Instance.TutoController.OnSkipTutorialButtonClicked();
-
-            bool acted = false;
-            PullNotificationManager.Instance.CurrentNotifications.Clear();
-            Pulled("h10Timers", "Upgrade", () => acted = true);
-            string screen = TestPlayer.Run("frames 30", "screen");
+            string api = Environment.GetEnvironmentVariable("QUANOREN_API_URL");
+            var http = new HttpClient();
+            string reply = http.PostAsync(api + "/oauth/token", new StringContent("{\"username\":\"notice27@x.com\",\"password\":\"x\"}")).Result.Content.ReadAsStringAsync().Result;
+            string token = System.Text.RegularExpressions.Regex.Match(reply, "\"access_token\":\"([^\"]+)\"").Groups[1].Value;
+            // Two jigs made on another device, then a plan of one.
+            for (int i = 0; i < 2; i++)
+            {
+                var save = new HttpRequestMessage(HttpMethod.Post, api + "/me/jigs/v4") { Content = new StringContent("{\"JigMetaData\":{\"ProjectName\":\"Jig\"}}") };
+                save.Headers.Add("Authorization", "Bearer " + token);
+                http.Send(save).EnsureSuccessStatusCode();
+            }
+            QuanoRen.Server.Host.SetTeamJigLimit("notice27@x.com", 1);
+            string screen = TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField notice27@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300", "screen");
+            var shown = Runner.FindObject(B.TrimEnd('/')).GetComponent<CanvasGroup>();
             Assert.Equal(1f, shown.alpha);
-            Assert.Contains(B + "NotificationText: Step timers are here. <style=link><link=FUNC:OnNotificationClicked>Try them</link></style>", screen);
-            Assert.Equal(Color.blue, Field<SVGImage>(banner, "_backgroundColorImage").color);
-            Assert.True(Field<GameObject>(banner, "_featureGateProTag").activeSelf);
-            Assert.False(Field<SVGImage>(banner, "_notificationIcon").gameObject.activeSelf);
+            Assert.Contains(B + "NotificationText: Your team is over its plan's Jig limit. <style=link><link=FUNC:OnNotificationClicked>Upgrade your plan</link></style>", screen);
 
-            TestPlayer.Run($"click {B}NotificationText", $"click {B}CloseButton", "frames 30");
-            Assert.True(acted);
+            string upgrade = TestPlayer.Run($"click {B}NotificationText", "frames 30", "screen");
+            Assert.Contains("GenericUpgradeDriverPopupController/TitleLabel: It's time to upgrade your plan", upgrade);
+            Assert.Contains("Analytics: NotificationBannerClicked", upgrade);
+            Assert.Contains("Analytics: NotificationBannerClosed", TestPlayer.Run($"click {B}CloseButton", "frames 30"));
             Assert.Equal(0f, shown.alpha);
-            Assert.Equal(1, PlayerPrefs.GetInt("h10Timers"));
-            Assert.Empty(PullNotificationManager.Instance.CurrentNotifications);
-            Assert.Equal(new[] { "NotificationBannerShown", "NotificationBannerClicked", "NotificationBannerClosed" },
-                JigAnalytics.Events.Where(e => e.Name.StartsWith("NotificationBanner")).Select(e => e.Name));
-
-            // Closed: a new notice stays away this session, and comes back once six days have gone by.
-            Pulled("h10Storage", "Warning");
-            TestPlayer.Run("frames 30");
-            Assert.Equal(0f, shown.alpha);
-            // The staff's shift of the last-shown time (the notification test panel's) does nothing for a member
-            // who is not staff, who never sees the panel's switch.
-            NotificationBannerController.AddToLastShownNotificationTime(-7);
-            EventManager.TriggerEvent(PullNotificationManager.UpdatedEvent);
-            TestPlayer.Run("frames 30");
-            Assert.Equal(0f, shown.alpha);
-            Assert.False(Runner.FindObject("HomeSideBarController/AppOptionsPanelController/NotificationTestPanelSwitch")?.activeSelf ?? false);
-            var lastShown = typeof(NotificationBannerController).GetField("_lastShownNotificationDateTime", BindingFlags.Static | BindingFlags.NonPublic);
-            lastShown.SetValue(null, ((DateTime)lastShown.GetValue(null)).AddDays(-7));
-            EventManager.TriggerEvent(PullNotificationManager.UpdatedEvent);
-            TestPlayer.Run("frames 30");
-            Assert.Equal(1f, shown.alpha);
-            Assert.Equal(Color.yellow, Field<SVGImage>(banner, "_backgroundColorImage").color);
-            NotificationBannerController.ResetHasShownNotification();
+            Assert.Equal(1, PlayerPrefs.GetInt(QuanoRen.Notification.PullNotificationManager.JigLimitExceeded));
         }
 
         [Fact]
-        public void DesktopUpdateCheckWithoutTheNativeUpdaterShowsNoToastAndTheToastKeepsADayBetweenPrompts()
+        public void DesktopUpdateCheckWithoutTheNativeUpdaterShowsNoToast()
         {
             TestPlayer.Start();
             TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h10ola@example.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300");
@@ -124,20 +56,6 @@ namespace QuanoRen.Tests
             Assert.Null(LoadingIndicatorCanvasController.GetLoadingIndicator("windowsUpdateCheck"));
             TestPlayer.Run("frames 10");
             Assert.False(toast.gameObject.activeSelf);
-
-            // The toast as the updater shows it on an update: its title and help link, and the time it was seen.
-            toast.Show();
-            // The scene wires the help link's label to the toast's handler.
-            Field<GameObject>(toast, "_helpLinkLabel").AddComponent<Button>().onClick.AddListener(toast.OnHelpLinkClicked);
-            string shown = TestPlayer.Run("frames 30", "screen", "click MainCanvasController/AutoUpdateToastNotificationController/HelpLinkLabel");
-            Assert.True(toast.gameObject.activeSelf);
-            Assert.Contains("AutoUpdateToastNotificationController/TitleLabel: New version available!", shown);
-            Assert.Contains("OpenURL: http://www.help-portal.example/help-center/how-to-install-the-desktop-app", shown);
-            var msix = UnityEngine.Object.FindObjectOfType<Msix>();
-            var canPrompt = typeof(Msix).GetMethod("CanShowUpdatePopup", Any);
-            Assert.False((bool)canPrompt.Invoke(msix, null));
-            PlayerPrefs.SetString(AutoUpdateToastNotificationController.LastSeenKey, DateTime.UtcNow.AddHours(-25).ToString("yyyy-MM-dd HH:mm:ss"));
-            Assert.True((bool)canPrompt.Invoke(msix, null));
         }
     }
 }

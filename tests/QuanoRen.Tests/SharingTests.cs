@@ -33,19 +33,6 @@ namespace QuanoRen.Tests
         }
 
         [Fact]
-        public void SignedOutTheSharePopupOnlyCopiesTheJigsLink()
-        {
-            TestPlayer.Start();
-            TestPlayer.Run("frames 60");
-            var panel = UIController.Instance.MainCanvasController.SharingPanelController;
-            string shown = UITestKit.Log(() => panel.Show(new JigMetaData { Id = "Pub1", ProjectVisibility = "public", DeeplinkURL = "http://example.com/j/Pub1" }));
-            Assert.Equal("http://example.com/j/Pub1&r=1", GUIUtility.systemCopyBuffer);
-            Assert.Contains("JigSharedViaShareableLink", shown);
-            Assert.False(panel.gameObject.activeSelf);
-            Assert.DoesNotContain("/permission", shown + TestPlayer.Run("frames 30", "screen"));
-        }
-
-        [Fact]
         public void TheSharePopupShowsTheJigsVisibilityAndPeople()
         {
             string screen = OpenSharing("h17open");

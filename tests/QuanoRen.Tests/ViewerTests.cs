@@ -165,6 +165,29 @@ namespace QuanoRen.Tests
             Assert.Contains("GenericUpgradeDriverPopupController/TitleLabel: It's time to upgrade your plan", driver);
         }
 
+        // The owner viewing their own jig shares it from the HUD's share button.
+        [Fact]
+        public void TheHudsShareButtonOpensTheSharePopupForTheOwnersJig()
+        {
+            ViewOthersJig("view27owner@x.com", "Mine", "view27owner@x.com");
+            string shared = TestPlayer.Run($"click {Hud}ShareJigButton", "frames 60", "screen");
+            Assert.Contains("MainCanvasController/SharingPanelController/JigVisibilityDropdown/Label: Anyone with the link", shared);
+            Assert.Contains("Analytics: ShareButtonClicked", shared);
+        }
+
+        // The explode toggle among the HUD's options shows the explode slider.
+        [Fact]
+        public void TheHudsExplodeToggleShowsTheExplodeSlider()
+        {
+            ViewOthersJig("view27maker@x.com", "Apart", "view27explode@x.com");
+            var slider = Runner.FindObject(Hud + "ExplodeJigSliderCanvasGroup").GetComponent<CanvasGroup>();
+            TestPlayer.Run($"click {Hud}OptionsToggleButton", "frames 30");
+            Assert.Equal(0f, slider.alpha);
+            TestPlayer.Run($"click {Hud}ExplodeJigToggleButton", "frames 30");
+            Assert.Equal(1f, slider.alpha);
+            Assert.True(slider.interactable);
+        }
+
         // The HUD's options button opens the options (faded in, the step controls out of the way) and closes them again.
         [Fact]
         public void TheHudsOptionsButtonOpensAndClosesTheOptions()
@@ -181,7 +204,7 @@ namespace QuanoRen.Tests
         }
 
         // On a device the AR view shows the plane marker on the floor the session found under the screen's centre; a tap
-        // there places the jig on it and the HUD is told.
+        // there places the jig on it and the HUD is told; its reposition panel then opens and hides.
         [Fact]
         public void OnADeviceATapPlacesTheJigOnTheFloorUnderTheMarker()
         {
@@ -200,6 +223,13 @@ namespace QuanoRen.Tests
                 Assert.False(ar.PlaneMarkerController.gameObject.activeSelf);
                 Assert.Equal(0f, GameManager.Instance.CentreLock.transform.position.y, 3);
                 Assert.Equal(ar.PlaneMarkerController.transform.position, GameManager.Instance.CentreLock.transform.position);
+
+                // Placed, the reposition panel's button opens its arrows and its hide button closes them.
+                var reposition = UnityEngine.Object.FindObjectOfType<QuanoRen.UI.ARRepositionPanelController>();
+                TestPlayer.Run($"click {Hud}RepositionPanelController/RepositionButton", "frames 30");
+                Assert.True(reposition.IsOn);
+                TestPlayer.Run($"click {Hud}RepositionPanelController/HideButton", "frames 30");
+                Assert.False(reposition.IsOn);
             }
             finally
             {

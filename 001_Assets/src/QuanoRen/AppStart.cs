@@ -177,16 +177,89 @@ namespace QuanoRen
         // The viewer's HUD: sharing, explode, reposition.
         private static void Viewer()
         {
+            // The HUD's share button; the explode slider (its toggle is wired by name); the reposition panel's reposition and hide buttons.
+            var hud = Object.FindObjectOfType<ARUIPanelController>(true);
+            UnityEventTools.AddPersistentListener(Field<Button>(hud, "_shareJigButton").onClick, hud.OnShareButtonClicked);
+            UnityEventTools.AddPersistentListener(Field<Slider>(hud, "_explodeJigSlider").onValueChanged, hud.OnExplodeJigRatioValueChanged);
+            var reposition = Field<ARRepositionPanelController>(hud, "_repositionPanelController");
+            UnityEventTools.AddPersistentListener(Control<Button>(reposition, "RepositionButton").onClick, reposition.OnRepositionButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(reposition, "HideButton").onClick, reposition.OnHideButtonClicked);
         }
 
         // Sign-up and onboarding: the about-you form and the onboarding pages.
         private static void SignUp()
         {
+            // The about-you form, hidden until the code shows it: its continue button, its terms and privacy links, the use cases.
+            var form = Object.FindObjectOfType<UserInfoFormController>(true);
+            UnityEventTools.AddPersistentListener(Control<Button>(form, "ContinueButton").onClick, form.OnContinueButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(form, "TermsLink").onClick, form.OnTermsLinkClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(form, "PrivacyLink").onClick, form.OnPrivacyLinkClicked);
+            Choices(Field<SimpleDropdown>(form, "_usecaseDropdown").transform, "Training", "Sales", "Marketing", "Education", "Other");
+            form.gameObject.SetActive(false);
+
+            // The onboarding panel's pages in their order, the first showing (the others slide in), each with its buttons. The first
+            // follows the sign-in form: signed in, the panel fades out; signed up, the next page slides in.
+            var onboarding = Object.FindObjectOfType<OnboardingPanelController>(true);
+            var signup = Control<OnboardingSignupPageController>(onboarding, "OnboardingSignupPage");
+            var landing = Control<OnboardingLandingPageController>(onboarding, "OnboardingLandingPage");
+            var examples = Control<OnboardingJigExamplePageController>(onboarding, "OnboardingJigExamplePage");
+            var calendar = Control<OnboardingCalendarPageController>(onboarding, "OnboardingCalendarPage");
+            onboarding.Pages.AddRange(new OnboardingPageController[] { signup, landing, examples, calendar });
+            foreach (OnboardingPageController page in onboarding.Pages)
+            {
+                // Inside the panel a page's field of it got a panel of its own: the page's panel is the one it sits in.
+                Object.DestroyImmediate(Field<OnboardingPanelController>(page, "_onboardingPanelController").gameObject);
+                Set(page, "_onboardingPanelController", onboarding);
+                page.gameObject.SetActive(page == signup);
+            }
+            // The sign-in form (a form of its own made for the field while the scene held two goes).
+            var signIn = Object.FindObjectOfType<MainCanvasController>(true).SignupPanelController;
+            var made = Field<SignupPanelController>(signup, "_signupPanelController");
+            if (made != signIn) Object.DestroyImmediate(made.gameObject);
+            Set(signup, "_signupPanelController", signIn);
+            UnityEventTools.AddPersistentListener(Control<Button>(landing, "ContinueButton").onClick, landing.OnContinueButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(examples, "ViewJigButton").onClick, examples.OnViewJigButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(examples, "ContinueButton").onClick, examples.OnContinueButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(examples, "BackButton").onClick, examples.OnBackButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(calendar, "BookDemoButton").onClick, calendar.OnBookDemoButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(calendar, "LaterButton").onClick, calendar.OnLaterButtonClicked);
+
+            // The example page's tiles, prefabs the page copies into its layout: each a toggle with its example jig and use case.
+            Transform prefabs = Control<RectTransform>(examples, "JigTiles");
+            prefabs.gameObject.SetActive(false);
+            foreach (var (jigId, usecase) in new[] { ("ExTrain1", "Training"), ("ExSales1", "Sales"), ("ExMarkt1", "Marketing") })
+            {
+                var tile = Control<SimpleToggle>(prefabs, "Tile" + usecase).gameObject.AddComponent<JigPreviewTileController>();
+                Set(tile, "_jigId", jigId);
+                Set(tile, "_usecase", usecase);
+                Field<System.Collections.Generic.List<GameObject>>(examples, "_jigTiles").Add(tile.gameObject);
+            }
         }
 
         // Panels the code shows or finds that nothing else holds: the notification banner, the upgrade driver, the toast's link.
         private static void Panels()
         {
+            // The notification banner on the home panel, fading its canvas group in and out: the look of each alert type the
+            // notices name, its text's links calling the banner, and its close button.
+            var home = Object.FindObjectOfType<HomePanelController>(true);
+            var fader = Control<CanvasGroup>(home, nameof(NotificationBannerController)).gameObject.AddComponent<SimpleCanvasGroupFader>();
+            Set(fader, "_canvasGroup", fader.GetComponent<CanvasGroup>());
+            Set(fader, "_showTweenEaseCurve", null);
+            Set(fader, "_hideTweenEaseCurve", null);
+            var banner = fader.gameObject.AddComponent<NotificationBannerController>();
+            Set(banner, "_panelControllers", new PanelControllerComponent[] { fader });
+            var styles = ScriptableObject.CreateInstance<NotificationStylesScriptableObject>();
+            styles.NotificationStyles.Add(new NotificationStyle { AlertType = "Info", BackgroundColour = new Color(0.92f, 0.94f, 1f) });
+            styles.NotificationStyles.Add(new NotificationStyle { AlertType = "Warning", BackgroundColour = new Color(1f, 0.95f, 0.8f) });
+            styles.NotificationStyles.Add(new NotificationStyle { AlertType = "Upgrade", BackgroundColour = new Color(0.33f, 0.39f, 0.99f), ShowFeatureGateLock = true });
+            Set(banner, "_notificationsStyleObject", styles);
+            Set(banner, "_origin", "Home");
+            Field<TMPro.TextMeshProUGUI>(banner, "_notificationText").gameObject.AddComponent<OpenHyperLinks>().FunctionTarget = banner.gameObject;
+            UnityEventTools.AddPersistentListener(Field<SVGImporter.SVGImage>(banner, "_closeButton").gameObject.AddComponent<Button>().onClick, banner.OnCloseButtonClicked);
+
+            // The update toast's help link.
+            var toast = Object.FindObjectOfType<AutoUpdateToastNotificationController>(true);
+            UnityEventTools.AddPersistentListener(Field<GameObject>(toast, "_helpLinkLabel").AddComponent<Button>().onClick, toast.OnHelpLinkClicked);
         }
 
         // A field the scene's inspector set (declared on the owner's type or a base of it).

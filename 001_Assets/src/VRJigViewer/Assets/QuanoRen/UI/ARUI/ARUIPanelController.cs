@@ -624,6 +624,12 @@ namespace QuanoRen.UI
             });
         }
 
+        public void OnExplodeJigToggleValueChanged(bool isOn)
+        {
+            JigSingleton<ElementManager>.Instance.ToggleExplodeJigs(isOn);
+            ShowExplodeJigSlider(isOn);
+        }
+
         public void OnExplodeJigRatioValueChanged(float value)
         {
             JigSingleton<ElementManager>.Instance.SetJigExplodeRatio(value, 0f);
