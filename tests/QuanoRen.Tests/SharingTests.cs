@@ -42,6 +42,21 @@ namespace QuanoRen.Tests
             Assert.Contains("limited to 1 team member", screen);
         }
 
+        // The popup's invite to the team closes it for the home screen's team tab; its close button closes it.
+        [Fact]
+        public void InviteTeamMembersClosesThePopupForTheTeamTabAndCloseClosesIt()
+        {
+            OpenSharing("share27invite");
+            var panel = Object.FindObjectOfType<SharingPanelController>(true);
+            Assert.Contains("Analytics: TeamPanelButtonClicked", TestPlayer.Run($"click {Panel}InviteTeamMembersButton", "frames 60"));
+            Assert.False(panel.gameObject.activeSelf);
+            Assert.Equal(HomePanelType.Team, HomePanelController.CurrentHomePanel);
+
+            TestPlayer.Run("click HomeBarPanelController_IPAD/SwitchButtonController/CreateButton", "frames 30", "click CreatePanelController/CreateJigButton_IPAD", "frames 300",
+                "click BarGlow/SettingsToggle", "frames 10", "click Drawer/ShareButton", "frames 120", $"click {Panel}MainCloseButton", "frames 60");
+            Assert.False(panel.gameObject.activeSelf);
+        }
+
         [Fact]
         public void VisibilityGoesToTheLinkUnderTheEditLockAndPasswordAsksAFreePlanToUpgrade()
         {

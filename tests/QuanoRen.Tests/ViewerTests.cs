@@ -163,6 +163,10 @@ namespace QuanoRen.Tests
             string driver = TestPlayer.Run("click ViewerUpgradePopupController/Button", "frames 60", "screen");
             Assert.Contains("Analytics: ViewerEventPopupUpgradeClicked", driver);
             Assert.Contains("GenericUpgradeDriverPopupController/TitleLabel: It's time to upgrade your plan", driver);
+            // The upgrade popup's Talk to us books a demo and its link compares the plans.
+            string links = TestPlayer.Run("click GenericUpgradeDriverPopupController/TalkToUsButton", "click GenericUpgradeDriverPopupController/ComparePlansLink");
+            Assert.Contains("OpenURL: https://link.vendor.example/e/book-a-demo", links);
+            Assert.Contains("OpenURL: https://www.vendor.example/pricing", links);
         }
 
         // The owner viewing their own jig shares it from the HUD's share button.
@@ -173,6 +177,17 @@ namespace QuanoRen.Tests
             string shared = TestPlayer.Run($"click {Hud}ShareJigButton", "frames 60", "screen");
             Assert.Contains("MainCanvasController/SharingPanelController/JigVisibilityDropdown/Label: Anyone with the link", shared);
             Assert.Contains("Analytics: ShareButtonClicked", shared);
+        }
+
+        // On the desktop the HUD's small QR code opens the centre one for a phone; closed, its button brings the small one back.
+        [Fact]
+        public void TheSmallQRCodeOpensTheCentreCodeAndClosedItsButtonBringsItBack()
+        {
+            ViewOthersJig("view27maker@x.com", "Code", "view27qr@x.com");
+            string centre = TestPlayer.Run($"click {Hud}SmallQRCode/OpenCentreQRCodePanel", "frames 30", "screen");
+            Assert.Contains("QrCodePopupController/DescriptionLabel: Scan the QR code with your device to view your Jig in AR", centre);
+            Assert.Contains("Analytics: ViewQRCodeInARClicked", TestPlayer.Run($"click {Hud}SmallQRCode/CloseSmallQRButton", $"click {Hud}SmallQRCode/QRCodeButton", "frames 30"));
+            Assert.Null(Runner.FindObject(Hud + "SmallQRCode/QRCodeButton"));
         }
 
         // The explode toggle among the HUD's options shows the explode slider.
@@ -284,7 +299,7 @@ namespace QuanoRen.Tests
         }
 
         // The owner's plan shows the first two of the jig's four steps: the banner says so, and next at the second step shows
-        // the end of the preview with its See pricing instead of moving on; a click on it brings the banner back.
+        // the end of the preview with its See pricing (the upgrade popup) instead of moving on; a click on it brings the banner back.
         [Fact]
         public void StepsPastTheOwnersPlanLimitShowTheBannerAndThenTheEndOfThePreview()
         {
@@ -300,6 +315,10 @@ namespace QuanoRen.Tests
             Assert.Contains(Banner + "HeaderText: That's the end of the preview", end);
             Assert.Contains(Banner + "ButtonLabel: See pricing", end);
             Assert.Contains("Analytics: ViewerEventUpgradePopupShown", end);
+
+            string pricing = TestPlayer.Run($"click {Banner}ButtonContainer", "frames 30", "screen");
+            Assert.Contains("GenericUpgradeDriverPopupController/TitleLabel: It's time to upgrade your plan", pricing);
+            Assert.Contains("Analytics: ViewerEventPopupUpgradeClicked", pricing);
 
             string banner = TestPlayer.Run($"click {Banner}HeaderText", "frames 60", "screen");
             Assert.Contains(Banner + "HeaderText: On your current plan you can only view the first 2 steps", banner);

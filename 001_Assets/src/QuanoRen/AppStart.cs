@@ -184,6 +184,29 @@ namespace QuanoRen
             var reposition = Field<ARRepositionPanelController>(hud, "_repositionPanelController");
             UnityEventTools.AddPersistentListener(Control<Button>(reposition, "RepositionButton").onClick, reposition.OnRepositionButtonClicked);
             UnityEventTools.AddPersistentListener(Control<Button>(reposition, "HideButton").onClick, reposition.OnHideButtonClicked);
+            // Its reset-scale and Vision Pro buttons, the staff's field for the explode's reach; the small QR code's buttons (the centre
+            // code, close) and the button that brings it back; the preview banner's See pricing.
+            UnityEventTools.AddPersistentListener(Control<Button>(hud, "ResetScaleButton").onClick, hud.OnResetScaleButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(hud, "OpenInAVPButton").onClick, hud.OnOpenInAVPButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<TMPro.TMP_InputField>(hud, "MaxExplodeRatioInputField").onEndEdit, hud.OnMaxExplodeRatioValueChanged);
+            var smallQRCode = Field<SimpleQRCodePanelController>(hud, "_smallQRCode");
+            UnityEventTools.AddPersistentListener(Control<Button>(smallQRCode, "OpenCentreQRCodePanel").onClick, smallQRCode.OnOpenCentreQRCodePanelClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(smallQRCode, "CloseSmallQRButton").onClick, smallQRCode.OnCloseSmallQRButtonClicked);
+            var qrCodeButton = Field<QRCodeButton>(smallQRCode, "_QRCodeButton");
+            UnityEventTools.AddPersistentListener(qrCodeButton.gameObject.AddComponent<Button>().onClick, qrCodeButton.OnQRButtonClicked);
+            var previewBanner = Object.FindObjectOfType<PreviewViewerBannerController>(true);
+            UnityEventTools.AddPersistentListener(Field<GameObject>(previewBanner, "_buttonContainer").AddComponent<Button>().onClick, previewBanner.OnPreviewViewerButtonClicked);
+
+            // The share popup's close buttons (the main panel's, and the access panel's back to sharing), its refresh, its invite to the
+            // team and its password link; an embed option's number field (the cell the popup copies).
+            var sharing = Object.FindObjectOfType<SharingPanelController>(true);
+            UnityEventTools.AddPersistentListener(Control<Button>(sharing, "MainCloseButton").onClick, sharing.OnMainCloseButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(sharing, "SecondaryCloseButton").onClick, sharing.OnSecondaryCloseButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(sharing, "RefreshButton").onClick, sharing.OnRefreshButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(sharing, "InviteTeamMembersButton").onClick, sharing.OnInviteTeamMembersButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(sharing, "PasswordLink").onClick, sharing.OnPasswordLinkClicked);
+            var embedCell = Field<SharingPanelEmbedCell>(sharing, "_embedCell");
+            UnityEventTools.AddPersistentListener(Field<TMPro.TMP_InputField>(embedCell, "_inputField").onEndEdit, embedCell.OnInputfieldEndEdit);
         }
 
         // Sign-up and onboarding: the about-you form and the onboarding pages.
@@ -260,6 +283,27 @@ namespace QuanoRen
             // The update toast's help link.
             var toast = Object.FindObjectOfType<AutoUpdateToastNotificationController>(true);
             UnityEventTools.AddPersistentListener(Field<GameObject>(toast, "_helpLinkLabel").AddComponent<Button>().onClick, toast.OnHelpLinkClicked);
+
+            // The upgrade popups' talk-to-us buttons and pricing links, the information popup's button.
+            var canvas = Object.FindObjectOfType<MainCanvasController>(true);
+            var upgrade = canvas.GenericUpgradeDriverPopupController;
+            UnityEventTools.AddPersistentListener(Control<Button>(upgrade, "TalkToUsButton").onClick, upgrade.OnTalkToUsButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(upgrade, "ComparePlansLink").onClick, upgrade.OnComparePlansLinkClicked);
+            var unlockAVP = canvas.UnlockAVPPopupController;
+            UnityEventTools.AddPersistentListener(Control<Button>(unlockAVP, "TalkToUsButton").onClick, unlockAVP.OnTalkToUsButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(unlockAVP, "LearnMoreLink").onClick, unlockAVP.OnLearnMoreLinkClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(canvas.InformationPopupController, "MainButton").onClick, canvas.InformationPopupController.OnMainButtonClicked);
+
+            // The staff's tools: the device inspector's hide button; each app options panel's PlayerPrefs panel with its delete-all
+            // button, and its notification test panel (the prefab it copies) with its button that moves the banner's last showing back a week.
+            UnityEventTools.AddPersistentListener(Control<Button>(canvas.DeviceInspectorPanelController, "HideButton").onClick, canvas.DeviceInspectorPanelController.OnHideButtonClicked);
+            foreach (AppOptionsPanelController options in Object.FindObjectsOfType<AppOptionsPanelController>(true))
+            {
+                var prefs = Field<RectTransform>(options, "_removePlayerPrefsPanel").gameObject.AddComponent<PlayerPrefsPanelController>();
+                UnityEventTools.AddPersistentListener(Control<Button>(prefs, "DeleteAllButton").onClick, prefs.OnDeleteAllButtonClicked);
+                var test = Field<NotificationTestPanelController>(options, "_notificationTestPanelPrefab");
+                UnityEventTools.AddPersistentListener(Control<Button>(test, "SubtractWeekFromLastShownTimeButton").onClick, test.OnSubtractWeekFromLastShownTimeClicked);
+            }
         }
 
         // A field the scene's inspector set (declared on the owner's type or a base of it).
