@@ -41,7 +41,7 @@ namespace QuanoRen.Tests
             PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
             return TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {user}@x.com", $"type {SignIn}PasswordInputField secret",
                 $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300",
-                "click AddToggle", "frames 5", $"pick {path}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+                "click AddToggle", "frames 5", $"pick {path}", "click ImportCadItem", "frames 10", "click Footer/ContinueButton", "frames 120");
         }
 
         // A click in the 3D view: press at the screen point, a frame, release, then half a second (no double click).
@@ -85,7 +85,7 @@ namespace QuanoRen.Tests
             OpenJigWithCube("h13multi");
             string second = Path.Combine(Path.GetTempPath(), "h13multi-cube2.glb");
             File.WriteAllBytes(second, CubeGlb(1.2f));
-            TestPlayer.Run("click AddToggle", "frames 5", $"pick {second}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            TestPlayer.Run("click AddToggle", "frames 5", $"pick {second}", "click ImportCadItem", "frames 10", "click Footer/ContinueButton", "frames 120");
             SelectionManager selection = SelectionManager.Instance;
             var parts = ElementManager.Instance.JigElements.Where(e => e.CompareTag("element")).ToArray();
             GameObject first = parts[0].InnerParent, other = parts[1].InnerParent;
@@ -321,7 +321,7 @@ namespace QuanoRen.Tests
             OpenJigWithCube(user);
             string second = Path.Combine(Path.GetTempPath(), $"{user}-cube2.glb");
             File.WriteAllBytes(second, CubeGlb(1.5f));
-            TestPlayer.Run("click AddToggle", "frames 5", $"pick {second}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            TestPlayer.Run("click AddToggle", "frames 5", $"pick {second}", "click ImportCadItem", "frames 10", "click Footer/ContinueButton", "frames 120");
             QuanoRen.UI.UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
             TestPlayer.Run("frames 30");
             var parts = ElementManager.Instance.JigElements.Where(e => e.CompareTag("element")).Select(e => e.GetComponent<Collider>()).ToArray();

@@ -230,7 +230,7 @@ namespace QuanoRen.Tests
             PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
             return TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {user}@x.com", $"type {SignIn}PasswordInputField secret",
                 $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300",
-                "click AddToggle", "frames 5", $"pick {path}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+                "click AddToggle", "frames 5", $"pick {path}", "click ImportCadItem", "frames 10", "click Footer/ContinueButton", "frames 120");
         }
 
         [Fact]

@@ -25,7 +25,7 @@ namespace QuanoRen.Tests
             string glb = Path.Combine(Path.GetTempPath(), fileName);
             File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
             return TestPlayer.Run("click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click Buttons/Continue", "frames 10",
-                "click ContinueButton", "frames 120");
+                "click Footer/ContinueButton", "frames 120");
         }
 
         [Fact]
@@ -35,7 +35,7 @@ namespace QuanoRen.Tests
             string glb = Path.Combine(Path.GetTempPath(), "h16-bracket.glb");
             File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
             string imported = TestPlayer.Run("click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click Buttons/Continue", "frames 10",
-                "screen", "click ContinueButton", "frames 120");
+                "screen", "click Footer/ContinueButton", "frames 120");
             // The picked file is checked, the optimisation asked, uploaded to the pipeline, and the processed model downloaded.
             Assert.Contains("Importing h16-bracket.glb", imported);
             Assert.Contains("/models/offline?thumbnail=false&intent=jig-model-glb", imported);
@@ -78,7 +78,7 @@ namespace QuanoRen.Tests
 
             // No automatic optimisation, decimated to 0.3: the pipeline is asked for that.
             string chosen = TestPlayer.Run("click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10",
-                "click AutoOptimizeSwitch", "click DecimateSwitch", "type DecimationValueField 0.3", "click ContinueButton", "frames 10");
+                "click AutoOptimizeSwitch", "click DecimateSwitch", "type DecimationValueField 0.3", "click Footer/ContinueButton", "frames 10");
             Assert.Contains("/models/offline?thumbnail=false&intent=jig-model-glb&skip-auto-optimization=true&has-decimation=true&decimation-rate=0.3&", chosen);
         }
 
@@ -368,7 +368,7 @@ namespace QuanoRen.Tests
             string glb = Path.Combine(Path.GetTempPath(), "lib16-new.glb");
             File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
             string replaced = TestPlayer.Run("click AddToggle", "frames 30", "click AddMenu/ReplaceModelItem", "frames 30", "pick " + glb, $"click {popup.name}/ImportButton", "frames 10",
-                "click ContinueButton", "frames 180");
+                "click Footer/ContinueButton", "frames 180");
             Assert.Contains("/models/offline", replaced);
             Assert.True(original == null);
             Assert.False(GameManager.Instance.IsReplacing);
@@ -388,7 +388,7 @@ namespace QuanoRen.Tests
             string glb = Path.Combine(Path.GetTempPath(), "lib16-cancel.glb");
             File.WriteAllBytes(glb, EditingImportTests.TriangleGlb());
             string sent = TestPlayer.Run("click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click Buttons/Continue", "frames 10",
-                "click ContinueButton", "screen");
+                "click Footer/ContinueButton", "screen");
             Assert.Contains("Upload for processing...", sent);
             string cancelled = TestPlayer.Run("click LoadingIndicatorCanvasController/CancelButton", "frames 120", "screen");
             Assert.DoesNotContain("/me/jigs/offline/", cancelled);
@@ -402,7 +402,7 @@ namespace QuanoRen.Tests
             OpenWorkspace("lib16_obj");
             string obj = Path.Combine(Path.GetTempPath(), "lib16-plate.obj");
             File.WriteAllText(obj, "v 0 0 0\nv 1 0 0\nv 1 1 0\nv 0 1 0\ng Panel\nusemtl Blue\nf 1 2 3 4\ng Tip\nf -4 -3 -2\n");
-            string imported = TestPlayer.Run("click AddToggle", "frames 30", "pick " + obj, "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            string imported = TestPlayer.Run("click AddToggle", "frames 30", "pick " + obj, "click ImportCadItem", "frames 10", "click Footer/ContinueButton", "frames 120");
             Assert.Contains("/models/offline?thumbnail=false&intent=jig-model-glb&", imported);
             Assert.Matches(@"Downloaded \d+/\d+ from \S+lib16-plate\.glb", imported);
             // Each group comes in as an element under the model's inner parent, its faces fanned into triangles.

@@ -35,7 +35,7 @@ namespace QuanoRen.Tests
             PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
             TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {email}", $"type {SignIn}PasswordInputField secret",
                 $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 120",
-                "click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+                "click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click Footer/ContinueButton", "frames 120");
             return (Object.FindObjectsOfType<QuanoRen.JigElements.RenderedElement>().Single(e => e.name.EndsWith("_Tri")),
                 UIController.Instance.MainCanvasController.ToolBarController.ColorPickerController.TexturePanelController);
         }
@@ -51,7 +51,7 @@ namespace QuanoRen.Tests
             PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
             TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {email}", $"type {SignIn}PasswordInputField secret",
                 $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300",
-                "click AddToggle", "frames 5", $"pick {path}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+                "click AddToggle", "frames 5", $"pick {path}", "click ImportCadItem", "frames 10", "click Footer/ContinueButton", "frames 120");
             UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();
             TestPlayer.Run("frames 30");
             return SelectionManager.Instance.SelectedElement.transform;
@@ -276,7 +276,7 @@ namespace QuanoRen.Tests
             PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
             string import = TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField prop4meta@x.com", $"type {SignIn}PasswordInputField secret",
                 $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300",
-                "click AddToggle", "frames 5", $"pick {path}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+                "click AddToggle", "frames 5", $"pick {path}", "click ImportCadItem", "frames 10", "click Footer/ContinueButton", "frames 120");
             Assert.DoesNotContain("Cannot read MemeMetaFile", import);
             Assert.DoesNotContain("[MemeMeta] Mesh transform not found", import);
             Assert.Contains("[MemeMeta] No texture references", import);   // the cube's material reached, it has no texture
@@ -381,7 +381,7 @@ namespace QuanoRen.Tests
             CubeWithPropertiesPanel("props14_slider@x.com");
             string second = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-cube2.glb");
             System.IO.File.WriteAllBytes(second, EditingViewTests.CubeGlb(1.2f));
-            TestPlayer.Run("click AddToggle", "frames 5", $"pick {second}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            TestPlayer.Run("click AddToggle", "frames 5", $"pick {second}", "click ImportCadItem", "frames 10", "click Footer/ContinueButton", "frames 120");
             var parts = ElementManager.Instance.JigElements.Where(e => e.CompareTag("element")).Cast<QuanoRen.JigElements.RenderedElement>().ToArray();
             Vector3 first = Camera.main.WorldToScreenPoint(parts[0].GetComponent<Collider>().bounds.center);
             TestPlayer.Run("keydown LeftControl", $"press {first.x} {first.y}", "frames 1", "release", "frames 30", "keyup LeftControl", "frames 1");

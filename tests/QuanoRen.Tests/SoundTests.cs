@@ -196,7 +196,7 @@ namespace QuanoRen.Tests
             File.WriteAllBytes(cube, EditingViewTests.CubeGlb());
             PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
             TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField sound3video@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
-                "click CreatePanelController/CreateJigButton_IPAD", "frames 300", "click AddToggle", "frames 5", $"pick {cube}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+                "click CreatePanelController/CreateJigButton_IPAD", "frames 300", "click AddToggle", "frames 5", $"pick {cube}", "click ImportCadItem", "frames 10", "click Footer/ContinueButton", "frames 120");
             // The imported model is selected; the properties panel's material library opens the tool bar's colour picker with its texture panel,
             // whose diffuse cell (in no field: the scene wires it) opens the upload popup, where a video link is typed.
             UIController.Instance.MainCanvasController.WorkspaceController.OnDisplayAdvancedToolPanelButtonClicked();

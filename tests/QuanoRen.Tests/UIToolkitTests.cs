@@ -312,7 +312,7 @@ namespace QuanoRen.Tests
             Assert.Contains("DecimationValueField/TextField: 0.7", Screen());
             TestPlayer.Run("type DecimationValueField 5");
             Assert.Contains("DecimationValueField/TextField: 1.0", Screen());
-            TestPlayer.Run("type DecimationValueField 0.36", "click AutoOptimizeSwitch", "click ContinueButton", "frames 30");
+            TestPlayer.Run("type DecimationValueField 0.36", "click AutoOptimizeSwitch", "click Footer/ContinueButton", "frames 30");
 
             Assert.False(chosen.AutoOptimize);
             Assert.True(chosen.HasDecimation);
