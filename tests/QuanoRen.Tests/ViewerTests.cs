@@ -53,11 +53,14 @@ namespace QuanoRen.Tests
             Assert.False(game.IsJigLoaded);
         }
 
+        // HD graphics chosen in the app options is applied at the next start.
         [Fact]
         public void TheHdGraphicsPreferenceIsAppliedAtStart()
         {
-            TestPlayer.Fresh();
-            PlayerPrefs.SetInt("hdGraphics", 1);
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField view27_hd@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                "click GraphicsSettingsSwitch", "frames 30", "click Ok", "frames 30");
+            Runner.Reset();
             Runner.Start(System.Reflection.Assembly.Load("QuanoRen"));
             TestPlayer.Run("frames 10");
             Assert.Equal(QuanoRen.Core.GraphicsQuality.High, QuanoRen.Core.SettingsManager.Graphics.CurrentQuality);
