@@ -47,7 +47,7 @@ namespace QuanoRen.Tests
             string cube = Path.Combine(Path.GetTempPath(), "steps27staff-cube.glb");
             File.WriteAllBytes(cube, EditingViewTests.CubeGlb());
             RibbonTests.OpenWorkspace("steps27staff");
-            TestPlayer.Run("click AddToggle", "frames 5", $"pick {cube}", "click ImportCadItem", "frames 10", "click Continue", "frames 10", "click ContinueButton", "frames 120");
+            TestPlayer.Run("click AddToggle", "frames 5", $"pick {cube}", "click ImportCadItem", "frames 10", "click Continue", "frames 10", "click Footer/ContinueButton", "frames 120");
             UnityEngine.GameObject model = SelectionManager.Instance.SelectedElement;
 
             TestPlayer.Run("click StaffToggle", "frames 10", "click ActionsItem", "frames 10", "type ActionsPanelController/TargetUrl https://vendor.example/manual",

@@ -47,7 +47,7 @@ namespace QuanoRen.Tests
             Assert.Equal(new Vector3(-1f, 0f, 0f), mesh.vertices[1]);
             Assert.Equal(new[] { 0, 2, 1 }, mesh.triangles);
             Assert.Equal(Color.red, tri.Renderer.material.color);
-            string refused = TestPlayer.Run("click AddToggle", "frames 5", "pick " + broken, "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120", "screen");
+            string refused = TestPlayer.Run("click AddToggle", "frames 5", "pick " + broken, "click ImportCadItem", "frames 10", "click Footer/ContinueButton", "frames 120", "screen");
             Assert.Contains("Title: Oops...", refused);
             Assert.Contains("Description: " + QuanoRen.JigWorkshop.GLB.GLBModelLoaderUtils.InvalidFileMessage.Split('\n')[0], refused);
         }

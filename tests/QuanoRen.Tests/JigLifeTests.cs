@@ -177,7 +177,7 @@ namespace QuanoRen.Tests
             System.IO.File.WriteAllBytes(path, EditingViewTests.CubeGlb());
             return TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {user}@x.com", $"type {SignIn}PasswordInputField secret",
                 $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300",
-                "click AddToggle", "frames 5", $"pick {path}", "click ImportCadItem", "frames 10", "click Buttons/Continue", "frames 10", "click ContinueButton", "frames 120");
+                "click AddToggle", "frames 5", $"pick {path}", "click ImportCadItem", "frames 10", "click Buttons/Continue", "frames 10", "click Footer/ContinueButton", "frames 120");
         }
 
         [Fact]

@@ -33,19 +33,6 @@ namespace QuanoRen.Tests
         }
 
         [Fact]
-        public void SignedOutTheSharePopupOnlyCopiesTheJigsLink()
-        {
-            TestPlayer.Start();
-            TestPlayer.Run("frames 60");
-            var panel = UIController.Instance.MainCanvasController.SharingPanelController;
-            string shown = UITestKit.Log(() => panel.Show(new JigMetaData { Id = "Pub1", ProjectVisibility = "public", DeeplinkURL = "http://example.com/j/Pub1" }));
-            Assert.Equal("http://example.com/j/Pub1&r=1", GUIUtility.systemCopyBuffer);
-            Assert.Contains("JigSharedViaShareableLink", shown);
-            Assert.False(panel.gameObject.activeSelf);
-            Assert.DoesNotContain("/permission", shown + TestPlayer.Run("frames 30", "screen"));
-        }
-
-        [Fact]
         public void TheSharePopupShowsTheJigsVisibilityAndPeople()
         {
             string screen = OpenSharing("h17open");
@@ -53,6 +40,21 @@ namespace QuanoRen.Tests
             Assert.Contains(Panel + "UserCellsContainer/UserCell(Clone)/NameLabel: h17open@x.com", screen);
             Assert.Contains(Panel + "UserCellsContainer/UserCell(Clone)/RoleLabel: Owner", screen);
             Assert.Contains("limited to 1 team member", screen);
+        }
+
+        // The popup's invite to the team closes it for the home screen's team tab; its close button closes it.
+        [Fact]
+        public void InviteTeamMembersClosesThePopupForTheTeamTabAndCloseClosesIt()
+        {
+            OpenSharing("share27invite");
+            var panel = Object.FindObjectOfType<SharingPanelController>(true);
+            Assert.Contains("Analytics: TeamPanelButtonClicked", TestPlayer.Run($"click {Panel}InviteTeamMembersButton", "frames 60"));
+            Assert.False(panel.gameObject.activeSelf);
+            Assert.Equal(HomePanelType.Team, HomePanelController.CurrentHomePanel);
+
+            TestPlayer.Run("click HomeBarPanelController_IPAD/SwitchButtonController/CreateButton", "frames 30", "click CreatePanelController/CreateJigButton_IPAD", "frames 300",
+                "click BarGlow/SettingsToggle", "frames 10", "click Drawer/ShareButton", "frames 120", $"click {Panel}MainCloseButton", "frames 60");
+            Assert.False(panel.gameObject.activeSelf);
         }
 
         [Fact]

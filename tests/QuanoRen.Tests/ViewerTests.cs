@@ -53,11 +53,14 @@ namespace QuanoRen.Tests
             Assert.False(game.IsJigLoaded);
         }
 
+        // HD graphics chosen in the app options is applied at the next start.
         [Fact]
         public void TheHdGraphicsPreferenceIsAppliedAtStart()
         {
-            TestPlayer.Fresh();
-            PlayerPrefs.SetInt("hdGraphics", 1);
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField view27_hd@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                "click GraphicsSettingsSwitch", "frames 30", "click Ok", "frames 30");
+            Runner.Reset();
             Runner.Start(System.Reflection.Assembly.Load("QuanoRen"));
             TestPlayer.Run("frames 10");
             Assert.Equal(QuanoRen.Core.GraphicsQuality.High, QuanoRen.Core.SettingsManager.Graphics.CurrentQuality);
@@ -163,6 +166,44 @@ namespace QuanoRen.Tests
             string driver = TestPlayer.Run("click ViewerUpgradePopupController/Button", "frames 60", "screen");
             Assert.Contains("Analytics: ViewerEventPopupUpgradeClicked", driver);
             Assert.Contains("GenericUpgradeDriverPopupController/TitleLabel: It's time to upgrade your plan", driver);
+            // The upgrade popup's Talk to us books a demo and its link compares the plans.
+            string links = TestPlayer.Run("click GenericUpgradeDriverPopupController/TalkToUsButton", "click GenericUpgradeDriverPopupController/ComparePlansLink");
+            Assert.Contains("OpenURL: https://link.vendor.example/e/book-a-demo", links);
+            Assert.Contains("OpenURL: https://www.vendor.example/pricing", links);
+        }
+
+        // The owner viewing their own jig shares it from the HUD's share button.
+        [Fact]
+        public void TheHudsShareButtonOpensTheSharePopupForTheOwnersJig()
+        {
+            ViewOthersJig("view27owner@x.com", "Mine", "view27owner@x.com");
+            string shared = TestPlayer.Run($"click {Hud}ShareJigButton", "frames 60", "screen");
+            Assert.Contains("MainCanvasController/SharingPanelController/JigVisibilityDropdown/Label: Anyone with the link", shared);
+            Assert.Contains("Analytics: ShareButtonClicked", shared);
+        }
+
+        // On the desktop the HUD's small QR code opens the centre one for a phone; closed, its button brings the small one back.
+        [Fact]
+        public void TheSmallQRCodeOpensTheCentreCodeAndClosedItsButtonBringsItBack()
+        {
+            ViewOthersJig("view27maker@x.com", "Code", "view27qr@x.com");
+            string centre = TestPlayer.Run($"click {Hud}SmallQRCode/OpenCentreQRCodePanel", "frames 30", "screen");
+            Assert.Contains("QrCodePopupController/DescriptionLabel: Scan the QR code with your device to view your Jig in AR", centre);
+            Assert.Contains("Analytics: ViewQRCodeInARClicked", TestPlayer.Run($"click {Hud}SmallQRCode/CloseSmallQRButton", $"click {Hud}SmallQRCode/QRCodeButton", "frames 30"));
+            Assert.Null(Runner.FindObject(Hud + "SmallQRCode/QRCodeButton"));
+        }
+
+        // The explode toggle among the HUD's options shows the explode slider.
+        [Fact]
+        public void TheHudsExplodeToggleShowsTheExplodeSlider()
+        {
+            ViewOthersJig("view27maker@x.com", "Apart", "view27explode@x.com");
+            var slider = Runner.FindObject(Hud + "ExplodeJigSliderCanvasGroup").GetComponent<CanvasGroup>();
+            TestPlayer.Run($"click {Hud}OptionsToggleButton", "frames 30");
+            Assert.Equal(0f, slider.alpha);
+            TestPlayer.Run($"click {Hud}ExplodeJigToggleButton", "frames 30");
+            Assert.Equal(1f, slider.alpha);
+            Assert.True(slider.interactable);
         }
 
         // The HUD's options button opens the options (faded in, the step controls out of the way) and closes them again.
@@ -181,7 +222,7 @@ namespace QuanoRen.Tests
         }
 
         // On a device the AR view shows the plane marker on the floor the session found under the screen's centre; a tap
-        // there places the jig on it and the HUD is told.
+        // there places the jig on it and the HUD is told; its reposition panel then opens and hides.
         [Fact]
         public void OnADeviceATapPlacesTheJigOnTheFloorUnderTheMarker()
         {
@@ -200,6 +241,13 @@ namespace QuanoRen.Tests
                 Assert.False(ar.PlaneMarkerController.gameObject.activeSelf);
                 Assert.Equal(0f, GameManager.Instance.CentreLock.transform.position.y, 3);
                 Assert.Equal(ar.PlaneMarkerController.transform.position, GameManager.Instance.CentreLock.transform.position);
+
+                // Placed, the reposition panel's button opens its arrows and its hide button closes them.
+                var reposition = UnityEngine.Object.FindObjectOfType<QuanoRen.UI.ARRepositionPanelController>();
+                TestPlayer.Run($"click {Hud}RepositionPanelController/RepositionButton", "frames 30");
+                Assert.True(reposition.IsOn);
+                TestPlayer.Run($"click {Hud}RepositionPanelController/HideButton", "frames 30");
+                Assert.False(reposition.IsOn);
             }
             finally
             {
@@ -254,7 +302,7 @@ namespace QuanoRen.Tests
         }
 
         // The owner's plan shows the first two of the jig's four steps: the banner says so, and next at the second step shows
-        // the end of the preview with its See pricing instead of moving on; a click on it brings the banner back.
+        // the end of the preview with its See pricing (the upgrade popup) instead of moving on; a click on it brings the banner back.
         [Fact]
         public void StepsPastTheOwnersPlanLimitShowTheBannerAndThenTheEndOfThePreview()
         {
@@ -270,6 +318,10 @@ namespace QuanoRen.Tests
             Assert.Contains(Banner + "HeaderText: That's the end of the preview", end);
             Assert.Contains(Banner + "ButtonLabel: See pricing", end);
             Assert.Contains("Analytics: ViewerEventUpgradePopupShown", end);
+
+            string pricing = TestPlayer.Run($"click {Banner}ButtonContainer", "frames 30", "screen");
+            Assert.Contains("GenericUpgradeDriverPopupController/TitleLabel: It's time to upgrade your plan", pricing);
+            Assert.Contains("Analytics: ViewerEventPopupUpgradeClicked", pricing);
 
             string banner = TestPlayer.Run($"click {Banner}HeaderText", "frames 60", "screen");
             Assert.Contains(Banner + "HeaderText: On your current plan you can only view the first 2 steps", banner);

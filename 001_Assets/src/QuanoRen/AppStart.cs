@@ -417,16 +417,133 @@ namespace QuanoRen
         // The viewer's HUD: sharing, explode, reposition.
         private static void Viewer()
         {
+            // The HUD's share button; the explode slider (its toggle is wired by name); the reposition panel's reposition and hide buttons.
+            var hud = Object.FindObjectOfType<ARUIPanelController>(true);
+            UnityEventTools.AddPersistentListener(Field<Button>(hud, "_shareJigButton").onClick, hud.OnShareButtonClicked);
+            UnityEventTools.AddPersistentListener(Field<Slider>(hud, "_explodeJigSlider").onValueChanged, hud.OnExplodeJigRatioValueChanged);
+            var reposition = Field<ARRepositionPanelController>(hud, "_repositionPanelController");
+            UnityEventTools.AddPersistentListener(Control<Button>(reposition, "RepositionButton").onClick, reposition.OnRepositionButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(reposition, "HideButton").onClick, reposition.OnHideButtonClicked);
+            // Its reset-scale and Vision Pro buttons, the staff's field for the explode's reach; the small QR code's buttons (the centre
+            // code, close) and the button that brings it back; the preview banner's See pricing.
+            UnityEventTools.AddPersistentListener(Control<Button>(hud, "ResetScaleButton").onClick, hud.OnResetScaleButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(hud, "OpenInAVPButton").onClick, hud.OnOpenInAVPButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<TMPro.TMP_InputField>(hud, "MaxExplodeRatioInputField").onEndEdit, hud.OnMaxExplodeRatioValueChanged);
+            var smallQRCode = Field<SimpleQRCodePanelController>(hud, "_smallQRCode");
+            UnityEventTools.AddPersistentListener(Control<Button>(smallQRCode, "OpenCentreQRCodePanel").onClick, smallQRCode.OnOpenCentreQRCodePanelClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(smallQRCode, "CloseSmallQRButton").onClick, smallQRCode.OnCloseSmallQRButtonClicked);
+            var qrCodeButton = Field<QRCodeButton>(smallQRCode, "_QRCodeButton");
+            UnityEventTools.AddPersistentListener(qrCodeButton.gameObject.AddComponent<Button>().onClick, qrCodeButton.OnQRButtonClicked);
+            var previewBanner = Object.FindObjectOfType<PreviewViewerBannerController>(true);
+            UnityEventTools.AddPersistentListener(Field<GameObject>(previewBanner, "_buttonContainer").AddComponent<Button>().onClick, previewBanner.OnPreviewViewerButtonClicked);
+
+            // The share popup's close buttons (the main panel's, and the access panel's back to sharing), its refresh, its invite to the
+            // team and its password link; an embed option's number field (the cell the popup copies).
+            var sharing = Object.FindObjectOfType<SharingPanelController>(true);
+            UnityEventTools.AddPersistentListener(Control<Button>(sharing, "MainCloseButton").onClick, sharing.OnMainCloseButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(sharing, "SecondaryCloseButton").onClick, sharing.OnSecondaryCloseButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(sharing, "RefreshButton").onClick, sharing.OnRefreshButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(sharing, "InviteTeamMembersButton").onClick, sharing.OnInviteTeamMembersButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(sharing, "PasswordLink").onClick, sharing.OnPasswordLinkClicked);
+            var embedCell = Field<SharingPanelEmbedCell>(sharing, "_embedCell");
+            UnityEventTools.AddPersistentListener(Field<TMPro.TMP_InputField>(embedCell, "_inputField").onEndEdit, embedCell.OnInputfieldEndEdit);
         }
 
         // Sign-up and onboarding: the about-you form and the onboarding pages.
         private static void SignUp()
         {
+            // The about-you form, hidden until the code shows it: its continue button, its terms and privacy links, the use cases.
+            var form = Object.FindObjectOfType<UserInfoFormController>(true);
+            UnityEventTools.AddPersistentListener(Control<Button>(form, "ContinueButton").onClick, form.OnContinueButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(form, "TermsLink").onClick, form.OnTermsLinkClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(form, "PrivacyLink").onClick, form.OnPrivacyLinkClicked);
+            Choices(Field<SimpleDropdown>(form, "_usecaseDropdown").transform, "Training", "Sales", "Marketing", "Education", "Other");
+            form.gameObject.SetActive(false);
+
+            // The onboarding panel's pages in their order, the first showing (the others slide in), each with its buttons. The first
+            // follows the sign-in form: signed in, the panel fades out; signed up, the next page slides in.
+            var onboarding = Object.FindObjectOfType<OnboardingPanelController>(true);
+            var signup = Control<OnboardingSignupPageController>(onboarding, "OnboardingSignupPage");
+            var landing = Control<OnboardingLandingPageController>(onboarding, "OnboardingLandingPage");
+            var examples = Control<OnboardingJigExamplePageController>(onboarding, "OnboardingJigExamplePage");
+            var calendar = Control<OnboardingCalendarPageController>(onboarding, "OnboardingCalendarPage");
+            onboarding.Pages.AddRange(new OnboardingPageController[] { signup, landing, examples, calendar });
+            foreach (OnboardingPageController page in onboarding.Pages)
+            {
+                // Inside the panel a page's field of it got a panel of its own: the page's panel is the one it sits in.
+                Object.DestroyImmediate(Field<OnboardingPanelController>(page, "_onboardingPanelController").gameObject);
+                Set(page, "_onboardingPanelController", onboarding);
+                page.gameObject.SetActive(page == signup);
+            }
+            // The sign-in form (a form of its own made for the field while the scene held two goes).
+            var signIn = Object.FindObjectOfType<MainCanvasController>(true).SignupPanelController;
+            var made = Field<SignupPanelController>(signup, "_signupPanelController");
+            if (made != signIn) Object.DestroyImmediate(made.gameObject);
+            Set(signup, "_signupPanelController", signIn);
+            UnityEventTools.AddPersistentListener(Control<Button>(landing, "ContinueButton").onClick, landing.OnContinueButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(examples, "ViewJigButton").onClick, examples.OnViewJigButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(examples, "ContinueButton").onClick, examples.OnContinueButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(examples, "BackButton").onClick, examples.OnBackButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(calendar, "BookDemoButton").onClick, calendar.OnBookDemoButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(calendar, "LaterButton").onClick, calendar.OnLaterButtonClicked);
+
+            // The example page's tiles, prefabs the page copies into its layout: each a toggle with its example jig and use case.
+            Transform prefabs = Control<RectTransform>(examples, "JigTiles");
+            prefabs.gameObject.SetActive(false);
+            foreach (var (jigId, usecase) in new[] { ("ExTrain1", "Training"), ("ExSales1", "Sales"), ("ExMarkt1", "Marketing") })
+            {
+                var tile = Control<SimpleToggle>(prefabs, "Tile" + usecase).gameObject.AddComponent<JigPreviewTileController>();
+                Set(tile, "_jigId", jigId);
+                Set(tile, "_usecase", usecase);
+                Field<System.Collections.Generic.List<GameObject>>(examples, "_jigTiles").Add(tile.gameObject);
+            }
         }
 
         // Panels the code shows or finds that nothing else holds: the notification banner, the upgrade driver, the toast's link.
         private static void Panels()
         {
+            // The notification banner on the home panel, fading its canvas group in and out: the look of each alert type the
+            // notices name, its text's links calling the banner, and its close button.
+            var home = Object.FindObjectOfType<HomePanelController>(true);
+            var fader = Control<CanvasGroup>(home, nameof(NotificationBannerController)).gameObject.AddComponent<SimpleCanvasGroupFader>();
+            Set(fader, "_canvasGroup", fader.GetComponent<CanvasGroup>());
+            Set(fader, "_showTweenEaseCurve", null);
+            Set(fader, "_hideTweenEaseCurve", null);
+            var banner = fader.gameObject.AddComponent<NotificationBannerController>();
+            Set(banner, "_panelControllers", new PanelControllerComponent[] { fader });
+            var styles = ScriptableObject.CreateInstance<NotificationStylesScriptableObject>();
+            styles.NotificationStyles.Add(new NotificationStyle { AlertType = "Info", BackgroundColour = new Color(0.92f, 0.94f, 1f) });
+            styles.NotificationStyles.Add(new NotificationStyle { AlertType = "Warning", BackgroundColour = new Color(1f, 0.95f, 0.8f) });
+            styles.NotificationStyles.Add(new NotificationStyle { AlertType = "Upgrade", BackgroundColour = new Color(0.33f, 0.39f, 0.99f), ShowFeatureGateLock = true });
+            Set(banner, "_notificationsStyleObject", styles);
+            Set(banner, "_origin", "Home");
+            Field<TMPro.TextMeshProUGUI>(banner, "_notificationText").gameObject.AddComponent<OpenHyperLinks>().FunctionTarget = banner.gameObject;
+            UnityEventTools.AddPersistentListener(Field<SVGImporter.SVGImage>(banner, "_closeButton").gameObject.AddComponent<Button>().onClick, banner.OnCloseButtonClicked);
+
+            // The update toast's help link.
+            var toast = Object.FindObjectOfType<AutoUpdateToastNotificationController>(true);
+            UnityEventTools.AddPersistentListener(Field<GameObject>(toast, "_helpLinkLabel").AddComponent<Button>().onClick, toast.OnHelpLinkClicked);
+
+            // The upgrade popups' talk-to-us buttons and pricing links, the information popup's button.
+            var canvas = Object.FindObjectOfType<MainCanvasController>(true);
+            var upgrade = canvas.GenericUpgradeDriverPopupController;
+            UnityEventTools.AddPersistentListener(Control<Button>(upgrade, "TalkToUsButton").onClick, upgrade.OnTalkToUsButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(upgrade, "ComparePlansLink").onClick, upgrade.OnComparePlansLinkClicked);
+            var unlockAVP = canvas.UnlockAVPPopupController;
+            UnityEventTools.AddPersistentListener(Control<Button>(unlockAVP, "TalkToUsButton").onClick, unlockAVP.OnTalkToUsButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(unlockAVP, "LearnMoreLink").onClick, unlockAVP.OnLearnMoreLinkClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(canvas.InformationPopupController, "MainButton").onClick, canvas.InformationPopupController.OnMainButtonClicked);
+
+            // The staff's tools: the device inspector's hide button; each app options panel's PlayerPrefs panel with its delete-all
+            // button, and its notification test panel (the prefab it copies) with its button that moves the banner's last showing back a week.
+            UnityEventTools.AddPersistentListener(Control<Button>(canvas.DeviceInspectorPanelController, "HideButton").onClick, canvas.DeviceInspectorPanelController.OnHideButtonClicked);
+            foreach (AppOptionsPanelController options in Object.FindObjectsOfType<AppOptionsPanelController>(true))
+            {
+                var prefs = Field<RectTransform>(options, "_removePlayerPrefsPanel").gameObject.AddComponent<PlayerPrefsPanelController>();
+                UnityEventTools.AddPersistentListener(Control<Button>(prefs, "DeleteAllButton").onClick, prefs.OnDeleteAllButtonClicked);
+                var test = Field<NotificationTestPanelController>(options, "_notificationTestPanelPrefab");
+                UnityEventTools.AddPersistentListener(Control<Button>(test, "SubtractWeekFromLastShownTimeButton").onClick, test.OnSubtractWeekFromLastShownTimeClicked);
+            }
         }
 
         // A field the scene's inspector set (declared on the owner's type or a base of it).
