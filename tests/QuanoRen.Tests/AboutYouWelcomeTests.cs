@@ -14,7 +14,7 @@ namespace QuanoRen.Tests
     public class AboutYouWelcomeTests
     {
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-        const string SignUp = "CreatePanelController/SignupPanelController/", Form = "MainCanvasController/UserInfoFormController/";
+        const string SignUp = "SignUpOverlay/SignupPanelController/", Form = "MainCanvasController/UserInfoFormController/";
 
         // What the scene holds and the stand-in cannot know: buttons the inspector wires to a component's handlers
         // (On<Name>Clicked() becomes a button <Name> under the component's object).

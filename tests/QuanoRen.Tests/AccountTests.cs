@@ -7,7 +7,7 @@ namespace QuanoRen.Tests
 {
     public class AccountTests
     {
-        const string SignIn = "MainCanvasController/SignupPanelController/";
+        const string SignIn = "SignUpOverlay/SignupPanelController/";
 
         [Fact]
         public void SignInWithEmailAndPasswordThenSignOut()
@@ -15,7 +15,7 @@ namespace QuanoRen.Tests
             TestPlayer.Start();
             string failed = TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField ada@example.com", $"click {SignIn}SubmitButton", "frames 120", "screen");
             Assert.False(Security.IsLoggedIn());
-            Assert.Contains("MainCanvasController/SignupPanelController/ErrorPanelText: Wrong email or password.", failed);
+            Assert.Contains("SignUpOverlay/SignupPanelController/ErrorPanelText: Wrong email or password.", failed);
 
             string screen = TestPlayer.Run($"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300", "screen");
             Assert.True(Security.IsLoggedIn());
@@ -29,6 +29,10 @@ namespace QuanoRen.Tests
             Assert.Equal("ada's team", account.CurrentTenant.Name);
             Assert.Same(account.CurrentTenant.Style, JigUIStyle.Current);
             Assert.Contains("AppOptionsPanelController/EmailLabel: ada@example.com", screen);
+            // Home, its one sign-in form hidden with the Create tab's overlay.
+            Assert.Contains("JigsCountLabel_IPAD: You have 0 Jigs", screen);
+            Assert.DoesNotContain("SignupPanelController", screen);
+            Assert.Same(Object.FindObjectOfType<SignupPanelController>(true), UIController.Instance.MainCanvasController.SignupPanelController);
 
             TestPlayer.Run("click HomeBarPanelController_IPAD/AppOptionsButton", "frames 30", "click HomeSideBarController/AppOptionsPanelController/LogoutButton", "frames 300");
             Assert.False(Security.IsLoggedIn());

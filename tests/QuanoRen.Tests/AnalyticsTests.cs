@@ -6,7 +6,7 @@ namespace QuanoRen.Tests
 {
     public class AnalyticsTests
     {
-        const string SignIn = "MainCanvasController/SignupPanelController/";
+        const string SignIn = "SignUpOverlay/SignupPanelController/";
 
         [Fact]
         public void SignInIdentifiesTheUserWithTraitsAndTracksTheEventOnTheServerStandIn()

@@ -10,7 +10,7 @@ namespace QuanoRen.Tests
     // Step 12: editing elements in the 3D view, reached from sign-in through the workspace.
     public class EditingViewTests
     {
-        const string SignIn = "MainCanvasController/SignupPanelController/";
+        const string SignIn = "SignUpOverlay/SignupPanelController/";
 
         // A unit cube .glb (a node per x, each moved x along x, all the one twelve-triangle mesh; one node at 0 when none
         // is given) built by hand: JSON chunk, then BIN chunk.

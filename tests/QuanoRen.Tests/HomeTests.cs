@@ -11,7 +11,7 @@ namespace QuanoRen.Tests
 {
     public class HomeTests
     {
-        const string SignIn = "MainCanvasController/SignupPanelController/";
+        const string SignIn = "SignUpOverlay/SignupPanelController/";
         const string Bar = "HomeBarPanelController_IPAD/";
 
         [Fact]

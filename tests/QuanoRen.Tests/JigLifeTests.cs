@@ -9,7 +9,7 @@ namespace QuanoRen.Tests
 {
     public class JigLifeTests
     {
-        const string SignIn = "MainCanvasController/SignupPanelController/";
+        const string SignIn = "SignUpOverlay/SignupPanelController/";
 
         // Signs in and clicks the home screen's create button: the jig is made on the server and opened.
         static string SignInAndCreate(string email)

@@ -8,7 +8,7 @@ namespace QuanoRen.Tests
 {
     public class ModelLibraryTests
     {
-        const string SignIn = "MainCanvasController/SignupPanelController/";
+        const string SignIn = "SignUpOverlay/SignupPanelController/";
         const string Store = "MainCanvasController/ModelStorePanelController/";
         const string Tile = Store + "ScrollGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)";
 

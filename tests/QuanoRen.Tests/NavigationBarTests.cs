@@ -8,7 +8,7 @@ namespace QuanoRen.Tests
 {
     public class NavigationBarTests
     {
-        const string SignIn = "MainCanvasController/SignupPanelController/";
+        const string SignIn = "SignUpOverlay/SignupPanelController/";
         const string Bar = "NavigationBar UI Toolkit/";
 
         // Signs in and creates a jig, which opens the workshop with its navigation bar.

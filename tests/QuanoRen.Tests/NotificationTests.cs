@@ -15,7 +15,7 @@ namespace QuanoRen.Tests
     public class NotificationTests
     {
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-        const string SignIn = "MainCanvasController/SignupPanelController/", B = "HomePanelController/NotificationBannerController/";
+        const string SignIn = "SignUpOverlay/SignupPanelController/", B = "HomePanelController/NotificationBannerController/";
 
         static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, Any).GetValue(owner);
 

@@ -69,7 +69,7 @@ namespace QuanoRen.Tests
         public void PagesGoNextBackAndToAPageOpenTheChosenExampleAndBookADemoOrSkip()
         {
             TestPlayer.Start();
-            const string SignIn = "MainCanvasController/SignupPanelController/", P = "OnboardingPanelController/";
+            const string SignIn = "SignUpOverlay/SignupPanelController/", P = "OnboardingPanelController/";
             string pump = SharedJig("Pump");
             var panel = ScenePages(typeof(OnboardingLandingPageController), typeof(OnboardingJigExamplePageController), typeof(OnboardingCalendarPageController));
             SceneTiles((OnboardingJigExamplePageController)panel.Pages[1], ("Tr41n1ng", "Training"), (pump, "Sales"));

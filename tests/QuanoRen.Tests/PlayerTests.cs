@@ -13,8 +13,8 @@ namespace QuanoRen.Tests
             string screen = TestPlayer.Run("frames 300", "screen");
             Assert.Equal(before + 300, Time.frameCount);
             Assert.DoesNotContain("Exception:", screen);
-            Assert.Contains("MainCanvasController/SignupPanelController/PageHeaderText: Log in with your QuanoRen account", screen);
-            Assert.Contains("MainCanvasController/SignupPanelController/SubmitButton: Login", screen);
+            Assert.Contains("SignUpOverlay/SignupPanelController/PageHeaderText: Log in with your QuanoRen account", screen);
+            Assert.Contains("SignUpOverlay/SignupPanelController/SubmitButton: Login", screen);
             Assert.False(Runner.QuitRequested);
             TestPlayer.Run("quit");
             Assert.True(Runner.QuitRequested);

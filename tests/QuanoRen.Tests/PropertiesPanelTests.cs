@@ -9,7 +9,7 @@ namespace QuanoRen.Tests
 {
     public class PropertiesPanelTests
     {
-        const string SignIn = "MainCanvasController/SignupPanelController/", Panel = "AdvancedTools UI Toolkit/Panel/";
+        const string SignIn = "SignUpOverlay/SignupPanelController/", Panel = "AdvancedTools UI Toolkit/Panel/";
 
         // Signs in, creates a jig, adds a text box from the add menu (which selects it) and opens the properties panel
         // as its button in the workspace does (the scene wires that button; see the README). A paid team is made so

@@ -11,7 +11,7 @@ namespace QuanoRen.Tests
     // The step ribbon of the workspace (issue 15), reached from the sign-in screen.
     public class RibbonTests
     {
-        const string SignIn = "MainCanvasController/SignupPanelController/";
+        const string SignIn = "SignUpOverlay/SignupPanelController/";
         const string Ribbon = "StageRibbonPanelController/";
         const string Tile = Ribbon + "Content/StepTile(Clone)/";
 

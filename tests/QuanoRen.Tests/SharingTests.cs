@@ -6,7 +6,7 @@ namespace QuanoRen.Tests
 {
     public class SharingTests
     {
-        const string SignIn = "MainCanvasController/SignupPanelController/";
+        const string SignIn = "SignUpOverlay/SignupPanelController/";
         const string Panel = "MainCanvasController/SharingPanelController/";
 
         // Signs in, creates a jig and opens its share popup from the settings drawer.

@@ -10,7 +10,7 @@ namespace QuanoRen.Tests
 {
     public class SignInLinkTests
     {
-        const string SignUp = "MainCanvasController/SignupPanelController/";
+        const string SignUp = "SignUpOverlay/SignupPanelController/";
         static readonly string Api = Environment.GetEnvironmentVariable("QUANOREN_API_URL");
 
         [Fact]

@@ -12,7 +12,7 @@ namespace QuanoRen.Tests
     // The step's sound panel (issue 18), reached from the sign-in screen.
     public class SoundTests
     {
-        const string SignIn = "MainCanvasController/SignupPanelController/";
+        const string SignIn = "SignUpOverlay/SignupPanelController/";
         const string Panel = "StageInstructionPanel_DESKTOP/SoundPanel/";
 
         static SoundPanelController OpenWorkspace(string user, System.Action atHome = null)

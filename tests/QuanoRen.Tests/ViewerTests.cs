@@ -10,7 +10,7 @@ namespace QuanoRen.Tests
     public class ViewerTests
     {
         const string Hud = "ArUIPanelController/";
-        const string SignIn = "MainCanvasController/SignupPanelController/";
+        const string SignIn = "SignUpOverlay/SignupPanelController/";
 
         // A jig someone else made, on the server, shared with anyone who has its link.
         static string OthersJig(string owner, string name, int steps = 2)

@@ -144,9 +144,16 @@ namespace QuanoRen
             };
         }
 
-        // The sign-in form the scene holds.
+        // The sign-in form the scene holds: one, inside the Create tab's sign-up overlay (hidden with it after sign-in), and the
+        // main canvas names that same form.
         private static void SignIn()
         {
+            var create = Object.FindObjectOfType<CreatePanelController>(true);
+            var form = Field<SignupPanelController>(create, "_signupPanelController");
+            form.transform.SetParent(Field<GameObject>(create, "_signUpOverlay").transform, false);
+            var canvas = Object.FindObjectOfType<MainCanvasController>(true);
+            Object.DestroyImmediate(canvas.SignupPanelController.gameObject);
+            canvas.SignupPanelController = form;
         }
 
         // The step ribbon's controls, inspector calls and prefab parts.

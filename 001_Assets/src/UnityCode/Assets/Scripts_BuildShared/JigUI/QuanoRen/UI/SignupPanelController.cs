@@ -167,7 +167,7 @@ namespace QuanoRen
             _emailInputField.SetValidateAutomatically(false);
             _passwordInputField.ValidationLogic -= ValidatePassword;
             _passwordInputField.SetValidateAutomatically(false);
-            _submitButton.GetComponentInChildren<TMP_Text>().text = "Login";
+            _submitButton.GetComponentInChildren<TMP_Text>(true).text = "Login";
             _signupButton.gameObject.SetActive(true);
         }
         
