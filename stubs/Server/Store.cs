@@ -112,7 +112,7 @@ namespace QuanoRen.Server
         }
 
         static readonly string[] MemberPermissions = { "jigs:view", "jigs:create", "jigs:edit", "jigs:delete", "jigs:copy", "library:view" };
-        static readonly string[] PaidPermissions = { "library:create", "library:edit", "library:delete" };
+        static readonly string[] PaidPermissions = { "library:create", "library:edit", "library:delete", "jigs:offline" };
         // The team's own creator (its first user, who signed up) manages it: its members and its jigs.
         static readonly string[] OwnerPermissions = { "tenant:manage", "tenant_jigs:view", "tenant_jigs:manage" };
 

@@ -38,5 +38,15 @@ namespace QuanoRen.Tests
             Assert.False(Security.IsLoggedIn());
             Assert.Equal("", PlayerPrefs.GetString("token"));
         }
+
+        // A paid team's members may keep a jig on the device (its available-offline switch, saving a copy).
+        [Fact]
+        public void APaidTeamsMemberMayKeepJigsOffline()
+        {
+            TestPlayer.Start();
+            QuanoRen.Server.Host.SetTeamPaid("h29paid@example.com");
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h29paid@example.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300");
+            Assert.True(AccountManager.Instance.OfflineModeAllowed);
+        }
     }
 }

@@ -1,3 +1,7 @@
+using System;
+using System.IO;
+using System.Linq;
+using QuanoRen.JigElements;
 using UnityEngine;
 using Xunit;
 
@@ -18,6 +22,25 @@ namespace QuanoRen.Tests
             Assert.False(Runner.QuitRequested);
             TestPlayer.Run("quit");
             Assert.True(Runner.QuitRequested);
+        }
+
+        const string SignIn = "SignUpOverlay/SignupPanelController/";
+
+        // The pipeline's metadata gives a part the preset its material's name names: a "JIG_Unlit" part takes the scene's Unlit material.
+        [Fact]
+        public void ImportedPartOfAJigUnlitMaterialTakesTheUnlitMaterial()
+        {
+            TestPlayer.Start();
+            byte[] triangle = EditingImportTests.TriangleGlb();
+            string json = System.Text.Encoding.ASCII.GetString(triangle, 20, BitConverter.ToInt32(triangle, 12)).Replace("\"Red\"", "\"JIG_Unlit\"");
+            string path = Path.Combine(Path.GetTempPath(), "h29unlit.glb");
+            File.WriteAllBytes(path, UITestKit.Glb(json.TrimEnd(), new ushort[] { 0, 1, 2 }, new float[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }));
+            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h29unlit@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton",
+                "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300", "click AddToggle", "frames 5", $"pick {path}",
+                "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            var part = ElementManager.Instance.JigElements.Single(e => e.CompareTag("element")).GetComponentInChildren<RenderedElement>(true);
+            Assert.Equal(3, part.CurrentMaterialID);
         }
     }
 }
