@@ -1,13 +1,10 @@
 using UnityEngine;
 
-// The native helper for app checks and the clipboard; here the clipboard is kept in memory.
+// The native helper for app checks and the clipboard; here it copies to the one clipboard the rest of the app uses.
 public static class GetCheckAppInstalledPlugin
 {
-    public static string Clipboard { get; private set; } = "";
-
     public static void CopyToClipboard(string text)
     {
-        Clipboard = text ?? "";
-        Debug.Log("Copied to the clipboard: " + Clipboard);
+        GUIUtility.systemCopyBuffer = text ?? "";
     }
 }

@@ -42,5 +42,37 @@ namespace QuanoRen.Tests
             var part = ElementManager.Instance.JigElements.Single(e => e.CompareTag("element")).GetComponentInChildren<RenderedElement>(true);
             Assert.Equal(3, part.CurrentMaterialID);
         }
+
+        // What the app copies is shown, and is on the one clipboard: the share popup's copied link.
+        [Fact]
+        public void ACopiedShareLinkIsShownAndOnTheClipboard()
+        {
+            TestPlayer.Start();
+            string copied = TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h29copy@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton",
+                "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300", "click BarGlow/SettingsToggle", "frames 10", "click Drawer/ShareButton",
+                "frames 120", "click MainCanvasController/SharingPanelController/ShareLinkButton", "frames 10");
+            Assert.Contains("Copied to the clipboard: " + DataManager.JigMetaData.DeeplinkURL + "&r=1", copied);
+            Assert.Equal(DataManager.JigMetaData.DeeplinkURL + "&r=1", GUIUtility.systemCopyBuffer);
+        }
+
+        // The Player plays as the device its setting names: a phone shows home's phone bar.
+        [Fact]
+        public void PlayingAsAPhoneShowsThePhoneLayout()
+        {
+            Environment.SetEnvironmentVariable("QUANOREN_PLATFORM", "IPhonePlayer");
+            try
+            {
+                TestPlayer.Start();
+                string home = TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h29phone@x.com", $"type {SignIn}PasswordInputField secret",
+                    $"click {SignIn}SubmitButton", "frames 300", "screen");
+                Assert.True(Application.isMobilePlatform);
+                Assert.Contains("HomeBarPanelController_IPHONE/TenantNameLabel: h29phone's team", home);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("QUANOREN_PLATFORM", null);
+                Application.platform = RuntimePlatform.LinuxPlayer;
+            }
+        }
     }
 }

@@ -31,6 +31,8 @@ namespace UnityEngine
         public static void Start(params Assembly[] assemblies)
         {
             QuitRequested = false;
+            // The device the Player plays as (QUANOREN_PLATFORM, a RuntimePlatform name: IPhonePlayer, Android); else as set.
+            if (Enum.TryParse(Environment.GetEnvironmentVariable("QUANOREN_PLATFORM"), out RuntimePlatform platform)) Application.platform = platform;
             var methods = assemblies.SelectMany(SafeTypes).OrderBy(t => t.FullName, StringComparer.Ordinal)
                 .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 .Select(m => (method: m, attribute: m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>()))
