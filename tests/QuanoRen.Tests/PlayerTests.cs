@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using QuanoRen.JigElements;
+using QuanoRen.UI;
 using UnityEngine;
 using Xunit;
 
@@ -73,6 +74,18 @@ namespace QuanoRen.Tests
                 Environment.SetEnvironmentVariable("QUANOREN_PLATFORM", null);
                 Application.platform = RuntimePlatform.LinuxPlayer;
             }
+        }
+
+        // A slider takes the pointer: pressed and dragged, its value is where the pointer is along it. The colour picker's
+        // hue slider spans 100 across its middle: 30 right of it turns red's hue 80% round.
+        [Fact]
+        public void DraggingTheColourPickersHueSliderTurnsTheHue()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h29hue@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton",
+                "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 120", "click NavigationBar UI Toolkit/SettingsToggle", "frames 30",
+                "click BackgroundColourSwatch", "frames 30", "type HexInputField #ff0000", "frames 10", "press GenericColorPicker/ColorSlider", "move 30 0", "release", "frames 5");
+            Assert.Equal(Color.HSVToRGB(0.8f, 1f, 1f), UIController.Instance.MainCanvasController.GenericColorPicker.Color);
         }
     }
 }

@@ -1,10 +1,13 @@
-// Stand-in for uGUI's Slider: a value clamped to its range (whole numbers if asked) that raises onValueChanged.
+// Stand-in for uGUI's Slider: a value clamped to its range (whole numbers if asked) that raises onValueChanged. The
+// pointer sets it as uGUI's does: pressed or dragged, the value is where the pointer is along the slider's rect, left
+// to right (there is no handle to grab).
 using System;
 using UnityEngine.Events;
+using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public class Slider : Selectable
+    public class Slider : Selectable, IDragHandler, IInitializePotentialDragHandler
     {
         [Serializable]
         public class SliderEvent : UnityEvent<float> { }
@@ -27,6 +30,24 @@ namespace UnityEngine.UI
         public SliderEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
 
         public virtual void SetValueWithoutNotify(float input) => Set(input, false);
+
+        public override void OnPointerDown(PointerEventData eventData)
+        {
+            base.OnPointerDown(eventData);
+            UpdateDrag(eventData);
+        }
+
+        public virtual void OnDrag(PointerEventData eventData) => UpdateDrag(eventData);
+
+        public virtual void OnInitializePotentialDrag(PointerEventData eventData) { }
+
+        void UpdateDrag(PointerEventData eventData)
+        {
+            if (eventData.button != PointerEventData.InputButton.Left || !IsActive() || !IsInteractable()) return;
+            var area = (RectTransform)transform;
+            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(area, eventData.position, null, out Vector2 local)) return;
+            normalizedValue = Mathf.InverseLerp(area.rect.xMin, area.rect.xMax, local.x);
+        }
 
         protected virtual void Set(float input, bool sendCallback)
         {
