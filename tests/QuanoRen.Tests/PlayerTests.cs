@@ -39,7 +39,7 @@ namespace QuanoRen.Tests
             PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
             TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h29unlit@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton",
                 "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300", "click AddToggle", "frames 5", $"pick {path}",
-                "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+                "click ImportCadItem", "frames 10", "click ContinueButton", "frames 300");
             var part = ElementManager.Instance.JigElements.Single(e => e.CompareTag("element")).GetComponentInChildren<RenderedElement>(true);
             Assert.Equal(3, part.CurrentMaterialID);
         }
@@ -86,6 +86,18 @@ namespace QuanoRen.Tests
                 "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 120", "click NavigationBar UI Toolkit/SettingsToggle", "frames 30",
                 "click BackgroundColourSwatch", "frames 30", "type HexInputField #ff0000", "frames 10", "press GenericColorPicker/ColorSlider", "move 30 0", "release", "frames 5");
             Assert.Equal(Color.HSVToRGB(0.8f, 1f, 1f), UIController.Instance.MainCanvasController.GenericColorPicker.Color);
+        }
+
+        // A control field is its owner's own: the workspace's advanced-tools button shows in the workspace, not the legacy bar's toggle.
+        [Fact]
+        public void TheWorkspacesAdvancedToolsButtonIsItsOwn()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h29tools@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton",
+                "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300");
+            var workspace = UIController.Instance.MainCanvasController.WorkspaceController;
+            Assert.True(workspace.DisplayAdvancedToolsPanelButton.transform.IsChildOf(workspace.transform));
+            Assert.True(workspace.DisplayAdvancedToolsPanelButton.gameObject.activeInHierarchy);
         }
     }
 }

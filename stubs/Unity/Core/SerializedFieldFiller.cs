@@ -225,13 +225,18 @@ namespace UnityEngine
             if (!owner.m_InScene) return null;
             bool plugin = type.Assembly.GetName().Name == "Plugins", projectType = IsProjectType(type);
             if (!projectType && !plugin && type != typeof(Camera)) return null;
-            if (typeof(UI.Selectable).IsAssignableFrom(type)) return null;   // a control (a project's button): each field its own
+            if (IsControl(type)) return null;   // a control (a project's button): each field its own
             var found = Object.FindObjectsOfType(type, true).Cast<Component>().Where(c => c.gameObject.m_InScene).ToArray();
             if (!projectType) found = found.Where(c => c.CompareTag("MainCamera")).ToArray();
             if (found.Length != 1) return null;
             bool sameLine = found[0].transform.IsChildOf(owner.transform) || owner.transform.IsChildOf(found[0].transform);
             return sameLine ? null : found[0];
         }
+
+        // A button, toggle, switch, slider, dropdown or input field, of Unity's or of the app's own control types
+        // (JigToggleButtons, SwitchButton, SimpleToggleV2): always made in its owner's tree.
+        static bool IsControl(Type type) => typeof(UI.Selectable).IsAssignableFrom(type) ||
+            System.Text.RegularExpressions.Regex.IsMatch(type.Name, "(Button|Toggle|Switch|Slider|Dropdown|InputField)s?(V[0-9]+)?$");
 
         // Of the cameras a component holds in several fields (the main and the UI camera), the main camera is the one named so;
         // the others are its own.
