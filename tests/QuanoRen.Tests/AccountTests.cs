@@ -28,13 +28,14 @@ namespace QuanoRen.Tests
             Assert.Equal(account.CurrentTenantId, PlayerPrefs.GetInt("lastSelectedTenantId"));
             Assert.Equal("ada's team", account.CurrentTenant.Name);
             Assert.Same(account.CurrentTenant.Style, JigUIStyle.Current);
-            Assert.Contains("AppOptionsPanelController/EmailLabel: ada@example.com", screen);
             // Home, its one sign-in form hidden with the Create tab's overlay.
             Assert.Contains("JigsCountLabel_IPAD: You have 0 Jigs", screen);
             Assert.DoesNotContain("SignupPanelController", screen);
             Assert.Same(Object.FindObjectOfType<SignupPanelController>(true), UIController.Instance.MainCanvasController.SignupPanelController);
 
-            TestPlayer.Run("click HomeBarPanelController_IPAD/AppOptionsButton", "frames 30", "click HomeSideBarController/AppOptionsPanelController/LogoutButton", "frames 300");
+            string options = TestPlayer.Run("click HomeBarPanelController_IPAD/AppOptionsButton", "frames 30", "screen");
+            Assert.Contains("HomeSideBarController/AppOptionsPanelController/EmailLabel: ada@example.com", options);
+            TestPlayer.Run("click HomeSideBarController/AppOptionsPanelController/LogoutButton", "frames 300");
             Assert.False(Security.IsLoggedIn());
             Assert.Equal("", PlayerPrefs.GetString("token"));
         }

@@ -21,7 +21,7 @@ namespace QuanoRen.Tests
             string home = TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h11ann@example.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300", "screen");
             // A desktop's home bar: the team's name, the upgrade button on the free tier, no Team tab.
             Assert.Contains(Bar + "TenantNameLabel: h11ann's team", home);
-            Assert.Contains(Bar + "UpgradeButtonLabel: Upgrade", home);
+            Assert.Contains(Bar + "UpgradeButton/UpgradeButtonLabel: Upgrade", home);
             Assert.DoesNotContain("HomeBarPanelController_IPHONE", home);
             Assert.Null(Runner.FindObject(Bar + "SwitchButtonController/TeamButton"));
 

@@ -51,9 +51,10 @@ namespace QuanoRen.Tests
             TestPlayer.Start();
             string copied = TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h29copy@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton",
                 "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300", "click BarGlow/SettingsToggle", "frames 10", "click Drawer/ShareButton",
-                "frames 120", "click MainCanvasController/SharingPanelController/ShareLinkButton", "frames 10");
+                "frames 120", "click MainCanvasController/SharingPanelController/ShareLinkButton", "frames 10", "screen");
             Assert.Contains("Copied to the clipboard: " + DataManager.JigMetaData.DeeplinkURL + "&r=1", copied);
             Assert.Equal(DataManager.JigMetaData.DeeplinkURL + "&r=1", GUIUtility.systemCopyBuffer);
+            Assert.DoesNotContain("Oops", copied);   // the popup's error label shows only with its error panel
         }
 
         // The Player plays as the device its setting names: a phone shows home's phone bar.
@@ -98,6 +99,20 @@ namespace QuanoRen.Tests
             var workspace = UIController.Instance.MainCanvasController.WorkspaceController;
             Assert.True(workspace.DisplayAdvancedToolsPanelButton.transform.IsChildOf(workspace.transform));
             Assert.True(workspace.DisplayAdvancedToolsPanelButton.gameObject.activeInHierarchy);
+        }
+
+        // Panels a user does not see print nothing: a paid team's home shows no Team tab, second options panel, about-you
+        // form or hidden upgrade button's label.
+        [Fact]
+        public void HomeShowsOnlyWhatAUserSees()
+        {
+            TestPlayer.Start();
+            QuanoRen.Server.Host.SetTeamPaid("h29home@x.com");
+            string home = TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h29home@x.com", $"type {SignIn}PasswordInputField secret",
+                $"click {SignIn}SubmitButton", "frames 300", "screen");
+            Assert.Contains("HomeBarPanelController_IPAD/TenantNameLabel: h29home's team", home);
+            foreach (string hidden in new[] { "TeamPanelController", "HomePanelController/AppOptionsPanelController", "UserInfoFormController", "UpgradeButtonLabel" })
+                Assert.DoesNotContain(hidden, home);
         }
     }
 }

@@ -144,16 +144,18 @@ namespace QuanoRen
             };
         }
 
-        // The sign-in form the scene holds: one, inside the Create tab's sign-up overlay (hidden with it after sign-in), and the
-        // main canvas names that same form.
+        // The sign-in form the scene holds (the one the main canvas names as well) sits inside the Create tab's sign-up overlay,
+        // hidden with it after sign-in.
         private static void SignIn()
         {
             var create = Object.FindObjectOfType<CreatePanelController>(true);
-            var form = Field<SignupPanelController>(create, "_signupPanelController");
-            form.transform.SetParent(Field<GameObject>(create, "_signUpOverlay").transform, false);
-            var canvas = Object.FindObjectOfType<MainCanvasController>(true);
-            Object.DestroyImmediate(canvas.SignupPanelController.gameObject);
-            canvas.SignupPanelController = form;
+            Field<SignupPanelController>(create, "_signupPanelController").transform.SetParent(Field<GameObject>(create, "_signUpOverlay").transform, false);
+            // Hidden until shown: the about-you form a sign-up opens, and home's tabs other than Create.
+            foreach (Component panel in new Component[] { Object.FindObjectOfType<UserInfoFormController>(true), Object.FindObjectOfType<TeamPanelController>(true),
+                         Object.FindObjectOfType<ExplorePanelController>(true), Object.FindObjectOfType<ContactPanelController>(true) })
+            {
+                panel.gameObject.SetActive(false);
+            }
         }
 
         // The step ribbon's controls, inspector calls and prefab parts.

@@ -7,11 +7,12 @@
 // ends in "Prefab" or "Template", or starts with the prefix "PRFB_", or whose every read is the original handed to
 // Instantiate, holds a prefab: an inactive object outside the scene, or the `.prefab` file under a Resources folder at
 // `<owner's type>/<field's object name>` where one is written. A project's component type (not a control) of which the
-// scene holds one object outside the owner's tree gets that object (a Camera or a plug-in's component, the main
+// scene holds one object, not up the owner's line, gets that object (a Camera or a plug-in's component, the main
 // camera's; not in a prefab), unless the owner holds its own (several fields of the type, or a group gathering them:
 // GetComponentsInChildren<T>; of several cameras, all but the one named main); one that a holder up the line declares
 // under its type's name gets the holder's object, made where the holder holds it. An object a
-// group of the owner gathers is made inside that group (a switch group's buttons). A new object also carries the
+// group of the owner gathers is made inside that group (a switch group's buttons), and a label named after a button or
+// panel of the owner inside it (`_upgradeButtonLabel`, `_errorLabel` of `_errorPanel`). A new object also carries the
 // components that the code fetches from it (GetComponent<T>() or TryGetComponent<T>(out) on the component itself, or
 // on a field's object or its Instantiate copy (the field read directly or through its property), held or not in a
 // local, or on the copy a method makes of the parameter
@@ -150,7 +151,7 @@ namespace UnityEngine
                 }
                 Component held = prefab ? null : HeldUpTheLine(type, fieldName, owner, depth);
                 if (held != null) return held;
-                GameObject child = NewChild(fieldName, Gatherer(type, owner) ?? owner, owner.transform is RectTransform, prefab);
+                GameObject child = NewChild(fieldName, Gatherer(type, owner) ?? LabelledObject(fieldName, owner) ?? owner, owner.transform is RectTransform, prefab);
                 return Furnish(child, type, Fetches(type).fromSelf.Concat(fetched)).GetComponent(type);
             }
             if (typeof(Object).IsAssignableFrom(type))
@@ -217,7 +218,7 @@ namespace UnityEngine
             return null;
         }
 
-        // The one object of a project's type the scene already holds outside the owner's own tree (for a Camera or a
+        // The one object of a project's type the scene already holds, not the owner's own or up its line (for a Camera or a
         // plug-in's component, the main camera's: its orbit controller), as a scene's reference to another of its objects;
         // a prefab (outside the scene) references none.
         static Component SceneObject(Type type, GameObject owner)
@@ -229,7 +230,7 @@ namespace UnityEngine
             var found = Object.FindObjectsOfType(type, true).Cast<Component>().Where(c => c.gameObject.m_InScene).ToArray();
             if (!projectType) found = found.Where(c => c.CompareTag("MainCamera")).ToArray();
             if (found.Length != 1) return null;
-            bool sameLine = found[0].transform.IsChildOf(owner.transform) || owner.transform.IsChildOf(found[0].transform);
+            bool sameLine = owner.transform.IsChildOf(found[0].transform);   // its own object or one up its line; one made further down its tree is the scene's one
             return sameLine ? null : found[0];
         }
 
@@ -284,6 +285,19 @@ namespace UnityEngine
             foreach (FieldInfo f in SerializedFields(filling.GetType()))
                 if (f.GetValue(filling) is Component held && held != null && held.gameObject != owner && IsProjectType(held.GetType()) && Gathers(held.GetType(), type))
                     return held.gameObject;
+            return null;
+        }
+
+        // The object of the component being filled that a label names (`_upgradeButtonLabel` its `_upgradeButton`, `_errorLabel`
+        // its `_errorPanel`): the label sits inside it, shown and hidden with it.
+        static GameObject LabelledObject(string fieldName, GameObject owner)
+        {
+            Component filling = s_Filling.LastOrDefault();
+            if (filling == null || filling.gameObject != owner || !fieldName.EndsWith("Label")) return null;
+            string named = fieldName.Substring(0, fieldName.Length - 5);
+            foreach (FieldInfo f in SerializedFields(filling.GetType()).Where(f => f.Name == named && named.EndsWith("Button") || f.Name == named + "Panel"))
+                if (f.GetValue(filling) is Object held && held != null)
+                    return held is Component c ? c.gameObject : held as GameObject;
             return null;
         }
 
