@@ -9,7 +9,7 @@ namespace QuanoRen.Tests
 {
     public class AboutYouWelcomeTests
     {
-        const string SignUp = "CreatePanelController/SignupPanelController/", Form = "MainCanvasController/UserInfoFormController/";
+        const string SignUp = "SignUpOverlay/SignupPanelController/", Form = "MainCanvasController/UserInfoFormController/";
 
         // Signs up through the web view, as SignInLinkTests does, and lands on the "about you" form.
         static string SignedUp(string email)

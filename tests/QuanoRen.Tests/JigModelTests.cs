@@ -7,7 +7,7 @@ namespace QuanoRen.Tests
 {
     public class JigModelTests
     {
-        const string SignIn = "MainCanvasController/SignupPanelController/";
+        const string SignIn = "SignUpOverlay/SignupPanelController/";
         const string Tile = "MainCanvasController/ModelStorePanelController/ScrollGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)";
 
         [Fact]

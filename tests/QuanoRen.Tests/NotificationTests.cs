@@ -8,7 +8,7 @@ namespace QuanoRen.Tests
 {
     public class NotificationTests
     {
-        const string SignIn = "MainCanvasController/SignupPanelController/", B = "HomePanelController/NotificationBannerController/";
+        const string SignIn = "SignUpOverlay/SignupPanelController/", B = "HomePanelController/NotificationBannerController/";
 
         // A team over its plan's jig limit is warned by the home panel's banner: its link opens the upgrade popup, and once
         // closed the notice is seen and the banner stays hidden.

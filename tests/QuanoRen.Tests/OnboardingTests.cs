@@ -13,7 +13,7 @@ namespace QuanoRen.Tests
         public void SigningInFadesTheOnboardingOutAndTheNextStartDoesNotShowIt()
         {
             TestPlayer.Start();
-            const string SignIn = "MainCanvasController/SignupPanelController/", P = "OnboardingPanelController/";
+            const string SignIn = "SignUpOverlay/SignupPanelController/", P = "OnboardingPanelController/";
             var panel = UIController.Instance.MainCanvasController.OnboardingPanelController;
             TestPlayer.Run("frames 60");
             Assert.True(panel.IsVisible && Runner.FindObject(P + "OnboardingSignupPage") != null);

@@ -5,7 +5,7 @@ namespace QuanoRen.Tests
 {
     public class UitkBlocksTests
     {
-        const string SignIn = "MainCanvasController/SignupPanelController/", Drawer = "Layer-Base/DrawerClip/Drawer/";
+        const string SignIn = "SignUpOverlay/SignupPanelController/", Drawer = "Layer-Base/DrawerClip/Drawer/";
 
         // The share popup opened from the settings drawer covers the drawer while it lives, and the colour picker the
         // drawer anchored goes with it; once the popup closes, the drawer comes back.

@@ -144,9 +144,18 @@ namespace QuanoRen
             };
         }
 
-        // The sign-in form the scene holds.
+        // The sign-in form the scene holds (the one the main canvas names as well) sits inside the Create tab's sign-up overlay,
+        // hidden with it after sign-in.
         private static void SignIn()
         {
+            var create = Object.FindObjectOfType<CreatePanelController>(true);
+            Field<SignupPanelController>(create, "_signupPanelController").transform.SetParent(Field<GameObject>(create, "_signUpOverlay").transform, false);
+            // Hidden until shown: the about-you form a sign-up opens, and home's tabs other than Create.
+            foreach (Component panel in new Component[] { Object.FindObjectOfType<UserInfoFormController>(true), Object.FindObjectOfType<TeamPanelController>(true),
+                         Object.FindObjectOfType<ExplorePanelController>(true), Object.FindObjectOfType<ContactPanelController>(true) })
+            {
+                panel.gameObject.SetActive(false);
+            }
         }
 
         // The step ribbon's controls, inspector calls and prefab parts.
