@@ -90,7 +90,7 @@ namespace QuanoRen.Server
             // Files kept from uploads
             Add("GET", "/files/.+", c => s.Files.TryGetValue(c.Path, out var f) ? Reply.Bytes(f.data, f.type) : Reply.Error(404, "No such file"));
             // Plain defaults: configs, the viewer's embed template
-            Add("GET", "/configs/v1", c => Reply.Json(new JsonObject { ["pricing"] = new JsonObject(), ["feature"] = new JsonObject(), ["fileformats"] = FileFormats() }));
+            Add("GET", "/configs/v1", c => Reply.Json(new JsonObject { ["pricing"] = Pricing(), ["feature"] = Features(), ["fileformats"] = FileFormats() }));
             Add("GET", "/appversions/v1/supported", c => Supported(c));
             Add("POST", "/appversions/v1", c => { int id = s.NextId(); var v = c.Json; v["ID"] = id; s.AppVersions[id] = v; return Reply.Json(v.DeepClone()); });
             Add("DELETE", "/appversions/v1/(?<v>\\d+)", c => { s.AppVersions.Remove(int.Parse(c["v"])); return Reply.Ok(); });
@@ -561,6 +561,29 @@ namespace QuanoRen.Server
             if (int.TryParse(c.Q("limit"), out int limit)) entries = entries.Take(limit);
             return new JsonArray(entries.Select(e => (JsonNode)e.DeepClone()).ToArray());
         }
+
+        // The pricing config: one set of the three tiers the plan comparison shows (free, team, organization), as its admin publishes them.
+        static JsonObject Pricing() => new JsonObject { ["sets"] = new JsonArray(new JsonObject
+        {
+            ["name"] = "2024", ["dateOfferedFrom"] = "2024-01-01",
+            ["tiers"] = new JsonArray(Tier("free", "Free", 1, 50, 500, 3, 10), Tier("team", "Team", 5, 200, 10240, 100, 50), Tier("organization", "Organization", 25, 1024, 102400, 1000, 200)),
+        }) };
+
+        static JsonObject Tier(string name, string displayName, int seats, int modelMB, int storageMB, int maxJigs, int steps) => new JsonObject
+        {
+            ["name"] = name, ["displayName"] = displayName, ["seatsIncluded"] = seats, ["modelUploadMaxSizeMB"] = modelMB,
+            ["teamStorageLimitMB"] = storageMB, ["maxJigs"] = maxJigs, ["viewJigStepMax"] = steps,
+        };
+
+        // The feature config: the one rule the app reads, the workshop's stale-jig protection (Jig/StaleProtection) from version 1.0.0 on.
+        static JsonObject Features() => new JsonObject { ["categories"] = new JsonArray(new JsonObject
+        {
+            ["name"] = "Jig", ["enabled"] = true, ["features"] = new JsonArray(new JsonObject
+            {
+                ["name"] = "StaleProtection", ["enabled"] = true,
+                ["clients"] = new JsonArray(new JsonObject { ["name"] = "workshop", ["versionRange"] = new JsonObject { ["min"] = "1.0.0", ["max"] = "" } }),
+            }),
+        }) };
 
         // The file-format config: the one upload type the app reads from it, sounds, up to 20 MB (the app's own FileImportSettings.SoundMaxSize).
         static JsonObject FileFormats() => new JsonObject { ["fileTypes"] = new JsonArray(new JsonObject

@@ -408,5 +408,19 @@ namespace QuanoRen.Tests
             TestPlayer.Run("type ExplorePanelController/SearchInputField valve", "frames 30");
             Assert.Null(Runner.FindObject("ExplorePanelController/JigTilesContainer/machines/ContentLayoutGroup/JigTilePrefab(Clone)"));
         }
+
+        // The upgrade popup's plan comparison shows the dyna config's tiers; the config also holds the feature rules and the sound size.
+        [Fact]
+        public void TheUpgradePopupComparesTheDynaConfigsPlansAndTheConfigSetsTheFeatureRulesAndSoundSize()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run(SignInLines("home28_plans@x.com").Split('\n'));
+            string plans = TestPlayer.Run($"click {Bar}UpgradeButton", "frames 60", "screen");
+            Assert.Contains("UpgradeDriverPanelController/FreeMaxJigsLabel: 3 Jigs per user", plans);
+            Assert.Contains("UpgradeDriverPanelController/StarterPlanNameLabel: Team", plans);
+            Assert.Contains("UpgradeDriverPanelController/OrgSeatsLabel: <b>25 user seats</b> included", plans);
+            Assert.True(AccountManager.Instance.FeatureConfig.IsSUPAllowed());
+            Assert.Equal(20, AccountManager.Instance.FileFormatConfig.MaxSoundUploadSizeMB);
+        }
     }
 }

@@ -187,6 +187,8 @@ namespace QuanoRen
         // Panels the code shows or finds that nothing else holds: the notification banner, the upgrade driver, the toast's link.
         private static void Panels()
         {
+            // The plan comparison under the upgrade popup: shown, it loads the dyna config (pricing tiers, feature rules, file formats).
+            Add(Object.FindObjectOfType<GenericUpgradeDriverPopup>(true).gameObject, nameof(UpgradeDriverPanelController), typeof(RectTransform), typeof(UpgradeDriverPanelController));
         }
 
         // A field the scene's inspector set (declared on the owner's type or a base of it).
