@@ -250,6 +250,11 @@ public class GameManager : JigSingleton<GameManager>
             ViewOnly = !metaData.UserCanEdit() || openUIPanels;
             OpenWorkshopOnJigLoaded = !ViewOnly;
             DataManager.Instance.JigData.JigMetaData = metaData;
+            if (isUnlisted)
+            {
+                FileIOCore.LoadJigFromBackup(jigId, () => OnJigDataLoaded(trackOrigin, onComplete));
+                return;
+            }
             ServerManager.Instance.GetJigData(jigId, jigData =>
             {
                 if (jigData == null)

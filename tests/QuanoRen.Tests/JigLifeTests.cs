@@ -303,5 +303,25 @@ namespace QuanoRen.Tests
             foreach (var action in model.JigElement().GetActionsForCurrentStage(true, false).actions.ToList()) actions.RemoveAction(action, model);
             Assert.Empty(model.JigElement().GetActionsForCurrentStage(true, false).actions);
         }
+
+        // A save the server refuses as a conflict leaves the device's backup: the hero card's load-backup button opens it, not the server's version.
+        [Fact]
+        public void TheHeroCardsLoadBackupOpensTheBackupASaveRefusedAsAConflictLeft()
+        {
+            SignInAndCreate("h28backup@x.com");
+            using var http = new HttpClient();
+            http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", AccountManager.Instance.Token);
+            http.PutAsync(Environment.GetEnvironmentVariable("QUANOREN_API_URL") + $"/me/jigs/v2/{DataManager.JigMetaData.Id}/metadata/v1", new StringContent("{\"ProjectName\":\"Fit A\"}")).Result.EnsureSuccessStatusCode();
+            const string Bar = "NavigationBar UI Toolkit/";
+            string refused = TestPlayer.Run($"click {Bar}SettingsToggle", "frames 30", "type NameField Fit B", $"click {Bar}SettingsToggle", "frames 30",
+                $"click {Bar}HomeButton", "frames 30", "click Buttons/Save", "frames 120", "screen");
+            Assert.Contains("Title: Your changes couldn't be saved", refused);
+            string card = TestPlayer.Run("click Load latest version", "frames 200", $"click {Bar}HomeButton", "frames 30", "click Buttons/Don't save", "frames 60",
+                "click CreatePanelController/JigGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)/Button", "frames 60", "screen");
+            Assert.Contains("HeroPanelController/MainTitleLabel: Fit A", card);
+            TestPlayer.Run("click HeroPanelController/LoadBackupButton", "frames 200");
+            Assert.Equal("Fit B", DataManager.JigMetaData.ProjectName);
+            Assert.Equal(GameManager.AppView.Edit, GameManager.Instance.CurrentView);
+        }
     }
 }

@@ -172,6 +172,8 @@ namespace QuanoRen
         // Home: My Jigs, the hero card, the prompts and links.
         private static void Home()
         {
+            // The main canvas's viewer bar (its menu button), which a jig loading from the device's files turns off.
+            Object.FindObjectOfType<MainCanvasController>(true).gameObject.AddComponent<ViewerPanel>();
         }
 
         // The viewer's HUD: sharing, explode, reposition.
