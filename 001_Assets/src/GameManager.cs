@@ -448,8 +448,8 @@ public class GameManager : JigSingleton<GameManager>
 
     public void UploadMovo(JigData jigData, bool hasJigBeenSavedOnce, bool quiet, Action<bool> callback)
     {
-        var bytes = System.Text.Encoding.UTF8.GetBytes(FileIOCore.SerializeJigData());
-        ServerManager.Instance.UploadMovoJig(jigData.JigMetaData.Id, bytes, 0, 0, quiet, callback);
+        var report = QuanoRen.Movo.MovoFilter.GenerateBlenderInputFilesReport(jigData);
+        ServerManager.Instance.UploadMovoJig(report.JigId, JsonUtility.ToJson(report).ToBytes(), report.NumberSubObjectsBefore, report.NumberSubObjectsAfter, quiet, callback);
     }
 
     // Places the orbit camera so that the objects fill its view, with the margin around them.

@@ -665,6 +665,7 @@ namespace QuanoRen.Server
                 ["AllowWorkshopPropertyPanel"] = t.Paid,
                 ["AllowPrivateJigs"] = t.Paid,
                 ["AllowPasswordJigs"] = t.Paid,
+                ["AllowMovoJigs"] = t.Paid,
                 ["AllowJigActions"] = new JsonObject
                 {
                     ["IsGoToStepAllowed"] = t.Actions?[0] ?? true, ["IsGoToUrlAllowed"] = t.Actions?[1] ?? true, ["IsGoToJigAllowed"] = t.Actions?[2] ?? true,

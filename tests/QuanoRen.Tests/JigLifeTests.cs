@@ -323,5 +323,17 @@ namespace QuanoRen.Tests
             Assert.Equal("Fit B", DataManager.JigMetaData.ProjectName);
             Assert.Equal(GameManager.AppView.Edit, GameManager.Instance.CurrentView);
         }
+
+        // Optimising a paid team's jig (MOVO) sends MovoFilter's report on the model's parts, with its counts before and after.
+        [Fact]
+        public void OptimisingAPaidTeamsJigSendsMovoFiltersReportWithItsPartCounts()
+        {
+            TestPlayer.Start();
+            QuanoRen.Server.Host.SetTeamPaid("h28movo@x.com");
+            CreateWithCube("h28movo");
+            string sent = TestPlayer.Run("click NavigationBar UI Toolkit/SettingsToggle", "frames 30", "click OptimizeSwitch", "frames 300");
+            Assert.Contains("PUT /me/jigs/v2/" + DataManager.JigMetaData.Id + "/movo -> 200", sent);
+            Assert.Contains("MovoUploadComplete?ver=1.0.0&meta=p1,0&meta=p2,2&meta=p3,2", sent);   // the cube's two parts, none merged
+        }
     }
 }
