@@ -335,5 +335,25 @@ namespace QuanoRen.Tests
             Assert.Contains("PUT /me/jigs/v2/" + DataManager.JigMetaData.Id + "/movo -> 200", sent);
             Assert.Contains("MovoUploadComplete?ver=1.0.0&meta=p1,0&meta=p2,2&meta=p3,2", sent);   // the cube's two parts, none merged
         }
+
+        // A newer version told to the server (as its admin would) shows the update popup at the start; "Update now" opens the download.
+        [Fact]
+        public void ANewerAppVersionShowsTheUpdatePopupWhoseUpdateNowOpensTheDownload()
+        {
+            TestPlayer.Fresh();
+            string api = Environment.GetEnvironmentVariable("QUANOREN_API_URL");
+            using var http = new HttpClient();
+            string sent = http.PostAsync(api + "/appversions/v1", new StringContent("{\"Application\":\"quanoren-desktop\",\"Platform\":\"win\",\"Name\":\"9.0.0\",\"SupportEnd\":\"2099-01-01T00:00:00Z\"}")).Result.Content.ReadAsStringAsync().Result;
+            try
+            {
+                TestPlayer.Start();
+                Assert.Contains("Header/Title: New update available", TestPlayer.Run("frames 60", "screen"));
+                Assert.Contains("OpenURL: https://link.example/e/download-desktop", TestPlayer.Run("click Update now"));
+            }
+            finally
+            {
+                http.DeleteAsync(api + "/appversions/v1/" + System.Text.Json.JsonDocument.Parse(sent).RootElement.GetProperty("ID").GetInt32()).Wait();
+            }
+        }
     }
 }

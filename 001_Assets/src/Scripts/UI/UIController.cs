@@ -481,6 +481,7 @@ namespace QuanoRen.UI
 
         private void OnAppVersionGetLatest(object sender, object data)
         {
+            ShowAppVersionGetLatestPopup();
         }
 
         public void SetWorkspaceVisibility(bool isVisible)
