@@ -422,5 +422,32 @@ namespace QuanoRen.Tests
             Assert.True(AccountManager.Instance.FeatureConfig.IsSUPAllowed());
             Assert.Equal(20, AccountManager.Instance.FileFormatConfig.MaxSoundUploadSizeMB);
         }
+
+        // An invite to a mistyped e-mail says so in the error label, which the team's refresh after the invites keeps.
+        [Fact]
+        public void AnInviteToAMistypedEmailKeepsItsErrorAfterTheTeamsRefresh()
+        {
+            TestPlayer.Start();
+            QuanoRen.Server.Host.SetTeamPaid("home28_lead@x.com");
+            QuanoRen.Server.Host.SetTeamSeats("home28_lead@x.com", 2);
+            TestPlayer.Run(SignInLines("home28_lead@x.com").Split('\n'));
+            string refused = TestPlayer.Run($"click {Bar}SwitchButtonController/TeamButton", "frames 120", "type TeamPanelController/EmailInputField bo.example.com",
+                "click TeamPanelController/InviteButton", "frames 30", "click Send invitations", "frames 60", "screen");
+            Assert.Contains("TeamPanelController/ErrorLabel: <color=#", refused);
+            Assert.Contains("Some invitations could not be sent.", refused);
+        }
+
+        // Deleting a jig while a search narrows My Jigs counts the jigs left, not the ones the search shows.
+        [Fact]
+        public void DeletingAJigWhileASearchIsOnCountsTheJigsLeft()
+        {
+            TestPlayer.Start();
+            SaveJig("home28_count@x.com", "{\"ProjectName\":\"Gearbox\"}");
+            SaveJig("home28_count@x.com", "{\"ProjectName\":\"Valve\"}");
+            MyJigs("home28_count@x.com");
+            TestPlayer.Run($"press {Tile.TrimEnd('/')}", "frames 40", "release", "frames 30", "type CreatePanelController/SearchInputField gear", "frames 10");
+            string deleted = TestPlayer.Run($"click {Tile}RemoveButton", "frames 30", "click Delete Jig", "frames 60", "screen");
+            Assert.Contains("CreatePanelController/JigsCountLabel_IPAD: You have 1 Jig", deleted);
+        }
     }
 }

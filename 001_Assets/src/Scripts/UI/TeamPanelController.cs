@@ -157,7 +157,6 @@ namespace QuanoRen.UI
         private void UpdatePanelInformation(bool refreshTenantData = true)
         {
             SetLoading(true);
-            _errorLabel.text = string.Empty;
 
             int responseCount = 0;
             TenantUser[] tenantUsers = null;

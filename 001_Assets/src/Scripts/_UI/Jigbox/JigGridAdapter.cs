@@ -45,6 +45,7 @@ namespace QuanoRen.UI
         public SortType CurrentSortType { get; private set; } = SortType.DateUpdated;
 
         public List<JigTileModel> CurrentData => _filteredData ?? _data;
+        public int JigCount => _data.Count;
 
         private readonly Queue<Texture> _thumbnailTexturePool = new(THUMBNAIL_POOL_MAX_SIZE);
 

@@ -780,7 +780,7 @@ namespace QuanoRen.UI
             }
 
             _jigGrid.RemoveItem(jigId);
-            SetCurrentJigCountLabel(_jigGrid.CurrentData.Count);
+            SetCurrentJigCountLabel(_jigGrid.JigCount);
         }
 
         public void ApplyTheme(JigUIStyle theme)
