@@ -87,5 +87,22 @@ namespace QuanoRen.Tests
             Assert.Equal("Tip", imported.transform.GetChild(1).name);
             Assert.Equal(3, imported.transform.GetChild(1).GetComponent<MeshFilter>().sharedMesh.vertexCount);
         }
+
+        // A free team imports the formats AccountManager allows it (.glb, .obj, as its label says); a paid team also a .stl.
+        [Fact]
+        public void AFreeTeamsImportRefusesAStlThatAPaidTeamsTakes()
+        {
+            const string SignIn = "MainCanvasController/SignupPanelController/";
+            string stl = Path.Combine(Path.GetTempPath(), "h28-part.stl");
+            File.WriteAllText(stl, "solid part\nendsolid part\n");
+            foreach (string user in new[] { "h28free", "h28paid" })
+            {
+                TestPlayer.Start();
+                if (user == "h28paid") QuanoRen.Server.Host.SetTeamPaid(user + "@x.com");
+                string import = TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {user}@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                    "click CreatePanelController/CreateJigButton_IPAD", "frames 200", "click AddToggle", "frames 5", $"pick {stl}", "click ImportCadItem", "frames 30", "screen");
+                Assert.Equal(user == "h28free", import.Contains("Description: Files of type .stl cannot be imported here."));
+            }
+        }
     }
 }

@@ -32,7 +32,7 @@ namespace QuanoRen.Core.FileImport
             var result = new FileImportResult { FilePath = path };
             string extension = Path.GetExtension(path).ToLowerInvariant();
             FileType[] types = options?.FileTypes ?? new FileType[0];
-            FileType? type = types.Cast<FileType?>().FirstOrDefault(t => Extensions[t.Value].Contains(extension));
+            FileType? type = types.Cast<FileType?>().FirstOrDefault(t => (t == FileType.MODEL ? JigSingleton<AccountManager>.Instance.GetAllowedModelFormats().Select(e => "." + e) : Extensions[t.Value]).Contains(extension));
             if (type == null)
             {
                 result.Error = new FileImportError($"Files of type {extension} cannot be imported here.") { ErrorType = FileImportErrorType.UNSUPPORTED_TYPE, Title = "Unsupported file" };
