@@ -34,5 +34,18 @@ namespace QuanoRen.Tests
             Assert.Contains("\"email\":\"ana@example.com\"", traits);
             Assert.Contains("\"tenantName\":\"ana's team", traits);
         }
+
+        // Sign-in's event sends the user's profile as its values, not its type's name, to the statistics and to Segment (at QUANOREN_SEGMENT_URL).
+        [Fact]
+        public void SignInsEventSendsTheUserProfilesValuesToTheStatisticsAndToSegment()
+        {
+            TestPlayer.Start();
+            string output = TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h28ana@example.com", $"type {SignIn}PasswordInputField secret",
+                $"click {SignIn}SubmitButton", "frames 300");
+            string sent = output.Substring(output.IndexOf("Analytics: UserLoggedIn"));
+            Assert.Contains("/UserLoggedIn?ver=1.0.0&meta=p1,{\"SignupRole\"", sent);
+            Assert.DoesNotContain("UserProfileAttributes", sent);
+            Assert.Contains($"HTTP Post {System.Environment.GetEnvironmentVariable("QUANOREN_SEGMENT_URL")}/v1/track", sent);
+        }
     }
 }

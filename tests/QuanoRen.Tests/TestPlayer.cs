@@ -19,6 +19,7 @@ namespace QuanoRen.Tests
             int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             Environment.SetEnvironmentVariable("QUANOREN_API_URL", QuanoRen.Server.Host.Start(port));
+            Environment.SetEnvironmentVariable("QUANOREN_SEGMENT_URL", Environment.GetEnvironmentVariable("QUANOREN_API_URL"));
         }
 
         public static void Start()

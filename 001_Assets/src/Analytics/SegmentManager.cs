@@ -37,8 +37,9 @@ namespace QuanoRen.Analytics
             "ViewingJig"
         };
 
-        public static string IdentifyUrl => ServerIOCore.JigAPIUrl + "/v1/identify";
-        public static string TrackUrl => ServerIOCore.JigAPIUrl + "/v1/track";
+        // Segment's addresses; QUANOREN_SEGMENT_URL, where set, points them at another host (this machine's server stand-in), as QUANOREN_API_URL does for the API.
+        public static string IdentifyUrl => (System.Environment.GetEnvironmentVariable("QUANOREN_SEGMENT_URL") ?? "https://api.segment.io") + "/v1/identify";
+        public static string TrackUrl => (System.Environment.GetEnvironmentVariable("QUANOREN_SEGMENT_URL") ?? "https://api.segment.io") + "/v1/track";
 
         #region trait keys
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace QuanoRen.Analytics
@@ -194,6 +195,8 @@ namespace QuanoRen.Analytics
 
         static void Send(string name, Dictionary<string, object> parameters)
         {
+            // An object goes as its values (its JSON), not its type's name.
+            parameters = parameters?.ToDictionary(p => p.Key, p => p.Value is null or string or ValueType ? p.Value : Newtonsoft.Json.JsonConvert.SerializeObject(p.Value));
             AnalyticsManager.LogActivity(name, parameters);
             SegmentManager.Instance?.Track(name, parameters == null ? null : new Dictionary<string, object>(parameters));
         }
