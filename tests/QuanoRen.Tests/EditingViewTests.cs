@@ -456,5 +456,24 @@ namespace QuanoRen.Tests
             Assert.True(Quaternion.LookRotation(Vector3.back, Vector3.up) == pivot.transform.rotation, pivot.transform.rotation.eulerAngles.ToString());
             Assert.False(GameManager.Instance.IsSnapping);
         }
+
+        // An imported OBJ's groups all rest at the model's origin, drawn apart: the staff explode spreads them from where they are drawn.
+        [Fact]
+        public void StaffExplodeSpreadsAnObjsGroupsFromWhereTheyAreDrawn()
+        {
+            TestPlayer.Fresh();
+            QuanoRen.Server.Host.SetTeamName("h28obj@x.com", "QuanoRenStaff");
+            TestPlayer.Start();
+            string path = Path.Combine(Path.GetTempPath(), "h28-two-panels.obj");
+            File.WriteAllText(path, "v 0 0 0\nv 1 0 0\nv 1 1 0\nv 3 0 0\nv 4 0 0\nv 4 1 0\ng Left\nf 1 2 3\ng Right\nf 4 5 6\n");
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h28obj@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                "click CreatePanelController/CreateJigButton_IPAD", "frames 300", "click AddToggle", "frames 5", $"pick {path}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+            Transform[] parts = SelectionManager.Instance.SelectedElement.transform.Cast<Transform>().ToArray();
+            Assert.Equal(new[] { Vector3.zero, Vector3.zero }, At(parts));
+            TestPlayer.Run("click StaffToggle", "frames 10", "click ExplodeItem", "frames 10", "click ExplodeCentreSwitch", "frames 60");
+            // Half way along the line between the groups' drawn centres, each away from the other.
+            Assert.Equal(0.5f, Mathf.Abs(parts[0].localPosition.x), 3);
+            Assert.Equal(-parts[0].localPosition, parts[1].localPosition);
+        }
     }
 }

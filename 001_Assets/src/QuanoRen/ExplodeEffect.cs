@@ -12,6 +12,8 @@ namespace QuanoRen
         protected readonly JigElement Root;
         protected readonly List<Transform> Parts = new List<Transform>();
         private readonly Dictionary<Transform, Vector3> _restPositions = new Dictionary<Transform, Vector3>();
+        // Where each part is drawn at rest (its renderers' centre in the model's space): an imported OBJ's groups all rest at the origin.
+        private readonly Dictionary<Transform, Vector3> _drawnPositions = new Dictionary<Transform, Vector3>();
         // Where a moved part rests until it is back there, so an effect started while another is still putting the part
         // back (the tools reset the old effect as they start the new one) takes its rest, not a place on the way.
         private static readonly Dictionary<Transform, Vector3> s_AtRest = new Dictionary<Transform, Vector3>();
@@ -38,6 +40,7 @@ namespace QuanoRen
             if (enable && !_enabled)
             {
                 _restPositions.Clear();
+                _drawnPositions.Clear();
                 foreach (var part in Parts)
                 {
                     if (part != null)
@@ -47,6 +50,7 @@ namespace QuanoRen
                             s_AtRest[part] = rest = part.localPosition;
                         }
                         _restPositions[part] = rest;
+                        _drawnPositions[part] = Drawn(part, rest);
                     }
                 }
             }
@@ -68,7 +72,7 @@ namespace QuanoRen
                 {
                     continue;
                 }
-                MoveTo(part, rest + GetOffset(rest, centre, i) * value, duration, null);
+                MoveTo(part, rest + GetOffset(_drawnPositions[part], centre, i) * value, duration, null);
             }
         }
 
@@ -116,6 +120,7 @@ namespace QuanoRen
                 }
             }
             _restPositions.Clear();
+            _drawnPositions.Clear();
             Parts.Clear();
             _enabled = false;
             ExplodedValue = 0f;
@@ -131,7 +136,7 @@ namespace QuanoRen
                 return Vector3.zero;
             }
             Vector3 sum = Vector3.zero;
-            foreach (var position in _restPositions.Values)
+            foreach (var position in _drawnPositions.Values)
             {
                 sum += position;
             }
@@ -139,6 +144,22 @@ namespace QuanoRen
         }
 
         protected int PartCount => Parts.Count;
+
+        // A part's drawn centre in its parent's space, as it is at rest; a part drawing nothing, its rest.
+        private static Vector3 Drawn(Transform part, Vector3 rest)
+        {
+            var renderers = part.GetComponentsInChildren<Renderer>();
+            if (renderers.Length == 0)
+            {
+                return rest;
+            }
+            Bounds bounds = renderers[0].bounds;
+            foreach (var renderer in renderers)
+            {
+                bounds.Encapsulate(renderer.bounds);
+            }
+            return part.parent.InverseTransformPoint(bounds.center) - part.localPosition + rest;
+        }
 
         private static void MoveTo(Transform part, Vector3 target, float duration, Action onComplete)
         {
