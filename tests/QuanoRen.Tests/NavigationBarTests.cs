@@ -390,5 +390,24 @@ namespace QuanoRen.Tests
             TestPlayer.Run("keydown W", "frames 1", "keyup W", "frames 1");
             Assert.Equal(GizmoType.Position, GizmoManager.Instance.CurrentType);
         }
+
+        // The add menu's "Image or video" opens the upload popup: a video picked from it is uploaded and kept as the jig's video; a file of
+        // another kind is refused.
+        [Fact]
+        public void ImageOrVideoUploadsAPickedVideoAndRefusesAnotherKindOfFile()
+        {
+            TestPlayer.Start();
+            OpenWorkshop("h28video@x.com");
+            string notes = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "h28-notes.txt"), clip = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "h28-clip.mp4");
+            System.IO.File.WriteAllText(notes, "not a video");
+            System.IO.File.WriteAllBytes(clip, new byte[2048]);
+            const string Upload = "MainCanvasController/TextureUploadPopupPrefab(Clone)/UploadFileButton";
+            string refused = TestPlayer.Run("click AddToggle", "frames 5", "click ImageVideoItem", "frames 10", $"pick {notes}", $"click {Upload}", "frames 10", "screen");
+            Assert.Contains("Description: Files of type .txt cannot be imported here.", refused);
+            string added = TestPlayer.Run("click Cancel", "frames 10", $"pick {clip}", $"click {Upload}", "frames 120", "screen");
+            Assert.Contains($"/me/jigs/v2/{DataManager.JigMetaData.Id}/videos/v1/upload/v1/offline", added);
+            Assert.Contains("Description: Your video has been added.", added);
+            Assert.Single(DataManager.Instance.JigData.JigAssets.Videos);
+        }
     }
 }
