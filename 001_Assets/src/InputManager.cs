@@ -46,6 +46,38 @@ public class InputManager : JigSingleton<InputManager>
             _isLongPressPending = JigSingleton<SelectionManager>.Instance.IsSelectionPossible && !IsPointerOverUIObject();
         }
         UpdateLongPress();
+        UpdateShortcuts();
+    }
+
+    // The views the keys 1 to 4 show, as the camera button's tooltip names them.
+    private static readonly bl_CameraOrbit.CameraView[] ShortcutViews =
+        { bl_CameraOrbit.CameraView.Perspective, bl_CameraOrbit.CameraView.OrthoTop, bl_CameraOrbit.CameraView.OrthoRight, bl_CameraOrbit.CameraView.OrthoFront };
+
+    // The workshop's keyboard shortcuts (KeyboardShortcutData, the navigation bar's tooltips): each calls what its button or
+    // menu item calls. Move, rotate and scale (W, E, R; a pivot's gizmo takes W and E itself), focus (F), switching to the
+    // model or its part (Tab) and grouping (Ctrl+G, Ctrl+Shift+G) have no handler a control calls and stay unbound.
+    private void UpdateShortcuts()
+    {
+        if (!JigSingleton<GameManager>.Instance.IsEditingJig || QuanoRen.UI.UIController.IsFocusingInputfield)
+            return;
+        var bar = JigSingleton<QuanoRen.UIToolkit.UIManager>.Instance.NavigationBar;
+        var selection = JigSingleton<SelectionManager>.Instance;
+        if (Ctrl() && Input.GetKeyDown(KeyCode.S))
+            bar.OnSaveButtonClicked();
+        else if (Ctrl() && Input.GetKeyDown(KeyCode.Z) && InputsCore.Shift())
+            bar.OnRedoButtonClicked();
+        else if (Ctrl() && Input.GetKeyDown(KeyCode.Z))
+            bar.OnUndoButtonClicked();
+        else if (Ctrl() && Input.GetKeyDown(KeyCode.DownArrow) && selection.IsSomethingSelected && selection.SelectionSupportsSnapping &&
+                 JigSingleton<AccountManager>.Instance.IsPropertyPanelAllowed)
+            JigSingleton<GameManager>.Instance.ToggleSnapping(true, QuanoRen.Core.SnapController.SnapMode.SnapToFloor);   // the snap-to-floor button's call, where its section is enabled
+        else if (Input.GetKeyDown(KeyCode.Delete) && selection.IsSomethingSelected)
+            JigSingleton<ElementManager>.Instance.RemoveSelectedElements();
+        for (int i = 0; i < ShortcutViews.Length; i++)
+        {
+            if (!Ctrl() && Input.GetKeyDown(KeyCode.Alpha1 + i))
+                JigSingleton<GameManager>.Instance.CameraOrbit.SetCameraView(ShortcutViews[i]);
+        }
     }
 
     // The left button (or one finger) held still on an element for the long-press time raises ElementLongPressed with

@@ -409,5 +409,35 @@ namespace QuanoRen.Tests
             Assert.Contains("Description: Your video has been added.", added);
             Assert.Single(DataManager.Instance.JigData.JigAssets.Videos);
         }
+
+        // The workshop's keyboard shortcuts call what their buttons call: undo and redo (Ctrl+Z, Ctrl+Shift+Z), save (Ctrl+S), the views
+        // (1 to 4), snapping the selected model to the floor (Ctrl+Down) and deleting it (Del; with nothing selected, nothing).
+        [Fact]
+        public void TheWorkshopsKeyboardShortcutsCallWhatTheirButtonsCall()
+        {
+            TestPlayer.Start();
+            QuanoRen.Server.Host.SetTeamPaid("h28keys@x.com");   // snapping to the floor is a paid team's
+            OpenWorkshop("h28keys@x.com");
+            const string Field = "StageInstructionPanel_DESKTOP/InputField";
+            TestPlayer.Run($"type {Field} Open the box", "frames 10", $"type {Field} Lift the lid", "frames 10", "keydown LeftControl", "key Z", "keyup LeftControl", "frames 10");
+            Assert.Equal("Open the box", StageManager.Instance.CurrentStage.StageInstructions);
+            TestPlayer.Run("keydown LeftControl", "keydown LeftShift", "key Z", "keyup LeftShift", "keyup LeftControl", "frames 10");
+            Assert.Equal("Lift the lid", StageManager.Instance.CurrentStage.StageInstructions);
+            Assert.Contains("Jig saved successfully", TestPlayer.Run("keydown LeftControl", "key S", "keyup LeftControl", "frames 120"));
+            TestPlayer.Run("key Alpha2", "frames 5");
+            Assert.Equal(bl_CameraOrbit.CameraView.OrthoTop, GameManager.Instance.CameraOrbit.CurrentView);
+
+            string cube = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "h28-keys.glb");
+            System.IO.File.WriteAllBytes(cube, EditingViewTests.CubeGlb());
+            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
+            TestPlayer.Run("click AddToggle", "frames 5", $"pick {cube}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 300");
+            Renderer part = SelectionManager.Instance.SelectedElement.GetComponentInChildren<Renderer>();
+            TestPlayer.Run("keydown LeftControl", "key DownArrow", "keyup LeftControl", "frames 3");
+            Assert.Equal(GameManager.Instance.RootParent.transform.position.y, part.bounds.min.y);
+            Assert.Contains("Title: Deleting a model", TestPlayer.Run("key Delete", "frames 10", "screen"));
+            TestPlayer.Run("click Delete", "frames 10");
+            Assert.Empty(ElementManager.Instance.JigElements);
+            Assert.DoesNotContain("Title: Deleting a model", TestPlayer.Run("key Delete", "frames 10", "screen"));   // nothing selected: nothing to delete
+        }
     }
 }

@@ -267,7 +267,7 @@ namespace QuanoRen.UIToolkit
             }
         }
 
-        private void OnSaveButtonClicked()
+        internal void OnSaveButtonClicked()
         {
             if (ServerManager.Instance.IsOfflineDemo)
             {
@@ -355,14 +355,14 @@ namespace QuanoRen.UIToolkit
             JigAnalytics.LogCameraAngleButtonClicked();
         }
 
-        private void OnUndoButtonClicked()
+        internal void OnUndoButtonClicked()
         {
             HintManager.Instance.Hide("undoredo", overrideTimer: true);
             HistoryManager.Instance.Undo();
             JigAnalytics.LogUndoButtonClicked();
         }
 
-        private void OnRedoButtonClicked()
+        internal void OnRedoButtonClicked()
         {
             HistoryManager.Instance.Redo();
             JigAnalytics.LogRedoButtonClicked();
