@@ -421,6 +421,7 @@ namespace QuanoRen.Tests
             Assert.Contains("UpgradeDriverPanelController/OrgSeatsLabel: <b>25 user seats</b> included", plans);
             Assert.True(AccountManager.Instance.FeatureConfig.IsSUPAllowed());
             Assert.Equal(20, AccountManager.Instance.FileFormatConfig.MaxSoundUploadSizeMB);
+            Assert.Contains("OpenURL: https://www.company.example/book-a-demo", TestPlayer.Run("click UpgradeDriverPanelController/UpgradeNowButton"));
         }
 
         // An invite to a mistyped e-mail says so in the error label, which the team's refresh after the invites keeps.

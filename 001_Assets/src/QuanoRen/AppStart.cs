@@ -190,7 +190,11 @@ namespace QuanoRen
         private static void Panels()
         {
             // The plan comparison under the upgrade popup: shown, it loads the dyna config (pricing tiers, feature rules, file formats).
-            Add(Object.FindObjectOfType<GenericUpgradeDriverPopup>(true).gameObject, nameof(UpgradeDriverPanelController), typeof(RectTransform), typeof(UpgradeDriverPanelController));
+            var driver = Add(Object.FindObjectOfType<GenericUpgradeDriverPopup>(true).gameObject, nameof(UpgradeDriverPanelController), typeof(RectTransform), typeof(UpgradeDriverPanelController)).GetComponent<UpgradeDriverPanelController>();
+            UnityEventTools.AddPersistentListener(Field<Button>(driver, "_seeAllFeaturesButton").onClick, driver.OnFeaturesButtonClicked);
+            UnityEventTools.AddPersistentListener(Field<Button>(driver, "_upgradeNowButton").onClick, driver.OnUpgradeButtonClicked);
+            UnityEventTools.AddPersistentListener(Field<Button>(driver, "_talkToUsButtonPrimary").onClick, driver.OnTalkToUsButtonClicked);
+            UnityEventTools.AddPersistentListener(Field<Button>(driver, "_talkToUsButtonSecondary").onClick, driver.OnTalkToUsButtonClicked);
         }
 
         // A field the scene's inspector set (declared on the owner's type or a base of it).
