@@ -485,5 +485,47 @@ namespace QuanoRen.Tests
             TestPlayer.Run("type ExplorePanelController/SearchInputField valve", "frames 30");
             Assert.Null(Runner.FindObject("ExplorePanelController/JigTilesContainer/machines/ContentLayoutGroup/JigTilePrefab(Clone)"));
         }
+
+        // The upgrade popup's plan comparison shows the dyna config's tiers; the config also holds the feature rules and the sound size.
+        [Fact]
+        public void TheUpgradePopupComparesTheDynaConfigsPlansAndTheConfigSetsTheFeatureRulesAndSoundSize()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run(SignInLines("home28_plans@x.com").Split('\n'));
+            string plans = TestPlayer.Run($"click {Bar}UpgradeButton", "frames 60", "screen");
+            Assert.Contains("UpgradeDriverPanelController/FreeMaxJigsLabel: 3 Jigs per user", plans);
+            Assert.Contains("UpgradeDriverPanelController/StarterPlanNameLabel: Team", plans);
+            Assert.Contains("UpgradeDriverPanelController/OrgSeatsLabel: <b>25 user seats</b> included", plans);
+            Assert.True(AccountManager.Instance.FeatureConfig.IsSUPAllowed());
+            Assert.Equal(20, AccountManager.Instance.FileFormatConfig.MaxSoundUploadSizeMB);
+            Assert.Contains("OpenURL: https://www.company.example/book-a-demo", TestPlayer.Run("click UpgradeDriverPanelController/UpgradeNowButton"));
+        }
+
+        // An invite to a mistyped e-mail says so in the error label, which the team's refresh after the invites keeps.
+        [Fact]
+        public void AnInviteToAMistypedEmailKeepsItsErrorAfterTheTeamsRefresh()
+        {
+            TestPlayer.Start();
+            QuanoRen.Server.Host.SetTeamPaid("home28_lead@x.com");
+            QuanoRen.Server.Host.SetTeamSeats("home28_lead@x.com", 2);
+            TestPlayer.Run(SignInLines("home28_lead@x.com").Split('\n'));
+            string refused = TestPlayer.Run($"click {Bar}SwitchButtonController/TeamButton", "frames 120", "type TeamPanelController/EmailInputField bo.example.com",
+                "click TeamPanelController/InviteButton", "frames 30", "click Send invitations", "frames 60", "screen");
+            Assert.Contains("TeamPanelController/ErrorLabel: <color=#", refused);
+            Assert.Contains("Some invitations could not be sent.", refused);
+        }
+
+        // Deleting a jig while a search narrows My Jigs counts the jigs left, not the ones the search shows.
+        [Fact]
+        public void DeletingAJigWhileASearchIsOnCountsTheJigsLeft()
+        {
+            TestPlayer.Start();
+            SaveJig("home28_count@x.com", "{\"ProjectName\":\"Gearbox\"}");
+            SaveJig("home28_count@x.com", "{\"ProjectName\":\"Valve\"}");
+            MyJigs("home28_count@x.com");
+            TestPlayer.Run($"press {Tile.TrimEnd('/')}", "frames 40", "release", "frames 30", "type CreatePanelController/SearchInputField gear", "frames 10");
+            string deleted = TestPlayer.Run($"click {Tile}RemoveButton", "frames 30", "click Delete Jig", "frames 60", "screen");
+            Assert.Contains("CreatePanelController/JigsCountLabel_IPAD: You have 1 Jig", deleted);
+        }
     }
 }

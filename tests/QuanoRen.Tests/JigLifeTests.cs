@@ -188,5 +188,57 @@ namespace QuanoRen.Tests
             var element = (QuanoRen.JigElements.RenderedElement)ElementManager.Instance.JigElements.First(e => e.CompareTag("element"));
             Assert.Equal(MaterialManager.Instance.DefaultImportMaterialId, element.CurrentMaterialID);
         }
+
+        // A save the server refuses as a conflict leaves the device's backup: the hero card's load-backup button opens it, not the server's version.
+        [Fact]
+        public void TheHeroCardsLoadBackupOpensTheBackupASaveRefusedAsAConflictLeft()
+        {
+            SignInAndCreate("h28backup@x.com");
+            using var http = new HttpClient();
+            http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", AccountManager.Instance.Token);
+            http.PutAsync(Environment.GetEnvironmentVariable("QUANOREN_API_URL") + $"/me/jigs/v2/{DataManager.JigMetaData.Id}/metadata/v1", new StringContent("{\"ProjectName\":\"Fit A\"}")).Result.EnsureSuccessStatusCode();
+            const string Bar = "NavigationBar UI Toolkit/";
+            string refused = TestPlayer.Run($"click {Bar}SettingsToggle", "frames 30", "type NameField Fit B", $"click {Bar}SettingsToggle", "frames 30",
+                $"click {Bar}HomeButton", "frames 30", "click Buttons/Save", "frames 120", "screen");
+            Assert.Contains("Title: Your changes couldn't be saved", refused);
+            string card = TestPlayer.Run("click Load latest version", "frames 200", $"click {Bar}HomeButton", "frames 30", "click Buttons/Don't save", "frames 60",
+                "click CreatePanelController/JigGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)/Button", "frames 60", "screen");
+            Assert.Contains("HeroPanelController/MainTitleLabel: Fit A", card);
+            TestPlayer.Run("click HeroPanelController/LoadBackupButton", "frames 200");
+            Assert.Equal("Fit B", DataManager.JigMetaData.ProjectName);
+            Assert.Equal(GameManager.AppView.Edit, GameManager.Instance.CurrentView);
+        }
+
+        // Optimising a paid team's jig (MOVO) sends MovoFilter's report on the model's parts, with its counts before and after.
+        [Fact]
+        public void OptimisingAPaidTeamsJigSendsMovoFiltersReportWithItsPartCounts()
+        {
+            TestPlayer.Start();
+            QuanoRen.Server.Host.SetTeamPaid("h28movo@x.com");
+            CreateWithCube("h28movo");
+            string sent = TestPlayer.Run("click NavigationBar UI Toolkit/SettingsToggle", "frames 30", "click OptimizeSwitch", "frames 300");
+            Assert.Contains("PUT /me/jigs/v2/" + DataManager.JigMetaData.Id + "/movo -> 200", sent);
+            Assert.Contains("MovoUploadComplete?ver=1.0.0&meta=p1,0&meta=p2,2&meta=p3,2", sent);   // the cube's two parts, none merged
+        }
+
+        // A newer version told to the server (as its admin would) shows the update popup at the start; "Update now" opens the download.
+        [Fact]
+        public void ANewerAppVersionShowsTheUpdatePopupWhoseUpdateNowOpensTheDownload()
+        {
+            TestPlayer.Fresh();
+            string api = Environment.GetEnvironmentVariable("QUANOREN_API_URL");
+            using var http = new HttpClient();
+            string sent = http.PostAsync(api + "/appversions/v1", new StringContent("{\"Application\":\"quanoren-desktop\",\"Platform\":\"win\",\"Name\":\"9.0.0\",\"SupportEnd\":\"2099-01-01T00:00:00Z\"}")).Result.Content.ReadAsStringAsync().Result;
+            try
+            {
+                TestPlayer.Start();
+                Assert.Contains("Header/Title: New update available", TestPlayer.Run("frames 60", "screen"));
+                Assert.Contains("OpenURL: https://link.example/e/download-desktop", TestPlayer.Run("click Update now"));
+            }
+            finally
+            {
+                http.DeleteAsync(api + "/appversions/v1/" + System.Text.Json.JsonDocument.Parse(sent).RootElement.GetProperty("ID").GetInt32()).Wait();
+            }
+        }
     }
 }

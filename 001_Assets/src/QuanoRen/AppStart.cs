@@ -421,6 +421,9 @@ namespace QuanoRen
             UnityEventTools.AddPersistentListener(Control<Button>(options, "NewsButton").onClick, options.OnNewsButtonClicked);
             UnityEventTools.AddPersistentListener(Control<Button>(options, "ResetHintsButton").onClick, options.OnResetHintsButtonClicked);
             UnityEventTools.AddPersistentListener(Control<Button>(options, "UnitsButtonRectTransform").onClick, options.OnUnitsButtonClicked);
+
+            // The main canvas's viewer bar (its menu button), which a jig loading from the device's files turns off.
+            Object.FindObjectOfType<MainCanvasController>(true).gameObject.AddComponent<ViewerPanel>();
         }
 
         // The viewer's HUD: sharing, explode, reposition.
@@ -511,6 +514,13 @@ namespace QuanoRen
         // Panels the code shows or finds that nothing else holds: the notification banner, the upgrade driver, the toast's link.
         private static void Panels()
         {
+            // The plan comparison under the upgrade popup: shown, it loads the dyna config (pricing tiers, feature rules, file formats).
+            var driver = Add(Object.FindObjectOfType<GenericUpgradeDriverPopup>(true).gameObject, nameof(UpgradeDriverPanelController), typeof(RectTransform), typeof(UpgradeDriverPanelController)).GetComponent<UpgradeDriverPanelController>();
+            UnityEventTools.AddPersistentListener(Field<Button>(driver, "_seeAllFeaturesButton").onClick, driver.OnFeaturesButtonClicked);
+            UnityEventTools.AddPersistentListener(Field<Button>(driver, "_upgradeNowButton").onClick, driver.OnUpgradeButtonClicked);
+            UnityEventTools.AddPersistentListener(Field<Button>(driver, "_talkToUsButtonPrimary").onClick, driver.OnTalkToUsButtonClicked);
+            UnityEventTools.AddPersistentListener(Field<Button>(driver, "_talkToUsButtonSecondary").onClick, driver.OnTalkToUsButtonClicked);
+
             // The notification banner on the home panel, fading its canvas group in and out: the look of each alert type the
             // notices name, its text's links calling the banner, and its close button.
             var home = Object.FindObjectOfType<HomePanelController>(true);
