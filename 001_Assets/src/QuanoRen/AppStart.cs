@@ -150,8 +150,8 @@ namespace QuanoRen
         {
             var create = Object.FindObjectOfType<CreatePanelController>(true);
             Field<SignupPanelController>(create, "_signupPanelController").transform.SetParent(Field<GameObject>(create, "_signUpOverlay").transform, false);
-            // Hidden until shown: the about-you form a sign-up opens, and home's tabs other than Create.
-            foreach (Component panel in new Component[] { Object.FindObjectOfType<UserInfoFormController>(true), Object.FindObjectOfType<TeamPanelController>(true),
+            // Hidden until shown: home's tabs other than Create.
+            foreach (Component panel in new Component[] { Object.FindObjectOfType<TeamPanelController>(true),
                          Object.FindObjectOfType<ExplorePanelController>(true), Object.FindObjectOfType<ContactPanelController>(true) })
             {
                 panel.gameObject.SetActive(false);
