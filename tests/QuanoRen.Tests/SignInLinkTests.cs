@@ -47,5 +47,16 @@ namespace QuanoRen.Tests
             var roles = Runner.FindObject("MainCanvasController/UserInfoFormController/RoleDropdown").GetComponent<SimpleDropdown>();
             Assert.Equal(QuanoRen.Core.UserProfileAttributes.UserRoles.Select(r => r.Name), roles.options.Select(o => o.text));
         }
+
+        [Fact]
+        public void TheSignInFormsSocialButtonsAndLinksOpenTheirPagesAndItsTextSwitchesToTheEuLogin()
+        {
+            TestPlayer.Start();
+            string opened = TestPlayer.Run("frames 60", $"click {SignUp}SocialLayout/GoogleButton", "frames 10", $"click {SignUp}ForgotPasswordLink",
+                $"click {SignUp}EnvironmentSwitcherText", "frames 5", "screen");
+            Assert.Contains("/authorize?response_type=code&redirect_uri=quanoren%3A%2F%2Fauth&connection=Google", opened);
+            Assert.Contains("/public/workshop-login.html?mode=forgotpassword", opened);
+            Assert.Contains("PageHeaderText: Log in with your QuanoRen EU account", opened);
+        }
     }
 }

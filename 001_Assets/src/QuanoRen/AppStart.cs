@@ -149,7 +149,23 @@ namespace QuanoRen
         private static void SignIn()
         {
             var create = Object.FindObjectOfType<CreatePanelController>(true);
-            Field<SignupPanelController>(create, "_signupPanelController").transform.SetParent(Field<GameObject>(create, "_signUpOverlay").transform, false);
+            var form = Field<SignupPanelController>(create, "_signupPanelController");
+            form.transform.SetParent(Field<GameObject>(create, "_signUpOverlay").transform, false);
+            // Its social and web logins, its links, and the texts' links calling the form by name.
+            var social = Field<VerticalLayoutGroup>(form, "_socialLayout");
+            UnityEventTools.AddPersistentListener(Control<Button>(social, "GoogleButton").onClick, form.OnGoogleButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(social, "MicrosoftButton").onClick, form.OnMicrosoftButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(social, "AppleButton").onClick, form.OnAppleButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(social, "UniversalLoginButton").onClick, form.OnUniversalLoginButtonClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(form, "ForgotPasswordLink").onClick, form.OnForgotPasswordLinkClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(form, "SignInLink").onClick, form.OnSignInLinkClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(form, "JoinTeamLink").onClick, form.OnJoinTeamLinkClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(form, "ProxyLink").onClick, form.OnProxyLinkClicked);
+            UnityEventTools.AddPersistentListener(Control<Button>(Field<GameObject>(form, "_environmentSwitcherGroup").transform, "EnvironmentHelpButton").onClick, form.OnEnvironmentHelpButtonClicked);
+            foreach (string text in new[] { "_signinText", "_environmentSwitcherText" })
+            {
+                Field<TMPro.TMP_Text>(form, text).gameObject.AddComponent<OpenHyperLinks>().FunctionTarget = form.gameObject;
+            }
             // Hidden until shown: home's tabs other than Create.
             foreach (Component panel in new Component[] { Object.FindObjectOfType<TeamPanelController>(true),
                          Object.FindObjectOfType<ExplorePanelController>(true), Object.FindObjectOfType<ContactPanelController>(true) })
@@ -553,13 +569,14 @@ namespace QuanoRen
             UnityEventTools.AddPersistentListener(Control<Button>(unlockAVP, "LearnMoreLink").onClick, unlockAVP.OnLearnMoreLinkClicked);
             UnityEventTools.AddPersistentListener(Control<Button>(canvas.InformationPopupController, "MainButton").onClick, canvas.InformationPopupController.OnMainButtonClicked);
 
-            // The staff's tools: the device inspector's hide button; each app options panel's PlayerPrefs panel with its delete-all
+            // The staff's tools: the device inspector's hide button; each app options panel's PlayerPrefs panel (hidden until its button opens it) with its delete-all
             // button, and its notification test panel (the prefab it copies) with its button that moves the banner's last showing back a week.
             UnityEventTools.AddPersistentListener(Control<Button>(canvas.DeviceInspectorPanelController, "HideButton").onClick, canvas.DeviceInspectorPanelController.OnHideButtonClicked);
             foreach (AppOptionsPanelController options in Object.FindObjectsOfType<AppOptionsPanelController>(true))
             {
                 var prefs = Field<RectTransform>(options, "_removePlayerPrefsPanel").gameObject.AddComponent<PlayerPrefsPanelController>();
                 UnityEventTools.AddPersistentListener(Control<Button>(prefs, "DeleteAllButton").onClick, prefs.OnDeleteAllButtonClicked);
+                prefs.gameObject.SetActive(false);
                 var test = Field<NotificationTestPanelController>(options, "_notificationTestPanelPrefab");
                 UnityEventTools.AddPersistentListener(Control<Button>(test, "SubtractWeekFromLastShownTimeButton").onClick, test.OnSubtractWeekFromLastShownTimeClicked);
             }
