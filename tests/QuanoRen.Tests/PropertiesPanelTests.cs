@@ -469,10 +469,10 @@ namespace QuanoRen.Tests
             Assert.Contains(Panel + "Body/ActionSection/ActionExisting/ActionExistingValue: Untitled", known);   // the linked jig's name
         }
 
-        // The picker's hue slider and its saturation/value square's knob, wired to the handlers their names give (a slider's
-        // drag is the UI's: the test sets the value it reports); the knob is dragged to a point of its square.
+        // The picker's saturation/value square's knob, wired to the handler its name gives, dragged to a point of its square
+        // (the hue slider's drag is PlayerTests').
         [Fact]
-        public void TheColourPickersHueSliderAndSaturationSquareRecolourTheBackgroundAndThePreview()
+        public void TheColourPickersSaturationSquareRecoloursTheBackgroundAndThePreview()
         {
             TestPlayer.Start();
             TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField props14_hue@x.com", $"type {SignIn}PasswordInputField secret",
@@ -481,14 +481,10 @@ namespace QuanoRen.Tests
             var picker = UIController.Instance.MainCanvasController.GenericColorPicker;
             var preview = UITestKit.Get<UnityEngine.UI.Graphic>(picker, "_previewGraphic");
 
-            UITestKit.Get<UnityEngine.UI.Slider>(picker, "_colorSlider").value = 0.5f;
-            Assert.Equal(new Color(0f, 1f, 1f), picker.Color);   // red's hue turned half way round: cyan
-            Assert.Equal(picker.Color, DataManager.Instance.JigData.JigSceneData.BackgroundColor);
-
             // The square spans the knob's parent, 100 across from -50: a point 10 right of and above its middle is 60%
             // saturation and 60% value.
             string dragged = TestPlayer.Run("press GenericColorPicker/ColorJoystick", "move 10 10", "release", "frames 5", "screen");
-            Color picked = Color.HSVToRGB(0.5f, 0.6f, 0.6f);
+            Color picked = Color.HSVToRGB(0f, 0.6f, 0.6f);
             Assert.Equal((picked, picked, picked), (picker.Color, preview.color, DataManager.Instance.JigData.JigSceneData.BackgroundColor));
             Assert.Contains("BackgroundColourHex/TextField: #" + ColorUtility.ToHtmlStringRGB(picked), dragged);
             Assert.Equal("#" + ColorUtility.ToHtmlStringRGB(picked), UITestKit.Get<TMPro.TMP_InputField>(picker, "_hexInputField").text);
