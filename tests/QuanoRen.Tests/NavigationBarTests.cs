@@ -159,7 +159,7 @@ namespace QuanoRen.Tests
         }
 
         // A uGUI popover (the sound panel's AI menu, its toggle wired as the scene's inspector wires it) closes on a press on
-        // other UI; a press on its own toggle target leaves it to the toggle.
+        // other UI; a press on its own toggle target leaves it to the toggle, which closes it.
         [Fact]
         public void ALegacyPopoverClosesOnAPressOnOtherUI()
         {
@@ -167,10 +167,12 @@ namespace QuanoRen.Tests
             OpenWorkshop("nav19popover@x.com");
             var sound = Runner.FindObject("StageInstructionPanel_DESKTOP/SoundPanel").GetComponent<QuanoRen.UI.SoundPanelController>();
             var popover = UITestKit.Get<QuanoRen.UI.PopoverMenu>(sound, "_popoverMenu");
-            TestPlayer.Run("type StageInstructionPanel_DESKTOP/InputField Tighten the bolts", "frames 30", "click StageInstructionPanel_DESKTOP/SoundPanel/AiButton", "frames 30");
+            const string Ai = "StageInstructionPanel_DESKTOP/SoundPanel/AiButton";
+            TestPlayer.Run("type StageInstructionPanel_DESKTOP/InputField Tighten the bolts", "frames 30", $"click {Ai}", "frames 30");
             Assert.True(popover.gameObject.activeSelf);
-            GameObject target = UITestKit.Get<GameObject>(popover, "_toggleTarget");
-            TestPlayer.Run($"press {target.transform.parent.name}/{target.name}", "frames 1", "release", "frames 30");
+            TestPlayer.Run($"press {Ai}", "frames 1", "release", "frames 30");   // its toggle closes it (the press alone would close it and the toggle reopen it)
+            Assert.False(popover.gameObject.activeSelf);
+            TestPlayer.Run($"click {Ai}", "frames 30");
             Assert.True(popover.gameObject.activeSelf);
             TestPlayer.Run("press StageRibbonPanelController/Content/StepTile(Clone)/Text", "frames 1", "release", "frames 30");
             Assert.False(popover.gameObject.activeSelf);
@@ -368,8 +370,7 @@ namespace QuanoRen.Tests
 
             string cube = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "h28-keys.glb");
             System.IO.File.WriteAllBytes(cube, EditingViewTests.CubeGlb());
-            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
-            TestPlayer.Run("click AddToggle", "frames 5", $"pick {cube}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 300");
+            TestPlayer.Run("click AddToggle", "frames 5", $"pick {cube}", "click ImportCadItem", "frames 10", "click Continue", "frames 10", "click Footer/ContinueButton", "frames 300");
             Renderer part = SelectionManager.Instance.SelectedElement.GetComponentInChildren<Renderer>();
             TestPlayer.Run("keydown LeftControl", "key DownArrow", "keyup LeftControl", "frames 3");
             Assert.Equal(GameManager.Instance.RootParent.transform.position.y, part.bounds.min.y);

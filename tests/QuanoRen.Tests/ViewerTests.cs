@@ -59,7 +59,7 @@ namespace QuanoRen.Tests
         {
             TestPlayer.Start();
             TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField view27_hd@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
-                "click GraphicsSettingsSwitch", "frames 30", "click Ok", "frames 30");
+                "click HomeBarPanelController_IPAD/AppOptionsButton", "frames 30", "click GraphicsSettingsSwitch", "frames 30", "click Ok", "frames 30");
             Runner.Reset();
             Runner.Start(System.Reflection.Assembly.Load("QuanoRen"));
             TestPlayer.Run("frames 10");
@@ -389,7 +389,7 @@ namespace QuanoRen.Tests
         {
             TestPlayer.Start();
             string warning = TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField view20_hd@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
-                "click GraphicsSettingsSwitch", "frames 30", "screen");
+                "click HomeBarPanelController_IPAD/AppOptionsButton", "frames 30", "click GraphicsSettingsSwitch", "frames 30", "screen");
             Assert.Contains("Title: HD Graphics", warning);
             Assert.Equal(QuanoRen.Core.GraphicsQuality.Medium, QuanoRen.Core.SettingsManager.Graphics.CurrentQuality);
 
