@@ -262,9 +262,8 @@ namespace QuanoRen.Tests
             TestPlayer.Start();
             string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "nav19-tri.glb");
             System.IO.File.WriteAllBytes(path, EditingImportTests.TriangleGlb());
-            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
             OpenWorkshop("nav19list@x.com");
-            TestPlayer.Run($"click {Bar}AddToggle", "frames 5", $"pick {path}", $"click {Bar}ImportCadItem", "frames 10", "click Footer/ContinueButton", "frames 120");
+            TestPlayer.Run($"click {Bar}AddToggle", "frames 5", $"pick {path}", $"click {Bar}ImportCadItem", "frames 10", "click Continue", "frames 10", "click Footer/ContinueButton", "frames 120");
             string list = TestPlayer.Run($"click {Bar}ElementTreeToggle", "frames 30", "screen");
             const string Row = "WorkspaceController/ElementTreePanel/RowsContainer/RowTemplate(Clone): ";
             string row = System.Text.RegularExpressions.Regex.Escape(Row);
@@ -308,9 +307,8 @@ namespace QuanoRen.Tests
                 "\"accessors\":[{\"bufferView\":0,\"componentType\":5123,\"count\":3,\"type\":\"SCALAR\"},{\"bufferView\":1,\"componentType\":5126,\"count\":3,\"type\":\"VEC3\",\"max\":[1,1,0],\"min\":[0,0,0]}]}";
             string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "nav19-parts.glb");
             System.IO.File.WriteAllBytes(path, UITestKit.Glb(json, new ushort[] { 0, 1, 2 }, new float[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }));
-            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
             OpenWorkshop("nav19orange@x.com");
-            TestPlayer.Run($"click {Bar}AddToggle", "frames 5", $"pick {path}", $"click {Bar}ImportCadItem", "frames 10", "click Footer/ContinueButton", "frames 300");
+            TestPlayer.Run($"click {Bar}AddToggle", "frames 5", $"pick {path}", $"click {Bar}ImportCadItem", "frames 10", "click Continue", "frames 10", "click Footer/ContinueButton", "frames 300");
             Assert.Equal(JigPerformance.Performance.ORANGE, DataManager.Instance.JigPerformance.CurrentPerformance);
             Assert.True(HintManager.Instance.IsOn("orangePerformanceIndicator"));
         }
