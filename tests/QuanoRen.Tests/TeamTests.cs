@@ -19,10 +19,9 @@ namespace QuanoRen.Tests
         public void TheTeamsQuestionsAreAnsweredFromTheServersWordAndANewJigPassesTheJigLimitCheck()
         {
             TestPlayer.Start();
-            string screen = SignInAs("cleo@team.example");
+            SignInAs("cleo@team.example");
             var account = AccountManager.Instance;
             Assert.Equal("cleo's team", account.CurrentTenant.Name);
-            Assert.Contains("TeamPanelController/TenantSubscriptionLabel: Free subscription", screen);
             Assert.True(account.IsFreeTier && !account.IsPro && !account.IsQuanoRenStaff);
             Assert.Equal((0, 0, 0), (account.MaxJigs, account.TeamStorageLimitMB, account.CurrentTenant.Subscription.ViewJigStepMax));
             Assert.True(account.CreateJigsAllowed && account.CopyJigsAllowed && account.EditJigsAllowed && account.DeleteJigsAllowed);
@@ -39,8 +38,9 @@ namespace QuanoRen.Tests
         public void SwitchingTeamReloadsItsDataAndStyleAndTheThemeIsReadBackFromDisk()
         {
             TestPlayer.Start();
+            // A paid team, whose members' home bar shows its Team tab.
+            int doraTeam = QuanoRen.Server.Host.SetTeamPaid("dora@team.example");
             SignInAs("dora@team.example");
-            int doraTeam = AccountManager.Instance.CurrentTenantId;
             var add = new HttpRequestMessage(HttpMethod.Post, Environment.GetEnvironmentVariable("QUANOREN_API_URL") + $"/tenants/v1/{doraTeam}/users") { Content = new StringContent("{\"email\":\"eli@team.example\"}") };
             add.Headers.Add("Authorization", "Bearer " + Security.AuthToken);
             new HttpClient().Send(add).EnsureSuccessStatusCode();
@@ -49,7 +49,7 @@ namespace QuanoRen.Tests
             SignInAs("eli@team.example");
             Assert.Equal("eli's team", AccountManager.Instance.CurrentTenant.Name);
             string screen = TestPlayer.Run("click HomeBarPanelController_IPAD/AppOptionsButton", "frames 30", "click HomeSideBarController/AppOptionsPanelController/TenantButton", "frames 60",
-                "click SettingsOptionPanelController/OptionCellsContainer/dora's team", "frames 300", "screen");
+                "click SettingsOptionPanelController/OptionCellsContainer/dora's team", "frames 300", "click HomeBarPanelController_IPAD/SwitchButtonController/TeamButton", "frames 120", "screen");
             Assert.Equal(doraTeam, AccountManager.Instance.CurrentTenant.ID);
             Assert.Equal(doraTeam, PlayerPrefs.GetInt("lastSelectedTenantId"));
             Assert.Contains("TeamPanelController/TenantNameLabel: dora's team", screen);

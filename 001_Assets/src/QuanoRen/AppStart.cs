@@ -150,10 +150,13 @@ namespace QuanoRen
         {
             var create = Object.FindObjectOfType<CreatePanelController>(true);
             Field<SignupPanelController>(create, "_signupPanelController").transform.SetParent(Field<GameObject>(create, "_signUpOverlay").transform, false);
-            // Hidden until shown: home's tabs other than Create.
+            // Hidden until shown: home's tabs other than Create. Each one's background button holds its image as its target graphic,
+            // as the scene's button does (a panel hidden at load never wakes it to find it before it is shown).
             foreach (Component panel in new Component[] { Object.FindObjectOfType<TeamPanelController>(true),
                          Object.FindObjectOfType<ExplorePanelController>(true), Object.FindObjectOfType<ContactPanelController>(true) })
             {
+                var background = Field<Button>(panel, "_backgroundButton");
+                background.targetGraphic = background.GetComponent<Image>();
                 panel.gameObject.SetActive(false);
             }
         }
