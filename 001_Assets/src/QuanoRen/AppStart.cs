@@ -166,10 +166,13 @@ namespace QuanoRen
             {
                 Field<TMPro.TMP_Text>(form, text).gameObject.AddComponent<OpenHyperLinks>().FunctionTarget = form.gameObject;
             }
-            // Hidden until shown: home's tabs other than Create.
+            // Hidden until shown: home's tabs other than Create. Each one's background button holds its image as its target graphic,
+            // as the scene's button does (a panel hidden at load never wakes it to find it before it is shown).
             foreach (Component panel in new Component[] { Object.FindObjectOfType<TeamPanelController>(true),
                          Object.FindObjectOfType<ExplorePanelController>(true), Object.FindObjectOfType<ContactPanelController>(true) })
             {
+                var background = Field<Button>(panel, "_backgroundButton");
+                background.targetGraphic = background.GetComponent<Image>();
                 panel.gameObject.SetActive(false);
             }
         }
