@@ -56,7 +56,7 @@ namespace QuanoRen.Tests
         [Fact]
         public void AFreeTeamsImportRefusesAStlThatAPaidTeamsTakes()
         {
-            const string SignIn = "MainCanvasController/SignupPanelController/";
+            const string SignIn = "SignUpOverlay/SignupPanelController/";
             string stl = Path.Combine(Path.GetTempPath(), "h28-part.stl");
             File.WriteAllText(stl, "solid part\nendsolid part\n");
             foreach (string user in new[] { "h28free", "h28paid" })

@@ -420,7 +420,7 @@ namespace QuanoRen.Tests
             string path = Path.Combine(Path.GetTempPath(), "h28-two-panels.obj");
             File.WriteAllText(path, "v 0 0 0\nv 1 0 0\nv 1 1 0\nv 3 0 0\nv 4 0 0\nv 4 1 0\ng Left\nf 1 2 3\ng Right\nf 4 5 6\n");
             TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h28obj@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
-                "click CreatePanelController/CreateJigButton_IPAD", "frames 300", "click AddToggle", "frames 5", $"pick {path}", "click ImportCadItem", "frames 10", "click ContinueButton", "frames 120");
+                "click CreatePanelController/CreateJigButton_IPAD", "frames 300", "click AddToggle", "frames 5", $"pick {path}", "click ImportCadItem", "frames 10", "click Footer/ContinueButton", "frames 120");
             Transform[] parts = SelectionManager.Instance.SelectedElement.transform.Cast<Transform>().ToArray();
             Assert.Equal(new[] { Vector3.zero, Vector3.zero }, At(parts));
             TestPlayer.Run("click StaffToggle", "frames 10", "click ExplodeItem", "frames 10", "click ExplodeCentreSwitch", "frames 60");

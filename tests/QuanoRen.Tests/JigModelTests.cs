@@ -18,7 +18,8 @@ namespace QuanoRen.Tests
             TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField jm_twice@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
                 "click CreatePanelController/CreateJigButton_IPAD", "frames 300");
             for (int i = 0; i < 2; i++)
-                TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60", "click " + Tile, "frames 120");
+                TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60", "type MainCanvasController/ModelStorePanelController/SearchInputField Jm Washer",
+                    "frames 60", "click " + Tile, "frames 120");
 
             // Both come from the one entry; each is a model of its own, its meshes and elements apart from the other's.
             JigModel[] models = DataManager.Instance.JigData.JigModelData.Models.ToArray();

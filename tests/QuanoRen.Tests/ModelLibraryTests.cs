@@ -156,7 +156,8 @@ namespace QuanoRen.Tests
             TestPlayer.Start();
             QuanoRen.Server.Host.AddLibraryModel(1, "Lib3 Hinge", "public", "hinge.glb", EditingImportTests.TriangleGlb(), null);
             OpenWorkspace("lib3tile");
-            string shown = TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60", "screen");
+            // The public library is every team's: the model is found by its name.
+            string shown = TestPlayer.Run("click AddToggle", "frames 30", "click LibraryItem", "frames 60", $"type {Store}SearchInputField Lib3 Hinge", "frames 60", "screen");
             Assert.Contains(Tile + "/Label: Lib3 Hinge", shown);
             Assert.Contains(Store + "ImportRestrictionLabel: .GLB .OBJ / 50MB max.", shown);
 

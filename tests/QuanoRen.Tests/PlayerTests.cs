@@ -36,10 +36,9 @@ namespace QuanoRen.Tests
             string json = System.Text.Encoding.ASCII.GetString(triangle, 20, BitConverter.ToInt32(triangle, 12)).Replace("\"Red\"", "\"JIG_Unlit\"");
             string path = Path.Combine(Path.GetTempPath(), "h29unlit.glb");
             File.WriteAllBytes(path, UITestKit.Glb(json.TrimEnd(), new ushort[] { 0, 1, 2 }, new float[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }));
-            PlayerPrefs.SetInt("gltfFormatPopupSeen", 1);
             TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField h29unlit@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton",
                 "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 300", "click AddToggle", "frames 5", $"pick {path}",
-                "click ImportCadItem", "frames 10", "click ContinueButton", "frames 300");
+                "click ImportCadItem", "frames 10", "click Continue", "frames 10", "click Footer/ContinueButton", "frames 300");
             var part = ElementManager.Instance.JigElements.Single(e => e.CompareTag("element")).GetComponentInChildren<RenderedElement>(true);
             Assert.Equal(3, part.CurrentMaterialID);
         }
