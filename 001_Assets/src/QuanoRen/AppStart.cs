@@ -153,15 +153,15 @@ namespace QuanoRen
             form.transform.SetParent(Field<GameObject>(create, "_signUpOverlay").transform, false);
             // Its social and web logins, its links, and the texts' links calling the form by name.
             var social = Field<VerticalLayoutGroup>(form, "_socialLayout");
-            UnityEventTools.AddPersistentListener(Control<Button>(social, "GoogleButton").onClick, form.OnGoogleButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(social, "MicrosoftButton").onClick, form.OnMicrosoftButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(social, "AppleButton").onClick, form.OnAppleButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(social, "UniversalLoginButton").onClick, form.OnUniversalLoginButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(form, "ForgotPasswordLink").onClick, form.OnForgotPasswordLinkClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(form, "SignInLink").onClick, form.OnSignInLinkClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(form, "JoinTeamLink").onClick, form.OnJoinTeamLinkClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(form, "ProxyLink").onClick, form.OnProxyLinkClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(Field<GameObject>(form, "_environmentSwitcherGroup").transform, "EnvironmentHelpButton").onClick, form.OnEnvironmentHelpButtonClicked);
+            Click(social, "GoogleButton", form.OnGoogleButtonClicked);
+            Click(social, "MicrosoftButton", form.OnMicrosoftButtonClicked);
+            Click(social, "AppleButton", form.OnAppleButtonClicked);
+            Click(social, "UniversalLoginButton", form.OnUniversalLoginButtonClicked);
+            Click(form, "ForgotPasswordLink", form.OnForgotPasswordLinkClicked);
+            Click(form, "SignInLink", form.OnSignInLinkClicked);
+            Click(form, "JoinTeamLink", form.OnJoinTeamLinkClicked);
+            Click(form, "ProxyLink", form.OnProxyLinkClicked);
+            Click(Field<GameObject>(form, "_environmentSwitcherGroup").transform, "EnvironmentHelpButton", form.OnEnvironmentHelpButtonClicked);
             foreach (string text in new[] { "_signinText", "_environmentSwitcherText" })
             {
                 Field<TMPro.TMP_Text>(form, text).gameObject.AddComponent<OpenHyperLinks>().FunctionTarget = form.gameObject;
@@ -195,14 +195,14 @@ namespace QuanoRen
             {
                 Field<Component>(ribbon, item).transform.SetParent(popover.transform, false);
             }
-            UnityEventTools.AddPersistentListener(Control<Button>(popover, "SelectAllStepsButton").onClick, ribbon.OnSelectAllStepsClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(popover, "ReverseTimelineButton").onClick, ribbon.OnReverseTimelineClicked);
+            Click(popover, "SelectAllStepsButton", ribbon.OnSelectAllStepsClicked);
+            Click(popover, "ReverseTimelineButton", ribbon.OnReverseTimelineClicked);
             popover.gameObject.SetActive(false);
 
             // The step tile prefab: its remove button deletes its step, its custom viewpoint's icon moves the view there.
             var tile = Field<StepTileController>(ribbon, "_stepTile");
             UnityEventTools.AddPersistentListener(Field<Button>(tile, "_removeButton").onClick, tile.OnDeleteButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(Field<GameObject>(tile, "_customViewpointIndicator").transform, "ViewpointButton").onClick, tile.OnViewpointButtonClicked);
+            Click(Field<GameObject>(tile, "_customViewpointIndicator").transform, "ViewpointButton", tile.OnViewpointButtonClicked);
 
             // The transition handle prefab holds its toggle and icon beside its controller.
             var handle = Field<GameObject>(ribbon, "_transitionHandlePrefab");
@@ -219,7 +219,7 @@ namespace QuanoRen
 
             // The staff's actions panel (its menu's Actions) also removes every link action of the selection.
             var actions = Object.FindObjectOfType<ActionsPanelController>(true);
-            UnityEventTools.AddPersistentListener(Control<Button>(actions, "RemoveAllUrlActionsButton").onClick, actions.OnRemoveAllUrlActionsButtonClicked);
+            Click(actions, "RemoveAllUrlActionsButton", actions.OnRemoveAllUrlActionsButtonClicked);
         }
 
         // The workshop's panels: properties, texture, text box, the gizmo's arrows, the thumbnail overlay.
@@ -235,20 +235,19 @@ namespace QuanoRen
             // The texture panel's import and remove buttons, its basic texturing button (in the advanced panel), and the
             // upload popup's file button.
             var texture = Object.FindObjectOfType<TexturePanelController>(true);
-            UnityEventTools.AddPersistentListener(Control<Button>(texture, "ImportDiffuseButton").onClick, texture.OnImportDiffuseButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(texture, "ImportNormalButton").onClick, texture.OnImportNormalButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(texture, "ImportRMAButton").onClick, texture.OnImportRMAButtonClicked);
+            Click(texture, "ImportDiffuseButton", texture.OnImportDiffuseButtonClicked);
+            Click(texture, "ImportNormalButton", texture.OnImportNormalButtonClicked);
+            Click(texture, "ImportRMAButton", texture.OnImportRMAButtonClicked);
             UnityEventTools.AddPersistentListener(Field<Button>(texture, "_diffuseRemoveButton").onClick, texture.OnRemoveDiffuseButtonClicked);
             UnityEventTools.AddPersistentListener(Field<Button>(texture, "_normalRemoveButton").onClick, texture.OnRemoveNormalButtonClicked);
             UnityEventTools.AddPersistentListener(Field<Button>(texture, "_rmaRemoveButton").onClick, texture.OnRemoveRMAButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(Field<GameObject>(texture, "_advancedTexturePanel").transform, "BasicTexturingButton").onClick,
-                texture.OnBasicTexturingButtonClicked);
+            Click(Field<GameObject>(texture, "_advancedTexturePanel").transform, "BasicTexturingButton", texture.OnBasicTexturingButtonClicked);
             var upload = Field<GameObject>(texture, "_uploadPopupPrefab").GetComponent<TextureUploadPopupController>();
-            UnityEventTools.AddPersistentListener(Control<Button>(upload, "UploadFileButton").onClick, upload.OnUploadFileButtonClicked);
+            Click(upload, "UploadFileButton", upload.OnUploadFileButtonClicked);
 
             // The text box panel's colour button and its font size slider's range (whole sizes from the smallest the panel knows).
             var text = Object.FindObjectOfType<TextEditPanelController>(true);
-            UnityEventTools.AddPersistentListener(Control<Button>(text, "TextColorButton").onClick, text.OnTextColorButtonClicked);
+            Click(text, "TextColorButton", text.OnTextColorButtonClicked);
             var size = Field<Slider>(text, "_textSizeSlider");
             size.maxValue = 100f;
             size.SetValueWithoutNotify(10f);
@@ -317,9 +316,9 @@ namespace QuanoRen
             var picker = Object.FindObjectOfType<GenericColorPicker>(true);
             UnityEventTools.AddPersistentListener(Field<TMPro.TMP_InputField>(picker, "_hexInputField").onEndEdit, picker.OnHexInputFieldEndEdit);
             var anchor = Object.FindObjectOfType<JigAnchorPopupController>(true);
-            UnityEventTools.AddPersistentListener(Control<Button>(anchor, "LearnMoreButton").onClick, anchor.OnLearnMoreButtonClicked);
+            Click(anchor, "LearnMoreButton", anchor.OnLearnMoreButtonClicked);
             var hacks = Object.FindObjectOfType<JigHacks>(true);
-            UnityEventTools.AddPersistentListener(Control<Button>(hacks, "FaceRotButton").onClick, hacks.OnFaceRotClicked);
+            Click(hacks, "FaceRotButton", hacks.OnFaceRotClicked);
         }
 
         // The model library: its detail, save and replace popups.
@@ -329,28 +328,27 @@ namespace QuanoRen
             // onboarding's learn more and the manage-library link open their pages.
             var store = Object.FindObjectOfType<ModelStorePanelController>(true);
             UnityEventTools.AddPersistentListener(Field<Button>(store, "_offlineStatusButton").onClick, store.OnOfflineButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(store, "HelpButton").onClick, store.OnHelpButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(store, "DownloadLinkButton").onClick, store.OnDownloadLinkButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(store, "GoToDashboardButton").onClick, store.OnGoToDashboardButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(Field<GameObject>(store, "_onboardingPanel").transform, "TeamOnboardingLearnMoreButton").onClick,
-                store.OnTeamOnboardingLearnMoreButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(store, "ManageTenantLibraryLink").onClick, store.OnManageTenantLibraryLinkClicked);
+            Click(store, "HelpButton", store.OnHelpButtonClicked);
+            Click(store, "DownloadLinkButton", store.OnDownloadLinkButtonClicked);
+            Click(store, "GoToDashboardButton", store.OnGoToDashboardButtonClicked);
+            Click(Field<GameObject>(store, "_onboardingPanel").transform, "TeamOnboardingLearnMoreButton", store.OnTeamOnboardingLearnMoreButtonClicked);
+            Click(store, "ManageTenantLibraryLink", store.OnManageTenantLibraryLinkClicked);
 
             // The model's detail popup adds it to the jig or deletes it from the team's library.
             var hero = Object.FindObjectOfType<ModelHeroPanelController>(true);
-            UnityEventTools.AddPersistentListener(Control<Button>(hero, "AddToJigButton").onClick, hero.OnAddToJigButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(hero, "DeleteButton").onClick, hero.OnDeleteButtonClicked);
+            Click(hero, "AddToJigButton", hero.OnAddToJigButtonClicked);
+            Click(hero, "DeleteButton", hero.OnDeleteButtonClicked);
 
             // The save popup's save button and its category choice.
             var save = Object.FindObjectOfType<SaveModelPopupController>(true);
-            UnityEventTools.AddPersistentListener(Control<Button>(save, "SaveButton").onClick, save.OnSaveButtonClicked);
+            Click(save, "SaveButton", save.OnSaveButtonClicked);
             UnityEventTools.AddPersistentListener(Field<SimpleDropdown>(save, "_tenantCategoryDropdown").onValueChanged, save.OnCategoryDropdownValueChanged);
 
             // The replace popup: a model from the team's library, an import of the user's own, or neither.
             var replace = Object.FindObjectOfType<ReplaceObjectPopupController>(true);
-            UnityEventTools.AddPersistentListener(Control<Button>(replace, "LibraryButton").onClick, replace.OnLibraryButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(replace, "ImportCADButton").onClick, replace.OnImportCADButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(replace, "HideButton").onClick, replace.OnHideButtonClicked);
+            Click(replace, "LibraryButton", replace.OnLibraryButtonClicked);
+            Click(replace, "ImportCADButton", replace.OnImportCADButtonClicked);
+            Click(replace, "HideButton", replace.OnHideButtonClicked);
         }
 
         // Sound: a step's sound panel, the speaker, the staff's generation.
@@ -363,12 +361,12 @@ namespace QuanoRen
                 UnityEventTools.AddPersistentListener(Field<SimpleToggleV2>(panel, "_playSoundToggle").onValueChanged, panel.OnPlayPauseSoundToggleValueChanged);
                 var ai = Field<SimpleToggleV2>(panel, "_aiButton");
                 UnityEventTools.AddPersistentListener(ai.onValueChanged, panel.OnAIGenerationToggleValueChanged);
-                UnityEventTools.AddPersistentListener(Control<Button>(Field<GameObject>(panel, "_recordingStateGroup").transform, "StopRecordingButton").onClick, panel.OnStopRecordingButtonClicked);
+                Click(Field<GameObject>(panel, "_recordingStateGroup").transform, "StopRecordingButton", panel.OnStopRecordingButtonClicked);
                 var popover = Field<PopoverMenu>(panel, "_popoverMenu");
                 Set(popover, "_popoverToggle", ai);
                 Set(popover, "_toggleTarget", ai.gameObject);
-                UnityEventTools.AddPersistentListener(Control<Button>(popover, "GenerateAudioOnThisStepButton").onClick, panel.OnGenerateAudioOnThisStepButtonClicked);
-                UnityEventTools.AddPersistentListener(Control<Button>(popover, "GenerateAudioOnAllStepsButton").onClick, panel.OnGenerateAudioOnAllStepsButtonClicked);
+                Click(popover, "GenerateAudioOnThisStepButton", panel.OnGenerateAudioOnThisStepButtonClicked);
+                Click(popover, "GenerateAudioOnAllStepsButton", panel.OnGenerateAudioOnAllStepsButtonClicked);
                 popover.gameObject.SetActive(false);
             }
 
@@ -390,24 +388,24 @@ namespace QuanoRen
             {
                 UnityEventTools.AddPersistentListener(Field<SimpleDropdown>(create, sort).onValueChanged, create.OnJigSortTypeDropdownValueChanged);
             }
-            UnityEventTools.AddPersistentListener(Control<Button>(create, "TutorialTile").onClick, create.OnTutorialButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(create, "GetDesktopAppTile").onClick, create.OnGetDesktopTileClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(create, "HelpCenterButton").onClick, create.OnHelpCenterButtonClicked);
+            Click(create, "TutorialTile", create.OnTutorialButtonClicked);
+            Click(create, "GetDesktopAppTile", create.OnGetDesktopTileClicked);
+            Click(create, "HelpCenterButton", create.OnHelpCenterButtonClicked);
             Set(create, "_jigTilesContainer", Control<RectTransform>(Field<JigGridAdapter>(create, "_jigGrid"), "Content").gameObject);
 
             // The hero card: delete, more options, who it is shared with, available offline, and the staff's jig id.
             var hero = Object.FindObjectOfType<HeroPanelController>(true);
             UnityEventTools.AddPersistentListener(Field<Button>(hero, "_deleteJigButton").onClick, hero.OnDeleteButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(hero, "MoreButton").onClick, hero.OnMoreButtonClicked);
+            Click(hero, "MoreButton", hero.OnMoreButtonClicked);
             UnityEventTools.AddPersistentListener(Field<SimpleButton>(hero, "_ownerDisplayButton").onClick, hero.OnSharedWithButtonClicked);
             UnityEventTools.AddPersistentListener(Field<ProTagSwitch>(hero, "_availableOfflineSwitch").Toggle.onValueChanged, hero.OnAvailableOfflineSwitchValueChanged);
-            UnityEventTools.AddPersistentListener(Control<Button>(Field<GameObject>(hero, "_IDPanel").transform, "IDButton").onClick, hero.OnIDButtonClicked);
+            Click(Field<GameObject>(hero, "_IDPanel").transform, "IDButton", hero.OnIDButtonClicked);
 
             // The home screen's links: social pages, the website, the tutorials' learn tile.
             var home = Object.FindObjectOfType<HomePanelController>(true);
-            UnityEventTools.AddPersistentListener(Control<Button>(home, "FacebookButton").onClick, home.OnFacebookButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(home, "TwitterButton").onClick, home.OnTwitterButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(home, "WebsiteButton").onClick, home.OnWebsiteButtonClicked);
+            Click(home, "FacebookButton", home.OnFacebookButtonClicked);
+            Click(home, "TwitterButton", home.OnTwitterButtonClicked);
+            Click(home, "WebsiteButton", home.OnWebsiteButtonClicked);
             UnityEventTools.AddStringPersistentListener(Control<Button>(home, "LearnTileButton").onClick, home.OnLearnTileButtonClicked, "https://link.company.example/e/learn-more");
 
             // The home bar's Contact tab, a switch beside Create, Explore and Team.
@@ -420,26 +418,26 @@ namespace QuanoRen
 
             // The contact links, the book-a-demo popup's button, the new jig's sample-CAD prompt, the Explore tab's sign-up banner.
             var contactPanel = Object.FindObjectOfType<ContactPanelController>(true);
-            UnityEventTools.AddPersistentListener(Control<Button>(contactPanel, "BugButton").onClick, contactPanel.OnBugButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(contactPanel, "RequestFeatureButton").onClick, contactPanel.OnRequestFeatureButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(contactPanel, "BookADemoButton").onClick, contactPanel.OnBookADemoButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(contactPanel, "WriteAReviewButton").onClick, contactPanel.OnWriteAReviewButtonClicked);
+            Click(contactPanel, "BugButton", contactPanel.OnBugButtonClicked);
+            Click(contactPanel, "RequestFeatureButton", contactPanel.OnRequestFeatureButtonClicked);
+            Click(contactPanel, "BookADemoButton", contactPanel.OnBookADemoButtonClicked);
+            Click(contactPanel, "WriteAReviewButton", contactPanel.OnWriteAReviewButtonClicked);
             var demo = Object.FindObjectOfType<BookADemoPopupController>(true);
-            UnityEventTools.AddPersistentListener(Control<Button>(demo, "BookADemoButton").onClick, demo.OnBookADemoButtonClicked);
+            Click(demo, "BookADemoButton", demo.OnBookADemoButtonClicked);
             var sampleCAD = Object.FindObjectOfType<SampleCADPopupController>(true);
-            UnityEventTools.AddPersistentListener(Control<Button>(sampleCAD, "SampleButton").onClick, sampleCAD.OnSampleButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(sampleCAD, "OwnCADFileButton").onClick, sampleCAD.OnOwnCADFileButtonClicked);
+            Click(sampleCAD, "SampleButton", sampleCAD.OnSampleButtonClicked);
+            Click(sampleCAD, "OwnCADFileButton", sampleCAD.OnOwnCADFileButtonClicked);
             var banner = Object.FindObjectOfType<PromoteSignUpBannerController>(true);
-            UnityEventTools.AddPersistentListener(Control<Button>(banner, "SignupPromoteBannerButton").onClick, banner.OnSignupPromoteBannerButtonClicked);
+            Click(banner, "SignupPromoteBannerButton", banner.OnSignupPromoteBannerButtonClicked);
 
             // App options: hide the viewer's UI, people occlusion, presenter mode, news, reset hints, units.
             var options = Object.FindObjectOfType<AppOptionsPanelController>(true);
             UnityEventTools.AddPersistentListener(Field<UnityBoolEvent>(Field<Switch>(options, "_ARUISwitch"), "_onValueChanged"), options.OnHideUISwitchValueChanged);
             UnityEventTools.AddPersistentListener(Field<UnityBoolEvent>(Field<Switch>(options, "_arOcclusionSwitch"), "_onValueChanged"), options.OnOcclusionSwitchValueChanged);
             UnityEventTools.AddPersistentListener(Field<UnityBoolEvent>(Control<Switch>(options, "PresenterModeSwitch"), "_onValueChanged"), options.OnPresenterModeSwitchValueChanged);
-            UnityEventTools.AddPersistentListener(Control<Button>(options, "NewsButton").onClick, options.OnNewsButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(options, "ResetHintsButton").onClick, options.OnResetHintsButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(options, "UnitsButtonRectTransform").onClick, options.OnUnitsButtonClicked);
+            Click(options, "NewsButton", options.OnNewsButtonClicked);
+            Click(options, "ResetHintsButton", options.OnResetHintsButtonClicked);
+            Click(options, "UnitsButtonRectTransform", options.OnUnitsButtonClicked);
 
             // The main canvas's viewer bar (its menu button), which a jig loading from the device's files turns off.
             Object.FindObjectOfType<MainCanvasController>(true).gameObject.AddComponent<ViewerPanel>();
@@ -453,16 +451,16 @@ namespace QuanoRen
             UnityEventTools.AddPersistentListener(Field<Button>(hud, "_shareJigButton").onClick, hud.OnShareButtonClicked);
             UnityEventTools.AddPersistentListener(Field<Slider>(hud, "_explodeJigSlider").onValueChanged, hud.OnExplodeJigRatioValueChanged);
             var reposition = Field<ARRepositionPanelController>(hud, "_repositionPanelController");
-            UnityEventTools.AddPersistentListener(Control<Button>(reposition, "RepositionButton").onClick, reposition.OnRepositionButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(reposition, "HideButton").onClick, reposition.OnHideButtonClicked);
+            Click(reposition, "RepositionButton", reposition.OnRepositionButtonClicked);
+            Click(reposition, "HideButton", reposition.OnHideButtonClicked);
             // Its reset-scale and Vision Pro buttons, the staff's field for the explode's reach; the small QR code's buttons (the centre
             // code, close) and the button that brings it back; the preview banner's See pricing.
-            UnityEventTools.AddPersistentListener(Control<Button>(hud, "ResetScaleButton").onClick, hud.OnResetScaleButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(hud, "OpenInAVPButton").onClick, hud.OnOpenInAVPButtonClicked);
+            Click(hud, "ResetScaleButton", hud.OnResetScaleButtonClicked);
+            Click(hud, "OpenInAVPButton", hud.OnOpenInAVPButtonClicked);
             UnityEventTools.AddPersistentListener(Control<TMPro.TMP_InputField>(hud, "MaxExplodeRatioInputField").onEndEdit, hud.OnMaxExplodeRatioValueChanged);
             var smallQRCode = Field<SimpleQRCodePanelController>(hud, "_smallQRCode");
-            UnityEventTools.AddPersistentListener(Control<Button>(smallQRCode, "OpenCentreQRCodePanel").onClick, smallQRCode.OnOpenCentreQRCodePanelClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(smallQRCode, "CloseSmallQRButton").onClick, smallQRCode.OnCloseSmallQRButtonClicked);
+            Click(smallQRCode, "OpenCentreQRCodePanel", smallQRCode.OnOpenCentreQRCodePanelClicked);
+            Click(smallQRCode, "CloseSmallQRButton", smallQRCode.OnCloseSmallQRButtonClicked);
             var qrCodeButton = Field<QRCodeButton>(smallQRCode, "_QRCodeButton");
             UnityEventTools.AddPersistentListener(qrCodeButton.gameObject.AddComponent<Button>().onClick, qrCodeButton.OnQRButtonClicked);
             var previewBanner = Object.FindObjectOfType<PreviewViewerBannerController>(true);
@@ -471,11 +469,11 @@ namespace QuanoRen
             // The share popup's close buttons (the main panel's, and the access panel's back to sharing), its refresh, its invite to the
             // team and its password link; an embed option's number field (the cell the popup copies).
             var sharing = Object.FindObjectOfType<SharingPanelController>(true);
-            UnityEventTools.AddPersistentListener(Control<Button>(sharing, "MainCloseButton").onClick, sharing.OnMainCloseButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(sharing, "SecondaryCloseButton").onClick, sharing.OnSecondaryCloseButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(sharing, "RefreshButton").onClick, sharing.OnRefreshButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(sharing, "InviteTeamMembersButton").onClick, sharing.OnInviteTeamMembersButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(sharing, "PasswordLink").onClick, sharing.OnPasswordLinkClicked);
+            Click(sharing, "MainCloseButton", sharing.OnMainCloseButtonClicked);
+            Click(sharing, "SecondaryCloseButton", sharing.OnSecondaryCloseButtonClicked);
+            Click(sharing, "RefreshButton", sharing.OnRefreshButtonClicked);
+            Click(sharing, "InviteTeamMembersButton", sharing.OnInviteTeamMembersButtonClicked);
+            Click(sharing, "PasswordLink", sharing.OnPasswordLinkClicked);
             var embedCell = Field<SharingPanelEmbedCell>(sharing, "_embedCell");
             UnityEventTools.AddPersistentListener(Field<TMPro.TMP_InputField>(embedCell, "_inputField").onEndEdit, embedCell.OnInputfieldEndEdit);
         }
@@ -485,9 +483,9 @@ namespace QuanoRen
         {
             // The about-you form, hidden until the code shows it: its continue button, its terms and privacy links, the use cases.
             var form = Object.FindObjectOfType<UserInfoFormController>(true);
-            UnityEventTools.AddPersistentListener(Control<Button>(form, "ContinueButton").onClick, form.OnContinueButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(form, "TermsLink").onClick, form.OnTermsLinkClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(form, "PrivacyLink").onClick, form.OnPrivacyLinkClicked);
+            Click(form, "ContinueButton", form.OnContinueButtonClicked);
+            Click(form, "TermsLink", form.OnTermsLinkClicked);
+            Click(form, "PrivacyLink", form.OnPrivacyLinkClicked);
             Choices(Field<SimpleDropdown>(form, "_usecaseDropdown").transform, "Training", "Sales", "Marketing", "Education", "Other");
             form.gameObject.SetActive(false);
 
@@ -511,12 +509,12 @@ namespace QuanoRen
             var made = Field<SignupPanelController>(signup, "_signupPanelController");
             if (made != signIn) Object.DestroyImmediate(made.gameObject);
             Set(signup, "_signupPanelController", signIn);
-            UnityEventTools.AddPersistentListener(Control<Button>(landing, "ContinueButton").onClick, landing.OnContinueButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(examples, "ViewJigButton").onClick, examples.OnViewJigButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(examples, "ContinueButton").onClick, examples.OnContinueButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(examples, "BackButton").onClick, examples.OnBackButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(calendar, "BookDemoButton").onClick, calendar.OnBookDemoButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(calendar, "LaterButton").onClick, calendar.OnLaterButtonClicked);
+            Click(landing, "ContinueButton", landing.OnContinueButtonClicked);
+            Click(examples, "ViewJigButton", examples.OnViewJigButtonClicked);
+            Click(examples, "ContinueButton", examples.OnContinueButtonClicked);
+            Click(examples, "BackButton", examples.OnBackButtonClicked);
+            Click(calendar, "BookDemoButton", calendar.OnBookDemoButtonClicked);
+            Click(calendar, "LaterButton", calendar.OnLaterButtonClicked);
 
             // The example page's tiles, prefabs the page copies into its layout: each a toggle with its example jig and use case.
             Transform prefabs = Control<RectTransform>(examples, "JigTiles");
@@ -565,23 +563,23 @@ namespace QuanoRen
             // The upgrade popups' talk-to-us buttons and pricing links, the information popup's button.
             var canvas = Object.FindObjectOfType<MainCanvasController>(true);
             var upgrade = canvas.GenericUpgradeDriverPopupController;
-            UnityEventTools.AddPersistentListener(Control<Button>(upgrade, "TalkToUsButton").onClick, upgrade.OnTalkToUsButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(upgrade, "ComparePlansLink").onClick, upgrade.OnComparePlansLinkClicked);
+            Click(upgrade, "TalkToUsButton", upgrade.OnTalkToUsButtonClicked);
+            Click(upgrade, "ComparePlansLink", upgrade.OnComparePlansLinkClicked);
             var unlockAVP = canvas.UnlockAVPPopupController;
-            UnityEventTools.AddPersistentListener(Control<Button>(unlockAVP, "TalkToUsButton").onClick, unlockAVP.OnTalkToUsButtonClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(unlockAVP, "LearnMoreLink").onClick, unlockAVP.OnLearnMoreLinkClicked);
-            UnityEventTools.AddPersistentListener(Control<Button>(canvas.InformationPopupController, "MainButton").onClick, canvas.InformationPopupController.OnMainButtonClicked);
+            Click(unlockAVP, "TalkToUsButton", unlockAVP.OnTalkToUsButtonClicked);
+            Click(unlockAVP, "LearnMoreLink", unlockAVP.OnLearnMoreLinkClicked);
+            Click(canvas.InformationPopupController, "MainButton", canvas.InformationPopupController.OnMainButtonClicked);
 
             // The staff's tools: the device inspector's hide button; each app options panel's PlayerPrefs panel (hidden until its button opens it) with its delete-all
             // button, and its notification test panel (the prefab it copies) with its button that moves the banner's last showing back a week.
-            UnityEventTools.AddPersistentListener(Control<Button>(canvas.DeviceInspectorPanelController, "HideButton").onClick, canvas.DeviceInspectorPanelController.OnHideButtonClicked);
+            Click(canvas.DeviceInspectorPanelController, "HideButton", canvas.DeviceInspectorPanelController.OnHideButtonClicked);
             foreach (AppOptionsPanelController options in Object.FindObjectsOfType<AppOptionsPanelController>(true))
             {
                 var prefs = Field<RectTransform>(options, "_removePlayerPrefsPanel").gameObject.AddComponent<PlayerPrefsPanelController>();
-                UnityEventTools.AddPersistentListener(Control<Button>(prefs, "DeleteAllButton").onClick, prefs.OnDeleteAllButtonClicked);
+                Click(prefs, "DeleteAllButton", prefs.OnDeleteAllButtonClicked);
                 prefs.gameObject.SetActive(false);
                 var test = Field<NotificationTestPanelController>(options, "_notificationTestPanelPrefab");
-                UnityEventTools.AddPersistentListener(Control<Button>(test, "SubtractWeekFromLastShownTimeButton").onClick, test.OnSubtractWeekFromLastShownTimeClicked);
+                Click(test, "SubtractWeekFromLastShownTimeButton", test.OnSubtractWeekFromLastShownTimeClicked);
             }
         }
 
@@ -593,6 +591,10 @@ namespace QuanoRen
         private static System.Reflection.FieldInfo Member(Type type, string name) =>
             type.GetField(name, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.DeclaredOnly)
             ?? Member(type.BaseType ?? throw new MissingFieldException(name), name);
+
+        // A button the scene holds under its owner (see Control), its click calling the handler as the inspector's call does.
+        private static void Click(Component owner, string name, UnityEngine.Events.UnityAction call) =>
+            UnityEventTools.AddPersistentListener(Control<Button>(owner, name).onClick, call);
 
         // A control the scene holds under its owner: the child of that name (one the code finds, or the field's own object),
         // else a new one, as a control with no field of its own, named after its handler.
