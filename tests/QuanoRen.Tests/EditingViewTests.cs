@@ -228,7 +228,7 @@ namespace QuanoRen.Tests
             Vector3 away = (rest[0] - rest[1]).normalized;
             Assert.Equal(new[] { rest[0] + away * 0.5f, rest[1] - away * 0.5f }, At(parts)); // the slider starts half way
 
-            QuanoRen.UIToolkit.UIManager.Instance.NavigationBar.Q<QuanoRen.UIToolkit.JigSlider>("ExplodeSlider").value = 1f;
+            TestPlayer.Run("press ExplodeSlider", "move 50 0", "release", "frames 1");
             Assert.Equal(new[] { rest[0] + away, rest[1] - away }, At(parts));
             TestPlayer.Run("click ExplodeCentreSwitch", "frames 60");
             Assert.Equal(rest, At(parts));

@@ -387,7 +387,7 @@ namespace QuanoRen.Tests
 
             var rows = UIManager.Instance.AdvancedTools.Query<MaterialSliderRow>().ToList();
             Assert.Equal(new[] { "Transparency", "Smoothness", "Metallic" }, rows.Select(r => r.Q<Label>("Label").text).ToArray());
-            rows[2].Q<JigSlider>("Slider").value = 0.8f;
+            TestPlayer.Run("press MaterialRows/Slider", "move 30 0", "release", "frames 1");   // Metallic, the last row
             Assert.All(parts, part => Assert.Equal(0.8f, part.Renderer.material.GetFloat("_Metallic")));
 
             StageData step = StageManager.Instance.CurrentStage;
@@ -517,7 +517,7 @@ namespace QuanoRen.Tests
             AddStep();
             var part = ElementManager.Instance.JigElements.Where(e => e.CompareTag("element")).Cast<QuanoRen.JigElements.RenderedElement>().Single();
             TestPlayer.Run("type Hex #ff0000", "frames 5");
-            UIManager.Instance.AdvancedTools.Query<MaterialSliderRow>().ToList()[2].Q<JigSlider>("Slider").value = 0.8f;   // Metallic
+            TestPlayer.Run("press MaterialRows/Slider", "move 30 0", "release", "frames 1");   // Metallic, the last row
 
             string applied = TestPlayer.Run("click MaterialReplicateButton", "frames 10", "click Dropdown/Field", "click Dropdown/Menu/Option2", "click Apply", "frames 30", "screen");
             Assert.Contains("NotificationPanelController/Text: Applied to all\nprevious steps!", applied);

@@ -1,4 +1,4 @@
-// The runner's reach into UI Toolkit: `click` and `type` find a displayed element of an active UIDocument by name
+// The runner's reach into UI Toolkit: `click`, `press` and `type` find a displayed element of an active UIDocument by name
 // (else an unnamed one by the text it shows) or by path (`Parent/Child`, each a named ancestor in order, optionally
 // after the document's object path); `screen` lists the displayed elements that show
 // text, with their document's object path and their element path (named elements, not Unity's own unity-* parts).
@@ -64,6 +64,41 @@ namespace UnityEngine
             else (focus?.focusedElement as VisualElement)?.Blur();
             using (var up = PointerUpEvent.At(at, 1)) element.SendEvent(up);
             using (var click = ClickEvent.At(at, 1)) element.SendEvent(click);
+        }
+
+        // The element the pointer holds (`press NAME`) until it is released, its centre and where the pointer is (panel space).
+        static VisualElement s_PressedElement;
+        static Vector2 s_PressedAt, s_PointerAt;
+
+        static partial void PressElement(string target, ref bool handled)
+        {
+            VisualElement element = FindElement(target);
+            if (element == null) return;
+            handled = true;
+            Rect bound = element.worldBound;
+            s_PressedElement = element;
+            s_PressedAt = s_PointerAt = float.IsNaN(bound.x) ? Vector2.zero : bound.center;
+            using (var down = PointerDownEvent.At(s_PressedAt, 1)) element.SendEvent(down);
+        }
+
+        // A move while an element is held: X Y from its centre, right and up, its box spanning 100 each way as a uGUI
+        // rect does (the stand-in reads no .uss, so an element's laid-out size is not the app's).
+        static partial void DragElement(Vector2 offset, ref bool handled)
+        {
+            if (s_PressedElement == null) return;
+            handled = true;
+            Rect bound = s_PressedElement.worldBound;
+            Vector2 size = float.IsNaN(bound.width) ? new Vector2(100f, 100f) : bound.size;
+            s_PointerAt = s_PressedAt + new Vector2(offset.x * size.x, -offset.y * size.y) / 100f;
+            using (var move = PointerMoveEvent.At(s_PointerAt)) s_PressedElement.SendEvent(move);
+        }
+
+        static partial void ReleaseElement()
+        {
+            VisualElement element = s_PressedElement;
+            s_PressedElement = null;
+            if (element == null) return;
+            using (var up = PointerUpEvent.At(s_PointerAt, 1)) element.SendEvent(up);
         }
 
         static IEnumerable<VisualElement> Ancestors(VisualElement e)

@@ -36,6 +36,10 @@ namespace QuanoRen.UIToolkit
             _fill = new VisualElement { pickingMode = PickingMode.Ignore };
             _fill.AddToClassList(USS_FILL);
             track.Add(_fill);
+
+            RegisterCallback<PointerDownEvent>(OnPointerDown);
+            RegisterCallback<PointerMoveEvent>(OnPointerMove);
+            RegisterCallback<PointerUpEvent>(OnPointerUp);
         }
 
         [UxmlAttribute]
@@ -82,6 +86,32 @@ namespace QuanoRen.UIToolkit
             _value = Clamp(newValue);
             float range = highValue - lowValue;
             _fill.style.width = Length.Percent(range > 0f ? (_value - lowValue) / range * 100f : 0f);
+        }
+
+        // The pointer sets the value where it is along the slider, left to right, while it holds the slider.
+        private void OnPointerDown(PointerDownEvent evt)
+        {
+            this.CapturePointer(evt.pointerId);
+            SetFromPointer(evt.localPosition.x);
+            evt.StopPropagation();
+        }
+
+        private void OnPointerMove(PointerMoveEvent evt)
+        {
+            if (this.HasPointerCapture(evt.pointerId))
+            {
+                SetFromPointer(evt.localPosition.x);
+            }
+        }
+
+        private void OnPointerUp(PointerUpEvent evt)
+        {
+            this.ReleasePointer(evt.pointerId);
+        }
+
+        private void SetFromPointer(float x)
+        {
+            value = Mathf.Lerp(lowValue, highValue, Mathf.InverseLerp(0f, layout.width, x));
         }
 
         private float Clamp(float v)
