@@ -340,9 +340,9 @@ namespace QuanoRen.Tests
             var presets = overlay.GetComponentsInChildren<QuanoRen.UI.ColorPresetToggle>();
             Assert.Equal(4, presets.Length);
             Assert.Single(presets, preset => preset.isOn);
-            // The shade slider (no pointer drag here: the test sets what a drag reports) changes the picked background.
+            // The shade slider, dragged to its end, changes the picked background.
             Color outer = GameManager.Instance.ThumbnailCamera.OuterColor;
-            UITestKit.Get<UnityEngine.UI.Slider>(overlay, "_sliderB").value = 1f;
+            TestPlayer.Run("press ThumbnailOverlay_IPAD/SliderB", "move 50 0", "release", "frames 5");
             Assert.NotEqual(outer, GameManager.Instance.ThumbnailCamera.OuterColor);
 
             string taken = TestPlayer.Run("click TakeThumbnailButton", "frames 120");
