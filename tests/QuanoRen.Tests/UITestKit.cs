@@ -18,7 +18,6 @@ namespace QuanoRen.Tests
         }
 
         public static T Get<T>(object target, string field) => (T)FieldOf(target.GetType(), field).GetValue(target);
-        public static void Set(object target, string field, object value) => FieldOf(target.GetType(), field).SetValue(target, value);
 
         // A .glb built by hand: the JSON chunk, then the BIN chunk of the indices and the positions, each padded to 4 bytes.
         public static byte[] Glb(string json, ushort[] indices, float[] positions)
@@ -36,22 +35,6 @@ namespace QuanoRen.Tests
             g.Write((uint)jsonBytes.Length); g.Write(0x4E4F534Au); g.Write(jsonBytes);
             g.Write((uint)binBytes.Length); g.Write(0x004E4942u); g.Write(binBytes);
             return glb.ToArray();
-        }
-
-        public static string Log(Action action)
-        {
-            var output = new StringWriter();
-            TextWriter console = Console.Out;
-            Console.SetOut(output);
-            try
-            {
-                action();
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-            return output.ToString();
         }
     }
 }
