@@ -175,8 +175,6 @@ namespace QuanoRen.Tests
         public void SavingTheSelectedModelToTheLibraryPutsItOnTheServerWithItsThumbnailAndItShowsInTheTeamsLibrary()
         {
             // A pro team (the server's own call; its next sign-in's token says so) may view its team library.
-            TestPlayer.Start();
-            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField lib3save@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 60");
             int team = QuanoRen.Server.Host.SetTeamPaid("lib3save@x.com");
             int brackets = QuanoRen.Server.Host.AddLibraryCategory(team, "Lib3 Brackets");
             OpenWorkspace("lib3save");
@@ -201,8 +199,6 @@ namespace QuanoRen.Tests
         [Fact]
         public void ATeamModelsTileOpensItsDetailsFromWhichItIsAddedToTheJigOrDeleted()
         {
-            TestPlayer.Start();
-            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField lib3hero@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 60");
             int team = QuanoRen.Server.Host.SetTeamPaid("lib3hero@x.com");
             int id = QuanoRen.Server.Host.AddLibraryModel(team, "Lib3 Gear", "tenant", "gear.glb", EditingImportTests.TriangleGlb(), null);
             OpenWorkspace("lib3hero");
@@ -226,8 +222,6 @@ namespace QuanoRen.Tests
         [Fact]
         public void ReplacingTheSelectedModelWithALibraryModelPutsItInTheOriginalsPlace()
         {
-            TestPlayer.Start();
-            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField lib3swap@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 60");
             int team = QuanoRen.Server.Host.SetTeamPaid("lib3swap@x.com");
             QuanoRen.Server.Host.AddLibraryModel(team, "Lib3 Cog", "tenant", "cog.glb", EditingImportTests.TriangleGlb(), null);
             OpenWorkspace("lib3swap");
@@ -273,8 +267,6 @@ namespace QuanoRen.Tests
         [Fact]
         public void ScrollingTheGridBindsTheTilesComingIntoViewAndLoadsTheirThumbnails()
         {
-            TestPlayer.Start();
-            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField lib16_page@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 60");
             int team = QuanoRen.Server.Host.SetTeamPaid("lib16_page@x.com");
             byte[] png = System.Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
             int[] ids = Enumerable.Range(0, 30).Select(i => QuanoRen.Server.Host.AddLibraryModel(team, $"Lib16 Part {i}", "tenant", $"p{i}.glb", EditingImportTests.TriangleGlb(), png)).ToArray();
@@ -299,8 +291,6 @@ namespace QuanoRen.Tests
         [Fact]
         public void GoingBackToALibraryAlreadyLoadedShowsItsCachedEntriesWithoutAskingTheServer()
         {
-            TestPlayer.Start();
-            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField lib16_cache@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 60");
             int team = QuanoRen.Server.Host.SetTeamPaid("lib16_cache@x.com");
             QuanoRen.Server.Host.AddLibraryModel(team, "Lib16 Clamp", "tenant", "clamp.glb", EditingImportTests.TriangleGlb(), null);
             OpenWorkspace("lib16_cache");
@@ -317,8 +307,6 @@ namespace QuanoRen.Tests
         [Fact]
         public void SavingAModelTheTeamLibraryHoldsAlreadyOffersToReplaceThatEntry()
         {
-            TestPlayer.Start();
-            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField lib16_replace@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 60");
             int team = QuanoRen.Server.Host.SetTeamPaid("lib16_replace@x.com");
             OpenWorkspace("lib16_replace");
             ImportTriangle("lib16-spacer.glb");
