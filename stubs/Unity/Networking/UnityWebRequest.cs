@@ -149,9 +149,9 @@ namespace UnityEngine.Networking
         static async Task<(HttpStatusCode, byte[], Dictionary<string, string>)> Send(HttpRequestMessage message, CancellationToken token)
         {
             using (message)
-            using (HttpResponseMessage response = await s_Client.SendAsync(message, token))
+            using (HttpResponseMessage response = await s_Client.SendAsync(message, token).ConfigureAwait(false))
             {
-                byte[] body = await response.Content.ReadAsByteArrayAsync(token);
+                byte[] body = await response.Content.ReadAsByteArrayAsync(token).ConfigureAwait(false);
                 var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var h in response.Headers) headers[h.Key] = string.Join(", ", h.Value);
                 foreach (var h in response.Content.Headers) headers[h.Key] = string.Join(", ", h.Value);

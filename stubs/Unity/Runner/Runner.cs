@@ -31,6 +31,7 @@ namespace UnityEngine
         public static void Start(params Assembly[] assemblies)
         {
             QuitRequested = false;
+            UnitySynchronizationContext.Install();
             // The device the Player plays as (QUANOREN_PLATFORM, a RuntimePlatform name: IPhonePlayer, Android); else as set.
             if (Enum.TryParse(Environment.GetEnvironmentVariable("QUANOREN_PLATFORM"), out RuntimePlatform platform)) Application.platform = platform;
             var methods = assemblies.SelectMany(SafeTypes).OrderBy(t => t.FullName, StringComparer.Ordinal)
@@ -170,6 +171,7 @@ namespace UnityEngine
             int space = line.IndexOf(' ');
             string command = space < 0 ? line : line.Substring(0, space);
             string rest = space < 0 ? "" : line.Substring(space + 1).Trim();
+            UnitySynchronizationContext.Install();
             SerializedFieldFiller.Running++;
             try
             {
@@ -254,6 +256,7 @@ namespace UnityEngine
             for (int pass = 0; pass < 10 && Scene.Roots.Count > 0; pass++)
                 foreach (GameObject root in Scene.Roots.ToArray()) root.DestroyNow();
             PlayerLoop.Clear();
+            UnitySynchronizationContext.Clear();
             PickedFiles.Clear();
             HoveredObjects.Clear();
             HoveredElements.Clear();
