@@ -64,6 +64,7 @@ namespace QuanoRen.Tests
             Assert.True(GameManager.Instance.IsEditingJig);
             Assert.Equal(id, DataManager.JigMetaData.Id);
             Assert.Equal("Fit the lid", StageManager.Instance.CurrentStage.StageInstructions);
+            Assert.Contains("StageInstructionPanel_DESKTOP/InputField/Text: Fit the lid", screen);   // shown in its field
             Assert.Contains("StageRibbonPanelController/Content/StepTile(Clone)/Text: 1", screen);
         }
     

@@ -1,5 +1,6 @@
 // Stand-in for TextMeshPro's input field: setting `text` mirrors it into its text component and raises
-// onValueChanged; ending the edit (the runner's `type`) raises onEndEdit and onSubmit.
+// onValueChanged; ending the edit (the runner's `type`) raises onEndEdit and onSubmit. As TextMeshPro's own input
+// field object is made, one with no text component holds a "Text" child that shows its text.
 using System;
 using UnityEngine;
 using UnityEngine.Events;
@@ -49,6 +50,16 @@ namespace TMPro
                 if (m_TextComponent != null) m_TextComponent.fontSize = value;
                 if (m_Placeholder is TMP_Text placeholderText) placeholderText.fontSize = value;
             }
+        }
+
+        protected override void Awake()
+        {
+            base.Awake();
+            if (m_TextComponent != null) return;
+            var shown = new GameObject("Text", typeof(RectTransform));
+            shown.transform.SetParent(transform, false);
+            m_TextComponent = shown.AddComponent<TextMeshProUGUI>();
+            Mirror();
         }
 
         public void SetGlobalPointSize(float pointSize) => this.pointSize = pointSize;
