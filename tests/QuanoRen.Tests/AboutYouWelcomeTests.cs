@@ -59,5 +59,18 @@ namespace QuanoRen.Tests
             Assert.Contains("O'Hara", new HttpClient().Send(read).Content.ReadAsStringAsync().Result);
             Assert.Equal(("Ann", "O'Hara", "Pumps Ltd", "Training", role), (saved.SignupFirstName, saved.SignupLastName, saved.SignupOrganisationName, saved.SignupUsecase, saved.SignupRole));
         }
+
+        // Opening the form's second list closes the first, and a click elsewhere closes the open one.
+        [Fact]
+        public void TheFormsListsOpenOneAtATimeAndAClickElsewhereClosesThem()
+        {
+            TestPlayer.Start();
+            SignedUp("h10bea@example.com");
+            string second = TestPlayer.Run($"click {Form}UsecaseDropdown", $"click {Form}RoleDropdown", "frames 5", "screen");
+            Assert.Contains(Form + "RoleDropdown/Dropdown List/Item 0: ", second);
+            Assert.DoesNotContain(Form + "UsecaseDropdown/Dropdown List", second);
+            string elsewhere = TestPlayer.Run($"click {Form}FirstNameInputField", "frames 5", "screen");
+            Assert.DoesNotContain("Dropdown List", elsewhere);
+        }
     }
 }

@@ -1,4 +1,4 @@
-// The runner's reach into uGUI: `click` is a pointer that enters the object (of several at its path, one that can be pressed), presses, releases, clicks and leaves,
+// The runner's reach into uGUI: `click` closes an open dropdown list elsewhere, as its blocker does, and is a pointer that enters the object (of several at its path, one that can be pressed), presses, releases, clicks and leaves,
 // sent through ExecuteEvents as the EventSystem does; `press NAME`, `move X Y`, `release` a held press and its drag; `type` fills a TMP (or a legacy) input field and ends the edit; `screen`
 // lists the legacy and TextMeshPro texts.
 using System.Collections.Generic;
@@ -11,6 +11,9 @@ namespace UnityEngine
 {
     public static partial class Runner
     {
+        // Any click first reaches an open dropdown's blocker, which closes the list unless the click is inside it.
+        static partial void ClickAnywhere(GameObject target) => TMP_Dropdown.ClickedAt(target);
+
         static partial void ClickObject(GameObject target, ref bool handled)
         {
             // Of objects at the same path (a list's cells), the click goes to a control a user can press (not the owner's locked row).

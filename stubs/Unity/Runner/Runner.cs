@@ -21,6 +21,7 @@ namespace UnityEngine
         // The files the user will choose in the next native file pickers (`pick PATH`), first chosen first.
         public static readonly System.Collections.Generic.Queue<string> PickedFiles = new System.Collections.Generic.Queue<string>();
 
+        static partial void ClickAnywhere(GameObject target);
         static partial void ClickObject(GameObject target, ref bool handled);
         static partial void ClickElement(string target, ref bool handled);
         static partial void TypeIntoObject(GameObject target, string text, ref bool handled);
@@ -91,6 +92,7 @@ namespace UnityEngine
         {
             bool handled = false;
             GameObject go = FindObject(target);
+            ClickAnywhere(go);
             if (go != null)
             {
                 ClickObject(go, ref handled);

@@ -1,7 +1,8 @@
 // Stand-in for TextMeshPro's dropdown: a list of options, the chosen index shown in its caption, onValueChanged
 // when the choice changes. Nothing is drawn. As TextMeshPro's own dropdown object is made, a dropdown holds its
 // caption: a "Label" text child; open, it holds a "Dropdown List" of toggles "Item N: text" (with their
-// "Item Label") that choose an option.
+// "Item Label") that choose an option. One list is open at a time: as the blocker an open list lays over the
+// screen does, opening another list or a click elsewhere closes it.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -111,11 +112,14 @@ namespace TMPro
         }
 
         GameObject m_List;
+        static readonly List<TMP_Dropdown> s_Expanded = new List<TMP_Dropdown>();
 
         public void Show()
         {
             if (!IsActive() || !IsInteractable() || IsExpanded) return;
+            foreach (TMP_Dropdown other in s_Expanded.ToArray()) other.Hide();
             IsExpanded = true;
+            s_Expanded.Add(this);
             m_List = new GameObject("Dropdown List", typeof(RectTransform));
             m_List.transform.SetParent(transform, false);
             for (int i = 0; i < m_Options.Count; i++)
@@ -135,8 +139,16 @@ namespace TMPro
         public void Hide()
         {
             IsExpanded = false;
+            s_Expanded.Remove(this);
             if (m_List != null) Destroy(m_List);
             m_List = null;
+        }
+
+        // The blocker's click: a click outside an open list's dropdown closes the list.
+        internal static void ClickedAt(GameObject target)
+        {
+            foreach (TMP_Dropdown open in s_Expanded.ToArray())
+                if (open == null || target == null || !target.transform.IsChildOf(open.transform)) open.Hide();
         }
 
         public virtual void OnPointerClick(PointerEventData eventData)
