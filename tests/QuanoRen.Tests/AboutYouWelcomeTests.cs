@@ -59,5 +59,28 @@ namespace QuanoRen.Tests
             Assert.Contains("O'Hara", new HttpClient().Send(read).Content.ReadAsStringAsync().Result);
             Assert.Equal(("Ann", "O'Hara", "Pumps Ltd", "Training", role), (saved.SignupFirstName, saved.SignupLastName, saved.SignupOrganisationName, saved.SignupUsecase, saved.SignupRole));
         }
+
+        [Fact]
+        public void TheAboutYouFormHomeShowsClosesOnceContinueHasSavedAndStaysClosedAtTheNextSignIn()
+        {
+            TestPlayer.Start();
+            string[] signIn = { $"type {SignUp}EmailInputField h10ivy@example.com", $"type {SignUp}PasswordInputField secret", $"click {SignUp}SubmitButton", "frames 300" };
+            TestPlayer.Run(signIn.Prepend("frames 60").ToArray());
+            var form = UIController.Instance.MainCanvasController.UserInfoFormController;
+            Assert.True(form.gameObject.activeInHierarchy);
+            // A field left empty keeps the form open.
+            string required = TestPlayer.Run($"type {Form}FirstNameInputField Ivy", $"type {Form}OrgNameInputField Pumps Ltd", $"click {Form}UsecaseDropdown", "click Item 1: Sales",
+                $"click {Form}RoleDropdown", "click Item 1: Engineering", $"click {Form}TermsCheckbox", $"click {Form}ContinueButton", "frames 5", "screen");
+            Assert.Contains(Form + "LastNameInputField/StatusText: This field is required", required);
+            string saved = TestPlayer.Run($"type {Form}LastNameInputField Lee", $"click {Form}ContinueButton", "frames 120", "screen");
+            Assert.True(AccountManager.Instance.UserProfileAttributes.HasCompletedUserProfile);
+            Assert.False(form.gameObject.activeSelf);
+            Assert.DoesNotContain(Form, saved);
+
+            TestPlayer.Run("click HomeBarPanelController_IPAD/AppOptionsButton", "frames 30", "click HomeSideBarController/AppOptionsPanelController/LogoutButton", "frames 300");
+            TestPlayer.Run(signIn);
+            Assert.True(Security.IsLoggedIn());
+            Assert.False(form.gameObject.activeSelf);
+        }
     }
 }

@@ -56,6 +56,9 @@ namespace QuanoRen {
 
         private bool _overwriteTenantName = true;
         private bool _hideOnContinue;
+
+        // Shown on its own (not inside the onboarding's page), it closes once Continue has saved.
+        public override void Show() => Show(true, true);
         
         public void Show(bool overwriteTenantName, bool hideOnContinue = false)
         {
