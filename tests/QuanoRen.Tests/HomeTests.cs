@@ -367,6 +367,18 @@ namespace QuanoRen.Tests
         }
 
         [Fact]
+        public void TheOptionsTeamListShowsEachTeamsNameInItsCell()
+        {
+            TestPlayer.Start();
+            int team = QuanoRen.Server.Host.SetTeamPaid("home12_boss@x.com");
+            AddMember("home12_boss@x.com", team, "home12_crew@x.com");
+            string list = TestPlayer.Run(SignInLines("home12_crew@x.com").Split('\n').Concat(SwitchTeam("home12_boss's team").Take(4)).Append("screen").ToArray());
+            Assert.Contains("SettingsOptionPanelController/OptionCellsContainer/home12_boss's team/Label: home12_boss's team", list);
+            Assert.Contains("SettingsOptionPanelController/OptionCellsContainer/home12_crew's team/Label: home12_crew's team", list);
+            Assert.DoesNotContain("SettingsOptionPanelController/OptionCellLabel", list);
+        }
+
+        [Fact]
         public void TheTeamsOwnerManagesItSoItsInvitePastTheSeatsMeetsTheUpgradeGate()
         {
             TestPlayer.Start();

@@ -408,6 +408,11 @@ namespace QuanoRen
             Click(home, "WebsiteButton", home.OnWebsiteButtonClicked);
             UnityEventTools.AddStringPersistentListener(Control<Button>(home, "LearnTileButton").onClick, home.OnLearnTileButtonClicked, "https://link.company.example/e/learn-more");
 
+            // The app options' team list: its cell template holds the label and icon each team's cell is copied with.
+            var teams = Field<ListPopover>(home, "_settingsOptionPanelController");
+            Set(teams, "_optionCellLabel", Field<UICell>(teams, "_optionCellPrefab").Label);
+            Set(teams, "_optionCellImage", Field<UICell>(teams, "_optionCellPrefab").Image);
+
             // The home bar's Contact tab, a switch beside Create, Explore and Team.
             foreach (var bar in Object.FindObjectsOfType<HomeBarPanelController>(true))
             {
