@@ -367,6 +367,17 @@ namespace QuanoRen.Tests
         }
 
         [Fact]
+        public void TheUpgradePopupsCloseButtonHidesItAndItsTexts()
+        {
+            TestPlayer.Start();
+            TestPlayer.Run(SignInLines("home12_free@x.com").Split('\n'));
+            Assert.Contains("GenericUpgradeDriverPopupController/TitleLabel: It's time to upgrade your plan", TestPlayer.Run($"click {Bar}UpgradeButton", "frames 60", "screen"));
+            string closed = TestPlayer.Run("click GenericUpgradeDriverPopupController/CloseButton", "frames 30", "screen");
+            Assert.False(UIController.Instance.MainCanvasController.GenericUpgradeDriverPopupController.gameObject.activeSelf);
+            Assert.DoesNotContain("GenericUpgradeDriverPopupController", closed);
+        }
+
+        [Fact]
         public void TheOptionsTeamListShowsEachTeamsNameInItsCell()
         {
             TestPlayer.Start();

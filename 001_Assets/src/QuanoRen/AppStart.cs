@@ -565,14 +565,16 @@ namespace QuanoRen
             var toast = Object.FindObjectOfType<AutoUpdateToastNotificationController>(true);
             UnityEventTools.AddPersistentListener(Field<GameObject>(toast, "_helpLinkLabel").AddComponent<Button>().onClick, toast.OnHelpLinkClicked);
 
-            // The upgrade popups' talk-to-us buttons and pricing links, the information popup's button.
+            // The upgrade popups' talk-to-us buttons, pricing links and close buttons, the information popup's button.
             var canvas = Object.FindObjectOfType<MainCanvasController>(true);
             var upgrade = canvas.GenericUpgradeDriverPopupController;
             Click(upgrade, "TalkToUsButton", upgrade.OnTalkToUsButtonClicked);
             Click(upgrade, "ComparePlansLink", upgrade.OnComparePlansLinkClicked);
+            Click(upgrade, "CloseButton", upgrade.Hide);
             var unlockAVP = canvas.UnlockAVPPopupController;
             Click(unlockAVP, "TalkToUsButton", unlockAVP.OnTalkToUsButtonClicked);
             Click(unlockAVP, "LearnMoreLink", unlockAVP.OnLearnMoreLinkClicked);
+            Click(unlockAVP, "CloseButton", unlockAVP.Hide);
             Click(canvas.InformationPopupController, "MainButton", canvas.InformationPopupController.OnMainButtonClicked);
 
             // The staff's tools: the device inspector's hide button; each app options panel's PlayerPrefs panel (hidden until its button opens it) with its delete-all
