@@ -53,6 +53,17 @@ namespace QuanoRen.Tests
             Assert.False(game.IsJigLoaded);
         }
 
+        [Fact]
+        public void TheHudsOpenInVisionProShowsItsPopupWhoseCloseButtonHidesIt()
+        {
+            ViewOthersJig("view21_maker@x.com", "Valve", "view21_viewer@x.com");
+            string popup = TestPlayer.Run($"click {Hud}OpenInAVPButton", "frames 30", "screen");
+            Assert.Contains("OpenInAvpPopupController/TitleLabel: Open this Jig on Apple Vision Pro", popup);
+            string closed = TestPlayer.Run("click OpenInAvpPopupController/CloseButton", "frames 30", "screen");
+            Assert.False(QuanoRen.UI.UIController.Instance.MainCanvasController.OpenInAvpPopupController.gameObject.activeSelf);
+            Assert.DoesNotContain("OpenInAvpPopupController", closed);
+        }
+
         // HD graphics chosen in the app options is applied at the next start.
         [Fact]
         public void TheHdGraphicsPreferenceIsAppliedAtStart()

@@ -575,6 +575,10 @@ namespace QuanoRen
             Click(unlockAVP, "TalkToUsButton", unlockAVP.OnTalkToUsButtonClicked);
             Click(unlockAVP, "LearnMoreLink", unlockAVP.OnLearnMoreLinkClicked);
             Click(unlockAVP, "CloseButton", unlockAVP.Hide);
+            // The Vision Pro popup: its title and its close button.
+            var openInAVP = canvas.OpenInAvpPopupController;
+            Control<TMPro.TextMeshProUGUI>(openInAVP, "TitleLabel").text = "Open this Jig on Apple Vision Pro";
+            Click(openInAVP, "CloseButton", openInAVP.Hide);
             Click(canvas.InformationPopupController, "MainButton", canvas.InformationPopupController.OnMainButtonClicked);
 
             // The staff's tools: the device inspector's hide button; each app options panel's PlayerPrefs panel (hidden until its button opens it) with its delete-all
