@@ -408,6 +408,11 @@ namespace QuanoRen
             Click(home, "WebsiteButton", home.OnWebsiteButtonClicked);
             UnityEventTools.AddStringPersistentListener(Control<Button>(home, "LearnTileButton").onClick, home.OnLearnTileButtonClicked, "https://link.company.example/e/learn-more");
 
+            // The app options' team list: its cell template holds the label and icon each team's cell is copied with.
+            var teams = Field<ListPopover>(home, "_settingsOptionPanelController");
+            Set(teams, "_optionCellLabel", Field<UICell>(teams, "_optionCellPrefab").Label);
+            Set(teams, "_optionCellImage", Field<UICell>(teams, "_optionCellPrefab").Image);
+
             // The home bar's Contact tab, a switch beside Create, Explore and Team.
             foreach (var bar in Object.FindObjectsOfType<HomeBarPanelController>(true))
             {
@@ -560,14 +565,20 @@ namespace QuanoRen
             var toast = Object.FindObjectOfType<AutoUpdateToastNotificationController>(true);
             UnityEventTools.AddPersistentListener(Field<GameObject>(toast, "_helpLinkLabel").AddComponent<Button>().onClick, toast.OnHelpLinkClicked);
 
-            // The upgrade popups' talk-to-us buttons and pricing links, the information popup's button.
+            // The upgrade popups' talk-to-us buttons, pricing links and close buttons, the information popup's button.
             var canvas = Object.FindObjectOfType<MainCanvasController>(true);
             var upgrade = canvas.GenericUpgradeDriverPopupController;
             Click(upgrade, "TalkToUsButton", upgrade.OnTalkToUsButtonClicked);
             Click(upgrade, "ComparePlansLink", upgrade.OnComparePlansLinkClicked);
+            Click(upgrade, "CloseButton", upgrade.Hide);
             var unlockAVP = canvas.UnlockAVPPopupController;
             Click(unlockAVP, "TalkToUsButton", unlockAVP.OnTalkToUsButtonClicked);
             Click(unlockAVP, "LearnMoreLink", unlockAVP.OnLearnMoreLinkClicked);
+            Click(unlockAVP, "CloseButton", unlockAVP.Hide);
+            // The Vision Pro popup: its title and its close button.
+            var openInAVP = canvas.OpenInAvpPopupController;
+            Control<TMPro.TextMeshProUGUI>(openInAVP, "TitleLabel").text = "Open this Jig on Apple Vision Pro";
+            Click(openInAVP, "CloseButton", openInAVP.Hide);
             Click(canvas.InformationPopupController, "MainButton", canvas.InformationPopupController.OnMainButtonClicked);
 
             // The staff's tools: the device inspector's hide button; each app options panel's PlayerPrefs panel (hidden until its button opens it) with its delete-all
