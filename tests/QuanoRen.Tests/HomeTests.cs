@@ -236,6 +236,20 @@ namespace QuanoRen.Tests
             Assert.Equal(1, PlayerPrefs.GetInt("hdGraphics"));
         }
 
+        // Cancelling HD graphics' question leaves the switch and the preference off: the next start runs in the default medium quality.
+        [Fact]
+        public void CancellingHDGraphicsLeavesThePreferenceOffForTheNextStart()
+        {
+            TestPlayer.Start();
+            const string Options = "HomeSideBarController/AppOptionsPanelController/";
+            TestPlayer.Run(SignInLines("home_hdcancel@x.com").Split('\n').Concat(new[] { $"click {Bar}AppOptionsButton", "frames 30", $"click {Options}GraphicsSettingsSwitch", "frames 30", "click Cancel", "frames 10" }).ToArray());
+            Assert.False(Runner.FindObject(Options + "GraphicsSettingsSwitch").GetComponent<Switch>().IsOn);
+            Runner.Reset();
+            Runner.Start(System.Reflection.Assembly.Load("QuanoRen"));
+            TestPlayer.Run("frames 10");
+            Assert.Equal(GraphicsQuality.Medium, SettingsManager.Graphics.CurrentQuality);
+        }
+
         [Fact]
         public void AGuestsAppOptionsOfferLoginWhichOpensTheCreateTabsSignIn()
         {

@@ -237,7 +237,7 @@ namespace QuanoRen.UI
                 
                 popup.Configure("HD Graphics", "This can negatively impact performance and is only recommended for high-end devices.", checkboxLabel: "Don't show this again");
                 
-                popup.Show(PopupButton.Cancel("Cancel", () => _graphicsSettingsSwitch.SetIsOn(false, false, false)), 
+                popup.Show(PopupButton.Cancel("Cancel", () => { _graphicsSettingsSwitch.SetIsOn(false, false, false); PlayerPrefs.DeleteKey("hdGraphics"); }), 
                     PopupButton.Primary("Ok", () => { SettingsManager.Graphics.SetQuality(GraphicsQuality.High); }));
             }
             else
