@@ -250,6 +250,25 @@ namespace QuanoRen.Tests
             Assert.Equal(GraphicsQuality.Medium, SettingsManager.Graphics.CurrentQuality);
         }
 
+        // A staff member's app options hold the environment choice, the current one shown; choosing another switches to it, signs
+        // out and closes the options. Off production a guest's options hold it too: production is chosen back.
+        [Fact]
+        public void TheStaffsEnvironmentChoiceListsTheEnvironmentsAndChoosingOneSwitchesAndSignsOut()
+        {
+            TestPlayer.Start();
+            const string Choice = "HomeSideBarController/AppOptionsPanelController/EnvironmentDropdown/EnvironmentDropDownController/EnvironmentDropdown";
+            QuanoRen.Server.Host.SetTeamName("home_env@x.com", "QuanoRenStaff");
+            string shown = TestPlayer.Run(SignInLines("home_env@x.com").Split('\n').Concat(new[] { $"click {Bar}AppOptionsButton", "frames 30", $"click {Choice}", "screen" }).ToArray());
+            Assert.Contains(Choice + "/Label: Production", shown);
+            Assert.Contains(Choice + "/Dropdown List/Item 4: Staging/Item Label: Staging", shown);
+            TestPlayer.Run("click Item 4: Staging", "frames 60");
+            Assert.Equal(Environments.Staging, ServerIOCore.CurrentEnvironment);
+            Assert.False(Security.IsLoggedIn());
+            Assert.False(UIController.Instance.MainCanvasController.HomePanelController.AppOptionsPanelController.IsVisible);
+            TestPlayer.Run($"click {Bar}AppOptionsButton", "frames 30", $"click {Choice}", "click Item 0: Production", "frames 30");
+            Assert.Equal(Environments.Production, ServerIOCore.CurrentEnvironment);
+        }
+
         [Fact]
         public void AGuestsAppOptionsOfferLoginWhichOpensTheCreateTabsSignIn()
         {

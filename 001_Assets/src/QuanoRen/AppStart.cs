@@ -438,6 +438,10 @@ namespace QuanoRen
             Click(options, "NewsButton", options.OnNewsButtonClicked);
             Click(options, "ResetHintsButton", options.OnResetHintsButtonClicked);
             Click(options, "UnitsButtonRectTransform", options.OnUnitsButtonClicked);
+            // The staff's environment choice: the selector sits in the row the panel shows them, its dropdown holding the environments the code knows.
+            var environments = options.EnvironmentDropDownController;
+            environments.transform.SetParent(Field<GameObject>(options, "_environmentDropdown").transform, false);
+            Field<TMPro.TMP_Dropdown>(environments, "_environmentDropdown").AddOptions(Enum.GetNames(typeof(Environments)).ToList());
 
             // The main canvas's viewer bar (its menu button), which a jig loading from the device's files turns off.
             Object.FindObjectOfType<MainCanvasController>(true).gameObject.AddComponent<ViewerPanel>();
