@@ -75,6 +75,9 @@ namespace QuanoRen.Server
         {
             BaseUrl = baseUrl;
             Teams[1] = new Team { Id = 1, Name = "Public library" };
+            // The onboarding's example jigs, public and of one step, under the ids and titles of the app's example tiles.
+            foreach (var (id, name) in new[] { ("ExTrain1", "Training"), ("ExSales1", "Sales"), ("ExMarkt1", "Marketing") })
+                Jigs[id] = new Jig { Id = id, TeamId = 1, Visibility = "public", Data = "{\"JigStageData\":{\"Stages\":[{}]}}", Meta = new JsonObject { ["ProjectName"] = name } };
         }
 
         public int NextId() => ++m_NextId;

@@ -1,4 +1,7 @@
+using System;
+using System.Net.Http;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using QuanoRen.UI;
 using UnityEngine;
 using Xunit;
@@ -25,6 +28,26 @@ namespace QuanoRen.Tests
             Runner.Start(Assembly.Load("QuanoRen"));
             TestPlayer.Run("frames 60");
             Assert.False(UIController.Instance.MainCanvasController.OnboardingPanelController.IsVisible);
+        }
+
+        // An account made on the web (its first sign-in there) signs in to the app through the web view: its second sign-in
+        // pages on to the examples, whose View opens the chosen public example jig in the viewer.
+        [Fact]
+        public void ANewAccountsFirstAppSignInShowsTheExamplesAndViewOpensTheChosenOne()
+        {
+            TestPlayer.Start();
+            const string SignIn = "SignUpOverlay/SignupPanelController/", P = "OnboardingPanelController/";
+            string api = Environment.GetEnvironmentVariable("QUANOREN_API_URL");
+            using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+            http.PostAsync(api + "/oauth/token", new StringContent("{\"username\":\"onb_new@x.com\",\"password\":\"x\"}")).Result.EnsureSuccessStatusCode();
+            string opened = TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField onb_new@x.com", $"click {SignIn}SocialLayout/UniversalLoginButton", "frames 10");
+            string redirect = http.GetAsync(Regex.Match(opened, "OpenURL: (\\S+)").Groups[1].Value).Result.Headers.Location.OriginalString;
+            TestPlayer.Run($"link {redirect}", "frames 300", $"click {P}OnboardingLandingPage/ContinueButton", "frames 60");
+
+            string viewed = TestPlayer.Run($"click {P}OnboardingJigExamplePage/ExamplesHorizontalLayoutGroup/TileSales(Clone)", $"click {P}OnboardingJigExamplePage/ViewJigButton", "frames 200", "screen");
+            Assert.Contains("ArUIPanelController/StageCountLabel: 1 of 1", viewed);
+            Assert.True(GameManager.Instance.IsJigLoaded && GameManager.Instance.IsViewingExampleJig);
+            Assert.Equal("Sales", DataManager.JigMetaData.ProjectName);
         }
     }
 }
