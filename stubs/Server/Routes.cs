@@ -100,7 +100,7 @@ namespace QuanoRen.Server
             Add("POST", "/statistics/.+", c => Record(s.Statistics, new JsonObject { ["path"] = c.Path, ["query"] = QueryJson(c) }));
             Add("POST", "/v1/identify", c => Record(s.Identifies, c.Json));
             Add("POST", "/v1/track", c => Record(s.Tracks, c.Json));
-            Add("POST", "/narration/v1", c => Reply.Error(501, "Narration (text to speech) is not available in the stand-in"));
+            Add("POST", "/narration/v1", c => User(c, a => Narrate(c, a)));
         }
 
         void Add(string methods, string pattern, Func<Call, Reply> handler)
@@ -483,6 +483,14 @@ namespace QuanoRen.Server
             string id = (string)c.Json["jigId"];
             if (id == null || !s.Jigs.TryGetValue(id, out Jig j)) return Reply.Error(404, "No such jig");
             return Reply.Json(new JsonObject { ["url"] = Link(j) });
+        }
+
+        // The step's text read out (Narration.cs), kept as a file of the caller's team.
+        Reply Narrate(Call c, Account a)
+        {
+            string text = (string)c.Json["text"];
+            string path = s.KeepFile(a.TeamId, "narration/" + Guid.NewGuid().ToString("N"), "narration.mp3", Narration.SilentMp3(text));
+            return Reply.Json(new JsonObject { ["Url"] = s.BaseUrl + path, ["text"] = text });
         }
 
         // Sign-up makes the account (and its team of one); signing in is a separate step.

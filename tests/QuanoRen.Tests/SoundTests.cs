@@ -100,22 +100,23 @@ namespace QuanoRen.Tests
         }
 
         // The AI button shows once the step has instructions (the team's AI features are on); its popover's generate button
-        // asks the server for a narration, which the stand-in does not make, so the panel shows its error.
+        // asks the server for a narration and shows the downloaded MP3 as the step's clip, as long as its twelve words take to say.
         [Fact]
-        public void AIAudioIsOfferedOnceTheStepHasInstructionsAndItsRequestCanFail()
+        public void AIAudioIsOfferedOnceTheStepHasInstructionsAndNarratesThemAsTheStepsClip()
         {
             SoundPanelController panel = OpenWorkspace("h15aiaudio");
             GameObject ai = panel.transform.Find("AiButton").gameObject;
             Assert.False(ai.activeSelf);
             Assert.True(AccountManager.Instance.IsAIFeaturesEnabled);
 
-            TestPlayer.Run("type StageInstructionPanel_DESKTOP/InputField Tighten the four bolts", "frames 30");
+            TestPlayer.Run("type StageInstructionPanel_DESKTOP/InputField Tighten the four bolts on the cover plate in a cross pattern", "frames 30");
             Assert.True(ai.activeSelf);
             Assert.True(ai.GetComponent<Toggle>().interactable);
 
-            string asked = TestPlayer.Run($"click {Panel}AiButton", "frames 30", $"click {Panel}PopoverMenu/GenerateAudioOnThisStepButton", "frames 30");
+            string asked = TestPlayer.Run($"click {Panel}AiButton", "frames 30", $"click {Panel}PopoverMenu/GenerateAudioOnThisStepButton", "frames 30", "screen");
             Assert.Contains("/narration/v1", asked);
-            Assert.Equal(SoundPanelController.State.Error, panel.CurrentState);
+            Assert.Equal(SoundPanelController.State.SoundSet, panel.CurrentState);
+            Assert.Contains(Panel + "PlayButtonLabel: 00:04", asked);
         }
 
         [Fact]
