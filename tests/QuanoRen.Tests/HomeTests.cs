@@ -236,6 +236,39 @@ namespace QuanoRen.Tests
             Assert.Equal(1, PlayerPrefs.GetInt("hdGraphics"));
         }
 
+        // Cancelling HD graphics' question leaves the switch and the preference off: the next start runs in the default medium quality.
+        [Fact]
+        public void CancellingHDGraphicsLeavesThePreferenceOffForTheNextStart()
+        {
+            TestPlayer.Start();
+            const string Options = "HomeSideBarController/AppOptionsPanelController/";
+            TestPlayer.Run(SignInLines("home_hdcancel@x.com").Split('\n').Concat(new[] { $"click {Bar}AppOptionsButton", "frames 30", $"click {Options}GraphicsSettingsSwitch", "frames 30", "click Cancel", "frames 10" }).ToArray());
+            Assert.False(Runner.FindObject(Options + "GraphicsSettingsSwitch").GetComponent<Switch>().IsOn);
+            Runner.Reset();
+            Runner.Start(System.Reflection.Assembly.Load("QuanoRen"));
+            TestPlayer.Run("frames 10");
+            Assert.Equal(GraphicsQuality.Medium, SettingsManager.Graphics.CurrentQuality);
+        }
+
+        // A staff member's app options hold the environment choice, the current one shown; choosing another switches to it, signs
+        // out and closes the options. Off production a guest's options hold it too: production is chosen back.
+        [Fact]
+        public void TheStaffsEnvironmentChoiceListsTheEnvironmentsAndChoosingOneSwitchesAndSignsOut()
+        {
+            TestPlayer.Start();
+            const string Choice = "HomeSideBarController/AppOptionsPanelController/EnvironmentDropdown/EnvironmentDropDownController/EnvironmentDropdown";
+            QuanoRen.Server.Host.SetTeamName("home_env@x.com", "QuanoRenStaff");
+            string shown = TestPlayer.Run(SignInLines("home_env@x.com").Split('\n').Concat(new[] { $"click {Bar}AppOptionsButton", "frames 30", $"click {Choice}", "screen" }).ToArray());
+            Assert.Contains(Choice + "/Label: Production", shown);
+            Assert.Contains(Choice + "/Dropdown List/Item 4: Staging/Item Label: Staging", shown);
+            TestPlayer.Run("click Item 4: Staging", "frames 60");
+            Assert.Equal(Environments.Staging, ServerIOCore.CurrentEnvironment);
+            Assert.False(Security.IsLoggedIn());
+            Assert.False(UIController.Instance.MainCanvasController.HomePanelController.AppOptionsPanelController.IsVisible);
+            TestPlayer.Run($"click {Bar}AppOptionsButton", "frames 30", $"click {Choice}", "click Item 0: Production", "frames 30");
+            Assert.Equal(Environments.Production, ServerIOCore.CurrentEnvironment);
+        }
+
         [Fact]
         public void AGuestsAppOptionsOfferLoginWhichOpensTheCreateTabsSignIn()
         {
