@@ -232,6 +232,10 @@ namespace QuanoRen
             Set(workspace, "_displayAdvancedToolsPanelButton", properties);
             UnityEventTools.AddPersistentListener(properties.OnSelected, workspace.OnDisplayAdvancedToolPanelButtonClicked);
 
+            // The built-in materials' list, which names each (the panel's material name, a model's preset by its name): its display name and id.
+            var materials = Object.FindObjectOfType<MaterialManager>(true);
+            materials.MaterialList.AddRange(materials.Materials.Select((material, id) => new MaterialListItem { DisplayName = material.name, MaterialId = id }));
+
             // The texture panel's import and remove buttons, its basic texturing button (in the advanced panel), and the
             // upload popup's file button.
             var texture = Object.FindObjectOfType<TexturePanelController>(true);
