@@ -495,6 +495,7 @@ namespace QuanoRen
                 if (result.Error.IsNullOrEmpty())
                 {
                     SetTextureCellUI("normal", result.Texture.UnityTexture, result.Texture.FileName);
+                    UIController.Instance.MainCanvasController.WorkspaceController.PropertiesPanel.RefreshMaterialProperties();
                     JigAnalytics.LogOwnImageLoaded(System.IO.Path.GetFileNameWithoutExtension(result.Texture.FileName), System.IO.Path.GetExtension(result.Texture.FileName), "FileSystem");
                 }
             });
