@@ -261,6 +261,26 @@ namespace QuanoRen.Tests
             Assert.Contains("PerformancePanelController/TitleLabel: Jig performance indicator",
                 TestPlayer.Run("click PerformanceIndicatorBtn", "frames 30", "screen"));
         }
+
+        // The material section names the imported model's built-in material, as the scene's material list names it.
+        [Fact]
+        public void TheMaterialSectionNamesTheImportedModelsBuiltInMaterial()
+        {
+            CubeWithPropertiesPanel("props14_material_name@x.com");
+            Assert.Contains(Panel + "Body/MaterialSection/MaterialName: Default", TestPlayer.Run("screen"));
+        }
+
+        // A normal map picked in the texture panel shows in the material section's Normal Map row.
+        [Fact]
+        public void ANormalMapPickedInTheTexturePanelShowsInTheMaterialSectionsNormalMapRow()
+        {
+            string png = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-normal.png");
+            System.IO.File.WriteAllBytes(png, new Texture2D(4, 2).EncodeToPNG());
+            CubeWithPropertiesPanel("props14_normal_row@x.com");
+            const string Rows = Panel + "Body/MaterialSection/MaterialRows/Row/";
+            Assert.Contains($"{Rows}Label: Normal Map\n{Rows}TextureName: props14-normal.png",
+                TestPlayer.Run("pick " + png, "click ImportNormalButton", "frames 5", "screen").Replace("\r", ""));
+        }
     
 
         [Fact]
