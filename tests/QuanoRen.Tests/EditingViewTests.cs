@@ -191,6 +191,22 @@ namespace QuanoRen.Tests
             Assert.Equal(model.transform.localPosition, StageManager.Instance.Stages[0].Elements[model].Position);
             Assert.False(flower.IsOn);
         }
+        // Duplicate: with the model selected, the replicate flower's duplicate button asks for a tap, and the tap places a
+        // copy of the model as a model of its own, selected, which the jig saves.
+        [Fact]
+        public void TheDuplicateButtonAsksForATapThatPlacesACopyOfTheModelSavedWithTheJig()
+        {
+            OpenJigWithCube("dup13_tap");
+            GameObject model = SelectionManager.Instance.SelectedElement;
+            Assert.Contains("AdvicePanelController/Text: Tap anywhere to place your object", TestPlayer.Run("click ReplicatePanelController/DuplicateButton", "frames 10", "screen"));
+            TestPlayer.Run("press DuplicatePanelController", "frames 1", "release", "frames 30");
+            GameObject copy = SelectionManager.Instance.SelectedElement;
+            Assert.NotSame(model, copy);
+            Assert.Equal(2, DataManager.JigModelData.Models.Count);
+            Assert.Contains("Jig saved successfully", TestPlayer.Run("click NavigationBar UI Toolkit/SaveButton", "frames 120"));
+            string saved = File.ReadAllText(FileIOCore.MakeLocalJigFilePath(DataManager.JigMetaData.Id, FileIOCore.JigFileType.Backup));
+            Assert.Contains(copy.JigElement().ModelUID, saved);
+        }
         // Explode is a staff tool (the navigation bar's staff menu, shown only to the QuanoRenStaff team): for another
         // team's users the menu and its explode card stay out of reach.
         [Fact]

@@ -236,6 +236,10 @@ namespace QuanoRen
             var materials = Object.FindObjectOfType<MaterialManager>(true);
             materials.MaterialList.AddRange(materials.Materials.Select((material, id) => new MaterialListItem { DisplayName = material.name, MaterialId = id }));
 
+            // The replicate flower's duplicate button opens the duplicate panel, where a tap places a copy of the selection.
+            var duplicate = Field<SimpleToggleV2>(Object.FindObjectOfType<ReplicatePanelController>(true), "_duplicateButton");
+            UnityEventTools.AddVoidPersistentListener(duplicate.onValueChanged, Object.FindObjectOfType<DuplicatePanelController>(true).Show);
+
             // The texture panel's import and remove buttons, its basic texturing button (in the advanced panel), and the
             // upload popup's file button.
             var texture = Object.FindObjectOfType<TexturePanelController>(true);
