@@ -35,28 +35,41 @@ namespace QuanoRen.Tests
         public void RecordAVoiceOverUploadItAsTheStepsSoundPlayItThenRemoveIt()
         {
             SoundPanelController panel = OpenWorkspace("h15record");
-            string recording = TestPlayer.Run($"click {Panel}RecordButton", "frames 120", "screen");
+            string recording = TestPlayer.Run($"click {Panel}DefaultStateGroup/RecordButton", "frames 120", "screen");
             Assert.Equal(SoundPanelController.State.Recording, panel.CurrentState);
-            Assert.Contains(Panel + "StopRecordingButtonLabel: 00:01", recording);
+            Assert.Contains(Panel + "RecordingStateGroup/StopRecordingButton/StopRecordingButtonLabel: 00:01", recording);
 
             // Two seconds of the microphone go up as a WAV; the pipeline's processed file becomes the step's sound.
             string uploaded = TestPlayer.Run($"click {Panel}RecordingStateGroup/StopRecordingButton", "frames 120", "screen");
             Assert.Contains("/sounds/v1/upload/v1/offline", uploaded);
             Assert.Equal(SoundPanelController.State.SoundSet, panel.CurrentState);
-            Assert.Contains(Panel + "PlayButtonLabel: 00:01", uploaded);
+            Assert.Contains(Panel + "SoundSetGroup/PlaySoundToggle/PlayButtonLabel: 00:01", uploaded);
             Assert.EndsWith(".wav", StageManager.Instance.CurrentStage.StageSound.GetUrl());
 
             // It plays on SoundManager's stage source; the label counts down, and at the end the panel is back to set.
-            string playing = TestPlayer.Run($"click {Panel}PlaySoundToggle", "frames 30", "screen");
+            string playing = TestPlayer.Run($"click {Panel}SoundSetGroup/PlaySoundToggle", "frames 30", "screen");
             Assert.Equal(SoundPanelController.State.Playing, panel.CurrentState);
             Assert.True(SoundManager.Instance.StageAudioSource.isPlaying);
-            Assert.Contains(Panel + "PlayButtonLabel: 00:01", playing);
+            Assert.Contains(Panel + "SoundSetGroup/PlaySoundToggle/PlayButtonLabel: 00:01", playing);
             TestPlayer.Run("frames 120");
             Assert.Equal(SoundPanelController.State.SoundSet, panel.CurrentState);
 
-            TestPlayer.Run($"click {Panel}RemoveSoundButton", "frames 10");
+            TestPlayer.Run($"click {Panel}SoundSetGroup/RemoveSoundButton", "frames 10");
             Assert.Equal(SoundPanelController.State.Default, panel.CurrentState);
             Assert.Null(StageManager.Instance.CurrentStage.StageSound);
+        }
+
+        // Each state shows its own group: no time before a sound, and while recording only the recording's time, with
+        // Record out of reach.
+        [Fact]
+        public void WhileRecordingOnlyItsTimeShowsAndRecordCannotBeClickedAgain()
+        {
+            OpenWorkspace("sound5states");
+            Assert.DoesNotContain("00:00", TestPlayer.Run("screen"));
+            string recording = TestPlayer.Run($"click {Panel}DefaultStateGroup/RecordButton", "frames 120", "screen", $"click {Panel}DefaultStateGroup/RecordButton");
+            Assert.Contains(Panel + "RecordingStateGroup/StopRecordingButton/StopRecordingButtonLabel: 00:01", recording);
+            Assert.DoesNotContain("PlayButtonLabel", recording);
+            Assert.Contains($"Nothing to click named {Panel}DefaultStateGroup/RecordButton", recording);
         }
 
         // The first import shows the upload guidelines before the picker; a file past 20 MB is refused, and
@@ -68,17 +81,17 @@ namespace QuanoRen.Tests
             string big = Path.Combine(Path.GetTempPath(), "sound3-long.wav");
             using (var f = File.Create(big)) f.SetLength(21L * 1024 * 1024);
 
-            string guidelines = TestPlayer.Run($"pick {big}", $"click {Panel}AddSoundButton", "frames 30", "screen");
+            string guidelines = TestPlayer.Run($"pick {big}", $"click {Panel}DefaultStateGroup/AddSoundButton", "frames 30", "screen");
             Assert.Contains(Panel + "UtilityPopup/TitleLabel: Uploading audio guidelines", guidelines);
             string refused = TestPlayer.Run($"click {Panel}UtilityPopup/ContinueButton", "frames 30", "screen");
             Assert.Contains("Title: File too large", refused);
             Assert.Contains("Description: sound3-long.wav is larger than the 20 MB allowed.", refused);
             Assert.Equal(SoundPanelController.State.Default, panel.CurrentState);
 
-            string uploaded = TestPlayer.Run($"pick {WriteTone("h15-voice-over.wav", 3)}", $"click {Panel}AddSoundButton", "frames 120", "screen");
+            string uploaded = TestPlayer.Run($"pick {WriteTone("h15-voice-over.wav", 3)}", $"click {Panel}DefaultStateGroup/AddSoundButton", "frames 120", "screen");
             Assert.Equal(SoundPanelController.State.SoundSet, panel.CurrentState);
             Assert.EndsWith("h15-voice-over.wav", StageManager.Instance.CurrentStage.StageSound.GetUrl());
-            Assert.Contains(Panel + "PlayButtonLabel: 00:03", uploaded);
+            Assert.Contains(Panel + "SoundSetGroup/PlaySoundToggle/PlayButtonLabel: 00:03", uploaded);
         }
 
         [Fact]
@@ -88,13 +101,13 @@ namespace QuanoRen.Tests
             string notes = Path.Combine(Path.GetTempPath(), "h15-notes.txt");
             File.WriteAllText(notes, "not a sound");
 
-            string refused = TestPlayer.Run($"pick {notes}", $"click {Panel}AddSoundButton", "frames 30", $"click {Panel}UtilityPopup/ContinueButton", "frames 30", "screen");
+            string refused = TestPlayer.Run($"pick {notes}", $"click {Panel}DefaultStateGroup/AddSoundButton", "frames 30", $"click {Panel}UtilityPopup/ContinueButton", "frames 30", "screen");
             Assert.Contains("Layer-Popups/Overlay/Container/Header/Title: Unsupported file", refused);
             Assert.Contains("Description: Files of type .txt cannot be imported here.", refused);
             Assert.Equal(SoundPanelController.State.Default, panel.CurrentState);
 
             // The panel is left ready: adding a sound again picks the next file, which uploads.
-            TestPlayer.Run($"pick {WriteTone("h15-again.wav", 1)}", $"click {Panel}AddSoundButton", "frames 120");
+            TestPlayer.Run($"pick {WriteTone("h15-again.wav", 1)}", $"click {Panel}DefaultStateGroup/AddSoundButton", "frames 120");
             Assert.Equal(SoundPanelController.State.SoundSet, panel.CurrentState);
             Assert.EndsWith("h15-again.wav", StageManager.Instance.CurrentStage.StageSound.GetUrl());
         }
@@ -122,8 +135,8 @@ namespace QuanoRen.Tests
         public void TheSpeakerToggleMutesAndUnmutesTheStepsSound()
         {
             OpenWorkspace("sound3speaker");
-            TestPlayer.Run($"pick {WriteTone("sound3-speaker.wav", 3)}", $"click {Panel}AddSoundButton", "frames 30", $"click {Panel}UtilityPopup/ContinueButton", "frames 120",
-                $"click {Panel}PlaySoundToggle", "frames 40");
+            TestPlayer.Run($"pick {WriteTone("sound3-speaker.wav", 3)}", $"click {Panel}DefaultStateGroup/AddSoundButton", "frames 30", $"click {Panel}UtilityPopup/ContinueButton", "frames 120",
+                $"click {Panel}SoundSetGroup/PlaySoundToggle", "frames 40");
             AudioSource source = SoundManager.Instance.StageAudioSource;
             Assert.True(source.isPlaying);
             Assert.Equal(1f, source.volume);

@@ -370,6 +370,15 @@ namespace QuanoRen
                 var ai = Field<SimpleToggleV2>(panel, "_aiButton");
                 UnityEventTools.AddPersistentListener(ai.onValueChanged, panel.OnAIGenerationToggleValueChanged);
                 Click(Field<GameObject>(panel, "_recordingStateGroup").transform, "StopRecordingButton", panel.OnStopRecordingButtonClicked);
+                // Each state's buttons sit in its group, the times in their buttons: record and import in the default one, the
+                // stop button in the recording one, play and remove in the sound-set one, the error's in its own.
+                foreach (var (group, controls) in new[] { ("_defaultStateGroup", new[] { "_recordButton", "_addSoundButton" }),
+                             ("_soundSetGroup", new[] { "_playSoundToggle", "_removeSoundButton" }), ("_errorStateGroup", new[] { "_errorButton" }) })
+                {
+                    foreach (string control in controls) Field<Component>(panel, control).transform.SetParent(Field<GameObject>(panel, group).transform, false);
+                }
+                Field<Component>(panel, "_playButtonLabel").transform.SetParent(Field<Component>(panel, "_playSoundToggle").transform, false);
+                Field<Component>(panel, "_stopRecordingButtonLabel").transform.SetParent(Field<GameObject>(panel, "_recordingStateGroup").transform.Find("StopRecordingButton"), false);
                 var popover = Field<PopoverMenu>(panel, "_popoverMenu");
                 Set(popover, "_popoverToggle", ai);
                 Set(popover, "_toggleTarget", ai.gameObject);
