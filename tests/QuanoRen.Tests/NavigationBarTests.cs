@@ -254,7 +254,7 @@ namespace QuanoRen.Tests
             Assert.EndsWith($"/files/jigs/{DataManager.JigMetaData.Id}/thumbnail-1.png", url);
             Assert.True(new HttpClient().GetAsync(url).Result.IsSuccessStatusCode);
         }
-        // The bar's object list shows a row for each object under the jig's root (an imported model's parts indented under it)
+        // The bar's object list shows a row for each element under the jig's root (an imported model's parts indented under it)
         // and hides again; its camera button switches the view (its tooltip then names the next).
         [Fact]
         public void TheObjectListShowsTheImportedModelTheCameraButtonSwitchesTheViewAndEffectsNeedAnEffect()
@@ -265,9 +265,8 @@ namespace QuanoRen.Tests
             OpenWorkshop("nav19list@x.com");
             TestPlayer.Run($"click {Bar}AddToggle", "frames 5", $"pick {path}", $"click {Bar}ImportCadItem", "frames 10", "click Continue", "frames 10", "click Footer/ContinueButton", "frames 120");
             string list = TestPlayer.Run($"click {Bar}ElementTreeToggle", "frames 30", "screen");
-            const string Row = "WorkspaceController/ElementTreePanel/RowsContainer/RowTemplate(Clone): ";
-            string row = System.Text.RegularExpressions.Regex.Escape(Row);
-            Assert.Matches(row + "\\S+_InnerParent\\s+\\S+" + row + "  \\S+_Tri\\s", list);
+            const string Row = "WorkspaceController/ElementTreePanel/RowsContainer/";
+            Assert.Matches(System.Text.RegularExpressions.Regex.Escape(Row) + "\\S+_Tri:   Tri\\s", list);   // the part under its model, by its own name
             Assert.DoesNotContain(Row, TestPlayer.Run($"click {Bar}ElementTreeToggle", "frames 30", "screen"));
 
             string view = TestPlayer.Run($"click {Bar}CameraButton", "frames 60", $"hover {Bar}CameraButton", "frames 40", "screen");
@@ -276,6 +275,29 @@ namespace QuanoRen.Tests
             // No object spins on this step: the effects button is off and stays off.
             TestPlayer.Run($"click {Bar}EffectsToggle", "frames 5");
             Assert.False(GameManager.ShowEffects);
+        }
+        // A staff user's Blender labels name an OBJ's two groups; in the object list (its elements as the app names them, the
+        // groups under their model) a group's row selects that part alone, whose label shows.
+        [Fact]
+        public void AnObjectListRowSelectsItsPartWhoseLabelShows()
+        {
+            TestPlayer.Fresh();
+            QuanoRen.Server.Host.SetTeamName("nav19rows@x.com", "QuanoRenStaff");
+            TestPlayer.Start();
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "nav19-panels.obj");
+            System.IO.File.WriteAllText(path, "v 0 0 0\nv 1 0 0\nv 1 1 0\nv 3 0 0\nv 4 0 0\nv 4 1 0\ng Left\nf 1 2 3\ng Right\nf 4 5 6\n");
+            OpenWorkshop("nav19rows@x.com");
+            TestPlayer.Run($"click {Bar}AddToggle", "frames 5", $"pick {path}", $"click {Bar}ImportCadItem", "frames 10", "click Footer/ContinueButton", "frames 120",
+                "click StaffToggle", "frames 10", "click BlenderLabelsItem", "frames 10", "click Update labels", "frames 10", "click Ok", "frames 10");
+            GameObject model = SelectionManager.Instance.SelectedElement, right = model.transform.GetChild(1).gameObject;
+            string list = TestPlayer.Run($"click {Bar}ElementTreeToggle", "frames 30", "screen");
+            Assert.Contains($"ElementTreePanel/RowsContainer/{model.name}: untitled", list);
+            Assert.Contains($"ElementTreePanel/RowsContainer/{right.name}:   Right", list);
+
+            string selected = TestPlayer.Run($"click RowsContainer/{right.name}", "frames 30", "screen");
+            Assert.Equal(new[] { right }, SelectionManager.Instance.SelectedElements);
+            Assert.Equal(SelectionManager.SelectionType.Part, SelectionManager.Instance.CurrentSelectiontype);
+            Assert.Contains("PRFB_ElementDescriptionPanel(Clone)/Label: Right", selected);
         }
         // The bar's undo and redo are off until there is something to undo or redo; then they take the step's instructions back
         // and forth.

@@ -1,10 +1,12 @@
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace QuanoRen.UI.ElementTree
 {
-    /// <summary>The object list: one row per element under the jig's root, indented by depth.</summary>
+    /// <summary>The object list: one row per element under the jig's root, by the name the app gives it, indented by depth;
+    /// a row's click selects its element.</summary>
     public class ElementTreePanelController : MonoBehaviour
     {
         [SerializeField] private Transform _rowsContainer;
@@ -43,8 +45,18 @@ namespace QuanoRen.UI.ElementTree
         {
             foreach (Transform child in parent)
             {
+                // Not an element (the selection's pivot): only the elements inside it are listed.
+                var element = child.GetComponent<JigElement>();
+                if (element == null)
+                {
+                    AddRows(child, depth);
+                    continue;
+                }
+
                 var row = Instantiate(_rowTemplate, _rowsContainer);
-                row.text = new string(' ', depth * 2) + child.name;
+                row.name = child.name;
+                row.text = new string(' ', depth * 2) + element.GetDisplayName();
+                row.GetComponent<Button>().onClick.AddListener(() => JigSingleton<SelectionManager>.Instance.SelectElement(element, true));
                 _rows.Add(row);
                 AddRows(child, depth + 1);
             }
