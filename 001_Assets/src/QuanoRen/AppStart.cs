@@ -370,8 +370,8 @@ namespace QuanoRen
                 var ai = Field<SimpleToggleV2>(panel, "_aiButton");
                 UnityEventTools.AddPersistentListener(ai.onValueChanged, panel.OnAIGenerationToggleValueChanged);
                 Click(Field<GameObject>(panel, "_recordingStateGroup").transform, "StopRecordingButton", panel.OnStopRecordingButtonClicked);
-                // Each state's buttons sit in its group, the times in their buttons: record and import in the default one, the
-                // stop button in the recording one, play and remove in the sound-set one, the error's in its own.
+                // The other states' buttons sit in their groups too (record and import, play and remove, the error's), and the play
+                // and recording times in their buttons.
                 foreach (var (group, controls) in new[] { ("_defaultStateGroup", new[] { "_recordButton", "_addSoundButton" }),
                              ("_soundSetGroup", new[] { "_playSoundToggle", "_removeSoundButton" }), ("_errorStateGroup", new[] { "_errorButton" }) })
                 {

@@ -54,7 +54,7 @@ namespace QuanoRen.UI.ElementTree
                 }
 
                 var row = Instantiate(_rowTemplate, _rowsContainer);
-                row.name = child.name;
+                row.name = child.name;   // rows told apart by their element
                 row.text = new string(' ', depth * 2) + element.GetDisplayName();
                 row.GetComponent<Button>().onClick.AddListener(() => JigSingleton<SelectionManager>.Instance.SelectElement(element, true));
                 _rows.Add(row);
