@@ -232,6 +232,14 @@ namespace QuanoRen
             Set(workspace, "_displayAdvancedToolsPanelButton", properties);
             UnityEventTools.AddPersistentListener(properties.OnSelected, workspace.OnDisplayAdvancedToolPanelButtonClicked);
 
+            // The built-in materials' list, which names each (the panel's material name, a model's preset by its name): its display name and id.
+            var materials = Object.FindObjectOfType<MaterialManager>(true);
+            materials.MaterialList.AddRange(materials.Materials.Select((material, id) => new MaterialListItem { DisplayName = material.name, MaterialId = id }));
+
+            // The replicate flower's duplicate button opens the duplicate panel, where a tap places a copy of the selection.
+            var duplicate = Field<SimpleToggleV2>(Object.FindObjectOfType<ReplicatePanelController>(true), "_duplicateButton");
+            UnityEventTools.AddVoidPersistentListener(duplicate.onValueChanged, Object.FindObjectOfType<DuplicatePanelController>(true).Show);
+
             // The texture panel's import and remove buttons, its basic texturing button (in the advanced panel), and the
             // upload popup's file button.
             var texture = Object.FindObjectOfType<TexturePanelController>(true);
@@ -362,6 +370,15 @@ namespace QuanoRen
                 var ai = Field<SimpleToggleV2>(panel, "_aiButton");
                 UnityEventTools.AddPersistentListener(ai.onValueChanged, panel.OnAIGenerationToggleValueChanged);
                 Click(Field<GameObject>(panel, "_recordingStateGroup").transform, "StopRecordingButton", panel.OnStopRecordingButtonClicked);
+                // The other states' buttons sit in their groups too (record and import, play and remove, the error's), and the play
+                // and recording times in their buttons.
+                foreach (var (group, controls) in new[] { ("_defaultStateGroup", new[] { "_recordButton", "_addSoundButton" }),
+                             ("_soundSetGroup", new[] { "_playSoundToggle", "_removeSoundButton" }), ("_errorStateGroup", new[] { "_errorButton" }) })
+                {
+                    foreach (string control in controls) Field<Component>(panel, control).transform.SetParent(Field<GameObject>(panel, group).transform, false);
+                }
+                Field<Component>(panel, "_playButtonLabel").transform.SetParent(Field<Component>(panel, "_playSoundToggle").transform, false);
+                Field<Component>(panel, "_stopRecordingButtonLabel").transform.SetParent(Field<GameObject>(panel, "_recordingStateGroup").transform.Find("StopRecordingButton"), false);
                 var popover = Field<PopoverMenu>(panel, "_popoverMenu");
                 Set(popover, "_popoverToggle", ai);
                 Set(popover, "_toggleTarget", ai.gameObject);
