@@ -129,7 +129,7 @@ namespace QuanoRen.Tests
             string asked = TestPlayer.Run($"click {Panel}AiButton", "frames 30", $"click {Panel}PopoverMenu/GenerateAudioOnThisStepButton", "frames 30", "screen");
             Assert.Contains("/narration/v1", asked);
             Assert.Equal(SoundPanelController.State.SoundSet, panel.CurrentState);
-            Assert.Contains(Panel + "PlayButtonLabel: 00:04", asked);
+            Assert.Contains(Panel + "SoundSetGroup/PlaySoundToggle/PlayButtonLabel: 00:04", asked);
         }
 
         [Fact]
