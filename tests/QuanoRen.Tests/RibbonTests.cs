@@ -245,9 +245,13 @@ namespace QuanoRen.Tests
             var stages = StageManager.Instance;
             Assert.Equal(new[] { "first", "second" }, stages.Stages.Select(s => s.StageInstructions).ToArray());
 
-            // The first undo takes back step 1's text; the change before it was made on step 2, so the second goes there.
-            TestPlayer.Run("click NavigationBar UI Toolkit/UndoButton", "frames 5", "click NavigationBar UI Toolkit/UndoButton", "frames 30");
+            // The first undo takes back step 1's text; the change before it was made on step 2, so the second (Ctrl+Z) goes
+            // there as a click on its tile does: its tile selected, the properties panel's title on it.
+            string undone = TestPlayer.Run("click DisplayAdvancedToolsPanelButton", "frames 30", "click NavigationBar UI Toolkit/UndoButton", "frames 5",
+                "keydown LeftControl", "key Z", "keyup LeftControl", "frames 30", "screen");
             Assert.Equal(1, stages.CurrentStageIndex);
+            Assert.Same(ribbon.Buttons[1], ribbon.CurrentStep);
+            Assert.Contains("AdvancedTools UI Toolkit/Panel/SubtitleRow/Subtitle: Step 2", undone);
             Assert.Equal(string.Empty, stages.Stages[0].StageInstructions);
 
             TestPlayer.Run("click NavigationBar UI Toolkit/RedoButton", "frames 30", "click NavigationBar UI Toolkit/RedoButton", "frames 30");

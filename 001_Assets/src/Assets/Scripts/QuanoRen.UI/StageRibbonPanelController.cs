@@ -2965,6 +2965,7 @@ namespace QuanoRen.UI
             yield return new WaitForEndOfFrame();
             JigSingleton<StageManager>.Instance.SetCurrentStage(step.StageIndex, triggerEvent: false);
             JigSingleton<StageManager>.Instance.LoadStage(step.SavedState, tween: false, fromHistory: true);
+            EventManager.TriggerEvent(Events.StageChanged, null, step.StageIndex);
 
             if (step.TransitionOverrides != null)
             {
