@@ -24,7 +24,8 @@ namespace QuanoRen.Tests
             return UIController.Instance.MainCanvasController.StageRibbonPanelController;
         }
 
-        static string[] Numbers(StageRibbonPanelController ribbon) => ribbon.Buttons.Select(t => t.GetComponentInChildren<TMPro.TextMeshProUGUI>().text).ToArray();
+        // The tiles' numbers as the ribbon shows them, left to right.
+        static string[] Numbers() => TestPlayer.Run("screen").Split('\n').Where(l => l.Contains(Tile + "Text: ")).Select(l => l.Substring(l.LastIndexOf(' ') + 1).Trim()).ToArray();
 
         [Fact]
         public void AddStepsGoToAStepByItsTileAndDuplicateATileInEditMode()
@@ -35,7 +36,7 @@ namespace QuanoRen.Tests
 
             TestPlayer.Run($"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}AddStepButton", "frames 60");
             Assert.Equal((3, 2), (steps.StageCount, steps.CurrentStageIndex));
-            Assert.Equal(new[] { "1", "2", "3" }, Numbers(ribbon));
+            Assert.Equal(new[] { "1", "2", "3" }, Numbers());
 
             TestPlayer.Run($"click {Tile}TileButton", "frames 60");
             Assert.Equal(0, steps.CurrentStageIndex);
@@ -45,7 +46,7 @@ namespace QuanoRen.Tests
             Assert.True(ribbon.IsRemovingTile);
             TestPlayer.Run($"click {Tile}DuplicateButton", "frames 60");
             Assert.Equal((4, 1), (steps.StageCount, steps.CurrentStageIndex));
-            Assert.Equal(new[] { "1", "2", "3", "4" }, Numbers(ribbon));
+            Assert.Equal(new[] { "1", "2", "3", "4" }, Numbers());
         }
 
         [Fact]
@@ -78,7 +79,7 @@ namespace QuanoRen.Tests
             Assert.Equal(2, steps.StageCount);
             Assert.DoesNotContain(first, ribbon.Buttons);
             Assert.True(first == null);
-            Assert.Equal(new[] { "1", "2" }, Numbers(ribbon));
+            Assert.Equal(new[] { "1", "2" }, Numbers());
         }
 
         // The timeline options' menu (in edit mode) selects all steps, reverses them, and sets autoplay with a delay kept within its range.
@@ -169,7 +170,7 @@ namespace QuanoRen.Tests
             Assert.Contains("Analytics: StageTileDragged", dragged);
             Assert.Equal(new[] { "two", "three", "one" }, StageManager.Instance.Stages.ConvertAll(s => s.StageInstructions));
             Assert.Same(first, ribbon.Buttons[2]);
-            Assert.Equal(new[] { "1", "2", "3" }, Numbers(ribbon));
+            Assert.Equal(new[] { "1", "2", "3" }, Numbers());
 
             Assert.Contains("Jig saved successfully", TestPlayer.Run("click NavigationBar UI Toolkit/SaveButton", "frames 120"));
             var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, System.Environment.GetEnvironmentVariable("QUANOREN_API_URL") + $"/jigs/v4/{DataManager.JigMetaData.Id}");

@@ -203,6 +203,15 @@ namespace QuanoRen
             var tile = Field<StepTileController>(ribbon, "_stepTile");
             UnityEventTools.AddPersistentListener(Field<Button>(tile, "_removeButton").onClick, tile.OnDeleteButtonClicked);
             Click(Field<GameObject>(tile, "_customViewpointIndicator").transform, "ViewpointButton", tile.OnViewpointButtonClicked);
+            // The tiles' row holds three children before its first tile, as the code counts them: the drag's placeholder first
+            // and the visual placeholder that follows its slot, both hidden until a drag, then a leading spacer.
+            var placeholder = Field<GameObject>(ribbon, "_tilePlaceholder");
+            placeholder.transform.SetParent(ribbon.Content.transform, false);
+            placeholder.SetActive(false);
+            var visualPlaceholder = Field<RectTransform>(ribbon, "_visualPlaceholder");
+            visualPlaceholder.SetParent(ribbon.Content.transform, false);
+            visualPlaceholder.gameObject.SetActive(false);
+            new GameObject("Spacer", typeof(RectTransform)).transform.SetParent(ribbon.Content.transform, false);
 
             // The transition handle prefab holds its toggle and icon beside its controller.
             var handle = Field<GameObject>(ribbon, "_transitionHandlePrefab");
