@@ -359,7 +359,7 @@ namespace QuanoRen.Tests
             OpenJigWithCube("edit13_steptile");
             TestPlayer.Run("click StageRibbonPanelController/AddStepButton", "frames 60");
             var ribbon = QuanoRen.UI.UIController.Instance.MainCanvasController.StageRibbonPanelController;
-            var first = ribbon.Content.transform.GetChild(0).GetComponent<QuanoRen.UI.StepTileController>();
+            var first = ribbon.Buttons[0];
             Assert.NotNull(first.StepThumbnail.sprite);
             Assert.Equal((179, 155), (first.StepThumbnail.sprite.texture.width, first.StepThumbnail.sprite.texture.height));
             Assert.False(UnityEngine.Object.FindObjectOfType<ScreenshotCameraController>(true).gameObject.activeSelf);
