@@ -49,6 +49,16 @@ namespace QuanoRen.Tests
             Assert.Equal(new[] { "1", "2", "3", "4" }, Numbers());
         }
 
+        // The ribbon's selected tile is one of its steps' tiles, set when selected: the ribbon holds no tile of its own beside them.
+        [Fact]
+        public void TheRibbonHoldsNoTileButItsSteps()
+        {
+            OpenWorkspace("ribbon5stray");
+            string clicked = TestPlayer.Run($"click {Ribbon}CurrentStep/DuplicateButton", "frames 60");
+            Assert.Contains($"Nothing to click named {Ribbon}CurrentStep/DuplicateButton", clicked);
+            Assert.Equal(1, StageManager.Instance.StageCount);
+        }
+
         [Fact]
         public void EditModeShowsATransitionHandleBetweenTilesThatSelectsItsTransitionOrAllOfThem()
         {
