@@ -24,7 +24,8 @@ namespace QuanoRen.Tests
             return UIController.Instance.MainCanvasController.StageRibbonPanelController;
         }
 
-        static string[] Numbers(StageRibbonPanelController ribbon) => ribbon.Buttons.Select(t => t.GetComponentInChildren<TMPro.TextMeshProUGUI>().text).ToArray();
+        // The tiles' numbers as the ribbon shows them, left to right.
+        static string[] Numbers() => TestPlayer.Run("screen").Split('\n').Where(l => l.Contains(Tile + "Text: ")).Select(l => l.Substring(l.LastIndexOf(' ') + 1).Trim()).ToArray();
 
         [Fact]
         public void AddStepsGoToAStepByItsTileAndDuplicateATileInEditMode()
@@ -35,7 +36,7 @@ namespace QuanoRen.Tests
 
             TestPlayer.Run($"click {Ribbon}AddStepButton", "frames 60", $"click {Ribbon}AddStepButton", "frames 60");
             Assert.Equal((3, 2), (steps.StageCount, steps.CurrentStageIndex));
-            Assert.Equal(new[] { "1", "2", "3" }, Numbers(ribbon));
+            Assert.Equal(new[] { "1", "2", "3" }, Numbers());
 
             TestPlayer.Run($"click {Tile}TileButton", "frames 60");
             Assert.Equal(0, steps.CurrentStageIndex);
@@ -45,7 +46,17 @@ namespace QuanoRen.Tests
             Assert.True(ribbon.IsRemovingTile);
             TestPlayer.Run($"click {Tile}DuplicateButton", "frames 60");
             Assert.Equal((4, 1), (steps.StageCount, steps.CurrentStageIndex));
-            Assert.Equal(new[] { "1", "2", "3", "4" }, Numbers(ribbon));
+            Assert.Equal(new[] { "1", "2", "3", "4" }, Numbers());
+        }
+
+        // The ribbon's selected tile is one of its steps' tiles, set when selected: the ribbon holds no tile of its own beside them.
+        [Fact]
+        public void TheRibbonHoldsNoTileButItsSteps()
+        {
+            OpenWorkspace("ribbon5stray");
+            string clicked = TestPlayer.Run($"click {Ribbon}CurrentStep/DuplicateButton", "frames 60");
+            Assert.Contains($"Nothing to click named {Ribbon}CurrentStep/DuplicateButton", clicked);
+            Assert.Equal(1, StageManager.Instance.StageCount);
         }
 
         [Fact]
@@ -78,7 +89,7 @@ namespace QuanoRen.Tests
             Assert.Equal(2, steps.StageCount);
             Assert.DoesNotContain(first, ribbon.Buttons);
             Assert.True(first == null);
-            Assert.Equal(new[] { "1", "2" }, Numbers(ribbon));
+            Assert.Equal(new[] { "1", "2" }, Numbers());
         }
 
         // The timeline options' menu (in edit mode) selects all steps, reverses them, and sets autoplay with a delay kept within its range.
@@ -169,7 +180,7 @@ namespace QuanoRen.Tests
             Assert.Contains("Analytics: StageTileDragged", dragged);
             Assert.Equal(new[] { "two", "three", "one" }, StageManager.Instance.Stages.ConvertAll(s => s.StageInstructions));
             Assert.Same(first, ribbon.Buttons[2]);
-            Assert.Equal(new[] { "1", "2", "3" }, Numbers(ribbon));
+            Assert.Equal(new[] { "1", "2", "3" }, Numbers());
 
             Assert.Contains("Jig saved successfully", TestPlayer.Run("click NavigationBar UI Toolkit/SaveButton", "frames 120"));
             var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, System.Environment.GetEnvironmentVariable("QUANOREN_API_URL") + $"/jigs/v4/{DataManager.JigMetaData.Id}");
@@ -245,9 +256,13 @@ namespace QuanoRen.Tests
             var stages = StageManager.Instance;
             Assert.Equal(new[] { "first", "second" }, stages.Stages.Select(s => s.StageInstructions).ToArray());
 
-            // The first undo takes back step 1's text; the change before it was made on step 2, so the second goes there.
-            TestPlayer.Run("click NavigationBar UI Toolkit/UndoButton", "frames 5", "click NavigationBar UI Toolkit/UndoButton", "frames 30");
+            // The first undo takes back step 1's text; the change before it was made on step 2, so the second (Ctrl+Z) goes
+            // there as a click on its tile does: its tile selected, the properties panel's title on it.
+            string undone = TestPlayer.Run("click DisplayAdvancedToolsPanelButton", "frames 30", "click NavigationBar UI Toolkit/UndoButton", "frames 5",
+                "keydown LeftControl", "key Z", "keyup LeftControl", "frames 30", "screen");
             Assert.Equal(1, stages.CurrentStageIndex);
+            Assert.Same(ribbon.Buttons[1], ribbon.CurrentStep);
+            Assert.Contains("AdvancedTools UI Toolkit/Panel/SubtitleRow/Subtitle: Step 2", undone);
             Assert.Equal(string.Empty, stages.Stages[0].StageInstructions);
 
             TestPlayer.Run("click NavigationBar UI Toolkit/RedoButton", "frames 30", "click NavigationBar UI Toolkit/RedoButton", "frames 30");
