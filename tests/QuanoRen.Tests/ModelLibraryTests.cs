@@ -196,6 +196,19 @@ namespace QuanoRen.Tests
             Assert.Contains(Store + "ScrollGrid/Content/CellGroupPrefab(Clone)/CellPrefab(Clone)/Label: Lib3 Widget", library);
         }
 
+        // The upload's analytics send the entry's values (its Vector3s too), and the indicator goes once it is saved.
+        [Fact]
+        public void SavingToTheLibrarySendsTheEntrysValuesAndTheIndicatorGoes()
+        {
+            QuanoRen.Server.Host.SetTeamPaid("lib20_save@x.com");
+            OpenWorkspace("lib20_save");
+            ImportTriangle("lib20-plate.glb");
+            string saved = TestPlayer.Run("click AddToggle", "frames 30", "click AddMenu/SaveModelItem", "frames 30", "type SaveModelPopup/ModelNameInputfield Lib20 Plate",
+                "click SaveModelPopup/SaveButton", "frames 120", "screen");
+            Assert.Contains("/TenantModelUploaded?ver=1.0.0&meta=p1,{\"Id\"", saved);
+            Assert.DoesNotContain("Saving to library...", saved);
+        }
+
         [Fact]
         public void ATeamModelsTileOpensItsDetailsFromWhichItIsAddedToTheJigOrDeleted()
         {

@@ -195,8 +195,9 @@ namespace QuanoRen.Analytics
 
         static void Send(string name, Dictionary<string, object> parameters)
         {
-            // An object goes as its values (its JSON), not its type's name.
-            parameters = parameters?.ToDictionary(p => p.Key, p => p.Value is null or string or ValueType ? p.Value : Newtonsoft.Json.JsonConvert.SerializeObject(p.Value));
+            // An object goes as its values (its JSON), not its type's name; a value that holds itself (a Vector3's normalized) once.
+            parameters = parameters?.ToDictionary(p => p.Key, p => p.Value is null or string or ValueType ? p.Value : Newtonsoft.Json.JsonConvert.SerializeObject(p.Value,
+                new Newtonsoft.Json.JsonSerializerSettings { ReferenceLoopHandling = Newtonsoft.Json.ReferenceLoopHandling.Ignore }));
             AnalyticsManager.LogActivity(name, parameters);
             SegmentManager.Instance?.Track(name, parameters == null ? null : new Dictionary<string, object>(parameters));
         }
