@@ -1,5 +1,6 @@
 using System;
 using QuanoRen.Core;
+using QuanoRen.Core.ServerResponse;
 using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
@@ -385,7 +386,8 @@ public class GameManager : JigSingleton<GameManager>
     public void SaveCopyOfJig(JigMetaData jigMetaData, string origin, bool openCopy = false,
         Action<object, string> onSuccess = null, Action onError = null, bool returnHome = false)
     {
-        ServerManager.Instance.SaveCopyOfJig(jigMetaData.Id, jigMetaData.ProjectName + " (copy)", (response, error) =>
+        string jigId = jigMetaData.Id;
+        void OnCopied(CopyJigMetaDataResponse response, string error)
         {
             if (response == null)
             {
@@ -393,7 +395,7 @@ public class GameManager : JigSingleton<GameManager>
                 return;
             }
 
-            JigAnalytics.LogJigCopied(jigMetaData.Id, origin);
+            JigAnalytics.LogJigCopied(jigId, origin);
             onSuccess?.Invoke(response, error);
             if (openCopy)
             {
@@ -403,7 +405,17 @@ public class GameManager : JigSingleton<GameManager>
             {
                 ExitWorkspace();
             }
-        });
+        }
+
+        // The open jig with changes not saved (a save refused) is copied as it is open (saved as a new jig, the one then open), not as the server holds it.
+        if (IsJigLoaded && jigId == DataManager.JigMetaData.Id && !IsJigSaved)
+        {
+            StartCoroutine(ServerManager.Instance.SaveJig(true, jigMetaData.ProjectName + " (copy)",
+                saved => OnCopied(saved ? new CopyJigMetaDataResponse { Id = DataManager.JigMetaData.Id, OriginalId = jigId } : null, null)));
+            return;
+        }
+
+        ServerManager.Instance.SaveCopyOfJig(jigId, jigMetaData.ProjectName + " (copy)", OnCopied);
     }
 
     // Shares the jig's link through the system's share sheet (printed here), then calls back.

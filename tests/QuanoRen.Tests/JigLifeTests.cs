@@ -209,6 +209,26 @@ namespace QuanoRen.Tests
             Assert.Equal(GameManager.AppView.Edit, GameManager.Instance.CurrentView);
         }
 
+        // The conflict popup's "Save a copy" copies the open version, with the changes the server refused, not the server's.
+        [Fact]
+        public void TheConflictPopupsSaveACopyCopiesTheOpenVersionNotTheServers()
+        {
+            SignInAndCreate("h30copy@x.com");
+            string id = DataManager.JigMetaData.Id, api = Environment.GetEnvironmentVariable("QUANOREN_API_URL");
+            using var http = new HttpClient();
+            http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", AccountManager.Instance.Token);
+            http.PutAsync(api + $"/me/jigs/v2/{id}/metadata/v1", new StringContent("{\"ProjectName\":\"Fit A\"}")).Result.EnsureSuccessStatusCode();
+            const string Bar = "NavigationBar UI Toolkit/";
+            string refused = TestPlayer.Run("type StageInstructionPanel_DESKTOP/InputField Fit B", "frames 10", $"click {Bar}SettingsToggle", "frames 30", "type NameField Fit B",
+                $"click {Bar}SettingsToggle", "frames 30", $"click {Bar}SaveButton", "frames 120", "screen");
+            Assert.Contains("Title: Your changes couldn't be saved", refused);
+            TestPlayer.Run("click Save a copy", "frames 200");
+            string copy = System.Text.RegularExpressions.Regex.Matches(http.GetStringAsync(api + "/me/jigs/v2").Result, "\"Id\":\"(\\w+)\"").Select(m => m.Groups[1].Value).Single(j => j != id);
+            string data = http.GetStringAsync(api + "/jigs/v4/" + copy).Result;
+            Assert.Contains("\"StageInstructions\":\"Fit B\"", data);
+            Assert.Contains("\"ProjectName\":\"Fit B (copy)\"", data);
+        }
+
         // Optimising a paid team's jig (MOVO) sends MovoFilter's report on the model's parts, with its counts before and after.
         [Fact]
         public void OptimisingAPaidTeamsJigSendsMovoFiltersReportWithItsPartCounts()
