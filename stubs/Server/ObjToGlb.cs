@@ -1,7 +1,8 @@
 // Stand-in for the asset pipeline's conversion of an uploaded Wavefront .obj to its glTF binary (.glb) output: each
 // group or object (g, o) becomes a node with a mesh, one primitive per material used (usemtl) with its faces fanned
-// into triangles (negative indices counting back). Materials are named as used, plain grey (no .mtl is uploaded);
-// normals, texture coordinates and smoothing are the real converter's work and are not made here.
+// into triangles (negative indices counting back), corners with the same position, texture and normal indices one
+// vertex. Materials are named as used, plain grey (no .mtl is uploaded); normals, texture coordinates and smoothing
+// are the real converter's work and are not made here.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -17,14 +18,22 @@ namespace QuanoRen.Server
         public static byte[] Convert(byte[] obj)
         {
             var positions = new List<float[]>();
-            var groups = new List<(string name, List<(string material, List<int> corners)> parts)>();
+            int texcoords = 0, normals = 0;
+            var groups = new List<(string name, List<(string material, List<(int v, int vt, int vn)> corners)> parts)>();
             string material = "Default";
-            List<int> Corners()
+            List<(int v, int vt, int vn)> Corners()
             {
-                if (groups.Count == 0) groups.Add(("Object", new List<(string, List<int>)>()));
+                if (groups.Count == 0) groups.Add(("Object", new List<(string, List<(int, int, int)>)>()));
                 var parts = groups[^1].parts;
-                if (parts.Count == 0 || parts[^1].material != material) parts.Add((material, new List<int>()));
+                if (parts.Count == 0 || parts[^1].material != material) parts.Add((material, new List<(int, int, int)>()));
                 return parts[^1].corners;
+            }
+            // The k-th index of a corner (v/vt/vn) from 0, counted back when negative; -1 where it has none.
+            int Index(string[] corner, int k, int count)
+            {
+                if (corner.Length <= k || corner[k].Length == 0) return -1;
+                int i = int.Parse(corner[k], CultureInfo.InvariantCulture);
+                return i < 0 ? count + i : i - 1;
             }
             foreach (string raw in Encoding.UTF8.GetString(obj).Split('\n'))
             {
@@ -33,10 +42,12 @@ namespace QuanoRen.Server
                 switch (p[0])
                 {
                     case "v": positions.Add(p.Skip(1).Take(3).Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray()); break;
-                    case "g": case "o": groups.Add((p.Length > 1 ? string.Join(" ", p.Skip(1)) : "Object", new List<(string, List<int>)>())); break;
+                    case "vt": texcoords++; break;
+                    case "vn": normals++; break;
+                    case "g": case "o": groups.Add((p.Length > 1 ? string.Join(" ", p.Skip(1)) : "Object", new List<(string, List<(int, int, int)>)>())); break;
                     case "usemtl": material = p.Length > 1 ? p[1] : "Default"; break;
                     case "f":
-                        int[] face = p.Skip(1).Select(x => int.Parse(x.Split('/')[0], CultureInfo.InvariantCulture)).Select(i => i < 0 ? positions.Count + i : i - 1).ToArray();
+                        var face = p.Skip(1).Select(x => x.Split('/')).Select(c => (Index(c, 0, positions.Count), Index(c, 1, texcoords), Index(c, 2, normals))).ToArray();
                         for (int i = 1; i + 1 < face.Length; i++) Corners().AddRange(new[] { face[0], face[i], face[i + 1] });
                         break;
                 }
@@ -54,8 +65,10 @@ namespace QuanoRen.Server
                 var primitives = new JsonArray();
                 foreach (var (mat, corners) in parts)
                 {
-                    // Each corner its own vertex, in face order.
-                    float[][] vertices = corners.Select(i => positions[i]).ToArray();
+                    // One vertex for each distinct corner, in order of first use.
+                    var distinct = corners.Distinct().ToList();
+                    var vertexOf = distinct.Select((c, i) => (c, i)).ToDictionary(x => x.c, x => x.i);
+                    float[][] vertices = distinct.Select(c => positions[c.v]).ToArray();
                     views.Add(new JsonObject { ["buffer"] = 0, ["byteOffset"] = data.Length, ["byteLength"] = vertices.Length * 12, ["target"] = 34962 });
                     foreach (float[] v in vertices) foreach (float f in v) writer.Write(f);
                     accessors.Add(new JsonObject
@@ -64,9 +77,9 @@ namespace QuanoRen.Server
                         ["min"] = new JsonArray(Enumerable.Range(0, 3).Select(k => (JsonNode)vertices.Min(v => v[k])).ToArray()),
                         ["max"] = new JsonArray(Enumerable.Range(0, 3).Select(k => (JsonNode)vertices.Max(v => v[k])).ToArray()),
                     });
-                    views.Add(new JsonObject { ["buffer"] = 0, ["byteOffset"] = data.Length, ["byteLength"] = vertices.Length * 4, ["target"] = 34963 });
-                    for (int i = 0; i < vertices.Length; i++) writer.Write((uint)i);
-                    accessors.Add(new JsonObject { ["bufferView"] = views.Count - 1, ["componentType"] = 5125, ["count"] = vertices.Length, ["type"] = "SCALAR" });
+                    views.Add(new JsonObject { ["buffer"] = 0, ["byteOffset"] = data.Length, ["byteLength"] = corners.Count * 4, ["target"] = 34963 });
+                    foreach (var c in corners) writer.Write((uint)vertexOf[c]);
+                    accessors.Add(new JsonObject { ["bufferView"] = views.Count - 1, ["componentType"] = 5125, ["count"] = corners.Count, ["type"] = "SCALAR" });
                     primitives.Add(new JsonObject
                     {
                         ["attributes"] = new JsonObject { ["POSITION"] = accessors.Count - 2 }, ["indices"] = accessors.Count - 1, ["material"] = materials.IndexOf(mat),

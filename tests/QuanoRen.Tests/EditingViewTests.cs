@@ -410,6 +410,24 @@ namespace QuanoRen.Tests
             Assert.False(GameManager.Instance.IsSnapping);
         }
 
+        // An imported OBJ's quad is one face: the pivot snapped to it goes to its centre, not to the centre of the triangle clicked.
+        [Fact]
+        public void OnAPaidTeamSnappingThePivotToAnObjsQuadPutsItAtTheQuadsCentre()
+        {
+            TestPlayer.Fresh();
+            QuanoRen.Server.Host.SetTeamPaid("edit14_objface@x.com");
+            TestPlayer.Start();
+            string path = Path.Combine(Path.GetTempPath(), "edit14-quad.obj");
+            File.WriteAllText(path, "v -0.5 -0.5 0\nv -0.5 0.5 0\nv 0.5 0.5 0\nv 0.5 -0.5 0\nvn 0 0 -1\ng Quad\nf 1//1 2//1 3//1 4//1\n");
+            TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField edit14_objface@x.com", $"type {SignIn}PasswordInputField secret", $"click {SignIn}SubmitButton", "frames 300",
+                "click CreatePanelController/CreateJigButton_IPAD", "frames 300", "click AddToggle", "frames 5", $"pick {path}", "click ImportCadItem", "frames 10", "click Footer/ContinueButton", "frames 120");
+            Collider quad = ElementManager.Instance.JigElements.Single(e => e.CompareTag("element")).GetComponent<Collider>();
+            TestPlayer.Run("click DisplayAdvancedToolsPanelButton", "frames 30", "click ChangePivotButton", "frames 10", "click PivotSnapToFaceToggle", "frames 5");
+            PointAndClick(quad.bounds.center + new Vector3(0.2f, 0.1f, 0f));
+            Assert.True(ElementManager.Instance.TryGetPivotModifier(out PivotModifier pivot));
+            Assert.True(Vector3.Distance(quad.bounds.center, pivot.transform.position) < 1e-4f, pivot.transform.position.ToString());
+        }
+
         // An imported OBJ's groups all rest at the model's origin, drawn apart: the staff explode spreads them from where they are drawn.
         [Fact]
         public void StaffExplodeSpreadsAnObjsGroupsFromWhereTheyAreDrawn()
