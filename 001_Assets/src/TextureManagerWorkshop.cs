@@ -11,10 +11,10 @@ using UnityEngine;
 public class TextureManagerWorkshop : JigSingleton<TextureManagerWorkshop>
 {
 
-    // Makes a jig texture of the image and puts it on the element.
+    // Makes a jig texture of the image (its bytes as given, else read from the file) and puts it on the element.
     public void ImportTextureForElement(GameObject element, string textureType, string path, byte[] bytes, Action<TextureImportResult> callback)
     {
-        var result = MakeJigTexture(path, textureType, bytes);
+        var result = MakeJigTexture(path, textureType, bytes ?? (File.Exists(path) ? File.ReadAllBytes(path) : null));
         if (result.Error == null && element != null && element.GetComponent<JigElement>() is RenderedElement renderedElement)
         {
             renderedElement.ApplyTexture(result.Texture, true);

@@ -330,23 +330,30 @@ namespace QuanoRen.Tests
             Assert.Equal(GizmoType.Position, GizmoManager.Instance.CurrentType);
         }
 
-        // The add menu's "Image or video" opens the upload popup: a video picked from it is uploaded and kept as the jig's video; a file of
-        // another kind is refused.
+        // The add menu's "Image or video" opens the upload popup: an image, then a video (uploaded and kept as the jig's), picked from it
+        // each comes in as an element, the library's image plane with its file set on it; a file of another kind is refused.
         [Fact]
-        public void ImageOrVideoUploadsAPickedVideoAndRefusesAnotherKindOfFile()
+        public void ImageOrVideoAddsAPlaneWithEachPickedImageOrVideoAndRefusesAnotherKindOfFile()
         {
             TestPlayer.Start();
             OpenWorkshop("h28video@x.com");
             string notes = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "h28-notes.txt"), clip = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "h28-clip.mp4");
+            string photo = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "h28-photo.png");
             System.IO.File.WriteAllText(notes, "not a video");
             System.IO.File.WriteAllBytes(clip, new byte[2048]);
+            System.IO.File.WriteAllBytes(photo, new Texture2D(4, 2).EncodeToPNG());
             const string Upload = "MainCanvasController/TextureUploadPopupPrefab(Clone)/UploadFileButton";
             string refused = TestPlayer.Run("click AddToggle", "frames 5", "click ImageVideoItem", "frames 10", $"pick {notes}", $"click {Upload}", "frames 10", "screen");
             Assert.Contains("Description: Files of type .txt cannot be imported here.", refused);
-            string added = TestPlayer.Run("click Cancel", "frames 10", $"pick {clip}", $"click {Upload}", "frames 120", "screen");
+            TestPlayer.Run("click Cancel", "frames 10", $"pick {photo}", $"click {Upload}", "frames 120");
+            string added = TestPlayer.Run("click AddToggle", "frames 5", "click ImageVideoItem", "frames 10", $"pick {clip}", $"click {Upload}", "frames 120", "screen");
             Assert.Contains($"/me/jigs/v2/{DataManager.JigMetaData.Id}/videos/v1/upload/v1/offline", added);
             Assert.Contains("Description: Your video has been added.", added);
             Assert.Single(DataManager.Instance.JigData.JigAssets.Videos);
+            var planes = ElementManager.Instance.JigElements.OfType<QuanoRen.JigElements.RenderedElement>().Where(e => e.CompareTag("element")).ToArray();
+            Assert.Equal(2, planes.Length);
+            Assert.Equal("h28-photo.png", planes[0].GetDiffuseTexture().FileName);
+            Assert.True(planes[1].HasVideo);
         }
 
         // The workshop's keyboard shortcuts call what their buttons call: undo and redo (Ctrl+Z, Ctrl+Shift+Z), save (Ctrl+S), the views
