@@ -66,6 +66,7 @@ namespace QuanoRen.Tests
             Assert.Contains(Panel + "SubtitleRow/Subtitle: Text", screen);
             Assert.Contains(Panel + "Body/TransformSection/PositionField/TextField: 0.276", screen);
             Assert.Contains(Panel + "Body/TransformSection/ScaleField/TextField: 100%", screen);
+            Assert.DoesNotContain(Panel + "Body/PivotSection/", screen);   // the other tabs' sections are hidden
             // The free team's plan does not hold the property panel: the Pro tag and the upgrade banner show and the
             // transform cannot be edited; the banner leads to the upgrade popup.
             Assert.False(AccountManager.Instance.IsPropertyPanelAllowed);

@@ -27,5 +27,24 @@ namespace QuanoRen.Tests
             Assert.DoesNotContain("SharingPanelController/JigVisibilityDropdown", back);
             Assert.Contains(Drawer + "ShareButton/Label: Share", back);
         }
+
+        // A popup shows only the parts it is set up with: the storage limit's warning without the checkbox it did not ask for,
+        // and the next popup (the home button's save prompt) neither that warning nor a checkbox.
+        [Fact]
+        public void APopupShowsOnlyItsOwnPartsAndTheStorageWarningDoesNotComeBackInTheNext()
+        {
+            TestPlayer.Start();
+            int team = QuanoRen.Server.Host.SetTeamStorageLimit("uitk2full@x.com", 1);
+            QuanoRen.Server.Host.AddLibraryModel(team, "Uitk2 Big", "tenant", "big.glb", new byte[1024 * 1024], null);
+            RibbonTests.OpenWorkspace("uitk2full");
+            string full = TestPlayer.Run("click AddToggle", "frames 30", "click ImportCadItem", "frames 10", "screen");
+            Assert.Contains("WarningText: You current plan is limited to 1", full);
+            Assert.DoesNotContain("CheckboxLabel", full);
+
+            string next = TestPlayer.Run("click Buttons/OK", "frames 30", "click NavigationBar UI Toolkit/HomeButton", "frames 30", "screen");
+            Assert.Contains("Title: Do you want to save your changes?", next);
+            Assert.DoesNotContain("WarningText", next);
+            Assert.DoesNotContain("CheckboxLabel", next);
+        }
     }
 }
