@@ -78,6 +78,17 @@ namespace QuanoRen.Tests
             }
         }
 
+        // The toolbar shown for the imported model keeps its colour picker and text box panel hidden (the toolbar shows them
+        // when asked): neither prints, and clearing the selection logs no text box change.
+        [Fact]
+        public void TheModelsToolbarShowsNeitherItsColourPickerNorItsTextPanelAndClearingLogsNoTextChange()
+        {
+            string shown = OpenJigWithCube("scene2toolbar") + TestPlayer.Run("screen");
+            Assert.True(QuanoRen.UI.UIController.Instance.MainCanvasController.ToolBarController.gameObject.activeSelf);
+            Assert.DoesNotContain("ToolBarController/ColorPickerController", shown);
+            Assert.DoesNotContain("Analytics: TextBoxFont", ClickAt(new Vector3(20, 20)));
+        }
+
         [Fact]
         public void CtrlClicksAddAndRemoveModelsAroundOnePivot()
         {

@@ -29,7 +29,7 @@ namespace QuanoRen.Tests
             string api = Environment.GetEnvironmentVariable("QUANOREN_API_URL");
             string create = TestPlayer.Run($"click {Bar}SwitchButtonController/CreateButton", "frames 120", "screen");
             Assert.Contains($"HTTP Get {api}/me/jigs/v2", create);
-            Assert.Contains("CreatePanelController/JigsCountLabel_IPAD: You have 0 Jigs", create);
+            Assert.Contains("CreatePanelController/HeaderLayout_IPAD/JigsCountLabel_IPAD: You have 0 Jigs", create);
             // The Tutorials list offers a free team the book-a-demo popup after 3 s, once.
             string tutorials = TestPlayer.Run("click TutorialsButton_IPAD", "frames 190", "screen");
             Assert.Contains("BookADemoPopupController/TitleLabel: We’re here to help", tutorials);
@@ -77,7 +77,7 @@ namespace QuanoRen.Tests
             string home = TestPlayer.Run("click CreatePanelController/CreateJigButton_IPAD", "frames 200", "click NavigationBar UI Toolkit/HomeButton", "frames 30",
                 "click Buttons/Don't save", "frames 120", "screen");
             Assert.DoesNotContain("Exception", home);
-            Assert.Contains("CreatePanelController/JigsCountLabel_IPAD: You have 1 Jig", home);
+            Assert.Contains("CreatePanelController/HeaderLayout_IPAD/JigsCountLabel_IPAD: You have 1 Jig", home);
             Assert.Contains(Tile + "ProjectName: Untitled", home);
         }
 
@@ -295,7 +295,7 @@ namespace QuanoRen.Tests
             MyJigs("home27_sort@x.com");
             // The grid shows its first tile: the last modified, then by name.
             Assert.Contains(Tile + "ProjectName: Zed valve", TestPlayer.Run("screen"));
-            const string Sort = "CreatePanelController/JigSortDropdown_IPAD";
+            const string Sort = "CreatePanelController/HeaderLayout_IPAD/JigSortDropdown_IPAD";
             string sorted = TestPlayer.Run($"click {Sort}", "frames 5", $"click {Sort}/Dropdown List/Item 3: Sort by name", "frames 30", "screen");
             Assert.Contains(Tile + "ProjectName: Apple press", sorted);
         }
@@ -415,12 +415,12 @@ namespace QuanoRen.Tests
             SaveJig("home4jigs@example.com", $"{{\"ProjectName\":\"Shared cam\",\"Tenants\":[{{\"TenantID\":{team},\"Type\":\"Sharing\",\"Permissions\":[\"view\"]}}]}}");
             SaveJig("home4jigs@example.com", "{\"ProjectName\":\"Private cam\"}");
             string shared = TestPlayer.Run("click CreatePanelController/TeamJigsButton_IPAD", "frames 60", "screen");
-            Assert.Contains("CreatePanelController/JigsCountLabel_IPAD: 1 Jig shared with your team", shared);
+            Assert.Contains("CreatePanelController/HeaderLayout_IPAD/JigsCountLabel_IPAD: 1 Jig shared with your team", shared);
             Assert.Contains(Tile + "ProjectName: Shared cam", shared);
             Assert.DoesNotContain("ProjectName: Private cam", shared);
-            const string Filter = "CreatePanelController/JigShareFilterDropdown_IPAD";
+            const string Filter = "CreatePanelController/HeaderLayout_IPAD/JigShareFilterDropdown_IPAD";
             string all = TestPlayer.Run($"click {Filter}", "frames 5", $"click {Filter}/Dropdown List/Item 0: Show all", "frames 60", "screen");
-            Assert.Contains("CreatePanelController/JigsCountLabel_IPAD: 2 Jigs made by your team", all);
+            Assert.Contains("CreatePanelController/HeaderLayout_IPAD/JigsCountLabel_IPAD: 2 Jigs made by your team", all);
             Assert.Contains(Tile + "ProjectName: Private cam", all);
         }
 
@@ -525,7 +525,35 @@ namespace QuanoRen.Tests
             MyJigs("home28_count@x.com");
             TestPlayer.Run($"press {Tile.TrimEnd('/')}", "frames 40", "release", "frames 30", "type CreatePanelController/SearchInputField gear", "frames 10");
             string deleted = TestPlayer.Run($"click {Tile}RemoveButton", "frames 30", "click Delete Jig", "frames 60", "screen");
-            Assert.Contains("CreatePanelController/JigsCountLabel_IPAD: You have 1 Jig", deleted);
+            Assert.Contains("CreatePanelController/HeaderLayout_IPAD/JigsCountLabel_IPAD: You have 1 Jig", deleted);
+        }
+
+        // The first screen keeps the app options (their version and units) hidden until the bar's options button opens them.
+        [Fact]
+        public void TheFirstScreenShowsNoAppOptionsUntilTheBarOpensThem()
+        {
+            TestPlayer.Start();
+            Assert.DoesNotContain("AppOptionsPanelController/", TestPlayer.Run("frames 60", "screen"));
+            Assert.Contains("AppOptionsPanelController/VersionLabel: v1.0.0", TestPlayer.Run($"click {Bar}AppOptionsButton", "frames 30", "screen"));
+        }
+
+        // On a phone the Create tab shows its phone bar's sort, not the tablet header's sort and jig count.
+        [Fact]
+        public void OnAPhoneTheCreateTabShowsThePhoneBarsSortAndNotTheTabletHeader()
+        {
+            Environment.SetEnvironmentVariable("QUANOREN_PLATFORM", "IPhonePlayer");
+            try
+            {
+                TestPlayer.Start();
+                string home = TestPlayer.Run(SignInLines("home_phone@x.com").Split('\n').Append("screen").ToArray());
+                Assert.Contains("CreatePanelController/JigSortDropdown_IPHONE/Label: Sort by date modified", home);
+                Assert.DoesNotContain("_IPAD", home);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("QUANOREN_PLATFORM", null);
+                Application.platform = RuntimePlatform.LinuxPlayer;
+            }
         }
     }
 }

@@ -23,7 +23,8 @@ namespace QuanoRen.Tests
             return TestPlayer.Run("click DisplayAdvancedToolsPanelButton", "frames 60", "screen");
         }
 
-        // Signs in, creates a jig and imports the triangle model; answers it.
+        // Signs in, creates a jig, imports the triangle model and opens the tool bar's colour picker with its texture panel from
+        // the properties panel's material library; answers the model.
         internal static QuanoRen.JigElements.RenderedElement TriangleWithTexturePanel(string email)
         {
             string glb = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "props14-tri.glb");
@@ -31,7 +32,8 @@ namespace QuanoRen.Tests
             TestPlayer.Start();
             TestPlayer.Run("frames 60", $"type {SignIn}EmailInputField {email}", $"type {SignIn}PasswordInputField secret",
                 $"click {SignIn}SubmitButton", "frames 300", "click CreatePanelController/CreateJigButton_IPAD", "frames 120",
-                "click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click Continue", "frames 10", "click Footer/ContinueButton", "frames 120");
+                "click AddToggle", "frames 30", "pick " + glb, "click ImportCadItem", "frames 10", "click Continue", "frames 10", "click Footer/ContinueButton", "frames 120",
+                "click DisplayAdvancedToolsPanelButton", "frames 30", "click MaterialLibraryButton", "frames 30");
             return Object.FindObjectsOfType<QuanoRen.JigElements.RenderedElement>().Single(e => e.name.EndsWith("_Tri"));
         }
 

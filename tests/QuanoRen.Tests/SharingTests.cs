@@ -39,7 +39,7 @@ namespace QuanoRen.Tests
             Assert.Contains(Panel + "JigVisibilityDropdown/Label: Private", screen);
             Assert.Contains(Panel + "UserCellsContainer/UserCell(Clone)/NameLabel: h17open@x.com", screen);
             Assert.Contains(Panel + "UserCellsContainer/UserCell(Clone)/RoleLabel: Owner", screen);
-            Assert.Contains("limited to 1 team member", screen);
+            Assert.DoesNotContain("AccessPanelWarningLabel", screen);   // the seat warning is the access panel's
         }
 
         // The popup's invite to the team closes it for the home screen's team tab; its close button closes it.
@@ -165,6 +165,17 @@ namespace QuanoRen.Tests
             Assert.Contains("This Jig is shared with 1 person", shared);
         }
 
+        // A team over its seats: the share popup's main panel holds no seat warning; its manage access button opens the access
+        // panel, which says so.
+        [Fact]
+        public void TheSeatWarningShowsInTheAccessPanelNotTheMainPanel()
+        {
+            TeamOfTwo("share30seats", "share30mate");
+            Assert.DoesNotContain("AccessPanelWarningLabel", OpenSharing("share30seats"));
+            string access = TestPlayer.Run($"click {Panel}ManageAccessButton", "frames 60", "screen");
+            Assert.Contains("AccessPanelWarningLayout/AccessPanelWarningLabel: Your current plan is limited to 1 team member.", access);
+        }
+
         [Fact]
         public void ATeammatesAccessChangesToEditAndIsRemoved()
         {
@@ -197,7 +208,7 @@ namespace QuanoRen.Tests
             string shown = TestPlayer.Run("click BarGlow/SettingsToggle", "frames 10", "click Drawer/ShareButton", "frames 120", "screen");
             Assert.Contains(Panel + "UserCellsContainer/UserCell(Clone)/NameLabel: share17_outsider@x.com", shown);
             Assert.DoesNotContain("monitor@company.example", shown);
-            Assert.Contains("AccessPanelWarningLabel", shown);
+            Assert.DoesNotContain("AccessPanelWarningLabel", shown);   // the seat warning is the access panel's
             // Someone outside the team may view, never edit.
             string choices = TestPlayer.Run($"click {Panel}UserCellsContainer/UserCell(Clone)/OptionsDropdown", "screen");
             Assert.Contains("Dropdown List/Item 1: Remove access", choices);

@@ -252,6 +252,9 @@ namespace QuanoRen
             size.maxValue = 100f;
             size.SetValueWithoutNotify(10f);
             (size.minValue, size.wholeNumbers) = (10f, true);
+            // The toolbar shows its colour picker and this panel: both hidden until then.
+            Object.FindObjectOfType<ToolBarController>(true).ColorPickerController.gameObject.SetActive(false);
+            text.gameObject.SetActive(false);
 
             // The gizmos start off (the pivot editor turns them on). The translate gizmo's arrows: each a bar along its own up
             // from the gizmo's middle, on the Gizmo layer, with its collider and the arrow controller of its axis; the gizmo's
@@ -392,6 +395,11 @@ namespace QuanoRen
             Click(create, "GetDesktopAppTile", create.OnGetDesktopTileClicked);
             Click(create, "HelpCenterButton", create.OnHelpCenterButtonClicked);
             Set(create, "_jigTilesContainer", Control<RectTransform>(Field<JigGridAdapter>(create, "_jigGrid"), "Content").gameObject);
+            // The tablet layout's header holds its jig count and its sort and filter dropdowns, hidden with it on a phone.
+            foreach (string part in new[] { "_jigsCountLabel_IPAD", "_jigSortDropdown_IPAD", "_jigShareFilterDropdown_IPAD" })
+            {
+                Field<Component>(create, part).transform.SetParent(Field<GameObject>(create, "_headerLayout_IPAD").transform, false);
+            }
 
             // The hero card: delete, more options, who it is shared with, available offline, and the staff's jig id.
             var hero = Object.FindObjectOfType<HeroPanelController>(true);
@@ -438,6 +446,10 @@ namespace QuanoRen
             Click(options, "NewsButton", options.OnNewsButtonClicked);
             Click(options, "ResetHintsButton", options.OnResetHintsButtonClicked);
             Click(options, "UnitsButtonRectTransform", options.OnUnitsButtonClicked);
+            // Hidden until the side bar opens them: its background button holds its image as its target graphic, as the scene's does.
+            var optionsBackground = Field<Button>(options, "_backgroundButton");
+            optionsBackground.targetGraphic = optionsBackground.GetComponent<Image>();
+            options.gameObject.SetActive(false);
 
             // The main canvas's viewer bar (its menu button), which a jig loading from the device's files turns off.
             Object.FindObjectOfType<MainCanvasController>(true).gameObject.AddComponent<ViewerPanel>();
@@ -474,6 +486,10 @@ namespace QuanoRen
             Click(sharing, "RefreshButton", sharing.OnRefreshButtonClicked);
             Click(sharing, "InviteTeamMembersButton", sharing.OnInviteTeamMembersButtonClicked);
             Click(sharing, "PasswordLink", sharing.OnPasswordLinkClicked);
+            // The access panel's seat warning: its label in its layout, in the access panel, shown with it.
+            var warning = Field<GameObject>(sharing, "_accessPanelWarningLayout").transform;
+            warning.SetParent(Field<GameObject>(sharing, "_accessPanel").transform, false);
+            Field<TMPro.TextMeshProUGUI>(sharing, "_accessPanelWarningLabel").transform.SetParent(warning, false);
             var embedCell = Field<SharingPanelEmbedCell>(sharing, "_embedCell");
             UnityEventTools.AddPersistentListener(Field<TMPro.TMP_InputField>(embedCell, "_inputField").onEndEdit, embedCell.OnInputfieldEndEdit);
         }

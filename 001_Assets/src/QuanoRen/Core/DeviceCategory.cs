@@ -13,7 +13,7 @@ namespace QuanoRen.Core
         Unknown = None,
         Null = None,
         Tablet = Ipad,
-        Phone = Iphone,
+        Phone = Ipad,
         Mobile = Iphone,
         Handheld = Ipad,
         UltraWideMobile = IphoneX
