@@ -21,7 +21,8 @@ namespace QuanoRen.Tests
             var reply = http.PostAsync(Api + "/oauth/token", new StringContent("{\"username\":\"ben@example.com\",\"password\":\"x\"}")).Result;
             string token = Regex.Match(reply.Content.ReadAsStringAsync().Result, "\"access_token\":\"([^\"]+)\"").Groups[1].Value;
 
-            string screen = TestPlayer.Run("frames 60", $"link quanoren://open?email=ben%40example.com&token={token}", "frames 300", "screen");
+            string screen = TestPlayer.Run("frames 60", $"link quanoren://open?email=ben%40example.com&token={token}", "frames 300",
+                "click HomeBarPanelController_IPAD/AppOptionsButton", "frames 30", "screen");
             Assert.True(Security.IsLoggedIn());
             Assert.Equal("ben@example.com", AccountManager.Instance.Email);
             Assert.Contains("AppOptionsPanelController/EmailLabel: ben@example.com", screen);

@@ -143,7 +143,7 @@ namespace QuanoRen.Tests
             TestPlayer.Fresh();
             PlayerPrefs.SetInt("occlusionEnabled", 1);
             Runner.Start(System.Reflection.Assembly.Load("QuanoRen"));
-            TestPlayer.Run("frames 10");
+            TestPlayer.Run("frames 10", "click HomeBarPanelController_IPAD/AppOptionsButton", "frames 10");   // the app options check it when first opened
             Assert.False(ARManager.Instance.OcclusionEnabled);
             Assert.Equal(0, PlayerPrefs.GetInt("occlusionEnabled"));
             var options = QuanoRen.UI.UIController.Instance.MainCanvasController.HomePanelController.AppOptionsPanelController;
