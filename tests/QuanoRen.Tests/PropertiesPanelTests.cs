@@ -282,7 +282,7 @@ namespace QuanoRen.Tests
             CubeWithPropertiesPanel("props14_normal_row@x.com");
             const string Rows = Panel + "Body/MaterialSection/MaterialRows/Row/";
             Assert.Contains($"{Rows}Label: Normal Map\n{Rows}TextureName: props14-normal.png",
-                TestPlayer.Run("pick " + png, "click ImportNormalButton", "frames 5", "screen").Replace("\r", ""));
+                TestPlayer.Run("click MaterialLibraryButton", "frames 30", "pick " + png, "click ImportNormalButton", "frames 5", "screen").Replace("\r", ""));
         }
     
 
