@@ -3,8 +3,8 @@
 // [UxmlElement] types), added through the parent's content container; `name`, `class`, `style` (display,
 // visibility, position, left/top/right/bottom, width/height, opacity) and every other attribute whose name
 // matches a settable property (kebab-case, `show-label` -> ShowLabel) are applied. <Template>/<Instance>
-// clone another file. Of a <Style> sheet (.uss) beside it only the `display` of one-class rules (`.a { display: none; }`)
-// is read: it applies to the element the sheet is cloned into and its descendants, under their inline style.
+// clone another file. Of its <Style> sheets (.uss, by a path from it) only the `display` of one-class rules (`.a { display: none; }`)
+// is read: they apply to the element the sheets are cloned into and its descendants, under their inline style.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -68,7 +68,7 @@ namespace UnityEngine.UIElements
             if (tag == "Style")
             {
                 string sheet = Path.Combine(Path.GetDirectoryName(m_Path) ?? "", ((string)node.Attribute("src") ?? "").Split('?')[0]);
-                if (File.Exists(sheet)) parent.m_SheetDisplay = UssDisplayRules.Read(sheet);
+                if (File.Exists(sheet)) (parent.m_SheetDisplay ??= new List<KeyValuePair<string, DisplayStyle>>()).AddRange(UssDisplayRules.Read(sheet));
                 return;
             }
             if (tag == "Template")
