@@ -31,7 +31,7 @@ namespace QuanoRen.Tests
         }
 
         // An account made on the web (its first sign-in there) signs in to the app through the web view: its second sign-in
-        // pages on to the examples, whose View opens the chosen public example jig in the viewer.
+        // pages on to the examples, one tile chosen at a time, whose View opens the chosen public example jig in the viewer.
         [Fact]
         public void ANewAccountsFirstAppSignInShowsTheExamplesAndViewOpensTheChosenOne()
         {
@@ -44,10 +44,12 @@ namespace QuanoRen.Tests
             string redirect = http.GetAsync(Regex.Match(opened, "OpenURL: (\\S+)").Groups[1].Value).Result.Headers.Location.OriginalString;
             TestPlayer.Run($"link {redirect}", "frames 300", $"click {P}OnboardingLandingPage/ContinueButton", "frames 60");
 
-            string viewed = TestPlayer.Run($"click {P}OnboardingJigExamplePage/ExamplesHorizontalLayoutGroup/TileSales(Clone)", $"click {P}OnboardingJigExamplePage/ViewJigButton", "frames 200", "screen");
+            const string Tiles = P + "OnboardingJigExamplePage/ExamplesHorizontalLayoutGroup/";
+            TestPlayer.Run($"click {Tiles}TileSales(Clone)", $"click {Tiles}TileTraining(Clone)");
+            string viewed = TestPlayer.Run($"click {P}OnboardingJigExamplePage/ViewJigButton", "frames 200", "screen");
             Assert.Contains("ArUIPanelController/StageCountLabel: 1 of 1", viewed);
             Assert.True(GameManager.Instance.IsJigLoaded && GameManager.Instance.IsViewingExampleJig);
-            Assert.Equal("Sales", DataManager.JigMetaData.ProjectName);
+            Assert.Equal("Training", DataManager.JigMetaData.ProjectName);
         }
     }
 }

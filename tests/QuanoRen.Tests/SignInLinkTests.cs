@@ -21,8 +21,14 @@ namespace QuanoRen.Tests
             var reply = http.PostAsync(Api + "/oauth/token", new StringContent("{\"username\":\"ben@example.com\",\"password\":\"x\"}")).Result;
             string token = Regex.Match(reply.Content.ReadAsStringAsync().Result, "\"access_token\":\"([^\"]+)\"").Groups[1].Value;
 
-            string screen = TestPlayer.Run("frames 60", $"link quanoren://open?email=ben%40example.com&token={token}", "frames 300",
-                "click HomeBarPanelController_IPAD/AppOptionsButton", "frames 30", "screen");
+            string refused = TestPlayer.Run("frames 60", "link quanoren://open?email=ben%40example.com&token=expired", "frames 60", "screen");
+            Assert.Contains("The saved sign-in is no longer valid", refused);
+            Assert.Contains(SignUp + "PageHeaderText", refused);
+
+            string signedIn = TestPlayer.Run($"link quanoren://open?email=ben%40example.com&token={token}", "frames 300", "screen");
+            Assert.Contains("HTTP Get " + Api + "/me/jigs/v2", signedIn);
+            Assert.DoesNotContain(SignUp, signedIn);
+            string screen = TestPlayer.Run("click HomeBarPanelController_IPAD/AppOptionsButton", "frames 30", "screen");
             Assert.True(Security.IsLoggedIn());
             Assert.Equal("ben@example.com", AccountManager.Instance.Email);
             Assert.Contains("AppOptionsPanelController/EmailLabel: ben@example.com", screen);

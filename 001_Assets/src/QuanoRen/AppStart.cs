@@ -568,6 +568,9 @@ namespace QuanoRen
             Click(calendar, "LaterButton", calendar.OnLaterButtonClicked);
 
             // The example page's tiles, prefabs the page copies into its layout: each a toggle with its example jig and use case.
+            // The layouts hold the tiles' toggle group: choosing one turns the others off.
+            Field<HorizontalLayoutGroup>(examples, "_examplesHorizontalLayoutGroup").gameObject.AddComponent<ToggleGroup>();
+            Field<GridLayoutGroup>(examples, "_examplesGridLayoutGroup").gameObject.AddComponent<ToggleGroup>();
             Transform prefabs = Control<RectTransform>(examples, "JigTiles");
             prefabs.gameObject.SetActive(false);
             foreach (var (jigId, usecase) in new[] { ("ExTrain1", "Training"), ("ExSales1", "Sales"), ("ExMarkt1", "Marketing") })

@@ -583,6 +583,8 @@ public class AccountManager : JigSingleton<AccountManager>
             AccountManager.Instance.Email = email;
             PlayerPrefs.SetString("email", email);
             Security.LoginWithToken(token, true);
+            if (Security.IsLoggedIn())
+                UIController.Instance.MainCanvasController.HomePanelController.CreatePanelController.SetupAfterLogin(null);
             JigAnalytics.LogUserLoggedInFromUrl();
         }
     }
