@@ -57,9 +57,7 @@ namespace TMPro
         {
             base.Awake();
             if (m_CaptionText != null) return;
-            var label = new GameObject("Label", typeof(RectTransform));
-            label.transform.SetParent(transform, false);
-            m_CaptionText = label.AddComponent<TextMeshProUGUI>();
+            m_CaptionText = TextMeshProUGUI.AddChild(transform, "Label");
             RefreshShownValue();
         }
 
@@ -130,9 +128,7 @@ namespace TMPro
                 var toggle = item.AddComponent<Toggle>();
                 toggle.SetIsOnWithoutNotify(i == m_Value);
                 toggle.onValueChanged.AddListener(_ => { Hide(); value = index; });
-                var label = new GameObject("Item Label", typeof(RectTransform));
-                label.transform.SetParent(item.transform, false);
-                label.AddComponent<TextMeshProUGUI>().text = m_Options[i].text;
+                TextMeshProUGUI.AddChild(item.transform, "Item Label").text = m_Options[i].text;
             }
         }
 

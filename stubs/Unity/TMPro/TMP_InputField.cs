@@ -56,9 +56,7 @@ namespace TMPro
         {
             base.Awake();
             if (m_TextComponent != null) return;
-            var shown = new GameObject("Text", typeof(RectTransform));
-            shown.transform.SetParent(transform, false);
-            m_TextComponent = shown.AddComponent<TextMeshProUGUI>();
+            m_TextComponent = TextMeshProUGUI.AddChild(transform, "Text");
             Mirror();
         }
 

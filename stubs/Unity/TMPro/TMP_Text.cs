@@ -168,7 +168,16 @@ namespace TMPro
         }
     }
 
-    public class TextMeshProUGUI : TMP_Text { }
+    public class TextMeshProUGUI : TMP_Text
+    {
+        // A text of its own under the control (a dropdown's label, an input field's shown text), as TextMeshPro's made controls hold.
+        internal static TextMeshProUGUI AddChild(Transform parent, string name)
+        {
+            var child = new GameObject(name, typeof(RectTransform));
+            child.transform.SetParent(parent, false);
+            return child.AddComponent<TextMeshProUGUI>();
+        }
+    }
 
     public class TextMeshPro : TMP_Text { }
 }
