@@ -182,6 +182,9 @@ namespace QuanoRen
         {
             // The add button appends a step; the edit toggle and the timeline options' toggle call handlers of other names.
             var ribbon = Object.FindObjectOfType<StageRibbonPanelController>(true);
+            // No tile is the selected one at load: the scene leaves it empty and selecting a step's tile sets it.
+            Object.DestroyImmediate(ribbon.CurrentStep.gameObject);
+            ribbon.CurrentStep = null;
             UnityEventTools.AddBoolPersistentListener(ribbon.AddStepButton.onClick, ribbon.OnClickAddStageButton, true);
             UnityEventTools.AddPersistentListener(Field<SimpleToggleV2>(ribbon, "_editButton").onValueChanged, ribbon.OnEditToggleValueChanged);
             var options = Field<SimpleToggleV2>(ribbon, "_timelineOptionsToggle");

@@ -101,48 +101,12 @@ namespace UnityEngine
                 // A scene sets the fields inside a [Serializable] instance its field's initialiser made as well.
                 if (!ReferenceEquals(held, null) && references && depth < MaxDepth && IsDataClass(held.GetType())) FillFields(held, owner, depth + 1);
                 if (!ReferenceEquals(held, null) || !references && typeof(Object).IsAssignableFrom(f.FieldType)) continue;
-                if (SetByItsCode(f)) continue;
                 object value = Create(f.FieldType, f.Name, owner, depth, Fetches(target.GetType()).fromFields.TryGetValue(f, out var fetched) ? fetched : Type.EmptyTypes, OnlyCloned(f));
                 if (value == null) continue;
                 f.SetValue(target, value);
                 Wire(target, f, value);
             }
         }
-
-        // A component field its class's code itself assigns before reading it (it sets it to what a method is handed, and each
-        // method reading it assigns it first or tests it for null: the ribbon's CurrentStep tile) holds nothing at load.
-        static bool SetByItsCode(FieldInfo field)
-        {
-            if (!typeof(Component).IsAssignableFrom(field.FieldType)) return false;
-            lock (s_SetByItsCode)
-            {
-                if (s_SetByItsCode.TryGetValue(field, out bool cached)) return cached;
-                bool handed = false, read = false, unguarded = false;
-                foreach (Type t in field.DeclaringType.GetNestedTypes(BindingFlags.NonPublic).Prepend(field.DeclaringType))
-                    foreach (MethodBase method in t.GetMethods(AllDeclared))
-                    {
-                        byte[] il = method.GetMethodBody()?.GetILAsByteArray();
-                        bool assigned = false, first = true;
-                        for (int i = 2; il != null && i + 5 < il.Length; i++)
-                        {
-                            if (il[i] == 0x7D && Member(method, il, i, true) == field)
-                            {
-                                assigned = true;
-                                handed |= il[i - 1] is 0x03 or 0x04 or 0x05 || il[i - 2] == 0x0E;   // ldarg.1-3, ldarg.s
-                            }
-                            if (il[i] != 0x7B || Member(method, il, i) != field || !first) continue;
-                            first = false;
-                            read = true;
-                            int next = il[i + 5] == 0x14 ? i + 6 : i + 5;   // ldnull, then op_Equality or op_Inequality; or op_Implicit, or a branch
-                            bool tested = il[next] is 0x2C or 0x2D or 0x39 or 0x3A || Member(method, il, next) is MethodInfo { Name: "op_Equality" or "op_Inequality" or "op_Implicit" };
-                            unguarded |= !assigned && !tested;
-                        }
-                    }
-                return s_SetByItsCode[field] = handed && read && !unguarded;
-            }
-        }
-
-        static readonly Dictionary<FieldInfo, bool> s_SetByItsCode = new Dictionary<FieldInfo, bool>();
 
         static bool IsPrefabName(string fieldName)
         {
