@@ -31,6 +31,7 @@ namespace QuanoRen.UI
         [SerializeField] private SwitchButton _selectedButton;
 
         private List<SwitchButton> _buttons = new List<SwitchButton>();
+        private readonly Dictionary<SwitchButton, UnityAction> _clickListeners = new Dictionary<SwitchButton, UnityAction>();
         private bool _isOn;
 
         [SerializeField]
@@ -52,10 +53,12 @@ namespace QuanoRen.UI
             {
                 var index = i;
                 _buttons[index].Init(this);
-                _buttons[index].Button.onClick.AddListener(() =>
+                UnityAction onClick = () =>
                 {
                     OnButtonSelected(index, true);
-                });
+                };
+                _buttons[index].Button.onClick.AddListener(onClick);
+                _clickListeners[_buttons[index]] = onClick;
             }
             
             if (_selecterRect != null)
@@ -85,8 +88,13 @@ namespace QuanoRen.UI
 
         public void Clear()
         {
-            for (int i = _buttons.Count - 1; i > 0; i--)
+            for (int i = _buttons.Count - 1; i >= 0; i--)
             {
+                if (_clickListeners.TryGetValue(_buttons[i], out var onClick))
+                {
+                    _buttons[i].Button.onClick.RemoveListener(onClick);
+                    _clickListeners.Remove(_buttons[i]);
+                }
                 _buttons[i].Init(null);
                 _buttons.RemoveAt(i);
             }
@@ -98,10 +106,12 @@ namespace QuanoRen.UI
             {
                 _buttons.Add(button);
                 button.Init(this);
-                button.Button.onClick.AddListener(() =>
+                UnityAction onClick = () =>
                 {
                     OnButtonSelected(_buttons.IndexOf(button), true);
-                });
+                };
+                button.Button.onClick.AddListener(onClick);
+                _clickListeners[button] = onClick;
             }
         }
         
@@ -138,7 +148,7 @@ namespace QuanoRen.UI
 
         private void OnButtonSelected(int index, bool triggerEvent, bool shouldAnimate = true)
         {
-            if (index >= _buttons.Count)
+            if (index < 0 || index >= _buttons.Count)
             {
                 Debug.Log($"JIG WARNING: switch button out of range, " +
                     $"trying access {index} in a list of {_buttons.Count} lenght");
