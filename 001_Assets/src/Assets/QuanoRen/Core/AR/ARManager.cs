@@ -124,6 +124,8 @@ namespace QuanoRen
 
         private static bool _isARInTransition;
 
+        private Coroutine _cameraPermissionCheckCoroutine;
+
 
         #region Class Code
 
@@ -506,6 +508,11 @@ namespace QuanoRen
                 SettingsManager.Graphics.Apply(ConfigurationType.Normal);
                 ARManager.RemoveEnvironmentProbes();
                 SetARSessionComponents(false);
+                if (ARManager.Instance._cameraPermissionCheckCoroutine != null)
+                {
+                    ARManager.Instance.StopCoroutine(ARManager.Instance._cameraPermissionCheckCoroutine);
+                    ARManager.Instance._cameraPermissionCheckCoroutine = null;
+                }
                 _lidarScanner.StopScan();
                 
                 if (Application.isFocused)
@@ -566,7 +573,11 @@ namespace QuanoRen
                 {
                     ARManager.Instance.StartRepositionJig(ARManager.Instance.LastUsedMode);
                 }
-                ARManager.Instance.StartCoroutine(ARManager.Instance.CameraPermissionCheckTimer());
+                if (ARManager.Instance._cameraPermissionCheckCoroutine != null)
+                {
+                    ARManager.Instance.StopCoroutine(ARManager.Instance._cameraPermissionCheckCoroutine);
+                }
+                ARManager.Instance._cameraPermissionCheckCoroutine = ARManager.Instance.StartCoroutine(ARManager.Instance.CameraPermissionCheckTimer());
             }
 
             if (mode == ViewingMode.Flat)
