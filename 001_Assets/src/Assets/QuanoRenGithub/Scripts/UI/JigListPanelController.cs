@@ -184,7 +184,7 @@ namespace QuanoRen.UI
         {
             foreach (var key in _tileDictionary.Keys)
             {
-                Destroy(_tileDictionary[key]);
+                Destroy(_tileDictionary[key].gameObject);
             }
             _tileDictionary.Clear();
             CurrentState = State.Empty;
@@ -197,7 +197,7 @@ namespace QuanoRen.UI
         {
             foreach (var key in _tileDictionary.Keys)
             {
-                Destroy(_tileDictionary[key]);
+                Destroy(_tileDictionary[key].gameObject);
             }
             _tileDictionary.Clear();
             
