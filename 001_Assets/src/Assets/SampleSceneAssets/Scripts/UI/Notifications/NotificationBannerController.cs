@@ -78,6 +78,7 @@ namespace QuanoRen.UI
                 || JigSingleton<UIController>.Instance.TutoController.IsTutorial
                 || JigSingleton<AccountManager>.Instance.CurrentTenant == null)
             {
+                base.SetPanelVisible(false);
                 return;
             }
             
