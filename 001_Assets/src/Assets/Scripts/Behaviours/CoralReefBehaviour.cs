@@ -36,7 +36,10 @@ namespace QuanoRen.Core.Behaviours
             }
             else
             {
-                Destroy(light.gameObject.GetComponent<MoveLight>());
+                var moveLight = light.gameObject.GetComponent<MoveLight>();
+                if (moveLight == null)
+                    return;
+                Destroy(moveLight);
                 light.cookie = null;
                 light.cookieSize = 1f;
                 light.intensity = _lightIntensity;
