@@ -100,7 +100,7 @@ namespace QuanoRen.UI
         {
             base.Show();
 
-            _canvasGroup.DOKill(true);
+            _canvasGroup.DOKill(false);
             _canvasGroup.alpha = 1f;
 
             Rect.DOAnchorPosX(0f, 0.5f);
@@ -188,6 +188,11 @@ namespace QuanoRen.UI
                         {
                             JigSingleton<ServerManager>.Instance.DeleteProject(jigId, false, false, success =>
                             {
+                                if (!success)
+                                {
+                                    return;
+                                }
+
                                 JigSingleton<DataManager>.Instance.AppData.RemoveJig(jigId);
                                 JigAnalytics.LogJigDeleted(jigId);
                             });
