@@ -452,7 +452,7 @@ public class FileIOCore
         }
         else if (fileType == JigFileType.JigFile && JigFileExists(jigId)) {
             LoadingJigFromFile = true;
-            jigData = LoadJigFile(MakeJigFilePath(jigId, JigFileType.JigFile));
+            jigData = LoadJigFile(File.Exists(MakeJigFilePath(jigId, JigFileType.JigFile)) ? MakeJigFilePath(jigId, JigFileType.JigFile) : MakeJigFilePath(jigId, JigFileType.JsonResource));
         }
         else if (JigSingleton<ServerManager>.Instance.IsOfflineDemo) {
             jigData = LoadJigFromResource(jigId);
@@ -991,7 +991,7 @@ public class FileIOCore
     public static VideoClip LoadVideoFromResource(JigVideoAsset videoAsset) {
         var fileName = Path.GetFileNameWithoutExtension(videoAsset.GetJigAsset().GetLangUriByIndex(DataManager.JigMetaData.DefaultLanguageIndex).AssetFileID);
         
-        return Resources.Load<VideoClip>(Path.Combine("jigs", DataManager.JigMetaData.Id, ServerIOWorkshop.JigAssetTypes.video.ToString(), fileName));
+        return Resources.Load<VideoClip>(Path.Combine(_ressourcesUrlBase + "jigs", DataManager.JigMetaData.Id, ServerIOWorkshop.JigAssetTypes.video.ToString(), fileName));
     }
 
     public static bool JigAssetExists(string jigId, ServerIOWorkshop.JigAssetTypes assetType, string fileName) {
