@@ -513,7 +513,7 @@ public abstract class JigElement : MonoBehaviour
             return false;
         }
         var position = camera.WorldToScreenPoint(transform.position);
-        return position.x > 0f &&
+        return position.z > 0f && position.x > 0f &&
                position.x < Screen.width &&
                position.y > JigSingleton<UIController>.Instance.ScreenBottom &&
                position.y < Screen.height;

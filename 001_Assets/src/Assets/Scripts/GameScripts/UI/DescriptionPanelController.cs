@@ -242,7 +242,7 @@ namespace QuanoRen.UI
         private bool ElementIsInView(GameObject element)
         {
             var screenPos = GetMainCamera().WorldToScreenPoint(element.transform.position);
-            return screenPos.x > 0 && screenPos.x < Screen.width &&
+            return screenPos.z > 0 && screenPos.x > 0 && screenPos.x < Screen.width &&
                    screenPos.y > JigSingleton<UIController>.Instance.ScreenBottom && screenPos.y < Screen.height;
         }
         
