@@ -41,7 +41,7 @@ public class JigHacks : JigBase
     public GameObject ViewpointMarker;
     public bool ClickDragEnabled;
     bool _isFocused;
-    private InputField rotInput;
+    [SerializeField] private InputField rotInput;
 
     private GameObject _dummyLock;
     private GameObject _cameraLock;
