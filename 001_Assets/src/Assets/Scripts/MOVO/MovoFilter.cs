@@ -586,7 +586,7 @@ namespace QuanoRen.Movo
                         {
                             jigMovoObject.ToDelete = true;
                             jigMovoObject.ToOptimize = true;
-                            countDeletedSubObjects++;
+                            countDeletedSubObjects = totalSubObjectsInModel;
                             jigMovoObject.NumberSubObjectsBefore = totalSubObjectsInModel;
                             jigMovoObject.NumberSubObjectsAfter = 0;
                         }
