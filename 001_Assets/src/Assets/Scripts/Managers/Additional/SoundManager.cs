@@ -236,7 +236,10 @@ namespace QuanoRen {
 
     private Tweener PlayWithFade(AudioSource source, System.Action endOfSoundReached = null) {
       if (source.isPlaying) {
-        return StopWithFade(source, true).OnComplete(() => PlayWithFade(source));
+        return StopWithFade(source, true).OnComplete(() => {
+          source.Stop();
+          PlayWithFade(source, endOfSoundReached);
+        });
       }
 
       source.volume = 0;
@@ -295,7 +298,7 @@ namespace QuanoRen {
     ///   min specifies the minimum treshold attack
     /// </summary>
     public static AudioClip TrimSilence(AudioClip clip, float min) {
-      var samples = new float[clip.samples];
+      var samples = new float[clip.samples * clip.channels];
 
       clip.GetData(samples, 0);
 
@@ -320,7 +323,7 @@ namespace QuanoRen {
 
       samples.RemoveRange(i + 1, samples.Count - i - 1);
 
-      var clip = AudioClip.Create("TempClip", samples.Count, channels, hz, _3D, stream);
+      var clip = AudioClip.Create("TempClip", samples.Count / channels, channels, hz, _3D, stream);
 
       clip.SetData(samples.ToArray(), 0);
 
