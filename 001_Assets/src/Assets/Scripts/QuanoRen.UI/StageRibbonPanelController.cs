@@ -1845,8 +1845,8 @@ namespace QuanoRen.UI
 
             if (stagesIndex.First() < startIndex && stagesIndex.Last() > startIndex)
             {
-                StartCoroutine(IPunchScaleTile(Enumerable.Range(stagesIndex.First(), startIndex).Reverse().ToArray()));
-                StartCoroutine(IPunchScaleTile(Enumerable.Range(startIndex + 1, stagesIndex.Length - startIndex).ToArray()));
+                StartCoroutine(IPunchScaleTile(Enumerable.Range(stagesIndex.First(), startIndex - stagesIndex.First()).Reverse().ToArray()));
+                StartCoroutine(IPunchScaleTile(Enumerable.Range(startIndex + 1, stagesIndex.Last() - startIndex).ToArray()));
             }
             else if (stagesIndex.Last() > startIndex)
             {
