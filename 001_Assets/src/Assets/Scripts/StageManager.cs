@@ -587,6 +587,9 @@ public class StageManager : JigSingleton<StageManager>
                 ElementStageData currentStageData = GetElementDataForStage(element.gameObject, CurrentStageIndex);
                 ElementStageData newStageData = GetElementDataForStage(element.gameObject, stage);
 
+                if (currentStageData == null || newStageData == null)
+                    continue;
+
                 if (backwardCompatible && currentStageData.Hidden != newStageData.Hidden)
                     continue;
 
