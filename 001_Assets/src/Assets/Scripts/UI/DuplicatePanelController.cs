@@ -56,12 +56,9 @@ namespace QuanoRen.UI
             
             var ray = Camera.main.ScreenPointToRay(Input.mousePosition);
             
-            if (Physics.Raycast(ray,out var hit))
+            if (Physics.Raycast(ray,out var hit) && hit.collider.gameObject.JigElement() != null)
             {
-                if (hit.collider.gameObject.JigElement() != null)
-                {
-                    intersectPos = hit.point;
-                }
+                intersectPos = hit.point;
             }
             else if(_plane.Raycast(ray, out var dist) && dist < castMaxDistance)
             {
