@@ -147,7 +147,7 @@ namespace QuanoRen.UI
             
             _scrollViewRectTransform.anchoredPosition = new Vector2(_scrollViewRectTransform.anchoredPosition.x,
                 -Mathf.Clamp(Mathf.Abs(yScreenPosition), _topBottomPadding,
-                    _rectTransform.rect.size.y - (options * _optionCellRectTransform.rect.size.y) - _topBottomPadding)
+                    Mathf.Max(_topBottomPadding, _rectTransform.rect.size.y - _scrollViewRectTransform.sizeDelta.y - _topBottomPadding))
             );
         }
 
