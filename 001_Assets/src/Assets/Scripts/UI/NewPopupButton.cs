@@ -49,6 +49,7 @@ namespace QuanoRen.UI
 
             IsPrimary = isPrimary;
             Colour = colour;
+            TextColour = textColour;
             Icon = buttonIcon;
             HasSetColour = true;
             HasSetTextColour = true;
@@ -122,6 +123,18 @@ namespace QuanoRen.UI
             else
             {
                 _popupButtonRefs.ApplyTheme(JigUIStyle.Default);
+            }
+
+            if (HasSetColour)
+            {
+                var customColours = PanelButton.colors;
+                customColours.normalColor = Colour;
+                PanelButton.colors = customColours;
+            }
+
+            if (HasSetTextColour)
+            {
+                _popupButtonRefs.SetButtonLabelColor(TextColour);
             }
         }
 
