@@ -497,7 +497,7 @@ namespace QuanoRen.UI
                 case (SelectableStateTransition.SelectionState.Loading):
                     _exitButton.interactable = false;
                     HideOnExternClick        = false;
-                    _inputField.interactable = false;
+                    if (_inputField) _inputField.interactable = false;
                     
                     foreach (NewPopupButton popupButton in _initialisedPopupButtons)
                     {
@@ -512,7 +512,7 @@ namespace QuanoRen.UI
                 case (SelectableStateTransition.SelectionState.Failure):
                     _exitButton.interactable = true;
                     HideOnExternClick        = true;
-                    _inputField.interactable = false;
+                    if (_inputField) _inputField.interactable = false;
                     
                     foreach (NewPopupButton popupButton in _initialisedPopupButtons)
                     {
@@ -527,7 +527,7 @@ namespace QuanoRen.UI
                 default:
                     _exitButton.interactable = true;
                     HideOnExternClick        = true;
-                    _inputField.interactable = true;
+                    if (_inputField) _inputField.interactable = true;
                     
                     foreach (NewPopupButton popupButton in _initialisedPopupButtons)
                     {
