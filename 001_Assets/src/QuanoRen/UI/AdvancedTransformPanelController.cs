@@ -431,7 +431,7 @@ namespace QuanoRen.UI
 
             if (value.IsNullOrEmpty())
             {
-                value = "1";
+                value = "100";
             }
 
             if (value.TryParseFloatInput(out float num))
@@ -458,7 +458,7 @@ namespace QuanoRen.UI
 
             if (value.IsNullOrEmpty())
             {
-                value = "1";
+                value = "100";
             }
 
             if (value.TryParseFloatInput(out float num))
@@ -485,7 +485,7 @@ namespace QuanoRen.UI
 
             if (value.IsNullOrEmpty())
             {
-                value = "1";
+                value = "100";
             }
 
             if (value.TryParseFloatInput(out float num))

@@ -340,7 +340,7 @@ namespace QuanoRen.UIToolkit
 
         private void OnScaleAxisChanged(int axis, string value)
         {
-            if (!HasTransformSelection || !TryParseAxis(value, '%', 1f, out var number))
+            if (!HasTransformSelection || !TryParseAxis(value, '%', 100f, out var number))
             {
                 return;
             }
