@@ -38,6 +38,8 @@ namespace TMPro
         public int characterLimit { get; set; }
         public bool readOnly { get; set; }
         public bool isFocused { get; private set; }
+        // No on-screen keyboard opens on this host.
+        public TouchScreenKeyboard touchScreenKeyboard => null;
         public int caretPosition { get; set; }
         public OnValidateInput onValidateInput { get; set; }
 

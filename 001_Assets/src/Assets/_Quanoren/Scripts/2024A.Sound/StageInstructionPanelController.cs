@@ -122,6 +122,11 @@ namespace QuanoRen.UI
             if (_scrollbar != null) {
                 _scrollbar.gameObject.SetActive(_scrollbar.size < 1f);
             }
+
+            if (_inputField.touchScreenKeyboard != null)
+            {
+                _keyboard = _inputField.touchScreenKeyboard;
+            }
         }
 
         public void OnEndEdit()
