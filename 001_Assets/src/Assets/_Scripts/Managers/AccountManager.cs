@@ -324,6 +324,7 @@ public class AccountManager : JigSingleton<AccountManager>
             return;
         }
 
+        TenantToken previousTenantToken = _currentTenantToken;
         _currentTenantToken = _tenantTokens[tenantId];
 
         RequestTenantDataFromAPI((success) =>
@@ -332,6 +333,11 @@ public class AccountManager : JigSingleton<AccountManager>
             {
                 SaveLastSelectedTenant(tenantId);
                 ServerManager.Instance.GetTenantUserList(callback, true);
+            }
+            else
+            {
+                _currentTenantToken = previousTenantToken;
+                callback?.Invoke(null);
             }
         });
     }
