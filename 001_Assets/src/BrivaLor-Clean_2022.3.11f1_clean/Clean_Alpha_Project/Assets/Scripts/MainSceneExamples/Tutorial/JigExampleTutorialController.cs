@@ -47,6 +47,7 @@ public class JigExampleTutorialController : MonoBehaviour
         _arrowSequence.Kill();
         _circleSequence.Kill();
 
+        _stepCount = JigSingleton<StageManager>.Instance.StageCount;
         RectTransform circleTarget = null;
         if ((int)arg1 == 0)
         {
