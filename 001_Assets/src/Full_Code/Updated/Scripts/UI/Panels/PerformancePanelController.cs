@@ -447,12 +447,14 @@ namespace QuanoRen.UI
 
 		private void SetTriangleCountColour(JigPerformance.Performance performance)
 		{
-			_triangleCountLabel.text = "<color=#" + GetHTMLColourFromPerformance(performance) + ">" + _triangleCountLabel.text + "</color>";
+			ColorUtility.TryParseHtmlString("#" + GetHTMLColourFromPerformance(performance), out Color colour);
+			_triangleCountLabel.color = colour;
 		}
 
 		private void SetSubObjectCountColour(JigPerformance.Performance performance)
 		{
-			_subObjectLabel.text = "<color=#" + GetHTMLColourFromPerformance(performance) + ">" + _subObjectLabel.text + "</color>";
+			ColorUtility.TryParseHtmlString("#" + GetHTMLColourFromPerformance(performance), out Color colour);
+			_subObjectLabel.color = colour;
 		}
 
 		private string GetHTMLColourFromPerformance(JigPerformance.Performance performance)
