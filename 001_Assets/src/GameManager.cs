@@ -55,8 +55,9 @@ public class GameManager : JigSingleton<GameManager>
 
     private Color _defaultCameraBackgroundColor;
 
-    // Known before any Awake: the other objects' Awake lay themselves out for it.
-    public DeviceCategory CurrentDevice { get; set; } = DeviceOfScreen();
+    // Worked out on first read, so it is known in any Awake: the other objects' Awake lay themselves out for it.
+    private DeviceCategory? _currentDevice;
+    public DeviceCategory CurrentDevice { get => _currentDevice ??= DeviceOfScreen(); set => _currentDevice = value; }
     public Light DirectionalLight => _directionalLight;
     public GameObject RootParent { get => _rootParent; set => _rootParent = value; }
     public Vector3 RootParentScale { get; set; } = Vector3.one;
