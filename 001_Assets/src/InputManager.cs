@@ -124,7 +124,8 @@ public class InputManager : JigSingleton<InputManager>
         return Input.touchCount > 0 || Input.GetMouseButton(0) || Input.GetMouseButtonDown(0) || Input.GetMouseButtonUp(0);
     }
 
-    public bool IsPointerOverUIObject() => EventSystem.current != null && EventSystem.current.IsPointerOverGameObject();
+    public bool IsPointerOverUIObject() => EventSystem.current != null &&
+        (Input.touchCount > 0 ? EventSystem.current.IsPointerOverGameObject(Input.GetTouch(0).fingerId) : EventSystem.current.IsPointerOverGameObject());
 
     // Over UI other than the given objects (and their children).
     public bool IsPointerOverUIExcept(List<GameObject> except, out PointerCollisionData data)
