@@ -24,6 +24,7 @@ namespace QuanoRen.UI
         public Texture2D PlaceHolderUnknown;
         
         private ModelStorePanelController _modelStorePanelController;
+        private static ModelTileController _selectedTile;
         public override void Awake()
         {
             base.Awake();
@@ -43,6 +44,7 @@ namespace QuanoRen.UI
 			
             if (LibraryEntry.IsFromTenantLibrary)
             {
+                _selectedTile = this;
                 JigSingleton<UIController>.Instance.MainCanvasController.ModelHeroPanel.Show(LibraryEntry, ModelThumbnail.texture);
             }
             else
@@ -134,7 +136,11 @@ namespace QuanoRen.UI
             if (targetString != "allStages" &&
                 targetString != "currentStage")
                 return;
-            
+
+            if (_selectedTile != this)
+                return;
+
+            _selectedTile = null;
             LoadSelectedModel();
         }
 
