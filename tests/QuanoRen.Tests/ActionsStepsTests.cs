@@ -38,7 +38,7 @@ namespace QuanoRen.Tests
         }
 
         // The staff's actions panel (the staff menu's Actions, for the QuanoRenStaff team) puts a link on the selected model
-        // for every step, and its remove-all-links button takes it off again.
+        // for every step, and its remove-all-links button takes it off every step again.
         [Fact]
         public void TheStaffActionsPanelAddsALinkToTheSelectionAndRemovesAllLinks()
         {
@@ -49,6 +49,7 @@ namespace QuanoRen.Tests
             RibbonTests.OpenWorkspace("steps27staff");
             TestPlayer.Run("click AddToggle", "frames 5", $"pick {cube}", "click ImportCadItem", "frames 10", "click Continue", "frames 10", "click Footer/ContinueButton", "frames 120");
             UnityEngine.GameObject model = SelectionManager.Instance.SelectedElement;
+            TestPlayer.Run($"click {Ribbon}AddStepButton", "frames 60");
 
             TestPlayer.Run("click StaffToggle", "frames 10", "click ActionsItem", "frames 10", "type ActionsPanelController/TargetUrl https://vendor.example/manual",
                 "click ActionsPanelController/AllStagesToggle", "click ActionsPanelController/OkButton", "frames 10");
@@ -56,6 +57,7 @@ namespace QuanoRen.Tests
 
             TestPlayer.Run("click StaffToggle", "frames 10", "click ActionsItem", "frames 10", "click ActionsPanelController/RemoveAllUrlActionsButton", "frames 10");
             Assert.Empty(AppActionManager.Instance.GetActions<GoToUrlAction>(model, StageManager.Instance.CurrentStage));
+            Assert.Empty(StageManager.Instance.GetElementDataForStage(model, StageManager.Instance.Stages[0]).Actions);
         }
     }
 }

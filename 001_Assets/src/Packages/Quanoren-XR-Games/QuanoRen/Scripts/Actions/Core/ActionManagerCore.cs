@@ -193,7 +193,7 @@ namespace QuanoRen
 				var actionsOfType = elementStageData.Actions.OfType<T>().ToList();
 				for (int i = actionsOfType.Count - 1; i >= 0; i--)
 				{
-					RemoveAction(actionsOfType[i], element);
+					RemoveAction(actionsOfType[i], element, stage);
 				}
 			}
 		}
@@ -231,7 +231,7 @@ namespace QuanoRen
 				var actions = GetActions(element, stage);
 				for (int i = actions.Count - 1; i >= 0; i--)
 				{
-					RemoveAction(actions[i], element);
+					RemoveAction(actions[i], element, stage);
 				}
 
 				elementStageData.Actions.Clear();
@@ -272,7 +272,7 @@ namespace QuanoRen
 
 		public List<JigActionBase> GetActions(GameObject element, StageData stage)
 		{
-			var elementStageData = StageManager.Instance.GetElementDataForStage(element, StageManager.Instance.CurrentStage);
+			var elementStageData = StageManager.Instance.GetElementDataForStage(element, stage);
 			if (elementStageData != null)
 				return elementStageData.Actions;
 			return new List<JigActionBase>();
@@ -280,7 +280,7 @@ namespace QuanoRen
 
 		public List<T> GetActions<T>(GameObject element, StageData stage) where T : JigActionBase
 		{
-			var elementStageData = StageManager.Instance.GetElementDataForStage(element, StageManager.Instance.CurrentStage);
+			var elementStageData = StageManager.Instance.GetElementDataForStage(element, stage);
 			if (elementStageData != null)
 				return elementStageData.Actions.OfType<T>().ToList();
 			return new List<T>();
