@@ -94,6 +94,9 @@ namespace UnityEngine.XR.ARFoundation
 
     public class ARHumanBodyManager : Behaviour
     {
+        // Null: no segmentation images without a device.
+        public Texture2D humanStencilTexture => null;
+        public Texture2D humanDepthTexture => null;
     }
 
     public class ARCameraBackground : Behaviour

@@ -143,6 +143,9 @@ namespace QuanoRen
 
 			_material.SetFloat("_DepthScale", GameManager.Instance.AnyIpad() ? _depthScaleIPad : _depthScaleIPhone);
 			
+			humanStencil = _humanBodyManager.humanStencilTexture;
+			humanDepth = _humanBodyManager.humanDepthTexture;
+
 			if (_showDebug)
 			{
 				var stringBuilder = new StringBuilder();
