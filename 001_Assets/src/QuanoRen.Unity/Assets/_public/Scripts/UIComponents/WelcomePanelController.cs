@@ -68,9 +68,10 @@ namespace QuanoRen.UI
 
 		public void OnNextButtonClicked()
 		{
+		    int previousStep = currentStep;
 		    HideCurrentIllustration(() =>
 		    {
-                _step[currentStep].Illustration.Rect.gameObject.SetActive(false);
+                _step[previousStep].Illustration.Rect.gameObject.SetActive(false);
                 if (currentStep < _step.Length)
                 {
                     SetPanel();
