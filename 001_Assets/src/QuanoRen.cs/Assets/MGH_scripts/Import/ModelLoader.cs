@@ -219,7 +219,11 @@ public class ModelLoader : JigBase
         if (numFaces <= 0)
         {
             JLogger.LogError(JigErrorType.JigLoading, "Error reading .meme file");
-            yield return null;
+            Destroy(importedObject);
+            LoadingIndicatorCanvasController.StopLoadingIndicator("LoadModelIndicator");
+            LoadingIndicatorCanvasController.StopLoadingIndicator("LibraryModelDownloadIndicator");
+            AlertManager.ShowNativeAlert("Oops...", "This 3D model was invalid\n");
+            yield break;
         }
 
         // Reverse so that the group is drawn in the right order
