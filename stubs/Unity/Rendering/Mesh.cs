@@ -273,6 +273,15 @@ namespace UnityEngine
         public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
     }
 
+    // Immediate-mode drawing: only clearing the active render texture does anything here.
+    public static class GL
+    {
+        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor)
+        {
+            if (clearColor && RenderTexture.active != null) System.Array.Fill(RenderTexture.active.Texels, backgroundColor);
+        }
+    }
+
     // Editor scene-view drawing: nothing is drawn in the player.
     public static class Gizmos
     {

@@ -9,12 +9,23 @@ namespace QuanoRen.Extensions
         {
             if (texture == null) return null;
 
-            return new Texture2D(texture.width, texture.height)
+            var copy = new Texture2D(texture.width, texture.height)
             {
                 name = texture.name,
                 filterMode = texture.filterMode,
                 wrapMode = texture.wrapMode,
             };
+
+            var previous = RenderTexture.active;
+            var temporary = RenderTexture.GetTemporary(texture.width, texture.height, 0);
+            Graphics.Blit(texture, temporary);
+            RenderTexture.active = temporary;
+            copy.ReadPixels(new Rect(0, 0, texture.width, texture.height), 0, 0);
+            copy.Apply();
+            RenderTexture.active = previous;
+            RenderTexture.ReleaseTemporary(temporary);
+
+            return copy;
         }
     }
 }
