@@ -424,6 +424,9 @@ namespace QuanoRen.Library
             var errorDisplayed = false;
             foreach (var texture in Textures)
             {
+                if (texture == null)
+                    continue;
+
                 if (!DataManager.JigModelData.Textures.Any(t => t.UID == texture.UID))
                 {
                     DataManager.JigModelData.Textures.Add(texture);
@@ -497,6 +500,8 @@ namespace QuanoRen.Library
             {
                 var element = ElementManager.Instance.GetElementForUID(UID);
                 var jigElement = element.JigElement();
+                if (jigElement == null)
+                    continue;
 
                 AddLabelData(jigElement);
             }
