@@ -296,6 +296,8 @@ namespace UnityEngine.UIElements
             s.right = 0f;
             s.bottom = 0f;
         }
+
+        public static Vector2 ChangeCoordinatesTo(this VisualElement src, VisualElement dest, Vector2 point) => dest.WorldToLocal(src.LocalToWorld(point));
     }
 
     // Q and Query match the element itself and its descendants, depth first, by type, name and classes.

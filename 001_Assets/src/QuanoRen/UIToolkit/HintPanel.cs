@@ -119,6 +119,13 @@ namespace QuanoRen.UIToolkit
                 }
             }
 
+            if (Anchor != null)
+            {
+                var anchorPosition = Anchor.ChangeCoordinatesTo(parent, Vector2.zero);
+                style.left = anchorPosition.x;
+                style.top = anchorPosition.y;
+            }
+
             Show();
             BringToFront();
             onComplete?.Invoke();
