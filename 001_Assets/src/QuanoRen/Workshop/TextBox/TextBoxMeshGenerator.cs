@@ -56,7 +56,7 @@ namespace QuanoRen.Workshop.TextBox
                 vertices.Add(new Vector3(p1.x, p1.y, back)); vertices.Add(new Vector3(p0.x, p0.y, back));
                 for (int k = 0; k < 4; k++) normals.Add(normal);
                 uvs.Add(new Vector2(0f, 0f)); uvs.Add(new Vector2(1f, 0f)); uvs.Add(new Vector2(1f, 1f)); uvs.Add(new Vector2(0f, 1f));
-                triangles.AddRange(new[] { start, start + 2, start + 1, start, start + 3, start + 2 });
+                triangles.AddRange(new[] { start, start + 1, start + 2, start, start + 2, start + 3 });
             }
 
             mesh.Clear();
