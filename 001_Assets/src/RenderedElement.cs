@@ -20,6 +20,7 @@ namespace QuanoRen.JigElements
         private Renderer _renderer;
 
         private bool _actionShaderEnabled;
+        private bool _resizeAfterThumbnailSet;
 
 
         private Color startEmissive;
@@ -114,9 +115,10 @@ namespace QuanoRen.JigElements
         protected override Vector3 GetSpinCenter()
         {
             Bounds bounds = Renderer.bounds;
-            foreach (Transform _ in transform)
+            foreach (Transform child in transform)
             {
-                bounds.Encapsulate(Renderer.bounds);
+                if (child.TryGetComponent(out Renderer childRenderer))
+                    bounds.Encapsulate(childRenderer.bounds);
             }
 
             return bounds.center;
@@ -283,7 +285,8 @@ namespace QuanoRen.JigElements
 
             if (IsInnerParent())
             {
-                Renderer.material.color = Renderer.material.color.DuplicateWithAlpha(alpha);
+                if (Renderer != null)
+                    Renderer.material.color = Renderer.material.color.DuplicateWithAlpha(alpha);
                 return;
             }
             
@@ -470,14 +473,9 @@ namespace QuanoRen.JigElements
                     else
                     {
                         SetLoading(true);
-                        jigAsset.OnThumbnailSet += (JigAsset sender, Texture2D texture) =>
-                        {
-                            OnVideoThumbnailSet(sender, texture);
-                            if (resizeAspectRatio)
-                            {
-                                FitToVideoPlayer();
-                            }
-                        };
+                        _resizeAfterThumbnailSet = resizeAspectRatio;
+                        jigAsset.OnThumbnailSet -= OnVideoThumbnailSet;
+                        jigAsset.OnThumbnailSet += OnVideoThumbnailSet;
                     }
                 }
             }
@@ -508,6 +506,12 @@ namespace QuanoRen.JigElements
                     _shouldPlayAfterVideoLoaded = false;
                     PlayVideo();
                 }
+            }
+
+            if (_resizeAfterThumbnailSet)
+            {
+                _resizeAfterThumbnailSet = false;
+                FitToVideoPlayer();
             }
         }
 
