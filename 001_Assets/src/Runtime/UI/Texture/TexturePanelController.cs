@@ -324,7 +324,7 @@ namespace QuanoRen
 
                         foreach (var textureCell in _textureCells)
                         {
-                            textureCell.SameTexture = renderedElement.HasSameTextureAs(reference, textureCell.TextureType);
+                            textureCell.SameTexture = (renderedElement == reference || textureCell.SameTexture) && renderedElement.HasSameTextureAs(reference, textureCell.TextureType);
                         }
                     }
                 }
