@@ -22,6 +22,10 @@ namespace QuanoRen
             foreach (BlenderModel model in input.BlenderModels)
             {
                 JigModel jigObj = DataManager.JigModelData.Models.Where(m => m.ModelName == model.ModelName).FirstOrDefault();
+                if (jigObj == null)
+                {
+                    continue;
+                }
                 string currentModelID = jigObj.UID;
 
                 foreach (SubObject subOb in model.SubObjects)
@@ -43,7 +47,10 @@ namespace QuanoRen
                             name = name + "_" + model.ModelName;
                         }
 
-                        jigElementDictionary.Add(name, tempJigElement);
+                        if (!jigElementDictionary.ContainsKey(name))
+                        {
+                            jigElementDictionary.Add(name, tempJigElement);
+                        }
                     }
                 }
             }
