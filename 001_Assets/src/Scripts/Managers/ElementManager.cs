@@ -636,7 +636,7 @@ public class ElementManager : JigSingleton<ElementManager>
     /// <param name="child"></param>
     public void PickChildElement(JigElement child)
     {
-        if (child == null || child == ParentSelection)
+        if (child == null || child.gameObject == ParentSelection)
         {
             Debug.Log("PARENTING: Not doing anything. target is null or ourself");
             return;
@@ -786,11 +786,12 @@ public class ElementManager : JigSingleton<ElementManager>
     {
         for (int i = 0, n = _explodeJigEffect.Count; i < n; ++i)
         {
+            var effect = _explodeJigEffect[i];
             _explodeJigEffect[i].ResetExplodedJig(transition,
                 () => {
                     if (clearEffect)
                     {
-                        _explodeJigEffect[i].Destroy();
+                        effect.Destroy();
 
                         bool allEffectsReset = true;
                         for(int j = 0, x = _explodeJigEffect.Count; j < x; ++j)
