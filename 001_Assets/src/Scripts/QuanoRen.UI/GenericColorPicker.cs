@@ -223,7 +223,7 @@ namespace QuanoRen.UI
 		public void OnColorSliderValueChanged(float value)
 		{
 			Color.RGBToHSV(Color, out _h, out _s, out _v);
-			SetColor(value, _s, _v, 1, true, false);
+			SetColor(value, _s, _v, _color.a, true, false);
 		}
 
 		public void OnColorJoystickDragged(Vector2 position)
