@@ -132,7 +132,7 @@ namespace QuanoRen
             {
                 if (actions.First().Parameters[0] is JigActionParameterString)
                 {
-                    var label = ((JigActionParameterString)actions.First().Parameters[0]).Value + 1;
+                    var label = ((JigActionParameterString)actions.First().Parameters[0]).Value;
                     _targetStage.text = label;
                     return;
                 }
