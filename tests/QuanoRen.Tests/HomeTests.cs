@@ -450,6 +450,20 @@ namespace QuanoRen.Tests
             Assert.Contains("TeamPanelController/MemberCountLabel: <b>2</b> Members (<b>2</b> seats)", sent);
         }
 
+        // The same wrong address typed twice, in other cases, is refused once: the form says so and gives it back.
+        [Fact]
+        public void AnInviteOfOneWrongAddressTypedTwiceSaysItCouldNotBeSent()
+        {
+            TestPlayer.Start();
+            QuanoRen.Server.Host.SetTeamPaid("home11_twice@x.com");
+            QuanoRen.Server.Host.SetTeamSeats("home11_twice@x.com", 3);
+            TestPlayer.Run(SignInLines("home11_twice@x.com").Split('\n'));
+            string sent = TestPlayer.Run($"click {Bar}SwitchButtonController/TeamButton", "frames 120", "type TeamPanelController/EmailInputField Bad bad",
+                "click TeamPanelController/InviteButton", "frames 30", "click Send invitations", "frames 60", "screen");
+            Assert.Contains("TeamPanelController/ErrorLabel: <color=#F28C28>Some invitations could not be sent.", sent);
+            Assert.Contains("TeamPanelController/EmailInputField/Text: bad", sent);
+        }
+
         [Fact]
         public void TheTeamTabShowsTheStorageUsedAgainstThePlansStorageLimit()
         {

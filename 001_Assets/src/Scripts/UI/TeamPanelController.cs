@@ -367,7 +367,7 @@ namespace QuanoRen.UI
                 return;
 
             // Clean from duplicates
-            mails = mails.Distinct().ToArray();
+            mails = mails.Select(m => m.Trim().ToLower()).Distinct().ToArray();
             
             int regexErrorCount = 0;
             int serverErrorCount = 0;
