@@ -22,7 +22,7 @@ namespace QuanoRen.UI
 
         Tweener _tween;
 
-        bool _isOn;
+        bool _isOn = true;
 
         void Awake()
         {
@@ -78,6 +78,10 @@ namespace QuanoRen.UI
             if (_openedMinHeight > -1)
             {
                 _layoutElement.minHeight = isOn ? _openedMinHeight : 0f;
+            }
+            if (_openedMinWidth > -1)
+            {
+                _layoutElement.minWidth = isOn ? _openedMinWidth : 0f;
             }
         }
     }
