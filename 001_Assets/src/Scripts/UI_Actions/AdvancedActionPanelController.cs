@@ -229,7 +229,7 @@ namespace QuanoRen.UI
                     var actions = e.GetActionsForCurrentStage(true).Item1;
                     return actions == null
                         ? referenceActions == null
-                        : actions.SequenceEqual(referenceActions);
+                        : referenceActions != null && actions.SequenceEqual(referenceActions);
                 }), referenceActions);
             }
 
@@ -431,8 +431,6 @@ namespace QuanoRen.UI
         {
             string error = "";
 
-            JigSingleton<AppActionManager>.Instance.RemoveAllActions(_targetJigElement.gameObject, false);
-
             // Validate before processing input. If it fails return.
             var typeValidation = _typeDropdown.Validate();
             var stepValidation = _stepTargetInputField.Validate();
@@ -441,6 +439,8 @@ namespace QuanoRen.UI
                                             (!urlValidation.success && _typeDropdown.value == (int) ActionType.GoToUrl) ||
                                             (!urlValidation.success && _typeDropdown.value == (int) ActionType.GoToJig)))
                 return;
+
+            JigSingleton<AppActionManager>.Instance.RemoveAllActions(_targetJigElement.gameObject, false);
 
             if (_typeDropdown.value == (int) ActionType.GoToStage)
             {
