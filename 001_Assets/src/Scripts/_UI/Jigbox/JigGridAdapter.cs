@@ -315,7 +315,8 @@ namespace QuanoRen.UI
             // we check for that and notify
             if (_lastKnownNumberOfCellsPerGroup != _Params.CurrentUsedNumCellsPerGroup)
             {
-                ResetItems(CurrentData.Count, false, _keepVelocityOnCountChange);
+                NotifyDataListChanged();
+                _lastKnownNumberOfCellsPerGroup = _Params.CurrentUsedNumCellsPerGroup;
             }
         }
 
