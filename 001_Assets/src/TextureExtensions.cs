@@ -34,6 +34,9 @@ public static class TextureExtensions
     public static void Clear(this RenderTexture renderTexture)
     {
         if (renderTexture == null) return;
-        Graphics.Blit(new Texture2D(renderTexture.width, renderTexture.height), renderTexture);
+        RenderTexture previous = RenderTexture.active;
+        RenderTexture.active = renderTexture;
+        GL.Clear(true, true, Color.clear);
+        RenderTexture.active = previous;
     }
 }
