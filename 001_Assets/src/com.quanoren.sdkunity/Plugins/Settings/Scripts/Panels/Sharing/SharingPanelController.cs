@@ -447,7 +447,7 @@ namespace QuanoRen.UI
                 if (doLoading)
                     SetLoadingOverlay(false);
                 
-                if (_currentJigMetaData?.Version != jigMetaData?.Version && (JigSingleton<GameManager>.Instance.IsEditingJig || JigSingleton<GameManager>.Instance.CurrentView == GameManager.AppView.View))
+                if (jigMetaData != null && _currentJigMetaData?.Version != jigMetaData.Version && (JigSingleton<GameManager>.Instance.IsEditingJig || JigSingleton<GameManager>.Instance.CurrentView == GameManager.AppView.View))
                 {
                     if (JigSingleton<AccountManager>.Instance.FeatureConfig?.IsSUPAllowed() == true)
                     {
