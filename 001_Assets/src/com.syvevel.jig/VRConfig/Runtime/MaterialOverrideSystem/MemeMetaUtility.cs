@@ -131,7 +131,7 @@ namespace QuanoRen.Core
 
             AddIfAllowed("_Color", ShaderPropertyType.Color, materialData.Color);
             AddIfAllowed("_EmissionColor", ShaderPropertyType.Color, materialData.Emission);
-            AddIfAllowed("_Glossiness", ShaderPropertyType.Float, materialData.Roughness);
+            AddIfAllowed("_Glossiness", ShaderPropertyType.Float, 1f - materialData.Roughness);
             AddIfAllowed("_Metallic", ShaderPropertyType.Float, materialData.Metallic);
             AddIfAllowed("_BumpScale", ShaderPropertyType.Float, materialData.NormalIntensity);
 
