@@ -92,14 +92,16 @@ namespace QuanoRen.Tests
             Assert.Equal(new[] { "1", "2" }, Numbers());
         }
 
-        // The timeline options' menu (in edit mode) selects all steps, reverses them, and sets autoplay with a delay kept within its range.
+        // The timeline options' menu (in edit mode) selects all steps (also past a gap in the selection), reverses them, and sets autoplay with a delay kept within its range.
         [Fact]
         public void TheTimelineOptionsReverseTheStepsSelectThemAllAndClampTheAutoplayDelay()
         {
             StageRibbonPanelController ribbon = OpenWorkspace("ribbon27options");
             const string field = "StageInstructionPanel_DESKTOP/InputField";
             TestPlayer.Run($"type {field} one", $"click {Ribbon}AddStepButton", "frames 60", $"type {field} two", $"click {Ribbon}AddStepButton", "frames 60",
-                $"type {field} three", $"click {Ribbon}EditButton", "frames 30", $"click {Ribbon}TimelineOptionsToggle", "frames 30");
+                $"type {field} three", $"click {Ribbon}EditButton", "frames 30", "keydown LeftControl", "frames 1", $"click {Tile}TileButton", "keyup LeftControl", "frames 1");
+            Assert.Equal(new[] { 0, 2 }, ribbon.StepSelection.MultiSelectedIndices.OrderBy(i => i).ToArray());
+            TestPlayer.Run($"click {Ribbon}TimelineOptionsToggle", "frames 30");
             Assert.True(ribbon.transform.Find("TimelineOptionsPopover").gameObject.activeSelf);
 
             TestPlayer.Run($"click {Options}SelectAllStepsButton", "frames 30");

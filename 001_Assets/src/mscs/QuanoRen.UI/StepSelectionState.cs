@@ -87,7 +87,7 @@ namespace QuanoRen.UI
         public void SelectAll(int count)
         {
             if (count < 2 || FocusedIndex < 0) return;
-            if (IsMultiSelecting && SelectionMin == 0 && SelectionMax == count - 1) return;
+            if (IsMultiSelecting && SelectionMin == 0 && SelectionMax == count - 1 && MultiSelectedIndices.Count == count) return;
             SelectRange(0, count - 1);
         }
 
