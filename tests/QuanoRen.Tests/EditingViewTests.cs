@@ -7,7 +7,7 @@ using Xunit;
 
 namespace QuanoRen.Tests
 {
-    // Step 12: editing elements in the 3D view, reached from sign-in through the workspace.
+    // Editing elements in the 3D view, reached from sign-in through the workspace.
     public class EditingViewTests
     {
         const string SignIn = "SignUpOverlay/SignupPanelController/";

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace QuanoRen.Tests
 {
-    // The step ribbon of the workspace (issue 15), reached from the sign-in screen.
+    // The step ribbon of the workspace, reached from the sign-in screen.
     public class RibbonTests
     {
         const string SignIn = "SignUpOverlay/SignupPanelController/";

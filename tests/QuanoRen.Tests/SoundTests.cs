@@ -8,7 +8,7 @@ using Xunit;
 
 namespace QuanoRen.Tests
 {
-    // The step's sound panel (issue 18), reached from the sign-in screen.
+    // The step's sound panel, reached from the sign-in screen.
     public class SoundTests
     {
         const string SignIn = "SignUpOverlay/SignupPanelController/";
