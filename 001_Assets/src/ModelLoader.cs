@@ -220,9 +220,6 @@ public class ModelLoader : JigBase
         {
             JLogger.LogError(JigErrorType.JigLoading, "Error reading .meme file");
             Destroy(importedObject);
-            LoadingIndicatorCanvasController.StopLoadingIndicator("LoadModelIndicator");
-            LoadingIndicatorCanvasController.StopLoadingIndicator("LibraryModelDownloadIndicator");
-            AlertManager.ShowNativeAlert("Oops...", "This 3D model was invalid\n");
             yield break;
         }
 
@@ -371,8 +368,6 @@ public class ModelLoader : JigBase
         if (jigModel.Format == ModelFileFormat.Draco)
         {
             yield return StartCoroutine(ImportDracoModel(jigModel, result => importedObject = result));
-            if (importedObject == null)
-                yield break;
         }
 
         else if (jigModel.Format == ModelFileFormat.GLB)
