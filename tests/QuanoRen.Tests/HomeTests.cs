@@ -450,20 +450,6 @@ namespace QuanoRen.Tests
             Assert.Contains("TeamPanelController/MemberCountLabel: <b>2</b> Members (<b>2</b> seats)", sent);
         }
 
-        // The same wrong address typed twice, in other cases, is refused once: the form says so and gives it back.
-        [Fact]
-        public void AnInviteOfOneWrongAddressTypedTwiceSaysItCouldNotBeSent()
-        {
-            TestPlayer.Start();
-            QuanoRen.Server.Host.SetTeamPaid("home11_twice@x.com");
-            QuanoRen.Server.Host.SetTeamSeats("home11_twice@x.com", 3);
-            TestPlayer.Run(SignInLines("home11_twice@x.com").Split('\n'));
-            string sent = TestPlayer.Run($"click {Bar}SwitchButtonController/TeamButton", "frames 120", "type TeamPanelController/EmailInputField Bad bad",
-                "click TeamPanelController/InviteButton", "frames 30", "click Send invitations", "frames 60", "screen");
-            Assert.Contains("TeamPanelController/ErrorLabel: <color=#F28C28>Some invitations could not be sent.", sent);
-            Assert.Contains("TeamPanelController/EmailInputField/Text: bad", sent);
-        }
-
         [Fact]
         public void TheTeamTabShowsTheStorageUsedAgainstThePlansStorageLimit()
         {
@@ -571,18 +557,20 @@ namespace QuanoRen.Tests
             Assert.Contains("OpenURL: https://www.company.example/book-a-demo", TestPlayer.Run("click UpgradeDriverPanelController/UpgradeNowButton"));
         }
 
-        // An invite to a mistyped e-mail says so in the error label, which the team's refresh after the invites keeps.
+        // An invite to a mistyped e-mail (typed twice, in other cases) says so in the error label, which the team's refresh after
+        // the invites keeps, and gives the address back once.
         [Fact]
         public void AnInviteToAMistypedEmailKeepsItsErrorAfterTheTeamsRefresh()
         {
             TestPlayer.Start();
             QuanoRen.Server.Host.SetTeamPaid("home28_lead@x.com");
-            QuanoRen.Server.Host.SetTeamSeats("home28_lead@x.com", 2);
+            QuanoRen.Server.Host.SetTeamSeats("home28_lead@x.com", 3);
             TestPlayer.Run(SignInLines("home28_lead@x.com").Split('\n'));
-            string refused = TestPlayer.Run($"click {Bar}SwitchButtonController/TeamButton", "frames 120", "type TeamPanelController/EmailInputField bo.example.com",
+            string refused = TestPlayer.Run($"click {Bar}SwitchButtonController/TeamButton", "frames 120", "type TeamPanelController/EmailInputField Bo.example.com bo.example.com",
                 "click TeamPanelController/InviteButton", "frames 30", "click Send invitations", "frames 60", "screen");
             Assert.Contains("TeamPanelController/ErrorLabel: <color=#", refused);
             Assert.Contains("Some invitations could not be sent.", refused);
+            Assert.Contains("TeamPanelController/EmailInputField/Text: bo.example.com\n", refused);
         }
 
         // Deleting a jig while a search narrows My Jigs counts the jigs left, not the ones the search shows.
