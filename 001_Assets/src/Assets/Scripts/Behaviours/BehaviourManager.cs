@@ -70,10 +70,10 @@ namespace QuanoRen.Core.Behaviours
 
         private void OnRequestedReposition(object sender, object data)
         {
-            _isRepositioning = true;
-            
             if (!IsCurrentBehaviour())
                 return;
+            
+            _isRepositioning = true;
             
             _currentBehaviour.OnRequestedReposition();
         }
