@@ -3,13 +3,6 @@ using System.Collections.Generic;
 using QuanoRen.UI;
 using UnityEngine;
 
-[CreateAssetMenu(fileName = "Tween Curve", menuName = "QuanoRen/Scriptable Objects/Curve")]
-public class TweenCurveScriptableObject : ScriptableObject
-{
-  [SerializeField] private AnimationCurve _curve;
-  public AnimationCurve Curve => _curve;
-}
-
 /// <summary>
 ///   Handles the logic for setting/restoring the camera's viewpoint.
 /// </summary>
