@@ -440,7 +440,8 @@ namespace QuanoRen.UI
                                             (!urlValidation.success && _typeDropdown.value == (int) ActionType.GoToJig)))
                 return;
 
-            JigSingleton<AppActionManager>.Instance.RemoveAllActions(_targetJigElement.gameObject, false);
+            if (_typeDropdown.value != (int) ActionType.GoToJig)
+                JigSingleton<AppActionManager>.Instance.RemoveAllActions(_targetJigElement.gameObject, false);
 
             if (_typeDropdown.value == (int) ActionType.GoToStage)
             {
@@ -465,6 +466,7 @@ namespace QuanoRen.UI
                 var decodeResult = await LinkManager.DecodeBranchLinkAsync(_urlTargetInputField.text, JigSingleton<GameManager>.Instance.AppName);
                 if (string.IsNullOrEmpty(decodeResult.Error) && !string.IsNullOrEmpty(decodeResult.JigID))
                 {
+                    JigSingleton<AppActionManager>.Instance.RemoveAllActions(_targetJigElement.gameObject, false);
                     JigSingleton<AppActionManager>.Instance.AddAction(
                         Actions.GoToJigAction.Create(decodeResult.JigID, decodeResult.JigName, _urlTargetInputField.text, "self", 0f, default, false),
                         _targetJigElement.gameObject,
